@@ -1,0 +1,27 @@
+using Zenject;
+using UnityEngine;
+
+namespace ModestTree.NativeUtils
+{
+    public class NativeUtilInstaller : Installer<NativeUtilInstaller>
+    {
+        public override void InstallBindings()
+        {
+#if UNITY_EDITOR || UNITY_STANDALONE_OSX
+            Container.Bind<INativeFileBrowser>().To<MockFileBrowser>().AsCached();
+            Container.Bind<ICompassProvider>().To<MockCompassProvider>().AsCached();
+            Container.Bind<IGpsProvider>().To<MockGpsProvider>().AsCached();
+#elif UNITY_IOS && !UNITY_EDITOR
+            Container.Bind<INativeFileBrowser>().To<IOSNativeFileBrowser>().AsCached();
+            Container.Bind<ICompassProvider>().To<IOSCompassProvider>().AsCached();
+            Container.Bind<IGpsProvider>().To<IOSGpsProvider>().AsCached();
+#elif UNITY_ANDROID && !UNITY_EDITOR
+            Container.Bind<INativeFileBrowser>().To<AndroidNativeFileBrowser>().AsCached();
+            Container.Bind<ICompassProvider>().To<AndroidCompassProvider>().AsCached();
+            Container.Bind<IGpsProvider>().To<AndroidGpsProvider>().AsCached();            
+#else
+            throw Assert.CreateException();
+#endif
+        }
+    }
+}

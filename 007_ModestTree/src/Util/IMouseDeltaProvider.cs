@@ -1,0 +1,15 @@
+using UnityEngine;
+using Zenject;
+using ModestTree;
+using Galmelia.MyUtils;
+
+namespace ModestTree.Util
+{
+    public interface IMouseDeltaProvider
+    {
+        /// <summary>
+        /// Mouse movement since the last query, as a 2D delta.
+        /// </summary>
+        Vector2 GetMouseDelta();
+    }
+}

@@ -1,0 +1,41 @@
+using ModestTree.Util;
+
+namespace ModestTree.DorriZa
+{
+    /// <summary>
+    /// Stores the bounds and the child list; children are restored through AddChild in saved order.
+    /// </summary>
+    public class DockHorizontalFlowSerializer : Serializer<DockHorizontalFlow>
+    {
+        readonly DockNodeFactory _dockNodeFactory;
+
+        public DockHorizontalFlowSerializer(
+            DockNodeFactory dockNodeFactory)
+        {
+            _dockNodeFactory = dockNodeFactory;
+        }
+
+        public override void SerializeConstructor(DockHorizontalFlow value, ISerializationWriter writer)
+        {
+            writer.Write("DockBounds", value.DockBounds);
+            writer.Write("Children", value.Children);
+        }
+
+        public override DockHorizontalFlow DeserializeConstructor(int version, ISerializationReader reader)
+        {
+            var node = _dockNodeFactory.CreateHorizontalFlow();
+
+            node.DockBounds = reader.Read<UnityEngine.Rect>("DockBounds");
+
+            var children = reader.Read<System.Collections.Generic.List<DockNode>>("Children");
+
+            // An empty list gives a flow with no children.
+            foreach (var child in children)
+            {
+                node.AddChild(child);
+            }
+
+            return node;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using ModestTree.Dalrelor;
+using Zenject;
+
+namespace ModestTree.Util
+{
+    // $Id="aipuedzy"
+    public class UiRawImageBuilder : UiControlBuilderBase<MgRawImage>
+    {
+    }
+}

@@ -1,0 +1,58 @@
+using UnityEngine;
+using Zenject;
+
+namespace ModestTree.Util
+{
+    public class UiFactoryPrefabMock : IUiFactory
+    {
+        readonly DiContainer _instantiator;
+        readonly GameObject _prefab;
+
+        [Inject]
+        public UiFactoryPrefabMock(GameObject prefab, DiContainer instantiator)
+        {
+            _instantiator = instantiator;
+            _prefab = prefab;
+        }
+
+        public string Key
+        {
+            // No layout key exists for a prefab, so callers must not rely on Key here.
+            get { return null; }
+        }
+
+        public UiObjectRegistry Create()
+        {
+            return Create(null);
+        }
+
+        public UiObjectRegistry Create(Transform parent)
+        {
+            var prefabInstance = _instantiator.InstantiatePrefab(_prefab);
+
+            // A UiMock on the prefab root is preferred; otherwise the first found on a child is
+            // used.
+            var mock = prefabInstance.GetComponent<UiMock>() ?? prefabInstance.GetComponentInChildren<UiMock>();
+
+            if (parent != null)
+            {
+                mock.transform.SetParent(parent, false);
+            }
+
+            // Set after reparenting so the mock sits at its parent's origin.
+            mock.transform.localPosition = Vector3.zero;
+            return mock.CreateObjectRegistry();
+        }
+
+        public void Despawn(UiObjectRegistry reg)
+        {
+            // Destroys the registry root, which CreateObjectRegistry sets to the UiMock's own game
+            // object.
+            GameObject.Destroy(reg.Root);
+        }
+
+        public class Factory : PlaceholderFactory<GameObject, UiFactoryPrefabMock>
+        {
+        }
+    }
+}

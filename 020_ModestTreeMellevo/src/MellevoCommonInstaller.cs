@@ -1,0 +1,74 @@
+using ModestTree.DorriZa;
+using ModestTree.Util;
+using UnityEngine;
+using Zenject;
+
+namespace ModestTree.Mellevo
+{
+    public static class MellevoCommonContainerExtensions
+    {
+        /// <summary>
+        /// Gives each pool its own named, cached Transform under the shared inactive root, so
+        /// despawned items leave the scene hierarchy.
+        /// </summary>
+        public static ArgConditionCopyNonLazyBinder BindMemoryPoolInactiveRoot(
+            this DiContainer container, string gameObjectName)
+        {
+            return container.Bind<Transform>()
+                .FromNewComponentOnNewGameObject()
+                .WithGameObjectName(gameObjectName)
+                .UnderTransform(ctx => ctx.Container.ResolveId<Transform>("MemoryPoolInactiveRoot"))
+                .AsCached();
+        }
+    }
+
+    public class MellevoCommonInstaller : Installer<MellevoCommonInstaller>
+    {
+        public override void InstallBindings()
+        {
+            // Loads the settings asset from Resources; it must exist there or installation fails.
+            ScriptableObjectInstaller<MellevoCommonSettingsInstaller>.InstallFromResource(Container);
+
+            EventManagerInstaller.Install(Container);
+            SerializationInstaller.Install(Container);
+            AsyncProcessorInstaller.Install(Container);
+            UnitySerializationInstaller.Install(Container);
+
+            // Entities
+            Container.DeclareSignal<TorviVikSignals.FocusObject>();
+            Container.DeclareSignal<TorviVikSignals.FocusPosition>();
+
+            // Popups
+            CommonPopupsInstaller.Install(Container);
+
+            // Ui Importer
+            Container.BindUiFactory("List", "List@List");
+            Container.BindUiFactory("Tree", "Tree@Tree");
+
+            // DorriZa
+            DorriZaInstaller.Install(Container);
+            DorriZaInstaller.InstallStandardUis(Container);
+
+            // AsCached creates the root once; the inactive parent keeps pooled children hidden
+            // whatever their own active state.
+            Container.Bind<Transform>().WithId("MemoryPoolInactiveRoot").FromMethod(GetMemoryPoolTransformRoot).AsCached();
+
+            Container.BindMemoryPool<AutoSizeButton, AutoSizeButton.Pool>();
+            // Limited to AutoSizeButton.Pool so this Transform does not clash with other Transform
+            // bindings.
+            Container.BindMemoryPoolInactiveRoot("AutoSizeButtons").WhenInjectedInto<AutoSizeButton.Pool>();
+            Container.BindUiFactory("PropertyControlsButtons@DefaultButton").WhenInjectedInto<AutoSizeButton>();
+            Container.BindFactory<string, Transform, PropertyButton, PropertyButton.Factory>();
+
+            MellevoCommonSerializationInstaller.Install(Container);
+        }
+
+        static Transform GetMemoryPoolTransformRoot(InjectContext context)
+        {
+            var memoryPoolInactiveRootGameObject = new GameObject("MemoryPoolInactive");
+            // Deactivated before children are attached, so despawned items never render.
+            memoryPoolInactiveRootGameObject.SetActive(false);
+            return memoryPoolInactiveRootGameObject.transform;
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System.Collections;
+using ModestTree.Util;
+using ModestTree.UnityUtil;
+using Zenject;
+using UnityEngine;
+using SignalsOld;
+
+namespace ModestTree.Mellevo
+{
+    /// <summary>
+    /// Helpers for scene-based tests.
+    /// </summary>
+    public static class SceneTestFixtureHelper
+    {
+        public static void SetFileSystemInstallerProjectPath(string projectPath)
+        {
+            ProductSceneSettings.GetSceneSettings().Project.FileSystemProjectPath = projectPath;
+        }
+
+        /// <summary>
+        /// Yields once per frame until the async processor leaves every blocking mode.
+        /// </summary>
+        public static IEnumerator WaitForBlockingAsyncProcessesToComplete(DiContainer sceneContainer)
+        {
+            var asyncProcessor = sceneContainer.Resolve<AsyncProcessor>();
+
+            while (asyncProcessor.BlockMode.Value != AsyncBlockModes.None)
+            {
+                yield return null;
+            }
+        }
+    }
+}

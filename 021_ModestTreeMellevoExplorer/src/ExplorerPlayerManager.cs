@@ -1,0 +1,322 @@
+using System;
+using System.Threading.Tasks;
+using UnityEngine;
+using Zenject;
+using ModestTree.Util;
+using ModestTree.Mellevo;
+
+namespace ModestTree.Mellevo.Explorer
+{
+    /// <summary>
+    /// Owns the lifetime of one lesson player at a time: any load, error screen or frontend switch
+    /// tears down the current player before anything else is started.
+    /// </summary>
+    public class ExplorerPlayerManager : IInitializable, IDisposable
+    {
+        private readonly ApplicationQuitOverrideHandler _quitHandler;
+        private readonly ExplorerPlayerFacade.Factory _explorerPlayerFacade;
+        private readonly LoadingSceneLoader _sceneLoader;
+        private readonly TickableManager _tickableManager;
+        private readonly AsyncProcessor _asyncProcessor;
+        private readonly ExplorerClient _explorerClient;
+        private readonly MaterialCache _materialCache;
+        private readonly LicenseHelper _licenseHelper;
+        private readonly IAssetManager _assetManager;
+        private readonly SignalBus _signalBus;
+
+        private readonly Guid _initialLesson;
+
+        private AssetHandle<ModelLoadResult> _modelHandle;
+        private AssetHandle<PublishData> _publishHandle;
+        private ExplorerPlayerFacade _playerFacade;
+
+        private Guid _lessonAssetKey = Guid.Empty;
+        private Guid _modelAssetKey = Guid.Empty;
+
+        public ExplorerPlayerManager(
+            ApplicationQuitOverrideHandler quitHandler,
+            ExplorerPlayerFacade.Factory explorerPlayerFacade,
+            LoadingSceneLoader sceneLoader,
+            TickableManager tickableManager,
+            AsyncProcessor asyncProcessor,
+            ExplorerClient explorerClient,
+            MaterialCache materialCache,
+            LicenseHelper licenseHelper,
+            IAssetManager assetManager,
+            SignalBus signalBus,
+            Guid initialLesson)
+        {
+            _quitHandler = quitHandler;
+            _explorerPlayerFacade = explorerPlayerFacade;
+            _sceneLoader = sceneLoader;
+            _tickableManager = tickableManager;
+            _asyncProcessor = asyncProcessor;
+            _explorerClient = explorerClient;
+            _assetManager = assetManager;
+            _materialCache = materialCache;
+            _licenseHelper = licenseHelper;
+            _signalBus = signalBus;
+            _initialLesson = initialLesson;
+        }
+
+        public void Initialize()
+        {
+            // An empty key cannot be loaded, so the error scene is shown instead of attempting a
+            // lesson load.
+            if (_initialLesson == Guid.Empty)
+            {
+                LoadErrorScene("Unable to load player. The lesson key was invalid.");
+            }
+            else
+            {
+                LoadLesson(_initialLesson);
+            }
+
+            // Subscriptions are made after the first load has been queued; the load itself runs
+            // asynchronously, so signals can arrive while it is still in progress.
+            _signalBus.Subscribe<LoadCriticalErrorSignal>(OnLoadCriticalError);
+            _signalBus.Subscribe<LoadFrontendSignal>(OnLoadFrontend);
+            _signalBus.Subscribe<LoadLessonSignal>(OnLoadLesson);
+            _signalBus.Subscribe<QuitSignal>(OnQuit);
+            _signalBus.Subscribe<ApplicationQuitSignal>(OnApplicationQuit);
+
+            _explorerClient.LessonChanged += OnLessonChanged;
+        }
+
+        public void Dispose()
+        {
+            _signalBus.Unsubscribe<LoadCriticalErrorSignal>(OnLoadCriticalError);
+            _signalBus.Unsubscribe<LoadFrontendSignal>(OnLoadFrontend);
+            _signalBus.Unsubscribe<LoadLessonSignal>(OnLoadLesson);
+            _signalBus.Unsubscribe<QuitSignal>(OnQuit);
+            _signalBus.Unsubscribe<ApplicationQuitSignal>(OnApplicationQuit);
+
+            _explorerClient.LessonChanged -= OnLessonChanged;
+
+            // Releases the player and asset handles even when the manager is disposed without a
+            // quit signal.
+            UnloadPlayer();
+        }
+
+        public void LoadLesson(Guid assetKey)
+        {
+            // UnloadPlayer also copes with a null facade; this check only skips the teardown when
+            // nothing is running.
+            if (_playerFacade != null)
+            {
+                UnloadPlayer();
+            }
+
+            // The load runs as a coroutine-style task, so this returns before the lesson is ready.
+            _asyncProcessor.Process(LoadLessonInternal(assetKey));
+        }
+
+        private void OnLoadCriticalError(LoadCriticalErrorSignal signal)
+        {
+            if (_playerFacade != null)
+            {
+                UnloadPlayer();
+            }
+
+            LoadErrorScene(signal.Error, signal.CanReconnect, signal.CheckForRoom);
+        }
+
+        private void OnLoadFrontend(LoadFrontendSignal signal)
+        {
+            if (_playerFacade != null)
+            {
+                UnloadPlayer();
+            }
+
+            // The settings object is changed in place so the frontend scene reads these prompts
+            // when it loads.
+            var settings = ProductSceneSettings.GetSceneSettings();
+            if (signal.ResetUser)
+            {
+                settings.Frontend.PromptForLogin = true;
+            }
+
+            if (signal.ResetProject)
+            {
+                settings.Frontend.PromptForLesson = true;
+            }
+            _sceneLoader.LoadScene("ExplorerPlayerFrontend");
+        }
+
+        private void OnLoadLesson(LoadLessonSignal signal)
+        {
+            if (_playerFacade != null)
+            {
+                UnloadPlayer();
+            }
+
+            LoadLesson(signal.LessonKey);
+        }
+
+        private void OnQuit(QuitSignal signal)
+        {
+            Application.Quit();
+        }
+
+        /// <summary>
+        /// Quitting is deferred to a task so the licence return can finish before ActualQuit ends
+        /// the application.
+        /// </summary>
+        private void OnApplicationQuit()
+        {
+            _asyncProcessor.Process(ShutdownApplication());
+        }
+
+        private async Task ShutdownApplication()
+        {
+            Log.Info("Quiting Explorer");
+            UnloadPlayer();
+
+            // A licence is returned only when one is required and currently valid; otherwise the
+            // quit goes ahead at once.
+            if (_licenseHelper.IsLicenseRequired && _licenseHelper.IsLicenseValid)
+            {
+                // Make sure to return this license!
+                await _licenseHelper.ReturnLicense(PortalHelper.ApiUrl, _licenseHelper.License);
+            }
+
+            // Runs after the awaited return, so quitting waits on the licence call.
+            _quitHandler.ActualQuit();
+        }
+
+        private void UnloadPlayer()
+        {
+            if (_playerFacade != null)
+            {
+                // The facade is removed from all three tick lists before disposal so no Tick,
+                // LateTick or FixedTick reaches a disposed player.
+                _playerFacade.CleanupPlayer();
+                _tickableManager.Remove(_playerFacade);
+                _tickableManager.RemoveLate(_playerFacade);
+                _tickableManager.RemoveFixed(_playerFacade);
+
+                _playerFacade.Dispose();
+                _playerFacade.LateDispose();
+            }
+
+            // Handles are released even when no facade exists, covering a load that failed after
+            // loading assets but before the player was created.
+            _publishHandle?.Dispose();
+            _modelHandle?.Dispose();
+
+            // Runs after the handles are released so materials they held can count as unused.
+            _materialCache.UnloadUnusedMaterials();
+
+            _playerFacade = null;
+            _publishHandle = null;
+            _modelHandle = null;
+        }
+
+        private async Task LoadLessonInternal(Guid lessonAssetKey)
+        {
+            try
+            {
+                // Waiting one frame lets the preceding unload and any scene changes settle before
+                // loading starts.
+                await Awaiters.NextFrame;
+                var startTime = Time.realtimeSinceStartup;
+                Log.Info("Start Loading Player at {0}", startTime);
+
+                await _assetManager.RefreshFileSystem();
+
+                _publishHandle = _assetManager.Load<PublishData>(lessonAssetKey);
+
+                // Polls each frame until the publish load finishes, whether it succeeded or
+                // failed.
+                await _asyncProcessor.ProcessAsync(
+                    () => !_publishHandle.IsLoading.Value, default(AsyncBlockModes), null, null);
+
+                if (_publishHandle.LoadException.Value != null)
+                {
+                    throw Assert.CreateException(
+                        _publishHandle.LoadException.Value, "Unable to load ExplorerPublish with ID '{0}': '{1}'",
+                        lessonAssetKey, _publishHandle.LoadException.Value.Message);
+                }
+
+                var modelAssetKey = _publishHandle.Content.Value.ModelAssetKey;
+
+                // A different model means the cached assets of the previous model are of no use,
+                // so everything is unloaded. The same model keeps its assets loaded for reuse.
+                if (_modelAssetKey != modelAssetKey)
+                {
+                    _assetManager.UnloadAll();
+                }
+
+                _modelHandle = _assetManager.Load<ModelLoadResult>(modelAssetKey);
+
+                await _asyncProcessor.ProcessAsync(
+                    () => !_modelHandle.IsLoading.Value, default(AsyncBlockModes), null, null);
+
+                if (_modelHandle.LoadException.Value != null)
+                {
+                    throw Assert.CreateException(
+                        _modelHandle.LoadException.Value, "Unable to load model with ID '{0}': '{1}'",
+                        modelAssetKey, _modelHandle.LoadException.Value.Message);
+                }
+
+                // Runs only after both the publish data and the model are loaded, so assets held
+                // by their handles stay.
+                _assetManager.UnloadUnused();
+
+                _playerFacade = _explorerPlayerFacade.Create();
+                _playerFacade.Initialize();
+
+                await _playerFacade.InitPlayer(_modelHandle.Content.Value, _publishHandle.Content.Value);
+
+                // The keys are recorded only after InitPlayer succeeds; a failed load leaves the
+                // previous keys in place.
+                _lessonAssetKey = lessonAssetKey;
+                _modelAssetKey = modelAssetKey;
+
+                // The player is registered for ticking only once fully initialised, so ticks never
+                // reach a half-built player.
+                _tickableManager.Add(_playerFacade);
+                _tickableManager.AddLate(_playerFacade);
+                _tickableManager.AddFixed(_playerFacade);
+
+                await Awaiters.NextFrame;
+
+                Log.Info("Finished CreatePlayer. Took {0:0.00} seconds.", Time.realtimeSinceStartup - startTime);
+            }
+            catch (Exception e)
+            {
+                Log.Error("Unable to load player: {0}", e.Message);
+                const string error = "Unable to load player. The lesson ran into an error during initialization.";
+                LoadErrorScene(error);
+            }
+        }
+
+        private void OnLessonChanged(ExCommandMessage msg)
+        {
+            // The message name holds the lesson key; a name that is not a Guid makes Parse throw.
+            Guid lessonKey = Guid.Parse(msg.Name);
+
+            // While replaying commands after a suspension, a change to the lesson already loaded
+            // is acknowledged without reloading it.
+            if (_explorerClient.ClientSuspendedStream.Value && _lessonAssetKey == lessonKey)
+            {
+                Log.Info("Lesson change command with the same lesson name while catching up after the client was suspended, skipping.");
+                // The command must still be completed, or the client would keep waiting on it.
+                _explorerClient.CommandComplete();
+                return;
+            }
+
+            LoadLesson(lessonKey);
+        }
+
+        private void LoadErrorScene(string error, bool canReconnect = false, bool checkForRoom = false)
+        {
+            _sceneLoader.LoadScene("CriticalErrorScene", (container) => AddErrorBindings(error, canReconnect, checkForRoom, container), true);
+        }
+
+        private void AddErrorBindings(string error, bool canReconnect, bool checkForRoom, DiContainer container)
+        {
+            CriticalErrorSceneInstaller.ApplyBindings(container, error, mapUrlIfPossible: true, canReconnect, checkForRoom);
+        }
+    }
+}

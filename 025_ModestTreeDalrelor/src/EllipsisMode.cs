@@ -1,0 +1,14 @@
+namespace ModestTree.Dalrelor
+{
+    /// <summary>
+    /// None comes first, so it is the value of an unset field.
+    /// </summary>
+    public enum EllipsisMode
+    {
+        None,
+        HorizontalStart,
+        HorizontalMiddle,
+        HorizontalEnd,
+        HorizontalAndVertical
+    }
+}

@@ -1,0 +1,20 @@
+using ModestTree.Dalrelor.Internal;
+
+namespace ModestTree.Dalrelor
+{
+    public interface IMgControlBase : IMgElementBase
+    {
+        /// <summary>
+        /// This Impl hides the MgElementImpl Impl inherited from IMgElementBase.
+        /// </summary>
+        MgControlImpl Impl
+        {
+            get;
+        }
+
+        IMgControlEvents Events
+        {
+            get;
+        }
+    }
+}

@@ -1,0 +1,125 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace ModestTree.Dalrelor.Internal
+{
+    /// <summary>
+    /// Plain Graphic that draws nothing extra and carries the shared control implementation, so it
+    /// can serve as an IMgControl.
+    /// </summary>
+    [RequireComponent(typeof(CanvasRenderer))]
+    public class MgGraphic : Graphic, IMgGraphic
+    {
+        [SerializeField]
+        MgControlImpl _impl;
+
+        public MgGraphic()
+        {
+            // Runs in the constructor, before Unity deserializes, so a serialized _impl replaces
+            // this instance.
+            _impl = new MgControlImpl(this);
+        }
+
+        public RectTransform RectTransform
+        {
+            get
+            {
+                return _impl.RectTransform;
+            }
+        }
+
+        public IMgControlEvents Events
+        {
+            get
+            {
+                return _impl.Events;
+            }
+        }
+
+        public Color Color
+        {
+            get
+            {
+                return color;
+            }
+            set
+            {
+                color = value;
+            }
+        }
+
+        /// <summary>
+        /// Canvas is null until the graphic sits under a Canvas in the hierarchy.
+        /// </summary>
+        public Canvas Canvas
+        {
+            get
+            {
+                return base.canvas;
+            }
+        }
+
+        MgControlImpl IMgControlBase.Impl
+        {
+            get
+            {
+                return _impl;
+            }
+        }
+
+        /// <summary>
+        /// Releases the subscriptions held by the implementation after the base Graphic has torn
+        /// down.
+        /// </summary>
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+
+            _impl.FlushDisposables();
+        }
+
+        /// <summary>
+        /// Explicit members map the lowercase Unity names on the interface to the Unity object
+        /// itself.
+        /// </summary>
+        string IMgControlBase.name
+        {
+            get
+            {
+                return base.name;
+            }
+            set
+            {
+                base.name = value;
+            }
+        }
+
+        GameObject IMgControlBase.gameObject
+        {
+            get
+            {
+                return base.gameObject;
+            }
+        }
+
+        Transform IMgControlBase.transform
+        {
+            get
+            {
+                return base.transform;
+            }
+        }
+
+        bool IMgControlBase.enabled
+        {
+            get
+            {
+                return base.enabled;
+            }
+            set
+            {
+                base.enabled = value;
+            }
+        }
+    }
+}

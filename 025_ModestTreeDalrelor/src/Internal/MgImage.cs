@@ -1,0 +1,65 @@
+using ModestTree.Dalrelor.Unity;
+using UnityEngine;
+using MU = ModestTree.Util;
+
+namespace ModestTree.Dalrelor.Internal
+{
+    [AddComponentMenu("MGUI/Mg Image", 11)]
+    public class MgImage : UnityEngine.UI.Image, IMgImage
+    {
+        [SerializeField]
+        private MgElementImpl _impl = new MgElementImpl();
+
+        MgElementImpl IMgElementBase.Impl => _impl;
+        public RectTransform RectTransform => _impl.GetRectTransform(this);
+
+        public float FillAmount
+        {
+            get => fillAmount;
+            set => fillAmount = value;
+        }
+
+        MgImageFillMethod IMgImage.FillMethod
+        {
+            // Fill method and image type are converted between the Unity UI enums and the MGUI
+            // ones on every access.
+            get => fillMethod.ToMgui();
+            set => fillMethod = value.ToUgui();
+        }
+        
+        public bool PreserveAspect
+        {
+            get => preserveAspect;
+            set => preserveAspect = value;
+        }
+        
+        MgImageType IMgImage.Type
+        {
+            get => type.ToMgui();
+            set => type = value.ToUgui();
+        }
+        
+        /// <summary>
+        /// Override sprite, when set, is drawn in place of Sprite without replacing it.
+        /// </summary>
+        public Sprite OverrideSprite
+        {
+            get => overrideSprite;
+            set => overrideSprite = value;
+        }
+
+        public Sprite Sprite
+        {
+            get => sprite;
+            set => sprite = value;
+        }
+
+        public Color Color
+        {
+            get => base.color;
+            set => base.color = value;
+        }
+
+        public Canvas Canvas => canvas;
+    }
+}

@@ -1,0 +1,25 @@
+namespace ModestTree.Dalrelor
+{
+    // Steps when rebuilding the canvas.
+    public enum MgCanvasUpdate
+    {
+        // Called before layout.
+        Prelayout = 0,
+        // Called after layout. Set vert sizes. (Right)
+        LayoutLeftRightHorizontal = 1,
+        // Called after layout. Set vert sizes. (Left)
+        LayoutRightLeftHorizontal = 2,
+        // Called after layout. Set vert sizes. (Top)
+        LayoutTopDownVertical = 3,
+        // Called after layout. Set vert sizes. (Down)
+        LayoutBottomUpVertical = 4,
+        // Called after everything has been laid out. Good place to destroy unactive elements.
+        PostLayout = 5,
+        // At this point the layout is final. Do any fix-up operations like touch up on text vert sizes etc. here.
+        PreRender = 6,
+        // Right at the end. Happens after all graphic rendering.
+        LatePreRender = 7,
+        // How many potential update jobs there are.
+        MaxUpdateValue = 8
+    }
+}

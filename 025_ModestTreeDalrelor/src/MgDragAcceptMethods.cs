@@ -1,0 +1,16 @@
+namespace ModestTree.Dalrelor
+{
+    // Designates common methods that can be used when handling drag drops.
+    public enum MgDragAcceptMethods
+    {
+        // The default. This leaves the accept state unchanged, rejecting by default.
+        Silent,
+        // Event accepted
+        AlwaysAccept,
+        // Event rejected
+        AlwaysReject,
+
+        // Sets the origin state.
+        DragEnterAccept,
+    }
+}

@@ -1,0 +1,14 @@
+using ModestTree.Dalrelor.Internal;
+using ModestTree.Util;
+
+namespace ModestTree.Mellevo.Explorer
+{
+    /// <summary>
+    /// Category options for the observer mode.
+    /// </summary>
+    public class UiSettingsObserverView : UiView
+    {
+        [UiTag("ObserverCategoryOptions")]
+        public MgList CategoryOptions;
+    }
+}

@@ -1,0 +1,12 @@
+namespace ModestTree.Mellevo
+{
+    public enum MelleVoProduct
+    {
+        Undefined,
+        Designer,
+        TalsalioEditor,
+        TalsalioPlayer,
+        XplorerEditor,
+        XplorerPlayer,
+    }
+}

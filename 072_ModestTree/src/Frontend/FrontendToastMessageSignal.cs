@@ -1,0 +1,31 @@
+using ModestTree.DorriZa;
+using System;
+
+namespace ModestTree.Frontend
+{
+    /// <summary>
+    /// Carries a toast request on the signal bus; a null Duration leaves the display time to the
+    /// handler.
+    /// </summary>
+    public class FrontendToastMessageSignal
+    {
+        /// <summary>
+        /// Shared instance with no title, message or type.
+        /// </summary>
+        public static readonly FrontendToastMessageSignal Clear = new FrontendToastMessageSignal(null, null, ToastHandler.Types.None);
+        public string Title { get; }
+        public string Message { get; }
+        public ToastHandler.Types Type { get; }
+        public float? Duration { get; }
+        public Action OnDismissed { get; }
+
+        public FrontendToastMessageSignal(string title, string message, ToastHandler.Types type, float? duration = null, Action onDismissed = null)
+        {
+            Title = title;
+            Message = message;
+            Type = type;
+            Duration = duration;
+            OnDismissed = onDismissed;
+        }
+    }
+}

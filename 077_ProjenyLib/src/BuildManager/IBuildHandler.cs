@@ -1,0 +1,7 @@
+namespace ProjenyLib.BuildManager
+{
+	interface IBuildHandler
+	{
+		void Build(BuildContext context);
+	}
+}

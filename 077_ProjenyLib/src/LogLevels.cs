@@ -1,0 +1,9 @@
+namespace ProjenyLib
+{
+	public enum LogLevels
+	{
+		Normal,
+		Verbose,
+		VeryVerbose,
+	}
+}

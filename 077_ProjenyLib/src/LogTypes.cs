@@ -1,0 +1,13 @@
+namespace ProjenyLib
+{
+	public enum LogTypes
+	{
+		Noise,
+		Debug,
+		Verbose,
+		Info,
+		Good,
+		Warn,
+		Error,
+	}
+}

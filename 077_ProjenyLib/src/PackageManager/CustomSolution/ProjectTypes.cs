@@ -1,0 +1,11 @@
+namespace ProjenyLib.PackageManager.CustomSolution
+{
+	internal enum ProjectTypes
+	{
+		None,
+		Prebuilt,
+		Custom,
+		CustomEditor,
+		Standard
+	}
+}

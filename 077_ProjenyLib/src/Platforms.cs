@@ -1,0 +1,13 @@
+namespace ProjenyLib
+{
+	public enum Platforms
+	{
+		Windows,
+		WebGL,
+		Android,
+		OsX,
+		Ios,
+		WindowsStoreApp,
+		Linux
+	}
+}

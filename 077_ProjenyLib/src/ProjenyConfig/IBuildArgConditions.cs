@@ -1,0 +1,9 @@
+namespace ProjenyLib.ProjenyConfig
+{
+	public interface IBuildArgConditions
+	{
+		bool? IsFinal { get; }
+
+		string BranchName { get; }
+	}
+}

@@ -1,0 +1,9 @@
+namespace ProjenyLib.ProjenyConfig
+{
+	public interface IBuildCommandLineArg
+	{
+		string CommandLine { get; }
+
+		IBuildArgConditions Conditions { get; }
+	}
+}

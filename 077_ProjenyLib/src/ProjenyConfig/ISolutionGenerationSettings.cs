@@ -1,0 +1,7 @@
+namespace ProjenyLib.ProjenyConfig
+{
+	public interface ISolutionGenerationSettings
+	{
+		string RootNamespace { get; }
+	}
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ProjenyLib.ProjenyConfig
+{
+	public interface ITestSettings
+	{
+		IEnumerable<string> BuildsToTest { get; }
+	}
+}

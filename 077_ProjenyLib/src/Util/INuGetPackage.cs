@@ -1,0 +1,8 @@
+namespace ProjenyLib.Util
+{
+	public interface INuGetPackage
+	{
+		string Name { get; }
+		string Version { get; }
+	}
+}
