@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using ProjenyLib.Config;
 using ProjenyLib.ProjenyConfig;
 using ProjenyLib.Util;
 

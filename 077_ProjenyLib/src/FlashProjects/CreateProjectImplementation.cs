@@ -1,6 +1,5 @@
 using System.Linq;
 using ProjenyLib.ProjenyConfig;
-using ProjenyLib.ProjenyVS;
 using ProjenyLib.Util;
 
 namespace ProjenyLib.FlashProjects

@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Reflection;
 using ProjenyLib.ProjenyConfig;
-using ProjenyLib.ProjenyVS;
 using ProjenyLib.PackageManager;
 using ProjenyLib.Util;
 

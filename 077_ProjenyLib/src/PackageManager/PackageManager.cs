@@ -348,7 +348,7 @@ namespace ProjenyLib.PackageManager
         [PostBuildEvent]
         public static void BuildPlayerApisOnly(this IProjenyContext context)
         {
-            UpdatePlayerApisImplementation.BuildPlayerApisOnly(context, includeInternalApi: true);
+            UpdatePlayerApisImplementation.BuildPlayerApisOnly(context, isPostBuildEvent: true);
         }
 
         public static void BuildPlayerApiDocs(this IProjenyContext context)

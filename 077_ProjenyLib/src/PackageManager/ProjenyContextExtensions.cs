@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Diagnostics;
 using ProjenyLib.ProjenyConfig;
-using ProjenyLib.ProjenyVS;
-using ProjenyLib.FileFormats.Unity;
 using ProjenyLib.Util;
 using System.ComponentModel.DataAnnotations;
 

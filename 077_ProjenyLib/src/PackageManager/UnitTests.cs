@@ -18,7 +18,7 @@ namespace ProjenyLib.PackageManager
         /// <summary>
         /// Test projects are always created, opened and run for this one platform.
         /// </summary>
-        static readonly Platforms DefaultTestPlatform = Platforms.win;
+        static readonly Platforms DefaultTestPlatform = Platforms.Windows;
 
         public static bool IsUnitTestName(string value)
         {

@@ -67,10 +67,8 @@ namespace ProjenyLib.PackageManager
                 BuildContext buildContext = new BuildContext(
                     new ProjectContext(context, projectName: AssetPipelineProjectName, platform: Platforms.Windows),
                     buildId: AssetPipelineProjectName,
-                    pch: null,
+                    branch: null,
                     isRelease: AssetPipelineIsRelease,
-                    clean: false,
-                    cleanFirst: false,
                     platform: Platforms.Windows);
                 BuildManager.BuildManager.UpdateBuild(buildContext);
             }
@@ -80,10 +78,8 @@ namespace ProjenyLib.PackageManager
                 BuildContext buildContext = new BuildContext(
                     new ProjectContext(context, projectName: ProductDllsProjectName, platform: Platforms.Windows),
                     buildId: ProductDllsProjectName,
-                    pch: null,
+                    branch: null,
                     isRelease: ProductDllsIsRelease,
-                    clean: false,
-                    cleanFirst: false,
                     platform: Platforms.Windows);
                 BuildManager.BuildManager.UpdateBuild(buildContext);
             }
@@ -178,7 +174,7 @@ namespace ProjenyLib.PackageManager
                 string playerApiDest = Path.Combine(GetAssetPipelineBinDir(context, isRelease), "Plugins/AssetPipelineTalsalio/PlayerApis");
 
                 context.Log.Info("Copying player apis from '" + playerApiSrc + "' to '" + playerApiDest + "'");
-                context.Sys.CopyDirectory(playerApiSrc, playerApiDest, recursive: true);
+                context.Sys.CopyDirectory(playerApiSrc, playerApiDest);
 
             }
         }
@@ -234,10 +230,8 @@ namespace ProjenyLib.PackageManager
                 BuildContext buildContext = new BuildContext(
                     new ProjectContext(context, projectName: PlayerApiDocGeneratorProjectName, platform: Platforms.Windows),
                     buildId: PlayerApiDocGeneratorProjectName,
-                    pch: null,
+                    branch: null,
                     isRelease: PlayerApiDocGeneratorIsRelease,
-                    clean: false,
-                    cleanFirst: false,
                     platform: Platforms.Windows);
                 BuildManager.BuildManager.UpdateBuild(buildContext);
             }

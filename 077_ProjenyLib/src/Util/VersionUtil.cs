@@ -15,7 +15,7 @@ namespace ProjenyLib.Util
             return GetCache(context, branch, null).LongVersion;
         }
 
-        public static string GetLongVersion(IProjenyContext context, string branch, string productBuildId)
+        public static string GetLongVersion(this IProjenyContext context, string branch, string productBuildId)
         {
             if (string.IsNullOrEmpty(productBuildId))
                 return GetLongVersionS3(context, branch);

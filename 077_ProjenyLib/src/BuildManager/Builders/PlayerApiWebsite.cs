@@ -19,7 +19,7 @@ namespace ProjenyLib.BuildManager.Builders
 				// exit is checked here rather than thrown by ExecuteAndWait.
 				int whereExitCode = context.Sys.ExecuteAndWait(
 					$"where {mkDocsExecutable}",
-					streamOutput: false, validateExitCode: false);
+					outputAll: false, throwOnError: false);
 				if (whereExitCode != 0)
 					throw new ProjenyException($"Unable to build player api document website. Cannot find " +
 						$"{mkDocsExecutable}.\nPossible solution: Install {mkDocsExecutable} or add to PATH.");
