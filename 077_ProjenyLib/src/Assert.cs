@@ -6,7 +6,7 @@ namespace ProjenyLib
 	/// Checks of the tool's own expectations; a failed check throws a ProjenyException with the
 	/// message (formatted with its arguments).
 	/// </summary>
-	public static class Assert
+	internal static class Assert
 	{
 		public static void That(bool condition)
 		{

@@ -23,10 +23,12 @@ namespace ProjenyLib.PackageManager
 
 		/// <summary>
 		/// Removes the old links and makes one per package of the schema; a CopyFromSource package
-		/// is copied instead of linked.
+		/// is copied instead of linked. The project's settings are read again first, so a project
+		/// whose files were just written (a new or flash project) is linked as it is now.
 		/// </summary>
-		public static void UpdateProjectJunctions(IProjectContext pc)
+		public static void UpdateProjectJunctions(IProjectContext projectContext)
 		{
+			var pc = new ProjectContext(projectContext, projectContext.ProjectName, projectContext.Platform);
 			using (pc.Log.Heading($"Updating package directories for project '{pc.ProjectName}' ({pc.Platform.GetPlatformDirName()})"))
 			{
 				var schema = pc.ProjectSchema;
