@@ -98,7 +98,7 @@ namespace Mellevo.Tests
 
     /// <summary>
     /// Stand-in of the Windows command shell on the PATH, for the one command the library gives
-    /// it: "mklink /J LINK TARGET", made a symbolic link.
+    /// it: "mklink /J LINK TARGET", made a symbolic link. On Windows the real shell does it.
     /// </summary>
     sealed class ShellStandIn : IDisposable
     {
@@ -106,6 +106,9 @@ namespace Mellevo.Tests
 
         public ShellStandIn(ProjenyFolder folder)
         {
+            if (OperatingSystem.IsWindows())
+                return;
+
             var binDir = folder.PathOf("bin");
             Directory.CreateDirectory(binDir);
             var script = Path.Combine(binDir, "cmd.exe");
@@ -113,8 +116,7 @@ namespace Mellevo.Tests
                 "#!/bin/sh\n" +
                 "[ \"$1\" = \"/C\" ] && [ \"$2\" = \"mklink\" ] && [ \"$3\" = \"/J\" ] && exec ln -s \"$5\" \"$4\"\n" +
                 "exit 1\n");
-            if (!OperatingSystem.IsWindows())
-                File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
             _oldPath = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", binDir + Path.PathSeparator + _oldPath);
@@ -122,7 +124,8 @@ namespace Mellevo.Tests
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("PATH", _oldPath);
+            if (_oldPath != null)
+                Environment.SetEnvironmentVariable("PATH", _oldPath);
         }
     }
 }
