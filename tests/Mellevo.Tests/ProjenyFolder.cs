@@ -128,4 +128,10 @@ namespace Mellevo.Tests
                 Environment.SetEnvironmentVariable("PATH", _oldPath);
         }
     }
+
+    // These tests change the working folder and PATH of the process: they run alone.
+    [Xunit.CollectionDefinition("Projeny", DisableParallelization = true)]
+    public class ProjenyCollection
+    {
+    }
 }
