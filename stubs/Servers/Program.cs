@@ -30,7 +30,17 @@ namespace Servers
                 Console.Error.WriteLine("Usage: Servers --urls http://127.0.0.1:PORT [--data FOLDER]");
                 return 2;
             }
-            using var host = await Host.StartAsync(urls, data, LogLevel.Information);
+            Host started;
+            try
+            {
+                started = await Host.StartAsync(urls, data, LogLevel.Information);
+            }
+            catch (ArgumentException e)
+            {
+                Console.Error.WriteLine(e.Message);
+                return 2;
+            }
+            using var host = started;
             Console.WriteLine($"Portal API {host.ApiUrl}, hub {host.Url}{UserActivityHub.Path}, multiplayer ws{host.Url.Substring(4)}/, "
                 + $"LRS {host.LrsUrl}, voice ws{host.Url.Substring(4)}{Xmpp.Path}; data {Path.GetFullPath(data)}");
             await host.WaitForShutdownAsync();
