@@ -1,0 +1,115 @@
+// Stand-in of the game engine's asset loading (Resources, AssetBundle, TextAsset). No art or data assets
+// are here: a ScriptableObject type asked for gives a new instance with the engine's defaults, a prefab
+// (GameObject) is a blank placeholder that carries the components asked of it, anything else is null.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace UnityEngine
+{
+    public static class Resources
+    {
+        static readonly Dictionary<(string, Type), Object> _loaded = new Dictionary<(string, Type), Object>();
+
+        public static Object Load(string path) => Load(path, typeof(Object));
+        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
+
+        public static Object Load(string path, Type systemTypeInstance)
+        {
+            var key = (path, systemTypeInstance);
+            if (_loaded.TryGetValue(key, out var cached) && cached) return cached;
+            var asset = Placeholder(path, systemTypeInstance);
+            if (asset != null) _loaded[key] = asset;
+            return asset;
+        }
+
+        internal static Object Placeholder(string path, Type type)
+        {
+            var name = Path.GetFileName(path ?? "");
+            if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
+            {
+                var instance = ScriptableObject.CreateInstance(type);
+                instance.name = name;
+                return instance;
+            }
+            if (type == typeof(GameObject) || type == typeof(Object))
+            {
+                var prefab = new GameObject(name) { IsPlaceholderPrefab = true };
+                prefab.SceneData = null;
+                return prefab;
+            }
+            return null;
+        }
+
+        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
+        public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
+        public static Object[] LoadAll(string path, Type systemTypeInstance)
+        {
+            var asset = systemTypeInstance == typeof(Object) ? null : Load(path, systemTypeInstance);
+            return asset != null ? new[] { asset } : new Object[0];
+        }
+
+        public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
+        public static ResourceRequest LoadAsync(string path, Type type)
+        {
+            var request = new ResourceRequest { asset = Load(path, type) };
+            request.Complete();
+            return request;
+        }
+
+        public static T GetBuiltinResource<T>(string path) where T : Object => Load(path, typeof(T)) as T;
+
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType(typeof(T), true).Cast<T>().ToArray();
+
+        public static AsyncOperation UnloadUnusedAssets()
+        {
+            var operation = new AsyncOperation();
+            operation.Complete();
+            return operation;
+        }
+    }
+
+    public class ResourceRequest : AsyncOperation
+    {
+        public Object asset { get; internal set; }
+    }
+
+    public class TextAsset : Object
+    {
+        readonly byte[] _bytes;
+
+        public TextAsset() : this("") { }
+        public TextAsset(string text) => _bytes = Encoding.UTF8.GetBytes(text ?? "");
+
+        public string text => Encoding.UTF8.GetString(_bytes);
+        public byte[] bytes => _bytes;
+        public override string ToString() => text;
+    }
+
+    public class AssetBundle : Object
+    {
+        public static AssetBundle LoadFromMemory(byte[] binary) => new AssetBundle();
+        public static AssetBundle LoadFromFile(string path) => File.Exists(path) ? new AssetBundle() : null;
+
+        public static AssetBundleCreateRequest LoadFromFileAsync(string path)
+        {
+            var request = new AssetBundleCreateRequest { assetBundle = LoadFromFile(path) };
+            request.Complete();
+            return request;
+        }
+
+        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
+        public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
+        public Object LoadAsset(string name, Type type) => Resources.Placeholder(name, type);
+
+        public void Unload(bool unloadAllLoadedObjects) => DestroyImmediate(this);
+    }
+
+    public class AssetBundleCreateRequest : AsyncOperation
+    {
+        public AssetBundle assetBundle { get; internal set; }
+    }
+}
