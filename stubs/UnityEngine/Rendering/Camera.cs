@@ -1,0 +1,190 @@
+// Stand-in of the game engine's Camera: keeps the values set on it, does the projection maths of a
+// perspective or orthographic camera, and renders nothing.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
+
+    public sealed class Camera : Behaviour
+    {
+        public enum StereoscopicEye { Left, Right }
+
+        public delegate void CameraCallback(Camera cam);
+
+        public static CameraCallback onPreCull;
+        public static CameraCallback onPreRender;
+        public static CameraCallback onPostRender;
+
+        static readonly List<Camera> s_Enabled = new List<Camera>();
+
+        /// <summary>The first enabled camera tagged MainCamera.</summary>
+        public static Camera main
+        {
+            get
+            {
+                foreach (var camera in s_Enabled)
+                    if (camera != null && camera.isActiveAndEnabled && camera.CompareTag("MainCamera")) return camera;
+                return null;
+            }
+        }
+
+        public static Camera current { get; private set; }
+
+        public static Camera[] allCameras => s_Enabled.FindAll(c => c != null && c.isActiveAndEnabled).ToArray();
+
+        public static int allCamerasCount => allCameras.Length;
+
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float depth { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+        public RenderTexture targetTexture { get; set; }
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
+        public bool useOcclusionCulling { get; set; } = true;
+        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        public DepthTextureMode depthTextureMode { get; set; }
+        public int targetDisplay { get; set; }
+        public float stereoSeparation { get; set; } = 0.022f;
+
+        float? m_Aspect;
+
+        public float aspect
+        {
+            get => m_Aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f);
+            set => m_Aspect = value;
+        }
+
+        public void ResetAspect() { m_Aspect = null; }
+
+        public Rect pixelRect
+        {
+            get
+            {
+                float w = targetTexture != null ? targetTexture.width : Screen.width;
+                float h = targetTexture != null ? targetTexture.height : Screen.height;
+                return new Rect(rect.x * w, rect.y * h, rect.width * w, rect.height * h);
+            }
+        }
+
+        public int pixelWidth => (int)pixelRect.width;
+        public int pixelHeight => (int)pixelRect.height;
+
+        public Matrix4x4 worldToCameraMatrix
+        {
+            get
+            {
+                // The camera looks down its negative z axis in view space.
+                var m = Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+                m.m20 = -m.m20; m.m21 = -m.m21; m.m22 = -m.m22; m.m23 = -m.m23;
+                return m;
+            }
+        }
+
+        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
+
+        public Matrix4x4 projectionMatrix
+        {
+            get => orthographic
+                ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
+                : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
+        }
+
+        void OnEnable() { if (!s_Enabled.Contains(this)) s_Enabled.Add(this); }
+
+        void OnDisable() { s_Enabled.Remove(this); }
+
+        public void Render()
+        {
+            current = this;
+            onPreCull?.Invoke(this);
+            onPreRender?.Invoke(this);
+            onPostRender?.Invoke(this);
+            current = null;
+        }
+
+        public void CopyFrom(Camera other)
+        {
+            fieldOfView = other.fieldOfView;
+            nearClipPlane = other.nearClipPlane;
+            farClipPlane = other.farClipPlane;
+            orthographic = other.orthographic;
+            orthographicSize = other.orthographicSize;
+            depth = other.depth;
+            cullingMask = other.cullingMask;
+            clearFlags = other.clearFlags;
+            backgroundColor = other.backgroundColor;
+            rect = other.rect;
+            targetTexture = other.targetTexture;
+            allowHDR = other.allowHDR;
+            allowMSAA = other.allowMSAA;
+            useOcclusionCulling = other.useOcclusionCulling;
+            renderingPath = other.renderingPath;
+            m_Aspect = other.m_Aspect;
+            transform.position = other.transform.position;
+            transform.rotation = other.transform.rotation;
+        }
+
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            var view = worldToCameraMatrix.MultiplyPoint(position);
+            var clip = projectionMatrix * new Vector4(view.x, view.y, view.z, 1f);
+            var w = clip.w != 0f ? clip.w : 1f;
+            return new Vector3((clip.x / w + 1f) * 0.5f, (clip.y / w + 1f) * 0.5f, -view.z);
+        }
+
+        public Vector3 ViewportToWorldPoint(Vector3 position)
+        {
+            var ndc = new Vector3(position.x * 2f - 1f, position.y * 2f - 1f, 0f);
+            var inverse = projectionMatrix.inverse;
+            var near = inverse * new Vector4(ndc.x, ndc.y, -1f, 1f);
+            var far = inverse * new Vector4(ndc.x, ndc.y, 1f, 1f);
+            var nearView = new Vector3(near.x, near.y, near.z) / near.w;
+            var farView = new Vector3(far.x, far.y, far.z) / far.w;
+            var direction = (farView - nearView).normalized;
+            var t = direction.z != 0f ? (-position.z - nearView.z) / direction.z : 0f;
+            return cameraToWorldMatrix.MultiplyPoint(nearView + direction * t);
+        }
+
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            var v = WorldToViewportPoint(position);
+            var r = pixelRect;
+            return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z);
+        }
+
+        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
+
+        public Vector3 ScreenToViewportPoint(Vector3 position)
+        {
+            var r = pixelRect;
+            return new Vector3(r.width != 0f ? (position.x - r.x) / r.width : 0f, r.height != 0f ? (position.y - r.y) / r.height : 0f, position.z);
+        }
+
+        public Vector3 ViewportToScreenPoint(Vector3 position)
+        {
+            var r = pixelRect;
+            return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z);
+        }
+
+        public Ray ViewportPointToRay(Vector3 position)
+        {
+            var origin = orthographic ? ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane)) : transform.position;
+            var target = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane + 1f));
+            return new Ray(origin, orthographic ? transform.forward : (target - origin).normalized);
+        }
+
+        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
+    }
+
+    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+}
