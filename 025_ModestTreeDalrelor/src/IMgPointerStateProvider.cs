@@ -1,7 +1,6 @@
 using UnityEngine.EventSystems;
 
 #if UNITY_EDITOR
-using UnityEditor.Callbacks;
 #endif
 
 

@@ -4,7 +4,6 @@ using ModestTree.Dalrelor.Xr;
 using UniRx;
 using UnityEngine;
 using Zenject;
-using UnityEngine.XR.Interaction.Toolkit.UI;
 using System.Linq;
 
 namespace ModestTree.Mellevo.Explorer

@@ -3,7 +3,6 @@ using ModestTree.Util.Debugging;
 using System.Diagnostics;
 using ModestTree.IO;
 using System.Threading;
-using UnityEditor;
 using System.IO;
 using System;
 using ModestTree.Util;

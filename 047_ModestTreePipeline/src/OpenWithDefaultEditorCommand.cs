@@ -3,7 +3,6 @@ using System.Linq;
 using System.Diagnostics;
 using ModestTree.IO;
 using System.Threading;
-using UnityEditor;
 using System;
 using ModestTree.Util;
 using ModestTree.Util.Asyncs;

@@ -11,7 +11,6 @@ using ModestTree.Mellevo;
 using Galmelia.UniRx;
 using UniRx;
 using UnityEngine.EventSystems;
-using UnityEngine.Playables;
 using UnityEngine.UI;
 using UnityEngine;
 using ModestTree.DorriZa.ColorPicker;

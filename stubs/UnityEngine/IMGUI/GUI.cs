@@ -124,3 +124,21 @@ namespace UnityEngine
         public static void Label(string text) { }
     }
 }
+
+namespace UnityEngine
+{
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
+
+    /// <summary>A GUI event: no device sends one here, so every key and modifier reads as up.</summary>
+    public sealed class Event
+    {
+        public static Event current { get; set; }
+
+        public EventType type { get; set; } = EventType.Layout;
+        public bool shift { get; set; }
+        public bool control { get; set; }
+        public bool alt { get; set; }
+        public bool command { get; set; }
+        public bool capsLock { get; set; }
+    }
+}
