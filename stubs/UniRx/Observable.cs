@@ -141,6 +141,12 @@ namespace UniRx
             return FirstCore(source, true);
         }
 
+        /// <summary>The same as First: a stream of the first value, to await or turn into a task.</summary>
+        public static IObservableRx<T> FirstAsync<T>(this IObservableRx<T> source)
+        {
+            return FirstCore(source, true);
+        }
+
         /// <summary>The first value, or default(T) if the source completes empty.</summary>
         public static IObservableRx<T> FirstOrDefault<T>(this IObservableRx<T> source)
         {
