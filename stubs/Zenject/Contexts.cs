@@ -134,6 +134,7 @@ namespace Zenject
             Container = new DiContainer();
             Container.DefaultParent = transform;
             Container.BindInstance(this);
+            Container.Bind<ZenjectSceneLoader>().AsSingle();
             InstallInstallers(null);
             Finish<ProjectKernel>(new[] { gameObject });
             InitializeKernel();

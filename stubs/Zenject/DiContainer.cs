@@ -104,6 +104,17 @@ namespace Zenject
             return new ConcreteIdBinderGeneric<object>(AddBinding(contractTypes));
         }
 
+        public ConcreteIdBinderGeneric<object> Bind<TContract1, TContract2>()
+        {
+            return Bind(typeof(TContract1), typeof(TContract2));
+        }
+
+        public void Install<TInstaller>()
+            where TInstaller : InstallerBase
+        {
+            Instantiate<TInstaller>().InstallBindings();
+        }
+
         public ConcreteIdBinderGeneric<TContract> Rebind<TContract>()
         {
             Unbind<TContract>();

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using UniRx;
 
 namespace Zenject
 {
@@ -144,7 +145,7 @@ namespace Zenject
         }
     }
 
-    public partial class TickableManager
+    public class TickableManager
     {
         [Inject]
         readonly DiContainer _container = null;
@@ -232,9 +233,29 @@ namespace Zenject
             }
         }
 
-        partial void OnTicked();
+        readonly Subject<Unit> _tickStream = new Subject<Unit>();
+        readonly Subject<Unit> _lateTickStream = new Subject<Unit>();
 
-        partial void OnLateTicked();
+        // Fires once a frame after the tickables ticked.
+        public IObservableRx<Unit> TickStream
+        {
+            get { return _tickStream; }
+        }
+
+        public IObservableRx<Unit> LateTickStream
+        {
+            get { return _lateTickStream; }
+        }
+
+        void OnTicked()
+        {
+            _tickStream.OnNext(Unit.Default);
+        }
+
+        void OnLateTicked()
+        {
+            _lateTickStream.OnNext(Unit.Default);
+        }
     }
 
     /// <summary>
