@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ModestTree;
 using UnityEngine;
 using ModestTree.Dalrelor;
+using Zenject;
 
 namespace ModestTree.Mellevo
 {

@@ -2,7 +2,6 @@ using ModestTree.Frontend;
 using ModestTree.DorriZa;
 using UnityEngine;
 using Zenject;
-using Zenject.Signals;
 using ModestTree;
 using ModestTree.Util;
 

@@ -48,6 +48,15 @@ namespace Zenject
         }
     }
 
+    public abstract class Installer<TParam1, TParam2, TDerived> : InstallerBase
+        where TDerived : Installer<TParam1, TParam2, TDerived>
+    {
+        public static void Install(DiContainer container, TParam1 param1, TParam2 param2)
+        {
+            container.InstantiateExplicit<TDerived>(InjectUtil.CreateArgListExplicit(param1, param2)).InstallBindings();
+        }
+    }
+
     public abstract class MonoInstallerBase : MonoBehaviour, IInstaller
     {
         [Inject]
@@ -128,7 +137,7 @@ namespace Zenject
         /// Loads the installer asset "Installers/TypeName" from Resources, injects it and
         /// installs its bindings.
         /// </summary>
-        public static TDerived InstallFromResource(DiContainer container)
+        public static void InstallFromResource(DiContainer container)
         {
             var path = "Installers/" + typeof(TDerived).Name;
             var installer = Resources.Load<TDerived>(path);
@@ -138,7 +147,6 @@ namespace Zenject
             }
             container.Inject(installer);
             installer.InstallBindings();
-            return installer;
         }
     }
 }

@@ -607,6 +607,38 @@ namespace Zenject
     }
 
 
+    public class StaticMemoryPool<TValue>
+        where TValue : class, new()
+    {
+        readonly Stack<TValue> _inactive = new Stack<TValue>();
+        readonly Action<TValue> _onSpawnMethod;
+        readonly Action<TValue> _onDespawnedMethod;
+
+        public StaticMemoryPool(Action<TValue> onSpawnMethod = null, Action<TValue> onDespawnedMethod = null)
+        {
+            _onSpawnMethod = onSpawnMethod;
+            _onDespawnedMethod = onDespawnedMethod;
+        }
+
+        public TValue Spawn()
+        {
+            var item = _inactive.Count > 0 ? _inactive.Pop() : new TValue();
+            _onSpawnMethod?.Invoke(item);
+            return item;
+        }
+
+        public void Despawn(TValue item)
+        {
+            if (_inactive.Contains(item))
+            {
+                throw new ZenjectException("Tried to return an item to the static pool of '" + typeof(TValue) + "' twice");
+            }
+            _onDespawnedMethod?.Invoke(item);
+            _inactive.Push(item);
+        }
+    }
+
+
     public class StaticMemoryPool<TParam1, TValue>
         where TValue : class, new()
     {
