@@ -1,6 +1,5 @@
 using System;
 using ModestTree.IO;
-using Vexe.Runtime.Serialization;
 using System.Threading.Tasks;
 using System.Threading;
 using UnityEngine;

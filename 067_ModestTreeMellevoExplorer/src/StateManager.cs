@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AsyncAwaitUtil;
 using FileSystem;
 using ModestTree;
 using ModestTree.Util;

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using FMOD;
-using FMODUnity;
 using ModestTree.Util;
 using Unity.Collections;
 using UnityEngine;
