@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ModestTree.Util.Debugging.Tree;
 using ModestTree;
 
 namespace ModestTree.Util
