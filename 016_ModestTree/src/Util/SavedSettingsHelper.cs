@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Newtonsoft.Json;
 
 namespace ModestTree.Util
 {
@@ -11,6 +12,10 @@ namespace ModestTree.Util
     public class SavedSettingsHelper
     {
         public const string SettingsFileName = "SavedSettings.json";
+
+        // Names are kept as written: the standard camel-case settings would also rename the
+        // device permission keys.
+        static readonly JsonSerializerSettings FileSettings = new JsonSerializerSettings();
 
         readonly string _filePath;
         SavedSettings _settings;
@@ -61,7 +66,7 @@ namespace ModestTree.Util
 
             // Written beside the file first, so a crash mid-write leaves the old settings whole.
             var tempPath = _filePath + ".tmp";
-            File.WriteAllText(tempPath, JsonSerializerHelper.Serialize(settings));
+            File.WriteAllText(tempPath, JsonSerializerHelper.Serialize(settings, FileSettings));
             File.Move(tempPath, _filePath, true);
         }
 
@@ -74,7 +79,7 @@ namespace ModestTree.Util
 
             try
             {
-                return JsonSerializerHelper.Deserialize<SavedSettings>(File.ReadAllText(_filePath)) ?? new SavedSettings();
+                return JsonSerializerHelper.Deserialize<SavedSettings>(File.ReadAllText(_filePath), FileSettings) ?? new SavedSettings();
             }
             catch (Exception e)
             {
