@@ -333,6 +333,30 @@ namespace UnityEngine.Networking
         }
     }
 
+    // The clip received keeps no samples: no audio is decoded here.
+    public sealed class DownloadHandlerAudioClip : DownloadHandler
+    {
+        readonly string _url;
+
+        public DownloadHandlerAudioClip(string url, AudioType audioType) => _url = url;
+
+        public AudioClip audioClip { get; private set; }
+
+        internal override void End(bool success)
+        {
+            if (success) audioClip = AudioClip.Create(Path.GetFileNameWithoutExtension(_url), 0, 1, 44100, false);
+            base.End(success);
+        }
+
+        public static AudioClip GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAudioClip)?.audioClip;
+    }
+
+    public static class UnityWebRequestMultimedia
+    {
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
+            => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
+    }
+
     public static class UnityWebRequestAssetBundle
     {
         public static UnityWebRequest GetAssetBundle(string uri)

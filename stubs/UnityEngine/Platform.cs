@@ -23,6 +23,8 @@ namespace UnityEngine
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
         public static int processorCount => Environment.ProcessorCount;
         public static bool supportsImageEffects => true;
+        public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType => UnityEngine.Rendering.GraphicsDeviceType.Null;
+        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
     }
 
     public struct Resolution
@@ -59,6 +61,7 @@ namespace UnityEngine
     public static class QualitySettings
     {
         public static int vSyncCount { get; set; } = 1;
+        public static UnityEngine.Rendering.RenderPipelineAsset renderPipeline { get; set; }
     }
 
     public enum CursorLockMode
