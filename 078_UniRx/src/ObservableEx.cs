@@ -27,7 +27,7 @@ namespace UniRx
         /// Single-stream form, kept so callers can use ParameterlessMerge the same way whatever the
         /// number of sources. There is nothing to merge with one stream.
         /// </summary>
-        public static IObservableRx<Unit> ParameterlessMerge<T>(IObservableRx<T> s1)
+        public static IObservableRx<Unit> ParameterlessMerge<T>(this IObservableRx<T> s1)
         {
             // No Merge is involved, so completion and errors come straight through this one stream
             // rather than through Merge's combining rules.
@@ -40,7 +40,7 @@ namespace UniRx
         /// declaration. Twenty-six is the largest count offered; a longer list needs another
         /// overload in the same pattern, or the collection form with a shared payload type.
         /// </summary>
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2>(IObservableRx<T1> s1, IObservableRx<T2> s2)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2>(this IObservableRx<T1> s1, IObservableRx<T2> s2)
         {
             // Every argument passes through DiscardParameter before reaching Merge, because Merge
             // needs all its sources to have one element type. Turning each stream into Unit first
@@ -54,7 +54,7 @@ namespace UniRx
         /// that never completes keeps the result open. The first error from any source ends the
         /// merged stream, and events from the other sources stop reaching subscribers.
         /// </summary>
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter());
         }
@@ -64,7 +64,7 @@ namespace UniRx
         /// source starts its work once per subscriber. Share the result if several subscribers
         /// should see one run.
         /// </summary>
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter());
         }
@@ -73,27 +73,27 @@ namespace UniRx
         /// Disposing the subscription to the merged stream unsubscribes from all sources at once.
         /// Callers need only keep that one handle, not one per source.
         /// </summary>
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter());
         }
@@ -104,32 +104,32 @@ namespace UniRx
         /// and the collection form together, or callers will see different behaviour depending on
         /// how many streams they pass.
         /// </summary>
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter(), s15.DiscardParameter());
         }
@@ -139,52 +139,52 @@ namespace UniRx
         /// parameter separately. Reordering arguments at a call site does not change what the
         /// merged stream emits, only which one is named s1, s2 and so on.
         /// </summary>
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter(), s15.DiscardParameter(), s16.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter(), s15.DiscardParameter(), s16.DiscardParameter(), s17.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter(), s15.DiscardParameter(), s16.DiscardParameter(), s17.DiscardParameter(), s18.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter(), s15.DiscardParameter(), s16.DiscardParameter(), s17.DiscardParameter(), s18.DiscardParameter(), s19.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter(), s15.DiscardParameter(), s16.DiscardParameter(), s17.DiscardParameter(), s18.DiscardParameter(), s19.DiscardParameter(), s20.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20, T21>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20, IObservableRx<T21> s21)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20, T21>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20, IObservableRx<T21> s21)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter(), s15.DiscardParameter(), s16.DiscardParameter(), s17.DiscardParameter(), s18.DiscardParameter(), s19.DiscardParameter(), s20.DiscardParameter(), s21.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20, T21, T22>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20, IObservableRx<T21> s21, IObservableRx<T22> s22)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20, T21, T22>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20, IObservableRx<T21> s21, IObservableRx<T22> s22)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter(), s15.DiscardParameter(), s16.DiscardParameter(), s17.DiscardParameter(), s18.DiscardParameter(), s19.DiscardParameter(), s20.DiscardParameter(), s21.DiscardParameter(), s22.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20, T21, T22, T23>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20, IObservableRx<T21> s21, IObservableRx<T22> s22, IObservableRx<T23> s23)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20, T21, T22, T23>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20, IObservableRx<T21> s21, IObservableRx<T22> s22, IObservableRx<T23> s23)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter(), s15.DiscardParameter(), s16.DiscardParameter(), s17.DiscardParameter(), s18.DiscardParameter(), s19.DiscardParameter(), s20.DiscardParameter(), s21.DiscardParameter(), s22.DiscardParameter(), s23.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20, T21, T22, T23, T24>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20, IObservableRx<T21> s21, IObservableRx<T22> s22, IObservableRx<T23> s23, IObservableRx<T24> s24)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20, T21, T22, T23, T24>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20, IObservableRx<T21> s21, IObservableRx<T22> s22, IObservableRx<T23> s23, IObservableRx<T24> s24)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter(), s15.DiscardParameter(), s16.DiscardParameter(), s17.DiscardParameter(), s18.DiscardParameter(), s19.DiscardParameter(), s20.DiscardParameter(), s21.DiscardParameter(), s22.DiscardParameter(), s23.DiscardParameter(), s24.DiscardParameter());
         }
 
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20, T21, T22, T23, T24, T25>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20, IObservableRx<T21> s21, IObservableRx<T22> s22, IObservableRx<T23> s23, IObservableRx<T24> s24, IObservableRx<T25> s25)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20, T21, T22, T23, T24, T25>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20, IObservableRx<T21> s21, IObservableRx<T22> s22, IObservableRx<T23> s23, IObservableRx<T24> s24, IObservableRx<T25> s25)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter(), s15.DiscardParameter(), s16.DiscardParameter(), s17.DiscardParameter(), s18.DiscardParameter(), s19.DiscardParameter(), s20.DiscardParameter(), s21.DiscardParameter(), s22.DiscardParameter(), s23.DiscardParameter(), s24.DiscardParameter(), s25.DiscardParameter());
         }
@@ -194,7 +194,7 @@ namespace UniRx
         /// sN is passed to Merge exactly once. Dropping or repeating one would silently lose that
         /// stream's events or double them in the result.
         /// </summary>
-        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20, T21, T22, T23, T24, T25, T26>(IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20, IObservableRx<T21> s21, IObservableRx<T22> s22, IObservableRx<T23> s23, IObservableRx<T24> s24, IObservableRx<T25> s25, IObservableRx<T26> s26)
+        public static IObservableRx<Unit> ParameterlessMerge<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16, T17, T18, T19, T20, T21, T22, T23, T24, T25, T26>(this IObservableRx<T1> s1, IObservableRx<T2> s2, IObservableRx<T3> s3, IObservableRx<T4> s4, IObservableRx<T5> s5, IObservableRx<T6> s6, IObservableRx<T7> s7, IObservableRx<T8> s8, IObservableRx<T9> s9, IObservableRx<T10> s10, IObservableRx<T11> s11, IObservableRx<T12> s12, IObservableRx<T13> s13, IObservableRx<T14> s14, IObservableRx<T15> s15, IObservableRx<T16> s16, IObservableRx<T17> s17, IObservableRx<T18> s18, IObservableRx<T19> s19, IObservableRx<T20> s20, IObservableRx<T21> s21, IObservableRx<T22> s22, IObservableRx<T23> s23, IObservableRx<T24> s24, IObservableRx<T25> s25, IObservableRx<T26> s26)
         {
             return Observable.Merge(s1.DiscardParameter(), s2.DiscardParameter(), s3.DiscardParameter(), s4.DiscardParameter(), s5.DiscardParameter(), s6.DiscardParameter(), s7.DiscardParameter(), s8.DiscardParameter(), s9.DiscardParameter(), s10.DiscardParameter(), s11.DiscardParameter(), s12.DiscardParameter(), s13.DiscardParameter(), s14.DiscardParameter(), s15.DiscardParameter(), s16.DiscardParameter(), s17.DiscardParameter(), s18.DiscardParameter(), s19.DiscardParameter(), s20.DiscardParameter(), s21.DiscardParameter(), s22.DiscardParameter(), s23.DiscardParameter(), s24.DiscardParameter(), s25.DiscardParameter(), s26.DiscardParameter());
         }
