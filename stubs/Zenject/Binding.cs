@@ -142,8 +142,8 @@ namespace Zenject
             else if (typeof(Component).IsAssignableFrom(concrete))
             {
                 // a component needs a game object: FromNew of a component makes one for it
-                var gameObject = (GameObject ?? new GameObjectOptions()).CreateGameObject(container, context, concrete.Name);
-                instance = container.InstantiateComponentInternal(concrete, gameObject, new List<TypeValuePair>(Arguments), context, store);
+                instance = container.InstantiateComponentOnNewGameObjectInternal(concrete, GameObject,
+                    new List<TypeValuePair>(Arguments), context, store);
             }
             else
             {
@@ -402,7 +402,7 @@ namespace Zenject
         {
             var options = Binding.GameObject = new GameObjectOptions();
             Binding.Creator = (container, context, concrete) =>
-                container.InstantiateComponentInternal(concrete, options.CreateGameObject(container, context, concrete.Name),
+                container.InstantiateComponentOnNewGameObjectInternal(concrete, options,
                     new List<TypeValuePair>(Binding.Arguments), context, null);
             return new TransformScopeArgConditionCopyNonLazyBinder(Binding, options);
         }

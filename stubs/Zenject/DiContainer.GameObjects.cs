@@ -66,8 +66,9 @@ namespace Zenject
 
         public GameObject InstantiatePrefab(UnityEngine.Object prefab, Transform parentTransform)
         {
-            var gameObject = CopyPrefab(prefab, parentTransform ?? DefaultParent, null);
+            var gameObject = CopyPrefab(prefab, parentTransform ?? DefaultParent, null, out var wasActive);
             InjectGameObject(gameObject);
+            gameObject.SetActive(wasActive);
             return gameObject;
         }
 
@@ -121,10 +122,13 @@ namespace Zenject
         public T InstantiateComponentOnNewGameObject<T>(string gameObjectName)
             where T : Component
         {
-            return InstantiateComponent<T>(CreateEmptyGameObject(gameObjectName));
+            return (T)InstantiateComponentOnNewGameObjectInternal(typeof(T), new GameObjectOptions { Name = gameObjectName },
+                new List<TypeValuePair>(), null, null);
         }
 
-        GameObject CopyPrefab(UnityEngine.Object prefab, Transform parent, string name)
+        // The copy is made inactive, so its components are injected before they wake; the caller
+        // switches it on after injecting.
+        GameObject CopyPrefab(UnityEngine.Object prefab, Transform parent, string name, out bool wasActive)
         {
             if (prefab == null)
             {
@@ -135,9 +139,19 @@ namespace Zenject
             {
                 throw new ZenjectException("Expected a game object prefab, got '" + prefab.GetType() + "'");
             }
-            var gameObject = parent != null
-                ? UnityEngine.Object.Instantiate(source, parent, false)
-                : UnityEngine.Object.Instantiate(source);
+            wasActive = source.activeSelf;
+            source.SetActive(false);
+            GameObject gameObject;
+            try
+            {
+                gameObject = parent != null
+                    ? UnityEngine.Object.Instantiate(source, parent, false)
+                    : UnityEngine.Object.Instantiate(source);
+            }
+            finally
+            {
+                source.SetActive(wasActive);
+            }
             if (name != null)
             {
                 gameObject.name = name;
@@ -148,12 +162,10 @@ namespace Zenject
         internal object InstantiatePrefabForComponentInternal(Type componentType, UnityEngine.Object prefab,
             Transform parent, string name, List<TypeValuePair> args, InjectContext context)
         {
-            var gameObject = CopyPrefab(prefab, parent, name);
+            var gameObject = CopyPrefab(prefab, parent, name, out var wasActive);
             // The copy's component of the asked type gets the extra arguments; when the prefab
             // does not carry one (a blank placeholder prefab), it is added.
-            var component = componentType.IsInterface
-                ? gameObject.GetComponentInChildren(componentType, true)
-                : gameObject.GetComponentInChildren(componentType, true);
+            var component = gameObject.GetComponentInChildren(componentType, true);
             if (component == null && !componentType.IsAbstract && !componentType.IsInterface)
             {
                 component = gameObject.AddComponent(componentType);
@@ -177,6 +189,18 @@ namespace Zenject
                     Inject(behaviour);
                 }
             }
+            gameObject.SetActive(wasActive);
+            return component;
+        }
+
+        // The new game object stays inactive until the component is injected, so it wakes injected.
+        internal object InstantiateComponentOnNewGameObjectInternal(Type componentType, GameObjectOptions options,
+            List<TypeValuePair> args, InjectContext context, Action<object> onConstructed)
+        {
+            var gameObject = (options ?? new GameObjectOptions()).CreateGameObject(this, context, componentType.Name);
+            gameObject.SetActive(false);
+            var component = InstantiateComponentInternal(componentType, gameObject, args, context, onConstructed);
+            gameObject.SetActive(true);
             return component;
         }
 

@@ -38,8 +38,7 @@ namespace Zenject
             }
             if (typeof(Component).IsAssignableFrom(Concrete))
             {
-                var gameObject = GameObject.CreateGameObject(container, context, Concrete.Name);
-                return container.InstantiateComponentInternal(Concrete, gameObject, args, context, null);
+                return container.InstantiateComponentOnNewGameObjectInternal(Concrete, GameObject, args, context, null);
             }
             return container.InstantiateInternal(Concrete, args, context, null);
         }
@@ -130,8 +129,8 @@ namespace Zenject
 
         public TransformScopeArgConditionCopyNonLazyBinder FromNewComponentOnNewGameObject()
         {
-            Info.Creator = (container, context, args) => container.InstantiateComponentInternal(
-                Info.Concrete, Info.GameObject.CreateGameObject(container, context, Info.Concrete.Name), args, context, null);
+            Info.Creator = (container, context, args) => container.InstantiateComponentOnNewGameObjectInternal(
+                Info.Concrete, Info.GameObject, args, context, null);
             return new TransformScopeArgConditionCopyNonLazyBinder(Binding, Info.GameObject);
         }
 
