@@ -389,6 +389,11 @@ namespace Zenject
             return new TransformScopeArgConditionCopyNonLazyBinder(Binding, options);
         }
 
+        public TransformScopeArgConditionCopyNonLazyBinder FromComponentInNewPrefab(UnityEngine.Object prefab, string gameObjectName)
+        {
+            return FromComponentInNewPrefab(prefab).WithGameObjectName(gameObjectName);
+        }
+
         public TransformScopeArgConditionCopyNonLazyBinder FromComponentInNewPrefabResource(string resourcePath)
         {
             var options = Binding.GameObject = new GameObjectOptions();

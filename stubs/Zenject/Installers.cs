@@ -2,7 +2,6 @@
 // InstallBindings adds bindings to a container. Plain installers are built by the container
 // (so they get [Inject] members and arguments); MonoInstallers live on game objects, and
 // ScriptableObjectInstallers are assets loaded from Resources.
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -67,10 +66,7 @@ namespace Zenject
             get { return _container; }
         }
 
-        public virtual void InstallBindings()
-        {
-            throw new NotImplementedException();
-        }
+        public abstract void InstallBindings();
 
         internal static T LoadFromResource<T>(DiContainer container, List<TypeValuePair> args)
             where T : MonoInstallerBase
@@ -88,11 +84,11 @@ namespace Zenject
         }
     }
 
-    public class MonoInstaller : MonoInstallerBase
+    public abstract class MonoInstaller : MonoInstallerBase
     {
     }
 
-    public class MonoInstaller<TDerived> : MonoInstaller
+    public abstract class MonoInstaller<TDerived> : MonoInstaller
         where TDerived : MonoInstaller<TDerived>
     {
         public static void InstallFromResource(DiContainer container)
@@ -101,7 +97,7 @@ namespace Zenject
         }
     }
 
-    public class MonoInstaller<TParam1, TDerived> : MonoInstallerBase
+    public abstract class MonoInstaller<TParam1, TDerived> : MonoInstallerBase
         where TDerived : MonoInstaller<TParam1, TDerived>
     {
         public static void InstallFromResource(DiContainer container, TParam1 param1)
@@ -110,7 +106,8 @@ namespace Zenject
         }
     }
 
-    public class ScriptableObjectInstallerBase : ScriptableObject, IInstaller
+    // Abstract, so loading "any installer" from Resources finds only real installer assets.
+    public abstract class ScriptableObjectInstallerBase : ScriptableObject, IInstaller
     {
         [Inject]
         DiContainer _container = null;
@@ -120,17 +117,14 @@ namespace Zenject
             get { return _container; }
         }
 
-        public virtual void InstallBindings()
-        {
-            throw new NotImplementedException();
-        }
+        public abstract void InstallBindings();
     }
 
-    public class ScriptableObjectInstaller : ScriptableObjectInstallerBase
+    public abstract class ScriptableObjectInstaller : ScriptableObjectInstallerBase
     {
     }
 
-    public class ScriptableObjectInstaller<TDerived> : ScriptableObjectInstaller
+    public abstract class ScriptableObjectInstaller<TDerived> : ScriptableObjectInstaller
         where TDerived : ScriptableObjectInstaller<TDerived>
     {
         /// <summary>
