@@ -1,8 +1,8 @@
 // Stand-in of the HTTP/WebSocket asset's WebSocket client (namespace BestHTTP.WebSocket), over
 // System.Net.WebSockets.ClientWebSocket: it really connects, sends binary messages and hands each
-// received binary message to OnBinaryNoAlloc. Its callbacks are posted to the synchronization
-// context of the thread that called Open (the player loop's), or, where that thread has none,
-// raised on the socket's own thread.
+// received binary message to OnBinaryNoAlloc. Its callbacks run on the player loop: posted to the
+// synchronization context of the thread that called Open where it has one, else handed over in the
+// update of the hidden HTTPUpdateDelegator object.
 using System;
 using System.IO;
 using System.Net.WebSockets;
@@ -55,6 +55,10 @@ namespace BestHTTP.WebSocket
         public void Open()
         {
             _context = SynchronizationContext.Current;
+            if (_context == null)
+            {
+                HTTPUpdateDelegator.CheckInstance();
+            }
             Task.Run(RunAsync);
         }
 
@@ -205,7 +209,7 @@ namespace BestHTTP.WebSocket
             }
             else
             {
-                callback();
+                HTTPUpdateDelegator.Enqueue(callback);
             }
         }
 

@@ -1,0 +1,197 @@
+// Stand-in of the engine add-on for async/await (Unity3dAsyncAwaitUtil): Awaiters hands out the
+// engine's yield instructions, and the GetAwaiter extensions let code await them and the engine's
+// AsyncOperation. The wait runs as a coroutine on the player loop (on a hidden runner object), and
+// the code after the await goes on there, on the player loop's thread.
+using System;
+using System.Collections;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public static class Awaiters
+{
+    public static WaitForUpdate NextFrame
+    {
+        get { return new WaitForUpdate(); }
+    }
+
+    public static WaitForEndOfFrame EndOfFrame
+    {
+        get { return new WaitForEndOfFrame(); }
+    }
+
+    public static WaitForSeconds Seconds(float seconds)
+    {
+        return new WaitForSeconds(seconds);
+    }
+
+    public static WaitForSecondsRealtime SecondsRealtime(float seconds)
+    {
+        return new WaitForSecondsRealtime(seconds);
+    }
+
+    public static WaitUntil Until(Func<bool> predicate)
+    {
+        return new WaitUntil(predicate);
+    }
+}
+
+/// <summary>
+/// Waits until the next frame's update.
+/// </summary>
+public class WaitForUpdate : CustomYieldInstruction
+{
+    public override bool keepWaiting
+    {
+        get { return false; }
+    }
+}
+
+public static class IEnumeratorAwaitExtensions
+{
+    public static SimpleCoroutineAwaiter GetAwaiter(this WaitForUpdate instruction)
+    {
+        return WaitOnPlayerLoop(instruction);
+    }
+
+    public static SimpleCoroutineAwaiter GetAwaiter(this WaitForEndOfFrame instruction)
+    {
+        return WaitOnPlayerLoop(instruction);
+    }
+
+    public static SimpleCoroutineAwaiter GetAwaiter(this WaitForSeconds instruction)
+    {
+        return WaitOnPlayerLoop(instruction);
+    }
+
+    public static SimpleCoroutineAwaiter GetAwaiter(this WaitForSecondsRealtime instruction)
+    {
+        return WaitOnPlayerLoop(instruction);
+    }
+
+    public static SimpleCoroutineAwaiter GetAwaiter(this WaitUntil instruction)
+    {
+        return WaitOnPlayerLoop(instruction);
+    }
+
+    public static SimpleCoroutineAwaiter<AsyncOperation> GetAwaiter(this AsyncOperation operation)
+    {
+        var awaiter = new SimpleCoroutineAwaiter<AsyncOperation>();
+        AsyncCoroutineRunner.RunOnPlayerLoop(() => operation.completed += done => awaiter.Complete(done, null));
+        return awaiter;
+    }
+
+    static SimpleCoroutineAwaiter WaitOnPlayerLoop(object instruction)
+    {
+        var awaiter = new SimpleCoroutineAwaiter();
+        AsyncCoroutineRunner.RunOnPlayerLoop(() => AsyncCoroutineRunner.Instance.StartCoroutine(Wait(instruction, awaiter)));
+        return awaiter;
+    }
+
+    static IEnumerator Wait(object instruction, SimpleCoroutineAwaiter awaiter)
+    {
+        if (instruction is WaitForUpdate)
+        {
+            var frame = Time.frameCount;
+            while (Time.frameCount == frame)
+            {
+                yield return null;
+            }
+        }
+        else
+        {
+            yield return instruction;
+        }
+        awaiter.Complete(null);
+    }
+}
+
+public class SimpleCoroutineAwaiter<T> : INotifyCompletion
+{
+    bool _isDone;
+    Exception _exception;
+    Action _continuation;
+    T _result;
+
+    public bool IsCompleted
+    {
+        get { return _isDone; }
+    }
+
+    public T GetResult()
+    {
+        if (_exception != null)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(_exception).Throw();
+        }
+        return _result;
+    }
+
+    public void Complete(T result, Exception e)
+    {
+        if (_isDone)
+        {
+            return;
+        }
+        _isDone = true;
+        _exception = e;
+        _result = result;
+
+        var continuation = _continuation;
+        _continuation = null;
+        continuation?.Invoke();
+    }
+
+    void INotifyCompletion.OnCompleted(Action continuation)
+    {
+        if (_isDone)
+        {
+            continuation();
+            return;
+        }
+        _continuation = continuation;
+    }
+}
+
+public class SimpleCoroutineAwaiter : INotifyCompletion
+{
+    bool _isDone;
+    Exception _exception;
+    Action _continuation;
+
+    public bool IsCompleted
+    {
+        get { return _isDone; }
+    }
+
+    public void GetResult()
+    {
+        if (_exception != null)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(_exception).Throw();
+        }
+    }
+
+    public void Complete(Exception e)
+    {
+        if (_isDone)
+        {
+            return;
+        }
+        _isDone = true;
+        _exception = e;
+
+        var continuation = _continuation;
+        _continuation = null;
+        continuation?.Invoke();
+    }
+
+    void INotifyCompletion.OnCompleted(Action continuation)
+    {
+        if (_isDone)
+        {
+            continuation();
+            return;
+        }
+        _continuation = continuation;
+    }
+}
