@@ -1,7 +1,6 @@
 using ModestTree;
 using UnityEngine;
 using VRTK;
-using VRTK.GrabAttachMechanics;
 
 namespace ModestTree.Mellevo
 {

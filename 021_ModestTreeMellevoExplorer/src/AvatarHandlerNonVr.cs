@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using Valve.VR;
 using Zenject;
 using ModestTree.Util;
 using ModestTree.Mellevo;
