@@ -2,7 +2,6 @@ using UniRx;
 using Zenject;
 using ModestTree;
 using System;
-using ModestTree.AsyncAwaitUtil;
 
 namespace ModestTree.Mellevo
 {

@@ -3,7 +3,6 @@ using ModestTree.UiImporter.Builders.Mgui;
 using ModestTree.Util;
 using UnityEngine;
 using Zenject;
-using ModestTree.AsyncAwaitUtil;
 
 namespace ModestTree.Mellevo
 {

@@ -19,7 +19,6 @@ using ModestTree.Common.Util.Scenes;
 using ModestTree.Common.Multiplayer;
 using ModestTree.Qr;
 using ModestTree.Dalrelor;
-using ModestTree.AsyncAwaitUtil;
 using ModestTree.Rx;
 using ModestTree.Common.PortalHelper;
 using ModestTree.Frontend;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ModestTree.UiImporter.API;
-using ModestTree.Util.AsyncAwaitUtil;
 using UniRx;
 using UnityEngine;
 using UnityEngine.InputSystem;
