@@ -14,5 +14,27 @@ namespace ModestTree
         {
             return !values.Any();
         }
+
+        public static bool ContainsItem<T>(this IEnumerable<T> values, T item)
+        {
+            return values.Contains(item);
+        }
+
+        /// <summary>
+        /// The one item; the default when there is none or more than one.
+        /// </summary>
+        public static T OnlyOrDefault<T>(this IEnumerable<T> values)
+        {
+            var list = values.Take(2).ToList();
+            return list.Count == 1 ? list[0] : default(T);
+        }
+
+        /// <summary>
+        /// Each value that occurs more than once, given once.
+        /// </summary>
+        public static IEnumerable<T> GetDuplicates<T>(this IEnumerable<T> values)
+        {
+            return values.GroupBy(x => x).Where(x => x.Count() > 1).Select(x => x.Key);
+        }
     }
 }

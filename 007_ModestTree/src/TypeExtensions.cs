@@ -1,0 +1,60 @@
+using System;
+using System.Linq;
+
+namespace ModestTree
+{
+    public static class TypeExtensions
+    {
+        /// <summary>
+        /// True when the type derives from or implements the other type and is not that type.
+        /// </summary>
+        public static bool DerivesFrom<T>(this Type type)
+        {
+            return DerivesFrom(type, typeof(T));
+        }
+
+        public static bool DerivesFrom(this Type type, Type parentType)
+        {
+            return type != parentType && parentType.IsAssignableFrom(type);
+        }
+
+        public static bool DerivesFromOrEqual<T>(this Type type)
+        {
+            return DerivesFromOrEqual(type, typeof(T));
+        }
+
+        public static bool DerivesFromOrEqual(this Type type, Type parentType)
+        {
+            return type == parentType || parentType.IsAssignableFrom(type);
+        }
+
+        /// <summary>
+        /// What an unset field of the type holds: null, or the zeroed value type.
+        /// </summary>
+        public static object GetDefaultValue(this Type type)
+        {
+            return type.IsValueType ? Activator.CreateInstance(type) : null;
+        }
+
+        /// <summary>
+        /// The name as written in code, e.g. "List&lt;String&gt;" rather than "List`1".
+        /// </summary>
+        public static string PrettyName(this Type type)
+        {
+            if (!type.IsGenericType)
+            {
+                return type.Name;
+            }
+
+            var name = type.Name;
+            var tick = name.IndexOf('`');
+
+            if (tick >= 0)
+            {
+                name = name.Substring(0, tick);
+            }
+
+            return name + "<" + string.Join(", ", type.GetGenericArguments().Select(PrettyName)) + ">";
+        }
+    }
+}
