@@ -53,7 +53,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (IsDestroyed) return;
-            if (this is Transform && !_gameObject.IsDestroyed && _gameObject.transform == this)
+            if (this is Transform && _gameObject.transform == this)
             {
                 Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
                 return;

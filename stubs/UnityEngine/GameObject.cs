@@ -38,6 +38,7 @@ namespace UnityEngine
         // A prefab that stands in for a missing asset: not in any scene, and its GetComponent adds the
         // component asked for; its clones do the same.
         internal bool IsPlaceholderPrefab;
+        internal bool Destroying;
 
         public Transform transform => (Transform)ComponentList[0];
         public GameObject gameObject => this;
@@ -137,8 +138,7 @@ namespace UnityEngine
             Constructing = null;
             ComponentList[0] = rect;
             rect.TakeOver(old);
-            old.IsDestroyed = true;
-            Live.Remove(old);
+            old.MarkDestroyed();
             return rect;
         }
 
@@ -231,7 +231,7 @@ namespace UnityEngine
         public static GameObject[] FindGameObjectsWithTag(string tag) => AllGameObjects().Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
 
         internal static IEnumerable<GameObject> AllGameObjects()
-            => Live.OfType<GameObject>().Where(g => !g.IsDestroyed).OrderBy(g => g.GetInstanceID()).ToList();
+            => Live().OfType<GameObject>().Where(g => !g.IsDestroyed).ToList();
 
         public static GameObject CreatePrimitive(PrimitiveType type) => new GameObject(type.ToString());
 
@@ -253,13 +253,15 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (IsDestroyed) return;
-            var wasActive = activeInHierarchy;
+            if (IsDestroyed || Destroying) return;
+            Destroying = true;
             foreach (var child in transform.Children.ToList())
                 child.gameObject.DestroyNow();
+            var t = transform;
             foreach (var c in ComponentList.ToList())
-                c.DestroyNow();
-            transform.DetachFromParent();
+                if (c != t) c.DestroyNow();
+            t.DetachFromParent();
+            t.MarkDestroyed();
             base.DestroyNow();
         }
     }

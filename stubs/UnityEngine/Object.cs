@@ -24,8 +24,8 @@ namespace UnityEngine
 
     public class Object
     {
-        static int _nextInstanceId = 1;
-        internal static readonly HashSet<Object> Live = new HashSet<Object>();
+        static int _nextInstanceId;
+        static readonly HashSet<Object> _live = new HashSet<Object>();
 
         readonly int _instanceId;
         string _name;
@@ -33,8 +33,8 @@ namespace UnityEngine
 
         public Object()
         {
-            _instanceId = _nextInstanceId++;
-            Live.Add(this);
+            _instanceId = System.Threading.Interlocked.Increment(ref _nextInstanceId);
+            lock (_live) _live.Add(this);
         }
 
         public string name
@@ -226,10 +226,12 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
-        internal virtual void DestroyNow()
+        internal virtual void DestroyNow() => MarkDestroyed();
+
+        internal void MarkDestroyed()
         {
             IsDestroyed = true;
-            Live.Remove(this);
+            lock (_live) _live.Remove(this);
         }
 
         public static void DontDestroyOnLoad(Object target)
@@ -248,8 +250,15 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
         public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
+
+        // Every object not destroyed, oldest first.
+        internal static List<Object> Live()
+        {
+            lock (_live) return _live.OrderBy(o => o._instanceId).ToList();
+        }
+
         public static Object[] FindObjectsOfType(Type type, bool includeInactive)
-            => Live.OrderBy(o => o._instanceId)
+            => Live()
                 .Where(o => type.IsInstanceOfType(o) && !o.IsDestroyed)
                 .Where(o => includeInactive || !(o is Component c) || c.gameObject.activeInHierarchy)
                 .Where(o => includeInactive || !(o is GameObject g) || g.activeInHierarchy)

@@ -17,6 +17,7 @@ namespace UnityEngine
             public readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
             public object Waiting;
             public float WaitUntilTime;
+            public int SteppedFrame;
         }
 
         sealed class Invocation
@@ -177,6 +178,8 @@ namespace UnityEngine
             foreach (var r in _routines.ToList())
             {
                 if (r.Handle.Finished || !_routines.Contains(r) || !due(r)) continue;
+                // What a routine yields in a frame waits for a later frame, but the end of this one.
+                if (r.SteppedFrame == Time.frameCount && !(r.Waiting is WaitForEndOfFrame)) continue;
                 if (IsWaiting(r)) continue;
                 Step(r);
             }
@@ -201,6 +204,7 @@ namespace UnityEngine
         static void Step(Routine r)
         {
             r.Waiting = null;
+            r.SteppedFrame = Time.frameCount;
             while (r.Stack.Count > 0)
             {
                 var top = r.Stack.Peek();

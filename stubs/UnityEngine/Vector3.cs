@@ -127,6 +127,6 @@ namespace UnityEngine
         public override string ToString() => ToString("F2", CultureInfo.InvariantCulture);
         public string ToString(string format) => ToString(format, CultureInfo.InvariantCulture);
         public string ToString(string format, IFormatProvider formatProvider)
-            => $"({x.ToString(format, formatProvider)}, {y.ToString(format, formatProvider)}, {z.ToString(format, formatProvider)})";
+            => string.IsNullOrEmpty(format) ? ToString("F2", formatProvider) : $"({x.ToString(format, formatProvider)}, {y.ToString(format, formatProvider)}, {z.ToString(format, formatProvider)})";
     }
 }
