@@ -251,6 +251,15 @@ namespace UnityEngine
                 c.InvokeMessage(methodName, parameter);
         }
 
+        // Sends a message the engine raises on hierarchy and layout changes to this object's woken behaviours.
+        internal void SendEngineMessage(string message)
+        {
+            if (!activeInHierarchy) return;
+            foreach (var c in ComponentList.ToList())
+                if (c is MonoBehaviour m && m.Awoken && !m.IsDestroyed)
+                    m.InvokeMessage(message, null);
+        }
+
         internal override void DestroyNow()
         {
             if (IsDestroyed || Destroying) return;

@@ -25,6 +25,7 @@ namespace UnityEngine
         Vector2 _pivot = new Vector2(0.5f, 0.5f);
         Vector2 _sizeDelta = new Vector2(100f, 100f);
         Vector2 _anchoredPosition;
+        Vector2 _lastSize = new Vector2(100f, 100f);
 
         public static event ReapplyDrivenProperties reapplyDrivenProperties;
 
@@ -96,6 +97,9 @@ namespace UnityEngine
                 pr.x + pr.width * Mathf.LerpUnclamped(_anchorMin.x, _anchorMax.x, _pivot.x),
                 pr.y + pr.height * Mathf.LerpUnclamped(_anchorMin.y, _anchorMax.y, _pivot.y));
             SetLocalPositionRaw(new Vector3(anchorReference.x + _anchoredPosition.x, anchorReference.y + _anchoredPosition.y, localPosition.z));
+            var size = rect.size;
+            if (_lastSize != size) gameObject.SendEngineMessage("OnRectTransformDimensionsChange");
+            _lastSize = size;
             foreach (var child in Children)
                 if (child is RectTransform r) r.Refresh();
         }

@@ -148,8 +148,10 @@ namespace UnityEngine
             if (parent == _parent) return;
             for (var t = parent; t != null; t = t._parent)
                 if (t == this) throw new InvalidOperationException("Cannot make a transform a child of itself or of its own children.");
+            SendToSelfAndDescendants("OnBeforeTransformParentChanged");
             var wasActive = gameObject.activeInHierarchy;
             var oldScene = gameObject.SceneRef;
+            var oldParent = _parent;
             Vector3 worldPosition = position, worldScale = lossyScale;
             var worldRotation = rotation;
             _parent?.Children.Remove(this);
@@ -170,6 +172,15 @@ namespace UnityEngine
             OnParentChanged(worldPositionStays);
             hasChanged = true;
             gameObject.ActivationChanged(wasActive);
+            SendToSelfAndDescendants("OnTransformParentChanged");
+            oldParent?.gameObject.SendEngineMessage("OnTransformChildrenChanged");
+            _parent?.gameObject.SendEngineMessage("OnTransformChildrenChanged");
+        }
+
+        void SendToSelfAndDescendants(string message)
+        {
+            gameObject.SendEngineMessage(message);
+            foreach (var child in Children.ToList()) child.SendToSelfAndDescendants(message);
         }
 
         static float Div(float a, float b) => b == 0f ? a : a / b;
@@ -217,6 +228,7 @@ namespace UnityEngine
             var list = _parent.Children;
             list.Remove(this);
             list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
+            _parent.gameObject.SendEngineMessage("OnTransformChildrenChanged");
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
