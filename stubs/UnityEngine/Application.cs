@@ -89,7 +89,6 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isEditor => false;
         public static bool isMobilePlatform => false;
-        public static bool isFocused { get; private set; } = true;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
@@ -125,20 +124,7 @@ namespace UnityEngine
             logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
         }
 
-        // Host calls: the focus or memory state changed, or a deep link came in.
-        public static void SetFocus(bool focus)
-        {
-            isFocused = focus;
-            focusChanged?.Invoke(focus);
-            PlayerLoop.SendToAll("OnApplicationFocus", focus);
-        }
 
-        public static void RaiseLowMemory() => lowMemory?.Invoke();
 
-        public static void OpenDeepLink(string url)
-        {
-            absoluteURL = url;
-            deepLinkActivated?.Invoke(url);
-        }
     }
 }

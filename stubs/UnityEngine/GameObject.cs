@@ -226,9 +226,6 @@ namespace UnityEngine
             return AllGameObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         }
 
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject[] FindGameObjectsWithTag(string tag) => AllGameObjects().Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
 
         internal static IEnumerable<GameObject> AllGameObjects()
             => Live().OfType<GameObject>().Where(g => !g.IsDestroyed).ToList();

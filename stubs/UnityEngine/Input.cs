@@ -95,7 +95,6 @@ namespace UnityEngine
     // No location device: starting the service leaves it failed.
     public class LocationService
     {
-        public bool isEnabledByUser => false;
         public LocationServiceStatus status { get; private set; }
 
         public void Start(float desiredAccuracyInMeters, float updateDistanceInMeters) => status = LocationServiceStatus.Failed;
@@ -117,7 +116,6 @@ namespace UnityEngine
         public static int touchCount => _touches.Length;
         public static LocationService location { get; } = new LocationService();
 
-        public static Touch GetTouch(int index) => _touches[index];
 
         public static bool GetKey(KeyCode key) => _held.ContainsKey(key);
         public static bool GetKeyDown(KeyCode key) => _held.TryGetValue(key, out var frame) && frame == Time.frameCount;

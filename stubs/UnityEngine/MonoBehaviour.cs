@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         static readonly ConcurrentDictionary<(Type, string), MethodInfo> _messages = new ConcurrentDictionary<(Type, string), MethodInfo>();
 
-        public bool useGUILayout { get; set; } = true;
 
         internal static MethodInfo FindMessage(Type type, string name)
             => _messages.GetOrAdd((type, name), key =>
@@ -85,11 +84,5 @@ namespace UnityEngine
 
         // ---- Invoke ----
 
-        public void Invoke(string methodName, float time) => PlayerLoop.Invoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => PlayerLoop.Invoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => PlayerLoop.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => PlayerLoop.CancelInvoke(this, methodName);
-        public bool IsInvoking() => PlayerLoop.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => PlayerLoop.IsInvoking(this, methodName);
     }
 }

@@ -26,7 +26,6 @@ namespace UnityEngine.Networking
         public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
         public const string kHttpVerbDELETE = "DELETE";
 
         readonly Dictionary<string, string> _requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -74,7 +73,6 @@ namespace UnityEngine.Networking
         public bool isNetworkError => result == Result.ConnectionError || result == Result.DataProcessingError;
         public bool isHttpError => result == Result.ProtocolError;
         public ulong downloadedBytes => (ulong)Interlocked.Read(ref _downloadedBytes);
-        public ulong uploadedBytes => isDone && uploadHandler?.data != null ? (ulong)uploadHandler.data.Length : 0;
         public float downloadProgress
         {
             get
@@ -84,7 +82,6 @@ namespace UnityEngine.Networking
                 return expected > 0 ? Math.Min(1f, (float)Interlocked.Read(ref _downloadedBytes) / expected) : _transfer == null ? -1f : 0f;
             }
         }
-        public float uploadProgress => isDone ? 1f : _transfer == null ? -1f : 0f;
 
         // ---- the common requests ----
 
@@ -112,13 +109,8 @@ namespace UnityEngine.Networking
             return request;
         }
         public static UnityWebRequest Post(Uri uri, WWWForm formData) => Post(uri.AbsoluteUri, formData);
-        public static UnityWebRequest Post(string uri, string postData)
-            => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(),
-                new UploadHandlerRaw(string.IsNullOrEmpty(postData) ? null : System.Text.Encoding.UTF8.GetBytes(Uri.EscapeDataString(postData))) { contentType = "application/x-www-form-urlencoded" });
-        public static UnityWebRequest Post(Uri uri, string postData) => Post(uri.AbsoluteUri, postData);
 
         public static string EscapeURL(string s) => s == null ? null : Uri.EscapeDataString(s).Replace("%20", "+");
-        public static string UnEscapeURL(string s) => s == null ? null : Uri.UnescapeDataString(s.Replace('+', ' '));
 
         // ---- headers ----
 

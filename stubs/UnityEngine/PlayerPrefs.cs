@@ -78,14 +78,6 @@ namespace UnityEngine
             }
         }
 
-        public static void DeleteAll()
-        {
-            lock (_lock)
-            {
-                Values.Clear();
-                Save();
-            }
-        }
 
         public static void Save()
         {

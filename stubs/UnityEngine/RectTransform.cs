@@ -27,9 +27,7 @@ namespace UnityEngine
         Vector2 _anchoredPosition;
         Vector2 _lastSize = new Vector2(100f, 100f);
 
-        public static event ReapplyDrivenProperties reapplyDrivenProperties;
 
-        public delegate void ReapplyDrivenProperties(RectTransform driven);
 
         Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
 
@@ -157,6 +155,5 @@ namespace UnityEngine
             for (var i = 0; i < 4; i++) fourCornersArray[i] = m.MultiplyPoint(fourCornersArray[i]);
         }
 
-        public void ForceUpdateRectTransforms() => Refresh();
     }
 }

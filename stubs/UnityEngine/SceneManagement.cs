@@ -109,7 +109,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static int sceneCount => _loaded.Count;
-        public static int sceneCountInBuildSettings => _registered.Count;
 
         public static Scene GetActiveScene() => new Scene(ActiveSceneData);
 
@@ -187,7 +186,6 @@ namespace UnityEngine.SceneManagement
                 _building = previousBuilding;
                 PlayerLoop.EndSceneBuild();
             }
-            Time.LevelLoadTime = Time.time;
             var scene = new Scene(data);
             if (mode == LoadSceneMode.Single || _active == null || !_active.IsLoaded) SetActiveScene(scene);
             sceneLoaded?.Invoke(scene, mode);

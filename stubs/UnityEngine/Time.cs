@@ -12,23 +12,17 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledTime => fixedTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float timeSinceLevelLoad => time - LevelLoadTime;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)_clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => _clock.Elapsed.TotalSeconds;
-        public static double timeAsDouble => time;
         public static float timeScale
         {
             get => _timeScale;
             set => _timeScale = value < 0f ? 0f : value;
         }
 
-        internal static float LevelLoadTime;
 
         internal static void Advance(float unscaled)
         {
