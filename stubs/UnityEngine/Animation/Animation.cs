@@ -325,3 +325,11 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() => m_States.ToArray().GetEnumerator();
     }
 }
+
+namespace UnityEngine
+{
+    /// <summary>The mecanim animator: no state machine runs here.</summary>
+    public class Animator : Behaviour { }
+
+    public sealed class Avatar : Object { }
+}

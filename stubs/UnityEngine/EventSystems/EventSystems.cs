@@ -122,6 +122,7 @@ namespace UnityEngine.EventSystems
         protected virtual void Start() { }
         protected virtual void OnDisable() { }
         protected virtual void OnDestroy() { }
+        protected virtual void Reset() { }
         public virtual bool IsActive() { return isActiveAndEnabled; }
         protected virtual void OnRectTransformDimensionsChange() { }
         protected virtual void OnBeforeTransformParentChanged() { }

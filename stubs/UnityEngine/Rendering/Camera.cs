@@ -55,6 +55,15 @@ namespace UnityEngine
         public DepthTextureMode depthTextureMode { get; set; }
         public int targetDisplay { get; set; }
         public float stereoSeparation { get; set; } = 0.022f;
+        public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
+
+        /// <summary>No headset: each eye sees what the camera sees.</summary>
+        public Matrix4x4 GetStereoViewMatrix(StereoscopicEye eye) => worldToCameraMatrix;
+
+        public Matrix4x4 GetStereoNonJitteredProjectionMatrix(StereoscopicEye eye) => projectionMatrix;
+
+        /// <summary>Nothing is rendered, so the cubemap keeps its pixels; the call succeeds.</summary>
+        public bool RenderToCubemap(Cubemap cubemap) => cubemap != null;
 
         float? m_Aspect;
 
@@ -185,6 +194,9 @@ namespace UnityEngine
 
         public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
     }
+
+    [System.Flags]
+    public enum StereoTargetEyeMask { None = 0, Left = 1, Right = 2, Both = 3 }
 
     public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 }

@@ -158,4 +158,20 @@ namespace UnityEngine.Rendering.Universal
     }
 
     public sealed class UniversalRenderPipelineAsset : RenderPipelineAsset { }
+
+    public class UniversalRenderer : ScriptableRenderer { }
+
+    public sealed class UniversalAdditionalCameraData : MonoBehaviour
+    {
+        public ScriptableRenderer scriptableRenderer { get; } = new UniversalRenderer();
+    }
+
+    public static class CameraExtensions
+    {
+        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera)
+        {
+            var data = camera.GetComponent<UniversalAdditionalCameraData>();
+            return data != null ? data : camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
+        }
+    }
 }

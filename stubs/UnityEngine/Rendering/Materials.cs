@@ -36,6 +36,7 @@ namespace UnityEngine
 
         public static void SetGlobalTexture(int nameID, Texture value) { s_Globals[nameID] = value; }
         public static void SetGlobalTexture(string name, Texture value) { SetGlobalTexture(PropertyToID(name), value); }
+        public static void SetGlobalTexture(int nameID, RenderTexture value, Rendering.RenderTextureSubElement element) { s_Globals[nameID] = value; }
         public static void SetGlobalVector(int nameID, Vector4 value) { s_Globals[nameID] = value; }
         public static void SetGlobalVector(string name, Vector4 value) { SetGlobalVector(PropertyToID(name), value); }
     }
@@ -76,6 +77,7 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
+        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
 
         T Get<T>(int id) => m_Properties.TryGetValue(id, out var value) && value is T t ? t : default(T);
 
@@ -111,6 +113,7 @@ namespace UnityEngine
         public void SetTextureOffset(string name, Vector2 value) => m_Properties[Shader.PropertyToID(name + "_ST.offset")] = value;
         public Vector2 GetTextureOffset(string name) => Get<Vector2>(Shader.PropertyToID(name + "_ST.offset"));
         public void SetTextureScale(string name, Vector2 value) => m_Properties[Shader.PropertyToID(name + "_ST.scale")] = value;
+        public Vector2 GetTextureScale(string name) => m_Properties.TryGetValue(Shader.PropertyToID(name + "_ST.scale"), out var v) ? (Vector2)v : Vector2.one;
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
@@ -131,6 +134,13 @@ namespace UnityEngine
         public void Clear() => m_Properties.Clear();
     }
 
+    public struct CombineInstance
+    {
+        public Mesh mesh { get; set; }
+        public int subMeshIndex { get; set; }
+        public Matrix4x4 transform { get; set; }
+    }
+
     public sealed class Mesh : Object
     {
         readonly List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
@@ -139,6 +149,8 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector4[] tangents { get; set; } = new Vector4[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
+        public Vector2[] uv2 { get; set; } = new Vector2[0];
+        public Vector2[] uv3 { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
         public Color32[] colors32 { get; set; } = new Color32[0];
         public Bounds bounds { get; set; }
@@ -194,6 +206,29 @@ namespace UnityEngine
         {
             if (submesh >= m_SubMeshes.Count) subMeshCount = submesh + 1;
             m_SubMeshes[submesh] = inTriangles;
+            RecalculateBounds();
+        }
+
+        /// <summary>Appends every instance's vertices (moved by its transform) and triangles; one sub-mesh each unless merged.</summary>
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true)
+        {
+            var verts = new List<Vector3>();
+            var subs = new List<List<int>>();
+            foreach (var instance in combine)
+            {
+                if (instance.mesh == null) continue;
+                var offset = verts.Count;
+                foreach (var v in instance.mesh.vertices) verts.Add(useMatrices ? instance.transform.MultiplyPoint(v) : v);
+                var tris = new List<int>();
+                foreach (var index in instance.mesh.GetTriangles(instance.subMeshIndex)) tris.Add(index + offset);
+                if (mergeSubMeshes && subs.Count > 0) subs[0].AddRange(tris);
+                else subs.Add(tris);
+            }
+            Clear();
+            vertices = verts.ToArray();
+            m_SubMeshes.Clear();
+            foreach (var sub in subs) m_SubMeshes.Add(sub.ToArray());
+            if (m_SubMeshes.Count == 0) m_SubMeshes.Add(new int[0]);
             RecalculateBounds();
         }
 

@@ -86,6 +86,7 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
+        public bool updateWhenOffscreen { get; set; }
     }
 
     public sealed class MeshFilter : Component
@@ -235,6 +236,14 @@ namespace UnityEngine
         public void Clear(bool withChildren) { }
     }
 
+    public sealed class ParticleSystemRenderer : Renderer { }
+
+    public sealed class LightProbeGroup : Behaviour { }
+
+    public sealed class ReflectionProbe : Behaviour { }
+
+    public sealed class OcclusionArea : Component { }
+
     public sealed class LODGroup : Component
     {
         public bool enabled { get; set; } = true;
@@ -273,6 +282,9 @@ namespace UnityEngine
         public string name { get; set; }
         public bool isFrontFacing { get; set; }
         public WebCamKind kind { get; set; }
+        public Resolution[] availableResolutions { get; set; }
+        public string depthCameraName { get; set; }
+        public bool isAutoFocusPointSupported { get; set; }
     }
 
     public enum WebCamKind { WideAngle = 1, Telephoto = 2, ColorAndDepth = 3, UltraWideAngle = 4 }
@@ -289,6 +301,13 @@ namespace UnityEngine
             this.requestedWidth = requestedWidth;
             this.requestedHeight = requestedHeight;
         }
+
+        public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight, int requestedFPS) : this(deviceName, requestedWidth, requestedHeight)
+        {
+            this.requestedFPS = requestedFPS;
+        }
+
+        public float requestedFPS { get; set; }
 
         public string deviceName { get; set; }
         public int requestedWidth { get; set; }

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using SkiaSharp;
+using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
@@ -26,6 +27,11 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
+        public virtual bool isReadable => true;
+        public virtual GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_UNorm;
+
+        /// <summary>Counts the times the texture's content changed.</summary>
+        public uint updateCount { get; protected set; }
     }
 
     public sealed class Texture2D : Texture
@@ -113,11 +119,11 @@ namespace UnityEngine
             Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length));
         }
 
-        public void Apply() { }
+        public void Apply() { updateCount++; }
 
-        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps) { Apply(); }
 
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { Apply(); }
 
         public void Compress(bool highQuality) { }
 
@@ -212,6 +218,11 @@ namespace UnityEngine
     {
         public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
 
+        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits, int mipCount) : this(width, height, colorFormat, depthBufferBits)
+        {
+            this.mipCount = mipCount;
+        }
+
         public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits) : this()
         {
             this.width = width;
@@ -228,7 +239,12 @@ namespace UnityEngine
         public int volumeDepth { get; set; }
         public RenderTextureFormat colorFormat { get; set; }
         public int depthBufferBits { get; set; }
+        public int mipCount { get; set; }
+        public RenderTextureCreationFlags flags { get; set; }
     }
+
+    [Flags]
+    public enum RenderTextureCreationFlags { MipMap = 1, AutoGenerateMips = 2, SRGB = 4, EyeTexture = 8, EnableRandomWrite = 16, CreatedFromScript = 32, AllowVerticalFlip = 128, NoResolvedColorSurface = 256, DynamicallyScalable = 1024, BindMS = 2048 }
 
     public class RenderTexture : Texture
     {
@@ -244,7 +260,14 @@ namespace UnityEngine
             this.format = format;
         }
 
-        public RenderTexture(RenderTextureDescriptor desc) : this(desc.width, desc.height, desc.depthBufferBits, desc.colorFormat) { }
+        public RenderTexture(RenderTextureDescriptor desc) : this(desc.width, desc.height, desc.depthBufferBits, desc.colorFormat) { m_Flags = desc.flags; }
+
+        public RenderTexture(int width, int height, int depth, GraphicsFormat format) : this(width, height, depth, RenderTextureFormat.Default) { m_GraphicsFormat = format; }
+
+        GraphicsFormat m_GraphicsFormat = GraphicsFormat.R8G8B8A8_UNorm;
+        RenderTextureCreationFlags m_Flags;
+
+        public override GraphicsFormat graphicsFormat => m_GraphicsFormat;
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
@@ -252,7 +275,7 @@ namespace UnityEngine
         public bool useMipMap { get; set; }
         public bool IsCreated() => m_Created;
 
-        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(width, height, format, depth) { msaaSamples = antiAliasing };
+        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(width, height, format, depth) { msaaSamples = antiAliasing, flags = m_Flags };
 
         bool m_Created;
 
@@ -316,4 +339,9 @@ namespace UnityEngine
             };
         }
     }
+}
+
+namespace UnityEngine.Experimental.Rendering
+{
+    public enum GraphicsFormat { None = 0, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4, B8G8R8A8_SRGB = 88, B8G8R8A8_UNorm = 87 }
 }

@@ -89,6 +89,7 @@ namespace UnityEngine
 
         public Material material { get; set; }
         public int fontSize { get; set; }
+        public bool dynamic => true;
     }
 
     public struct TextGenerationSettings

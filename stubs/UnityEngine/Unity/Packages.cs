@@ -1,6 +1,7 @@
 // Stand-in of the engine's text mesh package (TMPro), navigation (UnityEngine.AI), object pools
-// (UnityEngine.Pool) and Android permissions (UnityEngine.Android, the desktop path: every
-// permission is held). Values set are kept; nothing is drawn and no navigation mesh is baked.
+// (UnityEngine.Pool), Android permissions (UnityEngine.Android, the desktop path: every
+// permission is held) and the Java bridge (no Java VM here). Values set are kept; nothing is
+// drawn and no navigation mesh is baked.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -79,6 +80,10 @@ namespace UnityEngine.AI
     }
 
     public sealed class NavMeshData : Object { }
+
+    public sealed class NavMeshAgent : Behaviour { }
+
+    public sealed class NavMeshObstacle : Behaviour { }
 
     public struct NavMeshDataInstance
     {
@@ -186,6 +191,42 @@ namespace UnityEngine.Pool
         }
 
         public void Dispose() => Clear();
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>There is no Java virtual machine on this platform: creating a Java object or class fails.</summary>
+    public class AndroidJavaObject : IDisposable
+    {
+        public AndroidJavaObject(string className, params object[] args)
+        {
+            throw new Exception($"AndroidJavaObject {className}: no Java virtual machine on this platform");
+        }
+
+        protected AndroidJavaObject() { }
+
+        public void Call(string methodName, params object[] args) { }
+        public ReturnType Call<ReturnType>(string methodName, params object[] args) => default(ReturnType);
+        public ReturnType CallStatic<ReturnType>(string methodName, params object[] args) => default(ReturnType);
+        public FieldType GetStatic<FieldType>(string fieldName) => default(FieldType);
+        public void Dispose() { }
+    }
+
+    public class AndroidJavaClass : AndroidJavaObject
+    {
+        public AndroidJavaClass(string className)
+        {
+            throw new Exception($"AndroidJavaClass {className}: no Java virtual machine on this platform");
+        }
+    }
+
+    /// <summary>A C# object that Java code would call through an interface; nothing calls it here.</summary>
+    public class AndroidJavaProxy
+    {
+        public readonly string javaInterface;
+
+        public AndroidJavaProxy(string javaInterface) { this.javaInterface = javaInterface; }
     }
 }
 

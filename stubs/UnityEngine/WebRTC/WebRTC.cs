@@ -32,6 +32,7 @@ namespace Unity.WebRTC
     public delegate void DelegateOnMessage(byte[] bytes);
     public delegate void DelegateOnAddTrack(MediaStreamTrackEvent e);
     public delegate void DelegateOnRemoveTrack(MediaStreamTrackEvent e);
+    public delegate void OnVideoReceived(Texture renderer);
     public delegate void DelegateOnAudioReceived(float[] data, int channels, int sampleRate);
 
     public static class WebRTC
@@ -185,6 +186,8 @@ namespace Unity.WebRTC
     public class VideoStreamTrack : MediaStreamTrack
     {
         public VideoStreamTrack(Texture texture) : base(TrackKind.Video) { Texture = texture; }
+
+        public event OnVideoReceived OnVideoReceived;
 
         public Texture Texture { get; }
     }

@@ -34,11 +34,32 @@ namespace UnityEngine.XR.ARSubsystems
     {
         public bool running => false;
     }
+
+    public class XRImageTrackingSubsystem
+    {
+        public bool running => false;
+    }
+
+    public enum AddReferenceImageJobStatus { None, Pending, Success, ErrorInvalidImage, ErrorUnknown }
+
+    public struct AddReferenceImageJobState
+    {
+        public Unity.Jobs.JobHandle jobHandle { get; internal set; }
+        public AddReferenceImageJobStatus status { get; internal set; }
+    }
 }
 
 namespace UnityEngine.XR.ARFoundation
 {
     using UnityEngine.XR.ARSubsystems;
+
+    /// <summary>A library that images can be added to at run time; no device builds one here.</summary>
+    public abstract class MutableRuntimeReferenceImageLibrary : IReferenceImageLibrary
+    {
+        public abstract int count { get; }
+
+        public abstract AddReferenceImageJobState ScheduleAddImageWithValidationJob(Texture2D texture, string name, float? widthInMeters);
+    }
 
     public enum ARSessionState { None, Unsupported, CheckingAvailability, NeedsInstall, Installing, Ready, SessionInitializing, SessionTracking }
 
@@ -68,6 +89,7 @@ namespace UnityEngine.XR.ARFoundation
     public class ARTrackedImage : ARTrackable
     {
         public XRReferenceImage referenceImage { get; set; }
+        public Vector2 size { get; set; }
     }
 
     public struct ARRaycastHit
@@ -108,6 +130,12 @@ namespace UnityEngine.XR.ARFoundation
         }
 
         public IReferenceImageLibrary referenceLibrary { get; set; }
+        public XRImageTrackingSubsystem subsystem { get; } = new XRImageTrackingSubsystem();
+
+        public void SetTrackablesActive(bool active)
+        {
+            foreach (var image in trackables) image.gameObject.SetActive(active);
+        }
         public XRImageTrackingSubsystemDescriptor descriptor => new XRImageTrackingSubsystemDescriptor { supportsMutableLibrary = true };
         public TrackableCollection<ARTrackedImage> trackables { get; } = new TrackableCollection<ARTrackedImage>();
 
@@ -121,5 +149,15 @@ namespace UnityEngine.XR.ARFoundation
             hitResults.Clear();
             return false;
         }
+    }
+}
+
+namespace Unity.Jobs
+{
+    public struct JobHandle
+    {
+        public bool IsCompleted => true;
+
+        public void Complete() { }
     }
 }

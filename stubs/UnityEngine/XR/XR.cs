@@ -13,6 +13,7 @@ namespace UnityEngine.XR
     {
         public static string loadedDeviceName { get; private set; } = "";
         public static string[] supportedDevices => new string[0];
+        public static bool isDeviceActive => false;
 
         /// <summary>No device is installed: nothing gets loaded.</summary>
         public static void LoadDeviceByName(string deviceName) { }
@@ -22,6 +23,7 @@ namespace UnityEngine.XR
     public static class XRDevice
     {
         public static string model => "";
+        public static float refreshRate => 0f;
     }
 }
 
@@ -34,6 +36,7 @@ namespace UnityEngine.XR.Management
     {
         public bool isInitializationComplete { get; private set; }
         public XRLoader activeLoader => null;
+        public List<XRLoader> loaders { get; } = new List<XRLoader>();
 
         public void InitializeLoaderSync() { isInitializationComplete = true; }
 
