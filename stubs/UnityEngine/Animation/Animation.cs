@@ -143,8 +143,6 @@ namespace UnityEngine
                 Bindings.Add(new Binding { Path = relativePath, Type = type, Property = propertyName, Curve = curve });
         }
 
-        public void ClearCurves() => Bindings.Clear();
-
         public void EnsureQuaternionContinuity() { }
 
         /// <summary>Writes the clip's transform curves at the time onto the objects below root.</summary>
@@ -314,12 +312,25 @@ namespace UnityEngine
                 if (state.weight > 0f) state.clip.SampleAnimation(gameObject, state.WrappedTime);
         }
 
-        /// <summary>Playing states run on by the frame's time and are written onto the objects.</summary>
-        void Update()
+        bool m_Ticking;
+
+        /// <summary>While enabled, playing states run on by each frame's time and are written onto the objects.</summary>
+        internal override void CallMessage(string message)
         {
-            foreach (var state in m_States)
-                if (state.enabled) state.time += Time.deltaTime * state.speed;
-            Sample();
+            if (message != "OnEnable" || m_Ticking) return;
+            m_Ticking = true;
+            PlayerLoop.AddPending(() =>
+            {
+                if (this == null || !isActiveAndEnabled)
+                {
+                    m_Ticking = false;
+                    return true;
+                }
+                foreach (var state in m_States)
+                    if (state.enabled) state.time += Time.deltaTime * state.speed;
+                Sample();
+                return false;
+            });
         }
 
         public IEnumerator GetEnumerator() => m_States.ToArray().GetEnumerator();

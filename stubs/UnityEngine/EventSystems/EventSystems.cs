@@ -24,19 +24,16 @@ namespace UnityEngine.EventSystems
 
     public enum MoveDirection { Left, Up, Right, Down, None }
 
-    public abstract class AbstractEventData
-    {
-        protected bool m_Used;
-        public virtual bool used => m_Used;
-        public virtual void Use() { m_Used = true; }
-        public virtual void Reset() { m_Used = false; }
-    }
-
-    public class BaseEventData : AbstractEventData
+    public class BaseEventData
     {
         readonly EventSystem m_EventSystem;
+        bool m_Used;
 
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
+
+        public bool used => m_Used;
+        public void Use() { m_Used = true; }
+        public void Reset() { m_Used = false; }
 
         public BaseInputModule currentInputModule => m_EventSystem != null ? m_EventSystem.currentInputModule : null;
 
@@ -103,12 +100,10 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
         public Vector3 worldPosition;
         public Vector3 worldNormal;
         public Vector2 screenPosition;
-        public int displayIndex;
 
         public bool isValid => module != null && gameObject != null;
 
@@ -137,8 +132,6 @@ namespace UnityEngine.EventSystems
     {
         public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
         public abstract Camera eventCamera { get; }
-        public virtual int sortOrderPriority => int.MinValue;
-        public virtual int renderOrderPriority => int.MinValue;
     }
 
     public abstract class BaseInputModule : UIBehaviour
@@ -149,10 +142,6 @@ namespace UnityEngine.EventSystems
 
         public abstract void Process();
         public virtual void ActivateModule() { }
-        public virtual void DeactivateModule() { }
-        public virtual bool IsModuleSupported() { return true; }
-        public virtual bool ShouldActivateModule() { return enabled && gameObject.activeInHierarchy; }
-        public virtual void UpdateModule() { }
 
         protected virtual BaseEventData GetBaseEventData()
         {
@@ -173,8 +162,6 @@ namespace UnityEngine.EventSystems
         public GameObject currentSelectedGameObject => m_CurrentSelected;
         public BaseInputModule currentInputModule { get; private set; }
         public bool alreadySelecting => m_SelectionGuard;
-        public bool sendNavigationEvents { get; set; } = true;
-        public int pixelDragThreshold { get; set; } = 10;
 
         protected override void OnEnable()
         {

@@ -121,8 +121,6 @@ namespace UnityEngine.InputSystem
 
     public enum InputDeviceChange { Added, Removed, Disconnected, Reconnected, Enabled, Disabled, UsageChanged, ConfigurationChanged, SoftReset, HardReset }
 
-    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
-
     public abstract class InputControl
     {
         public string name { get; internal set; }
@@ -200,7 +198,6 @@ namespace UnityEngine.InputSystem
             internal object Value;
 
             public InputAction action => Action;
-            public InputActionPhase phase => Action?.phase ?? InputActionPhase.Disabled;
             public TValue ReadValue<TValue>() where TValue : struct => Value is TValue value ? value : default(TValue);
             public bool ReadValueAsButton() => Value is bool b ? b : Value is float f && f >= 0.5f;
         }
@@ -210,14 +207,13 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public bool enabled { get; private set; }
-        public InputActionPhase phase { get; private set; }
 
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
         public event Action<CallbackContext> canceled;
 
-        public void Enable() { enabled = true; phase = InputActionPhase.Waiting; }
-        public void Disable() { enabled = false; phase = InputActionPhase.Disabled; }
+        public void Enable() { enabled = true; }
+        public void Disable() { enabled = false; }
     }
 
     public class InputActionReference : ScriptableObject

@@ -9,8 +9,6 @@ namespace UnityEngine
     [Flags]
     public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
@@ -20,7 +18,6 @@ namespace UnityEngine
         public Collider collider { get; set; }
         public int colliderInstanceID => collider != null ? collider.GetInstanceID() : 0;
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.GetComponentInParent<Rigidbody>() : null;
     }
 
     public class Collider : Component
@@ -235,17 +232,9 @@ namespace UnityEngine
         }
     }
 
-    public class Rigidbody : Component
-    {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public Vector3 velocity { get; set; }
-    }
-
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~4;
-        public const int AllLayers = ~0;
 
         static List<RaycastHit> Cast(Ray ray, float maxDistance, int layerMask)
         {
@@ -270,9 +259,6 @@ namespace UnityEngine
             hitInfo = hits.Count > 0 ? hits[0] : default(RaycastHit);
             return hits.Count > 0;
         }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Raycast(ray, out hitInfo, maxDistance, layerMask);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) => Raycast(new Ray(origin, direction), out hitInfo);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>

@@ -12,12 +12,6 @@ namespace UnityEngine
     {
         public enum StereoscopicEye { Left, Right }
 
-        public delegate void CameraCallback(Camera cam);
-
-        public static CameraCallback onPreCull;
-        public static CameraCallback onPreRender;
-        public static CameraCallback onPostRender;
-
         static readonly List<Camera> s_Enabled = new List<Camera>();
 
         /// <summary>The first enabled camera tagged MainCamera.</summary>
@@ -31,12 +25,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera current { get; private set; }
-
-        public static Camera[] allCameras => s_Enabled.FindAll(c => c != null && c.isActiveAndEnabled).ToArray();
-
-        public static int allCamerasCount => allCameras.Length;
-
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -49,11 +37,8 @@ namespace UnityEngine
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public RenderTexture targetTexture { get; set; }
         public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
         public bool useOcclusionCulling { get; set; } = true;
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public int targetDisplay { get; set; }
         public float stereoSeparation { get; set; } = 0.022f;
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
 
@@ -72,8 +57,6 @@ namespace UnityEngine
             get => m_Aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f);
             set => m_Aspect = value;
         }
-
-        public void ResetAspect() { m_Aspect = null; }
 
         public Rect pixelRect
         {
@@ -108,18 +91,15 @@ namespace UnityEngine
                 : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
         }
 
-        void OnEnable() { if (!s_Enabled.Contains(this)) s_Enabled.Add(this); }
-
-        void OnDisable() { s_Enabled.Remove(this); }
-
-        public void Render()
+        /// <summary>The enabled cameras are kept in a list, for Camera.main.</summary>
+        internal override void CallMessage(string message)
         {
-            current = this;
-            onPreCull?.Invoke(this);
-            onPreRender?.Invoke(this);
-            onPostRender?.Invoke(this);
-            current = null;
+            if (message == "OnEnable" && !s_Enabled.Contains(this)) s_Enabled.Add(this);
+            else if (message == "OnDisable") s_Enabled.Remove(this);
         }
+
+        /// <summary>Draws nothing: the camera's target keeps its content.</summary>
+        public void Render() { }
 
         public void CopyFrom(Camera other)
         {
@@ -135,7 +115,6 @@ namespace UnityEngine
             rect = other.rect;
             targetTexture = other.targetTexture;
             allowHDR = other.allowHDR;
-            allowMSAA = other.allowMSAA;
             useOcclusionCulling = other.useOcclusionCulling;
             renderingPath = other.renderingPath;
             m_Aspect = other.m_Aspect;
@@ -179,12 +158,6 @@ namespace UnityEngine
             return new Vector3(r.width != 0f ? (position.x - r.x) / r.width : 0f, r.height != 0f ? (position.y - r.y) / r.height : 0f, position.z);
         }
 
-        public Vector3 ViewportToScreenPoint(Vector3 position)
-        {
-            var r = pixelRect;
-            return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z);
-        }
-
         public Ray ViewportPointToRay(Vector3 position)
         {
             var origin = orthographic ? ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane)) : transform.position;
@@ -197,6 +170,4 @@ namespace UnityEngine
 
     [System.Flags]
     public enum StereoTargetEyeMask { None = 0, Left = 1, Right = 2, Both = 3 }
-
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 }

@@ -124,7 +124,6 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum RenderPassEvent { BeforeRendering = 0, AfterRenderingOpaques = 300, BeforeRenderingPostProcessing = 550, AfterRendering = 1000 }
 
     public class RTHandle
     {
@@ -152,7 +151,6 @@ namespace UnityEngine.Rendering.Universal
 
     public abstract class ScriptableRenderPass
     {
-        public RenderPassEvent renderPassEvent { get; set; }
 
         public abstract void Execute(ScriptableRenderContext context, ref RenderingData renderingData);
     }

@@ -100,7 +100,6 @@ namespace UnityEngine
 
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => m_Properties[nameID] = value;
-        public Vector4 GetVector(string name) => Get<Vector4>(Shader.PropertyToID(name));
 
         public void SetMatrix(string name, Matrix4x4 value) => SetMatrix(Shader.PropertyToID(name), value);
         public void SetMatrix(int nameID, Matrix4x4 value) => m_Properties[nameID] = value;
@@ -155,7 +154,6 @@ namespace UnityEngine
         public Color32[] colors32 { get; set; } = new Color32[0];
         public Bounds bounds { get; set; }
         public bool isReadable => true;
-        public int vertexCount => vertices.Length;
 
         public int subMeshCount
         {

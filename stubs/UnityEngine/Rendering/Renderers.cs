@@ -165,12 +165,6 @@ namespace UnityEngine
         public GradientAlphaKey[] alphaKeys { get => m_AlphaKeys; set => m_AlphaKeys = value ?? new GradientAlphaKey[0]; }
         public GradientMode mode { get; set; }
 
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
-
         /// <summary>The colour and alpha at a time, blended between the keys around it (or the earlier key in Fixed mode).</summary>
         public Color Evaluate(float time)
         {

@@ -16,8 +16,6 @@ namespace UnityEngine
 
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGB64 = 10, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, ARGBInt = 17, RGInt = 18, RInt = 19, BGRA32 = 20 }
 
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-
     public enum SpriteMeshType { FullRect, Tight }
 
     public class Texture : Object
@@ -91,13 +89,6 @@ namespace UnityEngine
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
             m_Pixels[y * m_Width + x] = color;
-        }
-
-        public Color[] GetPixels()
-        {
-            var result = new Color[m_Pixels.Length];
-            for (var i = 0; i < result.Length; i++) result[i] = m_Pixels[i];
-            return result;
         }
 
         public void SetPixels(Color[] colors)
@@ -229,14 +220,10 @@ namespace UnityEngine
             this.height = height;
             this.colorFormat = colorFormat;
             this.depthBufferBits = depthBufferBits;
-            msaaSamples = 1;
-            volumeDepth = 1;
         }
 
         public int width { get; set; }
         public int height { get; set; }
-        public int msaaSamples { get; set; }
-        public int volumeDepth { get; set; }
         public RenderTextureFormat colorFormat { get; set; }
         public int depthBufferBits { get; set; }
         public int mipCount { get; set; }
@@ -271,19 +258,14 @@ namespace UnityEngine
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool IsCreated() => m_Created;
 
-        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(width, height, format, depth) { msaaSamples = antiAliasing, flags = m_Flags };
+        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(width, height, format, depth) { flags = m_Flags };
 
         bool m_Created;
 
         public bool Create() { m_Created = true; return true; }
 
         public void Release() { m_Created = false; }
-
-        public void DiscardContents() { }
 
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0);
 

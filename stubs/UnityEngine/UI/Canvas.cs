@@ -21,33 +21,24 @@ namespace UnityEngine
 
         public static event WillRenderCanvases willRenderCanvases;
 
+        static bool s_Rendering;
+
+        /// <summary>Once a canvas is enabled, willRenderCanvases is raised every frame, as before a render.</summary>
+        internal override void CallMessage(string message)
+        {
+            if (message != "OnEnable" || s_Rendering) return;
+            s_Rendering = true;
+            PlayerLoop.AddPending(() =>
+            {
+                willRenderCanvases?.Invoke();
+                return false;
+            });
+        }
+
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public float planeDistance { get; set; } = 100f;
-
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
-
-        public Canvas rootCanvas
-        {
-            get
-            {
-                var canvas = this;
-                var parent = transform.parent;
-                while (parent != null)
-                {
-                    var above = parent.GetComponentInParent<Canvas>();
-                    if (above == null) break;
-                    canvas = above;
-                    parent = above.transform.parent;
-                }
-                return canvas;
-            }
-        }
-
-        public static void ForceUpdateCanvases() { willRenderCanvases?.Invoke(); }
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -55,7 +46,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public sealed class CanvasRenderer : Component
@@ -121,7 +111,6 @@ namespace UnityEngine
         public TextGenerator(int initialCapacity) { m_Verts.Capacity = initialCapacity * 4; }
 
         public IList<UIVertex> verts => m_Verts;
-        public int vertexCount => m_Verts.Count;
 
         public void Invalidate() { m_Verts.Clear(); }
 

@@ -30,13 +30,6 @@ namespace UnityEngine.UI
             element.GraphicUpdateComplete();
             return true;
         }
-
-        public static void RegisterCanvasElementForLayoutRebuild(ICanvasElement element)
-        {
-            if (element == null) return;
-            element.Rebuild(CanvasUpdate.Layout);
-            element.LayoutComplete();
-        }
     }
 
     public abstract class Graphic : EventSystems.UIBehaviour, ICanvasElement

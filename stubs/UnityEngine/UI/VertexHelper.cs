@@ -38,7 +38,6 @@ namespace UnityEngine.UI
         public VertexHelper() { }
 
         public int currentVertCount => m_Vertices.Count;
-        public int currentIndexCount => m_Indices.Count;
 
         public void Clear()
         {
@@ -105,26 +104,19 @@ namespace UnityEngine.UI
 
     public class LayoutElement : UIBehaviour
     {
-        [SerializeField] bool m_IgnoreLayout;
         [SerializeField] float m_MinWidth = -1;
         [SerializeField] float m_MinHeight = -1;
         [SerializeField] float m_PreferredWidth = -1;
         [SerializeField] float m_PreferredHeight = -1;
-        [SerializeField] float m_FlexibleWidth = -1;
-        [SerializeField] float m_FlexibleHeight = -1;
 
-        public virtual bool ignoreLayout { get => m_IgnoreLayout; set => m_IgnoreLayout = value; }
         public virtual float minWidth { get => m_MinWidth; set => m_MinWidth = value; }
         public virtual float minHeight { get => m_MinHeight; set => m_MinHeight = value; }
         public virtual float preferredWidth { get => m_PreferredWidth; set => m_PreferredWidth = value; }
         public virtual float preferredHeight { get => m_PreferredHeight; set => m_PreferredHeight = value; }
-        public virtual float flexibleWidth { get => m_FlexibleWidth; set => m_FlexibleWidth = value; }
-        public virtual float flexibleHeight { get => m_FlexibleHeight; set => m_FlexibleHeight = value; }
     }
 
     public class RectMask2D : UIBehaviour
     {
         public Vector4 padding { get; set; }
-        public Vector2Int softness { get; set; }
     }
 }

@@ -25,7 +25,6 @@ namespace Unity.Collections
         }
 
         public int Length => m_Array?.Length ?? 0;
-        public bool IsCreated => m_Array != null;
 
         public T this[int index]
         {

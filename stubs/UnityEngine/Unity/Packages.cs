@@ -147,7 +147,6 @@ namespace UnityEngine.Pool
         }
 
         public int CountAll { get; private set; }
-        public int CountActive => CountAll - CountInactive;
         public int CountInactive => m_Stack.Count;
 
         public T Get()

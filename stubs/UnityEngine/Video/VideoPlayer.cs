@@ -10,24 +10,19 @@ namespace UnityEngine.Video
 
     public enum VideoAspectRatio { NoScaling, FitVertically, FitHorizontally, FitInside, FitOutside, Stretch }
 
-    public enum VideoSource { VideoClip, Url }
-
     public sealed class VideoPlayer : Behaviour
     {
         public delegate void EventHandler(VideoPlayer source);
-        public delegate void ErrorEventHandler(VideoPlayer source, string message);
 
         public event EventHandler prepareCompleted;
         public event EventHandler loopPointReached;
         public event EventHandler started;
-        public event ErrorEventHandler errorReceived;
 
         AudioSource[] m_TargetAudioSources = new AudioSource[0];
         bool[] m_Muted = new bool[0];
         bool[] m_EnabledTracks = new bool[0];
 
         public string url { get; set; }
-        public VideoSource source { get; set; } = VideoSource.Url;
         public VideoRenderMode renderMode { get; set; }
         public RenderTexture targetTexture { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; }
@@ -83,7 +78,6 @@ namespace UnityEngine.Video
 
         public void EnableAudioTrack(ushort trackIndex, bool enabled) { Grow(trackIndex); m_EnabledTracks[trackIndex] = enabled; }
         public void SetDirectAudioMute(ushort trackIndex, bool mute) { Grow(trackIndex); m_Muted[trackIndex] = mute; }
-        public bool GetDirectAudioMute(ushort trackIndex) => trackIndex < m_Muted.Length && m_Muted[trackIndex];
         public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { Grow(trackIndex); m_TargetAudioSources[trackIndex] = source; }
     }
 }

@@ -11,7 +11,6 @@ using UnityEngine.Rendering;
 namespace Unity.WebRTC
 {
     public enum TrackKind { Audio, Video }
-    public enum TrackState { Live, Ended }
     public enum RTCSdpType { Offer, Pranswer, Answer, Rollback }
     public enum RTCIceCredentialType { Password, OAuth }
     public enum RTCIceTransportPolicy { Relay = 1, All = 3 }
@@ -33,7 +32,6 @@ namespace Unity.WebRTC
     public delegate void DelegateOnAddTrack(MediaStreamTrackEvent e);
     public delegate void DelegateOnRemoveTrack(MediaStreamTrackEvent e);
     public delegate void OnVideoReceived(Texture renderer);
-    public delegate void DelegateOnAudioReceived(float[] data, int channels, int sampleRate);
 
     public static class WebRTC
     {
@@ -78,7 +76,6 @@ namespace Unity.WebRTC
     public struct RTCOfferAnswerOptions
     {
         public bool iceRestart;
-        public bool voiceActivityDetection;
     }
 
     public struct RTCIceServer
@@ -108,13 +105,9 @@ namespace Unity.WebRTC
         public RTCIceCandidate(RTCIceCandidateInit candidateInfo)
         {
             Candidate = candidateInfo.candidate;
-            SdpMid = candidateInfo.sdpMid;
-            SdpMLineIndex = candidateInfo.sdpMLineIndex;
         }
 
         public string Candidate { get; }
-        public string SdpMid { get; }
-        public int? SdpMLineIndex { get; }
 
         public void Dispose() { }
     }
@@ -164,18 +157,13 @@ namespace Unity.WebRTC
         public string Id { get; }
         public TrackKind Kind { get; }
         public bool Enabled { get; set; } = true;
-        public TrackState ReadyState { get; private set; } = TrackState.Live;
 
-        public void Stop() => ReadyState = TrackState.Ended;
-
-        public virtual void Dispose() => Stop();
+        public virtual void Dispose() { }
     }
 
     public class AudioStreamTrack : MediaStreamTrack
     {
         public AudioStreamTrack() : base(TrackKind.Audio) { }
-
-        public event DelegateOnAudioReceived onReceived;
 
         /// <summary>Takes the samples; there is no peer to send them to.</summary>
         public void SetData(ref float[] array, int channels, int sampleRate) { }
@@ -207,20 +195,11 @@ namespace Unity.WebRTC
         public DelegateOnAddTrack OnAddTrack { get; set; }
         public DelegateOnRemoveTrack OnRemoveTrack { get; set; }
 
-        public IEnumerable<MediaStreamTrack> GetTracks() => m_Tracks.ToArray();
-
         public bool AddTrack(MediaStreamTrack track)
         {
             if (m_Tracks.Contains(track)) return false;
             m_Tracks.Add(track);
             OnAddTrack?.Invoke(new MediaStreamTrackEvent(track));
-            return true;
-        }
-
-        public bool RemoveTrack(MediaStreamTrack track)
-        {
-            if (!m_Tracks.Remove(track)) return false;
-            OnRemoveTrack?.Invoke(new MediaStreamTrackEvent(track));
             return true;
         }
 
@@ -262,7 +241,6 @@ namespace Unity.WebRTC
     public class RTCTrackEvent
     {
         public MediaStreamTrack Track { get; internal set; }
-        public RTCRtpTransceiver Transceiver { get; internal set; }
     }
 
     public class RTCStats
@@ -298,7 +276,6 @@ namespace Unity.WebRTC
         public RTCSessionDescription LocalDescription { get; private set; }
         public RTCSessionDescription RemoteDescription { get; private set; }
         public RTCIceConnectionState IceConnectionState { get; private set; } = RTCIceConnectionState.New;
-        public RTCIceGatheringState GatheringState { get; private set; } = RTCIceGatheringState.New;
 
         public DelegateOnIceCandidate OnIceCandidate { get; set; }
         public DelegateOnIceConnectionChange OnIceConnectionChange { get; set; }

@@ -86,7 +86,6 @@ namespace Unity.XR.CoreUtils
     {
         public UnityEngine.Camera Camera { get; set; }
         public UnityEngine.GameObject Origin { get; set; }
-        public UnityEngine.GameObject CameraFloorOffsetObject { get; set; }
     }
 }
 
@@ -121,14 +120,8 @@ namespace UnityEngine.XR.Interaction.Toolkit
         }
     }
 
-    public class BaseInteractionEventArgs
-    {
-        public Interactors.IXRInteractor interactorObject { get; set; }
-        public Interactables.IXRInteractable interactableObject { get; set; }
-    }
-
-    public class HoverEnterEventArgs : BaseInteractionEventArgs { }
-    public class HoverExitEventArgs : BaseInteractionEventArgs { }
+    public class HoverEnterEventArgs { }
+    public class HoverExitEventArgs { }
 
     [Serializable] public sealed class HoverEnterEvent : UnityEvent<HoverEnterEventArgs> { }
     [Serializable] public sealed class HoverExitEvent : UnityEvent<HoverExitEventArgs> { }
@@ -136,17 +129,12 @@ namespace UnityEngine.XR.Interaction.Toolkit
 
 namespace UnityEngine.XR.Interaction.Toolkit.Interactors
 {
-    public interface IXRInteractor
-    {
-        Transform transform { get; }
-    }
-
     public class XRInputButtonReader
     {
         public InputActionReference inputActionReferencePerformed { get; set; } = new InputActionReference();
     }
 
-    public class XRRayInteractor : MonoBehaviour, IXRInteractor
+    public class XRRayInteractor : MonoBehaviour
     {
         public XRInputButtonReader selectInput { get; set; } = new XRInputButtonReader();
     }
@@ -154,12 +142,7 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
 
 namespace UnityEngine.XR.Interaction.Toolkit.Interactables
 {
-    public interface IXRInteractable
-    {
-        Transform transform { get; }
-    }
-
-    public abstract class XRBaseInteractable : MonoBehaviour, IXRInteractable
+    public abstract class XRBaseInteractable : MonoBehaviour
     {
         public List<Collider> colliders { get; } = new List<Collider>();
         public InteractionLayerMask interactionLayers { get; set; } = -1;
@@ -179,10 +162,7 @@ namespace UnityEngine.XR.Interaction.Toolkit.Locomotion.Teleportation
         public MatchOrientation matchOrientation;
     }
 
-    public class TeleportingEventArgs : BaseInteractionEventArgs
-    {
-        public TeleportRequest teleportRequest { get; set; }
-    }
+    public class TeleportingEventArgs { }
 
     [Serializable] public sealed class TeleportingEvent : UnityEvent<TeleportingEventArgs> { }
 
@@ -212,7 +192,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Locomotion.Teleportation
 
     public class TeleportationAnchor : BaseTeleportationInteractable
     {
-        public Transform teleportAnchorTransform { get; set; }
     }
 }
 
@@ -261,6 +240,5 @@ namespace Unity.XR.CompositionLayers.Extensions
 
         public TargetEyeEnum TargetEye { get; set; }
         public UnityEngine.Texture LeftTexture { get; set; }
-        public UnityEngine.Texture RightTexture { get; set; }
     }
 }
