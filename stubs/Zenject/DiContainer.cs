@@ -39,7 +39,6 @@ namespace Zenject
         internal readonly Dictionary<Type, int> InitializableOrders = new Dictionary<Type, int>();
         internal readonly Dictionary<Type, int> TickableOrders = new Dictionary<Type, int>();
         internal readonly Dictionary<Type, int> DisposableOrders = new Dictionary<Type, int>();
-        readonly HashSet<Type> _resolving = new HashSet<Type>();
         bool _rootsResolved;
 
         public DiContainer()
@@ -428,6 +427,10 @@ namespace Zenject
             }
             if (context.Optional)
             {
+                if (context.KeepIfUnbound)
+                {
+                    return NotSet;
+                }
                 return type.IsValueType ? Activator.CreateInstance(type) : null;
             }
             throw new ZenjectException(string.Format(
@@ -535,8 +538,28 @@ namespace Zenject
             public DiContainer Container { get; }
         }
 
+        [ThreadStatic]
+        static int _buildDepth;
+
         internal object InstantiateInternal(Type type, List<TypeValuePair> args, InjectContext parentContext,
             Action<object> onConstructed)
+        {
+            if (_buildDepth > 200)
+            {
+                throw new ZenjectException("Circular dependency while building '" + type + "'");
+            }
+            _buildDepth++;
+            try
+            {
+                return Build(type, args, parentContext, onConstructed);
+            }
+            finally
+            {
+                _buildDepth--;
+            }
+        }
+
+        object Build(Type type, List<TypeValuePair> args, InjectContext parentContext, Action<object> onConstructed)
         {
             if (type.IsAbstract || type.IsInterface)
             {
@@ -621,6 +644,7 @@ namespace Zenject
             }
             var context = new InjectContext(this, memberType, attribute?.Id)
             {
+                KeepIfUnbound = true,
                 MemberName = memberName,
                 ObjectType = objectType,
                 ObjectInstance = objectInstance,
@@ -629,9 +653,10 @@ namespace Zenject
                 LocalOnly = attribute != null && attribute.LocalOnly,
             };
             var result = Resolve(context);
-            if (result == null && hasDefault)
+            if (result == NotSet && objectInstance == null)
             {
-                return defaultValue;
+                // a constructor or method parameter: its default value, else the type's default
+                return hasDefault ? defaultValue : (memberType.IsValueType ? Activator.CreateInstance(memberType) : null);
             }
             return result;
         }
@@ -658,7 +683,8 @@ namespace Zenject
                     }
                     var value = ResolveMember(field.FieldType, field.Name, attribute, false, null, type, instance,
                         args, parentContext);
-                    if (value != null || !attribute.Optional)
+                    // an optional field that nothing binds keeps its initial value
+                    if (value != NotSet)
                     {
                         field.SetValue(instance, value);
                     }
@@ -672,7 +698,7 @@ namespace Zenject
                     }
                     var value = ResolveMember(property.PropertyType, property.Name, attribute, false, null, type,
                         instance, args, parentContext);
-                    if (value != null || !attribute.Optional)
+                    if (value != NotSet)
                     {
                         var setter = property.GetSetMethod(true);
                         if (setter != null)
@@ -702,7 +728,7 @@ namespace Zenject
                     {
                         var p = parameters[i];
                         values[i] = ResolveMember(p.ParameterType, p.Name, p.GetCustomAttribute<InjectAttribute>(),
-                            p.HasDefaultValue, p.HasDefaultValue ? p.DefaultValue : null, type, instance, args, parentContext);
+                            p.HasDefaultValue, p.HasDefaultValue ? p.DefaultValue : null, type, null, args, parentContext);
                     }
                     try
                     {

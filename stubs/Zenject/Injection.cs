@@ -74,6 +74,8 @@ namespace Zenject
         public InjectContext ParentContext { get; set; }
         public bool Optional { get; set; }
         public bool LocalOnly { get; set; }
+        // An optional member that nothing binds is left as it is.
+        internal bool KeepIfUnbound { get; set; }
 
         public InjectContext()
         {

@@ -15,6 +15,7 @@ namespace Zenject
         public event Action ApplicationLostFocus;
         public event Action<bool> ApplicationFocusChanged;
         public event Action<bool> ApplicationPaused;
+        public event Action<Event> Gui;
 
         public bool IsQuitting { get; private set; }
 
@@ -48,6 +49,7 @@ namespace Zenject
 
         void OnGUI()
         {
+            Gui?.Invoke(Event.current);
             _onGuiStream.OnNext(Unit.Default);
         }
     }
