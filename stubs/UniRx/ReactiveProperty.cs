@@ -9,6 +9,9 @@ namespace UniRx
     public interface IReadOnlyReactiveProperty<T> : IOptimizedObservable<T>
     {
         T Value { get; }
+
+        /// <summary>False while the property has had no value yet.</summary>
+        bool HasValue { get; }
     }
 
     public interface IReactiveProperty<T> : IReadOnlyReactiveProperty<T>
@@ -40,6 +43,18 @@ namespace UniRx
                     _subject.OnNext(value);
                 }
             }
+        }
+
+        /// <summary>A property always holds a value (default(T) if none was given).</summary>
+        public bool HasValue
+        {
+            get { return true; }
+        }
+
+        /// <summary>Only the later changes: unlike subscribing to the property, no current value first.</summary>
+        public IObservableRx<T> ChangedStream
+        {
+            get { return _subject.Skip(1); }
         }
 
         public IDisposable Subscribe(IObserverRx<T> observer)
@@ -78,6 +93,11 @@ namespace UniRx
         public T Value
         {
             get { return _value; }
+        }
+
+        public bool HasValue
+        {
+            get { return _hasValue; }
         }
 
         void OnSourceNext(T value)
