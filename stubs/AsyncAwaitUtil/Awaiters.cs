@@ -48,27 +48,27 @@ public class WaitForUpdate : CustomYieldInstruction
 
 public static class IEnumeratorAwaitExtensions
 {
-    public static SimpleCoroutineAwaiter GetAwaiter(this WaitForUpdate instruction)
+    public static SimpleCoroutineAwaiter<WaitForUpdate> GetAwaiter(this WaitForUpdate instruction)
     {
         return WaitOnPlayerLoop(instruction);
     }
 
-    public static SimpleCoroutineAwaiter GetAwaiter(this WaitForEndOfFrame instruction)
+    public static SimpleCoroutineAwaiter<WaitForEndOfFrame> GetAwaiter(this WaitForEndOfFrame instruction)
     {
         return WaitOnPlayerLoop(instruction);
     }
 
-    public static SimpleCoroutineAwaiter GetAwaiter(this WaitForSeconds instruction)
+    public static SimpleCoroutineAwaiter<WaitForSeconds> GetAwaiter(this WaitForSeconds instruction)
     {
         return WaitOnPlayerLoop(instruction);
     }
 
-    public static SimpleCoroutineAwaiter GetAwaiter(this WaitForSecondsRealtime instruction)
+    public static SimpleCoroutineAwaiter<WaitForSecondsRealtime> GetAwaiter(this WaitForSecondsRealtime instruction)
     {
         return WaitOnPlayerLoop(instruction);
     }
 
-    public static SimpleCoroutineAwaiter GetAwaiter(this WaitUntil instruction)
+    public static SimpleCoroutineAwaiter<WaitUntil> GetAwaiter(this WaitUntil instruction)
     {
         return WaitOnPlayerLoop(instruction);
     }
@@ -80,14 +80,14 @@ public static class IEnumeratorAwaitExtensions
         return awaiter;
     }
 
-    static SimpleCoroutineAwaiter WaitOnPlayerLoop(object instruction)
+    static SimpleCoroutineAwaiter<T> WaitOnPlayerLoop<T>(T instruction)
     {
-        var awaiter = new SimpleCoroutineAwaiter();
+        var awaiter = new SimpleCoroutineAwaiter<T>();
         AsyncCoroutineRunner.RunOnPlayerLoop(() => AsyncCoroutineRunner.Instance.StartCoroutine(Wait(instruction, awaiter)));
         return awaiter;
     }
 
-    static IEnumerator Wait(object instruction, SimpleCoroutineAwaiter awaiter)
+    static IEnumerator Wait<T>(T instruction, SimpleCoroutineAwaiter<T> awaiter)
     {
         if (instruction is WaitForUpdate)
         {
@@ -101,7 +101,7 @@ public static class IEnumeratorAwaitExtensions
         {
             yield return instruction;
         }
-        awaiter.Complete(null);
+        awaiter.Complete(instruction, null);
     }
 }
 
@@ -135,50 +135,6 @@ public class SimpleCoroutineAwaiter<T> : INotifyCompletion
         _isDone = true;
         _exception = e;
         _result = result;
-
-        var continuation = _continuation;
-        _continuation = null;
-        continuation?.Invoke();
-    }
-
-    void INotifyCompletion.OnCompleted(Action continuation)
-    {
-        if (_isDone)
-        {
-            continuation();
-            return;
-        }
-        _continuation = continuation;
-    }
-}
-
-public class SimpleCoroutineAwaiter : INotifyCompletion
-{
-    bool _isDone;
-    Exception _exception;
-    Action _continuation;
-
-    public bool IsCompleted
-    {
-        get { return _isDone; }
-    }
-
-    public void GetResult()
-    {
-        if (_exception != null)
-        {
-            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(_exception).Throw();
-        }
-    }
-
-    public void Complete(Exception e)
-    {
-        if (_isDone)
-        {
-            return;
-        }
-        _isDone = true;
-        _exception = e;
 
         var continuation = _continuation;
         _continuation = null;

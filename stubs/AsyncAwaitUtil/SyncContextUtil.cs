@@ -12,7 +12,8 @@ namespace UnityAsyncAwaitUtil
         static SynchronizationContext _context;
 
         /// <summary>
-        /// Runs on the player loop's thread before the first scene loads.
+        /// Runs on the player loop's thread before the first scene loads (else on the first use of
+        /// the context, which then has to be on that thread).
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         public static void Install()
@@ -23,7 +24,14 @@ namespace UnityAsyncAwaitUtil
 
         public static SynchronizationContext UnitySynchronizationContext
         {
-            get { return _context ?? (_context = new PlayerLoopSynchronizationContext()); }
+            get
+            {
+                if (_context == null)
+                {
+                    Install();
+                }
+                return _context;
+            }
         }
 
         public static void PostToUnity(SendOrPostCallback callback, object state)

@@ -1,14 +1,15 @@
 // Stand-in of the HTTP/WebSocket asset's WebSocket client (namespace BestHTTP.WebSocket), over
 // System.Net.WebSockets.ClientWebSocket: it really connects, sends binary messages and hands each
-// received binary message to OnBinaryNoAlloc. Its callbacks run on the player loop: posted to the
-// synchronization context of the thread that called Open where it has one, else handed over in the
-// update of the hidden HTTPUpdateDelegator object.
+// received binary message to OnBinaryNoAlloc. Its callbacks run on the player loop: they are posted
+// to the synchronization context of the thread that called Open where it has one, else to the
+// player loop's (SyncContextUtil).
 using System;
 using System.IO;
 using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
 using BestHTTP.PlatformSupport.Memory;
+using UnityAsyncAwaitUtil;
 
 namespace BestHTTP.WebSocket
 {
@@ -54,11 +55,7 @@ namespace BestHTTP.WebSocket
 
         public void Open()
         {
-            _context = SynchronizationContext.Current;
-            if (_context == null)
-            {
-                HTTPUpdateDelegator.CheckInstance();
-            }
+            _context = SynchronizationContext.Current ?? SyncContextUtil.UnitySynchronizationContext;
             Task.Run(RunAsync);
         }
 
@@ -203,14 +200,7 @@ namespace BestHTTP.WebSocket
 
         void Raise(Action callback)
         {
-            if (_context != null)
-            {
-                _context.Post(_ => callback(), null);
-            }
-            else
-            {
-                HTTPUpdateDelegator.Enqueue(callback);
-            }
+            _context.Post(_ => callback(), null);
         }
 
         static Uri ToWebSocketUri(Uri uri)
