@@ -14,7 +14,7 @@ namespace ModestTree
     // The one exception to that is Create* methods which can handle cases when
     // directories already exist, since the caller should not have to know about whether
     // a path already exists or not
-    public static class PathUtil
+    public static partial class PathUtil
     {
         static Regex _hasQuestionMarkRegEx = new Regex(@"\?", RegexOptions.Compiled);
         static Regex _illegalCharactersRegex = new Regex("[" + @"\/:<>|" + "\"]", RegexOptions.Compiled);

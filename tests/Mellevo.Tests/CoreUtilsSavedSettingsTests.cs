@@ -1,14 +1,37 @@
 using System;
 using System.IO;
+using ModestTree.Common;
 using ModestTree.Util;
 using Xunit;
+using Zenject;
 
 namespace Mellevo.Tests
 {
     public class CoreUtilsSavedSettingsTests
     {
+        static SavedSettingsHelper StartGlobalContainer()
+        {
+            var container = new DiContainer();
+            CommonGlobalInstaller.InstallFromResource(container);
+            return container.Resolve<SavedSettingsHelper>();
+        }
+
         [Fact]
-        public void SavedSettingsSurviveARestart()
+        public void ServerChosenInOneRunIsThereInTheNext()
+        {
+            var apiUrl = "http://127.0.0.1:5000/" + Guid.NewGuid().ToString("N");
+            var firstRun = StartGlobalContainer();
+            firstRun.GetSettings().Login.ApiUrl = apiUrl;
+            firstRun.SaveSettings();
+
+            var secondRun = StartGlobalContainer();
+
+            Assert.True(secondRun.DoesSettingsFileExist);
+            Assert.Equal(apiUrl, secondRun.GetSettings().Login.ApiUrl);
+        }
+
+        [Fact]
+        public void SavedSettingsRoundTrip()
         {
             var path = Path.Combine(Path.GetTempPath(), "CoreUtilsSavedSettings", Guid.NewGuid() + ".json");
             var helper = new SavedSettingsHelper(path);
