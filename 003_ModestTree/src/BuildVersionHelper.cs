@@ -10,7 +10,7 @@ namespace ModestTree
     /// Its contents are parsed at runtime into a BuildVersionInfo
     /// The BuildTimeUtc file is a resource that stores when the build was completed
     /// </summary>
-    public static class BuildVersionHelper
+    public static partial class BuildVersionHelper
     {
         static BuildVersionInfo _versionInfo;
         static DateTime? _buildTimeUtc;
