@@ -1,11 +1,12 @@
 // Stand-in of the game engine's player loop. This is the host's side: the start program and tests call
 // PlayerLoop.RunFrame() once a frame; it advances Time, then runs FixedUpdate, Start for new behaviours,
-// Update, Invoke calls, coroutines, the pending operations (scene loads, web requests), LateUpdate,
+// Update, coroutines, the pending operations (scene loads, web requests), LateUpdate,
 // end-of-frame coroutines and the destroys that were asked for. Application.Quit sets QuitRequested.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 
 namespace UnityEngine
 {
@@ -20,28 +21,27 @@ namespace UnityEngine
             public int SteppedFrame;
         }
 
-        sealed class Invocation
-        {
-            public MonoBehaviour Target;
-            public string Method;
-            public float Time;
-            public float Repeat;
-        }
-
         static readonly List<Behaviour> _behaviours = new List<Behaviour>();
         static readonly List<Behaviour> _toStart = new List<Behaviour>();
         static readonly HashSet<Behaviour> _started = new HashSet<Behaviour>();
         static readonly List<Routine> _routines = new List<Routine>();
-        static readonly List<Invocation> _invocations = new List<Invocation>();
         static readonly List<(Object target, float time)> _destroys = new List<(Object, float)>();
         static readonly List<Func<bool>> _pending = new List<Func<bool>>();
 
         // Set by Application.Quit; the host stops its loop when it sees it.
         public static bool QuitRequested { get; internal set; }
 
-        // Runs one frame of deltaTime seconds (1/60 when not given).
+        static PlayerLoopSynchronizationContext _context;
+
+        // Runs one frame of deltaTime seconds (1/60 when not given). The first call makes this thread
+        // the player loop's: await continuations posted to it run in its frames.
         public static void RunFrame(float deltaTime = 1f / 60f)
         {
+            if (_context == null || SynchronizationContext.Current != _context)
+            {
+                _context ??= new PlayerLoopSynchronizationContext();
+                SynchronizationContext.SetSynchronizationContext(_context);
+            }
             Time.Advance(deltaTime);
 
             while (Time.fixedTime + Time.fixedDeltaTime <= Time.time)
@@ -53,9 +53,9 @@ namespace UnityEngine
 
             RunStarts();
             CallAll("Update");
-            RunInvocations();
             RunRoutines(r => !(r.Waiting is WaitForEndOfFrame) && !(r.Waiting is WaitForFixedUpdate));
             RunPending();
+            _context.RunPosted();
             CallAll("LateUpdate");
             RunRoutines(r => r.Waiting is WaitForEndOfFrame);
             RunDestroys();
@@ -112,7 +112,6 @@ namespace UnityEngine
             if (b is MonoBehaviour m)
             {
                 StopAllCoroutines(m);
-                CancelInvoke(m, null);
             }
         }
 
@@ -251,28 +250,6 @@ namespace UnityEngine
         {
             r.Handle.Finished = true;
             _routines.Remove(r);
-        }
-
-        // ---- Invoke ----
-
-        internal static void Invoke(MonoBehaviour target, string method, float time, float repeat)
-            => _invocations.Add(new Invocation { Target = target, Method = method, Time = Time.time + time, Repeat = repeat });
-
-        internal static void CancelInvoke(MonoBehaviour target, string method)
-            => _invocations.RemoveAll(i => ReferenceEquals(i.Target, target) && (method == null || i.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour target, string method)
-            => _invocations.Any(i => ReferenceEquals(i.Target, target) && (method == null || i.Method == method));
-
-        static void RunInvocations()
-        {
-            foreach (var i in _invocations.ToList())
-            {
-                if (i.Time > Time.time || !_invocations.Contains(i)) continue;
-                if (i.Repeat > 0f) i.Time += i.Repeat;
-                else _invocations.Remove(i);
-                if (i.Target.Running || i.Repeat <= 0f) i.Target.InvokeMessage(i.Method, null);
-            }
         }
 
         // ---- pending operations and destroys ----
