@@ -1,5 +1,5 @@
 // Stand-in of the game engine's attributes: markers that the editor and serializer read; the stand-in
-// reads SerializeField (Instantiate, JsonUtility, Resources) and RequireComponent (AddComponent).
+// reads SerializeField (Instantiate, ScriptableObject defaults) and RequireComponent (AddComponent).
 using System;
 
 namespace UnityEngine
