@@ -5,8 +5,6 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     public abstract class UnityEventBase
     {
@@ -39,20 +37,6 @@ namespace UnityEngine.Events
         public void Invoke(T0 arg0)
         {
             foreach (var listener in _listeners.ToArray()) listener(arg0);
-        }
-    }
-
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        readonly List<UnityAction<T0, T1>> _listeners = new List<UnityAction<T0, T1>>();
-
-        public void AddListener(UnityAction<T0, T1> call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => _listeners.Remove(call);
-        protected override void Clear() => _listeners.Clear();
-
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (var listener in _listeners.ToArray()) listener(arg0, arg1);
         }
     }
 }
