@@ -26,7 +26,7 @@ namespace UnityEngine
 
         public Collider() { s_All.Add(this); }
 
-        internal static List<Collider> Live
+        internal static List<Collider> Active
         {
             get
             {
@@ -241,7 +241,7 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             var direction = ray.direction.normalized;
             var normalized = new Ray(ray.origin, direction);
-            foreach (var collider in Collider.Live.ToArray())
+            foreach (var collider in Collider.Active.ToArray())
             {
                 if (((1 << collider.gameObject.layer) & layerMask) == 0) continue;
                 if (collider.Raycast(normalized, out var hit, maxDistance)) hits.Add(hit);
@@ -283,7 +283,7 @@ namespace UnityEngine
             for (var i = 0; i < 8; i++)
                 box.Encapsulate(center + orientation * Vector3.Scale(halfExtents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
             var count = 0;
-            foreach (var collider in Collider.Live.ToArray())
+            foreach (var collider in Collider.Active.ToArray())
             {
                 if (count >= results.Length) break;
                 if (!collider.enabled || !collider.gameObject.activeInHierarchy) continue;

@@ -137,11 +137,13 @@ namespace UnityEngine
         public bool LoadImage(byte[] data, bool markNonReadable)
         {
             if (data == null || data.Length == 0) return false;
-            using (var decoded = SKBitmap.Decode(data))
+            using (var codec = SKCodec.Create(new SKMemoryStream(data)))
             {
-                if (decoded == null) return false;
-                using (var bitmap = decoded.Copy(SKColorType.Rgba8888))
+                if (codec == null) return false;
+                using (var decoded = SKBitmap.Decode(codec))
+                using (var bitmap = decoded?.Copy(SKColorType.Rgba8888))
                 {
+                    if (bitmap == null) return false;
                     Allocate(bitmap.Width, bitmap.Height);
                     format = TextureFormat.RGBA32;
                     for (var y = 0; y < m_Height; y++)
@@ -153,6 +155,7 @@ namespace UnityEngine
                         }
                 }
             }
+            updateCount++;
             return true;
         }
 
