@@ -12,7 +12,6 @@ namespace Zenject
     {
         None,
         Copy,
-        Move,
     }
 
     internal enum ScopeTypes
@@ -67,7 +66,6 @@ namespace Zenject
         public CopyModes CopyMode;
         // Builds the value in the given container; null builds the concrete type with new.
         public Func<DiContainer, InjectContext, Type, object> Creator;
-        public Action<InjectContext, object> OnInstantiated;
         public GameObjectOptions GameObject;
 
         public void SetInstance(object instance)
@@ -149,7 +147,6 @@ namespace Zenject
             {
                 instance = container.InstantiateInternal(concrete, new List<TypeValuePair>(Arguments), context, store);
             }
-            OnInstantiated?.Invoke(context, instance);
             return instance;
         }
     }
@@ -189,11 +186,6 @@ namespace Zenject
             return this;
         }
 
-        public NonLazyBinder MoveIntoAllSubContainers()
-        {
-            Binding.CopyMode = CopyModes.Move;
-            return this;
-        }
     }
 
     public class ConditionCopyNonLazyBinder : CopyNonLazyBinder
@@ -239,11 +231,6 @@ namespace Zenject
             return this;
         }
 
-        public ConditionCopyNonLazyBinder WithArgumentsExplicit(IEnumerable<TypeValuePair> args)
-        {
-            Binding.Arguments.AddRange(args);
-            return this;
-        }
     }
 
     public class ScopeArgConditionCopyNonLazyBinder : ArgConditionCopyNonLazyBinder
@@ -268,12 +255,6 @@ namespace Zenject
         public ArgConditionCopyNonLazyBinder AsTransient()
         {
             Binding.Scope = ScopeTypes.Transient;
-            return this;
-        }
-
-        public ScopeArgConditionCopyNonLazyBinder OnInstantiated<T>(Action<InjectContext, T> callback)
-        {
-            Binding.OnInstantiated = (context, instance) => callback(context, (T)instance);
             return this;
         }
     }
@@ -320,12 +301,6 @@ namespace Zenject
         public TransformScopeArgConditionCopyNonLazyBinder UnderTransform(Func<InjectContext, Transform> parentGetter)
         {
             _options.Parent = parentGetter;
-            return this;
-        }
-
-        public TransformScopeArgConditionCopyNonLazyBinder UnderTransformGroup(string groupName)
-        {
-            _options.Parent = context => context.Container.TransformGroup(groupName);
             return this;
         }
     }
@@ -513,12 +488,6 @@ namespace Zenject
         public FromBinderGeneric<TContract> To(Type concreteType)
         {
             Binding.ConcreteType = concreteType;
-            return this;
-        }
-
-        public FromBinderGeneric<TContract> ToSelf()
-        {
-            Binding.ConcreteType = null;
             return this;
         }
     }

@@ -8,31 +8,16 @@ namespace Zenject
 {
     public partial class DiContainer
     {
-        readonly Dictionary<string, Transform> _transformGroups = new Dictionary<string, Transform>();
         Transform _defaultParent;
 
         /// <summary>
         /// The parent of the game objects that this container makes when none is given; a
         /// sub-container uses its parent's.
         /// </summary>
-        public Transform DefaultParent
+        internal Transform DefaultParent
         {
             get { return _defaultParent != null ? _defaultParent : ParentContainer?.DefaultParent; }
             set { _defaultParent = value; }
-        }
-
-        internal Transform TransformGroup(string groupName)
-        {
-            if (!_transformGroups.TryGetValue(groupName, out var group) || group == null)
-            {
-                var gameObject = new GameObject(groupName);
-                if (DefaultParent != null)
-                {
-                    gameObject.transform.SetParent(DefaultParent, false);
-                }
-                _transformGroups[groupName] = group = gameObject.transform;
-            }
-            return group;
         }
 
         public GameObject CreateEmptyGameObject(string name)
@@ -48,7 +33,7 @@ namespace Zenject
         /// <summary>
         /// Injects every MonoBehaviour on the game object and its children.
         /// </summary>
-        public void InjectGameObject(GameObject gameObject)
+        void InjectGameObject(GameObject gameObject)
         {
             foreach (var behaviour in gameObject.GetComponentsInChildren<MonoBehaviour>(true))
             {
@@ -70,11 +55,6 @@ namespace Zenject
             InjectGameObject(gameObject);
             gameObject.SetActive(wasActive);
             return gameObject;
-        }
-
-        public GameObject InstantiatePrefabResource(string resourcePath)
-        {
-            return InstantiatePrefab(Resources.Load<GameObject>(resourcePath));
         }
 
         public T InstantiatePrefabForComponent<T>(UnityEngine.Object prefab)

@@ -59,7 +59,7 @@ namespace Zenject
 
         public DiContainer ParentContainer { get; }
 
-        public IEnumerable<DiContainer> AncestorContainers
+        IEnumerable<DiContainer> AncestorContainers
         {
             get
             {
@@ -122,14 +122,9 @@ namespace Zenject
 
         public void Unbind<TContract>()
         {
-            UnbindId<TContract>(null);
-        }
-
-        public void UnbindId<TContract>(object identifier)
-        {
             if (_bindings.TryGetValue(typeof(TContract), out var list))
             {
-                list.RemoveAll(b => Equals(b.Id, identifier));
+                list.RemoveAll(b => b.Id == null);
             }
         }
 
@@ -164,25 +159,12 @@ namespace Zenject
             return new IdScopeConditionCopyNonLazyBinder(binding);
         }
 
-        public void BindInstances(params object[] instances)
-        {
-            foreach (var instance in instances)
-            {
-                AddBinding(new[] { instance.GetType() }).SetInstance(instance);
-            }
-        }
-
         public bool HasBinding<TContract>()
         {
             return HasBinding(new InjectContext(this, typeof(TContract)));
         }
 
-        public bool HasBindingId<TContract>(object identifier)
-        {
-            return HasBinding(new InjectContext(this, typeof(TContract), identifier));
-        }
-
-        public bool HasBinding(InjectContext context)
+        bool HasBinding(InjectContext context)
         {
             return FindBindings(context, true).Count > 0;
         }
@@ -192,11 +174,6 @@ namespace Zenject
             InitializableOrders[typeof(T)] = order;
             TickableOrders[typeof(T)] = order;
             DisposableOrders[typeof(T)] = order;
-        }
-
-        public void BindInitializableExecutionOrder<T>(int order)
-        {
-            InitializableOrders[typeof(T)] = order;
         }
 
         public void BindTickableExecutionOrder<T>(int order)
@@ -228,7 +205,7 @@ namespace Zenject
 
         /// <summary>
         /// The bindings that answer a request: this container's own ones and the ones its
-        /// ancestors copy or move into it; else the nearest ancestor's (unless the request is
+        /// ancestors copy into it; else the nearest ancestor's (unless the request is
         /// local). With all = true, every level is collected.
         /// </summary>
         internal List<(Binding binding, DiContainer container)> FindBindings(InjectContext context, bool all)
@@ -262,7 +239,7 @@ namespace Zenject
         void CollectMatches(Type type, InjectContext context, BindingVisibility visibility, DiContainer requester,
             List<(Binding, DiContainer)> result)
         {
-            // Bindings copied or moved into sub-containers are seen by the requester as its own.
+            // Bindings copied into sub-containers are seen by the requester as its own.
             if (visibility == BindingVisibility.Own)
             {
                 foreach (var ancestor in AncestorContainers)
@@ -278,10 +255,6 @@ namespace Zenject
             }
             foreach (var b in Candidates(type))
             {
-                if (b.CopyMode == CopyModes.Move)
-                {
-                    continue;
-                }
                 if (b.CopyMode == CopyModes.Copy && visibility == BindingVisibility.Ancestor)
                 {
                     // already counted as the requester's own copy
@@ -328,21 +301,10 @@ namespace Zenject
             return (TContract)Resolve(new InjectContext(this, typeof(TContract), identifier));
         }
 
-        public object ResolveId(Type contractType, object identifier)
-        {
-            return Resolve(new InjectContext(this, contractType, identifier));
-        }
-
-        public TContract TryResolve<TContract>()
+        internal TContract TryResolve<TContract>()
             where TContract : class
         {
             return (TContract)Resolve(new InjectContext(this, typeof(TContract)) { Optional = true });
-        }
-
-        public TContract TryResolveId<TContract>(object identifier)
-            where TContract : class
-        {
-            return (TContract)Resolve(new InjectContext(this, typeof(TContract), identifier) { Optional = true });
         }
 
         public List<TContract> ResolveAll<TContract>()
@@ -350,7 +312,7 @@ namespace Zenject
             return ResolveAllInternal(new InjectContext(this, typeof(TContract))).Cast<TContract>().ToList();
         }
 
-        public IList ResolveAll(Type contractType)
+        internal IList ResolveAll(Type contractType)
         {
             var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(contractType));
             foreach (var item in ResolveAllInternal(new InjectContext(this, contractType)))
@@ -358,11 +320,6 @@ namespace Zenject
                 list.Add(item);
             }
             return list;
-        }
-
-        public List<TContract> ResolveIdAll<TContract>(object identifier)
-        {
-            return ResolveAllInternal(new InjectContext(this, typeof(TContract), identifier)).Cast<TContract>().ToList();
         }
 
         internal List<object> ResolveAllInternal(InjectContext context)
@@ -463,7 +420,7 @@ namespace Zenject
             }
         }
 
-        public void QueueForInject(object instance)
+        internal void QueueForInject(object instance)
         {
             _injectQueue.Add(instance);
         }

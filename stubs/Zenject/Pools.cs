@@ -12,9 +12,7 @@ namespace Zenject
     public interface IMemoryPool
     {
         int NumTotal { get; }
-        int NumActive { get; }
         int NumInactive { get; }
-        Type ItemType { get; }
         void Clear();
         void Despawn(object item);
     }
@@ -103,19 +101,9 @@ namespace Zenject
             get { return _numActive + _inactive.Count; }
         }
 
-        public int NumActive
-        {
-            get { return _numActive; }
-        }
-
         public int NumInactive
         {
             get { return _inactive.Count; }
-        }
-
-        public Type ItemType
-        {
-            get { return typeof(TValue); }
         }
 
         public IEnumerable<TValue> InactiveItems
