@@ -229,7 +229,7 @@ namespace ModestTree.Mellevo
                 "Found duplicate command line option");
 
             // Switch names match regardless of case, and help output goes to standard error.
-            var parser = new CommandLineParser(new CommandLineParserSettings
+            var parser = new global::CommandLine.CommandLineParser(new CommandLineParserSettings
             {
                 CaseSensitive = false,
                 MutuallyExclusive = false,
