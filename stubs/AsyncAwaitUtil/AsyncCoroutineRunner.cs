@@ -1,4 +1,4 @@
-// Stand-in of the engine add-on for async/await (Unity3dAsyncAwaitUtil): the hidden object that
+// Stand-in of the engine add-on for async/await: the hidden object that
 // runs the awaited waits as coroutines, and runs, in its Update, the work that other threads post
 // to the player loop (SyncContextUtil).
 using System;

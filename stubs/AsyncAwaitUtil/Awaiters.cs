@@ -1,4 +1,4 @@
-// Stand-in of the engine add-on for async/await (Unity3dAsyncAwaitUtil): Awaiters hands out the
+// Stand-in of the engine add-on for async/await: Awaiters hands out the
 // engine's yield instructions, and the GetAwaiter extensions let code await them and the engine's
 // AsyncOperation. The wait runs as a coroutine on the player loop (on a hidden runner object), and
 // the code after the await goes on there, on the player loop's thread.

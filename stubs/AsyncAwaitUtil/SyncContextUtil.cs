@@ -1,4 +1,4 @@
-// Stand-in of the engine add-on for async/await (Unity3dAsyncAwaitUtil), namespace
+// Stand-in of the engine add-on for async/await, namespace
 // UnityAsyncAwaitUtil: the player loop's synchronization context. Where the engine's player loop
 // thread has a synchronization context when Install runs, that one is used; else work posted to it
 // runs in the next update of the add-on's runner object (AsyncCoroutineRunner).
