@@ -39,6 +39,23 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
         public float scaleFactor { get; set; } = 1f;
+
+        public Canvas rootCanvas
+        {
+            get
+            {
+                var canvas = this;
+                var parent = transform.parent;
+                while (parent != null)
+                {
+                    var above = parent.GetComponentInParent<Canvas>();
+                    if (above == null) break;
+                    canvas = above;
+                    parent = above.transform.parent;
+                }
+                return canvas;
+            }
+        }
     }
 
     public sealed class CanvasGroup : Behaviour
