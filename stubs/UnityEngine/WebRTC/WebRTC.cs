@@ -4,6 +4,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -48,6 +49,10 @@ namespace Unity.WebRTC
 
     public class AsyncOperationBase : CustomYieldInstruction
     {
+        internal AsyncOperationBase() { CompletionTaskSource.SetResult(true); }
+
+        /// <summary>Done when the operation is: at once here.</summary>
+        public TaskCompletionSource<bool> CompletionTaskSource { get; } = new TaskCompletionSource<bool>();
         public bool IsError { get; internal set; }
         public RTCError Error { get; internal set; }
         public bool IsDone { get; internal set; } = true;
