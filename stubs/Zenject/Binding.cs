@@ -64,6 +64,8 @@ namespace Zenject
         public readonly List<TypeValuePair> Arguments = new List<TypeValuePair>();
         public bool NonLazy;
         public CopyModes CopyMode;
+        // The creator gives a list, each item of which answers the binding's contract.
+        public bool Multiple;
         // Builds the value in the given container; null builds the concrete type with new.
         public Func<DiContainer, InjectContext, Type, object> Creator;
         public GameObjectOptions GameObject;
@@ -222,6 +224,13 @@ namespace Zenject
         public ConditionCopyNonLazyBinder WithArguments(params object[] args)
         {
             Binding.Arguments.AddRange(InjectUtil.CreateArgList(args));
+            return this;
+        }
+
+        // This container keeps what a binding built per binding already, so instances of two
+        // bindings never mix; the id only names the cached instances.
+        public ConditionCopyNonLazyBinder WithConcreteId(object concreteIdentifier)
+        {
             return this;
         }
 
@@ -408,6 +417,7 @@ namespace Zenject
         public SubContainerBinder FromSubContainerResolveAll()
         {
             var source = new SubContainerSource();
+            Binding.Multiple = true;
             Binding.Creator = (container, context, concrete) =>
                 source.Get(container, context).ResolveAll(concrete);
             return new SubContainerBinder(Binding, source);

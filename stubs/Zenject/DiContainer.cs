@@ -327,7 +327,15 @@ namespace Zenject
             var found = new List<object>();
             foreach (var (binding, container) in FindBindings(context, true))
             {
-                found.Add(binding.GetInstance(container, context));
+                var instance = binding.GetInstance(container, context);
+                if (binding.Multiple)
+                {
+                    found.AddRange(((IEnumerable)instance).Cast<object>());
+                }
+                else
+                {
+                    found.Add(instance);
+                }
             }
             return found;
         }
@@ -340,9 +348,18 @@ namespace Zenject
             }
             var type = context.MemberType;
             var matches = FindBindings(context, false);
-            if (matches.Count == 1)
+            if (matches.Count == 1 && !matches[0].binding.Multiple)
             {
                 return matches[0].binding.GetInstance(matches[0].container, context);
+            }
+            if (matches.Count == 1)
+            {
+                var items = ((IEnumerable)matches[0].binding.GetInstance(matches[0].container, context)).Cast<object>().ToList();
+                if (items.Count == 1)
+                {
+                    return items[0];
+                }
+                matches.AddRange(items.Skip(1).Select(i => matches[0]));
             }
             if (matches.Count > 1)
             {
