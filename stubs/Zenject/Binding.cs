@@ -234,9 +234,10 @@ namespace Zenject
             return this;
         }
 
-        public ConditionCopyNonLazyBinder WithArguments<TParam1>(TParam1 param1)
+        public ConditionCopyNonLazyBinder WithArguments<TParam1, TParam2, TParam3, TParam4>(
+            TParam1 param1, TParam2 param2, TParam3 param3, TParam4 param4)
         {
-            Binding.Arguments.AddRange(InjectUtil.CreateArgListExplicit(param1));
+            Binding.Arguments.AddRange(InjectUtil.CreateArgListExplicit(param1, param2, param3, param4));
             return this;
         }
 
