@@ -1,7 +1,6 @@
 using UnityEngine;
 using Zenject;
 using ModestTree;
-using Galmelia.MyUtils;
 
 namespace ModestTree.Util
 {

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using Zenject;
 using ModestTree;
-using Galmelia.MyUtils;
 
 namespace ModestTree.Util
 {

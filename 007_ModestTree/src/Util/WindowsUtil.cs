@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Galmelia.MyUtils;
 using UnityEngine;
 using UnityEngine.Assertions;
 
