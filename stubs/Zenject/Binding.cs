@@ -12,7 +12,6 @@ namespace Zenject
     {
         None,
         Copy,
-        Move,
     }
 
     internal enum ScopeTypes
@@ -67,7 +66,6 @@ namespace Zenject
         public CopyModes CopyMode;
         // Builds the value in the given container; null builds the concrete type with new.
         public Func<DiContainer, InjectContext, Type, object> Creator;
-        public Action<InjectContext, object> OnInstantiated;
         public GameObjectOptions GameObject;
 
         public void SetInstance(object instance)
@@ -142,14 +140,13 @@ namespace Zenject
             else if (typeof(Component).IsAssignableFrom(concrete))
             {
                 // a component needs a game object: FromNew of a component makes one for it
-                var gameObject = (GameObject ?? new GameObjectOptions()).CreateGameObject(container, context, concrete.Name);
-                instance = container.InstantiateComponentInternal(concrete, gameObject, new List<TypeValuePair>(Arguments), context, store);
+                instance = container.InstantiateComponentOnNewGameObjectInternal(concrete, GameObject,
+                    new List<TypeValuePair>(Arguments), context, store);
             }
             else
             {
                 instance = container.InstantiateInternal(concrete, new List<TypeValuePair>(Arguments), context, store);
             }
-            OnInstantiated?.Invoke(context, instance);
             return instance;
         }
     }
@@ -189,11 +186,6 @@ namespace Zenject
             return this;
         }
 
-        public NonLazyBinder MoveIntoAllSubContainers()
-        {
-            Binding.CopyMode = CopyModes.Move;
-            return this;
-        }
     }
 
     public class ConditionCopyNonLazyBinder : CopyNonLazyBinder
@@ -239,11 +231,6 @@ namespace Zenject
             return this;
         }
 
-        public ConditionCopyNonLazyBinder WithArgumentsExplicit(IEnumerable<TypeValuePair> args)
-        {
-            Binding.Arguments.AddRange(args);
-            return this;
-        }
     }
 
     public class ScopeArgConditionCopyNonLazyBinder : ArgConditionCopyNonLazyBinder
@@ -268,12 +255,6 @@ namespace Zenject
         public ArgConditionCopyNonLazyBinder AsTransient()
         {
             Binding.Scope = ScopeTypes.Transient;
-            return this;
-        }
-
-        public ScopeArgConditionCopyNonLazyBinder OnInstantiated<T>(Action<InjectContext, T> callback)
-        {
-            Binding.OnInstantiated = (context, instance) => callback(context, (T)instance);
             return this;
         }
     }
@@ -320,12 +301,6 @@ namespace Zenject
         public TransformScopeArgConditionCopyNonLazyBinder UnderTransform(Func<InjectContext, Transform> parentGetter)
         {
             _options.Parent = parentGetter;
-            return this;
-        }
-
-        public TransformScopeArgConditionCopyNonLazyBinder UnderTransformGroup(string groupName)
-        {
-            _options.Parent = context => context.Container.TransformGroup(groupName);
             return this;
         }
     }
@@ -389,6 +364,11 @@ namespace Zenject
             return new TransformScopeArgConditionCopyNonLazyBinder(Binding, options);
         }
 
+        public TransformScopeArgConditionCopyNonLazyBinder FromComponentInNewPrefab(UnityEngine.Object prefab, string gameObjectName)
+        {
+            return FromComponentInNewPrefab(prefab).WithGameObjectName(gameObjectName);
+        }
+
         public TransformScopeArgConditionCopyNonLazyBinder FromComponentInNewPrefabResource(string resourcePath)
         {
             var options = Binding.GameObject = new GameObjectOptions();
@@ -402,7 +382,7 @@ namespace Zenject
         {
             var options = Binding.GameObject = new GameObjectOptions();
             Binding.Creator = (container, context, concrete) =>
-                container.InstantiateComponentInternal(concrete, options.CreateGameObject(container, context, concrete.Name),
+                container.InstantiateComponentOnNewGameObjectInternal(concrete, options,
                     new List<TypeValuePair>(Binding.Arguments), context, null);
             return new TransformScopeArgConditionCopyNonLazyBinder(Binding, options);
         }
@@ -508,12 +488,6 @@ namespace Zenject
         public FromBinderGeneric<TContract> To(Type concreteType)
         {
             Binding.ConcreteType = concreteType;
-            return this;
-        }
-
-        public FromBinderGeneric<TContract> ToSelf()
-        {
-            Binding.ConcreteType = null;
             return this;
         }
     }

@@ -39,7 +39,6 @@ namespace Zenject
         internal readonly Dictionary<Type, int> InitializableOrders = new Dictionary<Type, int>();
         internal readonly Dictionary<Type, int> TickableOrders = new Dictionary<Type, int>();
         internal readonly Dictionary<Type, int> DisposableOrders = new Dictionary<Type, int>();
-        readonly HashSet<Type> _resolving = new HashSet<Type>();
         bool _rootsResolved;
 
         public DiContainer()
@@ -60,7 +59,7 @@ namespace Zenject
 
         public DiContainer ParentContainer { get; }
 
-        public IEnumerable<DiContainer> AncestorContainers
+        IEnumerable<DiContainer> AncestorContainers
         {
             get
             {
@@ -123,14 +122,9 @@ namespace Zenject
 
         public void Unbind<TContract>()
         {
-            UnbindId<TContract>(null);
-        }
-
-        public void UnbindId<TContract>(object identifier)
-        {
             if (_bindings.TryGetValue(typeof(TContract), out var list))
             {
-                list.RemoveAll(b => Equals(b.Id, identifier));
+                list.RemoveAll(b => b.Id == null);
             }
         }
 
@@ -165,25 +159,12 @@ namespace Zenject
             return new IdScopeConditionCopyNonLazyBinder(binding);
         }
 
-        public void BindInstances(params object[] instances)
-        {
-            foreach (var instance in instances)
-            {
-                AddBinding(new[] { instance.GetType() }).SetInstance(instance);
-            }
-        }
-
         public bool HasBinding<TContract>()
         {
             return HasBinding(new InjectContext(this, typeof(TContract)));
         }
 
-        public bool HasBindingId<TContract>(object identifier)
-        {
-            return HasBinding(new InjectContext(this, typeof(TContract), identifier));
-        }
-
-        public bool HasBinding(InjectContext context)
+        bool HasBinding(InjectContext context)
         {
             return FindBindings(context, true).Count > 0;
         }
@@ -193,11 +174,6 @@ namespace Zenject
             InitializableOrders[typeof(T)] = order;
             TickableOrders[typeof(T)] = order;
             DisposableOrders[typeof(T)] = order;
-        }
-
-        public void BindInitializableExecutionOrder<T>(int order)
-        {
-            InitializableOrders[typeof(T)] = order;
         }
 
         public void BindTickableExecutionOrder<T>(int order)
@@ -229,7 +205,7 @@ namespace Zenject
 
         /// <summary>
         /// The bindings that answer a request: this container's own ones and the ones its
-        /// ancestors copy or move into it; else the nearest ancestor's (unless the request is
+        /// ancestors copy into it; else the nearest ancestor's (unless the request is
         /// local). With all = true, every level is collected.
         /// </summary>
         internal List<(Binding binding, DiContainer container)> FindBindings(InjectContext context, bool all)
@@ -263,7 +239,7 @@ namespace Zenject
         void CollectMatches(Type type, InjectContext context, BindingVisibility visibility, DiContainer requester,
             List<(Binding, DiContainer)> result)
         {
-            // Bindings copied or moved into sub-containers are seen by the requester as its own.
+            // Bindings copied into sub-containers are seen by the requester as its own.
             if (visibility == BindingVisibility.Own)
             {
                 foreach (var ancestor in AncestorContainers)
@@ -279,10 +255,6 @@ namespace Zenject
             }
             foreach (var b in Candidates(type))
             {
-                if (b.CopyMode == CopyModes.Move)
-                {
-                    continue;
-                }
                 if (b.CopyMode == CopyModes.Copy && visibility == BindingVisibility.Ancestor)
                 {
                     // already counted as the requester's own copy
@@ -329,21 +301,10 @@ namespace Zenject
             return (TContract)Resolve(new InjectContext(this, typeof(TContract), identifier));
         }
 
-        public object ResolveId(Type contractType, object identifier)
-        {
-            return Resolve(new InjectContext(this, contractType, identifier));
-        }
-
-        public TContract TryResolve<TContract>()
+        internal TContract TryResolve<TContract>()
             where TContract : class
         {
             return (TContract)Resolve(new InjectContext(this, typeof(TContract)) { Optional = true });
-        }
-
-        public TContract TryResolveId<TContract>(object identifier)
-            where TContract : class
-        {
-            return (TContract)Resolve(new InjectContext(this, typeof(TContract), identifier) { Optional = true });
         }
 
         public List<TContract> ResolveAll<TContract>()
@@ -351,7 +312,7 @@ namespace Zenject
             return ResolveAllInternal(new InjectContext(this, typeof(TContract))).Cast<TContract>().ToList();
         }
 
-        public IList ResolveAll(Type contractType)
+        internal IList ResolveAll(Type contractType)
         {
             var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(contractType));
             foreach (var item in ResolveAllInternal(new InjectContext(this, contractType)))
@@ -359,11 +320,6 @@ namespace Zenject
                 list.Add(item);
             }
             return list;
-        }
-
-        public List<TContract> ResolveIdAll<TContract>(object identifier)
-        {
-            return ResolveAllInternal(new InjectContext(this, typeof(TContract), identifier)).Cast<TContract>().ToList();
         }
 
         internal List<object> ResolveAllInternal(InjectContext context)
@@ -428,6 +384,10 @@ namespace Zenject
             }
             if (context.Optional)
             {
+                if (context.KeepIfUnbound)
+                {
+                    return NotSet;
+                }
                 return type.IsValueType ? Activator.CreateInstance(type) : null;
             }
             throw new ZenjectException(string.Format(
@@ -460,7 +420,7 @@ namespace Zenject
             }
         }
 
-        public void QueueForInject(object instance)
+        internal void QueueForInject(object instance)
         {
             _injectQueue.Add(instance);
         }
@@ -535,8 +495,28 @@ namespace Zenject
             public DiContainer Container { get; }
         }
 
+        [ThreadStatic]
+        static int _buildDepth;
+
         internal object InstantiateInternal(Type type, List<TypeValuePair> args, InjectContext parentContext,
             Action<object> onConstructed)
+        {
+            if (_buildDepth > 200)
+            {
+                throw new ZenjectException("Circular dependency while building '" + type + "'");
+            }
+            _buildDepth++;
+            try
+            {
+                return Build(type, args, parentContext, onConstructed);
+            }
+            finally
+            {
+                _buildDepth--;
+            }
+        }
+
+        object Build(Type type, List<TypeValuePair> args, InjectContext parentContext, Action<object> onConstructed)
         {
             if (type.IsAbstract || type.IsInterface)
             {
@@ -621,6 +601,7 @@ namespace Zenject
             }
             var context = new InjectContext(this, memberType, attribute?.Id)
             {
+                KeepIfUnbound = true,
                 MemberName = memberName,
                 ObjectType = objectType,
                 ObjectInstance = objectInstance,
@@ -629,9 +610,10 @@ namespace Zenject
                 LocalOnly = attribute != null && attribute.LocalOnly,
             };
             var result = Resolve(context);
-            if (result == null && hasDefault)
+            if (result == NotSet && objectInstance == null)
             {
-                return defaultValue;
+                // a constructor or method parameter: its default value, else the type's default
+                return hasDefault ? defaultValue : (memberType.IsValueType ? Activator.CreateInstance(memberType) : null);
             }
             return result;
         }
@@ -658,7 +640,8 @@ namespace Zenject
                     }
                     var value = ResolveMember(field.FieldType, field.Name, attribute, false, null, type, instance,
                         args, parentContext);
-                    if (value != null || !attribute.Optional)
+                    // an optional field that nothing binds keeps its initial value
+                    if (value != NotSet)
                     {
                         field.SetValue(instance, value);
                     }
@@ -672,7 +655,7 @@ namespace Zenject
                     }
                     var value = ResolveMember(property.PropertyType, property.Name, attribute, false, null, type,
                         instance, args, parentContext);
-                    if (value != null || !attribute.Optional)
+                    if (value != NotSet)
                     {
                         var setter = property.GetSetMethod(true);
                         if (setter != null)
@@ -702,7 +685,7 @@ namespace Zenject
                     {
                         var p = parameters[i];
                         values[i] = ResolveMember(p.ParameterType, p.Name, p.GetCustomAttribute<InjectAttribute>(),
-                            p.HasDefaultValue, p.HasDefaultValue ? p.DefaultValue : null, type, instance, args, parentContext);
+                            p.HasDefaultValue, p.HasDefaultValue ? p.DefaultValue : null, type, null, args, parentContext);
                     }
                     try
                     {
