@@ -5,7 +5,7 @@ namespace ModestTree.NativeUtils
     /// <summary>
     /// Each Has method only checks; each Request method may prompt the user.
     /// </summary>
-    public interface INativePermissions
+    public partial interface INativePermissions
     {
         Task<bool> HasCameraPermissions();
         Task<bool> RequestCameraPermissions();

@@ -5,7 +5,7 @@ namespace ModestTree.NativeUtils
     /// <summary>
     /// Checks and requests runtime media and storage permissions for the platform.
     /// </summary>
-    public interface INativePermissions
+    public partial interface INativePermissions
     {
         bool IsMicrophoneAuthorized();
         bool IsCameraAuthorized();

@@ -5,7 +5,7 @@ namespace ModestTree.NativeUtils
     /// <summary>
     /// Grants every permission straight away, so editor and desktop flows never stop at a prompt.
     /// </summary>
-    public class MockPermissions : INativePermissions
+    public partial class MockPermissions : INativePermissions
     {
         public Task<bool> HasCameraPermissions()
         {

@@ -9,7 +9,7 @@ namespace ModestTree.NativeUtils
     /// Test double: every check and request reports denied, except gallery access, which always
     /// reports granted.
     /// </summary>
-    public class MockPermissions : INativePermissions
+    public partial class MockPermissions : INativePermissions
     {
         public bool IsMicrophoneAuthorized()
         {

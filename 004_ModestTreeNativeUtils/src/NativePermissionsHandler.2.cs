@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 
 namespace ModestTree.NativeUtils
 {
-    public class NativePermissionsHandler : INativePermissions
+    public partial class NativePermissionsHandler
     {
 #if UNITY_ANDROID && !UNITY_EDITOR
         private readonly AndroidPermissionsHandler _androidPermissions = new AndroidPermissionsHandler();

@@ -8,7 +8,7 @@ namespace ModestTree.NativeUtils
     /// Delegates every call unchanged to the injected INativePermissions, so its behaviour depends
     /// entirely on which implementation is bound.
     /// </summary>
-    public class NativePermissionsHandler
+    public partial class NativePermissionsHandler
     {
         private readonly INativePermissions _nativePermissions;
 

@@ -3,9 +3,9 @@ using UnityEngine;
 
 namespace ModestTree.NativeUtils
 {
-    public class NativeUtilInstaller : Installer<NativeUtilInstaller>
+    public partial class NativeUtilInstaller : Installer<NativeUtilInstaller>
     {
-        public override void InstallBindings()
+        void InstallPlatformBindings()
         {
 #if UNITY_EDITOR || UNITY_STANDALONE_OSX
             Container.Bind<INativeFileBrowser>().To<MockFileBrowser>().AsCached();

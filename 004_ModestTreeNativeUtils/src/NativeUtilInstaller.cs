@@ -9,7 +9,7 @@ namespace ModestTree.NativeUtils
     /// installer list.
     /// </summary>
     [CreateAssetMenu(fileName = "NativeUtilInstaller", menuName = "Installers/Common/NativeUtilInstaller")]
-    public class NativeUtilInstaller : ScriptableObjectInstaller<NativeUtilInstaller>
+    public partial class NativeUtilInstaller
     {
         public override void InstallBindings()
         {
@@ -21,6 +21,7 @@ namespace ModestTree.NativeUtils
             // always receive these implementations.
             Container.BindInterfacesAndSelfTo<PcMediaHelper>().AsSingle();
             Container.BindInterfacesAndSelfTo<PcPermissions>().AsSingle();
+            InstallPlatformBindings();
         }
     }
 }

@@ -33,7 +33,7 @@ namespace ModestTree.Xapi.Encoding
         /// </summary>
         public string GetAuthHeaderValue()
         {
-            if (_cachedLrsConfig.ConfigType == ConfigType.KeySecret)
+            if (_cachedLrsConfig.ConfigType == ConfigType.Basic)
             {
                 var concatKeySecret = string.Format("{0}:{1}",
                     _cachedLrsConfig.Key,
@@ -45,13 +45,13 @@ namespace ModestTree.Xapi.Encoding
 
                 return string.Format("Basic {0}", keySecretEnc);
             }
-            else if (_cachedLrsConfig.ConfigType == ConfigType.OAuth)
+            else if (_cachedLrsConfig.ConfigType == ConfigType.BasicEncoded)
             {
                 // AuthEncoded is expected to be already Base64 encoded; only the scheme is
                 // prefixed.
                 return string.Format("Basic {0}", _cachedLrsConfig.AuthEncoded);
             }
-            else if (_cachedLrsConfig.ConfigType == ConfigType.LaunchParameters)
+            else if (_cachedLrsConfig.ConfigType == ConfigType.Custom)
             {
                 // Returned as is, so the configured value must hold the full header including its
                 // scheme.

@@ -274,5 +274,38 @@ namespace ModestTree.NativeUtils.Android
         {
             return Task.FromResult(true);
         }
+
+        public Task<bool> HasCameraPermissions()
+        {
+            return Task.FromResult(IsCameraAuthorized());
+        }
+
+        public Task<bool> RequestCameraPermissions()
+        {
+            return RequestCamera();
+        }
+
+        /// <summary>
+        /// Photos are read from storage, so the storage read permission stands for them.
+        /// </summary>
+        public Task<bool> HasPhotoPermissions()
+        {
+            return Task.FromResult(IsReadAuthorized());
+        }
+
+        public Task<bool> RequestPhotoPermissions()
+        {
+            return RequestRead();
+        }
+
+        public Task<bool> HasLocationPermissions()
+        {
+            return Task.FromResult(IsPermissionAuthorized("android.permission.ACCESS_FINE_LOCATION"));
+        }
+
+        public Task<bool> RequestLocationPermissions()
+        {
+            return RequestPermission("android.permission.ACCESS_FINE_LOCATION");
+        }
     }
 }

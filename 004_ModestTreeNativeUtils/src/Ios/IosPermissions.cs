@@ -114,5 +114,38 @@ namespace ModestTree.NativeUtils.Ios
         {
             return true;
         }
+
+        public Task<bool> HasCameraPermissions()
+        {
+            return Task.FromResult(IsCameraAuthorized());
+        }
+
+        public Task<bool> RequestCameraPermissions()
+        {
+            return RequestCamera();
+        }
+
+        public Task<bool> HasPhotoPermissions()
+        {
+            return Task.FromResult(IsGalleryAuthorized());
+        }
+
+        public Task<bool> RequestPhotoPermissions()
+        {
+            return RequestGallery();
+        }
+
+        /// <summary>
+        /// iOS asks for location itself when the location service starts.
+        /// </summary>
+        public Task<bool> HasLocationPermissions()
+        {
+            return Task.FromResult(true);
+        }
+
+        public Task<bool> RequestLocationPermissions()
+        {
+            return Task.FromResult(true);
+        }
     }
 }

@@ -66,5 +66,35 @@ namespace ModestTree.NativeUtils.Pc
 		{
 			return Task.FromResult(true);
 		}
+
+		public Task<bool> HasCameraPermissions()
+		{
+			return Task.FromResult(true);
+		}
+
+		public Task<bool> RequestCameraPermissions()
+		{
+			return Task.FromResult(true);
+		}
+
+		public Task<bool> HasPhotoPermissions()
+		{
+			return Task.FromResult(true);
+		}
+
+		public Task<bool> RequestPhotoPermissions()
+		{
+			return Task.FromResult(true);
+		}
+
+		public Task<bool> HasLocationPermissions()
+		{
+			return Task.FromResult(true);
+		}
+
+		public Task<bool> RequestLocationPermissions()
+		{
+			return Task.FromResult(true);
+		}
 	}
 }
