@@ -1,4 +1,3 @@
-using ModestTree.NativeUtils.Android;
 using System.Threading.Tasks;
 using UnityEngine;
 
