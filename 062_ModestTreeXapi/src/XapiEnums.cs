@@ -15,7 +15,7 @@ namespace ModestTree.Xapi
 
         Success = 1,
         NotSupportedByImplementation = 2,
-        NetworkError = 3,
+        ConnectionError = 3,
         UnknownError = 4,
 
         // HTTP catch-all response codes

@@ -309,7 +309,7 @@ namespace ModestTree.Xapi
             StateRequestData requestData,
             CancellationToken token = default(CancellationToken))
         {
-            byte[] jsonData = Encoding.UTF8.GetBytes(jsonPayload);
+            byte[] jsonData = System.Text.Encoding.UTF8.GetBytes(jsonPayload);
             return CreateStateResource(jsonData, _jsonContentType, requestData, token);
         }
 
@@ -356,7 +356,7 @@ namespace ModestTree.Xapi
                 customHeaders.Add("If-Match", remoteResourceHash);
             }
 
-            var jsonData = Encoding.UTF8.GetBytes(jsonPayload);
+            var jsonData = System.Text.Encoding.UTF8.GetBytes(jsonPayload);
 
             return _xapiProtocol.SendStateResource(jsonData, _jsonContentType, requestData, httpOperation, customHeaders, token);
         }
@@ -388,7 +388,7 @@ namespace ModestTree.Xapi
 
             if (oneshotGetResourceResult.Data != null)
             {
-                jsonPayload = Encoding.UTF8.GetString(oneshotGetResourceResult.Data);
+                jsonPayload = System.Text.Encoding.UTF8.GetString(oneshotGetResourceResult.Data);
             }
 
             return new GetJsonResourceLrsResponse()
@@ -435,7 +435,7 @@ namespace ModestTree.Xapi
             ActivityProfileRequestData requestData,
             CancellationToken token = default(CancellationToken))
         {
-            byte[] jsonData = Encoding.UTF8.GetBytes(jsonPayload);
+            byte[] jsonData = System.Text.Encoding.UTF8.GetBytes(jsonPayload);
             return CreateActivityProfileResource(jsonData, _jsonContentType, requestData, token);
         }
 
@@ -474,7 +474,7 @@ namespace ModestTree.Xapi
                 customHeaders.Add("If-Match", remoteResourceHash);
             }
 
-            var jsonData = Encoding.UTF8.GetBytes(jsonPayload);
+            var jsonData = System.Text.Encoding.UTF8.GetBytes(jsonPayload);
 
             return _xapiProtocol.SendActivityProfileResource(jsonData, _jsonContentType, requestData, httpOperation, customHeaders, token);
         }
@@ -499,7 +499,7 @@ namespace ModestTree.Xapi
 
             if (oneshotGetResourceResult.Data != null)
             {
-                jsonPayload = Encoding.UTF8.GetString(oneshotGetResourceResult.Data);
+                jsonPayload = System.Text.Encoding.UTF8.GetString(oneshotGetResourceResult.Data);
             }
 
             return new GetJsonResourceLrsResponse()
@@ -538,7 +538,7 @@ namespace ModestTree.Xapi
             AgentProfileRequestData requestData,
             CancellationToken token = default(CancellationToken))
         {
-            byte[] jsonData = Encoding.UTF8.GetBytes(jsonPayload);
+            byte[] jsonData = System.Text.Encoding.UTF8.GetBytes(jsonPayload);
             return CreateAgentProfileResource(jsonData, _jsonContentType, requestData, token);
         }
 
@@ -570,7 +570,7 @@ namespace ModestTree.Xapi
             // omitted.
             var customHeaders = new Dictionary<string, string> {{ "If-Match", remoteResourceHash }};
 
-            var jsonData = Encoding.UTF8.GetBytes(jsonPayload);
+            var jsonData = System.Text.Encoding.UTF8.GetBytes(jsonPayload);
 
             return _xapiProtocol.SendAgentProfileResource(jsonData, _jsonContentType, requestData, httpOperation, customHeaders, token);
         }
@@ -595,7 +595,7 @@ namespace ModestTree.Xapi
 
             if (oneshotGetResourceResult.Data != null)
             {
-                jsonPayload = Encoding.UTF8.GetString(oneshotGetResourceResult.Data);
+                jsonPayload = System.Text.Encoding.UTF8.GetString(oneshotGetResourceResult.Data);
             }
 
             return new GetJsonResourceLrsResponse()

@@ -123,11 +123,11 @@ namespace ModestTree.Xapi.Encoding
             }
             else if (xapiActor.Mailbox != null)
             {
-                actor.IfiType = ActorData.IfiTypes.Mailbox;
+                actor.IfiType = ActorData.IfiTypes.Email;
             }
             else if (xapiActor.MailboxSha1 != null)
             {
-                actor.IfiType = ActorData.IfiTypes.MailboxSha1;
+                actor.IfiType = ActorData.IfiTypes.EmailSha1;
             }
             else if (xapiActor.OpenId != null)
             {

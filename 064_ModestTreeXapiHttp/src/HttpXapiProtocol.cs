@@ -111,7 +111,7 @@ namespace ModestTree.Xapi.Http
 
             using (var request = new HttpRequestMessage(HttpMethod.Post, url))
             {
-                var contextContent = new StringContent(JsonConvert.SerializeObject(statementDtos), Encoding.UTF8, "application/json");
+                var contextContent = new StringContent(JsonConvert.SerializeObject(statementDtos), System.Text.Encoding.UTF8, "application/json");
                 // The attachment count decides the encoding. Zero unique embedded attachments
                 // sends plain JSON, and one or more sends multipart/mixed with the JSON as the
                 // first part.
