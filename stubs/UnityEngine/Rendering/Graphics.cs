@@ -124,7 +124,6 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum RenderPassEvent { BeforeRendering = 0, AfterRenderingOpaques = 300, BeforeRenderingPostProcessing = 550, AfterRendering = 1000 }
 
     public class RTHandle
     {
@@ -152,10 +151,25 @@ namespace UnityEngine.Rendering.Universal
 
     public abstract class ScriptableRenderPass
     {
-        public RenderPassEvent renderPassEvent { get; set; }
 
         public abstract void Execute(ScriptableRenderContext context, ref RenderingData renderingData);
     }
 
     public sealed class UniversalRenderPipelineAsset : RenderPipelineAsset { }
+
+    public class UniversalRenderer : ScriptableRenderer { }
+
+    public sealed class UniversalAdditionalCameraData : MonoBehaviour
+    {
+        public ScriptableRenderer scriptableRenderer { get; } = new UniversalRenderer();
+    }
+
+    public static class CameraExtensions
+    {
+        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera)
+        {
+            var data = camera.GetComponent<UniversalAdditionalCameraData>();
+            return data != null ? data : camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
+        }
+    }
 }
