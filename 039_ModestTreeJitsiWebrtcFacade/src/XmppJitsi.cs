@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Linq;
-using Galmelia.Common;
 using ModestTree.Util;
 using System.Threading.Tasks;
 using System.Diagnostics;
@@ -8,7 +7,6 @@ using UnityEngine;
 
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Galmelia.UnityUtil;
 using System.Collections.Generic;
 using UnityEngine.Networking;
 using System.Xml.Serialization;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ModestTree.Util;
-using Galmelia.WebrtcUtilities;
 using Zenject;
 
 namespace ModestTree.JitsiWebrtcFacade
