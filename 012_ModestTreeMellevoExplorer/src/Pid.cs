@@ -4,7 +4,7 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace ModestTree.Mellevo.Explorer
+namespace ModestTree.Util
 {
     /// <summary>
     /// Identifies a scene object by its load index and the MD5 hash of its transform path. For

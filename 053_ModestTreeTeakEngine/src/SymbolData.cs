@@ -1,7 +1,5 @@
 using System;
-using ModestTree.Debugging;
 using ModestTree.Mellevo;
-using ModestTree.Teak.Compiler;
 using ModestTree.Util;
 
 namespace ModestTree.Teak.Engine {

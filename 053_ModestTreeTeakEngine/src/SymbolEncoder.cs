@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ModestTree.Debugging;
 using ModestTree.Mellevo;
 
 namespace ModestTree.Teak.Engine {

@@ -1,5 +1,4 @@
 using System;
-using ModestTree.Teak.Engine.Syntax;
 
 namespace ModestTree.Teak.Engine
 {

@@ -5,7 +5,6 @@ using ModestTree;
 using ModestTree.Util;
 using ModestTree.Mellevo;
 using Op = ModestTree.Teak.Engine.TeakVm.Op;
-using ModestTree.Teak.Linking;
 
 namespace ModestTree.Teak.Engine
 {

@@ -1,4 +1,3 @@
-using ModestTree.Teak.Engine.Syntax;
 
 namespace ModestTree.Teak.Engine
 {

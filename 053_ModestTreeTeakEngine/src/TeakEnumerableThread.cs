@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using ModestTree.Teak.Engine.Syntax;
 using ModestTree;
 
 namespace ModestTree.Teak.Engine

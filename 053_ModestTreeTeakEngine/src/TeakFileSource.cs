@@ -1,7 +1,5 @@
 using System;
 using UnityEngine.Assertions;
-using ModestTree.Util.Tokenization;
-using ModestTree.TinyJSON;
 using ModestTree.Util;
 using ModestTree.Util.Debugging;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ModestTree.Teak.Engine.Syntax;
 using ModestTree;
 using ModestTree.Util;
 

@@ -1,7 +1,6 @@
 using System;
 using ModestTree.Util;
 using ModestTree.Util.Debugging;
-using ModestTree.Util.Tokenization;
 using UnityEngine.Assertions;
 
 namespace ModestTree.Teak.Engine

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using ModestTree.Teak.Engine.Syntax;
 using ModestTree;
 
 namespace ModestTree.Teak.Engine

@@ -1,5 +1,4 @@
 using ModestTree.Util;
-using ModestTree.Util.Debug;
 
 namespace ModestTree.Teak.Engine
 {

@@ -1,9 +1,7 @@
 using System.Linq.Expressions;
-using ModestTree.Teak.Reflection;
 using ModestTree;
 using ModestTree.Util;
 using ModestTree.Util.Debugging;
-using ModestTree.Util.Unity;
 
 namespace ModestTree.Teak.Engine
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ModestTree.Util;
 using System.Runtime.CompilerServices;
-using ModestTree.Debugging;
 
 namespace ModestTree.Teak.Engine
 {

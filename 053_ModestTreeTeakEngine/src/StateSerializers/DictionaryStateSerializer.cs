@@ -2,7 +2,6 @@ namespace ModestTree.Teak.Engine.StateSerializers
 {
     using System.Collections;
     using ModestTree.Teak.Engine;
-    using ModestTree.Zenject;
 
     /// <summary>
     /// Writes the entry count, then each key followed by its value, and reads them back in that

@@ -2,7 +2,6 @@ namespace ModestTree.Teak.Engine.StateSerializers
 {
     using System.Collections;
     using ModestTree.Teak.Engine;
-    using ModestTree.Zenject;
 
     /// <summary>
     /// Stores the count followed by each element in index order.

@@ -1,7 +1,6 @@
 namespace ModestTree.Teak.Engine.StateSerializers
 {
     using ModestTree.Teak.Engine;
-    using ModestTree.Zenject;
 
     /// <summary>
     /// Hands the buffer to the object itself, so its SaveState and RestoreState must read exactly
