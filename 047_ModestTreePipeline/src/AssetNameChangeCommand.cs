@@ -1,9 +1,7 @@
 using System.Threading.Tasks;
 using System.Threading;
-using Cb;
 using System;
 using System.IO;
-using Galmelia.Pipeline;
 using Debug = UnityEngine.Debug;
 using Zenject;
 

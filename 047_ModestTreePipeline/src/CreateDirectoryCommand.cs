@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using ModestTree.Util.Debugging;
-using ModestTree.IO;
 using System.Threading;
 using ModestTree;
 using System.IO;

@@ -1,7 +1,5 @@
 using System.Threading.Tasks;
 using System.Threading;
-using ModestTree.Unity;
-using Cb;
 using System;
 using ModestTree;
 using Debug = UnityEngine.Debug;

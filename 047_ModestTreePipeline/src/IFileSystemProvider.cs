@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.IO;
-using ModestTree.Util.IO;
 
 namespace ModestTree.Pipeline {
     /// <summary>

@@ -5,7 +5,6 @@ using System.Threading;
 using System.IO;
 using ModestTree.Util.Debugging;
 using ModestTree.Util;
-using ModestTree.Util.IO;
 using ModestTree.Mellevo;
 
 namespace ModestTree.Pipeline

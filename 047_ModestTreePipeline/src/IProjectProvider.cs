@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Util.Debugging;
-using ModestTree.Util.IO;
 using ModestTree.Util;
 
 namespace ModestTree.Pipeline {

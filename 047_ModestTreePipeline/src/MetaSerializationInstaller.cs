@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using ModestTree.Util;
 using ModestTree.Mellevo;
-using ModestTree.Util.XmlHelpers;
 using Zenject;
 
 namespace ModestTree.Pipeline

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using ModestTree.Util.Debugging;
 using System.Linq;
-using ModestTree.IO;
 using System.Collections.Generic;
 using ModestTree;
 using System.IO;

@@ -1,4 +1,3 @@
-using Galmelia.Pipeline;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -1,12 +1,10 @@
 using System.Threading.Tasks;
 using ModestTree.Util.Debugging;
 using System.Diagnostics;
-using ModestTree.IO;
 using System.Threading;
 using System.IO;
 using System;
 using ModestTree.Util;
-using ModestTree.Util.Asyncs;
 
 namespace ModestTree.Pipeline
 {

@@ -1,11 +1,9 @@
 using System.Threading.Tasks;
 using System.Linq;
 using System.Diagnostics;
-using ModestTree.IO;
 using System.Threading;
 using System;
 using ModestTree.Util;
-using ModestTree.Util.Asyncs;
 
 namespace ModestTree.Pipeline
 {

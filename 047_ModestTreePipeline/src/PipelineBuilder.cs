@@ -8,9 +8,6 @@ using System.Text;
 using System.Collections.Generic;
 using System.Linq;
 using ModestTree;
-using Galmelia.AsyncAwaitUtil;
-using Galmelia.JsonNet;
-using Galmelia.Debugging;
 
 namespace ModestTree.Pipeline
 {

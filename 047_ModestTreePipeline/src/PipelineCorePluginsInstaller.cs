@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using ModestTree.Util.Xml.Linq;
 using ModestTree.Mellevo;
 using Zenject;
 

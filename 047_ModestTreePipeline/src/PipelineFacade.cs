@@ -1,7 +1,6 @@
 using ModestTree.Mellevo;
 using ModestTree.Util;
 using ModestTree.Util.Debugging;
-using ModestTree.Util.IO.Native;
 using System;
 using System.Collections.Generic;
 using System.IO;

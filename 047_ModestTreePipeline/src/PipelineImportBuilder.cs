@@ -4,13 +4,9 @@ using Zenject;
 using System.Threading;
 using ModestTree.Util.Debugging;
 using System.Collections.Generic;
-using ModestTree.Util.Extensions;
 using System.Threading.Tasks;
 using ModestTree.Util;
-using ModestTree.Util.Async;
 using System.Linq;
-using ModestTree.Util.IO;
-using ModestTree.Util.Unsafe;
 using System.Xml.Linq;
 
 namespace ModestTree.Pipeline

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Threading;
-using ModestTree.Util.Unsafe;
 using System.Threading.Tasks;
 
 namespace ModestTree.Pipeline

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LibGit2Sharp;
-using ModestTree.Unity;
 using ModestTree.Util;
 using ModestTree.Util.Debugging;
 

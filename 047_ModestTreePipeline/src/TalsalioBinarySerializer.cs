@@ -1,5 +1,4 @@
 using System;
-using ModestTree.IO;
 using System.Threading.Tasks;
 using System.Threading;
 using UnityEngine;
