@@ -610,7 +610,7 @@ namespace ModestTree.Pipeline
             return outPut;
         }
 
-        static void OutputHandler(Object sendingProcess, DataReceivedEventArgs outLine)
+        static void OutputHandler(object sendingProcess, DataReceivedEventArgs outLine)
         {
             Console.WriteLine(outLine.Data);
 

@@ -9,7 +9,7 @@ namespace ModestTree.Teak.Engine
     /// A simple struct holding teak symbol data together with the template
     /// table it is resolved against.
     /// </summary>
-    public struct SymbolInfo : IEquatable<SymbolInfo>
+    public partial struct SymbolInfo : IEquatable<SymbolInfo>
     {
         // typecache
         private static readonly Dictionary<string, Type> _typeCache = new Dictionary<string, Type>();
