@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using SkiaSharp;
+using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
@@ -15,8 +16,6 @@ namespace UnityEngine
 
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGB64 = 10, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, ARGBInt = 17, RGInt = 18, RInt = 19, BGRA32 = 20 }
 
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-
     public enum SpriteMeshType { FullRect, Tight }
 
     public class Texture : Object
@@ -26,6 +25,11 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
+        public virtual bool isReadable => true;
+        public virtual GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_UNorm;
+
+        /// <summary>Counts the times the texture's content changed.</summary>
+        public uint updateCount { get; protected set; }
     }
 
     public sealed class Texture2D : Texture
@@ -87,13 +91,6 @@ namespace UnityEngine
             m_Pixels[y * m_Width + x] = color;
         }
 
-        public Color[] GetPixels()
-        {
-            var result = new Color[m_Pixels.Length];
-            for (var i = 0; i < result.Length; i++) result[i] = m_Pixels[i];
-            return result;
-        }
-
         public void SetPixels(Color[] colors)
         {
             for (var i = 0; i < m_Pixels.Length && i < colors.Length; i++) m_Pixels[i] = colors[i];
@@ -113,11 +110,11 @@ namespace UnityEngine
             Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length));
         }
 
-        public void Apply() { }
+        public void Apply() { updateCount++; }
 
-        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps) { Apply(); }
 
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { Apply(); }
 
         public void Compress(bool highQuality) { }
 
@@ -212,23 +209,29 @@ namespace UnityEngine
     {
         public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
 
+        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits, int mipCount) : this(width, height, colorFormat, depthBufferBits)
+        {
+            this.mipCount = mipCount;
+        }
+
         public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits) : this()
         {
             this.width = width;
             this.height = height;
             this.colorFormat = colorFormat;
             this.depthBufferBits = depthBufferBits;
-            msaaSamples = 1;
-            volumeDepth = 1;
         }
 
         public int width { get; set; }
         public int height { get; set; }
-        public int msaaSamples { get; set; }
-        public int volumeDepth { get; set; }
         public RenderTextureFormat colorFormat { get; set; }
         public int depthBufferBits { get; set; }
+        public int mipCount { get; set; }
+        public RenderTextureCreationFlags flags { get; set; }
     }
+
+    [Flags]
+    public enum RenderTextureCreationFlags { MipMap = 1, AutoGenerateMips = 2, SRGB = 4, EyeTexture = 8, EnableRandomWrite = 16, CreatedFromScript = 32, AllowVerticalFlip = 128, NoResolvedColorSurface = 256, DynamicallyScalable = 1024, BindMS = 2048 }
 
     public class RenderTexture : Texture
     {
@@ -244,23 +247,25 @@ namespace UnityEngine
             this.format = format;
         }
 
-        public RenderTexture(RenderTextureDescriptor desc) : this(desc.width, desc.height, desc.depthBufferBits, desc.colorFormat) { }
+        public RenderTexture(RenderTextureDescriptor desc) : this(desc.width, desc.height, desc.depthBufferBits, desc.colorFormat) { m_Flags = desc.flags; }
+
+        public RenderTexture(int width, int height, int depth, GraphicsFormat format) : this(width, height, depth, RenderTextureFormat.Default) { m_GraphicsFormat = format; }
+
+        GraphicsFormat m_GraphicsFormat = GraphicsFormat.R8G8B8A8_UNorm;
+        RenderTextureCreationFlags m_Flags;
+
+        public override GraphicsFormat graphicsFormat => m_GraphicsFormat;
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool IsCreated() => m_Created;
 
-        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(width, height, format, depth) { msaaSamples = antiAliasing };
+        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(width, height, format, depth) { flags = m_Flags };
 
         bool m_Created;
 
         public bool Create() { m_Created = true; return true; }
 
         public void Release() { m_Created = false; }
-
-        public void DiscardContents() { }
 
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0);
 
@@ -316,4 +321,9 @@ namespace UnityEngine
             };
         }
     }
+}
+
+namespace UnityEngine.Experimental.Rendering
+{
+    public enum GraphicsFormat { None = 0, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4, B8G8R8A8_SRGB = 88, B8G8R8A8_UNorm = 87 }
 }
