@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ModestTree.Pipeline.Vcs;
 using ModestTree.Util;
 using Newtonsoft.Json;
 using LibGit2Sharp;

@@ -35,9 +35,11 @@ namespace ModestTree.Teak.Engine
         /// </summary>
         public bool IsAssignableFrom(SymbolInfo other)
         {
+            var self = this;
+
             for (var type = other; !type.IsEmpty; type = type.GetBaseType())
             {
-                if (type == this || type.GetInterfaceTypes().Any(x => x == this || IsAssignableFrom(x)))
+                if (type == self || type.GetInterfaceTypes().Any(x => x == self || self.IsAssignableFrom(x)))
                 {
                     return true;
                 }
