@@ -12,7 +12,6 @@ namespace Zenject
     {
         None,
         Copy,
-        Move,
     }
 
     internal enum ScopeTypes
@@ -65,9 +64,10 @@ namespace Zenject
         public readonly List<TypeValuePair> Arguments = new List<TypeValuePair>();
         public bool NonLazy;
         public CopyModes CopyMode;
+        // The creator gives a list, each item of which answers the binding's contract.
+        public bool Multiple;
         // Builds the value in the given container; null builds the concrete type with new.
         public Func<DiContainer, InjectContext, Type, object> Creator;
-        public Action<InjectContext, object> OnInstantiated;
         public GameObjectOptions GameObject;
 
         public void SetInstance(object instance)
@@ -149,7 +149,6 @@ namespace Zenject
             {
                 instance = container.InstantiateInternal(concrete, new List<TypeValuePair>(Arguments), context, store);
             }
-            OnInstantiated?.Invoke(context, instance);
             return instance;
         }
     }
@@ -189,11 +188,6 @@ namespace Zenject
             return this;
         }
 
-        public NonLazyBinder MoveIntoAllSubContainers()
-        {
-            Binding.CopyMode = CopyModes.Move;
-            return this;
-        }
     }
 
     public class ConditionCopyNonLazyBinder : CopyNonLazyBinder
@@ -233,17 +227,20 @@ namespace Zenject
             return this;
         }
 
-        public ConditionCopyNonLazyBinder WithArguments<TParam1>(TParam1 param1)
+        // This container keeps what a binding built per binding already, so instances of two
+        // bindings never mix; the id only names the cached instances.
+        public ConditionCopyNonLazyBinder WithConcreteId(object concreteIdentifier)
         {
-            Binding.Arguments.AddRange(InjectUtil.CreateArgListExplicit(param1));
             return this;
         }
 
-        public ConditionCopyNonLazyBinder WithArgumentsExplicit(IEnumerable<TypeValuePair> args)
+        public ConditionCopyNonLazyBinder WithArguments<TParam1, TParam2, TParam3, TParam4>(
+            TParam1 param1, TParam2 param2, TParam3 param3, TParam4 param4)
         {
-            Binding.Arguments.AddRange(args);
+            Binding.Arguments.AddRange(InjectUtil.CreateArgListExplicit(param1, param2, param3, param4));
             return this;
         }
+
     }
 
     public class ScopeArgConditionCopyNonLazyBinder : ArgConditionCopyNonLazyBinder
@@ -268,12 +265,6 @@ namespace Zenject
         public ArgConditionCopyNonLazyBinder AsTransient()
         {
             Binding.Scope = ScopeTypes.Transient;
-            return this;
-        }
-
-        public ScopeArgConditionCopyNonLazyBinder OnInstantiated<T>(Action<InjectContext, T> callback)
-        {
-            Binding.OnInstantiated = (context, instance) => callback(context, (T)instance);
             return this;
         }
     }
@@ -320,12 +311,6 @@ namespace Zenject
         public TransformScopeArgConditionCopyNonLazyBinder UnderTransform(Func<InjectContext, Transform> parentGetter)
         {
             _options.Parent = parentGetter;
-            return this;
-        }
-
-        public TransformScopeArgConditionCopyNonLazyBinder UnderTransformGroup(string groupName)
-        {
-            _options.Parent = context => context.Container.TransformGroup(groupName);
             return this;
         }
     }
@@ -433,6 +418,7 @@ namespace Zenject
         public SubContainerBinder FromSubContainerResolveAll()
         {
             var source = new SubContainerSource();
+            Binding.Multiple = true;
             Binding.Creator = (container, context, concrete) =>
                 source.Get(container, context).ResolveAll(concrete);
             return new SubContainerBinder(Binding, source);
@@ -513,12 +499,6 @@ namespace Zenject
         public FromBinderGeneric<TContract> To(Type concreteType)
         {
             Binding.ConcreteType = concreteType;
-            return this;
-        }
-
-        public FromBinderGeneric<TContract> ToSelf()
-        {
-            Binding.ConcreteType = null;
             return this;
         }
     }
