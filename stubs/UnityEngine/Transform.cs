@@ -65,20 +65,12 @@ namespace UnityEngine
             this.localPosition = localPosition;
             this.localRotation = localRotation;
         }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
-        {
-            position = this.position;
-            rotation = this.rotation;
-        }
 
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
         public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-        public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
         public void Translate(Vector3 translation) => Translate(translation, Space.Self);
         public void Translate(Vector3 translation, Space relativeTo)
@@ -148,8 +140,10 @@ namespace UnityEngine
             if (parent == _parent) return;
             for (var t = parent; t != null; t = t._parent)
                 if (t == this) throw new InvalidOperationException("Cannot make a transform a child of itself or of its own children.");
+            SendToSelfAndDescendants("OnBeforeTransformParentChanged");
             var wasActive = gameObject.activeInHierarchy;
             var oldScene = gameObject.SceneRef;
+            var oldParent = _parent;
             Vector3 worldPosition = position, worldScale = lossyScale;
             var worldRotation = rotation;
             _parent?.Children.Remove(this);
@@ -170,6 +164,15 @@ namespace UnityEngine
             OnParentChanged(worldPositionStays);
             hasChanged = true;
             gameObject.ActivationChanged(wasActive);
+            SendToSelfAndDescendants("OnTransformParentChanged");
+            oldParent?.gameObject.SendEngineMessage("OnTransformChildrenChanged");
+            _parent?.gameObject.SendEngineMessage("OnTransformChildrenChanged");
+        }
+
+        void SendToSelfAndDescendants(string message)
+        {
+            gameObject.SendEngineMessage(message);
+            foreach (var child in Children.ToList()) child.SendToSelfAndDescendants(message);
         }
 
         static float Div(float a, float b) => b == 0f ? a : a / b;
@@ -217,6 +220,7 @@ namespace UnityEngine
             var list = _parent.Children;
             list.Remove(this);
             list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
+            _parent.gameObject.SendEngineMessage("OnTransformChildrenChanged");
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
