@@ -64,6 +64,8 @@ namespace Zenject
         public readonly List<TypeValuePair> Arguments = new List<TypeValuePair>();
         public bool NonLazy;
         public CopyModes CopyMode;
+        // The creator gives a list, each item of which answers the binding's contract.
+        public bool Multiple;
         // Builds the value in the given container; null builds the concrete type with new.
         public Func<DiContainer, InjectContext, Type, object> Creator;
         public GameObjectOptions GameObject;
@@ -225,9 +227,17 @@ namespace Zenject
             return this;
         }
 
-        public ConditionCopyNonLazyBinder WithArguments<TParam1>(TParam1 param1)
+        // This container keeps what a binding built per binding already, so instances of two
+        // bindings never mix; the id only names the cached instances.
+        public ConditionCopyNonLazyBinder WithConcreteId(object concreteIdentifier)
         {
-            Binding.Arguments.AddRange(InjectUtil.CreateArgListExplicit(param1));
+            return this;
+        }
+
+        public ConditionCopyNonLazyBinder WithArguments<TParam1, TParam2, TParam3, TParam4>(
+            TParam1 param1, TParam2 param2, TParam3 param3, TParam4 param4)
+        {
+            Binding.Arguments.AddRange(InjectUtil.CreateArgListExplicit(param1, param2, param3, param4));
             return this;
         }
 
@@ -408,6 +418,7 @@ namespace Zenject
         public SubContainerBinder FromSubContainerResolveAll()
         {
             var source = new SubContainerSource();
+            Binding.Multiple = true;
             Binding.Creator = (container, context, concrete) =>
                 source.Get(container, context).ResolveAll(concrete);
             return new SubContainerBinder(Binding, source);
