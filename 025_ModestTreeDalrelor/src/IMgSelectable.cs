@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace ModestTree.Dalrelor
 {
-    public interface IMgSelectable : IMgControl
+    public interface IMgSelectable : IMgControlBase, IMgElement
     {
         /// <summary>
         /// Graphics beyond targetGraphic that react to selection transitions.

@@ -1,0 +1,9 @@
+namespace ModestTree.Dalrelor
+{
+    /// <summary>
+    /// The control was pressed (clicked or submitted).
+    /// </summary>
+    public interface IMgControlPressArgs : IMgEventArgs, IMgEventUsage
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace ModestTree.Dalrelor
+{
+    /// <summary>
+    /// The control's press ended.
+    /// </summary>
+    public interface IMgControlUpArgs : IMgEventArgs, IMgEventUsage
+    {
+    }
+}
