@@ -7,10 +7,12 @@ namespace ModestTree.Dalrelor
         /// <summary>
         /// This Impl hides the MgElementImpl Impl inherited from IMgElementBase.
         /// </summary>
-        MgControlImpl Impl
+        new MgControlImpl Impl
         {
             get;
         }
+
+        MgElementImpl IMgElementBase.Impl => Impl;
 
         IMgControlEvents Events
         {

@@ -4,7 +4,7 @@ using UnityEngine.UI;
 
 namespace ModestTree.Dalrelor
 {
-    public interface IMgTab : IMgControl
+    public interface IMgTab : IMgControlBase, IMgElement
     {
         /// <summary>
         /// The panel that shows the current page.

@@ -1,5 +1,4 @@
 using ModestTree.Dalrelor.Internal;
-using ModestTree.Dalrelor.Internal.MgList;
 using UnityEngine;
 
 namespace ModestTree.Dalrelor

@@ -3,7 +3,7 @@ namespace ModestTree.Dalrelor
     /// <summary>
     /// Brush settings; ShapeHeadFilename is used when BrushHead is Shape.
     /// </summary>
-    public class TextureDrawOptions
+    public partial class TextureDrawOptions
     {
         public enum BrushHeadType
         {

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace ModestTree.Dalrelor
 {
-    public class TextureDrawOptions
+    public partial class TextureDrawOptions
     {
         /// <summary>
         /// Nullable fields let unset options fall back to Defaults without storing them on each

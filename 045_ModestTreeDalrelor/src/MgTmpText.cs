@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace ModestTree.Dalrelor
 {
-    public class MgTmpText : TextMeshProUGUI, IMgText
+    public class MgTmpText : TextMeshProUGUI, IMgText, IMgControlBase
     {
         readonly ValueMap<TextAnchor, TextAlignmentOptions> _alignmentsMap;
         readonly Subject _rectTransformDimensionsChanged = new Subject();
@@ -281,26 +281,26 @@ namespace ModestTree.Dalrelor
         }
 
         // See IMgControlBase for docs
-        string IMgControlBase.name
+        string IMgElementBase.name
         {
             get { return name; }
             set  { name = value; }
         }
 
         // See IMgControlBase for docs
-        GameObject IMgControlBase.gameObject
+        GameObject IMgElementBase.gameObject
         {
             get { return gameObject; }
         }
 
         // See IMgControlBase for docs
-        Transform IMgControlBase.transform
+        Transform IMgElementBase.transform
         {
             get { return transform; }
         }
 
         // See IMgControlBase for docs
-        bool IMgControlBase.enabled
+        bool IMgElementBase.enabled
         {
             get { return enabled; }
             set { enabled = value; }

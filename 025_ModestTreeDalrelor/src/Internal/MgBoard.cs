@@ -1,3 +1,4 @@
+using ModestTree.Dalrelor.Internal;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +12,7 @@ using Zenject;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
 	/// <summary>
 	/// Logical group of items positioned on a scrollable board

@@ -1,3 +1,4 @@
+using ModestTree.Dalrelor.Internal;
 using System;
 using ModestTree.Util;
 using UnityEngine;
@@ -6,7 +7,7 @@ using ModestTree;
 using ModestTree.Dalrelor.Unity;
 using Zenject;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
 	[RequireComponent(typeof(RectTransform))]
 	[RequireComponent(typeof(MgUnityInputDispatcher))]

@@ -1,3 +1,4 @@
+using ModestTree.Dalrelor.Internal;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +11,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Zenject;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
     [AddComponentMenu("MGUI/Mg Dropdown",35)]
     [RequireComponent(typeof(RectTransform))]

@@ -1,14 +1,15 @@
+using ModestTree.Dalrelor.Internal;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
     /// <summary>
     /// Plain Graphic that draws nothing extra and carries the shared control implementation, so it
     /// can serve as an IMgControl.
     /// </summary>
     [RequireComponent(typeof(CanvasRenderer))]
-    public class MgGraphic : Graphic, IMgGraphic
+    public class MgGraphic : Graphic, IMgGraphic, IMgControlBase
     {
         [SerializeField]
         MgControlImpl _impl;
@@ -82,7 +83,7 @@ namespace ModestTree.Dalrelor.Internal
         /// Explicit members map the lowercase Unity names on the interface to the Unity object
         /// itself.
         /// </summary>
-        string IMgControlBase.name
+        string IMgElementBase.name
         {
             get
             {
@@ -94,7 +95,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        GameObject IMgControlBase.gameObject
+        GameObject IMgElementBase.gameObject
         {
             get
             {
@@ -102,7 +103,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        Transform IMgControlBase.transform
+        Transform IMgElementBase.transform
         {
             get
             {
@@ -110,7 +111,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        bool IMgControlBase.enabled
+        bool IMgElementBase.enabled
         {
             get
             {

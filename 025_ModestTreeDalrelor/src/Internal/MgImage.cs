@@ -1,8 +1,9 @@
+using ModestTree.Dalrelor.Internal;
 using ModestTree.Dalrelor.Unity;
 using UnityEngine;
 using MU = ModestTree.Util;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
     [AddComponentMenu("MGUI/Mg Image", 11)]
     public class MgImage : UnityEngine.UI.Image, IMgImage

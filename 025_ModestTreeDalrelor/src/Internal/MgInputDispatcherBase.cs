@@ -1,6 +1,7 @@
+using ModestTree.Dalrelor.Internal;
 using UnityEngine;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
     public abstract class MgInputDispatcherBase : MonoBehaviour, IMgInputDispatcher
     {

@@ -1,9 +1,10 @@
+using ModestTree.Dalrelor.Internal;
 using ModestTree.Dalrelor.Unity;
 using ModestTree.Util;
 using UniRx;
 using UnityEngine;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
     /// <summary>
     /// Needs MgUnityInputDispatcher on the same object; Unity adds it when this component is added.
@@ -320,7 +321,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        string IMgControlBase.name
+        string IMgElementBase.name
         {
             get
             {
@@ -332,7 +333,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        GameObject IMgControlBase.gameObject
+        GameObject IMgElementBase.gameObject
         {
             get
             {
@@ -340,7 +341,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        Transform IMgControlBase.transform
+        Transform IMgElementBase.transform
         {
             get
             {
@@ -348,7 +349,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        bool IMgControlBase.enabled
+        bool IMgElementBase.enabled
         {
             get
             {

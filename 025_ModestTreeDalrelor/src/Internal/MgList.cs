@@ -1,3 +1,4 @@
+using ModestTree.Dalrelor.Internal;
 #nullable enable
 
 using System;
@@ -10,7 +11,7 @@ using Zenject;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
     [AddComponentMenu("MGUI/Mg List", 32)]
     [DisallowMultipleComponent]

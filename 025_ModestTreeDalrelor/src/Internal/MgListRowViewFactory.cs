@@ -1,6 +1,7 @@
+using ModestTree.Dalrelor.Internal;
 using ModestTree.Util;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
     /// <summary>
     /// Row views are parented under the list's content panel, so the list must already have a

@@ -1,3 +1,4 @@
+using ModestTree.Dalrelor.Internal;
 using ExtModestTree;
 using ModestTree.Dalrelor.Unity;
 using UnityEngine;
@@ -5,7 +6,7 @@ using UnityEngine.EventSystems;
 using Zenject;
 using UniRx;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
     [AddComponentMenu("MGUI/Mg Slider", 33)]
     [RequireComponent(typeof(RectTransform))]

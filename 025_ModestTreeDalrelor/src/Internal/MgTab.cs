@@ -1,3 +1,4 @@
+using ModestTree.Dalrelor.Internal;
 using System;
 using System.Collections.Generic;
 using ModestTree.Util;
@@ -7,7 +8,7 @@ using UnityEngine.EventSystems;
 using Zenject;
 using Object = UnityEngine.Object;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
     /// <summary>
     /// Tab control that builds one toggle button per page inside the toggle area and keeps exactly
@@ -368,7 +369,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        string IMgControlBase.name
+        string IMgElementBase.name
         {
             get
             {
@@ -381,7 +382,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        GameObject IMgControlBase.gameObject
+        GameObject IMgElementBase.gameObject
         {
             get
             {
@@ -389,7 +390,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        Transform IMgControlBase.transform
+        Transform IMgElementBase.transform
         {
             get
             {
@@ -397,7 +398,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        bool IMgControlBase.enabled
+        bool IMgElementBase.enabled
         {
             get
             {

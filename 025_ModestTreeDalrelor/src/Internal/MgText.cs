@@ -1,17 +1,18 @@
+using ModestTree.Dalrelor.Internal;
 using System;
 using System.Text;
 using UniRx;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
     /// <summary>
     /// Text label that can size its rect to its content and shorten overflowing text with an
     /// ellipsis, putting the full text in a tooltip.
     /// </summary>
     [AddComponentMenu("MGUI/Mg Text", 10)]
-    public class MgText : Text, IMgText
+    public class MgText : Text, IMgText, IMgControlBase
     {
         private readonly Subject _rectTransformDimensionsChanged = new Subject();
 
@@ -410,7 +411,7 @@ namespace ModestTree.Dalrelor.Internal
             _isDirty = false;
         }
 
-        string IMgControlBase.name
+        string IMgElementBase.name
         {
             get
             {
@@ -423,7 +424,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        GameObject IMgControlBase.gameObject
+        GameObject IMgElementBase.gameObject
         {
             get
             {
@@ -431,7 +432,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        Transform IMgControlBase.transform
+        Transform IMgElementBase.transform
         {
             get
             {
@@ -439,7 +440,7 @@ namespace ModestTree.Dalrelor.Internal
             }
         }
 
-        bool IMgControlBase.enabled
+        bool IMgElementBase.enabled
         {
             get
             {

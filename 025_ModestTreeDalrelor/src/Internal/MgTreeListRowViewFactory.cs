@@ -1,6 +1,7 @@
+using ModestTree.Dalrelor.Internal;
 using ModestTree.Util;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
     /// <summary>
     /// Row views are created under the list's ContentPanel transform, which is handed to the base

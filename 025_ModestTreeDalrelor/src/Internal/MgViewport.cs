@@ -1,7 +1,8 @@
+using ModestTree.Dalrelor.Internal;
 using ModestTree.Util;
 using UnityEngine;
 
-namespace ModestTree.Dalrelor.Internal
+namespace ModestTree.Dalrelor
 {
     [AddComponentMenu("MGUI/Mg Viewport", 12), RequireComponent(typeof(MgViewportGraphic))]
     public class MgViewport : MgControl, IMgViewport

@@ -1,7 +1,6 @@
 using System;
 using Galmelia.Ui;
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Internal.MgList;
 using Zenject;
 using UnityEngine;
 using UnityEngine.Pool;
