@@ -69,7 +69,7 @@ namespace ModestTree.JitsiWebrtcFacade
         /// Calls to this method are removed at compile time unless WEBRTCDEBUG is defined.
         /// </summary>
         [System.Diagnostics.Conditional("WEBRTCDEBUG")]
-        void XmppLog(string log, LogLevel level=LogLevel.DEBUG)
+        void XmppLog(string log, LogLevel level=LogLevel.Debug)
         {
             LogUtil.WriteLogOnUnityThread("XmppFileUpload",log,level);
         }

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using ModestTree.Common;
 using ModestTree.Util;
 using UnityAsyncAwaitUtil;
 using UnityEngine;
