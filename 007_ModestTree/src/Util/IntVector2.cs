@@ -43,6 +43,16 @@ namespace ModestTree.Util
             return new IntVector2(Mathf.RoundToInt(value.x), Mathf.RoundToInt(value.y));
         }
 
+        public Vector2 ToVector2()
+        {
+            return new Vector2(x, y);
+        }
+
+        public static Vector2 operator *(float factor, IntVector2 value)
+        {
+            return new Vector2(factor * value.x, factor * value.y);
+        }
+
         public static IntVector2 operator +(IntVector2 left, IntVector2 right)
         {
             return new IntVector2(left.x + right.x, left.y + right.y);
