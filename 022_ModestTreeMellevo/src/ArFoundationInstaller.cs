@@ -1,5 +1,4 @@
 using System;
-using Galmelia.Ar.UnderDevelopment;
 using UnityEngine;
 using UnityEngine.XR.ARFoundation;
 using Zenject;

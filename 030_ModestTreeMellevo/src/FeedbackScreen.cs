@@ -2,7 +2,6 @@ using System;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
 using ModestTree.Util;
-using ModestTree.Zenject;
 using UniRx;
 using UnityEngine;
 using Zenject;

@@ -1,5 +1,4 @@
 using ModestTree.Common;
-using ModestTree.UiImporter.Builders.Mgui;
 using ModestTree.Util;
 using UnityEngine;
 using Zenject;

@@ -8,7 +8,6 @@ using ModestTree.Common;
 using ModestTree.DorriZa;
 using ModestTree.Dalrelor;
 using ModestTree.Util.Debugging;
-using UnityUtility;
 using Zenject;
 
 namespace ModestTree.Mellevo

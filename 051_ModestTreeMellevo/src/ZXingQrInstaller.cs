@@ -9,15 +9,15 @@ namespace ModestTree.Mellevo
         menuName = "Installers/Common/ZXingQrInstaller")]
     public class ZXingQrInstaller : ScriptableObjectInstaller<ZXingQrInstaller>
     {
-        public Common.WebcamHelper.Settings WebcamHelper;
+        public ModestTree.Common.WebcamHelper.Settings WebcamHelper;
 
         public override void InstallBindings()
         {
             Container.Bind<IQrScanner>().To<ZXingQrScanner>().AsSingle();
             // The WebcamHelper built with these arguments goes only to QrCameraController, so
             // other WebcamHelper bindings elsewhere are not affected.
-            Container.Bind<Common.WebcamHelper>()
-                .WithArguments<int, int, int, Common.WebcamHelper.Settings>(1360, 768, 24, WebcamHelper)
+            Container.Bind<ModestTree.Common.WebcamHelper>()
+                .WithArguments<int, int, int, ModestTree.Common.WebcamHelper.Settings>(1360, 768, 24, WebcamHelper)
                 .WhenInjectedInto<QrCameraController>();
             Container.BindInterfacesAndSelfTo<QrCameraController>().AsSingle();
 

@@ -11,7 +11,6 @@ using UnityEngine;
 using ModestTree.Util;
 using ModestTree.Util.Debugging;
 using UnityEngine.Networking;
-using ModestTree.Util.Coroutine;
 
 namespace ModestTree.Common
 {

@@ -9,7 +9,7 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Util;
-using ModestTree.ChainOfTrust;
+using ChainOfTrust;
 using UnityEngine;
 using Debug=UnityEngine.Debug;
 using Zenject;

@@ -13,14 +13,14 @@ namespace ModestTree.Mellevo
     /// Runtime parser. Options are parsed lazily on first access, and a later deep link replaces
     /// them.
     /// </summary>
-    public class CommandLineParser : Common.ICommandLineParser
+    public class CommandLineParser : ModestTree.Common.ICommandLineParser
     {
         const string ArgErrorMessage = "Invalid arguments given";
 
-        readonly Common.ProductSceneSettings _productSettings;
+        readonly ModestTree.Common.ProductSceneSettings _productSettings;
         CommandLineOptions _options;
 
-        public CommandLineParser(Common.ProductSceneSettings productSceneSettings)
+        public CommandLineParser(ModestTree.Common.ProductSceneSettings productSceneSettings)
         {
             _productSettings = productSceneSettings;
         }

@@ -9,13 +9,13 @@ using UnityEngine;
 
 namespace ModestTree.Mellevo
 {
-    public class EditorCommandLineParser : Common.ICommandLineParser
+    public class EditorCommandLineParser : ModestTree.Common.ICommandLineParser
     {
-        readonly Common.ProductSceneSettings _productSettings;
+        readonly ModestTree.Common.ProductSceneSettings _productSettings;
         readonly Settings _settings;
         CommandLineOptions _options;
 
-        public EditorCommandLineParser(Common.ProductSceneSettings productSceneSettings, Settings settings)
+        public EditorCommandLineParser(ModestTree.Common.ProductSceneSettings productSceneSettings, Settings settings)
         {
             _productSettings = productSceneSettings;
             _settings = settings;
