@@ -62,6 +62,8 @@ namespace ModestTree.Common
         TalsalioPlayer,
         XplorerEditor,
         XplorerPlayer,
+        Xplorer360,
+        XplorerPlayer360,
         XplorerServer,
         TechCompanion,
         Barc,
