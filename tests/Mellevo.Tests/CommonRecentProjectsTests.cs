@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using System.Linq;
+using ModestTree.Common;
+using ModestTree.Util;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    public class CommonRecentProjectsTests
+    {
+        static RecentProjectsHelper StartFrontend()
+        {
+            var container = new DiContainer();
+            CommonGlobalInstaller.InstallFromResource(container);
+            container.BindInterfacesAndSelfTo<RecentProjectsHelper>().AsSingle();
+            return container.Resolve<RecentProjectsHelper>();
+        }
+
+        static RecentProjectItem Project(string name)
+        {
+            var path = Path.Combine(ModestTree.PathUtil.UserStoragePath, "CommonRecentProjectsTests", name + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return new RecentProjectItem { FullPath = path, DisplayName = name, CommonLanguages = new System.Collections.Generic.List<string>() };
+        }
+
+        [Fact]
+        public void TheLastOpenedProjectComesFirstInTheNextRunAndMissingFoldersAreDropped()
+        {
+            var first = Project("first");
+            var second = Project("second");
+            var gone = Project("gone");
+            var recent = StartFrontend();
+            recent.Save(new[] { first, second, gone }.ToList());
+
+            recent.AddToPublishedProjectsList(second);
+            Directory.Delete(gone.FullPath);
+
+            var names = StartFrontend().GetRecentFiles().Select(p => p.DisplayName).ToList();
+            Assert.Equal(new[] { "second", "first" }, names);
+        }
+    }
+}
