@@ -1,7 +1,6 @@
 using System;
 using ModestTree.Util;
 using ModestTree.Util.Debugging;
-using ModestTree.Util.Extensions;
 
 using UniRx;
 

@@ -44,7 +44,7 @@ namespace ModestTree.Dalrelor
             // supported or the platform is Android or iOS, even when the type is Default.
             if (_inputType != MguiInstaller.InputType.Vr)
             {
-                if (Input.touchSupported || UnityPlatformHelper.IsAndroid || UnityPlatformHelper.IsIos)
+                if (UnityEngine.Input.touchSupported || UnityPlatformHelper.IsAndroid || UnityPlatformHelper.IsIos)
                 {
                     Container.BindInterfacesAndSelfTo<SimpleTouchMouseStateProvider>()
                         .AsSingle();

@@ -157,7 +157,7 @@ namespace ModestTree.Dalrelor
             return GetPreferredValues(text, 0, height.Value).x;
         }
 
-        public void SetText(string text, EllipsisMode ellipsisMode = EllipsisMode.Ellipsis)
+        public void SetText(string text, EllipsisMode ellipsisMode = EllipsisMode.HorizontalEnd)
         {
             if (ellipsisMode == EllipsisMode.None)
             {

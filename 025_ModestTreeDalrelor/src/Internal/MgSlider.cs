@@ -1,5 +1,4 @@
 using ModestTree.Dalrelor.Internal;
-using ExtModestTree;
 using ModestTree.Dalrelor.Unity;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -331,7 +331,7 @@ namespace ModestTree.Dalrelor
             _ellipsisHandler.Text = text;
             _ellipsisHandler.Prefix = String.Empty;
             _ellipsisHandler.Postfix = String.Empty;
-            _ellipsisHandler.Mode = EllipsisMode.Horizontal;
+            _ellipsisHandler.Mode = EllipsisMode.HorizontalEnd;
             UpdateText();
         }
 
@@ -525,7 +525,7 @@ namespace ModestTree.Dalrelor
 
                 // A zero-width rect is skipped, since nothing would fit and the loop would cut to
                 // one character.
-                if (Mode == EllipsisMode.Horizontal && rect.width > 0f && currentWidth > rect.width)
+                if (Mode == EllipsisMode.HorizontalEnd && rect.width > 0f && currentWidth > rect.width)
                 {
                     var lastValidLength = Text.Length;
                     RefillStringBuilder();

@@ -1,4 +1,3 @@
-using Galmelia.Ui;
 using ModestTree.Dalrelor;
 using UnityEngine;
 using System.Collections.Generic;

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using ModestTree.Profiling;
-using Galmelia.Util;
-using Galmelia.Zenject.Entity;
 using UnityEngine;
 using UnityEngine.Pool;
 

@@ -1,5 +1,4 @@
 using System;
-using Galmelia.Ui;
 using ModestTree.Dalrelor;
 using Zenject;
 using UnityEngine;
