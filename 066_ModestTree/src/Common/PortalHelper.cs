@@ -16,7 +16,7 @@ using Zenject;
 
 namespace ModestTree.Common
 {
-    public class PortalHelper : ApiHelper
+    public partial class PortalHelper : ApiHelper
     {
         public PortalHelper(
             SavedSettingsHelper savedSettingsHelper, JsonWebServiceProxy restService, IStringEncryptor stringEncryptor, PortalHelper.Settings settings)

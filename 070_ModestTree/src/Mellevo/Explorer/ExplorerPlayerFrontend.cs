@@ -3,7 +3,6 @@ using UniRx;
 using Zenject;
 using ModestTree.Common;
 using IUiRegistry = ModestTree.Util.IUiRegistry;
-using TextDisplayAlignment = ModestTree.Dalrelor.TextDisplayAlignment;
 using IMgInputManager = ModestTree.Dalrelor.IMgInputManager;
 using IMgKeyDownArgs = ModestTree.Dalrelor.IMgKeyDownArgs;
 
