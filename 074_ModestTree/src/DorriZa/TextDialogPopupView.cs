@@ -1,0 +1,7 @@
+namespace ModestTree.DorriZa
+{
+    public class TextDialogPopupView : DialogPopupViewBase
+    {
+        public ModestTree.Dalrelor.MgText BodyText;
+    }
+}
