@@ -8,8 +8,6 @@ using Zenject;
 using UniRx;
 using ModestTree;
 using ModestTree.Util.Debugging;
-using ModestTree.Util.UnityEventKit;
-using ModestTree.Util.Extension;
 
 namespace ModestTree.DorriZa
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using ModestTree.Util;
 using UnityEngine;
 using ModestTree.Dalrelor;
-using ModestTree.Util.Unity;
 using UniRx;
 using Zenject;
 

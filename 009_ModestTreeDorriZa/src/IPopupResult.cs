@@ -3,7 +3,6 @@ using UnityEngine;
 using Zenject;
 using ModestTree.Util;
 using UniRx;
-using Debug = ModestTree.Util.Debug;
 
 namespace ModestTree.DorriZa
 {

@@ -4,7 +4,6 @@ using ModestTree.DorriZa;
 using ModestTree.Dalrelor;
 using ModestTree.Util;
 using Zenject;
-using Assets.Modest.Common;
 using ModestTree;
 using UnityEngine;
 using UniRx;
