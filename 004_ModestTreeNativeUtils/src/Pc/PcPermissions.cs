@@ -1,4 +1,3 @@
-using ModestTree.NativeUtils.Android;
 using System.Threading.Tasks;
 using UnityEngine;
 
@@ -63,6 +62,36 @@ namespace ModestTree.NativeUtils.Pc
 		}
 
 		public Task<bool> RequestGallery()
+		{
+			return Task.FromResult(true);
+		}
+
+		public Task<bool> HasCameraPermissions()
+		{
+			return Task.FromResult(true);
+		}
+
+		public Task<bool> RequestCameraPermissions()
+		{
+			return Task.FromResult(true);
+		}
+
+		public Task<bool> HasPhotoPermissions()
+		{
+			return Task.FromResult(true);
+		}
+
+		public Task<bool> RequestPhotoPermissions()
+		{
+			return Task.FromResult(true);
+		}
+
+		public Task<bool> HasLocationPermissions()
+		{
+			return Task.FromResult(true);
+		}
+
+		public Task<bool> RequestLocationPermissions()
 		{
 			return Task.FromResult(true);
 		}
