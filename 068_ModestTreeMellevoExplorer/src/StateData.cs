@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ModestTree.Util.Debugging;
-using ModestTree.Util.Unity;
 using UnityEngine;
 using ModestTree.Util;
 using Zenject;
-using ModestTree.Localization;
 
 namespace ModestTree.Mellevo.Explorer
 {

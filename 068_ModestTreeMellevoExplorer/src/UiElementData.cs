@@ -1,7 +1,6 @@
 using ModestTree.Util;
 using ModestTree;
 using UnityEngine;
-using ModestTree.Teak.IO;
 
 namespace ModestTree.Mellevo.Explorer
 {

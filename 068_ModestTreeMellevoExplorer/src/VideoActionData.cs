@@ -2,7 +2,6 @@ using System;
 using ModestTree.Util;
 using ModestTree;
 using UnityEngine;
-using ModestTree.Teak.IO;
 
 namespace ModestTree.Mellevo.Explorer
 {
