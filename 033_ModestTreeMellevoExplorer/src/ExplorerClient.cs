@@ -96,25 +96,25 @@ namespace ModestTree.Mellevo.Explorer
             _commandHandlers = new Dictionary<CommandTypes, System.Action<CommandMessage>>()
             {
                 { CommandTypes.Presenter, _presenterChanged },
-                { CommandTypes.State, _stateChanged },
+                { CommandTypes.ChangeState, _stateChanged },
                 { CommandTypes.Lesson, _lessonChanged },
-                { CommandTypes.DisplayHideOrder, _displayHidden },
-                { CommandTypes.LaserPointerTargetUpdated, _laserPointerTargetUpdated },
+                { CommandTypes.HideDisplay, _displayHidden },
+                { CommandTypes.ToolLaserPointerTargetUpdated, _laserPointerTargetUpdated },
                 { CommandTypes.DummySceneObjectMoveStarted, _dummySceneObjectMoveStarted },
                 { CommandTypes.DummySceneObjectMoveEnded, _dummySceneObjectMoveEnded },
                 { CommandTypes.SceneObjectMoveStarted, _sceneObjectMoveStarted },
                 { CommandTypes.SceneObjectMoveEnded, _sceneObjectMoveEnded },
                 { CommandTypes.StateDataChanged, _stateDataChanged },
-                { CommandTypes.ActionTriggered, _actionTriggered },
+                { CommandTypes.TriggerAction, _actionTriggered },
                 { CommandTypes.DrawingShapeAdded, _drawShapeAdded },
                 { CommandTypes.DrawingShapesCleared, _shapesCleared },
                 { CommandTypes.GroupTeleport, _groupTeleported},
-                { CommandTypes.BeaconPlaced, _beaconPlaced },
+                { CommandTypes.PlaceBeacon, _beaconPlaced },
                 { CommandTypes.BeaconLightsEnabled, _beaconLightsEnabled },
-                { CommandTypes.BeaconRemoved, _beaconRemoved },
-                { CommandTypes.UserKicked, _userKicked },
-                { CommandTypes.UserMuted, _userMuted },
-                { CommandTypes.UserInvited, _userInvited }
+                { CommandTypes.RemoveBeacon, _beaconRemoved },
+                { CommandTypes.KickUser, _userKicked },
+                { CommandTypes.MuteUser, _userMuted },
+                { CommandTypes.InviteUser, _userInvited }
             };
 
             // Every CommandTypes value must have an entry. Adding an enum member without adding it
@@ -666,7 +666,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             return IssueCommand(new CommandMessage
             {
-                Type = CommandTypes.State,
+                Type = CommandTypes.ChangeState,
                 User = _userId,
                 Name = id.ToString()
             });
@@ -686,7 +686,7 @@ namespace ModestTree.Mellevo.Explorer
 
             var resetStateCommand = new CommandMessage
             {
-                Type = CommandTypes.State,
+                Type = CommandTypes.ChangeState,
                 User = _userId,
                 Name = Guid.Empty.ToString()
             };
@@ -726,7 +726,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             return IssueCommand(new CommandMessage
             {
-                Type = CommandTypes.UserInvited,
+                Type = CommandTypes.InviteUser,
                 Name = userId
             });
         }
@@ -735,7 +735,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             return IssueCommand(new CommandMessage
             {
-                Type = CommandTypes.UserKicked,
+                Type = CommandTypes.KickUser,
                 Name = userId
             });
         }
@@ -747,7 +747,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 return IssueCommand(new CommandMessage
                 {
-                    Type = CommandTypes.UserMuted,
+                    Type = CommandTypes.MuteUser,
                     Name = userId,
                     BooleanValue = mute,
                     User = _userId
@@ -768,7 +768,7 @@ namespace ModestTree.Mellevo.Explorer
 
             return IssueCommand(new CommandMessage
             {
-                Type = CommandTypes.ActionTriggered,
+                Type = CommandTypes.TriggerAction,
                 User = _userId,
                 Name = actionId,
                 IntValue = actionSource,
@@ -782,7 +782,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             return IssueCommand(new CommandMessage
             {
-                Type = CommandTypes.DisplayHideOrder,
+                Type = CommandTypes.HideDisplay,
                 User = _userId
             });
         }
@@ -861,7 +861,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             return IssueCommand(new CommandMessage
             {
-                Type = CommandTypes.LaserPointerTargetUpdated,
+                Type = CommandTypes.ToolLaserPointerTargetUpdated,
                 User = _userId,
                 Name = id
             });
@@ -881,7 +881,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             return IssueCommand(new CommandMessage
             {
-                Type = CommandTypes.BeaconPlaced,
+                Type = CommandTypes.PlaceBeacon,
                 Bytes = beaconViewData
             });
         }
@@ -899,7 +899,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             return IssueCommand(new CommandMessage
             {
-                Type = CommandTypes.BeaconRemoved
+                Type = CommandTypes.RemoveBeacon
             });
         }
 

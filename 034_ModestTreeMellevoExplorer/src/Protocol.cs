@@ -24,15 +24,15 @@ namespace ModestTree.Mellevo.Explorer
     /// </summary>
     public enum MessageType
     {
-        PlayerUpdateMessage = 0,
-        FullStateMessage = 1,
-        CommandMessage = 2,
+        PlayerState = 0,
+        FullState = 1,
+        Command = 2,
         UserMessage = 3,
-        StartupMessage = 4,
-        AuthChallengeMessage = 5,
-        AuthResponseMessage = 6,
-        DisconnectMessage = 7,
-        SceneObjectUpdateMessage = 8,
+        Startup = 4,
+        AuthChallenge = 5,
+        AuthResponse = 6,
+        Disconnect = 7,
+        SceneObjectUpdate = 8,
     }
 
     /// <summary>
@@ -42,23 +42,23 @@ namespace ModestTree.Mellevo.Explorer
     public enum CommandTypes
     {
         // Presentation
-        SetPresenter = 0,
+        Presenter = 0,
         ChangeState = 1,
-        LoadLesson = 2,
+        Lesson = 2,
         HideDisplay = 3,
 
         // Tools
         ToolLaserPointerTargetUpdated = 4,
 
         // Scene objects
-        StartDummySceneObjectMove = 5,
-        EndDummySceneObjectMove = 6,
-        StartSceneObjectMove = 7,
-        EndSceneObjectMove = 8,
-        StateDataChange = 9,
+        DummySceneObjectMoveStarted = 5,
+        DummySceneObjectMoveEnded = 6,
+        SceneObjectMoveStarted = 7,
+        SceneObjectMoveEnded = 8,
+        StateDataChanged = 9,
         TriggerAction = 10,
-        DrawShapeAdd = 11,
-        ShapesClear = 12,
+        DrawingShapeAdded = 11,
+        DrawingShapesCleared = 12,
 
         // Beacon commands
         GroupTeleport = 13,

@@ -44,7 +44,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             _explorerClient.SubscribeToCommand(CommandTypes.ToolLaserPointerTargetUpdated, OnLaserPointerTargetUpdated);
 
-            _explorerClient.SubscribeToCommand(CommandTypes.UserKicked, ClientUserKicked);
+            _explorerClient.SubscribeToCommand(CommandTypes.KickUser, ClientUserKicked);
 
             _explorerUserManager.UserDictionary.ObserveAdd().Subscribe(x =>
             {
@@ -82,7 +82,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             _explorerClient.UnsubscribeFromCommand(CommandTypes.ToolLaserPointerTargetUpdated, OnLaserPointerTargetUpdated);
 
-            _explorerClient.UnsubscribeFromCommand(CommandTypes.UserKicked, ClientUserKicked);
+            _explorerClient.UnsubscribeFromCommand(CommandTypes.KickUser, ClientUserKicked);
             
             // Resets IsLasered on every pointed view so no highlight outlives this manager.
             OnUsersCleared();
