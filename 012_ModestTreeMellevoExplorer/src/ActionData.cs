@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using ModestTree.Util;
 
 namespace ModestTree.Mellevo.Explorer
@@ -9,7 +10,9 @@ namespace ModestTree.Mellevo.Explorer
     /// </summary>
     public class ActionData
     {
+        public Guid Id;
         public Guid ActionKey;
+        public bool? Enabled;
         public string Label;
         public string Title;
         public string Description;
@@ -17,6 +20,10 @@ namespace ModestTree.Mellevo.Explorer
         public Guid? FileId;
         public Guid? StateId;
         public ActionTypes? ActionType;
+        public Pid? SceneId;
+        public string MediaSettingsId;
+        public AnimationData AnimationData;
+        public List<ScriptCallSettings> Scripts;
 
         public MediaSettings MediaSettings;
         public FontSettings FontSettings;
@@ -34,6 +41,20 @@ namespace ModestTree.Mellevo.Explorer
             FileId = other.FileId ?? FileId;
             StateId = other.StateId ?? StateId;
             ActionType = other.ActionType ?? ActionType;
+            Enabled = other.Enabled ?? Enabled;
+            SceneId = other.SceneId ?? SceneId;
+            MediaSettingsId = other.MediaSettingsId ?? MediaSettingsId;
+            Scripts = other.Scripts ?? Scripts;
+
+            if (other.AnimationData != null)
+            {
+                if (AnimationData == null)
+                {
+                    AnimationData = new AnimationData();
+                }
+
+                AnimationData.Apply(other.AnimationData);
+            }
 
             // Nested settings merge field by field instead of being replaced, so a layer that sets
             // only one media value keeps the rest from earlier layers.
@@ -66,7 +87,13 @@ namespace ModestTree.Mellevo.Explorer
             {
                 // Field names are the stored keys; renaming one here without renaming it in
                 // DeserializeConstructor makes saved data read back as unset.
+                writer.Write("Id", value.Id);
                 writer.Write("ActionKey", value.ActionKey);
+                writer.Write("Enabled", value.Enabled);
+                writer.Write("SceneId", value.SceneId);
+                writer.Write("MediaSettingsId", value.MediaSettingsId);
+                writer.Write("AnimationData", value.AnimationData);
+                writer.Write("Scripts", value.Scripts);
                 writer.Write("Label", value.Label);
                 writer.Write("Title", value.Title);
                 writer.Write("Description", value.Description);
@@ -85,7 +112,13 @@ namespace ModestTree.Mellevo.Explorer
                 // field names.
                 return new ActionData()
                 {
+                    Id = reader.Read<Guid>("Id"),
                     ActionKey = reader.Read<Guid>("ActionKey"),
+                    Enabled = reader.Read<bool?>("Enabled"),
+                    SceneId = reader.Read<Pid?>("SceneId"),
+                    MediaSettingsId = reader.Read<string>("MediaSettingsId"),
+                    AnimationData = reader.Read<AnimationData>("AnimationData"),
+                    Scripts = reader.Read<List<ScriptCallSettings>>("Scripts"),
                     Label = reader.Read<string>("Label"),
                     Title = reader.Read<string>("Title"),
                     Description = reader.Read<string>("Description"),
@@ -113,7 +146,69 @@ namespace ModestTree.Mellevo.Explorer
             PlayAnimation,
             PlayAudio,
             ChangeState,
-            ChangeLesson
+            ChangeLesson,
+            Hide,
+            Toggle,
+            Zoom,
+            Animation,
+            Script,
+            FrontEnd,
+            ObjectClick
+        }
+
+        /// <summary>
+        /// Where an info popup sits: the horizontal place in the low four bits, the vertical place
+        /// in the next four.
+        /// </summary>
+        public enum PopupHorizontalAlignment
+        {
+            Left = 0x01,
+            Center = 0x02,
+            Right = 0x04
+        }
+
+        public enum PopupVerticalAlignment
+        {
+            Top = 0x10,
+            Middle = 0x20,
+            Bottom = 0x40
+        }
+
+        public enum PopupAlignment
+        {
+            TopLeft = PopupVerticalAlignment.Top | PopupHorizontalAlignment.Left,
+            TopCenter = PopupVerticalAlignment.Top | PopupHorizontalAlignment.Center,
+            TopRight = PopupVerticalAlignment.Top | PopupHorizontalAlignment.Right,
+            MiddleLeft = PopupVerticalAlignment.Middle | PopupHorizontalAlignment.Left,
+            MiddleCenter = PopupVerticalAlignment.Middle | PopupHorizontalAlignment.Center,
+            MiddleRight = PopupVerticalAlignment.Middle | PopupHorizontalAlignment.Right,
+            BottomLeft = PopupVerticalAlignment.Bottom | PopupHorizontalAlignment.Left,
+            BottomCenter = PopupVerticalAlignment.Bottom | PopupHorizontalAlignment.Center,
+            BottomRight = PopupVerticalAlignment.Bottom | PopupHorizontalAlignment.Right
+        }
+
+        /// <summary>
+        /// Fills data from the source, with Defaults for the unset labels and type. The ids of the
+        /// state, file and scene object stay null when unset, as the actions check for them.
+        /// </summary>
+        public static void PopulateFromActionData(ActionData data, ActionData sourceData)
+        {
+            data.Id = sourceData?.Id ?? Guid.Empty;
+            data.ActionKey = sourceData?.ActionKey ?? Guid.Empty;
+            data.Enabled = sourceData?.Enabled ?? true;
+            data.ActionType = sourceData?.ActionType ?? Defaults.ActionType;
+            data.Label = sourceData?.Label ?? Defaults.Label;
+            data.Title = sourceData?.Title ?? Defaults.Title;
+            data.Description = sourceData?.Description ?? Defaults.Description;
+            data.AnimationName = sourceData?.AnimationName ?? Defaults.AnimationName;
+            data.FileId = sourceData?.FileId;
+            data.StateId = sourceData?.StateId;
+            data.SceneId = sourceData?.SceneId;
+            data.MediaSettingsId = sourceData?.MediaSettingsId;
+            data.MediaSettings = sourceData?.MediaSettings;
+            data.FontSettings = sourceData?.FontSettings;
+            data.AnimationData = sourceData?.AnimationData;
+            data.Scripts = sourceData?.Scripts;
         }
 
         public static class Defaults

@@ -42,6 +42,29 @@ namespace ModestTree.Util
 
         public static Pid Empty { get { return _empty; } }
 
+        /// <summary>
+        /// The load index held in the first 4 bytes; 0 for an empty Pid.
+        /// </summary>
+        public int Index
+        {
+            get { return _pathData == null || _pathData.Length < 4 ? 0 : BitConverter.ToInt32(_pathData, 0); }
+        }
+
+        /// <summary>
+        /// The same transform path hash under another load index (a model loaded at another place).
+        /// </summary>
+        public static Pid ReplaceLoadIndex(Pid pid, int loadIndex)
+        {
+            var loadBytes = BitConverter.GetBytes(loadIndex);
+            var bytes = new byte[Math.Max(pid._pathData?.Length ?? 0, loadBytes.Length)];
+            if (pid._pathData != null)
+            {
+                Buffer.BlockCopy(pid._pathData, 0, bytes, 0, pid._pathData.Length);
+            }
+            Buffer.BlockCopy(loadBytes, 0, bytes, 0, loadBytes.Length);
+            return new Pid(bytes);
+        }
+
         public override bool Equals(object obj)
         {
             if (!(obj is Pid))
