@@ -886,7 +886,7 @@ namespace ModestTree.Mellevo.Explorer
                     if (loopAudio != null)
                         mediaSettings.PlaybackMode = loopAudio.Value
                             ? MediaSettings.PlaybackModes.Loop
-                            : MediaSettings.PlaybackModes.NoLoop;
+                            : MediaSettings.PlaybackModes.PlayOnce;
 
                     mediaSettings.FileId = reader.Read<Guid?>("AudioAssetKey", false);
 
