@@ -9,7 +9,7 @@ namespace ModestTree.Mellevo.Explorer
     /// A partial change to an on-model annotation: every field is nullable so a state can override
     /// only what it sets, and the rest come from earlier states or Defaults.
     /// </summary>
-    public class HitPointChangeData
+    public class LegacyHitPointChangeData
     {
         public Guid Id;
 
@@ -18,6 +18,11 @@ namespace ModestTree.Mellevo.Explorer
         public Vector3? Scale;
 
         public bool? Enabled;
+        public bool? EnabledInXr;
+        public bool? ScaleWithCameraDistance;
+        public float? ScaleFactor;
+        public BackgroundTypeEnum? BackgroundType;
+        public string MediaSettingsId;
         public bool? FaceCamera;
         public bool? RenderOnTop;
         public bool? RelativeToTarget;
@@ -50,6 +55,16 @@ namespace ModestTree.Mellevo.Explorer
 
         public UiElementData TextUiElementData;
         public UiElementData BackgroundUiElementData;
+
+        /// <summary>
+        /// The background is the image of BackgroundFileId (a plain rectangle without one) or the
+        /// built-in hexagon.
+        /// </summary>
+        public enum BackgroundTypeEnum
+        {
+            Image,
+            Hex
+        }
 
         /// <summary>
         /// Values used when a field is still null after all changes are applied. Some entries, such
@@ -96,13 +111,18 @@ namespace ModestTree.Mellevo.Explorer
         /// Layers other's set values over this one; null fields in other keep the current value. Id
         /// and Name are never copied.
         /// </summary>
-        public void Apply(HitPointChangeData other)
+        public void Apply(LegacyHitPointChangeData other)
         {
             Position = other.Position ?? Position;
             Rotation = other.Rotation ?? Rotation;
             Scale = other.Scale ?? Scale;
 
             Enabled = other.Enabled ?? Enabled;
+            EnabledInXr = other.EnabledInXr ?? EnabledInXr;
+            ScaleWithCameraDistance = other.ScaleWithCameraDistance ?? ScaleWithCameraDistance;
+            ScaleFactor = other.ScaleFactor ?? ScaleFactor;
+            BackgroundType = other.BackgroundType ?? BackgroundType;
+            MediaSettingsId = other.MediaSettingsId ?? MediaSettingsId;
             FaceCamera = other.FaceCamera ?? FaceCamera;
             RenderOnTop = other.RenderOnTop ?? RenderOnTop;
             RelativeToTarget = other.RelativeToTarget ?? RelativeToTarget;
@@ -178,9 +198,9 @@ namespace ModestTree.Mellevo.Explorer
             }
         }
 
-        public class Serializer : Serializer<HitPointChangeData>
+        public class Serializer : Serializer<LegacyHitPointChangeData>
         {
-            public override void SerializeConstructor(HitPointChangeData value, ISerializationWriter writer)
+            public override void SerializeConstructor(LegacyHitPointChangeData value, ISerializationWriter writer)
             {
                 writer.Write("Id", value.Id);
 
@@ -206,6 +226,11 @@ namespace ModestTree.Mellevo.Explorer
                 writer.Write("BackgroundFileId", value.BackgroundFileId);
 
                 writer.Write("Enabled", value.Enabled);
+                writer.Write("EnabledInXr", value.EnabledInXr);
+                writer.Write("ScaleWithCameraDistance", value.ScaleWithCameraDistance);
+                writer.Write("ScaleFactor", value.ScaleFactor);
+                writer.Write("BackgroundType", value.BackgroundType);
+                writer.Write("MediaSettingsId", value.MediaSettingsId);
                 writer.Write("FaceCamera", value.FaceCamera);
                 writer.Write("RenderOnTop", value.RenderOnTop);
                 writer.Write("RelativeToTarget", value.RelativeToTarget);
@@ -239,9 +264,9 @@ namespace ModestTree.Mellevo.Explorer
             /// Version is ignored; missing fields depend on what the reader returns for an absent
             /// name.
             /// </summary>
-            public override HitPointChangeData DeserializeConstructor(int version, ISerializationReader reader)
+            public override LegacyHitPointChangeData DeserializeConstructor(int version, ISerializationReader reader)
             {
-                var hitPointData = new HitPointChangeData();
+                var hitPointData = new LegacyHitPointChangeData();
                 hitPointData.Id = reader.Read<Guid>("Id");
                 hitPointData.Position = reader.Read<Vector3?>("Position");
                 hitPointData.Rotation = reader.Read<Quaternion?>("Rotation");
@@ -265,6 +290,11 @@ namespace ModestTree.Mellevo.Explorer
                 // RelativeToTarget is written but not read here, so it comes back null after a
                 // load and falls back to its default.
                 hitPointData.Enabled = reader.Read<bool?>("Enabled");
+                hitPointData.EnabledInXr = reader.Read<bool?>("EnabledInXr");
+                hitPointData.ScaleWithCameraDistance = reader.Read<bool?>("ScaleWithCameraDistance");
+                hitPointData.ScaleFactor = reader.Read<float?>("ScaleFactor");
+                hitPointData.BackgroundType = reader.Read<BackgroundTypeEnum?>("BackgroundType");
+                hitPointData.MediaSettingsId = reader.Read<string>("MediaSettingsId");
                 hitPointData.FaceCamera = reader.Read<bool?>("FaceCamera");
                 hitPointData.RenderOnTop = reader.Read<bool?>("RenderOnTop");
                 hitPointData.DisplayLine = reader.Read<bool?>("DisplayLine");
