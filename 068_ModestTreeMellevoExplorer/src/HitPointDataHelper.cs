@@ -29,9 +29,9 @@ namespace ModestTree.Mellevo.Explorer
             {
                 Id = ConvertIdToPid(legacyData.Id),
                 Name = legacyData.Name,
-                LocalPosition = legacyData.Position,
-                LocalRotation = legacyData.Rotation,
-                LocalScale = legacyData.Scale,
+                Position = legacyData.Position,
+                Rotation = legacyData.Rotation,
+                Scale = legacyData.Scale,
                 Enabled = legacyData.Enabled,
                 EnabledInXr = legacyData.EnabledInXr,
                 FaceCamera = legacyData.FaceCamera,
