@@ -1,6 +1,5 @@
 using ModestTree.Dalrelor;
 using ModestTree.Mellevo.Explorer.PlayerApi;
-using ModestTree.Mellevo.Util;
 using ModestTree.Util;
 using UnityEngine;
 using Zenject;

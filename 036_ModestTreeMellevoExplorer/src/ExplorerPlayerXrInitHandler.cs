@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
-using ModestTree.Mellevo.Player;
-using ModestTree.Mellevo.Player.Ui;
 using ModestTree.Teak.Engine;
 using ModestTree.Util;
 using UniRx;

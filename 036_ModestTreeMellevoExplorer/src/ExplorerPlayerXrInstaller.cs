@@ -1,7 +1,6 @@
 using System;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
-using ModestTree.Mellevo.Util;
 using ModestTree.Util;
 using UnityEngine;
 using UnityEngine.XR.Interaction.Toolkit;

@@ -1,7 +1,6 @@
 using ModestTree.Common;
 using ModestTree.Mellevo.Explorer.PlayerSubInstaller;
 using ModestTree.Mellevo.Gamelift;
-using ModestTree.Mellevo.Util;
 using Zenject;
 
 namespace ModestTree.Mellevo.Explorer

@@ -1,6 +1,5 @@
 using ModestTree.Dalrelor;
 using ModestTree.Mellevo.Explorer.PlayerApi;
-using ModestTree.Mellevo.Util;
 using Unity.XR.CoreUtils;
 using UnityEngine;
 using UnityEngine.XR.Interaction.Toolkit;

@@ -5,7 +5,6 @@ using ModestTree.Dalrelor;
 using UniRx;
 using ModestTree.Util;
 using ModestTree.Common;
-using ModestTree.Mellevo.Multiplayer;
 
 namespace ModestTree.Mellevo.Explorer
 {

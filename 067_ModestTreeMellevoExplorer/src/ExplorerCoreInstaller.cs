@@ -2,14 +2,11 @@ using Assets.Scripts.BezierCurvedParticlesFlow;
 using Assets.Scripts.BezierCurvedParticlesFlow.Utilities;
 using ModestTree.Common;
 using ModestTree.Mellevo.Explorer;
-using ModestTree.Mellevo.GuiControls;
 using ModestTree.Util;
 using UnityEngine;
 using UnityEngine.AI;
 using Zenject;
-using ModestTree.Mellevo.Highlighting;
 using ModestTree.Mellevo.Signals;
-using ModestTree.Mellevo.SkyboxProvider;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.AssetManagement;
 

@@ -1,6 +1,3 @@
-using ModestTree.Mellevo.GuiControls;
-using ModestTree.Mellevo.Highlighting;
-using ModestTree.Mellevo.SkyboxProvider;
 using UnityEngine;
 using Zenject;
 

@@ -1,4 +1,3 @@
-using ModestTree.Common.Ui;
 using ModestTree.Util;
 using UnityEngine;
 using Zenject;

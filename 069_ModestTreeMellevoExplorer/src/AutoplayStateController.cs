@@ -22,7 +22,7 @@ namespace ModestTree.Mellevo.Explorer
         readonly ReactiveProperty<bool> _loopStateList = new ReactiveProperty<bool>();
 
         readonly ExplorerSceneController _sceneController;
-        readonly Common.ProductSceneSettings _sceneSettings;
+        readonly ModestTree.Common.ProductSceneSettings _sceneSettings;
         readonly AsyncProcessor _asyncProcessor;
         readonly StateManager _stateManager;
         readonly SceneManager _sceneManger;
@@ -48,7 +48,7 @@ namespace ModestTree.Mellevo.Explorer
 
         public AutoplayStateController(
             ExplorerSceneController sceneController,
-            Common.ProductSceneSettings sceneSettings,
+            ModestTree.Common.ProductSceneSettings sceneSettings,
             AsyncProcessor asyncProcessor,
             StateManager stateManager,
             SceneManager sceneManger,

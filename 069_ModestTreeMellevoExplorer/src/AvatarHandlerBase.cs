@@ -218,7 +218,7 @@ namespace ModestTree.Mellevo.Explorer
             private readonly AvatarModelPool _avatarModelPool;
             private readonly AsyncProcessor _asyncProcessor;
             private readonly ExplorerClient _explorerClient;
-            private readonly Common.MaterialCache _materialCache;
+            private readonly MaterialCache _materialCache;
             private readonly ExplorerUser _explorerUser;
             private readonly Settings _settings;
             private readonly IInstantiator _instantiator;
@@ -259,7 +259,7 @@ namespace ModestTree.Mellevo.Explorer
                 AvatarModelPool avatarModelPool,
                 AsyncProcessor asyncProcessor,
                 ExplorerClient explorerClient,
-                Common.MaterialCache materialCache,
+                MaterialCache materialCache,
                 ExplorerUser explorerUser,
                 Settings settings,
                 IInstantiator instantiator,

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
-using ModestTree.Mellevo.Explorer.Enums;
 using UnityEngine;
 using Zenject;
 

@@ -1,8 +1,6 @@
 using ModestTree;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
-using ModestTree.Mellevo.Explorer.Enums;
-using ModestTree.Mellevo.Explorer.Xapi;
 using ModestTree.Mellevo.Profiling;
 using ModestTree.Util;
 using Zenject;

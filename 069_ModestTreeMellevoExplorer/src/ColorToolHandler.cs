@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using ModestTree.Dalrelor;
-using ModestTree.Mellevo.Explorer.Async;
-using ModestTree.Mellevo.Explorer.Enums;
 using UnityEngine;
 using Zenject;
 using ModestTree.Util;

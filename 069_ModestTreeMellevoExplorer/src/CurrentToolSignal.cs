@@ -1,5 +1,4 @@
 using ModestTree;
-using ModestTree.Common.Multiplayer;
 using ModestTree.DorriZa;
 
 namespace ModestTree.Mellevo.Explorer

@@ -3,10 +3,8 @@ using UniRx;
 using UnityEngine;
 using Zenject;
 using ModestTree.Common;
-using ModestTree.Mellevo.Explorer.Enums;
 using ModestTree.Dalrelor;
 using ModestTree.Taa;
-using ModestTree.Input;
 using ModestTree.Util;
 
 namespace ModestTree.Mellevo.Explorer

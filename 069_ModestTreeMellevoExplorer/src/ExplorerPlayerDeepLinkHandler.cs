@@ -8,10 +8,10 @@ namespace ModestTree.Mellevo.Explorer
 {
     public class ExplorerPlayerDeepLinkHandler : DisposableCollectorBase
     {
-        readonly Common.ILoadingSceneLoader _loadingSceneLoader;
+        readonly ModestTree.Common.ILoadingSceneLoader _loadingSceneLoader;
         readonly PermissionsManager _permissionsManager;
-        readonly Common.ICommandLineParser _commandLineParser;
-        readonly Common.ProductSceneSettings _sceneSettings;
+        readonly ModestTree.Common.ICommandLineParser _commandLineParser;
+        readonly ModestTree.Common.ProductSceneSettings _sceneSettings;
         readonly DeepLinkHandler _deepLinkHandler;
         readonly ExplorerClient _explorerClient;
         readonly StateManager _stateManager;
@@ -23,10 +23,10 @@ namespace ModestTree.Mellevo.Explorer
         bool _enabled;
 
         public ExplorerPlayerDeepLinkHandler(
-            Common.ILoadingSceneLoader loadingSceneHandler,
+            ModestTree.Common.ILoadingSceneLoader loadingSceneHandler,
             PermissionsManager permissionsManager,
-            Common.ICommandLineParser commandLineParser,
-            Common.ProductSceneSettings sceneSettings,
+            ModestTree.Common.ICommandLineParser commandLineParser,
+            ModestTree.Common.ProductSceneSettings sceneSettings,
             DeepLinkHandler deepLinkHandler,
             ExplorerClient explorerClient,
             StateManager stateManager,
@@ -53,16 +53,16 @@ namespace ModestTree.Mellevo.Explorer
             _deepLinkHandler.DeepLinkChangedStream
                 .Subscribe(OnDeepLinkChanged).AddTo(this);
 
-            _signalBus.Subscribe<Common.ShowLoadingScreenSignal>(OnShowLoadingSignal);
+            _signalBus.Subscribe<ModestTree.Common.ShowLoadingScreenSignal>(OnShowLoadingSignal);
         }
 
         public override void Dispose()
         {
-            _signalBus.Unsubscribe<Common.ShowLoadingScreenSignal>(OnShowLoadingSignal);
+            _signalBus.Unsubscribe<ModestTree.Common.ShowLoadingScreenSignal>(OnShowLoadingSignal);
             base.Dispose();
         }
 
-        void OnShowLoadingSignal(Common.ShowLoadingScreenSignal signal)
+        void OnShowLoadingSignal(ModestTree.Common.ShowLoadingScreenSignal signal)
         {
             // Deep links are ignored while a loading screen is showing, and also before the first
             // signal arrives.

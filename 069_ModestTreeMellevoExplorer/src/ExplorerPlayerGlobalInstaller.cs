@@ -1,11 +1,9 @@
 using Zenject;
 using UnityEngine;
 using ModestTree;
-using ModestTree.Rx;
 using UniRx;
 using ModestTree.Util;
 using ModestTree.Profiling;
-using ModestTree.Zenject.Signals;
 using ModestTree.Common;
 
 namespace ModestTree.Mellevo.Explorer

@@ -3,11 +3,8 @@ using UnityEngine;
 using UniRx;
 using Zenject;
 using ModestTree.Util;
-using ModestTree.Mellevo.Explorer.Enums;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
-using ModestTree.Input;
-using ModestTree.Mellevo.Explorer.Async;
 
 namespace ModestTree.Mellevo.Explorer
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ModestTree.Dalrelor;
-using ModestTree.Mellevo.Explorer.Enums;
 using ModestTree.Util;
 using UnityEngine;
 using Zenject;

@@ -1,5 +1,4 @@
 using ModestTree.Util;
-using ModestTree.Mellevo.Explorer.Enums;
 using Zenject;
 using System;
 using System.Collections.Generic;

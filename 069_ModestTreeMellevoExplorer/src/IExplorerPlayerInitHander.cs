@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Dalrelor;
-using ModestTree.Mellevo.Explorer.State;
 using ModestTree.Root.PostGame;
 using ModestTree.Teak.Engine;
 using ModestTree.Util;

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ModestTree.Dalrelor;
-using ModestTree.Mellevo.Explorer.Sim;
-using ModestTree.Mellevo.Explorer.Sim.Event;
-using ModestTree.Mellevo.Explorer.State;
 using ModestTree.Util;
 using UniRx;
 using UnityEngine;

@@ -2,10 +2,8 @@ using Zenject;
 using ModestTree;
 using UnityEngine;
 using ModestTree.DorriZa;
-using ModestTree.Rx;
 using UniRx;
 using ModestTree.Util;
-using ModestTree.Zenject.Signals;
 
 namespace ModestTree.Mellevo.Explorer
 {

@@ -12,7 +12,6 @@ using ModestTree.Mellevo.Common.Ui;
 using ModestTree.DorriZa;
 using ModestTree.Debugging;
 using ModestTree.Common;
-using ModestTree.Input;
 using ModestTree;
 using ModestTree.UnityUtil;
 using ModestTree.Util;

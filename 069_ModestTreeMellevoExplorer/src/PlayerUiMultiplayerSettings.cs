@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ModestTree;
 using ModestTree.Common;
-using ModestTree.Common.Ui;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Internal;
 using ModestTree.DorriZa;

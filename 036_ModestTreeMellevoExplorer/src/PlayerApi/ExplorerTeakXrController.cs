@@ -1,5 +1,4 @@
 using ModestTree.LanleTra.Runtime;
-using ModestTree.Mellevo.Util;
 using UnityEngine;
 
 namespace ModestTree.Mellevo.Explorer.PlayerApi
