@@ -9,8 +9,6 @@ namespace UnityEngine
     [Flags]
     public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
@@ -20,7 +18,6 @@ namespace UnityEngine
         public Collider collider { get; set; }
         public int colliderInstanceID => collider != null ? collider.GetInstanceID() : 0;
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.GetComponentInParent<Rigidbody>() : null;
     }
 
     public class Collider : Component
@@ -29,7 +26,7 @@ namespace UnityEngine
 
         public Collider() { s_All.Add(this); }
 
-        internal static List<Collider> Live
+        internal static List<Collider> Active
         {
             get
             {
@@ -235,24 +232,16 @@ namespace UnityEngine
         }
     }
 
-    public class Rigidbody : Component
-    {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public Vector3 velocity { get; set; }
-    }
-
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~4;
-        public const int AllLayers = ~0;
 
         static List<RaycastHit> Cast(Ray ray, float maxDistance, int layerMask)
         {
             var hits = new List<RaycastHit>();
             var direction = ray.direction.normalized;
             var normalized = new Ray(ray.origin, direction);
-            foreach (var collider in Collider.Live.ToArray())
+            foreach (var collider in Collider.Active.ToArray())
             {
                 if (((1 << collider.gameObject.layer) & layerMask) == 0) continue;
                 if (collider.Raycast(normalized, out var hit, maxDistance)) hits.Add(hit);
@@ -270,9 +259,6 @@ namespace UnityEngine
             hitInfo = hits.Count > 0 ? hits[0] : default(RaycastHit);
             return hits.Count > 0;
         }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Raycast(ray, out hitInfo, maxDistance, layerMask);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) => Raycast(new Ray(origin, direction), out hitInfo);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
@@ -297,7 +283,7 @@ namespace UnityEngine
             for (var i = 0; i < 8; i++)
                 box.Encapsulate(center + orientation * Vector3.Scale(halfExtents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
             var count = 0;
-            foreach (var collider in Collider.Live.ToArray())
+            foreach (var collider in Collider.Active.ToArray())
             {
                 if (count >= results.Length) break;
                 if (!collider.enabled || !collider.gameObject.activeInHierarchy) continue;
