@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 
-namespace ModestTree.Util
+namespace ModestTree.Util.Serialization
 {
     /// <summary>
     /// The binary form of a serialized document: the same element tree as the XML form, each

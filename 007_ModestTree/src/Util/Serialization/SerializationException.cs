@@ -18,4 +18,19 @@ namespace ModestTree.Util
         {
         }
     }
+
+    /// <summary>
+    /// Thrown by the SerializationManager when a document cannot be read. Result holds the root
+    /// object when it had been made before the failure (its contents may be incomplete), else null.
+    /// </summary>
+    public class DeserializationException : SerializationException
+    {
+        public DeserializationException(string message, Exception innerException, object result)
+            : base(message, innerException)
+        {
+            Result = result;
+        }
+
+        public object Result { get; private set; }
+    }
 }

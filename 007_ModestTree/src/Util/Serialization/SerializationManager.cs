@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Xml.Linq;
+using ModestTree.Util.Serialization;
 
 namespace ModestTree.Util
 {
@@ -110,16 +111,17 @@ namespace ModestTree.Util
 
         object Deserialize(Func<XElement> getRoot, Type expectedType, string relativeToDirectory, string id)
         {
+            var reader = new SerializationReader(_registry);
+
             try
             {
-                var reader = new SerializationReader(_registry);
                 reader.Begin(getRoot(), relativeToDirectory);
                 return reader.ReadRoot(expectedType);
             }
             catch (Exception e)
             {
-                var error = e is SerializationException
-                    ? e : new SerializationException("Failed to read serialized data{0}: {1}".Fmt(id == null ? "" : " '" + id + "'", e.Message), e);
+                var error = new DeserializationException(
+                    "Failed to read serialized data{0}: {1}".Fmt(id == null ? "" : " '" + id + "'", e.Message), e, reader.RootObject);
 
                 if (DeserializeFailed != null)
                 {

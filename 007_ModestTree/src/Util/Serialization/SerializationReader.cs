@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using ModestTree.Util.Serialization;
 
 namespace ModestTree.Util
 {
@@ -38,6 +39,12 @@ namespace ModestTree.Util
             get { return _version; }
         }
 
+        // The root object once it has been made (before its contents are read), else null
+        public object RootObject
+        {
+            get; private set;
+        }
+
         /// <summary>
         /// Starts reading a document; throws when its version is newer than this program's.
         /// </summary>
@@ -47,6 +54,7 @@ namespace ModestTree.Util
             _relativeToDirectory = relativeToDirectory;
             _frames.Clear();
             _objects.Clear();
+            RootObject = null;
 
             var versionAttribute = root.Attribute("version");
             int version;
@@ -177,6 +185,11 @@ namespace ModestTree.Util
                 {
                     return serializer.Deserialize(_version, this, value =>
                     {
+                        if (element == _root)
+                        {
+                            RootObject = value;
+                        }
+
                         if (idAttribute != null)
                         {
                             _objects[int.Parse(idAttribute.Value)] = value;

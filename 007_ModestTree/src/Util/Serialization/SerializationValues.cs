@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-namespace ModestTree.Util
+namespace ModestTree.Util.Serialization
 {
     /// <summary>
     /// What the readers and writers share: the primitive values stored as text, the names of

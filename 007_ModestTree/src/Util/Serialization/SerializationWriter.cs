@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml.Linq;
+using ModestTree.Util.Serialization;
 
 namespace ModestTree.Util
 {
