@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ModestTree.Util.Debugging;
-using ModestTree.Util.Unity;
 using UnityEngine;
 using ModestTree.Util;
 using Zenject;
-using ModestTree.Localization;
 
 namespace ModestTree.Mellevo.Explorer
 {
@@ -888,7 +886,7 @@ namespace ModestTree.Mellevo.Explorer
                     if (loopAudio != null)
                         mediaSettings.PlaybackMode = loopAudio.Value
                             ? MediaSettings.PlaybackModes.Loop
-                            : MediaSettings.PlaybackModes.NoLoop;
+                            : MediaSettings.PlaybackModes.PlayOnce;
 
                     mediaSettings.FileId = reader.Read<Guid?>("AudioAssetKey", false);
 
