@@ -13,6 +13,7 @@ namespace UnityEngine.XR
     {
         public static string loadedDeviceName { get; private set; } = "";
         public static string[] supportedDevices => new string[0];
+        public static bool isDeviceActive => false;
 
         /// <summary>No device is installed: nothing gets loaded.</summary>
         public static void LoadDeviceByName(string deviceName) { }
@@ -22,6 +23,7 @@ namespace UnityEngine.XR
     public static class XRDevice
     {
         public static string model => "";
+        public static float refreshRate => 0f;
     }
 }
 
@@ -34,6 +36,7 @@ namespace UnityEngine.XR.Management
     {
         public bool isInitializationComplete { get; private set; }
         public XRLoader activeLoader => null;
+        public List<XRLoader> loaders { get; } = new List<XRLoader>();
 
         public void InitializeLoaderSync() { isInitializationComplete = true; }
 
@@ -83,7 +86,6 @@ namespace Unity.XR.CoreUtils
     {
         public UnityEngine.Camera Camera { get; set; }
         public UnityEngine.GameObject Origin { get; set; }
-        public UnityEngine.GameObject CameraFloorOffsetObject { get; set; }
     }
 }
 
@@ -118,14 +120,8 @@ namespace UnityEngine.XR.Interaction.Toolkit
         }
     }
 
-    public class BaseInteractionEventArgs
-    {
-        public Interactors.IXRInteractor interactorObject { get; set; }
-        public Interactables.IXRInteractable interactableObject { get; set; }
-    }
-
-    public class HoverEnterEventArgs : BaseInteractionEventArgs { }
-    public class HoverExitEventArgs : BaseInteractionEventArgs { }
+    public class HoverEnterEventArgs { }
+    public class HoverExitEventArgs { }
 
     [Serializable] public sealed class HoverEnterEvent : UnityEvent<HoverEnterEventArgs> { }
     [Serializable] public sealed class HoverExitEvent : UnityEvent<HoverExitEventArgs> { }
@@ -133,17 +129,12 @@ namespace UnityEngine.XR.Interaction.Toolkit
 
 namespace UnityEngine.XR.Interaction.Toolkit.Interactors
 {
-    public interface IXRInteractor
-    {
-        Transform transform { get; }
-    }
-
     public class XRInputButtonReader
     {
         public InputActionReference inputActionReferencePerformed { get; set; } = new InputActionReference();
     }
 
-    public class XRRayInteractor : MonoBehaviour, IXRInteractor
+    public class XRRayInteractor : MonoBehaviour
     {
         public XRInputButtonReader selectInput { get; set; } = new XRInputButtonReader();
     }
@@ -151,12 +142,7 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
 
 namespace UnityEngine.XR.Interaction.Toolkit.Interactables
 {
-    public interface IXRInteractable
-    {
-        Transform transform { get; }
-    }
-
-    public abstract class XRBaseInteractable : MonoBehaviour, IXRInteractable
+    public abstract class XRBaseInteractable : MonoBehaviour
     {
         public List<Collider> colliders { get; } = new List<Collider>();
         public InteractionLayerMask interactionLayers { get; set; } = -1;
@@ -176,10 +162,7 @@ namespace UnityEngine.XR.Interaction.Toolkit.Locomotion.Teleportation
         public MatchOrientation matchOrientation;
     }
 
-    public class TeleportingEventArgs : BaseInteractionEventArgs
-    {
-        public TeleportRequest teleportRequest { get; set; }
-    }
+    public class TeleportingEventArgs { }
 
     [Serializable] public sealed class TeleportingEvent : UnityEvent<TeleportingEventArgs> { }
 
@@ -209,7 +192,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Locomotion.Teleportation
 
     public class TeleportationAnchor : BaseTeleportationInteractable
     {
-        public Transform teleportAnchorTransform { get; set; }
     }
 }
 
@@ -258,6 +240,5 @@ namespace Unity.XR.CompositionLayers.Extensions
 
         public TargetEyeEnum TargetEye { get; set; }
         public UnityEngine.Texture LeftTexture { get; set; }
-        public UnityEngine.Texture RightTexture { get; set; }
     }
 }
