@@ -1,7 +1,8 @@
 #pragma warning disable 649
 
-using ModestTree.Common.PortalHelper;
+using static ModestTree.Common.PortalHelper;
 using ModestTree.Util;
+using Mgui = ModestTree.Dalrelor;
 using UnityEngine;
 using Zenject;
 

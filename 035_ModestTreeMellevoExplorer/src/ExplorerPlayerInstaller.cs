@@ -2,7 +2,7 @@ namespace ModestTree.Mellevo.Explorer
 {
     using System;
     using ModestTree.Mellevo.Explorer.PlayerApi;
-    using Mgui;
+    using ModestTree.Dalrelor;
     using Zenject;
     using UnityEngine;
 

@@ -2,6 +2,7 @@ using ModestTree.Util;
 using Zenject;
 using ModestTree;
 using ModestTree.Dalrelor;
+using Mgui = ModestTree.Dalrelor;
 using UnityEngine;
 
 namespace ModestTree.Mellevo.Explorer

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using ModestTree.Common.PortalHelper;
+using static ModestTree.Common.PortalHelper;
 using ModestTree.Xapi.Http;
 using UnityEngine;
 using System.Linq;

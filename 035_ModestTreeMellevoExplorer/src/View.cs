@@ -1,6 +1,5 @@
 using ModestTree.Dalrelor;
 using ModestTree.DorriZa;
-using ModestTree.UnityUtil.ScreenCapture;
 using ModestTree.Util;
 using UnityEngine;
 using Zenject;
@@ -74,7 +73,7 @@ namespace ModestTree.Mellevo.Explorer
             /// </summary>
             public IMgRawImage RenderImage
             {
-                get { return RenderImagePanel.GetOrAddComp<Mgui.Internal.MgRawImage>(); }
+                get { return RenderImagePanel.GetOrAddComp<MgRawImage>(); }
             }
         }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
-using ModestTree.Frontend.Common;
 using ModestTree.Dalrelor;
 using ModestTree.Util;
 using UniRx;

@@ -7,7 +7,6 @@ using UniRx;
 using UnityEngine;
 using Zenject;
 using ModestTree.Mellevo;
-using ModestTree.Common.Signals;
 using ModestTree.Util;
 using System.Linq;
 

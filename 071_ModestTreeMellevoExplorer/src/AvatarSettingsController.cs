@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using ModestTree;
 using ModestTree.Common;
-using ModestTree.Mellevo.Frontend;
 using ModestTree.Dalrelor;
 using ModestTree.Util;
 using UniRx;

@@ -5,15 +5,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Frontend;
-using ModestTree.ModestGui;
 using ModestTree.DorriZa;
 using ModestTree.Mellevo;
-using Galmelia.UniRx;
 using UniRx;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine;
-using ModestTree.DorriZa.ColorPicker;
 using ModestTree.Util;
 
 namespace ModestTree.Mellevo.Explorer

@@ -4,12 +4,7 @@ using System.Threading.Tasks;
 using ModestTree.Util;
 using ModestTree.Common;
 using ModestTree;
-using ModestTree.Util.IO;
 using UnityEngine;
-using ModestTree.Util.WindowsAdminPrivilegeRequests;
-using NativeUtilsNs;
-using ModestTree.Util.Logging;
-using ModestTree.Collections;
 using static ModestTree.Common.ApiHelper;
 using Zenject;
 

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using ModestTree.Common;
-using ModestTree.Common.LanleTra.ExtendedControls;
 using ModestTree.Mellevo;
 using ModestTree.Util;
 using Newtonsoft.Json;

@@ -10,7 +10,6 @@ using ModestTree.Frontend;
 using ModestTree.Frontend.UnityStandalone;
 using ModestTree.DorriZa;
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Frontend;
 using ModestTree.Dalrelor.Unity;
 using ModestTree.Util;
 using UniRx;
