@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using ModestTree;
 using ModestTree.Common;
 using ModestTree.Frontend;
-using ModestTree.Frontend.UnityStandalone;
 using ModestTree.DorriZa;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Unity;
