@@ -32,5 +32,9 @@ namespace ModestTree.Util
         }
 
         public object Result { get; private set; }
+
+        // The version found in the document and the one the serializers write
+        public int FileVersion { get; set; }
+        public int SerializerVersion { get; set; }
     }
 }

@@ -121,7 +121,11 @@ namespace ModestTree.Util
             catch (Exception e)
             {
                 var error = new DeserializationException(
-                    "Failed to read serialized data{0}: {1}".Fmt(id == null ? "" : " '" + id + "'", e.Message), e, reader.RootObject);
+                    "Failed to read serialized data{0}: {1}".Fmt(id == null ? "" : " '" + id + "'", e.Message), e, reader.RootObject)
+                {
+                    FileVersion = reader.Version,
+                    SerializerVersion = SerializationVersion.Value,
+                };
 
                 if (DeserializeFailed != null)
                 {
