@@ -202,14 +202,6 @@ namespace ModestTree.Util
                 }
             }
 
-            if (SerializationValues.IsKeyValuePair(type))
-            {
-                var args = type.GetGenericArguments();
-                var key = ReadValue(element.Element(SerializationValues.KeyName), args[0]);
-                var value = ReadValue(element.Element(SerializationValues.ValueName), args[1]);
-                return Activator.CreateInstance(type, key, value);
-            }
-
             var itemType = SerializationValues.TryGetItemType(type);
 
             if (itemType != null)

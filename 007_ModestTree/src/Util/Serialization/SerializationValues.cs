@@ -8,7 +8,7 @@ namespace ModestTree.Util.Serialization
 {
     /// <summary>
     /// What the readers and writers share: the primitive values stored as text, the names of
-    /// types in the stream, and the collection shapes that need no serializer of their own.
+    /// types in the stream, and the collections without a serializer of their own (arrays and other collections).
     /// Registered names come first; the built-in types have short names, and any other type
     /// is named by its assembly-qualified name.
     /// </summary>
@@ -19,8 +19,6 @@ namespace ModestTree.Util.Serialization
         public const string IdAttribute = "id";
         public const string RefAttribute = "ref";
         public const string ItemName = "Item";
-        public const string KeyName = "Key";
-        public const string ValueName = "Value";
         public const string BacklinksName = "Backlinks";
         public const string OtherTypePrefix = "clr:";
 
@@ -229,11 +227,6 @@ namespace ModestTree.Util.Serialization
             }
 
             return type.GetInterfaces().FirstOrDefault(x => x.IsGenericType && x.GetGenericTypeDefinition() == openInterface);
-        }
-
-        public static bool IsKeyValuePair(Type type)
-        {
-            return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(KeyValuePair<,>);
         }
 
         // The item type of a collection that is stored as a list of items, or null

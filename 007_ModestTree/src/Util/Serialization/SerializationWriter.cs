@@ -121,14 +121,6 @@ namespace ModestTree.Util
                 return;
             }
 
-            if (SerializationValues.IsKeyValuePair(type))
-            {
-                var args = type.GetGenericArguments();
-                WriteValue(AddChild(element, SerializationValues.KeyName), args[0], type.GetProperty("Key").GetValue(value));
-                WriteValue(AddChild(element, SerializationValues.ValueName), args[1], type.GetProperty("Value").GetValue(value));
-                return;
-            }
-
             var itemType = SerializationValues.TryGetItemType(type);
 
             if (itemType != null)

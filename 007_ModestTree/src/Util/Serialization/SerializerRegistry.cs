@@ -75,12 +75,33 @@ namespace ModestTree.Util
             return registration;
         }
 
+        static readonly Dictionary<Type, Type> _collectionSerializers = new Dictionary<Type, Type>
+        {
+            { typeof(List<>), typeof(ListSerializer<>) },
+            { typeof(Dictionary<,>), typeof(DictionarySerializer<,>) },
+            { typeof(SortedList<,>), typeof(SortedListSerializer<,>) },
+            { typeof(KeyValuePair<,>), typeof(KeyValuePairSerializer<,>) },
+        };
+
         /// <summary>
-        /// The serializer of the type, or of its nearest base class that has one; null when there
-        /// is none (or the type is registered as an abstract base only).
+        /// The serializer of the type, or of its nearest base class that has one, or the
+        /// serializer of a collection type; null when there is none (or the type is registered as
+        /// an abstract base only).
         /// </summary>
         public ISerializer TryGetSerializer(Type type)
         {
+            Type collectionSerializer;
+
+            if (type.IsGenericType && _collectionSerializers.TryGetValue(type.GetGenericTypeDefinition(), out collectionSerializer)
+                && TryGetRegistration(type) == null)
+            {
+                return GetSerializer(new SerializerRegistration
+                {
+                    SerializedType = type,
+                    SerializerType = collectionSerializer.MakeGenericType(type.GetGenericArguments()),
+                });
+            }
+
             for (var current = type; current != null; current = current.BaseType)
             {
                 var registration = TryGetRegistration(current);
