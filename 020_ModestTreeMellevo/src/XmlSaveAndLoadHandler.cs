@@ -123,7 +123,7 @@ namespace ModestTree.Mellevo
 
         public IEnumerator SaveAsync(object value)
         {
-            XDocument doc = _serializationManager.SerializeToXml(
+            XElement doc = _serializationManager.SerializeToXml(
                 _rootName, value);
 
             // The save always writes the current serialization format under _rootName.
