@@ -19,12 +19,20 @@ namespace ModestTree.Util
             get { return !typeof(T).IsValueType; }
         }
 
+        bool? _hasBacklinks;
+
+        // True when the serializer overrides SerializeBacklinks
         bool ISerializer.HasBacklinks
         {
             get
             {
-                var method = GetType().GetMethod(nameof(SerializeBacklinks), new[] { typeof(T), typeof(ISerializationWriter) });
-                return method != null && method.DeclaringType != typeof(Serializer<T>);
+                if (!_hasBacklinks.HasValue)
+                {
+                    var method = GetType().GetMethod(nameof(SerializeBacklinks), new[] { typeof(T), typeof(ISerializationWriter) });
+                    _hasBacklinks = method != null && method.DeclaringType != typeof(Serializer<T>);
+                }
+
+                return _hasBacklinks.Value;
             }
         }
 
