@@ -10,7 +10,6 @@ using ModestTree;
 using ModestTree.Util;
 using ModestTree.Util.Debugging;
 using Zenject;
-using ModestTree.Util.Async;
 
 namespace ModestTree.Mellevo
 {

@@ -82,5 +82,13 @@ namespace ModestTree.Mellevo
         Workcard,  // Metadata describing Floatybox 3d object positioning and identifications
         MtHitpointTemplate, // Not actually a file, used to serialize hitpoint templates
         AbShared,  // Shared set of assets to properly load set part changes
+        Binary,
+        Skybox,
+        AssetBundle,
+        ModelAssetBundle,
+        HeadlessModelAssetBundle,
+        Mellevo,
+        ThreeSixtyImage,
+        ThreeSixtyVideo,
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using ModestTree.Util;
-using ModestTree.Util.Asyncs;
 using UnityEngine;
 using Zenject;
 

@@ -1,7 +1,5 @@
 using System;
 using Zenject;
-using ModestTree.WebsiteCommon;
-using ModestTree.Debugging;
 using ModestTree.Util;
 
 namespace ModestTree.Mellevo

@@ -1,5 +1,4 @@
 using ModestTree.Util;
-using Galmelia.Uup;
 using System;
 using System.Collections.Generic;
 using System.Linq;

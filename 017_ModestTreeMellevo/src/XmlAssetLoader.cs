@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.Assertions;
 using Zenject;
 using ModestTree.Util;
-using Galmelia.Uup;
 
 namespace ModestTree.Mellevo
 {
