@@ -28,7 +28,11 @@ namespace ModestTree.Mellevo
             BoxCollider,
             CapsuleCollider,
             SphereCollider,
-            MeshCollider
+            MeshCollider,
+            Box = BoxCollider,
+            Capsule = CapsuleCollider,
+            Sphere = SphereCollider,
+            Mesh = MeshCollider,
         }
 
         public UnityColliderType ColliderType
