@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using ModestTree.Mellevo.Common.VR;
+using ModestTree.Mellevo.VR;
 using UnityEngine;
 using VRTK;
 using Zenject;

@@ -23,7 +23,6 @@ using ModestTree.Rx;
 using ModestTree.Common.PortalHelper;
 using ModestTree.Frontend;
 using ModestTree.Mellevo;
-using ModestTree.Mellevo.Common;
 using ModestTree.Xapi.Http;
 
 namespace ModestTree.Mellevo.Explorer

@@ -1,6 +1,5 @@
 using Zenject;
 using ModestTree.Common;
-using ModestTree.Mellevo.Common;
 using ModestTree.Dalrelor;
 using UnityEngine;
 

@@ -7,7 +7,6 @@ using ModestTree.Util;
 using UniRx;
 using UnityEngine;
 using Zenject;
-using ModestTree.Mellevo.Common;
 
 namespace ModestTree.Mellevo.Explorer
 {

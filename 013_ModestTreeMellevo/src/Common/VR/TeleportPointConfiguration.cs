@@ -1,7 +1,7 @@
 using UnityEngine;
 using ModestTree;
 
-namespace ModestTree.Mellevo.Common.VR
+namespace ModestTree.Mellevo.VR
 {
     /// <summary>
     /// Holds teleport point settings for the direction indicator.
