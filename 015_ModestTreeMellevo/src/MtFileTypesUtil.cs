@@ -194,7 +194,7 @@ namespace ModestTree.Mellevo
             _mimeTypeToFileType = new Dictionary<string, FileTypeAssociation>();
             _extensionToFileType = new Dictionary<string, FileTypeAssociation>();
 
-            StringExtensions.AddRange(
+            MiscExtensions.AddRange(
                 _mimeTypeToFileType, _fileAssociations.Select(x => new KeyValuePair<string, FileTypeAssociation>(x.MimeType, x)));
 
             foreach (var a in _fileAssociations)
