@@ -10,7 +10,6 @@ using ModestTree.DorriZa;
 using ModestTree.Dalrelor;
 using ModestTree.Frontend;
 using ModestTree.Mellevo;
-using ModestTree.Mellevo.Common;
 using ModestTree.Xapi.Http;
 
 namespace ModestTree.Mellevo.Explorer
