@@ -1,5 +1,4 @@
 using System;
-using Galmelia.UiImporter.Core;
 using UnityEngine;
 using UnityEngine.UI;
 using ModestTree.Dalrelor;

@@ -1,4 +1,3 @@
-using Galmelia.UiImporter.Core;
 using UnityEngine;
 using UnityEngine.UI;
 using ModestTree.Dalrelor;
