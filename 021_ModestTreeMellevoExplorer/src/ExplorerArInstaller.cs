@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Zenject;
 using ModestTree.Util;
+using ModestTree.Common;
 
 namespace ModestTree.Mellevo.Explorer
 {
@@ -10,6 +11,9 @@ namespace ModestTree.Mellevo.Explorer
     {
         [SerializeField]
         Settings _settings = null;
+
+        [Inject]
+        ProductSceneSettings _sceneSettings = null;
 
         public override void InstallBindings()
         {
@@ -21,7 +25,7 @@ namespace ModestTree.Mellevo.Explorer
         private void InstallAr(DiContainer subContainer)
         {
             // VR builds always get the mock AR setup, whatever the platform list says.
-            if (ProductSceneSettings.GetSceneSettings().Project.IsVrSelected)
+            if (_sceneSettings.Project.IsVrSelected)
             {
                 Log.Info("ExplorerArInstaller: Launching into VR, AR not applicable");
                 InstallArSdk(ArSdk.None);
