@@ -32,6 +32,7 @@ namespace ModestTree.Mellevo.Explorer
 
     }
 
+#if !MODEST_EXPLORER
     public enum DrawMode
     {
         AddPointOnPress,
@@ -41,6 +42,7 @@ namespace ModestTree.Mellevo.Explorer
         Rotation,
         Scale
     }
+#endif
 
     public enum FreeModeType
     {
