@@ -1,6 +1,5 @@
 using UnityEngine;
 using UniRx;
-using ModestTree.Mellevo.Multiplayer;
 using ModestTree.Dalrelor;
 
 namespace ModestTree.Mellevo.Explorer
