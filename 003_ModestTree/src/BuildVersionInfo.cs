@@ -75,5 +75,21 @@ namespace ModestTree
         {
             return VersionInfo.ToString();
         }
+
+        /// <summary>
+        /// A build of the public release branch ("pub"), as given to customers.
+        /// </summary>
+        public static bool IsPublicVersion()
+        {
+            return VersionInfo.Branch == "pub";
+        }
+
+        /// <summary>
+        /// A build of the long-term support branch ("lts").
+        /// </summary>
+        public static bool IsLtsVersion()
+        {
+            return VersionInfo.Branch == "lts";
+        }
     }
 }

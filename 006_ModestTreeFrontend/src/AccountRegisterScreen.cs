@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using ModestTree.Adt;
 using ModestTree.Mivibex;
-using ModestTree.Zenject;
 using ModestTree.Mellevo;
 using ModestTree.Util.Debugging;
 using UnityEngine.UI;

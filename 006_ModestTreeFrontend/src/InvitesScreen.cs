@@ -15,8 +15,6 @@ using ModestTree.Dalrelor;
 using ModestTree.Util;
 using ModestTree.Util.I18N;
 using ModestTree.Mellevo;
-using ModestTree.Zenject.Signals;
-using ModestTree.Zenject;
 using System.Threading.Tasks;
 using ModestTree.Util.Unity;
 using System.IO;

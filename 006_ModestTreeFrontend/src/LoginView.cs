@@ -2,7 +2,6 @@ using System;
 using ModestTree.Dalrelor;
 using ModestTree.DorriZa;
 using ModestTree.Util;
-using ModestTree.Zenject.Signals;
 using Galmelia.UiImporter.Core.Api;
 using UniRx;
 using UnityEngine;

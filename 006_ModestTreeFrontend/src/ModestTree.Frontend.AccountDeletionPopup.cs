@@ -3,7 +3,6 @@ using ModestTree.Common;
 using ModestTree.Dalrelor;
 using ModestTree.DorriZa;
 using ModestTree.Util;
-using ModestTree.Zenject;
 using UniRx;
 using Zenject;
 

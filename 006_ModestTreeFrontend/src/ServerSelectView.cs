@@ -5,7 +5,6 @@ using ModestTree.Util.UI;
 using Zenject;
 using ModestTree.Dalrelor;
 using ModestTree.DorriZa;
-using ModestTree.Zenject.Signals;
 using UniRx;
 using UnityEngine.UI;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace ModestTree
 {
@@ -30,10 +31,39 @@ namespace ModestTree
         {
             return value.EndsWith(ending, StringComparison.OrdinalIgnoreCase);
         }
+
+        /// <summary>
+        /// The string without the suffix when it ends with it; otherwise the string as it is.
+        /// </summary>
+        public static string RemoveFromEnd(this string value, string suffix)
+        {
+            return RemoveFromEnd(value, suffix, StringComparison.Ordinal);
+        }
+
+        public static string RemoveFromEnd(this string value, string suffix, StringComparison comparison)
+        {
+            return value.EndsWith(suffix, comparison) ? value.Substring(0, value.Length - suffix.Length) : value;
+        }
+
+        /// <summary>
+        /// The number as text that does not depend on the current culture (for headers and ids).
+        /// </summary>
+        public static string ToInvariantString(this int value)
+        {
+            return value.ToString(CultureInfo.InvariantCulture);
+        }
     }
 
     public static class MiscExtensions
     {
+        /// <summary>
+        /// The value cast to the type; throws when it is not of that type.
+        /// </summary>
+        public static T As<T>(this object value)
+        {
+            return (T)value;
+        }
+
         /// <summary>
         /// The value in double quotes, for log lines.
         /// </summary>
@@ -64,14 +94,6 @@ namespace ModestTree
         {
             Assert.That(!collection.Contains(item), "Tried to add an item that is already in the collection");
             collection.Add(item);
-        }
-
-        public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
-        {
-            foreach (var item in items)
-            {
-                collection.Add(item);
-            }
         }
 
         /// <summary>

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace ModestTree
 {
@@ -55,6 +57,45 @@ namespace ModestTree
             }
 
             return name + "<" + string.Join(", ", type.GetGenericArguments().Select(PrettyName)) + ">";
+        }
+
+        public static bool IsPrimitive(this Type type)
+        {
+            return type.IsPrimitive;
+        }
+
+        public static bool IsEnum(this Type type)
+        {
+            return type.IsEnum;
+        }
+
+        /// <summary>
+        /// Every attribute on the member (a type, field, property or method), inherited ones included.
+        /// </summary>
+        public static IEnumerable<Attribute> AllAttributes(this MemberInfo member)
+        {
+            return member.GetCustomAttributes(true).Cast<Attribute>();
+        }
+
+        public static IEnumerable<T> AllAttributes<T>(this MemberInfo member) where T : Attribute
+        {
+            return member.AllAttributes().OfType<T>();
+        }
+
+        /// <summary>
+        /// The instance properties of the type and its base types, public or not, each once.
+        /// </summary>
+        public static IEnumerable<PropertyInfo> GetAllInstanceProperties(this Type type)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+            for (var current = type; current != null; current = current.BaseType)
+            {
+                foreach (var property in current.GetProperties(flags))
+                {
+                    yield return property;
+                }
+            }
         }
     }
 }

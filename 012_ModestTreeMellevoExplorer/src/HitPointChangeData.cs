@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using ModestTree.Util;
-using ModestTree.Zenject;
 using ModestTree.Util.Debugging;
 
 namespace ModestTree.Mellevo.Explorer

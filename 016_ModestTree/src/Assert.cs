@@ -160,12 +160,12 @@ namespace ModestTree
 
         public static Exception CreateException()
         {
-            return new Exception("Assert hit!");
+            return new AssertException("Assert hit!");
         }
 
         public static Exception CreateException(string message, params object[] args)
         {
-            return new Exception(Format(message, args));
+            return new AssertException(Format(message, args));
         }
 
         public static Exception CreateException(Exception innerException, string message, params object[] args)

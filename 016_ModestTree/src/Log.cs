@@ -128,7 +128,7 @@ namespace ModestTree
         /// <summary>
         /// A message in "title: key=value, key=value" form.
         /// </summary>
-        public static void InfoKvp(string title, params (string Key, string Value)[] values)
+        public static void InfoKvp(string title, params (string Key, object Value)[] values)
         {
             Write(LogLevel.Info, title + ": " + string.Join(", ", values.Select(x => x.Key + "=" + x.Value)), null);
         }

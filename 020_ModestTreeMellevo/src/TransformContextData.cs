@@ -5,7 +5,6 @@ using System;
 using UnityEngine;
 using System.Linq;
 using ModestTree;
-using ModestTree.Zenject;
 using UniRx;
 
 namespace ModestTree.Mellevo

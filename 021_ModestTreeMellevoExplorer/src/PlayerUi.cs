@@ -9,7 +9,6 @@ using ModestTree.Util;
 using ModestTree.Util.Components;
 using UniRx;
 using ModestTree.Mellevo;
-using ModestTree.Zenject;
 using Zenject;
 using MouseButtons = Zenject.MouseButtons;
 

@@ -3,7 +3,6 @@ using ModestTree;
 using ModestTree.Dalrelor;
 using ModestTree.Util;
 using ModestTree.Util.Debugging;
-using ModestTree.Zenject.Signals;
 using UniRx;
 using UnityEngine;
 using UnityEngine.UI;

@@ -2,7 +2,6 @@ using BestHTTP.WebSocket;
 using UnityEngine;
 using ModestTree.Util;
 using System;
-using ModestTree.Zenject;
 using Zenject;
 using UnityEngine.UI;
 using UniRx;

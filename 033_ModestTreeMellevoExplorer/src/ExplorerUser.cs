@@ -2,7 +2,6 @@ using System;
 using BestHTTP.WebSocket;
 using ModestTree.Util;
 using ModestTree.Common;
-using ModestTree.Zenject;
 using UniRx;
 using UnityEngine;
 

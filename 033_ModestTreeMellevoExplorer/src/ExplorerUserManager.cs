@@ -1,6 +1,5 @@
 using BestHTTP.WebSocket;
 using ModestTree.Util;
-using ModestTree.Zenject;
 using System.Collections.Generic;
 using UniRx;
 using UnityEngine;

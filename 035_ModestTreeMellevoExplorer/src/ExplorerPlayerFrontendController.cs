@@ -9,7 +9,6 @@ using ModestTree.Util;
 using UnityEngine;
 using Zenject;
 using UniRx;
-using ModestTree.Zenject;
 using ModestTree.UnityGuiTypes;
 using ModestTree.ModestGui;
 using ModestTree.Explorer;

@@ -4,7 +4,6 @@ using System;
 using UnityEngine.SceneManagement;
 using ModestTree.Util;
 using ModestTree.Util.Asset;
-using ModestTree.Zenject;
 using ModestTree.Popups;
 using ModestTree.ModestGui;
 using ModestTree.ExtendedControls;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ModestTree.Util;
-using ModestTree.Zenject;
 
 
 namespace ModestTree.Mellevo.Explorer

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ModestTree.Util;
-using ModestTree.Zenject;
 
 namespace ModestTree.Mellevo.Explorer
 {

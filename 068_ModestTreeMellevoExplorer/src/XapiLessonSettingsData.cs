@@ -1,5 +1,4 @@
 using ModestTree.Util;
-using ModestTree.Zenject;
 
 
 namespace ModestTree.Mellevo.Explorer

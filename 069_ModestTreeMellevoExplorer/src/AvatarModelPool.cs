@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ModestTree.Zenject;
 using UnityEngine;
 using Zenject;
 

@@ -3,7 +3,6 @@ using ModestTree.Dalrelor;
 using ModestTree.Mellevo.Explorer.State;
 using ModestTree.Util;
 using ModestTree.Util.Debugging;
-using ModestTree.Zenject;
 using UniRx;
 using UnityEngine;
 

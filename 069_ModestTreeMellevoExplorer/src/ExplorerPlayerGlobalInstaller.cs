@@ -5,7 +5,6 @@ using ModestTree.Rx;
 using UniRx;
 using ModestTree.Util;
 using ModestTree.Profiling;
-using ModestTree.Zenject.Signals;
 using ModestTree.Common;
 
 namespace ModestTree.Mellevo.Explorer

@@ -5,7 +5,6 @@ using ModestTree.DorriZa;
 using ModestTree.Rx;
 using UniRx;
 using ModestTree.Util;
-using ModestTree.Zenject.Signals;
 
 namespace ModestTree.Mellevo.Explorer
 {

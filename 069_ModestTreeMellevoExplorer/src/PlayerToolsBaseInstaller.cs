@@ -4,7 +4,6 @@ using ModestTree;
 using ModestTree.Mellevo;
 using ModestTree.Common;
 using ModestTree.DorriZa;
-using ModestTree.Zenject.Signals;
 
 namespace ModestTree.Mellevo.Explorer
 {

@@ -9,6 +9,7 @@ namespace ModestTree.Util
     public enum AsyncBlockModes
     {
         None,
+        NoBlock = None,
         BlockInput,
         BlockInputAndDisplayOverlay
     }

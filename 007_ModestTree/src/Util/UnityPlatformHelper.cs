@@ -10,6 +10,8 @@ namespace ModestTree.Util
             Debug,
             Internal,
             Release,
+            Windows,
+            Android,
         }
 
         public enum Platform
@@ -19,6 +21,10 @@ namespace ModestTree.Util
             Ios,
             Webgl,
             Wsa,
+            Mac,
+            iOS,
+            WindowsStore,
+            WebGL,
         }
 
         public static Platform CurrentPlatform
@@ -153,6 +159,17 @@ namespace ModestTree.Util
         public static bool IsVr
         {
             get { return UnityEngine.XR.XRSettings.isDeviceActive; }
+        }
+
+        // The Quest is an Android device that runs its own VR runtime.
+        public static bool IsOculusQuest
+        {
+            get { return IsAndroid && UnityEngine.XR.XRSettings.loadedDeviceName.Contains("Oculus"); }
+        }
+
+        public static bool IsTouchSupported
+        {
+            get { return Input.touchSupported; }
         }
     }
 }

@@ -51,14 +51,14 @@ namespace ModestTree.Util
                     texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0, 0), 100);
         }
 
-        public static Sprite CreateSpriteFromTexture(Texture2D texture)
+        public static Sprite CreateSpriteFromTexture(this Texture2D texture)
         {
             return Sprite.Create(
                 texture, new Rect(0, 0, texture.width, texture.height),
                 new Vector2(0.5f, 0.5f));
         }
 
-        public static Texture2D ConvertRenderTextureToTexture2d(RenderTexture renderTexture)
+        public static Texture2D ConvertRenderTextureToTexture2d(this RenderTexture renderTexture)
         {
             // ReadPixels copies from whichever render texture is active, so this must be set
             // before the read.

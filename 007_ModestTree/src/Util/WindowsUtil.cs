@@ -23,6 +23,25 @@ namespace ModestTree.Util
             SetWindowText(GetActiveWindow(), title);
 #endif
         }
+
+        /// <summary>
+        /// A value of the Windows registry, e.g. ("HKLM", @"SOFTWARE\Vendor\Product", "Name"); null
+        /// when the key or value is missing or the system has no registry.
+        /// </summary>
+        public static object GetRegistryValue(string hive, string keyPath, string valueName)
+        {
+            if (!System.OperatingSystem.IsWindows())
+            {
+                return null;
+            }
+
+            var root = hive == "HKLM" ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+
+            using (var key = root.OpenSubKey(keyPath))
+            {
+                return key?.GetValue(valueName);
+            }
+        }
     }
 
 }

@@ -504,7 +504,7 @@ namespace ModestTree.Util
         [Conditional("FMODDEBUG")]
         private static void FmodDebugLog(string log, LogLevel level = LogLevel.Debug)
         {
-            Galmelia.Zenject.LogUtil.WriteLogOnUnityThread("Galmelia.Fmod", log, level);
+            LogUtil.WriteLogOnUnityThread("Galmelia.Fmod", log, level);
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using ModestTree.Dalrelor;
 using ModestTree.Mellevo.Explorer.State;
 using ModestTree.UnityFrontEnd.Input;
-using ModestTree.Zenject;
 using UniRx;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,0 +1,63 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace ModestTree
+{
+    public static class UnityComponentExtensions
+    {
+        /// <summary>
+        /// The object's component of the type; added first when it has none.
+        /// </summary>
+        public static T GetOrAddComp<T>(this GameObject gameObject) where T : Component
+        {
+            var component = gameObject.GetComponent<T>();
+            return component != null ? component : gameObject.AddComponent<T>();
+        }
+
+        /// <summary>
+        /// The object's component of the type (a class or an interface), or null when it has none.
+        /// </summary>
+        public static T TryGetComp<T>(this GameObject gameObject) where T : class
+        {
+            return gameObject.TryGetComponent<T>(out var component) ? component : null;
+        }
+
+        public static T TryGetComp<T>(this Component component) where T : class
+        {
+            return component.gameObject.TryGetComp<T>();
+        }
+
+        /// <summary>
+        /// Stretches the rect over its whole parent: anchors at the corners, no offsets.
+        /// </summary>
+        public static void FillToParent(this RectTransform rectTransform)
+        {
+            rectTransform.anchorMin = Vector2.zero;
+            rectTransform.anchorMax = Vector2.one;
+            rectTransform.offsetMin = Vector2.zero;
+            rectTransform.offsetMax = Vector2.zero;
+        }
+
+        public static void GetHorizontalAlignment(this TextAnchor anchor, out bool isLeft, out bool isCenter, out bool isRight)
+        {
+            isLeft = anchor == TextAnchor.UpperLeft || anchor == TextAnchor.MiddleLeft || anchor == TextAnchor.LowerLeft;
+            isRight = anchor == TextAnchor.UpperRight || anchor == TextAnchor.MiddleRight || anchor == TextAnchor.LowerRight;
+            isCenter = !isLeft && !isRight;
+        }
+
+        public static void GetVerticalAlignment(this TextAnchor anchor, out bool isTop, out bool isMiddle, out bool isBottom)
+        {
+            isTop = anchor == TextAnchor.UpperLeft || anchor == TextAnchor.UpperCenter || anchor == TextAnchor.UpperRight;
+            isBottom = anchor == TextAnchor.LowerLeft || anchor == TextAnchor.LowerCenter || anchor == TextAnchor.LowerRight;
+            isMiddle = !isTop && !isBottom;
+        }
+
+        /// <summary>
+        /// Shows or hides the graphic's game object.
+        /// </summary>
+        public static void SetActive(this Graphic graphic, bool active)
+        {
+            graphic.gameObject.SetActive(active);
+        }
+    }
+}
