@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Text;
 
 namespace ModestTree
 {
@@ -43,6 +44,14 @@ namespace ModestTree
         public static string RemoveFromEnd(this string value, string suffix, StringComparison comparison)
         {
             return value.EndsWith(suffix, comparison) ? value.Substring(0, value.Length - suffix.Length) : value;
+        }
+
+        /// <summary>
+        /// Puts the text in front of what the builder holds.
+        /// </summary>
+        public static StringBuilder Prepend(this StringBuilder builder, string value)
+        {
+            return builder.Insert(0, value);
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -25,6 +26,47 @@ namespace ModestTree
         public static T TryGetComp<T>(this Component component) where T : class
         {
             return component.gameObject.TryGetComp<T>();
+        }
+
+        /// <summary>
+        /// The object's component of the type, which must be there.
+        /// </summary>
+        public static T GetComp<T>(this GameObject gameObject) where T : class
+        {
+            var component = gameObject.TryGetComp<T>();
+            Assert.IsNotNull(component, "Expected a component of type '{0}' on '{1}'", typeof(T).Name, gameObject.name);
+            return component;
+        }
+
+        public static T GetComp<T>(this Component component) where T : class
+        {
+            return component.gameObject.GetComp<T>();
+        }
+
+        public static bool HasComp<T>(this GameObject gameObject) where T : class
+        {
+            return gameObject.TryGetComp<T>() != null;
+        }
+
+        public static bool HasComp<T>(this Component component) where T : class
+        {
+            return component.gameObject.HasComp<T>();
+        }
+
+        /// <summary>
+        /// The first of the object's components of the type, or null when it has none.
+        /// </summary>
+        public static T TryGetFirstComp<T>(this GameObject gameObject) where T : class
+        {
+            return gameObject.TryGetComp<T>();
+        }
+
+        /// <summary>
+        /// The first of the object's components of the type (a class or an interface), or null.
+        /// </summary>
+        public static Component TryGetFirstComp(this GameObject gameObject, Type type)
+        {
+            return gameObject.GetComponent(type);
         }
 
         /// <summary>
