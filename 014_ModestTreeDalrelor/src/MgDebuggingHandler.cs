@@ -7,6 +7,7 @@ using Zenject;
 
 namespace ModestTree.Dalrelor
 {
+    using Input = UnityEngine.Input;
     /// <summary>
     /// Owns one MgDebuggingTypeHandler per event type, all on one overlay canvas, plus the raycast
     /// detail panel; the overlay starts disabled.

@@ -4,6 +4,7 @@ using UnityEngine;
 
 namespace ModestTree.Dalrelor
 {
+    using Input = UnityEngine.Input;
     /// <summary>
     /// Reads the held mouse buttons each frame. The button ids come from the MouseButtons values
     /// and are passed to Input.GetMouseButton.

@@ -4,6 +4,7 @@ using UnityEngine;
 
 namespace ModestTree.Dalrelor
 {
+    using Input = UnityEngine.Input;
     /// <summary>
     /// Reads only the first touch. With no touches, it polls the mouse the same way
     /// DefaultMouseStateProvider does.

@@ -18,7 +18,7 @@ namespace ModestTree.Dalrelor
             set;
         }
 
-        Graphic Placeholder
+        IMgGraphic Placeholder
         {
             get;
             set;
@@ -27,7 +27,7 @@ namespace ModestTree.Dalrelor
         /// <summary>
         /// Typed as the concrete MgText rather than an interface.
         /// </summary>
-        MgText TextComponent
+        IMgText TextComponent
         {
             get;
             set;
@@ -94,7 +94,7 @@ namespace ModestTree.Dalrelor
         }
 
         // Can be used to do email inputs, phone number inputs, etc
-        InputField.ContentTypes ContentType
+        MgInputFieldTypes.ContentType ContentType
         {
             get;
             set;

@@ -36,7 +36,7 @@ namespace ModestTree.Dalrelor
 		private HorzEdge _hAlign = HorzEdge.Center;
 
 		[SerializeField]
-		private VertEdge _vAlign = VertEdge.Middle;
+		private VertEdge _vAlign = VertEdge.Center;
 
 		[SerializeField]
 		private int _minWidth;
@@ -116,7 +116,7 @@ namespace ModestTree.Dalrelor
 						break;
 					case AspectRatioVAlign.Center:
 					default:
-						_vAlign = VertEdge.Middle;
+						_vAlign = VertEdge.Center;
 						break;
 				}
 				UpdateRect();

@@ -119,6 +119,8 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        bool IMgCanvasElement.IsDestroyed => IsDestroyed();
+
         Transform IMgCanvasElement.transform
         {
             get

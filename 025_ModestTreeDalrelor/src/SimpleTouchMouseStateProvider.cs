@@ -4,6 +4,7 @@ using Zenject;
 
 namespace ModestTree.Dalrelor
 {
+    using Input = UnityEngine.Input;
     /// <summary>
     /// Turns the first touch into left-button mouse state, falling back to the real mouse when no
     /// touch is present.

@@ -29,6 +29,7 @@ namespace UnityEngine
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => _gameObject.GetComponents(results);
         public Component[] GetComponents(Type type) => _gameObject.GetComponents(type);
+        public void GetComponents(Type type, List<Component> results) => _gameObject.GetComponents(type, results);
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public Component GetComponentInChildren(Type type) => _gameObject.GetComponentInChildren(type);

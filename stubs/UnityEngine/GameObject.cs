@@ -168,6 +168,7 @@ namespace UnityEngine
             results.Clear();
             results.AddRange(GetComponents<T>());
         }
+        public void GetComponents(Type type, List<Component> results) { results.Clear(); results.AddRange(GetComponents(type)); }
         public Component[] GetComponents(Type type) => ComponentList.Where(c => !c.IsDestroyed && type.IsInstanceOfType(c)).ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -199,6 +200,7 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type, bool includeInactive) => ComponentsInParent(type, includeInactive).FirstOrDefault();
         public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => ComponentsInParent(typeof(T), includeInactive).Cast<T>().ToArray();
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInParent<T>(includeInactive)); }
 
         IEnumerable<Component> ComponentsInParent(Type type, bool includeInactive)
         {

@@ -284,6 +284,11 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        public void SetCurrent(string tag)
+        {
+            SetCurrent(_tabs.Find(x => x.Tag == tag));
+        }
+
         protected override void OnDestroy()
         {
             base.OnDestroy();
@@ -464,6 +469,8 @@ namespace ModestTree.Dalrelor
                 _tabPageTemplate = tabPage;
                 Initialize(tab);
             }
+
+            public string Tag { get; set; }
 
             public string Title
             {

@@ -54,6 +54,8 @@ namespace UnityEngine.UI
 
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
 
+        protected bool useLegacyMeshGeneration { get; set; } = true;
+
         public RectTransform rectTransform => m_RectTransform ?? (m_RectTransform = GetComponent<RectTransform>());
 
         public Canvas canvas => m_Canvas != null ? m_Canvas : (m_Canvas = GetComponentInParent<Canvas>());
@@ -178,6 +180,8 @@ namespace UnityEngine.UI
         public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
 
         public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
+
+        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
 
         public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
 

@@ -44,6 +44,7 @@ namespace TMPro
         public TextOverflowModes overflowMode { get; set; }
         public bool enableWordWrapping { get; set; } = true;
         public bool richText { get; set; } = true;
+        public bool autoSizeTextContainer { get; set; }
 
         public void SetText(string sourceText) => text = sourceText;
 
