@@ -7,7 +7,6 @@ using Zenject;
 
 namespace ModestTree.Dalrelor
 {
-    using Input = UnityEngine.Input;
     /// <summary>
     /// Owns one MgDebuggingTypeHandler per event type, all on one overlay canvas, plus the raycast
     /// detail panel; the overlay starts disabled.
@@ -106,7 +105,7 @@ namespace ModestTree.Dalrelor
         {
             // Ctrl+F11 toggles the overlay; GetKeyDown fires once per press, so holding the keys
             // toggles only once.
-            if (Input.GetKeyDown(KeyCode.F11) && UnityUtil.IsControlKeyDown)
+            if (UnityEngine.Input.GetKeyDown(KeyCode.F11) && UnityUtil.IsControlKeyDown)
             {
                 _isEnabled = !_isEnabled;
             }

@@ -4,7 +4,6 @@ using UnityEngine;
 
 namespace ModestTree.Dalrelor
 {
-    using Input = UnityEngine.Input;
     /// <summary>
     /// Reads the held mouse buttons each frame. The button ids come from the MouseButtons values
     /// and are passed to Input.GetMouseButton.
@@ -31,7 +30,7 @@ namespace ModestTree.Dalrelor
 
             for (int i = 0; i < _buttonIds.Length; i++)
             {
-                if (Input.GetMouseButton(_buttonIds[i]))
+                if (UnityEngine.Input.GetMouseButton(_buttonIds[i]))
                 {
                     // A button's id is its bit index, so id 0 sets value 1 and id 2 sets value 4.
                     btnBitMask |= (int)(1 << _buttonIds[i]);
@@ -39,16 +38,16 @@ namespace ModestTree.Dalrelor
             }
 
             var insideRect = new Rect(0, 0, Screen.width, Screen.height);
-            bool insideScreenArea = insideRect.Contains(Input.mousePosition);
+            bool insideScreenArea = insideRect.Contains(UnityEngine.Input.mousePosition);
 
             // Scroll is reported only while the pointer is inside the screen. Outside it, scroll
             // is zero.
             if (insideScreenArea)
             {
-                return new MgMouseState(Input.mousePosition, Input.mouseScrollDelta, (MgMouseButtonState)btnBitMask, true);
+                return new MgMouseState(UnityEngine.Input.mousePosition, UnityEngine.Input.mouseScrollDelta, (MgMouseButtonState)btnBitMask, true);
             }
 
-            return new MgMouseState(Input.mousePosition, Vector2.zero, (MgMouseButtonState)btnBitMask, false);
+            return new MgMouseState(UnityEngine.Input.mousePosition, Vector2.zero, (MgMouseButtonState)btnBitMask, false);
         }
     }
 }

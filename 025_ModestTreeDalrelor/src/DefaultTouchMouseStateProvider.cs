@@ -4,7 +4,6 @@ using UnityEngine;
 
 namespace ModestTree.Dalrelor
 {
-    using Input = UnityEngine.Input;
     /// <summary>
     /// Reads only the first touch. With no touches, it polls the mouse the same way
     /// DefaultMouseStateProvider does.
@@ -39,9 +38,9 @@ namespace ModestTree.Dalrelor
             Vector2 mousePosition;
             int btnBitMask = 0;
 
-            if (Input.touchCount > 0)
+            if (UnityEngine.Input.touchCount > 0)
             {
-                Touch touch = Input.touches[0];
+                Touch touch = UnityEngine.Input.touches[0];
 
                 // On the frame a touch begins, left is reported and the long-hold timer and
                 // right-press flag are reset.
@@ -106,13 +105,13 @@ namespace ModestTree.Dalrelor
             {
                 for (int i = 0; i < _buttonIds.Length; i++)
                 {
-                    if (Input.GetMouseButton(_buttonIds[i]))
+                    if (UnityEngine.Input.GetMouseButton(_buttonIds[i]))
                     {
                         btnBitMask |= (int)(1 << _buttonIds[i]);
                     }
                 }
 
-                mousePosition = Input.mousePosition;
+                mousePosition = UnityEngine.Input.mousePosition;
             }
 
             var insideRect = new Rect(0, 0, Screen.width, Screen.height);
@@ -121,7 +120,7 @@ namespace ModestTree.Dalrelor
             bool insideScreenArea;
             if (insideRect.Contains(mousePosition))
             {
-                scrollDelta = Input.mouseScrollDelta;
+                scrollDelta = UnityEngine.Input.mouseScrollDelta;
                 insideScreenArea = true;
             }
             else

@@ -4,7 +4,6 @@ using Zenject;
 
 namespace ModestTree.Dalrelor
 {
-    using Input = UnityEngine.Input;
     /// <summary>
     /// Turns the first touch into left-button mouse state, falling back to the real mouse when no
     /// touch is present.
@@ -50,10 +49,10 @@ namespace ModestTree.Dalrelor
             Vector2 wheelDelta;
             int buttonState = 0;
 
-            if (Input.touchCount > 0)
+            if (UnityEngine.Input.touchCount > 0)
             {
                 // Only the first touch is used; further fingers are ignored.
-                var touch = Input.touches[0];
+                var touch = UnityEngine.Input.touches[0];
 
                 position = touch.position;
 
@@ -75,11 +74,11 @@ namespace ModestTree.Dalrelor
             }
             else
             {
-                position = Input.mousePosition;
+                position = UnityEngine.Input.mousePosition;
 
                 for (int i = 0; i < _buttonIds.Length; i++)
                 {
-                    if (Input.GetMouseButton(_buttonIds[i]))
+                    if (UnityEngine.Input.GetMouseButton(_buttonIds[i]))
                     {
                         // Each button id becomes a bit, e.g. id 1 sets 1 << 1 = 2.
                         buttonState |= (1 << _buttonIds[i]);
@@ -95,7 +94,7 @@ namespace ModestTree.Dalrelor
             {
                 // Wheel input is dropped while the pointer is off screen so an off-screen scroll
                 // cannot reach a canvas.
-                wheelDelta = Input.mouseScrollDelta;
+                wheelDelta = UnityEngine.Input.mouseScrollDelta;
             }
             else
             {

@@ -35,6 +35,7 @@ namespace UnityEngine.UI
     public abstract class Graphic : EventSystems.UIBehaviour, ICanvasElement
     {
         static Material s_DefaultUI;
+        protected static Texture2D s_WhiteTexture = null;
 
         [SerializeField] protected Material m_Material;
         [SerializeField] Color m_Color = Color.white;
@@ -170,6 +171,7 @@ namespace UnityEngine.UI
         [SerializeField] Type m_Type;
         [SerializeField] bool m_PreserveAspect;
         [SerializeField] float m_FillAmount = 1f;
+        Sprite m_OverrideSprite;
 
         public Sprite sprite
         {
@@ -178,6 +180,8 @@ namespace UnityEngine.UI
         }
 
         public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
+
+        public Sprite overrideSprite { get => m_OverrideSprite != null ? m_OverrideSprite : sprite; set { m_OverrideSprite = value; SetAllDirty(); } }
 
         public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
 
@@ -217,6 +221,7 @@ namespace UnityEngine.UI
         [SerializeField] VerticalWrapMode m_VerticalOverflow;
         [SerializeField] float m_LineSpacing = 1f;
         [SerializeField] bool m_ResizeTextForBestFit;
+        [SerializeField] int m_ResizeTextMinSize = 10;
 
         public virtual string text
         {
@@ -238,6 +243,7 @@ namespace UnityEngine.UI
         public HorizontalWrapMode horizontalOverflow { get => m_HorizontalOverflow; set { m_HorizontalOverflow = value; SetVerticesDirty(); } }
         public VerticalWrapMode verticalOverflow { get => m_VerticalOverflow; set { m_VerticalOverflow = value; SetVerticesDirty(); } }
         public float lineSpacing { get => m_LineSpacing; set { m_LineSpacing = value; SetVerticesDirty(); } }
+        public int resizeTextMinSize { get => m_ResizeTextMinSize; set { m_ResizeTextMinSize = value; SetVerticesDirty(); } }
         public bool resizeTextForBestFit { get => m_ResizeTextForBestFit; set { m_ResizeTextForBestFit = value; SetVerticesDirty(); } }
 
         public override Texture mainTexture => font != null ? font.material?.mainTexture : null;
