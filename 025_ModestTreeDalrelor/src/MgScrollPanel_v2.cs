@@ -4,7 +4,6 @@ using ModestTree;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Internal;
 using ModestTree.Dalrelor.Unity;
-using ModestTree.UiImporter;
 using UniRx;
 using UnityEngine;
 using Zenject;
