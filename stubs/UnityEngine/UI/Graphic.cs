@@ -222,6 +222,7 @@ namespace UnityEngine.UI
         [SerializeField] float m_LineSpacing = 1f;
         [SerializeField] bool m_ResizeTextForBestFit;
         [SerializeField] int m_ResizeTextMinSize = 10;
+        [SerializeField] int m_ResizeTextMaxSize = 40;
 
         public virtual string text
         {
@@ -244,6 +245,7 @@ namespace UnityEngine.UI
         public VerticalWrapMode verticalOverflow { get => m_VerticalOverflow; set { m_VerticalOverflow = value; SetVerticesDirty(); } }
         public float lineSpacing { get => m_LineSpacing; set { m_LineSpacing = value; SetVerticesDirty(); } }
         public int resizeTextMinSize { get => m_ResizeTextMinSize; set { m_ResizeTextMinSize = value; SetVerticesDirty(); } }
+        public int resizeTextMaxSize { get => m_ResizeTextMaxSize; set { m_ResizeTextMaxSize = value; SetVerticesDirty(); } }
         public bool resizeTextForBestFit { get => m_ResizeTextForBestFit; set { m_ResizeTextForBestFit = value; SetVerticesDirty(); } }
 
         public override Texture mainTexture => font != null ? font.material?.mainTexture : null;

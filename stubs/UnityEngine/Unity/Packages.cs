@@ -40,6 +40,7 @@ namespace TMPro
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }
