@@ -105,7 +105,7 @@ namespace ModestTree.Dalrelor
         {
             // Ctrl+F11 toggles the overlay; GetKeyDown fires once per press, so holding the keys
             // toggles only once.
-            if (Input.GetKeyDown(KeyCode.F11) && UnityUtil.IsControlKeyDown)
+            if (UnityEngine.Input.GetKeyDown(KeyCode.F11) && UnityUtil.IsControlKeyDown)
             {
                 _isEnabled = !_isEnabled;
             }

@@ -39,11 +39,14 @@ namespace TMPro
 
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
+        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }
         public bool enableWordWrapping { get; set; } = true;
         public bool richText { get; set; } = true;
+        public bool autoSizeTextContainer { get; set; }
 
         public void SetText(string sourceText) => text = sourceText;
 
