@@ -9,7 +9,7 @@ namespace ModestTree.Util
     /// Joins and splits URLs the way the portal calls build them: parts joined with single
     /// slashes, a URL split into protocol ("https://"), domain, port and path.
     /// </summary>
-    public static class UrlUtil
+    public static partial class UrlUtil
     {
         public static readonly char[] PathSeparators = { '/', '\\' };
 
