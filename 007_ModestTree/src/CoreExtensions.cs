@@ -66,5 +66,19 @@ namespace ModestTree
             dictionary.Remove(key);
             return value;
         }
+
+        /// <summary>
+        /// True when the key is there and its value is a T; value is then that T, else the default.
+        /// </summary>
+        public static bool TryGetValue<TKey, T>(this IDictionary<TKey, object> dictionary, TKey key, out T value)
+        {
+            if (dictionary.TryGetValue(key, out var found) && found is T typed)
+            {
+                value = typed;
+                return true;
+            }
+            value = default(T);
+            return false;
+        }
     }
 }
