@@ -18,17 +18,10 @@ namespace ModestTree.Common
             return await ApiRemoteGet<ApiUserNotificationContainer>(restRequest, cancellationToken);
         }
 
-        public async Task MarkNotificationRead(string notificationId)
+        // The same request as PollNotificationRead, whose failures are logged, not thrown.
+        public Task MarkNotificationRead(string notificationId)
         {
-            var cancelToken = new CancellationTokenSource(DefaultWaitTimeMilliseconds);
-            // Same request as PollNotificationRead: the body is the bare value true.
-            await _restService.RemotePut(new JsonWebServiceProxy.RequestDescriptor
-            {
-                AuthHeader = "Bearer " + AccessToken,
-                Url = UrlUtil.Combine(ApiUrl, "notifications/{0}/read".Fmt(notificationId)),
-                Method = JsonWebServiceProxy.RequestMethods.Put,
-                BodyModel = true // read parameter
-            }, cancelToken.Token);
+            return PollNotificationRead(notificationId);
         }
 
         public async Task<ApiServerMaintenanceMessage> GetServerMaintenanceMessage(
