@@ -35,7 +35,7 @@ namespace ModestTree
         /// <summary>
         /// Stretches the rect over the whole of its parent.
         /// </summary>
-        public static void FillToParent(RectTransform transform)
+        public static void FillToParent(this RectTransform transform)
         {
             transform.anchorMin = Vector2.zero;
             transform.anchorMax = Vector2.one;
