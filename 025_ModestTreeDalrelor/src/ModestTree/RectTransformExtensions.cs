@@ -32,15 +32,9 @@ namespace ModestTree
             transform.SetLocals(locals);
         }
 
-        /// <summary>
-        /// Stretches the rect over the whole of its parent.
-        /// </summary>
-        public static void FillToParent(this RectTransform transform)
+        public static void FillToParent(RectTransform transform)
         {
-            transform.anchorMin = Vector2.zero;
-            transform.anchorMax = Vector2.one;
-            transform.sizeDelta = Vector2.zero;
-            transform.anchoredPosition = Vector2.zero;
+            UnityComponentExtensions.FillToParent(transform);
         }
     }
 }
