@@ -103,15 +103,22 @@ namespace ModestTree.Profiling
 
             lock (_lock)
             {
-                if (!_zones.TryGetValue(zoneName, out var totals))
-                {
-                    totals = new ZoneTotals();
-                    _zones.Add(zoneName, totals);
-                }
-
+                var totals = GetTotals(zoneName);
                 totals.Calls++;
                 totals.Ticks += elapsedTicks;
             }
+        }
+
+        // Callers hold _lock
+        static ZoneTotals GetTotals(string zoneName)
+        {
+            if (!_zones.TryGetValue(zoneName, out var totals))
+            {
+                totals = new ZoneTotals();
+                _zones.Add(zoneName, totals);
+            }
+
+            return totals;
         }
 
         public static void SetNote(string zoneName, string note)
@@ -123,13 +130,7 @@ namespace ModestTree.Profiling
 
             lock (_lock)
             {
-                if (!_zones.TryGetValue(zoneName, out var totals))
-                {
-                    totals = new ZoneTotals();
-                    _zones.Add(zoneName, totals);
-                }
-
-                totals.LastNote = note;
+                GetTotals(zoneName).LastNote = note;
             }
         }
 
