@@ -46,6 +46,12 @@ namespace Zenject
         {
         }
 
+        // A container made for validation is an ordinary one here: nothing is checked ahead
+        public DiContainer(bool isValidating)
+            : this(null)
+        {
+        }
+
         public DiContainer(DiContainer parentContainer)
         {
             ParentContainer = parentContainer;

@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using ModestTree.Mellevo;
+using ModestTree.Teak.Engine;
+using ModestTree.Util;
+using Xunit;
+using Zenject;
+using Assert = Xunit.Assert;
+
+namespace Mellevo.Tests
+{
+    public class TeakEngineTests
+    {
+        static SerializationManager StartSerialization()
+        {
+            var container = new DiContainer();
+            SerializationInstaller.Install(container);
+            TeakSerializerInstaller.Install(container);
+            return container.Resolve<SerializationManager>();
+        }
+
+        static readonly SymbolReference IntType = new SymbolReference(new[] { new SymbolIndex("Lesson", "int", "int") });
+
+        static SymbolData Method(string name, int parameterCount, int scopeSize, TeakSyntax body)
+        {
+            var names = new string[parameterCount];
+            var types = new SymbolReference[parameterCount];
+            for (var i = 0; i < parameterCount; i++)
+            {
+                names[i] = "p" + i;
+                types[i] = IntType;
+            }
+
+            return new SymbolData
+            {
+                Assembly = "Lesson",
+                RuntimeLabel = name,
+                Name = name,
+                IsStatic = true,
+                SymbolClass = SymbolClasses.TeakMethod,
+                OpenTypes = new SymbolData[0],
+                ParameterNames = names,
+                ParameterTypes = types,
+                ReturnType = IntType,
+                NestedTypes = new SymbolReference[0],
+                NestedProperties = new SymbolReference[0],
+                NestedMethods = new SymbolReference[0],
+                NestedIndexers = new SymbolReference[0],
+                CallEntrypoint = new ScriptedMethodEntrypoint(body, true, parameterCount, scopeSize, true),
+                Codegen = new ScriptedMethodInvoke(),
+            };
+        }
+
+        // What the editor's compiler writes for: Add(a, b) { var sum = a + b; return sum; }
+        static TeakAssembly CompileLesson()
+        {
+            var assembly = new TeakAssembly("Lesson");
+            var add = Method("Add", 2, 3, new BlockSyntax(new TeakSyntax[]
+            {
+                new AssignSyntax(new LocalVariableSyntax(2, 0), new BlockSyntax(new TeakSyntax[]
+                {
+                    new LocalVariableSyntax(0, 0), new LocalVariableSyntax(1, 0), new PrimativeMethodSyntax("Add_Int32_Int32"),
+                }), false),
+                new ReturnSyntax(new LocalVariableSyntax(2, 0), null),
+            }));
+            // Step(start) { var count = start; yield null; count = count + 1; return count; }
+            var step = Method("Step", 1, 2, new BlockSyntax(new TeakSyntax[]
+            {
+                new AssignSyntax(new LocalVariableSyntax(1, 0), new LocalVariableSyntax(0, 0), false),
+                new YieldSyntax(new ConstSyntax(null)),
+                new AssignSyntax(new LocalVariableSyntax(1, 0), new BlockSyntax(new TeakSyntax[]
+                {
+                    new LocalVariableSyntax(1, 0), new ConstSyntax(1), new PrimativeMethodSyntax("Add_Int32_Int32"),
+                }), false),
+                new ReturnSyntax(new LocalVariableSyntax(1, 0), null),
+            }));
+            var intType = new SymbolData
+            {
+                Assembly = "Lesson", RuntimeLabel = "int", Name = "int", SystemName = "System.Int32",
+                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
+            };
+            foreach (var symbol in new[] { intType, add, step })
+            {
+                assembly.AddSymbolData(symbol);
+                assembly.RegisterSymbolData(symbol);
+                assembly.AddGlobalReference(symbol.RuntimeLabel);
+            }
+            assembly.FinalizeAssembly();
+            return assembly;
+        }
+
+        [Fact]
+        public void ACompiledAssemblyIsLoadedAndItsFunctionRunsInTheVm()
+        {
+            var serialization = StartSerialization();
+            var bytes = serialization.SerializeToBinaryArray(CompileLesson());
+            var loaded = serialization.DeserializeFromBinary<TeakAssembly>(bytes);
+
+            var runtime = new TeakRuntime(loaded);
+            Assert.True(runtime.TryLookupGlobalMethodByName("Add", out var method));
+
+            var thread = new TeakImmediateThread(runtime, null, method, method.GetRuntimeSyntax(runtime), null);
+
+            Assert.Equal(5, thread.ExecuteValue(2, 3));
+        }
+
+        [Fact]
+        public void AScriptSuspendedAtAYieldIsSavedAndRestoredToRunAgainFromThere()
+        {
+            var container = new DiContainer();
+            TeakStateSerializationInstaller.Install(container);
+            var state = container.Resolve<TeakState.Factory>().Create();
+
+            var runtime = new TeakRuntime(CompileLesson());
+            Assert.True(runtime.TryLookupGlobalMethodByName("Step", out var method));
+            var vm = new TeakVm(runtime, null, null);
+            vm.Reset();
+            vm.PushParam(10);
+            method.GetRuntimeSyntax(runtime).Evaluate(vm);
+            vm.Continue();
+            Assert.Equal(TeakVm.States.Yield, vm.State);
+            vm.PopSingle();
+
+            state.BeginSave();
+            state.SaveObject(vm);
+            state.CompleteSave();
+
+            vm.State = TeakVm.States.Continue;
+            vm.Continue();
+            Assert.Equal(TeakVm.States.Complete, vm.State);
+            Assert.Equal(11, vm.PopSingle());
+
+            state.BeginRestore();
+            state.RestoreObject(vm);
+            state.CompleteRestore();
+
+            Assert.Equal(TeakVm.States.Yield, vm.State);
+            Assert.Equal(1, vm.CallDepth);
+            vm.State = TeakVm.States.Continue;
+            vm.Continue();
+            Assert.Equal(11, vm.PopSingle());
+        }
+    }
+}
