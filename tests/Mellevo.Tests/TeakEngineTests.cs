@@ -51,17 +51,34 @@ namespace Mellevo.Tests
             };
         }
 
-        // What the editor's compiler writes for: Add(a, b) { var sum = a + b; return sum; }
+        // What the editor's compiler writes for:
+        //   Score(a, b) { var sum = a + b; return Math.Max(sum, 10); }
+        // with Math.Max bound from the system library.
         static TeakAssembly CompileLesson()
         {
             var assembly = new TeakAssembly("Lesson");
-            var add = Method("Add", 2, 3, new BlockSyntax(new TeakSyntax[]
+            var mathType = new SymbolData
+            {
+                Assembly = "Lesson", RuntimeLabel = "Math", Name = "Math", SystemName = "System.Math",
+                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
+            };
+            var max = new SymbolData
+            {
+                Assembly = "Lesson", RuntimeLabel = "Math.Max", Name = "Max", IsStatic = true,
+                SymbolClass = SymbolClasses.ImportMethod, OpenTypes = new SymbolData[0],
+                DeclaringType = new SymbolReference(new[] { new SymbolIndex("Lesson", "Math", "Math") }),
+                ParameterNames = new[] { "val1", "val2" }, ParameterTypes = new[] { IntType, IntType }, ReturnType = IntType,
+                Codegen = new ImportMethodCodegen("Max", null),
+            };
+            var score = Method("Score", 2, 3, new BlockSyntax(new TeakSyntax[]
             {
                 new AssignSyntax(new LocalVariableSyntax(2, 0), new BlockSyntax(new TeakSyntax[]
                 {
                     new LocalVariableSyntax(0, 0), new LocalVariableSyntax(1, 0), new PrimativeMethodSyntax("Add_Int32_Int32"),
                 }), false),
-                new ReturnSyntax(new LocalVariableSyntax(2, 0), null),
+                new ReturnSyntax(new InvokeSyntax(
+                    new SymbolReference(new[] { new SymbolIndex("Lesson", "Math.Max", "Max") }), false, null,
+                    new TeakSyntax[] { new LocalVariableSyntax(2, 0), new ConstSyntax(10) }, null), null),
             }));
             // Step(start) { var count = start; yield null; count = count + 1; return count; }
             var step = Method("Step", 1, 2, new BlockSyntax(new TeakSyntax[]
@@ -79,12 +96,13 @@ namespace Mellevo.Tests
                 Assembly = "Lesson", RuntimeLabel = "int", Name = "int", SystemName = "System.Int32",
                 SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
             };
-            foreach (var symbol in new[] { intType, add, step })
+            foreach (var symbol in new[] { intType, mathType, max, score, step })
             {
                 assembly.AddSymbolData(symbol);
                 assembly.RegisterSymbolData(symbol);
-                assembly.AddGlobalReference(symbol.RuntimeLabel);
             }
+            assembly.AddGlobalReference("Score");
+            assembly.AddGlobalReference("Step");
             assembly.FinalizeAssembly();
             return assembly;
         }
@@ -97,11 +115,12 @@ namespace Mellevo.Tests
             var loaded = serialization.DeserializeFromBinary<TeakAssembly>(bytes);
 
             var runtime = new TeakRuntime(loaded);
-            Assert.True(runtime.TryLookupGlobalMethodByName("Add", out var method));
+            Assert.True(runtime.TryLookupGlobalMethodByName("Score", out var method));
 
             var thread = new TeakImmediateThread(runtime, null, method, method.GetRuntimeSyntax(runtime), null);
 
-            Assert.Equal(5, thread.ExecuteValue(2, 3));
+            Assert.Equal(10, thread.ExecuteValue(2, 3));
+            Assert.Equal(15, thread.ExecuteValue(7, 8));
         }
 
         [Fact]
@@ -139,6 +158,17 @@ namespace Mellevo.Tests
             vm.State = TeakVm.States.Continue;
             vm.Continue();
             Assert.Equal(11, vm.PopSingle());
+        }
+
+        [Fact]
+        public void AScriptThatYieldsIsRefusedWhereTheCallerCannotWait()
+        {
+            var runtime = new TeakRuntime(CompileLesson());
+            Assert.True(runtime.TryLookupGlobalMethodByName("Step", out var method));
+            var thread = new TeakImmediateThread(runtime, null, method, method.GetRuntimeSyntax(runtime), null);
+
+            var error = Assert.ThrowsAny<Exception>(() => thread.ExecuteValue(1));
+            Assert.Contains("Yield", error.Message);
         }
     }
 }
