@@ -88,7 +88,7 @@ namespace ModestTree.Pipeline
             Assert.That(extension == "" || extension == "*" || extension.StartsWith(".") || StringComparer.OrdinalIgnoreCase.Equals(extension, DefaultDirectory.Text));
             return new BindingKey(States.Path, extension, category);
         }
-        public static BindingKey FromFileName(string fileName, bool isDirectory, string category = null)
+        public static BindingKey FromFileName(string fileName, bool isDirectory = false, string category = null)
         {
             // "a/b.png" gives ".png" and "a/b" gives "". A null fileName yields null, which fails
             // the constructor's assertion for a file key.

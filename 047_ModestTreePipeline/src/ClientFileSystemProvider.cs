@@ -224,7 +224,7 @@ namespace ModestTree.Pipeline
 			{
 				using (var sublog = log.OpenInfo("waiting for file system for {0} to become free", content.Hash))
 				{
-					sublog.SetProgress(0);
+					sublog.SetProgress(0, null);
 					await _assetSyncCache.Lock(content.Hash);
 				}
 			}
@@ -347,7 +347,7 @@ namespace ModestTree.Pipeline
 				await _netAgent.Send(entry);
 
 				// receive binary stream
-				using (var readStream = await _netAgent.RecieveStream())
+				using (var readStream = await _netAgent.RecieveStream(null))
 				{
 					using (var writeStream = File.Open(syncPath, FileMode.Create, FileAccess.Write, FileShare.None))
 					{

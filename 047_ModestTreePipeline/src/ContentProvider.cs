@@ -101,7 +101,7 @@ namespace ModestTree.Pipeline
             return null;
         }
 
-        public ContentProvider OpenChildPathForCreate(string relativePath, bool isDirectory)
+        public ContentProvider OpenChildPathForCreate(string relativePath, bool isDirectory = false)
         {
             string localPath;
             if (PathUtil.TryEvaluatePath(LocalPath, relativePath, out localPath))

@@ -32,7 +32,7 @@ namespace ModestTree.Pipeline
 
         Task SaveMetaFile(PipelineLog log, CancellationToken cancel, MetaNode node);
         MetaNode CreateTempNode(string name, BindingKey binding,
-            PipelineConfiguration[] configs);
+            PipelineConfiguration[] configs = null);
 
         PipelineCommandBuilder CreateCommand(BindingDeclaration binding,
             PipelineConfiguration config, MetaNode[] nodes);
@@ -48,7 +48,7 @@ namespace ModestTree.Pipeline
         Task CleanSpecific(PipelineLog log, CancellationToken cancel, HashSet<ProductionInfo> resolveSet);
 
         Task InitializeConnections(PipelineLog log, CancellationToken cancel);
-        Task UpdateFileSystems(PipelineLog log, CancellationToken cancel, bool forceRefresh);
+        Task UpdateFileSystems(PipelineLog log, CancellationToken cancel, bool forceRefresh = false);
 
         /// <summary>
         /// Returns a bool result for the scan, unlike import, export and evaluate, which return a
@@ -62,7 +62,7 @@ namespace ModestTree.Pipeline
         Task<ProductionInfo> ProcessImport(PipelineLog log, CancellationToken cancel, MetaNode node, ToolchainInfo toolchain);
         Task<ProductionInfo> ProcessExport(PipelineLog log, CancellationToken cancel, MetaNode node, ToolchainInfo toolchain);
         Task<ProductionInfo> ProcessEvaluate(PipelineLog log, CancellationToken cancel, MetaNode node,
-            ToolchainInfo toolchain, object value);
+            ToolchainInfo toolchain, object value = null);
 
         /// <summary>
         /// Builds the given pairs into a file manifest for one platform; applyCallback receives

@@ -73,7 +73,7 @@ namespace ModestTree.Pipeline
         async Task ExecuteInternal(PipelineLog log, CancellationToken cancel)
         {
             // The folder is chosen at run time, so CommandValidate checks only the selection.
-            var destNode = await Builder.PromptUtil.SaveProjectDirectory("Select destination");
+            var destNode = await Builder.PromptUtil.SaveProjectDirectory(log, cancel, "Select destination", null, null);
 
             if (destNode == null)
             {

@@ -263,7 +263,7 @@ namespace ModestTree.Pipeline
 
 		public MetaUtil MetaUtil { get { return _metaUtil; } }
 
-        public ProductionResolver CreateProductionResolver(bool processToolchains, bool expandReferences, bool expandDependencies)
+        public ProductionResolver CreateProductionResolver(bool processToolchains = true, bool expandReferences = true, bool expandDependencies = true)
         {
             return _resolverFactory.Create(processToolchains, expandReferences, expandDependencies);
         }
@@ -1064,7 +1064,7 @@ namespace ModestTree.Pipeline
             // The key must be present in the production's path table, or the indexer throws
             // KeyNotFoundException. The file's extension decides the source binding.
             var sourcePath = production.PathTable[key];
-            var sourceKey = BindingKey.FromFileName(sourcePath, isPlugin: false);
+            var sourceKey = BindingKey.FromFileName(sourcePath, isDirectory: false);
 
             var requiredResult = BindingKey.FromType<T>();
             var toolchain = _metaRegistry.SolveToolchain(
@@ -1074,8 +1074,8 @@ namespace ModestTree.Pipeline
             // A temporary node lets the registry's evaluation path run on a file that exists only
             // inside the production output.
             var evaluateNode = _client.CreateTempNode(
-                assetPath: "temp value",
-                sourceBinding: sourceKey);
+                "temp value",
+                sourceKey);
 
             evaluateNode.SourceContent = new ProductionFileSystemProvider(production).OpenKey(key);
 

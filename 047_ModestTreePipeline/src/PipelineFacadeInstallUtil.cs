@@ -83,7 +83,7 @@ namespace ModestTree.Pipeline
                 childContainer.BindInstance(pluginConfig).AsSingle();
                 // Config is bound before the installer is created so the installer's injected
                 // method can receive it.
-                childContainer.Instantiate(pluginConfig.InstallerType).InstallBindings();
+                ((InstallerBase)childContainer.Instantiate(pluginConfig.InstallerType)).InstallBindings();
 
                 // allow project config to implement callbacks
                 if (bindingCallbacks != null)

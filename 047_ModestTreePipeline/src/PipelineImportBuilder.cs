@@ -452,7 +452,7 @@ namespace ModestTree.Pipeline
                         || !ProductionCache.IsToolchainMatch(
                             node.LastImportToolchain.Bindings,
                             toolchain.Bindings,
-                            includePaths: false)
+                            false)
                         || node.LastImportHash != node.SourceContent.Hash)
                     {
                         // run the import toolchain

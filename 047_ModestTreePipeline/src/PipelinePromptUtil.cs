@@ -41,7 +41,7 @@ namespace ModestTree.Pipeline
         private PipelineFacade _pipeline;
 
         public abstract Task<string> InputPrompt(
-            string title, string message, string defaultValue, bool allowCancel);
+            string title, string message, string defaultValue, bool allowCancel = true);
         public abstract Task<Responses> MessageBox(string title, string message, Dialogs dialogType);
         /// <summary>
         /// Caller-defined buttons keyed by an enum value; a null result means no button was chosen.
@@ -57,7 +57,7 @@ namespace ModestTree.Pipeline
         public abstract Task<ContentProvider[]> OpenExternalFileMulti(PipelineLog log, CancellationToken cancelToken, string title, string initialDir, string[] extensions);
         public abstract Task<ContentProvider> SaveExternalDirectory(PipelineLog log, CancellationToken cancelToken, string title, string initialDir, string defaultName);
         public abstract Task<ContentProvider> SaveExternalFile(PipelineLog log, CancellationToken cancelToken, string title, string initialDir, string defaultName, string[] extensions);
-        public abstract Task<ContentProvider> OpenProjectDirectory(PipelineLog log, CancellationToken cancelToken, string title, MetaNode initialDir);
+        public abstract Task<ContentProvider> OpenProjectDirectory(PipelineLog log, CancellationToken cancelToken, string title, MetaNode initialDir = null);
         public abstract Task<ContentProvider> OpenProjectFile(PipelineLog log, CancellationToken cancelToken, string title, MetaNode initialDir, string[] extensions);
         public abstract Task<ContentProvider[]> OpenProjectFileMulti(PipelineLog log, CancellationToken cancelToken, string title, MetaNode initialDir, string[] extensions);
         public abstract Task<ContentProvider> SaveProjectDirectory(PipelineLog log, CancellationToken cancelToken, string title, MetaNode initialDir, string defaultName);
