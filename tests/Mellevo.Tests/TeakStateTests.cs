@@ -11,29 +11,24 @@ namespace Mellevo.Tests
 {
     public class TeakStateTests
     {
-        // The bindings TeakStateSerializationInstaller makes for these contracts.
-        static TeakState CreateState(params (Type Contract, Type Serializer, bool Exact)[] serializers)
+        // The state the player makes: the installer's serializers, and any one a test adds.
+        static TeakState CreateState(params (Type Contract, Type Serializer)[] extraSerializers)
         {
             var container = new DiContainer();
-            var bindings = new List<TeakState.Binding>();
+            TeakStateSerializationInstaller.Install(container);
 
-            foreach (var (contract, serializer, exact) in serializers)
+            foreach (var (contract, serializer) in extraSerializers)
             {
-                bindings.Add(new TeakState.Binding
-                {
-                    Container = container, ContractType = contract, SerializerType = serializer, IsExactContractMatch = exact,
-                });
+                TeakStateSerializationInstaller.InstallSerializer(container, contract, serializer);
             }
 
-            return new TeakState(bindings);
+            return container.Resolve<TeakState.Factory>().Create();
         }
 
         [Fact]
         public void ARestoredStateBringsBackTheSavedListAndItsValues()
         {
-            var state = CreateState(
-                (typeof(Vector3), typeof(Vector3StateSerializer), true),
-                (typeof(IList), typeof(ListStateSerializer), false));
+            var state = CreateState();
             var name = "door";
             var list = new List<object> { new Vector3(1, 2, 3), name };
 
@@ -70,7 +65,7 @@ namespace Mellevo.Tests
         [Fact]
         public void AStateReadThatDoesNotMatchItsWriteIsRefused()
         {
-            var state = CreateState((typeof(Uri), typeof(ShortReadSerializer), true));
+            var state = CreateState((typeof(Uri), typeof(ShortReadSerializer)));
             var value = new Uri("http://127.0.0.1/");
 
             state.BeginSave();
