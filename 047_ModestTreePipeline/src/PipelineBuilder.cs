@@ -8,6 +8,7 @@ using System.Text;
 using System.Collections.Generic;
 using System.Linq;
 using ModestTree;
+using ModestTree.IO;
 
 namespace ModestTree.Pipeline
 {

@@ -1,4 +1,5 @@
 using System;
+using ModestTree.IO;
 using System.Threading.Tasks;
 using System.Threading;
 using UnityEngine;

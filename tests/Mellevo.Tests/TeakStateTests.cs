@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using ModestTree.Teak.Engine;
-using ModestTree.Teak.Engine.StateSerializers;
 using UnityEngine;
 using Xunit;
 using Zenject;
