@@ -1,6 +1,5 @@
 using ModestTree.Util;
 using UnityEngine;
-using ModestTree.Util.HID;
 using Zenject;
 
 namespace ModestTree.Mellevo.Explorer

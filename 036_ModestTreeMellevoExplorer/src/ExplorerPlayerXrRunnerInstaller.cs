@@ -1,6 +1,4 @@
 using ModestTree.Common;
-using ModestTree.Mellevo.Explorer.PlayerSubInstaller;
-using ModestTree.Mellevo.Gamelift;
 using Zenject;
 
 namespace ModestTree.Mellevo.Explorer

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ModestTree.UiImporter.API;
 using UniRx;
 using UnityEngine;
 using UnityEngine.InputSystem;

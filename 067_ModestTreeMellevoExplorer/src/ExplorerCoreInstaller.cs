@@ -6,9 +6,7 @@ using ModestTree.Util;
 using UnityEngine;
 using UnityEngine.AI;
 using Zenject;
-using ModestTree.Mellevo.Signals;
 using ModestTree.Mellevo;
-using ModestTree.Mellevo.AssetManagement;
 
 namespace ModestTree.Mellevo.Explorer
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using ModestTree.Util.Debugging;
 using UniRx;
-using ColorPicker;
 using Color = UnityEngine.Color;
 using Vector3 = UnityEngine.Vector3;
 using Zenject;

@@ -1,13 +1,10 @@
-#if ZEN_GALMELIA
 
 using System;
 using ModestTree.Common;
 using UnityEngine;
 using System.Collections.Generic;
 using Zenject;
-using Galmelia.Common.Ui;
 using ModestTree.Dalrelor;
-using Galmelia.Util;
 
 namespace ModestTree.Mellevo.Explorer
 {
@@ -506,4 +503,3 @@ namespace ModestTree.Mellevo.Explorer
     }
 }
 
-#endif

@@ -1,4 +1,3 @@
-using Galmelia.Zenject.SingletonInstances;
 using System;
 using System.Collections.Generic;
 using ModestTree;

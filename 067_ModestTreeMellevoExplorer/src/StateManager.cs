@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FileSystem;
 using ModestTree;
 using ModestTree.Util;
-using Galmelia.Explorer.Multiplayer.Data.Messages.Private;
-using Galmelia.Extensions;
-using Galmelia.Util;
 using UniRx;
 using UnityEngine;
 using Zenject;

@@ -4,7 +4,6 @@ using UnityEngine;
 using Zenject;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
-using ModestTree.Taa;
 using ModestTree.Util;
 
 namespace ModestTree.Mellevo.Explorer

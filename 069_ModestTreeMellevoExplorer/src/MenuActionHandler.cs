@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using ModestTree;
 using ModestTree.Common;
 using ModestTree.DorriZa;
-using ModestTree.Mellevo.Assets.GltfAnimations;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Mellevo.Explorer.PlayerApi;
 using ModestTree.Util;
