@@ -20,6 +20,7 @@ namespace ChainOfTrust
         private readonly RSAParameters _privateKey;
         public string PublicKeyXml { get; private set; }
         private readonly RsaUtil _rsaUtil;
+        private readonly string _machineKey;
         private const string mtPubKey = "<RSAKeyValue><Modulus>wnx2J0LLGKspDvcod+yRsVxiIe39noKohBwF/GHnu4DkvgcJpHuYHNk6v47A2zsefjI90qSBDdmMxhn0y6zwscAGOUZTJDgNiFKWek0ZimuarRVWIkqZj57qb3Tpvgf/T34EAjGQ/skmQg4ZYLBNuzmTyiPm7cCsyujUYQfn5ojqFx2snfxGDNHlp2fFyu92QneZexrioNDCTeNzhLNlbMH7iBHF1FENmg6FGnivtCaUdbgMZv51zYKp5zprQHFG/lvs+a21qYSTrLZHZLb5RGrBtTNZx60o9YXKfN52DgyBdskT7fuYtds5P29PbrI9kpc8yMVLIAtgdWokhZuQJQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
         public List<string> ClosedItemSignatures = new List<string>();
         public Dictionary<string, string> ReleasedOpenItemSignatures = new Dictionary<string, string>();
@@ -28,8 +29,9 @@ namespace ChainOfTrust
         public List<string> AvailableOpenItems = new List<string>();
         public Dictionary<string, ReceiveGrant> ReceivedOpens = new Dictionary<string, ReceiveGrant>();
 
-        public TrustChainCollection(string eventLogFolderPath = null, string rsaKey = null, bool initialize = false, string rsaFilepath = null)
+        public TrustChainCollection(string eventLogFolderPath = null, string rsaKey = null, bool initialize = false, string rsaFilepath = null, string machineKey = null)
         {
+            _machineKey = machineKey;
             _rsaUtil = new RsaUtil();
             if (string.IsNullOrEmpty(eventLogFolderPath)) {
                 _eventLogFolderPath = @"..\logs\trustChain\";
@@ -541,7 +543,7 @@ namespace ChainOfTrust
         public bool CheckGrantMachineKey(TrustChainItem grantItem)
         {
             var grantModel = DeserializeData<GrantEntryDataModel>(grantItem.Data.Payload);
-            return TrustChainUtil.GetMachineKey() == grantModel.MachineKey;
+            return (_machineKey ?? TrustChainUtil.GetMachineKey()) == grantModel.MachineKey;
         }
         public TrustChainItem Receive(string licenseData, string originServer)
         {

@@ -250,7 +250,7 @@ namespace ModestTree.Common
 
             try
             {
-                TrustChainCollection tempTcc;
+                TrustChainItem tempTcc;
                 var tcc = new TrustChainCollection(null, _privateKey, false, null, machineKey);
                 tcc.InitializeNewTrustChain();
                 tempTcc = tcc.Receive(license, "server");
@@ -283,7 +283,7 @@ namespace ModestTree.Common
         /// </summary>
         public DateTime GetLicenseExpirationDate(string license)
         {
-            TrustChainCollection tempTcc;
+            TrustChainItem tempTcc;
             var tcc = new TrustChainCollection(null, _privateKey);
             tcc.InitializeNewTrustChain();
             tempTcc = tcc.Receive(license, "server");
@@ -456,7 +456,7 @@ namespace ModestTree.Common
         {
             try
             {
-                TrustChainCollection tempTcc;
+                TrustChainItem tempTcc;
                 var tcc = new TrustChainCollection(null, _privateKey);
                 tcc.InitializeNewTrustChain();
                 tempTcc = tcc.Receive(license, "server");

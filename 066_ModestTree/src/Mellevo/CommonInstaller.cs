@@ -6,6 +6,7 @@ namespace ModestTree.Mellevo
     using Zenject;
     using ModestTree.DorriZa;
     using ModestTree.NativeUtils;
+    using ModestTree.Common;
 
 
     /// <summary>
@@ -13,7 +14,7 @@ namespace ModestTree.Mellevo
     /// the screenshot signal that the capture handler subscribes to.
     /// </summary>
     [CreateAssetMenu(fileName = "CommonInstaller", menuName = "Installers/Common/CommonInstaller")]
-    public class CommonInstaller : ScriptableObjectInstaller<CommonInstaller>
+    public class CommonInstaller : Installer<CommonInstaller>
     {
         public override void InstallBindings()
         {
@@ -21,14 +22,14 @@ namespace ModestTree.Mellevo
             // builder and one popup handler.
             Container.BindInterfacesAndSelfTo<DevicePermissionManager>().AsSingle();
             ScreenCaptureInstaller.InstallFromResource(Container);
-            NativeUtilInstaller.InstallFromResource(Container);
+            NativeUtilInstaller.Install(Container);
     
             InstallSignals();
         }
 
         private void InstallSignals()
         {
-            SignalExtensionsOld.DeclareSignalOld<CommonSignals.CaptureScreenshot>(Container);
+            Container.DeclareSignal<CommonSignals.CaptureScreenshot>();
         }
     }
 }
