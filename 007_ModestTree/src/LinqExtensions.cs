@@ -36,5 +36,13 @@ namespace ModestTree
         {
             return values.GroupBy(x => x).Where(x => x.Count() > 1).Select(x => x.Key);
         }
+
+        /// <summary>
+        /// The items last to first, without changing the source.
+        /// </summary>
+        public static IEnumerable<T> Reversed<T>(this IEnumerable<T> values)
+        {
+            return values.Reverse();
+        }
     }
 }

@@ -69,6 +69,50 @@ namespace ModestTree
             return type.IsEnum;
         }
 
+        public static bool IsAbstract(this Type type)
+        {
+            return type.IsAbstract;
+        }
+
+        /// <summary>
+        /// The type a field holds or a property gives.
+        /// </summary>
+        public static Type GetUnderlyingType(this MemberInfo member)
+        {
+            return OfFieldOrProperty(member, field => field.FieldType, property => property.PropertyType);
+        }
+
+        /// <summary>
+        /// Sets the field or property on the instance given first.
+        /// </summary>
+        public static Action<object, object> GetSetterDelegate(this MemberInfo member)
+        {
+            return OfFieldOrProperty<Action<object, object>>(
+                member, field => field.SetValue, property => (instance, value) => property.SetValue(instance, value, null));
+        }
+
+        /// <summary>
+        /// Reads the field or property of the instance given.
+        /// </summary>
+        public static Func<object, object> GetGetterDelegate(this MemberInfo member)
+        {
+            return OfFieldOrProperty<Func<object, object>>(
+                member, field => field.GetValue, property => instance => property.GetValue(instance, null));
+        }
+
+        static T OfFieldOrProperty<T>(MemberInfo member, Func<FieldInfo, T> ofField, Func<PropertyInfo, T> ofProperty)
+        {
+            switch (member)
+            {
+                case FieldInfo field:
+                    return ofField(field);
+                case PropertyInfo property:
+                    return ofProperty(property);
+                default:
+                    throw new ArgumentException("Expected a field or property, found " + member.MemberType);
+            }
+        }
+
         /// <summary>
         /// Every attribute on the member (a type, field, property or method), inherited ones included.
         /// </summary>

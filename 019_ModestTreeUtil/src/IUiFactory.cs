@@ -18,9 +18,8 @@ namespace ModestTree.Util
 		/// Both overloads hand back the registry that owns the created objects; Despawn takes that
 		/// same registry back.
 		/// </summary>
-		UiObjectRegistry Create();
-		UiObjectRegistry Create(Transform parent);
+		IUiRegistry Create(Transform parent = null);
 
-		void Despawn(UiObjectRegistry reg);
+		void Despawn(IUiRegistry reg);
 	}
 }

@@ -24,19 +24,19 @@ namespace ModestTree.Util
             get { return _uiKey; }
         }
 
-        public UiObjectRegistry Create()
+        public IUiRegistry Create()
         {
             return Create(null);
         }
 
-        public UiObjectRegistry Create(Transform parent)
+        public IUiRegistry Create(Transform parent)
         {
             return _uiBuilder.BuildUi(parent, _uiKey);
         }
 
-        public void Despawn(UiObjectRegistry reg)
+        public void Despawn(IUiRegistry reg)
         {
-            _uiBuilder.Despawn(_uiKey, reg);
+            _uiBuilder.Despawn(_uiKey, (UiObjectRegistry)reg);
         }
 
         public class Factory : PlaceholderFactory<string, UiFactoryExternal>

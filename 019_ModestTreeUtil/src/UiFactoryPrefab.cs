@@ -44,7 +44,7 @@ namespace ModestTree.Util
             _uiBuilder.Despawn(prefab, registry);
         }
 
-        object IUiFactory.GetAsset(string id)
+        public object GetAsset(string id)
         {
             var prefab = GetPrefabAsset();
             return _uiBuilder.GetAsset(prefab, id);

@@ -21,12 +21,12 @@ namespace ModestTree.Util
             get { return null; }
         }
 
-        public UiObjectRegistry Create()
+        public IUiRegistry Create()
         {
             return Create(null);
         }
 
-        public UiObjectRegistry Create(Transform parent)
+        public IUiRegistry Create(Transform parent)
         {
             var prefabInstance = _instantiator.InstantiatePrefab(_prefab);
 
@@ -44,7 +44,7 @@ namespace ModestTree.Util
             return mock.CreateObjectRegistry();
         }
 
-        public void Despawn(UiObjectRegistry reg)
+        public void Despawn(IUiRegistry reg)
         {
             // Destroys the registry root, which CreateObjectRegistry sets to the UiMock's own game
             // object.

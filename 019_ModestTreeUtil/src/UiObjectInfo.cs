@@ -12,7 +12,7 @@ namespace ModestTree.Util
     //  - The locals for the item (from XML)
     //  - the type of the resultant object
     //  - the object registries associated with this object
-    public class UiObjectInfo
+    public class UiObjectInfo : IUiObjectInfo
     {
         readonly Dictionary<string, List<object>> _extraProperties = new Dictionary<string, List<object>>();
 

@@ -12,7 +12,7 @@ namespace ModestTree.Util
     /// Registry of UI objects keyed by lower-cased id, with nested sub-registries searched as
     /// fallback and a parent registry consulted only for value conversion.
     /// </summary>
-    public class UiObjectRegistry
+    public class UiObjectRegistry : IUiRegistry
     {
         readonly string _rootId;
         readonly UiObjectRegistry _parentRegistry;
@@ -59,6 +59,8 @@ namespace ModestTree.Util
                 return info;
             }
         }
+
+        IUiObjectInfo IUiRegistry.RootInfo => RootInfo;
 
         public IEnumerable<string> Ids
         {

@@ -6,7 +6,7 @@ namespace ModestTree.Util
     public class UiTag2Attribute : UiTagAttribute
     {
         public UiTag2Attribute(params string[] pathParts)
-            : base(pathParts)
+            : base(pathParts[^1], pathParts[..^1])
         {
         }
     }
