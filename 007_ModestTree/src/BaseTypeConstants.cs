@@ -15,6 +15,7 @@ namespace ModestTree
     {
         Bottom,
         Center,
+        Middle = Center,
         CenterInverse,
         Top
     }
@@ -35,6 +36,7 @@ namespace ModestTree
     {
         Bottom,
         Center,
+        Middle = Center,
         Top,
         Stretch,
         Proportional

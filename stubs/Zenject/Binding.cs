@@ -388,6 +388,11 @@ namespace Zenject
             return new TransformScopeArgConditionCopyNonLazyBinder(Binding, options);
         }
 
+        public TransformScopeArgConditionCopyNonLazyBinder FromComponentInNewPrefabResource(string resourcePath, string gameObjectName)
+        {
+            return FromComponentInNewPrefabResource(resourcePath).WithGameObjectName(gameObjectName);
+        }
+
         public TransformScopeArgConditionCopyNonLazyBinder FromNewComponentOnNewGameObject()
         {
             var options = Binding.GameObject = new GameObjectOptions();
