@@ -69,6 +69,11 @@ namespace ModestTree
             return type.IsEnum;
         }
 
+        public static Type[] GenericArguments(this Type type)
+        {
+            return type.GetGenericArguments();
+        }
+
         public static bool IsAbstract(this Type type)
         {
             return type.IsAbstract;

@@ -32,6 +32,11 @@ namespace ModestTree.Util
             return new Undoable<T>(_manager, initialValue);
         }
 
+        public UndoableList<T> CreateList<T>()
+        {
+            return new UndoableList<T>(_manager);
+        }
+
         /// <summary>
         /// An Undoable&lt;valueType&gt;, for callers that know the type only at run time.
         /// </summary>

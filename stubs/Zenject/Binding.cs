@@ -348,6 +348,12 @@ namespace Zenject
             return this;
         }
 
+        public ScopeArgConditionCopyNonLazyBinder FromMethodUntyped(Func<InjectContext, object> method)
+        {
+            Binding.Creator = (container, context, concrete) => method(context);
+            return this;
+        }
+
         public ScopeArgConditionCopyNonLazyBinder FromResolve()
         {
             return FromResolve(null);

@@ -36,7 +36,7 @@ namespace ModestTree
             return _changedStream.Subscribe(observer);
         }
 
-        public TValue this[TKey key]
+        public virtual TValue this[TKey key]
         {
             get { return _items[key]; }
             set
@@ -73,7 +73,7 @@ namespace ModestTree
             get { return false; }
         }
 
-        public void Add(TKey key, TValue value)
+        public virtual void Add(TKey key, TValue value)
         {
             _items.Add(key, value);
             _addedKeyStream.OnNext(new KeyValuePair<TKey, TValue>(key, value));
@@ -85,7 +85,7 @@ namespace ModestTree
             Add(item.Key, item.Value);
         }
 
-        public bool Remove(TKey key)
+        public virtual bool Remove(TKey key)
         {
             if (!_items.TryGetValue(key, out var value))
             {
@@ -103,7 +103,7 @@ namespace ModestTree
             return Contains(item) && Remove(item.Key);
         }
 
-        public void Clear()
+        public virtual void Clear()
         {
             if (_items.Count == 0)
             {
