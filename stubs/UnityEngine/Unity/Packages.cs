@@ -210,6 +210,7 @@ namespace UnityEngine
 
         public void Call(string methodName, params object[] args) { }
         public ReturnType Call<ReturnType>(string methodName, params object[] args) => default(ReturnType);
+        public void CallStatic(string methodName, params object[] args) { }
         public ReturnType CallStatic<ReturnType>(string methodName, params object[] args) => default(ReturnType);
         public FieldType GetStatic<FieldType>(string fieldName) => default(FieldType);
         public void Dispose() { }
