@@ -1,4 +1,5 @@
 using System;
+using ModestTree.Util;
 
 namespace ModestTree.Mellevo.Explorer
 {
