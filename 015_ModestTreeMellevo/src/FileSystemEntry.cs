@@ -25,8 +25,8 @@ namespace ModestTree.Mellevo
             Guid[] dependencies,
             MtFileTypes fileType,
             string projectPath,
-            DateTime lastModified,
-            long fileSize)
+            DateTime lastModified = default(DateTime),
+            long fileSize = 0)
         {
             Key = key;
             // Null dependencies become the shared empty array, so Dependencies is never null.

@@ -22,7 +22,7 @@ namespace ModestTree.Mellevo
         /// without yielding a transfer, so callers must treat a missing final value as failure.
         /// </summary>
         public static IEnumerator<WWW> DownloadAssetBundle(
-            string url, int cacheVersion, bool useCache)
+            string url, int cacheVersion, bool useCache = false)
         {
             url = UrlUtil.EscapeUrl(url);
 

@@ -194,7 +194,7 @@ namespace ModestTree.Mellevo
             _mimeTypeToFileType = new Dictionary<string, FileTypeAssociation>();
             _extensionToFileType = new Dictionary<string, FileTypeAssociation>();
 
-            MiscExtensions.AddRange(
+            DotNetExtensions.AddRange(
                 _mimeTypeToFileType, _fileAssociations.Select(x => new KeyValuePair<string, FileTypeAssociation>(x.MimeType, x)));
 
             foreach (var a in _fileAssociations)
@@ -272,7 +272,7 @@ namespace ModestTree.Mellevo
         }
 
         // Like GetFileTypeFromFileName, but also accepts project folder paths
-        public static MtFileTypes GetFileType(string projectPath)
+        public static MtFileTypes GetFileType(this string projectPath)
         {
             // Folder paths are recognised only by a trailing forward slash; a backslash falls
             // through to the extension check.

@@ -21,6 +21,19 @@ namespace ModestTree.Util
             return result;
         }
 
+        /// <summary>
+        /// The same for a coroutine that gives no value: one Unit once it ends.
+        /// </summary>
+        public static IObservableRx<Unit> ToObservable(this AsyncProcessor processor, System.Collections.IEnumerator coroutine)
+        {
+            var result = new ResultObservable<Unit>();
+            processor.Process(
+                coroutine,
+                exceptionHandler: result.SetError,
+                completedHandler: _ => result.SetValue(Unit.Default));
+            return result;
+        }
+
         class ResultObservable<T> : IObservableRx<T>
         {
             readonly List<IObserverRx<T>> _observers = new List<IObserverRx<T>>();

@@ -31,7 +31,7 @@ namespace ModestTree.Util
         /// <summary>
         /// Runs until the next yield that waits or gives a value, or to the end.
         /// </summary>
-        public void Pump()
+        public bool Pump()
         {
             while (_stack.Count > 0)
             {
@@ -66,8 +66,10 @@ namespace ModestTree.Util
                     top.Value = current;
                 }
 
-                return;
+                return true;
             }
+
+            return false;
         }
 
         /// <summary>
