@@ -5,6 +5,7 @@ using ModestTree.Util;
 using UnityEngine;
 using Zenject;
 using UniRx;
+using Mgui = ModestTree.Dalrelor;
 
 namespace ModestTree.Mellevo.Explorer
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Dalrelor;
-using ModestTree.Root.PostGame;
 using ModestTree.Teak.Engine;
 using ModestTree.Util;
 using UniRx;

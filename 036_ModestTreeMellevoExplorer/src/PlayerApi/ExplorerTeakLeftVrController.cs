@@ -1,4 +1,3 @@
-using ModestTree.LanleTra.Runtime;
 using UnityEngine;
 
 namespace ModestTree.Mellevo.Explorer.PlayerApi

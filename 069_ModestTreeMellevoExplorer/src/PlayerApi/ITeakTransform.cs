@@ -1,5 +1,4 @@
 using ModestTree.Dalrelor;
-using ModestTree.Teak.Compile;
 using UnityEngine;
 using UnityEngine.UI;
 
