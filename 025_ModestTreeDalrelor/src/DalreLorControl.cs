@@ -6,7 +6,7 @@ using System;
 namespace ModestTree.Dalrelor
 {
     [RequireComponent(typeof(RectTransform))]
-    public class DalreLorControl : MgMonoControl
+    public class MgUiControl : MgMonoControl
     {
         [NonSerialized]
         private MgCanvas _mgCanvas;

@@ -10,7 +10,7 @@ namespace ModestTree.Dalrelor
     /// Contract every control exposes to the input system: paired C# events and Rx streams for each
     /// input kind, tags for attaching data, and Trigger methods to raise events from outside.
     /// </summary>
-    public interface IMgControl
+    public interface IMgControl : IMgControlBase, IMgElement
     {
         // In order of most likely to be used
         event Action<MgMouseRaycastArgs> MouseRaycast;

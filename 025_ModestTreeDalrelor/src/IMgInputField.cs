@@ -94,7 +94,7 @@ namespace ModestTree.Dalrelor
         }
 
         // Can be used to do email inputs, phone number inputs, etc
-        MgInputFieldTypes.ContentType ContentType
+        InputField.ContentTypes ContentType
         {
             get;
             set;

@@ -231,7 +231,7 @@ namespace ModestTree.Dalrelor
             // Nested layouts therefore settle their own widths before this one stacks them.
             if (executing == MgCanvasUpdate.LayoutRightLeftHorizontal && IsActive)
             {
-                LayoutChildren();
+                ApplyLayout();
             }
         }
 
@@ -248,7 +248,7 @@ namespace ModestTree.Dalrelor
             }
         }
 
-        void LayoutChildren()
+        public virtual void ApplyLayout()
         {
             float padding = _paddingStart;
 

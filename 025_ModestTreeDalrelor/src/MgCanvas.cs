@@ -73,7 +73,7 @@ namespace ModestTree.Dalrelor
             _inputManager = inputManager;
             // Hit testing goes through the registry and collider rather than the raycast event.
             UseRaycastEvent = false;
-            _canvas = GetComp<Canvas>();
+            _canvas = this.GetComp<Canvas>();
             _registry = registry;
 
             // Registration happens before the helper and collider exist, so the registry must not

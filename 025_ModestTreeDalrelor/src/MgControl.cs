@@ -10,7 +10,7 @@ namespace ModestTree.Dalrelor
     /// both a C# event and a UniRx stream. Subclasses supply name, enabled state, lifetime and the
     /// event bubbling order.
     /// </summary>
-    public abstract class MgControl : IMgControl
+    public abstract partial class MgControl : MgControlBase, IMgControl
     {
         public event Action<MgMouseRaycastArgs> MouseRaycast;
         public event Action<MgMouseEnterArgs> MouseEnter;
@@ -83,11 +83,6 @@ namespace ModestTree.Dalrelor
         public bool HasFocus
         {
             get { return _hasFocus; }
-        }
-
-        public abstract string Name
-        {
-            get;
         }
 
         public object MainTag
@@ -224,29 +219,6 @@ namespace ModestTree.Dalrelor
         public IObservableRx<IMgControl> FocusLostStream
         {
             get { return _focusLostSubject; }
-        }
-
-        public abstract bool IsEnabled
-        {
-            get;
-            set;
-        }
-
-        public abstract bool IsDestroyed
-        {
-            get;
-        }
-
-        public abstract bool UseRaycastEvent
-        {
-            get;
-            set;
-        }
-
-        public abstract bool IsFocusable
-        {
-            get;
-            set;
         }
 
         /// <summary>
@@ -486,17 +458,11 @@ namespace ModestTree.Dalrelor
         /// Fills the caller-owned buffer with the controls that should also get a bubbled event.
         /// isRaycast selects the raycast bubbling rules.
         /// </summary>
-        public abstract void GetEventBubbleControlsInSiblings(bool isRaycast, List<IMgControl> buffer);
-
         public bool TriggerKeyPress(MgKeyPressArgs args)
         {
             OnKeyPress(args);
             return args.IsUsed;
         }
-
-        public abstract void GetEventBubbleControlsInParents(bool isRaycast, List<IMgControl> buffer);
-
-        public abstract void GetEventBubbleControlsSelf(bool isRaycast, List<IMgControl> buffer);
 
         public bool TriggerKeyDown(MgKeyDownArgs args)
         {

@@ -118,7 +118,7 @@ namespace ModestTree.Dalrelor
         /// </summary>
         public void DoColorTintTransitionForTargetGraphics(MgSelectionState state, bool instant)
         {
-            var colors = _owner is Selectable selectable ? selectable.colors : ColorBlock.defaultColorBlock;
+            var colors = _owner is Unity.Selectable selectable ? selectable.colors : ColorBlock.defaultColorBlock;
             Color tint;
             switch (state)
             {

@@ -3,6 +3,7 @@ using System.Linq;
 using ModestTree.Dalrelor.Internal;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using Mgui = ModestTree.Dalrelor;
 
 namespace ModestTree.Dalrelor
 {
@@ -30,7 +31,7 @@ namespace ModestTree.Dalrelor
                 // DragSource is taken from the event target just set, so this must follow
                 // SetEventTarget.
                 if (args is MgDragStartArgs dragStartArgs)
-                    dragStartArgs.DragSource = args.EventTarget.TryGetControl();
+                    dragStartArgs.DragSource = args.EventTarget.TryGetControl() as IMgControl;
                 dispatcher.TriggerEvent(eventEnum, args);
             }
         }

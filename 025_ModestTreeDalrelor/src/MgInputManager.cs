@@ -10,7 +10,7 @@ using Zenject;
 
 namespace ModestTree.Dalrelor
 {
-    public class MgInputManager : ITickable, IInitializable, IDisposable
+    public partial class MgInputManager : ITickable, IInitializable, IDisposable
     {
         public const string RaycastPriorityTag = "RaycastPriority";
 
@@ -109,6 +109,7 @@ namespace ModestTree.Dalrelor
             _unityEventManager = unityEventManager;
             _hitPool = hitPool;
 
+            Instance = this;
             _rootControl = new MgVirtualControl("Global Root");
             // The root ends every focus list, so key events that no other control uses still reach
             // it.
@@ -912,7 +913,7 @@ namespace ModestTree.Dalrelor
             for (int i = 0; i < AllKeys.Length; i++)
             {
                 var key = AllKeys[i];
-                keyState[key] = Input.GetKey(key);
+                keyState[key] = UnityEngine.Input.GetKey(key);
             }
 
             // Nothing else, because we get modifier keys from OnGui instead

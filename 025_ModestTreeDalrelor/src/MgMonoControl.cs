@@ -7,7 +7,7 @@ using Zenject;
 
 namespace ModestTree.Dalrelor
 {
-    public class MgMonoControl : MgMonoBehaviourEvents, IMgControl, IDisposableCollector
+    public partial class MgMonoControl : MgMonoBehaviourEvents, IMgControl, IDisposableCollector
     {
         readonly Dictionary<object, object> _tags = new Dictionary<object, object>();
 

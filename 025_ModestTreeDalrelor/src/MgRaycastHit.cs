@@ -7,7 +7,7 @@ namespace ModestTree.Dalrelor
     /// Result of one raycast against a control. The constructor is private, so instances come only
     /// from Pool. Either context may be null, and then its matching properties return null.
     /// </summary>
-    public class MgRaycastHit
+    public partial class MgRaycastHit
     {
         MgRaycastCameraContext _cameraContext;
         MgRaycastCanvasContext _canvasContext;

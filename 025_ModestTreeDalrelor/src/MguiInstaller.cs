@@ -8,9 +8,9 @@ namespace ModestTree.Dalrelor
     /// The InputType argument given when this installer is installed arrives through the injected
     /// field.
     /// </summary>
-    public class MguiInstaller : MonoInstaller<MguiInstaller.InputType, MguiInstaller>
+    public class MguiInstaller : ScriptableObjectInstaller<MguiInstaller>
     {
-        [Inject]
+        [InjectOptional]
         InputType _inputType;
 
         [SerializeField]

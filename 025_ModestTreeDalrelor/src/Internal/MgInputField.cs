@@ -229,15 +229,15 @@ namespace ModestTree.Dalrelor
             }
         }
 
-        MgInputFieldTypes.ContentType IMgInputField.ContentType
+        InputField.ContentTypes IMgInputField.ContentType
         {
             get
             {
-                return MgConversions.ToMgui(contentType);
+                return contentType;
             }
             set
             {
-                contentType = MgConversions.ToUgui(value);
+                contentType = value;
             }
         }
 

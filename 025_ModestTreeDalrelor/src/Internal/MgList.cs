@@ -1439,7 +1439,7 @@ namespace ModestTree.Dalrelor
                 var time = (DateTime.Now - startTime).TotalSeconds;
                 var lerped
                     = InterpolationHelper.Interpolate(
-                        InterpolationTypes.Exp, InterpolationFunctions.Quadratic, time / scrollTime);
+                        InterpolationTypes.EaseOut, InterpolationFunctions.Quad, time / scrollTime);
                 float newValue = (float)(startingScrollValue + scrollDistance * (lerped));
                 previousValue = newValue;
 

@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.UI;
 
 namespace ModestTree.Dalrelor.Unity
 {
@@ -8,8 +9,21 @@ namespace ModestTree.Dalrelor.Unity
     /// The program's copy of the engine's Scrollbar: it keeps a value from 0 to 1 and the handle
     /// size, and raises onValueChanged when the value changes.
     /// </summary>
-    public class Scrollbar : MgSelectable
+    public class Scrollbar : MgSelectable, ICanvasElement
     {
+        // The handle is not drawn here, so the canvas rebuild steps have nothing to do.
+        public virtual void Rebuild(CanvasUpdate executing)
+        {
+        }
+
+        public virtual void LayoutComplete()
+        {
+        }
+
+        public virtual void GraphicUpdateComplete()
+        {
+        }
+
         public enum Direction
         {
             LeftToRight,

@@ -1,13 +1,81 @@
+using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace ModestTree.Dalrelor.Unity
 {
     /// <summary>
-    /// The program's copy of the engine's Selectable: it keeps the engine's state and tells
-    /// derived controls when the selection state changes, so they can tint their graphics.
+    /// The program's copy of the engine's Selectable: it keeps the interactable flag, the
+    /// transition settings and the pointer and selection state, and tells derived controls when
+    /// the selection state changes, so they can tint their graphics. It is no engine Selectable,
+    /// so the engine's own selection handling never sees these controls.
     /// </summary>
-    public class Selectable : UnityEngine.UI.Selectable
+    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler,
+        IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+
+        protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
+
+        [SerializeField] Navigation m_Navigation = Navigation.defaultNavigation;
+        [SerializeField] Transition m_Transition = Transition.ColorTint;
+        [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
+        [SerializeField] SpriteState m_SpriteState;
+        [SerializeField] bool m_Interactable = true;
+        [SerializeField] Graphic m_TargetGraphic;
+
+        bool m_IsPointerInside;
+        bool m_IsPointerDown;
+        bool m_HasSelection;
+
+        public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
+        public Transition transition { get => m_Transition; set => m_Transition = value; }
+        public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
+        public SpriteState spriteState { get => m_SpriteState; set => m_SpriteState = value; }
+        public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
+
+        public bool interactable
+        {
+            get => m_Interactable;
+            set
+            {
+                if (m_Interactable == value)
+                    return;
+                m_Interactable = value;
+                if (!m_Interactable && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject)
+                    EventSystem.current.SetSelectedGameObject(null);
+                UpdateState();
+            }
+        }
+
+        protected SelectionState currentSelectionState
+        {
+            get
+            {
+                if (!IsInteractable())
+                    return SelectionState.Disabled;
+                if (m_IsPointerDown)
+                    return SelectionState.Pressed;
+                if (m_HasSelection)
+                    return SelectionState.Selected;
+                if (m_IsPointerInside)
+                    return SelectionState.Highlighted;
+                return SelectionState.Normal;
+            }
+        }
+
+        public virtual bool IsInteractable()
+        {
+            return m_Interactable;
+        }
+
+        public virtual void Select()
+        {
+            if (EventSystem.current == null || EventSystem.current.alreadySelecting)
+                return;
+            EventSystem.current.SetSelectedGameObject(gameObject);
+        }
+
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
         }
@@ -17,40 +85,52 @@ namespace ModestTree.Dalrelor.Unity
             DoStateTransition(currentSelectionState, false);
         }
 
-        public override void OnPointerDown(PointerEventData eventData)
+        public virtual void OnPointerDown(PointerEventData eventData)
         {
-            base.OnPointerDown(eventData);
+            if (eventData.button != PointerEventData.InputButton.Left)
+                return;
+            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
+                EventSystem.current.SetSelectedGameObject(gameObject, eventData);
+            m_IsPointerDown = true;
             UpdateState();
         }
 
-        public override void OnPointerUp(PointerEventData eventData)
+        public virtual void OnPointerUp(PointerEventData eventData)
         {
-            base.OnPointerUp(eventData);
+            if (eventData.button != PointerEventData.InputButton.Left)
+                return;
+            m_IsPointerDown = false;
             UpdateState();
         }
 
-        public override void OnPointerEnter(PointerEventData eventData)
+        public virtual void OnPointerEnter(PointerEventData eventData)
         {
-            base.OnPointerEnter(eventData);
+            m_IsPointerInside = true;
             UpdateState();
         }
 
-        public override void OnPointerExit(PointerEventData eventData)
+        public virtual void OnPointerExit(PointerEventData eventData)
         {
-            base.OnPointerExit(eventData);
+            m_IsPointerInside = false;
             UpdateState();
         }
 
-        public override void OnSelect(BaseEventData eventData)
+        public virtual void OnSelect(BaseEventData eventData)
         {
-            base.OnSelect(eventData);
+            m_HasSelection = true;
             UpdateState();
         }
 
-        public override void OnDeselect(BaseEventData eventData)
+        public virtual void OnDeselect(BaseEventData eventData)
         {
-            base.OnDeselect(eventData);
+            m_HasSelection = false;
             UpdateState();
+        }
+
+        protected override void OnDisable()
+        {
+            m_IsPointerInside = m_IsPointerDown = m_HasSelection = false;
+            base.OnDisable();
         }
     }
 }
