@@ -411,7 +411,7 @@ namespace ModestTree.DorriZa
         /// The content sits at bounds inside container. The layout child fills it from its own
         /// origin, so everything below works in local coordinates.
         /// </summary>
-        public void PerformLayout(RectTransform container, Rect bounds)
+        public void PerformLayout(object parent, RectTransform container, Rect bounds)
         {
             _content.RectTransform.SetParent(container, false);
             _content.RectTransform.SetRect(HorzAnchor.Center, HorzEdge.Left, bounds.x, bounds.width);
@@ -432,7 +432,7 @@ namespace ModestTree.DorriZa
             if (_fullScreenWindow != null)
             {
                 _fullScreenWindow.SetActive(true);
-                _fullScreenWindow.PerformLayout(_content.RectTransform, DockBounds);
+                _fullScreenWindow.PerformLayout(this, _content.RectTransform, DockBounds);
             }
         }
 

@@ -381,7 +381,7 @@ namespace ModestTree.DorriZa
 						bool isSelected = i == _selectedTabIndex;
 
 						window.SetActive(isSelected);
-						window.PerformLayout(_rootPanel.RectTransform, contentRect);
+						window.PerformLayout(this, _rootPanel.RectTransform, contentRect);
 					}
 				}
 			}

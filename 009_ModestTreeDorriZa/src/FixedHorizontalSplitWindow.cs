@@ -112,9 +112,9 @@ namespace ModestTree.DorriZa
             base.Dispose();
         }
 
-        public override void PerformLayout(RectTransform container, Rect bounds)
+        public override void PerformLayout(object parent, RectTransform container, Rect bounds)
         {
-            base.PerformLayout(container, bounds);
+            base.PerformLayout(parent, container, bounds);
 
             Rect leftBounds;
             Rect rightBounds;
@@ -131,8 +131,8 @@ namespace ModestTree.DorriZa
             }
 
             // Both children must be set by now. The layout calls them without a null check.
-            _leftWindow.PerformLayout(_mainPanel, leftBounds);
-            _rightWindow.PerformLayout(_mainPanel, rightBounds);
+            _leftWindow.PerformLayout(this, _mainPanel, leftBounds);
+            _rightWindow.PerformLayout(this, _mainPanel, rightBounds);
         }
 
         public class Factory : PlaceholderFactory<FixedHorizontalSplitWindow>

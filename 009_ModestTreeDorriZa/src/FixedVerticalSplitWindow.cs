@@ -112,9 +112,9 @@ namespace ModestTree.DorriZa
             base.Dispose();
         }
 
-        public override void PerformLayout(RectTransform container, Rect bounds)
+        public override void PerformLayout(object parent, RectTransform container, Rect bounds)
         {
-            base.PerformLayout(container, bounds);
+            base.PerformLayout(parent, container, bounds);
 
             Rect topBounds;
             Rect bottomBounds;
@@ -130,8 +130,8 @@ namespace ModestTree.DorriZa
                 topBounds = new Rect(0, bounds.height - TopSize, bounds.width, TopSize);
             }
 
-            _bottomWindow.PerformLayout(_mainPanel, bottomBounds);
-            _topWindow.PerformLayout(_mainPanel, topBounds);
+            _bottomWindow.PerformLayout(this, _mainPanel, bottomBounds);
+            _topWindow.PerformLayout(this, _mainPanel, topBounds);
         }
 
         public class Factory : PlaceholderFactory<FixedVerticalSplitWindow>

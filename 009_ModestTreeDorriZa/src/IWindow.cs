@@ -55,6 +55,6 @@ namespace ModestTree.DorriZa
         /// <summary>
         /// The bounds are applied inside the given container.
         /// </summary>
-        void PerformLayout(RectTransform container, Rect bounds);
+        void PerformLayout(object parent, RectTransform container, Rect bounds);
     }
 }

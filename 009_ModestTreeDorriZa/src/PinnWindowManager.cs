@@ -490,7 +490,7 @@ namespace ModestTree.DorriZa
                 // Every pinned window gets a layout pass on every call, but only the open one is
                 // set active. This keeps each window's bounds current before it is shown.
                 pin.Window.SetActive(isActive);
-                pin.Window.PerformLayout(_popup.RectTransform, pin.Bounds);
+                pin.Window.PerformLayout(this, _popup.RectTransform, pin.Bounds);
             }
 
             buttonPosX = 0;
@@ -520,7 +520,7 @@ namespace ModestTree.DorriZa
                 pin.Bounds.height = fill.height;
 
                 pin.Window.SetActive(isActive);
-                pin.Window.PerformLayout(_popup.RectTransform, pin.Bounds);
+                pin.Window.PerformLayout(this, _popup.RectTransform, pin.Bounds);
             }
 
             buttonPosX = 0;
@@ -548,7 +548,7 @@ namespace ModestTree.DorriZa
                 pin.Bounds.width = fill.width;
 
                 pin.Window.SetActive(isActive);
-                pin.Window.PerformLayout(_popup.RectTransform, pin.Bounds);
+                pin.Window.PerformLayout(this, _popup.RectTransform, pin.Bounds);
             }
 
             buttonPosX = 0;
@@ -579,7 +579,7 @@ namespace ModestTree.DorriZa
                 pin.Bounds.width = fill.width;
 
                 pin.Window.SetActive(isActive);
-                pin.Window.PerformLayout(_popup.RectTransform, pin.Bounds);
+                pin.Window.PerformLayout(this, _popup.RectTransform, pin.Bounds);
             }
 
             UpdateSplitterLayout();

@@ -266,9 +266,9 @@ namespace ModestTree.DorriZa
             }
         }
 
-        public override void PerformLayout(RectTransform container, Rect bounds)
+        public override void PerformLayout(object parent, RectTransform container, Rect bounds)
         {
-            base.PerformLayout(container, bounds);
+            base.PerformLayout(parent, container, bounds);
             // The body is reparented on every layout. With false its local values are kept rather
             // than its world position, then it is stretched over Body.
             PopupBody.RectTransform.SetParent(_view.Body.RectTransform, false);

@@ -71,9 +71,9 @@ namespace ModestTree.DorriZa
             base.Dispose();
         }
 
-        public override void PerformLayout(RectTransform container, Rect bounds)
+        public override void PerformLayout(object parent, RectTransform container, Rect bounds)
         {
-            base.PerformLayout(container, bounds);
+            base.PerformLayout(parent, container, bounds);
             // The content panel's height may change with layout, so the visible rows are
             // recomputed at the current offset.
             var offset = _scrollbar.value;

@@ -86,7 +86,7 @@ namespace ModestTree.DorriZa
         /// The panel is parented without keeping its world position. It is then anchored to the
         /// container's left and top edges, using bounds on both axes.
         /// </summary>
-        public virtual void PerformLayout(RectTransform container, Rect bounds)
+        public virtual void PerformLayout(object parent, RectTransform container, Rect bounds)
         {
             MainPanel.SetParent(container, false);
             MainPanel.SetRect(HorzAnchor.Left, HorzEdge.Left, bounds);

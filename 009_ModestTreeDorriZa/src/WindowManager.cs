@@ -116,7 +116,7 @@ namespace ModestTree.DorriZa
                     var size = _container.rect.size;
                     // The rect starts at the origin, so a 800x600 container gives Rect(0, 0, 800,
                     // 600).
-                    _rootWindow.PerformLayout(_container, new Rect(0, 0, size.x, size.y));
+                    _rootWindow.PerformLayout(this, _container, new Rect(0, 0, size.x, size.y));
                 }
             }
         }

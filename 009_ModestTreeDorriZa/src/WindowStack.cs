@@ -10,7 +10,7 @@ namespace ModestTree.DorriZa
     /// </summary>
     public class WindowStack : WindowBase
     {
-        readonly List<IWindow> _windows = new List<IWindow>();
+        protected readonly List<IWindow> _windows = new List<IWindow>();
 
         /// <summary>
         /// Created lazily on first layout, so MainPanel is null until then.
@@ -63,23 +63,30 @@ namespace ModestTree.DorriZa
             _windows.Add(window);
         }
 
-        public override void PerformLayout(RectTransform container, Rect bounds)
+        public override void PerformLayout(object parent, RectTransform container, Rect bounds)
         {
             if (_content == null)
             {
                 _content = new GameObject("Window Stack").AddComponent<RectTransform>();
             }
 
-            base.PerformLayout(container, bounds);
+            base.PerformLayout(parent, container, bounds);
 
             // Each child fills the whole stack, with an origin at the stack's own corner.
-            var windowBounds = new Rect(0, 0, bounds.width, bounds.height);
+            _windowBounds = new Rect(0, 0, bounds.width, bounds.height);
 
             for (int i = 0; i < _windows.Count; i++)
             {
-                _windows[i].SetDepth(i);
-                _windows[i].PerformLayout(_content, windowBounds);
+                SetLayout(i);
             }
+        }
+
+        Rect _windowBounds;
+
+        protected virtual void SetLayout(int index)
+        {
+            _windows[index].SetDepth(index);
+            _windows[index].PerformLayout(this, _content, _windowBounds);
         }
 
         public class Factory : PlaceholderFactory<WindowStack>

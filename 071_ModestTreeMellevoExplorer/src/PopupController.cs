@@ -603,6 +603,26 @@ namespace ModestTree.Mellevo.Explorer
             throw new System.NotSupportedException();
         }
 
+        public void DisplayMessage(string title, string message, CancellationToken cancel)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public void DisplayMessage(string title, string message, string okText, CancellationToken cancel)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        // The views' handlers take the choices as a list; the first one is the one that submit picks.
+        public Task<int> GetChoiceAsync(string title, string placeholderText, int confirmChoice, int cancelChoice, string choice0, string choice1, CancellationToken cancel)
+            => GetChoiceAsync(title, placeholderText, cancel, choice0, choice1);
+
+        public Task<int> GetChoiceAsync(string title, string placeholderText, int confirmChoice, int cancelChoice, string choice0, string choice1, string choice2, CancellationToken cancel)
+            => GetChoiceAsync(title, placeholderText, cancel, choice0, choice1, choice2);
+
+        public Task<string> PromptForInputAsync(string title, string placeholderText, string okButtonText, string cancelButtonText, CancellationToken cancel)
+            => PromptForInputAsync(title, null, placeholderText, null, okButtonText, cancelButtonText, cancel);
+
         public async Task DisplayMessageAsync(string title, string message, CancellationToken cancel)
         {
             // A linked source lets this method close the remaining views on its own without

@@ -6,7 +6,6 @@ using UniRx;
 using UnityEngine;
 using UnityEngine.UI;
 using Zenject;
-using Toggle = ModestTree.Dalrelor.Unity.Toggle;
 
 namespace ModestTree.Mellevo.Explorer
 {

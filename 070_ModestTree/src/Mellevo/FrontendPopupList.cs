@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UniRx;
 using ModestTree.Dalrelor;
+using ModestTree.Util;
 
 namespace ModestTree.Mellevo
 {

@@ -65,6 +65,32 @@ namespace ModestTree.DorriZa
             return PromptForInputInternalAsync(title, inputLabelText, placeholderText, initialValue, okButtonText, cancelButtonText, cancel);
         }
 
+        public void DisplayMessage(string title, string message, CancellationToken cancel)
+        {
+            _asyncProcessor.Process(DisplayMessageAsync(title, message, cancel));
+        }
+
+        public void DisplayMessage(string title, string message, string okText, CancellationToken cancel)
+        {
+            _asyncProcessor.Process(DisplayMessageAsync(title, message, okText, cancel));
+        }
+
+        // The submit key picks the first choice, so confirmChoice and cancelChoice add nothing here.
+        public Task<int> GetChoiceAsync(string title, string placeholderText, int confirmChoice, int cancelChoice, string choice0, string choice1, CancellationToken cancel)
+        {
+            return GetChoiceAsync(title, placeholderText, cancel, choice0, choice1);
+        }
+
+        public Task<int> GetChoiceAsync(string title, string placeholderText, int confirmChoice, int cancelChoice, string choice0, string choice1, string choice2, CancellationToken cancel)
+        {
+            return GetChoiceAsync(title, placeholderText, cancel, choice0, choice1, choice2);
+        }
+
+        public Task<string> PromptForInputAsync(string title, string placeholderText, string okButtonText, string cancelButtonText, CancellationToken cancel)
+        {
+            return PromptForInputAsync(title, null, placeholderText, null, okButtonText, cancelButtonText, cancel);
+        }
+
         async Task<int> GetChoiceInternalAsync(string title, string message, string[] choices, CancellationToken cancel)
         {
             TextDialogPopupHandler popup = null;

@@ -1,0 +1,64 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using ModestTree.Common;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
+using UniRx;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    public class FrontendTests
+    {
+        [Fact]
+        public async Task ASignedInSessionRevokedOnThePortalIsToldOverTheHub()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var container = new DiContainer();
+            ProductSceneSettingsInstaller.Install(container);
+            CommonGlobalInstaller.InstallFromResource(container);
+            UnityUtilInstaller.InstallFromResource(container);
+            ExplorerSignalrInstaller.Install(container);
+            PortalHelperInstaller.Install(container);
+            container.Resolve<InitializableManager>().Initialize();
+            var hub = container.Resolve<ExplorerSignalrClient>();
+            var portal = container.Resolve<PortalHelper>();
+            var asyncProcessor = container.Resolve<AsyncProcessor>();
+            var revoked = false;
+            hub.SessionRevoked.Subscribe(_ => revoked = true);
+
+            try
+            {
+                ApiHelper.ApiUrl = servers.ApiUrl;
+                var session = await portal.PostQrCode("QR-ALICE-1", "xplorerplayer", "test device");
+                var check = await portal.CheckQrCode(session.SessionId);
+                var login = await portal.LoginWithToken(check.Username, check.RefreshToken);
+                ApiHelper.AccessToken = login.AccessToken;
+                Assert.True(await Until(() => hub.Connected, asyncProcessor));
+
+                Assert.True(await portal.RevokeQrSession(session.SessionId));
+                Assert.True(await Until(() => revoked, asyncProcessor));
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                await hub.Disconnect();
+            }
+        }
+
+        static async Task<bool> Until(Func<bool> condition, AsyncProcessor asyncProcessor)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                asyncProcessor.Tick();
+                await Task.Delay(10);
+            }
+            return condition();
+        }
+    }
+}
