@@ -259,7 +259,7 @@ namespace ModestTree.Mellevo.Explorer
 
             var popupResult = await _popupController.ShowMultiplayerPopup(roomModel.Room.CreatorId, roomModel.Room.ProjectName, GenerateMultiplayerLanguages(project), isHost);
 
-            if (popupResult == EntryPointPopupBase.SelectedActions.Confirm)
+            if (popupResult == EntryPointPopupBase.SelectedActions.Join)
             {
                 var result = await _productVersionController.StartProductVersion(ApiHelper.ApiUrl, false, token);
 

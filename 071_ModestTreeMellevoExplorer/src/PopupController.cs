@@ -83,8 +83,8 @@ namespace ModestTree.Mellevo.Explorer
 
             // These defaults are returned only if no task in the list matches closedTask. The loop
             // below always overwrites them from the popup that answered first.
-            var selectedAction = MultiplayerPromptPopup.SelectedActions.JoinOverInternet;
-            var playerMode = MultiplayerPromptPopup.PlayerModes.Host;
+            var selectedAction = MultiplayerPromptPopup.SelectedActions.Join;
+            var playerMode = MultiplayerPromptPopup.PlayerModes.MultiPlayer;
 
             // Close all the popups
             for (int i = 0; i < popups.Count; ++i)
@@ -137,7 +137,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // Launch and an empty user list stand in as the defaults. The users come only from the
             // popup that answered first.
-            var selectedAction = EntryPointHostRoomPopup.SelectedActions.Launch;
+            var selectedAction = EntryPointHostRoomPopup.SelectedActions.Join;
             var selectedUsers = new List<string>();
 
             // Close all the popups
@@ -345,6 +345,14 @@ namespace ModestTree.Mellevo.Explorer
             }
 
             return selectedAction;
+        }
+
+        /// <summary>
+        /// Shows the message on every view and returns at once; a null button text gives "OK".
+        /// </summary>
+        public void DisplayNotification(string title, NotificationPopup.DiffuseTypes type, string okButtonText, string message)
+        {
+            _ = GetChoiceAsync(title, message, CancellationToken.None, okButtonText ?? "OK");
         }
 
         public async Task ShowWarningPopup(string message, string okButtonText, CancellationToken token)

@@ -1124,16 +1124,16 @@ namespace ModestTree.Mellevo.Explorer
                 var modes = await _popupController.ShowMultiplayerPromptPopup(
                     projectModel.Name, lessonModel.Path, popupLanguageEntries);
 
-                // PreviousSettings is treated like Cancel here and never launches.
+                // Close is treated like Cancel here and never launches.
                 if (modes.Item2 == MultiplayerPromptPopup.SelectedActions.Cancel
-                    || modes.Item2 == MultiplayerPromptPopup.SelectedActions.PreviousSettings)
+                    || modes.Item2 == MultiplayerPromptPopup.SelectedActions.Close)
                 {
                     return false;
                 }
 
                 if (modes.Item1 == MultiplayerPromptPopup.PlayerModes.MultiPlayer)
                 {
-                    if (modes.Item2 == MultiplayerPromptPopup.SelectedActions.NewLocation)
+                    if (modes.Item2 == MultiplayerPromptPopup.SelectedActions.Join)
                     {
                         if (await _launchController.TryLaunchMultiplayer(projectModel, lessonModel, token))
                         {
@@ -1153,7 +1153,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 var action = await _popupController.ShowSingleplayerPopup(projectModel.Name, lessonModel.Path, popupLanguageEntries);
 
-                if (action == EntryPointPopupBase.SelectedActions.NewLocation)
+                if (action == EntryPointPopupBase.SelectedActions.Join)
                 {
                     if (await _launchController.TryLaunchSinglePlayer(projectModel, lessonModel, null, token))
                     {
