@@ -83,8 +83,8 @@ namespace ModestTree.Mellevo.Explorer
 
             // These defaults are returned only if no task in the list matches closedTask. The loop
             // below always overwrites them from the popup that answered first.
-            var selectedAction = MultiplayerPromptPopup.SelectedActions.JoinOverInternet;
-            var playerMode = MultiplayerPromptPopup.PlayerModes.Host;
+            var selectedAction = MultiplayerPromptPopup.SelectedActions.Join;
+            var playerMode = MultiplayerPromptPopup.PlayerModes.MultiPlayer;
 
             // Close all the popups
             for (int i = 0; i < popups.Count; ++i)
@@ -137,7 +137,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // Launch and an empty user list stand in as the defaults. The users come only from the
             // popup that answered first.
-            var selectedAction = EntryPointHostRoomPopup.SelectedActions.Launch;
+            var selectedAction = EntryPointHostRoomPopup.SelectedActions.Join;
             var selectedUsers = new List<string>();
 
             // Close all the popups
@@ -345,6 +345,14 @@ namespace ModestTree.Mellevo.Explorer
             }
 
             return selectedAction;
+        }
+
+        /// <summary>
+        /// Shows the message on every view and returns at once; a null button text gives "OK".
+        /// </summary>
+        public void DisplayNotification(string title, NotificationPopup.DiffuseTypes type, string okButtonText, string message)
+        {
+            _ = GetChoiceAsync(title, message, CancellationToken.None, okButtonText ?? "OK");
         }
 
         public async Task ShowWarningPopup(string message, string okButtonText, CancellationToken token)
@@ -602,6 +610,26 @@ namespace ModestTree.Mellevo.Explorer
         {
             throw new System.NotSupportedException();
         }
+
+        public void DisplayMessage(string title, string message, CancellationToken cancel)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public void DisplayMessage(string title, string message, string okText, CancellationToken cancel)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        // The views' handlers take the choices as a list; the first one is the one that submit picks.
+        public Task<int> GetChoiceAsync(string title, string placeholderText, int confirmChoice, int cancelChoice, string choice0, string choice1, CancellationToken cancel)
+            => GetChoiceAsync(title, placeholderText, cancel, choice0, choice1);
+
+        public Task<int> GetChoiceAsync(string title, string placeholderText, int confirmChoice, int cancelChoice, string choice0, string choice1, string choice2, CancellationToken cancel)
+            => GetChoiceAsync(title, placeholderText, cancel, choice0, choice1, choice2);
+
+        public Task<string> PromptForInputAsync(string title, string placeholderText, string okButtonText, string cancelButtonText, CancellationToken cancel)
+            => PromptForInputAsync(title, null, placeholderText, null, okButtonText, cancelButtonText, cancel);
 
         public async Task DisplayMessageAsync(string title, string message, CancellationToken cancel)
         {
