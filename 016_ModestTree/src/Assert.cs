@@ -173,6 +173,15 @@ namespace ModestTree
             return new Exception(Format(message, args), innerException);
         }
 
+        /// <summary>
+        /// An exception of the given type, made with the formatted message.
+        /// </summary>
+        public static TException CreateException<TException>(string message, params object[] args)
+            where TException : Exception
+        {
+            return (TException)Activator.CreateInstance(typeof(TException), Format(message, args));
+        }
+
         static string Format(string message, object[] args)
         {
             if (message == null)
