@@ -14,6 +14,7 @@ namespace ModestTree.Mellevo
                 .Bind<IProductSettingsHandler>()
                 .To<ProductSettingsHandler>()
                 .AsSingle();
+            Container.Bind<ILicenseKeyCreator>().To<LicenseKeyCreator>().AsSingle();
         }
     }
 }

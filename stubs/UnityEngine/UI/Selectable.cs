@@ -311,8 +311,9 @@ namespace UnityEngine.UI
         [SerializeField] float m_MaxValue = 1f;
         [SerializeField] protected float m_Value;
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
+        [SerializeField] RectTransform m_FillRect;
 
-        public RectTransform fillRect { get; set; }
+        public RectTransform fillRect { get => m_FillRect; set => m_FillRect = value; }
 
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }

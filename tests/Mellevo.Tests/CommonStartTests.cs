@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
+using ModestTree;
+using Assert = Xunit.Assert;
+using ModestTree.Common;
+using ModestTree.Mellevo;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    public class CommonStartTests
+    {
+        // The project-wide services that the start chain uses, bound by the program's own
+        // installers as the project-wide installer binds them.
+        class ProjectWideServices : ScriptableObjectInstaller
+        {
+            public override void InstallBindings()
+            {
+                // The installer asset's loading panel, as the engine gives its serialized field.
+                var popupUi = Resources.Load<ExplorerPlayerLoadingPopupUiInstaller>("Installers/ExplorerPlayerLoadingPopupUiInstaller");
+                typeof(ExplorerPlayerLoadingPopupUiInstaller).GetField("LoadingPanel", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .SetValue(popupUi, LoadingPanel());
+                ExplorerPlayerLoadingPopupUiInstaller.InstallFromResource(Container);
+                CommonGlobalInstaller.InstallFromResource(Container);
+                AsyncProcessorInstaller.Install(Container);
+                ProductSceneSettingsInstaller.Install(Container);
+                SignalBusInstaller.Install(Container);
+                Container.BindInterfacesAndSelfTo<CommandLineParser>().AsSingle();
+                Container.BindInterfacesAndSelfTo<CommonStaticArguments>().AsSingle();
+                Container.DeclareSignal<ShowLoadingScreenSignal>();
+                Container.DeclareSignal<LoadCriticalErrorSignal>();
+            }
+        }
+
+        // The loading panel prefab (an asset, not in the source): the parts the popup controller
+        // looks up, listed on its UI mock.
+        static GameObject LoadingPanel()
+        {
+            var root = new GameObject("LoadingPanel", typeof(RectTransform));
+            var parts = new List<UiMock.ComponentPair>();
+            T Part<T>(string id) where T : Component
+            {
+                var part = new GameObject(id, typeof(RectTransform));
+                part.transform.SetParent(root.transform, false);
+                var component = part.GetComponent<T>() ?? part.AddComponent<T>();
+                parts.Add(new UiMock.ComponentPair { Id = id, Component = component });
+                return component;
+            }
+            foreach (var id in new[] { "BackgroundImage", "SplashScreenImage", "Logo" })
+            {
+                Part<Image>(id);
+            }
+            foreach (var id in new[] { "HintText", "HintTitle", "LoadingText" })
+            {
+                Part<Text>(id);
+            }
+            Part<RectTransform>("LoadingScreenElements");
+            Part<RectTransform>("LogoAndSliderPanel");
+            var bar = Part<Slider>("LoadingProgressBar");
+            var fill = new GameObject("Fill", typeof(RectTransform));
+            fill.transform.SetParent(bar.transform, false);
+            fill.AddComponent<Image>();
+            bar.fillRect = (RectTransform)fill.transform;
+            root.AddComponent<UiMock>().Components = parts.ToArray();
+            return root;
+        }
+
+        sealed class Start : IDisposable
+        {
+            public Start()
+            {
+                ProjectContext.DefaultScriptableObjectInstallers.Clear();
+                ProjectContext.DefaultScriptableObjectInstallers.Add(ScriptableObject.CreateInstance<ProjectWideServices>());
+                SceneManager.RegisterScene("Empty", null);
+                SceneManager.RegisterScene("LoadingScene", () => SceneWith<LoadingSceneInstaller>());
+            }
+
+            public DiContainer Project => ProjectContext.Instance.Container;
+
+            public static T SceneWith<T>() where T : MonoInstaller
+            {
+                var gameObject = new GameObject("SceneContext");
+                var installer = gameObject.AddComponent<T>();
+                gameObject.AddComponent<SceneContext>().Installers.Add(installer);
+                return installer;
+            }
+
+            public static bool RunUntil(Func<bool> done)
+            {
+                for (var frame = 0; frame < 200 && !done(); frame++)
+                {
+                    PlayerLoop.RunFrame();
+                }
+                return done();
+            }
+
+            public void Dispose()
+            {
+                SceneManager.LoadScene("Empty");
+                if (ProjectContext.HasInstance)
+                {
+                    UnityEngine.Object.DestroyImmediate(ProjectContext.Instance.gameObject);
+                }
+                ProjectContext.DefaultScriptableObjectInstallers.Clear();
+            }
+        }
+
+        [Fact]
+        public void ASceneIsLoadedBehindTheLoadingScene()
+        {
+            using var start = new Start();
+            SceneManager.RegisterScene("Target", () => new GameObject("SceneContext").AddComponent<SceneContext>());
+            var popup = start.Project.Resolve<LoadingPopupController>();
+            var completed = false;
+
+            start.Project.Resolve<ILoadingSceneLoader>().LoadScene("Target", makeActiveAfterLoad: true, loadCompletedCallback: () => completed = true);
+
+            // The loading screen shows until the target scene's load is complete.
+            Assert.True(popup.Root.activeSelf);
+            Assert.True(Start.RunUntil(() => completed));
+            Assert.Equal("Target", SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public async Task TheLaunchAppliesTheProductConfigurationAndTheCommandLine()
+        {
+            using var start = new Start();
+            var container = start.Project.CreateSubContainer();
+            var configuration = new GameObject("Configuration").AddComponent<ProductConfigurationInstaller>();
+            configuration.NextSceneToLoad = "Frontend";
+            configuration.FrontendScene = "Frontend";
+            configuration.Product = MelleVoProduct.XplorerPlayer;
+            configuration.IsLicenseRequired = true;
+            container.Inject(configuration);
+            configuration.InstallBindings();
+            var common = configuration.gameObject.AddComponent<CommonConfigurationInstaller>();
+            container.Inject(common);
+            common.InstallBindings();
+
+            var parser = (CommandLineParser)container.Resolve<ICommandLineParser>();
+            parser.ParseArgs<CommandLineOptions>(new[] { "player", "--apiUrl", "http://127.0.0.1:9/api/v1", "-u", "alice", "--room", "r1" });
+            var settings = container.Resolve<ProductSceneSettings>();
+            await container.Resolve<IProductSettingsHandler>().ApplySettings(settings, parser);
+
+            Assert.Equal("http://127.0.0.1:9/api/v1", settings.Server.ApiUrl);
+            Assert.Equal("alice", settings.Server.Username);
+            Assert.Equal("r1", settings.Server.MultiplayerRoomId);
+            Assert.Equal("Frontend", settings.ProductInfo.FrontendScene);
+            Assert.Equal(MelleVoProduct.XplorerPlayer, settings.ProductInfo.Product);
+            Assert.True(settings.Licenses.IsLicenseRequired);
+            Assert.False(settings.Licenses.IsLicenseValid);
+        }
+
+        [Fact]
+        public void ADeepLinkIsParsedIntoLaunchOptionsAndReloadsTheEntryScene()
+        {
+            using var start = new Start();
+            var entryLoaded = 0;
+            SceneManager.RegisterScene("Entry", () => entryLoaded++);
+            var settings = start.Project.Resolve<ProductSceneSettings>();
+            settings.ProductInfo.EntryPointScene = "Entry";
+            var handler = start.Project.Instantiate<DeepLinkHandler>();
+
+            handler.ActivateManually(settings.GetDeepLinkProtocol() + "://portal.example/?sharedlink=ABC&token=t1");
+
+            var options = (CommandLineOptions)start.Project.Resolve<ICommandLineParser>().Options;
+            Assert.True(options.IsDeepLink);
+            Assert.Equal("https://portal.example", options.DeepLinkHost);
+            Assert.Equal("ABC", options.OptionsDictionary["sharedlink"]);
+            Assert.Equal("t1", options.AuthToken);
+            Assert.True(Start.RunUntil(() => entryLoaded == 1));
+        }
+
+        [Fact]
+        public void ALinkOfAnotherSchemeGivesNoDeepLink()
+        {
+            using var start = new Start();
+            var parser = start.Project.Resolve<CommandLineParser>();
+
+            var options = parser.ParseDeepLink<CommandLineOptions>("https://portal.example/?sharedlink=ABC");
+
+            Assert.False(options.IsDeepLink);
+            Assert.Null(options.DeepLinkHost);
+        }
+    }
+}
