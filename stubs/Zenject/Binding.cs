@@ -348,6 +348,12 @@ namespace Zenject
             return this;
         }
 
+        public ScopeArgConditionCopyNonLazyBinder FromMethodUntyped(Func<InjectContext, object> method)
+        {
+            Binding.Creator = (container, context, concrete) => method(context);
+            return this;
+        }
+
         public ScopeArgConditionCopyNonLazyBinder FromResolve()
         {
             return FromResolve(null);
@@ -386,6 +392,11 @@ namespace Zenject
                 container.InstantiatePrefabForComponentInternal(concrete, Resources.Load<GameObject>(resourcePath),
                     options.ParentFor(container, context), options.Name, new List<TypeValuePair>(Binding.Arguments), context);
             return new TransformScopeArgConditionCopyNonLazyBinder(Binding, options);
+        }
+
+        public TransformScopeArgConditionCopyNonLazyBinder FromComponentInNewPrefabResource(string resourcePath, string gameObjectName)
+        {
+            return FromComponentInNewPrefabResource(resourcePath).WithGameObjectName(gameObjectName);
         }
 
         public TransformScopeArgConditionCopyNonLazyBinder FromNewComponentOnNewGameObject()
