@@ -367,4 +367,15 @@ namespace Zenject
             return signal;
         }
     }
+
+    /// <summary>
+    /// The static form of declaring a signal, as installers call it: SignalExtensions.DeclareSignal&lt;T&gt;(Container).
+    /// </summary>
+    public static class SignalExtensions
+    {
+        public static CopyNonLazyBinder DeclareSignal<TSignal>(DiContainer container)
+        {
+            return container.DeclareSignal<TSignal>();
+        }
+    }
 }
