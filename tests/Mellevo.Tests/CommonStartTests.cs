@@ -130,10 +130,10 @@ namespace Mellevo.Tests
             Assert.Equal("Target", SceneManager.GetActiveScene().name);
         }
 
-        [Fact]
-        public async Task TheLaunchAppliesTheProductConfigurationAndTheCommandLine()
+        // The entry scene's installers with their serialized fields, then the settings applied
+        // as ProductConfigurationRunner applies them before it loads the next scene.
+        static async Task<DiContainer> Launch(Start start, params string[] arguments)
         {
-            using var start = new Start();
             var container = start.Project.CreateSubContainer();
             var configuration = new GameObject("Configuration").AddComponent<ProductConfigurationInstaller>();
             configuration.NextSceneToLoad = "Frontend";
@@ -147,10 +147,19 @@ namespace Mellevo.Tests
             common.InstallBindings();
 
             var parser = (CommandLineParser)container.Resolve<ICommandLineParser>();
-            parser.ParseArgs<CommandLineOptions>(new[] { "player", "--apiUrl", "http://127.0.0.1:9/api/v1", "-u", "alice", "--room", "r1" });
-            var settings = container.Resolve<ProductSceneSettings>();
-            await container.Resolve<IProductSettingsHandler>().ApplySettings(settings, parser);
+            parser.ParseArgs<CommandLineOptions>(arguments);
+            await container.Resolve<IProductSettingsHandler>().ApplySettings(container.Resolve<ProductSceneSettings>(), parser);
+            return container;
+        }
 
+        [Fact]
+        public async Task TheLaunchAppliesTheProductConfigurationAndTheCommandLine()
+        {
+            using var start = new Start();
+
+            var container = await Launch(start, "player", "--apiUrl", "http://127.0.0.1:9/api/v1", "-u", "alice", "--room", "r1");
+
+            var settings = container.Resolve<ProductSceneSettings>();
             Assert.Equal("http://127.0.0.1:9/api/v1", settings.Server.ApiUrl);
             Assert.Equal("alice", settings.Server.Username);
             Assert.Equal("r1", settings.Server.MultiplayerRoomId);
@@ -158,6 +167,49 @@ namespace Mellevo.Tests
             Assert.Equal(MelleVoProduct.XplorerPlayer, settings.ProductInfo.Product);
             Assert.True(settings.Licenses.IsLicenseRequired);
             Assert.False(settings.Licenses.IsLicenseValid);
+        }
+
+        [Fact]
+        public async Task ThePortalHelperSignsInOnTheServerGivenAtLaunch()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            using var start = new Start();
+            var container = await Launch(start, "player", "--apiUrl", servers.ApiUrl);
+            var portal = container.Resolve<PortalHelper>();
+            ApiHelper.ApiUrl = container.Resolve<ProductSceneSettings>().Server.ApiUrl;
+
+            var info = await portal.GetServerInfo(ApiHelper.ApiUrl);
+            var login = await portal.Login("alice", "alice-pass");
+            var refused = await portal.Login("alice", "wrong");
+
+            Assert.True(info.Succeeded);
+            Assert.True(login.Succeeded);
+            Assert.False(string.IsNullOrEmpty(login.AccessToken));
+            Assert.False(refused.Succeeded);
+        }
+
+        [Fact]
+        public async Task ALicenceRequestIsRefusedAndLeavesNoValidLicence()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            using var start = new Start();
+            var container = await Launch(start, "player", "--apiUrl", servers.ApiUrl);
+            var portal = container.Resolve<PortalHelper>();
+            ApiHelper.ApiUrl = servers.ApiUrl;
+            var login = await portal.Login("alice", "alice-pass");
+            // The player's manager installer binds the licence helper; its file access has no
+            // binding in the current source yet.
+            container.Bind<FileSystemAccess>().AsSingle();
+            container.BindInterfacesAndSelfTo<LicenseHelper>().AsSingle();
+            var licenses = container.Resolve<LicenseHelper>();
+
+            var grant = await licenses.TryGrant(servers.ApiUrl, "alice", login.AccessToken, "1", false);
+
+            // Refused by the server (not unreachable): the user is told to ask for a licence.
+            Assert.False(grant.Successful);
+            Assert.Contains("without a valid license", grant.Message);
+            Assert.False(licenses.IsLicenseValid);
+            Assert.True(string.IsNullOrEmpty(licenses.License));
         }
 
         [Fact]
