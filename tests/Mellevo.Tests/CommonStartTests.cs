@@ -169,14 +169,20 @@ namespace Mellevo.Tests
             Assert.False(settings.Licenses.IsLicenseValid);
         }
 
+        // A launch with the server stand-in's address as the API URL option.
+        static async Task<(DiContainer, PortalHelper)> LaunchOn(Servers.Host servers, Start start)
+        {
+            var container = await Launch(start, "player", "--apiUrl", servers.ApiUrl);
+            ApiHelper.ApiUrl = container.Resolve<ProductSceneSettings>().Server.ApiUrl;
+            return (container, container.Resolve<PortalHelper>());
+        }
+
         [Fact]
         public async Task ThePortalHelperSignsInOnTheServerGivenAtLaunch()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             using var start = new Start();
-            var container = await Launch(start, "player", "--apiUrl", servers.ApiUrl);
-            var portal = container.Resolve<PortalHelper>();
-            ApiHelper.ApiUrl = container.Resolve<ProductSceneSettings>().Server.ApiUrl;
+            var (_, portal) = await LaunchOn(servers, start);
 
             var info = await portal.GetServerInfo(ApiHelper.ApiUrl);
             var login = await portal.Login("alice", "alice-pass");
@@ -193,9 +199,7 @@ namespace Mellevo.Tests
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             using var start = new Start();
-            var container = await Launch(start, "player", "--apiUrl", servers.ApiUrl);
-            var portal = container.Resolve<PortalHelper>();
-            ApiHelper.ApiUrl = servers.ApiUrl;
+            var (container, portal) = await LaunchOn(servers, start);
             var login = await portal.Login("alice", "alice-pass");
             // The player's manager installer binds the licence helper; its file access has no
             // binding in the current source yet.
