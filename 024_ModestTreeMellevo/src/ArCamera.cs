@@ -71,8 +71,8 @@ namespace ModestTree.Mellevo
 
         public ProjectionType ProjectionType
         {
-            get { return _camera.orthographic ? ProjectionType.Ortho : ProjectionType.Perspective; }
-            set { _camera.orthographic = (value == ProjectionType.Ortho); }
+            get { return _camera.orthographic ? ProjectionType.Orthographic : ProjectionType.Perspective; }
+            set { _camera.orthographic = (value == ProjectionType.Orthographic); }
         }
 
         public RenderTexture TargetTexture
