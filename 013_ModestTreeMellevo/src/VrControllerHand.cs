@@ -3,7 +3,6 @@ using Zenject;
 using UniRx;
 using ModestTree;
 using ModestTree.Util;
-using ModestTree.Fsm;
 
 namespace ModestTree.Mellevo
 {

@@ -7,7 +7,6 @@ using ModestTree.Mellevo;
 using UnityEngine.Events;
 using Random = UnityEngine.Random;
 using UniRx;
-using Galmelia.Common.Signal;
 using VRTK;
 
 namespace ModestTree.Mellevo

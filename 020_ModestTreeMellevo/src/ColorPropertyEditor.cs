@@ -1,4 +1,3 @@
-using Mellevo;
 using UniRx;
 using ModestTree;
 using ModestTree.Util;

@@ -2,8 +2,6 @@
 using System.Collections.Generic;
 using ModestTree;
 using UnityEngine;
-using Galmelia.ModestGui;
-using Galmelia.ModestGui.GuiHandles.Gizmos;
 using Zenject;
 
 namespace ModestTree.Mellevo

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Galmelia.TransfixedContext;
 using ModestTree.Util;
 using UniRx;
 using ModestTree.Mellevo;
@@ -24,7 +23,7 @@ namespace ModestTree.Mellevo
         public EditPropertySpawner(
             ContextSpawner contextSpawner,
             EditProperty.Pool propertyPool,
-            List<Tuple<Type, Type>> customPopulators,
+            List<System.Tuple<Type, Type>> customPopulators,
             DiContainer container,
             List<IEditableTypeInfoProvider> typeInfoProviders)
         {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using ModestTree.Util;
-using ModestTree.Util.Undo;
 
 namespace ModestTree.Mellevo
 {

@@ -7,8 +7,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using UniRx;
-using ModestTree.GizmoSystem;
-using EditorCommonCommands.Gizmos;
 
 namespace ModestTree.Mellevo
 {

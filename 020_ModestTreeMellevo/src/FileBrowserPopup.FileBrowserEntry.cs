@@ -1,6 +1,5 @@
 using UnityEngine;
 using ModestTree.Util;
-using MelleVo.TorviVik;
 using ModestTree.DorriZa;
 using Zenject;
 using static ModestTree.Util.Debug;

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using ModestTree.Util;
-using MelleVo.TorviVik;
 using ModestTree.DorriZa;
 using Zenject;
 using static ModestTree.Util.Debug;

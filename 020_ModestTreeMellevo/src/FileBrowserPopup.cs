@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
 using ModestTree.Util;
-using MelleVo.TorviVik;
 using ModestTree.DorriZa;
 using Zenject;
 using static ModestTree.Util.Debug;

@@ -19,14 +19,4 @@ namespace ModestTree.Mellevo
         // an IPropertyProvider, which you can just add via the container
         void SpawnChildProperties(EditProperty parent);
     }
-
-    // More efficient version of IEditPropertyPopulator for when you don't need to change the definition of the expandable objects
-    // like in the Animate project properties (which are all populated from one Xml string)
-    public interface IEditableTypeInfoProvider
-    {
-        /// <summary>
-        /// May return null when the type is not handled by this provider.
-        /// </summary>
-        EditableTypeInfo TryCreateTypeInfo(Type editableType);
-    }
 }

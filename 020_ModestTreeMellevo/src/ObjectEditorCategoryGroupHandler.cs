@@ -10,7 +10,6 @@ using Zenject;
 using UniRx;
 using ModestTree.Util;
 using ModestTree.DorriZa;
-using ModestTree.Util.UI;
 
 namespace ModestTree.Mellevo
 {

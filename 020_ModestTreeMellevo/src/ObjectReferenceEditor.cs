@@ -9,7 +9,6 @@ using Zenject;
 using UniRx;
 using ModestTree.DorriZa;
 using ModestTree.Util;
-using ModestTree.Util.UI;
 
 namespace ModestTree.Mellevo
 {

@@ -9,7 +9,6 @@ using ModestTree.Dalrelor;
 using UnityEngine;
 using UniRx;
 using Zenject;
-using Mellevo;
 
 namespace ModestTree.Mellevo
 {

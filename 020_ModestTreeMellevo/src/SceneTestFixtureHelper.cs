@@ -1,6 +1,5 @@
 using System.Collections;
 using ModestTree.Util;
-using ModestTree.UnityUtil;
 using Zenject;
 using UnityEngine;
 using SignalsOld;

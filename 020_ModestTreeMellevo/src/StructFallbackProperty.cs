@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ModestTree;
+using ModestTree.Util;
 using Zenject;
 using UniRx;
 

@@ -1,5 +1,6 @@
 using System;
 using ModestTree;
+using ModestTree.Util;
 using Zenject;
 
 namespace ModestTree.Mellevo
