@@ -88,6 +88,15 @@ namespace ModestTree
         /// <summary>
         /// The exception's message followed by the messages of its inner exceptions.
         /// </summary>
+        /// <summary>
+        /// Warns when handlers are still subscribed to the event, e.g. ones left behind on an
+        /// object that is going away; the text names the event first.
+        /// </summary>
+        public static void WarnIfNonEmpty<T>(this Action<T> handlers, string message)
+        {
+            Assert.Warn(handlers == null, "Found non empty event list for event {0}", message);
+        }
+
         public static string GetFullMessage(this Exception exception)
         {
             var result = new StringBuilder(exception.Message);

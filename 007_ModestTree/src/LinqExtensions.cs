@@ -37,6 +37,21 @@ namespace ModestTree
             return values.GroupBy(x => x).Where(x => x.Count() > 1).Select(x => x.Key);
         }
 
+        public static bool TryGetFirst<T>(this IEnumerable<T> values, System.Func<T, bool> predicate, out T first)
+        {
+            foreach (var value in values)
+            {
+                if (predicate(value))
+                {
+                    first = value;
+                    return true;
+                }
+            }
+
+            first = default(T);
+            return false;
+        }
+
         /// <summary>
         /// The items last to first, without changing the source.
         /// </summary>

@@ -28,6 +28,19 @@ namespace ModestTree
             return string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
         }
 
+        public static bool CaseInsensitiveContains(this string value, string part)
+        {
+            return value.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        /// <summary>
+        /// Equal for strings that differ only in case, as CaseInsensitiveEquals needs.
+        /// </summary>
+        public static int CaseInsensitiveGetHashCode(this string value)
+        {
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(value);
+        }
+
         public static bool CaseInsensitiveEndsWith(this string value, string ending)
         {
             return value.EndsWith(ending, StringComparison.OrdinalIgnoreCase);
