@@ -36,5 +36,19 @@ namespace ModestTree
         {
             UnityComponentExtensions.FillToParent(transform);
         }
+
+        /// <summary>
+        /// Sets the size along the axis with the current anchors and moves the rect so that its
+        /// lower edge (left or bottom) stays where it was.
+        /// </summary>
+        public static void SetSizeAndPositionWithCurrentAnchors(this RectTransform transform, RectTransform.Axis axis, float size)
+        {
+            var i = (int)axis;
+            var grow = size - transform.rect.size[i];
+            transform.SetSizeWithCurrentAnchors(axis, size);
+            var position = transform.anchoredPosition;
+            position[i] += grow * transform.pivot[i];
+            transform.anchoredPosition = position;
+        }
     }
 }

@@ -248,6 +248,26 @@ namespace UnityEngine.UI
         public int resizeTextMaxSize { get => m_ResizeTextMaxSize; set { m_ResizeTextMaxSize = value; SetVerticesDirty(); } }
         public bool resizeTextForBestFit { get => m_ResizeTextForBestFit; set { m_ResizeTextForBestFit = value; SetVerticesDirty(); } }
 
+        [SerializeField] bool m_RichText = true;
+        readonly TextGenerator m_LayoutGenerator = new TextGenerator();
+
+        public bool supportRichText { get => m_RichText; set { m_RichText = value; SetVerticesDirty(); } }
+        public float pixelsPerUnit => 1f;
+        public TextGenerator cachedTextGeneratorForLayout => m_LayoutGenerator;
+        public virtual float preferredWidth => m_LayoutGenerator.GetPreferredWidth(m_Text, GetGenerationSettings(Vector2.zero));
+        public virtual float preferredHeight => m_LayoutGenerator.GetPreferredHeight(m_Text, GetGenerationSettings(new Vector2(rectTransform != null ? rectTransform.rect.width : 0f, 0f)));
+
+        public TextGenerationSettings GetGenerationSettings(Vector2 extents)
+        {
+            return new TextGenerationSettings
+            {
+                font = font, color = color, fontSize = fontSize, lineSpacing = lineSpacing, richText = supportRichText,
+                scaleFactor = 1f, fontStyle = fontStyle, textAnchor = alignment, resizeTextForBestFit = resizeTextForBestFit,
+                resizeTextMinSize = resizeTextMinSize, resizeTextMaxSize = resizeTextMaxSize,
+                verticalOverflow = verticalOverflow, horizontalOverflow = horizontalOverflow, generationExtents = extents,
+            };
+        }
+
         public override Texture mainTexture => font != null ? font.material?.mainTexture : null;
     }
 }

@@ -109,6 +109,9 @@ namespace UnityEngine.UI
         [SerializeField] float m_PreferredWidth = -1;
         [SerializeField] float m_PreferredHeight = -1;
 
+        // Nothing is laid out here, so a changed size asks for no rebuild.
+        protected void SetDirty() { }
+
         public virtual float minWidth { get => m_MinWidth; set => m_MinWidth = value; }
         public virtual float minHeight { get => m_MinHeight; set => m_MinHeight = value; }
         public virtual float preferredWidth { get => m_PreferredWidth; set => m_PreferredWidth = value; }

@@ -58,6 +58,10 @@ namespace TMPro
             var lines = width > 0f ? Mathf.Max(1f, Mathf.Ceil(lineWidth / width)) : 1f;
             return new Vector2(width > 0f ? Mathf.Min(lineWidth, width) : lineWidth, lines * fontSize * 1.2f);
         }
+
+        protected float GetPreferredWidth() => GetPreferredValues(text, 0f, 0f).x;
+
+        protected float GetPreferredHeight() => GetPreferredValues(text, rectTransform != null ? rectTransform.rect.width : 0f, 0f).y;
     }
 
     public class TextMeshProUGUI : TMP_Text { }

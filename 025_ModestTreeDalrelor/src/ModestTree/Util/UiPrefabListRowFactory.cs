@@ -77,7 +77,7 @@ namespace ModestTree.Util
         {
             var rowView = UiPrefabFactory.Create<UiView>(_container, _rowViewTemplate, _parent);
             rowView.gameObject.SetActive(true);
-            return new RowView(rowView);
+            return new MgList.RowView(rowView);
         }
 
         private void InitializeSize()
