@@ -73,16 +73,21 @@ namespace ModestTree.Dalrelor.Unity
         int _focus;
         bool _isVrKeyboardManaged;
 
-        public Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public OnValidateInput onValidateInput { get; set; }
+        public float caretBlinkRate { get; set; } = 0.85f;
+        public Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
         public LineType lineType { get; set; }
         public InputType inputType { get; set; }
+
+        /// <summary>
+        /// How the text is shown and which characters it takes; kept for the callers, nothing is
+        /// drawn here.
+        /// </summary>
         public ContentTypes contentType { get; set; }
         public CharacterValidation characterValidation { get; set; }
-        public float caretBlinkRate { get; set; } = 0.85f;
         public int characterLimit { get; set; }
         public bool AllowScroll { get; set; }
         public bool OverridePasswordTextAsVisible { get; set; }

@@ -17,22 +17,17 @@ namespace ModestTree.Dalrelor.Unity
 
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
 
-        [SerializeField] Navigation m_Navigation = Navigation.defaultNavigation;
-        [SerializeField] Transition m_Transition = Transition.ColorTint;
-        [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
-        [SerializeField] SpriteState m_SpriteState;
         [SerializeField] bool m_Interactable = true;
-        [SerializeField] Graphic m_TargetGraphic;
 
         bool m_IsPointerInside;
         bool m_IsPointerDown;
         bool m_HasSelection;
 
-        public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
-        public Transition transition { get => m_Transition; set => m_Transition = value; }
-        public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
-        public SpriteState spriteState { get => m_SpriteState; set => m_SpriteState = value; }
-        public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
+        public Transition transition { get; set; } = Transition.ColorTint;
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
+        public Graphic targetGraphic { get; set; }
+        public SpriteState spriteState { get; set; }
 
         public bool interactable
         {

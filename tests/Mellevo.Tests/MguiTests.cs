@@ -1,0 +1,125 @@
+using System.Collections.Generic;
+using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
+using UniRx;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    public class MguiTests
+    {
+        static DiContainer InstallMgui()
+        {
+            var container = new DiContainer();
+            MguiInstaller.InstallFromResource(container);
+            return container;
+        }
+
+        static MgPointerClickArgs Click(MouseButtons button)
+        {
+            return new MgPointerClickArgs { Button = button, RawEventData = new ExtendedPointerEventData(null) };
+        }
+
+        [Fact]
+        public void ALeftClickOnAButtonRaisesItsPressToTheSubscriber()
+        {
+            var button = InstallMgui().InstantiateComponentOnNewGameObject<MgButton>("OkButton");
+            var presses = 0;
+            button.Events.ControlPress.Subscribe(_ => presses++);
+
+            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick, Click(MouseButtons.Left));
+            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick, Click(MouseButtons.Right));
+
+            Assert.Equal(1, presses);
+        }
+
+        [Fact]
+        public void AButtonThatIsNotInteractableTakesNoPress()
+        {
+            var button = InstallMgui().InstantiateComponentOnNewGameObject<MgButton>("OkButton");
+            var presses = 0;
+            button.Events.ControlPress.Subscribe(_ => presses++);
+            button.interactable = false;
+
+            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick, Click(MouseButtons.Left));
+
+            Assert.Equal(0, presses);
+        }
+
+        [Fact]
+        public void TypingInATextFieldRaisesItsChangeAsAnEdit()
+        {
+            var field = InstallMgui().InstantiateComponentOnNewGameObject<MgInputField>("Name");
+            var changes = new List<string>();
+            var edits = new List<bool>();
+            field.ValueChangeStream.Subscribe(changes.Add);
+            field.onValueChanged.AddListener(_ => edits.Add(field.IsModified));
+
+            field.DoAppendChar('h');
+            field.DoAppendChar('i');
+            field.DoBackspace();
+            field.Text = "set";
+
+            Assert.Equal(new[] { "h", "hi", "h", "set" }, changes);
+            Assert.Equal(new[] { true, true, true, false }, edits);
+            Assert.False(field.IsModified);
+        }
+
+        [Fact]
+        public void ATextFieldKeepsToItsValidationAndLimit()
+        {
+            var field = InstallMgui().InstantiateComponentOnNewGameObject<MgInputField>("Age");
+            IMgInputField mgField = field;
+            mgField.CharacterValidation = MgInputFieldTypes.CharacterValidation.Integer;
+            mgField.CharacterLimit = 2;
+
+            foreach (var c in "4x25")
+                field.DoAppendChar(c);
+
+            Assert.Equal("42", field.Text);
+        }
+
+        [Fact]
+        public void ASingleLineFieldSubmitsOnEnter()
+        {
+            var field = InstallMgui().InstantiateComponentOnNewGameObject<MgInputField>("Search");
+            var submits = 0;
+            field.SubmitStream.Subscribe(_ => submits++);
+
+            field.DoAppendChar('a');
+            field.DoAppendChar('\n');
+
+            Assert.Equal(1, submits);
+            Assert.Equal("a", field.Text);
+        }
+
+        [Fact]
+        public void MtInputReadsKeysAndPointerFromTheEngineInput()
+        {
+            InputState.Change(Keyboard.current[Key.LeftShift], 1f);
+            InputState.Change(Mouse.current.leftButton, 1f);
+            InputState.Change(Mouse.current.position, new Vector2(10, 20));
+            try
+            {
+                Assert.True(MtInput.IsShiftDown);
+                Assert.True(MtInput.IsKeyDown(KeyCode.LeftShift));
+                Assert.False(MtInput.IsKeyDown(KeyCode.A));
+                Assert.False(MtInput.IsKeyDown(KeyCode.None));
+                Assert.True(MtInput.LeftMouseButtonDown);
+                Assert.False(MtInput.RightMouseButtonDown);
+                Assert.Equal(new Vector3(10, 20, 0), MtInput.MousePosition);
+            }
+            finally
+            {
+                InputState.Change(Keyboard.current[Key.LeftShift], 0f);
+                InputState.Change(Mouse.current.leftButton, 0f);
+                InputState.Change(Mouse.current.position, Vector2.zero);
+            }
+        }
+    }
+}
