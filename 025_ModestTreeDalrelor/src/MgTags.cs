@@ -12,6 +12,11 @@ namespace ModestTree.Dalrelor
 
         public object MainTag { get; set; }
 
+        /// <summary>
+        /// The name of what the tags describe, for debugging.
+        /// </summary>
+        public string Name { get; set; }
+
         public IEnumerable<KeyValuePair<object, object>> All => _tags;
 
         public T GetTag<T>()
@@ -49,6 +54,16 @@ namespace ModestTree.Dalrelor
         public void RemoveTag(object key)
         {
             _tags.Remove(key);
+        }
+
+        /// <summary>
+        /// Empties the tags for reuse of their owner: the keyed tags, the main tag and the name.
+        /// </summary>
+        public void ClearTags()
+        {
+            _tags.Clear();
+            MainTag = null;
+            Name = null;
         }
     }
 }

@@ -12,6 +12,12 @@ namespace UniRx
     {
         // ---- subscribing with callbacks
 
+        /// <summary>Subscribes only for what the stream does on its way (its side effects).</summary>
+        public static IDisposable Subscribe<T>(this IObservableRx<T> source)
+        {
+            return source.Subscribe(Observer.Create<T>(_ => { }));
+        }
+
         public static IDisposable Subscribe<T>(this IObservableRx<T> source, Action<T> onNext)
         {
             return source.Subscribe(Observer.Create(onNext));

@@ -36,6 +36,14 @@ namespace UnityEngine.UI
             m_ColorMultiplier = 1f,
             m_FadeDuration = 0.1f,
         };
+
+        public static bool operator ==(ColorBlock a, ColorBlock b) => a.Equals(b);
+        public static bool operator !=(ColorBlock a, ColorBlock b) => !a.Equals(b);
+        public override bool Equals(object obj) => obj is ColorBlock other && m_NormalColor == other.m_NormalColor
+            && m_HighlightedColor == other.m_HighlightedColor && m_PressedColor == other.m_PressedColor
+            && m_SelectedColor == other.m_SelectedColor && m_DisabledColor == other.m_DisabledColor
+            && m_ColorMultiplier == other.m_ColorMultiplier && m_FadeDuration == other.m_FadeDuration;
+        public override int GetHashCode() => m_NormalColor.GetHashCode() ^ m_HighlightedColor.GetHashCode() ^ m_PressedColor.GetHashCode();
     }
 
     [Serializable]
