@@ -32,6 +32,8 @@ namespace ModestTree.Util
         public readonly string Id;
         public readonly string[] Placeholders;
 
+        public UiTagAttribute() : this((string)null) { }
+
         public UiTagAttribute(string id)
         {
             Id = id;
