@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
 using ModestTree.Dalrelor.Unity;
@@ -96,6 +97,53 @@ namespace Mellevo.Tests
 
             Assert.Equal(1, submits);
             Assert.Equal("a", field.Text);
+        }
+
+        // Makes each row as a screen's row prefab does: a panel control with the row view on it.
+        sealed class PanelRows : IMgListRowViewFactory
+        {
+            readonly Transform _parent;
+
+            public PanelRows(Transform parent)
+            {
+                _parent = parent;
+            }
+
+            public IMgListRowView SpawnRowView()
+            {
+                var row = new GameObject("Row", typeof(RectTransform));
+                row.transform.SetParent(_parent, false);
+                row.AddComponent<MgViewport>();
+                return new MgList.RowView(row.AddComponent<MgListRowView>());
+            }
+
+            public void DespawnRowView(IMgListRowView view) => Object.Destroy(view.Root.gameObject);
+            public float GetRowViewWidth() => 100;
+            public float GetRowViewHeight() => 20;
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void AListGivesEachOfItsItemsARowView()
+        {
+            // The installer hooks the canvas update registry onto canvas rendering, which lays
+            // the list out.
+            InstallMgui();
+            var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
+            var list = new GameObject("List", typeof(RectTransform)).AddComponent<MgList>();
+            list.transform.SetParent(canvas.transform, false);
+            list.RectTransform.sizeDelta = new Vector2(100, 100);
+            var content = new GameObject("Content", typeof(RectTransform)).AddComponent<MgViewport>();
+            content.transform.SetParent(list.transform, false);
+            content.RectTransform.sizeDelta = new Vector2(100, 100);
+            list.ContentPanel = content;
+            list.RowViewFactory = new PanelRows(content.transform);
+            list.AddRows(new[] { "first", "second", "third" });
+
+            PlayerLoop.RunFrame();
+
+            Assert.Equal(3, content.transform.childCount);
+            Assert.Equal(new object[] { "first", "second", "third" }, list.Rows.Select(x => x.View.Model.Tags.MainTag));
         }
 
         [Fact]
