@@ -106,7 +106,7 @@ namespace ModestTree
         /// <summary>
         /// A field or type name as words: "_maxItemCount" gives "Max Item Count".
         /// </summary>
-        public static string PrettifyId(string id)
+        public static string PrettifyId(this string id)
         {
             var trimmed = id.TrimStart('_');
             var builder = new StringBuilder();
