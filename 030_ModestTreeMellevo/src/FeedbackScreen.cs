@@ -221,13 +221,13 @@ namespace ModestTree.Mellevo
                     _view.TechCompanionLogo.RectTransform.pivot = new Vector2(0.5f, 0);
 
                     _view.XplorerLogo.RectTransform.SetRect(
-                        HorzAnchor.TopRight, HorzEdge.Right, 0, _view.XplorerLogo.RectTransform.sizeDelta.x);
+                        HorzAnchor.Right, HorzEdge.Right, 0, _view.XplorerLogo.RectTransform.sizeDelta.x);
                     _view.EditorLogo.RectTransform.SetRect(
-                        HorzAnchor.TopRight, HorzEdge.Right, 0, _view.EditorLogo.RectTransform.sizeDelta.x);
+                        HorzAnchor.Right, HorzEdge.Right, 0, _view.EditorLogo.RectTransform.sizeDelta.x);
                     _view.BarcLogo.RectTransform.SetRect(
-                        HorzAnchor.TopRight, HorzEdge.Right, 0, _view.BarcLogo.RectTransform.sizeDelta.x);
+                        HorzAnchor.Right, HorzEdge.Right, 0, _view.BarcLogo.RectTransform.sizeDelta.x);
                     _view.TechCompanionLogo.RectTransform.SetRect(
-                        HorzAnchor.TopRight, HorzEdge.Right, 0, _view.TechCompanionLogo.RectTransform.sizeDelta.x);
+                        HorzAnchor.Right, HorzEdge.Right, 0, _view.TechCompanionLogo.RectTransform.sizeDelta.x);
                 }
             }
 
