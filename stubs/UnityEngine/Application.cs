@@ -124,6 +124,12 @@ namespace UnityEngine
             logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
         }
 
+        // Host call: the device tells that memory runs low.
+        public static void RaiseLowMemory()
+        {
+            lowMemory?.Invoke();
+        }
+
 
 
     }

@@ -9,6 +9,7 @@ using ModestTree.Common;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
+using UniRx;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -36,6 +37,9 @@ namespace Mellevo.Tests
                 SignalBusInstaller.Install(Container);
                 Container.BindInterfacesAndSelfTo<CommandLineParser>().AsSingle();
                 Container.BindInterfacesAndSelfTo<CommonStaticArguments>().AsSingle();
+                Container.BindInterfacesAndSelfTo<LowMemoryHandler>().AsSingle();
+                Container.Bind<ICriticalSceneBinder>().To<CriticalErrorSceneBinder>().AsSingle();
+                Container.BindInterfacesAndSelfTo<CriticalErrorHandler>().AsSingle();
                 Container.DeclareSignal<ShowLoadingScreenSignal>();
                 Container.DeclareSignal<LoadCriticalErrorSignal>();
             }
@@ -234,6 +238,19 @@ namespace Mellevo.Tests
             Assert.Equal("ABC", options.OptionsDictionary["sharedlink"]);
             Assert.Equal("t1", options.AuthToken);
             Assert.True(Start.RunUntil(() => entryLoaded == 1));
+        }
+
+        [Fact]
+        public void LowMemoryRaisesACriticalError()
+        {
+            using var start = new Start();
+            var errors = new List<string>();
+            start.Project.Resolve<CriticalErrorHandler>().CriticalErrorTriggeredStream.Subscribe(errors.Add);
+
+            Application.RaiseLowMemory();
+
+            Assert.Single(errors);
+            Assert.StartsWith("Low Memory warning", errors[0]);
         }
 
         [Fact]
