@@ -1,4 +1,3 @@
-using Mellevo.ModestGui;
 
 namespace ModestTree.Mellevo
 {
