@@ -59,7 +59,7 @@ namespace ModestTree.Mellevo
 
         void OnSpawned(IEditContext subContext)
         {
-            Assert.That(subContext.ValueType.IsGenericType());
+            Assert.That(subContext.ValueType.IsGenericType);
             Assert.That(subContext.ValueType.GetGenericTypeDefinition() == typeof(Nullable<>));
 
             var valueTypes = subContext.ValueType.GetGenericArguments();
@@ -68,7 +68,7 @@ namespace ModestTree.Mellevo
             _valueType = valueTypes[0];
             // Nullable<> only takes value types, so this holds for any type that passes the
             // earlier checks.
-            Assert.That(_valueType.IsValueType());
+            Assert.That(_valueType.IsValueType);
 
             _subContext = subContext;
         }
