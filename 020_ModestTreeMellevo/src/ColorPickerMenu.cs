@@ -1,5 +1,4 @@
 using ModestTree.Dalrelor;
-using ModestTree.ModestGui.ColorPicker;
 using ModestTree.Util;
 using UnityEngine;
 using Zenject;

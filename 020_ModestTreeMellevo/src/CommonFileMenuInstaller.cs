@@ -1,11 +1,9 @@
 using ModestTree;
 using ModestTree.Util;
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Gui;
 using UnityEngine;
 using UniRx;
 using Zenject;
-using ModestTree.Dalrelor.Events;
 using UnityEngine.Rendering;
 
 namespace ModestTree.Mellevo

@@ -1,7 +1,6 @@
 using ModestTree;
 using ModestTree.Util;
 using ModestTree.DorriZa;
-using ModestTree.Dalrelor.Gui;
 using Zenject;
 
 namespace ModestTree.Mellevo

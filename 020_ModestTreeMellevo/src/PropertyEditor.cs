@@ -1,7 +1,6 @@
 using System;
 using Zenject;
 using ModestTree.Util;
-using ModestTree.Dalrelor.Gui;
 using ModestTree.Dalrelor;
 using UnityEngine;
 using UniRx;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ModestTree.Util;
-using ModestTree.ModestGui;
 using Zenject;
 using ModestTree;
 

@@ -1,5 +1,4 @@
 using System;
-using ModestTree.UiImporter.Core;
 using ModestTree.Util;
 
 namespace ModestTree.Mellevo

@@ -4,7 +4,6 @@ using ModestTree.Dalrelor;
 using ModestTree.Util;
 using Zenject;
 using UniRx;
-using ModestTree.Dalrelor.Gui;
 using UnityEngine;
 using UnityEngine.UI;
 
