@@ -10,13 +10,13 @@ namespace ModestTree.Mellevo
     /// Lists every entry with a matching path list, a Guid-to-Guid reference map, an error flag and
     /// an optional entrypoint.
     /// </summary>
-    public class FileManifest
+    public partial class FileManifest
     {
         readonly List<FileSystemEntry> _files;
         readonly List<string> _paths;
-        readonly FileSystemEntry _entrypoint;
+        FileSystemEntry _entrypoint;
         readonly Dictionary<Guid, Guid> _references;
-        readonly bool _containsErrors;
+        bool _containsErrors;
 
         public FileManifest(
             List<FileSystemEntry> files,

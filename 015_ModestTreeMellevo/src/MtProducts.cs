@@ -6,6 +6,7 @@ namespace ModestTree.Mellevo
     public enum MtProducts
     {
         None,
-        Explorer
+        Explorer,
+        Compiler
     }
 }

@@ -68,7 +68,7 @@ namespace ModestTree.Pipeline
 
             // Marks the folder as holding Compiler-product content, which is what turns it into a
             // script folder.
-            updatedConfig.Update("Product", typeof(MtProducts), MtProducts.Compiler, isContained: true);
+            updatedConfig.Update("Product", typeof(MtProducts), MtProducts.Compiler, isSerialized: true);
 
             await Builder.Client.SetMetaConfiguration(log, cancel, newEmptyNode, new[] { updatedConfig }, true);
 

@@ -19,7 +19,6 @@ namespace ModestTree.Pipeline
             // registered.
             SerializationInstaller.Install(Container);
             UnitySerializationInstaller.Install(Container);
-            MtModelSerializersInstaller.Install(Container);
             FileSystemSerializersInstaller.Install(Container);
 
             InstallMetaSerializers(Container);

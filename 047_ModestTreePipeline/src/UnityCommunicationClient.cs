@@ -903,7 +903,7 @@ namespace ModestTree.Pipeline
                             result.Meshs.Add(mesh);
                             break;
 
-                        case ModelInfoTypes.Mat:
+                        case ModelInfoTypes.Material:
                             ModelMaterialInfo mat = new ModelMaterialInfo();
                             mat.Name = reader.ReadString();
                             mat.Id = reader.ReadInt32();
@@ -915,7 +915,7 @@ namespace ModestTree.Pipeline
 
                             result.Materials.Add(mat);
                             break;
-                        case ModelInfoTypes.Tex:
+                        case ModelInfoTypes.Texture:
                             ModelTextureInfo tex = new ModelTextureInfo();
                             tex.Name = reader.ReadString();
                             tex.Id = reader.ReadInt32();
@@ -923,7 +923,7 @@ namespace ModestTree.Pipeline
                             tex.Height = reader.ReadSingle();
                             result.Textures.Add(tex);
                             break;
-                        case ModelInfoTypes.Anim:
+                        case ModelInfoTypes.Animation:
                             ModelAnimationInfo anim = new ModelAnimationInfo();
                             anim.Name = reader.ReadString();
                             anim.Id = reader.ReadInt32();
@@ -1032,7 +1032,7 @@ namespace ModestTree.Pipeline
                         tris[k] = reader.ReadInt32();
                     }
                     // Every submesh is added with the same first argument of 0.
-                    mesh.AddSubmesh(0, tris);
+                    mesh.AddSubmesh(tris);
                 }
                 return mesh;
             }
