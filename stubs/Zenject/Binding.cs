@@ -430,8 +430,12 @@ namespace Zenject
         {
             var source = new SubContainerSource();
             Binding.Multiple = true;
+            // Only the sub-container's own bindings: its parent may hold this very binding.
             Binding.Creator = (container, context, concrete) =>
-                source.Get(container, context).ResolveAll(concrete);
+            {
+                var sub = source.Get(container, context);
+                return sub.ResolveAllInternal(new InjectContext(sub, concrete) { LocalOnly = true });
+            };
             return new SubContainerBinder(Binding, source);
         }
     }
