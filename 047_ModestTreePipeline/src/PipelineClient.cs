@@ -162,6 +162,7 @@ namespace ModestTree.Pipeline
         public Task<bool> ProcessScan(PipelineLog log, CancellationToken cancel, MetaNode node, ToolchainInfo toolchain)
         {
             var builder = ImportBuilderFactory.Create(log, node, Guid.NewGuid(), TempDirectoryPath);
+            builder.InitializeContent(node.BindingKey, node.Content);
             return builder.RunScanToolchain(log, cancel, toolchain);
         }
 
@@ -183,6 +184,7 @@ namespace ModestTree.Pipeline
             var key = Guid.NewGuid();
             var workingDirectory = Path.Combine(TempDirectoryPath, "Import", key.ToString());
             var builder = ImportBuilderFactory.Create(log, node, key, workingDirectory);
+            builder.InitializeContent(node.BindingKey, node.Content);
             var isValid = await builder.RunImportToolchain(log, cancel, toolchain);
 
             node.LastImportToolchain = toolchain;
@@ -215,6 +217,8 @@ namespace ModestTree.Pipeline
             var builder = ProcessBuilderFactory.Create(log, node, toolchain.Platforms, key, workingDirectory);
             if (value != null)
                 builder.InitializeValue(toolchain.InputBindingKey, value);
+            else
+                builder.InitializeContent(node.BindingKey, node.Content);
 
             var isValid = await builder.RunProcessToolchain(log, cancel, toolchain);
             return CreateProduction(builder, node, toolchain, isValid, usage);

@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using ModestTree.Pipeline;
+using Xunit;
+
+namespace Mellevo.Tests
+{
+    public class PipelineTests : IDisposable
+    {
+        readonly string _root = Path.Combine(Path.GetTempPath(), "pipeline-" + Guid.NewGuid().ToString("N"));
+        readonly string _project;
+
+        public PipelineTests()
+        {
+            _project = Path.Combine(_root, "Project");
+            Directory.CreateDirectory(Path.Combine(_project, "Scripts"));
+            File.WriteAllText(Path.Combine(_project, "notes.txt"), "first lesson");
+            File.WriteAllText(Path.Combine(_project, "Scripts", "door.txt"), "open");
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_root, true);
+        }
+
+        PipelineFacade CreateFacade()
+        {
+            return PipelineFacade.Create(new PipelineFacadeSettings
+            {
+                ProjectKey = new Guid("0b6f2a3c-51d4-4e1a-9a52-7d2f3c1e8a10"),
+                ProjectPath = _project,
+                ProjectTempPath = Path.Combine(_root, "Temp"),
+                ProjectCommitHash = "",
+                ProjectSources = new[] { ProjectProviderSource.Local },
+            });
+        }
+
+        [Fact]
+        public async Task AScanOfAProjectFolderWritesAMetaFileForEachFileAndFolder()
+        {
+            using (var facade = CreateFacade())
+            {
+                await facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+
+                Assert.NotNull(facade.MetaRoot.FindPath("Scripts/door.txt"));
+                Assert.True(File.Exists(Path.Combine(_project, "notes.txt.mtmeta")));
+                Assert.True(File.Exists(Path.Combine(_project, "Scripts", ".mtmeta")));
+                Assert.True(File.Exists(Path.Combine(_project, "Scripts", "door.txt.mtmeta")));
+            }
+        }
+    
+        [Fact]
+        public async Task AMissingMetaFileIsRebuiltOnTheNextScanAndTheOthersKeepTheirKeys()
+        {
+            var notesMeta = Path.Combine(_project, "notes.txt.mtmeta");
+            var doorMeta = Path.Combine(_project, "Scripts", "door.txt.mtmeta");
+            using (var facade = CreateFacade())
+            {
+                await facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+            }
+            var doorBefore = File.ReadAllText(doorMeta);
+            File.Delete(notesMeta);
+
+            using (var facade = CreateFacade())
+            {
+                await facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+            }
+
+            Assert.True(File.Exists(notesMeta));
+            Assert.Equal(doorBefore, File.ReadAllText(doorMeta));
+        }
+    }
+}
