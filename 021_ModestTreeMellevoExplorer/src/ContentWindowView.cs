@@ -105,7 +105,7 @@ namespace ModestTree.Mellevo.Explorer
 
         protected MgCanvas _canvas;
         
-        UiObjectRegistry _ui;
+        IUiRegistry _ui;
         IUiFactory _uiFactory;
 
         /// <summary>

@@ -95,7 +95,7 @@ namespace ModestTree.Mellevo.Explorer
 			{
 				// A missing playback mode counts as repeat, so only an explicit non-repeat mode
 				// stops looping.
-				VideoPreview.isLooping = !mediaSettings.PlaybackMode.HasValue || mediaSettings.PlaybackMode.Value == MediaSettings.PlaybackModes.Repeat;
+				VideoPreview.isLooping = !mediaSettings.PlaybackMode.HasValue || mediaSettings.PlaybackMode.Value == MediaSettings.PlaybackModes.Loop;
 				_audio.mute = mediaSettings.Mute ?? false;
 			}
 			else

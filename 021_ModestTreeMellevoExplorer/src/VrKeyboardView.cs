@@ -374,7 +374,7 @@ namespace ModestTree.Mellevo.Explorer
         private readonly MgInputManager inputManager;
         private readonly IUiFactory _keyboardUiFactory;
 
-        private UiObjectRegistry _uiRegistry;
+        private IUiRegistry _uiRegistry;
         private View _view;
 
         private List<Key> _keys = new List<Key>();
