@@ -475,7 +475,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             if (!UnityPlatformHelper.IsEditor && authChallengeMessage.ServerProtocolVersion != 3)
             {
-                Log.Info($"[Multiplayer] {nameof(ExplorerServer)}: Auth Challenge protocol version does not match - " +
+                Log.Info($"[Multiplayer] ExplorerServer: Auth Challenge protocol version does not match - " +
                     $"Client: '3' Server: '{authChallengeMessage.ServerProtocolVersion}'");
 
                 _errorReceived.OnNext(
@@ -485,7 +485,7 @@ namespace ModestTree.Mellevo.Explorer
                 return;
             }
 
-            Log.Info($"[Multiplayer] {nameof(ExplorerServer)}: Connected - Received Auth Challenge");
+            Log.Info($"[Multiplayer] ExplorerServer: Connected - Received Auth Challenge");
 
             var authMessage = new AuthResponseMessage();
             authMessage.RoomId = _room;
@@ -508,7 +508,7 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         void OnStartupReceived(StartupMessage startupMessage)
         {
-            Log.Info($"[Multiplayer] {nameof(ExplorerServer)}: Connected - Authentication successful, processing Startup message");
+            Log.Info($"[Multiplayer] ExplorerServer: Connected - Authentication successful, processing Startup message");
 
             _isConnected.Value = true;
 

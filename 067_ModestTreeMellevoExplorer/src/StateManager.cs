@@ -66,7 +66,7 @@ namespace ModestTree.Mellevo.Explorer
         public StateData CachedActiveState => _cachedActiveState;
 
         public IReadOnlyList<Guid> StateIds =>
-            _publishData.States.Select((cur) => cur.Id).ToList();
+            _publishData.States.Select((cur) => (Guid)cur.Id).ToList();
 
         public IReadOnlyList<Guid> ListableStatesIds => _listableStatesIds;
         public int StateCount => _publishData.States.Count;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace ModestTree.Util
@@ -20,6 +21,33 @@ namespace ModestTree.Util
         public static bool IsAltKeyDown
         {
             get { return Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt); }
+        }
+
+        /// <summary>
+        /// The components of root and of every child under it, a child's before its parent's, so
+        /// the deepest come first. Without includeInactive an inactive child and its subtree are
+        /// skipped.
+        /// </summary>
+        public static IEnumerable<Component> GetComponentsInChildrenBottomUp(GameObject root, bool includeInactive)
+        {
+            for (int i = 0; i < root.transform.childCount; i++)
+            {
+                var child = root.transform.GetChild(i).gameObject;
+                if (!includeInactive && !child.activeSelf)
+                {
+                    continue;
+                }
+
+                foreach (var component in GetComponentsInChildrenBottomUp(child, includeInactive))
+                {
+                    yield return component;
+                }
+            }
+
+            foreach (var component in root.GetComponents<Component>())
+            {
+                yield return component;
+            }
         }
     }
 }
