@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using ModestTree.Common;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
+using UnityEngine;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    public class PlayerTests
+    {
+        [Fact]
+        public async Task AReviewCommentIsSentForEachStateOnTheSharedLink()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var container = new DiContainer();
+            ProductSceneSettingsInstaller.Install(container);
+            CommonGlobalInstaller.InstallFromResource(container);
+            UnityUtilInstaller.InstallFromResource(container);
+            PortalHelperInstaller.Install(container);
+            container.Bind<CommentManager>().AsSingle();
+            container.Resolve<ProductSceneSettings>().DeepLink.Options = new Dictionary<string, string> { { "sharedlink", "SAMPLELINK" } };
+
+            try
+            {
+                ApiHelper.ApiUrl = servers.ApiUrl;
+                var login = await container.Resolve<PortalHelper>().Login("alice", "alice-pass");
+                ApiHelper.AccessToken = login.AccessToken;
+
+                var states = new Dictionary<Guid, string> { { Guid.NewGuid(), "Intro" }, { Guid.NewGuid(), "Engine" } };
+                var sent = await container.Resolve<CommentManager>().UploadNewComments(
+                    "Label", "The label is cut off", Vector3.one, Quaternion.identity, "Lesson1", states, new Texture2D(4, 4));
+
+                Assert.True(sent);
+                Assert.Equal(new[] { "Intro", "Engine" }, servers.Data.Comments["SAMPLELINK"].ConvertAll(c => (string)c["lessonState"]));
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+            }
+        }
+    }
+}
