@@ -43,5 +43,60 @@ namespace Mellevo.Tests
                 ApiHelper.AccessToken = string.Empty;
             }
         }
+
+        static StateManager StartStates(params StateData[] states)
+        {
+            var container = new DiContainer();
+            ProductSceneSettingsInstaller.Install(container);
+            CommonGlobalInstaller.InstallFromResource(container);
+            UnityUtilInstaller.InstallFromResource(container);
+            PortalHelperInstaller.Install(container);
+            SerializationInstaller.Install(container);
+            UnitySerializationInstaller.Install(container);
+            ExplorerPlayerDataInstaller.Install(container);
+            ExplorerMultiplayerInstaller.Install(container);
+            // As ExplorerCoreInstaller binds them.
+            container.BindInterfacesAndSelfTo<StateManager>().AsSingle();
+            container.BindInterfacesAndSelfTo<ModelManager>().AsSingle();
+
+            var stateManager = container.Resolve<StateManager>();
+            stateManager.Initialize();
+            var publishData = new PublishData();
+            publishData.States.AddRange(states);
+            stateManager.Reinitialize(publishData);
+            return stateManager;
+        }
+
+        static StateData State(string name, bool listable = true)
+        {
+            return new StateData { Id = StateId.NewStateId(), Name = name, IsListable = listable };
+        }
+
+        [Fact]
+        public void NextPreviousAndJumpMoveThroughTheListedStates()
+        {
+            var intro = State("Intro");
+            var hidden = State("Hidden", listable: false);
+            var engine = State("Engine");
+            var states = StartStates(intro, hidden, engine);
+
+            states.FirstState();
+            Assert.Equal("Intro", states.ActiveState.Name);
+
+            states.NextState();
+            Assert.Equal("Engine", states.ActiveState.Name);
+
+            states.NextState();
+            Assert.Equal("Intro", states.ActiveState.Name);
+
+            states.PreviousState();
+            Assert.Equal("Engine", states.ActiveState.Name);
+
+            states.SetState(hidden.Id);
+            Assert.Equal("Hidden", states.ActiveState.Name);
+
+            states.PreviousState();
+            Assert.Equal("Intro", states.ActiveState.Name);
+        }
     }
 }
