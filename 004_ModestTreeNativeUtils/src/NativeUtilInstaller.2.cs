@@ -11,6 +11,7 @@ namespace ModestTree.NativeUtils
             Container.Bind<INativeFileBrowser>().To<MockFileBrowser>().AsCached();
             Container.Bind<ICompassProvider>().To<MockCompassProvider>().AsCached();
             Container.Bind<IGpsProvider>().To<MockGpsProvider>().AsCached();
+            Container.Bind<ISystemInfoProvider>().To<MockSystemInfoProvider>().AsCached();
 #elif UNITY_IOS && !UNITY_EDITOR
             Container.Bind<INativeFileBrowser>().To<IOSNativeFileBrowser>().AsCached();
             Container.Bind<ICompassProvider>().To<IOSCompassProvider>().AsCached();

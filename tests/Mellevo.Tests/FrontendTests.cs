@@ -18,10 +18,7 @@ namespace Mellevo.Tests
         public async Task ASignedInSessionRevokedOnThePortalIsToldOverTheHub()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var container = new DiContainer();
-            ProductSceneSettingsInstaller.Install(container);
-            CommonGlobalInstaller.InstallFromResource(container);
-            UnityUtilInstaller.InstallFromResource(container);
+            var container = ProjectWideServices();
             ExplorerSignalrInstaller.Install(container);
             PortalHelperInstaller.Install(container);
             container.Resolve<InitializableManager>().Initialize();
@@ -48,6 +45,56 @@ namespace Mellevo.Tests
                 ApiHelper.AccessToken = string.Empty;
                 await hub.Disconnect();
             }
+        }
+
+        [Fact]
+        public async Task TheSignedInUserIsToldOfTheMaintenanceNoticeUntilPollingStops()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var container = ProjectWideServices();
+            PortalHelperInstaller.Install(container);
+            ModestTree.NativeUtils.NativeUtilInstaller.Install(container);
+            // As the frontend's core installer binds it.
+            container.BindInterfacesAndSelfTo<UserNotificationController>().AsSingle();
+            var portal = container.Resolve<PortalHelper>();
+            var notifications = container.Resolve<UserNotificationController>();
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                ApiHelper.ApiUrl = servers.ApiUrl;
+                ApiHelper.AccessToken = (await portal.Login("alice", "alice-pass")).AccessToken;
+                var polling = notifications.StartPollingNotifications(1, stop.Token);
+                var clock = Stopwatch.StartNew();
+                while (notifications.UserNotifications.Count == 0 && clock.Elapsed < TimeSpan.FromSeconds(10))
+                {
+                    await Task.Delay(10);
+                }
+
+                var notice = Assert.Single(notifications.UserNotifications).Value;
+                Assert.Equal(PortalHelper.NotificationTypes.ServerMaintenance, notice.type);
+                var message = await notifications.GetServerMaintenanceMessage(notice.id, CancellationToken.None);
+                Assert.Equal("Planned maintenance", message.title);
+
+                stop.Cancel();
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => polling);
+                Assert.Empty(notifications.UserNotifications);
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+            }
+        }
+
+        // The project-wide services that the frontend's controllers rest on, as the project-wide
+        // installer binds them.
+        static DiContainer ProjectWideServices()
+        {
+            var container = new DiContainer();
+            ProductSceneSettingsInstaller.Install(container);
+            CommonGlobalInstaller.InstallFromResource(container);
+            UnityUtilInstaller.InstallFromResource(container);
+            return container;
         }
 
         static async Task<bool> Until(Func<bool> condition, AsyncProcessor asyncProcessor)
