@@ -27,8 +27,8 @@ namespace ModestTree.Mellevo.Explorer
 
         public void Initialize()
         {
-            _explorerClient.SubscribeToCommand(CommandTypes.ToolDrawShapeAdd, OnClientShapeAdded);
-            _explorerClient.SubscribeToCommand(CommandTypes.ToolDrawShapeClear, OnClientShapesCleared);
+            _explorerClient.SubscribeToCommand(CommandTypes.DrawingShapeAdded, OnClientShapeAdded);
+            _explorerClient.SubscribeToCommand(CommandTypes.DrawingShapesCleared, OnClientShapesCleared);
         }
 
         /// <summary>
@@ -37,8 +37,8 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         public override void Dispose()
         {
-            _explorerClient.UnsubscribeFromCommand(CommandTypes.ToolDrawShapeAdd, OnClientShapeAdded);
-            _explorerClient.UnsubscribeFromCommand(CommandTypes.ToolDrawShapeClear, OnClientShapesCleared);
+            _explorerClient.UnsubscribeFromCommand(CommandTypes.DrawingShapeAdded, OnClientShapeAdded);
+            _explorerClient.UnsubscribeFromCommand(CommandTypes.DrawingShapesCleared, OnClientShapesCleared);
             base.Dispose();
         }
 
