@@ -311,5 +311,59 @@ namespace ModestTree.Mellevo
                 Properties = properties
             };
         }
+
+        /// <summary>
+        /// Shaders that stand in for a renderer's own while an effect (an emissive overlay) is on.
+        /// </summary>
+        public enum Effects
+        {
+            Emission,
+            EmissionUrp,
+        }
+
+        /// <summary>
+        /// The material that draws an effect, one for each render pipeline; a scene gives them in
+        /// its settings.
+        /// </summary>
+        [Serializable]
+        public class Settings
+        {
+            public Material EmissionMaterial;
+            public Material EmissionUrpMaterial;
+        }
+
+        [InjectOptional]
+        private Settings _settings = null;
+
+        /// <summary>
+        /// The material that draws the effect in place of original, or null when the scene gives
+        /// none (the renderer then keeps its own).
+        /// </summary>
+        public Material GetOverrideMaterial(Effects effect, Material original)
+        {
+            if (_settings == null || original == null)
+            {
+                return null;
+            }
+
+            return effect == Effects.Emission ? _settings.EmissionMaterial : _settings.EmissionUrpMaterial;
+        }
+
+        /// <summary>
+        /// Carries the original material's texture and colour over to the override material's
+        /// properties, so the object keeps its look under the effect.
+        /// </summary>
+        public void ExtractOverrideProperties(Material original, SortedList<string, object> properties)
+        {
+            if (original.HasProperty("_MainTex"))
+            {
+                properties["_MainTex"] = original.mainTexture;
+            }
+
+            if (original.HasProperty("_Color"))
+            {
+                properties["_Color"] = original.color;
+            }
+        }
     }
 }
