@@ -45,7 +45,11 @@ namespace Mellevo.Tests
             }
         }
 
-        static StateManager StartStates(params StateData[] states)
+        /// <summary>
+        /// The project-wide services and the lesson's serializers and multiplayer client, as the
+        /// player manager's installer gives them to the player.
+        /// </summary>
+        static DiContainer StartLessonServices()
         {
             var container = new DiContainer();
             ProductSceneSettingsInstaller.Install(container);
@@ -56,6 +60,12 @@ namespace Mellevo.Tests
             UnitySerializationInstaller.Install(container);
             ExplorerPlayerDataInstaller.Install(container);
             ExplorerMultiplayerInstaller.Install(container);
+            return container;
+        }
+
+        static StateManager StartStates(params StateData[] states)
+        {
+            var container = StartLessonServices();
             // As ExplorerCoreInstaller binds them.
             container.BindInterfacesAndSelfTo<StateManager>().AsSingle();
             container.BindInterfacesAndSelfTo<ModelManager>().AsSingle();
@@ -103,15 +113,7 @@ namespace Mellevo.Tests
         [Fact]
         public void AFinishedDrawingStaysUntilTheDrawingsAreCleared()
         {
-            var container = new DiContainer();
-            ProductSceneSettingsInstaller.Install(container);
-            CommonGlobalInstaller.InstallFromResource(container);
-            UnityUtilInstaller.InstallFromResource(container);
-            PortalHelperInstaller.Install(container);
-            SerializationInstaller.Install(container);
-            UnitySerializationInstaller.Install(container);
-            ExplorerPlayerDataInstaller.Install(container);
-            ExplorerMultiplayerInstaller.Install(container);
+            var container = StartLessonServices();
             // As ExplorerPlayerBaseInstaller and ExplorerDrawInstaller bind them (the latter waits
             // on the mouse draw handler's plane controls); the line prefab carries what a shape uses.
             var linePrefab = new GameObject("Line");
