@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using ModestTree.Common;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
+using UniRx;
+using UnityEngine;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    public class PlayerTests
+    {
+        [Fact]
+        public async Task AReviewCommentIsSentForEachStateOnTheSharedLink()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var container = new DiContainer();
+            ProductSceneSettingsInstaller.Install(container);
+            CommonGlobalInstaller.InstallFromResource(container);
+            UnityUtilInstaller.InstallFromResource(container);
+            PortalHelperInstaller.Install(container);
+            container.Bind<CommentManager>().AsSingle();
+            container.Resolve<ProductSceneSettings>().DeepLink.Options = new Dictionary<string, string> { { "sharedlink", "SAMPLELINK" } };
+
+            try
+            {
+                ApiHelper.ApiUrl = servers.ApiUrl;
+                var login = await container.Resolve<PortalHelper>().Login("alice", "alice-pass");
+                ApiHelper.AccessToken = login.AccessToken;
+
+                var states = new Dictionary<Guid, string> { { Guid.NewGuid(), "Intro" }, { Guid.NewGuid(), "Engine" } };
+                var sent = await container.Resolve<CommentManager>().UploadNewComments(
+                    "Label", "The label is cut off", Vector3.one, Quaternion.identity, "Lesson1", states, new Texture2D(4, 4));
+
+                Assert.True(sent);
+                Assert.Equal(new[] { "Intro", "Engine" }, servers.Data.Comments["SAMPLELINK"].ConvertAll(c => (string)c["lessonState"]));
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// The project-wide services and the lesson's serializers and multiplayer client, as the
+        /// player manager's installer gives them to the player.
+        /// </summary>
+        static DiContainer StartLessonServices()
+        {
+            var container = new DiContainer();
+            ProductSceneSettingsInstaller.Install(container);
+            CommonGlobalInstaller.InstallFromResource(container);
+            UnityUtilInstaller.InstallFromResource(container);
+            PortalHelperInstaller.Install(container);
+            SerializationInstaller.Install(container);
+            UnitySerializationInstaller.Install(container);
+            ExplorerPlayerDataInstaller.Install(container);
+            ExplorerMultiplayerInstaller.Install(container);
+            return container;
+        }
+
+        static StateManager StartStates(params StateData[] states)
+        {
+            var container = StartLessonServices();
+            // As ExplorerCoreInstaller binds them.
+            container.BindInterfacesAndSelfTo<StateManager>().AsSingle();
+            container.BindInterfacesAndSelfTo<ModelManager>().AsSingle();
+
+            var stateManager = container.Resolve<StateManager>();
+            stateManager.Initialize();
+            var publishData = new PublishData();
+            publishData.States.AddRange(states);
+            stateManager.Reinitialize(publishData);
+            return stateManager;
+        }
+
+        static StateData State(string name, bool listable = true)
+        {
+            return new StateData { Id = StateId.NewStateId(), Name = name, IsListable = listable };
+        }
+
+        [Fact]
+        public void NextPreviousAndJumpMoveThroughTheListedStates()
+        {
+            var intro = State("Intro");
+            var hidden = State("Hidden", listable: false);
+            var engine = State("Engine");
+            var states = StartStates(intro, hidden, engine);
+
+            states.FirstState();
+            Assert.Equal("Intro", states.ActiveState.Name);
+
+            states.NextState();
+            Assert.Equal("Engine", states.ActiveState.Name);
+
+            states.NextState();
+            Assert.Equal("Intro", states.ActiveState.Name);
+
+            states.PreviousState();
+            Assert.Equal("Engine", states.ActiveState.Name);
+
+            states.SetState(hidden.Id);
+            Assert.Equal("Hidden", states.ActiveState.Name);
+
+            states.PreviousState();
+            Assert.Equal("Intro", states.ActiveState.Name);
+        }
+
+        [Fact]
+        public void AFinishedDrawingStaysUntilTheDrawingsAreCleared()
+        {
+            var container = StartLessonServices();
+            // As ExplorerPlayerBaseInstaller and ExplorerDrawInstaller bind them (the latter waits
+            // on the mouse draw handler's plane controls); the line prefab carries what a shape uses.
+            var linePrefab = new GameObject("Line");
+            linePrefab.AddComponent<LineRenderer>();
+            linePrefab.AddComponent<MeshRenderer>();
+            container.BindInterfacesAndSelfTo<DrawingSyncManager>().AsSingle();
+            container.BindInterfacesAndSelfTo<DrawManager>().AsSingle();
+            container.BindMemoryPool<DrawShape, DrawShape.Pool>().FromComponentInNewPrefab(linePrefab);
+            container.BindInstance(new DrawManager.Settings()).AsSingle();
+            container.BindInstance(new DrawShape.Settings()).WhenInjectedInto<DrawShape>();
+            var draw = container.Resolve<DrawManager>();
+            container.Resolve<InitializableManager>().Initialize();
+
+            draw.SetLineThickness(0.1f);
+            var shape = draw.BeginFreeShape(Vector3.zero);
+            shape.AddPoint(Vector3.right);
+            draw.CompleteShape(shape);
+
+            Assert.Equal(new[] { Vector3.zero, Vector3.right }, shape.Model.Points);
+            Assert.Equal(0.1f, shape.Model.LineThickness.Value);
+
+            var cleared = false;
+            draw.ShapesCleardStream.Subscribe(_ => cleared = true);
+            draw.ClearShapes();
+            Assert.True(cleared);
+        }
+    }
+}
