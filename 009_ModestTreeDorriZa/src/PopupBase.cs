@@ -48,7 +48,7 @@ namespace ModestTree.DorriZa
         bool _isMoving;
         Vector2 _lastPosition;
 
-        public abstract MgMonoControl PopupBody
+        public abstract IMgControl PopupBody
         {
             get;
         }
@@ -189,7 +189,7 @@ namespace ModestTree.DorriZa
 
             _view.Root.IsFocusable = true;
 
-            _view.Root.KeyPressStream.Subscribe(OnKeyPress).AddTo(this);
+            _view.Root.Events.KeyPress.Subscribe(OnKeyPress).AddTo(this);
 
             // Focus is taken at injection so key presses reach OnKeyPress without a click first.
             _inputManager.SetFocus(_view.Root);
@@ -240,7 +240,7 @@ namespace ModestTree.DorriZa
             }
         }
 
-        protected virtual void OnKeyPress(MgKeyPressArgs args)
+        protected virtual void OnKeyPress(IMgKeyPressArgs args)
         {
             // Every key press ends here as used. Subclasses must handle keys before calling base.
             args.Use();

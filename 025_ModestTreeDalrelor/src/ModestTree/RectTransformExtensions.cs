@@ -32,6 +32,17 @@ namespace ModestTree
             transform.SetLocals(locals);
         }
 
+        // The rect's position and length along the axis: x and width, or y and height.
+        public static void SetRect(this RectTransform transform, HorzAnchor anchor, HorzEdge edge, Rect bounds)
+        {
+            SetRect(transform, anchor, edge, bounds.x, bounds.width);
+        }
+
+        public static void SetRect(this RectTransform transform, VertAnchor anchor, VertEdge edge, Rect bounds)
+        {
+            SetRect(transform, anchor, edge, bounds.y, bounds.height);
+        }
+
         public static void FillToParent(RectTransform transform)
         {
             UnityComponentExtensions.FillToParent(transform);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using ModestTree.Util;
 using UniRx;
 using ModestTree.Dalrelor;
+using Mgui = ModestTree.Dalrelor;
 using UnityEngine;
 using Zenject;
 using ModestTree.Mellevo;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using ModestTree.Dalrelor;
+using Mgui = ModestTree.Dalrelor;
 using ModestTree.Util;
 using UniRx;
 using UnityEngine;

@@ -1,6 +1,7 @@
 using ModestTree.Util;
 using UnityEngine;
 using Zenject;
+using Mgui = ModestTree.Dalrelor;
 namespace ModestTree.Frontend
 {
     [CreateAssetMenu(fileName = "PrivacyPolicyInstaller", menuName = "Installers/Explorer/PrivacyPolicyInstaller")]
