@@ -29,7 +29,7 @@ namespace ModestTree.DorriZa
 
 		public enum Types
 		{
-			Info, Success, Warning, Error
+			None, Info, Success, Warning, Error
 		}
 
 		public ToastHandler(IUiPrefabFactory toastUiFactory, AsyncProcessor asyncProcessor, Settings settings, Factory.Args args)

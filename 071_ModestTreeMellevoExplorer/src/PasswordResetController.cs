@@ -114,7 +114,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 var statusMessage = string.Empty;
 
-                switch (e.ErrorCode)
+                switch ((HttpStatusCode)e.ErrorCode)
                 {
                     case HttpStatusCode.NotFound:
                     // 404 and 303 both give the generic failure text.

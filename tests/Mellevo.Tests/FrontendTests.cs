@@ -4,6 +4,8 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
+using ModestTree.DorriZa;
+using ModestTree.Frontend;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using UniRx;
@@ -48,16 +50,22 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public async Task TheSignedInUserIsToldOfTheMaintenanceNoticeUntilPollingStops()
+        public async Task TheSignedInUserGetsTheMaintenanceNoticeAsAToastUntilPollingStops()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var container = ProjectWideServices();
             PortalHelperInstaller.Install(container);
             ModestTree.NativeUtils.NativeUtilInstaller.Install(container);
-            // As the frontend's core installer binds it.
+            // As the frontend's core installer binds and declares them.
             container.BindInterfacesAndSelfTo<UserNotificationController>().AsSingle();
+            container.BindInterfacesAndSelfTo<ServerMaintenanceController>().AsSingle();
+            container.DeclareSignal<FrontendToastMessageSignal>();
+            container.Resolve<InitializableManager>().Initialize();
             var portal = container.Resolve<PortalHelper>();
             var notifications = container.Resolve<UserNotificationController>();
+            var asyncProcessor = container.Resolve<AsyncProcessor>();
+            FrontendToastMessageSignal toast = null;
+            container.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
             using var stop = new CancellationTokenSource();
 
             try
@@ -65,16 +73,12 @@ namespace Mellevo.Tests
                 ApiHelper.ApiUrl = servers.ApiUrl;
                 ApiHelper.AccessToken = (await portal.Login("alice", "alice-pass")).AccessToken;
                 var polling = notifications.StartPollingNotifications(1, stop.Token);
-                var clock = Stopwatch.StartNew();
-                while (notifications.UserNotifications.Count == 0 && clock.Elapsed < TimeSpan.FromSeconds(10))
-                {
-                    await Task.Delay(10);
-                }
+                Assert.True(await Until(() => toast != null, asyncProcessor));
 
                 var notice = Assert.Single(notifications.UserNotifications).Value;
                 Assert.Equal(PortalHelper.NotificationTypes.ServerMaintenance, notice.type);
-                var message = await notifications.GetServerMaintenanceMessage(notice.id, CancellationToken.None);
-                Assert.Equal("Planned maintenance", message.title);
+                Assert.Equal("Planned maintenance", toast.Title);
+                Assert.Equal(ToastHandler.Types.Warning, toast.Type);
 
                 stop.Cancel();
                 await Assert.ThrowsAnyAsync<OperationCanceledException>(() => polling);

@@ -19,13 +19,13 @@ namespace ModestTree.Frontend
         public float? Duration { get; }
         public Action OnDismissed { get; }
 
-        public FrontendToastMessageSignal(string title, string message, ToastHandler.Types type, float? duration = null, Action onDismissed = null)
+        public FrontendToastMessageSignal(string header, string body, ToastHandler.Types toastType, float? MessageTimeout = null, Action onDisplayCompleted = null)
         {
-            Title = title;
-            Message = message;
-            Type = type;
-            Duration = duration;
-            OnDismissed = onDismissed;
+            Title = header;
+            Message = body;
+            Type = toastType;
+            Duration = MessageTimeout;
+            OnDismissed = onDisplayCompleted;
         }
     }
 }
