@@ -114,7 +114,7 @@ namespace ModestTree.DorriZa
             WindowSize = size;
         }
 
-        protected override void OnKeyPress(MgKeyPressArgs args)
+        protected override void OnKeyPress(IMgKeyPressArgs args)
         {
             // This must run before base, because base marks the press used and OnInputKeyPress
             // ignores used presses.
@@ -122,11 +122,11 @@ namespace ModestTree.DorriZa
             base.OnKeyPress(args);
         }
 
-        protected void OnInputKeyPress(MgKeyPressArgs args)
+        protected void OnInputKeyPress(IMgKeyPressArgs args)
         {
             // A press already used by another handler is not reported again.
             if (args.IsUsed) { return; }
-            if (args.KeyCode == KeyCode.Escape || args.KeyCode == KeyCode.Return || args.KeyCode == KeyCode.KeypadEnter)
+            if (args.IsCancelKey() || args.IsSubmitKey())
             {
                 // Order: event, then ButtonClickStream, then ResultStream. None of them complete.
                 ButtonClicked(this);

@@ -205,7 +205,7 @@ namespace ModestTree.DorriZa
             WindowSize = bodyHeight;
         }
 
-        protected override void OnKeyPress(MgKeyPressArgs args)
+        protected override void OnKeyPress(IMgKeyPressArgs args)
         {
             // Input is handled before the base class so a key used here is already marked by the
             // time base.OnKeyPress sees it.
@@ -213,7 +213,7 @@ namespace ModestTree.DorriZa
             base.OnKeyPress(args);
         }
 
-        protected void OnInputKeyPress(MgKeyPressArgs args)
+        protected void OnInputKeyPress(IMgKeyPressArgs args)
         {
             // A key that was already used is ignored, so one press never makes two choices.
             if (args.IsUsed)
@@ -221,7 +221,7 @@ namespace ModestTree.DorriZa
                 return;
             }
 
-            if (args.KeyCode == KeyCode.Escape)
+            if (args.IsCancelKey())
             {
                 // Without an EscapeChoice, Escape falls through and is ignored, because it fails
                 // the Enter check below.
@@ -232,8 +232,7 @@ namespace ModestTree.DorriZa
                 }
             }
 
-            if (args.KeyCode == KeyCode.Return
-                || args.KeyCode == KeyCode.KeypadEnter)
+            if (args.IsSubmitKey())
             {
                 if (SubmitChoice != null)
                 {

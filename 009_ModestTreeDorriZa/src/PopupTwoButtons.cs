@@ -236,7 +236,7 @@ namespace ModestTree.DorriZa
             }
         }
 
-        protected override void OnKeyPress(MgKeyPressArgs args)
+        protected override void OnKeyPress(IMgKeyPressArgs args)
         {
             // Input is handled before the base class so a key used here is already marked by the
             // time base.OnKeyPress sees it.
@@ -244,7 +244,7 @@ namespace ModestTree.DorriZa
             base.OnKeyPress(args);
         }
 
-        protected void OnInputKeyPress(MgKeyPressArgs args)
+        protected void OnInputKeyPress(IMgKeyPressArgs args)
         {
             // A key that was already used is ignored, so one press never makes two choices.
             if (args.IsUsed)
@@ -252,7 +252,7 @@ namespace ModestTree.DorriZa
                 return;
             }
 
-            if (args.KeyCode == KeyCode.Escape)
+            if (args.IsCancelKey())
             {
                 if (EscapeChoice != null)
                 {
@@ -261,8 +261,7 @@ namespace ModestTree.DorriZa
                 }
             }
 
-            if (args.KeyCode == KeyCode.Return
-                || args.KeyCode == KeyCode.KeypadEnter)
+            if (args.IsSubmitKey())
             {
                 if (SubmitChoice != null)
                 {
