@@ -87,5 +87,19 @@ namespace ModestTree.Dalrelor
                 };
             }
         }
+
+        // The engine's selectable takes its tint colours as a ColorBlock.
+        public static implicit operator ColorBlock(MgColorBlock source)
+        {
+            return new ColorBlock
+            {
+                normalColor = source.normalColor,
+                highlightedColor = source.highlightedColor,
+                pressedColor = source.pressedColor,
+                disabledColor = source.disabledColor,
+                colorMultiplier = source.colorMultiplier,
+                fadeDuration = source.fadeDuration,
+            };
+        }
     }
 }

@@ -9,7 +9,7 @@ namespace ModestTree.Dalrelor
 {
     [AddComponentMenu("MGUI/Toggle", 31), RequireComponent(typeof(RectTransform))]
     public class MgToggle
-        : MgSelectable, IMgCanvasElement
+        : MgSelectable, IMgCanvasElement, IMgToggle, UnityEngine.EventSystems.IPointerClickHandler
     {
         public enum States
         {
@@ -224,6 +224,31 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        readonly Subject<ToggleValueChange> _toggleValueChangeStream = new Subject<ToggleValueChange>();
+
+        IObservableRx<ToggleValueChange> IMgToggle.ValueChangeStream => _toggleValueChangeStream;
+
+        // States counts Invalid first, so each MgToggleStates value is one below its States twin.
+        MgToggleStates IMgToggle.State
+        {
+            get => (MgToggleStates)(State - 1);
+            set => State = (States)(value + 1);
+        }
+
+        IMgToggleGroup IMgToggle.Group
+        {
+            get => _group;
+            set => group = (MgToggleGroup)value;
+        }
+
+        bool IMgToggleBase.IsOn
+        {
+            get => isOn;
+            set => isOn = value;
+        }
+
+        bool IMgCanvasElement.IsDestroyed => IsDestroyed();
+
         public IObservableRx<States> StateChangeStream
         {
             get
@@ -326,12 +351,12 @@ namespace ModestTree.Dalrelor
                 _group = newGroup;
 
             // Only register to the new group if this Toggle is active.
-            if (_group != null && IsActive)
+            if (_group != null && IsActive())
                 _group.RegisterToggle(this);
 
             // If we are in a new group, and this toggle is on, notify group.
             // Note: Don't refer to group as it may be different from newGroup
-            if (newGroup != null && newGroup != previousGroup && _state == States.Checked && IsActive)
+            if (newGroup != null && newGroup != previousGroup && _state == States.Checked && IsActive())
                 _group.NotifyToggleOn(this);
         }
 
@@ -350,10 +375,10 @@ namespace ModestTree.Dalrelor
             _state = state;
             // Group rules apply only while active; an inactive toggle changes state without
             // telling its group.
-            if (_group != null && IsActive)
+            if (_group != null && IsActive())
             {
                 // If we are in a group and set to true, do group logic.
-                if (_state == States.Checked || (!_group.AnyTogglesOn() && !_group.allowSwitchOff))
+                if (_state == States.Checked || (!_group.AnyTogglesOn() && !_group.AllowSwitchOff))
                 {
                     _state = States.Checked;
 
@@ -381,6 +406,10 @@ namespace ModestTree.Dalrelor
                 // tell them apart.
                 _valueChangeStream.Value = _state == States.Checked;
                 _stateChangeStream.Value = _state;
+                _toggleValueChangeStream.OnNext(new ToggleValueChange
+                {
+                    State = (MgToggleStates)(_state - 1), IsOn = _state == States.Checked, UserModified = isSetByUser
+                });
 
                 // Restored after both streams have fired, so subscribers to either stream see the
                 // same flag.
@@ -501,17 +530,16 @@ namespace ModestTree.Dalrelor
             }
         }
 
-        protected override void OnMgMouseClick(MgMouseClickArgs args)
+        public virtual void OnPointerClick(UnityEngine.EventSystems.PointerEventData args)
         {
-            base.OnMgMouseClick(args);
 
             // The base click handler has already run before this check.
-            if (!IsActive || !IsInteractable())
+            if (!IsActive() || !IsInteractable())
                 return;
 
             // Only an unused left click toggles. Use() marks it as used, so other handlers that
             // check IsUsed skip it.
-            if (!args.IsUsed && args.Button == MouseButtons.Left && _toggleOnClick)
+            if (!args.used && args.button.ToMgui() == MouseButtons.Left && _toggleOnClick)
             {
                 // PartiallyChecked goes to Checked, and Checked goes to Unchecked. The change is
                 // flagged as made by the user.
