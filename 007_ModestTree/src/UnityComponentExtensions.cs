@@ -15,6 +15,11 @@ namespace ModestTree
             return component != null ? component : gameObject.AddComponent<T>();
         }
 
+        public static T GetOrAddComp<T>(this Component component) where T : Component
+        {
+            return component.gameObject.GetOrAddComp<T>();
+        }
+
         /// <summary>
         /// The object's component of the type (a class or an interface), or null when it has none.
         /// </summary>

@@ -40,6 +40,22 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void ALeftClickOnAToggleFlipsItAndRaisesItsChangeAsTheUsers()
+        {
+            IMgToggle toggle = InstallMgui().InstantiateComponentOnNewGameObject<MgToggle>("Mute");
+            var changes = new List<ToggleValueChange>();
+            toggle.ValueChangeStream.Subscribe(changes.Add);
+            toggle.IsOn = false;
+            PlayerLoop.RunFrame();
+
+            MgInputDispatcherUtil.Execute((Component)toggle, MgControlEventsEnum.PointerClick, Click(MouseButtons.Left));
+
+            Assert.Equal(MgToggleStates.Checked, toggle.State);
+            Assert.Equal(MgToggleStates.Checked, changes.Last().State);
+            Assert.True(changes.Last().UserModified);
+        }
+
+        [Fact]
         public void AButtonThatIsNotInteractableTakesNoPress()
         {
             var button = InstallMgui().InstantiateComponentOnNewGameObject<MgButton>("OkButton");

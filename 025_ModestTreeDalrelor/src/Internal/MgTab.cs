@@ -604,7 +604,7 @@ namespace ModestTree.Dalrelor
                 {
                     // The group is told first so other toggles switch off before the page swap and
                     // change event.
-                    owner.ToggleGroup.NotifyToggleOn(Toggle, true);
+                    owner.ToggleGroup.NotifyToggleOn(Toggle);
                     owner.SetCurrent(this);
                 }).AddTo(Toggle);
 
