@@ -101,5 +101,27 @@ namespace ModestTree
         {
             graphic.gameObject.SetActive(active);
         }
+
+        /// <summary>
+        /// Gives the object and every object below it the tag.
+        /// </summary>
+        public static void SetTagRecursively(this GameObject gameObject, string tag)
+        {
+            gameObject.tag = tag;
+            for (int i = 0; i < gameObject.transform.childCount; i++)
+            {
+                gameObject.transform.GetChild(i).gameObject.SetTagRecursively(tag);
+            }
+        }
+
+        /// <summary>
+        /// World position of a point of the rect given in 0..1 of its width and height from its
+        /// lower left corner.
+        /// </summary>
+        public static Vector3 GetWorldPositionFromNormalizedRectPosition(this RectTransform transform, float x, float y)
+        {
+            var rect = transform.rect;
+            return transform.TransformPoint(new Vector3(rect.xMin + rect.width * x, rect.yMin + rect.height * y, 0f));
+        }
     }
 }

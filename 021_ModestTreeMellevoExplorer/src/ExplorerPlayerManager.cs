@@ -4,6 +4,7 @@ using UnityEngine;
 using Zenject;
 using ModestTree.Util;
 using ModestTree.Mellevo;
+using ModestTree.Common;
 
 namespace ModestTree.Mellevo.Explorer
 {

@@ -29,6 +29,12 @@ namespace ModestTree.Dalrelor
             get;
         }
 
+        Material material
+        {
+            get;
+            set;
+        }
+
         void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale);
 
         void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha);

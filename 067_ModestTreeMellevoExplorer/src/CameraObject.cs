@@ -510,7 +510,7 @@ namespace ModestTree.Mellevo.Explorer
 
                 // With camera-then-model order the start waits for the state transition time, e.g.
                 // 1 s delay plus 1 s transition ends at 2 s.
-                if (_cameraTransitionOrder == StateData.CameraTransitionOrders.CameraThenModel)
+                if (_cameraTransitionOrder == StateData.CameraTransitionOrders.CameraAfter)
                 {
                     _transitionDelayTime = stateData?.StateTransitionTime ?? 1;
                 }

@@ -942,7 +942,7 @@ namespace ModestTree.Mellevo.Explorer
                 }
 
                 _videoHandle?.Mute(_cachedMediaSettings.Mute ?? MediaSettings.Defaults.Mute);
-                _videoHandle?.Loop((_cachedMediaSettings.PlaybackMode ?? MediaSettings.Defaults.PlaybackMode) == MediaSettings.PlaybackModes.Looping);
+                _videoHandle?.Loop((_cachedMediaSettings.PlaybackMode ?? MediaSettings.Defaults.PlaybackMode) == MediaSettings.PlaybackModes.Loop);
             }
 
             void ApplyAutoScaleToFitText(bool autoScaleToFitText)
@@ -1107,7 +1107,7 @@ namespace ModestTree.Mellevo.Explorer
                 // The file id is always set by then: the constructor fills defaults and
                 // ApplyMediaSettings turns a null id into Guid.Empty.
                 var fileId = _cachedMediaSettings.FileId.Value;
-                var entry = _assetManager.FindEntry(fileId);
+                var entry = _assetManager.GetEntry(fileId);
 
                 // An unknown entry or an empty key falls back to the default hex or rectangle
                 // sprite.
@@ -1127,7 +1127,7 @@ namespace ModestTree.Mellevo.Explorer
                         break;
                     default:
                         _textureHandle = _assetManager.Load<Sprite>(fileId);
-                        _textureHandle.LoadContentStream.Subscribe(OnContentChanged).AddTo(_textureHandle);
+                        _textureHandle.Content.Subscribe(OnContentChanged).AddTo(_textureHandle);
                         break;
                 }
             }

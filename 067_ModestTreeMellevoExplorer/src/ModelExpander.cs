@@ -69,7 +69,7 @@ namespace ModestTree.Mellevo.Explorer
 		{
 			switch (method)
 			{
-				case ExpandData.ExpansionMethods.Hierarchical:
+				case ExpandData.ExpansionMethods.TransformToParentTransform:
 				{
 					// A part with no parent gets a zero direction and does not move.
 					if(data.Parent == null)
@@ -78,7 +78,7 @@ namespace ModestTree.Mellevo.Explorer
                     }
 					return data.InitialPosition - data.Parent.InitialPosition;
 				}
-                case ExpandData.ExpansionMethods.RenderedHierarchical:
+                case ExpandData.ExpansionMethods.RendererToParentRenderer:
 				{
 					if (data.Parent == null)
 					{
@@ -86,27 +86,27 @@ namespace ModestTree.Mellevo.Explorer
                     }
 					return data.RendererCenter - data.Parent.RendererCenter;
 				}
-				case ExpandData.ExpansionMethods.RenderedFromRoot:
+				case ExpandData.ExpansionMethods.RendererToCenterOfModel:
 				{
 					return data.RendererCenter - _initialBounds.center;
 				}
-				case ExpandData.ExpansionMethods.FromRoot:
+				case ExpandData.ExpansionMethods.TransformToCenterOfModel:
 				{
 					return data.InitialPosition - _initialBounds.center;
 				}
-				case ExpandData.ExpansionMethods.RenderedFromNode:
+				case ExpandData.ExpansionMethods.RendererToRootTransform:
 				{
 					return data.RendererCenter - rootData.InitialPosition;
 				}
-				case ExpandData.ExpansionMethods.FromNode:
+				case ExpandData.ExpansionMethods.TransformToRootTransform:
 				{
 					return data.InitialPosition - rootData.InitialPosition;
 				}
-				case ExpandData.ExpansionMethods.RenderedFromPoint:
+				case ExpandData.ExpansionMethods.RendererToPoint:
 				{
 					return data.RendererCenter - expandPoint;
 				}
-				case ExpandData.ExpansionMethods.FromPoint:
+				case ExpandData.ExpansionMethods.TransformToPoint:
 				{
 					return data.InitialPosition - expandPoint;
 				}

@@ -147,7 +147,7 @@ namespace ModestTree.Mellevo.Explorer
             ResetMaterials();
 
             var overlayColor = Color.white;
-            if (_sceneObjectView.OverlayType == SceneObjectChangeData.OverlayTypes.Color)
+            if (_sceneObjectView.OverlayType == SceneObjectChangeData.OverlayTypes.ColoredTexture)
             {
                 overlayColor = _sceneObjectView.OverlayColor;
             }
@@ -169,7 +169,7 @@ namespace ModestTree.Mellevo.Explorer
             SetLightmapIndex(false, true, null);
 
             var overlayColor = Color.white;
-            if (_sceneObjectView.OverlayType == SceneObjectChangeData.OverlayTypes.Color)
+            if (_sceneObjectView.OverlayType == SceneObjectChangeData.OverlayTypes.ColoredTexture)
             {
                 overlayColor = _sceneObjectView.OverlayColor;
             }
@@ -213,17 +213,17 @@ namespace ModestTree.Mellevo.Explorer
 
             switch (_sceneObjectView.OverlayType)
             {
-                case SceneObjectChangeData.OverlayTypes.None:
+                case SceneObjectChangeData.OverlayTypes.NoEffect:
                 {
                     break;
                 }
-                case SceneObjectChangeData.OverlayTypes.Color:
+                case SceneObjectChangeData.OverlayTypes.ColoredTexture:
                 {
                     SetMaterialProperty("_Color", overlayColor);
                     SetMaterialProperty("_BaseColor", overlayColor);
                     break;
                 }
-                case SceneObjectChangeData.OverlayTypes.SolidColor:
+                case SceneObjectChangeData.OverlayTypes.FlatColor:
                 {
                     if (_renderingPipelineManager.ActivePipeline == RenderPipelineType.BuiltIn)
                     {
@@ -254,7 +254,7 @@ namespace ModestTree.Mellevo.Explorer
                     SetLightmapIndex(false, true, null);
                     break;
                 }
-                case SceneObjectChangeData.OverlayTypes.XRay:
+                case SceneObjectChangeData.OverlayTypes.Xray:
                 {
                     if (_renderingPipelineManager.ActivePipeline == RenderPipelineType.BuiltIn)
                     {
@@ -271,7 +271,7 @@ namespace ModestTree.Mellevo.Explorer
                     SetLightmapIndex(false, true, null);
                     break;
                 }
-                case SceneObjectChangeData.OverlayTypes.Emission:
+                case SceneObjectChangeData.OverlayTypes.EmissionColor:
                 {
                     if (_renderingPipelineManager.ActivePipeline == RenderPipelineType.BuiltIn)
                     {
@@ -288,7 +288,7 @@ namespace ModestTree.Mellevo.Explorer
                     SetMaterialProperty("_EmissionColor", new Color(overlayColor.r, overlayColor.g, overlayColor.b) * _sceneObjectView.Intensity);
                     break;
                 }
-                case SceneObjectChangeData.OverlayTypes.Bloom:
+                case SceneObjectChangeData.OverlayTypes.Glow:
                 {
                     SetMaterialProperty("_EmissionColor", new Color(overlayColor.r, overlayColor.g, overlayColor.b) * _sceneObjectView.Intensity);
                     break;

@@ -514,8 +514,8 @@ namespace ModestTree.Mellevo.Explorer
             {
                 // Free and Animations switch without a root transition: only the model state value
                 // is updated below. Every other change of model state starts a transition.
-                if (!((_modelState.Value == StateData.ModelStates.Free && _desiredModelState == StateData.ModelStates.Animations) ||
-                    (_modelState.Value == StateData.ModelStates.Animations && _desiredModelState == StateData.ModelStates.Free)))
+                if (!((_modelState.Value == StateData.ModelStates.Custom && _desiredModelState == StateData.ModelStates.Animation) ||
+                    (_modelState.Value == StateData.ModelStates.Animation && _desiredModelState == StateData.ModelStates.Custom)))
                 {
                     if (_modelState.Value != _desiredModelState)
                     {
@@ -563,7 +563,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // With PreModelChange, the camera moves first and the model change waits
             // _cameraTransitionTime seconds. A sync-immediate change never waits.
-            if (!syncImmediate && _cameraTransitionOrder == StateData.CameraTransitionOrders.PreModelChange)
+            if (!syncImmediate && _cameraTransitionOrder == StateData.CameraTransitionOrders.CameraFirst)
             {
                 _transitionTokenSource = new CancellationTokenSource();
 

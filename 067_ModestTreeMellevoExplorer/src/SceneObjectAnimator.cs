@@ -401,7 +401,7 @@ namespace ModestTree.Mellevo.Explorer
 			data.AnimationPlaySpeed = _playSpeed.Value;
 
 			// A finished Once clip is saved at 0 so reloading replays it from the start.
-			if (_playMode.Value == AnimationData.AnimationPlayModes.Once && _playOnceComplete)
+			if (_playMode.Value == AnimationData.AnimationPlayModes.PlayOnce && _playOnceComplete)
 			{
 				data.AnimationNormalizedTime = 0.0f;
 			}
@@ -479,7 +479,7 @@ namespace ModestTree.Mellevo.Explorer
 			var guid = addEvent.Value;
 			var handle = _assetManager.Load<AnimationClip>((EntryKey)guid);
 			// The subscription is tied to the handle so it ends when the handle is disposed.
-			handle.IsLoadingStream.Subscribe(x => OnAnimationIsLoadingChanged(x, handle)).AddTo(handle);
+			handle.IsLoading.Subscribe(x => OnAnimationIsLoadingChanged(x, handle)).AddTo(handle);
 			_animationHandles.Add(handle);
 		}
 
@@ -592,15 +592,15 @@ namespace ModestTree.Mellevo.Explorer
 				return;
 			}
 
-			if (handle.LoadContent != null)
+			if (handle.Content.Value != null)
 			{
 				// Each asset key adds its clip only once, even if the loading stream reports
 				// completion again.
 				if (!_externalAnimationNames.ContainsKey(handle.AssetKey))
 				{
-					_animation.AddClip(handle.LoadContent, handle.LoadContent.name);
-					_animationNames.Add(handle.LoadContent.name);
-					_externalAnimationNames.Add(handle.AssetKey, handle.LoadContent.name);
+					_animation.AddClip(handle.Content.Value, handle.Content.Value.name);
+					_animationNames.Add(handle.Content.Value.name);
+					_externalAnimationNames.Add(handle.AssetKey, handle.Content.Value.name);
 				}
 			}
 		}
@@ -686,7 +686,7 @@ namespace ModestTree.Mellevo.Explorer
 					{
 						return WrapMode.PingPong;
 					}
-				case AnimationData.AnimationPlayModes.Once:
+				case AnimationData.AnimationPlayModes.PlayOnce:
 					{
 						return WrapMode.Once;
 					}

@@ -410,7 +410,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // A finished Once clip is saved at 0 so restoring it does not start at the end. For
             // the others, 2.3 saves as 0.3 under Repeat, and under PingPong 1.3 saves as 0.7.
-            if (_playMode.Value == AnimationData.AnimationPlayModes.Once && _playOnceComplete)
+            if (_playMode.Value == AnimationData.AnimationPlayModes.PlayOnce && _playOnceComplete)
             {
                 data.AnimationNormalizedTime = 0f;
             }
@@ -667,7 +667,7 @@ namespace ModestTree.Mellevo.Explorer
                     return WrapMode.Loop;
                 }
 
-                case AnimationData.AnimationPlayModes.Once:
+                case AnimationData.AnimationPlayModes.PlayOnce:
                 {
                     return WrapMode.Once;
                 }

@@ -944,7 +944,7 @@ namespace ModestTree.Mellevo.Explorer
                 }
             }
 
-            if (state == StateData.ModelStates.Model || state == StateData.ModelStates.Overlay)
+            if (state == StateData.ModelStates.Custom || state == StateData.ModelStates.None)
             {
                 if (!fullStateTransition && (wasAnimating || wasExpanding))
                 {
@@ -1183,7 +1183,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // Media is only applied under a colour overlay or no overlay. An empty GUID counts as
             // no file.
-            if (_overlayType == SceneObjectChangeData.OverlayTypes.Color || _overlayType == SceneObjectChangeData.OverlayTypes.None)
+            if (_overlayType == SceneObjectChangeData.OverlayTypes.ColoredTexture || _overlayType == SceneObjectChangeData.OverlayTypes.NoEffect)
             {
                 if (_mediaSettings.FileId != null && _mediaSettings.FileId.Value != Guid.Empty)
                 {
@@ -1196,7 +1196,7 @@ namespace ModestTree.Mellevo.Explorer
         void GenerateAssetMaterialOverrides(CancellationToken token)
         {
             var assetId = (EntryKey)_mediaSettings.FileId.Value;
-            var entry = _assetManager.FindEntry(assetId);
+            var entry = _assetManager.GetEntry(assetId);
             // A file id with no matching asset entry is loaded as an image.
             var fileType = entry?.FileType ?? MtFileTypes.Image;
             var idenifier = entry != null ? (Guid)entry.Key : Guid.Empty;
@@ -1207,7 +1207,7 @@ namespace ModestTree.Mellevo.Explorer
                 case MtFileTypes.Image:
                 case MtFileTypes.Sprite:
                     _textureHandle = _assetManager.Load<Texture2D>(assetId);
-                    _textureHandle.LoadContentStream.Subscribe(OnTextureContentChanged).AddTo(_textureHandle);
+                    _textureHandle.Content.Subscribe(OnTextureContentChanged).AddTo(_textureHandle);
                     break;
                 case MtFileTypes.Video:
                     var playbackMode = _mediaSettings?.PlaybackMode ?? MediaSettings.Defaults.PlaybackMode;

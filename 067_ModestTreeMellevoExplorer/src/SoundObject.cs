@@ -218,7 +218,7 @@ namespace ModestTree.Mellevo.Explorer
             }
 
             _audioSource.mute = _mediaSettings.Mute ?? MediaSettings.Defaults.Mute;
-            _audioSource.loop = (_mediaSettings.PlaybackMode ?? MediaSettings.Defaults.PlaybackMode) == MediaSettings.PlaybackModes.Continuous;
+            _audioSource.loop = (_mediaSettings.PlaybackMode ?? MediaSettings.Defaults.PlaybackMode) == MediaSettings.PlaybackModes.Loop;
             _audioSource.spatialBlend = _mediaSettings.Spatial == true ? 1f : 0f;
 
             // Range defaults are 3 to 30 units with linear rolloff when the settings omit them.
@@ -239,8 +239,8 @@ namespace ModestTree.Mellevo.Explorer
                 // FileId must have a value here; contentChanged means it differs from the previous
                 // id, which may be null.
                 _audioClipHandle = _assetManager.Load<AudioClip>(_mediaSettings.FileId.Value);
-                _audioClipHandle.LoadContentStream.Subscribe(OnContentChanged).AddTo(_audioClipSubscriptions);
-                _audioClipHandle.IsLoadingStream.Subscribe(OnIsLoadingChanged).AddTo(_audioClipSubscriptions);
+                _audioClipHandle.Content.Subscribe(OnContentChanged).AddTo(_audioClipSubscriptions);
+                _audioClipHandle.IsLoading.Subscribe(OnIsLoadingChanged).AddTo(_audioClipSubscriptions);
             }
 
             if (stateChange && !wasContinuous)

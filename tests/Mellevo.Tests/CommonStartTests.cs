@@ -12,6 +12,7 @@ using ModestTree.Util;
 using UniRx;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using SceneManager = UnityEngine.SceneManagement.SceneManager;
 using UnityEngine.UI;
 using Xunit;
 using Zenject;

@@ -13,6 +13,7 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { RenderTexture.active = dest; }
         public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
         public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix, int materialIndex) { }
+        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
         public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
     }
 

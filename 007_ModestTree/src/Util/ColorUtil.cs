@@ -1,0 +1,20 @@
+using UnityEngine;
+
+namespace ModestTree.Util
+{
+    /// <summary>
+    /// Colour shades used for hover states.
+    /// </summary>
+    public static class ColorUtil
+    {
+        /// <summary>
+        /// The colour with its red, green and blue scaled down by the amount (0 keeps it, 1 gives
+        /// black); alpha is kept.
+        /// </summary>
+        public static Color MakeDarker(Color color, float amount)
+        {
+            var factor = Mathf.Clamp01(1f - amount);
+            return new Color(color.r * factor, color.g * factor, color.b * factor, color.a);
+        }
+    }
+}
