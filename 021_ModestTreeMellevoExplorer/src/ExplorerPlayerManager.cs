@@ -81,7 +81,7 @@ namespace ModestTree.Mellevo.Explorer
             _signalBus.Subscribe<QuitSignal>(OnQuit);
             _signalBus.Subscribe<ApplicationQuitSignal>(OnApplicationQuit);
 
-            _explorerClient.LessonChanged += OnLessonChanged;
+            _explorerClient.SubscribeToCommand(CommandTypes.Lesson, OnLessonChanged);
         }
 
         public void Dispose()
@@ -92,7 +92,7 @@ namespace ModestTree.Mellevo.Explorer
             _signalBus.Unsubscribe<QuitSignal>(OnQuit);
             _signalBus.Unsubscribe<ApplicationQuitSignal>(OnApplicationQuit);
 
-            _explorerClient.LessonChanged -= OnLessonChanged;
+            _explorerClient.UnsubscribeFromCommand(CommandTypes.Lesson, OnLessonChanged);
 
             // Releases the player and asset handles even when the manager is disposed without a
             // quit signal.
@@ -267,7 +267,7 @@ namespace ModestTree.Mellevo.Explorer
                 _playerFacade = _explorerPlayerFacade.Create();
                 _playerFacade.Initialize();
 
-                await _playerFacade.InitPlayer(_modelHandle.Content.Value, _publishHandle.Content.Value);
+                await _playerFacade.InitPlayer(lessonAssetKey, null, new System.Collections.Generic.Dictionary<ModelLoadResult, int> { { _modelHandle.Content.Value, 0 } }, null, _publishHandle.Content.Value, null, default);
 
                 // The keys are recorded only after InitPlayer succeeds; a failed load leaves the
                 // previous keys in place.
@@ -292,14 +292,14 @@ namespace ModestTree.Mellevo.Explorer
             }
         }
 
-        private void OnLessonChanged(ExCommandMessage msg)
+        private void OnLessonChanged(CommandMessage msg)
         {
             // The message name holds the lesson key; a name that is not a Guid makes Parse throw.
             Guid lessonKey = Guid.Parse(msg.Name);
 
             // While replaying commands after a suspension, a change to the lesson already loaded
             // is acknowledged without reloading it.
-            if (_explorerClient.ClientSuspendedStream.Value && _lessonAssetKey == lessonKey)
+            if (!_explorerClient.CommandCatchUpCompleted.Value && _lessonAssetKey == lessonKey)
             {
                 Log.Info("Lesson change command with the same lesson name while catching up after the client was suspended, skipping.");
                 // The command must still be completed, or the client would keep waiting on it.

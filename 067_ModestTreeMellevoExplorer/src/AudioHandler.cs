@@ -57,7 +57,7 @@ namespace ModestTree.Mellevo.Explorer
 
             var cachedActiveState = _stateManager.CachedActiveState;
             var mediaSettings = new MediaSettings();
-            MediaSettings.PopulateFromMediaSettings(mediaSettings, cachedActiveState.MediaSettings);
+            MediaSettings.PopulateFromMediaSettings(mediaSettings, null); // state audio now stands in a sound object of the state
 
             // A missing or empty file id means the state has no audio, and nothing is created.
             if (mediaSettings.FileId != null && mediaSettings.FileId != Guid.Empty)

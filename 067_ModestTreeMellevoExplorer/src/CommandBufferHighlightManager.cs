@@ -161,9 +161,7 @@ namespace ModestTree.Mellevo.Explorer
         case RenderPipelineType.BuiltIn:
           UpdateEffect(_camera);
           return;
-        case RenderPipelineType.UniversalForward:
-        case RenderPipelineType.UniversalForwardPlus:
-        case RenderPipelineType.UniversalDeferred:
+        case RenderPipelineType.Universal:
           UpdateEffect(_camera);
           return;
         default:

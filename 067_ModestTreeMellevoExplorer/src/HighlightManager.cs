@@ -61,11 +61,10 @@ namespace ModestTree.Mellevo.Explorer
 
             switch (UnityPlatformHelper.CurrentPlatform)
             {
-                case UnityPlatformHelper.Platform.Desktop:
+                case UnityPlatformHelper.Platform.Windows:
                     _qualityLevel = _settings.QualityLevelPc;
                     break;
                 case UnityPlatformHelper.Platform.Android:
-                case UnityPlatformHelper.Platform.Fire:
                     _qualityLevel = _settings.QualityLevelAndroid;
                     break;
                 case UnityPlatformHelper.Platform.Ios:

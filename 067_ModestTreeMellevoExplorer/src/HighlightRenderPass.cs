@@ -45,13 +45,13 @@ namespace ModestTree.Mellevo.Explorer
           break;
         case UnityPlatformHelper.Platform.Android:
         // MacOs uses the Android quality value.
-        case UnityPlatformHelper.Platform.MacOs:
+        case UnityPlatformHelper.Platform.Mac:
           _qualityLevel = _settings.QualityLevelAndroid;
           break;
         case UnityPlatformHelper.Platform.Ios:
           _qualityLevel = _settings.QualityLevelIos;
           break;
-        case UnityPlatformHelper.Platform.WebGl:
+        case UnityPlatformHelper.Platform.Webgl:
           _qualityLevel = _settings.QualityLevelWebgl;
           break;
         case UnityPlatformHelper.Platform.Wsa:

@@ -84,16 +84,15 @@ namespace ModestTree.Mellevo.Explorer
                     _qualityLevel = _settings.QualityLevelPc;
                     break;
                 case UnityPlatformHelper.Platform.Android:
-                case UnityPlatformHelper.Platform.VRAndroid:
                     _qualityLevel = _settings.QualityLevelAndroid;
                     break;
-                case UnityPlatformHelper.Platform.IOS:
+                case UnityPlatformHelper.Platform.Ios:
                     _qualityLevel = _settings.QualityLevelIos;
                     break;
-                case UnityPlatformHelper.Platform.WebGl:
+                case UnityPlatformHelper.Platform.Webgl:
                     _qualityLevel = _settings.QualityLevelWebgl;
                     break;
-                case UnityPlatformHelper.Platform.WSA:
+                case UnityPlatformHelper.Platform.Wsa:
                     _qualityLevel = _settings.QualityLevelWsa;
                     break;
                 default:
@@ -287,10 +286,10 @@ namespace ModestTree.Mellevo.Explorer
                 Assert.IsNull(_isHoveredStencilTex);
                 Assert.IsNull(_isLaseredStencilTex);
 
-                _isHighlightedStencilTex = _camera.AllocateTempTexture(_qualityLevel);
-                _isSelectedStencilTex = _camera.AllocateTempTexture(_qualityLevel);
-                _isHoveredStencilTex = _camera.AllocateTempTexture(_qualityLevel);
-                _isLaseredStencilTex = _camera.AllocateTempTexture(_qualityLevel);
+                _isHighlightedStencilTex = _camera.AllocateTempTexture();
+                _isSelectedStencilTex = _camera.AllocateTempTexture();
+                _isHoveredStencilTex = _camera.AllocateTempTexture();
+                _isLaseredStencilTex = _camera.AllocateTempTexture();
 
                 _isHighlightedStencilTex.name = "HighlightStencilTex";
                 _isSelectedStencilTex.name = "SelectedStencilTex";

@@ -134,7 +134,7 @@ namespace ModestTree.Mellevo.Explorer
 				_cancelToken = new CancellationTokenSource();
 				_asyncProcessor.Process(
 					_cancelToken.Token.AsTask(),
-					AsyncBlockModes.Foreground | AsyncBlockModes.Cancellable,
+					AsyncBlockModes.BlockInputAndDisplayOverlay,
 					"Generating Skybox");
 			}
 		}

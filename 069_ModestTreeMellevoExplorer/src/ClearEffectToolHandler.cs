@@ -1,7 +1,6 @@
 using ModestTree;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
-using ModestTree.Mellevo.Profiling;
 using ModestTree.Util;
 using Zenject;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ModestTree.Util;
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Util;
 using UnityEngine;
 using Zenject;
 using ModestTree.Dalrelor.Internal;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Galmelia.ModestGui;
 using UnityEngine;
 using Zenject;
 using ModestTree.Dalrelor;
@@ -9,9 +8,7 @@ using ModestTree.Util;
 using UnityEngine.UI;
 using UniRx;
 using UnityEngine.Assertions;
-using Galmelia.Util;
 using ModestTree.Common;
-using EnumExtensions = Galmelia.UnityUtil.EnumExtensions;
 
 namespace ModestTree.Mellevo.Explorer
 {

@@ -61,10 +61,10 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
 
             if (_audioData.IsAudioSourcePlaying)
             {
-                return TeakAwaitableStates.Running;
+                return TeakAwaitableStates.Blocking;
             }
 
-            return TeakAwaitableStates.Completed;
+            return TeakAwaitableStates.Complete;
         }
 
         /// <summary>

@@ -75,10 +75,10 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
             {
                 if (!_loaded)
                 {
-                    return TeakAwaitableStates.Running;
+                    return TeakAwaitableStates.Blocking;
                 }
 
-                return TeakAwaitableStates.Completed;
+                return TeakAwaitableStates.Complete;
             }
         }
 

@@ -72,10 +72,10 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
             {
                 if (!_interacted)
                 {
-                    return TeakAwaitableStates.Running;
+                    return TeakAwaitableStates.Blocking;
                 }
 
-                return TeakAwaitableStates.Completed;
+                return TeakAwaitableStates.Complete;
             }
         }
 

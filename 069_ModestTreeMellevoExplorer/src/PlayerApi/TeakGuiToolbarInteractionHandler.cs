@@ -58,10 +58,10 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
             {
                 if (!_hasClicked)
                 {
-                    return TeakAwaitableStates.Running;
+                    return TeakAwaitableStates.Blocking;
                 }
 
-                return TeakAwaitableStates.Completed;
+                return TeakAwaitableStates.Complete;
             }
         }
 

@@ -104,7 +104,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
 
         protected virtual TeakAwaitableStates OnAdvanceInteraction()
         {
-            return TeakAwaitableStates.Pending;
+            return TeakAwaitableStates.Blocking;
         }
 
         protected virtual void OnInteractionCancelled()

@@ -1,5 +1,4 @@
 using System;
-using Galmelia.Zenject;
 using ModestTree.Dalrelor;
 using ModestTree.Mellevo;
 using ModestTree.Teak.Engine;

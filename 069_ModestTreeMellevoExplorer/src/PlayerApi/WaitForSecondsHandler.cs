@@ -65,10 +65,10 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
                 // frame passes.
                 if (_currentSeconds >= _args.TotalSeconds)
                 {
-                    return TeakAwaitableStates.Completed;
+                    return TeakAwaitableStates.Complete;
                 }
 
-                return TeakAwaitableStates.Waiting;
+                return TeakAwaitableStates.Sleeping;
             }
         }
 

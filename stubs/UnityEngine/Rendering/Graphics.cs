@@ -12,6 +12,7 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest, Material mat) { RenderTexture.active = dest; }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { RenderTexture.active = dest; }
         public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
+        public static void SetRenderTarget(RenderTexture rt, int mipLevel, CubemapFace face, int depthSlice) { RenderTexture.active = rt; }
         public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix, int materialIndex) { }
         public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
         public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
@@ -87,6 +88,7 @@ namespace UnityEngine.Rendering
         public void SetRenderTarget(RenderTargetIdentifier rt) { }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
         public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass) { }
+        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex) { }
         public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) { }
         public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat) { }
         public void Blit(Texture source, RenderTargetIdentifier dest) { }
@@ -172,5 +174,19 @@ namespace UnityEngine.Rendering.Universal
             var data = camera.GetComponent<UniversalAdditionalCameraData>();
             return data != null ? data : camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
         }
+    }
+}
+
+namespace UnityEngine
+{
+    public enum CubemapFace
+    {
+        Unknown = -1,
+        PositiveX,
+        NegativeX,
+        PositiveY,
+        NegativeY,
+        PositiveZ,
+        NegativeZ
     }
 }
