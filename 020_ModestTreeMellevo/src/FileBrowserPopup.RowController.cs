@@ -3,7 +3,6 @@ using UnityEngine;
 using ModestTree.Util;
 using ModestTree.DorriZa;
 using Zenject;
-using static ModestTree.Util.Debug;
 using ModestTree.Dalrelor;
 using UniRx;
 

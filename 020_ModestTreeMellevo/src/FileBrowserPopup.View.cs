@@ -2,7 +2,6 @@ using UnityEngine;
 using ModestTree.Util;
 using ModestTree.DorriZa;
 using Zenject;
-using static ModestTree.Util.Debug;
 using ModestTree.Dalrelor;
 using UniRx;
 

@@ -5,7 +5,6 @@ using UnityEngine;
 using ModestTree.Util;
 using ModestTree.DorriZa;
 using Zenject;
-using static ModestTree.Util.Debug;
 using System.Text;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,6 @@
 using System;
 using ModestTree;
+using ModestTree.Common;
 using UnityEngine;
 using ModestTree.Util;
 using Zenject;

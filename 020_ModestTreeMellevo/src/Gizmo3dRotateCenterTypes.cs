@@ -7,5 +7,6 @@ namespace ModestTree.Mellevo
     {
         Pivot,
         Center,
+        Bounds,
     }
 }

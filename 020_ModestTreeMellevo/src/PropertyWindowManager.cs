@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using ModestTree;
 using Zenject;
-using SignalsOld;
 
 namespace ModestTree.Mellevo
 {

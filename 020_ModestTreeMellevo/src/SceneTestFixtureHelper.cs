@@ -2,7 +2,6 @@ using System.Collections;
 using ModestTree.Util;
 using Zenject;
 using UnityEngine;
-using SignalsOld;
 
 namespace ModestTree.Mellevo
 {

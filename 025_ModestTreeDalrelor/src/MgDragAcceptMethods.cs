@@ -12,5 +12,7 @@ namespace ModestTree.Dalrelor
 
         // Sets the origin state.
         DragEnterAccept,
+        // Leaves the accept state to the drag's later handlers.
+        None,
     }
 }

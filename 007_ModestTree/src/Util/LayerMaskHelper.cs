@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace ModestTree.Util
 {
-    public class LayerMaskHelper
+    public static class LayerMaskHelper
     {
         /// <summary>
         /// Each layer sets bit (1 &lt;&lt; layer); layers 0 and 3 give 0b1001 = 9.
@@ -18,7 +18,7 @@ namespace ModestTree.Util
             return ~MakeMask(layers);
         }
 
-        public static bool ContainsLayer(LayerMask layerMask, int layer)
+        public static bool ContainsLayer(this LayerMask layerMask, int layer)
         {
             return (layerMask.value & (1 << layer)) != 0;
         }
