@@ -7,11 +7,16 @@ namespace ModestTree.Util
     // Typical calling code will look like this
     // ModestTree.Util.UiImporterInstaller.Install(_container);
     // _container.BindUiFactoryMockResource("MyExistingWindow");
-    public class UiImporterInstaller : Installer<UiImporterInstaller>
+    public class UiImporterInstaller : Installer<string, UiImporterInstaller>
     {
+        readonly string _schemeName;
+
+        // The scheme names the folder under UiExports that the prefab builder loads from; null
+        // keeps the scheme bound for the whole program as "UiSchemeName".
         [Inject]
-        public UiImporterInstaller()
+        public UiImporterInstaller(string schemeName)
         {
+            _schemeName = schemeName;
         }
 
         /// <summary>
@@ -33,6 +38,8 @@ namespace ModestTree.Util
             // BindInterfacesAndSelfTo also registers any interfaces UiBuilder implements, for
             // example lifecycle hooks.
             Container.BindInterfacesAndSelfTo<UiBuilder>().AsSingle();
+            Container.Bind<IUiBuilder>().To<UiBuilderPrefab>().AsSingle()
+                .WithArguments(new TypeValuePair(typeof(string), _schemeName));
 
             Container.BindFactory<GameObject, UiFactoryPrefabMock, UiFactoryPrefabMock.Factory>();
 

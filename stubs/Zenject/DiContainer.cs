@@ -610,7 +610,8 @@ namespace Zenject
         object ResolveMember(Type memberType, string memberName, InjectAttribute attribute, bool hasDefault,
             object defaultValue, Type objectType, object objectInstance, List<TypeValuePair> args, InjectContext parentContext)
         {
-            if (args != null)
+            // Extra arguments carry no id, so a member that asks for an id is resolved by it.
+            if (args != null && attribute?.Id == null)
             {
                 for (var i = 0; i < args.Count; i++)
                 {
