@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using ModestTree.Util;
+using ModestTree.Common;
 using Zenject;
 using UnityEngine;
 

@@ -13,6 +13,7 @@ namespace ModestTree.Common
         public override void InstallBindings()
         {
             Container.Bind<SavedSettingsHelper>().AsSingle();
+            Container.Bind<FileSystemAccess>().AsSingle();
         }
     }
 }

@@ -205,9 +205,7 @@ namespace Mellevo.Tests
             using var start = new Start();
             var (container, portal) = await LaunchOn(servers, start);
             var login = await portal.Login("alice", "alice-pass");
-            // The player's manager installer binds the licence helper; its file access has no
-            // binding in the current source yet.
-            container.Bind<FileSystemAccess>().AsSingle();
+            // The player's manager installer binds the licence helper.
             container.BindInterfacesAndSelfTo<LicenseHelper>().AsSingle();
             var licenses = container.Resolve<LicenseHelper>();
 

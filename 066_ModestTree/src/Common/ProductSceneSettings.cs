@@ -18,6 +18,18 @@ namespace ModestTree.Common
         // inside the game ie. it cannot be modified by the app.
         // For example, the Address of the App is NOT store here but inside AppSettings
 
+        // The settings that ProductSceneSettingsInstaller made last.
+        internal static ProductSceneSettings Current;
+
+        /// <summary>
+        /// Never creates an instance; asserts that the installer has made one.
+        /// </summary>
+        public static ProductSceneSettings GetSceneSettings()
+        {
+            Assert.That(Current != null, "Product Scene Settings not installed");
+            return Current;
+        }
+
         [Field(MergeContents = true)]
         public ServerSettings Server;
         [Field(MergeContents = true)]
@@ -497,6 +509,7 @@ namespace ModestTree.Common
                 }
             }
 
+            ProductSceneSettings.Current = settings;
             return settings;
         }
     }
