@@ -13,7 +13,11 @@ namespace ModestTree.Mellevo
         Image,
         Floor,
         Walls,
-        FloorAndWalls
+        FloorAndWalls,
+        // The AR Foundation plane tracker's modes: bounds finds floors, polygon walls, infinity both.
+        PlaneWithinBounds,
+        PlaneWithinPolygon,
+        PlaneWithinInfinity
     }
 }
 
