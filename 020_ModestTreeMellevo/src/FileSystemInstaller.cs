@@ -55,7 +55,7 @@ namespace ModestTree.Mellevo
             {
                 Assert.That(!Container.HasBinding<IFileIo>());
 
-                if (sceneSettings.Project.FileSource == FileSystemSource.Local)
+                if (sceneSettings.Project.FileSource == FileSystemSource.Pipeline)
                 {
                     InstallPipelineInputFileIo();
                 }
