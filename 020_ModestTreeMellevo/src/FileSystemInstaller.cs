@@ -1,5 +1,6 @@
 using System;
 using ModestTree;
+using ModestTree.Common;
 using UnityEngine;
 using ModestTree.Util;
 using Zenject;
@@ -54,7 +55,7 @@ namespace ModestTree.Mellevo
             {
                 Assert.That(!Container.HasBinding<IFileIo>());
 
-                if (sceneSettings.Project.FileSource == FileSystemSource.Local)
+                if (sceneSettings.Project.FileSource == FileSystemSource.Pipeline)
                 {
                     InstallPipelineInputFileIo();
                 }
