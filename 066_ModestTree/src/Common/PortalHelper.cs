@@ -2048,7 +2048,8 @@ namespace ModestTree.Common
             TechCompanionPublish,
             TechCompanionJsonRegen,
             XplorerCompatability,
-            Custom
+            Custom,
+            Full
         }
 
         public class Publish
@@ -2297,6 +2298,7 @@ namespace ModestTree.Common
             public string ShortCode;
             public string[] AllPlatforms;
             public string[] CommonLanguages;
+            public string[] AllLanguages;
 
             public string LastModified
             {

@@ -10,6 +10,7 @@ namespace ModestTree.Common
         public string DisplayName;
         public string OnlineId;
         public List<string> CommonLanguages;
+        public List<string> AllLanguages;
         public string PublishId;
 
         /// <summary>

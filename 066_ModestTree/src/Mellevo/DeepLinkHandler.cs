@@ -28,7 +28,7 @@ namespace ModestTree.Mellevo
         /// <summary>
         /// A hot subject, so subscribers only see links that arrive after they subscribe.
         /// </summary>
-        public IObservableRx<string> DeepLinkStream => _deepLinkSubject;
+        public IObservableRx<string> DeepLinkChangedStream => _deepLinkSubject;
 
         public void Initialize()
         {
