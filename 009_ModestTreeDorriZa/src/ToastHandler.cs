@@ -29,7 +29,7 @@ namespace ModestTree.DorriZa
 
 		public enum Types
 		{
-			None, Info, Success, Warning, Error
+			None, Info, Success, Warning, Error, Failure
 		}
 
 		public ToastHandler(IUiPrefabFactory toastUiFactory, AsyncProcessor asyncProcessor, Settings settings, Factory.Args args)
@@ -51,6 +51,7 @@ namespace ModestTree.DorriZa
 				case Types.Info:    typeSettings = _settings.InfoSettings; break;
 				case Types.Success: typeSettings = _settings.SuccessSettings; break;
 				case Types.Warning: typeSettings = _settings.WarningSettings; break;
+				case Types.Failure:
 				case Types.Error:   typeSettings = _settings.ErrorSettings; break;
 				// An unknown Type throws before any part of the view is configured.
 				default: throw new InvalidOperationException($"Type icon '{_args.Type}' unhandled");

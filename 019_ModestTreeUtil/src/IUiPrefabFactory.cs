@@ -10,6 +10,12 @@ namespace ModestTree.Util
         TView Create<TView>(Transform parent = null)
             where TView : UiView;
 
+        TView Spawn<TView>(Transform parent = null)
+            where TView : UiView
+        {
+            return Create<TView>(parent);
+        }
+
         void Despawn<TView>(TView view)
             where TView : UiView;
     }

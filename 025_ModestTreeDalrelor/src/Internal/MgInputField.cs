@@ -30,6 +30,12 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        public bool IsFocusable
+        {
+            get { return _impl.IsFocusable; }
+            set { _impl.IsFocusable = value; }
+        }
+
         public IMgControlEvents Events
         {
             get
@@ -301,7 +307,7 @@ namespace ModestTree.Dalrelor
             }
         }
 
-        int IMgInputField.SelectionFocusPosition
+        public int SelectionFocusPosition
         {
             get
             {

@@ -227,8 +227,8 @@ namespace ModestTree.Mellevo
         {
             switch (detectedVrDevice)
             {
-                case VrSelectionHandler.VrDeviceDetectionState.FirstDetect:
-                case VrSelectionHandler.VrDeviceDetectionState.StartingDetection:
+                case VrSelectionHandler.VrDeviceDetectionState.DetectedDevice:
+                case VrSelectionHandler.VrDeviceDetectionState.DetectedNone:
                     VrButtonText = _vrSelectionHandler.IsDeviceDetected ? "Use VR" : "No VR Detected";
                     IsVrButtonTextCentered = false;
                     SetVrDetectedState(_vrSelectionHandler.IsDeviceDetected);
@@ -240,14 +240,14 @@ namespace ModestTree.Mellevo
                     }
                     break;
 
-                case VrSelectionHandler.VrDeviceDetectionState.InProgress:
+                case VrSelectionHandler.VrDeviceDetectionState.DetectionProcessing:
                     VrButtonText = "Checking for VR...";
                     IsVrButtonTextCentered = true;
                     _view.VrDetectedPanel.gameObject.SetActive(false);
                     _view.VrMissingPanel.gameObject.SetActive(false);
                     break;
 
-                case VrSelectionHandler.VrDeviceDetectionState.NotChecked:
+                case VrSelectionHandler.VrDeviceDetectionState.NoDetectionAttempt:
                     VrButtonText = "Check for VR";
                     IsVrButtonTextCentered = false;
                     SetVrDetectedState(false);
