@@ -283,7 +283,7 @@ namespace ModestTree.Dalrelor
             }
         }
 
-        int IMgInputField.CharacterLimit
+        public int CharacterLimit
         {
             get
             {

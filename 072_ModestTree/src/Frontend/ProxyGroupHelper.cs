@@ -177,7 +177,7 @@ namespace ModestTree.Frontend
             if (inputFieldStatus != null)
             {
                 inputFieldStatus.CurrentMessage = feedback.InputFieldStatusMessage;
-                inputFieldStatus.CurrentStatus = MgControlUserInputStatus.Status.Invalid;
+                inputFieldStatus.CurrentStatus = MgControlUserInputStatus.Status.Error;
             }
 
             // Toast/mgtext status notifications
