@@ -12,17 +12,14 @@ namespace ModestTree.Mellevo
         protected bool _isClosed;
 
         public FileManifest()
-            : this(new List<FileSystemEntry>(), new List<string>(), new Dictionary<Guid, Guid>(), false, null)
+            : this(new List<FileManifestSource>(), new List<FileManifestEntry>(), EntryKey.Empty, false)
         {
         }
 
-        /// <summary>
-        /// The entrypoint is the listed entry with the given key; an empty key leaves none.
-        /// </summary>
         public void Close(EntryKey entrypoint, bool containsErrors)
         {
             Assert.That(!_isClosed, "this FileManifest has already been closed");
-            _entrypoint = _files.Find(x => x.Key == (Guid)entrypoint);
+            _entrypoint = entrypoint;
             _containsErrors = containsErrors;
             _isClosed = true;
         }

@@ -18,6 +18,10 @@ namespace ModestTree.Mellevo
         public override void InstallBindings()
         {
             Container.InstallSerializer<FileManifest, FileManifest.Serializer>("FileManifest", 118529526);
+            Container.InstallSerializer<FileManifestSource, FileManifestSource.Serializer>("FileManifestSource", 572301846);
+            Container.InstallSerializer<FileManifestEntry, FileManifestEntry.Serializer>("FileManifestEntry", 684213907);
+            Container.InstallSerializer<SourceKey, SourceKey.Serializer>("SourceKey", 731940562);
+            Container.InstallSerializer<EntryKey, EntryKey.Serializer>("EntryKey", 829315074);
             Container.InstallSerializer<FileSystemEntry, FileSystemEntry.Serializer>("FileMetadata", 319466811);
             Container.InstallSerializer<ProjectSettings, ProjectSettings.Serializer>("ProjectSettings", 541124151);
             Container.InstallSerializer<TextureSettings, TextureSettings.Serializer>("TextureSettings", 961823123);

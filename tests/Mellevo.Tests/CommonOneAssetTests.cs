@@ -13,51 +13,26 @@ namespace Mellevo.Tests
 {
     public class CommonOneAssetTests
     {
-        // A 1x1 PNG.
-        const string OnePixelPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
-
         [Fact]
-        public async Task TheAssetManagerLoadsATextureFromTheProjectFolder()
+        public void AManifestWrittenAsXmlIsReadBackWithItsSourcesAndReferences()
         {
-            var projectDir = Path.Combine(Path.GetTempPath(), "assets-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(projectDir);
-            try
-            {
-                var container = new DiContainer();
-                SerializationInstaller.Install(container);
-                FileSystemSerializersInstaller.Install(container);
-                AsyncProcessorInstaller.Install(container);
-                AssetManagmentInstaller.InstallFromResource(container);
-                container.BindInstance("file://" + projectDir).WithId("ProjectLocation").WhenInjectedInto<HttpAssetManager>();
-                container.BindInterfacesAndSelfTo<HttpAssetManager>().AsSingle();
+            var container = new DiContainer();
+            SerializationInstaller.Install(container);
+            FileSystemSerializersInstaller.Install(container);
+            var serializer = container.Resolve<SerializationManager>();
 
-                var key = Guid.NewGuid();
-                File.WriteAllBytes(Path.Combine(projectDir, "logo.png"), Convert.FromBase64String(OnePixelPng));
-                var manifest = new FileManifest(
-                    new List<FileSystemEntry> { new FileSystemEntry(key, null, MtFileTypes.Image, "logo.png", DateTime.UtcNow, 70) },
-                    new List<string> { "logo.png" },
-                    new Dictionary<Guid, Guid>(), false, null);
-                File.WriteAllText(Path.Combine(projectDir, "filemanifest.xml"),
-                    container.Resolve<SerializationManager>().SerializeToXml("FileManifest", manifest).ToString());
+            var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), "Lessons/Intro.lesson");
+            var asset = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, "a1.bin", "remote/a1.bin",
+                new Guid[0], DateTime.UtcNow, 12, "Intro", "en");
+            var lesson = FileManifestEntry.CreateReferenceEntry(EntryKey.NewAssetKey(), source.AssetKey, asset.Key, MtFileTypes.Lesson, true);
+            var written = new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { asset, lesson }, lesson.Key, false);
 
-                var assetManager = container.Resolve<HttpAssetManager>();
-                await assetManager.RefreshFileSystem();
-                var handle = assetManager.Load<Texture2D>(key);
+            var read = serializer.DeserializeFromXml<FileManifest>(serializer.SerializeToXml("FileManifest", written).ToString());
 
-                var processor = container.Resolve<AsyncProcessor>();
-                for (var i = 0; i < 500 && (handle.IsLoading.Value || handle.Content.Value == null) && handle.LoadException.Value == null; i++)
-                {
-                    processor.Tick();
-                    Thread.Sleep(10);
-                }
-
-                Assert.Null(handle.LoadException.Value);
-                Assert.Equal(1, handle.Content.Value.width);
-            }
-            finally
-            {
-                Directory.Delete(projectDir, true);
-            }
+            var listed = Assert.Single(read.FindListableEntriesByType(MtFileTypes.Lesson));
+            Assert.Equal(asset.Key, read.ResolveEntry(listed).Key);
+            Assert.Equal("remote/a1.bin", read.ResolveEntry(listed).RemotePath);
+            Assert.Equal("Lessons/Intro.lesson", read.ResolveSource(lesson.Key).ProjectPath);
         }
 
         [Fact]

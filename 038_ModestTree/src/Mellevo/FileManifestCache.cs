@@ -428,7 +428,7 @@ namespace ModestTree.Mellevo
             await _fileSystemAccess.WriteAllTextAsync(path, xdoc.ToString());
         }
 
-        public FileSystemEntry GetFileManifestEntry(FileManifest fileManifest, string localFilePath)
+        public FileManifestEntry GetFileManifestEntry(FileManifest fileManifest, string localFilePath)
         {
             // Project paths are compared using backslash separators, so the input is converted to
             // backslashes first.
@@ -438,7 +438,7 @@ namespace ModestTree.Mellevo
             // none does.
             foreach (var entry in fileManifest.Files)
             {
-                var source = entry;
+                var source = fileManifest.FindSource(entry);
 
                 if (PathComparer.Instance.Equals(source.ProjectPath, localFilePath))
                 {
