@@ -132,6 +132,15 @@ namespace ModestTree.Mellevo
             return result;
         }
 
+        /// <summary>
+        /// The languages this platform's manifests in the folder were downloaded in ("default"
+        /// included), read from their file names.
+        /// </summary>
+        public List<string> GetDownloadedLanguagesFromManifestsInDir(string dirPath)
+        {
+            return GetLanguagesFromExistingManifestsInDir(dirPath);
+        }
+
         public bool AnyFileManifestsInDir(string dirPath)
         {
             return GetFullPathsOfFileManifestsInDir(dirPath).Any();
