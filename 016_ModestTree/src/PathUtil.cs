@@ -599,7 +599,7 @@ namespace ModestTree
             }
             else
             {
-                path = path.Replace('/', '\\');
+                path = NormalizeDirectorySeparators(path);
             }
 
             // Remove trailing slash

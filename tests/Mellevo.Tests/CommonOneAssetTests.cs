@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using ModestTree.Common;
 using ModestTree.Mellevo;
 using ModestTree.Util;
 using UnityEngine;
@@ -13,6 +14,48 @@ namespace Mellevo.Tests
 {
     public class CommonOneAssetTests
     {
+        [Fact]
+        public async Task TheHttpAssetProviderFindsAndReadsAnAssetOfADownloadedProject()
+        {
+            var projectDir = Path.Combine(Path.GetTempPath(), "assets-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(projectDir, "files"));
+            try
+            {
+                var container = new DiContainer();
+                CommonGlobalInstaller.InstallFromResource(container);
+                AsyncProcessorInstaller.Install(container);
+                SerializationInstaller.Install(container);
+                FileSystemSerializersInstaller.Install(container);
+                AssetManagmentInstaller.InstallFromResource(container);
+                HttpAssetProviderInstaller.Install(container);
+                ProductSceneSettingsInstaller.Install(container);
+                // As the player manager's installer binds them.
+                container.BindInterfacesAndSelfTo<FileManifestCache>().AsSingle();
+                container.BindInterfacesAndSelfTo<FileDownloadHelper>().AsSingle();
+
+                var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), "Notes/Welcome.txt");
+                var asset = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, "files/n1.txt", "files/n1.txt",
+                    new Guid[0], DateTime.UtcNow, 5, "Welcome", "en");
+                var written = new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { asset }, asset.Key, false);
+                File.WriteAllText(Path.Combine(projectDir, "filemanifest.xml"),
+                    container.Resolve<SerializationManager>().SerializeToXml("FileManifest", written).ToString());
+                File.WriteAllText(Path.Combine(projectDir, "files", "n1.txt"), "hello");
+
+                var provider = container.Resolve<HttpAssetProvider>();
+                var manifest = await container.Resolve<FileManifestCache>().Lookup(projectDir);
+                provider.AddProject(null, "file://" + projectDir, null, manifest);
+
+                var found = Assert.Single(provider.FindEntriesFromSources("Notes/Welcome.txt"));
+                Assert.Equal("hello", await provider.DefaultRequest.ReadText(found.Key, CancellationToken.None));
+
+                provider.RemoveProject(manifest);
+            }
+            finally
+            {
+                Directory.Delete(projectDir, true);
+            }
+        }
+
         [Fact]
         public void AManifestWrittenAsXmlIsReadBackWithItsSourcesAndReferences()
         {
