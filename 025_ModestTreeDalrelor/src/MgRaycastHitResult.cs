@@ -16,5 +16,13 @@ namespace ModestTree.Dalrelor
         public Component HitComponent { get; set; }
 
         public GameObject gameObject => RaycastResult.gameObject;
+
+        /// <summary>
+        /// A hit that the engine's own raycast found on a component, outside the Mgui raycasters.
+        /// </summary>
+        public static MgRaycastHit FromRaycastResult(RaycastResult result, Component hitComponent)
+        {
+            return new MgRaycastHit { RaycastResult = result, HitComponent = hitComponent };
+        }
     }
 }

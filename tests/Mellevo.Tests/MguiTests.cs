@@ -40,6 +40,24 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void AClickOnAButtonComesToItsMouseClickSubscriberWithItsButtonAndCanBeUsed()
+        {
+            var button = InstallMgui().InstantiateComponentOnNewGameObject<MgButton>("OkButton");
+            var clicks = new List<MgMouseClickArgs>();
+            button.MouseClickStream.Subscribe(args =>
+            {
+                clicks.Add(args);
+                args.Use();
+            });
+            var click = Click(MouseButtons.Right);
+
+            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick, click);
+
+            Assert.Equal(MouseButtons.Right, clicks.Single().Button);
+            Assert.True(click.IsUsed);
+        }
+
+        [Fact]
         public void ALeftClickOnAToggleFlipsItAndRaisesItsChangeAsTheUsers()
         {
             IMgToggle toggle = InstallMgui().InstantiateComponentOnNewGameObject<MgToggle>("Mute");
