@@ -12,7 +12,7 @@ namespace ModestTree.Util
 	/// tooltip, apply properties, then parent and place in the finalize passes.
 	/// </summary>
 	public abstract class UiControlBuilderBase<T> : IUiObjectBuilder
-		where T : MgMonoControl
+		where T : MonoBehaviour, IMgElementBase
 	{
 		public static class PropertyNames
 		{
@@ -88,7 +88,7 @@ namespace ModestTree.Util
 		{
 			// Set the name on the right object so that the tooltip detection works correctly
 			control.name = ChooseName(info);
-			control.Tooltip = info.GetProperty(PropertyNames.Tooltip, "");
+			control.SetTooltip(info.GetProperty(PropertyNames.Tooltip, ""));
 		}
 
 		private string ChooseName(UiObjectInfo info)
@@ -124,7 +124,7 @@ namespace ModestTree.Util
 			// A non-interactable control only stops taking raycasts; it is not otherwise disabled.
 			if(!info.GetProperty(PropertyNames.Interactable, true))
 			{
-				control.UseRaycastEvent = false;
+				control.SetUseRaycastEvent(false);
 			}
 		}
 
