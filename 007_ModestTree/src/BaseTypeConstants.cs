@@ -24,6 +24,7 @@ namespace ModestTree
     {
         Left,
         Center,
+        Middle = Center,
         Right,
         /// <summary>
         /// Stretch and Proportional size to the parent instead of pinning one edge.

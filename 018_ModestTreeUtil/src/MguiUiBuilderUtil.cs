@@ -23,7 +23,7 @@ namespace ModestTree.Util
         /// Adds a child size fitter only when a fit direction is asked for; one fitter is shared by
         /// both axes.
         /// </summary>
-        public static void ApplyFitToChildrenProperties(MgUiControl control, UiObjectInfo info)
+        public static void ApplyFitToChildrenProperties(this Component control, UiObjectInfo info)
         {
             var toFitGrowDown = info.GetProperty<bool>(PropertyNames.FitToChildrenDown, false);
             var toFitGrowUp = info.GetProperty<bool>(PropertyNames.FitToChildrenUp, false);

@@ -57,9 +57,9 @@ namespace ModestTree.Util
             base.ApplyProperties(control, info, rootKeyPair, objectRegistry);
             // Target images only matter when the embedded root is selectable; for other roots the
             // property is accepted and ignored.
-            if (control is MgSelectable && info.HasProperty(PropertyNames.TargetImage))
+            if ((object)control is MgSelectable && info.HasProperty(PropertyNames.TargetImage))
             {
-                var selectable = control as MgSelectable;
+                var selectable = (object)control as MgSelectable;
                 var graphics = info.GetProperties<MgGraphic>(PropertyNames.TargetImage);
                 // Appends to whatever target graphics the embedded layout already set, rather than
                 // replacing them.

@@ -65,8 +65,8 @@ namespace ModestTree.Util
                     // last, then activated again, so the layout changes take effect together.
                     control.gameObject.SetActive(false);
 
-                    control.targetGraphic.RectTransform.FillToParent();
-                    control.targetGraphic.RectTransform.SetAsLastSibling();
+                    control.targetGraphic.rectTransform.FillToParent();
+                    control.targetGraphic.rectTransform.SetAsLastSibling();
                     control.gameObject.SetActive(true);
                 }
             }

@@ -27,9 +27,9 @@ namespace ModestTree.Util
             base.InitProperties(control, info, rootKeyPair, objectRegistry);
 
             // Don't do any auto-navigation
-            control.navigation = new MgNavigation
+            control.navigation = new UnityEngine.UI.Navigation
             {
-                mode = MgNavigation.Mode.None,
+                mode = UnityEngine.UI.Navigation.Mode.None,
             };
 
             // A fresh list per control; without TargetImage it stays empty, and when the property

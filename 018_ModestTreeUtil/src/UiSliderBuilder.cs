@@ -78,7 +78,7 @@ namespace ModestTree.Util
             if (info.HasProperty(PropertyNames.HandleRect))
             {
                 control.targetGraphic = info.GetProperty<MgImage>(PropertyNames.HandleRect);
-                control.handleRect = control.targetGraphic.RectTransform;
+                control.handleRect = control.targetGraphic.rectTransform;
             }
         }
 

@@ -67,7 +67,7 @@ namespace ModestTree.Util
             {
                 foreach (var content in tabPages)
                 {
-                    tab.AddTab(content.name, content);
+                    tab.AddTab(content.name, content.gameObject);
                 }
             }
         }

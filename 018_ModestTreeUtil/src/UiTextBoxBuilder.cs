@@ -54,7 +54,7 @@ namespace ModestTree.Util
 
             // Standard content starts single-line; other content types keep the line type the
             // control already had.
-            if (control.contentType == MgInputField.ContentType.Standard)
+            if (control.contentType == MgInputField.ContentTypes.Standard)
             {
                 control.lineType = MgInputField.LineType.SingleLine;
             }
@@ -81,7 +81,7 @@ namespace ModestTree.Util
 
             // LineType is applied only for standard content, matching the default set in
             // InitProperties.
-            if (control.contentType == MgInputField.ContentType.Standard)
+            if (control.contentType == MgInputField.ContentTypes.Standard)
             {
                 info.ApplyProperty<MgInputField.LineType>(PropertyNames.LineType, value => control.lineType = value);
             }

@@ -103,8 +103,8 @@ namespace ModestTree.Util
 
             item.ApplyProperty<bool>(PropertyNames.BestFit, value => text.resizeTextForBestFit = value);
 
-            item.ApplyProperty<bool>(PropertyNames.ExpandRectWidth, value => text.SetTransformWidth = value);
-            item.ApplyProperty<bool>(PropertyNames.ExpandRectHeight, value => text.SetTransformHeight = value);
+            item.ApplyProperty<bool>(PropertyNames.ExpandRectWidth, value => text.AutoSetWidth = value);
+            item.ApplyProperty<bool>(PropertyNames.ExpandRectHeight, value => text.AutoSetHeight = value);
 
             // Read after BestFit is applied: best-fit text defaults to truncating vertically,
             // other text to overflowing.

@@ -16,14 +16,20 @@ namespace ModestTree.Dalrelor
 		{
 			None = 0,
 			Left = 1,
-			Right = 2
+			Right = 2,
+			ExpandLeft = Left,
+			ExpandRight = Right,
+			FitToChildren = Right
 		}
 
 		public enum VerticalExpandModes
 		{
 			None = 0,
 			Up = 1,
-			Down = 2
+			Down = 2,
+			ExpandUp = Up,
+			ExpandDown = Down,
+			FitToChildren = Down
 		}
 
 		[SerializeField]

@@ -26,6 +26,22 @@ namespace ModestTree.Dalrelor
 
         public IList<Graphic> extraTargetGraphics => _extraTargetGraphics;
 
+        List<MgGraphic> _targetGraphics = new List<MgGraphic>();
+
+        /// <summary>
+        /// The graphics tinted with the control's state; the first is also the target graphic.
+        /// </summary>
+        public List<MgGraphic> targetGraphics
+        {
+            get => _targetGraphics;
+            set
+            {
+                _targetGraphics = value;
+                targetGraphic = value.Count > 0 ? value[0] : null;
+                Impl.SetTargetGraphics(value);
+            }
+        }
+
         MgControlImpl Impl => _impl ?? (_impl = new MgControlImpl(this));
 
         public IMgControlEvents Events => Impl.Events;

@@ -189,6 +189,8 @@ namespace UnityEngine.UI
 
         public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
 
+        public bool fillCenter { get; set; } = true;
+
         public float pixelsPerUnit => sprite != null ? sprite.pixelsPerUnit / 100f : 1f;
 
         public override Texture mainTexture => sprite != null ? sprite.texture : null;
