@@ -34,7 +34,7 @@ namespace ModestTree.Util
             UiObjectBuilderFactory.AddBinding<UiTextBuilder>(Container, "text");
             UiObjectBuilderFactory.AddBinding<UiTextBoxBuilder>(Container, "inputfield");
             UiObjectBuilderFactory.AddBinding<UiToggleBuilder>(Container, "toggle");
-            UiObjectBuilderFactory.AddBinding<UiDropDownBuilder>(Container, "dropdown");
+            UiObjectBuilderFactory.AddBinding<UiDropdownBuilder>(Container, "dropdown");
             UiObjectBuilderFactory.AddBinding<UiScrollPanelBuilder>(Container, "scrollpanel");
             UiObjectBuilderFactory.AddBinding<LayoutGroupBuilder>(Container, "layoutgroup");
             UiObjectBuilderFactory.AddBinding<GridLayoutBuilder>(Container, "gridlayout");

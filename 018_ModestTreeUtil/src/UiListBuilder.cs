@@ -54,7 +54,7 @@ namespace ModestTree.Util
 			// A RowTemplate without a file part is resolved against the root's file id.
 			var rowFactoryBuilder = UiKeyPair.ParseWithFallback(info.GetProperty<string>(PropertyNames.RowTemplate), rootKeyPair.FileId);
 			var rowFactory = new UiFactoryExternal(rowFactoryBuilder.ToString(), _uiBuilder);
-			newList.RowViewFactory = new UiFactoryListRowFactory(rowFactory);
+			newList.RowViewFactory = new MgListRowViewFactory(newList, rowFactory);
 
 			// Every built list gets the standard controller added.
 			newList.gameObject.AddComponent<UiListStandardController>();

@@ -66,7 +66,7 @@ namespace ModestTree.Util
             var background = control.GetComponent<MgImage>();
             // The background image does not catch raycast events and is fully clear, so it only
             // serves as the mask shape.
-            background.UseRaycastEvent = false;
+            background.SetUseRaycastEvent(false);
             var mask = control.gameObject.AddComponent<MgMask>();
             control.color = Color.white;
             background.color = Color.clear;

@@ -49,7 +49,7 @@ namespace ModestTree.Util
 
             // Make list selectable by default
             tree.IsFocusable = true;
-            tree.RowViewFactory = new UiFactoryTreeListRowFactory(rowViewFactory);
+            tree.RowViewFactory = new MgTreeListRowViewFactory(tree, rowViewFactory);
 
             var rowControllerManager = new UiTreeListRowControllerManager(tree);
             // The manager is disposed together with the tree.

@@ -1,0 +1,84 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+namespace ModestTree.Dalrelor
+{
+    /// <summary>
+    /// Scrolls its content within its area. Laying it out sizes each scrollbar to the part of the
+    /// content that shows and, unless the scrollbar is permanent, hides it when the content fits.
+    /// </summary>
+    public class MgScrollRect : UIBehaviour
+    {
+        public enum MovementType
+        {
+            Unrestricted,
+            Elastic,
+            Clamped,
+        }
+
+        public enum ScrollbarVisibility
+        {
+            Permanent,
+            AutoHide,
+            AutoHideAndExpandViewport,
+        }
+
+        [SerializeField]
+        RectTransform _viewport;
+
+        public RectTransform content { get; set; }
+
+        public bool horizontal { get; set; } = true;
+
+        public bool vertical { get; set; } = true;
+
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+
+        public float elasticity { get; set; } = 0.1f;
+
+        public bool inertia { get; set; } = true;
+
+        public float decelerationRate { get; set; } = 0.135f;
+
+        public float scrollSensitivity { get; set; } = 1.0f;
+
+        public MgScrollbar horizontalScrollbar { get; set; }
+
+        public MgScrollbar verticalScrollbar { get; set; }
+
+        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
+
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+
+        /// <summary>
+        /// The area the content shows through; the scroll rect's own area when none is set.
+        /// </summary>
+        public RectTransform viewport
+        {
+            get => _viewport != null ? _viewport : (RectTransform)transform;
+            set => _viewport = value;
+        }
+
+        public void SetLayoutHorizontal()
+        {
+            UpdateScrollbar(horizontalScrollbar, horizontalScrollbarVisibility, horizontal,
+                viewport.rect.width, content == null ? 0 : content.rect.width);
+        }
+
+        public void SetLayoutVertical()
+        {
+            UpdateScrollbar(verticalScrollbar, verticalScrollbarVisibility, vertical,
+                viewport.rect.height, content == null ? 0 : content.rect.height);
+        }
+
+        static void UpdateScrollbar(MgScrollbar scrollbar, ScrollbarVisibility visibility, bool scrolls, float viewSize, float contentSize)
+        {
+            if (scrollbar == null)
+                return;
+            var needed = scrolls && contentSize > viewSize;
+            scrollbar.size = needed ? viewSize / contentSize : 1;
+            if (visibility != ScrollbarVisibility.Permanent)
+                scrollbar.gameObject.SetActive(needed);
+        }
+    }
+}
