@@ -282,6 +282,15 @@ namespace ModestTree.Dalrelor
                 padding += rect.rect.width + Spacing;
             }
         }
+
+        /// <summary>
+        /// Gives the handler's own rect the size its laid out children take.
+        /// </summary>
+        protected void LayoutSelf(Vector2 size)
+        {
+            RectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, size.x);
+            RectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, size.y);
+        }
     }
 
     // Copied and modified from VerticalLayoutGroup

@@ -37,6 +37,22 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        /// <summary>
+        /// Whether a ray at the canvas position hits this graphic: it must be a raycast target and
+        /// every raycast filter on its object must let the position through.
+        /// </summary>
+        public bool IsValidRaycast(Vector2 canvasPosition)
+        {
+            if (!raycastTarget)
+                return false;
+            foreach (var filter in GetComponents<IRaycastFilterer>())
+            {
+                if (!filter.IsRaycastLocationValid(canvasPosition))
+                    return false;
+            }
+            return true;
+        }
+
         public Color Color
         {
             get

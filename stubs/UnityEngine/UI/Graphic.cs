@@ -94,6 +94,35 @@ namespace UnityEngine.UI
             SetAllDirty();
         }
 
+        /// <summary>
+        /// The order the graphic is drawn in within its canvas (its place in the canvas hierarchy,
+        /// depth first); -1 while it is not drawn (inactive, or outside any canvas).
+        /// </summary>
+        public int depth
+        {
+            get
+            {
+                if (!IsActive() || canvas == null)
+                    return -1;
+                var order = 0;
+                return FindDrawOrder(canvas.transform, transform, ref order) ? order : -1;
+            }
+        }
+
+        static bool FindDrawOrder(Transform node, Transform target, ref int order)
+        {
+            if (node == target)
+                return true;
+            if (node.GetComponent<Graphic>() != null)
+                order++;
+            for (var i = 0; i < node.childCount; i++)
+            {
+                if (FindDrawOrder(node.GetChild(i), target, ref order))
+                    return true;
+            }
+            return false;
+        }
+
         protected override void OnTransformParentChanged()
         {
             base.OnTransformParentChanged();
