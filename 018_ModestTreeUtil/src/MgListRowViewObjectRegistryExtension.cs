@@ -12,9 +12,9 @@ namespace ModestTree.Util
         /// Valid only for row views made by a factory that stores the registry in MainTag; any
         /// other tag fails the cast.
         /// </summary>
-        public static UiObjectRegistry ObjectRegistry(this MgList.RowView view)
+        public static UiObjectRegistry ObjectRegistry(this IMgListRowView view)
         {
-            return (UiObjectRegistry)view.MainTag;
+            return (UiObjectRegistry)view.Registry;
         }
     }
 }

@@ -42,18 +42,18 @@ namespace ModestTree.Util
         /// Throws if the row was added before this component subscribed or has already been
         /// removed.
         /// </summary>
-        public static RowController GetRow(MgList.RowModel rowModel)
+        public static RowController GetRow(IMgListRowModel rowModel)
         {
             return rowModel.GetTag<RowController>(UiListStandardController.RowControllerTag);
         }
 
-        void OnRowAdded(MgList.RowModel rowModel)
+        void OnRowAdded(IMgListRowModel rowModel)
         {
             var rowController = RowController.Pool.Spawn(rowModel);
             rowModel.AddTag(UiListStandardController.RowControllerTag, rowController);
         }
 
-        void OnRowRemoved(MgList.RowModel rowModel)
+        void OnRowRemoved(IMgListRowModel rowModel)
         {
             var rowController = rowModel.GetAndRemoveTag<RowController>(UiListStandardController.RowControllerTag);
             RowController.Pool.Despawn(rowController);
@@ -66,8 +66,8 @@ namespace ModestTree.Util
             /// reuse.
             /// </summary>
             public static readonly StaticMemoryPool
-                <MgList.RowModel, RowController> Pool = new StaticMemoryPool
-                <MgList.RowModel, RowController>(OnSpawned, OnDespawned);
+                <IMgListRowModel, RowController> Pool = new StaticMemoryPool
+                <IMgListRowModel, RowController>(OnSpawned, OnDespawned);
 
             readonly DisposeGroup _subs = new DisposeGroup();
             readonly ViewInfo _view = new ViewInfo();
@@ -77,7 +77,7 @@ namespace ModestTree.Util
             /// </summary>
             MgColorBlock _initialColors;
 
-            MgList.RowModel _row;
+            IMgListRowModel _row;
 
             bool _isSelected;
             bool _hasAttachedView;
@@ -88,7 +88,7 @@ namespace ModestTree.Util
             }
 
             static void OnSpawned(
-                MgList.RowModel model, RowController that)
+                IMgListRowModel model, RowController that)
             {
                 that.OnSpawned(model);
             }
@@ -155,7 +155,7 @@ namespace ModestTree.Util
                 }
             }
 
-            public void OnSpawned(MgList.RowModel row)
+            public void OnSpawned(IMgListRowModel row)
             {
                 // A pooled controller must come back fully reset: not selected and with no
                 // subscriptions left.

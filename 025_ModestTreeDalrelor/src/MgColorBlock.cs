@@ -101,5 +101,19 @@ namespace ModestTree.Dalrelor
                 fadeDuration = source.fadeDuration,
             };
         }
+
+        // A selectable's colours read back from the engine's ColorBlock.
+        public static implicit operator MgColorBlock(ColorBlock source)
+        {
+            return new MgColorBlock
+            {
+                normalColor = source.normalColor,
+                highlightedColor = source.highlightedColor,
+                pressedColor = source.pressedColor,
+                disabledColor = source.disabledColor,
+                colorMultiplier = source.colorMultiplier,
+                fadeDuration = source.fadeDuration,
+            };
+        }
     }
 }

@@ -1,0 +1,28 @@
+namespace ModestTree.Dalrelor
+{
+    /// <summary>
+    /// A list or tree row's tags, read and written on the row itself.
+    /// </summary>
+    public static class MgRowModelTagExtensions
+    {
+        public static T GetTag<T>(this IMgListRowModel row, object key)
+        {
+            return row.Tags.GetTag<T>(key);
+        }
+
+        public static void AddTag(this IMgListRowModel row, object key, object value)
+        {
+            row.Tags.AddTag(key, value);
+        }
+
+        /// <summary>
+        /// Takes the tag off the row and gives it back; the tag must be there.
+        /// </summary>
+        public static T GetAndRemoveTag<T>(this IMgListRowModel row, object key)
+        {
+            var value = row.Tags.GetTag<T>(key);
+            row.Tags.RemoveTag(key);
+            return value;
+        }
+    }
+}
