@@ -15,5 +15,13 @@ namespace ModestTree
         }
 
         public T Value;
+
+        /// <summary>
+        /// False until something is stored (or after null is stored).
+        /// </summary>
+        public bool HasValue
+        {
+            get { return Value != null; }
+        }
     }
 }

@@ -1,5 +1,4 @@
 using Zenject;
-using SignalsOld;
 using UnityEngine;
 
 namespace ModestTree.Mellevo

@@ -11,7 +11,7 @@ namespace ModestTree.Mellevo
     /// Passes mouse-wheel input from an Mgui panel to the camera zoom state. The subscription is
     /// released when this object is disposed.
     /// </summary>
-    public class CameraZoomInputProviderMgui : DisposableCollectorBase, CameraMouseWheelZoomState.IInputProvider, IInitializable
+    public class CameraZoomInputProviderMgui : DisposableCollectorBase, IMouseWheelInputProvider, IInitializable
     {
         readonly IMgControl _panel;
 

@@ -5,23 +5,6 @@ using Zenject;
 
 namespace ModestTree.Mellevo
 {
-    public static class MellevoCommonContainerExtensions
-    {
-        /// <summary>
-        /// Gives each pool its own named, cached Transform under the shared inactive root, so
-        /// despawned items leave the scene hierarchy.
-        /// </summary>
-        public static ArgConditionCopyNonLazyBinder BindMemoryPoolInactiveRoot(
-            this DiContainer container, string gameObjectName)
-        {
-            return container.Bind<Transform>()
-                .FromNewComponentOnNewGameObject()
-                .WithGameObjectName(gameObjectName)
-                .UnderTransform(ctx => ctx.Container.ResolveId<Transform>("MemoryPoolInactiveRoot"))
-                .AsCached();
-        }
-    }
-
     public class MellevoCommonInstaller : Installer<MellevoCommonInstaller>
     {
         public override void InstallBindings()
