@@ -70,7 +70,7 @@ namespace ModestTree.DorriZa
             _isCreated = true;
             CreateUi();
 
-            RootControl.SetFocusable(true);
+            RootControl.IsFocusable = true;
             _inputManager.SetFocus(RootControl);
             RootControl.gameObject.SetActive(false);
         }

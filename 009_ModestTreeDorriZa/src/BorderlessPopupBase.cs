@@ -51,7 +51,7 @@ namespace ModestTree.DorriZa
 
         public override void Dispose()
         {
-            if (_hasDisposed)
+            if (_isDisposed)
             {
                 return;
             }
@@ -127,7 +127,7 @@ namespace ModestTree.DorriZa
             // Let users clean up bindings for this instance
             _closeStream.OnNext(Unit.Default);
 
-            if (!_hasDisposed)
+            if (!_isDisposed)
             {
                 Dispose();
             }

@@ -94,7 +94,7 @@ namespace ModestTree.DorriZa
             }
 
             _view.CloseButton.Events.ControlPress
-                .Subscribe(delegate { OnCloseButtonMouseDown(); }).AddTo(this);
+                .Subscribe(_ => OnCloseButtonMouseDown()).AddTo(this);
 
             _view.RootControl.Events.KeyPress
                 .Subscribe(OnKeyPress).AddTo(this);
@@ -304,7 +304,7 @@ namespace ModestTree.DorriZa
             var point = args.TryGetCanvasPosition_TopRaycastHit();
             if (point.HasValue)
             {
-                args.UseForDrag();
+                args.UseForDrag(null);
                 _isMoving = true;
                 _lastPosition = point.Value;
             }
@@ -412,7 +412,7 @@ namespace ModestTree.DorriZa
                 _closedStream.OnCompleted();
             }
 
-            if (!_hasDisposed)
+            if (!_isDisposed)
             {
                 if (_dontDestroyChildWindow)
                 {

@@ -99,7 +99,7 @@ namespace ModestTree.DorriZa
             _view.OkayButton.MouseClickStream
                 .Subscribe(args => ButtonMouseClick(args))
                 .AddTo(this);
-            _view.Message.KeyPressStream
+            _view.Message.Events.KeyPress
                 .Subscribe(OnInputKeyPress)
                 .AddTo(this);
             _view.Message.lineType = MgInputField.LineType.MultiLineNewline;

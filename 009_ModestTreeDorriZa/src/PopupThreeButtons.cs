@@ -179,7 +179,7 @@ namespace ModestTree.DorriZa
                 .Subscribe(args => RightButtonMouseClick(args))
                 .AddTo(this);
 
-            _view.Message.KeyPressStream
+            _view.Message.Events.KeyPress
                 .Subscribe(OnInputKeyPress)
                 .AddTo(this);
 

@@ -124,7 +124,7 @@ namespace ModestTree.DorriZa
         {
             Hide();
 
-            if (!_hasDisposed)
+            if (!_isDisposed)
             {
                 Dispose();
             }

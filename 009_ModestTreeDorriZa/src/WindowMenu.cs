@@ -27,7 +27,9 @@ namespace ModestTree.DorriZa
             var backdropObj = new GameObject("Window Menu");
             _backdrop = backdropObj.AddComponent<MgImage>();
             _backdrop.color = new Color(0, 0, 0, 0);
-            AddDisposable(_backdrop.Events.ControlPress.Subscribe(_ => Close()));
+            // Transparent but a raycast target: a press on it reaches the button beside it.
+            var backdropButton = backdropObj.AddComponent<MgButton>();
+            AddDisposable(backdropButton.Events.ControlPress.Subscribe(_ => Close()));
             backdropObj.SetActive(false);
         }
 

@@ -15,11 +15,19 @@ namespace ModestTree.DorriZa
         /// <summary>
         /// Created lazily on first layout, so MainPanel is null until then.
         /// </summary>
-        RectTransform _content;
+        protected RectTransform _mainPanel;
+
+        /// <summary>
+        /// Names the stack's panel when a subclass creates it.
+        /// </summary>
+        public string Name
+        {
+            get; set;
+        }
 
         public override RectTransform MainPanel
         {
-            get { return _content; }
+            get { return _mainPanel; }
         }
 
         /// <summary>
@@ -33,9 +41,9 @@ namespace ModestTree.DorriZa
             }
             _windows.Clear();
 
-            if (_content != null)
+            if (_mainPanel != null)
             {
-                Object.Destroy(_content.gameObject);
+                Object.Destroy(_mainPanel.gameObject);
             }
 
             base.Dispose();
@@ -65,15 +73,15 @@ namespace ModestTree.DorriZa
 
         public override void PerformLayout(object parent, RectTransform container, Rect bounds)
         {
-            if (_content == null)
+            if (_mainPanel == null)
             {
-                _content = new GameObject("Window Stack").AddComponent<RectTransform>();
+                _mainPanel = new GameObject("Window Stack").AddComponent<RectTransform>();
             }
 
             base.PerformLayout(parent, container, bounds);
 
             // Each child fills the whole stack, with an origin at the stack's own corner.
-            _windowBounds = new Rect(0, 0, bounds.width, bounds.height);
+            _childBounds = new Rect(0, 0, bounds.width, bounds.height);
 
             for (int i = 0; i < _windows.Count; i++)
             {
@@ -81,12 +89,12 @@ namespace ModestTree.DorriZa
             }
         }
 
-        Rect _windowBounds;
+        protected Rect _childBounds;
 
         protected virtual void SetLayout(int index)
         {
             _windows[index].SetDepth(index);
-            _windows[index].PerformLayout(this, _content, _windowBounds);
+            _windows[index].PerformLayout(this, _mainPanel, _childBounds);
         }
 
         public class Factory : PlaceholderFactory<WindowStack>

@@ -45,10 +45,10 @@ namespace ModestTree.Frontend
         {
             // The appearance is created without a parent and is attached through PopupBody
             // instead.
-            _uiRegistry = uiFactory.Create(transform: null);
+            _uiRegistry = uiFactory.Create(parent: null);
             // Unlike the body, the close button is parented straight to the window transform so it
             // can be placed on the frame.
-            _closeButtonUiRegistry = closeButtonUiFactory.Create(transform: WindowTransform);
+            _closeButtonUiRegistry = closeButtonUiFactory.Create(parent: WindowTransform);
             _view = _uiRegistry.CreateView<EntrypointHostRoomView>();
 
             var closeButton = _closeButtonUiRegistry.GetRoot<Mgui.IMgButton>();

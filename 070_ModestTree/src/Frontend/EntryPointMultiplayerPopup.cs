@@ -68,7 +68,7 @@ namespace ModestTree.Frontend
             // Routes every cancel, from the button or from the base class, to the confirmation
             // pane instead of closing.
             CancelChosenSubject.Subscribe(ShowDeclinePopup).AddTo(this);
-            _view.DeclinePopupBody.LineType = Mgui.MgInputFieldTypes.LineType.MultiLineNewlineAllow;
+            _view.DeclinePopupBody.LineType = Mgui.MgInputFieldTypes.LineType.MultiLineNewline;
             // The body is an input field used only to show multi-line text, so it is made
             // read-only.
             _view.DeclinePopupBody.interactable = false;

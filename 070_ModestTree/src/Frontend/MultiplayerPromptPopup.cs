@@ -258,8 +258,8 @@ namespace ModestTree.Frontend
         {
             switch (detectedVrDevice)
             {
-                case VrSelectionHandler.VrDeviceDetectionState.Detected:
-                case VrSelectionHandler.VrDeviceDetectionState.NotDetected:
+                case VrSelectionHandler.VrDeviceDetectionState.DetectedDevice:
+                case VrSelectionHandler.VrDeviceDetectionState.DetectedNone:
                 {
                     VrButtonText = _vrSelectionHandler.IsDeviceDetected ? "Use VR" : "No VR Detected";
                     IsVrButtonTextCentered = false;
@@ -274,7 +274,7 @@ namespace ModestTree.Frontend
 
                     break;
                 }
-                case VrSelectionHandler.VrDeviceDetectionState.Detecting:
+                case VrSelectionHandler.VrDeviceDetectionState.DetectionProcessing:
                 {
                     VrButtonText = "Checking for VR...";
                     IsVrButtonTextCentered = true;
@@ -283,7 +283,7 @@ namespace ModestTree.Frontend
                     _view.VrMissingPanel.gameObject.SetActive(false);
                     break;
                 }
-                case VrSelectionHandler.VrDeviceDetectionState.NotChecking:
+                case VrSelectionHandler.VrDeviceDetectionState.NoDetectionAttempt:
                 {
                     VrButtonText = "Check for VR";
                     IsVrButtonTextCentered = false;

@@ -1,0 +1,22 @@
+using UnityEngine.UI;
+
+namespace ModestTree.Dalrelor
+{
+    public partial class MgInputManager
+    {
+        /// <summary>
+        /// A control built on the engine's selectables (an input field, a button) takes focus as
+        /// the engine's selection; any other control goes through the focus chain.
+        /// </summary>
+        public void SetFocus(IMgControlBase focusedControl)
+        {
+            if (focusedControl is IMgControl control)
+            {
+                SetFocus(control);
+                return;
+            }
+
+            ((Selectable)focusedControl).Select();
+        }
+    }
+}
