@@ -52,7 +52,7 @@ namespace ModestTree.DorriZa
         {
             // Assumes the placeholder implements IMgText; if it does not, the cast yields null and
             // this method throws.
-            var placeholderText = _view.BodyInputField.Placeholder as IMgText;
+            var placeholderText = ((IMgInputField)_view.BodyInputField).Placeholder as IMgText;
             placeholderText.FontStyle = FontStyle.Italic;
             placeholderText.Text = placeHolderText;
         }
