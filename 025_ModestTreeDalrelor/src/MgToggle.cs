@@ -241,10 +241,18 @@ namespace ModestTree.Dalrelor
             set => group = (MgToggleGroup)value;
         }
 
-        bool IMgToggleBase.IsOn
+        public bool IsOn
         {
             get => isOn;
             set => isOn = value;
+        }
+
+        /// <summary>
+        /// Sets the state as code does, without the value callback or the change streams.
+        /// </summary>
+        public void SetIsOnWithoutNotify(bool value)
+        {
+            Set(value ? States.Checked : States.Unchecked, false, false);
         }
 
         bool IMgCanvasElement.IsDestroyed => IsDestroyed();

@@ -645,7 +645,7 @@ namespace ModestTree.Dalrelor
             }
         }
 
-        void MarkSortDirty()
+        public void MarkSortDirty()
         {
             _sortDirty = true;
             SetDirty();

@@ -88,6 +88,11 @@ namespace ModestTree.Common
 
         // Deep link handling in WebGL cannot comply with a simplistic parameter for comparison as it has lots of generic options
         void ParseArguments(string[] arguments);
+
+        /// <summary>
+        /// Parses a deep link into new options; with replaceOptions they also become Options.
+        /// </summary>
+        ModestTree.Mellevo.CommandLineOptions ParseDeepLink(string deepLink, bool replaceOptions);
     }
 
     public interface ILoadingSceneLoader

@@ -44,6 +44,14 @@ namespace ModestTree.Mellevo
             OnDeepLinkActivated(deepLink);
         }
 
+        /// <summary>
+        /// Applies a reparsed link's options to the scene settings as the start does.
+        /// </summary>
+        public void ApplyDeepLinkSettings(ProductSceneSettings settings, CommandLineOptions options)
+        {
+            ProductSettingsHandler.ApplyDeepLinkSettings(settings, options);
+        }
+
         public void Dispose()
         {
             Application.deepLinkActivated -= OnDeepLinkActivated;

@@ -223,7 +223,7 @@ namespace ModestTree.Mellevo
             settings.Server.OfflineMode = _portalHelper.GetOfflineMode();
         }
 
-        void ApplyDeepLinkSettings(ProductSceneSettings settings, CommandLineOptions options)
+        internal static void ApplyDeepLinkSettings(ProductSceneSettings settings, CommandLineOptions options)
         {
             settings.DeepLink.IsDeepLink = options.IsDeepLink;
             settings.DeepLink.Host = options.DeepLinkHost;

@@ -5,6 +5,7 @@ using ModestTree.Common;
 using IUiRegistry = ModestTree.Util.IUiRegistry;
 using IMgInputManager = ModestTree.Dalrelor.IMgInputManager;
 using IMgKeyDownArgs = ModestTree.Dalrelor.IMgKeyDownArgs;
+using Mgui = ModestTree.Dalrelor;
 
 namespace ModestTree.Mellevo.Explorer
 {
