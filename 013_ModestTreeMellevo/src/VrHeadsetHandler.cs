@@ -4,6 +4,7 @@ using UnityEngine;
 using Zenject;
 using Valve.VR;
 using ModestTree.Util;
+using ModestTree.Common;
 using VRTK;
 
 namespace ModestTree.Mellevo {

@@ -109,7 +109,9 @@ namespace ModestTree.Mellevo
                 // read and so cannot be compared. A null value throws at Equals.
                 if (!value.Equals(Value) || !_subContext.CanGetValue)
                 {
+                    _isWriting = true;
                     _subContext.Value = _convertToSource((TEdit)value);
+                    _isWriting = false;
                     _valueChangeStream.OnNext(value);
                 }
             }

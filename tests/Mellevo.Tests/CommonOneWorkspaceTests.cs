@@ -6,6 +6,7 @@ using System.Threading;
 using ModestTree.Common;
 using ModestTree.Mellevo;
 using ModestTree.Util;
+using UniRx;
 using Xunit;
 using Zenject;
 
@@ -51,6 +52,20 @@ namespace Mellevo.Tests
             {
                 Directory.Delete(projectDir, true);
             }
+        }
+
+        [Fact]
+        public void AConvertedValueWriteIsToldOnceAndASourceChangeIsPassedOn()
+        {
+            var source = new ValueContext<int>(1, false);
+            IEditContext edit = new ConversionContext<int, string>(source, false, int.Parse, x => x.ToString());
+            var told = new List<object>();
+            edit.ValueChangeStream.Subscribe(told.Add);
+
+            edit.Value = "5";
+            source.Value = 7;
+
+            Assert.Equal(new object[] { "5", "7" }, told);
         }
     }
 }
