@@ -1,5 +1,4 @@
 using System;
-using Galmelia.TransfixedContext;
 using ModestTree.Util;
 using UnityEngine;
 using Zenject;

@@ -739,22 +739,22 @@ namespace ModestTree.Mellevo
                 // row's own selection, then Mixed when a descendant is selected, otherwise off.
                 if (IsParentSelected.Value && !_isInteractableWhenParentSelected)
                 {
-                    toggle.State = MgToggleStates.On;
+                    toggle.State = MgToggleStates.Checked;
                     button.colors = _selectedColors;
                 }
                 else if (_row.IsSelected)
                 {
-                    toggle.State = MgToggleStates.On;
+                    toggle.State = MgToggleStates.Checked;
                     button.colors = _selectedColors;
                 }
                 else if (IsDescendentSelected.Value)
                 {
-                    toggle.State = MgToggleStates.Mixed;
+                    toggle.State = MgToggleStates.PartiallyChecked;
                     button.colors = _unselectedColors;
                 }
                 else
                 {
-                    toggle.State = MgToggleStates.Off;
+                    toggle.State = MgToggleStates.Unchecked;
                     button.colors = _unselectedColors;
                 }
 

@@ -26,7 +26,7 @@ namespace ModestTree.Mellevo
             [UiTag("Image")]
             public IMgControl RenderImagePanel { get; private set; }
 
-            public IMgRawImage RenderImage => RenderImagePanel.GetOrAddComp<Mgui.Internal.MgRawImage>();
+            public IMgRawImage RenderImage => RenderImagePanel.GetOrAddComp<MgRawImage>();
 
             [UiTag("Target")]
             public IMgImage TargetImage { get; private set; }
