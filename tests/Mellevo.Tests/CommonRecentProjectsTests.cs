@@ -29,6 +29,7 @@ namespace Mellevo.Tests
         public void TheLastOpenedProjectComesFirstInTheNextRunAndMissingFoldersAreDropped()
         {
             var first = Project("first");
+            first.AllLanguages = new System.Collections.Generic.List<string> { "en", "fr" };
             var second = Project("second");
             var gone = Project("gone");
             var recent = StartFrontend();
@@ -37,8 +38,10 @@ namespace Mellevo.Tests
             recent.AddToPublishedProjectsList(second);
             Directory.Delete(gone.FullPath);
 
-            var names = StartFrontend().GetRecentFiles().Select(p => p.DisplayName).ToList();
-            Assert.Equal(new[] { "second", "first" }, names);
+            var reloaded = StartFrontend().GetRecentFiles();
+            Assert.Equal(new[] { "second", "first" }, reloaded.Select(p => p.DisplayName));
+            // The project's languages come back with it, for the download screen.
+            Assert.Equal(new[] { "en", "fr" }, reloaded[1].AllLanguages);
         }
     }
 }

@@ -26,6 +26,7 @@ namespace ModestTree.Common
                 DisplayName = DisplayName,
                 OnlineId = OnlineId,
                 CommonLanguages = new List<string>(CommonLanguages),
+                AllLanguages = AllLanguages == null ? null : new List<string>(AllLanguages),
                 PublishId = PublishId,
             };
         }
