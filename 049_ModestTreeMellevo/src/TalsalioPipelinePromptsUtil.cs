@@ -73,7 +73,7 @@ namespace ModestTree.Mellevo
             return _asyncProcessor.ProcessAsync(() => popup.IsClosed)
                 .ContinueWith(cont =>
                 {
-                    return PipelinePromptUtil.Responses.OK;
+                    return PipelinePromptUtil.Responses.Ok;
                 });
         }
 

@@ -252,6 +252,37 @@ namespace Mellevo.Tests
             Assert.StartsWith("Low Memory warning", errors[0]);
         }
 
+        // The player's popups are not in this scene; on this machine every permission is granted,
+        // so no permission popup may be asked for.
+        public class NoPopups : DispatchProxy
+        {
+            protected override object Invoke(MethodInfo targetMethod, object[] args)
+            {
+                throw new InvalidOperationException("popup asked for: " + targetMethod.Name);
+            }
+        }
+
+        [Fact]
+        public void AScreenshotIsSavedInTheProductsAlbumOfThePictures()
+        {
+            // A user's machine has a Pictures folder.
+            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Pictures"));
+            using var start = new Start();
+            var player = start.Project.CreateSubContainer();
+            player.BindInstance(DispatchProxy.Create<ICommonPopupHandler, NoPopups>());
+            CommonInstaller.Install(player);
+            player.Resolve<DefaultScreenCaptureHandler>().Initialize();
+            var album = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), Application.productName.Replace(" ", ""));
+            var asked = DateTime.UtcNow.AddSeconds(-1);
+
+            player.Resolve<SignalBus>().Fire(new CommonSignals.CaptureScreenshot(null));
+
+            string[] Taken() => Directory.Exists(album)
+                ? Array.FindAll(Directory.GetFiles(album, "Screenshot_*"), f => File.GetLastWriteTimeUtc(f) >= asked) : new string[0];
+            Assert.True(Start.RunUntil(() => Taken().Length == 1));
+            File.Delete(Taken()[0]);
+        }
+
         [Fact]
         public void ALinkOfAnotherSchemeGivesNoDeepLink()
         {
