@@ -56,10 +56,5 @@ namespace ModestTree.Dalrelor
         {
             source.Impl.AddTargetGraphics(value);
         }
-
-        public static void SetUseRaycastEvent(this IMgSelectable source, bool value)
-        {
-            source.Impl.UseRaycastEvent = value;
-        }
     }
 }

@@ -61,11 +61,6 @@ namespace ModestTree.Dalrelor
         }
 
         /// <summary>
-        /// The raycast claim of a selectable, which is set through its extensions.
-        /// </summary>
-        public bool UseRaycastEvent { get; set; }
-
-        /// <summary>
         /// The first of the tinted graphics; setting it replaces all of them.
         /// </summary>
         public Graphic TargetGraphic
