@@ -49,5 +49,34 @@ namespace ModestTree
         {
             File.Move(from, to);
         }
+
+        /// <summary>
+        /// A new path in the system's temporary folder; no file is made there yet.
+        /// </summary>
+        public static string CreateTemporaryFilePath()
+        {
+            return Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        }
+
+        /// <summary>
+        /// Moves a finished file over the destination in one step, so readers find either the old
+        /// file or the whole new one; the destination's folder is made first.
+        /// </summary>
+        public static void MoveConsistent(string from, string to)
+        {
+            CreateParentDirectory(to);
+            File.Move(from, to, true);
+        }
+
+        /// <summary>
+        /// Deletes the file if it is there.
+        /// </summary>
+        public static void DeleteFile(string fullPath)
+        {
+            if (File.Exists(fullPath))
+            {
+                File.Delete(fullPath);
+            }
+        }
     }
 }
