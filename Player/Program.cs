@@ -7,7 +7,7 @@ using ModestTree.Common;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using UnityEngine;
-using UnityEngine.SceneManagement;
+using SceneManager = UnityEngine.SceneManagement.SceneManager;
 using Zenject;
 
 namespace Mellevo.Player
@@ -16,10 +16,13 @@ namespace Mellevo.Player
     {
         public const string EntryScene = "EntryPoint";
         public const string MainScene = "ExplorerPlayer";
+        // The product name the engine's build settings give the player.
+        public const string ProductName = "Xplorer XR";
 
         public static int Main(string[] args)
         {
             int frames = -1;
+            Application.productName = ProductName;
             for (int i = 0; i < args.Length - 1; i++)
             {
                 if (args[i] == "--frames")

@@ -35,8 +35,8 @@ namespace UnityEngine
             set => SceneData = value;
         }
 
-        // A prefab that stands in for a missing asset: not in any scene, and its GetComponent adds the
-        // component asked for; its clones do the same.
+        // A prefab that stands in for a missing asset: not in any scene, and its GetComponent (and
+        // GetComponentInChildren) adds the component asked for; its clones do the same.
         internal bool IsPlaceholderPrefab;
         internal bool Destroying;
 
@@ -127,6 +127,8 @@ namespace UnityEngine
                 Constructing = previous;
             }
             if (!ComponentList.Contains(component)) ComponentList.Add(component);
+            // A component carried by a placeholder comes as from an asset: its serialized fields made.
+            if (IsPlaceholderPrefab) ScriptableObject.FillDefaults(component);
             return component;
         }
 
@@ -174,7 +176,12 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
         public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => ComponentsInChildren(type, includeInactive).FirstOrDefault();
+        public Component GetComponentInChildren(Type type, bool includeInactive)
+        {
+            var found = ComponentsInChildren(type, includeInactive).FirstOrDefault();
+            if (found == null && IsPlaceholderPrefab) found = GetComponent(type);
+            return found;
+        }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => ComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
         public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);

@@ -1,6 +1,7 @@
 // Stand-in of the game engine's asset loading (Resources, AssetBundle, TextAsset). No art or data assets
 // are here: a ScriptableObject type asked for gives a new instance with the engine's defaults, a prefab
 // (GameObject) is a blank placeholder that carries the components asked of it, anything else is null.
+// A loaded ScriptableObject's [SerializeField] GameObject fields (prefabs) get such placeholders.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,15 +33,30 @@ namespace UnityEngine
             {
                 var instance = ScriptableObject.CreateInstance(type);
                 instance.name = name;
+                PlaceholderPrefabFields(instance);
                 return instance;
             }
             if (type == typeof(GameObject) || type == typeof(Object))
             {
-                var prefab = new GameObject(name) { IsPlaceholderPrefab = true };
-                prefab.SceneData = null;
-                return prefab;
+                return PlaceholderPrefab(name);
             }
             return null;
+        }
+
+        // A blank prefab standing in for missing art: in no scene (inactive), its instances active.
+        static GameObject PlaceholderPrefab(string name)
+        {
+            var prefab = new GameObject(name) { IsPlaceholderPrefab = true };
+            prefab.SceneData = null;
+            return prefab;
+        }
+
+        // An asset's [SerializeField] GameObject fields hold prefabs: each gets a placeholder named after the field.
+        static void PlaceholderPrefabFields(ScriptableObject asset)
+        {
+            foreach (var f in Object.SerializedFields(asset.GetType()))
+                if (f.FieldType == typeof(GameObject) && f.IsDefined(typeof(SerializeField), false) && f.GetValue(asset) == null)
+                    f.SetValue(asset, PlaceholderPrefab(f.Name));
         }
 
         public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
