@@ -3,10 +3,15 @@
 // serialized fields, installs the project-wide context, loads the entry scene and runs the player
 // loop until Application.Quit or --frames N. Every other argument is the program's own.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using ModestTree.Common;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
 using UnityEngine;
+using UnityEngine.UI;
 using SceneManager = UnityEngine.SceneManagement.SceneManager;
 using Zenject;
 
@@ -35,7 +40,7 @@ namespace Mellevo.Player
                 }
             }
 
-            Start();
+            Start(args);
 
             for (int frame = 0; frame != frames && !PlayerLoop.QuitRequested; frame++)
             {
@@ -45,26 +50,76 @@ namespace Mellevo.Player
         }
 
         // Registers the scenes, installs the project-wide context and loads the entry scene.
-        public static void Start()
+        public static void Start(params string[] arguments)
         {
+            GiveAssets();
             ProjectContext.DefaultScriptableObjectInstallers.Add(
                 ScriptableObject.CreateInstance<ExplorerPlayerProjectWideInstaller>());
+            // In the editor's play mode (this build) the parser reads the command line from a field
+            // of the global installer asset; the host hands it the program's own arguments.
+            if (ProjectContext.Instance.Container.Resolve<ICommandLineParser>() is EditorCommandLineParser parser)
+            {
+                parser.ParseArguments(new[] { "" }.Concat(arguments).ToArray());
+            }
 
-            RegisterScene(EntryScene, typeof(ProductConfigurationInstaller), typeof(CommonConfigurationInstaller));
-            RegisterScene("LoadingScene", typeof(LoadingSceneInstaller));
+            SceneManager.sceneLoaded += (scene, mode) => Debug.Log($"Scene '{scene.name}' loaded");
+            RegisterScene(EntryScene, "ModestTree.Mellevo.ProductConfigurationInstaller", "ModestTree.Mellevo.CommonConfigurationInstaller");
+            RegisterScene("LoadingScene", "ModestTree.Mellevo.LoadingSceneInstaller");
+            RegisterScene(MainScene, "ModestTree.Mellevo.Explorer.ExplorerPlayerRunnerInstaller");
+            RegisterScene("CriticalErrorScene", "ModestTree.Mellevo.CriticalErrorSceneInstaller");
 
             SceneManager.LoadScene(EntryScene);
         }
 
-        static void RegisterScene(string name, params Type[] installerTypes)
+        // The asset parts that the code looks up by name, as the engine's asset files give them:
+        // the loading panel prefab's parts, listed on its UI mock.
+        public static void GiveAssets()
+        {
+            var popupUi = Resources.Load<ExplorerPlayerLoadingPopupUiInstaller>("Installers/" + nameof(ExplorerPlayerLoadingPopupUiInstaller));
+            var panel = (GameObject)typeof(ExplorerPlayerLoadingPopupUiInstaller)
+                .GetField("LoadingPanel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(popupUi);
+            panel.AddComponent<RectTransform>();
+            var parts = new List<UiMock.ComponentPair>();
+            T Part<T>(string id, Transform parent) where T : Component
+            {
+                var part = new GameObject(id, typeof(RectTransform));
+                part.transform.SetParent(parent, false);
+                var component = part.GetComponent<T>() ?? part.AddComponent<T>();
+                parts.Add(new UiMock.ComponentPair { Id = id, Component = component });
+                return component;
+            }
+            foreach (var id in new[] { "BackgroundImage", "SplashScreenImage", "Logo" })
+            {
+                Part<Image>(id, panel.transform);
+            }
+            foreach (var id in new[] { "HintText", "HintTitle", "LoadingText" })
+            {
+                Part<Text>(id, panel.transform);
+            }
+            Part<RectTransform>("LoadingScreenElements", panel.transform);
+            Part<RectTransform>("LogoAndSliderPanel", panel.transform);
+            var bar = Part<Slider>("LoadingProgressBar", panel.transform);
+            bar.fillRect = Part<Image>("Fill", bar.transform).rectTransform;
+            panel.GetComponent<UiMock>().Components = parts.ToArray();
+        }
+
+        // A scene's context names its installers; one whose class is not in the build is missing,
+        // as the engine warns of a missing script.
+        static void RegisterScene(string name, params string[] installerNames)
         {
             SceneManager.RegisterScene(name, () =>
             {
                 var root = new GameObject("SceneContext");
                 root.SetActive(false);
                 var context = root.AddComponent<SceneContext>();
-                foreach (var type in installerTypes)
+                foreach (var installerName in installerNames)
                 {
+                    var type = typeof(ProductConfigurationInstaller).Assembly.GetType(installerName);
+                    if (type == null)
+                    {
+                        Debug.LogWarning($"Scene '{name}': the referenced script {installerName} on SceneContext is missing (not in the build)");
+                        continue;
+                    }
                     var installer = (MonoInstaller)root.AddComponent(type);
                     if (installer is ProductConfigurationInstaller entry)
                     {
