@@ -1,4 +1,5 @@
-// Stand-in of the game engine's Profiler memory counters (read from the .NET runtime) and the
+// Stand-in of the game engine's Profiler memory counters (read from the .NET runtime), its capture
+// switches (kept, nothing recorded) and the
 // Assertions namespace's exception.
 using System;
 
@@ -9,6 +10,11 @@ namespace UnityEngine.Profiling
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
         public static long GetTotalReservedMemoryLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
         public static long GetTotalUnusedReservedMemoryLong() => Math.Max(0, GetTotalReservedMemoryLong() - GetTotalAllocatedMemoryLong());
+
+        // A capture keeps its settings and records nothing.
+        public static bool enabled { get; set; }
+        public static string logFile { get; set; } = "";
+        public static bool enableBinaryLog { get; set; }
     }
 }
 
