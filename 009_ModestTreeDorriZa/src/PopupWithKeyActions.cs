@@ -7,6 +7,7 @@ namespace ModestTree.DorriZa
 {
     public abstract class PopupWithKeyActions : PopupBase
     {
+        protected const float WindowMargin = 10;
         protected bool _closeOnEscape = false;
         protected bool _closeOnSubmit = false;
 

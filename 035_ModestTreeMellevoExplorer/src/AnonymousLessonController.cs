@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Frontend;
 using ModestTree.Dalrelor;
@@ -54,6 +56,45 @@ namespace ModestTree.Mellevo.Explorer
         public void UnregisterView(AnonymousLessonView view)
         {
             _activeViews.Remove(view);
+        }
+
+        /// <summary>
+        /// Lists the project's lessons on every view and launches the one the user picks;
+        /// completes with whether the launch went ahead.
+        /// </summary>
+        public async Task<bool> StartAnonymousLesson(ProjectsHelper.ProjectModel projectModel, CancellationToken token)
+        {
+            var rowModels = new List<LessonRowModel>();
+            foreach (var lesson in await _lessonHelper.GenerateLessonModelsForProject(projectModel.LocalPath))
+            {
+                var rowModel = new LessonRowModel(lesson);
+                rowModel.LessonClickedStream.Subscribe(SelectLesson).AddTo(rowModel);
+                rowModels.Add(rowModel);
+            }
+
+            foreach (var view in _activeViews)
+            {
+                view.Panel.LessonList.Clear();
+                view.Panel.LessonList.AddRange(rowModels);
+                foreach (var row in view.Panel.LessonList.CurrentRows)
+                {
+                    ((LessonRowModel)row.BoundObject).OnRowModelAdded(view, row);
+                }
+            }
+
+            try
+            {
+                var lessonModel = await _lessonStream.Take(1).ToTask(token);
+                return await _launchController.TryLaunchSinglePlayer(projectModel, lessonModel, null, token);
+            }
+            finally
+            {
+                foreach (var view in _activeViews)
+                {
+                    view.Panel.LessonList.Clear();
+                }
+                rowModels.ForEach(rowModel => rowModel.Dispose());
+            }
         }
 
         private void SelectLesson(LessonRowModel lessonRowModel)

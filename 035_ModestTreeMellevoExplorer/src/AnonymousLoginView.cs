@@ -87,6 +87,15 @@ namespace ModestTree.Mellevo.Explorer
             Panel.UsernameField.Text = string.Empty;
         }
 
+        /// <summary>
+        /// Readies the guest form, where a guest gives only an e-mail address: shown and emptied.
+        /// </summary>
+        public void ConfigureForEmailOnly()
+        {
+            Show();
+            ResetFields();
+        }
+
         public class View
         {
             [UiTagRoot]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
@@ -91,6 +92,34 @@ namespace ModestTree.Mellevo.Explorer
         public void UnregisterView(AccountRegistrationView view)
         {
             _activeViews.Remove(view);
+        }
+
+        /// <summary>
+        /// Shows the form until the user registers or returns; completes with the registered
+        /// e-mail, or null on Return.
+        /// </summary>
+        public async Task<string> Start(CancellationToken token)
+        {
+            foreach (var view in _activeViews)
+            {
+                view.Show();
+            }
+
+            SetStatusText();
+            SetInteractable(true);
+
+            try
+            {
+                return await _closeStream.Take(1).ToTask(token);
+            }
+            finally
+            {
+                SetInteractable(false);
+                foreach (var view in _activeViews)
+                {
+                    view.Hide();
+                }
+            }
         }
 
         private void OnRegisterButtonPressed()

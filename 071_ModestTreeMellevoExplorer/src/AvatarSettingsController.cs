@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using ModestTree;
 using ModestTree.Common;
@@ -91,6 +92,36 @@ namespace ModestTree.Mellevo.Explorer
         public void UnregisterView(AvatarSettingsView view)
         {
             _activeViews.Remove(view);
+        }
+
+        /// <summary>
+        /// Shows the avatar screen, full screen with its Next button when the avatar is picked
+        /// before entering; the choice is saved when Next is pressed or the screen is left.
+        /// </summary>
+        public async Task<bool> StartAvatarSettings(bool fullscreen, CancellationToken token)
+        {
+            await LoadAvatarSettings();
+
+            foreach (var view in _activeViews)
+            {
+                view.SetFullScreen(fullscreen);
+                view.Panel.NextButton.gameObject.SetActive(fullscreen);
+                view.Show();
+            }
+
+            try
+            {
+                await _nextStream.Take(1).ToTask(token);
+                return true;
+            }
+            finally
+            {
+                foreach (var view in _activeViews)
+                {
+                    view.Hide();
+                }
+                _asyncProcessor.Process(SaveAvatarSettings());
+            }
         }
 
         private async Task LoadAvatarSettings()

@@ -110,6 +110,50 @@ namespace ModestTree.Mellevo.Explorer
             _activeViews.Remove(view);
         }
 
+        /// <summary>
+        /// Shows the download popups while the installer downloads. Completes with the installer's
+        /// path; after a failure, with the download's path once the user closes the popup; a
+        /// cancel press throws OperationCanceledException.
+        /// </summary>
+        public async Task<string> StartDownload(string url, CancellationToken token)
+        {
+            using var downloadSource = CancellationTokenSource.CreateLinkedTokenSource(token);
+            var popups = _popupController.GetInstallerDownloadPopups();
+            foreach (var popup in popups)
+            {
+                popup.Show();
+            }
+
+            _installerExePath = null;
+            var completeTask = _completeStream.Take(1).ToTask(token);
+            var cancelTask = _cancelStream.Take(1).ToTask(token);
+            _asyncProcessor.Process(DownloadInstaller(url, downloadSource.Token));
+
+            try
+            {
+                if (await Task.WhenAny(completeTask, cancelTask) == cancelTask)
+                {
+                    downloadSource.Cancel();
+                    throw new OperationCanceledException();
+                }
+
+                if (await completeTask)
+                {
+                    return _installerExePath;
+                }
+
+                await cancelTask;
+                return _downloadPath;
+            }
+            finally
+            {
+                foreach (var popup in popups)
+                {
+                    popup.Close(true);
+                }
+            }
+        }
+
         async Task DownloadInstaller(string url, CancellationToken token)
         {
             _downloadPath = System.IO.Path.GetTempFileName();

@@ -149,6 +149,104 @@ namespace ModestTree.Mellevo.Explorer
         }
 
         /// <summary>
+        /// Runs the signed-in screens from Projects on: a sidebar press swaps the screen, Exit asks
+        /// before quitting, the offline button goes offline (or back online from offline mode).
+        /// Ends with Logout on sign-out or a revoked session, GoOnline, or None when a screen ends.
+        /// </summary>
+        public async Task<Result> StartNavigationBar(CancellationToken token)
+        {
+            RefreshProfile();
+
+            var screen = SidebarButton.Projects;
+            var screenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
+            var screenTask = StartScreen(screen, screenSource.Token);
+
+            try
+            {
+                while (true)
+                {
+                    var sidebarTask = _sidebarStream.Take(1).ToTask(token);
+                    var logoutTask = _logoutStream.Take(1).ToTask(token);
+                    var offlineTask = _offlineStream.Take(1).ToTask(token);
+                    var exitTask = _exitStream.Take(1).ToTask(token);
+
+                    var finished = await Task.WhenAny(screenTask, sidebarTask, logoutTask, offlineTask, exitTask);
+                    token.ThrowIfCancellationRequested();
+
+                    if (finished == screenTask)
+                    {
+                        await screenTask;
+                        return Result.None;
+                    }
+
+                    if (finished == logoutTask)
+                    {
+                        return Result.Logout;
+                    }
+
+                    if (finished == offlineTask)
+                    {
+                        if (_sceneSettings.Server.OfflineMode)
+                        {
+                            return Result.GoOnline;
+                        }
+
+                        if (await GoOffline())
+                        {
+                            _sceneSettings.Server.OfflineMode = true;
+                            RefreshProfile();
+                            RefreshScreen(screen);
+                        }
+                        else
+                        {
+                            RefreshProfile();
+                        }
+                        continue;
+                    }
+
+                    if (finished == exitTask)
+                    {
+                        if (await _popupController.ShowExitPopup(token))
+                        {
+                            _signalBus.Fire(new ApplicationWantsToQuitSignal());
+                        }
+                        continue;
+                    }
+
+                    screenSource.Cancel();
+                    screenSource.Dispose();
+                    HideSubMenus();
+                    foreach (var view in _activeViews)
+                    {
+                        view.SetSelectedSidebarButton(screen, false);
+                    }
+
+                    screen = sidebarTask.Result;
+                    screenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
+                    screenTask = StartScreen(screen, screenSource.Token);
+                }
+            }
+            finally
+            {
+                screenSource.Cancel();
+                screenSource.Dispose();
+                _currentSidebarButton = SidebarButton.None;
+            }
+        }
+
+        Task<bool> StartScreen(SidebarButton screen, CancellationToken token)
+        {
+            _currentSidebarButton = screen;
+
+            foreach (var view in _activeViews)
+            {
+                view.SetSelectedSidebarButton(screen, true);
+            }
+
+            return GetCurrentScreenTask(screen, token);
+        }
+
+        /// <summary>
         /// Only the four real screens are valid; None or any other value throws rather than
         /// starting nothing.
         /// </summary>

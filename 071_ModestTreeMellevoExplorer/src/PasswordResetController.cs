@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Frontend;
@@ -52,6 +53,36 @@ namespace ModestTree.Mellevo.Explorer
         public void UnregisterView(PasswordResetView view)
         {
             _activeViews.Remove(view);
+        }
+
+        /// <summary>
+        /// Shows the screen and sends a reset e-mail for each Reset press until the user returns.
+        /// </summary>
+        public async Task Start(CancellationToken token)
+        {
+            Show();
+            SetInteractableState(true);
+
+            var returnTask = _returnStream.Take(1).ToTask(token);
+
+            while (true)
+            {
+                var resetPasswordTask = _resetPasswordStream.Take(1).ToTask(token);
+
+                if (await Task.WhenAny(returnTask, resetPasswordTask) != resetPasswordTask)
+                {
+                    break;
+                }
+
+                // Input stays locked while the request is in flight, so a second press cannot
+                // send twice.
+                SetInteractableState(false);
+                await SendPasswordReset(_email);
+                SetInteractableState(true);
+            }
+
+            Hide();
+            await returnTask;
         }
 
         /// <summary>

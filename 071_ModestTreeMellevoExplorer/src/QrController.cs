@@ -78,6 +78,44 @@ namespace ModestTree.Mellevo.Explorer
             _activeViews.Remove(view);
         }
 
+        /// <summary>
+        /// Shows the scanner popups and scans the camera until a value is accepted; completes
+        /// with that value, or null when the user cancels.
+        /// </summary>
+        public async Task<string> GetQrCode(CancellationToken token)
+        {
+            var popups = _popupController.GetQrScannerPopups();
+            foreach (var popup in popups)
+            {
+                popup.Show();
+            }
+
+            var resultTask = _resultStream.Take(1).ToTask(token);
+            var cancelTask = _cancelStream.Take(1).ToTask(token);
+
+            _adjusted = false;
+            _scanning = true;
+            _qrCameraController.StartCamera();
+            _asyncProcessor.Process(UpdateScanning(token));
+
+            try
+            {
+                await Task.WhenAny(resultTask, cancelTask);
+                token.ThrowIfCancellationRequested();
+                return resultTask.IsCompleted ? resultTask.Result : null;
+            }
+            finally
+            {
+                _scanning = false;
+                _qrCameraController.DisableScanning();
+                _qrCameraController.StopCamera();
+                foreach (var popup in popups)
+                {
+                    popup.Close(true);
+                }
+            }
+        }
+
         // Give the user a visual cue of where we're doing QR recognition in the view
         async Task UpdateScanning(CancellationToken token)
         {

@@ -173,6 +173,120 @@ namespace ModestTree.Mellevo.Explorer
 			_activeViews.Remove(view);
 		}
 
+		/// <summary>
+		/// Fills the screen from the saved settings and handles its buttons until the saved server
+		/// is reset or a server connects; both end the screen so the user logs in again.
+		/// </summary>
+		public async Task<bool> StartSettings(CancellationToken token)
+		{
+			_isOffline = _sceneSettings.Server.OfflineMode;
+			_autoDetectVr = _vrSelectionHandler.AutoDetectVr;
+			_vrPreference = _vrSelectionHandler.SavedPreference;
+			_serverUrl = _isOffline ? string.Empty : _sceneSettings.Server.ApiUrl;
+
+			// A stored "host:port" proxy gives its domain and port; no colon leaves the port empty.
+			var proxyUrl = _sceneSettings.Proxy.Url ?? string.Empty;
+			_proxyDomain = proxyUrl.Split(':')[0];
+			_proxyPort = proxyUrl.Contains(":") ? proxyUrl.Split(':')[1] : string.Empty;
+			_proxyUsername = _sceneSettings.Proxy.Username;
+			_proxyPassword = _sceneSettings.Proxy.Password;
+			_disableCertPinning = _sceneSettings.Proxy.DisableCertPinning;
+			_preferredLanguage = _sceneSettings.LanguageInfo.UserPreferredLanguage;
+
+			var languageIndex = _cultures.FindIndex(cultureInfo => cultureInfo.Name == _preferredLanguage);
+			foreach (var view in _activeViews)
+			{
+				view.Panel.ServerNameField.Text = _isOffline ? string.Empty : ApiHelper.ServerAddressToName(_serverUrl);
+				view.Panel.ServerUrlField.Text = _serverUrl;
+				UpdateProxyUi(view);
+
+				if (languageIndex >= 0)
+				{
+					view.Panel.LanguageDropdown.SelectedOption = view.Panel.LanguageDropdown.Options[languageIndex];
+				}
+				view.Panel.AutoDetectVrToggleCheck.gameObject.SetActive(_autoDetectVr);
+				view.Panel.VrToggleCheck.gameObject.SetActive(_vrPreference);
+			}
+
+			RefreshViews();
+
+			// Input is allowed only after the fields are filled, so filling them is no user edit.
+			_allowInput = true;
+			try
+			{
+				while (true)
+				{
+					var resetServerTask = _resetServerStream.Take(1).ToTask(token);
+					var verifyServerTask = _verifyServerStream.Take(1).ToTask(token);
+					var verifyProxyTask = _verifyProxyStream.Take(1).ToTask(token);
+					var resetProxyTask = _resetProxyStream.Take(1).ToTask(token);
+					var infoTask = _infoStream.Take(1).ToTask(token);
+					var deleteAccountTask = _deleteAccountStream.Take(1).ToTask(token);
+					var sendLogsTask = _sendLogsStream.Take(1).ToTask(token);
+
+					var result = await Task.WhenAny(resetServerTask, verifyServerTask, verifyProxyTask,
+						resetProxyTask, infoTask, deleteAccountTask, sendLogsTask);
+					token.ThrowIfCancellationRequested();
+
+					if (result == resetServerTask)
+					{
+						// The licence goes back to the server it came from before the address is
+						// forgotten.
+						_asyncProcessor.Process(_licenseHelper.ReturnLicense(ApiHelper.ApiUrl, null));
+						_isOffline = true;
+						_serverUrl = string.Empty;
+						_portalHelper.SaveApiUrl(string.Empty);
+						_sceneSettings.Server.ApiUrl = string.Empty;
+						_licenseHelper.License = null;
+						_signalBus.Fire(new FrontendToastMessageSignal("Server", "No server saved, returning to login screen.", ToastHandler.Types.Info));
+						return true;
+					}
+
+					if (result == verifyServerTask)
+					{
+						// Only a server that answers ends the screen; a failure waits for the next
+						// press.
+						if (await VerifyServer(_serverUrl, token))
+						{
+							return true;
+						}
+					}
+					else if (result == verifyProxyTask)
+					{
+						await VerifyProxy(_serverUrl);
+					}
+					else if (result == resetProxyTask)
+					{
+						_proxyDomain = _proxyPort = _proxyUsername = _proxyPassword = string.Empty;
+						_disableCertPinning = false;
+						foreach (var view in _activeViews)
+						{
+							UpdateProxyUi(view);
+						}
+						SaveProxySettings();
+						_signalBus.Fire(new FrontendToastMessageSignal("Proxy Settings", "Reset proxy to default.", ToastHandler.Types.Success));
+					}
+					else if (result == deleteAccountTask)
+					{
+						await _popupController.ShowAccountDeletionPopup();
+					}
+					else if (result == sendLogsTask)
+					{
+						await SendReportAsync();
+					}
+					else if (result == infoTask)
+					{
+						await _popupHandler.DisplayMessageAsync("About",
+							BuildVersionHelper.SuiteVersionInfo.NullSafeToString() + "\n" + BuildVersionHelper.VersionInfo.NullSafeToString(), token);
+					}
+				}
+			}
+			finally
+			{
+				_allowInput = false;
+			}
+		}
+
 		public void RefreshViews()
 		{
 			foreach (var view in _activeViews)
@@ -206,7 +320,7 @@ namespace ModestTree.Mellevo.Explorer
 				}
 
 				var fullUrl = _serverUrl.TrimEnd(UrlUtil.PathSeparators);
-				await _productVersionController.StartProductVersion(fullUrl, allowOffline: false, token);
+				await _productVersionController.StartProductVersion(fullUrl, false, token);
 				_signalBus.Fire(new FrontendToastMessageSignal("Connect to Server", "Connected to the server. Returning to login screen", ToastHandler.Types.Success));
 
 				// ApiUrl is switched and persisted only after StartProductVersion finishes; if

@@ -42,6 +42,34 @@ namespace ModestTree.Util
                 return key?.GetValue(valueName);
             }
         }
+
+        /// <summary>
+        /// Starts the program image at the path with the given switches, e.g. an installer with
+        /// "/Update /SS".
+        /// </summary>
+        public static void OpenImageWithArgs(string path, params WindowsArgument[] arguments)
+        {
+            var switches = string.Join(" ", System.Array.ConvertAll(arguments, argument => argument.ToString()));
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path, switches) { UseShellExecute = true });
+        }
+
+        /// <summary>
+        /// One switch of a started program, written "/Name".
+        /// </summary>
+        public class WindowsArgument
+        {
+            public WindowsArgument(string name)
+            {
+                Name = name;
+            }
+
+            public string Name { get; private set; }
+
+            public override string ToString()
+            {
+                return "/" + Name;
+            }
+        }
     }
 
 }

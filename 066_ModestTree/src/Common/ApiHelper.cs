@@ -60,6 +60,11 @@ namespace ModestTree.Common
             }
         }
 
+        /// <summary>
+        /// Lets the log-in screen log in with the held credentials without a press.
+        /// </summary>
+        public static bool AllowAutoLogin { get; set; }
+
         public static string AccessToken
         {
             get
@@ -532,6 +537,7 @@ namespace ModestTree.Common
             Code400,
             Code500,
             ServerConnectionError,
+            UnknownError = Unhandled,
         }
     }
 }

@@ -48,7 +48,8 @@ namespace ModestTree.Common
         NoError,
         NoApiUrl,
         NoSharedLink,
-        InvalidSharedLink
+        InvalidSharedLink,
+        UnknownSharedLink
     }
 
     /// <summary>
@@ -88,6 +89,12 @@ namespace ModestTree.Common
 
         // Deep link handling in WebGL cannot comply with a simplistic parameter for comparison as it has lots of generic options
         void ParseArguments(string[] arguments);
+
+        /// <summary>
+        /// Parses a deep link that arrives while the program runs; with replaceOptions the parsed
+        /// options become Options.
+        /// </summary>
+        ModestTree.Mellevo.CommandLineOptions ParseDeepLink(string deepLink, bool replaceOptions);
     }
 
     public interface ILoadingSceneLoader

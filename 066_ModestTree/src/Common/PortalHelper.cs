@@ -285,10 +285,10 @@ namespace ModestTree.Common
             return result;
         }
 
-        public async Task<InfoResult> GetServerInfo(string apiUrl)
+        public async Task<InfoResult> GetServerInfo(string apiUrl, CancellationToken token = default)
         {
             var result = new InfoResult();
-            var cancelToken = new CancellationTokenSource(DefaultWaitTimeMilliseconds);
+            var cancelToken = CancellationTokenSource.CreateLinkedTokenSource(token); cancelToken.CancelAfter(DefaultWaitTimeMilliseconds);
             var restRequest = new JsonWebServiceProxy.RequestDescriptor()
             {
                 Url = UrlUtil.Combine(apiUrl, "info"),
@@ -1139,9 +1139,9 @@ namespace ModestTree.Common
         /// The token is passed in so the user can be looked up with a token that is not yet the
         /// helper's own, for example one from a shared link.
         /// </summary>
-        public async Task<User> GetCurrentUser(string token)
+        public async Task<User> GetCurrentUser(string token, CancellationToken cancellationToken = default)
         {
-            var cancelToken = new CancellationTokenSource(DefaultWaitTimeMilliseconds);
+            var cancelToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken); cancelToken.CancelAfter(DefaultWaitTimeMilliseconds);
             try
             {
                 var request = new JsonWebServiceProxy.RequestDescriptor()
@@ -1859,6 +1859,22 @@ namespace ModestTree.Common
 
         }
 
+        /// <summary>
+        /// Logs in with the session that the scanned QR code opened, once the portal has approved
+        /// it; null while it is not approved.
+        /// </summary>
+        public async Task<LoginResult> LoginQr(string qrCode, string sessionId)
+        {
+            var check = await CheckQrCode(sessionId);
+            if (check == null || string.IsNullOrEmpty(check.RefreshToken))
+            {
+                Log.Warn("LoginQr: the session of QR code '{0}' is not approved", qrCode);
+                return null;
+            }
+
+            return await LoginWithToken(check.Username, check.RefreshToken);
+        }
+
         public async Task<QrCheckResponse> CheckQrCode(string sessionId)
         {
             var cancelToken = new CancellationTokenSource(DefaultWaitTimeMilliseconds);
@@ -2120,6 +2136,15 @@ namespace ModestTree.Common
                 Droid3 = 2,
                 HumanMale = 3,
                 HumanFemale = 4,
+
+                // The names the avatar screens give the same models.
+                Male = HumanMale,
+                Female = HumanFemale,
+                DefaultDroid = Droid1,
+                ZooperDroid = Droid2,
+                MechDroid = Droid3,
+                DefaultHuman = HumanMale,
+                BijouMallFemale = HumanFemale,
             }
 
 			public AvatarColors GetAvatarColors()
@@ -2213,6 +2238,10 @@ namespace ModestTree.Common
             public string id;
             public string username;
             public string email;
+
+            public string Id => id;
+            public string Username => username;
+            public string Email => email;
         }
 
         public class ApiProjectContainer

@@ -276,6 +276,10 @@ namespace ModestTree.Common
             public string Language;
             [Field]
             public string ProjectId;
+            [Field]
+            public string StartupState;
+            [Field]
+            public bool ShowLanguageToggleButton;
         }
 
         [Serializable]
@@ -428,6 +432,14 @@ namespace ModestTree.Common
             public bool IsReviewLink;
             [Field]
             public bool ReviewLinkPresenterTools;
+
+            /// <summary>
+            /// A deep link that brought a token the portal accepted logs in by itself.
+            /// </summary>
+            public bool HasValidLogin()
+            {
+                return IsDeepLink && HasValidToken;
+            }
         }
 
         [Serializable]

@@ -169,6 +169,17 @@ namespace ModestTree.Mellevo
             return _options;
         }
 
+        public CommandLineOptions ParseDeepLink(string deepLink, bool replaceOptions)
+        {
+            var previous = _options;
+            var options = ParseDeepLink<CommandLineOptions>(deepLink);
+            if (!replaceOptions)
+            {
+                _options = previous;
+            }
+            return options;
+        }
+
         public void ParseArguments()
         {
             ParseArgumentsIntoOptions(Arguments);

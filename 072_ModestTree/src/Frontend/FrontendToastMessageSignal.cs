@@ -19,7 +19,7 @@ namespace ModestTree.Frontend
         public float? Duration { get; }
         public Action OnDismissed { get; }
 
-        public FrontendToastMessageSignal(string header, string body, ToastHandler.Types toastType, float? MessageTimeout = null, Action onDisplayCompleted = null)
+        public FrontendToastMessageSignal(string header, string body, ToastHandler.Types toastType = ToastHandler.Types.Info, float? MessageTimeout = null, Action onDisplayCompleted = null)
         {
             Title = header;
             Message = body;
