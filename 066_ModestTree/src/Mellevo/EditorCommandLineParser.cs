@@ -48,6 +48,18 @@ namespace ModestTree.Mellevo
             ParseArgumentsIntoOptions(arguments);
         }
 
+        public CommandLineOptions ParseDeepLink(string deepLink, bool replaceOptions)
+        {
+            var previous = _options;
+            ParseDeepLink(deepLink);
+            var options = _options;
+            if (!replaceOptions)
+            {
+                _options = previous;
+            }
+            return options;
+        }
+
         void ParseArgumentsIntoOptions(string[] arguments)
         {
             // There is no WebGL branch here, so an editor deep link must use the product protocol.
@@ -114,18 +126,6 @@ namespace ModestTree.Mellevo
             {
                 Log.Error($"Illegal URI Scheme Protocol for the Deep Link, expected '{_productSettings.GetDeepLinkProtocol()}' but found '{destinationUri.Scheme}'");
             }
-        }
-
-        public CommandLineOptions ParseDeepLink(string deepLink, bool replaceOptions)
-        {
-            var previous = _options;
-            ParseDeepLink(deepLink);
-            var options = _options;
-            if (!replaceOptions)
-            {
-                _options = previous;
-            }
-            return options;
         }
 
         void ParseArgs(string[] arguments)
