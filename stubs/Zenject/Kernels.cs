@@ -154,12 +154,18 @@ namespace Zenject
         List<ILateTickable> _lateTickables;
         List<IFixedTickable> _fixedTickables;
 
+        // Tickables added before the bound ones are collected (a constructor may add its object
+        // while the list is being built); they join the list when it is made.
+        readonly List<ITickable> _addedEarly = new List<ITickable>();
+
         internal void Collect()
         {
             if (_tickables == null)
             {
-                _tickables = ExecutionOrder.Sort(_container, ExecutionOrder.ResolveLocal<ITickable>(_container),
+                var tickables = ExecutionOrder.Sort(_container, ExecutionOrder.ResolveLocal<ITickable>(_container),
                     c => c.TickableOrders);
+                _tickables = tickables.Concat(_addedEarly.Except(tickables)).ToList();
+                _addedEarly.Clear();
                 _lateTickables = ExecutionOrder.Sort(_container, ExecutionOrder.ResolveLocal<ILateTickable>(_container),
                     c => c.TickableOrders);
                 _fixedTickables = ExecutionOrder.Sort(_container, ExecutionOrder.ResolveLocal<IFixedTickable>(_container),
@@ -169,14 +175,12 @@ namespace Zenject
 
         public void Add(ITickable tickable)
         {
-            Collect();
-            _tickables.Add(tickable);
+            (_tickables ?? _addedEarly).Add(tickable);
         }
 
         public void Remove(ITickable tickable)
         {
-            Collect();
-            _tickables.Remove(tickable);
+            (_tickables ?? _addedEarly).Remove(tickable);
         }
 
         public void AddLate(ILateTickable tickable)

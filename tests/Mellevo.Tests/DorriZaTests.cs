@@ -1,0 +1,99 @@
+using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
+using ModestTree.DorriZa;
+using ModestTree.Util;
+using UniRx;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    public class DorriZaTests
+    {
+        // The popups' art: a screen of named parts, as the exported prefabs give them.
+        class Screen : IUiFactory
+        {
+            readonly (string Path, System.Type Component)[] _parts;
+
+            public Screen(params (string, System.Type)[] parts)
+            {
+                _parts = parts;
+            }
+
+            public string Key => null;
+
+            public IUiRegistry Create() => Create(null);
+
+            public IUiRegistry Create(Transform parent)
+            {
+                var root = new GameObject("Root", typeof(RectTransform), typeof(MgMonoControl));
+                root.transform.SetParent(parent, false);
+                foreach (var (path, component) in _parts)
+                {
+                    var at = root.transform;
+                    foreach (var name in path.Split('/'))
+                    {
+                        var child = at.Find(name);
+                        if (child == null)
+                        {
+                            child = new GameObject(name, typeof(RectTransform)).transform;
+                            child.SetParent(at, false);
+                        }
+                        at = child;
+                    }
+                    if (at.GetComponent(component) == null)
+                    {
+                        at.gameObject.AddComponent(component);
+                    }
+                }
+                return new UiRegistry(root);
+            }
+
+            public void Despawn(IUiRegistry registry)
+            {
+                Object.Destroy(registry.Root);
+            }
+        }
+
+        static DiContainer InstallPopups()
+        {
+            var container = new DiContainer();
+            UnityUtilInstaller.InstallFromResource(container);
+            MguiInstaller.InstallFromResource(container);
+            DorriZaInstaller.Install(container);
+            container.Bind<IUiFactory>().WithId("PopupWindow").FromInstance(new Screen(
+                ("Window", typeof(MgMonoControl)), ("Title", typeof(MgText)),
+                ("TitleBackground", typeof(MgMonoControl)), ("background", typeof(MgMonoControl)),
+                ("Body", typeof(MgMonoControl)), ("Clickblocker", typeof(MgMonoControl))));
+            container.Bind<IUiFactory>().WithId("PopupAppearance").FromInstance(new Screen(
+                ("OkayButton", typeof(MgButton)), ("OkeyLabel", typeof(MgText)),
+                ("Content/DialogContent", typeof(MgInputField))));
+            container.BindFactory<PopupOneButton, PopupOneButton.Factory>();
+            return container;
+        }
+
+        [Fact]
+        public void AMessagePopupShowsOnTheWindowStackAndItsButtonAnswersUntilItIsClosed()
+        {
+            var container = InstallPopups();
+            var popup = container.Resolve<PopupOneButton.Factory>().Create();
+            PopupOneButton.Result answer = null;
+            popup.ResultStream.Subscribe(result => answer = result);
+
+            popup.Show();
+            Assert.True(popup.IsVisible);
+
+            var button = popup.PopupBody.transform.Find("OkayButton").GetComponent<MgButton>();
+            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick,
+                new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+            Assert.Equal(PopupOneButton.Choices.Button, answer.Choice);
+
+            popup.Close(true);
+            Assert.True(popup.IsClosed);
+            Assert.False(popup.IsVisible);
+        }
+    }
+}
