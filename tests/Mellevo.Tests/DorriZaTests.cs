@@ -2,6 +2,7 @@ using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
 using ModestTree.Dalrelor.Unity;
 using ModestTree.DorriZa;
+using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using UniRx;
 using UnityEngine;
@@ -94,6 +95,50 @@ namespace Mellevo.Tests
             popup.Close(true);
             Assert.True(popup.IsClosed);
             Assert.False(popup.IsVisible);
+        }
+        static T Part<T>(GameObject toast, string name) where T : Component
+        {
+            var part = new GameObject(name, typeof(RectTransform));
+            part.transform.SetParent(toast.transform, false);
+            return part.AddComponent<T>();
+        }
+
+        [Fact]
+        public void AToastShowsItsTitleAndMessageAndLeavesWhenItsCloseButtonIsPressed()
+        {
+            // The toast prefab that the installer asset holds.
+            var prefab = new GameObject("Toast", typeof(RectTransform));
+            var view = prefab.AddComponent<ToastView>();
+            view.Root = prefab.AddComponent<MgViewport>();
+            view.CanvasGroup = prefab.AddComponent<CanvasGroup>();
+            view.IconPanel = Part<MgViewport>(prefab, "IconPanel");
+            view.IconImage = Part<MgImage>(prefab, "IconImage");
+            view.TitleText = Part<MgText>(prefab, "TitleText");
+            view.CloseButton = Part<MgButton>(prefab, "CloseButton");
+            view.MessageText = Part<MgText>(prefab, "MessageText");
+            view.BackgroundFill = Part<MgImage>(prefab, "BackgroundFill");
+            view.BackgroundBorder = Part<MgImage>(prefab, "BackgroundBorder");
+            Resources.Load<ToastInstaller>("Installers/ToastInstaller").ToastSettings.ToastView = view;
+            var container = new DiContainer();
+            UnityUtilInstaller.InstallFromResource(container);
+            MguiInstaller.InstallFromResource(container);
+            ToastInstaller.InstallFromResource(container);
+            var screen = new GameObject("Screen", typeof(RectTransform)).transform;
+
+            container.Resolve<ToastHandler.Factory>().Create(new ToastHandler.Factory.Args
+            {
+                Parent = (RectTransform)screen, Type = ToastHandler.Types.Warning, ToastTitle = "Maintenance",
+                ToastMessage = "The server restarts at noon", ToastDurationSeconds = -1, ClosingFadeDurationSeconds = 0,
+            });
+            var shown = screen.GetChild(0).GetComponent<ToastView>();
+            Assert.Equal("Maintenance", shown.TitleText.Text);
+            Assert.Equal("The server restarts at noon", shown.MessageText.Text);
+
+            MgInputDispatcherUtil.Execute(shown.CloseButton, MgControlEventsEnum.PointerClick,
+                new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+            PlayerLoop.RunFrame();
+
+            Assert.True(shown == null);
         }
     }
 }
