@@ -178,7 +178,7 @@ namespace ModestTree.DorriZa
                     // Only the finger that moved the most drives the pan, so fingers moving at
                     // different speeds do not add up.
                     var maxValue = touches.Max(x => x.deltaPosition.sqrMagnitude);
-                    var maxIndex = touches.IndexOf(x => x.deltaPosition.sqrMagnitude == maxValue);
+                    var maxIndex = touches.ToList().IndexOf(x => x.deltaPosition.sqrMagnitude == maxValue);
                     Vector2 normalizedTouch = touches[maxIndex].deltaPosition / scaleFactor;
 
                     PanInternal(normalizedTouch);
