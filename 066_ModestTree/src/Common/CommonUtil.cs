@@ -48,8 +48,7 @@ namespace ModestTree.Common
         NoError,
         NoApiUrl,
         NoSharedLink,
-        InvalidSharedLink,
-        UnknownSharedLink
+        InvalidSharedLink
     }
 
     /// <summary>
@@ -91,8 +90,7 @@ namespace ModestTree.Common
         void ParseArguments(string[] arguments);
 
         /// <summary>
-        /// Parses a deep link that arrives while the program runs; with replaceOptions the parsed
-        /// options become Options.
+        /// Parses a deep link into new options; with replaceOptions they also become Options.
         /// </summary>
         ModestTree.Mellevo.CommandLineOptions ParseDeepLink(string deepLink, bool replaceOptions);
     }
