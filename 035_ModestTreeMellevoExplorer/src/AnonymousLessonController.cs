@@ -74,11 +74,10 @@ namespace ModestTree.Mellevo.Explorer
 
             foreach (var view in _activeViews)
             {
-                view.Panel.LessonList.Clear();
-                view.Panel.LessonList.AddRange(rowModels);
-                foreach (var row in view.Panel.LessonList.CurrentRows)
+                view.Panel.LessonList.ClearRows();
+                foreach (var rowModel in rowModels)
                 {
-                    ((LessonRowModel)row.BoundObject).OnRowModelAdded(view, row);
+                    rowModel.OnRowModelAdded(view, view.Panel.LessonList.AddRow(rowModel));
                 }
             }
 
@@ -91,7 +90,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 foreach (var view in _activeViews)
                 {
-                    view.Panel.LessonList.Clear();
+                    view.Panel.LessonList.ClearRows();
                 }
                 rowModels.ForEach(rowModel => rowModel.Dispose());
             }

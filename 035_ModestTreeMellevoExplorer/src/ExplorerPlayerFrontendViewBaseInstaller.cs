@@ -176,7 +176,7 @@ namespace ModestTree.Mellevo.Explorer
                 .WhenInjectedInto<EntryPointSingleplayerPopup>();
             // This factory takes a list of strings that is passed to each popup it creates. The
             // multiplayer and multiplayer prompt popups follow the same pattern.
-            Container.BindFactory<List<string>, EntryPointSingleplayerPopup, EntryPointSingleplayerPopup.Factory>();
+            Container.BindFactory<List<LanguageEntry>, EntryPointSingleplayerPopup, EntryPointSingleplayerPopup.Factory>();
 
             // ---------- Multiplayer Popup
             Container.BindUiFactory("PopupWindow", "EntryPointPopups@FrontendPopupWindowCloseButton")
@@ -185,7 +185,7 @@ namespace ModestTree.Mellevo.Explorer
                 .WhenInjectedInto<EntryPointMultiplayerPopup>();
             Container.BindUiFactory("PopupCloseButton", "EntryPointPopups@CloseWindowButton")
                 .WhenInjectedInto<EntryPointMultiplayerPopup>();
-            Container.BindFactory<List<string>, EntryPointMultiplayerPopup, EntryPointMultiplayerPopup.Factory>();
+            Container.BindFactory<List<LanguageEntry>, EntryPointMultiplayerPopup, EntryPointMultiplayerPopup.Factory>();
 
             // ---------- Host Multiplayer Popup
             Container.BindUiFactory("PopupWindow", "EntryPointPopups@FrontendPopupWindowCloseButton")
@@ -230,7 +230,7 @@ namespace ModestTree.Mellevo.Explorer
                 .WhenInjectedInto<MultiplayerPromptPopup>();
             Container.BindUiFactory("PopupCloseButton", "EntryPointPopups@CloseWindowButton")
                 .WhenInjectedInto<MultiplayerPromptPopup>();
-            Container.BindFactory<List<string>, MultiplayerPromptPopup, MultiplayerPromptPopup.Factory>();
+            Container.BindFactory<List<LanguageEntry>, MultiplayerPromptPopup, MultiplayerPromptPopup.Factory>();
 
             // ---------- Account Validation Popup
             Container.BindUiFactory("PopupWindow", "EntryPointPopups@FrontendPopupWindowCloseButton")

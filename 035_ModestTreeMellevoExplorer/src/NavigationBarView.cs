@@ -24,10 +24,10 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         public class ProfileDropdownItem
         {
-            public IMgControl Control { get; private set; }
+            public IMgElement Control { get; private set; }
             public bool ShowControl { get; private set; }
 
-            public ProfileDropdownItem(IMgControl control, bool showControl)
+            public ProfileDropdownItem(IMgElement control, bool showControl)
             {
                 Control = control;
                 ShowControl = showControl;

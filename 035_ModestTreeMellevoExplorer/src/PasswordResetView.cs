@@ -1,6 +1,7 @@
 using ModestTree.Util;
 using UnityEngine;
 using Zenject;
+using ModestTree.Dalrelor;
 using Mgui = ModestTree.Dalrelor;
 
 namespace ModestTree.Mellevo.Explorer

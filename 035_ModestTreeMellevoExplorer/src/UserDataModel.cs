@@ -13,7 +13,7 @@ namespace ModestTree.Mellevo.Explorer
     /// </summary>
     public class UserDataModel
     {
-        public readonly ReactiveProperty<int> InviteCount = new ReactiveProperty<int>();
+        public readonly ReactiveProperty<int> UnreadInviteCount = new ReactiveProperty<int>();
         public readonly ReactiveProperty<UserProfile.AvatarNames> SelectedModel = new ReactiveProperty<UserProfile.AvatarNames>();
         public readonly ReactiveProperty<Color> DroidEyesHumanAccessory = new ReactiveProperty<Color>(Color.white);
         public readonly ReactiveProperty<Color> DroidBodyHumanShirt = new ReactiveProperty<Color>(Color.white);
@@ -62,7 +62,7 @@ namespace ModestTree.Mellevo.Explorer
                 // with 2 read give a count of 3.
                 count = _readInviteIds.Where(notif => !notif.read).Count();
             }
-            InviteCount.Value = count;
+            UnreadInviteCount.Value = count;
         }
     }
 }

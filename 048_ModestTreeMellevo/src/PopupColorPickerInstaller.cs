@@ -18,6 +18,12 @@ namespace ModestTree.Mellevo
         	Fixed = 0,
             Scaled = 1,
             Transparent = 2,
+
+            // The names the installers of the windows give the design they match: the docking
+            // windows' fixed popup, the frontend's scaled one, the player's transparent one.
+            DorriZa = Fixed,
+            Frontend = Scaled,
+            NeoPlayer = Transparent,
         }
 
         #endregion

@@ -139,7 +139,7 @@ namespace ModestTree.Mellevo.Explorer
             SetStatusText();
             // Input is turned back on whatever the outcome of RegisterUser, so a failed request
             // leaves the form usable again.
-            _asyncProcessor.Process(RegisterUser(), onComplete: _ =>
+            _asyncProcessor.Process(RegisterUser(), completedHandler: _ =>
             {
                 SetInteractable(true);
             });

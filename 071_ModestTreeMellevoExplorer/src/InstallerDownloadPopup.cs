@@ -69,7 +69,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             base.PerformLayout(this, container, bounds);
 
-            DorriZa.PopupBaseView popupBaseView = GetPopupBaseView();
+            var popupBaseView = GetPopupBaseView();
             popupBaseView.Body.RectTransform.SetParent(popupBaseView.Window.RectTransform.parent);
             popupBaseView.Body.RectTransform.FillToParent();
             popupBaseView.Window.gameObject.SetActive(false);

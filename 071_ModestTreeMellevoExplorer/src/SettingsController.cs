@@ -237,7 +237,6 @@ namespace ModestTree.Mellevo.Explorer
 						_serverUrl = string.Empty;
 						_portalHelper.SaveApiUrl(string.Empty);
 						_sceneSettings.Server.ApiUrl = string.Empty;
-						_licenseHelper.License = null;
 						_signalBus.Fire(new FrontendToastMessageSignal("Server", "No server saved, returning to login screen.", ToastHandler.Types.Info));
 						return true;
 					}
@@ -276,8 +275,7 @@ namespace ModestTree.Mellevo.Explorer
 					}
 					else if (result == infoTask)
 					{
-						await _popupHandler.DisplayMessageAsync("About",
-							BuildVersionHelper.SuiteVersionInfo.NullSafeToString() + "\n" + BuildVersionHelper.VersionInfo.NullSafeToString(), token);
+						await _popupHandler.DisplayMessageAsync("About", BuildVersionHelper.VersionInfo.NullSafeToString(), token);
 					}
 				}
 			}

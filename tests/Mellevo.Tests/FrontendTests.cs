@@ -33,9 +33,9 @@ namespace Mellevo.Tests
             try
             {
                 ApiHelper.ApiUrl = servers.ApiUrl;
+                // As the log-in screen signs in by a scanned code.
                 var session = await portal.PostQrCode("QR-ALICE-1", "xplorerplayer", "test device");
-                var check = await portal.CheckQrCode(session.SessionId);
-                var login = await portal.LoginWithToken(check.Username, check.RefreshToken);
+                var login = await portal.LoginQr("QR-ALICE-1", session.SessionId);
                 ApiHelper.AccessToken = login.AccessToken;
                 Assert.True(await Until(() => hub.Connected, asyncProcessor));
 

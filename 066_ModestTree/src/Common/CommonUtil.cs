@@ -48,7 +48,8 @@ namespace ModestTree.Common
         NoError,
         NoApiUrl,
         NoSharedLink,
-        InvalidSharedLink
+        InvalidSharedLink,
+        UnknownSharedLink
     }
 
     /// <summary>

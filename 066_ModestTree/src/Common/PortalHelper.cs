@@ -2080,7 +2080,13 @@ namespace ModestTree.Common
                 Building = 1,
                 Fail = 2,
                 Success = 3,
-                Unstable = 4
+                Unstable = 4,
+
+                // The names the download screen gives the same states.
+                Pending = Queued,
+                InProgress = Building,
+                Failure = Fail,
+                FinishedWithErrors = Unstable
             }
 
             public string id;
@@ -2328,6 +2334,11 @@ namespace ModestTree.Common
             public string[] AllPlatforms;
             public string[] CommonLanguages;
             public string[] AllLanguages;
+
+            /// <summary>
+            /// A download of the project asks which of its languages to take.
+            /// </summary>
+            public bool HasMoreThanOneLanguage => AllLanguages != null && AllLanguages.Length > 1;
 
             public string LastModified
             {

@@ -237,6 +237,7 @@ namespace ModestTree.Common
             [Field] public string Username;
             [Field] public string Password;
             [Field] public string Domain;
+            [Field] public bool DisableCertPinning;
         }
 
         [Serializable]

@@ -103,7 +103,8 @@ namespace ModestTree.Frontend
         public enum SelectedActions
         {
             Confirm,
-            Cancel
+            Cancel,
+            Close = Cancel
         };
 
         public class Factory : PlaceholderFactory<ProjectPromptOneButtonPopup>

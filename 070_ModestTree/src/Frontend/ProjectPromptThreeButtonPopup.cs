@@ -64,7 +64,8 @@ namespace ModestTree.Frontend
             Right,
             Center,
             Left,
-            Cancel
+            Cancel,
+            Close = Cancel
         }
 
         class View

@@ -126,7 +126,8 @@ namespace ModestTree.Frontend
         {
             Right,
             Left,
-            Cancel
+            Cancel,
+            Close = Cancel
         };
 
         public class Factory : PlaceholderFactory<ProjectPromptTwoButtonPopup>

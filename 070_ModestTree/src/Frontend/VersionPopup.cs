@@ -111,7 +111,9 @@ namespace ModestTree.Frontend
         public enum SelectedActions
         {
             Confirm,
-            Cancel
+            Cancel,
+            UpdateNow = Confirm,
+            UpdateLater = Cancel
         };
 
         public class Factory : PlaceholderFactory<VersionPopup>
