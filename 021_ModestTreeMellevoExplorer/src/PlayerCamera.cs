@@ -32,7 +32,8 @@ namespace ModestTree.Mellevo.Explorer
         {
             Slow,
             Fast,
-            Immediate
+            Immediate,
+            None
         }
 
         readonly ReactiveProperty<bool> _cameraTypeLocked = new ReactiveProperty<bool>();
@@ -307,6 +308,26 @@ namespace ModestTree.Mellevo.Explorer
             }
         }
 
+        /// <summary>
+        /// The pose a fixed camera returns to: the active state's camera pose unless a script sets it.
+        /// </summary>
+        public Vector3 FixedPosition { get; set; }
+        public Quaternion FixedRotation { get; set; }
+        public float InitialFieldOfView { get; private set; }
+        public float InitialFocusDistance { get; private set; } = 50;
+
+        /// <summary>
+        /// True while the transform is still easing toward the desired pose.
+        /// </summary>
+        public bool IsTransitioning
+        {
+            get
+            {
+                return _movementMode != MovementModes.None
+                    && (_transform.position != _desiredPosition || _transform.rotation != _desiredRotation);
+            }
+        }
+
         public IReadOnlyReactiveProperty<bool> CameraTypeLocked
         {
             get
@@ -390,6 +411,7 @@ namespace ModestTree.Mellevo.Explorer
             _settings = settings;
             _camera = camera;
             _transform = _camera.transform;
+            InitialFieldOfView = _camera.fieldOfView;
 
              _cameraEvents = _camera.gameObject.GetOrAddComp<CameraMonoBehaviourEvents>();
         }
@@ -441,6 +463,11 @@ namespace ModestTree.Mellevo.Explorer
             _transform.rotation = _desiredRotation;
         }
 
+        public void Reinitialize(PublishData publishData)
+        {
+            Reinitialize(publishData.CameraData);
+        }
+
         public void Reinitialize(CameraSettingsData cameraData)
         {
             // Defaults come first so settings missing from cameraData fall back to them, not to
@@ -480,18 +507,21 @@ namespace ModestTree.Mellevo.Explorer
             }
         }
 
-        void OnStateChanged()
+        void OnStateChanged(StateManager.StateDataChangeArgs args)
         {
-            var newState = _stateManager.FlattenedStateData;
+            var newState = args.StateData;
 
             // Offline, the saved view state drives the camera; every CameraChange value must be
             // set, or Value throws. Position and rotation skip their changed events.
-            if (!_explorerClient.IsOnline)
+            if (!_explorerClient.IsConnected.Value)
             {
                 _desiredPosition = newState.CameraChange.Position.Value;
                 _desiredRotation = newState.CameraChange.Rotation.Value;
                 this.FocusDistance = newState.CameraChange.FocusDistance.Value;
             }
+            FixedPosition = _desiredPosition;
+            FixedRotation = _desiredRotation;
+            InitialFocusDistance = this.FocusDistance;
         }
 
         float GetInterpolationSpeed(MovementModes mode)
@@ -509,6 +539,10 @@ namespace ModestTree.Mellevo.Explorer
                 case MovementModes.Immediate:
                 {
                     return _settings.InterpolationSpeeds.Immediate;
+                }
+                case MovementModes.None:
+                {
+                    return 0f;
                 }
                 default:
                 {

@@ -1192,7 +1192,14 @@ namespace ModestTree.Mellevo.Explorer
             None,
             Pc,
             Vr,
-            Ar
+            Ar,
+            ReadOnly,
+            FreePlay,
+            Model,
+
+            // The same modes under the names the newer scene controller uses
+            Normal = Pc,
+            ArTracking = Ar,
         }
 
         public struct SceneObjectHandlerArgs<T>

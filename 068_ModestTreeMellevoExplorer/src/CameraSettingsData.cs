@@ -49,12 +49,23 @@ namespace ModestTree.Mellevo.Explorer
             NavMeshFirstPerson,
             // Use on screen joystick with navmesh first person controls
             NavMeshOnScreenFirstPerson,
+
+            // Camera modes of the newer camera input handler and settings list
+            FreeFlight,
+            OnScreenFreeFlight,
+            WalkingFlight,
+            FixedLock,
+            NavMesh,
+            Human3d,
+            OnScreenNavMeshFP = NavMeshOnScreenFirstPerson,
         }
 
         public enum InputType
         {
             MouseKeyboard,
             Touch,
+
+            Standard = MouseKeyboard,
         }
 
         // Will return the same value as our legacy versions of the app

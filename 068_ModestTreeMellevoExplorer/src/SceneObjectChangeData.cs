@@ -209,6 +209,12 @@ namespace ModestTree.Mellevo.Explorer
             FlatColor,
             Glow,
             EmissionColor,
+
+            // The same effects under the names the newer tools use
+            None = NoEffect,
+            Overlay = Xray,
+            ShadowHighlight = ColoredTexture,
+            SolidHighlight = FlatColor,
         }
 
         public static class Defaults

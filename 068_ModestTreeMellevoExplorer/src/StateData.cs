@@ -34,7 +34,11 @@ namespace ModestTree.Mellevo.Explorer
             Custom,
             Animation,
             Expand,
-            None
+            None,
+
+            // The same states under the names the newer tools use
+            OriginalState = None,
+            Authoring = Custom,
         }
 
         public static class Defaults

@@ -8,12 +8,9 @@ using UnityEngine;
 using Zenject;
 using ModestTree.Mellevo;
 using ModestTree.Dalrelor;
-using ModestTree.Mellevo.Common.Ui;
 using ModestTree.DorriZa;
-using ModestTree.Debugging;
 using ModestTree.Common;
 using ModestTree;
-using ModestTree.UnityUtil;
 using ModestTree.Util;
 using ModestTree.Profiling;
 

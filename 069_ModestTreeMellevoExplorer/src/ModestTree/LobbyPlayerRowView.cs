@@ -1,5 +1,4 @@
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Ui.Core;
 using ModestTree.Util;
 using UnityEngine;
 
