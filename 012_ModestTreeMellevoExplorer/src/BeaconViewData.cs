@@ -6,8 +6,8 @@ namespace ModestTree.Mellevo.Explorer
 {
     public struct BeaconViewData
     {
-        public Vector3 Position;
-        public Quaternion Rotation;
+        public Vector3 LocalPosition;
+        public Quaternion LocalRotation;
         public bool ShowLights;
 
         public float AreaRadius;
@@ -19,8 +19,8 @@ namespace ModestTree.Mellevo.Explorer
         {
             public override void SerializeConstructor(ref BeaconViewData value, ModestTree.Util.ISerializationWriter writer)
             {
-                writer.Write("Position", value.Position);
-                writer.Write("Rotation", value.Rotation);
+                writer.Write("Position", value.LocalPosition);
+                writer.Write("Rotation", value.LocalRotation);
                 writer.Write("ShowLights", value.ShowLights);
                 writer.Write("AreaRadius", value.AreaRadius);
                 writer.Write("PillarHeight", value.PillarHeight);
@@ -28,8 +28,8 @@ namespace ModestTree.Mellevo.Explorer
 
             public override void DeserializeConstructor(out BeaconViewData value, int version, ModestTree.Util.ISerializationReader reader)
             {
-                value.Position = reader.Read<Vector3>("Position", false);
-                value.Rotation = reader.Read<Quaternion>("Rotation", false);
+                value.LocalPosition = reader.Read<Vector3>("Position", false);
+                value.LocalRotation = reader.Read<Quaternion>("Rotation", false);
                 value.ShowLights = reader.Read<bool>("ShowLights", false);
                 value.AreaRadius = reader.Read<float>("AreaRadius", false);
                 value.PillarHeight = reader.Read<float>("PillarHeight", false);

@@ -70,12 +70,5 @@ namespace ModestTree.Mellevo.Explorer
         KickUser = 17,
         MuteUser = 18,
         InviteUser = 19,
-
-        // The same commands under the names the newer handlers use
-        ToggleBeaconLight = BeaconLightsEnabled,
-        ShowDummyObject = DummySceneObjectMoveStarted,
-        HideDummyObject = DummySceneObjectMoveEnded,
-        ShowMovingObject = SceneObjectMoveStarted,
-        HideMovingObject = SceneObjectMoveEnded,
     }
 }

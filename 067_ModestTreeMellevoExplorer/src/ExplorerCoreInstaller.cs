@@ -34,6 +34,8 @@ namespace ModestTree.Mellevo.Explorer
             Container.BindInterfacesAndSelfTo<StateManager>().AsSingle();
             Container.BindInterfacesAndSelfTo<ModelManager>().AsSingle();
             Container.BindInterfacesAndSelfTo<AudioHandler>().AsSingle();
+            Container.BindInterfacesAndSelfTo<SoundObjectController>().AsSingle();
+            Container.BindMemoryPool<SoundObject, SoundObject.Pool>();
 
             // The factory's arguments must match the AudioData constructor's non-injected
             // parameters in type and order: clip handle, audio source, loop flag.

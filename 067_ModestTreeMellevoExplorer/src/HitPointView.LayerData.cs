@@ -7,6 +7,15 @@ namespace ModestTree.Mellevo.Explorer
     {
         public partial class ImageLayerView
         {
+            public string LayerName { get; private set; }
+            public bool ImageInteractable => _actionType != ActionData.ActionTypes.None;
+            public bool Interactable => ImageInteractable;
+            public Guid TextLayerTarget => _textLayerTarget ?? Guid.Empty;
+            public float TopOffset => _topOffset;
+            public float BottomOffset => _bottomOffset;
+            public float LeftOffset => _leftOffset;
+            public float RightOffset => _rightOffset;
+
             /// <summary>
             /// A full apply sets every value, falling back to the defaults; a partial apply sets
             /// only the values the change data holds. A non-interactable image takes no action.
@@ -52,6 +61,12 @@ namespace ModestTree.Mellevo.Explorer
 
         public partial class TextLayerView
         {
+            public string LayerName { get; private set; }
+            public bool TextInteractable => _actionType != ActionData.ActionTypes.None;
+            public bool Interactable => TextInteractable;
+            public UnityEngine.Color TextColor => _textColor;
+            public bool AutoScaleText => _textElement.ResizeTextForBestFit;
+
             /// <summary>
             /// Same rules as the image layer: full applies fall back to the text defaults, partial
             /// applies change only what is set.

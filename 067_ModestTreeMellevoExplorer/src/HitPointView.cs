@@ -870,6 +870,7 @@ namespace ModestTree.Mellevo.Explorer
 
             void ApplyName(string name)
             {
+                LayerName = name;
                 _imageGameObject.name = "Image layer - '" + name + "'";
             }
 
@@ -1258,6 +1259,9 @@ namespace ModestTree.Mellevo.Explorer
             public Color LineColor => _lineColor;
             public Pid? TargetObjectId => _targetObject?.Id;
             public Transform Transform => _lineRenderTransform;
+            public string LayerName { get; private set; }
+            public Guid? AnchorLayer => _anchoredLayerId;
+            public Vector2? LineAnchor => _lineAnchor;
 
             readonly SceneManager _sceneManager;
             readonly ModelManager _modelManager;
@@ -1441,6 +1445,7 @@ namespace ModestTree.Mellevo.Explorer
 
             void ApplyName(string name)
             {
+                LayerName = name;
                 _lineRenderer.name = "Target Line layer - '" + name + "'";
             }
 
@@ -1683,6 +1688,7 @@ namespace ModestTree.Mellevo.Explorer
 
             void ApplyName(string name)
             {
+                LayerName = name;
                 _textGameObject.name = "Text layer - '" + name + "'";
             }
 
@@ -1988,11 +1994,14 @@ namespace ModestTree.Mellevo.Explorer
         {
             IObservableRx<IMgPointerClickArgs> ClickedStream { get; }
             ActionData.ActionTypes ActionType { get; }
+            bool Interactable { get; }
         }
 
         public interface ILayerView : IDisposable
         {
             Guid LayerId { get; }
+            string LayerName { get; }
+            bool IsVisible { get; }
             int LayerOrder { get; }
             Transform Transform { get; }
 

@@ -26,19 +26,19 @@ namespace ModestTree.Mellevo.Explorer
 			{
 				Log.Warn("Cleaning up all the light probes in the scenes.\nThis requires asset manager to invalidate scenes caches that use real time lighting information");
 
-				var originalScene = SceneManager.GetActiveScene();
+				var originalScene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
 
-				var tmpScene = SceneManager.CreateScene("LightProbeCleanup");
-				SceneManager.SetActiveScene(tmpScene);
+				var tmpScene = UnityEngine.SceneManagement.SceneManager.CreateScene("LightProbeCleanup");
+				UnityEngine.SceneManagement.SceneManager.SetActiveScene(tmpScene);
 
 				// Done while the temporary scene is active, so the original scene is not active
 				// during the reset.
 				LightmapSettings.lightProbes = null;
 
-				SceneManager.SetActiveScene(originalScene);
+				UnityEngine.SceneManagement.SceneManager.SetActiveScene(originalScene);
 
 				// unload the tmp scene
-				await SceneManager.UnloadSceneAsync(tmpScene, UnloadSceneOptions.UnloadAllEmbeddedSceneObjects);
+				await UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync(tmpScene, UnloadSceneOptions.UnloadAllEmbeddedSceneObjects);
 			}
 			finally
 			{

@@ -31,6 +31,7 @@ namespace ModestTree.Mellevo.Explorer
         private readonly IInstantiator _instantiator;
         private readonly StateManager _stateManager;
         private readonly ModelManager _modelManager;
+        private readonly SoundObjectController _soundObjectController;
         private readonly Settings _settings;
 
         private readonly ReactiveDictionary<Pid, HitPointView> _hitPointViews = new ReactiveDictionary<Pid, HitPointView>();
@@ -83,6 +84,7 @@ namespace ModestTree.Mellevo.Explorer
             IInstantiator instantiator,
             StateManager stateManager,
             ModelManager modelManager,
+            SoundObjectController soundObjectController,
             Settings settings)
         {
             _renderingPipelineManager = renderingPipelineManager;
@@ -93,6 +95,7 @@ namespace ModestTree.Mellevo.Explorer
             _instantiator = instantiator;
             _stateManager = stateManager;
             _modelManager = modelManager;
+            _soundObjectController = soundObjectController;
             _settings = settings;
         }
 
@@ -120,6 +123,13 @@ namespace ModestTree.Mellevo.Explorer
         {
             get { return _activeSceneMode; }
         }
+
+        /// <summary>
+        /// The state's sound objects (its audio), kept by the sound object controller.
+        /// </summary>
+        public IReadOnlyReactiveDictionary<Pid, SoundObject> SoundObjectDictionary => _soundObjectController.SoundObjectDictionary;
+
+        public SoundObject GetSoundObject(Pid id) => _soundObjectController.GetSoundObject(id);
 
         public IReadOnlyReactiveProperty<IMtCamera> SceneCamera
         {
@@ -306,6 +316,7 @@ namespace ModestTree.Mellevo.Explorer
             _externalAnimations.Clear();
 
             ClearHitpoints();
+            _soundObjectController.Cleanup();
         }
 
         public void ClearHitpoints()
@@ -506,6 +517,7 @@ namespace ModestTree.Mellevo.Explorer
             ApplyCameraTransitionInternal(stateData, syncImmediate);
             ApplySceneObjectChanges(stateData, syncImmediate, syncImmediate);
             ApplyHitPointChanges(stateData, syncImmediate);
+            _soundObjectController.ApplySoundObjectChanges(stateData, syncImmediate, false);
             ApplyStateDataInternal(stateData, syncImmediate);
 
             var transitionRequired = IsTransitionNeeded();
@@ -575,6 +587,7 @@ namespace ModestTree.Mellevo.Explorer
 
             ApplySceneObjectChanges(stateData, true, syncImmediate);
             ApplyHitPointChanges(stateData, true);
+            _soundObjectController.ApplySoundObjectChanges(stateData, true, true);
 
             ApplyStateDataInternal(stateData, true);
 
@@ -605,6 +618,7 @@ namespace ModestTree.Mellevo.Explorer
 
             ApplySceneObjectChanges(stateData, true, false);
             ApplyHitPointChanges(stateData, true);
+            _soundObjectController.ApplySoundObjectChanges(stateData, true, true);
 
             ApplyStateDataInternal(stateData, true);
 

@@ -287,6 +287,25 @@ namespace ModestTree.Mellevo.Explorer
             }
         }
 
+        /// <summary>
+        /// A sound object change goes the way of a hit point change: merged into the pending batch
+        /// when connected, else applied to the active state at once.
+        /// </summary>
+        public void ApplyChange(SoundObjectData change)
+        {
+            if (_explorerClient.IsConnected.Value)
+            {
+                _hasChangesToSync = true;
+                _changesToSync.StateData.GetSoundObjectChangeData(change.Id, true).Apply(change);
+            }
+            else
+            {
+                var data = new StateData();
+                data.GetSoundObjectChangeData(change.Id, true).Apply(change);
+                ApplyChangeInternal(data, false);
+            }
+        }
+
         public void ApplyChange(SceneObjectChangeData change, bool syncImmediate = true)
         {
             if (_explorerClient.IsConnected.Value)

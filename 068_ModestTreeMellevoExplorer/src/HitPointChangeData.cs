@@ -39,6 +39,23 @@ namespace ModestTree.Mellevo.Explorer
             public static readonly Vector3 Scale = Vector3.one;
         }
 
+        public void Clear()
+        {
+            Id = default;
+            Name = null;
+            Position = null;
+            Rotation = null;
+            Scale = null;
+            Enabled = null;
+            EnabledInXr = null;
+            FaceCamera = null;
+            RenderOnTop = null;
+            ScaleWithCameraDistance = null;
+            ScaleFactor = null;
+            TemplateId = null;
+            LayerChanges.Clear();
+        }
+
         /// <summary>
         /// Layers other over this hit point: only non-null values win. A layer change is merged
         /// into this hit point's change of the same layer, or into a new one, so the layers of

@@ -25,6 +25,22 @@ namespace ModestTree.Mellevo.Explorer
         }
 
         /// <summary>
+        /// Resets every field, Id included, so the object can hold the next batch of changes.
+        /// </summary>
+        public void Clear()
+        {
+            Id = default;
+            Name = null;
+            ParentId = null;
+            Position = null;
+            Enabled = null;
+            Autoplay = null;
+            Continuous = null;
+            MediaSettingsId = null;
+            MediaSettings = null;
+        }
+
+        /// <summary>
         /// Layers other over this entry: only non-null values win, and the media settings are
         /// merged in place. Id is kept.
         /// </summary>

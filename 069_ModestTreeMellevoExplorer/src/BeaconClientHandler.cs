@@ -48,7 +48,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             // The same handlers are removed in Dispose, so they must stay the same method groups.
             _explorerClient.SubscribeToCommand(CommandTypes.PlaceBeacon, ClientBeaconPlacedReceived);
-            _explorerClient.SubscribeToCommand(CommandTypes.ToggleBeaconLight, ClientBeaconLightsEnabled);
+            _explorerClient.SubscribeToCommand(CommandTypes.BeaconLightsEnabled, ClientBeaconLightsEnabled);
             _explorerClient.SubscribeToCommand(CommandTypes.RemoveBeacon, ClientBeaconRemovedReceived);
 
             _stateManager.ActiveStateChangedStream
@@ -67,7 +67,7 @@ namespace ModestTree.Mellevo.Explorer
         public override void Dispose()
         {
             _explorerClient.UnsubscribeFromCommand(CommandTypes.PlaceBeacon, ClientBeaconPlacedReceived);
-            _explorerClient.UnsubscribeFromCommand(CommandTypes.ToggleBeaconLight, ClientBeaconLightsEnabled);
+            _explorerClient.UnsubscribeFromCommand(CommandTypes.BeaconLightsEnabled, ClientBeaconLightsEnabled);
             _explorerClient.UnsubscribeFromCommand(CommandTypes.RemoveBeacon, ClientBeaconRemovedReceived);
 
             CleanupBeacons();

@@ -47,10 +47,10 @@ namespace ModestTree.Mellevo.Explorer
 
         public void Initialize()
         {
-            _explorerClient.SubscribeToCommand(CommandTypes.ShowDummyObject, OnDummySceneObjectMoveStarted);
-            _explorerClient.SubscribeToCommand(CommandTypes.HideDummyObject, OnDummySceneObjectMoveEnded);
-            _explorerClient.SubscribeToCommand(CommandTypes.ShowMovingObject, OnSceneObjectMoveStarted);
-            _explorerClient.SubscribeToCommand(CommandTypes.HideMovingObject, OnSceneObjectMoveEnded);
+            _explorerClient.SubscribeToCommand(CommandTypes.DummySceneObjectMoveStarted, OnDummySceneObjectMoveStarted);
+            _explorerClient.SubscribeToCommand(CommandTypes.DummySceneObjectMoveEnded, OnDummySceneObjectMoveEnded);
+            _explorerClient.SubscribeToCommand(CommandTypes.SceneObjectMoveStarted, OnSceneObjectMoveStarted);
+            _explorerClient.SubscribeToCommand(CommandTypes.SceneObjectMoveEnded, OnSceneObjectMoveEnded);
             _explorerClient.SceneObjectUpdated += OnSceneObjectUpdated;
             // Offline handlers file their entries under the empty username, so that bucket is
             // created up front. GetDummyDictionary would also create it on first use.
@@ -62,10 +62,10 @@ namespace ModestTree.Mellevo.Explorer
 
         public override void Dispose()
         {
-            _explorerClient.UnsubscribeFromCommand(CommandTypes.ShowDummyObject, OnDummySceneObjectMoveStarted);
-            _explorerClient.UnsubscribeFromCommand(CommandTypes.HideDummyObject, OnDummySceneObjectMoveEnded);
-            _explorerClient.UnsubscribeFromCommand(CommandTypes.ShowMovingObject, OnSceneObjectMoveStarted);
-            _explorerClient.UnsubscribeFromCommand(CommandTypes.HideMovingObject, OnSceneObjectMoveEnded);
+            _explorerClient.UnsubscribeFromCommand(CommandTypes.DummySceneObjectMoveStarted, OnDummySceneObjectMoveStarted);
+            _explorerClient.UnsubscribeFromCommand(CommandTypes.DummySceneObjectMoveEnded, OnDummySceneObjectMoveEnded);
+            _explorerClient.UnsubscribeFromCommand(CommandTypes.SceneObjectMoveStarted, OnSceneObjectMoveStarted);
+            _explorerClient.UnsubscribeFromCommand(CommandTypes.SceneObjectMoveEnded, OnSceneObjectMoveEnded);
             _explorerClient.SceneObjectUpdated -= OnSceneObjectUpdated;
             // Ghost copies are scene objects of their own and would outlive this manager unless
             // they are destroyed here.

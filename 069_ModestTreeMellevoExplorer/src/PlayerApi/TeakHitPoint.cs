@@ -1956,8 +1956,8 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         {
             // Both values are always written, so the Position and Rotation setters read the other
             // value first. That read submits the scene's pending changes before this one is built.
-            _change.LocalPosition = position;
-            _change.LocalRotation = rotation;
+            _change.Position = position;
+            _change.Rotation = rotation;
             _hasChange = true;
             SubmitChange();
         }
