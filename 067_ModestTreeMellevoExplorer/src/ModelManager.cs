@@ -373,6 +373,8 @@ namespace ModestTree.Mellevo.Explorer
             FreeScale,
             Locked,
             LockedAtOne,
+            Delta,
+            Position,
         }
     }
 }

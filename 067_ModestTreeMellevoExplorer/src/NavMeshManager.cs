@@ -25,6 +25,7 @@ namespace ModestTree.Mellevo.Explorer
 
         public int NavMeshAgentId => _navMeshBuildSettings.agentTypeID;
         public float NavMeshAgentHeight => _navMeshBuildSettings.agentHeight;
+        public float NavMeshAgentCrouchHeight => _cameraSettingsData?.NavMeshUserCrouchHeight ?? CameraSettingsData.Defaults.NavMeshUserCrouchHeight;
         public bool NavMeshEnabled => _navMeshEnabled;
 
         public NavMeshManager(StateManager stateManager, SceneManager sceneManager)

@@ -1210,6 +1210,7 @@ namespace ModestTree.Mellevo.Explorer
             ReadOnly,
             FreePlay,
             Model,
+            Presentation,
 
             // The same modes under the names the newer scene controller uses
             Normal = Pc,

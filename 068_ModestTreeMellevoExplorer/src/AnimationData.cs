@@ -109,6 +109,7 @@ namespace ModestTree.Mellevo.Explorer
             PlayOnce,
             Loop,
             PingPong,
+            Once = PlayOnce,
         }
 
         /// <summary>

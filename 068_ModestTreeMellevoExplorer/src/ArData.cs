@@ -63,6 +63,13 @@ namespace ModestTree.Mellevo.Explorer
             Walls,
             Floor,
             FloorAndWalls,
+            Ceiling,
+
+            // The same surfaces under the names the newer scene controller uses
+            Ground = Floor,
+            Horizontal = Floor,
+            Wall = Walls,
+            AnyPlane = FloorAndWalls,
         }
         public class Serializer : Serializer<ArData>
         {

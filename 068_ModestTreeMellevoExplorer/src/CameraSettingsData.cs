@@ -58,6 +58,12 @@ namespace ModestTree.Mellevo.Explorer
             NavMesh,
             Human3d,
             OnScreenNavMeshFP = NavMeshOnScreenFirstPerson,
+
+            // The camera types a lesson script asks for
+            Rigged2 = FreeFlight,
+            Touch2 = OnScreenFreeFlight,
+            RiggedFp = FirstPerson,
+            TouchFp = OnScreenFirstPerson,
         }
 
         public enum InputType

@@ -172,6 +172,10 @@ namespace ModestTree.Mellevo.Explorer
             TransformToRootTransform,
             TransformToPoint,
             RendererToPoint,
+
+            // The explode-about-a-point methods under the names the newer menu uses
+            SimpleExplodeCenter = TransformToPoint,
+            SimpleExplodeCenterRandom = RendererToPoint,
         }
 
         /// <summary>

@@ -349,7 +349,12 @@ namespace ModestTree.Mellevo.Explorer
             None,
             Presenter,
             Observer,
-            SinglePlayer
+            SinglePlayer,
+            Uninitialized,
+
+            // The same users under the names the newer visibility controller uses
+            Attendee = Observer,
+            NotConnected = SinglePlayer,
         }
     }
 }

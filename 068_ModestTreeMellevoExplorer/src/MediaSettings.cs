@@ -68,7 +68,8 @@ namespace ModestTree.Mellevo.Explorer
         {
             PlayOnce,
             Loop,
-            PingPong
+            PingPong,
+            PlayOnceAndStop = PlayOnce,
         }
 
         public enum SoundRolloffMode

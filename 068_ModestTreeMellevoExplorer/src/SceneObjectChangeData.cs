@@ -215,6 +215,7 @@ namespace ModestTree.Mellevo.Explorer
             Overlay = Xray,
             ShadowHighlight = ColoredTexture,
             SolidHighlight = FlatColor,
+            TexturedColor = ColoredTexture,
         }
 
         public static class Defaults

@@ -39,6 +39,7 @@ namespace ModestTree.Mellevo.Explorer
             // The same states under the names the newer tools use
             OriginalState = None,
             Authoring = Custom,
+            Complete = 4,
         }
 
         public static class Defaults

@@ -18,6 +18,10 @@ namespace ModestTree.Mellevo.Explorer
 			None = 0,
 			ModestTree = 1,
 			ExternalBasic = 2,
+
+			// The same choices under the names the newer xAPI manager uses
+			Portal = ModestTree,
+			Custom = ExternalBasic,
 		}
 
 		public static class Defaults

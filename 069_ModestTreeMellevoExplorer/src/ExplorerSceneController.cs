@@ -1000,7 +1000,8 @@ namespace ModestTree.Mellevo.Explorer
             None,
             Surface,
             Image,
-            Object
+            Object,
+            Invalid = None,
         }
     }
 }

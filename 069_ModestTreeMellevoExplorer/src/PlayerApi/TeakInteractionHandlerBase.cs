@@ -31,7 +31,9 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
             DragEnd = (1 << 2),
             DragTick = (1 << 3),
             MouseDown = (1 << 4),
-            MouseUp = (1 << 5)
+            MouseUp = (1 << 5),
+            ClickEnd = Click,
+            DragUpdate = DragTick
         }
 
         protected readonly TeakScene _teakScene;
