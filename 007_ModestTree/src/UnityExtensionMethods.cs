@@ -174,6 +174,20 @@ namespace ModestTree
         }
 
         /// <summary>
+        /// Each component divided by the scale's: undoes Vector3.Scale, e.g. a world position
+        /// back into the unscaled model's space.
+        /// </summary>
+        public static Vector3 InverseScaleBy(this Vector3 vec, Vector3 scale)
+        {
+            return new Vector3(vec.x / scale.x, vec.y / scale.y, vec.z / scale.z);
+        }
+
+        public static Vector3 OneOver(this Vector3 vec)
+        {
+            return new Vector3(1f / vec.x, 1f / vec.y, 1f / vec.z);
+        }
+
+        /// <summary>
         /// Positive degrees rotate counterclockwise, so (1,0) by 90 gives about (0,1).
         /// </summary>
         public static Vector2 Rotate(this Vector2 v, float degrees) {

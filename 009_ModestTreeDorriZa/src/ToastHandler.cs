@@ -29,7 +29,8 @@ namespace ModestTree.DorriZa
 
 		public enum Types
 		{
-			None, Info, Success, Warning, Error, Failure
+			None, Info, Success, Warning, Error, Failure,
+			Alert = Warning, INFO = Info
 		}
 
 		public ToastHandler(IUiPrefabFactory toastUiFactory, AsyncProcessor asyncProcessor, Settings settings, Factory.Args args)

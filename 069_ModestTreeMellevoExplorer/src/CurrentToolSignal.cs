@@ -24,7 +24,7 @@ namespace ModestTree.Mellevo.Explorer
     public string TitleText;
     public string MessageText;
 
-    public PlayerNotificationSignal(ToastHandler.Types type, string titleText, string messageText)
+    public PlayerNotificationSignal(ToastHandler.Types type, string titleText, string messageText = null)
     {
       Type = type;
       TitleText = titleText;

@@ -10,7 +10,7 @@ namespace ModestTree.Util
         /// <summary>
         /// The same colour with its alpha replaced.
         /// </summary>
-        public static Color ChangeAlpha(Color color, float alpha)
+        public static Color ChangeAlpha(this Color color, float alpha)
         {
             color.a = alpha;
             return color;

@@ -61,5 +61,15 @@ namespace ModestTree
             position[i] += grow * transform.pivot[i];
             transform.anchoredPosition = position;
         }
+
+        /// <summary>
+        /// The rect that the transform's world corners span (x and y at the lower left corner).
+        /// </summary>
+        public static Rect GetWorldCornersRect(this RectTransform transform)
+        {
+            var corners = new Vector3[4];
+            transform.GetWorldCorners(corners);
+            return Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
+        }
     }
 }
