@@ -15,6 +15,22 @@ namespace ModestTree
         }
 
         /// <summary>
+        /// The index of the first element equal to value, or -1.
+        /// </summary>
+        public static int IndexOf<T>(this IReadOnlyList<T> values, T value)
+        {
+            var comparer = EqualityComparer<T>.Default;
+            for (int i = 0; i < values.Count; i++)
+            {
+                if (comparer.Equals(values[i], value))
+                {
+                    return i;
+                }
+            }
+            return -1;
+        }
+
+        /// <summary>
         /// The elements for which the predicate does not hold.
         /// </summary>
         public static IEnumerable<T> Except<T>(this IEnumerable<T> values, Func<T, bool> predicate)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using ModestTree.Dalrelor;
 using ModestTree.Common;
+using ModestTree.Util;
 using Zenject;
 
 namespace ModestTree.Mellevo.Explorer

@@ -680,7 +680,7 @@ namespace ModestTree.Mellevo.Explorer
                         break;
 
                     visibleSelectable.gameObject.SetActive(true);
-                    visibleSelectable.RectTransform.SetRect(HorzAnchor.right, HorzEdge.left, _positions[index]);
+                    visibleSelectable.RectTransform.SetRect(HorzAnchor.Right, HorzEdge.Left, _positions[index]);
                     index++;
                 }
                 

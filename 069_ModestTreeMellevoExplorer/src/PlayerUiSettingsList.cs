@@ -68,6 +68,19 @@ namespace ModestTree.Mellevo.Explorer {
       #endregion
 
       /// <summary>
+      /// Binds this model to the row view that just attached; the bindings end when the view
+      /// detaches, so a recycled view can take another model.
+      /// </summary>
+      public void HookupView(IMgListRowModel rowModel) {
+        _view = rowModel.View.Registry.CreateView<View>();
+
+        rowModel.ViewDetachedStream.Subscribe(_ => FlushRowSubscriptions()).AddTo(CurrentRowSubscriptions);
+        rowModel.Events.ControlPress.Subscribe(_ => _onClicked.OnNext(Unit.Default)).AddTo(CurrentRowSubscriptions);
+        _label.Subscribe(UpdateLabel).AddTo(CurrentRowSubscriptions);
+        _isSelected.Subscribe(UpdateHighlight).AddTo(CurrentRowSubscriptions);
+      }
+
+      /// <summary>
       /// Ends the subscriptions of the row view this model was last bound to.
       /// </summary>
       private void FlushRowSubscriptions() {

@@ -251,7 +251,7 @@ namespace ModestTree.Mellevo.Explorer
             //make panels the size of the content
             var width = _view.ButtonList.LayoutTotalWidth;
             _view.ButtonList.RectTransform.SetRect(HorzAnchor.Left, HorzEdge.Left, 0, width);
-            _view.ButtonList.ContentPanel.RectTransform.SetRect(HorzAnchor.Middle, HorzEdge.Left, 0, width);
+            _view.ButtonList.ContentPanel.RectTransform.SetRect(HorzAnchor.Center, HorzEdge.Left, 0, width);
         }
 
         private Sprite GetIcon(NavButton buttonType)

@@ -811,7 +811,7 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         private void ScrollToolListViewToNewTool(ITool newTool)
         {
-            int newToolIndexInRows = _view.ToolList.Rows.IndexOf(
+            int newToolIndexInRows = _view.ToolList.Rows.ToList().IndexOf(
                 row => ((ToolModel) row.Tags.MainTag).ToolData == newTool
             );
             if (newToolIndexInRows < 0)
@@ -825,7 +825,7 @@ namespace ModestTree.Mellevo.Explorer
                 return;
             }
 
-            int firstUnclippedRowIndex = _view.ToolList.Rows.IndexOf(
+            int firstUnclippedRowIndex = _view.ToolList.Rows.ToList().IndexOf(
                 row => row.IsClipped == MgListClippedStates.None);
 
             bool isNewToolAboveVisibleArea = (newToolIndexInRows < firstUnclippedRowIndex);

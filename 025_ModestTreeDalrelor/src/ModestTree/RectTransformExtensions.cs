@@ -8,7 +8,7 @@ namespace ModestTree
     /// </summary>
     public static class RectTransformExtensions
     {
-        public static void SetRect(this RectTransform transform, HorzAnchor anchor, HorzEdge edge, float offset)
+        public static void SetRect(this RectTransform transform, HorzAnchor anchor, HorzEdge edge, float offset = 0)
         {
             SetRect(transform, anchor, edge, offset, transform.rect.width);
         }
@@ -20,7 +20,7 @@ namespace ModestTree
             transform.SetLocals(locals);
         }
 
-        public static void SetRect(this RectTransform transform, VertAnchor anchor, VertEdge edge, float offset)
+        public static void SetRect(this RectTransform transform, VertAnchor anchor, VertEdge edge, float offset = 0)
         {
             SetRect(transform, anchor, edge, offset, transform.rect.height);
         }
