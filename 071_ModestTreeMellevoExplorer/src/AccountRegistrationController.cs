@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
@@ -93,6 +94,34 @@ namespace ModestTree.Mellevo.Explorer
             _activeViews.Remove(view);
         }
 
+        /// <summary>
+        /// Shows the form until the user registers or returns; completes with the registered
+        /// e-mail, or null on Return.
+        /// </summary>
+        public async Task<string> Start(CancellationToken token)
+        {
+            foreach (var view in _activeViews)
+            {
+                view.Show();
+            }
+
+            SetStatusText();
+            SetInteractable(true);
+
+            try
+            {
+                return await _closeStream.Take(1).ToTask(token);
+            }
+            finally
+            {
+                SetInteractable(false);
+                foreach (var view in _activeViews)
+                {
+                    view.Hide();
+                }
+            }
+        }
+
         private void OnRegisterButtonPressed()
         {
             if (!_allowInput)
@@ -110,7 +139,7 @@ namespace ModestTree.Mellevo.Explorer
             SetStatusText();
             // Input is turned back on whatever the outcome of RegisterUser, so a failed request
             // leaves the form usable again.
-            _asyncProcessor.Process(RegisterUser(), onComplete: _ =>
+            _asyncProcessor.Process(RegisterUser(), completedHandler: _ =>
             {
                 SetInteractable(true);
             });

@@ -132,6 +132,15 @@ namespace ModestTree.Mellevo
             return result;
         }
 
+        /// <summary>
+        /// The languages this platform's manifests in the folder were downloaded in ("default"
+        /// included), read from their file names.
+        /// </summary>
+        public List<string> GetDownloadedLanguagesFromManifestsInDir(string dirPath)
+        {
+            return GetLanguagesFromExistingManifestsInDir(dirPath);
+        }
+
         public bool AnyFileManifestsInDir(string dirPath)
         {
             return GetFullPathsOfFileManifestsInDir(dirPath).Any();
@@ -428,7 +437,7 @@ namespace ModestTree.Mellevo
             await _fileSystemAccess.WriteAllTextAsync(path, xdoc.ToString());
         }
 
-        public FileSystemEntry GetFileManifestEntry(FileManifest fileManifest, string localFilePath)
+        public FileManifestEntry GetFileManifestEntry(FileManifest fileManifest, string localFilePath)
         {
             // Project paths are compared using backslash separators, so the input is converted to
             // backslashes first.
@@ -438,7 +447,7 @@ namespace ModestTree.Mellevo
             // none does.
             foreach (var entry in fileManifest.Files)
             {
-                var source = entry;
+                var source = fileManifest.FindSource(entry);
 
                 if (PathComparer.Instance.Equals(source.ProjectPath, localFilePath))
                 {

@@ -237,6 +237,7 @@ namespace ModestTree.Common
             [Field] public string Username;
             [Field] public string Password;
             [Field] public string Domain;
+            [Field] public bool DisableCertPinning;
         }
 
         [Serializable]
@@ -276,6 +277,10 @@ namespace ModestTree.Common
             public string Language;
             [Field]
             public string ProjectId;
+            [Field]
+            public string StartupState;
+            [Field]
+            public bool ShowLanguageToggleButton;
         }
 
         [Serializable]
@@ -428,6 +433,14 @@ namespace ModestTree.Common
             public bool IsReviewLink;
             [Field]
             public bool ReviewLinkPresenterTools;
+
+            /// <summary>
+            /// A deep link that brought a token the portal accepted logs in by itself.
+            /// </summary>
+            public bool HasValidLogin()
+            {
+                return IsDeepLink && HasValidToken;
+            }
         }
 
         [Serializable]
