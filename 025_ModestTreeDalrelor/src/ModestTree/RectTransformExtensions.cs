@@ -8,7 +8,7 @@ namespace ModestTree
     /// </summary>
     public static class RectTransformExtensions
     {
-        public static void SetRect(this RectTransform transform, HorzAnchor anchor, HorzEdge edge, float offset)
+        public static void SetRect(this RectTransform transform, HorzAnchor anchor, HorzEdge edge, float offset = 0)
         {
             SetRect(transform, anchor, edge, offset, transform.rect.width);
         }
@@ -20,7 +20,7 @@ namespace ModestTree
             transform.SetLocals(locals);
         }
 
-        public static void SetRect(this RectTransform transform, VertAnchor anchor, VertEdge edge, float offset)
+        public static void SetRect(this RectTransform transform, VertAnchor anchor, VertEdge edge, float offset = 0)
         {
             SetRect(transform, anchor, edge, offset, transform.rect.height);
         }
@@ -60,6 +60,16 @@ namespace ModestTree
             var position = transform.anchoredPosition;
             position[i] += grow * transform.pivot[i];
             transform.anchoredPosition = position;
+        }
+
+        /// <summary>
+        /// The rect that the transform's world corners span (x and y at the lower left corner).
+        /// </summary>
+        public static Rect GetWorldCornersRect(this RectTransform transform)
+        {
+            var corners = new Vector3[4];
+            transform.GetWorldCorners(corners);
+            return Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
         }
     }
 }
