@@ -116,6 +116,18 @@ namespace ModestTree.Mellevo
             }
         }
 
+        public CommandLineOptions ParseDeepLink(string deepLink, bool replaceOptions)
+        {
+            var previous = _options;
+            ParseDeepLink(deepLink);
+            var options = _options;
+            if (!replaceOptions)
+            {
+                _options = previous;
+            }
+            return options;
+        }
+
         void ParseArgs(string[] arguments)
         {
             _options = new CommandLineOptions();
