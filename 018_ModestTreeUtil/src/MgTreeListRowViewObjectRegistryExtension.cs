@@ -8,9 +8,9 @@ namespace ModestTree.Util
         /// Assumes MainTag holds the UiObjectRegistry set when the row view was spawned; any other
         /// value fails the cast.
         /// </summary>
-        public static UiObjectRegistry ObjectRegistry(this MgTreeList.RowView view)
+        public static UiObjectRegistry ObjectRegistry(this IMgTreeListRowView view)
         {
-            return (UiObjectRegistry)view.MainTag;
+            return (UiObjectRegistry)view.Registry;
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ModestTree.Dalrelor;
 using UniRx;
 using Zenject;
@@ -13,8 +14,8 @@ namespace ModestTree.Util
         const int ControllerRowTag = 512447576;
 
         readonly MgTreeList _treeList;
-        readonly List<IFactory<MgTreeList.RowModel, IDisposable>> _controllerFactories
-            = new List<IFactory<MgTreeList.RowModel, IDisposable>>();
+        readonly List<IFactory<IMgTreeListRowModel, IDisposable>> _controllerFactories
+            = new List<IFactory<IMgTreeListRowModel, IDisposable>>();
 
         public UiTreeListRowControllerManager(MgTreeList treeList)
         {
@@ -38,15 +39,15 @@ namespace ModestTree.Util
         }
 
         public void AddRowControllerFactory(
-            IFactory<MgTreeList.RowModel, IDisposable> factory)
+            IFactory<IMgTreeListRowModel, IDisposable> factory)
         {
             // Factories are only applied to rows added later, so all of them must be registered
             // while the tree has no rows.
-            Assert.That(_treeList.Rows.Count == 0);
+            Assert.That(!_treeList.Rows.Any());
             _controllerFactories.Add(factory);
         }
 
-        void OnRowAdded(MgTreeList.RowModel rowModel)
+        void OnRowAdded(IMgTreeListRowModel rowModel)
         {
             DisposeGroup rowControllers;
 
@@ -62,7 +63,7 @@ namespace ModestTree.Util
             }
         }
 
-        void OnRowRemoved(MgTreeList.RowModel rowModel)
+        void OnRowRemoved(IMgTreeListRowModel rowModel)
         {
             DisposeGroup rowControllers;
 

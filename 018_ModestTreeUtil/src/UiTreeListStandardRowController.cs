@@ -39,12 +39,12 @@ namespace ModestTree.Util
             public UiObjectRegistry Registry { get; private set; }
         }
 
-        public static readonly StaticMemoryPool<MgTreeList.RowModel, UiTreeListStandardRowController> Pool =
-            new StaticMemoryPool<MgTreeList.RowModel, UiTreeListStandardRowController>(
+        public static readonly StaticMemoryPool<IMgTreeListRowModel, UiTreeListStandardRowController> Pool =
+            new StaticMemoryPool<IMgTreeListRowModel, UiTreeListStandardRowController>(
                 OnSpawned, OnDespawned);
 
-        public static readonly IFactory<MgTreeList.RowModel, UiTreeListStandardRowController> PoolAsFactory =
-            new PoolWrapperFactory<MgTreeList.RowModel, UiTreeListStandardRowController>(Pool);
+        public static readonly IFactory<IMgTreeListRowModel, UiTreeListStandardRowController> PoolAsFactory =
+            new PoolWrapperFactory<IMgTreeListRowModel, UiTreeListStandardRowController>(Pool);
 
         /// <summary>
         /// Key under which the controller is stored on the row model, so Get can find it; must not
@@ -60,7 +60,7 @@ namespace ModestTree.Util
         private MgColorBlock _initialColors;
 
         private bool _isSelected;
-        private MgTreeList.RowModel _row;
+        private IMgTreeListRowModel _row;
 
         public DisposeGroup ViewSubs => _viewSubs;
 
@@ -69,7 +69,7 @@ namespace ModestTree.Util
             Pool.Despawn(this);
         }
 
-        public static UiTreeListStandardRowController Get(MgTreeList.RowModel rowModel)
+        public static UiTreeListStandardRowController Get(IMgTreeListRowModel rowModel)
         {
             return rowModel.GetTag<UiTreeListStandardRowController>(RowTag);
         }
@@ -102,12 +102,12 @@ namespace ModestTree.Util
             that.OnDespawned();
         }
 
-        static void OnSpawned(MgTreeList.RowModel row, UiTreeListStandardRowController that)
+        static void OnSpawned(IMgTreeListRowModel row, UiTreeListStandardRowController that)
         {
             that.OnSpawned(row);
         }
 
-        void OnSpawned(MgTreeList.RowModel row)
+        void OnSpawned(IMgTreeListRowModel row)
         {
             Assert.That(!_isSelected);
             // A pooled instance must come back fully flushed, or old row streams would still drive
@@ -118,15 +118,15 @@ namespace ModestTree.Util
 
             row.AddTag(RowTag, this);
 
-            row.ViewAttachedStream
+            row.Owner.ViewAttachedStream.Where(x => x == row)
                 .Subscribe(_ => OnViewAttached()).AddTo(_subs);
 
-            row.ViewDetachedStream
+            row.Owner.ViewDetachedStream.Where(x => x == row)
                 .Subscribe(_ => OnViewDetached()).AddTo(_subs);
 
             // StartWith fires once at spawn so the view state is applied without waiting for an
             // expand or child change.
-            ObservableEx.ParameterlessMerge(row.IsExpandedChangeStream, row.ChildrenChangeStream).StartWith(Unit.Default)
+            ObservableEx.ParameterlessMerge(row.IsExpandedChangedStream, row.ChildrenChangedStream).StartWith(Unit.Default)
                 .Subscribe(_ => UpdateViewState()).AddTo(_subs);
         }
 
@@ -183,8 +183,8 @@ namespace ModestTree.Util
 
             _view.Button.colors = IsSelected ? _view.SelectedColors : _initialColors;
 
-            if (_row.MainTag is string) {
-                _view.Label.text = (string)_row.MainTag;
+            if (_row.Tags.MainTag is string) {
+                _view.Label.text = (string)_row.Tags.MainTag;
             }
 
             // Only visible children count, so a row whose children are all hidden shows the leaf

@@ -12,6 +12,14 @@ namespace ModestTree.Dalrelor
     {
         public RectTransform RectTransform => _impl.GetRectTransform(this);
 
+        /// <summary>
+        /// Disposed together with the control.
+        /// </summary>
+        public void AddDisposable(System.IDisposable disposable)
+        {
+            _impl.AddDisposable(disposable);
+        }
+
         public virtual string Name
         {
             get { return name; }

@@ -24,5 +24,31 @@ namespace ModestTree.Dalrelor
             row.Tags.RemoveTag(key);
             return value;
         }
+
+        public static T GetTag<T>(this IMgTreeListRowModel row, object key)
+        {
+            return row.Tags.GetTag<T>(key);
+        }
+
+        public static void AddTag(this IMgTreeListRowModel row, object key, object value)
+        {
+            row.Tags.AddTag(key, value);
+        }
+
+        public static bool TryGetTag<T>(this IMgTreeListRowModel row, object key, out T value)
+        {
+            value = row.Tags.HasTag(key) ? row.Tags.GetTag<T>(key) : default(T);
+            return row.Tags.HasTag(key);
+        }
+
+        /// <summary>
+        /// Takes the tag off the row and gives it back; the tag must be there.
+        /// </summary>
+        public static T GetAndRemoveTag<T>(this IMgTreeListRowModel row, object key)
+        {
+            var value = row.Tags.GetTag<T>(key);
+            row.Tags.RemoveTag(key);
+            return value;
+        }
     }
 }

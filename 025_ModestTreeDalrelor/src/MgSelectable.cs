@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using ModestTree.Dalrelor.Internal;
 using ModestTree.Util;
 using UniRx;
@@ -17,7 +16,7 @@ namespace ModestTree.Dalrelor
     public class MgSelectable : Unity.Selectable, IMgSelectable
     {
         MgControlImpl _impl;
-        Subject<MgMouseClickArgs> _mouseClickSubject;
+        MgMouseClickStream _mouseClicks;
 
         [SerializeField]
         List<Graphic> _extraTargetGraphics = new List<Graphic>();
@@ -47,39 +46,19 @@ namespace ModestTree.Dalrelor
         public IMgControlEvents Events => Impl.Events;
 
         /// <summary>
-        /// Every pointer click on the control (any button) as mouse click arguments; a subscriber
-        /// that uses the click uses the pointer event, so it goes no further.
+        /// Every pointer click on the control (any button) as mouse click arguments.
         /// </summary>
         public IObservableRx<MgMouseClickArgs> MouseClickStream
         {
             get
             {
-                if (_mouseClickSubject == null)
+                if (_mouseClicks == null)
                 {
-                    _mouseClickSubject = new Subject<MgMouseClickArgs>();
-                    Impl.AddDisposable(Events.PointerClick.Subscribe(OnPointerClickForStream));
+                    _mouseClicks = new MgMouseClickStream(this, Events);
+                    Impl.AddDisposable(_mouseClicks);
                 }
-                return _mouseClickSubject;
+                return _mouseClicks.Stream;
             }
-        }
-
-        void OnPointerClickForStream(IMgPointerClickArgs args)
-        {
-            var pointerArgs = (MgPointerEventArgs)args;
-            var hits = pointerArgs.AllRaycastHits.ToList();
-            var topHit = pointerArgs.TopRaycastHit
-                ?? MgRaycastHit.FromRaycastResult(((UnityEngine.EventSystems.PointerEventData)pointerArgs.RawEventData).pointerCurrentRaycast, this);
-            var bubbleChain = pointerArgs.EventBubbleChain
-                .Select(x => x.Component as IMgControl).Where(x => x != null).ToList();
-            var mouse = new MgMouseInfo(
-                new MgMouseState(pointerArgs.PointerScreenPosition, Vector2.zero, MgMouseButtonState.None, true),
-                Vector2.zero, Vector2.zero);
-            var clickArgs = new MgMouseClickArgs(
-                topHit, hits.AsReadOnly(), bubbleChain.AsReadOnly(), mouse, null,
-                pointerArgs.Button, this as IMgControl, pointerArgs.KeyMods);
-            _mouseClickSubject.OnNext(clickArgs);
-            if (clickArgs.IsUsed)
-                args.Use();
         }
 
         public RectTransform RectTransform => Impl.RectTransform;

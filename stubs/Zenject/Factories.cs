@@ -300,7 +300,7 @@ namespace Zenject
     }
 
 
-    public interface IFactory<TParam1, TValue> : IFactory
+    public interface IFactory<in TParam1, out TValue> : IFactory
     {
         TValue Create(TParam1 param1);
     }

@@ -12,6 +12,14 @@ namespace ModestTree.Dalrelor
         private MgElementImpl _impl = new MgElementImpl();
 
         MgElementImpl IMgElementBase.Impl => _impl;
+
+        MgMouseClickStream _mouseClicks;
+
+        /// <summary>
+        /// Every pointer click on the image (any button) as mouse click arguments.
+        /// </summary>
+        public UniRx.IObservableRx<MgMouseClickArgs> MouseClickStream
+            => (_mouseClicks ?? (_mouseClicks = new MgMouseClickStream(this, new MgControlImpl(this).Events))).Stream;
         public RectTransform RectTransform => _impl.GetRectTransform(this);
 
         public float FillAmount
