@@ -3,6 +3,7 @@ using System.Linq;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
 using ModestTree.Dalrelor.Unity;
+using ModestTree.Util;
 using UniRx;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -178,6 +179,28 @@ namespace Mellevo.Tests
 
             Assert.Equal(3, content.transform.childCount);
             Assert.Equal(new object[] { "first", "second", "third" }, list.Rows.Select(x => x.View.Model.Tags.MainTag));
+        }
+
+        [Fact]
+        public void TheImporterBuildsAButtonFromItsDescription()
+        {
+            var container = new DiContainer();
+            // The program's global settings give the colour schemes.
+            container.BindInstance(new ColorSchemeManager.Settings());
+            UnityUtilInstaller.InstallFromResource(container);
+            UiImporterInstaller.Install(container, null);
+            UiImporterMguiInstaller.Install(container);
+            var builder = container.Resolve<UiObjectBuilderFactory>().GetBuilder("button");
+            var item = new UiItemSavedInfo("QuitButton", null, null, null, "button", new Vector2(80, 20), Vector2.zero,
+                new List<UiItemSavedInfo>(), new Dictionary<string, string> { { "tooltip", "Quit the program" } }, "", null, null);
+
+            var registry = new UiObjectRegistry(null, "QuitButton", null);
+
+            var button = (MgButton)builder.BuildObject(new UiObjectInfo(builder, item, registry), null, registry);
+
+            Assert.Equal("QuitButton", button.name);
+            Assert.Equal("Quit the program", button.GetTooltip());
+            Assert.Equal(UnityEngine.UI.Navigation.Mode.None, button.navigation.mode);
         }
 
         [Fact]
