@@ -27,6 +27,15 @@ namespace ModestTree.Dalrelor.Unity
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Graphic targetGraphic { get; set; }
+
+        /// <summary>
+        /// The target graphic when it is an image.
+        /// </summary>
+        public Image image
+        {
+            get => targetGraphic as Image;
+            set => targetGraphic = value;
+        }
         public SpriteState spriteState { get; set; }
 
         public bool interactable
