@@ -24,7 +24,7 @@ namespace ModestTree.Util
         /// Adds an MgChildSizeFitter only when a fit direction is declared. Vertical and horizontal
         /// each allow one direction; declaring both sides of an axis fails an assert.
         /// </summary>
-        public static void ApplyFitToChildrenProperties(IMgControl control, UiObjectInfo info)
+        public static void ApplyFitToChildrenProperties(IMgElementBase control, UiObjectInfo info)
         {
             var fitToChildrenDown = info.GetProperty<bool>(MgBuilderUtils.PropertyNames.FitToChildrenDown, false);
             var fitToChildrenUp = info.GetProperty<bool>(MgBuilderUtils.PropertyNames.FitToChildrenUp, false);

@@ -62,7 +62,7 @@ namespace ModestTree.Util
 
             // Standard content starts single-line; any other content type keeps the line type it
             // already has.
-            if (control.ContentType == MgInputFieldTypes.ContentType.Standard)
+            if (control.ContentType == ModestTree.Dalrelor.Unity.InputField.ContentTypes.Standard)
             {
                 control.LineType = MgInputFieldTypes.LineType.SingleLine;
             }
@@ -130,7 +130,7 @@ namespace ModestTree.Util
             MgBuilderUtils.ApplyFitToChildrenProperties(control, info);
 
             // LineType is honoured only for Standard content; other content types ignore it.
-            if (control.ContentType == MgInputFieldTypes.ContentType.Standard)
+            if (control.ContentType == ModestTree.Dalrelor.Unity.InputField.ContentTypes.Standard)
             {
                 info.ApplyProperty<MgInputFieldTypes.LineType>(
                     PropertyNames.LineType, (MgInputFieldTypes.LineType value) => { control.LineType = value; });
