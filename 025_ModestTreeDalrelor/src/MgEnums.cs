@@ -77,6 +77,8 @@ namespace ModestTree.Dalrelor
         RightToLeft = 1,
         BottomToTop = 2,
         TopToBottom = 3,
+        Left2Right = LeftToRight,
+        Top2Bottom = TopToBottom,
     }
 
     public enum MgTabPageToggleLayout
