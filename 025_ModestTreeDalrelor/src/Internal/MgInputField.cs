@@ -44,6 +44,11 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        /// <summary>
+        /// The key presses that reach the field.
+        /// </summary>
+        public IObservableRx<IMgKeyPressArgs> KeyPressStream => Events.KeyPress;
+
         public IObservableRx<Unit> SubmitStream
         {
             get
