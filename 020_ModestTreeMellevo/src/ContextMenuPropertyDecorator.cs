@@ -77,7 +77,7 @@ namespace ModestTree.Mellevo
                 return;
             }
 
-            if (args.Button == Zenject.MouseButtons.RightButton && _menuItems.Any())
+            if (args.Button == Zenject.MouseButtons.Right && _menuItems.Any())
             {
                 // Marks the click as handled only when a menu will actually open, so other
                 // handlers still see plain clicks.

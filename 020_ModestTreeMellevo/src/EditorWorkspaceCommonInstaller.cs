@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using UniRx;
+using static ModestTree.Mellevo.EditorCommonCommands.Gizmos;
 
 namespace ModestTree.Mellevo
 {

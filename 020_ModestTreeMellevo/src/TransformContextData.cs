@@ -459,7 +459,7 @@ namespace ModestTree.Mellevo
 
             for (int i = 0; i < _subContexts.Count; i++)
             {
-                _subContexts[i].Dispose();
+                ((System.IDisposable)_subContexts[i]).Dispose();
             }
 
             _subContexts.Clear();

@@ -196,7 +196,7 @@ namespace ModestTree.Util
             return StringToVector3(text, System.Globalization.CultureInfo.CurrentCulture);
         }
 
-        public static Vector3 StringToVector3(string text, System.Globalization.CultureInfo culture)
+        public static Vector3 StringToVector3(this string text, System.Globalization.CultureInfo culture)
         {
             // Remove the parentheses
             string[] strValues = text.Substring(1, text.Length - 2).Split(
@@ -244,7 +244,7 @@ namespace ModestTree.Util
         /// Same format and rules as StringToVector3, but with two components.
         /// </summary>
         public static Vector2 StringToVector2(
-            string text, System.Globalization.CultureInfo culture)
+            this string text, System.Globalization.CultureInfo culture)
         {
             // Remove the parentheses
             string[] strValues = text.Substring(1, text.Length - 2).Split(
