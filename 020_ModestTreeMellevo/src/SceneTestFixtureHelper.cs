@@ -1,5 +1,6 @@
 using System.Collections;
 using ModestTree.Util;
+using ModestTree.Common;
 using Zenject;
 using UnityEngine;
 
