@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using ModestTree.Common;
 using ModestTree.Mellevo;
 using ModestTree.Util;
 using UnityEngine;
@@ -13,51 +14,68 @@ namespace Mellevo.Tests
 {
     public class CommonOneAssetTests
     {
-        // A 1x1 PNG.
-        const string OnePixelPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
-
         [Fact]
-        public async Task TheAssetManagerLoadsATextureFromTheProjectFolder()
+        public async Task TheHttpAssetProviderFindsAndReadsAnAssetOfADownloadedProject()
         {
             var projectDir = Path.Combine(Path.GetTempPath(), "assets-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(projectDir);
+            Directory.CreateDirectory(Path.Combine(projectDir, "files"));
             try
             {
                 var container = new DiContainer();
+                CommonGlobalInstaller.InstallFromResource(container);
+                AsyncProcessorInstaller.Install(container);
                 SerializationInstaller.Install(container);
                 FileSystemSerializersInstaller.Install(container);
-                AsyncProcessorInstaller.Install(container);
                 AssetManagmentInstaller.InstallFromResource(container);
-                container.BindInstance("file://" + projectDir).WithId("ProjectLocation").WhenInjectedInto<HttpAssetManager>();
-                container.BindInterfacesAndSelfTo<HttpAssetManager>().AsSingle();
+                HttpAssetProviderInstaller.Install(container);
+                ProductSceneSettingsInstaller.Install(container);
+                // As the player manager's installer binds them.
+                container.BindInterfacesAndSelfTo<FileManifestCache>().AsSingle();
+                container.BindInterfacesAndSelfTo<FileDownloadHelper>().AsSingle();
 
-                var key = Guid.NewGuid();
-                File.WriteAllBytes(Path.Combine(projectDir, "logo.png"), Convert.FromBase64String(OnePixelPng));
-                var manifest = new FileManifest(
-                    new List<FileSystemEntry> { new FileSystemEntry(key, null, MtFileTypes.Image, "logo.png", DateTime.UtcNow, 70) },
-                    new List<string> { "logo.png" },
-                    new Dictionary<Guid, Guid>(), false, null);
+                var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), "Notes/Welcome.txt");
+                var asset = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, "files/n1.txt", "files/n1.txt",
+                    new Guid[0], DateTime.UtcNow, 5, "Welcome", "en");
+                var written = new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { asset }, asset.Key, false);
                 File.WriteAllText(Path.Combine(projectDir, "filemanifest.xml"),
-                    container.Resolve<SerializationManager>().SerializeToXml("FileManifest", manifest).ToString());
+                    container.Resolve<SerializationManager>().SerializeToXml("FileManifest", written).ToString());
+                File.WriteAllText(Path.Combine(projectDir, "files", "n1.txt"), "hello");
 
-                var assetManager = container.Resolve<HttpAssetManager>();
-                await assetManager.RefreshFileSystem();
-                var handle = assetManager.Load<Texture2D>(key);
+                var provider = container.Resolve<HttpAssetProvider>();
+                var manifest = await container.Resolve<FileManifestCache>().Lookup(projectDir);
+                provider.AddProject(null, "file://" + projectDir, null, manifest);
 
-                var processor = container.Resolve<AsyncProcessor>();
-                for (var i = 0; i < 500 && (handle.IsLoading.Value || handle.Content.Value == null) && handle.LoadException.Value == null; i++)
-                {
-                    processor.Tick();
-                    Thread.Sleep(10);
-                }
+                var found = Assert.Single(provider.FindEntriesFromSources("Notes/Welcome.txt"));
+                Assert.Equal("hello", await provider.DefaultRequest.ReadText(found.Key, CancellationToken.None));
 
-                Assert.Null(handle.LoadException.Value);
-                Assert.Equal(1, handle.Content.Value.width);
+                provider.RemoveProject(manifest);
             }
             finally
             {
                 Directory.Delete(projectDir, true);
             }
+        }
+
+        [Fact]
+        public void AManifestWrittenAsXmlIsReadBackWithItsSourcesAndReferences()
+        {
+            var container = new DiContainer();
+            SerializationInstaller.Install(container);
+            FileSystemSerializersInstaller.Install(container);
+            var serializer = container.Resolve<SerializationManager>();
+
+            var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), "Lessons/Intro.lesson");
+            var asset = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, "a1.bin", "remote/a1.bin",
+                new Guid[0], DateTime.UtcNow, 12, "Intro", "en");
+            var lesson = FileManifestEntry.CreateReferenceEntry(EntryKey.NewAssetKey(), source.AssetKey, asset.Key, MtFileTypes.Lesson, true);
+            var written = new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { asset, lesson }, lesson.Key, false);
+
+            var read = serializer.DeserializeFromXml<FileManifest>(serializer.SerializeToXml("FileManifest", written).ToString());
+
+            var listed = Assert.Single(read.FindListableEntriesByType(MtFileTypes.Lesson));
+            Assert.Equal(asset.Key, read.ResolveEntry(listed).Key);
+            Assert.Equal("remote/a1.bin", read.ResolveEntry(listed).RemotePath);
+            Assert.Equal("Lessons/Intro.lesson", read.ResolveSource(lesson.Key).ProjectPath);
         }
 
         [Fact]
