@@ -1,9 +1,16 @@
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
 using ModestTree.Dalrelor.Unity;
+using ModestTree.Common;
 using ModestTree.DorriZa;
+using ModestTree.Frontend;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using UniRx;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -18,9 +25,15 @@ namespace Mellevo.Tests
         class Screen : IUiFactory
         {
             readonly (string Path, System.Type Component)[] _parts;
+            readonly System.Type _root;
 
-            public Screen(params (string, System.Type)[] parts)
+            public Screen(params (string, System.Type)[] parts) : this(typeof(MgMonoControl), parts)
             {
+            }
+
+            public Screen(System.Type root, params (string, System.Type)[] parts)
+            {
+                _root = root;
                 _parts = parts;
             }
 
@@ -30,7 +43,7 @@ namespace Mellevo.Tests
 
             public IUiRegistry Create(Transform parent)
             {
-                var root = new GameObject("Root", typeof(RectTransform), typeof(MgMonoControl));
+                var root = new GameObject("Root", typeof(RectTransform), _root);
                 root.transform.SetParent(parent, false);
                 foreach (var (path, component) in _parts)
                 {
@@ -55,7 +68,7 @@ namespace Mellevo.Tests
 
             public void Despawn(IUiRegistry registry)
             {
-                Object.Destroy(registry.Root);
+                UnityEngine.Object.Destroy(registry.Root);
             }
         }
 
@@ -69,6 +82,12 @@ namespace Mellevo.Tests
                 ("Window", typeof(MgMonoControl)), ("Title", typeof(MgText)),
                 ("TitleBackground", typeof(MgMonoControl)), ("background", typeof(MgMonoControl)),
                 ("Body", typeof(MgMonoControl)), ("Clickblocker", typeof(MgMonoControl))));
+            return container;
+        }
+
+        static DiContainer InstallMessagePopup()
+        {
+            var container = InstallPopups();
             container.Bind<IUiFactory>().WithId("PopupAppearance").FromInstance(new Screen(
                 ("OkayButton", typeof(MgButton)), ("OkeyLabel", typeof(MgText)),
                 ("Content/DialogContent", typeof(MgInputField))));
@@ -79,7 +98,7 @@ namespace Mellevo.Tests
         [Fact]
         public void AMessagePopupShowsOnTheWindowStackAndItsButtonAnswersUntilItIsClosed()
         {
-            var container = InstallPopups();
+            var container = InstallMessagePopup();
             var popup = container.Resolve<PopupOneButton.Factory>().Create();
             PopupOneButton.Result answer = null;
             popup.ResultStream.Subscribe(result => answer = result);
@@ -139,6 +158,49 @@ namespace Mellevo.Tests
             PlayerLoop.RunFrame();
 
             Assert.True(shown == null);
+        }
+        [Fact]
+        public async Task AConfirmedAccountDeletionIsRequestedOnThePortalAndAnsweredAsSent()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var container = InstallPopups();
+            ProductSceneSettingsInstaller.Install(container);
+            CommonGlobalInstaller.InstallFromResource(container);
+            PortalHelperInstaller.Install(container);
+            container.DeclareSignal<FrontendToastMessageSignal>();
+            container.Bind<IUiFactory>().WithId("PopupAppearance").FromInstance(new Screen(
+                ("MessageText", typeof(MgText)), ("ConfirmButton", typeof(MgButton)), ("ConfirmButtonText", typeof(MgText))));
+            container.Bind<IUiFactory>().WithId("PopupCloseButton").FromInstance(new Screen(typeof(MgButton)));
+            container.BindFactory<AccountDeletionPopup, AccountDeletionPopup.Factory>();
+            container.Bind<AccountDeletionHelper>().AsSingle();
+            var portal = container.Resolve<PortalHelper>();
+            var asyncProcessor = container.Resolve<AsyncProcessor>();
+
+            try
+            {
+                ApiHelper.ApiUrl = servers.ApiUrl;
+                ApiHelper.AccessToken = (await portal.Login("alice", "alice-pass")).AccessToken;
+                var prompt = container.Resolve<AccountDeletionHelper>().PromptForAccountDeletion();
+                var confirm = UnityEngine.Object.FindObjectsOfType<MgButton>().Single(x => x.name == "ConfirmButton");
+
+                MgInputDispatcherUtil.Execute(confirm, MgControlEventsEnum.PointerClick,
+                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+                var clock = Stopwatch.StartNew();
+                while (!prompt.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(10))
+                {
+                    asyncProcessor.Tick();
+                    await Task.Delay(10);
+                }
+
+                var result = await prompt;
+                Assert.True(result.EmailSent);
+                Assert.Equal(ToastHandler.Types.Success, result.ToastType);
+                Assert.True(servers.Data.Users.Single(x => x.Username == "alice").DeletionRequested);
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+            }
         }
     }
 }
