@@ -159,20 +159,21 @@ namespace Mellevo.Tests
 
             Assert.True(shown == null);
         }
+
         [Fact]
         public async Task AConfirmedAccountDeletionIsRequestedOnThePortalAndAnsweredAsSent()
         {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var container = InstallPopups();
-            ProductSceneSettingsInstaller.Install(container);
-            CommonGlobalInstaller.InstallFromResource(container);
-            PortalHelperInstaller.Install(container);
-            container.DeclareSignal<FrontendToastMessageSignal>();
             container.Bind<IUiFactory>().WithId("PopupAppearance").FromInstance(new Screen(
                 ("MessageText", typeof(MgText)), ("ConfirmButton", typeof(MgButton)), ("ConfirmButtonText", typeof(MgText))));
             container.Bind<IUiFactory>().WithId("PopupCloseButton").FromInstance(new Screen(typeof(MgButton)));
             container.BindFactory<AccountDeletionPopup, AccountDeletionPopup.Factory>();
             container.Bind<AccountDeletionHelper>().AsSingle();
+            container.DeclareSignal<FrontendToastMessageSignal>();
+            ProductSceneSettingsInstaller.Install(container);
+            CommonGlobalInstaller.InstallFromResource(container);
+            PortalHelperInstaller.Install(container);
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var portal = container.Resolve<PortalHelper>();
             var asyncProcessor = container.Resolve<AsyncProcessor>();
 
