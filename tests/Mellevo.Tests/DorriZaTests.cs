@@ -39,6 +39,8 @@ namespace Mellevo.Tests
 
             public string Key => null;
 
+            public GameObject Built { get; private set; }
+
             public IUiRegistry Create() => Create(null);
 
             public IUiRegistry Create(Transform parent)
@@ -63,6 +65,7 @@ namespace Mellevo.Tests
                         at.gameObject.AddComponent(component);
                     }
                 }
+                Built = root;
                 return new UiRegistry(root);
             }
 
@@ -160,8 +163,7 @@ namespace Mellevo.Tests
             Assert.True(shown == null);
         }
 
-        [Fact]
-        public async Task AConfirmedAccountDeletionIsRequestedOnThePortalAndAnsweredAsSent()
+        static DiContainer InstallAccountDeletion()
         {
             var container = InstallPopups();
             container.Bind<IUiFactory>().WithId("PopupAppearance").FromInstance(new Screen(
@@ -173,18 +175,24 @@ namespace Mellevo.Tests
             ProductSceneSettingsInstaller.Install(container);
             CommonGlobalInstaller.InstallFromResource(container);
             PortalHelperInstaller.Install(container);
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var portal = container.Resolve<PortalHelper>();
-            var asyncProcessor = container.Resolve<AsyncProcessor>();
+            return container;
+        }
 
+        // Alice answers the deletion popup with the named button; the helper's answer.
+        static async Task<(AccountDeletionPopup.Result, Servers.Host)> AnswerAccountDeletion(string screen, string button)
+        {
+            var container = InstallAccountDeletion();
+            var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var asyncProcessor = container.Resolve<AsyncProcessor>();
             try
             {
                 ApiHelper.ApiUrl = servers.ApiUrl;
-                ApiHelper.AccessToken = (await portal.Login("alice", "alice-pass")).AccessToken;
+                ApiHelper.AccessToken = (await container.Resolve<PortalHelper>().Login("alice", "alice-pass")).AccessToken;
                 var prompt = container.Resolve<AccountDeletionHelper>().PromptForAccountDeletion();
-                var confirm = UnityEngine.Object.FindObjectsOfType<MgButton>().Single(x => x.name == "ConfirmButton");
+                var built = ((Screen)container.ResolveId<IUiFactory>(screen)).Built;
+                var pressed = (button == null ? built.transform : built.transform.Find(button)).GetComponent<MgButton>();
 
-                MgInputDispatcherUtil.Execute(confirm, MgControlEventsEnum.PointerClick,
+                MgInputDispatcherUtil.Execute(pressed, MgControlEventsEnum.PointerClick,
                     new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
                 var clock = Stopwatch.StartNew();
                 while (!prompt.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(10))
@@ -192,15 +200,34 @@ namespace Mellevo.Tests
                     asyncProcessor.Tick();
                     await Task.Delay(10);
                 }
-
-                var result = await prompt;
-                Assert.True(result.EmailSent);
-                Assert.Equal(ToastHandler.Types.Success, result.ToastType);
-                Assert.True(servers.Data.Users.Single(x => x.Username == "alice").DeletionRequested);
+                return (await prompt, servers);
             }
             finally
             {
                 ApiHelper.AccessToken = string.Empty;
+            }
+        }
+
+        [Fact]
+        public async Task AConfirmedAccountDeletionIsRequestedOnThePortalAndAnsweredAsSent()
+        {
+            var (result, servers) = await AnswerAccountDeletion("PopupAppearance", "ConfirmButton");
+            using (servers)
+            {
+                Assert.True(result.EmailSent);
+                Assert.Equal(ToastHandler.Types.Success, result.ToastType);
+                Assert.True(servers.Data.Users.Single(x => x.Username == "alice").DeletionRequested);
+            }
+        }
+
+        [Fact]
+        public async Task AClosedAccountDeletionPopupSendsNoRequest()
+        {
+            var (result, servers) = await AnswerAccountDeletion("PopupCloseButton", null);
+            using (servers)
+            {
+                Assert.False(result.EmailSent);
+                Assert.False(servers.Data.Users.Single(x => x.Username == "alice").DeletionRequested);
             }
         }
     }
