@@ -1,14 +1,7 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading;
-using ModestTree.Common;
 using ModestTree.Mellevo;
-using ModestTree.Util;
 using UniRx;
 using Xunit;
-using Zenject;
 
 namespace Mellevo.Tests
 {

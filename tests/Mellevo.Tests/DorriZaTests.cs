@@ -1,9 +1,16 @@
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
 using ModestTree.Dalrelor.Unity;
+using ModestTree.Common;
 using ModestTree.DorriZa;
+using ModestTree.Frontend;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using UniRx;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -18,19 +25,27 @@ namespace Mellevo.Tests
         class Screen : IUiFactory
         {
             readonly (string Path, System.Type Component)[] _parts;
+            readonly System.Type _root;
 
-            public Screen(params (string, System.Type)[] parts)
+            public Screen(params (string, System.Type)[] parts) : this(typeof(MgMonoControl), parts)
             {
+            }
+
+            public Screen(System.Type root, params (string, System.Type)[] parts)
+            {
+                _root = root;
                 _parts = parts;
             }
 
             public string Key => null;
 
+            public GameObject Built { get; private set; }
+
             public IUiRegistry Create() => Create(null);
 
             public IUiRegistry Create(Transform parent)
             {
-                var root = new GameObject("Root", typeof(RectTransform), typeof(MgMonoControl));
+                var root = new GameObject("Root", typeof(RectTransform), _root);
                 root.transform.SetParent(parent, false);
                 foreach (var (path, component) in _parts)
                 {
@@ -50,12 +65,13 @@ namespace Mellevo.Tests
                         at.gameObject.AddComponent(component);
                     }
                 }
+                Built = root;
                 return new UiRegistry(root);
             }
 
             public void Despawn(IUiRegistry registry)
             {
-                Object.Destroy(registry.Root);
+                UnityEngine.Object.Destroy(registry.Root);
             }
         }
 
@@ -69,6 +85,12 @@ namespace Mellevo.Tests
                 ("Window", typeof(MgMonoControl)), ("Title", typeof(MgText)),
                 ("TitleBackground", typeof(MgMonoControl)), ("background", typeof(MgMonoControl)),
                 ("Body", typeof(MgMonoControl)), ("Clickblocker", typeof(MgMonoControl))));
+            return container;
+        }
+
+        static DiContainer InstallMessagePopup()
+        {
+            var container = InstallPopups();
             container.Bind<IUiFactory>().WithId("PopupAppearance").FromInstance(new Screen(
                 ("OkayButton", typeof(MgButton)), ("OkeyLabel", typeof(MgText)),
                 ("Content/DialogContent", typeof(MgInputField))));
@@ -79,7 +101,7 @@ namespace Mellevo.Tests
         [Fact]
         public void AMessagePopupShowsOnTheWindowStackAndItsButtonAnswersUntilItIsClosed()
         {
-            var container = InstallPopups();
+            var container = InstallMessagePopup();
             var popup = container.Resolve<PopupOneButton.Factory>().Create();
             PopupOneButton.Result answer = null;
             popup.ResultStream.Subscribe(result => answer = result);
@@ -139,6 +161,74 @@ namespace Mellevo.Tests
             PlayerLoop.RunFrame();
 
             Assert.True(shown == null);
+        }
+
+        static DiContainer InstallAccountDeletion()
+        {
+            var container = InstallPopups();
+            container.Bind<IUiFactory>().WithId("PopupAppearance").FromInstance(new Screen(
+                ("MessageText", typeof(MgText)), ("ConfirmButton", typeof(MgButton)), ("ConfirmButtonText", typeof(MgText))));
+            container.Bind<IUiFactory>().WithId("PopupCloseButton").FromInstance(new Screen(typeof(MgButton)));
+            container.BindFactory<AccountDeletionPopup, AccountDeletionPopup.Factory>();
+            container.Bind<AccountDeletionHelper>().AsSingle();
+            container.DeclareSignal<FrontendToastMessageSignal>();
+            ProductSceneSettingsInstaller.Install(container);
+            CommonGlobalInstaller.InstallFromResource(container);
+            PortalHelperInstaller.Install(container);
+            return container;
+        }
+
+        // Alice answers the deletion popup with the named button; the helper's answer.
+        static async Task<(AccountDeletionPopup.Result, Servers.Host)> AnswerAccountDeletion(string screen, string button)
+        {
+            var container = InstallAccountDeletion();
+            var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var asyncProcessor = container.Resolve<AsyncProcessor>();
+            try
+            {
+                ApiHelper.ApiUrl = servers.ApiUrl;
+                ApiHelper.AccessToken = (await container.Resolve<PortalHelper>().Login("alice", "alice-pass")).AccessToken;
+                var prompt = container.Resolve<AccountDeletionHelper>().PromptForAccountDeletion();
+                var built = ((Screen)container.ResolveId<IUiFactory>(screen)).Built;
+                var pressed = (button == null ? built.transform : built.transform.Find(button)).GetComponent<MgButton>();
+
+                MgInputDispatcherUtil.Execute(pressed, MgControlEventsEnum.PointerClick,
+                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+                var clock = Stopwatch.StartNew();
+                while (!prompt.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(10))
+                {
+                    asyncProcessor.Tick();
+                    await Task.Delay(10);
+                }
+                return (await prompt, servers);
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+            }
+        }
+
+        [Fact]
+        public async Task AConfirmedAccountDeletionIsRequestedOnThePortalAndAnsweredAsSent()
+        {
+            var (result, servers) = await AnswerAccountDeletion("PopupAppearance", "ConfirmButton");
+            using (servers)
+            {
+                Assert.True(result.EmailSent);
+                Assert.Equal(ToastHandler.Types.Success, result.ToastType);
+                Assert.True(servers.Data.Users.Single(x => x.Username == "alice").DeletionRequested);
+            }
+        }
+
+        [Fact]
+        public async Task AClosedAccountDeletionPopupSendsNoRequest()
+        {
+            var (result, servers) = await AnswerAccountDeletion("PopupCloseButton", null);
+            using (servers)
+            {
+                Assert.False(result.EmailSent);
+                Assert.False(servers.Data.Users.Single(x => x.Username == "alice").DeletionRequested);
+            }
         }
     }
 }
