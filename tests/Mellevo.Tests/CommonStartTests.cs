@@ -200,6 +200,31 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public async Task ASignedInUserFindsTheirProjectAndHostsARoomForIt()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            using var start = new Start();
+            var (_, portal) = await LaunchOn(servers, start);
+            try
+            {
+                // Signed in as the log-in screen keeps it.
+                ApiHelper.AccessToken = (await portal.Login("alice", "alice-pass")).AccessToken;
+                ApiHelper.UserId = (await portal.GetCurrentUser(ApiHelper.AccessToken)).id;
+
+                var project = Assert.Single(await portal.GetUserProjectsAndPublishes(PortalHelper.JobType.XplorerPublish)).Project;
+                var room = await portal.CreateRoom(int.Parse(project.Id), new[] { "bob" }, "Intro");
+
+                Assert.Equal("Sample Project", project.Name);
+                Assert.Contains(await portal.GetAllHostedRooms(), hosted => hosted.Id == room.id);
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+            }
+        }
+
+        [Fact]
         public async Task ALicenceRequestIsRefusedAndLeavesNoValidLicence()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
