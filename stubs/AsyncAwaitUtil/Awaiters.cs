@@ -103,6 +103,38 @@ public static class IEnumeratorAwaitExtensions
         }
         awaiter.Complete(instruction, null);
     }
+
+    // A coroutine that yields values (a menu that yields its choice when it closes): it steps once
+    // a frame on the player loop, and the await gives the last value it yielded.
+    public static SimpleCoroutineAwaiter<T> GetAwaiter<T>(this System.Collections.Generic.IEnumerator<T> coroutine)
+    {
+        var awaiter = new SimpleCoroutineAwaiter<T>();
+        AsyncCoroutineRunner.RunOnPlayerLoop(() => AsyncCoroutineRunner.Instance.StartCoroutine(Step(coroutine, awaiter)));
+        return awaiter;
+    }
+
+    static IEnumerator Step<T>(System.Collections.Generic.IEnumerator<T> coroutine, SimpleCoroutineAwaiter<T> awaiter)
+    {
+        var last = default(T);
+        while (true)
+        {
+            try
+            {
+                if (!coroutine.MoveNext())
+                {
+                    break;
+                }
+                last = coroutine.Current;
+            }
+            catch (Exception e)
+            {
+                awaiter.Complete(default(T), e);
+                yield break;
+            }
+            yield return null;
+        }
+        awaiter.Complete(last, null);
+    }
 }
 
 public class SimpleCoroutineAwaiter<T> : INotifyCompletion

@@ -37,6 +37,19 @@ namespace UnityEngine
         public static Color LerpUnclamped(Color a, Color b, float t)
             => new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
 
+        public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
+        {
+            var max = Math.Max(rgbColor.r, Math.Max(rgbColor.g, rgbColor.b));
+            var delta = max - Math.Min(rgbColor.r, Math.Min(rgbColor.g, rgbColor.b));
+            V = max;
+            S = max > 0f ? delta / max : 0f;
+            if (delta == 0f) { H = 0f; return; }
+            var h = max == rgbColor.r ? (rgbColor.g - rgbColor.b) / delta
+                : max == rgbColor.g ? 2f + (rgbColor.b - rgbColor.r) / delta
+                : 4f + (rgbColor.r - rgbColor.g) / delta;
+            H = h < 0f ? h / 6f + 1f : h / 6f;
+        }
+
         public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
         public static Color HSVToRGB(float H, float S, float V, bool hdr)
         {
