@@ -40,14 +40,18 @@ namespace UnityEngine
         public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
         {
             var max = Math.Max(rgbColor.r, Math.Max(rgbColor.g, rgbColor.b));
-            var delta = max - Math.Min(rgbColor.r, Math.Min(rgbColor.g, rgbColor.b));
+            var min = Math.Min(rgbColor.r, Math.Min(rgbColor.g, rgbColor.b));
+            var delta = max - min;
             V = max;
             S = max > 0f ? delta / max : 0f;
-            if (delta == 0f) { H = 0f; return; }
-            var h = max == rgbColor.r ? (rgbColor.g - rgbColor.b) / delta
-                : max == rgbColor.g ? 2f + (rgbColor.b - rgbColor.r) / delta
-                : 4f + (rgbColor.r - rgbColor.g) / delta;
-            H = h < 0f ? h / 6f + 1f : h / 6f;
+            if (delta == 0f)
+                H = 0f;
+            else if (max == rgbColor.r)
+                H = ((rgbColor.g - rgbColor.b) / delta + 6f) % 6f / 6f;
+            else if (max == rgbColor.g)
+                H = ((rgbColor.b - rgbColor.r) / delta + 2f) / 6f;
+            else
+                H = ((rgbColor.r - rgbColor.g) / delta + 4f) / 6f;
         }
 
         public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
