@@ -5,7 +5,7 @@ namespace ModestTree.Mellevo
 {
     /// <summary>
     /// Reads and writes one value of a colour on the 0 to 1 scale: red, green, blue and alpha as
-    /// they are, hue, saturation and value through the HSV form (alpha is kept).
+    /// they are, hue through the HSV form (alpha is kept).
     /// </summary>
     public static class MgColorValues
     {
@@ -36,26 +36,6 @@ namespace ModestTree.Mellevo
                     Color.RGBToHSV(color, out _, out var saturation, out var brightness);
                     return WithAlpha(Color.HSVToRGB(value, saturation, brightness), color.a);
             }
-        }
-
-        public static float Get(Color color, ColorType type)
-        {
-            Color.RGBToHSV(color, out _, out var saturation, out var brightness);
-            return type == ColorType.Saturation ? saturation : brightness;
-        }
-
-        public static Color Set(Color color, ColorType type, float value)
-        {
-            Color.RGBToHSV(color, out var hue, out var saturation, out var brightness);
-            if (type == ColorType.Saturation)
-            {
-                saturation = Mathf.Clamp01(value);
-            }
-            else
-            {
-                brightness = Mathf.Clamp01(value);
-            }
-            return WithAlpha(Color.HSVToRGB(hue, saturation, brightness), color.a);
         }
 
         static Color WithAlpha(Color color, float alpha)

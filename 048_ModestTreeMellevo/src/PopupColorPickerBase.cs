@@ -222,7 +222,7 @@ namespace ModestTree.Mellevo
 
             var background = ui.Get<IMgControl>("colorBackground");
             var gradient = background.gameObject.AddComponent<MgGradientBackground>();
-            gradient.Direction = MgSliderDirection.LeftToRight;
+            gradient.Direction = MgSliderDirection.Left2Right;
             gradient.Count = 7;
             gradient.Picker = _colorPicker;
 
@@ -315,7 +315,7 @@ namespace ModestTree.Mellevo
             var gradient = panel.gameObject.AddComponent<MgGradientBackground>();
             gradient.Picker = _colorPicker;
 
-            gradient.Direction = MgSliderDirection.LeftToRight;
+            gradient.Direction = MgSliderDirection.Left2Right;
             gradient[0].Type = MgGradientBackground.GradientPartType.Color;
             gradient[0].Color = Color.white;
             gradient[1].Type = MgGradientBackground.GradientPartType.Color;            
@@ -346,7 +346,7 @@ namespace ModestTree.Mellevo
             var gradient = panel.gameObject.AddComponent<MgGradientBackground>();
             gradient.Picker = _colorPicker;
             
-            gradient.Direction = MgSliderDirection.TopToBottom;
+            gradient.Direction = MgSliderDirection.Top2Bottom;
             gradient[0].Type = MgGradientBackground.GradientPartType.Color;
             gradient[0].Color = Color.white;
             gradient[1].Type = MgGradientBackground.GradientPartType.Color;            
