@@ -7,11 +7,7 @@ namespace ModestTree.DorriZa
 {
     public abstract class PopupWithKeyActions : PopupBase
     {
-        /// <summary>
-        /// Gap between the window's edge and controls set on its frame, such as the close button.
-        /// </summary>
-        protected const float WindowMargin = 10f;
-
+        protected const float WindowMargin = 10;
         protected bool _closeOnEscape = false;
         protected bool _closeOnSubmit = false;
 

@@ -91,7 +91,8 @@ namespace ModestTree.Common
         void ParseArguments(string[] arguments);
 
         /// <summary>
-        /// Parses a deep link into new options; with replaceOptions they also become Options.
+        /// Parses a deep link that arrives while the program runs; with replaceOptions the parsed
+        /// options become Options.
         /// </summary>
         ModestTree.Mellevo.CommandLineOptions ParseDeepLink(string deepLink, bool replaceOptions);
     }
