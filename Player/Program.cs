@@ -27,31 +27,30 @@ namespace Mellevo.Player
         public static int Main(string[] args)
         {
             int frames = -1;
-            Application.productName = ProductName;
             for (int i = 0; i < args.Length - 1; i++)
             {
                 if (args[i] == "--frames")
                 {
                     frames = int.Parse(args[i + 1]);
                 }
-                else if (args[i] == "--product")
-                {
-                    Application.productName = args[i + 1];
-                }
             }
 
+            SceneManager.sceneLoaded += (scene, mode) => Debug.Log($"Scene '{scene.name}' loaded");
             Start(args);
 
             for (int frame = 0; frame != frames && !PlayerLoop.QuitRequested; frame++)
             {
                 PlayerLoop.RunFrame();
             }
+            Debug.Log(PlayerLoop.QuitRequested ? "Quit" : $"Stopped after {frames} frames");
             return 0;
         }
 
         // Registers the scenes, installs the project-wide context and loads the entry scene.
         public static void Start(params string[] arguments)
         {
+            var product = Array.IndexOf(arguments, "--product");
+            Application.productName = product >= 0 && product + 1 < arguments.Length ? arguments[product + 1] : ProductName;
             GiveAssets();
             ProjectContext.DefaultScriptableObjectInstallers.Add(
                 ScriptableObject.CreateInstance<ExplorerPlayerProjectWideInstaller>());
@@ -62,7 +61,6 @@ namespace Mellevo.Player
                 parser.ParseArguments(new[] { "" }.Concat(arguments).ToArray());
             }
 
-            SceneManager.sceneLoaded += (scene, mode) => Debug.Log($"Scene '{scene.name}' loaded");
             RegisterScene(EntryScene, "ModestTree.Mellevo.ProductConfigurationInstaller", "ModestTree.Mellevo.CommonConfigurationInstaller");
             RegisterScene("LoadingScene", "ModestTree.Mellevo.LoadingSceneInstaller");
             RegisterScene(MainScene, "ModestTree.Mellevo.Explorer.ExplorerPlayerRunnerInstaller");
@@ -78,6 +76,10 @@ namespace Mellevo.Player
             var popupUi = Resources.Load<ExplorerPlayerLoadingPopupUiInstaller>("Installers/" + nameof(ExplorerPlayerLoadingPopupUiInstaller));
             var panel = (GameObject)typeof(ExplorerPlayerLoadingPopupUiInstaller)
                 .GetField("LoadingPanel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(popupUi);
+            if (panel.transform.childCount > 0)
+            {
+                return;
+            }
             panel.AddComponent<RectTransform>();
             var parts = new List<UiMock.ComponentPair>();
             T Part<T>(string id, Transform parent) where T : Component

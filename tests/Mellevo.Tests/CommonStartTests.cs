@@ -27,10 +27,6 @@ namespace Mellevo.Tests
         {
             public override void InstallBindings()
             {
-                // The installer asset's loading panel, as the engine gives its serialized field.
-                var popupUi = Resources.Load<ExplorerPlayerLoadingPopupUiInstaller>("Installers/ExplorerPlayerLoadingPopupUiInstaller");
-                typeof(ExplorerPlayerLoadingPopupUiInstaller).GetField("LoadingPanel", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .SetValue(popupUi, LoadingPanel());
                 ExplorerPlayerLoadingPopupUiInstaller.InstallFromResource(Container);
                 CommonGlobalInstaller.InstallFromResource(Container);
                 AsyncProcessorInstaller.Install(Container);
@@ -46,43 +42,12 @@ namespace Mellevo.Tests
             }
         }
 
-        // The loading panel prefab (an asset, not in the source): the parts the popup controller
-        // looks up, listed on its UI mock.
-        static GameObject LoadingPanel()
-        {
-            var root = new GameObject("LoadingPanel", typeof(RectTransform));
-            var parts = new List<UiMock.ComponentPair>();
-            T Part<T>(string id) where T : Component
-            {
-                var part = new GameObject(id, typeof(RectTransform));
-                part.transform.SetParent(root.transform, false);
-                var component = part.GetComponent<T>() ?? part.AddComponent<T>();
-                parts.Add(new UiMock.ComponentPair { Id = id, Component = component });
-                return component;
-            }
-            foreach (var id in new[] { "BackgroundImage", "SplashScreenImage", "Logo" })
-            {
-                Part<Image>(id);
-            }
-            foreach (var id in new[] { "HintText", "HintTitle", "LoadingText" })
-            {
-                Part<Text>(id);
-            }
-            Part<RectTransform>("LoadingScreenElements");
-            Part<RectTransform>("LogoAndSliderPanel");
-            var bar = Part<Slider>("LoadingProgressBar");
-            var fill = new GameObject("Fill", typeof(RectTransform));
-            fill.transform.SetParent(bar.transform, false);
-            fill.AddComponent<Image>();
-            bar.fillRect = (RectTransform)fill.transform;
-            root.AddComponent<UiMock>().Components = parts.ToArray();
-            return root;
-        }
-
         sealed class Start : IDisposable
         {
             public Start()
             {
+                // The loading panel's parts, as the host gives them.
+                Mellevo.Player.Program.GiveAssets();
                 ProjectContext.DefaultScriptableObjectInstallers.Clear();
                 ProjectContext.DefaultScriptableObjectInstallers.Add(ScriptableObject.CreateInstance<ProjectWideServices>());
                 SceneManager.RegisterScene("Empty", null);

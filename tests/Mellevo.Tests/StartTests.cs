@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using ModestTree.Common;
+using UnityEngine;
+using Xunit;
+using Zenject;
+using Program = Mellevo.Player.Program;
+using SceneManager = UnityEngine.SceneManagement.SceneManager;
+
+namespace Mellevo.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void TheStartRunsFromTheEntrySceneThroughTheLoadingSceneToTheMainScene()
+        {
+            const string apiUrl = "http://127.0.0.1:9/api/v1";
+            var loaded = new List<string>();
+            void Loaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode) => loaded.Add(scene.name);
+            SceneManager.sceneLoaded += Loaded;
+            try
+            {
+                Program.Start("--apiUrl", apiUrl);
+                for (var frame = 0; frame < 200 && SceneManager.GetActiveScene().name != Program.MainScene; frame++)
+                {
+                    PlayerLoop.RunFrame();
+                }
+
+                // The product configuration ran with the program's own API URL option and the licence required.
+                Assert.Equal(new[] { Program.EntryScene, "LoadingScene", Program.MainScene }, loaded);
+                var settings = ProjectContext.Instance.Container.Resolve<ProductSceneSettings>();
+                Assert.Equal(apiUrl, settings.Server.ApiUrl);
+                Assert.True(settings.Licenses.IsLicenseRequired);
+                Assert.False(settings.Licenses.IsLicenseValid);
+            }
+            finally
+            {
+                SceneManager.sceneLoaded -= Loaded;
+                SceneManager.RegisterScene("Empty", null);
+                SceneManager.LoadScene("Empty");
+                UnityEngine.Object.DestroyImmediate(ProjectContext.Instance.gameObject);
+                ProjectContext.DefaultScriptableObjectInstallers.Clear();
+            }
+        }
+    }
+}
