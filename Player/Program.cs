@@ -23,6 +23,8 @@ namespace Mellevo.Player
         public const string MainScene = "ExplorerPlayer";
         // The product name the engine's build settings give the player.
         public const string ProductName = "Xplorer XR";
+        public const string ClientTester = "Client Tester";
+        public const string ClientTesterScene = "ClientTester";
 
         public static int Main(string[] args)
         {
@@ -65,8 +67,10 @@ namespace Mellevo.Player
             RegisterScene("LoadingScene", "ModestTree.Mellevo.LoadingSceneInstaller");
             RegisterScene(MainScene, "ModestTree.Mellevo.Explorer.ExplorerPlayerRunnerInstaller");
             RegisterScene("CriticalErrorScene", "ModestTree.Mellevo.CriticalErrorSceneInstaller");
+            // The multiplayer load tester is another product's start: its own scene and installer.
+            RegisterScene(ClientTesterScene, "ModestTree.Mellevo.Explorer.ExplorerClientTesterInstaller");
 
-            SceneManager.LoadScene(EntryScene);
+            SceneManager.LoadScene(Application.productName == ClientTester ? ClientTesterScene : EntryScene);
         }
 
         // The asset parts that the code looks up by name, as the engine's asset files give them:
