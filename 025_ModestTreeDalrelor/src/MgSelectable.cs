@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using ModestTree.Dalrelor.Internal;
 using ModestTree.Util;
+using UniRx;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -15,6 +16,7 @@ namespace ModestTree.Dalrelor
     public class MgSelectable : Unity.Selectable, IMgSelectable
     {
         MgControlImpl _impl;
+        MgMouseClickStream _mouseClicks;
 
         [SerializeField]
         List<Graphic> _extraTargetGraphics = new List<Graphic>();
@@ -23,9 +25,41 @@ namespace ModestTree.Dalrelor
 
         public IList<Graphic> extraTargetGraphics => _extraTargetGraphics;
 
+        List<MgGraphic> _targetGraphics = new List<MgGraphic>();
+
+        /// <summary>
+        /// The graphics tinted with the control's state; the first is also the target graphic.
+        /// </summary>
+        public List<MgGraphic> targetGraphics
+        {
+            get => _targetGraphics;
+            set
+            {
+                _targetGraphics = value;
+                targetGraphic = value.Count > 0 ? value[0] : null;
+                Impl.SetTargetGraphics(value);
+            }
+        }
+
         MgControlImpl Impl => _impl ?? (_impl = new MgControlImpl(this));
 
         public IMgControlEvents Events => Impl.Events;
+
+        /// <summary>
+        /// Every pointer click on the control (any button) as mouse click arguments.
+        /// </summary>
+        public IObservableRx<MgMouseClickArgs> MouseClickStream
+        {
+            get
+            {
+                if (_mouseClicks == null)
+                {
+                    _mouseClicks = new MgMouseClickStream(this, Events);
+                    Impl.AddDisposable(_mouseClicks);
+                }
+                return _mouseClicks.Stream;
+            }
+        }
 
         public RectTransform RectTransform => Impl.RectTransform;
 
