@@ -120,10 +120,14 @@ namespace Servers
             return _app.WaitForShutdownAsync();
         }
 
+        // Stopped off the caller's synchronization context: a test's player loop does not run while it waits.
         public void Dispose()
         {
-            _app.StopAsync().GetAwaiter().GetResult();
-            _app.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            Task.Run(async () =>
+            {
+                await _app.StopAsync();
+                await _app.DisposeAsync();
+            }).GetAwaiter().GetResult();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using ModestTree.Common;
 using UnityEngine;
 using Xunit;
@@ -14,13 +15,13 @@ namespace Mellevo.Tests
         [Fact]
         public void TheStartRunsFromTheEntrySceneThroughTheLoadingSceneToTheMainScene()
         {
-            const string apiUrl = "http://127.0.0.1:9/api/v1";
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var loaded = new List<string>();
             void Loaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode) => loaded.Add(scene.name);
             SceneManager.sceneLoaded += Loaded;
             try
             {
-                Program.Start("--apiUrl", apiUrl);
+                Program.Start("--apiUrl", servers.ApiUrl);
                 for (var frame = 0; frame < 200 && SceneManager.GetActiveScene().name != Program.MainScene; frame++)
                 {
                     PlayerLoop.RunFrame();
@@ -29,7 +30,7 @@ namespace Mellevo.Tests
                 // The product configuration ran with the program's own API URL option and the licence required.
                 Assert.Equal(new[] { Program.EntryScene, "LoadingScene", Program.MainScene }, loaded);
                 var settings = ProjectContext.Instance.Container.Resolve<ProductSceneSettings>();
-                Assert.Equal(apiUrl, settings.Server.ApiUrl);
+                Assert.Equal(servers.ApiUrl, settings.Server.ApiUrl);
                 Assert.True(settings.Licenses.IsLicenseRequired);
                 Assert.False(settings.Licenses.IsLicenseValid);
             }
