@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using ModestTree.Common;
+using ModestTree.Mellevo;
 using UnityEngine;
 using Xunit;
 using Zenject;
@@ -17,7 +18,12 @@ namespace Mellevo.Tests
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var loaded = new List<string>();
-            void Loaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode) => loaded.Add(scene.name);
+            var popupShown = false;
+            void Loaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+            {
+                loaded.Add(scene.name);
+                popupShown |= scene.name == "LoadingScene" && ProjectContext.Instance.Container.Resolve<LoadingPopupController>().Root.activeSelf;
+            }
             SceneManager.sceneLoaded += Loaded;
             try
             {
@@ -29,6 +35,7 @@ namespace Mellevo.Tests
 
                 // The product configuration ran with the program's own API URL option and the licence required.
                 Assert.Equal(new[] { Program.EntryScene, "LoadingScene", Program.MainScene }, loaded);
+                Assert.True(popupShown);
                 var settings = ProjectContext.Instance.Container.Resolve<ProductSceneSettings>();
                 Assert.Equal(servers.ApiUrl, settings.Server.ApiUrl);
                 Assert.True(settings.Licenses.IsLicenseRequired);
