@@ -581,7 +581,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             _stateManager.ClearState();
 
-            if (_sceneController.ActiveCameraType != null && _sceneController.ActiveCameraType == CameraSettingsData.CameraType.FixedLock)
+            if (_sceneController.ActiveCameraType != null && _sceneController.ActiveCameraType.Value == CameraSettingsData.CameraType.FixedLock)
             {
                 // A fixed camera zooms about a focal point in front of FixedPosition. A negative
                 // InitialFocusDistance is clamped to zero.
@@ -629,7 +629,7 @@ namespace ModestTree.Mellevo.Explorer
             args.Use();
 
             _stateManager.ClearState();
-            if (_sceneController.ActiveCameraType != null && _sceneController.ActiveCameraType == CameraSettingsData.CameraType.FixedLock)
+            if (_sceneController.ActiveCameraType != null && _sceneController.ActiveCameraType.Value == CameraSettingsData.CameraType.FixedLock)
             {
                 var focalPoint = _playerCamera.FixedPosition + _playerCamera.ForwardDirection * Mathf.Max(0, _playerCamera.InitialFocusDistance);
                 var pivot = _playerCamera.FixedPosition;

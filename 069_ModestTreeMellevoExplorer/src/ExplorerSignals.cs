@@ -12,7 +12,7 @@ namespace ModestTree.Mellevo.Explorer
     public StateId? StateId { get; private set; }
     public string ProjectPath { get; private set; }
 
-    public LoadLessonSignal(SourceKey lessonKey, StateId? stateId, string projectPath)
+    public LoadLessonSignal(SourceKey lessonKey, StateId? stateId, string projectPath = null)
     {
       this.LessonKey = lessonKey;
       this.StateId = stateId;

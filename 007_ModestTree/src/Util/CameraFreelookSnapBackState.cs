@@ -21,9 +21,12 @@ namespace ModestTree.Util
             _inputProvider = inputProvider;
         }
 
-        public float Sensitivity { get; set; } = 1f;
+        /// <summary>
+        /// Per axis: x scales the mouse's horizontal delta (yaw), y its vertical (pitch).
+        /// </summary>
+        public Vector2 Sensitivity { get; set; } = Vector2.one;
 
-        public float TouchSensitivity { get; set; } = 1f;
+        public Vector2 TouchSensitivity { get; set; } = Vector2.one;
 
         public override void OnEnter()
         {
@@ -35,7 +38,7 @@ namespace ModestTree.Util
 
         public override void Update()
         {
-            var delta = _inputProvider.GetMouseDelta() * (Input.touchCount > 0 ? TouchSensitivity : Sensitivity);
+            var delta = Vector2.Scale(_inputProvider.GetMouseDelta(), Input.touchCount > 0 ? TouchSensitivity : Sensitivity);
             _yaw += delta.x;
             _pitch = Mathf.Clamp(_pitch - delta.y, -85f, 85f);
             _camera.Rotation = Quaternion.Euler(_pitch, _yaw, 0);
