@@ -111,6 +111,21 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void ASoundObjectChangeMadeOfflineLandsOnTheActiveState()
+        {
+            var states = StartStates(State("Intro"));
+            states.FirstState();
+            var speaker = new Pid(0, "Speaker");
+            StateData changed = null;
+            states.StateDataChangedStream.Subscribe(args => changed = args.StateData);
+
+            states.ApplyChange(new SoundObjectData { Id = speaker, Autoplay = false });
+
+            Assert.False(states.ActiveState.GetSoundObjectChangeData(speaker).Autoplay.Value);
+            Assert.NotNull(changed.GetSoundObjectChangeData(speaker));
+        }
+
+        [Fact]
         public void AFinishedDrawingStaysUntilTheDrawingsAreCleared()
         {
             var container = StartLessonServices();
