@@ -49,12 +49,29 @@ namespace ModestTree.Mellevo.Explorer
             NavMeshFirstPerson,
             // Use on screen joystick with navmesh first person controls
             NavMeshOnScreenFirstPerson,
+
+            // Camera modes of the newer camera input handler and settings list
+            FreeFlight,
+            OnScreenFreeFlight,
+            WalkingFlight,
+            FixedLock,
+            NavMesh,
+            Human3d,
+            OnScreenNavMeshFP = NavMeshOnScreenFirstPerson,
+
+            // The camera types a lesson script asks for
+            Rigged2 = FreeFlight,
+            Touch2 = OnScreenFreeFlight,
+            RiggedFp = FirstPerson,
+            TouchFp = OnScreenFirstPerson,
         }
 
         public enum InputType
         {
             MouseKeyboard,
             Touch,
+
+            Standard = MouseKeyboard,
         }
 
         // Will return the same value as our legacy versions of the app

@@ -34,7 +34,12 @@ namespace ModestTree.Mellevo.Explorer
             Custom,
             Animation,
             Expand,
-            None
+            None,
+
+            // The same states under the names the newer tools use
+            OriginalState = None,
+            Authoring = Custom,
+            Complete = 4,
         }
 
         public static class Defaults
