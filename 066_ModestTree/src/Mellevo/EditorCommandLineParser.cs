@@ -48,18 +48,6 @@ namespace ModestTree.Mellevo
             ParseArgumentsIntoOptions(arguments);
         }
 
-        public CommandLineOptions ParseDeepLink(string deepLink, bool replaceOptions)
-        {
-            var previous = _options;
-            ParseDeepLink(deepLink);
-            var options = _options;
-            if (!replaceOptions)
-            {
-                _options = previous;
-            }
-            return options;
-        }
-
         void ParseArgumentsIntoOptions(string[] arguments)
         {
             // There is no WebGL branch here, so an editor deep link must use the product protocol.
