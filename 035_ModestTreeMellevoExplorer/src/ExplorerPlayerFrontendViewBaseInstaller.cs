@@ -119,7 +119,7 @@ namespace ModestTree.Mellevo.Explorer
             // Every popup draws on three named UI factories: "PopupWindow" for the frame,
             // "PopupAppearance" for the content and "PopupCloseButton". The popup class picks each
             // one by name, so these ids must stay the same across popups.
-            Container.BindUiFactory("PopupAppearance", "ProjectDownloadProgress@ProjectDownloadProgress")
+            Container.BindUiPrefabFactory(Resources.Load<GameObject>("ProjectDownloadProgress").GetComponent<ProjectDownloadProgressView>(), "PopupAppearance")
                 .WhenInjectedInto<ProjectDownloadPopup>();
             Container.BindUiFactory("PopupCloseButton", "EntryPointPopups@CloseWindowButton")
                 .WhenInjectedInto<ProjectDownloadPopup>();
@@ -140,12 +140,12 @@ namespace ModestTree.Mellevo.Explorer
 
             // ---------- Projects Screen
             Container.BindFactory<RectTransform, ProjectsView, ProjectsView.Factory>();
-            Container.BindUiFactory ("ProjectsScreen@ProjectsScreen")
+            Container.BindUiPrefabFactory(Resources.Load<GameObject>("ProjectsScreen").GetComponent<ProjectsScreenView>())
                 .WhenInjectedInto<ProjectsView>();
 
             // ---------- Proxy Settings Screen
             Container.BindFactory<RectTransform, ProxySettingsView, ProxySettingsView.Factory>();
-            Container.BindUiFactory ("ProxySettingsScreen@ProxySettingsScreen")
+            Container.BindUiPrefabFactory(Resources.Load<GameObject>("ProxySettingsScreen").GetComponent<ProxySettingsScreenView>())
                 .WhenInjectedInto<ProxySettingsView>();
 
             // ---------- Server Select Screen
@@ -155,7 +155,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // ---------- Settings Screen
             Container.BindFactory<RectTransform, SettingsView, SettingsView.Factory>();
-            Container.BindUiFactory ("SettingsScreen@SettingsScreen")
+            Container.BindUiPrefabFactory(Resources.Load<GameObject>("SettingsScreen").GetComponent<SettingsScreenView>())
                 .WhenInjectedInto<SettingsView>();
 
             // ---------- Single Player Launch Screen

@@ -5,7 +5,6 @@ using Zenject;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Unity;
 using ModestTree.Mellevo;
-using ModestTree.UiPrefabs.ExplorerPlayer;
 using UnityEngine;
 using UnityEngine.UI;
 

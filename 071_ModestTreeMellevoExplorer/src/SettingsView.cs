@@ -1,11 +1,9 @@
 using System;
 using System.Linq;
-using Galmelia.Explorer.Player;
 using ModestTree.Frontend;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Unity;
 using ModestTree.Util;
-using ModestTree.Frontend.Injection;
 using Zenject;
 using UnityEngine;
 using UniRx;
