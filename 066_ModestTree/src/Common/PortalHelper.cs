@@ -2245,8 +2245,11 @@ namespace ModestTree.Common
             public string username;
             public string email;
 
+            [Newtonsoft.Json.JsonIgnore]
             public string Id => id;
+            [Newtonsoft.Json.JsonIgnore]
             public string Username => username;
+            [Newtonsoft.Json.JsonIgnore]
             public string Email => email;
         }
 
