@@ -1,7 +1,8 @@
 // Stand-in of the game engine's asset loading (Resources, AssetBundle, TextAsset). No art or data assets
 // are here: a ScriptableObject type asked for gives a new instance with the engine's defaults, a prefab
 // (GameObject) is a blank placeholder that carries the components asked of it, anything else is null.
-// A loaded ScriptableObject's [SerializeField] GameObject fields (prefabs) get such placeholders.
+// A loaded ScriptableObject's [SerializeField] prefab fields (GameObject or a component type), and those of
+// the serializable classes it holds, get such placeholders, carrying the component the field names.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -51,12 +52,27 @@ namespace UnityEngine
             return prefab;
         }
 
-        // An asset's [SerializeField] GameObject fields hold prefabs: each gets a placeholder named after the field.
-        static void PlaceholderPrefabFields(ScriptableObject asset)
+        // An asset's [SerializeField] prefab fields (GameObject or a component type), and the prefab fields of
+        // the serializable classes it holds (an installer's Settings), each get a placeholder named after the
+        // field, carrying the component the field names.
+        static void PlaceholderPrefabFields(object holder, bool inAsset = true)
         {
-            foreach (var f in Object.SerializedFields(asset.GetType()))
-                if (f.FieldType == typeof(GameObject) && f.IsDefined(typeof(SerializeField), false) && f.GetValue(asset) == null)
-                    f.SetValue(asset, PlaceholderPrefab(f.Name));
+            foreach (var f in Object.SerializedFields(holder.GetType()))
+            {
+                var value = f.GetValue(holder);
+                var type = f.FieldType;
+                if (value == null && (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type) && !type.IsAbstract)
+                    && (!inAsset || f.IsDefined(typeof(SerializeField), false)))
+                {
+                    var prefab = PlaceholderPrefab(f.Name);
+                    f.SetValue(holder, type == typeof(GameObject) ? (object)prefab : prefab.GetComponent(type));
+                }
+                else if (value != null && !(value is Object) && type.IsClass && type != typeof(string) && !type.IsArray
+                         && !type.IsGenericType && type.IsDefined(typeof(SerializableAttribute), false))
+                {
+                    PlaceholderPrefabFields(value, false);
+                }
+            }
         }
 
         public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
