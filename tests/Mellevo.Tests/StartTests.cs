@@ -27,11 +27,7 @@ namespace Mellevo.Tests
             SceneManager.sceneLoaded += Loaded;
             try
             {
-                Program.Start("--apiUrl", servers.ApiUrl);
-                for (var frame = 0; frame < 200 && SceneManager.GetActiveScene().name != Program.MainScene; frame++)
-                {
-                    PlayerLoop.RunFrame();
-                }
+                StartToTheMainScene(servers.ApiUrl);
 
                 // The product configuration ran with the program's own API URL option and the licence required.
                 Assert.Equal(new[] { Program.EntryScene, "LoadingScene", Program.MainScene }, loaded);
@@ -44,11 +40,54 @@ namespace Mellevo.Tests
             finally
             {
                 SceneManager.sceneLoaded -= Loaded;
-                SceneManager.RegisterScene("Empty", null);
-                SceneManager.LoadScene("Empty");
-                UnityEngine.Object.DestroyImmediate(ProjectContext.Instance.gameObject);
-                ProjectContext.DefaultScriptableObjectInstallers.Clear();
+                Stop();
             }
+        }
+
+        [Fact]
+        public void ACriticalErrorLoadsTheErrorSceneWhoseRunnerShowsTheError()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            try
+            {
+                StartToTheMainScene(servers.ApiUrl);
+
+                // As the player's critical error handler loads it: the scene binder adds the error to the scene's container.
+                var project = ProjectContext.Instance.Container;
+                SceneContext errorScene = null;
+                SceneManager.sceneLoaded += (scene, mode) => errorScene ??= scene.name == "CriticalErrorScene"
+                    ? Array.Find(UnityEngine.Object.FindObjectsOfType<SceneContext>(), c => c.gameObject.scene == scene) : null;
+                project.Resolve<LoadingSceneLoader>().LoadScene("CriticalErrorScene",
+                    container => project.Resolve<ICriticalSceneBinder>().ApplyBindings(container, "Disk full", true, false, false), false, false, null);
+                for (var frame = 0; frame < 100; frame++)
+                {
+                    PlayerLoop.RunFrame();
+                }
+
+                Assert.NotNull(errorScene);
+                Assert.NotNull(errorScene.Container.Resolve<CriticalErrorRunner>());
+            }
+            finally
+            {
+                Stop();
+            }
+        }
+
+        static void StartToTheMainScene(string apiUrl)
+        {
+            Program.Start("--apiUrl", apiUrl);
+            for (var frame = 0; frame < 200 && SceneManager.GetActiveScene().name != Program.MainScene; frame++)
+            {
+                PlayerLoop.RunFrame();
+            }
+        }
+
+        static void Stop()
+        {
+            SceneManager.RegisterScene("Empty", null);
+            SceneManager.LoadScene("Empty");
+            UnityEngine.Object.DestroyImmediate(ProjectContext.Instance.gameObject);
+            ProjectContext.DefaultScriptableObjectInstallers.Clear();
         }
     }
 }
