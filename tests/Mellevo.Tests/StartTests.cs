@@ -45,7 +45,7 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void ACriticalErrorLoadsTheErrorSceneWhoseRunnerShowsTheError()
+        public void ACriticalErrorLoadsTheErrorSceneWithItsRunner()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             try
@@ -64,8 +64,9 @@ namespace Mellevo.Tests
                     PlayerLoop.RunFrame();
                 }
 
+                // The runner takes the error settings that only the binder gives it, and the scene's kernel runs it.
                 Assert.NotNull(errorScene);
-                Assert.NotNull(errorScene.Container.Resolve<CriticalErrorRunner>());
+                Assert.Contains(errorScene.Container.Resolve<CriticalErrorRunner>(), errorScene.Container.ResolveAll<IInitializable>());
             }
             finally
             {
