@@ -126,7 +126,7 @@ namespace ModestTree.Frontend
         }
 
         public bool VerifyFields(string domain, string port, string username, string password,
-            bool showErrors = true)
+            bool useBorderOnError = true)
         {
             // Clears marks left by a previous check before evaluating again.
             ResetErrors();
@@ -143,7 +143,7 @@ namespace ModestTree.Frontend
             }
 
             // No UI for feedback, that's all we can do
-            if (showErrors == false)
+            if (useBorderOnError == false)
             {
                 return false;
             }
