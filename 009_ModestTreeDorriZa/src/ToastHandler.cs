@@ -30,7 +30,7 @@ namespace ModestTree.DorriZa
 		public enum Types
 		{
 			None, Info, Success, Warning, Error, Failure,
-			Alert = Warning, INFO = Info
+			Alert = Warning, INFO = Info, Note = Info
 		}
 
 		public ToastHandler(IUiPrefabFactory toastUiFactory, AsyncProcessor asyncProcessor, Settings settings, Factory.Args args)

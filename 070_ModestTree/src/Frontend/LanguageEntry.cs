@@ -21,7 +21,20 @@ namespace ModestTree.Frontend
         {
             Full,
             Partial,
-            Unknown
+            Unknown,
+            /// <summary>
+            /// A project's common language.
+            /// </summary>
+            Preferred = Full,
+            /// <summary>
+            /// A language of the project outside its common languages.
+            /// </summary>
+            Secondary = Partial,
+            CloudOnly = Partial,
+            /// <summary>
+            /// A language of a local project, whose support is not known.
+            /// </summary>
+            Unsupported = Unknown
         }
 
         public string GetSupportLevelText()

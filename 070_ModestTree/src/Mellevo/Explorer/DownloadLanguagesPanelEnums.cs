@@ -4,7 +4,11 @@ namespace ModestTree.Mellevo.Explorer
     {
         Full,
         Partial,
-        Unknown
+        Unknown,
+        /// <summary>
+        /// The project's common languages, which every part of the project supports.
+        /// </summary>
+        All = Full
     }
 
     /// <summary>
@@ -14,7 +18,15 @@ namespace ModestTree.Mellevo.Explorer
     {
         None,
         Downloaded,
-        Selected
+        Selected,
+        /// <summary>
+        /// Found in the project folder's manifests: shown as downloaded.
+        /// </summary>
+        CurrentUpToDate = Downloaded,
+        /// <summary>
+        /// The only language of a project: not chosen by the user, it is downloaded anyway.
+        /// </summary>
+        NoneIsDownloading = None
     }
 
     /// <summary>

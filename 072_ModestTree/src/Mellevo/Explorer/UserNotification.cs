@@ -26,6 +26,12 @@ namespace ModestTree.Common
             public string id;
             public int type;
             public bool read;
+            /// <summary>
+            /// What the notice is about (for a room invite, the room's id) and when it was made,
+            /// as the portal sends them; equality does not read them.
+            /// </summary>
+            public string subjectId;
+            public string creationDate;
 
             public bool Equals(UserNotification other)
             {
