@@ -10,9 +10,9 @@ namespace ModestTree.Dalrelor
 		/// </summary>
 		public static IDisposable BindTo(this MgToggle toggle, IReactiveProperty<bool> property)
 		{
-			return toggle.ValueChangeStream.Subscribe(delegate(bool x)
+			return toggle.ValueChangeStream.Subscribe(delegate(ToggleValueChange x)
 			{
-				property.Value = x;
+				property.Value = x.IsOn;
 			});
 		}
 

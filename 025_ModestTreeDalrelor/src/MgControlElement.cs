@@ -12,6 +12,8 @@ namespace ModestTree.Dalrelor
     {
         public RectTransform RectTransform => _impl.GetRectTransform(this);
 
+        public GameObject GameObject => gameObject;
+
         /// <summary>
         /// Disposed together with the control.
         /// </summary>

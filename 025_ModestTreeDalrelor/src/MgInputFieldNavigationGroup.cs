@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using ModestTree;
 using UniRx;
@@ -9,7 +10,7 @@ namespace ModestTree.Dalrelor
     /// from the last field to the first.
     /// </summary>
     public class MgInputFieldNavigationGroup
-        : DisposableCollectorBase, IMgInputFieldNavigationGroup
+        : DisposableCollectorBase, IMgInputFieldNavigationGroup, IEnumerable<IMgInputField>
     {
         readonly List<IMgInputField> _inputFields = new List<IMgInputField>();
 
@@ -34,6 +35,16 @@ namespace ModestTree.Dalrelor
                     {
                         OnInputFieldKeyDown(args, currentIndex);
                     }).AddTo(this);
+        }
+
+        public IEnumerator<IMgInputField> GetEnumerator()
+        {
+            return _inputFields.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         void OnInputFieldKeyDown(IMgKeyDownArgs args, int index)

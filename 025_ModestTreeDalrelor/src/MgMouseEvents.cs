@@ -323,7 +323,7 @@ namespace ModestTree.Dalrelor
             if (!IsUsed)
             {
                 IsUsed = true;
-                InputManager.OnMouseEventUsed(this);
+                InputManager?.OnMouseEventUsed(this);
             }
         }
     }

@@ -1,3 +1,5 @@
+using UnityEngine;
+
 namespace ModestTree.Dalrelor
 {
     /// <summary>
@@ -5,5 +7,16 @@ namespace ModestTree.Dalrelor
     /// </summary>
     public class MgScrollPanel : MgScrollRect
     {
+        MgControlImpl _impl;
+
+        MgControlImpl Impl => _impl ?? (_impl = new MgControlImpl(this));
+
+        public RectTransform RectTransform => Impl.RectTransform;
+
+        public bool IsFocusable
+        {
+            get => Impl.IsFocusable;
+            set => Impl.IsFocusable = value;
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using ModestTree.Dalrelor.Internal;
 using ModestTree.Util;
 using UniRx;
@@ -61,11 +62,38 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        /// <summary>
+        /// Each pointer entering the control as mouse enter arguments.
+        /// </summary>
+        public IObservableRx<MgMouseEnterArgs> MouseEnterStream => Events.PointerEnter.Select(ToMouseEnterArgs);
+
         public RectTransform RectTransform => Impl.RectTransform;
+
+        /// <summary>
+        /// The text the tooltip handler shows while the control is hovered.
+        /// </summary>
+        public string Tooltip
+        {
+            get => Impl.Tooltip;
+            set => Impl.Tooltip = value;
+        }
 
         MgControlImpl IMgControlBase.Impl => Impl;
 
         MgElementImpl IMgElementBase.Impl => Impl;
+
+        MgMouseEnterArgs ToMouseEnterArgs(IMgPointerEnterArgs args)
+        {
+            var pointerArgs = (MgPointerEventArgs)args;
+            var bubbleChain = pointerArgs.EventBubbleChain
+                .Select(x => x.Component as IMgControl).Where(x => x != null).ToList();
+            var mouse = new MgMouseInfo(
+                new MgMouseState(pointerArgs.PointerScreenPosition, Vector2.zero, MgMouseButtonState.None, true),
+                Vector2.zero, Vector2.zero);
+            return new MgMouseEnterArgs(
+                pointerArgs.TopRaycastHit, pointerArgs.AllRaycastHits.ToList().AsReadOnly(), bubbleChain.AsReadOnly(),
+                mouse, null, this as IMgControl, pointerArgs.KeyMods);
+        }
 
         protected override void DoStateTransition(SelectionState state, bool instant)
         {

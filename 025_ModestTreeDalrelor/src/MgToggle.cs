@@ -216,17 +216,15 @@ namespace ModestTree.Dalrelor
         readonly ReactiveProperty<bool> _valueChangeStream = new ReactiveProperty<bool>();
         readonly ReactiveProperty<States> _stateChangeStream = new ReactiveProperty<States>();
 
-        public IObservableRx<bool> ValueChangeStream
+        public IObservableRx<ToggleValueChange> ValueChangeStream
         {
             get
             {
-                return _valueChangeStream;
+                return _toggleValueChangeStream;
             }
         }
 
         readonly Subject<ToggleValueChange> _toggleValueChangeStream = new Subject<ToggleValueChange>();
-
-        IObservableRx<ToggleValueChange> IMgToggle.ValueChangeStream => _toggleValueChangeStream;
 
         // States counts Invalid first, so each MgToggleStates value is one below its States twin.
         MgToggleStates IMgToggle.State

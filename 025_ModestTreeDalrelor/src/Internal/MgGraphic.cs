@@ -29,6 +29,15 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        /// <summary>
+        /// Whether the graphic catches pointer rays (a blocker sets it), as a raycast target.
+        /// </summary>
+        public bool UseRaycastEvent
+        {
+            get => raycastTarget;
+            set => raycastTarget = value;
+        }
+
         public IMgControlEvents Events
         {
             get

@@ -49,6 +49,16 @@ namespace ModestTree.Dalrelor
         /// </summary>
         public IObservableRx<IMgKeyPressArgs> KeyPressStream => Events.KeyPress;
 
+        /// <summary>
+        /// The field itself each time it gains focus.
+        /// </summary>
+        public IObservableRx<IMgControl> FocusGainedStream => Events.FocusGained.Select(_ => this as IMgControl);
+
+        /// <summary>
+        /// The field itself each time it loses focus.
+        /// </summary>
+        public IObservableRx<IMgControl> FocusLostStream => Events.FocusLost.Select(_ => this as IMgControl);
+
         public IObservableRx<Unit> SubmitStream
         {
             get
@@ -240,7 +250,7 @@ namespace ModestTree.Dalrelor
             }
         }
 
-        InputField.ContentTypes IMgInputField.ContentType
+        public InputField.ContentTypes ContentType
         {
             get
             {
@@ -300,7 +310,7 @@ namespace ModestTree.Dalrelor
             }
         }
 
-        int IMgInputField.SelectionAnchorPosition
+        public int SelectionAnchorPosition
         {
             get
             {
@@ -324,7 +334,7 @@ namespace ModestTree.Dalrelor
             }
         }
 
-        bool IMgInputField.HasSelection
+        public bool HasSelection
         {
             get
             {

@@ -245,6 +245,26 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        /// <summary>
+        /// The older name of AutoSetWidth: the text sets its own width to its preferred width.
+        /// </summary>
+        public bool SetTransformWidth
+        {
+            get => AutoSetWidth;
+            set => AutoSetWidth = value;
+        }
+
+        public float TextPreferredHeight => PreferredHeight;
+
+        /// <summary>
+        /// Whether the text catches pointer rays, as a raycast target.
+        /// </summary>
+        public bool UseRaycastEvent
+        {
+            get => raycastTarget;
+            set => raycastTarget = value;
+        }
+
         public IObservableRx<Unit> RectTransformDimensionsChanged
         {
             get
