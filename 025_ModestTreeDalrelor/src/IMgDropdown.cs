@@ -63,6 +63,11 @@ namespace ModestTree.Dalrelor
         /// </summary>
         void AddOption(string text, Sprite image = null, object tag = null);
 
+        /// <summary>
+        /// An option whose caption shows captionText while it is the selected one.
+        /// </summary>
+        void AddOption(string text, string captionText, Sprite image, object tag);
+
         void AddOptions(IEnumerable<string> options);
 
         void AddOptions(IEnumerable<MgOptionData> options);
@@ -82,6 +87,16 @@ namespace ModestTree.Dalrelor
         /// The action receives a row's text, its image and a bool flag.
         /// </summary>
         void SetRowPostUpdateAction(Action<IMgText, IMgImage, bool> action);
+
+        /// <summary>
+        /// The action receives a row's view and whether its option is the selected one.
+        /// </summary>
+        void SetRowPostUpdateAction(Action<MgListRowView, bool> action);
+
+        /// <summary>
+        /// The action receives the caption's view each time the caption is refreshed.
+        /// </summary>
+        void SetCaptionPostUpdateAction(Action<MgDropdownCaptionView> action);
 
         MgOptionData CreateOptionData(string text, Sprite sprite, object tag);
     }

@@ -12,6 +12,10 @@ namespace ModestTree.Dalrelor
 		IUiRegistry Registry { get; }
 		IMgControl Root { get; }
 		/// <summary>
+		/// The row's label text; null when the row has none.
+		/// </summary>
+		IMgText Label { get; }
+		/// <summary>
 		/// The setter is internal, so only this assembly attaches a model.
 		/// </summary>
 		IMgListRowModel Model { get; internal set; }

@@ -45,6 +45,8 @@ namespace ModestTree.Dalrelor
         /// Rows flow top to bottom and wrap into further columns.
         /// </summary>
         BoxVerticalFlow = 5,
+        Horizontal = LeftAlignedHorizontal,
+        Vertical = TopAlignedVertical,
     }
 
     public enum MgScrollPanelHorizontalEdge
@@ -96,6 +98,8 @@ namespace ModestTree.Dalrelor
         Unchecked = 0,
         PartiallyChecked = 1,
         Checked = 2,
+        unchecked_off = Unchecked,
+        checked_on = Checked,
     }
 
     public enum ViewportRenderTextureSizingMode

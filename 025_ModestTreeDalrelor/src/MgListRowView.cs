@@ -18,5 +18,22 @@ namespace ModestTree.Dalrelor
 
         [UiTag(IsOptional = true)]
         public UnityEngine.UI.Graphic RowSelected;
+
+        /// <summary>
+        /// An item of the row by its tag: the component T on the row's child object of that name
+        /// (any depth, the case ignored); null when there is none.
+        /// </summary>
+        public T GetItem<T>(string tag) where T : class
+        {
+            foreach (var child in GetComponentsInChildren<UnityEngine.Transform>(true))
+            {
+                if (string.Equals(child.name, tag, System.StringComparison.OrdinalIgnoreCase))
+                {
+                    return child.GetComponent<T>();
+                }
+            }
+
+            return null;
+        }
     }
 }

@@ -62,6 +62,11 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        /// <summary>
+        /// The text the dropdown's caption shows while this option is selected; Text when null.
+        /// </summary>
+        public string CaptionText { get; set; }
+
         public Sprite Sprite
         {
             get { return _sprite; }

@@ -14,5 +14,13 @@ namespace ModestTree.Dalrelor
         Left = 1,
         Right = 2,
         Middle = 4,
+        LeftButton = 1,
+        RightButton = 2,
+        /// <summary>
+        /// The pointer's phase, as MgPointerInfo.ButtonState gives it: a button is held, or a drag
+        /// goes on.
+        /// </summary>
+        Down = 8,
+        Dragging = 16,
     }
 }

@@ -7,5 +7,10 @@ namespace ModestTree.Dalrelor
     public class MgPointerInfo
     {
         public MgPointerState State;
+
+        /// <summary>
+        /// The pointer's phase: None, Down while a button is held, Dragging while a drag goes on.
+        /// </summary>
+        public MgPointerButtonStates ButtonState;
     }
 }

@@ -92,7 +92,7 @@ namespace ModestTree.Mellevo
 
         public enum Choices
         {
-            Ok, Cancel
+            Ok, Cancel, Accept = Ok
         }
 
         protected abstract void InitializeColorPicker(IUiRegistry ui);

@@ -184,6 +184,11 @@ namespace ModestTree.Dalrelor
             _options.Add(new MgOptionData(text, image, tag));
         }
 
+        public void AddOption(string text, string captionText, Sprite image, object tag)
+        {
+            _options.Add(new MgOptionData(text, image, tag) { CaptionText = captionText });
+        }
+
         public void AddOptions(IEnumerable<MgOptionData> options)
         {
             _options.AddRange(options);
@@ -248,6 +253,19 @@ namespace ModestTree.Dalrelor
         public void SetRowPostUpdateAction(Action<IMgText, IMgImage, bool> action)
         {
             _postViewAttachedAction = action;
+        }
+
+        private Action<MgListRowView, bool> _rowViewPostUpdateAction;
+        private Action<MgDropdownCaptionView> _captionPostUpdateAction;
+
+        public void SetRowPostUpdateAction(Action<MgListRowView, bool> action)
+        {
+            _rowViewPostUpdateAction = action;
+        }
+
+        public void SetCaptionPostUpdateAction(Action<MgDropdownCaptionView> action)
+        {
+            _captionPostUpdateAction = action;
         }
 
         public MgOptionData CreateOptionData(string text, Sprite sprite, object tag)
@@ -331,7 +349,7 @@ namespace ModestTree.Dalrelor
                 _options[_value].Text != null)
             {
                 useDefaultText = false;
-                displayValue = _options[_value].Text;
+                displayValue = _options[_value].CaptionText ?? _options[_value].Text;
             }
             
             if (_captionInputField != null)
@@ -352,6 +370,12 @@ namespace ModestTree.Dalrelor
             if (_captionText != null)
             {
                 _captionText.SetTextWithEllipsis(displayValue);
+            }
+
+            var captionView = GetComponentInChildren<MgDropdownCaptionView>();
+            if (_captionPostUpdateAction != null && captionView != null)
+            {
+                _captionPostUpdateAction(captionView);
             }
         }
         
@@ -599,6 +623,7 @@ namespace ModestTree.Dalrelor
                     }
 
                     _postViewAttachedAction?.Invoke(optionRow.Text, optionRow.Image, isSelected);
+                    _rowViewPostUpdateAction?.Invoke(row.View.GetView<MgListRowView>(), isSelected);
                 }).AddTo(row);
                 row.ViewDetachedStream.Subscribe(optionRow.CleanupView).AddTo(row);
                 optionRow.SelectedStream.Subscribe(OnSelectItem).AddTo(row);

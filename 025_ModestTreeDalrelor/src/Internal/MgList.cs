@@ -1466,6 +1466,7 @@ namespace ModestTree.Dalrelor
             public IMgControl Root  { get; private set; } = null!;
             [UiTagRegistry]
             public IUiRegistry Registry { get; private set; } = null!;
+            public IMgText? Label => Registry.TryGet<IMgText>("txt_label");
             IMgListRowModel IMgListRowView.Model { get; set; } = null!;
             IMgControlEvents? IMgListRowView.ForwardEventsTo
             {
@@ -1516,6 +1517,8 @@ namespace ModestTree.Dalrelor
             {
                 get { throw new NotImplementedException("Registry has been deprecated and is not available with prefab ui"); }
             }
+
+            public IMgText? Label => (_view as MgListRowView)?.Label;
 
             public RowView(UiView view)
             {
