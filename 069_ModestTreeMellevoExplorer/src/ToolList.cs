@@ -17,7 +17,7 @@ namespace ModestTree.Mellevo.Explorer
     /// MainTag holds a ToolModel. Visibility and selectability are worked out from a ToolSceneState
     /// built from presenter, multiplayer and AR state.
     /// </summary>
-    public class ToolList : DisposableCollectorBase
+    public partial class ToolList : DisposableCollectorBase
     {
         readonly GroupTeleportToolHandler _groupTeleportToolHandler;
         readonly LaserPointerToolHandler _laserPointerToolHandler;
@@ -333,98 +333,6 @@ namespace ModestTree.Mellevo.Explorer
 
                 [UiTag("txt_label", IsOptional = true)]
                 public IMgText Text { get; private set; }
-            }
-        }
-
-        /// <summary>
-        /// Row model for one option of the current tool. The label, selection, icon and color all
-        /// come from streams on the ToolOption.
-        /// </summary>
-        public class ToolOptionModel : DisposableCollectorBase
-        {
-            readonly ToolOption _toolOption;
-
-            View _view;
-
-            public ToolOptionModel(ToolOption toolOption) : base()
-            {
-                _toolOption = toolOption;
-            }
-
-            public ToolOption ToolOption
-            {
-                get { return _toolOption; }
-            }
-
-            public void HookupView(IMgListRowModel rowModel)
-            {
-                _view = rowModel.View.Registry.CreateView<View>();
-                _toolOption.LabelTextStream.Subscribe(UpdateLabel)
-                    .AddTo(rowModel.ViewDisposables);
-                _toolOption.IsSelectedStream.Subscribe(UpdateSelectedState)
-                    .AddTo(rowModel.ViewDisposables);
-                _toolOption.IconStream.Subscribe(UpdateIcon)
-                    .AddTo(rowModel.ViewDisposables);
-                _toolOption.ColorStream.Subscribe(UpdateIconColor)
-                    .AddTo(rowModel.ViewDisposables);
-            }
-
-            private void UpdateLabel(string label)
-            {
-                if (_view == null || _view.Text == null)
-                {
-                    return;
-                }
-
-                _view.Text.Text = label;
-            }
-
-            private void UpdateSelectedState(bool isSelected)
-            {
-                if (_view == null)
-                {
-                    return;
-                }
-
-                _view.Highlight.gameObject.SetActive(isSelected);
-            }
-
-            private void UpdateIcon(Sprite icon)
-            {
-                if (_view == null)
-                {
-                    return;
-                }
-
-                _view.Icon.Sprite = icon;
-            }
-
-            private void UpdateIconColor(Color color)
-            {
-                if (_view == null)
-                {
-                    return;
-                }
-
-                _view.Icon.Color = color;
-            }
-
-            public class View
-            {
-                [UiTagRoot]
-                public IMgControl RootPanel { get; set; }
-
-                [UiTagRegistry]
-                public IUiRegistry Registry { get; private set; }
-
-                [UiTag("ToolIcon")]
-                public IMgImage Icon { get; private set; }
-
-                [UiTag("txt_label", IsOptional = true)]
-                public IMgText Text { get; private set; }
-
-                [UiTag("RowSelected")]
-                public IMgImage Highlight { get; private set; }
             }
         }
 
