@@ -12,7 +12,7 @@ namespace ModestTree.Mellevo.Explorer
     /// Owns the lifetime of one lesson player at a time: any load, error screen or frontend switch
     /// tears down the current player before anything else is started.
     /// </summary>
-    public class ExplorerPlayerManager : IInitializable, IDisposable
+    public class ExplorerPlayerManager : IInitializable, IDisposable, IExplorerPlayerManager
     {
         private readonly ApplicationQuitOverrideHandler _quitHandler;
         private readonly ExplorerPlayerFacade.Factory _explorerPlayerFacade;
@@ -29,6 +29,7 @@ namespace ModestTree.Mellevo.Explorer
 
         private AssetHandle<ModelLoadResult> _modelHandle;
         private AssetHandle<PublishData> _publishHandle;
+        private AssetHandle<PublishData> _preloadedPublishHandle;
         private ExplorerPlayerFacade _playerFacade;
 
         private Guid _lessonAssetKey = Guid.Empty;
@@ -110,6 +111,20 @@ namespace ModestTree.Mellevo.Explorer
 
             // The load runs as a coroutine-style task, so this returns before the lesson is ready.
             _asyncProcessor.Process(LoadLessonInternal(assetKey));
+        }
+
+        /// <summary>
+        /// Reads the file manifest again and loads the lesson's publish data before the loading
+        /// screen shows; the handle is held until the lesson load has taken its own.
+        /// </summary>
+        public async Task PreloadManifestAndLesson(string projectPath, SourceKey lessonSourceKey)
+        {
+            await _assetManager.RefreshFileSystem();
+
+            _preloadedPublishHandle?.Dispose();
+            _preloadedPublishHandle = _assetManager.Load<PublishData>(lessonSourceKey);
+            await _asyncProcessor.ProcessAsync(
+                () => !_preloadedPublishHandle.IsLoading.Value, default(AsyncBlockModes), null, null);
         }
 
         private void OnLoadCriticalError(LoadCriticalErrorSignal signal)
@@ -239,7 +254,10 @@ namespace ModestTree.Mellevo.Explorer
                         lessonAssetKey, _publishHandle.LoadException.Value.Message);
                 }
 
-                var modelAssetKey = _publishHandle.Content.Value.ModelAssetKey;
+                _preloadedPublishHandle?.Dispose();
+                _preloadedPublishHandle = null;
+
+                var modelAssetKey = _publishHandle.Content.Value.ModelAssetDictionary[0];
 
                 // A different model means the cached assets of the previous model are of no use,
                 // so everything is unloaded. The same model keeps its assets loaded for reuse.
@@ -317,7 +335,7 @@ namespace ModestTree.Mellevo.Explorer
 
         private void AddErrorBindings(string error, bool canReconnect, bool checkForRoom, DiContainer container)
         {
-            CriticalErrorSceneInstaller.ApplyBindings(container, error, mapUrlIfPossible: true, canReconnect, checkForRoom);
+            new CriticalErrorSceneBinder().ApplyBindings(container, error, true, canReconnect, checkForRoom);
         }
     }
 }
