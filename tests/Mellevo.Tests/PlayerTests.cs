@@ -66,9 +66,7 @@ namespace Mellevo.Tests
         static StateManager StartStates(params StateData[] states)
         {
             var container = StartLessonServices();
-            // As ExplorerCoreInstaller binds them.
-            container.BindInterfacesAndSelfTo<StateManager>().AsSingle();
-            container.BindInterfacesAndSelfTo<ModelManager>().AsSingle();
+            ExplorerCoreInstaller.Install(container);
 
             var stateManager = container.Resolve<StateManager>();
             stateManager.Initialize();
