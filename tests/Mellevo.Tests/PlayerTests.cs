@@ -153,5 +153,29 @@ namespace Mellevo.Tests
             draw.ClearShapes();
             Assert.True(cleared);
         }
-    }
+
+        class PenTool : Tool
+        {
+            public override void OnSelected() { }
+            public override void OnDeselected() { }
+        }
+
+        [Fact]
+        public void AToolKeepsOneSelectedOptionPerGroup()
+        {
+            var tool = new PenTool();
+            var thin = new ToolOption { SelectionGroup = 0 };
+            var thick = new ToolOption { SelectionGroup = 0 };
+            tool.SetToolOptions(new List<ToolOption> { thin, thick });
+
+            tool.SelectOption(thin);
+            tool.SelectOption(thick);
+            Assert.False(thin.IsSelected);
+
+            // Unselecting the option that lost its group leaves the group's new choice alone.
+            tool.UnselectOption(thin);
+            Assert.True(thick.IsSelected);
+            Assert.Same(thick, tool.SelectedOptions[0]);
+        }
+}
 }
