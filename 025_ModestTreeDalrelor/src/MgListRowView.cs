@@ -20,6 +20,14 @@ namespace ModestTree.Dalrelor
         public UnityEngine.UI.Graphic RowSelected;
 
         /// <summary>
+        /// The view of type T on the row's own object, e.g. a row prefab's own view class.
+        /// </summary>
+        public T GetView<T>() where T : UiView
+        {
+            return GetView<T>(gameObject);
+        }
+
+        /// <summary>
         /// An item of the row by its tag: the component T on the row's child object of that name
         /// (any depth, the case ignored); null when there is none.
         /// </summary>

@@ -91,7 +91,9 @@ namespace ModestTree.Dalrelor
                 new MgMouseState(pointerArgs.PointerScreenPosition, Vector2.zero, MgMouseButtonState.None, true),
                 Vector2.zero, Vector2.zero);
             return new MgMouseEnterArgs(
-                pointerArgs.TopRaycastHit, pointerArgs.AllRaycastHits.ToList().AsReadOnly(), bubbleChain.AsReadOnly(),
+                pointerArgs.TopRaycastHit ?? MgRaycastHit.FromRaycastResult(
+                    ((UnityEngine.EventSystems.PointerEventData)pointerArgs.RawEventData).pointerCurrentRaycast, this),
+                pointerArgs.AllRaycastHits.ToList().AsReadOnly(), bubbleChain.AsReadOnly(),
                 mouse, null, this as IMgControl, pointerArgs.KeyMods);
         }
 

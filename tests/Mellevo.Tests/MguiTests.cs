@@ -75,6 +75,23 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void APointerEnteringAToggleReachesItsMouseEnterSubscriberWhoMayUseIt()
+        {
+            var toggle = InstallMgui().InstantiateComponentOnNewGameObject<MgToggle>("Expand");
+            var enters = new List<MgMouseEnterArgs>();
+            toggle.MouseEnterStream.Subscribe(args =>
+            {
+                enters.Add(args);
+                args.Use();
+            });
+
+            MgInputDispatcherUtil.Execute(toggle, MgControlEventsEnum.PointerEnter,
+                new MgPointerEnterArgs { RawEventData = new ExtendedPointerEventData(null) });
+
+            Assert.True(enters.Single().IsUsed);
+        }
+
+        [Fact]
         public void AButtonThatIsNotInteractableTakesNoPress()
         {
             var button = InstallMgui().InstantiateComponentOnNewGameObject<MgButton>("OkButton");
