@@ -97,6 +97,14 @@ namespace ModestTree.Dalrelor
                 mouse, null, this as IMgControl, pointerArgs.KeyMods);
         }
 
+        /// <summary>
+        /// Applies the current state's transition again at once, e.g. after its colours changed.
+        /// </summary>
+        public void DoStateTransition()
+        {
+            DoStateTransition(currentSelectionState, true);
+        }
+
         protected override void DoStateTransition(SelectionState state, bool instant)
         {
             base.DoStateTransition(state, instant);
