@@ -43,13 +43,5 @@ namespace ModestTree.Dalrelor
 
             return null;
         }
-
-        /// <summary>
-        /// The view of type T on the row's own object.
-        /// </summary>
-        public T GetView<T>() where T : UiView
-        {
-            return GetView<T>(gameObject);
-        }
     }
 }
