@@ -519,12 +519,12 @@ namespace ModestTree.Mellevo.Explorer
             var projectCommonlanguages = project.CommonLanguages ?? Enumerable.Empty<string>();
             var commonlanguageEntries = GetLanguageInfoFromNames(projectCommonlanguages)
               .Where(language => downloadedLanguages.Contains(language.Name))
-              .Select(language => new LanguageEntry { Name = language.Name, DisplayName = language.DisplayName, SupportLevel = LanguageSupportLevel.Full });
+              .Select(language => new LanguageEntry { Name = language.Name, DisplayName = language.DisplayName, SupportLevel = LanguageEntry.LanguageSupportLevel.Full });
 
             var allLanguages = project.AllLanguages ?? Enumerable.Empty<string>();
             var alllanguageEntries = GetLanguageInfoFromNames(allLanguages.Except(projectCommonlanguages))
               .Where(language => downloadedLanguages.Contains(language.Name))
-              .Select(language => new LanguageEntry { Name = language.Name, DisplayName = language.DisplayName, SupportLevel = LanguageSupportLevel.CloudOnly });
+              .Select(language => new LanguageEntry { Name = language.Name, DisplayName = language.DisplayName, SupportLevel = LanguageEntry.LanguageSupportLevel.CloudOnly });
 
             return commonlanguageEntries.Concat(alllanguageEntries).OrderBy(x => x.Name == _sceneSettings.LanguageInfo.UserPreferredLanguage).ThenBy(x => x.DisplayName).ToList();
         }

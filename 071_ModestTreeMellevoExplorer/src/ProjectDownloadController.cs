@@ -300,6 +300,49 @@ namespace ModestTree.Mellevo.Explorer
             return StartProjectDownloadInternal(downloadInfo, token);
         }
 
+        /// <summary>
+        /// The "Languages" choice of the projects menu: a project with no online copy shows its
+        /// downloaded languages; an online one opens the download popup at language selection.
+        /// </summary>
+        public async Task DisplayLanguages(ProjectsHelper.ProjectModel projectModel, CancellationToken token)
+        {
+            if (projectModel == null || !projectModel.IsOnline || _sceneSettings.Server.OfflineMode)
+            {
+                await DisplayLanguagesOffline(projectModel, token);
+                return;
+            }
+
+            await StartProjectDownloadNoConfirmation(projectModel, true, token);
+        }
+
+        /// <summary>
+        /// Updates the project's local copy with no prompt; true when the download succeeded.
+        /// </summary>
+        public async Task<bool> StartUpdateProjectNoConfirmation(ProjectsHelper.ProjectModel projectModel, CancellationToken token)
+        {
+            var result = await StartProjectDownloadNoConfirmation(projectModel, false, token);
+            return result.Status == DownloadStatuses.Succeeded;
+        }
+
+        public bool AddLocalProjectNoConfirmation(string localPath)
+        {
+            return _projectHelper.AddLocalProject(localPath);
+        }
+
+        /// <summary>
+        /// Deletes the project's local folder and its recent-projects entry; a null project (the
+        /// selection was cleared) deletes nothing.
+        /// </summary>
+        public bool DeleteProjectNoConfirmation(ProjectsHelper.ProjectModel projectModel)
+        {
+            if (projectModel == null || string.IsNullOrEmpty(projectModel.LocalPath))
+            {
+                return false;
+            }
+
+            return _projectHelper.RemoveLocalProject(projectModel.LocalPath);
+        }
+
         public async Task DisplayLanguagesOffline(ProjectsHelper.ProjectModel projectModel, CancellationToken token)
         {
             if (projectModel == null)
@@ -708,7 +751,7 @@ namespace ModestTree.Mellevo.Explorer
             var projectPublish = publishCreateResult.Publish;
             var existingPublishId = projectPublish.id;
 
-            var status = projectPublish.status;
+            var status = projectPublish.GetPublishStatus();
 
             while (status == PortalHelper.Publish.PublishStatus.Pending ||
                    status == PortalHelper.Publish.PublishStatus.InProgress)
@@ -740,7 +783,7 @@ namespace ModestTree.Mellevo.Explorer
                 }
 
                 projectPublish = publishResult.Publish;
-                status = projectPublish.status;
+                status = projectPublish.GetPublishStatus();
             }
 
             token.ThrowIfCancellationRequested();
@@ -950,7 +993,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // Entries are untracked only after every file has moved into place. If anything fails
             // earlier, they stay tracked for the next attempt.
-            _downloadTracker.Untrack(filesToDownload.Select(x => x.Key));
+            _downloadTracker.Untrack(filesToDownload.Select(x => (Guid)x.Key));
             _downloadTracker.Save();
 
             SetState(ViewState.Downloading, "Generating file manifest ...");

@@ -122,7 +122,7 @@ namespace ModestTree.Mellevo.Explorer
             /// </summary>
             private void OnProjectViewAttached(ProjectsView view, IMgListRowModel rowModel)
             {
-                var rowView = MgExtensions.GetView<LessonRowView>(rowModel.View);
+                var rowView = rowModel.View.GetView<LessonRowView>();
 
                 _lessonRowViews.Add(view, rowView);
 
@@ -355,7 +355,7 @@ namespace ModestTree.Mellevo.Explorer
             /// </summary>
             private void OnProjectViewAttached(ProjectsView view, ProjectRowData row)
             {
-                row.View = MgExtensions.GetView<ProjectRowView>(row.RowModel.View);
+                row.View = row.RowModel.View.GetView<ProjectRowView>();
 
                 row.View.Project1.Events.PointerClick
                     .Subscribe(args => OnProjectClicked(args, 0))
@@ -960,7 +960,7 @@ namespace ModestTree.Mellevo.Explorer
                 {
                     // Blocks the loop while the native folder dialog is open; an empty or null
                     // result adds nothing.
-                    var localPath = _folderBrowser.BrowseForFolder(_projectsPath);
+                    var localPath = await _folderBrowser.OpenFolder("Add Local Project", _projectsPath);
 
                     if (!string.IsNullOrEmpty(localPath))
                     {

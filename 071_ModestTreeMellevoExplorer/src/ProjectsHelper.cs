@@ -378,6 +378,25 @@ namespace ModestTree.Mellevo.Explorer
         }
 
         /// <summary>
+        /// Runs beside the projects menu: takes in the given local project folder (none when
+        /// null), rescans the recent-projects list and redraws the controller's views when a
+        /// model was added.
+        /// </summary>
+        public Task HandleLocalProjectsAsync(ProjectsController controller, string projectPath, CancellationToken token)
+        {
+            token.ThrowIfCancellationRequested();
+
+            bool refreshed = !string.IsNullOrEmpty(projectPath) && AddLocalProject(projectPath);
+
+            if (RefreshLocalProjects() || refreshed)
+            {
+                controller.RefreshViews();
+            }
+
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
         /// Rebuilds models from the recent-projects list. Entries with no online id become local
         /// models. Entries with an id become online models.
         /// </summary>

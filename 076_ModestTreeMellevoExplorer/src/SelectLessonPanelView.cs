@@ -20,5 +20,20 @@ namespace ModestTree.Mellevo.Explorer
         public MgList LessonList;
 
         public MgButton CancelButton;
+
+        /// <summary>
+        /// Shows or hides the project name title above the lesson list.
+        /// </summary>
+        public bool ShowHeaderText
+        {
+            get { return ProjectName.gameObject.activeSelf; }
+            set { ProjectName.gameObject.SetActive(value); }
+        }
+
+        public string HeaderText
+        {
+            get { return ProjectName.text; }
+            set { ProjectName.text = value; }
+        }
     }
 }

@@ -104,7 +104,9 @@ namespace ModestTree.Frontend
         {
             Confirm,
             Cancel,
-            Close = Cancel
+            Close = Cancel,
+            First = Confirm,
+            Second
         };
 
         public class Factory : PlaceholderFactory<ProjectPromptOneButtonPopup>
