@@ -131,7 +131,11 @@ namespace ModestTree.Dalrelor
             Full,
             NoField,
             NoAlpha,
-            NoFieldNoAlpha
+            NoFieldNoAlpha,
+
+            // The names the avatar settings and the image annotations give the fourth picker.
+            Triangle = NoFieldNoAlpha,
+            Type3 = NoFieldNoAlpha
         }
 
         public IObservableRx<IMgColorChangeArgs> ColorChangeStream

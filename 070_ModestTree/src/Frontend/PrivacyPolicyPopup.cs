@@ -17,7 +17,7 @@ namespace ModestTree.Frontend
     public class PrivacyPolicyPopup : PopupWithKeyActions
     {
         View _view;
-        IUiPrefabFactory _inLineButtonUiFactory;
+        IUiFactory _inLineButtonUiFactory;
         IMgListRowViewFactory _inLineButtonRowFactory;
         bool _showLoadingPanel;
 
@@ -41,7 +41,7 @@ namespace ModestTree.Frontend
             }
         }
 
-        public PrivacyPolicyPopup([Inject(Id = "InLineButtonFactory")] IUiPrefabFactory inLineButtonUiFactory)
+        public PrivacyPolicyPopup([Inject(Id = "InLineButtonFactory")] IUiFactory inLineButtonUiFactory)
         {
             _inLineButtonUiFactory = inLineButtonUiFactory;
         }
