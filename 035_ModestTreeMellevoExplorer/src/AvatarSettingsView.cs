@@ -82,19 +82,19 @@ namespace ModestTree.Mellevo.Explorer
 
             // All five buttons use the triangle picker with the same window size of 600 wide by
             // 680 high. Keep them identical if one of them changes.
-            Color1Button = _colorButtonFactory.Create(Panel.Color1Picker, Mgui.MgColorButton.ColorPickerType.NoAlpha);
+            Color1Button = _colorButtonFactory.Create(Panel.Color1Picker, Mgui.MgColorButton.ColorPickerType.Triangle);
             Color1Button.ColorPickerWindowHeight = 680f;
             Color1Button.ColorPickerWindowWidth = 600f;
-            Color2Button = _colorButtonFactory.Create(Panel.Color2Picker, Mgui.MgColorButton.ColorPickerType.NoAlpha);
+            Color2Button = _colorButtonFactory.Create(Panel.Color2Picker, Mgui.MgColorButton.ColorPickerType.Triangle);
             Color2Button.ColorPickerWindowHeight = 680f;
             Color2Button.ColorPickerWindowWidth = 600f;
-            Color3Button = _colorButtonFactory.Create(Panel.Color3Picker, Mgui.MgColorButton.ColorPickerType.NoAlpha);
+            Color3Button = _colorButtonFactory.Create(Panel.Color3Picker, Mgui.MgColorButton.ColorPickerType.Triangle);
             Color3Button.ColorPickerWindowHeight = 680f;
             Color3Button.ColorPickerWindowWidth = 600f;
-            Color4Button = _colorButtonFactory.Create(Panel.Color4Picker, Mgui.MgColorButton.ColorPickerType.NoAlpha);
+            Color4Button = _colorButtonFactory.Create(Panel.Color4Picker, Mgui.MgColorButton.ColorPickerType.Triangle);
             Color4Button.ColorPickerWindowHeight = 680f;
             Color4Button.ColorPickerWindowWidth = 600f;
-            Color5Button = _colorButtonFactory.Create(Panel.Color5Picker, Mgui.MgColorButton.ColorPickerType.NoAlpha);
+            Color5Button = _colorButtonFactory.Create(Panel.Color5Picker, Mgui.MgColorButton.ColorPickerType.Triangle);
             Color5Button.ColorPickerWindowHeight = 680f;
             Color5Button.ColorPickerWindowWidth = 600f;
 
