@@ -47,8 +47,8 @@ namespace ModestTree.Mellevo.Explorer
             _closeButtonUiRegistry = closeButtonUiFactory.Create(WindowTransform);
 
             Panel = uiFactory.Spawn<ProjectDownloadProgressView>(WindowTransform);
-            Panel.Root.RectTransform.SetRect(HorzAnchor.Center, HorzEdge.Width, 0.0f);
-            Panel.Root.RectTransform.SetRect(VertAnchor.Middle, VertEdge.Height, 0.0f);
+            Panel.Root.RectTransform.SetRect(HorzAnchor.Center, HorzEdge.Center, 0.0f);
+            Panel.Root.RectTransform.SetRect(VertAnchor.Middle, VertEdge.Center, 0.0f);
 
             CloseButton = _closeButtonUiRegistry.GetRoot<IMgButton>();
             // Anchors the close button to the right edge and shifts it left by its own width plus
@@ -114,8 +114,8 @@ namespace ModestTree.Mellevo.Explorer
             popupBaseView.Body.RectTransform.SetParent(popupBaseView.Window.RectTransform.parent);
             popupBaseView.Body.RectTransform.FillToParent();
 
-            popupBaseView.Window.GameObject.SetActive(false);
-            popupBaseView.ClickBlocker.GameObject.SetActive(false);
+            popupBaseView.Window.gameObject.SetActive(false);
+            popupBaseView.ClickBlocker.gameObject.SetActive(false);
         }
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace ModestTree.Mellevo.Explorer
 
             if (isOffline)
             {
-                selectionMode = SelectionMode.Preview;
+                selectionMode = SelectionMode.None;
                 panelTitle = "Downloaded Languages";
             }
             else if (isDeepLink)
