@@ -42,8 +42,9 @@ namespace ModestTree.Mellevo
 
             // The click blocker window is bound only for DialogPopupHandlerBase, so other popups
             // asking for "PopupWindow" do not receive this prefab.
-            Container.BindUiPrefabFactory<PopupBaseView>(CommonPopupSettings.ClickBlockerWindowView, "PopupWindow")
-                .WhenInjectedInto<DialogPopupHandlerBase>();
+            Container.Bind<IUiFactory>().WithId("PopupWindow")
+                .FromMethod(c => new UiFactoryPrefab(c.Container.Resolve<IUiBuilder>(), CommonPopupSettings.ClickBlockerWindowView.gameObject))
+                .AsCached().WhenInjectedInto<DialogPopupHandlerBase>();
 
             // Both dialog views use the id "PopupView"; WhenInjectedInto keeps the input and text
             // handlers from receiving each other's prefab.

@@ -1,0 +1,101 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using ModestTree.Common;
+using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
+using ModestTree.DorriZa;
+using ModestTree.Mellevo;
+using ModestTree.Util;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    public class PopupsTests
+    {
+        static T Part<T>(GameObject parent, string name) where T : Component
+        {
+            var part = new GameObject(name, typeof(RectTransform));
+            part.transform.SetParent(parent.transform, false);
+            return part.AddComponent<T>();
+        }
+
+        static void Press(MgButton button)
+        {
+            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick,
+                new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+        }
+
+        // The common popups' art, as the installer asset holds it: the click-blocking window
+        // frame and the text dialog with its two hidden button templates.
+        static PopupBaseView WindowPrefab()
+        {
+            var root = new GameObject("ClickBlockerWindow", typeof(RectTransform), typeof(MgMonoControl));
+            Part<MgMonoControl>(root, "Window");
+            Part<MgText>(root, "Title");
+            Part<MgMonoControl>(root, "TitleBackground");
+            Part<MgMonoControl>(root, "background");
+            Part<MgMonoControl>(root, "Body");
+            Part<MgMonoControl>(root, "Clickblocker");
+            return root.AddComponent<PopupBaseView>();
+        }
+
+        static GameObject OptionTemplate(GameObject row, string name)
+        {
+            var option = Part<DialogOptionView>(row, name);
+            option.Button = option.gameObject.AddComponent<MgButton>();
+            option.Label = Part<MgText>(option.gameObject, "Label");
+            option.OutlineImage = Part<Image>(option.gameObject, "Outline");
+            option.gameObject.SetActive(false);
+            return option.gameObject;
+        }
+
+        static TextDialogPopupView TextDialogPrefab()
+        {
+            var root = new GameObject("TextDialog", typeof(RectTransform));
+            var view = root.AddComponent<TextDialogPopupView>();
+            view.Root = root.AddComponent<MgViewport>();
+            view.Title = Part<MgText>(root, "Title");
+            view.BodyText = Part<MgText>(root, "BodyText");
+            var row = new GameObject("Buttons", typeof(RectTransform));
+            row.transform.SetParent(root.transform, false);
+            view.HighlightDialogButtonPrefab = OptionTemplate(row, "HighlightButton");
+            view.DefaultDialogButtonPrefab = OptionTemplate(row, "DefaultButton");
+            return view;
+        }
+
+        [Fact]
+        public async Task ACommonTextDialogShowsItsChoicesAndAnswersThePressedOne()
+        {
+            var settings = Resources.Load<LegacyCommonPopupsInstaller>("Installers/LegacyCommonPopupsInstaller").CommonPopupSettings;
+            settings.ClickBlockerWindowView = WindowPrefab();
+            settings.TextDialogPopupView = TextDialogPrefab();
+            var container = new DiContainer();
+            // As the player's global installer gives the UI builder its scheme.
+            container.BindInstance(new ColorSchemeManager.Settings());
+            container.BindInstance("").WithId("UiSchemeName").WhenInjectedInto<UiBuilderPrefab>();
+            UnityUtilInstaller.InstallFromResource(container);
+            MguiInstaller.InstallFromResource(container);
+            UiImporterInstaller.Install(container, null);
+            DorriZaInstaller.Install(container);
+            // As the player's frontend installs the common popups and binds their handler.
+            CommonPopupsInstaller.Install(container, false);
+            container.Bind<ICommonPopupHandler>().To<CommonPopupHandler>().AsSingle();
+
+            var choice = container.Resolve<ICommonPopupHandler>().GetChoiceAsync(
+                "Unsaved changes", "Save the lesson before closing?", CancellationToken.None, "Save", "Discard");
+
+            var options = UnityEngine.Object.FindObjectsOfType<DialogOptionView>().Where(x => x.gameObject.activeInHierarchy).ToList();
+            Assert.Equal(new[] { "Discard", "Save" }, options.Select(x => x.Label.text).OrderBy(x => x));
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<TextDialogPopupView>(), x => x.BodyText.text == "Save the lesson before closing?");
+
+            Press(options.Single(x => x.Label.text == "Discard").Button);
+            Assert.Equal(1, await choice.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+    }
+}
