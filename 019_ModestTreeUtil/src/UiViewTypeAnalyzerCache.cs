@@ -84,9 +84,9 @@ namespace ModestTree.Util
                 }
                 else if (registryInfo != null)
                 {
-                    // The registry member must be declared exactly as UiObjectRegistry, not a base
-                    // or derived type.
-                    Assert.IsEqual(memberInfo.GetUnderlyingType(), typeof(UiObjectRegistry));
+                    // The registry member is declared as UiObjectRegistry, or as IUiRegistry for
+                    // views built over either kind of registry.
+                    Assert.That(memberInfo.GetUnderlyingType() == typeof(UiObjectRegistry) || memberInfo.GetUnderlyingType() == typeof(IUiRegistry));
                     Assert.IsNull(registryMember);
                     registryMember = new UiViewTypeInfo.TaggedMemberInfo(
                         memberInfo.GetUnderlyingType(), memberInfo.GetSetterDelegate(), memberInfo.GetGetterDelegate());

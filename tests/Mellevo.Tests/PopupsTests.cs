@@ -7,6 +7,7 @@ using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
 using ModestTree.Dalrelor.Unity;
 using ModestTree.DorriZa;
+using ModestTree.Frontend;
 using ModestTree.Mellevo;
 using ModestTree.Util;
 using UnityEngine;
@@ -69,12 +70,9 @@ namespace Mellevo.Tests
             return view;
         }
 
-        [Fact]
-        public async Task ACommonTextDialogShowsItsChoicesAndAnswersThePressedOne()
+        // The UI services a popup draws with, as the player's global installers give them.
+        static DiContainer InstallUi()
         {
-            var settings = Resources.Load<LegacyCommonPopupsInstaller>("Installers/LegacyCommonPopupsInstaller").CommonPopupSettings;
-            settings.ClickBlockerWindowView = WindowPrefab();
-            settings.TextDialogPopupView = TextDialogPrefab();
             var container = new DiContainer();
             // As the player's global installer gives the UI builder its scheme.
             container.BindInstance(new ColorSchemeManager.Settings());
@@ -83,6 +81,16 @@ namespace Mellevo.Tests
             MguiInstaller.InstallFromResource(container);
             UiImporterInstaller.Install(container, null);
             DorriZaInstaller.Install(container);
+            return container;
+        }
+
+        [Fact]
+        public async Task ACommonTextDialogShowsItsChoicesAndAnswersThePressedOne()
+        {
+            var settings = Resources.Load<LegacyCommonPopupsInstaller>("Installers/LegacyCommonPopupsInstaller").CommonPopupSettings;
+            settings.ClickBlockerWindowView = WindowPrefab();
+            settings.TextDialogPopupView = TextDialogPrefab();
+            var container = InstallUi();
             // As the player's frontend installs the common popups and binds their handler.
             CommonPopupsInstaller.Install(container, false);
             container.Bind<ICommonPopupHandler>().To<CommonPopupHandler>().AsSingle();
@@ -96,6 +104,48 @@ namespace Mellevo.Tests
 
             Press(options.Single(x => x.Label.text == "Discard").Button);
             Assert.Equal(1, await choice.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+
+        // The privacy policy's art: the text list with its row template, the loading panel, the
+        // close button and the sample line that measures characters; built inactive, as a prefab.
+        static GameObject TextAssetPopupPrefab()
+        {
+            var root = new GameObject("TextAssetPopup", typeof(RectTransform));
+            root.SetActive(false);
+            root.AddComponent<MgViewport>();
+            var list = Part<MgList>(root, "TextLineList");
+            list.ContentPanel = Part<MgViewport>(list.gameObject, "Content");
+            var row = Part<MgViewport>(root, "TextLine").gameObject;
+            Part<MgText>(row, "Label");
+            list.RowViewTemplate = row;
+            Part<MgText>(root, "LoadingText");
+            Part<MgViewport>(root, "LoadingPanel");
+            Part<MgButton>(root, "CloseButton");
+            Part<MgViewport>(root, "SampleTextPanel");
+            Part<MgText>(root, "SampleTextLine");
+            return root;
+        }
+
+        [Fact]
+        public async Task ThePrivacyPolicyStaysOpenUntilItsCloseButtonIsPressed()
+        {
+            var container = InstallUi();
+            var builder = container.Resolve<IUiBuilder>();
+            var popupArt = TextAssetPopupPrefab();
+            // The art under the ids that PrivacyPolicyInstaller binds by layout key.
+            container.Bind<IUiFactory>().WithId("PopupWindow").FromInstance(new UiFactoryPrefab(builder, WindowPrefab().gameObject));
+            container.Bind<IUiFactory>().WithId("PopupAppearance").FromInstance(new UiFactoryPrefab(builder, popupArt));
+            container.Bind<IUiFactory>().WithId("InLineButtonFactory").FromInstance(new UiFactoryPrefab(builder, popupArt.transform.Find("TextLine").gameObject));
+            container.BindFactory<Transform, UiView, UiPrefabListRowFactory, UiPrefabListRowFactory.Factory>();
+            container.Bind<PrivacyPolicyHelper>().AsSingle();
+            container.BindFactory<PrivacyPolicyPopup, PrivacyPolicyPopup.Factory>();
+
+            var shown = container.Resolve<PrivacyPolicyHelper>().ShowPrivacyPolicy(new TextAsset("We keep your lesson progress.\nNothing else."));
+            var close = UnityEngine.Object.FindObjectsOfType<MgButton>().Single(x => x.name == "CloseButton");
+            Assert.False(shown.IsCompleted);
+
+            Press(close);
+            await shown.WaitAsync(TimeSpan.FromSeconds(10));
         }
     }
 }
