@@ -19,7 +19,8 @@ namespace ModestTree.Dalrelor
 			Right = 2,
 			ExpandLeft = Left,
 			ExpandRight = Right,
-			FitToChildren = Right
+			FitToChildren = Right,
+			PreferredSize = Right
 		}
 
 		public enum VerticalExpandModes
@@ -29,7 +30,11 @@ namespace ModestTree.Dalrelor
 			Down = 2,
 			ExpandUp = Up,
 			ExpandDown = Down,
-			FitToChildren = Down
+			FitToChildren = Down,
+			PreferredSize = Down,
+			// Fits the children downwards and never goes below the minimum height.
+			MinSize = Down,
+			HoldMin = Down
 		}
 
 		[SerializeField]

@@ -62,6 +62,8 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        public string text => Text;
+
         /// <summary>
         /// The text the dropdown's caption shows while this option is selected; Text when null.
         /// </summary>

@@ -67,6 +67,11 @@ namespace ModestTree.Dalrelor
         /// </summary>
         public IObservableRx<MgMouseEnterArgs> MouseEnterStream => Events.PointerEnter.Select(ToMouseEnterArgs);
 
+        /// <summary>
+        /// Each pointer leaving the control as mouse exit arguments.
+        /// </summary>
+        public IObservableRx<MgMouseExitArgs> MouseExitStream => Events.PointerExit.Select(ToMouseExitArgs);
+
         public RectTransform RectTransform => Impl.RectTransform;
 
         /// <summary>
@@ -85,16 +90,32 @@ namespace ModestTree.Dalrelor
         MgMouseEnterArgs ToMouseEnterArgs(IMgPointerEnterArgs args)
         {
             var pointerArgs = (MgPointerEventArgs)args;
-            var bubbleChain = pointerArgs.EventBubbleChain
-                .Select(x => x.Component as IMgControl).Where(x => x != null).ToList();
-            var mouse = new MgMouseInfo(
-                new MgMouseState(pointerArgs.PointerScreenPosition, Vector2.zero, MgMouseButtonState.None, true),
-                Vector2.zero, Vector2.zero);
             return new MgMouseEnterArgs(
                 pointerArgs.TopRaycastHit ?? MgRaycastHit.FromRaycastResult(
                     ((UnityEngine.EventSystems.PointerEventData)pointerArgs.RawEventData).pointerCurrentRaycast, this),
-                pointerArgs.AllRaycastHits.ToList().AsReadOnly(), bubbleChain.AsReadOnly(),
-                mouse, null, this as IMgControl, pointerArgs.KeyMods);
+                pointerArgs.AllRaycastHits.ToList().AsReadOnly(), BubbleChain(pointerArgs),
+                MouseInfo(pointerArgs), null, this as IMgControl, pointerArgs.KeyMods);
+        }
+
+        MgMouseExitArgs ToMouseExitArgs(IMgPointerExitArgs args)
+        {
+            var pointerArgs = (MgPointerEventArgs)args;
+            return new MgMouseExitArgs(
+                pointerArgs.TopRaycastHit, pointerArgs.AllRaycastHits.ToList().AsReadOnly(), BubbleChain(pointerArgs),
+                MouseInfo(pointerArgs), null, pointerArgs.KeyMods) { Control = this as IMgControl };
+        }
+
+        static System.Collections.ObjectModel.ReadOnlyCollection<IMgControl> BubbleChain(MgPointerEventArgs pointerArgs)
+        {
+            return pointerArgs.EventBubbleChain
+                .Select(x => x.Component as IMgControl).Where(x => x != null).ToList().AsReadOnly();
+        }
+
+        static MgMouseInfo MouseInfo(MgPointerEventArgs pointerArgs)
+        {
+            return new MgMouseInfo(
+                new MgMouseState(pointerArgs.PointerScreenPosition, Vector2.zero, MgMouseButtonState.None, true),
+                Vector2.zero, Vector2.zero);
         }
 
         /// <summary>

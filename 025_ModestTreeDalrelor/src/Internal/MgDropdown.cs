@@ -541,7 +541,9 @@ namespace ModestTree.Dalrelor
                 changeArgs.Index = index;
                 changeArgs.OptionData = _selectedOption;
             }
+            _modifiedStream.Value = userModified;
             _selectedItemChangeStream.OnNext(changeArgs);
+            _modifiedStream.Value = false;
         }
 
         private void ToggleDropdownListVisible()
@@ -787,6 +789,73 @@ namespace ModestTree.Dalrelor
             public MgOptionData this[int index] => _options[index];
         }
         
+        /// <summary>
+        /// An option made from its text, as the engine-style callers build them.
+        /// </summary>
+        public class OptionData : MgOptionData
+        {
+            public OptionData(string text) : base(text)
+            {
+            }
+        }
+
+        private readonly ReactiveProperty<bool> _modifiedStream = new ReactiveProperty<bool>(false);
+
+        /// <summary>
+        /// Assigning replaces every option, as SetOptions does.
+        /// </summary>
+        public IReadOnlyList<MgOptionData> options
+        {
+            get => Options;
+            set => SetOptions(value);
+        }
+
+        public int value
+        {
+            get => Value;
+            set => Value = value;
+        }
+
+        public MgText captionText => _captionText;
+
+        /// <summary>
+        /// True while a selection made by the user is reported on SelectedItemChangeStream, so a
+        /// subscriber can tell it from a value set in code.
+        /// </summary>
+        public IReadOnlyReactiveProperty<bool> ModifiedStream => _modifiedStream;
+
+        public void Show()
+        {
+            ShowDropdownList();
+        }
+
+        public void Hide()
+        {
+            HideDropdownList();
+        }
+
+        /// <summary>
+        /// Moves the selection one option down, as the down arrow key does; it stays on the last.
+        /// </summary>
+        public void SelectNext()
+        {
+            if (_value < _options.Count - 1)
+            {
+                SetValueInternal(_value + 1, true);
+            }
+        }
+
+        /// <summary>
+        /// Moves the selection one option up, as the up arrow key does; it stays on the first.
+        /// </summary>
+        public void SelectPrevious()
+        {
+            if (_value > 0)
+            {
+                SetValueInternal(_value - 1, true);
+            }
+        }
+
         private static readonly string _defaultFilter = string.Empty;
         private readonly DisposeGroup _blockerDisposables = new DisposeGroup();
         private GameObject _blocker;
