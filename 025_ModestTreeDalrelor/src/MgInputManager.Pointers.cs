@@ -1,0 +1,213 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using ModestTree.Util;
+using UniRx;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Zenject;
+
+namespace ModestTree.Dalrelor
+{
+    /// <summary>
+    /// The input manager as its pointer-based callers see it: one pointer (the mouse, or whatever
+    /// provider overrides it), the focus chain together with the engine's selection, the current
+    /// hits and drag, and the preview and fallback event sets.
+    /// </summary>
+    public partial class MgInputManager : IMgInputManager
+    {
+        [Inject(Optional = true)]
+        CursorManager _cursorManager;
+
+        MgControlEvents _previewEvents;
+        MgControlEvents _fallbackEvents;
+        IMgDragProvider _dragProvider;
+        IMgPointerStateProvider _pointerProvider;
+        readonly MgPointerInfo _pointerInfo = new MgPointerInfo();
+        readonly EventBubbleChain _pointerBubbleChain = new EventBubbleChain();
+
+        public CursorManager CursorManager => _cursorManager;
+
+        public object DragData => _dragData;
+
+        public IMgControlEvents PreviewEvents => _previewEvents ??= new MgControlEvents(this);
+
+        public IMgControlEvents FallbackEvents => _fallbackEvents ??= new MgControlEvents(this);
+
+        /// <summary>
+        /// The pointer as last read: its state, and Dragging while a drag goes on, Down while a
+        /// button is held, else None.
+        /// </summary>
+        public MgPointerInfo PointerInfo
+        {
+            get
+            {
+                var mouse = Mouse;
+                var buttons = (MgPointerButtonStates)(int)mouse.ButtonState;
+                _pointerInfo.State = new MgPointerState(mouse.ScreenPosition, mouse.WheelDelta, buttons, mouse.IsPositionValid);
+                _pointerInfo.ButtonState = DragStatus != MgDragStatus.NotDragging
+                    ? MgPointerButtonStates.Dragging
+                    : buttons != MgPointerButtonStates.None ? MgPointerButtonStates.Down : MgPointerButtonStates.None;
+                return _pointerInfo;
+            }
+        }
+
+        /// <summary>
+        /// The head of the focus chain; when only the root holds focus, the control the engine
+        /// has selected (an input field, a button), if any.
+        /// </summary>
+        public IMgControlBase FocusedControl
+        {
+            get
+            {
+                if (ControlWithFocus != _rootControl)
+                {
+                    return ControlWithFocus;
+                }
+
+                var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+                return selected != null ? selected.GetComponent<IMgControlBase>() : null;
+            }
+        }
+
+        IReadOnlyList<IMgControlBase> IMgInputManager.GetFocusedControls()
+        {
+            return FocusedControls;
+        }
+
+        public void ClearFocus(IMgControlBase control)
+        {
+            if (control is IMgControl mgControl)
+            {
+                if (_focusedControls.Contains(mgControl))
+                {
+                    UnFocus(mgControl);
+                }
+                return;
+            }
+
+            if (EventSystem.current != null && control != null
+                && EventSystem.current.currentSelectedGameObject == control.gameObject)
+            {
+                EventSystem.current.SetSelectedGameObject(null);
+            }
+        }
+
+        public Vector2? TryGetPointerViewportPosition(Camera camera)
+        {
+            return TryGetMouseViewportPosition(camera);
+        }
+
+        // There is one pointer, so the pointer or touch id picks nothing.
+        public MgRaycastHit GetLastRaycastResult(int pointerOrTouchId = -1)
+        {
+            return TopRaycastHit;
+        }
+
+        public IEnumerable<MgRaycastHit> GetAllRaycastHits(int pointerOrTouchId = -1)
+        {
+            return AllRaycastHits;
+        }
+
+        /// <summary>
+        /// The controls under the pointer from the innermost out, each with the hit it was found
+        /// by; the global root, which is no scene object, is left out.
+        /// </summary>
+        public EventBubbleChain GetEventBubbleChain(int pointerOrTouchId = -1)
+        {
+            _pointerBubbleChain.Clear();
+            foreach (var control in EventBubbleChain)
+            {
+                if (control is Component component && component != null)
+                {
+                    var hit = AllRaycastHits.FirstOrDefault(x => x.Control == control);
+                    _pointerBubbleChain.Add(hit != null
+                        ? EventTarget.Spawn(component.gameObject, hit)
+                        : EventTarget.Spawn(component));
+                }
+            }
+            return _pointerBubbleChain;
+        }
+
+        public IMgDragProvider GetDragProvider()
+        {
+            return _dragProvider;
+        }
+
+        public void OverrideDragProvider(IMgDragProvider dragProvider)
+        {
+            _dragProvider = dragProvider;
+        }
+
+        /// <summary>
+        /// The provider whose state is read as the pointer; until one overrides it, the mouse
+        /// state provider seen as a pointer.
+        /// </summary>
+        public IMgPointerStateProvider GetPointerProvider()
+        {
+            return _pointerProvider ??= new MouseAsPointer(_mouseStateGetter);
+        }
+
+        /// <summary>
+        /// From now on the pointer is read from this provider; giving back the one GetPointerProvider
+        /// returned restores the mouse.
+        /// </summary>
+        public void OverridePointerStateProvider(IMgPointerStateProvider pointerStateProvider)
+        {
+            _pointerProvider = pointerStateProvider;
+            OverrideMouseStateProvider(pointerStateProvider is MouseAsPointer mouse
+                ? mouse.Mouse
+                : pointerStateProvider != null ? new PointerAsMouse(pointerStateProvider) : null);
+        }
+
+        /// <summary>
+        /// The drag as one line, with what is dragged while a drag goes on.
+        /// </summary>
+        public string GenerateDragStatusText()
+        {
+            var sb = new StringBuilder();
+            sb.Append("Drag Status: ").Append(DragStatus);
+            if (_currentDragInfo != null)
+            {
+                sb.Append(", Source: ").Append(_currentDragInfo.DragSource?.ToString() ?? "null");
+                sb.Append(", Data: ").Append(_dragData?.GetType().Name ?? "null");
+            }
+            return sb.ToString();
+        }
+
+        class MouseAsPointer : IMgPointerStateProvider
+        {
+            public MouseAsPointer(IMgMouseStateProvider mouse)
+            {
+                Mouse = mouse;
+            }
+
+            public IMgMouseStateProvider Mouse { get; }
+
+            public MgPointerState GetPointerState()
+            {
+                var state = Mouse.GetMouseState();
+                return new MgPointerState(state.ScreenPosition, state.WheelDelta,
+                    (MgPointerButtonStates)(int)state.ButtonState, state.IsPositionValid);
+            }
+        }
+
+        class PointerAsMouse : IMgMouseStateProvider
+        {
+            readonly IMgPointerStateProvider _pointer;
+
+            public PointerAsMouse(IMgPointerStateProvider pointer)
+            {
+                _pointer = pointer;
+            }
+
+            public MgMouseState GetMouseState()
+            {
+                var state = _pointer.GetPointerState();
+                // Only the three button bits are buttons; Down and Dragging are phases.
+                var buttons = (MgMouseButtonState)((int)state.ButtonStates & 7);
+                return new MgMouseState(state.ScreenPosition, state.ScrollDelta, buttons, state.IsPositionValid);
+            }
+        }
+    }
+}
