@@ -14,5 +14,11 @@ namespace ModestTree.Dalrelor
         DragEnterAccept,
         // Leaves the accept state to the drag's later handlers.
         None,
+
+        // The names the docking code gives: a drag that a destination accepts on enter (and
+        // drop), and a drag that shows no accept state.
+        DragDest = DragEnterAccept,
+        DragDestDrop = DragEnterAccept,
+        Automatic = Silent,
     }
 }

@@ -11,5 +11,10 @@ namespace ModestTree.Dalrelor
         /// </summary>
         DraggingAccept,
         DraggingReject,
+
+        // A button is down and the pointer has not yet moved far enough to start a drag.
+        AboutToDrag,
+        // The drag was called off before a drop.
+        CancelDrag,
     }
 }

@@ -85,6 +85,25 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        MgMonoControl _monoControl;
+
+        /// <summary>
+        /// The control that the input manager raises this graphic's mouse and drag events on, and
+        /// that keeps its tags: an MgMonoControl on the same object, added on first ask.
+        /// </summary>
+        public MgMonoControl MonoControl
+            => _monoControl != null ? _monoControl : (_monoControl = gameObject.GetOrAddComp<MgMonoControl>());
+
+        public static implicit operator MgMonoControl(MgGraphic graphic) => graphic != null ? graphic.MonoControl : null;
+
+        public MgCanvas MgCanvas => GetComponentInParent<MgCanvas>();
+
+        public UniRx.IObservableRx<MgMouseDownArgs> MouseDownStream => MonoControl.MouseDownStream;
+        public UniRx.IObservableRx<MgMouseEnterArgs> MouseEnterStream => MonoControl.MouseEnterStream;
+        public UniRx.IObservableRx<MgMouseExitArgs> MouseExitStream => MonoControl.MouseExitStream;
+        public UniRx.IObservableRx<MgDragTickArgs> DragSourceTickStream => MonoControl.DragSourceTickStream;
+        public UniRx.IObservableRx<MgDragEndArgs> DragSourceEndStream => MonoControl.DragSourceEndStream;
+
         MgControlImpl IMgControlBase.Impl
         {
             get

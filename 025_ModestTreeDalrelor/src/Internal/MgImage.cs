@@ -22,6 +22,25 @@ namespace ModestTree.Dalrelor
             => (_mouseClicks ?? (_mouseClicks = new MgMouseClickStream(this, new MgControlImpl(this).Events))).Stream;
         public RectTransform RectTransform => _impl.GetRectTransform(this);
 
+        MgMonoControl _monoControl;
+
+        /// <summary>
+        /// The control that the input manager raises this image's mouse and drag events on, and
+        /// that keeps its tags: an MgMonoControl on the same object, added on first ask.
+        /// </summary>
+        public MgMonoControl MonoControl
+            => _monoControl != null ? _monoControl : (_monoControl = gameObject.GetOrAddComp<MgMonoControl>());
+
+        public static implicit operator MgMonoControl(MgImage image) => image != null ? image.MonoControl : null;
+
+        public event System.Action<MgMouseDownArgs> MouseDown
+        {
+            add => MonoControl.MouseDown += value;
+            remove => MonoControl.MouseDown -= value;
+        }
+
+        public UniRx.IObservableRx<MgDragEnterArgs> DragDestEnterStream => MonoControl.DragDestEnterStream;
+
         public float FillAmount
         {
             get => fillAmount;
