@@ -250,5 +250,14 @@ namespace ModestTree
                 child.gameObject.SetLayerRecursively(theLayer);
             }
         }
+
+        /// <summary>
+        /// The largest scale at which size still fits inside the envelope on both axes, e.g. 0.5
+        /// for a 400 x 200 image in a 200 x 300 space.
+        /// </summary>
+        public static float GetBestFitEnvelopeScale(Vector2 envelope, Vector2 size)
+        {
+            return Mathf.Min(envelope.x / size.x, envelope.y / size.y);
+        }
     }
 }

@@ -162,6 +162,21 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        /// <summary>
+        /// The checked colours as the engine's colour block, as a view's tagged block gives them.
+        /// </summary>
+        public UnityEngine.UI.ColorBlock CheckColors
+        {
+            get => checkColors ?? default(MgColorBlock);
+            set => checkColors = value;
+        }
+
+        public UnityEngine.UI.ColorBlock UncheckColors
+        {
+            get => uncheckColors ?? default(MgColorBlock);
+            set => uncheckColors = value;
+        }
+
         public Nullable<MgColorBlock> dashColors
         {
             get
