@@ -16,6 +16,13 @@ namespace ModestTree.Dalrelor
                 return;
             }
 
+            // Mgui's controls build on the program's own copy of the engine's selectable.
+            if (focusedControl is ModestTree.Dalrelor.Unity.Selectable mguiSelectable)
+            {
+                mguiSelectable.Select();
+                return;
+            }
+
             ((Selectable)focusedControl).Select();
         }
     }
