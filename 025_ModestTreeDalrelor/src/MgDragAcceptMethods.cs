@@ -15,10 +15,10 @@ namespace ModestTree.Dalrelor
         // Leaves the accept state to the drag's later handlers.
         None,
 
-        // The names the docking code gives: a drag that a destination accepts on enter (and
-        // drop), and a drag that shows no accept state.
-        DragDest = DragEnterAccept,
-        DragDestDrop = DragEnterAccept,
+        // The names the docking code gives its drags (a tab to a drop destination, a splitter).
+        // Its drag cursor knows no accept or reject state, so they show as plain dragging.
+        DragDest = Silent,
+        DragDestDrop = Silent,
         Automatic = Silent,
     }
 }

@@ -1,4 +1,5 @@
 using ModestTree.Dalrelor;
+using ModestTree.DorriZa;
 using ModestTree.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -71,6 +72,24 @@ namespace Mellevo.Tests
             inputManager.OverridePointerStateProvider(original);
 
             Assert.Same(mouse, ((MgInputManager)inputManager).GetMouseStateProvider());
+        }
+
+        [Fact]
+        public void TheDockingCursorWaitsWhileInputIsBlockedAndPointsOtherwise()
+        {
+            InstallInputManager(out var container);
+            // As the program's common installer binds the cursor manager (its settings asset).
+            container.Bind<CursorManager>().AsSingle();
+            container.BindInstance(new CursorManager.Settings());
+            var cursors = container.Resolve<CursorManager>();
+            var asyncProcessor = container.Resolve<AsyncProcessor>();
+            container.Instantiate<DragCursorHandler>().Initialize();
+
+            asyncProcessor.StartBlockMode(AsyncBlockModes.BlockInput);
+            Assert.Equal(CursorManager.CursorTypes.Wait, cursors.ActiveCursor);
+
+            asyncProcessor.EndBlockMode(AsyncBlockModes.BlockInput);
+            Assert.Equal(CursorManager.CursorTypes.Pointer, cursors.ActiveCursor);
         }
     }
 }
