@@ -32,7 +32,43 @@ namespace ModestTree.Dalrelor
 
         public IMgControlEvents PreviewEvents => _previewEvents ??= new MgControlEvents(this);
 
-        public IMgControlEvents FallbackEvents => _fallbackEvents ??= new MgControlEvents(this);
+        /// <summary>
+        /// The keys that no focused control used: the global root ends the focus chain, so what it
+        /// hears is passed on here; a key used here counts as used by the root.
+        /// </summary>
+        public IMgControlEvents FallbackEvents
+        {
+            get
+            {
+                if (_fallbackEvents == null)
+                {
+                    _fallbackEvents = new MgControlEvents(this);
+                    _rootControl.KeyDown += args => RaiseFallbackKey(new MgKeyDownEventArgs(), MgControlEventsEnum.KeyDown, args, args.Use);
+                    _rootControl.KeyUp += args => RaiseFallbackKey(new MgKeyUpEventArgs(), MgControlEventsEnum.KeyUp, args, null);
+                    _rootControl.KeyPress += args => RaiseFallbackKey(new MgKeyPressEventArgs(), MgControlEventsEnum.KeyPress, args, args.Use);
+                }
+                return _fallbackEvents;
+            }
+        }
+
+        void RaiseFallbackKey(MgKeyEventArgs fallbackArgs, MgControlEventsEnum kind, MgKeyArgsBase args, System.Action use)
+        {
+            var key = ModestTree.Dalrelor.Input.KeyConversions.ConvertKeyCode(args.KeyCode);
+            fallbackArgs.InputControl = key != UnityEngine.InputSystem.Key.None ? UnityEngine.InputSystem.Keyboard.current?[key] : null;
+            fallbackArgs.RawEventData = new BaseEventData(EventSystem.current);
+            fallbackArgs.KeyMods = new MgKeyModifiers
+            {
+                IsAltDown = args.IsAltDown,
+                IsControlDown = args.IsControlDown,
+                IsShiftDown = args.IsShiftDown,
+                IsCapsLockOn = args.IsCapsLockOn,
+            };
+            _fallbackEvents.TriggerEvent(kind, fallbackArgs);
+            if (fallbackArgs.IsUsed)
+            {
+                use?.Invoke();
+            }
+        }
 
         /// <summary>
         /// The pointer as last read: its state, and Dragging while a drag goes on, Down while a

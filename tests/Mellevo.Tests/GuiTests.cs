@@ -2,6 +2,7 @@ using ModestTree.Dalrelor;
 using ModestTree.DorriZa;
 using ModestTree.Util;
 using UnityEngine;
+using UniRx;
 using UnityEngine.EventSystems;
 using Xunit;
 using Zenject;
@@ -119,6 +120,28 @@ namespace Mellevo.Tests
             layer.ApplyTo(pixels);
             Assert.False(layer.IsModified);
             Assert.DoesNotContain(pixels, x => x.a > 0);
+        }
+
+        [Fact]
+        public void AKeyThatNoFocusedControlUsesComesToTheFallbackSubscriber()
+        {
+            var inputManager = InstallInputManager(out _);
+            var keys = new System.Collections.Generic.List<MgKeys>();
+            inputManager.FallbackEvents.KeyDown.Subscribe(x => keys.Add(x.KeyCode));
+
+            // The first tick only records the state to compare with.
+            ((ITickable)inputManager).Tick();
+            UnityEngine.Input.SetKey(KeyCode.F, true);
+            try
+            {
+                ((ITickable)inputManager).Tick();
+            }
+            finally
+            {
+                UnityEngine.Input.SetKey(KeyCode.F, false);
+            }
+
+            Assert.Equal(new[] { MgKeys.F }, keys);
         }
     }
 }
