@@ -33,8 +33,9 @@ namespace ModestTree.Dalrelor
         public IMgControlEvents PreviewEvents => _previewEvents ??= new MgControlEvents(this);
 
         /// <summary>
-        /// The keys that no focused control used: the global root ends the focus chain, so what it
-        /// hears is passed on here; a key used here counts as used by the root.
+        /// The keys and pointer presses that no control used: the global root ends the focus chain
+        /// and every bubble chain, so what it hears is passed on here; used here, it counts as used
+        /// by the root.
         /// </summary>
         public IMgControlEvents FallbackEvents
         {
@@ -46,9 +47,39 @@ namespace ModestTree.Dalrelor
                     _rootControl.KeyDown += args => RaiseFallbackKey(new MgKeyDownEventArgs(), MgControlEventsEnum.KeyDown, args, args.Use);
                     _rootControl.KeyUp += args => RaiseFallbackKey(new MgKeyUpEventArgs(), MgControlEventsEnum.KeyUp, args, null);
                     _rootControl.KeyPress += args => RaiseFallbackKey(new MgKeyPressEventArgs(), MgControlEventsEnum.KeyPress, args, args.Use);
+                    _rootControl.MouseDown += RaiseFallbackPointerDown;
                 }
                 return _fallbackEvents;
             }
+        }
+
+        void RaiseFallbackPointerDown(MgMouseDownArgs args)
+        {
+            var eventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(EventSystem.current);
+            eventData.allRaycastHits.AddRange(args.AllRaycastHits);
+            var fallbackArgs = new MgPointerDownArgs
+            {
+                RawEventData = eventData,
+                PointerScreenPosition = args.Mouse.ScreenPosition,
+                Button = args.Button,
+                KeyMods = ModifiersOf(args),
+            };
+            _fallbackEvents.TriggerEvent(MgControlEventsEnum.PointerDown, fallbackArgs);
+            if (fallbackArgs.IsUsed)
+            {
+                args.Use();
+            }
+        }
+
+        static MgKeyModifiers ModifiersOf(MgArgsBase args)
+        {
+            return new MgKeyModifiers
+            {
+                IsAltDown = args.IsAltDown,
+                IsControlDown = args.IsControlDown,
+                IsShiftDown = args.IsShiftDown,
+                IsCapsLockOn = args.IsCapsLockOn,
+            };
         }
 
         void RaiseFallbackKey(MgKeyEventArgs fallbackArgs, MgControlEventsEnum kind, MgKeyArgsBase args, System.Action use)
@@ -56,13 +87,7 @@ namespace ModestTree.Dalrelor
             var key = ModestTree.Dalrelor.Input.KeyConversions.ConvertKeyCode(args.KeyCode);
             fallbackArgs.InputControl = key != UnityEngine.InputSystem.Key.None ? UnityEngine.InputSystem.Keyboard.current?[key] : null;
             fallbackArgs.RawEventData = new BaseEventData(EventSystem.current);
-            fallbackArgs.KeyMods = new MgKeyModifiers
-            {
-                IsAltDown = args.IsAltDown,
-                IsControlDown = args.IsControlDown,
-                IsShiftDown = args.IsShiftDown,
-                IsCapsLockOn = args.IsCapsLockOn,
-            };
+            fallbackArgs.KeyMods = ModifiersOf(args);
             _fallbackEvents.TriggerEvent(kind, fallbackArgs);
             if (fallbackArgs.IsUsed)
             {

@@ -123,15 +123,18 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void AKeyThatNoFocusedControlUsesComesToTheFallbackSubscriber()
+        public void AKeyAndAPressThatNoControlUsesComeToTheFallbackSubscribers()
         {
             var inputManager = InstallInputManager(out _);
             var keys = new System.Collections.Generic.List<MgKeys>();
+            var presses = new System.Collections.Generic.List<MouseButtons>();
             inputManager.FallbackEvents.KeyDown.Subscribe(x => keys.Add(x.KeyCode));
+            inputManager.FallbackEvents.PointerDown.Subscribe(x => presses.Add(x.Button));
 
             // The first tick only records the state to compare with.
             ((ITickable)inputManager).Tick();
             UnityEngine.Input.SetKey(KeyCode.F, true);
+            UnityEngine.Input.SetMouseButton(1, true);
             try
             {
                 ((ITickable)inputManager).Tick();
@@ -139,9 +142,11 @@ namespace Mellevo.Tests
             finally
             {
                 UnityEngine.Input.SetKey(KeyCode.F, false);
+                UnityEngine.Input.SetMouseButton(1, false);
             }
 
             Assert.Equal(new[] { MgKeys.F }, keys);
+            Assert.Equal(new[] { MouseButtons.Right }, presses);
         }
     }
 }
