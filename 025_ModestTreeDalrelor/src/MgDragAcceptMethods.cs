@@ -14,5 +14,11 @@ namespace ModestTree.Dalrelor
         DragEnterAccept,
         // Leaves the accept state to the drag's later handlers.
         None,
+
+        // The names the docking code gives its drags (a tab to a drop destination, a splitter).
+        // Its drag cursor knows no accept or reject state, so they show as plain dragging.
+        DragDest = Silent,
+        DragDestDrop = Silent,
+        Automatic = Silent,
     }
 }
