@@ -10,10 +10,11 @@ namespace ModestTree.Mellevo
     /// Loads a model asset bundle: reads the file, opens the bundle and hands out the model prefab
     /// named after the file. The bundle is unloaded with the loader.
     /// </summary>
-    public class AssetBundleLoader : FileLoaderBase
+    public class AssetBundleLoader : FileLoaderBase<ModelLoadResult>
     {
         Settings _settings;
         AssetBundle _bundle;
+        ModelLoadResult _cachedValue;
 
         [Inject]
         public void ConstructAssetBundleLoader(Settings settings)
@@ -21,20 +22,24 @@ namespace ModestTree.Mellevo
             _settings = settings;
         }
 
-        public override bool IsCompatableWith(Type type)
+        protected override Task<ModelLoadResult> CreateInstanceImpl(CancellationToken cancel)
         {
-            return type.IsAssignableFrom(typeof(ModelLoadResult));
+            return Task.FromResult(_cachedValue);
         }
 
-        protected override async Task Load(CancellationToken cancelToken)
+        protected override void ReturnInstanceImpl(ModelLoadResult instance)
         {
-            var data = await _assetManager.ReadBytes(_fileKey, cancelToken);
+        }
+
+        protected override async Task LoadImpl(Guid referenceKey, CancellationToken cancelToken)
+        {
+            var data = await Request.ReadBytes(referenceKey, cancelToken);
 
             _bundle = AssetBundle.LoadFromMemory(data);
 
-            var root = _bundle.LoadAsset<GameObject>(_assetManager.GetEntry(_fileKey).BaseName);
+            var root = _bundle.LoadAsset<GameObject>(Request.RequestedEntry.DisplayName);
 
-            SetLoadContent(new ModelLoadResult
+            _cachedValue = (new ModelLoadResult
             {
                 RootObject = root,
                 InteractiveTransforms = new Transform[0],
@@ -43,7 +48,7 @@ namespace ModestTree.Mellevo
             });
         }
 
-        protected override void Cleanup()
+        protected override void UnloadImpl()
         {
             if (_bundle != null)
             {
@@ -51,7 +56,7 @@ namespace ModestTree.Mellevo
                 _bundle = null;
             }
 
-            base.Cleanup();
+            _cachedValue = null;
         }
 
         [Serializable]

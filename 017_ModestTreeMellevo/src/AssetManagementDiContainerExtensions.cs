@@ -17,7 +17,7 @@ namespace ModestTree.Mellevo
             container.Bind<AssetLoaderRegistry.Definition>().FromInstance(definition);
         }
 
-        public static void InstallAssetLoader<THandle, TAssetLoader>(this DiContainer container, MtFileTypes? filetype) where TAssetLoader : IAssetLoader
+        public static void InstallAssetLoader<THandle, TAssetLoader>(this DiContainer container, MtFileTypes? filetype = null) where TAssetLoader : IAssetLoader
         {
             container.InstallAssetLoader(filetype, typeof(THandle), typeof(TAssetLoader));
         }

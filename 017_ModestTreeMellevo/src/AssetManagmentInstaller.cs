@@ -91,7 +91,6 @@ namespace ModestTree.Mellevo
 
         void InstallSettings()
         {
-            Container.BindInstance(_settings.AssetManager).AsSingle();
             Container.BindInstance(_settings.SkyboxDataAssetLoader).AsSingle();
             Container.BindInstance(_settings.AssetBundleLoader).AsSingle();
             Container.BindInstance(_settings.MtModelAssetLoader).AsSingle();
@@ -101,7 +100,6 @@ namespace ModestTree.Mellevo
         [Serializable]
         public class Settings
         {
-            public AssetManager.Settings AssetManager;
             public SkyboxDataAssetLoader.Settings SkyboxDataAssetLoader;
             public AssetBundleLoader.Settings AssetBundleLoader;
             public MtModelAssetLoader.Settings MtModelAssetLoader;

@@ -27,7 +27,7 @@ namespace ModestTree.Mellevo
     /// Keeps the known manifest sources and entries with lookups by key, and raises events as they
     /// come and go.
     /// </summary>
-    public abstract class AssetProvider : IDisposable
+    public abstract partial class AssetProvider : IDisposable
     {
         /// <summary>
         /// Holds source and entry keys together, so a source and an entry may never share a key.
@@ -82,7 +82,7 @@ namespace ModestTree.Mellevo
         {
             get { return _onAvailableEntriesAdded; }
         }
-        public IObservableRx<FileManifestEntry> OnAvailableEntryRemoved
+        public IObservableRx<FileManifestEntry> OnRemovedAvailableEntryStream
         {
             get { return _onAvailableEntryRemoved; }
         }
@@ -130,7 +130,7 @@ namespace ModestTree.Mellevo
         {
             return _availableEntries.Where(cur => cur.Source == assetKey);
         }
-        public IEnumerable<FileManifestEntry> FindEntriesFromSources(string projectPath, bool isRelativeToProjectRoot = true)
+        public IEnumerable<FileManifestEntry> FindEntriesBySource(string projectPath, bool isRelativeToProjectRoot = true)
         {
             var sources = FindSources(projectPath, isRelativeToProjectRoot);
             // Count runs the lazy search once, and the loop below runs it again.
@@ -216,6 +216,7 @@ namespace ModestTree.Mellevo
             // One event for the whole batch, raised after every entry is in the lookups; entries
             // is enumerated a second time by subscribers.
             _onAvailableEntriesAdded.OnNext(entries);
+            foreach (var entry in entries) { _onAddedAvailableEntry.OnNext(entry); }
         }
         protected void RemoveAvailableEntry(FileManifestEntry entry)
         {

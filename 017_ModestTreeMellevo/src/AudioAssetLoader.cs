@@ -11,29 +11,31 @@ namespace ModestTree.Mellevo
 	/// Loads the file as an Ogg Vorbis clip and destroys the clip it created when the loader
 	/// unloads or is disposed.
 	/// </summary>
-	public class AudioAssetLoader : FileLoaderBase
+	public class AudioAssetLoader : FileLoaderBase<AudioClip>
 	{
 		AudioClip _cachedValue;
 
-		protected override void Cleanup()
+		protected override void UnloadImpl()
 		{
 			if (_cachedValue != null)
 			{
 				UnityEngine.Object.Destroy(_cachedValue);
 				_cachedValue = null;
 			}
-
-			base.Cleanup();
 		}
 
-		public override bool IsCompatableWith(Type type)
+		protected override Task<AudioClip> CreateInstanceImpl(CancellationToken cancel)
 		{
-			return type.IsAssignableFrom(typeof(AudioClip));
+			return Task.FromResult(_cachedValue);
 		}
 
-		protected override async Task Load(CancellationToken cancelToken)
+		protected override void ReturnInstanceImpl(AudioClip instance)
 		{
-			var source = await _assetManager.GetUrl(_fileKey, cancelToken);
+		}
+
+		protected override async Task LoadImpl(Guid referenceKey, CancellationToken cancelToken)
+		{
+			var source = await Request.GetUrl(referenceKey, cancelToken);
 
 			// The request is disposed after the clip is taken from it, so the clip is read inside
 			// the using block.
@@ -42,8 +44,6 @@ namespace ModestTree.Mellevo
 				await request.SendWebRequest();
 				_cachedValue = DownloadHandlerAudioClip.GetContent(request);
 			}
-
-			SetLoadContent(_cachedValue);
 		}
 	}
 }

@@ -11,7 +11,7 @@ namespace ModestTree.Mellevo
 	/// Loads an image from raw bytes, showing LoadingTexture while reading and ErrorTexture when
 	/// the load fails.
 	/// </summary>
-	public class ImageAssetLoader : FileLoaderBase
+	public class ImageAssetLoader : FileLoaderBase<Texture2D>
 	{
 		Settings _settings;
 
@@ -23,45 +23,40 @@ namespace ModestTree.Mellevo
 			_settings = settings;
 		}
 
-		protected override void Cleanup()
+		protected override Texture2D LoadingValue
+		{
+			get { return _settings.LoadingTexture; }
+		}
+
+		protected override void UnloadImpl()
 		{
 			if (_cachedValue != null)
 			{
 				UnityEngine.Object.Destroy(_cachedValue);
 				_cachedValue = null;
 			}
-
-			base.Cleanup();
 		}
 
-		public override bool IsCompatableWith(Type type)
+		protected override Task<Texture2D> CreateInstanceImpl(CancellationToken cancel)
 		{
-			return type.IsAssignableFrom(typeof(Texture2D));
+			return Task.FromResult(_cachedValue);
 		}
 
-		protected override async Task Load(CancellationToken cancelToken)
+		protected override void ReturnInstanceImpl(Texture2D instance)
 		{
-			try
+		}
+
+		protected override async Task LoadImpl(Guid referenceKey, CancellationToken cancelToken)
+		{
 			{
-				// Handles get the placeholder before the read starts, so they show it while
-				// waiting.
-				SetLoadContent(_settings.LoadingTexture);
-
-				var data = await _assetManager.ReadBytes(_fileKey, cancelToken);
+				// Handles get the placeholder (LoadingValue) before the read starts, so they show
+				// it while waiting.
+				var data = await Request.ReadBytes(referenceKey, cancelToken);
 
 				// The size is set by LoadImage, which resizes the texture to the decoded image.
 				_cachedValue = new Texture2D(0, 0);
 
 				_cachedValue.LoadImage(data);
-
-				SetLoadContent(_cachedValue);
-			}
-			catch
-			{
-				SetLoadContent(_settings.ErrorTexture);
-				// Rethrown so the base class still records the exception and clears the loading
-				// state.
-				throw;
 			}
 		}
 

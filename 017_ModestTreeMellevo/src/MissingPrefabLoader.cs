@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using UnityEngine;
 using Zenject;
 using Object = UnityEngine.Object;
@@ -10,62 +12,31 @@ namespace ModestTree.Mellevo
     /// Gives each attached handle its own clone of the injected "Content" prefab. No clone is
     /// shared between handles.
     /// </summary>
-    public class MissingPrefabLoader : IAssetLoader
+    public class MissingPrefabLoader : MissingLoaderBase<ModelLoadResult>
     {
-        private readonly List<IAssetHandle> _references = new List<IAssetHandle>();
-        private readonly Guid _targetKey;
-
         [Inject(Id = "Content")]
         public GameObject ContentValue { get; set; }
 
-        public MissingPrefabLoader(Guid targetKey)
+        /// <summary>
+        /// Not given out: every instance is a clone of its own, made below.
+        /// </summary>
+        protected override ModelLoadResult MissingValue
         {
-            _targetKey = targetKey;
+            get { return null; }
         }
 
-        public Guid AssetKey
+        protected override Task<ModelLoadResult> CreateInstanceImpl(CancellationToken cancel)
         {
-            get { return _targetKey; }
-        }
-
-        public int ReferenceCount
-        {
-            get { return _references.Count; }
-        }
-
-        public void Initialize()
-        {
-        }
-
-        public void Dispose()
-        {
-        }
-
-        public bool IsCompatableWith(Type type)
-        {
-            return type.IsAssignableFrom(typeof(ModelLoadResult));
-        }
-
-        public void Attach(IAssetHandle handle)
-        {
-            _references.Add(handle);
-
-            // A new instance is made for every Attach, so two handles never own the same scene
+            // A new instance is made for every handle, so two handles never own the same scene
             // object.
             var clone = Object.Instantiate(ContentValue);
-            var res = CreateResult(clone);
-            // The clone is kept on the handle so that Detatch can destroy exactly this instance.
-            handle.LoaderTag = clone;
-            handle.SetContent(res);
-            handle.SetIsLoading(false);
+            return Task.FromResult(CreateResult(clone));
         }
 
-        public void Detatch(IAssetHandle handle)
+        protected override void ReturnInstanceImpl(ModelLoadResult instance)
         {
-            _references.Remove(handle);
-            // Expects LoaderTag to still hold the GameObject set in Attach. The cast throws if
-            // another value was put there.
-            Object.Destroy((GameObject) handle.LoaderTag);
+            // Destroys exactly the clone made for the handle that gives it back.
+            Object.Destroy(instance.RootObject);
         }
 
         private ModelLoadResult CreateResult(GameObject gameObject)

@@ -8,21 +8,21 @@ namespace ModestTree.Mellevo
     /// Serves one injected object as the content for every handle. Compatibility depends on the
     /// runtime type of that object.
     /// </summary>
-    public class MissingValueLoader : MissingLoaderBase
+    public class MissingValueLoader : MissingLoaderBase<object>
     {
         [Inject(Id = "Content")]
         public object ContentValue { get; set; }
 
-        public override void Initialize()
+        protected override object MissingValue
         {
-            _content = ContentValue;
+            get { return ContentValue; }
         }
 
-        public override bool IsCompatableWith(Type type)
+        protected override bool IsCompatableWithImpl(Type type)
         {
             // Checks the instance, not a declared type. If ContentValue is null, no type is
             // compatible.
-            return type.IsInstanceOfType(_content);
+            return type.IsInstanceOfType(ContentValue);
         }
     }
 }

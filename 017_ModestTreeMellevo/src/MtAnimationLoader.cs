@@ -31,7 +31,7 @@ namespace ModestTree.Mellevo
             {
                 string id = "Animation Id: {0}".Fmt(referenceKey);
                 var mtAnimation = _serializationManager.DeserializeFromXml<MtAnimation>(xml, null, id);
-                _cachedValue = mtAnimation.CreateUnityAnimation();
+                _cachedValue = MtModelUtil.CreateUnityAnimation(mtAnimation);
             }
         }
 

@@ -18,54 +18,33 @@ namespace ModestTree.Mellevo
     /// loader reloads when the key becomes available again and drops its data when the key becomes
     /// unavailable.
     /// </summary>
-    public class MtModelAssetLoader : DisposableCollectorBase, IAssetLoader
+    public class MtModelAssetLoader : FileLoaderBase<ModelLoadResult>
     {
-        private readonly List<LoaderReference> _handles = new List<LoaderReference>();
         private readonly Dictionary<Guid, Material> _materialCache = new Dictionary<Guid, Material>();
         private readonly Dictionary<Guid, Mesh> _meshCache = new Dictionary<Guid, Mesh>();
         private readonly Dictionary<Guid, Texture2D> _textureCache = new Dictionary<Guid, Texture2D>();
         private readonly Dictionary<Guid, AnimationClip> _animationCache = new Dictionary<Guid, AnimationClip>();
 
-        private CancellationTokenSource _cancelSource;
         private Material _defaultMaterial;
         private MtModel _content;
-        private bool _isLoading;
         private SerializationManager _serializationManager;
         private Settings _settings;
 
-        protected IAssetManager _assetManager;
-        protected AsyncProcessor _asyncProcessor;
-
-        protected Guid _fileKey;
-        private bool _cachedIsLoading;
-        private object _cachedValue;
-        private Exception _cachedException;
-
         [Inject]
         public void InjectMtModelAssetLoader(
-            Guid fileKey,
-            AsyncProcessor asyncProcessor,
-            IAssetManager assetManager,
             SerializationManager serializationManager,
             Settings settings)
         {
-            _asyncProcessor = asyncProcessor;
-            _assetManager = assetManager;
-            _fileKey = fileKey;
             _serializationManager = serializationManager;
             _settings = settings;
         }
 
         /// <summary>
-        /// Cancels any load in flight and destroys every cached Unity object. Handle hierarchies
-        /// still in use keep references to these objects.
+        /// Destroys every cached Unity object. Hierarchies still in use keep references to these
+        /// objects.
         /// </summary>
-        private void Cleanup()
+        protected override void UnloadImpl()
         {
-            // The load is cancelled first, so that an async step still running does not refill the
-            // caches after they are cleared.
-            _cancelSource?.Cancel();
-
             foreach (var mat in _materialCache.Values)
             {
                 Object.Destroy(mat);
@@ -94,104 +73,27 @@ namespace ModestTree.Mellevo
 
         public override void Dispose()
         {
-            Cleanup();
+            UnloadImpl();
             base.Dispose();
         }
 
-        public bool IsCompatableWith(Type type)
+        protected override Task<ModelLoadResult> CreateInstanceImpl(CancellationToken cancel)
         {
-            return type.IsAssignableFrom(typeof(ModelLoadResult));
+            // Each handle gets a hierarchy of its own over the shared meshes and materials.
+            return Task.FromResult(new LoaderReference(this).CreateTransform());
         }
 
-        public Guid AssetKey
+        protected override void ReturnInstanceImpl(ModelLoadResult instance)
         {
-            get { return _fileKey; }
-        }
-
-        public int ReferenceCount
-        {
-            get { return _handles.Count; }
-        }
-
-        public void Initialize()
-        {
-            // Only real changes in availability count. Replacing a value with the same value is
-            // filtered out, so it starts no new reload.
-            _assetManager.AvailableKeys.ObserveReplace()
-                .Where(cur => cur.OldValue != cur.NewValue)
-                .Subscribe(args => OnAnyKeyAvailabilityChanged(args.Key, args.NewValue)).AddTo(this);
-
-            // A key not yet in the map reads as false, which runs Cleanup instead of a load.
-            _assetManager.AvailableKeys.TryGetValue(_fileKey, out var containsKey);
-            OnAnyKeyAvailabilityChanged(_fileKey, containsKey);
-        }
-
-        protected virtual void OnAnyKeyAvailabilityChanged(Guid key, bool isAvailable)
-        {
-            if (key == _fileKey)
+            if (instance != null)
             {
-                // An "available" signal that arrives during a load falls into the else branch and
-                // cancels it through Cleanup.
-                if (isAvailable && !_isLoading)
-                {
-                    StartLoading();
-                }
-                else
-                {
-                    Cleanup();
-                }
+                UnityEngine.Object.Destroy(instance.RootObject.gameObject);
             }
         }
 
-        public void Attach(IAssetHandle handle)
+        protected override async Task LoadImpl(Guid referenceKey, CancellationToken cancelToken)
         {
-            var matchedRef = new LoaderReference(this, handle);
-            // LoaderTag holds the per-handle reference, which Detatch reads back.
-            handle.LoaderTag = matchedRef;
-            _handles.Add(matchedRef);
-
-            // A handle that attaches while a load runs waits in the loading state. LoadContent
-            // completes it when the load finishes.
-            if (_isLoading)
-            {
-                matchedRef.StartLoading();
-            }
-            else
-            {
-                matchedRef.CompleteLoading();
-            }
-        }
-
-        public void Detatch(IAssetHandle handle)
-        {
-            var refer = (LoaderReference) handle.LoaderTag;
-            refer.DestroyTransform();
-            _handles.Remove(refer);
-        }
-
-        private void StartLoading()
-        {
-            Log.Info("'{0}' begin reloading {1}", GetType(), _fileKey);
-
-            _isLoading = true;
-            // A new token is made for each load. The one before is cancelled only by Cleanup.
-            _cancelSource = new CancellationTokenSource();
-            _asyncProcessor.Process(LoadContent(_cancelSource.Token));
-        }
-
-        private async Task LoadContent(CancellationToken cancelToken)
-        {
-            _isLoading = true;
-            // Before the new content is read, every attached hierarchy is torn down and its handle
-            // is marked as loading.
-            foreach (var refer in _handles)
-            {
-                refer.StartLoading();
-            }
-
-            // If this read fails or is cancelled, _isLoading stays true and handles are never
-            // completed or given an error here. SetLoadingError is not called from this method.
-            _content = await LoadXmlAsset<MtModel>(_fileKey, cancelToken);
+            _content = await LoadXmlAsset<MtModel>(referenceKey, cancelToken);
 
             if (_defaultMaterial == null)
             {
@@ -217,17 +119,11 @@ namespace ModestTree.Mellevo
             {
                 await LoadAnimation(animKey, cancelToken);
             }
-
-            _isLoading = false;
-            foreach (var refer in _handles)
-            {
-                refer.CompleteLoading();
-            }
         }
 
         private async Task<T> LoadBinaryAsset<T>(Guid assetKey, CancellationToken cancelToken)
         {
-            var data = await _assetManager.ReadBytes(assetKey, cancelToken);
+            var data = await Request.ReadBytes(assetKey, cancelToken);
             // A cancelled read can still return data, so the check after the await stops a stale
             // result from being used.
             cancelToken.ThrowIfCancellationRequested();
@@ -243,7 +139,7 @@ namespace ModestTree.Mellevo
 
         private async Task<T> LoadXmlAsset<T>(Guid assetKey, CancellationToken cancelToken)
         {
-            var content = await _assetManager.ReadText(assetKey, cancelToken);
+            var content = await Request.ReadText(assetKey, cancelToken);
             cancelToken.ThrowIfCancellationRequested();
 
             return _serializationManager.DeserializeFromXml<T>(content);
@@ -253,7 +149,7 @@ namespace ModestTree.Mellevo
         {
             if (!_textureCache.TryGetValue(assetKey, out var tex))
             {
-                var bytes = await _assetManager.ReadBytes(assetKey, cancelToken);
+                var bytes = await Request.ReadBytes(assetKey, cancelToken);
                 cancelToken.ThrowIfCancellationRequested();
 
                 // Unity needs a size to build a texture. LoadImage replaces the 0x0 size with the
@@ -357,28 +253,13 @@ namespace ModestTree.Mellevo
         private class LoaderReference
         {
             private MtModelAssetLoader _owner;
-            private ModelLoadResult _transform;
-            private IAssetHandle _handle;
 
-            public LoaderReference(MtModelAssetLoader owner, IAssetHandle handle)
+            public LoaderReference(MtModelAssetLoader owner)
             {
                 _owner = owner;
-                _handle = handle;
             }
 
-            public void DestroyTransform()
-            {
-                if (_transform != null)
-                {
-                    // The handle is cleared before the objects are destroyed, so it never exposes
-                    // a destroyed hierarchy.
-                    _handle.SetContent(null);
-                    UnityEngine.Object.Destroy(_transform.RootObject.gameObject);
-                    _transform = null;
-                }
-            }
-
-            private ModelLoadResult CreateTransform()
+            public ModelLoadResult CreateTransform()
             {
                 // not loaded !
                 if (_owner._content == null) return null;
@@ -609,29 +490,6 @@ namespace ModestTree.Mellevo
                     Animations = _owner._animationCache.Values.ToArray(),
                     RootObject = transforms[0].gameObject
                 };
-            }
-
-            public void StartLoading()
-            {
-                _handle.SetIsLoading(true);
-                DestroyTransform();
-            }
-
-            public void SetLoadingError(Exception ex)
-            {
-                _handle.SetLoadException(ex);
-                _handle.SetIsLoading(false);
-            }
-
-            /// <summary>
-            /// This also runs when nothing has loaded yet, and then sets content to null while
-            /// marking the handle as not loading.
-            /// </summary>
-            public void CompleteLoading()
-            {
-                _transform = CreateTransform();
-                _handle.SetContent(_transform);
-                _handle.SetIsLoading(false);
             }
         }
 

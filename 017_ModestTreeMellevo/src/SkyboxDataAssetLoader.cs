@@ -18,7 +18,7 @@ namespace ModestTree.Mellevo
     /// reflection cubemap; the texture, video player object and SkyboxData it creates are released
     /// in Cleanup.
     /// </summary>
-    public class SkyboxDataAssetLoader : XmlAssetLoader<ElvaZo>
+    public class SkyboxDataAssetLoader : XmlAssetLoader<ElvaZo, SkyboxData>
     {
         Settings _settings;
         GameObject _playerObject;
@@ -36,14 +36,14 @@ namespace ModestTree.Mellevo
             _settings = settings;
         }
 
-        public override bool IsCompatableWith(Type type)
+        protected override bool IsCompatableWithImpl(Type type)
         {
             // Compatible with SkyboxData and any base type or interface of it, since the check
             // runs from the requested type towards SkyboxData.
             return type.IsAssignableFrom(typeof(SkyboxData));
         }
 
-        protected override void Cleanup()
+        protected override void UnloadImpl()
         {
             if (_texture != null)
             {
@@ -66,10 +66,10 @@ namespace ModestTree.Mellevo
 
             // Disposed before base cleanup; SkyboxData may be null when no load has finished.
             _skyboxData?.Dispose();
-            base.Cleanup();
+            base.UnloadImpl();
         }
 
-        protected override async Task<object> OnXmlLoaded(ElvaZo skybox, CancellationToken cancelToken)
+        protected override async Task<SkyboxData> OnXmlLoaded(ElvaZo skybox, CancellationToken cancelToken)
         {
             switch (skybox.SkyboxType)
             {
@@ -106,7 +106,7 @@ namespace ModestTree.Mellevo
             return new SkyboxData()
             {
                 Name = skybox.DisplayName,
-                SourceId = _fileKey,
+                SourceId = Request.RequestedEntry.Key,
                 SkyboxMaterial = skyboxMaterial,
                 SkyboxReflection = reflection
             };
@@ -116,7 +116,7 @@ namespace ModestTree.Mellevo
         {
             // A source asset that does not resolve to an entry leaves _subAssetKey unchanged and
             // is treated as an image.
-            var entry = await _assetManager.ResolveEntry(skybox.PanoramicSettings.SourceAsset);
+            var entry = await ResolveSourceAsset(skybox.PanoramicSettings.SourceAsset, cancelToken);
             if (entry == null)
             {
                 //Source is probably legacy panoramic settings
@@ -171,7 +171,7 @@ namespace ModestTree.Mellevo
             return new SkyboxData()
             {
                 Name = skybox.DisplayName,
-                SourceId = _fileKey,
+                SourceId = Request.RequestedEntry.Key,
                 SkyboxMaterial = skyboxMaterial,
                 SkyboxReflection = reflection
             };
@@ -179,7 +179,7 @@ namespace ModestTree.Mellevo
 
         async Task<SkyboxData> GetPanoramicVideoSkybox(ElvaZo skybox, CancellationToken cancelToken)
         {
-            _videoUrl = await _assetManager.GetUrl(_subAssetKey);
+            _videoUrl = await Request.GetUrl(_subAssetKey, cancelToken);
             // Outside iOS the file scheme is stripped so the player gets a plain path; on iOS the
             // URL keeps it.
             if (!UnityPlatformHelper.IsIos && _videoUrl.StartsWith("file://"))
@@ -232,7 +232,7 @@ namespace ModestTree.Mellevo
             return new SkyboxData()
             {
                 Name = skybox.DisplayName,
-                SourceId = _fileKey,
+                SourceId = Request.RequestedEntry.Key,
                 SkyboxMaterial = skyboxMaterial,
                 SkyboxReflection = reflection,
                 Player = videoPlayer
@@ -278,11 +278,26 @@ namespace ModestTree.Mellevo
             return cubemap;
         }
 
+        /// <summary>
+        /// The request throws for a key with no entry; that is read as null here.
+        /// </summary>
+        async Task<FileManifestEntry> ResolveSourceAsset(Guid assetKey, CancellationToken cancelToken)
+        {
+            try
+            {
+                return await Request.ResolveEntry(assetKey, cancelToken);
+            }
+            catch (FileIoException)
+            {
+                return null;
+            }
+        }
+
         async Task<Texture2D> LoadTexture(Guid assetKey, CancellationToken cancelToken)
         {
             try
             {
-                var bytes = await _assetManager.ReadBytes(assetKey, cancelToken);
+                var bytes = await Request.ReadBytes(assetKey, cancelToken);
                 cancelToken.ThrowIfCancellationRequested();
 
                 // The 0x0 size is replaced by LoadImage with the decoded image size.
@@ -294,7 +309,7 @@ namespace ModestTree.Mellevo
             {
                 // Errors are recorded on the loader rather than thrown, so the skybox still
                 // finishes with the error texture.
-                SetLoadException(e);
+                Log.ErrorException("Skybox texture {0} failed to load".Fmt(assetKey), e);
                 return _errorTexture;
             }
         }

@@ -9,33 +9,33 @@ namespace ModestTree.Mellevo
     /// <summary>
     /// Resolves a video file to a playable URL; the result holds no texture, only the URL.
     /// </summary>
-    public class VideoAssetLoader : FileLoaderBase
+    public class VideoAssetLoader : FileLoaderBase<VideoLoadResult>
     {
         VideoLoadResult _cachedValue;
 
-        protected override void Cleanup()
+        protected override void UnloadImpl()
         {
             _cachedValue = null;
-            base.Cleanup();
         }
 
-        public override bool IsCompatableWith(Type type)
+        protected override Task<VideoLoadResult> CreateInstanceImpl(CancellationToken cancel)
         {
-            return type.IsAssignableFrom(typeof(VideoLoadResult));
+            return Task.FromResult(_cachedValue);
         }
 
-        protected override async Task Load(CancellationToken cancelToken)
+        protected override void ReturnInstanceImpl(VideoLoadResult instance)
         {
-            // Clears content first so no previous result is seen while the URL is resolved.
-            SetLoadContent(null);
-            var videoURL = await _assetManager.GetUrl(_fileKey, cancelToken);
+        }
+
+        protected override async Task LoadImpl(Guid referenceKey, CancellationToken cancelToken)
+        {
+            var videoURL = await Request.GetUrl(referenceKey, cancelToken);
             if (!UnityPlatformHelper.IsIos && videoURL.StartsWith("file://"))
             {
                 videoURL = videoURL.Substring("file://".Length);
             }
             // Same file-scheme and unescape handling as the skybox video path.
             _cachedValue = new VideoLoadResult(null, UrlUtil.UnescapeUrl(videoURL));
-            SetLoadContent(_cachedValue);
         }
     }
 }

@@ -124,7 +124,7 @@ namespace ModestTree.Mellevo.Explorer
             _preloadedPublishHandle?.Dispose();
             _preloadedPublishHandle = _assetManager.Load<PublishData>(lessonSourceKey);
             await _asyncProcessor.ProcessAsync(
-                () => !_preloadedPublishHandle.IsLoading.Value, default(AsyncBlockModes), null, null);
+                () => !_preloadedPublishHandle.IsLoading, default(AsyncBlockModes), null, null);
         }
 
         private void OnLoadCriticalError(LoadCriticalErrorSignal signal)
@@ -245,19 +245,19 @@ namespace ModestTree.Mellevo.Explorer
                 // Polls each frame until the publish load finishes, whether it succeeded or
                 // failed.
                 await _asyncProcessor.ProcessAsync(
-                    () => !_publishHandle.IsLoading.Value, default(AsyncBlockModes), null, null);
+                    () => !_publishHandle.IsLoading, default(AsyncBlockModes), null, null);
 
-                if (_publishHandle.LoadException.Value != null)
+                if (_publishHandle.LoadException != null)
                 {
                     throw Assert.CreateException(
-                        _publishHandle.LoadException.Value, "Unable to load ExplorerPublish with ID '{0}': '{1}'",
-                        lessonAssetKey, _publishHandle.LoadException.Value.Message);
+                        _publishHandle.LoadException, "Unable to load ExplorerPublish with ID '{0}': '{1}'",
+                        lessonAssetKey, _publishHandle.LoadException.Message);
                 }
 
                 _preloadedPublishHandle?.Dispose();
                 _preloadedPublishHandle = null;
 
-                var modelAssetKey = _publishHandle.Content.Value.ModelAssetDictionary[0];
+                var modelAssetKey = _publishHandle.LoadContent.ModelAssetDictionary[0];
 
                 // A different model means the cached assets of the previous model are of no use,
                 // so everything is unloaded. The same model keeps its assets loaded for reuse.
@@ -269,13 +269,13 @@ namespace ModestTree.Mellevo.Explorer
                 _modelHandle = _assetManager.Load<ModelLoadResult>(modelAssetKey);
 
                 await _asyncProcessor.ProcessAsync(
-                    () => !_modelHandle.IsLoading.Value, default(AsyncBlockModes), null, null);
+                    () => !_modelHandle.IsLoading, default(AsyncBlockModes), null, null);
 
-                if (_modelHandle.LoadException.Value != null)
+                if (_modelHandle.LoadException != null)
                 {
                     throw Assert.CreateException(
-                        _modelHandle.LoadException.Value, "Unable to load model with ID '{0}': '{1}'",
-                        modelAssetKey, _modelHandle.LoadException.Value.Message);
+                        _modelHandle.LoadException, "Unable to load model with ID '{0}': '{1}'",
+                        modelAssetKey, _modelHandle.LoadException.Message);
                 }
 
                 // Runs only after both the publish data and the model are loaded, so assets held
@@ -285,7 +285,7 @@ namespace ModestTree.Mellevo.Explorer
                 _playerFacade = _explorerPlayerFacade.Create();
                 _playerFacade.Initialize();
 
-                await _playerFacade.InitPlayer(lessonAssetKey, null, new System.Collections.Generic.Dictionary<ModelLoadResult, int> { { _modelHandle.Content.Value, 0 } }, null, _publishHandle.Content.Value, null, default);
+                await _playerFacade.InitPlayer(lessonAssetKey, null, new System.Collections.Generic.Dictionary<ModelLoadResult, int> { { _modelHandle.LoadContent, 0 } }, null, _publishHandle.LoadContent, null, default);
 
                 // The keys are recorded only after InitPlayer succeeds; a failed load leaves the
                 // previous keys in place.

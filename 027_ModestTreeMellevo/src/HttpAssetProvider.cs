@@ -11,7 +11,7 @@ namespace ModestTree.Mellevo
     using UnityEngine.Networking;
     using Zenject;
 
-    public class HttpAssetProvider : AssetProvider
+    public class HttpAssetProvider : AssetProvider, IAssetManager
     {
         private readonly Dictionary<Guid, PathItem> _pathLookup = new Dictionary<Guid, PathItem>();
         private readonly Dictionary<Guid, Guid> _referenceLookup = new Dictionary<Guid, Guid>();

@@ -157,8 +157,8 @@ namespace ModestTree.Mellevo.Explorer
 
                 // These handlers run as loading progresses; the clip is assigned when content
                 // arrives and played when loading ends.
-                _audioClipHandle.Content.Subscribe(OnContentChanged).AddTo(this);
-                _audioClipHandle.IsLoading.Subscribe(OnIsLoadingChanged).AddTo(this);
+                _audioClipHandle.LoadContentStream.Subscribe(OnContentChanged).AddTo(this);
+                _audioClipHandle.IsLoadingStream.Subscribe(OnIsLoadingChanged).AddTo(this);
             }
 
             public override void Dispose()

@@ -1108,7 +1108,7 @@ namespace ModestTree.Mellevo.Explorer
                 // The file id is always set by then: the constructor fills defaults and
                 // ApplyMediaSettings turns a null id into Guid.Empty.
                 var fileId = _cachedMediaSettings.FileId.Value;
-                var entry = _assetManager.GetEntry(fileId);
+                var entry = _assetManager.FindEntry(fileId);
 
                 // An unknown entry or an empty key falls back to the default hex or rectangle
                 // sprite.
@@ -1128,7 +1128,7 @@ namespace ModestTree.Mellevo.Explorer
                         break;
                     default:
                         _textureHandle = _assetManager.Load<Sprite>(fileId);
-                        _textureHandle.Content.Subscribe(OnContentChanged).AddTo(_textureHandle);
+                        _textureHandle.LoadContentStream.Subscribe(OnContentChanged).AddTo(_textureHandle);
                         break;
                 }
             }

@@ -479,7 +479,7 @@ namespace ModestTree.Mellevo.Explorer
 			var guid = addEvent.Value;
 			var handle = _assetManager.Load<AnimationClip>((EntryKey)guid);
 			// The subscription is tied to the handle so it ends when the handle is disposed.
-			handle.IsLoading.Subscribe(x => OnAnimationIsLoadingChanged(x, handle)).AddTo(handle);
+			handle.IsLoadingStream.Subscribe(x => OnAnimationIsLoadingChanged(x, handle)).AddTo(handle);
 			_animationHandles.Add(handle);
 		}
 
@@ -592,15 +592,15 @@ namespace ModestTree.Mellevo.Explorer
 				return;
 			}
 
-			if (handle.Content.Value != null)
+			if (handle.LoadContent != null)
 			{
 				// Each asset key adds its clip only once, even if the loading stream reports
 				// completion again.
 				if (!_externalAnimationNames.ContainsKey(handle.AssetKey))
 				{
-					_animation.AddClip(handle.Content.Value, handle.Content.Value.name);
-					_animationNames.Add(handle.Content.Value.name);
-					_externalAnimationNames.Add(handle.AssetKey, handle.Content.Value.name);
+					_animation.AddClip(handle.LoadContent, handle.LoadContent.name);
+					_animationNames.Add(handle.LoadContent.name);
+					_externalAnimationNames.Add(handle.AssetKey, handle.LoadContent.name);
 				}
 			}
 		}

@@ -1196,7 +1196,7 @@ namespace ModestTree.Mellevo.Explorer
         void GenerateAssetMaterialOverrides(CancellationToken token)
         {
             var assetId = (EntryKey)_mediaSettings.FileId.Value;
-            var entry = _assetManager.GetEntry(assetId);
+            var entry = _assetManager.FindEntry(assetId);
             // A file id with no matching asset entry is loaded as an image.
             var fileType = entry?.FileType ?? MtFileTypes.Image;
             var idenifier = entry != null ? (Guid)entry.Key : Guid.Empty;
@@ -1207,7 +1207,7 @@ namespace ModestTree.Mellevo.Explorer
                 case MtFileTypes.Image:
                 case MtFileTypes.Sprite:
                     _textureHandle = _assetManager.Load<Texture2D>(assetId);
-                    _textureHandle.Content.Subscribe(OnTextureContentChanged).AddTo(_textureHandle);
+                    _textureHandle.LoadContentStream.Subscribe(OnTextureContentChanged).AddTo(_textureHandle);
                     break;
                 case MtFileTypes.Video:
                     var playbackMode = _mediaSettings?.PlaybackMode ?? MediaSettings.Defaults.PlaybackMode;

@@ -112,8 +112,8 @@ namespace ModestTree.Mellevo.Explorer
 			if (_skyboxAssetKey.HasValue && _skyboxAssetKey.Value != StateData.Defaults.SkyboxAssetKey)
 			{
 				_activeSkyboxHandle = _assetManager.Load<SkyboxData>(_skyboxAssetKey.Value);
-				_activeSkyboxHandle.IsLoading.Subscribe(OnIsLoadingChanged).AddTo(_activeSkyboxHandle);
-				_activeSkyboxHandle.Content.Subscribe(OnContentChanged).AddTo(_activeSkyboxHandle);
+				_activeSkyboxHandle.IsLoadingStream.Subscribe(OnIsLoadingChanged).AddTo(_activeSkyboxHandle);
+				_activeSkyboxHandle.LoadContentStream.Subscribe(OnContentChanged).AddTo(_activeSkyboxHandle);
 			}
 			else
 			{

@@ -239,8 +239,8 @@ namespace ModestTree.Mellevo.Explorer
                 // FileId must have a value here; contentChanged means it differs from the previous
                 // id, which may be null.
                 _audioClipHandle = _assetManager.Load<AudioClip>(_mediaSettings.FileId.Value);
-                _audioClipHandle.Content.Subscribe(OnContentChanged).AddTo(_audioClipSubscriptions);
-                _audioClipHandle.IsLoading.Subscribe(OnIsLoadingChanged).AddTo(_audioClipSubscriptions);
+                _audioClipHandle.LoadContentStream.Subscribe(OnContentChanged).AddTo(_audioClipSubscriptions);
+                _audioClipHandle.IsLoadingStream.Subscribe(OnIsLoadingChanged).AddTo(_audioClipSubscriptions);
             }
 
             if (stateChange && !wasContinuous)

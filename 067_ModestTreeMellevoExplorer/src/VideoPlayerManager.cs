@@ -279,7 +279,7 @@ namespace ModestTree.Mellevo.Explorer
 
 				// The subscription is tied to the asset handle's lifetime, and disposing the asset
 				// handle ends it.
-				_assetHandle.IsLoading.Subscribe(OnIsLoadingChanged).AddTo(_assetHandle);
+				_assetHandle.IsLoadingStream.Subscribe(OnIsLoadingChanged).AddTo(_assetHandle);
 
                 _videoPlayerManager._activeHandles.Add(this);
 			}
@@ -329,7 +329,7 @@ namespace ModestTree.Mellevo.Explorer
 			/// <summary>
 			/// Contains a value if the asset management failed to load the video.
 			/// </summary>
-			public Exception Error => _assetHandle.LoadException.Value;
+			public Exception Error => _assetHandle.LoadException;
 
 			/// <summary>
 			/// Controls the current time a video is at.
@@ -534,9 +534,9 @@ namespace ModestTree.Mellevo.Explorer
 					}
 					_isPrepared.Value = false;
 				}
-				else if(_assetHandle.Content.HasValue)
+				else if(_assetHandle.LoadContent != null)
 				{
-					var result = _assetHandle.Content.Value; //note: this will throw if there was an error
+					var result = _assetHandle.LoadContent; //note: this will throw if there was an error
 					
 					// No URL means there is no video: the result's image becomes the fallback
 					// texture and the handle counts as prepared without using the player.

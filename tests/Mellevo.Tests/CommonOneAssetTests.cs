@@ -45,7 +45,7 @@ namespace Mellevo.Tests
                 var manifest = await container.Resolve<FileManifestCache>().Lookup(projectDir);
                 provider.AddProject(null, "file://" + projectDir, null, manifest);
 
-                var found = Assert.Single(provider.FindEntriesFromSources("Notes/Welcome.txt"));
+                var found = Assert.Single(provider.FindEntriesBySource("Notes/Welcome.txt"));
                 Assert.Equal("hello", await provider.DefaultRequest.ReadText(found.Key, CancellationToken.None));
 
                 provider.RemoveProject(manifest);
