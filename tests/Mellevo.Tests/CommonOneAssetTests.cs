@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Mellevo;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Teak.Engine;
 using ModestTree.Util;
 using UnityEngine;
 using Xunit;
@@ -14,6 +17,209 @@ namespace Mellevo.Tests
 {
     public class CommonOneAssetTests
     {
+        /// <summary>
+        /// A downloaded project in a folder, its manifest added to the asset providers as the
+        /// player manager's installer joins them.
+        /// </summary>
+        sealed class Project : IDisposable
+        {
+            public readonly string Dir = Path.Combine(Path.GetTempPath(), "assets-" + Guid.NewGuid().ToString("N"));
+            public readonly DiContainer Container = new DiContainer();
+            readonly List<FileManifestSource> _sources = new List<FileManifestSource>();
+            readonly List<FileManifestEntry> _entries = new List<FileManifestEntry>();
+            FileManifest _manifest;
+
+            public Project()
+            {
+                Directory.CreateDirectory(Dir);
+                CommonGlobalInstaller.InstallFromResource(Container);
+                AsyncProcessorInstaller.Install(Container);
+                SerializationInstaller.Install(Container);
+                FileSystemSerializersInstaller.Install(Container);
+                UnitySerializationInstaller.Install(Container);
+                TeakSerializerInstaller.Install(Container);
+                ArSerializationInstaller.Install(Container);
+                AssetManagmentInstaller.InstallFromResource(Container);
+                HttpAssetProviderInstaller.Install(Container);
+                ResourcesAssetProviderInstaller.Install(Container);
+                ExplorerAssetLoadersInstaller.Install(Container);
+                ArAssetLoaderInstaller.Install(Container);
+                ProductSceneSettingsInstaller.Install(Container);
+                Container.BindInterfacesAndSelfTo<TeakAssemblyLoader>().AsSingle();
+                Container.BindInterfacesAndSelfTo<FileManifestCache>().AsSingle();
+                Container.BindInterfacesAndSelfTo<FileDownloadHelper>().AsSingle();
+            }
+
+            public SerializationManager Serializer => Container.Resolve<SerializationManager>();
+
+            /// <summary>
+            /// A file of the project under a project path; its key is the one to load.
+            /// </summary>
+            public EntryKey Add(string projectPath, string fileName, byte[] contents)
+            {
+                var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), projectPath);
+                var entry = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, fileName, fileName,
+                    new Guid[0], DateTime.UtcNow, contents.Length, projectPath, "en");
+                File.WriteAllBytes(Path.Combine(Dir, fileName), contents);
+                _sources.Add(source);
+                _entries.Add(entry);
+                return entry.Key;
+            }
+
+            /// <summary>
+            /// A listable entry of the given type that refers to the file, as a published manifest
+            /// lists lessons and assemblies.
+            /// </summary>
+            public void List(EntryKey fileKey, MtFileTypes fileType)
+            {
+                var file = _entries.Find(cur => cur.Key == fileKey);
+                _entries.Add(FileManifestEntry.CreateReferenceEntry(EntryKey.NewAssetKey(), file.Source, fileKey, fileType, true));
+            }
+
+            /// <summary>
+            /// Writes the manifest (a publisher stores each file's type, here taken from its name
+            /// or given) and adds the project to the provider that answers IAssetManager.
+            /// </summary>
+            public IAssetManager Open(params (string from, string to)[] fileTypes)
+            {
+                var xml = Serializer.SerializeToXml("FileManifest",
+                    new FileManifest(_sources, _entries, _entries[0].Key, false)).ToString();
+                foreach (var (from, to) in fileTypes)
+                {
+                    xml = xml.Replace(">" + from + "<", ">" + to + "<");
+                }
+                File.WriteAllText(Path.Combine(Dir, "filemanifest.xml"), xml);
+
+                var lookup = Container.Resolve<FileManifestCache>().Lookup(Dir);
+                Assert.True(RunUntil(() => lookup.IsCompleted));
+                _manifest = lookup.Result;
+                Container.Resolve<HttpAssetProvider>().AddProject(null, "file://" + Dir, null, _manifest);
+                return Container.Resolve<IAssetManager>();
+            }
+
+            /// <summary>
+            /// Frames of the player loop with the asset processor ticked, as the player runs them.
+            /// </summary>
+            public bool RunUntil(Func<bool> done)
+            {
+                var processor = Container.Resolve<AsyncProcessor>();
+                for (var frame = 0; frame < 500 && !done(); frame++)
+                {
+                    PlayerLoop.RunFrame();
+                    processor.Tick();
+                    if (!done())
+                    {
+                        Thread.Sleep(2);
+                    }
+                }
+                return done();
+            }
+
+            public void Dispose()
+            {
+                if (_manifest != null)
+                {
+                    Container.Resolve<HttpAssetProvider>().RemoveProject(_manifest);
+                }
+                Directory.Delete(Dir, true);
+            }
+        }
+
+        [Fact]
+        public void ATextureIsLoadedFromTheFileSystem()
+        {
+            using var project = new Project();
+            var image = new Texture2D(2, 3);
+            var key = project.Add("Images/Logo.png", "logo.png", image.EncodeToPNG());
+            var assets = project.Open();
+
+            using var handle = assets.Load<Texture2D>(key);
+
+            Assert.True(project.RunUntil(() => !handle.IsLoading));
+            Assert.Null(handle.LoadException);
+            Assert.Equal(2, handle.LoadContent.width);
+            Assert.Equal(3, handle.LoadContent.height);
+        }
+
+        [Fact]
+        public void AModelIsLoadedFromTheFileSystemIntoAHierarchyOfItsOwn()
+        {
+            using var project = new Project();
+            var model = new MtModel();
+            model.Transforms.Add(new MtTransform("Engine") { ParentIndex = -1 });
+            model.Transforms.Add(new MtTransform("Piston") { ParentIndex = 0 });
+            var key = project.Add("Models/Engine.mtmodel", "engine.mtmodel",
+                System.Text.Encoding.UTF8.GetBytes(project.Serializer.SerializeToXml("MtModelNew", model).ToString()));
+            var assets = project.Open();
+
+            using var first = assets.Load<ModelLoadResult>(key);
+            using var second = assets.Load<ModelLoadResult>(key);
+
+            Assert.True(project.RunUntil(() => !first.IsLoading && !second.IsLoading));
+            Assert.Null(first.LoadException);
+            Assert.Equal("Engine", first.LoadContent.RootObject.name);
+            Assert.Equal("Piston", first.LoadContent.RootObject.transform.GetChild(0).name);
+            // Each handle gets its own instance of the model.
+            Assert.NotSame(first.LoadContent.RootObject, second.LoadContent.RootObject);
+        }
+
+        [Fact]
+        public void AnXmlFileIsLoadedFromTheFileSystem()
+        {
+            using var project = new Project();
+            var arObject = new MtArObject(new Bounds(Vector3.one, Vector3.one), Guid.NewGuid(), Guid.NewGuid(),
+                Vector3.zero, Quaternion.identity, new Vector3[0]);
+            var key = project.Add("Ar/Engine.mtar", "engine.mtar",
+                System.Text.Encoding.UTF8.GetBytes(project.Serializer.SerializeToXml("ArObjectSerializable", arObject).ToString()));
+            var assets = project.Open();
+
+            using var handle = assets.Load<MtArObject>(key);
+
+            Assert.True(project.RunUntil(() => !handle.IsLoading));
+            Assert.Null(handle.LoadException);
+            Assert.Equal(arObject.ModelAssetKey, handle.LoadContent.ModelAssetKey);
+        }
+
+        [Fact]
+        public void AKeyWithNoEntryGetsTheMissingValueOfItsType()
+        {
+            using var project = new Project();
+            project.Add("Notes/Readme.png", "readme.png", new Texture2D(1, 1).EncodeToPNG());
+            var assets = project.Open();
+
+            using var handle = assets.Load<MtArObject>(Guid.NewGuid());
+
+            Assert.True(project.RunUntil(() => !handle.IsLoading));
+            Assert.Null(handle.LoadException);
+            Assert.NotNull(handle.LoadContent);
+        }
+
+        [Fact]
+        public void ACompiledAssemblyIsLoadedWithTheAssembliesItReferences()
+        {
+            using var project = new Project();
+            var lesson = new TeakAssembly("Lesson");
+            lesson.AddAssemblyReference("Base");
+            lesson.FinalizeAssembly();
+            var baseAssembly = new TeakAssembly("Base");
+            baseAssembly.FinalizeAssembly();
+            var lessonKey = project.Add("Lesson", "lesson.teakassembly", System.Text.Encoding.UTF8.GetBytes(
+                project.Serializer.SerializeToXml("TeakAssembly", lesson).ToString()));
+            var baseKey = project.Add("Base", "base.teakassembly", System.Text.Encoding.UTF8.GetBytes(
+                project.Serializer.SerializeToXml("TeakAssembly", baseAssembly).ToString()));
+            project.List(lessonKey, MtFileTypes.Assembly);
+            project.List(baseKey, MtFileTypes.Assembly);
+            project.Open(("TeakAssembly", "TeakAssemblyFile"));
+            var loader = project.Container.Resolve<TeakAssemblyLoader>();
+
+            loader.AddAssembly("Lesson");
+            var runtime = loader.CreateRuntime();
+
+            Assert.True(project.RunUntil(() => runtime.IsCompleted));
+            Assert.False(loader.HasErrors);
+            Assert.Equal(new[] { "Base", "Lesson" }, loader.LoadedAssemblies.Select(cur => cur.AssemblyName).OrderBy(cur => cur));
+        }
+
         [Fact]
         public async Task TheHttpAssetProviderFindsAndReadsAnAssetOfADownloadedProject()
         {
