@@ -221,45 +221,17 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public async Task TheHttpAssetProviderFindsAndReadsAnAssetOfADownloadedProject()
+        public void TheHttpAssetProviderFindsAndReadsAnAssetOfADownloadedProject()
         {
-            var projectDir = Path.Combine(Path.GetTempPath(), "assets-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(projectDir, "files"));
-            try
-            {
-                var container = new DiContainer();
-                CommonGlobalInstaller.InstallFromResource(container);
-                AsyncProcessorInstaller.Install(container);
-                SerializationInstaller.Install(container);
-                FileSystemSerializersInstaller.Install(container);
-                AssetManagmentInstaller.InstallFromResource(container);
-                HttpAssetProviderInstaller.Install(container);
-                ProductSceneSettingsInstaller.Install(container);
-                // As the player manager's installer binds them.
-                container.BindInterfacesAndSelfTo<FileManifestCache>().AsSingle();
-                container.BindInterfacesAndSelfTo<FileDownloadHelper>().AsSingle();
+            using var project = new Project();
+            project.Add("Notes/Welcome.txt", "n1.txt", System.Text.Encoding.UTF8.GetBytes("hello"));
+            var assets = project.Open();
 
-                var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), "Notes/Welcome.txt");
-                var asset = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, "files/n1.txt", "files/n1.txt",
-                    new Guid[0], DateTime.UtcNow, 5, "Welcome", "en");
-                var written = new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { asset }, asset.Key, false);
-                File.WriteAllText(Path.Combine(projectDir, "filemanifest.xml"),
-                    container.Resolve<SerializationManager>().SerializeToXml("FileManifest", written).ToString());
-                File.WriteAllText(Path.Combine(projectDir, "files", "n1.txt"), "hello");
+            var found = Assert.Single(assets.FindEntriesBySource("Notes/Welcome.txt"));
+            var read = assets.DefaultRequest.ReadText(found.Key, CancellationToken.None);
 
-                var provider = container.Resolve<HttpAssetProvider>();
-                var manifest = await container.Resolve<FileManifestCache>().Lookup(projectDir);
-                provider.AddProject(null, "file://" + projectDir, null, manifest);
-
-                var found = Assert.Single(provider.FindEntriesBySource("Notes/Welcome.txt"));
-                Assert.Equal("hello", await provider.DefaultRequest.ReadText(found.Key, CancellationToken.None));
-
-                provider.RemoveProject(manifest);
-            }
-            finally
-            {
-                Directory.Delete(projectDir, true);
-            }
+            Assert.True(project.RunUntil(() => read.IsCompleted));
+            Assert.Equal("hello", read.Result);
         }
 
         [Fact]
