@@ -61,6 +61,15 @@ namespace ModestTree.Mellevo
             return (IAssetLoader)definition.Container.Instantiate(definition.LoaderType, new object[]{ assetKey });
         }
 
+        /// <summary>
+        /// Whether the loader of a file type gives out the handle type.
+        /// </summary>
+        public bool HasFileLoader(MtFileTypes fileType, Type handleType)
+        {
+            Definition definition;
+            return _typedDefinitions.TryGetValue(fileType, out definition) && handleType.IsAssignableFrom(definition.HandleType);
+        }
+
         public IAssetLoader CreateFileLoader(MtFileTypes fileType, Guid assetKey)
         {
             Definition definition = null;

@@ -161,6 +161,14 @@ namespace ModestTree.Mellevo
                 return;
             }
 
+            // A source key (e.g. a lesson's) loads the entry of that source that its handle's type is
+            // read from.
+            var source = entry == null ? FindSource(handle.AssetKey) : null;
+            if (source != null)
+            {
+                entry = await ResolveSourceEntry(source, handle.HandleType);
+            }
+
             // guard against a race with handle disposal
             if (handle.IsDisposed)
             {
@@ -214,6 +222,21 @@ namespace ModestTree.Mellevo
             {
                 handle.SetLoadState(true, request.Loader.LoadingValue, null);
             }
+        }
+
+        async Task<FileManifestEntry> ResolveSourceEntry(FileManifestSource source, Type handleType)
+        {
+            foreach (var candidate in FindEntriesBySource(source.AssetKey).ToArray())
+            {
+                var resolved = await ResolveEntry(candidate.Key, CancellationToken.None);
+
+                if (resolved != null && _registry.HasFileLoader(resolved.FileType, handleType))
+                {
+                    return resolved;
+                }
+            }
+
+            return null;
         }
 
         async Task LoadRequest(AssetRequest request)

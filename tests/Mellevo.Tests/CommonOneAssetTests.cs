@@ -66,6 +66,11 @@ namespace Mellevo.Tests
                 return entry.Key;
             }
 
+            public byte[] Xml(string name, object value) =>
+                System.Text.Encoding.UTF8.GetBytes(Serializer.SerializeToXml(name, value).ToString());
+
+            public SourceKey SourceOf(EntryKey fileKey) => _entries.Find(cur => cur.Key == fileKey).Source;
+
             /// <summary>
             /// A listable entry of the given type that refers to the file, as a published manifest
             /// lists lessons and assemblies.
@@ -125,6 +130,9 @@ namespace Mellevo.Tests
             }
         }
 
+        static MtArObject NewArObject() => new MtArObject(new Bounds(Vector3.one, Vector3.one), Guid.NewGuid(), Guid.NewGuid(),
+            Vector3.zero, Quaternion.identity, new Vector3[0]);
+
         [Fact]
         public void ATextureIsLoadedFromTheFileSystem()
         {
@@ -148,8 +156,7 @@ namespace Mellevo.Tests
             var model = new MtModel();
             model.Transforms.Add(new MtTransform("Engine") { ParentIndex = -1 });
             model.Transforms.Add(new MtTransform("Piston") { ParentIndex = 0 });
-            var key = project.Add("Models/Engine.mtmodel", "engine.mtmodel",
-                System.Text.Encoding.UTF8.GetBytes(project.Serializer.SerializeToXml("MtModelNew", model).ToString()));
+            var key = project.Add("Models/Engine.mtmodel", "engine.mtmodel", project.Xml("MtModelNew", model));
             var assets = project.Open();
 
             using var first = assets.Load<ModelLoadResult>(key);
@@ -167,16 +174,28 @@ namespace Mellevo.Tests
         public void AnXmlFileIsLoadedFromTheFileSystem()
         {
             using var project = new Project();
-            var arObject = new MtArObject(new Bounds(Vector3.one, Vector3.one), Guid.NewGuid(), Guid.NewGuid(),
-                Vector3.zero, Quaternion.identity, new Vector3[0]);
-            var key = project.Add("Ar/Engine.mtar", "engine.mtar",
-                System.Text.Encoding.UTF8.GetBytes(project.Serializer.SerializeToXml("ArObjectSerializable", arObject).ToString()));
+            var arObject = NewArObject();
+            var key = project.Add("Ar/Engine.mtar", "engine.mtar", project.Xml("ArObjectSerializable", arObject));
             var assets = project.Open();
 
             using var handle = assets.Load<MtArObject>(key);
 
             Assert.True(project.RunUntil(() => !handle.IsLoading));
             Assert.Null(handle.LoadException);
+            Assert.Equal(arObject.ModelAssetKey, handle.LoadContent.ModelAssetKey);
+        }
+
+        [Fact]
+        public void ASourceKeyLoadsTheFileOfItsSourceThatHoldsTheAskedType()
+        {
+            using var project = new Project();
+            var arObject = NewArObject();
+            var key = project.Add("Ar/Engine.mtar", "engine.mtar", project.Xml("ArObjectSerializable", arObject));
+            var assets = project.Open();
+
+            using var handle = assets.Load<MtArObject>(project.SourceOf(key));
+
+            Assert.True(project.RunUntil(() => !handle.IsLoading));
             Assert.Equal(arObject.ModelAssetKey, handle.LoadContent.ModelAssetKey);
         }
 
@@ -203,10 +222,8 @@ namespace Mellevo.Tests
             lesson.FinalizeAssembly();
             var baseAssembly = new TeakAssembly("Base");
             baseAssembly.FinalizeAssembly();
-            var lessonKey = project.Add("Lesson", "lesson.teakassembly", System.Text.Encoding.UTF8.GetBytes(
-                project.Serializer.SerializeToXml("TeakAssembly", lesson).ToString()));
-            var baseKey = project.Add("Base", "base.teakassembly", System.Text.Encoding.UTF8.GetBytes(
-                project.Serializer.SerializeToXml("TeakAssembly", baseAssembly).ToString()));
+            var lessonKey = project.Add("Lesson", "lesson.teakassembly", project.Xml("TeakAssembly", lesson));
+            var baseKey = project.Add("Base", "base.teakassembly", project.Xml("TeakAssembly", baseAssembly));
             project.List(lessonKey, MtFileTypes.Assembly);
             project.List(baseKey, MtFileTypes.Assembly);
             project.Open(("TeakAssembly", "TeakAssemblyFile"));
