@@ -37,15 +37,16 @@ namespace ModestTree.Mellevo
 
             _bundle = AssetBundle.LoadFromMemory(data);
 
+            // The prefab is named after the file, which the entry's display name gives.
             var root = _bundle.LoadAsset<GameObject>(Request.RequestedEntry.DisplayName);
 
-            _cachedValue = (new ModelLoadResult
+            _cachedValue = new ModelLoadResult
             {
                 RootObject = root,
                 InteractiveTransforms = new Transform[0],
                 Materials = new Material[0],
                 Animations = new AnimationClip[0],
-            });
+            };
         }
 
         protected override void UnloadImpl()

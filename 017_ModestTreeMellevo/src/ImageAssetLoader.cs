@@ -8,8 +8,8 @@ using Zenject;
 namespace ModestTree.Mellevo
 {
 	/// <summary>
-	/// Loads an image from raw bytes, showing LoadingTexture while reading and ErrorTexture when
-	/// the load fails.
+	/// Loads an image from raw bytes, showing LoadingTexture while reading; a failed load leaves
+	/// its handles with the error.
 	/// </summary>
 	public class ImageAssetLoader : FileLoaderBase<Texture2D>
 	{
@@ -48,16 +48,14 @@ namespace ModestTree.Mellevo
 
 		protected override async Task LoadImpl(Guid referenceKey, CancellationToken cancelToken)
 		{
-			{
-				// Handles get the placeholder (LoadingValue) before the read starts, so they show
-				// it while waiting.
-				var data = await Request.ReadBytes(referenceKey, cancelToken);
+			// Handles get the placeholder (LoadingValue) before the read starts, so they show it
+			// while waiting.
+			var data = await Request.ReadBytes(referenceKey, cancelToken);
 
-				// The size is set by LoadImage, which resizes the texture to the decoded image.
-				_cachedValue = new Texture2D(0, 0);
+			// The size is set by LoadImage, which resizes the texture to the decoded image.
+			_cachedValue = new Texture2D(0, 0);
 
-				_cachedValue.LoadImage(data);
-			}
+			_cachedValue.LoadImage(data);
 		}
 
 		[Serializable]
