@@ -165,6 +165,7 @@ namespace ModestTree.Mellevo.Explorer
              * Pop-up Screens
              */
             // ---------- Entry Point Popup Layer
+            Container.Bind<CommonPopupHandler>().AsSingle();
             Container.BindInterfacesAndSelfTo<PopupView>().AsSingle();
 
             // ---------- Singleplayer Popup

@@ -11,6 +11,10 @@ using ModestTree.Util;
 using UniRx;
 using Xunit;
 using Zenject;
+using ModestTree.Mellevo;
+using UnityEngine;
+using Program = Mellevo.Player.Program;
+using SceneManager = UnityEngine.SceneManagement.SceneManager;
 
 namespace Mellevo.Tests
 {
@@ -88,6 +92,74 @@ namespace Mellevo.Tests
             {
                 ApiHelper.AccessToken = string.Empty;
             }
+        }
+
+        [Fact]
+        public async Task ASignedInLaunchIsRefusedByTheLicenceCheckWithInvalidLicense()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = StartFrontend(servers.ApiUrl);
+            var portal = frontend.Resolve<PortalHelper>();
+            var licenses = frontend.Resolve<LicenseHelper>();
+            FrontendToastMessageSignal toast = null;
+            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
+            var login = await portal.Login("alice", "alice-pass");
+            ApiHelper.UserId = "alice";
+            ApiHelper.AccessToken = login.AccessToken;
+            var project = frontend.Resolve<ProjectsHelper>().CreateTempLocalProject(Directory.CreateTempSubdirectory().FullName);
+            project.OnlineId = "1";
+
+            try
+            {
+                var launched = await frontend.Resolve<LaunchController>().TryLaunchSinglePlayer(
+                    project, new LessonsHelper.LessonModel(), null, CancellationToken.None);
+
+                Assert.False(launched);
+                Assert.Equal("Invalid License", toast.Title);
+                Assert.Equal("Cannot enter lesson without a valid license. Please contact your license admin.", toast.Message);
+                Assert.True(licenses.IsLicenseRequired);
+                Assert.False(licenses.IsLicenseValid);
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                Stop();
+            }
+        }
+
+        // The frontend's container as the runner scene makes it for the frontend facade: the
+        // project-wide context from the program's own start, the runner's services, and
+        // ExplorerPlayerFrontendInstaller in a subcontainer.
+        static DiContainer StartFrontend(string apiUrl)
+        {
+            Program.Start("--apiUrl", apiUrl);
+            for (var frame = 0; frame < 200 && SceneManager.GetActiveScene().name != Program.MainScene; frame++)
+            {
+                PlayerLoop.RunFrame();
+            }
+            // As 035 ExplorerPlayerManagerInstaller binds them for the runner.
+            var runner = ProjectContext.Instance.Container.CreateSubContainer();
+            runner.BindInterfacesAndSelfTo<LicenseHelper>().AsSingle();
+            SerializationInstaller.Install(runner);
+            AsyncProcessorInstaller.Install(runner);
+            PortalHelperInstaller.Install(runner);
+            ApplicationQuitOverrideHandlerInstaller.Install(runner);
+            ExplorerMultiplayerInstaller.Install(runner);
+            runner.Bind<IExplorerPlayerManager>().FromInstance(null);
+            runner.DeclareSignal<LoadLessonSignal>();
+            runner.DeclareSignal<LoadFrontendSignal>();
+            runner.DeclareSignal<QuitSignal>();
+            var frontend = runner.CreateSubContainer();
+            ExplorerPlayerFrontendInstaller.Install(frontend);
+            return frontend;
+        }
+
+        static void Stop()
+        {
+            SceneManager.RegisterScene("Empty", null);
+            SceneManager.LoadScene("Empty");
+            UnityEngine.Object.DestroyImmediate(ProjectContext.Instance.gameObject);
+            ProjectContext.DefaultScriptableObjectInstallers.Clear();
         }
 
         // The project-wide services that the frontend's controllers rest on, as the project-wide
