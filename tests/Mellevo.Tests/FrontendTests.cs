@@ -95,7 +95,7 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public async Task ASignedInLaunchIsRefusedByTheLicenceCheckWithInvalidLicense()
+        public void ASignedInLaunchIsRefusedByTheLicenceCheckWithInvalidLicense()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var frontend = StartFrontend(servers.ApiUrl);
@@ -103,7 +103,7 @@ namespace Mellevo.Tests
             var licenses = frontend.Resolve<LicenseHelper>();
             FrontendToastMessageSignal toast = null;
             frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
-            var login = await portal.Login("alice", "alice-pass");
+            var login = Frames(portal.Login("alice", "alice-pass"));
             ApiHelper.UserId = "alice";
             ApiHelper.AccessToken = login.AccessToken;
             var project = frontend.Resolve<ProjectsHelper>().CreateTempLocalProject(Directory.CreateTempSubdirectory().FullName);
@@ -111,8 +111,8 @@ namespace Mellevo.Tests
 
             try
             {
-                var launched = await frontend.Resolve<LaunchController>().TryLaunchSinglePlayer(
-                    project, new LessonsHelper.LessonModel(), null, CancellationToken.None);
+                var launched = Frames(frontend.Resolve<LaunchController>().TryLaunchSinglePlayer(
+                    project, new LessonsHelper.LessonModel(), null, CancellationToken.None));
 
                 Assert.False(launched);
                 Assert.Equal("Invalid License", toast.Title);
@@ -151,7 +151,21 @@ namespace Mellevo.Tests
             runner.DeclareSignal<QuitSignal>();
             var frontend = runner.CreateSubContainer();
             ExplorerPlayerFrontendInstaller.Install(frontend);
+            // As the frontend controller's start copies the scene settings' server to ApiHelper.
+            ApiHelper.ApiUrl = frontend.Resolve<ProductSceneSettings>().Server.ApiUrl;
             return frontend;
+        }
+
+        // Runs frames until the task ends: the program's awaits come back in the player loop.
+        static T Frames<T>(Task<T> task)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!task.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(1);
+            }
+            return task.GetAwaiter().GetResult();
         }
 
         static void Stop()
