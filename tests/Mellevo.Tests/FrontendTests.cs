@@ -145,6 +145,7 @@ namespace Mellevo.Tests
             PortalHelperInstaller.Install(runner);
             ApplicationQuitOverrideHandlerInstaller.Install(runner);
             ExplorerMultiplayerInstaller.Install(runner);
+            // No lesson is loaded here: the launch under test is refused before the manager is asked.
             runner.Bind<IExplorerPlayerManager>().FromInstance(null);
             runner.DeclareSignal<LoadLessonSignal>();
             runner.DeclareSignal<LoadFrontendSignal>();
