@@ -146,5 +146,21 @@ namespace ModestTree
                 }
             }
         }
+
+        /// <summary>
+        /// The type itself, then its base types up the chain, then every interface it implements.
+        /// </summary>
+        public static IEnumerable<Type> GetParentTypesAndInterfacesAndSelf(this Type type)
+        {
+            for (var current = type; current != null; current = current.BaseType)
+            {
+                yield return current;
+            }
+
+            foreach (var iface in type.GetInterfaces())
+            {
+                yield return iface;
+            }
+        }
     }
 }

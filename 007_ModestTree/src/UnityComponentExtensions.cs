@@ -85,6 +85,18 @@ namespace ModestTree
             rectTransform.offsetMax = Vector2.zero;
         }
 
+        /// <summary>
+        /// Stretches the rect over its parent's width only; its vertical anchors, height and
+        /// position stay as they are.
+        /// </summary>
+        public static void FillToParentHorizontal(this RectTransform rectTransform)
+        {
+            rectTransform.anchorMin = new Vector2(0, rectTransform.anchorMin.y);
+            rectTransform.anchorMax = new Vector2(1, rectTransform.anchorMax.y);
+            rectTransform.offsetMin = new Vector2(0, rectTransform.offsetMin.y);
+            rectTransform.offsetMax = new Vector2(0, rectTransform.offsetMax.y);
+        }
+
         public static void GetHorizontalAlignment(this TextAnchor anchor, out bool isLeft, out bool isCenter, out bool isRight)
         {
             isLeft = anchor == TextAnchor.UpperLeft || anchor == TextAnchor.MiddleLeft || anchor == TextAnchor.LowerLeft;

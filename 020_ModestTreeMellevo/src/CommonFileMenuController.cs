@@ -1,6 +1,7 @@
 using System;
 using ModestTree.Dalrelor;
 using UniRx;
+using ModestTree.Util;
 using UnityEngine;
 using Zenject;
 

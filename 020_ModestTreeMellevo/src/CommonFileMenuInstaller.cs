@@ -1,6 +1,7 @@
 using ModestTree;
 using ModestTree.Util;
 using ModestTree.Dalrelor;
+using ModestTree.Common;
 using UnityEngine;
 using UniRx;
 using Zenject;
@@ -30,13 +31,13 @@ namespace ModestTree.Mellevo
             Container.BindUiFactory(_uiKey).WhenInjectedInto<CommonFileMenuView>();
             Container.Bind<FileMenuOperationHandler>().AsSingle();
 
-            Container.DeclareSignal<ApplicationQuitSignal>();
+            Container.DeclareSignal<ApplicationWantsToQuitSignal>();
             // NonLazy creates the quit override object at startup even with nothing injecting it.
             Container.Bind<ApplicationQuitOverrideHandler>().FromNewComponentOnNewGameObject()
                 .WithGameObjectName("ApplicationQuitOverrideHandler").AsSingle().NonLazy();
 
             // Each ApplicationQuitSignal calls Quit on one shared FileQuitHandler.
-            Container.BindSignal<ApplicationQuitSignal>().ToMethod<FileQuitHandler>(x => x.Quit).From(x => x.AsSingle());
+            Container.BindSignal<ApplicationWantsToQuitSignal>().ToMethod<FileQuitHandler>(x => x.Quit).From(x => x.AsSingle());
         }
     }
 }

@@ -15,14 +15,14 @@ namespace ModestTree.Mellevo
     {
         private readonly IUiFactory _uiFactory;
 
-        private UiObjectRegistry _registry;
+        private IUiRegistry _registry;
         
         public CommonFileMenuView(IUiFactory uiFactory)
         {
             _uiFactory = uiFactory;
         }
 
-        public UiObjectRegistry Registry
+        public IUiRegistry Registry
         {
             get
             {

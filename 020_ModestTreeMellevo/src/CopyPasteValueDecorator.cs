@@ -1,6 +1,7 @@
 using System;
 using ModestTree;
 using ModestTree.DorriZa;
+using ModestTree.Common;
 using ModestTree.Util;
 using UniRx;
 using Zenject;

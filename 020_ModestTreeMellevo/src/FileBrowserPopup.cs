@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using ModestTree.Util;
 using ModestTree.DorriZa;
+using ModestTree.Common;
 using Zenject;
 using System.Text;
 using System.Collections.Generic;

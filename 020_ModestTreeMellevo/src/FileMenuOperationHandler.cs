@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using ModestTree.Util;
 using ModestTree.DorriZa;
+using ModestTree.Common;
 
 namespace ModestTree.Mellevo
 {
@@ -71,7 +72,7 @@ namespace ModestTree.Mellevo
 
         Task DisplayLoading(Task task)
         {
-            return _asyncProcessor.ProcessAsync(task, AsyncBlockModes.LoadingScreen);
+            return _asyncProcessor.ProcessAsync(task, AsyncBlockModes.BlockInputAndDisplayOverlay);
         }
 
         public async Task<SaveResults> SaveAsync()

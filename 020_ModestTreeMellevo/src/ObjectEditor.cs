@@ -45,7 +45,7 @@ namespace ModestTree.Mellevo
 
         EditProperty _objectProperty;
         MgUiControl _rootPanel;
-        UiObjectRegistry _uiReg;
+        IUiRegistry _uiReg;
 
         MgVerticalLayoutHandler _verticalLayout;
         float _initialIndent;

@@ -120,9 +120,9 @@ namespace ModestTree.Mellevo
             _view.SetDepth(depth);
         }
 
-        public void PerformLayout(RectTransform container, Rect bounds)
+        public void PerformLayout(object parent, RectTransform container, Rect bounds)
         {
-            _view.PerformLayout(container, bounds);
+            _view.PerformLayout(parent, container, bounds);
         }
 
         public class Factory : PlaceholderFactory<PropertyTabFacade>

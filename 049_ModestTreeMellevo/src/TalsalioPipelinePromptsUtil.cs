@@ -95,8 +95,8 @@ namespace ModestTree.Mellevo
             popup.CloseOnBlockedClick = false;
             // Escape resolves to the right button and Enter to the left, so callers should put the
             // cancelling choice on the right.
-            popup.EscapeChoice = PopupTwoButtons.Buttons.Right;
-            popup.SubmitChoice = PopupTwoButtons.Buttons.Left;
+            popup.EscapeChoice = PopupTwoButtons.Buttons.RightButton;
+            popup.SubmitChoice = PopupTwoButtons.Buttons.LeftButton;
             popup.LeftButtonLabel = leftText;
             popup.RightButtonLabel = rightText;
 
@@ -107,10 +107,10 @@ namespace ModestTree.Mellevo
             popup.ResultStream
                 .Subscribe(result =>
                 {
-                    if (result.Choice == PopupTwoButtons.Buttons.Left)
+                    if (result.Choice == PopupTwoButtons.Buttons.LeftButton)
                         response = leftResult;
 
-                    if (result.Choice == PopupTwoButtons.Buttons.Right)
+                    if (result.Choice == PopupTwoButtons.Buttons.RightButton)
                         response = rightResult;
 
                     popup.Close(true);
@@ -144,8 +144,8 @@ namespace ModestTree.Mellevo
 
             popup.CloseOnBlockedClick = false;
             // Escape picks the right choice and Enter the left, matching the two-button layout.
-            popup.EscapeChoice = PopupThreeButtons.Choices.Right;
-            popup.SubmitChoice = PopupThreeButtons.Choices.Left;
+            popup.EscapeChoice = PopupThreeButtons.Choices.RightButton;
+            popup.SubmitChoice = PopupThreeButtons.Choices.LeftButton;
             popup.LeftButtonLabel = leftText;
             popup.MiddleButtonLabel = centerText;
             popup.RightButtonLabel = rightText;
@@ -157,13 +157,13 @@ namespace ModestTree.Mellevo
             popup.ResultStream
                 .Subscribe(result =>
                 {
-                    if (result.Choice == PopupThreeButtons.Choices.Left)
+                    if (result.Choice == PopupThreeButtons.Choices.LeftButton)
                         response = leftResult;
 
-                    if (result.Choice == PopupThreeButtons.Choices.Middle)
+                    if (result.Choice == PopupThreeButtons.Choices.MiddleButton)
                         response = centerResult;
 
-                    if (result.Choice == PopupThreeButtons.Choices.Right)
+                    if (result.Choice == PopupThreeButtons.Choices.RightButton)
                         response = rightResult;
 
                     popup.Close(true);
@@ -184,7 +184,7 @@ namespace ModestTree.Mellevo
             Task internalTask, string blockingMessage)
         {
             return _asyncProcessor.ProcessAsync(internalTask,
-                AsyncBlockModes.Blocking, blockingMessage);
+                AsyncBlockModes.BlockInputAndDisplayOverlay, blockingMessage);
         }
 
         public override Task<string> InputPrompt(
@@ -210,15 +210,15 @@ namespace ModestTree.Mellevo
                 popup.SetPlaceHolderText(message);
 
                 popup.CloseOnBlockedClick = false;
-                popup.EscapeChoice = PopupTwoButtons.Buttons.Right;
-                popup.SubmitChoice = PopupTwoButtons.Buttons.Left;
+                popup.EscapeChoice = PopupTwoButtons.Buttons.RightButton;
+                popup.SubmitChoice = PopupTwoButtons.Buttons.LeftButton;
                 popup.LeftButtonLabel = "Ok";
                 popup.RightButtonLabel = "Cancel";
 
                 popup.ResultStream
                     .Subscribe(result =>
                     {
-                        if (result.Choice == PopupTwoButtons.Buttons.Left)
+                        if (result.Choice == PopupTwoButtons.Buttons.LeftButton)
                         {
                             // An empty entry on Ok falls back to defaultValue, so the caller gets
                             // null only when Cancel or Escape closed the popup.
@@ -321,16 +321,16 @@ namespace ModestTree.Mellevo
         PopupNButtons CreatePopupTwoButton()
         {
             PopupTwoButtons popup = _popupTwoButtonFactory.Create();
-            popup.EscapeChoice = PopupTwoButtons.Buttons.Right;
-            popup.SubmitChoice = PopupTwoButtons.Buttons.Left;
+            popup.EscapeChoice = PopupTwoButtons.Buttons.RightButton;
+            popup.SubmitChoice = PopupTwoButtons.Buttons.LeftButton;
             return popup;
         }
 
         PopupNButtons CreatePopupThreeButton()
         {
             PopupThreeButtons popup = _popupThreeButtonFactory.Create();
-            popup.EscapeChoice = PopupThreeButtons.Choices.Right;
-            popup.SubmitChoice = PopupThreeButtons.Choices.Left;
+            popup.EscapeChoice = PopupThreeButtons.Choices.RightButton;
+            popup.SubmitChoice = PopupThreeButtons.Choices.LeftButton;
             return popup;
         }
 

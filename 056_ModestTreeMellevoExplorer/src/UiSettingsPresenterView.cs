@@ -1,4 +1,5 @@
 using ModestTree.Dalrelor.Internal;
+using ModestTree.Dalrelor;
 using ModestTree.Util;
 
 namespace ModestTree.Mellevo.Explorer

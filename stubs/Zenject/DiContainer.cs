@@ -500,11 +500,12 @@ namespace Zenject
             return InstantiateInternal(concreteType, new List<TypeValuePair>(extraArgs ?? new List<TypeValuePair>()), null, null);
         }
 
-        public LazyInject<T> InstantiateLazy<T>(Type concreteType)
+        public Lazy<T> InstantiateLazy<T>(Type concreteType)
         {
             var context = new InjectContext(this, typeof(T));
             var lazy = new LazyBuild(this, concreteType);
-            return new LazyInject<T>(lazy.Container, context);
+            var inject = new LazyInject<T>(lazy.Container, context);
+            return new Lazy<T>(() => inject.Value);
         }
 
         sealed class LazyBuild

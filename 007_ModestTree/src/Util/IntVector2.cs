@@ -18,6 +18,31 @@ namespace ModestTree.Util
             this.y = y;
         }
 
+        /// <summary>
+        /// The component by index, as Vector2 gives it: 0 is x, 1 is y.
+        /// </summary>
+        public int this[int index]
+        {
+            get
+            {
+                switch (index)
+                {
+                    case 0: return x;
+                    case 1: return y;
+                    default: throw new IndexOutOfRangeException("Invalid IntVector2 index " + index);
+                }
+            }
+            set
+            {
+                switch (index)
+                {
+                    case 0: x = value; break;
+                    case 1: y = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid IntVector2 index " + index);
+                }
+            }
+        }
+
         public static IntVector2 Zero
         {
             get { return new IntVector2(0, 0); }
