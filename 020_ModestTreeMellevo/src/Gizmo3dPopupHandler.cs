@@ -89,13 +89,13 @@ namespace ModestTree.Mellevo
 
             _view.RotateCenterType.options = EnumHelper.Iterate<Gizmo3dRotateCenterTypes>().Select(x => new MgDropdown.OptionData(x.ToString())).ToList();
             _view.RotateCenterType.value = (int)_gizmoModel.RotateCenterType;
-            _view.RotateCenterType.SelectedItemChangeStream.Subscribe(OnRotateCenterTypeChanged).AddTo(_subs);
+            _view.RotateCenterType.SelectedItemChangeStream.Subscribe(x => OnRotateCenterTypeChanged(x.Index)).AddTo(_subs);
 
 			_view.ScaleUniformlyToggle.MouseClickStream.Use().Subscribe(_ => OnClickedScaleUniformlyToggle()).AddTo(_subs);
 			_view.SnapToggle.MouseClickStream.Use().Subscribe(_ => OnClickedSnapToggle()).AddTo(_subs);
 
-			_view.MoveSpace.SelectedItemChangeStream.Subscribe(OnChangedMoveSpace).AddTo(_subs);
-			_view.RotateSpace.SelectedItemChangeStream.Subscribe(OnChangedRotateSpace).AddTo(_subs);
+			_view.MoveSpace.SelectedItemChangeStream.Subscribe(x => OnChangedMoveSpace(x.Index)).AddTo(_subs);
+			_view.RotateSpace.SelectedItemChangeStream.Subscribe(x => OnChangedRotateSpace(x.Index)).AddTo(_subs);
 
 			_view.LightType.options = new List<MgDropdown.OptionData>()
 			{

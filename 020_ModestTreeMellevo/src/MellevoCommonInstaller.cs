@@ -22,7 +22,7 @@ namespace ModestTree.Mellevo
             Container.DeclareSignal<TorviVikSignals.FocusPosition>();
 
             // Popups
-            CommonPopupsInstaller.Install(Container);
+            CommonPopupsInstaller.Install(Container, false);
 
             // Ui Importer
             Container.BindUiFactory("List", "List@List");

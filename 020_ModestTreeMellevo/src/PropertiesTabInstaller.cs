@@ -77,7 +77,7 @@ namespace ModestTree.Mellevo
 
             // Each time the window is opened, a PropertyTabFacade is created in its own
             // sub-container.
-            Container.BindWindowFactory(WindowId, WindowTitle)
+            DockRootInstaller.BindWindowFactory(Container, WindowId, WindowTitle)
                 .FromResolveGetter<PropertyTabFacade.Factory>(x => x.Create());
 
             // PropertyEditor factories

@@ -662,7 +662,7 @@ namespace ModestTree.Mellevo
                 .Subscribe(OnValueChanged).AddTo(_subscriptions);
 
             _view.Dropdown.SelectedItemChangeStream
-                .Subscribe(OnUserChangedValue).AddTo(_subscriptions);
+                .Subscribe(x => OnUserChangedValue(x.Index)).AddTo(_subscriptions);
         }
 
         protected void Populate(int index, object value)

@@ -119,7 +119,7 @@ namespace ModestTree.Mellevo
             _view.Toggle.isOn = property.Hints.Get<Boolean>(
                 Hints.ExpandedByDefault, false);
 
-            _view.Toggle.ValueChangeStream.Subscribe(OnToggleChanged)
+            _view.Toggle.ValueChangeStream.Subscribe(x => OnToggleChanged(x.IsOn))
                 .AddTo(_subscriptions);
 
             _view.Toggle.MouseEnterStream.Subscribe(OnMouseEnter)
