@@ -279,7 +279,7 @@ namespace ModestTree.Mellevo
         {
             switch (dialogType)
             {
-                case PipelinePromptUtil.Dialogs.OK:
+                case PipelinePromptUtil.Dialogs.Ok:
                     return ShowPopup(title, message, "Ok");
 
                 case PipelinePromptUtil.Dialogs.YesNo:
@@ -296,7 +296,7 @@ namespace ModestTree.Mellevo
                         "No", PipelinePromptUtil.Responses.No,
                         "Cancel", PipelinePromptUtil.Responses.Cancel);
 
-                case PipelinePromptUtil.Dialogs.AbortRetryIgnore:
+                case PipelinePromptUtil.Dialogs.RetryIgnoreCancel:
                     // Retry maps to Yes and Ignore to No; there is no Abort button, and Cancel
                     // takes the right-hand escape slot.
                     return ShowPopup(title, message, "Retry", PipelinePromptUtil.Responses.Yes,

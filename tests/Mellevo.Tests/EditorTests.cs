@@ -98,6 +98,28 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void TheGizmoSettingsTheUserChoseAreKeptForTheNextSession()
+        {
+            UnityEngine.PlayerPrefs.DeleteKey("GizmoHandlerModel");
+            var container = new DiContainer();
+            SerializationInstaller.Install(container);
+            UnitySerializationInstaller.Install(container);
+            container.BindInstance(new Gizmo3dSystemInstaller.Settings());
+            Gizmo3dSystemInstaller.Install(container);
+
+            var session = container.Instantiate<Gizmo3dUserSettingsSaveAndLoader>();
+            session.Model.Mode = Gizmo3dModes.Rotate;
+            session.Model.AngleSnap = true;
+            session.Model.AngleSnapValue = 5f;
+            session.Dispose();
+
+            var next = container.Instantiate<Gizmo3dUserSettingsSaveAndLoader>().Model;
+            Assert.Equal(Gizmo3dModes.Rotate, next.Mode);
+            Assert.True(next.AngleSnap);
+            Assert.Equal(5f, next.AngleSnapValue);
+        }
+
+        [Fact]
         public void TheEditorsCommandLineOptionsTakeTheProjectServerAndRoom()
         {
             // The switches are read as the editor's parser reads them: names in any case.
