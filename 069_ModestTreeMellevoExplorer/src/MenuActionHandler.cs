@@ -482,7 +482,7 @@ namespace ModestTree.Mellevo.Explorer
                 }
                 case ActionData.ActionTypes.FrontEnd:
                 {
-                    _signalBus.Fire(new LoadFrontendSignal(showOpeningSequence: false, userRequested: true, deepLinkRequested: _sceneSettings.DeepLink.Valid));
+                    _signalBus.Fire(new LoadFrontendSignal(false, true, _sceneSettings.DeepLink.Valid));
                     break;
                 }
             }
@@ -585,7 +585,7 @@ namespace ModestTree.Mellevo.Explorer
                 {
                     // When connected, the lesson change goes out as a session command instead of
                     // being loaded here.
-                    _explorerClient.IssueChangeLessonCommand((Guid)key, null);
+                    _explorerClient.IssueChangeLessonCommand((Guid)key);
                 }
                 else
                 {

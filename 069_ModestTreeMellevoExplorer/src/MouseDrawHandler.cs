@@ -724,7 +724,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // The click is consumed so other right-click handlers do not also react.
             args.Use();
-            UpdateDrawingPlane(args.TopRaycastHit.WorldPosition);
+            UpdateDrawingPlane(args.TopRaycastHit.WorldPosition.Value);
             _controlsEnabled = true;
 
             _gridView.ControlObject.gameObject.SetActive(true);

@@ -149,7 +149,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // The press is claimed for dragging even when the floor raycast then misses. In that
             // case no preview starts.
-            args.UseForDrag();
+            args.UseForDrag(null);
 
             var maybeHit = GetRaycastPosition(args);
 

@@ -308,7 +308,7 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         public TeakFork StartExternalScript(TeakContext sender, SymbolReference actionMethodReference, params object[] args)
         {
-            var decodedMethodSymbol = SymbolEncoder.TryDecode(_teakRuntime, actionMethodReference);
+            var decodedMethodSymbol = SymbolEncoder.TryDecode(_teakRuntime, actionMethodReference, null);
             if (!decodedMethodSymbol.HasValue || !decodedMethodSymbol.Value.IsMethod)
             {
                 _errorStream.OnNext(TeakMessage.Error(null, $"failed to invoke script because unable to find method {actionMethodReference.Index}"));

@@ -127,7 +127,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         public override void OnDragStart(ITeakTransform target, IMgDragStartArgs args)
         {
             // Check if the interaction was moved back into the teak environment
-            if (args.IsUsed || args.Data.DragSource == null || _productSceneSettings.Project.IsVrSelected)
+            if (args.IsUsed || args.DragSource == null || _productSceneSettings.Project.IsVrSelected)
             {
                 return;
             }

@@ -63,7 +63,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         public TeakAwaitableStates State
         {
             // A TotalSeconds of 0 or less is Finished at once.
-            get { return _currentSeconds < _args.TotalSeconds ? TeakAwaitableStates.Blocking : TeakAwaitableStates.Finished; }
+            get { return _currentSeconds < _args.TotalSeconds ? TeakAwaitableStates.Blocking : TeakAwaitableStates.Complete; }
         }
 
         public object Result

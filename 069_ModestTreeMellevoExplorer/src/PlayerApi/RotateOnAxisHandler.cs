@@ -152,7 +152,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
             base.OnDragStart(target, args);
 
             // Check if the interaction was moved back into the teak environment
-            if (args.IsUsed || args.Data.DragSource == null || _productSceneSettings.Project.IsVrSelected)
+            if (args.IsUsed || args.DragSource == null || _productSceneSettings.Project.IsVrSelected)
             {
                 return;
             }

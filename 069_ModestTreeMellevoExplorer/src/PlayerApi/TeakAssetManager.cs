@@ -41,7 +41,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         /// </summary>
         public void UnloadAsset(Guid assetKey)
         {
-            EntryKey key = assetKey;
+            EntryKey key = (EntryKey)assetKey;
             IAssetHandle assetHandle;
             if (_assetHandles.TryGetValue(key, out assetHandle))
             {
@@ -60,7 +60,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         [TeakType("Texture")]
         public ITeakAwaitable LoadTexture(Guid assetKey, [TeakAutoParameter] TeakFork fork)
         {
-            EntryKey key = assetKey;
+            EntryKey key = (EntryKey)assetKey;
             IAssetHandle assetHandle;
             // The cache is keyed only by asset key, not by type: once a key is cached, every load
             // method returns that same handle whatever type it first loaded.
@@ -76,7 +76,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         [TeakType("Texture2D")]
         public ITeakAwaitable LoadTexture2D(Guid assetKey, [TeakAutoParameter] TeakFork fork)
         {
-            EntryKey key = assetKey;
+            EntryKey key = (EntryKey)assetKey;
             IAssetHandle assetHandle;
             if (!_assetHandles.TryGetValue(key, out assetHandle))
             {
@@ -90,7 +90,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         [TeakType("Sprite")]
         public ITeakAwaitable LoadSprite(Guid assetKey, [TeakAutoParameter] TeakFork fork)
         {
-            EntryKey key = assetKey;
+            EntryKey key = (EntryKey)assetKey;
             IAssetHandle assetHandle;
             if (!_assetHandles.TryGetValue(key, out assetHandle))
             {
@@ -104,7 +104,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         [TeakType("PublishData")]
         public ITeakAwaitable LoadLesson(Guid assetKey, [TeakAutoParameter] TeakFork fork)
         {
-            EntryKey key = assetKey;
+            EntryKey key = (EntryKey)assetKey;
             IAssetHandle assetHandle;
             if (!_assetHandles.TryGetValue(key, out assetHandle))
             {
@@ -118,7 +118,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         [TeakType("AudioClip")]
         public ITeakAwaitable LoadAudioClip(Guid assetKey, [TeakAutoParameter] TeakFork fork)
         {
-            EntryKey key = assetKey;
+            EntryKey key = (EntryKey)assetKey;
             IAssetHandle assetHandle;
             if (!_assetHandles.TryGetValue(key, out assetHandle))
             {
@@ -135,7 +135,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         [TeakType("string")]
         public ITeakAwaitable LoadText(Guid assetKey, [TeakAutoParameter] TeakFork fork)
         {
-            EntryKey key = assetKey;
+            EntryKey key = (EntryKey)assetKey;
             IAssetHandle assetHandle;
             if (!_assetHandles.TryGetValue(key, out assetHandle))
             {

@@ -933,11 +933,11 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
             }
             // The flags are set on the root fork's VM. Disabled animations or input add the
             // matching Ignore flags; with both enabled the mode stays Normal.
-            var playModes = TeakVm.PlayModes.Normal;
+            var playModes = TeakVm.PlayModes.None;
             if(!animationsEnabled)
-                playModes |= TeakVm.PlayModes.IgnoreAnimations;
+                playModes |= TeakVm.PlayModes.SkipAnimations;
             if(!userInputEnabled)
-                playModes |= TeakVm.PlayModes.IgnoreUserInput;
+                playModes |= TeakVm.PlayModes.SkipUserInput;
             _teakThreadManager.RootFork.Vm.PlayMode = playModes;
         }
 
