@@ -9,13 +9,14 @@ using ModestTree.Common;
 namespace ModestTree.Mellevo.Explorer
 {
     /// <summary>
-    /// Owns the lifetime of one lesson player at a time: any load, error screen or frontend switch
-    /// tears down the current player before anything else is started.
+    /// Owns the lifetime of one lesson player or frontend at a time: any load, error screen or
+    /// frontend switch tears down the current player before anything else is started.
     /// </summary>
     public class ExplorerPlayerManager : IInitializable, IDisposable, IExplorerPlayerManager
     {
         private readonly ApplicationQuitOverrideHandler _quitHandler;
         private readonly ExplorerPlayerFacade.Factory _explorerPlayerFacade;
+        private readonly ExplorerPlayerFrontendFacade.Factory _frontendFacadeFactory;
         private readonly LoadingSceneLoader _sceneLoader;
         private readonly TickableManager _tickableManager;
         private readonly AsyncProcessor _asyncProcessor;
@@ -31,6 +32,7 @@ namespace ModestTree.Mellevo.Explorer
         private AssetHandle<PublishData> _publishHandle;
         private AssetHandle<PublishData> _preloadedPublishHandle;
         private ExplorerPlayerFacade _playerFacade;
+        private ExplorerPlayerFrontendFacade _frontendFacade;
 
         private Guid _lessonAssetKey = Guid.Empty;
         private Guid _modelAssetKey = Guid.Empty;
@@ -38,6 +40,7 @@ namespace ModestTree.Mellevo.Explorer
         public ExplorerPlayerManager(
             ApplicationQuitOverrideHandler quitHandler,
             ExplorerPlayerFacade.Factory explorerPlayerFacade,
+            ExplorerPlayerFrontendFacade.Factory frontendFacadeFactory,
             LoadingSceneLoader sceneLoader,
             TickableManager tickableManager,
             AsyncProcessor asyncProcessor,
@@ -46,10 +49,11 @@ namespace ModestTree.Mellevo.Explorer
             LicenseHelper licenseHelper,
             IAssetManager assetManager,
             SignalBus signalBus,
-            Guid initialLesson)
+            [InjectOptional] Guid initialLesson)
         {
             _quitHandler = quitHandler;
             _explorerPlayerFacade = explorerPlayerFacade;
+            _frontendFacadeFactory = frontendFacadeFactory;
             _sceneLoader = sceneLoader;
             _tickableManager = tickableManager;
             _asyncProcessor = asyncProcessor;
@@ -63,11 +67,10 @@ namespace ModestTree.Mellevo.Explorer
 
         public void Initialize()
         {
-            // An empty key cannot be loaded, so the error scene is shown instead of attempting a
-            // lesson load.
+            // An empty key means no lesson was asked for, so the frontend opens instead.
             if (_initialLesson == Guid.Empty)
             {
-                LoadErrorScene("Unable to load player. The lesson key was invalid.");
+                LoadFrontend();
             }
             else
             {
@@ -95,9 +98,10 @@ namespace ModestTree.Mellevo.Explorer
 
             _explorerClient.UnsubscribeFromCommand(CommandTypes.Lesson, OnLessonChanged);
 
-            // Releases the player and asset handles even when the manager is disposed without a
-            // quit signal.
+            // Releases the player, the frontend and asset handles even when the manager is disposed
+            // without a quit signal.
             UnloadPlayer();
+            UnloadFrontend();
         }
 
         public void LoadLesson(Guid assetKey)
@@ -108,6 +112,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 UnloadPlayer();
             }
+            UnloadFrontend();
 
             // The load runs as a coroutine-style task, so this returns before the lesson is ready.
             _asyncProcessor.Process(LoadLessonInternal(assetKey));
@@ -144,8 +149,8 @@ namespace ModestTree.Mellevo.Explorer
                 UnloadPlayer();
             }
 
-            // The settings object is changed in place so the frontend scene reads these prompts
-            // when it loads.
+            // The settings object is changed in place so the frontend reads these prompts when it
+            // opens.
             var settings = ProductSceneSettings.GetSceneSettings();
             if (signal.ResetUser)
             {
@@ -156,7 +161,31 @@ namespace ModestTree.Mellevo.Explorer
             {
                 settings.Frontend.PromptForLesson = true;
             }
-            _sceneLoader.LoadScene("ExplorerPlayerFrontend");
+            LoadFrontend();
+        }
+
+        /// <summary>
+        /// The frontend is a subcontainer made by its factory; its licence steps and first screen
+        /// run as a task, and it is ticked like the player until it is disposed.
+        /// </summary>
+        private void LoadFrontend()
+        {
+            UnloadFrontend();
+            _frontendFacade = _frontendFacadeFactory.Create();
+            _frontendFacade.Initialize();
+            _tickableManager.Add(_frontendFacade);
+            _asyncProcessor.Process(_frontendFacade.InitializeFrontend());
+        }
+
+        private void UnloadFrontend()
+        {
+            if (_frontendFacade != null)
+            {
+                _tickableManager.Remove(_frontendFacade);
+                _frontendFacade.Dispose();
+                _frontendFacade.LateDispose();
+                _frontendFacade = null;
+            }
         }
 
         private void OnLoadLesson(LoadLessonSignal signal)

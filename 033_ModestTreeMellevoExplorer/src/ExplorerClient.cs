@@ -673,10 +673,10 @@ namespace ModestTree.Mellevo.Explorer
         }
 
         /// <summary>
-        /// A lesson change is always followed by a State reset to Guid.Empty. The reset is issued
-        /// only if the lesson command was accepted.
+        /// A lesson change is always followed by a State change, to the given state or a reset to
+        /// Guid.Empty. The state change is issued only if the lesson command was accepted.
         /// </summary>
-        public bool IssueChangeLessonCommand(Guid key)
+        public bool IssueChangeLessonCommand(Guid key, StateId? state = null)
         {
             var commandMessage = new CommandMessage
             {
@@ -688,7 +688,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 Type = CommandTypes.ChangeState,
                 User = _userId,
-                Name = Guid.Empty.ToString()
+                Name = (state ?? StateId.Empty).ToString()
             };
 
             return IssueCommand(commandMessage) && IssueCommand(resetStateCommand);

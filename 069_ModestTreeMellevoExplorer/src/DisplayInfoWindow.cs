@@ -60,8 +60,8 @@ namespace ModestTree.Mellevo.Explorer
             _aspectRatioFitter = rawImageRoot.AddComponent<MgAspectRatioFitter>();
             _rawImage = rawImageRoot.AddComponent<MgRawImage>();
 
-            _aspectRatioFitter.AspectHAlign = MgAspectRatioFitter.AspectRatioHAlign.WidthControlsHeight;
-            _aspectRatioFitter.AspectVAlign = MgAspectRatioFitter.AspectRatioVAlign.HeightControlsWidth;
+            _aspectRatioFitter.AspectHAlign = MgAspectRatioFitter.AspectRatioHAlign.Center;
+            _aspectRatioFitter.AspectVAlign = MgAspectRatioFitter.AspectRatioVAlign.Center;
 
             _videoPlayer.audioOutputMode = VideoAudioOutputMode.AudioSource;
             _videoPlayer.EnableAudioTrack(0, true);

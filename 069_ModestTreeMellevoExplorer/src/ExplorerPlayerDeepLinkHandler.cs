@@ -142,9 +142,7 @@ namespace ModestTree.Mellevo.Explorer
                                 return;
                             }
                             _stateManager.SetState(
-                                newState ?? _publishData.InitialStateId,
-                                allowResetToDefaultCustomData: false,
-                                fireSignals: false);
+                                newState ?? _publishData.InitialStateId);
                             return;
                         }
                     }

@@ -4,6 +4,7 @@ using ModestTree;
 using UnityEngine;
 using ModestTree.Util;
 using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Input;
 using UniRx;
 
 namespace ModestTree.Mellevo.Explorer

@@ -5,6 +5,7 @@ using UniRx;
 using UnityEngine;
 using ModestTree.DorriZa;
 using ModestTree.Dalrelor;
+using Mgui = ModestTree.Dalrelor;
 using ModestTree.Util;
 
 namespace ModestTree.Mellevo.Explorer

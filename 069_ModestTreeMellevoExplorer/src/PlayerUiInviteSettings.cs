@@ -218,8 +218,7 @@ namespace ModestTree.Mellevo.Explorer
                 // voice left.
                 _signalBus.Fire(new LoadCriticalErrorSignal(
                     "You have been kicked from the room",
-                    isWarning: false,
-                    option2Available: false));
+                    canReconnect: false));
             }
         }
 

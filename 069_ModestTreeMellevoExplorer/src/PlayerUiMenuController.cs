@@ -2196,7 +2196,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 var requestPermissionProcess =
                     _devicePermissionManager.RequestMicrophone();
-                _asyncProcessor.Process(requestPermissionProcess, result =>
+                _asyncProcessor.Process(requestPermissionProcess, completedHandler: result =>
                 {
                     {
                         var canUseMic = (bool)result;

@@ -43,6 +43,15 @@ namespace ModestTree.Util
 
             return null;
         }
+
+        /// <summary>
+        /// Turns the engine's own physics stepping on or off; off, the physics moves only when the
+        /// code simulates it.
+        /// </summary>
+        public static void SetPhysicsAutoSimulateState(bool autoSimulate)
+        {
+            Physics.autoSimulation = autoSimulate;
+        }
     }
 
     public class RaycastHitComparer : IComparer<RaycastHit>

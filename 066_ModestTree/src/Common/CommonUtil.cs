@@ -70,7 +70,8 @@ namespace ModestTree.Common
         Barc,
         WebRtcTestbed,
         SignalrTestbed,
-        ModelToImage
+        ModelToImage,
+        ExplorerKiosk
     }
 
     public interface ICommandLineParser

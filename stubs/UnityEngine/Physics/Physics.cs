@@ -291,5 +291,8 @@ namespace UnityEngine
             }
             return count;
         }
+
+        // Whether the engine steps the physics by itself each fixed frame (kept; nothing is simulated).
+        public static bool autoSimulation { get; set; } = true;
     }
 }
