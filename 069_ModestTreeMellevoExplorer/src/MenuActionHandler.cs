@@ -585,7 +585,7 @@ namespace ModestTree.Mellevo.Explorer
                 {
                     // When connected, the lesson change goes out as a session command instead of
                     // being loaded here.
-                    _explorerClient.IssueChangeLessonCommand((Guid)key);
+                    _explorerClient.IssueChangeLessonCommand((Guid)key, null);
                 }
                 else
                 {
