@@ -19,6 +19,11 @@ namespace ModestTree.Mellevo
         readonly ReactiveProperty<bool> _isImageTrackingSupported = new ReactiveProperty<bool>();
         readonly ReactiveProperty<bool> _isPlaneTrackingSupported = new ReactiveProperty<bool>();
         readonly ReactiveProperty<bool> _isArEnabled = new ReactiveProperty<bool>();
+        readonly ReactiveProperty<bool> _initialized = new ReactiveProperty<bool>();
+        // IArDevice tracks images and planes only; no device here tracks 3-D objects.
+        readonly ReactiveProperty<bool> _isObjectTrackingSupported = new ReactiveProperty<bool>();
+        // IArDevice reports no loss of tracking, so nothing is sent here.
+        readonly Subject<string> _arTrackingLostMessageStream = new Subject<string>();
         readonly ReactiveProperty<Vector3> _cameraPosition = new ReactiveProperty<Vector3>();
         readonly ReactiveProperty<Quaternion> _cameraRotation = new ReactiveProperty<Quaternion>();
         List<ArTrackerController> _trackers = new List<ArTrackerController>();
@@ -53,6 +58,10 @@ namespace ModestTree.Mellevo
             get { return _isArEnabled; }
         }
 
+        public IReadOnlyReactiveProperty<bool> Initialized => _initialized;
+        public IReadOnlyReactiveProperty<bool> IsObjectTrackingSupported => _isObjectTrackingSupported;
+        public IObservableRx<string> ArTrackingLostMessageStream => _arTrackingLostMessageStream;
+
         public IReadOnlyReactiveProperty<Vector3> CameraPosition
         {
             get { return _cameraPosition; }
@@ -80,6 +89,7 @@ namespace ModestTree.Mellevo
 
             _arDevice.IsArSupportedChanged += ArSupportedValueChanged;
             ArSupportedValueChanged();
+            _initialized.Value = true;
         }
 
         void ArSupportedValueChanged()
@@ -114,10 +124,14 @@ namespace ModestTree.Mellevo
             _arDevice.SetOrigin(anchor, positionOffset, rotationOffset);
         }
 
-        public Task BeginStartDeviceAsync()
+        /// <summary>
+        /// True when the device supports AR, so that trackers can be made before the start ends.
+        /// </summary>
+        public async Task<bool> BeginStartDeviceAsync()
         {
             _startDeviceInProgress = true;
-            return _arDevice.BeginStartDevice();
+            await _arDevice.BeginStartDevice();
+            return _arDevice.IsArSupported;
         }
 
         public Task<bool> EndStartDeviceAsync()
@@ -150,6 +164,16 @@ namespace ModestTree.Mellevo
             tracker.Disposed.Subscribe(RemoveTracker).AddTo(tracker);
             _trackers.Add(tracker);
             return tracker;
+        }
+
+        /// <summary>
+        /// A 3-D object tracker from its scan file: IArDevice makes none (IsObjectTrackingSupported
+        /// is false), so this fails and the caller reports that the object cannot be tracked.
+        /// </summary>
+        public Task<ArTrackerController> CreateTracker(ArTrackingMode mode, string filePath)
+        {
+            return Task.FromException<ArTrackerController>(
+                new NotSupportedException($"AR: no device here tracks '{mode}' from '{filePath}'"));
         }
 
         void RemoveTracker(ArTrackerController tracker)

@@ -17,7 +17,13 @@ namespace ModestTree.Mellevo
         // The AR Foundation plane tracker's modes: bounds finds floors, polygon walls, infinity both.
         PlaneWithinBounds,
         PlaneWithinPolygon,
-        PlaneWithinInfinity
+        PlaneWithinInfinity,
+        // The player's surface kinds (ground, wall, ceiling, any plane) and its 3-D object tracking.
+        Horizontal,
+        Vertical,
+        Under,
+        Any,
+        ThreeDee
     }
 }
 

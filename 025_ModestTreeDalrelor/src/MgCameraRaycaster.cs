@@ -67,6 +67,11 @@ namespace ModestTree.Dalrelor
             }
         }
 
+        /// <summary>
+        /// Marks a raycaster that is never the root of a raycast pass (set on an added camera's).
+        /// </summary>
+        public bool IsNeverRootRaycaster { get; set; }
+
         public Camera Camera
         {
             get

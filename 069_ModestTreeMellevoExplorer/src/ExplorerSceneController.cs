@@ -50,7 +50,7 @@ namespace ModestTree.Mellevo.Explorer
         ArTrackerController _imageTracker;
         ArTrackerController _objectTracker;
         ArTrackerController _anchoredTracker;
-        IMgRaycaster _arCameraRaycaster;
+        MgCameraRaycaster _arCameraRaycaster;
         AssetHandle<Texture2D> _textureHandle;
         SceneObjectView[] _arRootViews;
         PublishData _publishData;
