@@ -212,7 +212,7 @@ namespace ModestTree.Mellevo.Explorer
             // Polls each frame until loading finishes, since the handle exposes no completion
             // task.
             await _asyncProcessor.ProcessAsync(
-                conditionCallback: () => !assetHandle.IsLoading,
+                () => !assetHandle.IsLoading,
                 blockMode: AsyncBlockModes.None);
 
             // Checked only after the load finishes; a cancel here drops the handle without storing
