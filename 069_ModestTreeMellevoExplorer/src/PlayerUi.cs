@@ -615,7 +615,7 @@ namespace ModestTree.Mellevo.Explorer
 			PopupColorPickerBase.Result scaleRes = await colorPopup.ResultStream;
 
 			// The callback runs only on Confirm. Any other choice leaves the colour unchanged.
-			if (scaleRes.Choice == PopupColorPickerBase.Choices.Confirm)
+			if (scaleRes.Choice == PopupColorPickerBase.Choices.Ok)
 			{
 				data.Callback(colorPopup.Color);
 			}
