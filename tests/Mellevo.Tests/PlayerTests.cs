@@ -49,7 +49,7 @@ namespace Mellevo.Tests
         /// The project-wide services and the lesson's serializers and multiplayer client, as the
         /// player manager's installer gives them to the player.
         /// </summary>
-        static DiContainer StartLessonServices()
+        internal static DiContainer StartLessonServices()
         {
             var container = new DiContainer();
             ProductSceneSettingsInstaller.Install(container);

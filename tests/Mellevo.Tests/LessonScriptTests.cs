@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using ModestTree;
+using ModestTree.Common;
+using ModestTree.Mellevo;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Mellevo.Explorer.PlayerApi;
+using ModestTree.Teak.Engine;
+using ModestTree.Util;
+using ModestTree.Xapi;
+using UniRx;
+using Xunit;
+using Zenject;
+using Assert = Xunit.Assert;
+
+namespace Mellevo.Tests
+{
+    public class LessonScriptTests
+    {
+        static SymbolReference Ref(string name)
+        {
+            return new SymbolReference(new[] { new SymbolIndex("Lesson", name, name) });
+        }
+
+        static SymbolData Type(string name, Type systemType)
+        {
+            return new SymbolData
+            {
+                Assembly = "Lesson", RuntimeLabel = name, Name = name, SystemName = systemType.AssemblyQualifiedName,
+                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
+            };
+        }
+
+        // What the editor's compiler writes for a lesson with two scripts:
+        //   Entered() { Util.Log("entered"); }   Left() { Util.Log("left"); }
+        static TeakAssembly CompileLesson()
+        {
+            var assembly = new TeakAssembly("Lesson");
+            var log = new SymbolData
+            {
+                Assembly = "Lesson", RuntimeLabel = "TeakUtil.Log", Name = "Log",
+                SymbolClass = SymbolClasses.ImportMethod, OpenTypes = new SymbolData[0],
+                DeclaringType = Ref("TeakUtil"),
+                ParameterNames = new[] { "message" }, ParameterTypes = new[] { Ref("object") }, ReturnType = Ref("void"),
+                Codegen = new ImportMethodCodegen("Log", new[] { -1, 0 }),
+            };
+            var symbols = new List<SymbolData>
+            {
+                Type("object", typeof(object)), Type("void", typeof(void)), Type("TeakUtil", typeof(TeakUtil)), log,
+            };
+            foreach (var name in new[] { "Entered", "Left" })
+            {
+                var body = new BlockSyntax(new TeakSyntax[]
+                {
+                    new InvokeSyntax(Ref("TeakUtil.Log"), false, new ExternSyntax("Util"),
+                        new TeakSyntax[] { new ConstSyntax(name.ToLowerInvariant()) }, null),
+                });
+                symbols.Add(new SymbolData
+                {
+                    Assembly = "Lesson", RuntimeLabel = name, Name = name, IsStatic = true,
+                    SymbolClass = SymbolClasses.TeakMethod, OpenTypes = new SymbolData[0],
+                    ParameterNames = new string[0], ParameterTypes = new SymbolReference[0], ReturnType = Ref("void"),
+                    NestedTypes = new SymbolReference[0], NestedProperties = new SymbolReference[0],
+                    NestedMethods = new SymbolReference[0], NestedIndexers = new SymbolReference[0],
+                    CallEntrypoint = new ScriptedMethodEntrypoint(body, true, 0, 0, true),
+                    Codegen = new ScriptedMethodInvoke(),
+                });
+            }
+            foreach (var symbol in symbols)
+            {
+                assembly.AddSymbolData(symbol);
+                assembly.RegisterSymbolData(symbol);
+            }
+            assembly.FinalizeAssembly();
+            return assembly;
+        }
+
+        /// <summary>
+        /// The lesson's services, as the player manager's and the player's installers give them to
+        /// the scripting installer.
+        /// </summary>
+        static DiContainer StartPlayer()
+        {
+            var container = PlayerTests.StartLessonServices();
+            SignalBusInstaller.Install(container);
+            FileSystemSerializersInstaller.Install(container);
+            AssetManagmentInstaller.InstallFromResource(container);
+            HttpAssetProviderInstaller.Install(container);
+            XapiInstaller.Install(container);
+            ModestTree.Xapi.Http.HttpXapiProtocolInstaller.Install(container);
+            container.BindInterfacesAndSelfTo<TeakPersistentSettings>().AsSingle();
+            // No installer binds these two yet (MaterialCacheInstaller stands in no file).
+            container.BindInterfacesAndSelfTo<RenderingPipelineManager>().AsSingle();
+            container.BindInterfacesAndSelfTo<MaterialCache>().AsSingle();
+            ExplorerCoreInstaller.Install(container);
+            ExplorerPlayerCameraInstaller.InstallFromResource(container);
+            ExplorerPlayerSettingsInstaller.InstallFromResource(container);
+            container.BindInterfacesAndSelfTo<ExplorerSceneController>().AsSingle();
+            container.BindInterfacesAndSelfTo<ArDeviceController>().AsSingle();
+            container.BindFactory<IArTracker, ArTrackerController, ArTrackerController.Factory>().AsSingle();
+            CommonInstaller.Install(container);
+            container.BindInstance(DispatchProxy.Create<ICommonPopupHandler, CommonStartTests.NoPopups>());
+            MockArInstaller.InstallFromResource(container);
+            container.Bind<ITeakVrController>().WithId("LeftTeakVrController").To<MockTeakVrController>().AsCached();
+            container.Bind<ITeakVrController>().WithId("RightTeakVrController").To<MockTeakVrController>().AsCached();
+            ExplorerTeakInstaller.Install(container);
+            return container;
+        }
+
+        static StateData State(string name, params string[] enterAndExitScripts)
+        {
+            var state = new StateData { Id = StateId.NewStateId(), Name = name, IsListable = true };
+            if (enterAndExitScripts.Length > 0)
+            {
+                state.OnStateEnteredScripts = new List<ScriptCallSettings> { new ScriptCallSettings { Id = Guid.NewGuid(), Script = Ref(enterAndExitScripts[0]) } };
+                state.OnStateExitedScripts = new List<ScriptCallSettings> { new ScriptCallSettings { Id = Guid.NewGuid(), Script = Ref(enterAndExitScripts[1]) } };
+            }
+            return state;
+        }
+
+        [Fact]
+        public void AStatesScriptsRunWhenItIsEnteredAndLeft()
+        {
+            var container = StartPlayer();
+            var states = container.Resolve<StateManager>();
+            var scripts = container.Resolve<TeakExecutionManager>();
+            states.Initialize();
+            scripts.Initialize();
+
+            var publishData = new PublishData();
+            publishData.States.AddRange(new[] { State("Intro", "Entered", "Left"), State("Engine") });
+            states.Reinitialize(publishData);
+            scripts.StartPlayer(new TeakRuntime(CompileLesson()));
+            scripts.IsActionsEnabled = true;
+            var logged = new List<string>();
+            var errors = new List<string>();
+            scripts.ConsoleMessageAdded += args => logged.Add(args.Text);
+            scripts.ErrorStream.Subscribe(message => errors.Add(message.ToString()));
+
+            states.FirstState();
+            scripts.Tick();
+            Assert.Equal(new[] { "entered" }, logged);
+
+            states.NextState();
+            Assert.Equal(new[] { "entered", "left" }, logged);
+            Assert.Empty(errors);
+        }
+    }
+}
