@@ -32,8 +32,8 @@ namespace Mellevo.Tests
             };
         }
 
-        // What the editor's compiler writes for a lesson with two scripts:
-        //   Entered() { Util.Log("entered"); }   Left() { Util.Log("left"); }
+        // What the editor's compiler writes for a lesson with three scripts:
+        //   Entered() { Util.Log("entered"); }   Left() { Util.Log("left"); }   Clicked() { Util.Log("clicked"); }
         static TeakAssembly CompileLesson()
         {
             var assembly = new TeakAssembly("Lesson");
@@ -49,7 +49,7 @@ namespace Mellevo.Tests
             {
                 Type("object", typeof(object)), Type("void", typeof(void)), Type("TeakUtil", typeof(TeakUtil)), log,
             };
-            foreach (var name in new[] { "Entered", "Left" })
+            foreach (var name in new[] { "Entered", "Left", "Clicked" })
             {
                 var body = new BlockSyntax(new TeakSyntax[]
                 {
@@ -105,6 +105,9 @@ namespace Mellevo.Tests
             container.Bind<ITeakVrController>().WithId("LeftTeakVrController").To<MockTeakVrController>().AsCached();
             container.Bind<ITeakVrController>().WithId("RightTeakVrController").To<MockTeakVrController>().AsCached();
             ExplorerTeakInstaller.Install(container);
+            // As the player's base installer binds them.
+            container.BindInterfacesAndSelfTo<PermissionsManager>().AsSingle();
+            container.BindInterfacesAndSelfTo<MenuActionHandler>().AsSingle();
             return container;
         }
 
@@ -145,6 +148,40 @@ namespace Mellevo.Tests
             states.NextState();
             Assert.Equal(new[] { "entered", "left" }, logged);
             Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void AStateActionOfTheToolListRunsItsScript()
+        {
+            var container = StartPlayer();
+            UiImporterInstaller.Install(container, "Explorer");
+            PcPlayerToolsInstaller.Install(container);
+            var states = container.Resolve<StateManager>();
+            var scripts = container.Resolve<TeakExecutionManager>();
+            var tool = container.Resolve<StateActionToolHandler>();
+            states.Initialize();
+            scripts.Initialize();
+            container.Resolve<MenuActionHandler>().Initialize();
+            tool.Initialize();
+
+            var action = new ActionData { Id = Guid.NewGuid(), ActionType = ActionData.ActionTypes.Script, Label = "Run",
+                Scripts = new List<ScriptCallSettings> { new ScriptCallSettings { Id = Guid.NewGuid(), Script = Ref("Clicked") } } };
+            var intro = State("Intro");
+            intro.ToolActions = new List<ToolActionData> { new ToolActionData { Id = Guid.NewGuid(), ActionData = action } };
+            var publishData = new PublishData();
+            publishData.States.Add(intro);
+            states.Reinitialize(publishData);
+            scripts.StartPlayer(new TeakRuntime(CompileLesson()));
+            scripts.IsActionsEnabled = true;
+            var logged = new List<string>();
+            scripts.ConsoleMessageAdded += args => logged.Add(args.Text);
+
+            states.FirstState();
+            var option = Assert.Single(tool.ToolOptionsModels);
+            option.ToolOption.ClickAction();
+            scripts.Tick();
+
+            Assert.Equal(new[] { "clicked" }, logged);
         }
     }
 }
