@@ -106,7 +106,6 @@ namespace ModestTree.Mellevo.Explorer
             }
 
             var action = info.Data;
-            _displayInfoWindow.SetSizeAndAlignment(action.PopupWidth, action.PopupHeight, action.Alignment);
             if (video != null && !string.IsNullOrEmpty(video.Url))
             {
                 _displayInfoWindow.ShowVideo(video.Url, action.MediaSettings, action.Title, action.Description);
