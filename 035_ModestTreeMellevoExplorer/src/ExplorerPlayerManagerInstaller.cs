@@ -28,7 +28,6 @@ namespace ModestTree.Mellevo.Explorer
             ToastInstaller.InstallFromResource(Container);
             FileSystemSerializersInstaller.Install(Container);
             SkyboxSerializationInstaller.Install(Container);
-            MtModelSerializersInstaller.Install(Container);
             UnitySerializationInstaller.Install(Container);
             ExplorerPlayerDataInstaller.Install(Container);
             TeakSerializerInstaller.Install(Container);
