@@ -90,9 +90,9 @@ namespace Mellevo.Tests
             XapiInstaller.Install(container);
             ModestTree.Xapi.Http.HttpXapiProtocolInstaller.Install(container);
             container.BindInterfacesAndSelfTo<TeakPersistentSettings>().AsSingle();
-            // No installer binds these two yet (MaterialCacheInstaller stands in no file).
+            // No installer binds it yet.
             container.BindInterfacesAndSelfTo<RenderingPipelineManager>().AsSingle();
-            container.BindInterfacesAndSelfTo<MaterialCache>().AsSingle();
+            MaterialCacheInstaller.InstallFromResource(container);
             ExplorerCoreInstaller.Install(container);
             ExplorerPlayerCameraInstaller.InstallFromResource(container);
             ExplorerPlayerSettingsInstaller.InstallFromResource(container);
