@@ -41,6 +41,7 @@ namespace ModestTree.Mellevo.Explorer
             Container.DeclareSignal<LoadFrontendSignal>();
             Container.DeclareSignal<LoadLessonSignal>();
             Container.DeclareSignal<QuitSignal>();
+            Container.DeclareSignal<ApplicationQuitSignal>();
 
             // Network asset loaders
             AssetManagmentInstaller.InstallFromResource(Container);
