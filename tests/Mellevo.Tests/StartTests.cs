@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using ModestTree.Common;
 using ModestTree.Mellevo;
+using ModestTree.Mellevo.Explorer;
 using UnityEngine;
 using Xunit;
 using Zenject;
@@ -40,6 +42,30 @@ namespace Mellevo.Tests
             finally
             {
                 SceneManager.sceneLoaded -= Loaded;
+                Stop();
+            }
+        }
+
+        [Fact]
+        public void TheMainSceneOpensTheFrontendWhenNoLessonWasAskedFor()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            try
+            {
+                StartToTheMainScene(servers.ApiUrl);
+                for (var frame = 0; frame < 20; frame++)
+                {
+                    PlayerLoop.RunFrame();
+                }
+
+                // The runner's player manager made the frontend facade through its factory and holds it.
+                var mainScene = Array.Find(UnityEngine.Object.FindObjectsOfType<SceneContext>(), c => c.gameObject.scene.name == Program.MainScene);
+                var manager = mainScene.Container.Resolve<ExplorerPlayerManager>();
+                var frontend = typeof(ExplorerPlayerManager).GetField("_frontendFacade", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager);
+                Assert.IsType<ExplorerPlayerFrontendFacade>(frontend);
+            }
+            finally
+            {
                 Stop();
             }
         }
