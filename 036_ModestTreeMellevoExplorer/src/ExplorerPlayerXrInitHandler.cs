@@ -111,6 +111,7 @@ namespace ModestTree.Mellevo.Explorer
 
 		public async Task InitPlayer(
 			Guid lessonAssetKey,
+			StateId? initialStateIdOverride,
 			Dictionary<ModelLoadResult, int> modelResults,
 			TeakRuntime runtime,
 			PublishData publishData,
@@ -160,7 +161,7 @@ namespace ModestTree.Mellevo.Explorer
 			// The initial state is applied once here, before the UI is built, and applied again
 			// after actions are enabled.
 			_stateManager.SetState(
-				publishData.InitialStateId, true, false);
+				initialStateIdOverride ?? publishData.InitialStateId, true, false);
 			_sceneManager.SyncImmediate();
 
 			_tickableManager.Add(_playerUiFacade);
@@ -176,7 +177,7 @@ namespace ModestTree.Mellevo.Explorer
 			// second time lets state actions run against the finished UI.
 			_teakExecutionManager.IsActionsEnabled = true;
 			_stateManager.SetState(
-				publishData.InitialStateId, true, false);
+				initialStateIdOverride ?? publishData.InitialStateId, true, false);
 			_sceneManager.SyncImmediate();
 
 			// Without a connection there is nothing to catch up on, so the load screen closes
