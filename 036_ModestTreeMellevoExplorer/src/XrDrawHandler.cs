@@ -57,10 +57,10 @@ namespace ModestTree.Mellevo.Explorer
 			var pos1 = _controllerHandler.RightControllerInteractPoint.position;
 			switch (_mode)
 			{
-				case DrawMode.FreeDraw:
+				case DrawMode.AddPointsWhilePressed:
 					_activeShape.AddPoint(pos1);
 					break;
-				case DrawMode.CloneShape:
+				case DrawMode.Shape:
 					var updateRotation = _controllerHandler.RightControllerInteractPoint.up;
 					// In clone mode the shape is stretched from the press point to the current
 					// controller point, using the controller's up vector for orientation.
@@ -133,14 +133,14 @@ namespace ModestTree.Mellevo.Explorer
 						var pos1 = _controllerHandler.RightControllerInteractPoint.position;
 						switch (_mode)
 						{
-							case DrawMode.FreeDraw:
+							case DrawMode.AddPointsWhilePressed:
 								// The ray interactor is turned off while drawing and turned back
 								// on only in EndEditShape.
 								_controllerHandler.RightNearFarInteractor.enabled = false;
-								_activeShape = _drawManager.BeginFreeShape();
+								_activeShape = _drawManager.BeginFreeShape(pos1);
 								_activeShape.AddPoint(pos1);
 								break;
-							case DrawMode.CloneShape:
+							case DrawMode.Shape:
 								_controllerHandler.RightNearFarInteractor.enabled = false;
 								_activeShape = _drawManager.BeginClonedShape(_currentBaseShape);
 								_activeShape.PositionValue = pos1;
@@ -161,7 +161,7 @@ namespace ModestTree.Mellevo.Explorer
 			_controllerHandler.RightNearFarInteractor.enabled = true;
 			switch (_mode)
 			{
-				case DrawMode.FreeDraw:
+				case DrawMode.AddPointsWhilePressed:
 					{
 						//        Complete DrawShape object
 						_activeShape.Simplify();
@@ -169,7 +169,7 @@ namespace ModestTree.Mellevo.Explorer
 						_drawManager.CompleteShape(_activeShape);
 						break;
 					}
-				case DrawMode.CloneShape:
+				case DrawMode.Shape:
 					{
 						_drawManager.CompleteShape(_activeShape);
 						// The final transform is written back into the stored values after

@@ -30,7 +30,7 @@ namespace ModestTree.Mellevo.Explorer
         float _currentSize;
 
         BeaconView _previewBeacon;
-        GroupTeleportClientHandler.TeleportPatterns _teleportPattern = GroupTeleportClientHandler.TeleportPatterns.Rectangular;
+        GroupTeleportClientHandler.TeleportPatterns _teleportPattern = GroupTeleportClientHandler.TeleportPatterns.Line;
 
         [Inject]
         public XrGroupTeleportHandler(
@@ -211,7 +211,7 @@ namespace ModestTree.Mellevo.Explorer
             
             switch (_teleportPattern)
             {
-                case GroupTeleportClientHandler.TeleportPatterns.Rectangular:
+                case GroupTeleportClientHandler.TeleportPatterns.Line:
                 {
                     // Line pattern: a segment from (-s,0,s) to (s,0,s), i.e. 2s wide, s ahead of
                     // the beacon.
@@ -225,7 +225,7 @@ namespace ModestTree.Mellevo.Explorer
                     _previewBeacon.Line.SetPositions(points);
                     break;
                 }
-                case GroupTeleportClientHandler.TeleportPatterns.Circular:
+                case GroupTeleportClientHandler.TeleportPatterns.Circle:
                 {
                     // Full ring. Example: size 3 gives 30 + 6 = 36 points, 10 degrees apart.
                     Vector3[] points = new Vector3[30 + Mathf.CeilToInt(_currentSize) * 2];
@@ -239,7 +239,7 @@ namespace ModestTree.Mellevo.Explorer
                     _previewBeacon.Line.SetPositions(points);
                     break;
                 }
-                case GroupTeleportClientHandler.TeleportPatterns.Sector:
+                case GroupTeleportClientHandler.TeleportPatterns.Arc:
                 {
                     // Half circle from angle pi to 2pi, negated so it lies on the +z side.
                     // Example: size 3 gives 18 points, with pi/17 between them, and both ends are

@@ -1,4 +1,5 @@
 using ModestTree.Dalrelor;
+using ModestTree.Util;
 using UnityEngine;
 using Zenject;
 

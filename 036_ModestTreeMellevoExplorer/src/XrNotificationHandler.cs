@@ -15,7 +15,7 @@ namespace ModestTree.Mellevo.Explorer
     public class XrNotificationHandler : DisposableCollectorBase, IInitializable
     {
         private readonly NotificationWindowView.Factory _notificationFactory;
-        private readonly PlayerNotificationSignal _playerNotificationSignal;
+        private readonly SignalBus _signalBus;
         private readonly IInstantiator _instantiator;
         private readonly SceneManager _sceneManager;
         private readonly Settings _settings;
@@ -24,13 +24,13 @@ namespace ModestTree.Mellevo.Explorer
         private GameObject _root;
 
         public XrNotificationHandler(NotificationWindowView.Factory notificationFactory,
-            PlayerNotificationSignal playerNotificationSignal,
+            SignalBus signalBus,
             IInstantiator instantiator,
             SceneManager sceneManager,
             Settings settings)
         {
             _notificationFactory = notificationFactory;
-            _playerNotificationSignal = playerNotificationSignal;
+            _signalBus = signalBus;
             _instantiator = instantiator;
             _sceneManager = sceneManager;
             _settings = settings;
@@ -46,7 +46,7 @@ namespace ModestTree.Mellevo.Explorer
             _root.transform.localRotation = Quaternion.Euler(0, 0, 0);
 
             _view = _notificationFactory.Create(_root.GetComponent<MgCanvas>(), _root.transform);
-            _playerNotificationSignal.AsObservable.Subscribe(NotificationRecieved).AddTo(this);
+            _signalBus.GetStream<PlayerNotificationSignal>().Subscribe(signal => NotificationRecieved(signal.MessageText ?? signal.TitleText)).AddTo(this);
             // SceneCamera is subscribed last so the root and view exist before the first camera
             // value arrives.
             _sceneManager.SceneCamera.Subscribe(OnSceneCameraChanged).AddTo(this);

@@ -138,20 +138,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
     {
         public XRInputButtonReader selectInput { get; set; } = new XRInputButtonReader();
     }
-
-    /// <summary>No controller drives it: its curve ends where its attach point is, with no hit.</summary>
-    public class NearFarInteractor : MonoBehaviour
-    {
-        Transform _attachTransform;
-
-        public Transform attachTransform { get => _attachTransform != null ? _attachTransform : transform; set => _attachTransform = value; }
-
-        public bool TryGetCurveEndPoint(out Vector3 endPoint)
-        {
-            endPoint = attachTransform.position;
-            return false;
-        }
-    }
 }
 
 namespace UnityEngine.XR.Interaction.Toolkit.Interactables

@@ -15,7 +15,7 @@ namespace ModestTree.Mellevo
     /// </summary>
     public class XrMenuHandler : DisposableCollectorBase, IInitializable, ILateTickable
     {
-        readonly Dictionary<IMgControl, GameObject> _uiCollidersMapped = new();
+        readonly Dictionary<IMgControlBase, GameObject> _uiCollidersMapped = new();
         readonly HashSet<GameObject> _uiColliders = new();
         readonly CompositeDisposable _uiCollidersSubs = new();
         readonly ReactiveProperty<bool> _usingBaseMeshStream = new(false);
