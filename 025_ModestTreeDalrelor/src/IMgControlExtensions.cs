@@ -4,6 +4,11 @@ namespace ModestTree.Dalrelor
 {
     public static class IMgControlExtensions
     {
+        public static void SetFocusable(this IMgControl control, bool focusable)
+        {
+            control.IsFocusable = focusable;
+        }
+
         /// <summary>
         /// Controls are added to the buffer in this order: self, then siblings, then parents.
         /// </summary>

@@ -164,6 +164,8 @@ namespace ModestTree.Dalrelor
         void SelectAll();
         void ActivateInputField();
         void SetIsVrKeyboardManaged(bool managed);
+        void MoveTextEnd(bool shift);
+        void SetTextModified(string input);
         /// <summary>
         /// These edit the text from code in the same way as typed input.
         /// </summary>

@@ -18,7 +18,7 @@ namespace ModestTree.Mellevo
             // Enum values that don't match a case leave Screen.sleepTimeout unchanged.
             switch (_sleepTimeout)
             {
-                case SleepTimeout.UseSystemSettings:
+                case SleepTimeout.SystemSetting:
                     Screen.sleepTimeout = UnityEngine.SleepTimeout.SystemSetting;
                     break;
                 case SleepTimeout.NeverSleep:
@@ -45,9 +45,12 @@ namespace ModestTree.Mellevo
         /// </summary>
         public enum SleepTimeout : int
         {
-            UseSystemSettings = 0,
-            NeverSleep = 1
+            SystemSetting = 0,
+            NeverSleep = 1,
+            Sleep = 2
         }
+
+        public int? RefreshRate => _refreshRate;
 
         private SleepTimeout _sleepTimeout;
         private int? _refreshRate;

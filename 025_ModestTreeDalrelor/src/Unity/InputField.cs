@@ -123,6 +123,16 @@ namespace ModestTree.Dalrelor.Unity
 
         public bool hasSelection => _anchor != _focus;
 
+        /// <summary>
+        /// Puts the caret after the last character; with shift the selection reaches there from
+        /// its anchor.
+        /// </summary>
+        public void MoveTextEnd(bool shift)
+        {
+            if (shift) selectionFocusPosition = _text.Length;
+            else caretPosition = _text.Length;
+        }
+
         public void SetTextWithoutNotify(string value)
         {
             SetText(value, false);
