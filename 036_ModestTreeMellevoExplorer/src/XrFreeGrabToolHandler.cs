@@ -39,11 +39,11 @@ namespace ModestTree.Mellevo.Explorer
 
         public void Initialize()
         {
-            base.Type = Tool.ToolType.FreeGrab;
-            base.RequiresFreeplayMode = Tool.RequiredFreeplayMode.Free;
+            base.Type = Tool.ToolType.Grab;
+            base.RequiresFreeplayMode = Tool.RequiredFreeplayMode.Custom;
             base.Icon = GetIcon("FreeGrabToolIcon");
             base.UiVisibilityKey = "Tools.Grab";
-            InteractionTypes = ObjectInteractionTool.ObjectInteractions.LeftDragSingleObject | ObjectInteractionTool.ObjectInteractions.LeftDragGroupObject;
+            InteractionTypes = ObjectInteractionTool.ObjectInteractions.DragStart | ObjectInteractionTool.ObjectInteractions.DragEnd;
             SetupObjectInteractions();
             SetupObjectInteractivity();
             Transform rightController = _controllerHandler.RightControllerRoot;
@@ -89,7 +89,7 @@ namespace ModestTree.Mellevo.Explorer
                 return;
             }
 
-            if (_sceneManager.ModelState.Value == StateData.ModelStates.Assembly)
+            if (_sceneManager.ModelState.Value == StateData.ModelStates.Authoring)
             {
                 TryStartMove(args.Args, args.Sender);
             }
@@ -97,7 +97,7 @@ namespace ModestTree.Mellevo.Explorer
 
         private void TryStartMove(IMgDragStartArgs args, SceneObjectView view)
         {
-            if (args.IsUsed || (args as IMgPointerEventArgs).Button != MouseButtons.LeftButton)
+            if (args.IsUsed || (args as IMgPointerEventArgs).Button != MouseButtons.Left)
             {
                 return;
             }
@@ -169,7 +169,7 @@ namespace ModestTree.Mellevo.Explorer
             base.OnSelected();
             // Return to assembly state
             StateData modelState = new();
-            modelState.ModelState = StateData.ModelStates.Assembly;
+            modelState.ModelState = StateData.ModelStates.Authoring;
             _stateManager.ApplyChange(modelState, false);
         }
 
