@@ -28,6 +28,11 @@ namespace ModestTree.Mellevo.Explorer
         public MediaSettings MediaSettings;
         public FontSettings FontSettings;
 
+        // The info popup's size and place; unset, the window keeps its own.
+        public float? PopupWidth;
+        public float? PopupHeight;
+        public PopupAlignment? Alignment;
+
 
         public void Apply(ActionData other)
         {
@@ -45,6 +50,9 @@ namespace ModestTree.Mellevo.Explorer
             SceneId = other.SceneId ?? SceneId;
             MediaSettingsId = other.MediaSettingsId ?? MediaSettingsId;
             Scripts = other.Scripts ?? Scripts;
+            PopupWidth = other.PopupWidth ?? PopupWidth;
+            PopupHeight = other.PopupHeight ?? PopupHeight;
+            Alignment = other.Alignment ?? Alignment;
 
             if (other.AnimationData != null)
             {

@@ -133,8 +133,6 @@ namespace ModestTree.Mellevo.Explorer
 			_modelManager.Reinitialize(modelResults);
 			_sceneManager.Reinitialize();
 
-			_sceneManager.SetAnimations(publishData.AnimationGuids);
-
 			_teakExecutionManager.StartPlayer(runtime);
 			_highlightManager.Reinitialize();
 			_highlightManager.IsSelectionHighlightEnabled = false;
