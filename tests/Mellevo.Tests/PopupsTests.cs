@@ -140,8 +140,9 @@ namespace Mellevo.Tests
             container.Bind<PrivacyPolicyHelper>().AsSingle();
             container.BindFactory<PrivacyPolicyPopup, PrivacyPolicyPopup.Factory>();
 
+            var earlier = UnityEngine.Object.FindObjectsOfType<MgButton>();
             var shown = container.Resolve<PrivacyPolicyHelper>().ShowPrivacyPolicy(new TextAsset("We keep your lesson progress.\nNothing else."));
-            var close = UnityEngine.Object.FindObjectsOfType<MgButton>().Single(x => x.name == "CloseButton");
+            var close = UnityEngine.Object.FindObjectsOfType<MgButton>().Except(earlier).Single(x => x.name == "CloseButton");
             Assert.False(shown.IsCompleted);
 
             Press(close);
