@@ -38,6 +38,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // No value is passed to the UI importer, so it runs with its own default.
             Installer<string, UiImporterInstaller>.Install(Container, null);
+            UiImporterMguiInstaller.Install(Container);
 
             Installer<DorriZaInstaller>.Install(Container);
 

@@ -1,5 +1,6 @@
-// Stand-in of the game engine's asset loading (Resources, AssetBundle, TextAsset). No art or data assets
-// are here: a ScriptableObject type asked for gives a new instance with the engine's defaults, a prefab
+// Stand-in of the game engine's asset loading (Resources, AssetBundle, TextAsset). No art is here: a text
+// asset is read from the Resources folder shipped beside the program (path + ".json" or ".txt"), a
+// ScriptableObject type asked for gives a new instance with the engine's defaults, a prefab
 // (GameObject) is a blank placeholder that carries the components asked of it, anything else is null.
 // A loaded ScriptableObject's [SerializeField] prefab fields (GameObject or a component type), and those of
 // the serializable classes it holds, get such placeholders, carrying the component the field names.
@@ -30,6 +31,11 @@ namespace UnityEngine
         internal static Object Placeholder(string path, Type type)
         {
             var name = Path.GetFileName(path ?? "");
+            if (type == typeof(TextAsset))
+            {
+                var file = new[] { ".json", ".txt" }.Select(x => Path.Combine(AppContext.BaseDirectory, "Resources", path + x)).FirstOrDefault(File.Exists);
+                return file == null ? null : new TextAsset(File.ReadAllText(file)) { name = name };
+            }
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
             {
                 var instance = ScriptableObject.CreateInstance(type);
