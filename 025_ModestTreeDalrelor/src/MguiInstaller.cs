@@ -39,6 +39,7 @@ namespace ModestTree.Dalrelor
 
             Container.Bind<MgCanvasRegistry>().AsSingle();
             Container.Bind<MgCameraRegistry>().AsSingle();
+            Container.BindFactory<Transform, UiView, UiPrefabListRowFactory, UiPrefabListRowFactory.Factory>();
 
             // VR never gets the touch mouse provider. Other types get it whenever touch is
             // supported or the platform is Android or iOS, even when the type is Default.

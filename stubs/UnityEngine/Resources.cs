@@ -1,6 +1,6 @@
 // Stand-in of the game engine's asset loading (Resources, AssetBundle, TextAsset). No art is here: a text
-// asset is read from the Resources folder shipped beside the program (path + ".json" or ".txt"), a
-// ScriptableObject type asked for gives a new instance with the engine's defaults, a prefab
+// asset is read from the Resources folder shipped beside the program (path + ".json" or ".txt"), a sprite
+// is a blank one (missing art), a ScriptableObject type asked for gives a new instance with the engine's defaults, a prefab
 // (GameObject) is a blank placeholder that carries the components asked of it, anything else is null.
 // A loaded ScriptableObject's [SerializeField] prefab fields (GameObject or a component type), and those of
 // the serializable classes it holds, get such placeholders, carrying the component the field names.
@@ -35,6 +35,12 @@ namespace UnityEngine
             {
                 var file = new[] { ".json", ".txt" }.Select(x => Path.Combine(AppContext.BaseDirectory, "Resources", path + x)).FirstOrDefault(File.Exists);
                 return file == null ? null : new TextAsset(File.ReadAllText(file)) { name = name };
+            }
+            if (type == typeof(Sprite))
+            {
+                var sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+                sprite.name = name;
+                return sprite;
             }
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
             {

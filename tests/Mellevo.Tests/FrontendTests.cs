@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.DorriZa;
+using ModestTree.Dalrelor;
 using ModestTree.Frontend;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
@@ -197,6 +198,38 @@ namespace Mellevo.Tests
                 await Task.Delay(10);
             }
             return condition();
+        }
+
+        [Fact]
+        public void TheLogInScreenIsDrawnFromItsLayoutWhenTheLogInStarts()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = StartFrontend(servers.ApiUrl);
+            // As the frontend installer's view factory makes the views' subcontainer.
+            var views = frontend.CreateSubContainer();
+            ExplorerPlayerFrontendViewInstaller.Install(views);
+            var screen = new GameObject("LoginScreen", typeof(RectTransform)).GetComponent<RectTransform>();
+            var view = views.Resolve<LoginView.Factory>().Create(screen);
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
+                var login = frontend.Resolve<LoginController>().StartLogin(false, stop.Token);
+                PlayerLoop.RunFrame();
+
+                Assert.True(view.Panel.Root.gameObject.activeInHierarchy);
+                Assert.Equal("Log in", view.Panel.LoginButton.GetComponentInChildren<IMgText>().Text);
+                Assert.True(view.Panel.ChangeServerButton.gameObject.activeSelf);
+                Assert.False(view.Panel.BackButton.gameObject.activeSelf);
+                Assert.False(login.IsCompleted);
+            }
+            finally
+            {
+                stop.Cancel();
+                view.Dispose();
+                Stop();
+            }
         }
     }
 }
