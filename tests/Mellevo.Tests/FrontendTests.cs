@@ -1,11 +1,15 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.DorriZa;
 using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
+using UnityEngine.InputSystem;
 using ModestTree.Frontend;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
@@ -201,7 +205,7 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void TheLogInScreenIsDrawnFromItsLayoutWhenTheLogInStarts()
+        public void TheLogInScreenIsDrawnFromItsLayoutAndSignsInAgainstThePortal()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var frontend = StartFrontend(servers.ApiUrl);
@@ -223,9 +227,32 @@ namespace Mellevo.Tests
                 Assert.True(view.Panel.ChangeServerButton.gameObject.activeSelf);
                 Assert.False(view.Panel.BackButton.gameObject.activeSelf);
                 Assert.False(login.IsCompleted);
+
+                // The user types and presses "Log in"; the portal stand-in takes the credentials.
+                ((MgInputField)view.Panel.UsernameField).SetTextModified("alice");
+                ((MgInputField)view.Panel.PasswordField).SetTextModified("alice-pass");
+                // As the input system dispatches a left click on the button.
+                var button = (MgButton)view.Panel.LoginButton;
+                var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
+                click.SetEventTarget(button);
+                button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+                var settings = frontend.Resolve<ProductSceneSettings>();
+                var clock = Stopwatch.StartNew();
+                while (view.Panel.Root.gameObject.activeInHierarchy && !login.IsFaulted && clock.Elapsed < TimeSpan.FromSeconds(20))
+                {
+                    PlayerLoop.RunFrame();
+                    Thread.Sleep(1);
+                }
+
+                Assert.False(login.IsFaulted, login.Exception?.ToString());
+                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
+                Assert.True(settings.Server.HasLoggedIn);
+                Assert.Equal("alice", settings.Server.Username);
+                Assert.False(string.IsNullOrEmpty(ApiHelper.AccessToken));
             }
             finally
             {
+                ApiHelper.AccessToken = string.Empty;
                 stop.Cancel();
                 view.Dispose();
                 Stop();
