@@ -1,10 +1,15 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.DorriZa;
+using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
+using UnityEngine.InputSystem;
 using ModestTree.Frontend;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
@@ -197,6 +202,61 @@ namespace Mellevo.Tests
                 await Task.Delay(10);
             }
             return condition();
+        }
+
+        [Fact]
+        public void TheLogInScreenIsDrawnFromItsLayoutAndSignsInAgainstThePortal()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = StartFrontend(servers.ApiUrl);
+            // As the frontend installer's view factory makes the views' subcontainer.
+            var views = frontend.CreateSubContainer();
+            ExplorerPlayerFrontendViewInstaller.Install(views);
+            var screen = new GameObject("LoginScreen", typeof(RectTransform)).GetComponent<RectTransform>();
+            var view = views.Resolve<LoginView.Factory>().Create(screen);
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
+                var login = frontend.Resolve<LoginController>().StartLogin(false, stop.Token);
+                PlayerLoop.RunFrame();
+
+                Assert.True(view.Panel.Root.gameObject.activeInHierarchy);
+                Assert.Equal("Log in", view.Panel.LoginButton.GetComponentInChildren<IMgText>().Text);
+                Assert.True(view.Panel.ChangeServerButton.gameObject.activeSelf);
+                Assert.False(view.Panel.BackButton.gameObject.activeSelf);
+                Assert.False(login.IsCompleted);
+
+                // The user types and presses "Log in"; the portal stand-in takes the credentials.
+                ((MgInputField)view.Panel.UsernameField).SetTextModified("alice");
+                ((MgInputField)view.Panel.PasswordField).SetTextModified("alice-pass");
+                // As the input system dispatches a left click on the button.
+                var button = (MgButton)view.Panel.LoginButton;
+                var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
+                click.SetEventTarget(button);
+                button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+                var settings = frontend.Resolve<ProductSceneSettings>();
+                var clock = Stopwatch.StartNew();
+                while (view.Panel.Root.gameObject.activeInHierarchy && !login.IsFaulted && clock.Elapsed < TimeSpan.FromSeconds(20))
+                {
+                    PlayerLoop.RunFrame();
+                    Thread.Sleep(1);
+                }
+
+                Assert.False(login.IsFaulted, login.Exception?.ToString());
+                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
+                Assert.True(settings.Server.HasLoggedIn);
+                Assert.Equal("alice", settings.Server.Username);
+                Assert.False(string.IsNullOrEmpty(ApiHelper.AccessToken));
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                stop.Cancel();
+                view.Dispose();
+                Stop();
+            }
         }
     }
 }
