@@ -136,7 +136,6 @@ namespace Mellevo.Tests
             container.Bind<IUiFactory>().WithId("PopupWindow").FromInstance(new UiFactoryPrefab(builder, WindowPrefab().gameObject));
             container.Bind<IUiFactory>().WithId("PopupAppearance").FromInstance(new UiFactoryPrefab(builder, popupArt));
             container.Bind<IUiFactory>().WithId("InLineButtonFactory").FromInstance(new UiFactoryPrefab(builder, popupArt.transform.Find("TextLine").gameObject));
-            container.BindFactory<Transform, UiView, UiPrefabListRowFactory, UiPrefabListRowFactory.Factory>();
             container.Bind<PrivacyPolicyHelper>().AsSingle();
             container.BindFactory<PrivacyPolicyPopup, PrivacyPolicyPopup.Factory>();
 
