@@ -15,7 +15,7 @@ namespace ModestTree.Mellevo
         /// whether it can be chosen.
         /// </summary>
         public delegate bool ItemPredicate(FileBrowserPopup sender, bool isFolder, string path);
-        public delegate Task<bool> NewDirectory(string path);
+        public delegate Task<bool> NewDirectory(string parent, string relativeToParentPath);
         public delegate Task<bool> Prompt(string path);
 
         public class EventCallbacks

@@ -17,17 +17,17 @@ namespace ModestTree.Mellevo
         public class RowController : DisposableCollectorBase
         {
             private readonly RowView _view = new RowView();
-            private MgList.RowModel _model;
+            private IMgListRowModel _model;
             private FileBrowserEntry _fileEntry;
             private bool _isSelected;
             private MgColorBlock _initialColors;
 
-            public RowController(MgList.RowModel model, FileBrowserEntry fileEntry)
+            public RowController(IMgListRowModel model, FileBrowserEntry fileEntry)
             {
                 _fileEntry = fileEntry;
                 _model = model;
-                model.ViewAttachedStream.Subscribe(OnViewAttached).AddTo(this);
-                model.ViewDetachedStream.Subscribe(OnViewDetached).AddTo(this);
+                model.ViewAttachedStream.Subscribe(_ => OnViewAttached()).AddTo(this);
+                model.ViewDetachedStream.Subscribe(_ => OnViewDetached()).AddTo(this);
 
                 // The model may already have a view when constructed; no attach event would follow
                 // for it.
@@ -70,7 +70,7 @@ namespace ModestTree.Mellevo
             {
                 Assert.IsNotNull(_model.View);
 
-                ((UiObjectRegistry)_model.View.MainTag).PopulateView(_view);
+                _model.View.Registry.PopulateView(_view);
 
                 // Save this so we can use it later
                 _initialColors = _view.Button.colors;

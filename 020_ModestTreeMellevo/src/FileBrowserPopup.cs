@@ -58,7 +58,7 @@ namespace ModestTree.Mellevo
         /// </summary>
         public override void Dispose()
         {
-            _view.FileName.onValueChange.RemoveListener(RepopulateAutocompleteDropdown);
+            _view.FileName.onValueChanged.RemoveListener(RepopulateAutocompleteDropdown);
             base.Dispose();
         }
 
@@ -227,9 +227,9 @@ namespace ModestTree.Mellevo
 
             _view.FileName.FocusGainedStream.Subscribe(_ => FileNameFieldFocusGained()).AddTo(this);
             _view.FileName.KeyDownStream.Subscribe(FileNameFieldKeyDown).AddTo(this);
-            _view.AutocompleteDropdown.SelectedItemChangeStream.Subscribe(AutocompleteValueChanged).AddTo(this);
+            _view.AutocompleteDropdown.SelectedItemChangeStream.Subscribe(change => AutocompleteValueChanged(change.HasSelection ? change.Index : -1)).AddTo(this);
 
-            _view.FileName.onValueChange.AddListener(RepopulateAutocompleteDropdown);
+            _view.FileName.onValueChanged.AddListener(RepopulateAutocompleteDropdown);
 
             // Caps typed names at 180 characters.
             _view.FileName.characterLimit = 180;
@@ -287,7 +287,7 @@ namespace ModestTree.Mellevo
         {
             for (int i = 0; i < _view.FileList.Rows.Count; i++)
             {
-                ((RowController)_view.FileList.Rows[i].MainTag).Dispose();
+                ((RowController)_view.FileList.Rows[i].Tags.MainTag).Dispose();
             }
             _view.FileList.ClearRows();
         }
@@ -322,14 +322,14 @@ namespace ModestTree.Mellevo
             foreach (var entry in entries)
             {
                 var model = _view.FileList.AddRow();
-                model.MainTag = new RowController(model, entry);
+                model.Tags.MainTag = new RowController(model, entry);
                 // These subscriptions are tied to the popup, not the row, so they live until the
                 // popup is disposed even after ClearRows.
-                model.MouseClickStream.Subscribe(args =>
+                new MgMouseClickStream(null, model.Events).Stream.Subscribe(args =>
                 {
                     RowMouseClick(args, model);
                 }).AddTo(this);
-                model.MouseDoubleClickStream.Subscribe(args =>
+                model.Events.PointerDoubleClick.Subscribe(args =>
                 {
                     RowMouseDoubleClick(args, model);
                 }).AddTo(this);
@@ -609,7 +609,7 @@ namespace ModestTree.Mellevo
         {
             // Only typing by the user repopulates; programmatic text changes elsewhere are fenced
             // off by SetFileNameText.
-            if (_view.FileName.HasFocus)
+            if (_view.FileName.HasFocus())
             {
                 // Typing clears any row selection, so the typed name wins in GetUserSelection.
                 Deselect();
@@ -663,9 +663,9 @@ namespace ModestTree.Mellevo
         /// </summary>
         private void SetFileNameText(string newText)
         {
-            _view.FileName.onValueChange.RemoveListener(RepopulateAutocompleteDropdown);
+            _view.FileName.onValueChanged.RemoveListener(RepopulateAutocompleteDropdown);
             _view.FileName.text = newText;
-            _view.FileName.onValueChange.AddListener(RepopulateAutocompleteDropdown);
+            _view.FileName.onValueChanged.AddListener(RepopulateAutocompleteDropdown);
         }
 
         private void FileNameFieldFocusGained()
@@ -689,7 +689,7 @@ namespace ModestTree.Mellevo
             var options = new List<MgDropdown.OptionData>();
             foreach (var row in _view.FileList.Rows)
             {
-                var row_cont = ((RowController)row.MainTag);
+                var row_cont = ((RowController)row.Tags.MainTag);
                 if (row_cont.FileEntry.FileName.CaseInsensitiveStartsWith(autofillFilter))
                 {
                     options.Add(new MgDropdown.OptionData(row_cont.FileEntry.FileName));
@@ -707,12 +707,12 @@ namespace ModestTree.Mellevo
             }
         }
 
-        private void RowMouseClick(MgMouseClickArgs args, MgList.RowModel model)
+        private void RowMouseClick(MgMouseClickArgs args, IMgListRowModel model)
         {
             if (!args.IsUsed && !_isAwaitingTask)
             {
                 args.Use();
-                _lastSelectedEntry = (RowController)model.MainTag;
+                _lastSelectedEntry = (RowController)model.Tags.MainTag;
 
                 // The clicked row is remembered even when the selection filter rejects it, but its
                 // selection state is left unchanged.
@@ -738,13 +738,13 @@ namespace ModestTree.Mellevo
             }
         }
 
-        private void RowMouseDoubleClick(MgMouseClickArgs args, MgList.RowModel model)
+        private void RowMouseDoubleClick(IMgPointerClickArgs args, IMgListRowModel model)
         {
             if (!args.IsUsed && !_isAwaitingTask)
             {
                 args.Use();
 
-                var entry = ((RowController)model.MainTag);
+                var entry = ((RowController)model.Tags.MainTag);
 
                 // Folder handling order matters: navigation wins over selection when both are
                 // allowed.
@@ -879,7 +879,7 @@ namespace ModestTree.Mellevo
         {
             foreach (var row in _view.FileList.Rows)
             {
-                var entry = ((RowController)row.MainTag);
+                var entry = ((RowController)row.Tags.MainTag);
                 if (filename.CaseInsensitiveEquals(entry.FileEntry.FileName))
                 {
                     return entry;
@@ -956,9 +956,9 @@ namespace ModestTree.Mellevo
             var results = new List<RowController>();
             foreach (var row in _view.FileList.Rows)
             {
-                if (((RowController)row.MainTag).IsSelected)
+                if (((RowController)row.Tags.MainTag).IsSelected)
                 {
-                    results.Add((RowController)row.MainTag);
+                    results.Add((RowController)row.Tags.MainTag);
                 }
             }
             return results;
@@ -1034,7 +1034,7 @@ namespace ModestTree.Mellevo
                 return;
             }
 
-            if (!await Events.CreateDirectory(path))
+            if (!await Events.CreateDirectory(Path.GetDirectoryName(path), Path.GetFileName(path)))
             {
                 _popupHandler.DisplayMessage("Failed to Create Folder", "Failed to create folder with the name '{0}'.".Fmt(path));
             }

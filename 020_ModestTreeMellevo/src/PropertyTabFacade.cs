@@ -41,7 +41,7 @@ namespace ModestTree.Mellevo
 
         public IMgControl TryGetFocusControl()
         {
-            return _view.RootPanel;
+            return _view.RootPanel.GetComponent<MgMonoControl>();
         }
 
         public string Id

@@ -20,5 +20,7 @@ namespace ModestTree.Dalrelor
         DragDest = Silent,
         DragDestDrop = Silent,
         Automatic = Silent,
+        // A list row's drag, accepted over every destination.
+        All = AlwaysAccept,
     }
 }

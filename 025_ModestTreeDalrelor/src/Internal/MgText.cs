@@ -607,5 +607,11 @@ namespace ModestTree.Dalrelor
                 Mode = EllipsisMode.None;
             }
         }
+
+        public string Tooltip
+        {
+            get { return this.GetTooltip(); }
+            set { this.SetTooltip(value); }
+        }
     }
 }
