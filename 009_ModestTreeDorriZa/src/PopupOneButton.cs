@@ -11,7 +11,7 @@ namespace ModestTree.DorriZa
     /// Message box with one choice. Clicking the button, Enter, keypad Enter or Escape all report
     /// Choices.Button. The pop-up is not closed here; the listener decides that.
     /// </summary>
-    public class PopupOneButton : PopupBase
+    public partial class PopupOneButton : PopupNButtons
     {
         private View _view;
 
@@ -35,7 +35,7 @@ namespace ModestTree.DorriZa
             Button,
         }
 
-        public string Message
+        public override string Message
         {
             get
             {

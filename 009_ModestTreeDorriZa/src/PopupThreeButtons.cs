@@ -11,7 +11,7 @@ namespace ModestTree.DorriZa
     /// A dialog with three buttons whose outcome is reported once per choice through the events,
     /// the per-button streams, ButtonClickedStream and ResultStream, in that order.
     /// </summary>
-    public class PopupThreeButtons : PopupBase
+    public partial class PopupThreeButtons : PopupNButtons
     {
         #region IObservables
         /// <summary>
@@ -52,7 +52,7 @@ namespace ModestTree.DorriZa
 
         IObservableRx<int> _buttonClickedStream;
 
-        public string Message
+        public override string Message
         {
             get
             {

@@ -11,7 +11,7 @@ namespace ModestTree.DorriZa
     /// A dialog with two buttons; each result also carries the message text at the moment of the
     /// choice.
     /// </summary>
-    public class PopupTwoButtons : PopupBase
+    public partial class PopupTwoButtons : PopupNButtons
     {
         #region IObservables
         public IObservableRx<Unit> RightButtonClickStream
@@ -39,7 +39,7 @@ namespace ModestTree.DorriZa
         /// </summary>
         public Buttons? EscapeChoice { get; set; }
 
-        public string Message
+        public override string Message
         {
             get
             {
