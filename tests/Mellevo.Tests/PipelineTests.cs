@@ -2,7 +2,13 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using ModestTree.Common;
+using ModestTree.DorriZa;
+using ModestTree.Mellevo;
+using ModestTree.NativeUtils;
 using ModestTree.Pipeline;
+using ModestTree.Util;
+using Zenject;
 using Xunit;
 
 namespace Mellevo.Tests
@@ -70,6 +76,30 @@ namespace Mellevo.Tests
 
             Assert.True(File.Exists(notesMeta));
             Assert.Equal(doorBefore, File.ReadAllText(doorMeta));
+        }
+
+        [Fact]
+        public void TheEditorsPipelineInstallerWiresAPipelineOverTheSceneSettingsProject()
+        {
+            var container = new DiContainer();
+            SignalBusInstaller.Install(container);
+            ProductSceneSettingsInstaller.Install(container);
+            container.Bind<AsyncProcessor>().AsSingle();
+            container.Bind<INativeFileBrowser>().To<MockFileBrowser>().AsSingle();
+            DorriZaInstaller.InstallStandardUis(container);
+            TalsalioPipelineInstaller.Install(container, null, true);
+
+            var sceneSettings = container.Resolve<ProductSceneSettings>();
+            sceneSettings.Project.FileSystemProjectPath = _project;
+            sceneSettings.Pipeline.ProjectKey = "0b6f2a3c-51d4-4e1a-9a52-7d2f3c1e8a10";
+            sceneSettings.Pipeline.ProjectTempPath = Path.Combine(_root, "Temp");
+
+            using (var wrapper = container.Resolve<PipelineWrapper>())
+            {
+                // Created on first resolve, since the installer was told to create it on inject.
+                Assert.NotNull(wrapper.Facade);
+                Assert.IsType<TalsalioPipelinePromptsUtil>(container.Resolve<PipelinePromptUtil>());
+            }
         }
     }
 }
