@@ -148,5 +148,41 @@ namespace Mellevo.Tests
             Assert.Equal(new[] { MgKeys.F }, keys);
             Assert.Equal(new[] { MouseButtons.Right }, presses);
         }
+
+        // Layouts as the exporter writes them, by resource path.
+        sealed class Layouts : IUiResourceLoader
+        {
+            public System.Collections.Generic.Dictionary<string, string> Files = new System.Collections.Generic.Dictionary<string, string>();
+            public Sprite LoadSprite(string path) => null;
+            public Texture2D LoadTexture2D(string path) => null;
+            public string LoadJson(string path) => Files.TryGetValue(path, out var json) ? json : null;
+        }
+
+        [Fact]
+        public void AListBuiltFromItsLayoutTakesItsContentPanel()
+        {
+            var container = new DiContainer();
+            // The program's global settings give the colour schemes and the builder's scheme.
+            container.BindInstance(new ColorSchemeManager.Settings());
+            container.BindInstance("").WithId("UiSchemeName").WhenInjectedInto<UiBuilderPrefab>();
+            var layouts = new Layouts();
+            layouts.Files["UiExports/rooms/rooms/Layout"] = @"{ ""Name"": ""Rooms"", ""GlobalId"": ""Rooms"", ""Type"": ""panel"", ""Width"": 100, ""Height"": 100,
+                ""Items"": [ { ""Name"": ""RoomsList"", ""Id"": ""RoomsList"", ""Type"": ""list"", ""Width"": 100, ""Height"": 100,
+                    ""Properties"": { ""content"": ""#RoomsListContent"", ""rowtemplate"": ""Rooms@RoomsRow"" },
+                    ""Items"": [ { ""Name"": ""RoomsListContent"", ""Id"": ""RoomsListContent"", ""Type"": ""panel"", ""Width"": 100, ""Height"": 100 } ] } ] }";
+            layouts.Files["UiExports/rooms/roomsrow/Layout"] = @"{ ""Name"": ""RoomsRow"", ""GlobalId"": ""RoomsRow"", ""Type"": ""panel"", ""Width"": 100, ""Height"": 20 }";
+            container.Bind<IUiResourceLoader>().FromInstance(layouts);
+            UnityUtilInstaller.InstallFromResource(container);
+            MguiInstaller.InstallFromResource(container);
+            UiImporterInstaller.Install(container, null);
+            UiImporterMguiInstaller.Install(container);
+            // The list template's art gives its lists a row template.
+            ((GameObject)Resources.Load("UiTemplates/MgList")).GetComponent<MgList>().RowViewTemplate = new GameObject("Row", typeof(RectTransform), typeof(MgUiControl));
+
+            var registry = container.Resolve<UiBuilder>().BuildUi("Rooms@Rooms");
+
+            var list = registry.Root.GetComponentInChildren<MgList>();
+            Assert.Equal("RoomsListContent", list.ContentPanel.name);
+        }
     }
 }

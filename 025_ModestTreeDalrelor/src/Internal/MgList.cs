@@ -49,8 +49,8 @@ namespace ModestTree.Dalrelor
         float _scrollSpeed = 100.0f;
         [SerializeField]
         MgListLayout _layout = MgListLayout.TopAlignedVertical;
-        [SerializeField]
-        MgControl _contentPanel = null!;
+        [SerializeField, InjectOptional]
+        IMgControl _contentPanel = null!;
         [SerializeField]
         MgScrollbar _verticalScrollbar = null!;
         [SerializeField]
@@ -227,7 +227,7 @@ namespace ModestTree.Dalrelor
         public IMgControl ContentPanel
         {
             get { return _contentPanel; }
-            set { _contentPanel = (MgControl)value; }
+            set { _contentPanel = value; }
         }
 
         public float ScrollSpeed
