@@ -547,6 +547,15 @@ namespace ModestTree.Util
                 return true;
             }
 
+            // A value whose type converts to the requested one (MgColorBlock to the engine's ColorBlock)
+            // is converted.
+            var convert = sourceValue.GetType().GetMethod("op_Implicit", new[] { sourceValue.GetType() });
+            if (convert != null && convert.ReturnType == valueType)
+            {
+                value = convert.Invoke(null, new[] { sourceValue });
+                return true;
+            }
+
             value = valueType.GetDefaultValue();
             return false;
         }

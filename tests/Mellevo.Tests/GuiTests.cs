@@ -158,31 +158,58 @@ namespace Mellevo.Tests
             public string LoadJson(string path) => Files.TryGetValue(path, out var json) ? json : null;
         }
 
-        [Fact]
-        public void AListBuiltFromItsLayoutTakesItsContentPanel()
+        static UiBuilder InstallLayoutBuilder(Layouts layouts)
         {
             var container = new DiContainer();
             // The program's global settings give the colour schemes and the builder's scheme.
             container.BindInstance(new ColorSchemeManager.Settings());
             container.BindInstance("").WithId("UiSchemeName").WhenInjectedInto<UiBuilderPrefab>();
+            container.Bind<IUiResourceLoader>().FromInstance(layouts);
+            UnityUtilInstaller.InstallFromResource(container);
+            MguiInstaller.InstallFromResource(container);
+            UiImporterInstaller.Install(container, null);
+            UiImporterMguiInstaller.Install(container);
+            return container.Resolve<UiBuilder>();
+        }
+
+        [Fact]
+        public void AListBuiltFromItsLayoutTakesItsContentPanel()
+        {
             var layouts = new Layouts();
             layouts.Files["UiExports/rooms/rooms/Layout"] = @"{ ""Name"": ""Rooms"", ""GlobalId"": ""Rooms"", ""Type"": ""panel"", ""Width"": 100, ""Height"": 100,
                 ""Items"": [ { ""Name"": ""RoomsList"", ""Id"": ""RoomsList"", ""Type"": ""list"", ""Width"": 100, ""Height"": 100,
                     ""Properties"": { ""content"": ""#RoomsListContent"", ""rowtemplate"": ""Rooms@RoomsRow"" },
                     ""Items"": [ { ""Name"": ""RoomsListContent"", ""Id"": ""RoomsListContent"", ""Type"": ""panel"", ""Width"": 100, ""Height"": 100 } ] } ] }";
             layouts.Files["UiExports/rooms/roomsrow/Layout"] = @"{ ""Name"": ""RoomsRow"", ""GlobalId"": ""RoomsRow"", ""Type"": ""panel"", ""Width"": 100, ""Height"": 20 }";
-            container.Bind<IUiResourceLoader>().FromInstance(layouts);
-            UnityUtilInstaller.InstallFromResource(container);
-            MguiInstaller.InstallFromResource(container);
-            UiImporterInstaller.Install(container, null);
-            UiImporterMguiInstaller.Install(container);
+            var builder = InstallLayoutBuilder(layouts);
             // The list template's art gives its lists a row template.
             ((GameObject)Resources.Load("UiTemplates/MgList")).GetComponent<MgList>().RowViewTemplate = new GameObject("Row", typeof(RectTransform), typeof(MgUiControl));
 
-            var registry = container.Resolve<UiBuilder>().BuildUi("Rooms@Rooms");
+            var registry = builder.BuildUi("Rooms@Rooms");
 
             var list = registry.Root.GetComponentInChildren<MgList>();
             Assert.Equal("RoomsListContent", list.ContentPanel.name);
+        }
+
+        // As the server select screen's view takes its button colours.
+        class ColorsView
+        {
+            [UiTag("DefaultColors")]
+            public UnityEngine.UI.ColorBlock DefaultColorBlock { get; set; }
+        }
+
+        [Fact]
+        public void AViewTakesAColourTransitionOfItsLayoutAsTheEngineColourBlock()
+        {
+            var layouts = new Layouts();
+            layouts.Files["UiExports/servers/servers/Layout"] = @"{ ""Name"": ""Servers"", ""GlobalId"": ""Servers"", ""Type"": ""panel"", ""Width"": 100, ""Height"": 100,
+                ""Items"": [ { ""Name"": ""DefaultColors"", ""Id"": ""DefaultColors"", ""Type"": ""colortransition"", ""Width"": 100, ""Height"": 100,
+                    ""Properties"": { ""pressed"": ""F00"" } } ] }";
+
+            var view = InstallLayoutBuilder(layouts).BuildUi("Servers@Servers").CreateView<ColorsView>();
+
+            Assert.Equal(Color.red, view.DefaultColorBlock.pressedColor);
+            Assert.Equal(Color.white, view.DefaultColorBlock.normalColor);
         }
     }
 }
