@@ -218,11 +218,11 @@ namespace ModestTree.Dalrelor
             // control must be the graphic itself.
             var hasFoundParent = false;
 
-            foreach (var control in graphicHit.Graphic.gameObject.GetComponents<MgMonoControl>())
+            foreach (var control in graphicHit.Graphic.MonoControl.gameObject.GetComponents<MgMonoControl>())
             {
-                if (control is MgGraphic)
+                if (control == graphicHit.Graphic.MonoControl)
                 {
-                    Assert.IsEqual(control, graphicHit.Graphic);
+                    Assert.IsEqual(control, (MgMonoControl)graphicHit.Graphic);
                     Assert.That(!hasFoundParent);
                     hasFoundParent = true;
                 }
