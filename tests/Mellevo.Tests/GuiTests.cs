@@ -211,5 +211,23 @@ namespace Mellevo.Tests
             Assert.Equal(Color.red, view.DefaultColorBlock.pressedColor);
             Assert.Equal(Color.white, view.DefaultColorBlock.normalColor);
         }
+
+        [Fact]
+        public void ARayOnAGraphicReachesTheControlItCarries()
+        {
+            InstallInputManager(out var container);
+            var canvasObject = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
+            canvasObject.GetComponent<RectTransform>().sizeDelta = new Vector2(100, 100);
+            container.InstantiateComponent<MgCanvas>(canvasObject);
+            var raycaster = container.InstantiateComponent<MgCanvasRaycaster>(canvasObject);
+            var graphic = new GameObject("Tab", typeof(RectTransform)).AddComponent<MgGraphic>();
+            graphic.transform.SetParent(canvasObject.transform, false);
+            graphic.rectTransform.sizeDelta = new Vector2(100, 100);
+            var hits = new System.Collections.Generic.List<MgRaycastHit>();
+
+            raycaster.Raycast(new Vector2(0.5f, 0.5f), null, null, new MgRaycastCameraContext(new GameObject("Camera").AddComponent<Camera>(), new Vector2(0.5f, 0.5f)), null, hits);
+
+            Assert.Contains(hits, x => ReferenceEquals(x.Control, graphic.MonoControl));
+        }
     }
 }
