@@ -148,5 +148,86 @@ namespace Mellevo.Tests
             Assert.Equal(new[] { MgKeys.F }, keys);
             Assert.Equal(new[] { MouseButtons.Right }, presses);
         }
+
+        // Layouts as the exporter writes them, by resource path.
+        sealed class Layouts : IUiResourceLoader
+        {
+            public System.Collections.Generic.Dictionary<string, string> Files = new System.Collections.Generic.Dictionary<string, string>();
+            public Sprite LoadSprite(string path) => null;
+            public Texture2D LoadTexture2D(string path) => null;
+            public string LoadJson(string path) => Files.TryGetValue(path, out var json) ? json : null;
+        }
+
+        static UiBuilder InstallLayoutBuilder(Layouts layouts)
+        {
+            var container = new DiContainer();
+            // The program's global settings give the colour schemes and the builder's scheme.
+            container.BindInstance(new ColorSchemeManager.Settings());
+            container.BindInstance("").WithId("UiSchemeName").WhenInjectedInto<UiBuilderPrefab>();
+            container.Bind<IUiResourceLoader>().FromInstance(layouts);
+            UnityUtilInstaller.InstallFromResource(container);
+            MguiInstaller.InstallFromResource(container);
+            UiImporterInstaller.Install(container, null);
+            UiImporterMguiInstaller.Install(container);
+            return container.Resolve<UiBuilder>();
+        }
+
+        [Fact]
+        public void AListBuiltFromItsLayoutTakesItsContentPanel()
+        {
+            var layouts = new Layouts();
+            layouts.Files["UiExports/rooms/rooms/Layout"] = @"{ ""Name"": ""Rooms"", ""GlobalId"": ""Rooms"", ""Type"": ""panel"", ""Width"": 100, ""Height"": 100,
+                ""Items"": [ { ""Name"": ""RoomsList"", ""Id"": ""RoomsList"", ""Type"": ""list"", ""Width"": 100, ""Height"": 100,
+                    ""Properties"": { ""content"": ""#RoomsListContent"", ""rowtemplate"": ""Rooms@RoomsRow"" },
+                    ""Items"": [ { ""Name"": ""RoomsListContent"", ""Id"": ""RoomsListContent"", ""Type"": ""panel"", ""Width"": 100, ""Height"": 100 } ] } ] }";
+            layouts.Files["UiExports/rooms/roomsrow/Layout"] = @"{ ""Name"": ""RoomsRow"", ""GlobalId"": ""RoomsRow"", ""Type"": ""panel"", ""Width"": 100, ""Height"": 20 }";
+            var builder = InstallLayoutBuilder(layouts);
+            // The list template's art gives its lists a row template.
+            ((GameObject)Resources.Load("UiTemplates/MgList")).GetComponent<MgList>().RowViewTemplate = new GameObject("Row", typeof(RectTransform), typeof(MgUiControl));
+
+            var registry = builder.BuildUi("Rooms@Rooms");
+
+            var list = registry.Root.GetComponentInChildren<MgList>();
+            Assert.Equal("RoomsListContent", list.ContentPanel.name);
+        }
+
+        // As the server select screen's view takes its button colours.
+        class ColorsView
+        {
+            [UiTag("DefaultColors")]
+            public UnityEngine.UI.ColorBlock DefaultColorBlock { get; set; }
+        }
+
+        [Fact]
+        public void AViewTakesAColourTransitionOfItsLayoutAsTheEngineColourBlock()
+        {
+            var layouts = new Layouts();
+            layouts.Files["UiExports/servers/servers/Layout"] = @"{ ""Name"": ""Servers"", ""GlobalId"": ""Servers"", ""Type"": ""panel"", ""Width"": 100, ""Height"": 100,
+                ""Items"": [ { ""Name"": ""DefaultColors"", ""Id"": ""DefaultColors"", ""Type"": ""colortransition"", ""Width"": 100, ""Height"": 100,
+                    ""Properties"": { ""pressed"": ""F00"" } } ] }";
+
+            var view = InstallLayoutBuilder(layouts).BuildUi("Servers@Servers").CreateView<ColorsView>();
+
+            Assert.Equal(Color.red, view.DefaultColorBlock.pressedColor);
+            Assert.Equal(Color.white, view.DefaultColorBlock.normalColor);
+        }
+
+        [Fact]
+        public void ARayOnAGraphicReachesTheControlItCarries()
+        {
+            InstallInputManager(out var container);
+            var canvasObject = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
+            canvasObject.GetComponent<RectTransform>().sizeDelta = new Vector2(100, 100);
+            container.InstantiateComponent<MgCanvas>(canvasObject);
+            var raycaster = container.InstantiateComponent<MgCanvasRaycaster>(canvasObject);
+            var graphic = new GameObject("Tab", typeof(RectTransform)).AddComponent<MgGraphic>();
+            graphic.transform.SetParent(canvasObject.transform, false);
+            graphic.rectTransform.sizeDelta = new Vector2(100, 100);
+            var hits = new System.Collections.Generic.List<MgRaycastHit>();
+
+            raycaster.Raycast(new Vector2(0.5f, 0.5f), null, null, new MgRaycastCameraContext(new GameObject("Camera").AddComponent<Camera>(), new Vector2(0.5f, 0.5f)), null, hits);
+
+            Assert.Contains(hits, x => ReferenceEquals(x.Control, graphic.MonoControl));
+        }
     }
 }
