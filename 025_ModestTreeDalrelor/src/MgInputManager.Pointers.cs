@@ -32,7 +32,68 @@ namespace ModestTree.Dalrelor
 
         public IMgControlEvents PreviewEvents => _previewEvents ??= new MgControlEvents(this);
 
-        public IMgControlEvents FallbackEvents => _fallbackEvents ??= new MgControlEvents(this);
+        /// <summary>
+        /// The keys and pointer presses that no control used: the global root ends the focus chain
+        /// and every bubble chain, so what it hears is passed on here; used here, it counts as used
+        /// by the root.
+        /// </summary>
+        public IMgControlEvents FallbackEvents
+        {
+            get
+            {
+                if (_fallbackEvents == null)
+                {
+                    _fallbackEvents = new MgControlEvents(this);
+                    _rootControl.KeyDown += args => RaiseFallbackKey(new MgKeyDownEventArgs(), MgControlEventsEnum.KeyDown, args, args.Use);
+                    _rootControl.KeyUp += args => RaiseFallbackKey(new MgKeyUpEventArgs(), MgControlEventsEnum.KeyUp, args, null);
+                    _rootControl.KeyPress += args => RaiseFallbackKey(new MgKeyPressEventArgs(), MgControlEventsEnum.KeyPress, args, args.Use);
+                    _rootControl.MouseDown += RaiseFallbackPointerDown;
+                }
+                return _fallbackEvents;
+            }
+        }
+
+        void RaiseFallbackPointerDown(MgMouseDownArgs args)
+        {
+            var eventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(EventSystem.current);
+            eventData.allRaycastHits.AddRange(args.AllRaycastHits);
+            var fallbackArgs = new MgPointerDownArgs
+            {
+                RawEventData = eventData,
+                PointerScreenPosition = args.Mouse.ScreenPosition,
+                Button = args.Button,
+                KeyMods = ModifiersOf(args),
+            };
+            _fallbackEvents.TriggerEvent(MgControlEventsEnum.PointerDown, fallbackArgs);
+            if (fallbackArgs.IsUsed)
+            {
+                args.Use();
+            }
+        }
+
+        static MgKeyModifiers ModifiersOf(MgArgsBase args)
+        {
+            return new MgKeyModifiers
+            {
+                IsAltDown = args.IsAltDown,
+                IsControlDown = args.IsControlDown,
+                IsShiftDown = args.IsShiftDown,
+                IsCapsLockOn = args.IsCapsLockOn,
+            };
+        }
+
+        void RaiseFallbackKey(MgKeyEventArgs fallbackArgs, MgControlEventsEnum kind, MgKeyArgsBase args, System.Action use)
+        {
+            var key = ModestTree.Dalrelor.Input.KeyConversions.ConvertKeyCode(args.KeyCode);
+            fallbackArgs.InputControl = key != UnityEngine.InputSystem.Key.None ? UnityEngine.InputSystem.Keyboard.current?[key] : null;
+            fallbackArgs.RawEventData = new BaseEventData(EventSystem.current);
+            fallbackArgs.KeyMods = ModifiersOf(args);
+            _fallbackEvents.TriggerEvent(kind, fallbackArgs);
+            if (fallbackArgs.IsUsed)
+            {
+                use?.Invoke();
+            }
+        }
 
         /// <summary>
         /// The pointer as last read: its state, and Dragging while a drag goes on, Down while a

@@ -28,7 +28,6 @@ namespace ModestTree.Mellevo.Explorer
             ToastInstaller.InstallFromResource(Container);
             FileSystemSerializersInstaller.Install(Container);
             SkyboxSerializationInstaller.Install(Container);
-            MtModelSerializersInstaller.Install(Container);
             UnitySerializationInstaller.Install(Container);
             ExplorerPlayerDataInstaller.Install(Container);
             TeakSerializerInstaller.Install(Container);
@@ -42,6 +41,7 @@ namespace ModestTree.Mellevo.Explorer
             Container.DeclareSignal<LoadFrontendSignal>();
             Container.DeclareSignal<LoadLessonSignal>();
             Container.DeclareSignal<QuitSignal>();
+            Container.DeclareSignal<ApplicationQuitSignal>();
 
             // Network asset loaders
             AssetManagmentInstaller.InstallFromResource(Container);
