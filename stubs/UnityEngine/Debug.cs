@@ -25,7 +25,9 @@ namespace UnityEngine
         public static void LogError(object message) => Write(LogType.Error, message, null);
         public static void LogError(object message, Object context) => Write(LogType.Error, message, null);
         public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
+        // The inner exception, if any, is written too (the cause of a wrapped failure).
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message,
+            exception.InnerException == null ? exception.StackTrace : exception.StackTrace + Environment.NewLine + "Inner: " + exception.InnerException);
         public static void LogException(Exception exception, Object context) => LogException(exception);
 
         public static void Assert(bool condition)

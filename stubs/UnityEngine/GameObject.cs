@@ -127,8 +127,13 @@ namespace UnityEngine
                 Constructing = previous;
             }
             if (!ComponentList.Contains(component)) ComponentList.Add(component);
-            // A component carried by a placeholder comes as from an asset: its serialized fields made.
-            if (IsPlaceholderPrefab) ScriptableObject.FillDefaults(component);
+            // A component carried by a placeholder comes as from an asset: its serialized fields made, its
+            // prefab fields given placeholder children.
+            if (IsPlaceholderPrefab)
+            {
+                ScriptableObject.FillDefaults(component);
+                Resources.PlaceholderChildren(this, component);
+            }
             return component;
         }
 

@@ -3,7 +3,8 @@
 // is a blank one (missing art), a ScriptableObject type asked for gives a new instance with the engine's defaults, a prefab
 // (GameObject) is a blank placeholder that carries the components asked of it, anything else is null.
 // A loaded ScriptableObject's [SerializeField] prefab fields (GameObject or a component type), and those of
-// the serializable classes it holds, get such placeholders, carrying the component the field names.
+// the serializable classes it holds, get such placeholders, carrying the component the field names; a
+// component a placeholder carries gets placeholder children for its own such fields.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -85,6 +86,49 @@ namespace UnityEngine
                     PlaceholderPrefabFields(value, false);
                 }
             }
+        }
+
+        [ThreadStatic] static HashSet<Type> _filling;
+
+        // A component carried by a placeholder: its own [SerializeField] fields of GameObject or component type
+        // (not the engine's) get blank placeholder children named after the field, carrying that component; for
+        // an abstract type, the plainest concrete one deriving from it. Under a UI element they are UI elements.
+        internal static void PlaceholderChildren(GameObject placeholder, Component component)
+        {
+            _filling ??= new HashSet<Type>();
+            if (!_filling.Add(component.GetType())) return;
+            try
+            {
+                foreach (var f in Object.SerializedFields(component.GetType()))
+                {
+                    var type = f.FieldType;
+                    if (f.GetValue(component) != null || f.DeclaringType.Namespace?.StartsWith("UnityEngine") == true
+                        || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))) continue;
+                    if (type.IsAbstract) type = Plainest(type);
+                    if (type == null || _filling.Contains(type)) continue;
+                    var child = PlaceholderPrefab(f.Name);
+                    if (placeholder.transform is RectTransform || component is EventSystems.UIBehaviour) child.AddComponent<RectTransform>();
+                    child.transform.SetParent(placeholder.transform, false);
+                    f.SetValue(component, type == typeof(GameObject) ? (object)child : child.GetComponent(type));
+                }
+            }
+            finally
+            {
+                _filling.Remove(component.GetType());
+            }
+        }
+
+        static readonly Dictionary<Type, Type> _plainest = new Dictionary<Type, Type>();
+
+        // The concrete component deriving from an abstract one with the fewest members of its own.
+        static Type Plainest(Type type)
+        {
+            if (_plainest.TryGetValue(type, out var found)) return found;
+            found = type.Assembly.GetTypes().Where(t => !t.IsAbstract && !t.IsGenericTypeDefinition && type.IsAssignableFrom(t))
+                .OrderBy(t => t.GetMembers(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
+                    | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly).Length)
+                .ThenBy(t => t.FullName).FirstOrDefault();
+            return _plainest[type] = found;
         }
 
         public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
