@@ -152,20 +152,24 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type)
         {
-            var found = ComponentList.FirstOrDefault(c => !c.IsDestroyed && type.IsInstanceOfType(c));
-            if (found == null && IsPlaceholderPrefab && typeof(Component).IsAssignableFrom(type) && !type.IsAbstract)
-                found = AddComponent(type);
+            var found = Existing(type);
+            // An abstract or interface type asked of a placeholder: its plainest concrete component.
+            var carried = type.IsAbstract || type.IsInterface ? Resources.Plainest(type) : type;
+            if (found == null && IsPlaceholderPrefab && carried != null && typeof(Component).IsAssignableFrom(carried))
+                found = AddComponent(carried);
             return found;
         }
+        Component Existing(Type type) => ComponentList.FirstOrDefault(c => !c.IsDestroyed && type.IsInstanceOfType(c));
         public Component GetComponent(string type) => ComponentList.FirstOrDefault(c => !c.IsDestroyed && c.GetType().Name == type);
+        // A check whether a component is there: a placeholder adds nothing for it.
         public bool TryGetComponent<T>(out T component)
         {
-            component = GetComponent<T>();
+            component = (T)(object)Existing(typeof(T));
             return component != null && !(component is Object o && o == null);
         }
         public bool TryGetComponent(Type type, out Component component)
         {
-            component = GetComponent(type);
+            component = Existing(type);
             return component != null;
         }
 

@@ -136,6 +136,7 @@ namespace UnityEngine
                 var c = copy.AddComponentWithoutMessages(component.GetType());
                 map[component] = c;
             }
+            copy.IsPlaceholderPrefab = source.IsPlaceholderPrefab;
             foreach (Transform child in source.transform)
                 CloneHierarchy(child.gameObject, copy.transform, map);
             return copy;

@@ -120,11 +120,11 @@ namespace UnityEngine
 
         static readonly Dictionary<Type, Type> _plainest = new Dictionary<Type, Type>();
 
-        // The concrete component deriving from an abstract one with the fewest members of its own.
-        static Type Plainest(Type type)
+        // The concrete component deriving from an abstract one (or implementing an interface) with the fewest members of its own.
+        internal static Type Plainest(Type type)
         {
             if (_plainest.TryGetValue(type, out var found)) return found;
-            found = type.Assembly.GetTypes().Where(t => !t.IsAbstract && !t.IsGenericTypeDefinition && type.IsAssignableFrom(t))
+            found = type.Assembly.GetTypes().Where(t => !t.IsAbstract && !t.IsGenericTypeDefinition && type.IsAssignableFrom(t) && typeof(Component).IsAssignableFrom(t))
                 .OrderBy(t => t.GetMembers(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
                     | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly).Length)
                 .ThenBy(t => t.FullName).FirstOrDefault();
