@@ -172,7 +172,16 @@ namespace UnityEngine
         static void CopySerializedFields(object source, object target, Dictionary<Object, Object> map)
         {
             foreach (var f in SerializedFields(source.GetType()))
-                f.SetValue(target, CopyValue(f.GetValue(source), map));
+            {
+                var value = f.GetValue(source);
+                var existing = f.GetValue(target);
+                // A serializable class the copy's constructor already made is filled in, not replaced.
+                if (existing != null && value != null && existing.GetType() == value.GetType() && !(value is Object) && !(value is IList)
+                    && !(value is string) && value.GetType().IsClass && value.GetType().IsDefined(typeof(SerializableAttribute), false))
+                    CopySerializedFields(value, existing, map);
+                else
+                    f.SetValue(target, CopyValue(value, map));
+            }
         }
 
         static object CopyValue(object value, Dictionary<Object, Object> map)
