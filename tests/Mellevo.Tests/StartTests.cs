@@ -71,6 +71,28 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void TheFrontendViewBuildsTheProjectsScreenFromItsPrefab()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            try
+            {
+                StartToTheMainScene(servers.ApiUrl);
+                for (var frame = 0; frame < 20; frame++)
+                {
+                    PlayerLoop.RunFrame();
+                }
+
+                // The projects screen is a prefab (art not here): its view builds from the placeholder, which carries
+                // the controls the view takes.
+                Assert.Contains(Resources.FindObjectsOfTypeAll<ProjectsScreenView>(), v => v.gameObject.scene.IsValid() && v.ProjectList != null && v.FilterDropdown != null);
+            }
+            finally
+            {
+                Stop();
+            }
+        }
+
+        [Fact]
         public void ACriticalErrorLoadsTheErrorSceneWithItsRunner()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
