@@ -92,7 +92,7 @@ namespace UnityEngine
 
         // A component carried by a placeholder: its own [SerializeField] fields of GameObject or component type
         // (not the engine's) get blank placeholder children named after the field, carrying that component; for
-        // an abstract type, the plainest concrete one deriving from it. Under a UI element they are UI elements.
+        // an abstract or interface type, the plainest concrete one deriving from it. Under a UI element they are UI elements.
         internal static void PlaceholderChildren(GameObject placeholder, Component component)
         {
             _filling ??= new HashSet<Type>();
@@ -103,7 +103,7 @@ namespace UnityEngine
                 {
                     var type = f.FieldType;
                     if (f.GetValue(component) != null || f.DeclaringType.Namespace?.StartsWith("UnityEngine") == true
-                        || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))) continue;
+                        || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type) || type.IsInterface)) continue;
                     if (type.IsAbstract) type = Plainest(type);
                     if (type == null || _filling.Contains(type)) continue;
                     var child = PlaceholderPrefab(f.Name);
