@@ -25,6 +25,8 @@ namespace ModestTree.Mellevo.Explorer
         private readonly LicenseHelper _licenseHelper;
         private readonly IAssetManager _assetManager;
         private readonly SignalBus _signalBus;
+        private readonly FileManifestCache _fileManifestCache;
+        private readonly HttpAssetProvider _httpAssetProvider;
 
         private readonly Guid _initialLesson;
 
@@ -33,6 +35,7 @@ namespace ModestTree.Mellevo.Explorer
         private AssetHandle<PublishData> _preloadedPublishHandle;
         private ExplorerPlayerFacade _playerFacade;
         private ExplorerPlayerFrontendFacade _frontendFacade;
+        private FileManifest _projectManifest;
 
         private Guid _lessonAssetKey = Guid.Empty;
         private Guid _modelAssetKey = Guid.Empty;
@@ -49,6 +52,8 @@ namespace ModestTree.Mellevo.Explorer
             LicenseHelper licenseHelper,
             IAssetManager assetManager,
             SignalBus signalBus,
+            FileManifestCache fileManifestCache,
+            HttpAssetProvider httpAssetProvider,
             [InjectOptional] Guid initialLesson)
         {
             _quitHandler = quitHandler;
@@ -62,6 +67,8 @@ namespace ModestTree.Mellevo.Explorer
             _materialCache = materialCache;
             _licenseHelper = licenseHelper;
             _signalBus = signalBus;
+            _fileManifestCache = fileManifestCache;
+            _httpAssetProvider = httpAssetProvider;
             _initialLesson = initialLesson;
         }
 
@@ -124,6 +131,19 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         public async Task PreloadManifestAndLesson(string projectPath, SourceKey lessonSourceKey)
         {
+            // The downloaded project's files are read from its folder; a project launched again
+            // keeps the manifest it was added with.
+            var manifest = await _fileManifestCache.Lookup(projectPath);
+            if (manifest != _projectManifest)
+            {
+                if (_projectManifest != null)
+                {
+                    _httpAssetProvider.RemoveProject(_projectManifest);
+                }
+                _httpAssetProvider.AddProject(null, "file://" + projectPath, null, manifest);
+                _projectManifest = manifest;
+            }
+
             await _assetManager.RefreshFileSystem();
 
             _preloadedPublishHandle?.Dispose();

@@ -23,6 +23,7 @@ namespace ModestTree.Mellevo.Explorer
             Container.BindInterfacesAndSelfTo<TeakPersistentSettings>().AsSingle();
             Container.BindInterfacesAndSelfTo<FileManifestCache>().AsSingle();
             Container.BindInterfacesAndSelfTo<FileDownloadHelper>().AsSingle();
+            Container.BindInterfacesAndSelfTo<RenderingPipelineManager>().AsSingle();
 
             MaterialCacheInstaller.InstallFromResource(Container);
             ToastInstaller.InstallFromResource(Container);
