@@ -177,5 +177,18 @@ namespace Mellevo.Tests
             Assert.True(thick.IsSelected);
             Assert.Same(thick, tool.SelectedOptions[0]);
         }
+
+        [Fact]
+        public void ThePlayerManagerInstallerStartsTheRenderPipelineThatTheSceneViewsWatch()
+        {
+            var container = StartLessonServices();
+            ExplorerPlayerManagerInstaller.InstallFromResource(container);
+
+            // The scene views of the player resolve it from the runner's container.
+            var pipelines = container.Resolve<ModestTree.RenderingPipelineManager>();
+            pipelines.Initialize();
+            pipelines.UpdatePipeline(null, null);
+            Assert.Equal(ModestTree.RenderPipelineType.BuiltIn, pipelines.ActivePipeline);
+        }
 }
 }
