@@ -68,7 +68,7 @@ namespace ModestTree.Mellevo.Explorer
 				_root.transform.parent = root;
 				_root.transform.localScale = Vector3.one;
 				_root.GetOrAddComp<RectTransform>();
-				this.Root = _root.AddComponent<MgControl>();
+				this.Root = _root.AddComponent<MgViewport>();
 				this.Root.RectTransform.FillToParent();
 				// The root is interactable so pointer clicks stop at the overlay.
 				this.Root.SetInteractable(true);
