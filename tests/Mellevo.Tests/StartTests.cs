@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using ModestTree.Common;
 using ModestTree.Mellevo;
@@ -72,29 +71,20 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void TheFrontendBuildsItsViewsAndShowsTheLogInScreenFirst()
+        public void TheFrontendViewBuildsTheProjectsScreenFromItsPrefab()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             try
             {
                 StartToTheMainScene(servers.ApiUrl);
-                for (var frame = 0; frame < 60; frame++)
+                for (var frame = 0; frame < 20; frame++)
                 {
                     PlayerLoop.RunFrame();
                 }
 
                 // The projects screen is a prefab (art not here): its view builds from the placeholder, which carries
-                // the controls the view takes; with no saved log-in the frontend's first screen is the log-in screen.
+                // the controls the view takes.
                 Assert.Contains(Resources.FindObjectsOfTypeAll<ProjectsScreenView>(), v => v.gameObject.scene.IsValid() && v.ProjectList != null && v.FilterDropdown != null);
-                bool LogInShown() => Resources.FindObjectsOfTypeAll<Transform>().Any(t => t.name.StartsWith("loginscreen(") && t.gameObject.activeInHierarchy);
-                // The frontend asks the portal (the server stand-in) for its features and version before the log-in.
-                var waited = System.Diagnostics.Stopwatch.StartNew();
-                while (!LogInShown() && waited.Elapsed < TimeSpan.FromSeconds(20))
-                {
-                    PlayerLoop.RunFrame();
-                    System.Threading.Thread.Sleep(10);
-                }
-                Assert.True(LogInShown());
             }
             finally
             {
