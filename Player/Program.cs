@@ -44,6 +44,10 @@ namespace Mellevo.Player
             {
                 PlayerLoop.RunFrame();
             }
+            // The engine draws the screens; this host draws nothing, so it names the layout screens that stand shown.
+            var shown = Resources.FindObjectsOfTypeAll<Transform>().Where(t => t.gameObject.scene.IsValid() && t.gameObject.activeInHierarchy
+                && System.Text.RegularExpressions.Regex.IsMatch(t.name, @"^[a-z]+\(\d+\)$")).Select(t => t.name);
+            Debug.Log("Screens shown: " + string.Join(", ", shown));
             Debug.Log(PlayerLoop.QuitRequested ? "Quit" : $"Stopped after {frames} frames");
             return 0;
         }

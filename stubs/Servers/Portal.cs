@@ -29,7 +29,7 @@ namespace Servers
             var api = app.MapGroup(ApiPath);
 
             api.MapGet("info", () => Ok(data.Info));
-            api.MapGet("features", (HttpContext c) => WithUser(c, data, user => Ok(data.Features)));
+            api.MapGet("features", () => Ok(data.Features));
             api.MapGet("settings/profilefields", () => Ok(data.ProfileFields));
             api.MapGet("release/latest", () => Ok(data.Releases));
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using ModestTree.Common;
 using ModestTree.Mellevo;
@@ -47,27 +48,38 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void TheMainSceneOpensTheFrontendWhenNoLessonWasAskedFor()
+        public void TheFrontendAsksThePortalGivenAtLaunchForItsFeaturesAndShowsTheLogInScreenFirst()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             try
             {
                 StartToTheMainScene(servers.ApiUrl);
-                for (var frame = 0; frame < 20; frame++)
-                {
-                    PlayerLoop.RunFrame();
-                }
-
-                // The runner's player manager made the frontend facade through its factory and holds it.
                 var mainScene = Array.Find(UnityEngine.Object.FindObjectsOfType<SceneContext>(), c => c.gameObject.scene.name == Program.MainScene);
                 var manager = mainScene.Container.Resolve<ExplorerPlayerManager>();
-                var frontend = typeof(ExplorerPlayerManager).GetField("_frontendFacade", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager);
-                Assert.IsType<ExplorerPlayerFrontendFacade>(frontend);
+                var controller = (ExplorerPlayerFrontendController)Field(Field(manager, "_frontendFacade"), "_controller");
+                var logIn = (LoginController)Field(controller, "_loginController");
+                bool LogInShown() => ((List<LoginView>)Field(logIn, "_activeViews")).Any(v => v.Panel.Root.gameObject.activeInHierarchy);
+                var settings = ProjectContext.Instance.Container.Resolve<ProductSceneSettings>();
+                var waited = System.Diagnostics.Stopwatch.StartNew();
+                while (!LogInShown() && waited.Elapsed < TimeSpan.FromSeconds(60))
+                {
+                    PlayerLoop.RunFrame();
+                    System.Threading.Thread.Sleep(10);
+                }
+
+                // The multiplayer feature is the stand-in's answer; with no saved log-in the first screen is the log-in screen.
+                Assert.True(settings.Features.Multiplayer);
+                Assert.True(LogInShown());
             }
             finally
             {
                 Stop();
             }
+        }
+
+        static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
         }
 
         [Fact]
