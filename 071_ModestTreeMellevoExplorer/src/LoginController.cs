@@ -191,6 +191,17 @@ namespace ModestTree.Mellevo.Explorer
 
         public async Task<bool> StartLogin(bool tryAutoLogin, CancellationToken token)
         {
+            // A log-in kept by "Remember me" (its saved token, which the frontend's start took
+            // back) signs in again with that token.
+            if (tryAutoLogin && !string.IsNullOrEmpty(_portalHelper.GetSavedUsername())
+                && !string.IsNullOrEmpty(_portalHelper.GetSavedRefeshToken()))
+            {
+                _rememberMe = true;
+                _username = _portalHelper.GetSavedUsername();
+                _password = "Token";
+                _autoLogin = true;
+            }
+
             _isAnon = false;
             Show();
 

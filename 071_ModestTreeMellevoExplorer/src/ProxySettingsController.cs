@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
 using UniRx;
@@ -135,6 +137,25 @@ namespace ModestTree.Mellevo.Explorer
         public void UnregisterView(ProxySettingsView view)
         {
             _activeViews.Remove(view);
+        }
+
+        /// <summary>
+        /// Shows the proxy screen until Continue passes verification, then keeps the values in the
+        /// scene settings and the saved settings, which the next start reads back.
+        /// </summary>
+        public async Task Configure(CancellationToken token)
+        {
+            Show();
+            await _continueStream.Take(1).ToTask(token);
+
+            var proxy = _sceneSettings.Proxy;
+            proxy.Url = string.IsNullOrEmpty(_proxyDomain) || string.IsNullOrEmpty(_proxyPort) ? string.Empty : $"{_proxyDomain}:{_proxyPort}";
+            proxy.Username = _proxyUsername;
+            proxy.Password = _proxyPassword;
+            proxy.DisableCertPinning = _disableCertPinning;
+            _jsonWebServiceProxy.SaveProxyDetails(proxy.Url, proxy.Username, proxy.Password);
+
+            Hide();
         }
 
         void OnCertificatePinToggleChanged(ProxySettingsView view, ToggleValueChange changeValue)

@@ -192,8 +192,16 @@ namespace ModestTree.Mellevo.Explorer
                         // and the probe are not stopped.
                         connectivityToken.Cancel();
 
+                        ApiHelper.ApiUrl = _fullUrl;
+                        _portalHelper.SaveApiUrl(_fullUrl);
+                        _sceneSettings.Server.ApiUrl = _fullUrl;
                         break;
                     }
+                }
+                else
+                {
+                    await _proxySettingsController.Configure(token);
+                    proxyPanelTask = _proxyStream.FirstAsync().ToTask();
                 }
                 await Task.Yield();
             }

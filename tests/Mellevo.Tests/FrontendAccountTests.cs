@@ -1,0 +1,184 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using ModestTree.Common;
+using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
+using ModestTree.Mellevo.Explorer;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    // The account and server screens, each built from its shipped layout (or its prefab's
+    // placeholder) in the frontend's own container and driven through its controls.
+    public class FrontendAccountTests
+    {
+        [Fact]
+        public void TheChosenServerIsTakenForThePortalAndKeptForTheNextStart()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var view = Views(frontend).Resolve<ServerSelectView.Factory>().Create(Screen("ServerSelectScreen"));
+            var portal = frontend.Resolve<PortalHelper>();
+            var port = new Uri(servers.Url).Port.ToString();
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                ApiHelper.ApiUrl = "https://127.0.0.1:1/api/v1";
+                var select = frontend.Resolve<ServerSelectController>().StartServerSelect(ApiHelper.ApiUrl, null, stop.Token);
+                PlayerLoop.RunFrame();
+                Assert.True(view.Panel.Root.gameObject.activeInHierarchy);
+
+                // The user opens the advanced fields and types the stand-in's address in parts.
+                Press(view.Panel.AdvancedFieldButton);
+                Type(view.Panel.ServerUrlField, "http://127.0.0.1");
+                Type(view.Panel.ServerApiField, "api/v1");
+                Type(view.Panel.ServerPortField, port);
+                Press(view.Panel.ContinueButton);
+                RunUntil(() => select.IsCompleted);
+
+                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
+                Assert.Equal(servers.ApiUrl, ApiHelper.ApiUrl);
+                Assert.Equal(servers.ApiUrl, portal.GetSavedApiUrl());
+                Assert.Equal(servers.ApiUrl, frontend.Resolve<ProductSceneSettings>().Server.ApiUrl);
+            }
+            finally
+            {
+                portal.ForgetSavedApiUrl();
+                ApiHelper.ApiUrl = servers.ApiUrl;
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheProxyIsSetFromTheServerScreenAndSaved()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = Views(frontend);
+            var serverView = views.Resolve<ServerSelectView.Factory>().Create(Screen("ServerSelectScreen"));
+            var view = views.Resolve<ProxySettingsView.Factory>().Create(Screen("ProxySettingsScreen"));
+            var webService = frontend.Resolve<JsonWebServiceProxy>();
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                frontend.Resolve<ServerSelectController>().StartServerSelect(servers.ApiUrl, null, stop.Token);
+                PlayerLoop.RunFrame();
+                Press(serverView.Panel.ProxyButton);
+                RunUntil(() => view.Panel.Root.gameObject.activeInHierarchy);
+
+                Type(view.Panel.ProxyDomain, "127.0.0.1");
+                Type(view.Panel.ProxyPort, "3128");
+                Type(view.Panel.ProxyUsername, "carol");
+                Type(view.Panel.ProxyPassword, "carol-pass");
+                Press(view.Panel.ContinueButton);
+                RunUntil(() => !view.Panel.Root.gameObject.activeInHierarchy);
+
+                Assert.Equal("127.0.0.1:3128", frontend.Resolve<ProductSceneSettings>().Proxy.Url);
+                Assert.Equal("127.0.0.1:3128", webService.GetSavedProxyUrl());
+                Assert.Equal("carol", webService.GetSavedProxyUsername());
+                Assert.Equal("carol-pass", webService.GetSavedProxyPassword());
+            }
+            finally
+            {
+                webService.SaveProxyDetails(null, null, null);
+                stop.Cancel();
+                view.Dispose();
+                serverView.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void ARememberedLogInSignsInAgainWithItsTokenAtTheNextStart()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var view = Views(frontend).Resolve<LoginView.Factory>().Create(Screen("LoginScreen"));
+            var portal = frontend.Resolve<PortalHelper>();
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                frontend.Resolve<LoginController>().StartLogin(false, stop.Token);
+                PlayerLoop.RunFrame();
+                Press(view.Panel.RememberMeButton);
+                Type(view.Panel.UsernameField, "alice");
+                Type(view.Panel.PasswordField, "alice-pass");
+                Press(view.Panel.LoginButton);
+                RunUntil(() => !view.Panel.Root.gameObject.activeInHierarchy);
+                var remembered = portal.GetSavedRefeshToken();
+                Assert.False(string.IsNullOrEmpty(remembered));
+                FrontendTests.Stop();
+                ApiHelper.AccessToken = string.Empty;
+
+                // The next start: the program's own frontend signs in with the saved token.
+                FrontendTests.StartFrontend(servers.ApiUrl);
+                RunUntil(() => !string.IsNullOrEmpty(ApiHelper.AccessToken));
+
+                Assert.True(servers.Data.SessionsByAccess.TryGetValue(ApiHelper.AccessToken, out var session));
+                Assert.Equal(remembered, session.RefreshToken);
+                Assert.Equal("alice", servers.Data.FindUser(session.UserId).Username);
+            }
+            finally
+            {
+                portal.ForgetSavedAccountDetails();
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.RefreshToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        // As the frontend installer's view factory makes the views' subcontainer.
+        static DiContainer Views(DiContainer frontend)
+        {
+            var views = frontend.CreateSubContainer();
+            ExplorerPlayerFrontendViewInstaller.Install(views);
+            return views;
+        }
+
+        static RectTransform Screen(string name)
+        {
+            return new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+        }
+
+        // As the input system dispatches a left click on the button.
+        static void Press(IMgButton control)
+        {
+            var button = (MgButton)control;
+            var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
+            click.SetEventTarget(button);
+            button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+        }
+
+        static void Type(IMgInputField field, string text)
+        {
+            ((MgInputField)field).SetTextModified(text);
+        }
+
+        static void RunUntil(Func<bool> condition)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(1);
+            }
+            Assert.True(condition());
+        }
+    }
+}
