@@ -143,6 +143,76 @@ namespace Mellevo.Tests
             }
         }
 
+        [Fact]
+        public void APasswordResetIsAskedForByEMail()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var view = Views(frontend).Resolve<PasswordResetView.Factory>().Create(Screen("PasswordResetScreen"));
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                var reset = frontend.Resolve<PasswordResetController>().Start(stop.Token);
+                PlayerLoop.RunFrame();
+                Assert.True(view.Panel.Root.gameObject.activeInHierarchy);
+
+                Type(view.Panel.EmailField, "alice@example.com");
+                Press(view.Panel.ResetPasswordButton);
+                RunUntil(() => view.Panel.EmailSentText.gameObject.activeSelf);
+
+                Assert.Contains(servers.MailTo("alice@example.com"), mail => mail.Contains("password reset"));
+                Assert.StartsWith("Request sent to alice@example.com.", view.Panel.EmailSentText.Text);
+                Press(view.Panel.ReturnButton);
+                RunUntil(() => reset.IsCompleted);
+                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
+            }
+            finally
+            {
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void AGuestFromASharedLinkGivesADisplayName()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var view = Views(frontend).Resolve<AnonymousLoginView.Factory>().Create(Screen("AnonymousLoginScreen"));
+            var portal = frontend.Resolve<PortalHelper>();
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                // As the frontend's deep-link step signs the guest in with the link's code.
+                ApiHelper.AccessToken = FrontendTests.Frames(portal.Login(null, null, "SAMPLELINK")).AccessToken;
+                ApiHelper.UserId = FrontendTests.Frames(portal.GetCurrentUser(ApiHelper.AccessToken)).Id;
+                var login = frontend.Resolve<AnonymousLoginController>().StartAnonymousLogin(stop.Token);
+                PlayerLoop.RunFrame();
+                Assert.True(view.Panel.Root.gameObject.activeInHierarchy);
+
+                Type(view.Panel.UsernameField, "Gina");
+                Press(view.Panel.LoginButton);
+                RunUntil(() => login.IsCompleted);
+
+                Assert.True(login.Result);
+                Assert.Equal("Gina", frontend.Resolve<ProductSceneSettings>().Server.Username);
+                var guest = servers.Data.FindUser(ApiHelper.UserId);
+                Assert.True(guest.IsGuest);
+                Assert.Equal("Gina", guest.Profile["name"].ToString());
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
         // As the frontend installer's view factory makes the views' subcontainer.
         static DiContainer Views(DiContainer frontend)
         {
