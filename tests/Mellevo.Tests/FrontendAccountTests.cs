@@ -213,6 +213,83 @@ namespace Mellevo.Tests
             }
         }
 
+        [Fact]
+        public void ARegisteredAccountIsAskedForTheCodeSentToItsEMail()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = Views(frontend);
+            views.Resolve<PopupView>().Initialize();
+            var view = views.Resolve<AccountRegistrationView.Factory>().Create(Screen("AccountRegisterScreen"));
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                var register = frontend.Resolve<AccountRegistrationController>().Start(stop.Token);
+                PlayerLoop.RunFrame();
+                Type(view.FullNameField.InputField, "Carol Jones");
+                Type(view.EmailField.InputField, "carol@example.com");
+                Type(view.UsernameField.InputField, "carol");
+                Type(view.PasswordField.InputField, "carol-pass");
+                Press(view.Panel.RegisterButton);
+                RunUntil(() => Shown<MgText>("carol@example.com", "Message") != null);
+
+                var carol = servers.Data.FindUser("carol");
+                Assert.Equal("carol@example.com", carol.Email);
+                Assert.False(carol.EmailConfirmed);
+                Assert.Contains(servers.MailTo("carol@example.com"), mail => mail.Contains(carol.ConfirmationCode));
+                Assert.Equal("Enter the validation code that was sent to carol@example.com", Shown<MgText>("carol@example.com", "Message").Text);
+                Assert.False(register.IsCompleted);
+            }
+            finally
+            {
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheCodeFromTheEMailValidatesTheAccount()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            Views(frontend).Resolve<PopupView>().Initialize();
+            var registered = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Register(new PortalHelper.ApiRegisterModel
+            {
+                Name = "Dan", Email = "dan@example.com", Username = "dan", Password = "dan-pass", ConfirmPassword = "dan-pass",
+            }));
+
+            try
+            {
+                Assert.True(registered.Succeeded);
+                var validation = frontend.Resolve<PopupController>().ShowAccountValidationPopup("dan@example.com");
+                RunUntil(() => Shown<MgInputField>("dan@example.com", "ValidationCodeField") != null);
+
+                Type(Shown<MgInputField>("dan@example.com", "ValidationCodeField"), "000000");
+                Press(Shown<MgButton>("dan@example.com", "ConfirmButton"));
+                RunUntil(() => Shown<MgText>("dan@example.com", "Status").Text == "Failed to validate account");
+                Type(Shown<MgInputField>("dan@example.com", "ValidationCodeField"), servers.Data.FindUser("dan").ConfirmationCode);
+                Press(Shown<MgButton>("dan@example.com", "ConfirmButton"));
+                RunUntil(() => validation.IsCompleted);
+
+                Assert.True(validation.Result);
+                Assert.True(servers.Data.FindUser("dan").EmailConfirmed);
+            }
+            finally
+            {
+                FrontendTests.Stop();
+            }
+        }
+
+        // A control of the validation popup shown for the address, found by its layout name.
+        static T Shown<T>(string email, string name) where T : Component
+        {
+            var popup = UnityEngine.Object.FindObjectsOfType<MgText>().SingleOrDefault(message => message.name == "Message"
+                && message.transform.parent.name.StartsWith("accountvalidationpopup") && message.Text.EndsWith(email))?.transform.parent;
+            return popup?.GetComponentsInChildren<T>().Single(control => control.name == name);
+        }
+
         // As the frontend installer's view factory makes the views' subcontainer.
         static DiContainer Views(DiContainer frontend)
         {
