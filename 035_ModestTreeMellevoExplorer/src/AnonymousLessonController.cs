@@ -74,6 +74,7 @@ namespace ModestTree.Mellevo.Explorer
 
             foreach (var view in _activeViews)
             {
+                view.Show();
                 view.Panel.LessonList.ClearRows();
                 foreach (var rowModel in rowModels)
                 {
@@ -91,6 +92,7 @@ namespace ModestTree.Mellevo.Explorer
                 foreach (var view in _activeViews)
                 {
                     view.Panel.LessonList.ClearRows();
+                    view.Hide();
                 }
                 rowModels.ForEach(rowModel => rowModel.Dispose());
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,6 +9,9 @@ using ModestTree.Common;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
 using ModestTree.Dalrelor.Unity;
+using ModestTree.Frontend;
+using ModestTree.Mellevo;
+using ModestTree.Util;
 using ModestTree.Mellevo.Explorer;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -290,6 +294,56 @@ namespace Mellevo.Tests
             return popup?.GetComponentsInChildren<T>().Single(control => control.name == name);
         }
 
+        [Fact]
+        public void AGuestPicksALessonOfTheLocalProjectAndItsLaunchMeetsTheLicenceCheck()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            // As the player manager's installer binds the file serializers and the toasts for the runner.
+            FileSystemSerializersInstaller.Install(frontend.ParentContainer);
+            var views = Views(frontend);
+            ToastInstaller.InstallFromResource(views);
+            var view = views.Resolve<AnonymousLessonView.Factory>().Create(Screen("AnonymousLessonsScreen"));
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            // A downloaded project's manifest that lists one lesson.
+            var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), "Lessons/Engine.xpub");
+            var lesson = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, "engine.xpub", "engine.xpub",
+                new Guid[0], DateTime.UtcNow, 1, "Engine", "en");
+            var listed = FileManifestEntry.CreateReferenceEntry(EntryKey.NewAssetKey(), lesson.Source, lesson.Key, MtFileTypes.Lesson, true);
+            File.WriteAllText(Path.Combine(dir, "filemanifest.xml"), frontend.Resolve<SerializationManager>().SerializeToXml("FileManifest",
+                new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { lesson, listed }, lesson.Key, false)).ToString());
+            FrontendToastMessageSignal toast = null;
+            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                var project = frontend.Resolve<ProjectsHelper>().CreateTempLocalProject(dir);
+                var launch = frontend.Resolve<AnonymousLessonController>().StartAnonymousLesson(project, stop.Token);
+                RunUntil(() => LessonRow(view, "Engine") != null);
+
+                Press(LessonRow(view, "Engine"));
+                RunUntil(() => launch.IsCompleted);
+
+                Assert.False(launch.Result);
+                Assert.Equal("Invalid License", toast.Title);
+            }
+            finally
+            {
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        // The list row that shows the lesson's name.
+        static IMgControl LessonRow(AnonymousLessonView view, string name)
+        {
+            var label = view.Panel.Root.gameObject.GetComponentsInChildren<MgText>().FirstOrDefault(text => text.name == "txt_label" && text.Text == name);
+            return label?.transform.parent.GetComponent<IMgControl>();
+        }
+
         // As the frontend installer's view factory makes the views' subcontainer.
         static DiContainer Views(DiContainer frontend)
         {
@@ -303,13 +357,13 @@ namespace Mellevo.Tests
             return new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
         }
 
-        // As the input system dispatches a left click on the button.
-        static void Press(IMgButton control)
+        // As the input system dispatches a left click on the control.
+        static void Press(object control)
         {
-            var button = (MgButton)control;
+            var target = (Component)control;
             var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
-            click.SetEventTarget(button);
-            button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+            click.SetEventTarget(target);
+            target.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
         }
 
         static void Type(IMgInputField field, string text)
