@@ -344,6 +344,60 @@ namespace Mellevo.Tests
             return label?.transform.parent.GetComponent<IMgControl>();
         }
 
+        [Fact]
+        public void AScannedSignInCodeSignsInTheUserItNames()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = Views(frontend);
+            views.Resolve<PopupView>().Initialize();
+            var view = views.Resolve<LoginView.Factory>().Create(Screen("LoginScreen"));
+            // The code that the portal shows for a sign-in alice approved, held up to the camera.
+            var code = frontend.Resolve<IQrScanner>().Encode("{\"sessionCode\":\"QR-ALICE-1\",\"apiUrl\":\"" + servers.ApiUrl + "\"}", out var width, out var height);
+            WebCamTexture.Cameras["Camera"] = Frame(code, width, height, 4);
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                // As the frontend's kernel initializes them.
+                frontend.Resolve<LoginController>().Initialize();
+                frontend.Resolve<QrController>().Initialize();
+                frontend.Resolve<LoginController>().StartLogin(false, stop.Token);
+                PlayerLoop.RunFrame();
+                Press(view.Panel.ScanQrButton);
+                RunUntil(() => !view.Panel.Root.gameObject.activeInHierarchy);
+
+                Assert.True(servers.Data.SessionsByAccess.TryGetValue(ApiHelper.AccessToken, out var session));
+                Assert.Equal(ApiHelper.RevokableSessionId, session.Id);
+                Assert.Equal("alice", servers.Data.FindUser(session.UserId).Username);
+                Assert.Equal("alice", frontend.Resolve<ProductSceneSettings>().Server.Username);
+            }
+            finally
+            {
+                WebCamTexture.Cameras.Clear();
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.RefreshToken = string.Empty;
+                ApiHelper.RevokableSessionId = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        // The camera's frame: the code drawn at a scale, as a camera sees more than its few pixels.
+        static Texture2D Frame(Color32[] code, int width, int height, int scale)
+        {
+            var frame = new Texture2D(width * scale, height * scale);
+            var pixels = new Color32[frame.width * frame.height];
+            for (var pixel = 0; pixel < pixels.Length; pixel++)
+            {
+                pixels[pixel] = code[pixel / frame.width / scale * width + pixel % frame.width / scale];
+            }
+            frame.SetPixels32(pixels);
+            return frame;
+        }
+
         // As the frontend installer's view factory makes the views' subcontainer.
         static DiContainer Views(DiContainer frontend)
         {

@@ -2,6 +2,7 @@
 // global render settings: they keep the values set on them and draw nothing.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -283,13 +284,26 @@ namespace UnityEngine
 
     public enum WebCamKind { WideAngle = 1, Telephoto = 2, ColorAndDepth = 3, UltraWideAngle = 4 }
 
-    /// <summary>No camera device is present: the device list is empty and a started texture gets no frames.</summary>
+    /// <summary>
+    /// The host's cameras: none unless the host connects one (Cameras, by name), whose texture
+    /// then shows the one frame the host gives it; otherwise a started texture gets no frames.
+    /// </summary>
     public sealed class WebCamTexture : Texture
     {
-        public static WebCamDevice[] devices => new WebCamDevice[0];
+        public static readonly Dictionary<string, Texture2D> Cameras = new Dictionary<string, Texture2D>();
+
+        public static WebCamDevice[] devices => Cameras.Keys.Select(name => new WebCamDevice { name = name }).ToArray();
 
         public WebCamTexture() { }
-        public WebCamTexture(string deviceName) { this.deviceName = deviceName; }
+        public WebCamTexture(string deviceName)
+        {
+            this.deviceName = deviceName;
+            if (deviceName != null && Cameras.TryGetValue(deviceName, out var frame))
+            {
+                width = frame.width;
+                height = frame.height;
+            }
+        }
         public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight) : this(deviceName)
         {
             this.requestedWidth = requestedWidth;
@@ -315,6 +329,6 @@ namespace UnityEngine
         public void Stop() { isPlaying = false; }
         public void Pause() { isPlaying = false; }
 
-        public Color32[] GetPixels32() => new Color32[width * height];
+        public Color32[] GetPixels32() => deviceName != null && Cameras.TryGetValue(deviceName, out var frame) ? frame.GetPixels32() : new Color32[width * height];
     }
 }
