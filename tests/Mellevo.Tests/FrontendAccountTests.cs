@@ -1,0 +1,439 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using ModestTree.Common;
+using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
+using ModestTree.Frontend;
+using ModestTree.Mellevo;
+using ModestTree.Util;
+using ModestTree.Mellevo.Explorer;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    // The account and server screens, each built from its shipped layout (or its prefab's
+    // placeholder) in the frontend's own container and driven through its controls.
+    public class FrontendAccountTests
+    {
+        [Fact]
+        public void TheChosenServerIsTakenForThePortalAndKeptForTheNextStart()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var view = Views(frontend).Resolve<ServerSelectView.Factory>().Create(Screen("ServerSelectScreen"));
+            var portal = frontend.Resolve<PortalHelper>();
+            var port = new Uri(servers.Url).Port.ToString();
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                ApiHelper.ApiUrl = "https://127.0.0.1:1/api/v1";
+                var select = frontend.Resolve<ServerSelectController>().StartServerSelect(ApiHelper.ApiUrl, null, stop.Token);
+                PlayerLoop.RunFrame();
+                Assert.True(view.Panel.Root.gameObject.activeInHierarchy);
+
+                // The user opens the advanced fields and types the stand-in's address in parts.
+                Press(view.Panel.AdvancedFieldButton);
+                Type(view.Panel.ServerUrlField, "http://127.0.0.1");
+                Type(view.Panel.ServerApiField, "api/v1");
+                Type(view.Panel.ServerPortField, port);
+                Press(view.Panel.ContinueButton);
+                RunUntil(() => select.IsCompleted);
+
+                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
+                Assert.Equal(servers.ApiUrl, ApiHelper.ApiUrl);
+                Assert.Equal(servers.ApiUrl, portal.GetSavedApiUrl());
+                Assert.Equal(servers.ApiUrl, frontend.Resolve<ProductSceneSettings>().Server.ApiUrl);
+            }
+            finally
+            {
+                portal.ForgetSavedApiUrl();
+                ApiHelper.ApiUrl = servers.ApiUrl;
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheProxyIsSetFromTheServerScreenAndSaved()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = Views(frontend);
+            var serverView = views.Resolve<ServerSelectView.Factory>().Create(Screen("ServerSelectScreen"));
+            var view = views.Resolve<ProxySettingsView.Factory>().Create(Screen("ProxySettingsScreen"));
+            var webService = frontend.Resolve<JsonWebServiceProxy>();
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                frontend.Resolve<ServerSelectController>().StartServerSelect(servers.ApiUrl, null, stop.Token);
+                PlayerLoop.RunFrame();
+                Press(serverView.Panel.ProxyButton);
+                RunUntil(() => view.Panel.Root.gameObject.activeInHierarchy);
+
+                Type(view.Panel.ProxyDomain, "127.0.0.1");
+                Type(view.Panel.ProxyPort, "3128");
+                Type(view.Panel.ProxyUsername, "carol");
+                Type(view.Panel.ProxyPassword, "carol-pass");
+                Press(view.Panel.ContinueButton);
+                RunUntil(() => !view.Panel.Root.gameObject.activeInHierarchy);
+
+                Assert.Equal("127.0.0.1:3128", frontend.Resolve<ProductSceneSettings>().Proxy.Url);
+                Assert.Equal("127.0.0.1:3128", webService.GetSavedProxyUrl());
+                Assert.Equal("carol", webService.GetSavedProxyUsername());
+                Assert.Equal("carol-pass", webService.GetSavedProxyPassword());
+            }
+            finally
+            {
+                webService.SaveProxyDetails(null, null, null);
+                stop.Cancel();
+                view.Dispose();
+                serverView.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void ARememberedLogInSignsInAgainWithItsTokenAtTheNextStart()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var view = Views(frontend).Resolve<LoginView.Factory>().Create(Screen("LoginScreen"));
+            var portal = frontend.Resolve<PortalHelper>();
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                frontend.Resolve<LoginController>().StartLogin(false, stop.Token);
+                PlayerLoop.RunFrame();
+                Press(view.Panel.RememberMeButton);
+                Type(view.Panel.UsernameField, "alice");
+                Type(view.Panel.PasswordField, "alice-pass");
+                Press(view.Panel.LoginButton);
+                RunUntil(() => !view.Panel.Root.gameObject.activeInHierarchy);
+                var remembered = portal.GetSavedRefeshToken();
+                Assert.False(string.IsNullOrEmpty(remembered));
+                FrontendTests.Stop();
+                ApiHelper.AccessToken = string.Empty;
+
+                // The next start: the program's own frontend signs in with the saved token.
+                FrontendTests.StartFrontend(servers.ApiUrl);
+                RunUntil(() => !string.IsNullOrEmpty(ApiHelper.AccessToken));
+
+                Assert.True(servers.Data.SessionsByAccess.TryGetValue(ApiHelper.AccessToken, out var session));
+                Assert.Equal(remembered, session.RefreshToken);
+                Assert.Equal("alice", servers.Data.FindUser(session.UserId).Username);
+            }
+            finally
+            {
+                portal.ForgetSavedAccountDetails();
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.RefreshToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void APasswordResetIsAskedForByEMail()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var view = Views(frontend).Resolve<PasswordResetView.Factory>().Create(Screen("PasswordResetScreen"));
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                var reset = frontend.Resolve<PasswordResetController>().Start(stop.Token);
+                PlayerLoop.RunFrame();
+                Assert.True(view.Panel.Root.gameObject.activeInHierarchy);
+
+                Type(view.Panel.EmailField, "alice@example.com");
+                Press(view.Panel.ResetPasswordButton);
+                RunUntil(() => view.Panel.EmailSentText.gameObject.activeSelf);
+
+                Assert.Contains(servers.MailTo("alice@example.com"), mail => mail.Contains("password reset"));
+                Assert.StartsWith("Request sent to alice@example.com.", view.Panel.EmailSentText.Text);
+                Press(view.Panel.ReturnButton);
+                RunUntil(() => reset.IsCompleted);
+                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
+            }
+            finally
+            {
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void AGuestFromASharedLinkGivesADisplayName()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var view = Views(frontend).Resolve<AnonymousLoginView.Factory>().Create(Screen("AnonymousLoginScreen"));
+            var portal = frontend.Resolve<PortalHelper>();
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                // As the frontend's deep-link step signs the guest in with the link's code.
+                ApiHelper.AccessToken = FrontendTests.Frames(portal.Login(null, null, "SAMPLELINK")).AccessToken;
+                ApiHelper.UserId = FrontendTests.Frames(portal.GetCurrentUser(ApiHelper.AccessToken)).Id;
+                var login = frontend.Resolve<AnonymousLoginController>().StartAnonymousLogin(stop.Token);
+                PlayerLoop.RunFrame();
+                Assert.True(view.Panel.Root.gameObject.activeInHierarchy);
+
+                Type(view.Panel.UsernameField, "Gina");
+                Press(view.Panel.LoginButton);
+                RunUntil(() => login.IsCompleted);
+
+                Assert.True(login.Result);
+                Assert.Equal("Gina", frontend.Resolve<ProductSceneSettings>().Server.Username);
+                var guest = servers.Data.FindUser(ApiHelper.UserId);
+                Assert.True(guest.IsGuest);
+                Assert.Equal("Gina", guest.Profile["name"].ToString());
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void ARegisteredAccountIsAskedForTheCodeSentToItsEMail()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = Views(frontend);
+            views.Resolve<PopupView>().Initialize();
+            var view = views.Resolve<AccountRegistrationView.Factory>().Create(Screen("AccountRegisterScreen"));
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                var register = frontend.Resolve<AccountRegistrationController>().Start(stop.Token);
+                PlayerLoop.RunFrame();
+                Type(view.FullNameField.InputField, "Carol Jones");
+                Type(view.EmailField.InputField, "carol@example.com");
+                Type(view.UsernameField.InputField, "carol");
+                Type(view.PasswordField.InputField, "carol-pass");
+                Press(view.Panel.RegisterButton);
+                RunUntil(() => Shown<MgText>("carol@example.com", "Message") != null);
+
+                var carol = servers.Data.FindUser("carol");
+                Assert.Equal("carol@example.com", carol.Email);
+                Assert.False(carol.EmailConfirmed);
+                Assert.Contains(servers.MailTo("carol@example.com"), mail => mail.Contains(carol.ConfirmationCode));
+                Assert.Equal("Enter the validation code that was sent to carol@example.com", Shown<MgText>("carol@example.com", "Message").Text);
+                Assert.False(register.IsCompleted);
+            }
+            finally
+            {
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheCodeFromTheEMailValidatesTheAccount()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            Views(frontend).Resolve<PopupView>().Initialize();
+            var registered = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Register(new PortalHelper.ApiRegisterModel
+            {
+                Name = "Dan", Email = "dan@example.com", Username = "dan", Password = "dan-pass", ConfirmPassword = "dan-pass",
+            }));
+
+            try
+            {
+                Assert.True(registered.Succeeded);
+                var validation = frontend.Resolve<PopupController>().ShowAccountValidationPopup("dan@example.com");
+                RunUntil(() => Shown<MgInputField>("dan@example.com", "ValidationCodeField") != null);
+
+                Type(Shown<MgInputField>("dan@example.com", "ValidationCodeField"), "000000");
+                Press(Shown<MgButton>("dan@example.com", "ConfirmButton"));
+                RunUntil(() => Shown<MgText>("dan@example.com", "Status").Text == "Failed to validate account");
+                Type(Shown<MgInputField>("dan@example.com", "ValidationCodeField"), servers.Data.FindUser("dan").ConfirmationCode);
+                Press(Shown<MgButton>("dan@example.com", "ConfirmButton"));
+                RunUntil(() => validation.IsCompleted);
+
+                Assert.True(validation.Result);
+                Assert.True(servers.Data.FindUser("dan").EmailConfirmed);
+            }
+            finally
+            {
+                FrontendTests.Stop();
+            }
+        }
+
+        // A control of the validation popup shown for the address, found by its layout name.
+        static T Shown<T>(string email, string name) where T : Component
+        {
+            var popup = UnityEngine.Object.FindObjectsOfType<MgText>().SingleOrDefault(message => message.name == "Message"
+                && message.transform.parent.name.StartsWith("accountvalidationpopup") && message.Text.EndsWith(email))?.transform.parent;
+            return popup?.GetComponentsInChildren<T>().Single(control => control.name == name);
+        }
+
+        [Fact]
+        public void AGuestPicksALessonOfTheLocalProjectAndItsLaunchMeetsTheLicenceCheck()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            // As the player manager's installer binds the file serializers and the toasts for the runner.
+            FileSystemSerializersInstaller.Install(frontend.ParentContainer);
+            var views = Views(frontend);
+            ToastInstaller.InstallFromResource(views);
+            var view = views.Resolve<AnonymousLessonView.Factory>().Create(Screen("AnonymousLessonsScreen"));
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            // A downloaded project's manifest that lists one lesson.
+            var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), "Lessons/Engine.xpub");
+            var lesson = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, "engine.xpub", "engine.xpub",
+                new Guid[0], DateTime.UtcNow, 1, "Engine", "en");
+            var listed = FileManifestEntry.CreateReferenceEntry(EntryKey.NewAssetKey(), lesson.Source, lesson.Key, MtFileTypes.Lesson, true);
+            File.WriteAllText(Path.Combine(dir, "filemanifest.xml"), frontend.Resolve<SerializationManager>().SerializeToXml("FileManifest",
+                new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { lesson, listed }, lesson.Key, false)).ToString());
+            FrontendToastMessageSignal toast = null;
+            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                var project = frontend.Resolve<ProjectsHelper>().CreateTempLocalProject(dir);
+                var launch = frontend.Resolve<AnonymousLessonController>().StartAnonymousLesson(project, stop.Token);
+                RunUntil(() => LessonRow(view, "Engine") != null);
+
+                Press(LessonRow(view, "Engine"));
+                RunUntil(() => launch.IsCompleted);
+
+                Assert.False(launch.Result);
+                Assert.Equal("Invalid License", toast.Title);
+            }
+            finally
+            {
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        // The list row that shows the lesson's name.
+        static IMgControl LessonRow(AnonymousLessonView view, string name)
+        {
+            var label = view.Panel.Root.gameObject.GetComponentsInChildren<MgText>().FirstOrDefault(text => text.name == "txt_label" && text.Text == name);
+            return label?.transform.parent.GetComponent<IMgControl>();
+        }
+
+        [Fact]
+        public void AScannedSignInCodeSignsInTheUserItNames()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = Views(frontend);
+            views.Resolve<PopupView>().Initialize();
+            var view = views.Resolve<LoginView.Factory>().Create(Screen("LoginScreen"));
+            // The code that the portal shows for a sign-in alice approved, held up to the camera.
+            var code = frontend.Resolve<IQrScanner>().Encode("{\"sessionCode\":\"QR-ALICE-1\",\"apiUrl\":\"" + servers.ApiUrl + "\"}", out var width, out var height);
+            WebCamTexture.Cameras["Camera"] = Frame(code, width, height, 4);
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                // As the frontend's kernel initializes them.
+                frontend.Resolve<LoginController>().Initialize();
+                frontend.Resolve<QrController>().Initialize();
+                frontend.Resolve<LoginController>().StartLogin(false, stop.Token);
+                PlayerLoop.RunFrame();
+                Press(view.Panel.ScanQrButton);
+                RunUntil(() => !view.Panel.Root.gameObject.activeInHierarchy);
+
+                Assert.True(servers.Data.SessionsByAccess.TryGetValue(ApiHelper.AccessToken, out var session));
+                Assert.Equal(ApiHelper.RevokableSessionId, session.Id);
+                Assert.Equal("alice", servers.Data.FindUser(session.UserId).Username);
+                Assert.Equal("alice", frontend.Resolve<ProductSceneSettings>().Server.Username);
+            }
+            finally
+            {
+                WebCamTexture.Cameras.Clear();
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.RefreshToken = string.Empty;
+                ApiHelper.RevokableSessionId = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        // The camera's frame: the code drawn at a scale, as a camera sees more than its few pixels.
+        static Texture2D Frame(Color32[] code, int width, int height, int scale)
+        {
+            var frame = new Texture2D(width * scale, height * scale);
+            var pixels = new Color32[frame.width * frame.height];
+            for (var pixel = 0; pixel < pixels.Length; pixel++)
+            {
+                pixels[pixel] = code[pixel / frame.width / scale * width + pixel % frame.width / scale];
+            }
+            frame.SetPixels32(pixels);
+            return frame;
+        }
+
+        // As the frontend installer's view factory makes the views' subcontainer.
+        static DiContainer Views(DiContainer frontend)
+        {
+            var views = frontend.CreateSubContainer();
+            ExplorerPlayerFrontendViewInstaller.Install(views);
+            return views;
+        }
+
+        static RectTransform Screen(string name)
+        {
+            return new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+        }
+
+        // As the input system dispatches a left click on the control.
+        static void Press(object control)
+        {
+            var target = (Component)control;
+            var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
+            click.SetEventTarget(target);
+            target.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+        }
+
+        static void Type(IMgInputField field, string text)
+        {
+            ((MgInputField)field).SetTextModified(text);
+        }
+
+        static void RunUntil(Func<bool> condition)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(1);
+            }
+            Assert.True(condition());
+        }
+    }
+}
