@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using ModestTree.Common;
+using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
+using ModestTree.Mellevo;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
+using UnityEngine;
+using Xunit;
+using Zenject;
+using Program = Mellevo.Player.Program;
+using SceneManager = UnityEngine.SceneManagement.SceneManager;
+
+namespace Mellevo.Tests
+{
+    public class CommonThreeTests
+    {
+        // Runs the player loop until done or ten seconds have passed: the program's awaits come back in it.
+        static bool Frames(Func<bool> done)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                PlayerLoop.RunFrame();
+                System.Threading.Thread.Sleep(1);
+            }
+            return done();
+        }
+
+        static T Frames<T>(Task<T> task)
+        {
+            Frames(() => task.IsCompleted);
+            return task.GetAwaiter().GetResult();
+        }
+
+        static SceneContext Scene(string name)
+        {
+            return Array.Find(UnityEngine.Object.FindObjectsOfType<SceneContext>(), c => c.gameObject.scene.name == name);
+        }
+
+        // A control of the error screen, as its layout names it.
+        static T Part<T>(string name) where T : Component
+        {
+            return Array.Find(UnityEngine.Object.FindObjectsOfType<T>(), c => c.gameObject.name == name && c.gameObject.activeInHierarchy);
+        }
+
+        static void Press(MgButton button)
+        {
+            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick,
+                new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+        }
+
+        static void Stop()
+        {
+            SceneManager.RegisterScene("Empty", null);
+            SceneManager.LoadScene("Empty");
+            if (ProjectContext.HasInstance)
+            {
+                UnityEngine.Object.DestroyImmediate(ProjectContext.Instance.gameObject);
+            }
+            ProjectContext.DefaultScriptableObjectInstallers.Clear();
+        }
+
+        [Fact]
+        public void ALostConnectionShowsTheErrorScreenWhoseReconnectReturnsToTheLessonChoice()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            try
+            {
+                Program.Start("--apiUrl", servers.ApiUrl);
+                Frames(() => SceneManager.GetActiveScene().name == Program.MainScene);
+                var main = Scene(Program.MainScene).Container;
+                var portal = main.Resolve<PortalHelper>();
+                ApiHelper.AccessToken = Frames(portal.Login("alice", "alice-pass")).AccessToken;
+                ApiHelper.UserId = Frames(portal.GetCurrentUser(ApiHelper.AccessToken)).id;
+                var project = Frames(portal.GetUserProjectsAndPublishes(PortalHelper.JobType.XplorerPublish))[0].Project;
+                var room = Frames(portal.CreateRoom(int.Parse(project.Id), new string[0], "Intro"));
+                var settings = main.Resolve<ProductSceneSettings>();
+                settings.Server.MultiplayerRoomId = room.id;
+
+                // As the launch controller tells of a room it cannot reach: the error screen asks the
+                // server whether the user is still in the room before it offers to reconnect.
+                main.Resolve<SignalBus>().Fire(new LoadCriticalErrorSignal("Cannot Connect to Server: refused", false, true));
+                Assert.True(Frames(() => Part<MgText>("txt_ButtonTwo")?.text == "Reconnect"));
+                Assert.Equal("Cannot Connect to Server: refused", Part<MgText>("txt_Message").text);
+                Assert.Equal("Quit to Menu", Part<MgText>("txt_ButtonOne").text);
+
+                Press(Part<MgButton>("btn_ButtonTwo"));
+
+                // Back in the main scene, whose frontend asks for a lesson again.
+                Assert.True(Frames(() => Scene("CriticalErrorScene") == null && Scene(Program.MainScene) != null));
+                Assert.True(settings.Frontend.PromptForLesson);
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                Stop();
+            }
+        }
+    }
+}
