@@ -101,5 +101,36 @@ namespace Mellevo.Tests
                 Stop();
             }
         }
+
+        [Fact]
+        public void ACriticalErrorInThePlayerShowsTheErrorScreenWhoseQuitToMenuReturnsToTheFrontend()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            try
+            {
+                Program.Start("--apiUrl", servers.ApiUrl);
+                Frames(() => SceneManager.GetActiveScene().name == Program.MainScene);
+                var main = Scene(Program.MainScene).Container;
+                // The frontend's core installer (as the player's standalone installer) binds the
+                // player's critical error handler, which takes the error to the error scene.
+                for (var frame = 0; frame < 20; frame++)
+                {
+                    PlayerLoop.RunFrame();
+                }
+                main.Resolve<CriticalErrorHandler>().TriggerCriticalError("Out of disk space");
+
+                // No room to go back to: the screen offers only the way back to the menu.
+                Assert.True(Frames(() => Part<MgText>("txt_ButtonOne")?.text == "Quit to Menu"));
+                Assert.Equal("Out of disk space", Part<MgText>("txt_Message").text);
+                Assert.Null(Part<MgButton>("btn_ButtonTwo"));
+                Press(Part<MgButton>("btn_ButtonOne"));
+                Assert.True(Frames(() => Scene("CriticalErrorScene") == null && Scene(Program.MainScene) != null));
+                Assert.False(main.Resolve<ProductSceneSettings>().Frontend.PromptForLesson);
+            }
+            finally
+            {
+                Stop();
+            }
+        }
     }
 }
