@@ -9,6 +9,8 @@ using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using UnityEngine;
+using UnityEngine.UI;
+using Slider = UnityEngine.UI.Slider;
 using Xunit;
 using Zenject;
 using Program = Mellevo.Player.Program;
@@ -41,6 +43,18 @@ namespace Mellevo.Tests
             return Array.Find(UnityEngine.Object.FindObjectsOfType<SceneContext>(), c => c.gameObject.scene.name == name);
         }
 
+        // The program started on the server stand-in, up to its main scene's frontend.
+        static DiContainer StartToTheMainScene(string apiUrl)
+        {
+            Program.Start("--apiUrl", apiUrl);
+            Frames(() => Scene(Program.MainScene) != null);
+            for (var frame = 0; frame < 20; frame++)
+            {
+                PlayerLoop.RunFrame();
+            }
+            return Scene(Program.MainScene).Container;
+        }
+
         // A control of the error screen, as its layout names it.
         static T Part<T>(string name) where T : Component
         {
@@ -70,9 +84,7 @@ namespace Mellevo.Tests
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             try
             {
-                Program.Start("--apiUrl", servers.ApiUrl);
-                Frames(() => SceneManager.GetActiveScene().name == Program.MainScene);
-                var main = Scene(Program.MainScene).Container;
+                var main = StartToTheMainScene(servers.ApiUrl);
                 var portal = main.Resolve<PortalHelper>();
                 ApiHelper.AccessToken = Frames(portal.Login("alice", "alice-pass")).AccessToken;
                 ApiHelper.UserId = Frames(portal.GetCurrentUser(ApiHelper.AccessToken)).id;
@@ -108,15 +120,9 @@ namespace Mellevo.Tests
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             try
             {
-                Program.Start("--apiUrl", servers.ApiUrl);
-                Frames(() => SceneManager.GetActiveScene().name == Program.MainScene);
-                var main = Scene(Program.MainScene).Container;
+                var main = StartToTheMainScene(servers.ApiUrl);
                 // The frontend's core installer (as the player's standalone installer) binds the
                 // player's critical error handler, which takes the error to the error scene.
-                for (var frame = 0; frame < 20; frame++)
-                {
-                    PlayerLoop.RunFrame();
-                }
                 main.Resolve<CriticalErrorHandler>().TriggerCriticalError("Out of disk space");
 
                 // No room to go back to: the screen offers only the way back to the menu.
@@ -131,6 +137,66 @@ namespace Mellevo.Tests
             {
                 Stop();
             }
+        }
+
+        // The project-wide loading popup as its installer binds it, over the panel the host gives.
+        static (LoadingPopupController, SignalBus) StartLoadingPopup()
+        {
+            Program.GiveAssets();
+            var container = new DiContainer();
+            SignalBusInstaller.Install(container);
+            container.DeclareSignal<ShowLoadingScreenSignal>();
+            CommonGlobalInstaller.InstallFromResource(container);
+            ExplorerPlayerLoadingPopupUiInstaller.InstallFromResource(container);
+            var popup = container.Resolve<LoadingPopupController>();
+            popup.Initialize();
+            return (popup, container.Resolve<SignalBus>());
+        }
+
+        static T PopupPart<T>(LoadingPopupController popup, string name) where T : Component
+        {
+            return popup.Root.transform.Find(name).GetComponent<T>();
+        }
+
+        [Fact]
+        public void TheLoadingPopupShowsWhileAScreenAsksForItWithItsMessageAndProgress()
+        {
+            var (popup, signals) = StartLoadingPopup();
+            Assert.False(popup.Root.activeSelf);
+
+            signals.Fire(ShowLoadingScreenSignal.ShowLoading);
+            popup.SetMessage("Joining room");
+            popup.SetForceShowLoadingScreenProgress(0.5f);
+
+            Assert.True(popup.Root.activeSelf);
+            Assert.StartsWith("Joining room", PopupPart<Text>(popup, "LoadingText").text);
+            Assert.Equal(0.5f, PopupPart<Slider>(popup, "LoadingProgressBar").value);
+
+            signals.Fire(ShowLoadingScreenSignal.HideLoading);
+            Assert.False(popup.Root.activeSelf);
+            UnityEngine.Object.DestroyImmediate(popup.Root);
+        }
+
+        [Fact]
+        public void ASceneLoadKeepsThePopupUpPastAHideAndShowsItsOwnProgress()
+        {
+            var (popup, signals) = StartLoadingPopup();
+            var bar = PopupPart<Slider>(popup, "LoadingProgressBar");
+            signals.Fire(ShowLoadingScreenSignal.ShowLoading);
+            popup.SetForceShowLoadingScreenProgress(0.9f);
+
+            // As the loading scene's updater tells of its scene: just begun, then no progress known.
+            popup.SetIsLoadingScene(true);
+            popup.SetLoadingSceneProgress(0.01f);
+            Assert.Equal(0.085f, bar.value);
+            signals.Fire(ShowLoadingScreenSignal.HideLoading);
+            Assert.True(popup.Root.activeSelf);
+            popup.SetLoadingSceneProgress(-1);
+            Assert.Equal(1f, bar.value);
+
+            popup.SetIsLoadingScene(false);
+            Assert.False(popup.Root.activeSelf);
+            UnityEngine.Object.DestroyImmediate(popup.Root);
         }
     }
 }
