@@ -198,5 +198,98 @@ namespace Mellevo.Tests
             Assert.False(popup.Root.activeSelf);
             UnityEngine.Object.DestroyImmediate(popup.Root);
         }
+
+        class MouseDrag : IMouseDeltaProvider
+        {
+            public Vector2 Delta;
+
+            public Vector2 GetMouseDelta()
+            {
+                return Delta;
+            }
+        }
+
+        // The camera's shared navigation states from their installer, over a camera at the origin
+        // looking ahead at a point ten units away.
+        static DiContainer StartCamera(MouseDrag drag)
+        {
+            var container = new DiContainer();
+            container.Bind<Camera>().FromInstance(new GameObject("Camera").AddComponent<Camera>()).WhenInjectedInto<MtCamera>();
+            container.BindInterfacesAndSelfTo<MtCamera>().AsSingle();
+            container.Bind<IMouseDeltaProvider>().FromInstance(drag);
+            ScriptableObjectInstaller<MtCameraInstaller>.InstallFromResource(container);
+            container.Resolve<IMtCamera>().FocusDistance = 10;
+            return container;
+        }
+
+        [Fact]
+        public void ADragPansTheCameraAcrossItsViewAndAFreeLookSnapsBackWhenItEnds()
+        {
+            var drag = new MouseDrag { Delta = new Vector2(40, 10) };
+            var container = StartCamera(drag);
+            var camera = container.Resolve<IMtCamera>();
+            var states = container.Resolve<MtCameraStateManager>();
+
+            states.ChangeState(container.Resolve<CameraPanningState>());
+            states.Tick();
+            // The step grows with the distance to the focus point: 10 x 0.002 a pixel.
+            Assert.Equal(0f, Vector3.Distance(new Vector3(-0.8f, -0.2f, 0), camera.Position), 3);
+            Assert.Equal(Quaternion.identity, camera.Rotation);
+
+            states.ChangeState(container.Resolve<CameraFreelookSnapBackState>());
+            states.Tick();
+            Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(-10, 40, 0), camera.Rotation), 2);
+            states.ClearState();
+            Assert.Equal(Quaternion.identity, camera.Rotation);
+        }
+
+        [Fact]
+        public void AFreeLookTurnsNoFurtherThanStraightDown()
+        {
+            var drag = new MouseDrag { Delta = new Vector2(0, -300) };
+            var container = StartCamera(drag);
+            var states = container.Resolve<MtCameraStateManager>();
+
+            states.ChangeState(container.Resolve<CameraFreelookSnapBackState>());
+            states.Tick();
+
+            Assert.Equal(85f, container.Resolve<IMtCamera>().Rotation.eulerAngles.x, 2);
+        }
+
+        [Fact]
+        public void AZoomPastTheNearestDistanceStopsThereOrCarriesTheFocusPointOn()
+        {
+            var container = StartCamera(new MouseDrag());
+            var camera = container.Resolve<IMtCamera>();
+            var zoom = container.Resolve<CameraZoomUtil>();
+
+            // Ten units out, one wheel step covers a tenth of the way from the least to the largest jump.
+            zoom.ApplyDelta(1, camera, true, false);
+            Assert.Equal(8.498f, camera.FocusDistance, 3);
+
+            zoom.ApplyDelta(10, camera, true, false);
+            Assert.Equal(0.05f, camera.FocusDistance, 3);
+            Assert.Equal(9.95f, camera.Position.z, 3);
+
+            // Without the limit the camera goes on by the least jump, its focus point ahead of it.
+            zoom.ApplyDelta(1, camera, false, false);
+            Assert.Equal(0.05f, camera.FocusDistance, 3);
+            Assert.Equal(9.96f, camera.Position.z, 3);
+        }
+
+        [Fact]
+        public void AFixedCameraZoomsOnlyBetweenItsPlaceAndItsFocusPoint()
+        {
+            var container = StartCamera(new MouseDrag());
+            var camera = container.Resolve<IMtCamera>();
+            var zoom = container.Resolve<CameraZoomUtil>();
+            var focusPoint = new Vector3(0, 0, 10);
+
+            zoom.ApplyDelta(1000, camera, focusPoint, Vector3.zero, false);
+            Assert.Equal(9.95f, camera.Position.z, 3);
+
+            zoom.ApplyDelta(-1000, camera, focusPoint, Vector3.zero, false);
+            Assert.Equal(Vector3.zero, camera.Position);
+        }
     }
 }
