@@ -291,5 +291,53 @@ namespace Mellevo.Tests
             zoom.ApplyDelta(-1000, camera, focusPoint, Vector3.zero, false);
             Assert.Equal(Vector3.zero, camera.Position);
         }
+
+        [Fact]
+        public void InTheEditorThePlayerTakesTheMockArDeviceWhichOffersNoAr()
+        {
+            var container = PlayerTests.StartLessonServices();
+            ExplorerPlayerManagerInstaller.InstallFromResource(container);
+            // As the player's base installer binds the AR controller over the manager's AR device.
+            container.BindInterfacesAndSelfTo<ArDeviceController>().AsSingle();
+            container.BindFactory<IArTracker, ArTrackerController, ArTrackerController.Factory>().AsSingle();
+            var ar = container.Resolve<ArDeviceController>();
+
+            ar.Initialize();
+
+            Assert.IsType<MockArDevice>(container.Resolve<IArDevice>());
+            Assert.True(ar.Initialized.Value);
+            Assert.False(ar.IsArSupported.Value);
+            Assert.False(ar.IsPlaneTrackingSupported.Value);
+            Assert.False(ar.IsImageTrackingSupported.Value);
+            Assert.False(container.Resolve<IArCameraManager>().IsCameraEnabled);
+        }
+
+        [Fact]
+        public void InTheEditorThePlayersGlobalInstallerLeavesTheLogFilesAlone()
+        {
+            // The engine's log of the session before, which a build's start files under Logs/Previous.
+            var previous = Path.Combine(Application.persistentDataPath, "Player-prev.log");
+            var archive = Path.Combine(Application.persistentDataPath, "Logs", "Previous");
+            File.WriteAllText(previous, "last session");
+            var archived = Directory.Exists(archive) ? Directory.GetFiles(archive).Length : 0;
+            try
+            {
+                var container = new DiContainer();
+                SignalBusInstaller.Install(container);
+                AsyncProcessorInstaller.Install(container);
+                ProductSceneSettingsInstaller.Install(container);
+                ExplorerPlayerGlobalInstaller.InstallFromResource(container);
+
+                // This build is the engine editor's play mode: the command line comes from the
+                // installer's settings and no log is archived or trimmed.
+                Assert.IsType<EditorCommandLineParser>(container.Resolve<ICommandLineParser>());
+                Assert.Equal(archived, Directory.Exists(archive) ? Directory.GetFiles(archive).Length : 0);
+                Assert.True(File.Exists(previous));
+            }
+            finally
+            {
+                File.Delete(previous);
+            }
+        }
     }
 }
