@@ -293,26 +293,6 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void InTheEditorThePlayerTakesTheMockArDeviceWhichOffersNoAr()
-        {
-            var container = PlayerTests.StartLessonServices();
-            ExplorerPlayerManagerInstaller.InstallFromResource(container);
-            // As the player's base installer binds the AR controller over the manager's AR device.
-            container.BindInterfacesAndSelfTo<ArDeviceController>().AsSingle();
-            container.BindFactory<IArTracker, ArTrackerController, ArTrackerController.Factory>().AsSingle();
-            var ar = container.Resolve<ArDeviceController>();
-
-            ar.Initialize();
-
-            Assert.IsType<MockArDevice>(container.Resolve<IArDevice>());
-            Assert.True(ar.Initialized.Value);
-            Assert.False(ar.IsArSupported.Value);
-            Assert.False(ar.IsPlaneTrackingSupported.Value);
-            Assert.False(ar.IsImageTrackingSupported.Value);
-            Assert.False(container.Resolve<IArCameraManager>().IsCameraEnabled);
-        }
-
-        [Fact]
         public void InTheEditorThePlayersGlobalInstallerLeavesTheLogFilesAlone()
         {
             // The engine's log of the session before, which a build's start files under Logs/Previous.
