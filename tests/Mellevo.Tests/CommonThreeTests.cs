@@ -86,12 +86,9 @@ namespace Mellevo.Tests
             {
                 var main = StartToTheMainScene(servers.ApiUrl);
                 var portal = main.Resolve<PortalHelper>();
-                ApiHelper.AccessToken = Frames(portal.Login("alice", "alice-pass")).AccessToken;
-                ApiHelper.UserId = Frames(portal.GetCurrentUser(ApiHelper.AccessToken)).id;
-                var project = Frames(portal.GetUserProjectsAndPublishes(PortalHelper.JobType.XplorerPublish))[0].Project;
-                var room = Frames(portal.CreateRoom(int.Parse(project.Id), new string[0], "Intro"));
+                SignIn(portal, "alice", "alice-pass");
                 var settings = main.Resolve<ProductSceneSettings>();
-                settings.Server.MultiplayerRoomId = room.id;
+                settings.Server.MultiplayerRoomId = HostRoom(portal);
 
                 // As the launch controller tells of a room it cannot reach: the error screen asks the
                 // server whether the user is still in the room before it offers to reconnect.
@@ -105,6 +102,45 @@ namespace Mellevo.Tests
                 // Back in the main scene, whose frontend asks for a lesson again.
                 Assert.True(Frames(() => Scene("CriticalErrorScene") == null && Scene(Program.MainScene) != null));
                 Assert.True(settings.Frontend.PromptForLesson);
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                Stop();
+            }
+        }
+
+        // Signed in as the log-in screen keeps it.
+        static void SignIn(PortalHelper portal, string user, string password)
+        {
+            ApiHelper.AccessToken = Frames(portal.Login(user, password)).AccessToken;
+            ApiHelper.UserId = Frames(portal.GetCurrentUser(ApiHelper.AccessToken)).id;
+        }
+
+        // A room for the signed-in user's project, with no one else in it.
+        static string HostRoom(PortalHelper portal)
+        {
+            var project = Frames(portal.GetUserProjectsAndPublishes(PortalHelper.JobType.XplorerPublish))[0].Project;
+            return Frames(portal.CreateRoom(int.Parse(project.Id), new string[0], "Intro")).id;
+        }
+
+        [Fact]
+        public void AUserNoLongerInTheRoomIsOfferedOnlyTheWayBackToTheMenu()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            try
+            {
+                var main = StartToTheMainScene(servers.ApiUrl);
+                var portal = main.Resolve<PortalHelper>();
+                SignIn(portal, "alice", "alice-pass");
+                main.Resolve<ProductSceneSettings>().Server.MultiplayerRoomId = HostRoom(portal);
+                SignIn(portal, "bob", "bob-pass");
+
+                main.Resolve<SignalBus>().Fire(new LoadCriticalErrorSignal("Cannot Connect to Server: refused", false, true));
+
+                Assert.True(Frames(() => Part<MgText>("txt_ButtonOne")?.text == "Quit to Menu"));
+                Assert.Null(Part<MgButton>("btn_ButtonTwo"));
             }
             finally
             {
