@@ -84,11 +84,8 @@ namespace Mellevo.Tests
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             try
             {
-                var main = StartToTheMainScene(servers.ApiUrl);
-                var portal = main.Resolve<PortalHelper>();
-                SignIn(portal, "alice", "alice-pass");
+                var main = StartInAliceRoom(servers.ApiUrl);
                 var settings = main.Resolve<ProductSceneSettings>();
-                settings.Server.MultiplayerRoomId = HostRoom(portal);
 
                 // As the launch controller tells of a room it cannot reach: the error screen asks the
                 // server whether the user is still in the room before it offers to reconnect.
@@ -118,11 +115,15 @@ namespace Mellevo.Tests
             ApiHelper.UserId = Frames(portal.GetCurrentUser(ApiHelper.AccessToken)).id;
         }
 
-        // A room for the signed-in user's project, with no one else in it.
-        static string HostRoom(PortalHelper portal)
+        // The program started, alice signed in and in the room she hosts for her project, alone.
+        static DiContainer StartInAliceRoom(string apiUrl)
         {
+            var main = StartToTheMainScene(apiUrl);
+            var portal = main.Resolve<PortalHelper>();
+            SignIn(portal, "alice", "alice-pass");
             var project = Frames(portal.GetUserProjectsAndPublishes(PortalHelper.JobType.XplorerPublish))[0].Project;
-            return Frames(portal.CreateRoom(int.Parse(project.Id), new string[0], "Intro")).id;
+            main.Resolve<ProductSceneSettings>().Server.MultiplayerRoomId = Frames(portal.CreateRoom(int.Parse(project.Id), new string[0], "Intro")).id;
+            return main;
         }
 
         [Fact]
@@ -131,11 +132,8 @@ namespace Mellevo.Tests
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             try
             {
-                var main = StartToTheMainScene(servers.ApiUrl);
-                var portal = main.Resolve<PortalHelper>();
-                SignIn(portal, "alice", "alice-pass");
-                main.Resolve<ProductSceneSettings>().Server.MultiplayerRoomId = HostRoom(portal);
-                SignIn(portal, "bob", "bob-pass");
+                var main = StartInAliceRoom(servers.ApiUrl);
+                SignIn(main.Resolve<PortalHelper>(), "bob", "bob-pass");
 
                 main.Resolve<SignalBus>().Fire(new LoadCriticalErrorSignal("Cannot Connect to Server: refused", false, true));
 
