@@ -245,7 +245,7 @@ namespace ModestTree.Mellevo
 
             MgMonoControl gradientRange = ui.Get<MgMonoControl>("colorBackground");
             MgGradientBackground gradientBackground = gradientRange.gameObject.AddComponent<MgGradientBackground>();
-            gradientBackground.Direction = MgSlider.Direction.BottomToTop;
+            gradientBackground.Direction = MgSliderDirection.BottomToTop;
             // Seven hue parts with saturation, value and alpha held at full strength, stacked from
             // bottom to top.
             gradientBackground.Count = 7;

@@ -131,6 +131,13 @@ namespace ModestTree.Dalrelor
         {
             Color,
             Hue,
+            // The older pickers' names (020): a channel's range drawn from the current colour, a
+            // hue step, a fixed colour.
+            Rrange,
+            Grange,
+            Brange,
+            H = Hue,
+            Flat = Color,
         }
 
         public class GradientPart
