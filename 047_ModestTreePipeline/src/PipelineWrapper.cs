@@ -64,6 +64,11 @@ namespace ModestTree.Pipeline
                 PipelineServers = pipeline.BuildServers,
                 AutoCleanProductions = !pipeline.PreserveOldProductions,
                 PromptsUtil = _promptUtil,
+                // Tried in order: the project folder, its git history (for a commit), then the
+                // portal; a remote project skips the first two.
+                ProjectSources = (pipeline.ForceRemoteProject ? new ProjectProviderSource[0]
+                        : new[] { ProjectProviderSource.Local, ProjectProviderSource.GitReadOnly })
+                    .Append(pipeline.UseSparseFileSystem ? ProjectProviderSource.PortalSparse : ProjectProviderSource.PortalReadOnly).ToArray(),
             };
 
             if (!pipeline.IgnorePlugins)

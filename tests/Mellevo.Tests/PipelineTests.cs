@@ -79,7 +79,7 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void TheEditorsPipelineInstallerWiresAPipelineOverTheSceneSettingsProject()
+        public async Task TheEditorsPipelineInstallerWiresAPipelineOverTheSceneSettingsProject()
         {
             var container = new DiContainer();
             SignalBusInstaller.Install(container);
@@ -99,7 +99,44 @@ namespace Mellevo.Tests
                 // Created on first resolve, since the installer was told to create it on inject.
                 Assert.NotNull(wrapper.Facade);
                 Assert.IsType<TalsalioPipelinePromptsUtil>(container.Resolve<PipelinePromptUtil>());
+
+                // The scene settings give the project's sources, so the wrapper's pipeline scans it.
+                await wrapper.Facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+                Assert.NotNull(wrapper.MetaRoot.FindPath("Scripts/door.txt"));
             }
+        }
+
+        [Fact]
+        public async Task AFileIsConvertedToItsValueAndAReopenedPipelineReadsItFromTheCache()
+        {
+            var path = Path.Combine(_project, "targets.platforms");
+            ProductionInfo first;
+            using (var facade = CreateFacade())
+            {
+                facade.MetaUtil.SerializeToXml("Value", PipelinePlatforms.Pc | PipelinePlatforms.Android).Save(path);
+                await facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+                var node = facade.MetaRoot.FindPath("targets.platforms");
+
+                Assert.Equal(PipelinePlatforms.Pc | PipelinePlatforms.Android,
+                    await facade.ProcessToValue<PipelinePlatforms>(new PipelineLog(), CancellationToken.None, node, PipelinePlatforms.Pc));
+                first = await Export(facade, node);
+            }
+
+            using (var facade = CreateFacade())
+            {
+                await facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+                var again = await Export(facade, facade.MetaRoot.FindPath("targets.platforms"));
+
+                Assert.Equal(first.ProductionKey, again.ProductionKey);
+                Assert.Equal(PipelinePlatforms.Pc | PipelinePlatforms.Android, (PipelinePlatforms)again.Value);
+            }
+        }
+
+        static Task<ProductionInfo> Export(PipelineFacade facade, MetaNode node)
+        {
+            var toolchain = facade.MetaRegistry.SolveToolchain(
+                node.BindingKey, BindingKey.FromType<PipelinePlatforms>(), PipelinePlatforms.Pc);
+            return facade.ProcessExport(new PipelineLog(), CancellationToken.None, node, toolchain);
         }
     }
 }
