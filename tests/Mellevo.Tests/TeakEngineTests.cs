@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ModestTree.Mellevo;
 using ModestTree.Teak.Engine;
 using ModestTree.Util;
+using UniRx;
 using Xunit;
 using Zenject;
 using Assert = Xunit.Assert;
@@ -169,6 +171,48 @@ namespace Mellevo.Tests
 
             var error = Assert.ThrowsAny<Exception>(() => thread.ExecuteValue(1));
             Assert.Contains("Yield", error.Message);
+        }
+
+        [Fact]
+        public void AScriptErrorIsReportedWithTheLineOfItsSource()
+        {
+            // What the compiler writes for line 3 of Door.teak, "return dor.Open();", when "dor"
+            // names nothing: the error stands in the code and is raised where it runs.
+            var source = new TeakFileSource(Guid.NewGuid(), "Door.teak", 3, 12, 3, 15);
+            var open = Method("Open", 0, 0, new BlockSyntax(new TeakSyntax[]
+            {
+                new SourceSyntax(source, new ReturnSyntax(new InvalidSyntax(null, "the name 'dor' does not exist"), null)),
+            }));
+            var intType = new SymbolData
+            {
+                Assembly = "Lesson", RuntimeLabel = "int", Name = "int", SystemName = "System.Int32",
+                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
+            };
+            var assembly = new TeakAssembly("Lesson");
+            foreach (var symbol in new[] { intType, open })
+            {
+                assembly.AddSymbolData(symbol);
+                assembly.RegisterSymbolData(symbol);
+            }
+            assembly.AddGlobalReference("Open");
+            assembly.FinalizeAssembly();
+            var runtime = new TeakRuntime(assembly);
+            Assert.True(runtime.TryLookupGlobalMethodByName("Open", out var method));
+
+            var threads = new TeakThreadManager();
+            threads.LoadProgram(runtime);
+            TeakFork reported = null;
+            threads.UncaughtExceptionStream.Subscribe(fork => reported = fork);
+            threads.StartProgram(true);
+            threads.StartRootFork(new TeakDelegate(null, method, method.GetRuntimeSyntax(runtime)));
+            for (var i = 0; i < 5 && reported == null; i++)
+            {
+                threads.AdvanceTeakExecution();
+            }
+
+            Assert.NotNull(reported);
+            Assert.Contains("'dor'", reported.LastException.Message);
+            Assert.Equal(3, Assert.Single(reported.LastExceptionSources.OfType<TeakFileSource>()).StartLine);
         }
     }
 }
