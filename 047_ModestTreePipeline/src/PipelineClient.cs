@@ -37,8 +37,6 @@ namespace ModestTree.Pipeline
             _metaUtil = metaUtil;
             _projectProvider = projectProvider;
             _productionCache = productionCache;
-            // Productions of earlier runs are read back from the temp folder.
-            _productionCache.Load(true);
             _hashCache = hashCache;
             _tempFileSystem = new TempFileSystemProvider(Path.Combine(settings.ProjectTempPath, "Temp"));
             ProductionResolverFactory = productionResolverFactory;
@@ -213,9 +211,7 @@ namespace ModestTree.Pipeline
             ToolchainInfo toolchain, object value, BindingDeclaration.Usages usage)
         {
             var key = Guid.NewGuid();
-            // A node's own content is processed in a production cache entry, kept once valid.
-            var item = value == null && node.AssetKey != null ? _productionCache.Start(node) : null;
-            var workingDirectory = item?.WorkingPath ?? Path.Combine(TempDirectoryPath, "Process", key.ToString());
+            var workingDirectory = Path.Combine(TempDirectoryPath, "Process", key.ToString());
             Directory.CreateDirectory(workingDirectory);
 
             var builder = ProcessBuilderFactory.Create(log, node, toolchain.Platforms, key, workingDirectory);
@@ -225,12 +221,7 @@ namespace ModestTree.Pipeline
                 builder.InitializeContent(node.BindingKey, node.Content);
 
             var isValid = await builder.RunProcessToolchain(log, cancel, toolchain);
-            var production = CreateProduction(builder, node, toolchain, isValid, usage);
-            if (item != null && isValid)
-                _productionCache.EndBuild(item, production, PathUtil.GetFileOrDirectorySize(workingDirectory));
-            else if (item != null)
-                _productionCache.Abort(item);
-            return production;
+            return CreateProduction(builder, node, toolchain, isValid, usage);
         }
 
         ProductionInfo CreateProduction(PipelineBuilder builder, MetaNode node, ToolchainInfo toolchain,

@@ -107,36 +107,18 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public async Task AFileIsConvertedToItsValueAndAReopenedPipelineReadsItFromTheCache()
+        public async Task AFileIsConvertedToItsValueThroughItsToolchain()
         {
-            var path = Path.Combine(_project, "targets.platforms");
-            ProductionInfo first;
             using (var facade = CreateFacade())
             {
-                facade.MetaUtil.SerializeToXml("Value", PipelinePlatforms.Pc | PipelinePlatforms.Android).Save(path);
+                facade.MetaUtil.SerializeToXml("Value", PipelinePlatforms.Pc | PipelinePlatforms.Android)
+                    .Save(Path.Combine(_project, "targets.platforms"));
                 await facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
                 var node = facade.MetaRoot.FindPath("targets.platforms");
 
                 Assert.Equal(PipelinePlatforms.Pc | PipelinePlatforms.Android,
                     await facade.ProcessToValue<PipelinePlatforms>(new PipelineLog(), CancellationToken.None, node, PipelinePlatforms.Pc));
-                first = await Export(facade, node);
             }
-
-            using (var facade = CreateFacade())
-            {
-                await facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
-                var again = await Export(facade, facade.MetaRoot.FindPath("targets.platforms"));
-
-                Assert.Equal(first.ProductionKey, again.ProductionKey);
-                Assert.Equal(PipelinePlatforms.Pc | PipelinePlatforms.Android, (PipelinePlatforms)again.Value);
-            }
-        }
-
-        static Task<ProductionInfo> Export(PipelineFacade facade, MetaNode node)
-        {
-            var toolchain = facade.MetaRegistry.SolveToolchain(
-                node.BindingKey, BindingKey.FromType<PipelinePlatforms>(), PipelinePlatforms.Pc);
-            return facade.ProcessExport(new PipelineLog(), CancellationToken.None, node, toolchain);
         }
     }
 }
