@@ -1,0 +1,93 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using ModestTree.Common;
+using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Unity;
+using ModestTree.Mellevo.Explorer;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Zenject;
+using UserProfile = ModestTree.Common.PortalHelper.UserProfile;
+
+namespace Mellevo.Tests
+{
+    public class FrontendSettingsTests
+    {
+        [Fact]
+        public void TheAvatarScreenSavesThePickedAvatarToTheUsersProfile()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = Views(frontend);
+            var view = views.Resolve<AvatarSettingsView.Factory>().Create(Screen("AvatarSettingsScreen"));
+            var alice = servers.Data.Users.Single(user => user.Username == "alice");
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                ApiHelper.UserId = alice.Id;
+                ApiHelper.AccessToken = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Login("alice", "alice-pass")).AccessToken;
+                var avatar = frontend.Resolve<AvatarSettingsController>().StartAvatarSettings(true, stop.Token);
+                Until(() => view.Panel.Root.gameObject.activeInHierarchy, avatar);
+                Assert.True(view.Panel.NextButton.gameObject.activeSelf);
+
+                // The user picks the human and presses "Next"; the choice goes to the portal.
+                Press(view.Panel.SelectHumanButton);
+                Assert.True(view.Panel.Color5Panel.gameObject.activeSelf);
+                Press(view.Panel.NextButton);
+                Assert.True(FrontendTests.Frames(avatar));
+                Until(() => (string)alice.Profile["avatarName"] != "Droid1", avatar);
+
+                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
+                Assert.Equal(UserProfile.AvatarNames.HumanMale, Enum.Parse<UserProfile.AvatarNames>((string)alice.Profile["avatarName"]));
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        // As the frontend installer's view factory makes the views' subcontainer.
+        static DiContainer Views(DiContainer frontend)
+        {
+            var views = frontend.CreateSubContainer();
+            ExplorerPlayerFrontendViewInstaller.Install(views);
+            return views;
+        }
+
+        static RectTransform Screen(string name)
+        {
+            return new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+        }
+
+        // As the input system dispatches a left click on the button.
+        static void Press(IMgButton pressed)
+        {
+            var button = (MgButton)pressed;
+            var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
+            click.SetEventTarget(button);
+            button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+        }
+
+        // Runs frames until the condition holds or the task fails.
+        static void Until(Func<bool> condition, Task task)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition() && !task.IsFaulted && clock.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(1);
+            }
+            Assert.False(task.IsFaulted, task.Exception?.ToString());
+        }
+    }
+}
