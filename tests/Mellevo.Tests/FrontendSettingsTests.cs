@@ -7,7 +7,10 @@ using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Unity;
+using ModestTree.Frontend;
+using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -53,6 +56,57 @@ namespace Mellevo.Tests
                 stop.Cancel();
                 view.Dispose();
                 FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheSettingsScreenSavesVrAndLanguageAndConnectsToTheTypedServer()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = Views(frontend);
+            var view = views.Resolve<SettingsView.Factory>().Create(Screen("SettingsScreen"));
+            var savedSettings = frontend.Resolve<SavedSettingsHelper>();
+            var savedBefore = File.Exists(savedSettings.FilePath) ? File.ReadAllText(savedSettings.FilePath) : null;
+            FrontendToastMessageSignal toast = null;
+            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                var settings = frontend.Resolve<SettingsController>().StartSettings(stop.Token);
+                Until(() => view.Panel.Root.gameObject.activeInHierarchy, settings);
+                Assert.False(view.Panel.VrToggleCheck.gameObject.activeSelf);
+
+                // VR on, the next language down the list, then a server typed and connected to.
+                Press(view.Panel.VrToggleButton);
+                view.Panel.LanguageDropdown.SelectNext();
+                var language = ((System.Globalization.CultureInfo)view.Panel.LanguageDropdown.SelectedOption.Tag).Name;
+                view.Panel.ServerUrlField.SetTextModified(servers.ApiUrl + "/");
+                Press(view.Panel.ConnectToServerButton);
+                Assert.True(FrontendTests.Frames(settings));
+
+                Assert.True(view.Panel.VrToggleCheck.gameObject.activeSelf);
+                var saved = new SavedSettingsHelper(savedSettings.FilePath).GetSettings();
+                Assert.True(saved.Vr.VrPreference);
+                Assert.Equal(language, saved.LanguageInfo.UserPreferredLanguage);
+                Assert.Equal(language, frontend.Resolve<ProductSceneSettings>().LanguageInfo.UserPreferredLanguage);
+                Assert.Equal(servers.ApiUrl, saved.Login.ApiUrl);
+                Assert.Equal("Connect to Server", toast.Title);
+            }
+            finally
+            {
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+                if (savedBefore == null)
+                {
+                    File.Delete(savedSettings.FilePath);
+                }
+                else
+                {
+                    File.WriteAllText(savedSettings.FilePath, savedBefore);
+                }
             }
         }
 
