@@ -524,7 +524,7 @@ namespace ModestTree.Util
 
             // A Component or GameObject source is searched for a sibling component of the
             // requested type on the same GameObject.
-            if (valueType.DerivesFromOrEqual<Component>())
+            if (valueType.DerivesFromOrEqual<Component>() || valueType.IsInterface)
             {
                 Component comp = null;
 

@@ -32,6 +32,8 @@ namespace Servers
             api.MapGet("features", (HttpContext c) => WithUser(c, data, user => Ok(data.Features)));
             api.MapGet("settings/profilefields", () => Ok(data.ProfileFields));
             api.MapGet("release/latest", () => Ok(data.Releases));
+            // The installer that a release's download link gives (a few bytes named after the product).
+            api.MapGet("release/{name}/installer", (string name) => Results.Bytes(Encoding.UTF8.GetBytes("installer of " + name), "application/octet-stream"));
 
             api.MapPost("auth/token", async c => await Write(c, Token(await Body(c), data)));
             api.MapPost("auth/token/upgrade", async c => await Write(c, WithSession(c, data, session => Ok(TokenResponse(session, null)))));

@@ -149,6 +149,43 @@ namespace Mellevo.Tests
             }
         }
 
+        [Fact]
+        public void TheUpdatePopupTakenDownloadsTheInstallerOfTheRelease()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var popups = Views(frontend).Resolve<PopupView>();
+            var before = UnityEngine.Object.FindObjectsOfType<MgButton>(true);
+            string installer = null;
+
+            try
+            {
+                // As the view container's initializable manager starts it.
+                popups.Initialize();
+                // As ProductVersionController asks when the server's release is newer than the app.
+                var update = frontend.Resolve<PopupController>().ShowUpdatePopup(false, "Would you like to update?", "1.0.0", "1.1.0");
+                var updateButton = UnityEngine.Object.FindObjectsOfType<MgButton>().Except(before).Single(button => button.name == "UpdateButton");
+                Assert.Contains(updateButton.transform.parent.GetComponentsInChildren<MgText>(), text => text.Text == "1.1.0");
+                Press(updateButton);
+                Assert.True(FrontendTests.Frames(update));
+
+                installer = FrontendTests.Frames(frontend.Resolve<InstallerDownloadController>().StartDownload(
+                    servers.ApiUrl + "/release/xplorerplayerpc/installer", CancellationToken.None));
+
+                Assert.Equal(".exe", Path.GetExtension(installer));
+                Assert.Equal("installer of xplorerplayerpc", File.ReadAllText(installer));
+            }
+            finally
+            {
+                popups.Dispose();
+                FrontendTests.Stop();
+                if (installer != null)
+                {
+                    File.Delete(installer);
+                }
+            }
+        }
+
         // As the frontend installer's view factory makes the views' subcontainer.
         static DiContainer Views(DiContainer frontend)
         {
