@@ -186,6 +186,40 @@ namespace Mellevo.Tests
             }
         }
 
+        [Fact]
+        public void ADismissedMaintenanceNoticeIsMarkedReadOnThePortal()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var notifications = frontend.Resolve<UserNotificationController>();
+            FrontendToastMessageSignal toast = null;
+            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                // As the frontend container's initializable manager starts it.
+                frontend.Resolve<ServerMaintenanceController>().Initialize();
+                ApiHelper.AccessToken = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Login("alice", "alice-pass")).AccessToken;
+                var polling = notifications.StartPollingNotifications(1, stop.Token);
+                Until(() => toast != null, polling);
+                Assert.False(notifications.UserNotifications.Single().Value.read);
+
+                // The user closes the toast; the next poll brings the notice back as read.
+                toast.OnDismissed();
+                Until(() => notifications.UserNotifications.Single().Value.read, polling);
+
+                Assert.True(notifications.UserNotifications.Single().Value.read);
+                Assert.True(servers.Data.ReadNotifications.Single().Value);
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                stop.Cancel();
+                FrontendTests.Stop();
+            }
+        }
+
         // As the frontend installer's view factory makes the views' subcontainer.
         static DiContainer Views(DiContainer frontend)
         {
