@@ -220,6 +220,51 @@ namespace Mellevo.Tests
             }
         }
 
+        [Fact]
+        public void CtrlLInTheFrontendRaisesTheCriticalErrorTestUnlessAPopupHoldsTheKeys()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var input = frontend.Resolve<MgInputManager>();
+            var hotkeys = frontend.Resolve<ExplorerPlayerFrontendHotkeyHandler>();
+            var events = frontend.Resolve<UnityEventManager>();
+            var errors = 0;
+            frontend.Resolve<SignalBus>().Subscribe<LoadCriticalErrorSignal>(_ => errors++);
+
+            try
+            {
+                // As the frontend container's initializable and tickable managers run them.
+                input.Initialize();
+                hotkeys.Initialize();
+                hotkeys.AddLock();
+                PressCtrlL(input, events);
+                Assert.Equal(0, errors);
+
+                hotkeys.RemoveLock();
+                PressCtrlL(input, events);
+                Assert.Equal(1, errors);
+            }
+            finally
+            {
+                hotkeys.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        // As the engine reports Ctrl held (its GUI event, which the engine's stand-in does not send) and L pressed.
+        static void PressCtrlL(MgInputManager input, UnityEventManager events)
+        {
+            input.Tick();
+            Event.current = new Event { control = true };
+            events.SendMessage("OnGUI");
+            UnityEngine.Input.SetKey(KeyCode.L, true);
+            input.Tick();
+            UnityEngine.Input.SetKey(KeyCode.L, false);
+            Event.current = new Event();
+            events.SendMessage("OnGUI");
+            input.Tick();
+        }
+
         // As the frontend installer's view factory makes the views' subcontainer.
         static DiContainer Views(DiContainer frontend)
         {
