@@ -170,6 +170,7 @@ namespace ModestTree.Mellevo.Explorer
             Container.BindInterfacesAndSelfTo<PopupView>().AsSingle();
 
             // ---------- Singleplayer Popup
+            Container.BindInterfacesTo<LanguageDropdownBinder>().AsTransient();
             Container.BindUiFactory("PopupWindow", "EntryPointPopups@FrontendPopupWindowCloseButton")
                 .WhenInjectedInto<EntryPointSingleplayerPopup>();
             Container.BindUiFactory("PopupAppearance", "EntryPointPopups@LaunchSingleplayerPopup")
