@@ -1,0 +1,302 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using ModestTree.Common;
+using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Unity;
+using ModestTree.Frontend;
+using ModestTree.Mellevo;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Zenject;
+using UserProfile = ModestTree.Common.PortalHelper.UserProfile;
+
+namespace Mellevo.Tests
+{
+    public class FrontendSettingsTests
+    {
+        [Fact]
+        public void TheAvatarScreenSavesThePickedAvatarToTheUsersProfile()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = Views(frontend);
+            var view = views.Resolve<AvatarSettingsView.Factory>().Create(Screen("AvatarSettingsScreen"));
+            var alice = servers.Data.Users.Single(user => user.Username == "alice");
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                ApiHelper.UserId = alice.Id;
+                ApiHelper.AccessToken = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Login("alice", "alice-pass")).AccessToken;
+                var avatar = frontend.Resolve<AvatarSettingsController>().StartAvatarSettings(true, stop.Token);
+                Until(() => view.Panel.Root.gameObject.activeInHierarchy, avatar);
+                Assert.True(view.Panel.NextButton.gameObject.activeSelf);
+
+                // The user picks the human and presses "Next"; the choice goes to the portal.
+                Press(view.Panel.SelectHumanButton);
+                Assert.True(view.Panel.Color5Panel.gameObject.activeSelf);
+                Press(view.Panel.NextButton);
+                Assert.True(FrontendTests.Frames(avatar));
+                Until(() => (string)alice.Profile["avatarName"] != "Droid1", avatar);
+
+                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
+                Assert.Equal(UserProfile.AvatarNames.HumanMale, Enum.Parse<UserProfile.AvatarNames>((string)alice.Profile["avatarName"]));
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheSettingsScreenSavesVrAndLanguageAndConnectsToTheTypedServer()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = Views(frontend);
+            var view = views.Resolve<SettingsView.Factory>().Create(Screen("SettingsScreen"));
+            var savedSettings = frontend.Resolve<SavedSettingsHelper>();
+            var savedBefore = File.Exists(savedSettings.FilePath) ? File.ReadAllText(savedSettings.FilePath) : null;
+            FrontendToastMessageSignal toast = null;
+            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                var settings = frontend.Resolve<SettingsController>().StartSettings(stop.Token);
+                Until(() => view.Panel.Root.gameObject.activeInHierarchy, settings);
+                Assert.False(view.Panel.VrToggleCheck.gameObject.activeSelf);
+
+                // VR on, the next language down the list, then a server typed and connected to.
+                Press(view.Panel.VrToggleButton);
+                view.Panel.LanguageDropdown.SelectNext();
+                var language = ((System.Globalization.CultureInfo)view.Panel.LanguageDropdown.SelectedOption.Tag).Name;
+                view.Panel.ServerUrlField.SetTextModified(servers.ApiUrl + "/");
+                Press(view.Panel.ConnectToServerButton);
+                Assert.True(FrontendTests.Frames(settings));
+
+                Assert.True(view.Panel.VrToggleCheck.gameObject.activeSelf);
+                var saved = new SavedSettingsHelper(savedSettings.FilePath).GetSettings();
+                Assert.True(saved.Vr.VrPreference);
+                Assert.Equal(language, saved.LanguageInfo.UserPreferredLanguage);
+                Assert.Equal(language, frontend.Resolve<ProductSceneSettings>().LanguageInfo.UserPreferredLanguage);
+                Assert.Equal(servers.ApiUrl, saved.Login.ApiUrl);
+                Assert.Equal("Connect to Server", toast.Title);
+            }
+            finally
+            {
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+                if (savedBefore == null)
+                {
+                    File.Delete(savedSettings.FilePath);
+                }
+                else
+                {
+                    File.WriteAllText(savedSettings.FilePath, savedBefore);
+                }
+            }
+        }
+
+        [Fact]
+        public void TheNavigationBarShowsTheSignedInUserAndSignsOutFromItsProfileMenu()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = Views(frontend);
+            var view = views.Resolve<NavigationBarView.Factory>().Create(Screen("NavigationBar"));
+            var projects = views.Resolve<ProjectsView.Factory>().Create(Screen("ProjectsScreen"));
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                ApiHelper.UserId = servers.Data.Users.Single(user => user.Username == "alice").Id;
+                ApiHelper.AccessToken = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Login("alice", "alice-pass")).AccessToken;
+                frontend.Resolve<ProductSceneSettings>().Server.Username = "alice";
+                var navigation = frontend.Resolve<NavigationBarController>().StartNavigationBar(stop.Token);
+                Until(() => view.ProfilePanel.UserIdText.Text == "alice@example.com", navigation);
+                Assert.Equal("alice@example.com", view.ProfilePanel.UserIdText.Text);
+                Assert.Equal("A", view.ProfilePanel.UserProfileImageText.Text);
+
+                // The profile menu opens, and "Sign out" in it ends the signed-in screens.
+                Press(view.ProfilePanel.ProfileOptionsButton);
+                Assert.True(view.ProfilePanel.ProfileOptionsList.gameObject.activeSelf);
+                Press(view.ProfilePanel.SignoutButton);
+
+                Assert.Equal(NavigationBarController.Result.Logout, FrontendTests.Frames(navigation));
+                Assert.False(view.ProfilePanel.ProfileOptionsList.gameObject.activeSelf);
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                stop.Cancel();
+                projects.Dispose();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheUpdatePopupTakenDownloadsTheInstallerOfTheRelease()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var popups = Views(frontend).Resolve<PopupView>();
+            var before = UnityEngine.Object.FindObjectsOfType<MgButton>(true);
+            string installer = null;
+
+            try
+            {
+                // As the view container's initializable manager starts it.
+                popups.Initialize();
+                // As ProductVersionController asks when the server's release is newer than the app.
+                var update = frontend.Resolve<PopupController>().ShowUpdatePopup(false, "Would you like to update?", "1.0.0", "1.1.0");
+                var updateButton = UnityEngine.Object.FindObjectsOfType<MgButton>().Except(before).Single(button => button.name == "UpdateButton");
+                Assert.Contains(updateButton.transform.parent.GetComponentsInChildren<MgText>(), text => text.Text == "1.1.0");
+                Press(updateButton);
+                Assert.True(FrontendTests.Frames(update));
+
+                installer = FrontendTests.Frames(frontend.Resolve<InstallerDownloadController>().StartDownload(
+                    servers.ApiUrl + "/release/xplorerplayerpc/installer", CancellationToken.None));
+
+                Assert.Equal(".exe", Path.GetExtension(installer));
+                Assert.Equal("installer of xplorerplayerpc", File.ReadAllText(installer));
+            }
+            finally
+            {
+                popups.Dispose();
+                FrontendTests.Stop();
+                if (installer != null)
+                {
+                    File.Delete(installer);
+                }
+            }
+        }
+
+        [Fact]
+        public void ADismissedMaintenanceNoticeIsMarkedReadOnThePortal()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var notifications = frontend.Resolve<UserNotificationController>();
+            FrontendToastMessageSignal toast = null;
+            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                // As the frontend container's initializable manager starts it.
+                frontend.Resolve<ServerMaintenanceController>().Initialize();
+                ApiHelper.AccessToken = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Login("alice", "alice-pass")).AccessToken;
+                var polling = notifications.StartPollingNotifications(1, stop.Token);
+                Until(() => toast != null, polling);
+                Assert.False(notifications.UserNotifications.Single().Value.read);
+
+                // The user closes the toast; the next poll brings the notice back as read.
+                toast.OnDismissed();
+                Until(() => notifications.UserNotifications.Single().Value.read, polling);
+
+                Assert.True(notifications.UserNotifications.Single().Value.read);
+                Assert.True(servers.Data.ReadNotifications.Single().Value);
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                stop.Cancel();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void CtrlLInTheFrontendRaisesTheCriticalErrorTestUnlessAPopupHoldsTheKeys()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var input = frontend.Resolve<MgInputManager>();
+            var hotkeys = frontend.Resolve<ExplorerPlayerFrontendHotkeyHandler>();
+            var events = frontend.Resolve<UnityEventManager>();
+            var errors = 0;
+            frontend.Resolve<SignalBus>().Subscribe<LoadCriticalErrorSignal>(_ => errors++);
+
+            try
+            {
+                // As the frontend container's initializable and tickable managers run them.
+                input.Initialize();
+                hotkeys.Initialize();
+                hotkeys.AddLock();
+                PressCtrlL(input, events);
+                Assert.Equal(0, errors);
+
+                hotkeys.RemoveLock();
+                PressCtrlL(input, events);
+                Assert.Equal(1, errors);
+            }
+            finally
+            {
+                hotkeys.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        // As the engine reports Ctrl held (its GUI event, which the engine's stand-in does not send) and L pressed.
+        static void PressCtrlL(MgInputManager input, UnityEventManager events)
+        {
+            input.Tick();
+            Event.current = new Event { control = true };
+            events.SendMessage("OnGUI");
+            UnityEngine.Input.SetKey(KeyCode.L, true);
+            input.Tick();
+            UnityEngine.Input.SetKey(KeyCode.L, false);
+            Event.current = new Event();
+            events.SendMessage("OnGUI");
+            input.Tick();
+        }
+
+        // As the frontend installer's view factory makes the views' subcontainer.
+        static DiContainer Views(DiContainer frontend)
+        {
+            var views = frontend.CreateSubContainer();
+            ExplorerPlayerFrontendViewInstaller.Install(views);
+            return views;
+        }
+
+        static RectTransform Screen(string name)
+        {
+            return new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+        }
+
+        // As the input system dispatches a left click on the button.
+        static void Press(IMgButton pressed)
+        {
+            var button = (MgButton)pressed;
+            var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
+            click.SetEventTarget(button);
+            button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+        }
+
+        // Runs frames until the condition holds or the task fails.
+        static void Until(Func<bool> condition, Task task)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition() && !task.IsFaulted && clock.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(1);
+            }
+            Assert.False(task.IsFaulted, task.Exception?.ToString());
+        }
+    }
+}
