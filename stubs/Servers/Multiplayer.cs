@@ -1,8 +1,11 @@
 // Stand-in of the multiplayer WebSocket server (a game's server): a client connects to "/" with
 // the "explorer" subprotocol, gets an auth challenge, answers with its room, user and token, gets
-// the room's startup (commands so far, users, last full state), and from then on each of its
-// messages goes to the others in its room. Frames are the program's own Message envelopes; the
-// stand-in reads and writes them through an IMultiplayerCodec (see Host.MultiplayerCodec).
+// the room's startup (commands so far, users, every player's last state), and from then on each of
+// its commands, scene object updates and user messages goes to the others in its room. A player
+// state update is kept as that user's state, and the room's full state (every player's) goes to the
+// others. A room's first command makes its presenter (the portal room's, or a test room's first user)
+// the presenter. Frames are the program's own Message envelopes; the stand-in reads and writes them
+// through an IMultiplayerCodec (see Host.MultiplayerCodec).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,7 +36,11 @@ namespace Servers
         int MessageType(byte[] frame);
         AuthResponse ReadAuthResponse(byte[] frame);
         byte[] AuthChallenge(int serverProtocolVersion);
-        byte[] Startup(IReadOnlyList<byte[]> commandFrames, IReadOnlyList<(string UserId, bool IsConnected)> users, byte[] fullStateFrame);
+        byte[] Startup(IReadOnlyList<byte[]> commandFrames, IReadOnlyList<(string UserId, bool IsConnected)> users, IReadOnlyList<(string UserId, byte[] PlayerStateFrame)> players);
+        /// <summary>A full state of the given players, each from its last player state frame, owned by its user.</summary>
+        byte[] FullState(IReadOnlyList<(string UserId, byte[] PlayerStateFrame)> players);
+        /// <summary>A command frame that makes the user the presenter.</summary>
+        byte[] Presenter(string userId);
         byte[] User(string userId, bool isConnected);
         byte[] Disconnect(string reason);
     }
@@ -44,7 +51,7 @@ namespace Servers
         public const int ProtocolVersion = 3;
 
         // The message numbers of the program's protocol.
-        const int PlayerUpdate = 0, FullState = 1, Command = 2, UserMessage = 3, SceneObjectUpdate = 8;
+        const int PlayerUpdate = 0, Command = 2, UserMessage = 3, SceneObjectUpdate = 8;
 
         class Client
         {
@@ -57,7 +64,7 @@ namespace Servers
         {
             public readonly List<Client> Clients = new List<Client>();
             public readonly List<byte[]> Commands = new List<byte[]>();
-            public byte[] FullState;
+            public readonly Dictionary<string, byte[]> PlayerStates = new Dictionary<string, byte[]>();
         }
 
         readonly Data _data;
@@ -116,11 +123,13 @@ namespace Servers
                 if (!_rooms.TryGetValue(auth.RoomId, out room))
                 {
                     room = _rooms[auth.RoomId] = new Room();
+                    var presenter = _data.Rooms.TryGetValue(auth.RoomId, out var record) ? record.PresenterId : auth.UserId;
+                    room.Commands.Add(codec.Presenter(presenter));
                 }
                 others = room.Clients.ToList();
                 room.Clients.Add(client);
                 var users = room.Clients.Select(c => c.UserId).Distinct().Select(u => (u, true)).ToList();
-                startup = codec.Startup(room.Commands.ToList(), users, room.FullState);
+                startup = codec.Startup(room.Commands.ToList(), users, Players(room));
             }
             await Send(client, startup);
             await Broadcast(others, codec.User(client.UserId, true));
@@ -136,13 +145,14 @@ namespace Servers
                         {
                             room.Commands.Add(frame);
                         }
-                        else if (type == FullState)
+                        else if (type == PlayerUpdate)
                         {
-                            room.FullState = frame;
+                            room.PlayerStates[client.UserId] = frame;
+                            frame = codec.FullState(Players(room));
                         }
                         others = room.Clients.Where(c => c != client).ToList();
                     }
-                    if (type == PlayerUpdate || type == SceneObjectUpdate || type == Command || type == FullState || type == UserMessage)
+                    if (type == PlayerUpdate || type == SceneObjectUpdate || type == Command || type == UserMessage)
                     {
                         await Broadcast(others, frame);
                     }
@@ -154,6 +164,10 @@ namespace Servers
                 {
                     room.Clients.Remove(client);
                     others = room.Clients.ToList();
+                    if (!others.Any(c => c.UserId == client.UserId))
+                    {
+                        room.PlayerStates.Remove(client.UserId);
+                    }
                 }
                 if (!others.Any(c => c.UserId == client.UserId))
                 {
@@ -164,6 +178,11 @@ namespace Servers
             {
                 await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Closed", _stopping);
             }
+        }
+
+        static List<(string, byte[])> Players(Room room)
+        {
+            return room.PlayerStates.Select(p => (p.Key, p.Value)).ToList();
         }
 
         // Why the client may not join, or null: the room must be one the portal made (or a test

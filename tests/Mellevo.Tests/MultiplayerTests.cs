@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ModestTree.Common;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
+using Servers;
+using UnityEngine;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    public class MultiplayerTests
+    {
+        /// <summary>
+        /// The multiplayer stand-in's frames in the program's own binary serialization: the
+        /// message envelope and its records, as ExplorerMultiplayerDataSerializationInstaller
+        /// registers them.
+        /// </summary>
+        internal class MultiplayerCodec : IMultiplayerCodec
+        {
+            readonly SerializationManager _serialization;
+
+            public MultiplayerCodec()
+            {
+                var container = new DiContainer();
+                SerializationInstaller.Install(container);
+                UnitySerializationInstaller.Install(container);
+                ExplorerMultiplayerDataSerializationInstaller.Install(container);
+                _serialization = container.Resolve<SerializationManager>();
+            }
+
+            Message Read(byte[] frame)
+            {
+                lock (this)
+                {
+                    return _serialization.DeserializeFromBinary<Message>(frame);
+                }
+            }
+
+            T Data<T>(byte[] frame)
+            {
+                var data = Read(frame).Data;
+                lock (this)
+                {
+                    return _serialization.DeserializeFromBinary<T>(data);
+                }
+            }
+
+            byte[] Frame(MessageType type, object record)
+            {
+                lock (this)
+                {
+                    return _serialization.SerializeToBinaryArray(new Message { MessageType = type, Data = _serialization.SerializeToBinaryArray(record) });
+                }
+            }
+
+            public int MessageType(byte[] frame) => (int)Read(frame).MessageType;
+
+            public AuthResponse ReadAuthResponse(byte[] frame)
+            {
+                var message = Read(frame);
+                if (message.MessageType != ModestTree.Mellevo.Explorer.MessageType.AuthResponse)
+                {
+                    return null;
+                }
+                var auth = Data<AuthResponseMessage>(frame);
+                return new AuthResponse
+                {
+                    RoomId = auth.RoomId, UserId = auth.UserId, Token = auth.Token,
+                    Version = auth.Version, Platform = auth.Platform, ClientProtocolVersion = auth.ClientProtocolVersion
+                };
+            }
+
+            public byte[] AuthChallenge(int serverProtocolVersion) =>
+                Frame(ModestTree.Mellevo.Explorer.MessageType.AuthChallenge, new AuthChallengeMessage { ServerProtocolVersion = serverProtocolVersion });
+
+            public byte[] Startup(IReadOnlyList<byte[]> commandFrames, IReadOnlyList<(string UserId, bool IsConnected)> users,
+                IReadOnlyList<(string UserId, byte[] PlayerStateFrame)> players) =>
+                Frame(ModestTree.Mellevo.Explorer.MessageType.Startup, new StartupMessage
+                {
+                    Commands = commandFrames.Select(Data<CommandMessage>).ToList(),
+                    Users = users.Select(u => new UserMessage { UserId = u.UserId, IsConnected = u.IsConnected }).ToList(),
+                    CurrentState = State(players)
+                });
+
+            public byte[] FullState(IReadOnlyList<(string UserId, byte[] PlayerStateFrame)> players) =>
+                Frame(ModestTree.Mellevo.Explorer.MessageType.FullState, State(players));
+
+            FullStateMessage State(IReadOnlyList<(string UserId, byte[] PlayerStateFrame)> players)
+            {
+                var states = players.Select(p =>
+                {
+                    var state = Data<PlayerStateMessage>(p.PlayerStateFrame).PlayerState;
+                    state.UserId = p.UserId;
+                    return state;
+                }).ToList();
+                return new FullStateMessage { UpdateTimeUtc = DateTime.UtcNow.Ticks, Players = states };
+            }
+
+            public byte[] Presenter(string userId) =>
+                Frame(ModestTree.Mellevo.Explorer.MessageType.Command, new CommandMessage { Type = CommandTypes.Presenter, Name = userId });
+
+            public byte[] User(string userId, bool isConnected) =>
+                Frame(ModestTree.Mellevo.Explorer.MessageType.UserMessage, new UserMessage { UserId = userId, IsConnected = isConnected });
+
+            public byte[] Disconnect(string reason) =>
+                Frame(ModestTree.Mellevo.Explorer.MessageType.Disconnect, new DisconnectMessage { Reason = reason });
+        }
+
+        /// <summary>
+        /// Runs frames of the player loop (which hands the sockets' messages to the clients) and
+        /// each lesson's ticks until the condition holds or ten seconds pass.
+        /// </summary>
+        internal static bool Frames(Func<bool> until, params Action[] ticks)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!until() && clock.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                PlayerLoop.RunFrame();
+                foreach (var tick in ticks)
+                {
+                    tick();
+                }
+                Thread.Sleep(5);
+            }
+            return until();
+        }
+
+        static Host StartServers()
+        {
+            var servers = Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            servers.MultiplayerCodec = new MultiplayerCodec();
+            return servers;
+        }
+
+        // A client joins a test room on the stand-in and has run through the room's startup commands.
+        static ExplorerClient Join(Host servers, DiContainer container, string userId, Action tick)
+        {
+            // The sockets hand their messages to the player loop's thread.
+            PlayerLoop.RunFrame();
+            var client = container.Resolve<ExplorerClient>();
+            var server = new Uri(servers.Url);
+            client.Connect("ws://" + server.Host, (ushort)server.Port, Protocol.TestRoomIds[0], userId, string.Empty);
+            Assert.True(Frames(() => client.IsConnected.Value && client.CommandCatchUpCompleted.Value, tick));
+            return client;
+        }
+
+        // The lesson's multiplayer client, users and states, started as their kernels start them.
+        static DiContainer StartLesson(PublishData publishData)
+        {
+            var container = PlayerTests.StartLessonServices();
+            ExplorerCoreInstaller.Install(container);
+            container.Resolve<ExplorerClient>().Initialize();
+            container.Resolve<ExplorerUserManager>().Initialize();
+            var states = container.Resolve<StateManager>();
+            states.Initialize();
+            states.Reinitialize(publishData);
+            states.FirstState();
+            return container;
+        }
+
+        static Action Ticks(DiContainer lesson)
+        {
+            var client = lesson.Resolve<ExplorerClient>();
+            var states = lesson.Resolve<StateManager>();
+            return () =>
+            {
+                client.Tick();
+                states.Tick();
+                states.LateTick();
+            };
+        }
+
+        [Fact]
+        public void ThePresentersStateChangesReachTheOtherClientInTheRoom()
+        {
+            var intro = new StateData { Id = StateId.NewStateId(), Name = "Intro", IsListable = true };
+            var engine = new StateData { Id = StateId.NewStateId(), Name = "Engine", IsListable = true };
+            var publishData = new PublishData();
+            publishData.States.AddRange(new[] { intro, engine });
+            var gear = new Pid(0, "Gear");
+
+            using var servers = StartServers();
+            var apiUrl = ApiHelper.ApiUrl;
+            ApiHelper.ApiUrl = servers.ApiUrl;
+            var alice = StartLesson(publishData);
+            var bob = StartLesson(publishData);
+            try
+            {
+                var aliceClient = Join(servers, alice, "alice", Ticks(alice));
+                var bobClient = Join(servers, bob, "bob", Ticks(bob));
+                Assert.True(aliceClient.IsPresenter);
+                Assert.Equal("alice", bobClient.Presenter.Value);
+
+                var aliceStates = alice.Resolve<StateManager>();
+                var bobStates = bob.Resolve<StateManager>();
+                aliceStates.SetState(engine.Id);
+                // Changes made in one frame go out as one batch in its late tick.
+                aliceStates.ApplyChange(new StateData { ModelState = StateData.ModelStates.Expand });
+                aliceStates.ApplyChange(new StateData { ExpandRoot = gear });
+
+                Assert.True(Frames(() => bobStates.ActiveState.ExpandRoot == gear, Ticks(alice), Ticks(bob)));
+                Assert.Equal(StateData.ModelStates.Expand, bobStates.ActiveState.ModelState);
+                Assert.Equal("Engine", bobStates.ActiveState.Name);
+                Assert.Equal("Engine", aliceStates.ActiveState.Name);
+            }
+            finally
+            {
+                alice.Resolve<ExplorerClient>().Dispose();
+                bob.Resolve<ExplorerClient>().Dispose();
+                ApiHelper.ApiUrl = apiUrl;
+            }
+        }
+    }
+}
