@@ -216,5 +216,61 @@ namespace Mellevo.Tests
                 ApiHelper.ApiUrl = apiUrl;
             }
         }
+        [Fact]
+        public void OnlyThePresenterDrawsAndTheShapeReachesTheOtherClient()
+        {
+            var publishData = new PublishData();
+            publishData.States.Add(new StateData { Id = StateId.NewStateId(), Name = "Intro", IsListable = true });
+
+            using var servers = StartServers();
+            var apiUrl = ApiHelper.ApiUrl;
+            ApiHelper.ApiUrl = servers.ApiUrl;
+            var alice = StartDrawing(publishData);
+            var bob = StartDrawing(publishData);
+            try
+            {
+                Join(servers, alice, "alice", Ticks(alice));
+                Join(servers, bob, "bob", Ticks(bob));
+                Assert.True(alice.Resolve<PermissionsManager>().CurrentPermissions.DrawingEnabled);
+                Assert.False(bob.Resolve<PermissionsManager>().CurrentPermissions.DrawingEnabled);
+
+                var draw = alice.Resolve<DrawManager>();
+                var shape = draw.BeginFreeShape(Vector3.zero);
+                shape.AddPoint(Vector3.up);
+                draw.CompleteShape(shape);
+
+                DrawShape copy = null;
+                Assert.True(Frames(() => (copy = UnityEngine.Object.FindObjectsOfType<DrawShape>()
+                    .FirstOrDefault(s => s != shape && s.Id == shape.Id && s.Model.Points.Count == 2)) != null, Ticks(alice), Ticks(bob)));
+                Assert.Equal(new[] { Vector3.zero, Vector3.up }, copy.Model.Points);
+            }
+            finally
+            {
+                alice.Resolve<ExplorerClient>().Dispose();
+                bob.Resolve<ExplorerClient>().Dispose();
+                ApiHelper.ApiUrl = apiUrl;
+            }
+        }
+
+        // A lesson with the drawing tool's parts and the session rights, as ExplorerPlayerBaseInstaller
+        // and ExplorerDrawInstaller bind them.
+        static DiContainer StartDrawing(PublishData publishData)
+        {
+            var container = StartLesson(publishData);
+            SignalBusInstaller.Install(container);
+            var linePrefab = new GameObject("Line");
+            linePrefab.AddComponent<LineRenderer>();
+            linePrefab.AddComponent<MeshRenderer>();
+            container.BindInterfacesAndSelfTo<PermissionsManager>().AsSingle();
+            container.BindInterfacesAndSelfTo<DrawingSyncManager>().AsSingle();
+            container.BindInterfacesAndSelfTo<DrawManager>().AsSingle();
+            container.BindMemoryPool<DrawShape, DrawShape.Pool>().FromComponentInNewPrefab(linePrefab);
+            container.BindInstance(new DrawManager.Settings()).AsSingle();
+            container.BindInstance(new DrawShape.Settings()).WhenInjectedInto<DrawShape>();
+            container.Resolve<PermissionsManager>().Initialize();
+            container.Resolve<DrawingSyncManager>().Initialize();
+            container.Resolve<DrawManager>().Initialize();
+            return container;
+        }
     }
 }
