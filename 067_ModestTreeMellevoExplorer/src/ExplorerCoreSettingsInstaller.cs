@@ -18,6 +18,7 @@ namespace ModestTree.Mellevo.Explorer
         public SinglePassHighlightManager.Settings SinglePassHighlightManager;
         public LegacyHighlightManager.Settings LegacyHighlightManager;
         public CommandBufferHighlightManager.Settings CommandBufferHighlightManager;
+        public HighlightManager.Settings HighlightManager;
 
         public SceneManager.Settings SceneManager;
 
@@ -36,6 +37,7 @@ namespace ModestTree.Mellevo.Explorer
             Container.BindInstance(SinglePassHighlightManager);
             Container.BindInstance(LegacyHighlightManager);
             Container.BindInstance(CommandBufferHighlightManager);
+            Container.BindInstance(HighlightManager);
             Container.BindInstance(SceneManager);
             Container.BindInstance(RendererView);
         }

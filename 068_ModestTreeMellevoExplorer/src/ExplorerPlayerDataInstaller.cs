@@ -17,6 +17,7 @@ namespace ModestTree.Mellevo.Explorer
             Container.InstallSerializer<LessonData, LessonData.Serializer>("LessonData", 645654105);
             Container.InstallSerializer<PublishData, PublishData.Serializer>("PublishData", 292927505);
             Container.InstallSerializer<StateId, StateId.Serializer>("StateId", 654873248);
+            Container.InstallSerializer<Pid, Pid.Serializer>("Pid", 468432155);
             Container.InstallSerializer<StateData, StateData.Serializer>("StateData", 875738886);
             Container.InstallSerializer<RenderPipelineSettingsData, RenderPipelineSettingsData.Serializer>("RenderData", 883134719);
             Container.InstallSerializer<CameraSettingsData, CameraSettingsData.Serializer>("CameraData", 564238397);

@@ -44,7 +44,7 @@ namespace ModestTree.Mellevo.Explorer
 
       // Limited to BeaconClientHandler so other GameObject requests aren't answered with the
       // beacon root.
-      Container.Bind<GameObject>().FromInstance(beaconGroupView).WhenInjectedInto<BeaconClientHandler>();
+      Container.Bind<GameObject>().WithId("BeaconPoolRoot").FromInstance(beaconGroupView).WhenInjectedInto<BeaconClientHandler>();
 
       Container.BindInstance(_settings.BeaconSettings).AsSingle();
     }
