@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using ModestTree.Common;
+using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using Servers;
@@ -271,6 +272,30 @@ namespace Mellevo.Tests
             container.Resolve<DrawingSyncManager>().Initialize();
             container.Resolve<DrawManager>().Initialize();
             return container;
+        }
+        [Fact]
+        public void WithNoArDeviceThePlayerOffersNoArAndStaysInItsNormalMode()
+        {
+            // The player manager's services (its AR subcontainer finds no AR installer and installs
+            // the mock device) and the player's installer in its subcontainer, as the player's
+            // factory installs it.
+            var project = new DiContainer();
+            ProductSceneSettingsInstaller.Install(project);
+            CommonGlobalInstaller.InstallFromResource(project);
+            UnityUtilInstaller.InstallFromResource(project);
+            var manager = project.CreateSubContainer();
+            ExplorerPlayerManagerInstaller.InstallFromResource(manager);
+            var container = manager.CreateSubContainer();
+            ExplorerPlayerInstaller.InstallFromResource(container);
+            var scene = container.Resolve<ExplorerSceneController>();
+            container.Resolve<ArDeviceController>().Initialize();
+            scene.Initialize();
+            scene.Reinitialize(PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro")));
+
+            Assert.IsType<MockArDevice>(container.Resolve<IArDevice>());
+            Assert.False(scene.IsArSupported.Value);
+            Assert.False(scene.IsArSearching);
+            Assert.Equal(SceneManager.SceneMode.Normal, scene.ActiveSceneMode.Value);
         }
     }
 }
