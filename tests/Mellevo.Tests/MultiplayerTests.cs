@@ -274,6 +274,40 @@ namespace Mellevo.Tests
             return container;
         }
         [Fact]
+        public void AUsersPoseReachesTheOthersInTheRoomAndTheirLeavingIsSeen()
+        {
+            var publishData = new PublishData();
+            publishData.States.Add(new StateData { Id = StateId.NewStateId(), Name = "Intro", IsListable = true });
+
+            using var servers = StartServers();
+            var apiUrl = ApiHelper.ApiUrl;
+            ApiHelper.ApiUrl = servers.ApiUrl;
+            var alice = StartLesson(publishData);
+            var bob = StartLesson(publishData);
+            try
+            {
+                var aliceClient = Join(servers, alice, "alice", Ticks(alice));
+                Join(servers, bob, "bob", Ticks(bob));
+                var users = bob.Resolve<ExplorerUserManager>().UserDictionary;
+
+                // As the avatar handler gives the camera's pose each frame.
+                aliceClient.SetPlayerState(new Vector3(1, 2, 3), Quaternion.Euler(0, 90, 0), Vector3.one);
+                Assert.True(Frames(() => users.TryGetValue("alice", out var user) && user.Avatar.BasePosition == new Vector3(1, 2, 3), Ticks(alice), Ticks(bob)));
+                Assert.True(users["alice"].IsConnected.Value);
+                Assert.Equal(Vector3.one, users["alice"].Avatar.BaseScale);
+
+                aliceClient.Disconnect();
+                Assert.True(Frames(() => !users["alice"].IsConnected.Value, Ticks(alice), Ticks(bob)));
+            }
+            finally
+            {
+                alice.Resolve<ExplorerClient>().Dispose();
+                bob.Resolve<ExplorerClient>().Dispose();
+                ApiHelper.ApiUrl = apiUrl;
+            }
+        }
+
+        [Fact]
         public void WithNoArDeviceThePlayerOffersNoArAndStaysInItsNormalMode()
         {
             // The player manager's services (its AR subcontainer finds no AR installer and installs
