@@ -310,17 +310,8 @@ namespace Mellevo.Tests
         [Fact]
         public void WithNoArDeviceThePlayerOffersNoArAndStaysInItsNormalMode()
         {
-            // The player manager's services (its AR subcontainer finds no AR installer and installs
-            // the mock device) and the player's installer in its subcontainer, as the player's
-            // factory installs it.
-            var project = new DiContainer();
-            ProductSceneSettingsInstaller.Install(project);
-            CommonGlobalInstaller.InstallFromResource(project);
-            UnityUtilInstaller.InstallFromResource(project);
-            var manager = project.CreateSubContainer();
-            ExplorerPlayerManagerInstaller.InstallFromResource(manager);
-            var container = manager.CreateSubContainer();
-            ExplorerPlayerInstaller.InstallFromResource(container);
+            // The player manager's AR subcontainer finds no AR installer and installs the mock device.
+            var container = StartPlayerServices();
             var scene = container.Resolve<ExplorerSceneController>();
             container.Resolve<ArDeviceController>().Initialize();
             scene.Initialize();
@@ -330,6 +321,90 @@ namespace Mellevo.Tests
             Assert.False(scene.IsArSupported.Value);
             Assert.False(scene.IsArSearching);
             Assert.Equal(SceneManager.SceneMode.Normal, scene.ActiveSceneMode.Value);
+        }
+        // The project-wide services, the player manager's (the main scene's runner) and the
+        // player's installer in its subcontainer, as the player's factory installs it.
+        static DiContainer StartPlayerServices()
+        {
+            var project = new DiContainer();
+            // As the project context binds it.
+            project.Bind<ZenjectSceneLoader>().AsSingle();
+            // It looks up its global installers by the product name that the build settings give.
+            var productName = Application.productName;
+            Application.productName = Mellevo.Player.Program.ProductName;
+            try
+            {
+                ExplorerPlayerProjectWideInstaller.InstallFromResource(project);
+            }
+            finally
+            {
+                Application.productName = productName;
+            }
+            var manager = project.CreateSubContainer();
+            ExplorerPlayerManagerInstaller.InstallFromResource(manager);
+            var player = manager.CreateSubContainer();
+            ExplorerPlayerInstaller.InstallFromResource(player);
+            return player;
+        }
+
+        // The lesson's model, scene and states set up as the player's init handler sets them up.
+        static (DiContainer Player, GameObject Model) StartModelLesson(PublishData lesson)
+        {
+            var player = StartPlayerServices();
+            DefaultsVersion.SetCurrentValue(lesson.DefaultsVersion);
+            player.Resolve<ExplorerClient>().Initialize();
+            var states = player.Resolve<StateManager>();
+            var scene = player.Resolve<SceneManager>();
+            states.Initialize();
+            scene.Initialize();
+            var model = PlayerLessonTests.MakeModel();
+            player.Resolve<ModelManager>().Reinitialize(new Dictionary<ModelLoadResult, int> { { model, 0 } });
+            scene.Reinitialize();
+            states.Reinitialize(lesson);
+            states.FirstState();
+            player.Resolve<SceneObjectTransformSyncManager>().Initialize();
+            return (player, model.RootObject);
+        }
+
+        [Fact]
+        public void ThePresentersMoveOfAPartReachesTheOtherClient()
+        {
+            var lesson = PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"));
+            using var servers = StartServers();
+            var apiUrl = ApiHelper.ApiUrl;
+            ApiHelper.ApiUrl = servers.ApiUrl;
+            var alice = StartModelLesson(lesson);
+            var bob = StartModelLesson(lesson);
+            try
+            {
+                Join(servers, alice.Player, "alice", Ticks(alice.Player));
+                Join(servers, bob.Player, "bob", Ticks(bob.Player));
+                var door = PlayerLessonTests.Door;
+                var sync = alice.Player.Resolve<SceneObjectTransformSyncManager>();
+                var aliceStates = alice.Player.Resolve<StateManager>();
+                var bobStates = bob.Player.Resolve<StateManager>();
+                Vector3? Offset(StateManager states) => states.ActiveState.GetSceneObjectChangeData(door)?.OffsetPosition;
+
+                // The grab tool updates the move each frame while the part is held.
+                sync.StartSceneObjectMove(door);
+                Action drag = () => sync.UpdateSceneObjectMove(door, new Vector3(0, 1, 0), Quaternion.identity);
+                Assert.True(Frames(() => Offset(bobStates) != null && Offset(bobStates) == Offset(aliceStates),
+                    drag, Ticks(alice.Player), Ticks(bob.Player)));
+                var offset = Offset(aliceStates);
+
+                sync.EndSceneObjectMove(door, new Vector3(0, 2, 0), Quaternion.identity, tryReturn: false);
+                Assert.True(Frames(() => Offset(aliceStates) != offset && Offset(bobStates) == Offset(aliceStates),
+                    Ticks(alice.Player), Ticks(bob.Player)));
+            }
+            finally
+            {
+                alice.Player.Resolve<ExplorerClient>().Dispose();
+                bob.Player.Resolve<ExplorerClient>().Dispose();
+                UnityEngine.Object.DestroyImmediate(alice.Model);
+                UnityEngine.Object.DestroyImmediate(bob.Model);
+                DefaultsVersion.SetCurrentValue(null);
+                ApiHelper.ApiUrl = apiUrl;
+            }
         }
     }
 }
