@@ -177,30 +177,50 @@ namespace Mellevo.Tests
             };
         }
 
-        [Fact]
-        public void ThePresentersStateChangesReachTheOtherClientInTheRoom()
+        // Two lessons of one content join one test room on the stand-in, alice first (so she is
+        // the presenter), then the test acts on them.
+        static void InRoom(Func<DiContainer> startLesson, Action<DiContainer, DiContainer> act)
         {
-            var intro = new StateData { Id = StateId.NewStateId(), Name = "Intro", IsListable = true };
-            var engine = new StateData { Id = StateId.NewStateId(), Name = "Engine", IsListable = true };
-            var publishData = new PublishData();
-            publishData.States.AddRange(new[] { intro, engine });
-            var gear = new Pid(0, "Gear");
-
             using var servers = StartServers();
             var apiUrl = ApiHelper.ApiUrl;
             ApiHelper.ApiUrl = servers.ApiUrl;
-            var alice = StartLesson(publishData);
-            var bob = StartLesson(publishData);
+            DiContainer alice = null, bob = null;
             try
             {
-                var aliceClient = Join(servers, alice, "alice", Ticks(alice));
-                var bobClient = Join(servers, bob, "bob", Ticks(bob));
-                Assert.True(aliceClient.IsPresenter);
-                Assert.Equal("alice", bobClient.Presenter.Value);
+                alice = startLesson();
+                bob = startLesson();
+                Join(servers, alice, "alice", Ticks(alice));
+                Join(servers, bob, "bob", Ticks(bob));
+                act(alice, bob);
+            }
+            finally
+            {
+                alice?.Resolve<ExplorerClient>().Dispose();
+                bob?.Resolve<ExplorerClient>().Dispose();
+                ApiHelper.ApiUrl = apiUrl;
+            }
+        }
+
+        static PublishData Lesson(params string[] states)
+        {
+            var publishData = new PublishData();
+            publishData.States.AddRange(states.Select(name => new StateData { Id = StateId.NewStateId(), Name = name, IsListable = true }));
+            return publishData;
+        }
+
+        [Fact]
+        public void ThePresentersStateChangesReachTheOtherClientInTheRoom()
+        {
+            var lesson = Lesson("Intro", "Engine");
+            var gear = new Pid(0, "Gear");
+            InRoom(() => StartLesson(lesson), (alice, bob) =>
+            {
+                Assert.True(alice.Resolve<ExplorerClient>().IsPresenter);
+                Assert.Equal("alice", bob.Resolve<ExplorerClient>().Presenter.Value);
 
                 var aliceStates = alice.Resolve<StateManager>();
                 var bobStates = bob.Resolve<StateManager>();
-                aliceStates.SetState(engine.Id);
+                aliceStates.SetState(lesson.States[1].Id);
                 // Changes made in one frame go out as one batch in its late tick.
                 aliceStates.ApplyChange(new StateData { ModelState = StateData.ModelStates.Expand });
                 aliceStates.ApplyChange(new StateData { ExpandRoot = gear });
@@ -209,29 +229,15 @@ namespace Mellevo.Tests
                 Assert.Equal(StateData.ModelStates.Expand, bobStates.ActiveState.ModelState);
                 Assert.Equal("Engine", bobStates.ActiveState.Name);
                 Assert.Equal("Engine", aliceStates.ActiveState.Name);
-            }
-            finally
-            {
-                alice.Resolve<ExplorerClient>().Dispose();
-                bob.Resolve<ExplorerClient>().Dispose();
-                ApiHelper.ApiUrl = apiUrl;
-            }
+            });
         }
+
         [Fact]
         public void OnlyThePresenterDrawsAndTheShapeReachesTheOtherClient()
         {
-            var publishData = new PublishData();
-            publishData.States.Add(new StateData { Id = StateId.NewStateId(), Name = "Intro", IsListable = true });
-
-            using var servers = StartServers();
-            var apiUrl = ApiHelper.ApiUrl;
-            ApiHelper.ApiUrl = servers.ApiUrl;
-            var alice = StartDrawing(publishData);
-            var bob = StartDrawing(publishData);
-            try
+            var lesson = Lesson("Intro");
+            InRoom(() => StartDrawing(lesson), (alice, bob) =>
             {
-                Join(servers, alice, "alice", Ticks(alice));
-                Join(servers, bob, "bob", Ticks(bob));
                 Assert.True(alice.Resolve<PermissionsManager>().CurrentPermissions.DrawingEnabled);
                 Assert.False(bob.Resolve<PermissionsManager>().CurrentPermissions.DrawingEnabled);
 
@@ -244,13 +250,7 @@ namespace Mellevo.Tests
                 Assert.True(Frames(() => (copy = UnityEngine.Object.FindObjectsOfType<DrawShape>()
                     .FirstOrDefault(s => s != shape && s.Id == shape.Id && s.Model.Points.Count == 2)) != null, Ticks(alice), Ticks(bob)));
                 Assert.Equal(new[] { Vector3.zero, Vector3.up }, copy.Model.Points);
-            }
-            finally
-            {
-                alice.Resolve<ExplorerClient>().Dispose();
-                bob.Resolve<ExplorerClient>().Dispose();
-                ApiHelper.ApiUrl = apiUrl;
-            }
+            });
         }
 
         // A lesson with the drawing tool's parts and the session rights, as ExplorerPlayerBaseInstaller
@@ -273,21 +273,14 @@ namespace Mellevo.Tests
             container.Resolve<DrawManager>().Initialize();
             return container;
         }
+
         [Fact]
         public void AUsersPoseReachesTheOthersInTheRoomAndTheirLeavingIsSeen()
         {
-            var publishData = new PublishData();
-            publishData.States.Add(new StateData { Id = StateId.NewStateId(), Name = "Intro", IsListable = true });
-
-            using var servers = StartServers();
-            var apiUrl = ApiHelper.ApiUrl;
-            ApiHelper.ApiUrl = servers.ApiUrl;
-            var alice = StartLesson(publishData);
-            var bob = StartLesson(publishData);
-            try
+            var lesson = Lesson("Intro");
+            InRoom(() => StartLesson(lesson), (alice, bob) =>
             {
-                var aliceClient = Join(servers, alice, "alice", Ticks(alice));
-                Join(servers, bob, "bob", Ticks(bob));
+                var aliceClient = alice.Resolve<ExplorerClient>();
                 var users = bob.Resolve<ExplorerUserManager>().UserDictionary;
 
                 // As the avatar handler gives the camera's pose each frame.
@@ -298,13 +291,7 @@ namespace Mellevo.Tests
 
                 aliceClient.Disconnect();
                 Assert.True(Frames(() => !users["alice"].IsConnected.Value, Ticks(alice), Ticks(bob)));
-            }
-            finally
-            {
-                alice.Resolve<ExplorerClient>().Dispose();
-                bob.Resolve<ExplorerClient>().Dispose();
-                ApiHelper.ApiUrl = apiUrl;
-            }
+            });
         }
 
         [Fact]
@@ -322,6 +309,7 @@ namespace Mellevo.Tests
             Assert.False(scene.IsArSearching);
             Assert.Equal(SceneManager.SceneMode.Normal, scene.ActiveSceneMode.Value);
         }
+
         // The project-wide services, the player manager's (the main scene's runner) and the
         // player's installer in its subcontainer, as the player's factory installs it.
         static DiContainer StartPlayerServices()
@@ -348,7 +336,7 @@ namespace Mellevo.Tests
         }
 
         // The lesson's model, scene and states set up as the player's init handler sets them up.
-        static (DiContainer Player, GameObject Model) StartModelLesson(PublishData lesson)
+        static DiContainer StartModelLesson(PublishData lesson, List<GameObject> models)
         {
             var player = StartPlayerServices();
             DefaultsVersion.SetCurrentValue(lesson.DefaultsVersion);
@@ -358,52 +346,46 @@ namespace Mellevo.Tests
             states.Initialize();
             scene.Initialize();
             var model = PlayerLessonTests.MakeModel();
+            models.Add(model.RootObject);
             player.Resolve<ModelManager>().Reinitialize(new Dictionary<ModelLoadResult, int> { { model, 0 } });
             scene.Reinitialize();
             states.Reinitialize(lesson);
             states.FirstState();
             player.Resolve<SceneObjectTransformSyncManager>().Initialize();
-            return (player, model.RootObject);
+            return player;
         }
 
         [Fact]
         public void ThePresentersMoveOfAPartReachesTheOtherClient()
         {
             var lesson = PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"));
-            using var servers = StartServers();
-            var apiUrl = ApiHelper.ApiUrl;
-            ApiHelper.ApiUrl = servers.ApiUrl;
-            var alice = StartModelLesson(lesson);
-            var bob = StartModelLesson(lesson);
+            var models = new List<GameObject>();
             try
             {
-                Join(servers, alice.Player, "alice", Ticks(alice.Player));
-                Join(servers, bob.Player, "bob", Ticks(bob.Player));
-                var door = PlayerLessonTests.Door;
-                var sync = alice.Player.Resolve<SceneObjectTransformSyncManager>();
-                var aliceStates = alice.Player.Resolve<StateManager>();
-                var bobStates = bob.Player.Resolve<StateManager>();
-                Vector3? Offset(StateManager states) => states.ActiveState.GetSceneObjectChangeData(door)?.OffsetPosition;
+                InRoom(() => StartModelLesson(lesson, models), (alice, bob) =>
+                {
+                    var door = PlayerLessonTests.Door;
+                    var sync = alice.Resolve<SceneObjectTransformSyncManager>();
+                    var aliceStates = alice.Resolve<StateManager>();
+                    var bobStates = bob.Resolve<StateManager>();
+                    Vector3? Offset(StateManager states) => states.ActiveState.GetSceneObjectChangeData(door)?.OffsetPosition;
 
-                // The grab tool updates the move each frame while the part is held.
-                sync.StartSceneObjectMove(door);
-                Action drag = () => sync.UpdateSceneObjectMove(door, new Vector3(0, 1, 0), Quaternion.identity);
-                Assert.True(Frames(() => Offset(bobStates) != null && Offset(bobStates) == Offset(aliceStates),
-                    drag, Ticks(alice.Player), Ticks(bob.Player)));
-                var offset = Offset(aliceStates);
+                    // The grab tool updates the move each frame while the part is held.
+                    sync.StartSceneObjectMove(door);
+                    Action drag = () => sync.UpdateSceneObjectMove(door, new Vector3(0, 1, 0), Quaternion.identity);
+                    Assert.True(Frames(() => Offset(bobStates) != null && Offset(bobStates) == Offset(aliceStates),
+                        drag, Ticks(alice), Ticks(bob)));
+                    var offset = Offset(aliceStates);
 
-                sync.EndSceneObjectMove(door, new Vector3(0, 2, 0), Quaternion.identity, tryReturn: false);
-                Assert.True(Frames(() => Offset(aliceStates) != offset && Offset(bobStates) == Offset(aliceStates),
-                    Ticks(alice.Player), Ticks(bob.Player)));
+                    sync.EndSceneObjectMove(door, new Vector3(0, 2, 0), Quaternion.identity, tryReturn: false);
+                    Assert.True(Frames(() => Offset(aliceStates) != offset && Offset(bobStates) == Offset(aliceStates),
+                        Ticks(alice), Ticks(bob)));
+                });
             }
             finally
             {
-                alice.Player.Resolve<ExplorerClient>().Dispose();
-                bob.Player.Resolve<ExplorerClient>().Dispose();
-                UnityEngine.Object.DestroyImmediate(alice.Model);
-                UnityEngine.Object.DestroyImmediate(bob.Model);
+                models.ForEach(UnityEngine.Object.DestroyImmediate);
                 DefaultsVersion.SetCurrentValue(null);
-                ApiHelper.ApiUrl = apiUrl;
             }
         }
     }
