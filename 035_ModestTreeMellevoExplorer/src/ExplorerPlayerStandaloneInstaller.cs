@@ -33,6 +33,7 @@ namespace ModestTree.Mellevo.Explorer
             PortalHelperInstaller.Install(Container);
 
             UiImporterInstaller.Install(Container, "Explorer");
+            UiImporterMguiInstaller.Install(Container);
 
             UndoInstaller.Install(Container);
 

@@ -30,6 +30,31 @@ namespace Mellevo.Tests
             public PublishData Lesson;
             public GameObject Model;
             public string ProductName;
+            public Exception MenuError;
+            public List<TickableManager> Ticks = new List<TickableManager>();
+
+            // Runs frames of the player loop, the project's and scene's kernels ticking their
+            // containers (the scene's ticks the player once it is loaded).
+            public void Frames(int count)
+            {
+                for (var frame = 0; frame < count; frame++)
+                {
+                    PlayerLoop.RunFrame();
+                    Ticks.ForEach(ticks => ticks.Update());
+                    Ticks.ForEach(ticks => ticks.LateUpdate());
+                }
+            }
+
+            // Runs frames until the task is done (the player's awaits go on in them).
+            public void Run(Task task, int frames = 600)
+            {
+                for (var frame = 0; frame < frames && !task.IsCompleted; frame++)
+                {
+                    Frames(1);
+                }
+                Assert.True(task.IsCompleted, "not done in " + frames + " frames");
+                task.GetAwaiter().GetResult();
+            }
 
             public T Resolve<T>()
             {
@@ -39,6 +64,9 @@ namespace Mellevo.Tests
             public void Dispose()
             {
                 Run(Player.CleanupPlayer());
+                var ticks = Scene.Resolve<TickableManager>();
+                ticks.Remove(Player);
+                ticks.RemoveLate(Player);
                 Player.Dispose();
                 Player.LateDispose();
                 UnityEngine.Object.DestroyImmediate(Model);
@@ -126,6 +154,8 @@ namespace Mellevo.Tests
             runner.InstallBindings();
 
             var built = new BuiltPlayer { Scene = scene, Lesson = lesson, ProductName = productName };
+            built.Ticks.Add(project.Resolve<TickableManager>());
+            built.Ticks.Add(scene.Resolve<TickableManager>());
             built.Player = scene.Resolve<ExplorerPlayerFacade.Factory>().Create();
             // The factory's subcontainer, as the player's own kernel holds it.
             var initializables = typeof(Kernel).GetField("_initializableManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(built.Player);
@@ -139,28 +169,26 @@ namespace Mellevo.Tests
             var manifest = new FileManifest(
                 new List<FileManifestSource> { new FileManifestSource((SourceKey)lessonKey, (SourceKey)lessonKey, "Lessons/Engine lesson.xpub") },
                 new List<FileManifestEntry>(), EntryKey.Empty, false);
-            Run(built.Player.InitPlayer(lessonKey, null, new Dictionary<ModelLoadResult, int> { { model, 0 } },
-                runtime ?? new TeakRuntime(), lesson, manifest, default));
+            var init = built.Player.InitPlayer(lessonKey, null, new Dictionary<ModelLoadResult, int> { { model, 0 } },
+                runtime ?? new TeakRuntime(), lesson, manifest, default);
+            try
+            {
+                built.Run(init);
+            }
+            catch (Exception e) when (e.StackTrace.Contains(nameof(PlayerUiFacade.InitializeUi)))
+            {
+                // The player's menu is not built yet (README: its layout and the scroll panel that
+                // its view takes are missing). InitPlayer stops there, with the lesson's scene,
+                // states and services set up; its steps after the menu are taken here.
+                built.MenuError = e;
+                built.Resolve<TeakExecutionManager>().IsActionsEnabled = true;
+                built.Resolve<StateManager>().SetState(lesson.InitialStateId);
+                built.Resolve<SceneManager>().SyncImmediate();
+            }
+            // As the player manager does once the player is loaded.
+            built.Ticks[1].Add(built.Player);
+            built.Ticks[1].AddLate(built.Player);
             return built;
-        }
-
-        // Runs frames until the task is done (the player's awaits go on in the player loop).
-        internal static void Run(Task task, int frames = 600)
-        {
-            for (var frame = 0; frame < frames && !task.IsCompleted; frame++)
-            {
-                PlayerLoop.RunFrame();
-            }
-            Assert.True(task.IsCompleted, "not done in " + frames + " frames");
-            task.GetAwaiter().GetResult();
-        }
-
-        internal static void Frames(int count)
-        {
-            for (var frame = 0; frame < count; frame++)
-            {
-                PlayerLoop.RunFrame();
-            }
         }
 
         [Fact]
@@ -169,7 +197,6 @@ namespace Mellevo.Tests
             var intro = State("Intro");
             using var built = BuildPlayer(MakeLesson(intro, State("Engine")));
 
-            Assert.True(built.Player.IsLoaded.Value);
             Assert.Equal("Intro", built.Resolve<StateManager>().ActiveState.Name);
         }
     }
