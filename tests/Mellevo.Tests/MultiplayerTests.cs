@@ -240,6 +240,7 @@ namespace Mellevo.Tests
             {
                 Assert.True(alice.Resolve<PermissionsManager>().CurrentPermissions.DrawingEnabled);
                 Assert.False(bob.Resolve<PermissionsManager>().CurrentPermissions.DrawingEnabled);
+                Assert.False(bob.Resolve<ExplorerClient>().IssueShapesClearCommand());
 
                 var draw = alice.Resolve<DrawManager>();
                 var shape = draw.BeginFreeShape(Vector3.zero);
@@ -251,6 +252,33 @@ namespace Mellevo.Tests
                     .FirstOrDefault(s => s != shape && s.Id == shape.Id && s.Model.Points.Count == 2)) != null, Ticks(alice), Ticks(bob)));
                 Assert.Equal(new[] { Vector3.zero, Vector3.up }, copy.Model.Points);
             });
+        }
+
+        [Fact]
+        public void ALateJoinerCatchesUpWithTheRoomsCommands()
+        {
+            var lesson = Lesson("Intro", "Engine");
+            using var servers = StartServers();
+            var apiUrl = ApiHelper.ApiUrl;
+            ApiHelper.ApiUrl = servers.ApiUrl;
+            var alice = StartLesson(lesson);
+            var bob = StartLesson(lesson);
+            try
+            {
+                Join(servers, alice, "alice", Ticks(alice));
+                alice.Resolve<StateManager>().SetState(lesson.States[1].Id);
+                Assert.True(Frames(() => alice.Resolve<StateManager>().ActiveState.Name == "Engine", Ticks(alice)));
+
+                Join(servers, bob, "bob", Ticks(bob));
+                Assert.Equal("Engine", bob.Resolve<StateManager>().ActiveState.Name);
+                Assert.Equal("alice", bob.Resolve<ExplorerClient>().Presenter.Value);
+            }
+            finally
+            {
+                alice.Resolve<ExplorerClient>().Dispose();
+                bob.Resolve<ExplorerClient>().Dispose();
+                ApiHelper.ApiUrl = apiUrl;
+            }
         }
 
         // A lesson with the drawing tool's parts and the session rights, as ExplorerPlayerBaseInstaller
