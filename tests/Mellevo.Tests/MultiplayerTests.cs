@@ -1,0 +1,420 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ModestTree.Common;
+using ModestTree.Mellevo;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
+using Servers;
+using UnityEngine;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    public class MultiplayerTests
+    {
+        /// <summary>
+        /// The multiplayer stand-in's frames in the program's own binary serialization: the
+        /// message envelope and its records, as ExplorerMultiplayerDataSerializationInstaller
+        /// registers them.
+        /// </summary>
+        internal class MultiplayerCodec : IMultiplayerCodec
+        {
+            readonly SerializationManager _serialization;
+
+            public MultiplayerCodec()
+            {
+                var container = new DiContainer();
+                SerializationInstaller.Install(container);
+                UnitySerializationInstaller.Install(container);
+                ExplorerMultiplayerDataSerializationInstaller.Install(container);
+                _serialization = container.Resolve<SerializationManager>();
+            }
+
+            Message Read(byte[] frame)
+            {
+                lock (this)
+                {
+                    return _serialization.DeserializeFromBinary<Message>(frame);
+                }
+            }
+
+            T Data<T>(byte[] frame)
+            {
+                var data = Read(frame).Data;
+                lock (this)
+                {
+                    return _serialization.DeserializeFromBinary<T>(data);
+                }
+            }
+
+            byte[] Frame(MessageType type, object record)
+            {
+                lock (this)
+                {
+                    return _serialization.SerializeToBinaryArray(new Message { MessageType = type, Data = _serialization.SerializeToBinaryArray(record) });
+                }
+            }
+
+            public int MessageType(byte[] frame) => (int)Read(frame).MessageType;
+
+            public AuthResponse ReadAuthResponse(byte[] frame)
+            {
+                var message = Read(frame);
+                if (message.MessageType != ModestTree.Mellevo.Explorer.MessageType.AuthResponse)
+                {
+                    return null;
+                }
+                var auth = Data<AuthResponseMessage>(frame);
+                return new AuthResponse
+                {
+                    RoomId = auth.RoomId, UserId = auth.UserId, Token = auth.Token,
+                    Version = auth.Version, Platform = auth.Platform, ClientProtocolVersion = auth.ClientProtocolVersion
+                };
+            }
+
+            public byte[] AuthChallenge(int serverProtocolVersion) =>
+                Frame(ModestTree.Mellevo.Explorer.MessageType.AuthChallenge, new AuthChallengeMessage { ServerProtocolVersion = serverProtocolVersion });
+
+            public byte[] Startup(IReadOnlyList<byte[]> commandFrames, IReadOnlyList<(string UserId, bool IsConnected)> users,
+                IReadOnlyList<(string UserId, byte[] PlayerStateFrame)> players) =>
+                Frame(ModestTree.Mellevo.Explorer.MessageType.Startup, new StartupMessage
+                {
+                    Commands = commandFrames.Select(Data<CommandMessage>).ToList(),
+                    Users = users.Select(u => new UserMessage { UserId = u.UserId, IsConnected = u.IsConnected }).ToList(),
+                    CurrentState = State(players)
+                });
+
+            public byte[] FullState(IReadOnlyList<(string UserId, byte[] PlayerStateFrame)> players) =>
+                Frame(ModestTree.Mellevo.Explorer.MessageType.FullState, State(players));
+
+            FullStateMessage State(IReadOnlyList<(string UserId, byte[] PlayerStateFrame)> players)
+            {
+                var states = players.Select(p =>
+                {
+                    var state = Data<PlayerStateMessage>(p.PlayerStateFrame).PlayerState;
+                    state.UserId = p.UserId;
+                    return state;
+                }).ToList();
+                return new FullStateMessage { UpdateTimeUtc = DateTime.UtcNow.Ticks, Players = states };
+            }
+
+            public byte[] Presenter(string userId) =>
+                Frame(ModestTree.Mellevo.Explorer.MessageType.Command, new CommandMessage { Type = CommandTypes.Presenter, Name = userId });
+
+            public byte[] User(string userId, bool isConnected) =>
+                Frame(ModestTree.Mellevo.Explorer.MessageType.UserMessage, new UserMessage { UserId = userId, IsConnected = isConnected });
+
+            public byte[] Disconnect(string reason) =>
+                Frame(ModestTree.Mellevo.Explorer.MessageType.Disconnect, new DisconnectMessage { Reason = reason });
+        }
+
+        /// <summary>
+        /// Runs frames of the player loop (which hands the sockets' messages to the clients) and
+        /// each lesson's ticks until the condition holds or ten seconds pass.
+        /// </summary>
+        internal static bool Frames(Func<bool> until, params Action[] ticks)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!until() && clock.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                PlayerLoop.RunFrame();
+                foreach (var tick in ticks)
+                {
+                    tick();
+                }
+                Thread.Sleep(5);
+            }
+            return until();
+        }
+
+        static Host StartServers()
+        {
+            var servers = Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            servers.MultiplayerCodec = new MultiplayerCodec();
+            return servers;
+        }
+
+        // A client joins a test room on the stand-in and has run through the room's startup commands.
+        static ExplorerClient Join(Host servers, DiContainer container, string userId, Action tick)
+        {
+            // The sockets hand their messages to the player loop's thread.
+            PlayerLoop.RunFrame();
+            var client = container.Resolve<ExplorerClient>();
+            var server = new Uri(servers.Url);
+            client.Connect("ws://" + server.Host, (ushort)server.Port, Protocol.TestRoomIds[0], userId, string.Empty);
+            Assert.True(Frames(() => client.IsConnected.Value && client.CommandCatchUpCompleted.Value, tick));
+            return client;
+        }
+
+        // The lesson's multiplayer client, users and states, started as their kernels start them.
+        static DiContainer StartLesson(PublishData publishData)
+        {
+            var container = PlayerTests.StartLessonServices();
+            ExplorerCoreInstaller.Install(container);
+            container.Resolve<ExplorerClient>().Initialize();
+            container.Resolve<ExplorerUserManager>().Initialize();
+            var states = container.Resolve<StateManager>();
+            states.Initialize();
+            states.Reinitialize(publishData);
+            states.FirstState();
+            return container;
+        }
+
+        static Action Ticks(DiContainer lesson)
+        {
+            var client = lesson.Resolve<ExplorerClient>();
+            var states = lesson.Resolve<StateManager>();
+            return () =>
+            {
+                client.Tick();
+                states.Tick();
+                states.LateTick();
+            };
+        }
+
+        // Two lessons of one content join one test room on the stand-in, alice first (so she is
+        // the presenter), then the test acts on them.
+        static void InRoom(Func<DiContainer> startLesson, Action<DiContainer, DiContainer> act)
+        {
+            using var servers = StartServers();
+            var apiUrl = ApiHelper.ApiUrl;
+            ApiHelper.ApiUrl = servers.ApiUrl;
+            DiContainer alice = null, bob = null;
+            try
+            {
+                alice = startLesson();
+                bob = startLesson();
+                Join(servers, alice, "alice", Ticks(alice));
+                Join(servers, bob, "bob", Ticks(bob));
+                act(alice, bob);
+            }
+            finally
+            {
+                alice?.Resolve<ExplorerClient>().Dispose();
+                bob?.Resolve<ExplorerClient>().Dispose();
+                ApiHelper.ApiUrl = apiUrl;
+            }
+        }
+
+        static PublishData Lesson(params string[] states)
+        {
+            var publishData = new PublishData();
+            publishData.States.AddRange(states.Select(name => new StateData { Id = StateId.NewStateId(), Name = name, IsListable = true }));
+            return publishData;
+        }
+
+        [Fact]
+        public void ThePresentersStateChangesReachTheOtherClientInTheRoom()
+        {
+            var lesson = Lesson("Intro", "Engine");
+            var gear = new Pid(0, "Gear");
+            InRoom(() => StartLesson(lesson), (alice, bob) =>
+            {
+                Assert.True(alice.Resolve<ExplorerClient>().IsPresenter);
+                Assert.Equal("alice", bob.Resolve<ExplorerClient>().Presenter.Value);
+
+                var aliceStates = alice.Resolve<StateManager>();
+                var bobStates = bob.Resolve<StateManager>();
+                aliceStates.SetState(lesson.States[1].Id);
+                // Changes made in one frame go out as one batch in its late tick.
+                aliceStates.ApplyChange(new StateData { ModelState = StateData.ModelStates.Expand });
+                aliceStates.ApplyChange(new StateData { ExpandRoot = gear });
+
+                Assert.True(Frames(() => bobStates.ActiveState.ExpandRoot == gear, Ticks(alice), Ticks(bob)));
+                Assert.Equal(StateData.ModelStates.Expand, bobStates.ActiveState.ModelState);
+                Assert.Equal("Engine", bobStates.ActiveState.Name);
+                Assert.Equal("Engine", aliceStates.ActiveState.Name);
+            });
+        }
+
+        [Fact]
+        public void OnlyThePresenterDrawsAndTheShapeReachesTheOtherClient()
+        {
+            var lesson = Lesson("Intro");
+            InRoom(() => StartDrawing(lesson), (alice, bob) =>
+            {
+                Assert.True(alice.Resolve<PermissionsManager>().CurrentPermissions.DrawingEnabled);
+                Assert.False(bob.Resolve<PermissionsManager>().CurrentPermissions.DrawingEnabled);
+                Assert.False(bob.Resolve<ExplorerClient>().IssueShapesClearCommand());
+
+                var draw = alice.Resolve<DrawManager>();
+                var shape = draw.BeginFreeShape(Vector3.zero);
+                shape.AddPoint(Vector3.up);
+                draw.CompleteShape(shape);
+
+                DrawShape copy = null;
+                Assert.True(Frames(() => (copy = UnityEngine.Object.FindObjectsOfType<DrawShape>()
+                    .FirstOrDefault(s => s != shape && s.Id == shape.Id && s.Model.Points.Count == 2)) != null, Ticks(alice), Ticks(bob)));
+                Assert.Equal(new[] { Vector3.zero, Vector3.up }, copy.Model.Points);
+            });
+        }
+
+        [Fact]
+        public void ALateJoinerCatchesUpWithTheRoomsCommands()
+        {
+            var lesson = Lesson("Intro", "Engine");
+            using var servers = StartServers();
+            var apiUrl = ApiHelper.ApiUrl;
+            ApiHelper.ApiUrl = servers.ApiUrl;
+            var alice = StartLesson(lesson);
+            var bob = StartLesson(lesson);
+            try
+            {
+                Join(servers, alice, "alice", Ticks(alice));
+                alice.Resolve<StateManager>().SetState(lesson.States[1].Id);
+                Assert.True(Frames(() => alice.Resolve<StateManager>().ActiveState.Name == "Engine", Ticks(alice)));
+
+                Join(servers, bob, "bob", Ticks(bob));
+                Assert.Equal("Engine", bob.Resolve<StateManager>().ActiveState.Name);
+                Assert.Equal("alice", bob.Resolve<ExplorerClient>().Presenter.Value);
+            }
+            finally
+            {
+                alice.Resolve<ExplorerClient>().Dispose();
+                bob.Resolve<ExplorerClient>().Dispose();
+                ApiHelper.ApiUrl = apiUrl;
+            }
+        }
+
+        // A lesson with the drawing tool's parts and the session rights, as ExplorerPlayerBaseInstaller
+        // and ExplorerDrawInstaller bind them.
+        static DiContainer StartDrawing(PublishData publishData)
+        {
+            var container = StartLesson(publishData);
+            SignalBusInstaller.Install(container);
+            var linePrefab = new GameObject("Line");
+            linePrefab.AddComponent<LineRenderer>();
+            linePrefab.AddComponent<MeshRenderer>();
+            container.BindInterfacesAndSelfTo<PermissionsManager>().AsSingle();
+            container.BindInterfacesAndSelfTo<DrawingSyncManager>().AsSingle();
+            container.BindInterfacesAndSelfTo<DrawManager>().AsSingle();
+            container.BindMemoryPool<DrawShape, DrawShape.Pool>().FromComponentInNewPrefab(linePrefab);
+            container.BindInstance(new DrawManager.Settings()).AsSingle();
+            container.BindInstance(new DrawShape.Settings()).WhenInjectedInto<DrawShape>();
+            container.Resolve<PermissionsManager>().Initialize();
+            container.Resolve<DrawingSyncManager>().Initialize();
+            container.Resolve<DrawManager>().Initialize();
+            return container;
+        }
+
+        [Fact]
+        public void AUsersPoseReachesTheOthersInTheRoomAndTheirLeavingIsSeen()
+        {
+            var lesson = Lesson("Intro");
+            InRoom(() => StartLesson(lesson), (alice, bob) =>
+            {
+                var aliceClient = alice.Resolve<ExplorerClient>();
+                var users = bob.Resolve<ExplorerUserManager>().UserDictionary;
+
+                // As the avatar handler gives the camera's pose each frame.
+                aliceClient.SetPlayerState(new Vector3(1, 2, 3), Quaternion.Euler(0, 90, 0), Vector3.one);
+                Assert.True(Frames(() => users.TryGetValue("alice", out var user) && user.Avatar.BasePosition == new Vector3(1, 2, 3), Ticks(alice), Ticks(bob)));
+                Assert.True(users["alice"].IsConnected.Value);
+                Assert.Equal(Vector3.one, users["alice"].Avatar.BaseScale);
+
+                aliceClient.Disconnect();
+                Assert.True(Frames(() => !users["alice"].IsConnected.Value, Ticks(alice), Ticks(bob)));
+            });
+        }
+
+        [Fact]
+        public void WithNoArDeviceThePlayerOffersNoArAndStaysInItsNormalMode()
+        {
+            // The player manager's AR subcontainer finds no AR installer and installs the mock device.
+            var container = StartPlayerServices();
+            var scene = container.Resolve<ExplorerSceneController>();
+            container.Resolve<ArDeviceController>().Initialize();
+            scene.Initialize();
+            scene.Reinitialize(PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro")));
+
+            Assert.IsType<MockArDevice>(container.Resolve<IArDevice>());
+            Assert.False(scene.IsArSupported.Value);
+            Assert.False(scene.IsArSearching);
+            Assert.Equal(SceneManager.SceneMode.Normal, scene.ActiveSceneMode.Value);
+        }
+
+        // The project-wide services, the player manager's (the main scene's runner) and the
+        // player's installer in its subcontainer, as the player's factory installs it.
+        static DiContainer StartPlayerServices()
+        {
+            var project = new DiContainer();
+            // As the project context binds it.
+            project.Bind<ZenjectSceneLoader>().AsSingle();
+            // It looks up its global installers by the product name that the build settings give.
+            var productName = Application.productName;
+            Application.productName = Mellevo.Player.Program.ProductName;
+            try
+            {
+                ExplorerPlayerProjectWideInstaller.InstallFromResource(project);
+            }
+            finally
+            {
+                Application.productName = productName;
+            }
+            var manager = project.CreateSubContainer();
+            ExplorerPlayerManagerInstaller.InstallFromResource(manager);
+            var player = manager.CreateSubContainer();
+            ExplorerPlayerInstaller.InstallFromResource(player);
+            return player;
+        }
+
+        // The lesson's model, scene and states set up as the player's init handler sets them up.
+        static DiContainer StartModelLesson(PublishData lesson, List<GameObject> models)
+        {
+            var player = StartPlayerServices();
+            DefaultsVersion.SetCurrentValue(lesson.DefaultsVersion);
+            player.Resolve<ExplorerClient>().Initialize();
+            var states = player.Resolve<StateManager>();
+            var scene = player.Resolve<SceneManager>();
+            states.Initialize();
+            scene.Initialize();
+            var model = PlayerLessonTests.MakeModel();
+            models.Add(model.RootObject);
+            player.Resolve<ModelManager>().Reinitialize(new Dictionary<ModelLoadResult, int> { { model, 0 } });
+            scene.Reinitialize();
+            states.Reinitialize(lesson);
+            states.FirstState();
+            player.Resolve<SceneObjectTransformSyncManager>().Initialize();
+            return player;
+        }
+
+        [Fact]
+        public void ThePresentersMoveOfAPartReachesTheOtherClient()
+        {
+            var lesson = PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"));
+            var models = new List<GameObject>();
+            try
+            {
+                InRoom(() => StartModelLesson(lesson, models), (alice, bob) =>
+                {
+                    var door = PlayerLessonTests.Door;
+                    var sync = alice.Resolve<SceneObjectTransformSyncManager>();
+                    var aliceStates = alice.Resolve<StateManager>();
+                    var bobStates = bob.Resolve<StateManager>();
+                    Vector3? Offset(StateManager states) => states.ActiveState.GetSceneObjectChangeData(door)?.OffsetPosition;
+
+                    // The grab tool updates the move each frame while the part is held.
+                    sync.StartSceneObjectMove(door);
+                    Action drag = () => sync.UpdateSceneObjectMove(door, new Vector3(0, 1, 0), Quaternion.identity);
+                    Assert.True(Frames(() => Offset(bobStates) != null && Offset(bobStates) == Offset(aliceStates),
+                        drag, Ticks(alice), Ticks(bob)));
+                    var offset = Offset(aliceStates);
+
+                    sync.EndSceneObjectMove(door, new Vector3(0, 2, 0), Quaternion.identity, tryReturn: false);
+                    Assert.True(Frames(() => Offset(aliceStates) != offset && Offset(bobStates) == Offset(aliceStates),
+                        Ticks(alice), Ticks(bob)));
+                });
+            }
+            finally
+            {
+                models.ForEach(UnityEngine.Object.DestroyImmediate);
+                DefaultsVersion.SetCurrentValue(null);
+            }
+        }
+    }
+}
