@@ -11,7 +11,7 @@ namespace ModestTree.Util
     /// example, index 2 gives 4 bytes from BitConverter followed by a 16-byte hash, 20 bytes in
     /// all. The byte order of the index follows the machine's endianness.
     /// </summary>
-    public struct Pid // permanent sceneobject id
+    public struct Pid : IComparable<Pid> // permanent sceneobject id
     {
         /// <summary>
         /// One shared MD5 instance is used for every hash. ComputeHash on a single instance is not
@@ -132,6 +132,12 @@ namespace ModestTree.Util
         public static bool operator !=(Pid lhs, Pid rhs)
         {
             return !(lhs == rhs);
+        }
+
+        // Ids are ordered by their saved form: a state's scene object changes are saved sorted.
+        public int CompareTo(Pid other)
+        {
+            return string.CompareOrdinal(ToString(), other.ToString());
         }
 
         /// <summary>

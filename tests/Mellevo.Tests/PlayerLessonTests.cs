@@ -31,6 +31,7 @@ namespace Mellevo.Tests
             public GameObject Model;
             public string ProductName;
             public Exception MenuError;
+            public System.Threading.SynchronizationContext Context;
             public List<TickableManager> Ticks = new List<TickableManager>();
 
             // Runs frames of the player loop, the project's and scene's kernels ticking their
@@ -71,6 +72,8 @@ namespace Mellevo.Tests
                 Player.LateDispose();
                 UnityEngine.Object.DestroyImmediate(Model);
                 Application.productName = ProductName;
+                // The player loop took this thread's synchronization context for its frames.
+                System.Threading.SynchronizationContext.SetSynchronizationContext(Context);
             }
         }
 
@@ -153,7 +156,7 @@ namespace Mellevo.Tests
             scene.Inject(runner);
             runner.InstallBindings();
 
-            var built = new BuiltPlayer { Scene = scene, Lesson = lesson, ProductName = productName };
+            var built = new BuiltPlayer { Scene = scene, Lesson = lesson, ProductName = productName, Context = System.Threading.SynchronizationContext.Current };
             built.Ticks.Add(project.Resolve<TickableManager>());
             built.Ticks.Add(scene.Resolve<TickableManager>());
             built.Player = scene.Resolve<ExplorerPlayerFacade.Factory>().Create();
@@ -198,6 +201,79 @@ namespace Mellevo.Tests
             using var built = BuildPlayer(MakeLesson(intro, State("Engine")));
 
             Assert.Equal("Intro", built.Resolve<StateManager>().ActiveState.Name);
+        }
+
+        [Fact]
+        public void AStateHidesAndOverlaysItsSceneObjects()
+        {
+            var engine = State("Engine");
+            engine.GetSceneObjectChangeData(Door, true).IsVisible = false;
+            engine.GetSceneObjectChangeData(Body, true).OverlayType = SceneObjectChangeData.OverlayTypes.Xray;
+            using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
+            var scene = built.Resolve<SceneManager>();
+            var door = scene.GetSceneObjectView(Door);
+            Assert.True(door.IsVisible);
+
+            built.Resolve<StateManager>().NextState();
+            built.Frames(2);
+
+            Assert.False(door.IsVisible);
+            Assert.False(built.Model.transform.Find("Body/Door").GetComponent<MeshRenderer>().enabled);
+            Assert.Equal(SceneObjectChangeData.OverlayTypes.Xray, scene.GetSceneObjectView(Body).OverlayType);
+        }
+
+        [Fact]
+        public void AutoplayGoesThroughTheStatesAndStopsAtTheLast()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro"), State("Engine"), State("Outro")));
+            var autoplay = built.Resolve<AutoplayStateController>();
+            var states = built.Resolve<StateManager>();
+
+            autoplay.SetAutoplayDelay(0.01f);
+            autoplay.StartAutoplay();
+            // The delay is counted on the clock; each state waits it out before the next.
+            for (var frame = 0; frame < 2000 && autoplay.IsAutoplayActive.Value; frame++)
+            {
+                built.Frames(1);
+                System.Threading.Thread.Sleep(1);
+            }
+
+            Assert.Equal("Outro", states.ActiveState?.Name);
+            Assert.False(autoplay.IsAutoplayActive.Value);
+        }
+
+        [Fact]
+        public void AHighlightedSceneObjectIsDrawnInTheHighlightLayer()
+        {
+            var engine = State("Engine");
+            engine.GetSceneObjectChangeData(Door, true).IsHighlighted = true;
+            using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
+            var highlighted = (System.Collections.IDictionary)typeof(HighlightManager)
+                .GetField("_highlightedSceneObjects", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(built.Resolve<HighlightManager>());
+
+            built.Resolve<StateManager>().NextState();
+            built.Frames(2);
+
+            Assert.True(highlighted.Contains(Door));
+        }
+
+        [Fact]
+        public void AnExpandedStateMovesThePartsApart()
+        {
+            var engine = State("Engine");
+            engine.ModelState = StateData.ModelStates.Expand;
+            engine.ExpandRoot = Body;
+            engine.GetSceneObjectChangeData(Body, true).ExpandData = new ExpandData { ExpandEnabled = true, ExpandPercent = 1 };
+            using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
+            var door = built.Model.transform.Find("Body/Door");
+            door.localPosition = new Vector3(1, 0, 0);
+            var before = door.position;
+
+            built.Resolve<StateManager>().NextState();
+            built.Frames(120);
+
+            Assert.Equal(StateData.ModelStates.Expand, built.Resolve<SceneManager>().ModelState.Value);
+            Assert.NotEqual(before, door.position);
         }
     }
 }
