@@ -31,6 +31,7 @@ namespace Mellevo.Tests
             public GameObject Model;
             public string ProductName;
             public Exception MenuError;
+            public Guid LessonKey;
             public System.Threading.SynchronizationContext Context;
             public List<TickableManager> Ticks = new List<TickableManager>();
 
@@ -134,6 +135,7 @@ namespace Mellevo.Tests
         // asset files give it; the stand-in's loaded assets have none).
         static void GiveAssets()
         {
+            Mellevo.Player.Program.GiveAssets();
             var core = Resources.Load<ExplorerCoreSettingsInstaller>("Installers/" + nameof(ExplorerCoreSettingsInstaller));
             core.HighlightManager.HighlightRenderMaterial ??= new Material(Shader.Find("Hidden/HighlightRender"));
             core.HighlightManager.HighlightBlitMaterial ??= new Material(Shader.Find("Hidden/HighlightBlit"));
@@ -150,6 +152,8 @@ namespace Mellevo.Tests
             // As the project context binds it.
             project.Bind<ZenjectSceneLoader>().AsSingle();
             ExplorerPlayerProjectWideInstaller.InstallFromResource(project);
+            // The project context's kernel starts its services.
+            project.Resolve<InitializableManager>().Initialize();
 
             var scene = project.CreateSubContainer();
             var runner = new GameObject("SceneContext").AddComponent<ExplorerPlayerRunnerInstaller>();
@@ -171,7 +175,10 @@ namespace Mellevo.Tests
             var lessonKey = Guid.NewGuid();
             var manifest = new FileManifest(
                 new List<FileManifestSource> { new FileManifestSource((SourceKey)lessonKey, (SourceKey)lessonKey, "Lessons/Engine lesson.xpub") },
-                new List<FileManifestEntry>(), EntryKey.Empty, false);
+                new List<FileManifestEntry> { FileManifestEntry.CreateAssetEntry((EntryKey)lessonKey, (SourceKey)lessonKey,
+                    "Engine lesson.xpub", "Engine lesson.xpub", new Guid[0], DateTime.UtcNow, 1, "Engine lesson", "en") },
+                EntryKey.Empty, false);
+            built.LessonKey = lessonKey;
             var init = built.Player.InitPlayer(lessonKey, null, new Dictionary<ModelLoadResult, int> { { model, 0 } },
                 runtime ?? new TeakRuntime(), lesson, manifest, default);
             try
@@ -274,6 +281,34 @@ namespace Mellevo.Tests
 
             Assert.Equal(StateData.ModelStates.Expand, built.Resolve<SceneManager>().ModelState.Value);
             Assert.NotEqual(before, door.position);
+        }
+
+        [Fact]
+        public void ADeepLinkToAStateOfTheOpenLessonGoesToThatState()
+        {
+            var engine = State("Engine");
+            using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
+            var settings = built.Resolve<ModestTree.Common.ProductSceneSettings>();
+            var options = settings.DeepLink.Options;
+            settings.DeepLink.Options = new Dictionary<string, string> { { "sharedlink", "SAMPLELINK" } };
+            try
+            {
+                // The common handler then reloads the entry scene, through the loading scene (the
+                // host's scenes; empty here).
+                UnityEngine.SceneManagement.SceneManager.RegisterScene("LoadingScene", null);
+                UnityEngine.SceneManagement.SceneManager.RegisterScene(settings.ProductInfo.EntryPointScene, null);
+                // As the loading screen's loader tells when the lesson is shown.
+                built.Resolve<SignalBus>().Fire(ModestTree.Common.ShowLoadingScreenSignal.HideLoading);
+
+                built.Resolve<DeepLinkHandler>().ActivateManually(
+                    $"{settings.GetDeepLinkProtocol()}://portal/?sharedlink=SAMPLELINK&lesson={built.LessonKey}&state={engine.Id}");
+
+                Assert.Equal("Engine", built.Resolve<StateManager>().ActiveState.Name);
+            }
+            finally
+            {
+                settings.DeepLink.Options = options;
+            }
         }
     }
 }
