@@ -139,6 +139,10 @@ namespace Mellevo.Tests
             var core = Resources.Load<ExplorerCoreSettingsInstaller>("Installers/" + nameof(ExplorerCoreSettingsInstaller));
             core.HighlightManager.HighlightRenderMaterial ??= new Material(Shader.Find("Hidden/HighlightRender"));
             core.HighlightManager.HighlightBlitMaterial ??= new Material(Shader.Find("Hidden/HighlightBlit"));
+            var speeds = Resources.Load<ExplorerPlayerSettingsInstaller>("Installers/" + nameof(ExplorerPlayerSettingsInstaller)).PlayerCamera.InterpolationSpeeds;
+            speeds.Slow = 2;
+            speeds.Fast = 5;
+            speeds.Immediate = 60;
         }
 
         internal static BuiltPlayer BuildPlayer(PublishData lesson, TeakRuntime runtime = null)
@@ -309,6 +313,21 @@ namespace Mellevo.Tests
             {
                 settings.DeepLink.Options = options;
             }
+        }
+
+        [Fact]
+        public void TheCameraMovesToEachStatesView()
+        {
+            var engine = State("Engine");
+            engine.CameraChange.Position = new Vector3(3, 2, -4);
+            using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
+            var camera = built.Resolve<PlayerCamera>();
+
+            built.Resolve<StateManager>().NextState();
+            built.Frames(180);
+
+            Assert.Equal(new Vector3(3, 2, -4), camera.Position);
+            Assert.True(Vector3.Distance(new Vector3(3, 2, -4), camera.UnityCamera.transform.position) < 0.01f);
         }
     }
 }
