@@ -32,6 +32,8 @@ namespace Mellevo.Tests
             public string ProductName;
             public Exception MenuError;
             public Guid LessonKey;
+            public Guid LessonSourceKey;
+            public string ProjectPath;
             public System.Threading.SynchronizationContext Context;
             public List<TickableManager> Ticks = new List<TickableManager>();
 
@@ -72,6 +74,10 @@ namespace Mellevo.Tests
                 Player.Dispose();
                 Player.LateDispose();
                 UnityEngine.Object.DestroyImmediate(Model);
+                if (System.IO.Directory.Exists(ProjectPath))
+                {
+                    System.IO.Directory.Delete(ProjectPath, true);
+                }
                 Application.productName = ProductName;
                 // The player loop took this thread's synchronization context for its frames.
                 System.Threading.SynchronizationContext.SetSynchronizationContext(Context);
@@ -145,7 +151,7 @@ namespace Mellevo.Tests
             speeds.Immediate = 60;
         }
 
-        internal static BuiltPlayer BuildPlayer(PublishData lesson, TeakRuntime runtime = null)
+        internal static BuiltPlayer BuildPlayer(PublishData lesson, TeakRuntime runtime = null, params (Guid Key, string Path, byte[] Content)[] files)
         {
             // The engine's build settings name the product; the project-wide installer looks up its
             // global installers by it.
@@ -177,11 +183,28 @@ namespace Mellevo.Tests
             built.Model = model.RootObject;
             // The downloaded project's manifest: the lesson's source under its key.
             var lessonKey = Guid.NewGuid();
-            var manifest = new FileManifest(
-                new List<FileManifestSource> { new FileManifestSource((SourceKey)lessonKey, (SourceKey)lessonKey, "Lessons/Engine lesson.xpub") },
-                new List<FileManifestEntry> { FileManifestEntry.CreateAssetEntry((EntryKey)lessonKey, (SourceKey)lessonKey,
-                    "Engine lesson.xpub", "Engine lesson.xpub", new Guid[0], DateTime.UtcNow, 1, "Engine lesson", "en") },
-                EntryKey.Empty, false);
+            // Each file is a source (the project's file) and the entry built from it, under keys of
+            // their own.
+            built.LessonSourceKey = Guid.NewGuid();
+            var sources = new List<FileManifestSource> { new FileManifestSource((SourceKey)built.LessonSourceKey, (SourceKey)built.LessonSourceKey, "Lessons/Engine lesson.xpub") };
+            var entries = new List<FileManifestEntry> { FileManifestEntry.CreateAssetEntry((EntryKey)lessonKey, (SourceKey)built.LessonSourceKey,
+                "Engine lesson.xpub", "Engine lesson.xpub", new Guid[0], DateTime.UtcNow, 1, "Engine lesson", "en") };
+            // The lesson's files in its downloaded project folder, added to the asset provider as
+            // the player manager adds a launched project.
+            var projectPath = built.ProjectPath = System.IO.Path.Combine(Application.persistentDataPath, "PlayerLessonTests", lessonKey.ToString());
+            foreach (var file in files)
+            {
+                var path = System.IO.Path.Combine(projectPath, file.Path);
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+                System.IO.File.WriteAllBytes(path, file.Content);
+                var source = Guid.NewGuid();
+                sources.Add(new FileManifestSource((SourceKey)source, (SourceKey)source, file.Path));
+                entries.Add(FileManifestEntry.CreateAssetEntry((EntryKey)file.Key, (SourceKey)source,
+                    file.Path, file.Path, new Guid[0], DateTime.UtcNow, file.Content.Length, System.IO.Path.GetFileName(file.Path), "en"));
+            }
+            var manifest = new FileManifest(sources, entries, EntryKey.Empty, false);
+            scene.Resolve<HttpAssetProvider>().AddProject(null, "file://" + projectPath, null, manifest);
+            built.Run(scene.Resolve<IAssetManager>().RefreshFileSystem());
             built.LessonKey = lessonKey;
             var init = built.Player.InitPlayer(lessonKey, null, new Dictionary<ModelLoadResult, int> { { model, 0 } },
                 runtime ?? new TeakRuntime(), lesson, manifest, default);
@@ -305,7 +328,7 @@ namespace Mellevo.Tests
                 built.Resolve<SignalBus>().Fire(ModestTree.Common.ShowLoadingScreenSignal.HideLoading);
 
                 built.Resolve<DeepLinkHandler>().ActivateManually(
-                    $"{settings.GetDeepLinkProtocol()}://portal/?sharedlink=SAMPLELINK&lesson={built.LessonKey}&state={engine.Id}");
+                    $"{settings.GetDeepLinkProtocol()}://portal/?sharedlink=SAMPLELINK&lesson={built.LessonSourceKey}&state={engine.Id}");
 
                 Assert.Equal("Engine", built.Resolve<StateManager>().ActiveState.Name);
             }
@@ -328,6 +351,21 @@ namespace Mellevo.Tests
 
             Assert.Equal(new Vector3(3, 2, -4), camera.Position);
             Assert.True(Vector3.Distance(new Vector3(3, 2, -4), camera.UnityCamera.transform.position) < 0.01f);
+        }
+
+        [Fact]
+        public void TheLessonsImagesAreLoadedBeforeItOpens()
+        {
+            var image = Guid.NewGuid();
+            var engine = State("Engine");
+            engine.GetSceneObjectChangeData(Door, true).MediaSettings = new MediaSettings { FileId = image };
+            using var built = BuildPlayer(MakeLesson(State("Intro"), engine), null,
+                (image, "Images/Door.png", new Texture2D(2, 2).EncodeToPNG()));
+
+            using var handle = built.Resolve<IAssetManager>().Load<Texture2D>(image);
+
+            Assert.False(handle.IsLoading);
+            Assert.Equal(2, handle.LoadContent.width);
         }
     }
 }
