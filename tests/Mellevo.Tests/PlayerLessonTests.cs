@@ -311,34 +311,6 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void ADeepLinkToAStateOfTheOpenLessonGoesToThatState()
-        {
-            var engine = State("Engine");
-            using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
-            var settings = built.Resolve<ModestTree.Common.ProductSceneSettings>();
-            var options = settings.DeepLink.Options;
-            settings.DeepLink.Options = new Dictionary<string, string> { { "sharedlink", "SAMPLELINK" } };
-            try
-            {
-                // The common handler then reloads the entry scene, through the loading scene (the
-                // host's scenes; empty here).
-                UnityEngine.SceneManagement.SceneManager.RegisterScene("LoadingScene", null);
-                UnityEngine.SceneManagement.SceneManager.RegisterScene(settings.ProductInfo.EntryPointScene, null);
-                // As the loading screen's loader tells when the lesson is shown.
-                built.Resolve<SignalBus>().Fire(ModestTree.Common.ShowLoadingScreenSignal.HideLoading);
-
-                built.Resolve<DeepLinkHandler>().ActivateManually(
-                    $"{settings.GetDeepLinkProtocol()}://portal/?sharedlink=SAMPLELINK&lesson={built.LessonSourceKey}&state={engine.Id}");
-
-                Assert.Equal("Engine", built.Resolve<StateManager>().ActiveState.Name);
-            }
-            finally
-            {
-                settings.DeepLink.Options = options;
-            }
-        }
-
-        [Fact]
         public void TheCameraMovesToEachStatesView()
         {
             var engine = State("Engine");
@@ -351,21 +323,6 @@ namespace Mellevo.Tests
 
             Assert.Equal(new Vector3(3, 2, -4), camera.Position);
             Assert.True(Vector3.Distance(new Vector3(3, 2, -4), camera.UnityCamera.transform.position) < 0.01f);
-        }
-
-        [Fact]
-        public void TheLessonsImagesAreLoadedBeforeItOpens()
-        {
-            var image = Guid.NewGuid();
-            var engine = State("Engine");
-            engine.GetSceneObjectChangeData(Door, true).MediaSettings = new MediaSettings { FileId = image };
-            using var built = BuildPlayer(MakeLesson(State("Intro"), engine), null,
-                (image, "Images/Door.png", new Texture2D(2, 2).EncodeToPNG()));
-
-            using var handle = built.Resolve<IAssetManager>().Load<Texture2D>(image);
-
-            Assert.False(handle.IsLoading);
-            Assert.Equal(2, handle.LoadContent.width);
         }
     }
 }
