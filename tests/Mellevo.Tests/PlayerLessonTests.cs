@@ -31,6 +31,10 @@ namespace Mellevo.Tests
             public GameObject Model;
             public string ProductName;
             public Exception MenuError;
+            public Guid LessonKey;
+            public Guid LessonSourceKey;
+            public string ProjectPath;
+            public System.Threading.SynchronizationContext Context;
             public List<TickableManager> Ticks = new List<TickableManager>();
 
             // Runs frames of the player loop, the project's and scene's kernels ticking their
@@ -70,7 +74,13 @@ namespace Mellevo.Tests
                 Player.Dispose();
                 Player.LateDispose();
                 UnityEngine.Object.DestroyImmediate(Model);
+                if (System.IO.Directory.Exists(ProjectPath))
+                {
+                    System.IO.Directory.Delete(ProjectPath, true);
+                }
                 Application.productName = ProductName;
+                // The player loop took this thread's synchronization context for its frames.
+                System.Threading.SynchronizationContext.SetSynchronizationContext(Context);
             }
         }
 
@@ -131,12 +141,17 @@ namespace Mellevo.Tests
         // asset files give it; the stand-in's loaded assets have none).
         static void GiveAssets()
         {
+            Mellevo.Player.Program.GiveAssets();
             var core = Resources.Load<ExplorerCoreSettingsInstaller>("Installers/" + nameof(ExplorerCoreSettingsInstaller));
             core.HighlightManager.HighlightRenderMaterial ??= new Material(Shader.Find("Hidden/HighlightRender"));
             core.HighlightManager.HighlightBlitMaterial ??= new Material(Shader.Find("Hidden/HighlightBlit"));
+            var speeds = Resources.Load<ExplorerPlayerSettingsInstaller>("Installers/" + nameof(ExplorerPlayerSettingsInstaller)).PlayerCamera.InterpolationSpeeds;
+            speeds.Slow = 2;
+            speeds.Fast = 5;
+            speeds.Immediate = 60;
         }
 
-        internal static BuiltPlayer BuildPlayer(PublishData lesson, TeakRuntime runtime = null)
+        internal static BuiltPlayer BuildPlayer(PublishData lesson, TeakRuntime runtime = null, params (Guid Key, string Path, byte[] Content)[] files)
         {
             // The engine's build settings name the product; the project-wide installer looks up its
             // global installers by it.
@@ -147,13 +162,15 @@ namespace Mellevo.Tests
             // As the project context binds it.
             project.Bind<ZenjectSceneLoader>().AsSingle();
             ExplorerPlayerProjectWideInstaller.InstallFromResource(project);
+            // The project context's kernel starts its services.
+            project.Resolve<InitializableManager>().Initialize();
 
             var scene = project.CreateSubContainer();
             var runner = new GameObject("SceneContext").AddComponent<ExplorerPlayerRunnerInstaller>();
             scene.Inject(runner);
             runner.InstallBindings();
 
-            var built = new BuiltPlayer { Scene = scene, Lesson = lesson, ProductName = productName };
+            var built = new BuiltPlayer { Scene = scene, Lesson = lesson, ProductName = productName, Context = System.Threading.SynchronizationContext.Current };
             built.Ticks.Add(project.Resolve<TickableManager>());
             built.Ticks.Add(scene.Resolve<TickableManager>());
             built.Player = scene.Resolve<ExplorerPlayerFacade.Factory>().Create();
@@ -166,9 +183,29 @@ namespace Mellevo.Tests
             built.Model = model.RootObject;
             // The downloaded project's manifest: the lesson's source under its key.
             var lessonKey = Guid.NewGuid();
-            var manifest = new FileManifest(
-                new List<FileManifestSource> { new FileManifestSource((SourceKey)lessonKey, (SourceKey)lessonKey, "Lessons/Engine lesson.xpub") },
-                new List<FileManifestEntry>(), EntryKey.Empty, false);
+            // Each file is a source (the project's file) and the entry built from it, under keys of
+            // their own.
+            built.LessonSourceKey = Guid.NewGuid();
+            var sources = new List<FileManifestSource> { new FileManifestSource((SourceKey)built.LessonSourceKey, (SourceKey)built.LessonSourceKey, "Lessons/Engine lesson.xpub") };
+            var entries = new List<FileManifestEntry> { FileManifestEntry.CreateAssetEntry((EntryKey)lessonKey, (SourceKey)built.LessonSourceKey,
+                "Engine lesson.xpub", "Engine lesson.xpub", new Guid[0], DateTime.UtcNow, 1, "Engine lesson", "en") };
+            // The lesson's files in its downloaded project folder, added to the asset provider as
+            // the player manager adds a launched project.
+            var projectPath = built.ProjectPath = System.IO.Path.Combine(Application.persistentDataPath, "PlayerLessonTests", lessonKey.ToString());
+            foreach (var file in files)
+            {
+                var path = System.IO.Path.Combine(projectPath, file.Path);
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+                System.IO.File.WriteAllBytes(path, file.Content);
+                var source = Guid.NewGuid();
+                sources.Add(new FileManifestSource((SourceKey)source, (SourceKey)source, file.Path));
+                entries.Add(FileManifestEntry.CreateAssetEntry((EntryKey)file.Key, (SourceKey)source,
+                    file.Path, file.Path, new Guid[0], DateTime.UtcNow, file.Content.Length, System.IO.Path.GetFileName(file.Path), "en"));
+            }
+            var manifest = new FileManifest(sources, entries, EntryKey.Empty, false);
+            scene.Resolve<HttpAssetProvider>().AddProject(null, "file://" + projectPath, null, manifest);
+            built.Run(scene.Resolve<IAssetManager>().RefreshFileSystem());
+            built.LessonKey = lessonKey;
             var init = built.Player.InitPlayer(lessonKey, null, new Dictionary<ModelLoadResult, int> { { model, 0 } },
                 runtime ?? new TeakRuntime(), lesson, manifest, default);
             try
@@ -198,6 +235,94 @@ namespace Mellevo.Tests
             using var built = BuildPlayer(MakeLesson(intro, State("Engine")));
 
             Assert.Equal("Intro", built.Resolve<StateManager>().ActiveState.Name);
+        }
+
+        [Fact]
+        public void AStateHidesAndOverlaysItsSceneObjects()
+        {
+            var engine = State("Engine");
+            engine.GetSceneObjectChangeData(Door, true).IsVisible = false;
+            engine.GetSceneObjectChangeData(Body, true).OverlayType = SceneObjectChangeData.OverlayTypes.Xray;
+            using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
+            var scene = built.Resolve<SceneManager>();
+            var door = scene.GetSceneObjectView(Door);
+            Assert.True(door.IsVisible);
+
+            built.Resolve<StateManager>().NextState();
+            built.Frames(2);
+
+            Assert.False(door.IsVisible);
+            Assert.False(built.Model.transform.Find("Body/Door").GetComponent<MeshRenderer>().enabled);
+            Assert.Equal(SceneObjectChangeData.OverlayTypes.Xray, scene.GetSceneObjectView(Body).OverlayType);
+        }
+
+        [Fact]
+        public void AutoplayGoesThroughTheStatesAndStopsAtTheLast()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro"), State("Engine"), State("Outro")));
+            var autoplay = built.Resolve<AutoplayStateController>();
+            var states = built.Resolve<StateManager>();
+
+            autoplay.SetAutoplayDelay(0.01f);
+            autoplay.StartAutoplay();
+            // The delay is counted on the clock; each state waits it out before the next.
+            for (var frame = 0; frame < 2000 && autoplay.IsAutoplayActive.Value; frame++)
+            {
+                built.Frames(1);
+                System.Threading.Thread.Sleep(1);
+            }
+
+            Assert.Equal("Outro", states.ActiveState?.Name);
+            Assert.False(autoplay.IsAutoplayActive.Value);
+        }
+
+        [Fact]
+        public void AHighlightedSceneObjectIsDrawnInTheHighlightLayer()
+        {
+            var engine = State("Engine");
+            engine.GetSceneObjectChangeData(Door, true).IsHighlighted = true;
+            using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
+            var highlighted = (System.Collections.IDictionary)typeof(HighlightManager)
+                .GetField("_highlightedSceneObjects", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(built.Resolve<HighlightManager>());
+
+            built.Resolve<StateManager>().NextState();
+            built.Frames(2);
+
+            Assert.True(highlighted.Contains(Door));
+        }
+
+        [Fact]
+        public void AnExpandedStateMovesThePartsApart()
+        {
+            var engine = State("Engine");
+            engine.ModelState = StateData.ModelStates.Expand;
+            engine.ExpandRoot = Body;
+            engine.GetSceneObjectChangeData(Body, true).ExpandData = new ExpandData { ExpandEnabled = true, ExpandPercent = 1 };
+            using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
+            var door = built.Model.transform.Find("Body/Door");
+            door.localPosition = new Vector3(1, 0, 0);
+            var before = door.position;
+
+            built.Resolve<StateManager>().NextState();
+            built.Frames(120);
+
+            Assert.Equal(StateData.ModelStates.Expand, built.Resolve<SceneManager>().ModelState.Value);
+            Assert.NotEqual(before, door.position);
+        }
+
+        [Fact]
+        public void TheCameraMovesToEachStatesView()
+        {
+            var engine = State("Engine");
+            engine.CameraChange.Position = new Vector3(3, 2, -4);
+            using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
+            var camera = built.Resolve<PlayerCamera>();
+
+            built.Resolve<StateManager>().NextState();
+            built.Frames(180);
+
+            Assert.Equal(new Vector3(3, 2, -4), camera.Position);
+            Assert.True(Vector3.Distance(new Vector3(3, 2, -4), camera.UnityCamera.transform.position) < 0.01f);
         }
     }
 }
