@@ -26,12 +26,15 @@ namespace Mellevo.Tests
         /// The player's services with its PC tool set, on a lesson of one state over a model
         /// "Engine" with a part "Piston".
         /// </summary>
-        static DiContainer StartLesson()
+        static DiContainer StartLesson(params StateData[] lesson)
         {
             var container = LessonScriptTests.StartPlayer();
             UiImporterInstaller.Install(container, "Explorer");
             PcPlayerToolsInstaller.Install(container);
-            // As the global installer declares it and the standalone installer binds these.
+            // As the global installer declares it, the player installer and its standalone
+            // installer bind these.
+            MguiInstaller.InstallFromResource(container);
+            container.BindInterfacesAndSelfTo<SceneInteractionHandler>().AsSingle();
             container.DeclareSignal<MuteVideosSignal>();
             container.BindInterfacesAndSelfTo<VideoPlayerManager>().AsSingle();
             container.BindFactory<AssetHandle<VideoLoadResult>, GameObject, GameObject, bool, bool, int, VideoPlayerManager.VideoPlayerHandle,
@@ -48,11 +51,16 @@ namespace Mellevo.Tests
             container.Resolve<ModelManager>().Reinitialize(new Dictionary<ModelLoadResult, int> { { new ModelLoadResult { RootObject = engine, InteractiveTransforms = new[] { piston.transform } }, 0 } });
             scene.Reinitialize();
             var publishData = new PublishData();
-            publishData.States.Add(new StateData { Id = StateId.NewStateId(), Name = "Intro", IsListable = true });
+            publishData.States.AddRange(lesson.Length > 0 ? lesson : new[] { State("Intro") });
             DefaultsVersion.SetCurrentValue(publishData.DefaultsVersion);
             states.Reinitialize(publishData);
             states.FirstState();
             return container;
+        }
+
+        static StateData State(string name)
+        {
+            return new StateData { Id = StateId.NewStateId(), Name = name, IsListable = true };
         }
 
         static SceneObjectView Part(DiContainer container, string name)
@@ -80,6 +88,60 @@ namespace Mellevo.Tests
 
             tool.ToolOptionsModels[0].ToolOption.ClickAction();
             Assert.False(piston.IsHighlighted);
+        }
+
+        /// <summary>
+        /// As the tool list changes the current tool: the one before is deselected.
+        /// </summary>
+        static T Select<T>(DiContainer container, Tool current) where T : Tool, IInitializable
+        {
+            current?.OnDeselected();
+            var tool = container.Resolve<T>();
+            tool.Initialize();
+            tool.OnSelected();
+            return tool;
+        }
+
+        [Fact]
+        public void EachEffectToolPutsItsOverlayOnAClickedPartAndTheClearToolTakesItOff()
+        {
+            var container = StartLesson();
+            var piston = Part(container, "Piston");
+
+            Tool tool = Select<XRayToolHandler>(container, null);
+            Click(piston);
+            Assert.Equal(SceneObjectChangeData.OverlayTypes.Overlay, piston.OverlayType);
+
+            tool = Select<GlowToolHandler>(container, tool);
+            Click(piston);
+            Assert.Equal(SceneObjectChangeData.OverlayTypes.Glow, piston.OverlayType);
+
+            tool = Select<ColorToolHandler>(container, tool);
+            Click(piston);
+            Assert.Equal(SceneObjectChangeData.OverlayTypes.ShadowHighlight, piston.OverlayType);
+
+            tool = Select<ClearEffectToolHandler>(container, tool);
+            Click(piston);
+            Assert.Equal(SceneObjectChangeData.OverlayTypes.None, piston.OverlayType);
+
+            tool = Select<VisibilityToolHandler>(container, tool);
+            Click(piston);
+            Assert.False(piston.IsVisible);
+        }
+
+        [Fact]
+        public void ClickingAPartWithTheInteractToolRunsItsAction()
+        {
+            var intro = State("Intro");
+            var engine = State("Engine");
+            intro.GetSceneObjectChangeData(new Pid(0, "Piston"), true).ActionData =
+                new ActionData { ActionType = ActionData.ActionTypes.ChangeState, StateId = engine.Id };
+            var container = StartLesson(intro, engine);
+
+            Select<InteractToolHandler>(container, null);
+            Click(Part(container, "Piston"));
+
+            Assert.Equal("Engine", container.Resolve<StateManager>().ActiveState.Name);
         }
     }
 }
