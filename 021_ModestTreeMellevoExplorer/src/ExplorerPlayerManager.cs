@@ -350,6 +350,7 @@ namespace ModestTree.Mellevo.Explorer
                 await Awaiters.NextFrame;
 
                 Log.Info("Finished CreatePlayer. Took {0:0.00} seconds.", Time.realtimeSinceStartup - startTime);
+                await _playerFacade.RunBenchmark();
             }
             catch (Exception e)
             {
