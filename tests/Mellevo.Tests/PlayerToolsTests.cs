@@ -269,5 +269,22 @@ namespace Mellevo.Tests
             Assert.Equal(new[] { "Engine", "Valve" }, visited);
             Assert.False(container.Resolve<MgInputManager>().IsPaused);
         }
+
+        [Fact]
+        public void APartThatTheCurrentToolCanActOnIsHoveredUnderThePointer()
+        {
+            var container = StartLesson();
+            Select<HighlightToolHandler>(container, null);
+            // As the init handler starts it on the lesson's scene.
+            container.Resolve<SceneInteractionHandler>().Reinitialize();
+            var body = Part(container, PlayerLessonTests.Body);
+            var pointer = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(null);
+
+            MgInputDispatcherUtil.Execute((Component)body.Control, MgControlEventsEnum.PointerEnter, new MgPointerEnterArgs { RawEventData = pointer });
+            Assert.True(body.IsHovered);
+
+            MgInputDispatcherUtil.Execute((Component)body.Control, MgControlEventsEnum.PointerExit, new MgPointerExitArgs { RawEventData = pointer });
+            Assert.False(body.IsHovered);
+        }
     }
 }
