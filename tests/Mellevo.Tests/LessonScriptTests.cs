@@ -80,7 +80,7 @@ namespace Mellevo.Tests
         /// The lesson's services, as the player manager's and the player's installers give them to
         /// the scripting installer.
         /// </summary>
-        internal static DiContainer StartPlayer()
+        static DiContainer StartPlayer()
         {
             var container = PlayerTests.StartLessonServices();
             SignalBusInstaller.Install(container);
