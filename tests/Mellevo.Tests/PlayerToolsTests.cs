@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using ModestTree;
+using ModestTree.Common;
+using ModestTree.Dalrelor;
+using ModestTree.Mellevo;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
+using ModestTree.Xapi;
+using UniRx;
+using UnityEngine;
+using Xunit;
+using Zenject;
+using Assert = Xunit.Assert;
+using static Mellevo.Tests.PlayerLessonTests;
+
+namespace Mellevo.Tests
+{
+    public class PlayerToolsTests
+    {
+        static SceneObjectView Part(BuiltPlayer built, Pid id)
+        {
+            return built.Resolve<SceneManager>().SceneObjectViews.Single(view => view.Id == id);
+        }
+
+        static void Raise(SceneObjectView view, MgControlEventsEnum type, MgPointerEventArgs args)
+        {
+            args.RawEventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(null);
+            MgInputDispatcherUtil.Execute((Component)view.Control, type, args);
+        }
+
+        static void Click(SceneObjectView view)
+        {
+            Raise(view, MgControlEventsEnum.PointerClick, new MgPointerClickArgs { Button = MouseButtons.Left });
+        }
+
+        // As the tool list changes the current tool: the one before is deselected, the new one
+        // selected and announced.
+        static T Select<T>(BuiltPlayer built, ITool current = null) where T : ITool
+        {
+            current?.OnDeselected();
+            var tool = built.Resolve<T>();
+            tool.OnSelected();
+            built.Resolve<CurrentToolSignal>().Fire(tool.Type);
+            return tool;
+        }
+
+        [Fact]
+        public void TheHighlightToolHighlightsAClickedPartAndItsClearButtonTakesItOff()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            var body = Part(built, Body);
+
+            var tool = Select<HighlightToolHandler>(built);
+            Click(body);
+            Assert.True(body.IsHighlighted);
+
+            tool.ToolOptionsModels[0].ToolOption.ClickAction();
+            Assert.False(body.IsHighlighted);
+        }
+
+        [Fact]
+        public void EachEffectToolPutsItsOverlayOnAClickedPartAndTheClearToolTakesItOff()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            var body = Part(built, Body);
+
+            ITool tool = Select<XRayToolHandler>(built);
+            Click(body);
+            Assert.Equal(SceneObjectChangeData.OverlayTypes.Overlay, body.OverlayType);
+
+            tool = Select<GlowToolHandler>(built, tool);
+            Click(body);
+            Assert.Equal(SceneObjectChangeData.OverlayTypes.Glow, body.OverlayType);
+
+            tool = Select<ColorToolHandler>(built, tool);
+            Click(body);
+            Assert.Equal(SceneObjectChangeData.OverlayTypes.ShadowHighlight, body.OverlayType);
+
+            tool = Select<ClearEffectToolHandler>(built, tool);
+            Click(body);
+            Assert.Equal(SceneObjectChangeData.OverlayTypes.None, body.OverlayType);
+
+            Select<VisibilityToolHandler>(built, tool);
+            Click(body);
+            Assert.False(body.IsVisible);
+        }
+
+        [Fact]
+        public void ClickingAPartWithTheInteractToolRunsItsAction()
+        {
+            var intro = State("Intro");
+            var engine = State("Engine");
+            intro.GetSceneObjectChangeData(Body, true).ActionData =
+                new ActionData { ActionType = ActionData.ActionTypes.ChangeState, StateId = engine.Id };
+            using var built = BuildPlayer(MakeLesson(intro, engine));
+
+            Select<InteractToolHandler>(built);
+            Click(Part(built, Body));
+
+            Assert.Equal("Engine", built.Resolve<StateManager>().ActiveState.Name);
+        }
+
+        [Fact]
+        public void APartThatTheCurrentToolCanActOnIsHoveredUnderThePointer()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            var body = Part(built, Body);
+            Select<HighlightToolHandler>(built);
+
+            Raise(body, MgControlEventsEnum.PointerEnter, new MgPointerEnterArgs());
+            Assert.True(body.IsHovered);
+
+            Raise(body, MgControlEventsEnum.PointerExit, new MgPointerExitArgs());
+            Assert.False(body.IsHovered);
+        }
+
+        [Fact]
+        public void TheLaserPointerMarksTheClickedPartUntilItIsClickedAgain()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            var body = Part(built, Body);
+
+            Select<LaserPointerToolHandler>(built);
+            Click(body);
+            built.Frames(1);
+            Assert.True(body.IsLasered);
+
+            Click(body);
+            built.Frames(1);
+            Assert.False(body.IsLasered);
+        }
+
+        [Fact]
+        public void TheScreenshotToolsIncludeUiChoiceIsSavedForTheNextScreenshot()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            var saved = built.Resolve<SavedSettingsHelper>();
+            var captureUi = saved.GetSettings().ScreenCapture.CaptureUi;
+            var captures = new List<ScreenCaptureSettings>();
+            built.Resolve<DefaultScreenCaptureHandler>().ScreenshotInProgressStream.Where(settings => settings != null).Subscribe(captures.Add);
+            try
+            {
+                var tool = Select<ScreenshotToolHandler>(built);
+                tool.ToolOptionsModels[1].ToolOption.ClickAction();
+
+                // As the player's screenshot button asks for one, with the saved choices.
+                var settings = new ScreenCaptureSettings(saved);
+                settings.ReadFromPlayerPrefs();
+                built.Resolve<SignalBus>().Fire(new CommonSignals.CaptureScreenshot(settings));
+                built.Frames(5);
+
+                Assert.Equal(!captureUi, Assert.Single(captures).CaptureUi.Value);
+            }
+            finally
+            {
+                saved.GetSettings().ScreenCapture.CaptureUi = captureUi;
+                saved.SaveSettings();
+            }
+        }
+
+        // Runs frames until the request is answered (its awaits go on in the player loop).
+        static T Wait<T>(Task<T> task, BuiltPlayer built = null)
+        {
+            for (var frame = 0; frame < 500 && !task.IsCompleted; frame++)
+            {
+                if (built != null)
+                {
+                    built.Frames(1);
+                }
+                else
+                {
+                    PlayerLoop.RunFrame();
+                }
+                System.Threading.Thread.Sleep(10);
+            }
+            return task.GetAwaiter().GetResult();
+        }
+
+        [Fact]
+        public void EnteringAStateSendsTheLessonsStatementToThePortalsLrs()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            try
+            {
+                ApiHelper.ApiUrl = servers.ApiUrl;
+                var login = Wait(PlayerTests.StartLessonServices().Resolve<PortalHelper>().Login("alice", "alice-pass"));
+                ApiHelper.AccessToken = login.AccessToken;
+                ApiHelper.UserId = "alice";
+
+                var lesson = MakeLesson(State("Intro"), State("Engine"));
+                lesson.XapiLessonSettingsData = new XapiLessonSettingsData { SelectedLrs = XapiLessonSettingsData.LrsConfig.Portal, LessonId = "engine" };
+                lesson.XapiAutomaticStatementSettings = new List<XapiAutomaticStatementSettings>
+                {
+                    new XapiAutomaticStatementSettings
+                    {
+                        TriggerType = XapiAutomaticStatementTriggerTypes.StateEnter, SelectAllStates = true,
+                        Verb = new XapiVerb("experienced", "http://adlnet.gov/expapi/verbs/experienced"),
+                        ActivityNameType = XapiAutomaticActivityNameType.State, DescriptionType = XapiAutomaticDescriptionType.State,
+                    },
+                };
+                using var built = BuildPlayer(lesson);
+                built.Frames(1);
+                built.Resolve<StateManager>().NextState();
+                built.Frames(1);
+
+                // The player's sends and this request go on in the player loop's frames.
+                var sent = Wait(Task.Delay(1000).ContinueWith(_ => true), built);
+                var stored = Wait(built.Resolve<XapiManager>().GetStatements(matchAgent: true), built);
+                Assert.Equal(new[] { "Engine", "Intro" }, stored.Statements
+                    .Select(statement => ((ActivityData)statement.ObjectData).LanguageDisplayNamePairs["en-US"]).OrderBy(name => name));
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                ApiHelper.ApiUrl = string.Empty;
+            }
+        }
+    }
+}
