@@ -155,7 +155,7 @@ namespace ModestTree.Mellevo.Explorer
             if (!string.IsNullOrEmpty(ApiHelper.AccessToken))
             {
                 // Parse projects and publishes output from the portal
-                PortalHelper.ProjectAndPublish[] projectsAndPublish = await _portalHelper.GetUserProjectsAndPublishes(PortalHelper.JobType.Full);
+                PortalHelper.ProjectAndPublish[] projectsAndPublish = await _portalHelper.GetUserProjectsAndPublishes(PortalHelper.JobType.XplorerPublish);
                 // Checked after the await so a cancelled refresh leaves the models untouched.
                 token.ThrowIfCancellationRequested();
 

@@ -135,7 +135,7 @@ namespace Mellevo.Tests
         // The frontend's container as the runner scene makes it for the frontend facade: the
         // project-wide context from the program's own start, the runner's services, and
         // ExplorerPlayerFrontendInstaller in a subcontainer.
-        static DiContainer StartFrontend(string apiUrl)
+        internal static DiContainer StartFrontend(string apiUrl)
         {
             Program.Start("--apiUrl", apiUrl);
             for (var frame = 0; frame < 200 && SceneManager.GetActiveScene().name != Program.MainScene; frame++)
@@ -163,7 +163,7 @@ namespace Mellevo.Tests
         }
 
         // Runs frames until the task ends: the program's awaits come back in the player loop.
-        static T Frames<T>(Task<T> task)
+        internal static T Frames<T>(Task<T> task)
         {
             var clock = Stopwatch.StartNew();
             while (!task.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(20))
@@ -174,7 +174,7 @@ namespace Mellevo.Tests
             return task.GetAwaiter().GetResult();
         }
 
-        static void Stop()
+        internal static void Stop()
         {
             SceneManager.RegisterScene("Empty", null);
             SceneManager.LoadScene("Empty");
