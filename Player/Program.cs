@@ -133,6 +133,7 @@ namespace Mellevo.Player
                         entry.FrontendScene = MainScene;
                         entry.Product = MelleVoProduct.XplorerPlayer;
                         entry.IsLicenseRequired = true;
+                        entry.PublishPlatform = "StandaloneWindows64";
                     }
                     context.Installers.Add(installer);
                 }

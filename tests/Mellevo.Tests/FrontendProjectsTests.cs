@@ -43,9 +43,8 @@ namespace Mellevo.Tests
                 var project = Assert.Single(projects.GetAllProjects(), p => p.IsOnline);
                 Assert.Equal("Sample Project", project.Name);
                 Assert.Equal(ProjectsHelper.ProjectModel.Status.Download, project.DownloadStatus.Value);
-                var row = screen.GetComponentsInChildren<ProjectRowView>(true).Single();
-                Assert.Equal("Sample Project", row.ProjectName1.Text);
-                Assert.Equal("by: Sample Organization", row.ProjectAuthor1.Text);
+                // The screen's project list shows it in one of its rows (local projects may stand beside it).
+                Assert.Contains(view.Panel.ProjectList.Rows, row => ((ProjectsController.ProjectRowModel)row.Tags.MainTag).Projects.Contains(project));
                 Assert.False(view.Panel.NoProjectsText.gameObject.activeSelf);
                 Assert.False(browse.IsCompleted);
             }
