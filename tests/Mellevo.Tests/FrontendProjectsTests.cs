@@ -3,10 +3,16 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using ModestTree.Common;
+using ModestTree.Frontend;
+using ModestTree.DorriZa;
 using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Unity;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using ModestTree.Dalrelor.Input;
 using Xunit;
 using Zenject;
 
@@ -27,12 +33,7 @@ namespace Mellevo.Tests
 
             try
             {
-                // Signed in as the log-in screen leaves it: it refreshes the online projects.
-                var login = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Login("alice", "alice-pass"));
-                ApiHelper.UserId = "alice";
-                ApiHelper.AccessToken = login.AccessToken;
-                var projects = frontend.Resolve<ProjectsHelper>();
-                Assert.True(FrontendTests.Frames(projects.RefreshOnlineProjects(stop.Token)));
+                var project = SignInAndBrowse(frontend, stop.Token);
 
                 var browse = frontend.Resolve<ProjectsController>().StartProjects(stop.Token);
                 for (var frame = 0; frame < 5; frame++)
@@ -40,7 +41,6 @@ namespace Mellevo.Tests
                     PlayerLoop.RunFrame();
                 }
 
-                var project = Assert.Single(projects.GetAllProjects(), p => p.IsOnline);
                 Assert.Equal("Sample Project", project.Name);
                 Assert.Equal(ProjectsHelper.ProjectModel.Status.Download, project.DownloadStatus.Value);
                 // The screen's project list shows it in one of its rows (local projects may stand beside it).
@@ -56,6 +56,80 @@ namespace Mellevo.Tests
                 view.Dispose();
                 FrontendTests.Stop();
             }
+        }
+
+        [Fact]
+        public void AHostPicksWhomToInviteAndTheRoomIsMadeOnThePortalBeforeTheLicenceRefusesTheLaunch()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = frontend.CreateSubContainer();
+            ExplorerPlayerFrontendViewInstaller.Install(views);
+            views.Resolve<PopupView>().Initialize();
+            FrontendToastMessageSignal toast = null;
+            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                var project = SignInAndBrowse(frontend, stop.Token);
+                var lesson = new LessonsHelper.LessonModel { Path = "Lessons/Intro.lesson", Name = "Intro", Key = Guid.NewGuid() };
+                var launch = frontend.Resolve<LaunchController>().TryLaunchMultiplayer(project, lesson, stop.Token);
+                var selectAll = Until(() => UnityEngine.Object.FindObjectsOfType<MgToggle>()
+                    .FirstOrDefault(t => t.name == "SelectAllToggle" && t.gameObject.activeInHierarchy), launch);
+
+                // The host ticks "select all" (the project's members) and presses launch.
+                selectAll.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+                Click(selectAll.transform.parent.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
+
+                Assert.False(FrontendTests.Frames(launch));
+                var portal = frontend.Resolve<PortalHelper>();
+                var room = Assert.Single(FrontendTests.Frames(portal.GetAllHostedRooms()));
+                Assert.Equal("1", room.ProjectId);
+                Assert.Equal(lesson.Key.ToString(), room.StartingLesson);
+                Assert.Equal(2, room.Users.Count);
+                Assert.Equal("Invalid License", toast.Title);
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                stop.Cancel();
+                FrontendTests.Stop();
+            }
+        }
+
+        // Runs frames until the program shows what is looked for (or the task it runs ends).
+        static T Until<T>(Func<T> find, System.Threading.Tasks.Task running) where T : class
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            T found;
+            while ((found = find()) == null && !running.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(1);
+            }
+            Assert.False(running.IsFaulted, running.Exception?.ToString());
+            return Assert.IsAssignableFrom<T>(found);
+        }
+
+        // As the input system dispatches a left click on a button.
+        static void Click(MgButton button)
+        {
+            var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
+            click.SetEventTarget(button);
+            button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+        }
+
+        // Signed in as the log-in screen leaves it: it refreshes the online projects.
+        static ProjectsHelper.ProjectModel SignInAndBrowse(DiContainer frontend, CancellationToken token)
+        {
+            var login = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Login("alice", "alice-pass"));
+            ApiHelper.AccessToken = login.AccessToken;
+            ApiHelper.UserId = FrontendTests.Frames(frontend.Resolve<PortalHelper>().GetCurrentUser(login.AccessToken)).id;
+            var projects = frontend.Resolve<ProjectsHelper>();
+            Assert.True(FrontendTests.Frames(projects.RefreshOnlineProjects(token)));
+            return Assert.Single(projects.GetAllProjects(), p => p.IsOnline);
         }
     }
 }
