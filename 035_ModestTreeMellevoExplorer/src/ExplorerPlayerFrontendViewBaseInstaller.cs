@@ -127,6 +127,7 @@ namespace ModestTree.Mellevo.Explorer
             // The factory has no parameters. The popup is built only from the injected UI
             // factories.
             Container.BindFactory<ProjectDownloadPopup, ProjectDownloadPopup.Factory>();
+            Container.BindInterfacesTo<DownloadLanguagesPanelBinder>().AsTransient();
 
             // ---------- Updater Popup
             Container.BindUiFactory("PopupWindow", "EntryPointPopups@FrontendPopupWindowCloseButton")

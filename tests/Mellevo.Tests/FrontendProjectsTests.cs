@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using ModestTree.Common;
+using ModestTree.Mellevo;
 using ModestTree.Frontend;
 using ModestTree.DorriZa;
 using ModestTree.Dalrelor;
@@ -97,6 +99,79 @@ namespace Mellevo.Tests
                 stop.Cancel();
                 FrontendTests.Stop();
             }
+        }
+
+        [Fact]
+        public void AnOnlineProjectIsPublishedDownloadedToDiskAndDeletedAgain()
+        {
+            var data = DataWithAPublishedFile("Notes/Welcome.txt", "Productions/Notes/Welcome.txt", "hello");
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", data);
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            // The manifests' serializers, as 035 ExplorerPlayerManagerInstaller installs them for the runner.
+            FileSystemSerializersInstaller.Install(frontend.ParentContainer);
+            var views = frontend.CreateSubContainer();
+            ExplorerPlayerFrontendViewInstaller.Install(views);
+            views.Resolve<PopupView>().Initialize();
+            var downloads = frontend.Resolve<ProjectDownloadController>();
+            using var stop = new CancellationTokenSource();
+            ProjectsHelper.ProjectModel project = null;
+
+            try
+            {
+                project = SignInAndBrowse(frontend, stop.Token);
+                var result = FrontendTests.Frames(downloads.StartProjectDownloadNoConfirmation(project, false, stop.Token));
+
+                Assert.True(result.Status == ProjectDownloadController.DownloadStatuses.Succeeded, $"{result.Status}: {result.Reason}");
+                Assert.Equal("hello", File.ReadAllText(Path.Combine(project.LocalPath, "Productions", "Notes", "Welcome.txt")));
+                Assert.True(File.Exists(Path.Combine(project.LocalPath, "filemanifest_StandaloneWindows64_en.xml")));
+                // The download asked the portal for a publish and keeps it as the synced one.
+                Assert.Equal(ProjectsHelper.ProjectModel.Status.None, project.DownloadStatus.Value);
+                Assert.True(project.IsSynced);
+
+                Assert.True(downloads.DeleteProjectNoConfirmation(project));
+                Assert.False(Directory.Exists(project.LocalPath));
+            }
+            finally
+            {
+                if (project?.LocalPath != null && Directory.Exists(project.LocalPath))
+                {
+                    Directory.Delete(project.LocalPath, true);
+                }
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                stop.Cancel();
+                FrontendTests.Stop();
+                Directory.Delete(data, true);
+            }
+        }
+
+        // The server stand-in's data with one file in the sample project and its publish's file
+        // manifest (placing it under the publish's Productions folder), written by the program's own serializer.
+        static string DataWithAPublishedFile(string path, string localPath, string text)
+        {
+            var data = Directory.CreateTempSubdirectory().FullName;
+            var from = Path.Combine(AppContext.BaseDirectory, "data");
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                var to = Path.Combine(data, Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(file, to);
+            }
+            var project = Path.Combine(data, "projects", "1");
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(project, "files", path)));
+            File.WriteAllText(Path.Combine(project, "files", path), text);
+
+            var container = new DiContainer();
+            SerializationInstaller.Install(container);
+            FileSystemSerializersInstaller.Install(container);
+            var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), path);
+            var entry = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, localPath, path,
+                new Guid[0], DateTime.UtcNow, text.Length, Path.GetFileNameWithoutExtension(path), "en");
+            var manifest = new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { entry }, entry.Key, false);
+            Directory.CreateDirectory(Path.Combine(project, "publish"));
+            File.WriteAllText(Path.Combine(project, "publish", "manifest.xml"),
+                container.Resolve<SerializationManager>().SerializeToXml("FileManifest", manifest).ToString());
+            return data;
         }
 
         // Runs frames until the program shows what is looked for (or the task it runs ends).
