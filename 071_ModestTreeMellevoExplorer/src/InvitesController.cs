@@ -154,6 +154,8 @@ namespace ModestTree.Mellevo.Explorer
 
         public async Task<bool> StartInvite(CancellationToken token)
         {
+            // The screen lists the rooms the user hosts or is invited to as it opens.
+            await UpdateRoomsList(token);
             RoomModel invite = await _selectRoomStream.FirstOrDefault(_ => !token.IsCancellationRequested);
 
             if (token.IsCancellationRequested)

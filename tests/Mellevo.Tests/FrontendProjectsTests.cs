@@ -102,6 +102,54 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void AnInvitedUserSeesTheRoomOnTheInvitesScreenAndTheLicenceRefusesEnteringIt()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var views = frontend.CreateSubContainer();
+            ExplorerPlayerFrontendViewInstaller.Install(views);
+            var screen = new GameObject("InvitesScreen", typeof(RectTransform)).GetComponent<RectTransform>();
+            var view = views.Resolve<InvitesView.Factory>().Create(screen);
+            FrontendToastMessageSignal toast = null;
+            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
+            var portal = frontend.Resolve<PortalHelper>();
+            using var stop = new CancellationTokenSource();
+
+            try
+            {
+                SignInAndBrowse(frontend, stop.Token);
+                var alice = ApiHelper.AccessToken;
+                // Bob hosts a room for the sample project and invites Alice.
+                ApiHelper.AccessToken = FrontendTests.Frames(portal.Login("bob", "bob-pass")).AccessToken;
+                var room = FrontendTests.Frames(portal.CreateRoom(1, new[] { ApiHelper.UserId }, Guid.NewGuid().ToString()));
+                ApiHelper.AccessToken = alice;
+
+                view.Show();
+                var controller = frontend.Resolve<InvitesController>();
+                var invites = controller.StartInvite(stop.Token);
+                // The frontend facade's kernel late-ticks the controller each frame.
+                var row = Until(() => { controller.LateTick(); return view.Panel.InvitedRoomsList.Rows.FirstOrDefault(); }, invites);
+                Assert.False(view.Panel.NoInvitesText.gameObject.activeSelf);
+
+                // As a press on the room's row raises it.
+                var invite = (InvitesController.RoomModel)row.Tags.MainTag;
+                Assert.Equal(room.id, invite.Room.Id);
+                invite.RoomClickedStream.OnNext(invite);
+
+                Assert.False(FrontendTests.Frames(invites));
+                Assert.Equal("Failed to Launch Multiplayer", toast.Title);
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
         public void AnOnlineProjectIsPublishedDownloadedToDiskAndDeletedAgain()
         {
             var data = DataWithAPublishedFile("Notes/Welcome.txt", "Productions/Notes/Welcome.txt", "hello");
