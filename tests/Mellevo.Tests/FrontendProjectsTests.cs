@@ -25,149 +25,83 @@ namespace Mellevo.Tests
         [Fact]
         public void TheProjectsScreenListsTheSignedInUsersPublishedProjects()
         {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
-            var views = frontend.CreateSubContainer();
-            ExplorerPlayerFrontendViewInstaller.Install(views);
-            var screen = new GameObject("ProjectsScreen", typeof(RectTransform)).GetComponent<RectTransform>();
-            var view = views.Resolve<ProjectsView.Factory>().Create(screen);
-            using var stop = new CancellationTokenSource();
+            using var run = new SignedIn();
+            var view = run.Views.Resolve<ProjectsView.Factory>().Create(Screen("ProjectsScreen"));
 
-            try
+            var browse = run.Frontend.Resolve<ProjectsController>().StartProjects(run.Stop.Token);
+            for (var frame = 0; frame < 5; frame++)
             {
-                var project = SignInAndBrowse(frontend, stop.Token);
-
-                var browse = frontend.Resolve<ProjectsController>().StartProjects(stop.Token);
-                for (var frame = 0; frame < 5; frame++)
-                {
-                    PlayerLoop.RunFrame();
-                }
-
-                Assert.Equal("Sample Project", project.Name);
-                Assert.Equal(ProjectsHelper.ProjectModel.Status.Download, project.DownloadStatus.Value);
-                // The screen's project list shows it in one of its rows (local projects may stand beside it).
-                Assert.Contains(view.Panel.ProjectList.Rows, row => ((ProjectsController.ProjectRowModel)row.Tags.MainTag).Projects.Contains(project));
-                Assert.False(view.Panel.NoProjectsText.gameObject.activeSelf);
-                Assert.False(browse.IsCompleted);
+                PlayerLoop.RunFrame();
             }
-            finally
-            {
-                ApiHelper.AccessToken = string.Empty;
-                ApiHelper.UserId = string.Empty;
-                stop.Cancel();
-                view.Dispose();
-                FrontendTests.Stop();
-            }
+
+            Assert.Equal("Sample Project", run.Project.Name);
+            Assert.Equal(ProjectsHelper.ProjectModel.Status.Download, run.Project.DownloadStatus.Value);
+            // The screen's project list shows it in one of its rows (local projects may stand beside it).
+            Assert.Contains(view.Panel.ProjectList.Rows, row => ((ProjectsController.ProjectRowModel)row.Tags.MainTag).Projects.Contains(run.Project));
+            Assert.False(view.Panel.NoProjectsText.gameObject.activeSelf);
+            Assert.False(browse.IsCompleted);
+            view.Dispose();
         }
 
         [Fact]
         public void AHostPicksWhomToInviteAndTheRoomIsMadeOnThePortalBeforeTheLicenceRefusesTheLaunch()
         {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
-            var views = frontend.CreateSubContainer();
-            ExplorerPlayerFrontendViewInstaller.Install(views);
-            views.Resolve<PopupView>().Initialize();
-            FrontendToastMessageSignal toast = null;
-            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
-            using var stop = new CancellationTokenSource();
+            using var run = new SignedIn();
+            var lesson = new LessonsHelper.LessonModel { Path = "Lessons/Intro.lesson", Name = "Intro", Key = Guid.NewGuid() };
+            var launch = run.Frontend.Resolve<LaunchController>().TryLaunchMultiplayer(run.Project, lesson, run.Stop.Token);
+            var selectAll = Until(() => UnityEngine.Object.FindObjectsOfType<MgToggle>()
+                .FirstOrDefault(t => t.name == "SelectAllToggle" && t.gameObject.activeInHierarchy), launch);
 
-            try
-            {
-                var project = SignInAndBrowse(frontend, stop.Token);
-                var lesson = new LessonsHelper.LessonModel { Path = "Lessons/Intro.lesson", Name = "Intro", Key = Guid.NewGuid() };
-                var launch = frontend.Resolve<LaunchController>().TryLaunchMultiplayer(project, lesson, stop.Token);
-                var selectAll = Until(() => UnityEngine.Object.FindObjectsOfType<MgToggle>()
-                    .FirstOrDefault(t => t.name == "SelectAllToggle" && t.gameObject.activeInHierarchy), launch);
+            // The host ticks "select all" (the project's members) and presses launch.
+            selectAll.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+            Click(selectAll.transform.parent.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
 
-                // The host ticks "select all" (the project's members) and presses launch.
-                selectAll.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
-                Click(selectAll.transform.parent.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
-
-                Assert.False(FrontendTests.Frames(launch));
-                var portal = frontend.Resolve<PortalHelper>();
-                var room = Assert.Single(FrontendTests.Frames(portal.GetAllHostedRooms()));
-                Assert.Equal("1", room.ProjectId);
-                Assert.Equal(lesson.Key.ToString(), room.StartingLesson);
-                Assert.Equal(2, room.Users.Count);
-                Assert.Equal("Invalid License", toast.Title);
-            }
-            finally
-            {
-                ApiHelper.AccessToken = string.Empty;
-                ApiHelper.UserId = string.Empty;
-                stop.Cancel();
-                FrontendTests.Stop();
-            }
+            Assert.False(FrontendTests.Frames(launch));
+            var room = Assert.Single(FrontendTests.Frames(run.Portal.GetAllHostedRooms()));
+            Assert.Equal("1", room.ProjectId);
+            Assert.Equal(lesson.Key.ToString(), room.StartingLesson);
+            Assert.Equal(2, room.Users.Count);
+            Assert.Equal("Invalid License", run.Toast.Title);
         }
 
         [Fact]
         public void AnInvitedUserSeesTheRoomOnTheInvitesScreenAndTheLicenceRefusesEnteringIt()
         {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
-            var views = frontend.CreateSubContainer();
-            ExplorerPlayerFrontendViewInstaller.Install(views);
-            var screen = new GameObject("InvitesScreen", typeof(RectTransform)).GetComponent<RectTransform>();
-            var view = views.Resolve<InvitesView.Factory>().Create(screen);
-            FrontendToastMessageSignal toast = null;
-            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
-            var portal = frontend.Resolve<PortalHelper>();
-            using var stop = new CancellationTokenSource();
+            using var run = new SignedIn();
+            var view = run.Views.Resolve<InvitesView.Factory>().Create(Screen("InvitesScreen"));
+            var alice = ApiHelper.AccessToken;
+            // Bob hosts a room for the sample project and invites Alice.
+            ApiHelper.AccessToken = FrontendTests.Frames(run.Portal.Login("bob", "bob-pass")).AccessToken;
+            var room = FrontendTests.Frames(run.Portal.CreateRoom(1, new[] { ApiHelper.UserId }, Guid.NewGuid().ToString()));
+            ApiHelper.AccessToken = alice;
 
-            try
-            {
-                SignInAndBrowse(frontend, stop.Token);
-                var alice = ApiHelper.AccessToken;
-                // Bob hosts a room for the sample project and invites Alice.
-                ApiHelper.AccessToken = FrontendTests.Frames(portal.Login("bob", "bob-pass")).AccessToken;
-                var room = FrontendTests.Frames(portal.CreateRoom(1, new[] { ApiHelper.UserId }, Guid.NewGuid().ToString()));
-                ApiHelper.AccessToken = alice;
+            view.Show();
+            var controller = run.Frontend.Resolve<InvitesController>();
+            var invites = controller.StartInvite(run.Stop.Token);
+            // The frontend facade's kernel late-ticks the controller each frame.
+            var row = Until(() => { controller.LateTick(); return view.Panel.InvitedRoomsList.Rows.FirstOrDefault(); }, invites);
+            Assert.False(view.Panel.NoInvitesText.gameObject.activeSelf);
 
-                view.Show();
-                var controller = frontend.Resolve<InvitesController>();
-                var invites = controller.StartInvite(stop.Token);
-                // The frontend facade's kernel late-ticks the controller each frame.
-                var row = Until(() => { controller.LateTick(); return view.Panel.InvitedRoomsList.Rows.FirstOrDefault(); }, invites);
-                Assert.False(view.Panel.NoInvitesText.gameObject.activeSelf);
+            // As a press on the room's row raises it.
+            var invite = (InvitesController.RoomModel)row.Tags.MainTag;
+            Assert.Equal(room.id, invite.Room.Id);
+            invite.RoomClickedStream.OnNext(invite);
 
-                // As a press on the room's row raises it.
-                var invite = (InvitesController.RoomModel)row.Tags.MainTag;
-                Assert.Equal(room.id, invite.Room.Id);
-                invite.RoomClickedStream.OnNext(invite);
-
-                Assert.False(FrontendTests.Frames(invites));
-                Assert.Equal("Failed to Launch Multiplayer", toast.Title);
-            }
-            finally
-            {
-                ApiHelper.AccessToken = string.Empty;
-                ApiHelper.UserId = string.Empty;
-                stop.Cancel();
-                view.Dispose();
-                FrontendTests.Stop();
-            }
+            Assert.False(FrontendTests.Frames(invites));
+            Assert.Equal("Failed to Launch Multiplayer", run.Toast.Title);
+            view.Dispose();
         }
 
         [Fact]
         public void AnOnlineProjectIsPublishedDownloadedToDiskAndDeletedAgain()
         {
-            var data = DataWithAPublishedFile("Notes/Welcome.txt", "Productions/Notes/Welcome.txt", "hello");
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", data);
-            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
-            // The manifests' serializers, as 035 ExplorerPlayerManagerInstaller installs them for the runner.
-            FileSystemSerializersInstaller.Install(frontend.ParentContainer);
-            var views = frontend.CreateSubContainer();
-            ExplorerPlayerFrontendViewInstaller.Install(views);
-            views.Resolve<PopupView>().Initialize();
-            var downloads = frontend.Resolve<ProjectDownloadController>();
-            using var stop = new CancellationTokenSource();
-            ProjectsHelper.ProjectModel project = null;
+            using var run = new SignedIn(DataWithAPublishedFile("Notes/Welcome.txt", "Productions/Notes/Welcome.txt", "hello"));
+            var downloads = run.Frontend.Resolve<ProjectDownloadController>();
+            var project = run.Project;
 
             try
             {
-                project = SignInAndBrowse(frontend, stop.Token);
-                var result = FrontendTests.Frames(downloads.StartProjectDownloadNoConfirmation(project, false, stop.Token));
+                var result = FrontendTests.Frames(downloads.StartProjectDownloadNoConfirmation(project, false, run.Stop.Token));
 
                 Assert.True(result.Status == ProjectDownloadController.DownloadStatuses.Succeeded, $"{result.Status}: {result.Reason}");
                 Assert.Equal("hello", File.ReadAllText(Path.Combine(project.LocalPath, "Productions", "Notes", "Welcome.txt")));
@@ -181,17 +115,68 @@ namespace Mellevo.Tests
             }
             finally
             {
-                if (project?.LocalPath != null && Directory.Exists(project.LocalPath))
+                if (project.LocalPath != null && Directory.Exists(project.LocalPath))
                 {
                     Directory.Delete(project.LocalPath, true);
                 }
-                ApiHelper.AccessToken = string.Empty;
-                ApiHelper.UserId = string.Empty;
-                stop.Cancel();
-                FrontendTests.Stop();
-                Directory.Delete(data, true);
+                Directory.Delete(run.Data, true);
             }
         }
+
+        // The frontend started against the server stand-in (its data folder given or the shipped one),
+        // its views' container with the popups' view registered, and Alice signed in as the log-in
+        // screen leaves her: the online projects refreshed. Disposing resets what the run set.
+        sealed class SignedIn : IDisposable
+        {
+            public readonly string Data;
+            public readonly Servers.Host Servers;
+            public readonly DiContainer Frontend;
+            public readonly DiContainer Views;
+            public readonly PortalHelper Portal;
+            public readonly ProjectsHelper.ProjectModel Project;
+            public readonly CancellationTokenSource Stop = new CancellationTokenSource();
+            public FrontendToastMessageSignal Toast;
+
+            public SignedIn(string data = null)
+            {
+                Data = data ?? Path.Combine(AppContext.BaseDirectory, "data");
+                Servers = global::Servers.Host.Start("http://127.0.0.1:0", Data);
+                Frontend = FrontendTests.StartFrontend(Servers.ApiUrl);
+                // The manifests' serializers, as 035 ExplorerPlayerManagerInstaller installs them for the runner.
+                FileSystemSerializersInstaller.Install(Frontend.ParentContainer);
+                Views = Frontend.CreateSubContainer();
+                ExplorerPlayerFrontendViewInstaller.Install(Views);
+                Views.Resolve<PopupView>().Initialize();
+                Frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => Toast = signal);
+                Portal = Frontend.Resolve<PortalHelper>();
+
+                try
+                {
+                    var login = FrontendTests.Frames(Portal.Login("alice", "alice-pass"));
+                    ApiHelper.AccessToken = login.AccessToken;
+                    ApiHelper.UserId = FrontendTests.Frames(Portal.GetCurrentUser(login.AccessToken)).id;
+                    var projects = Frontend.Resolve<ProjectsHelper>();
+                    Assert.True(FrontendTests.Frames(projects.RefreshOnlineProjects(Stop.Token)));
+                    Project = Assert.Single(projects.GetAllProjects(), p => p.IsOnline);
+                }
+                catch
+                {
+                    Dispose();
+                    throw;
+                }
+            }
+
+            public void Dispose()
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                Stop.Cancel();
+                FrontendTests.Stop();
+                Servers.Dispose();
+            }
+        }
+
+        static RectTransform Screen(string name) => new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
 
         // The server stand-in's data with one file in the sample project and its publish's file
         // manifest (placing it under the publish's Productions folder), written by the program's own serializer.
@@ -242,17 +227,6 @@ namespace Mellevo.Tests
             var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
             click.SetEventTarget(button);
             button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
-        }
-
-        // Signed in as the log-in screen leaves it: it refreshes the online projects.
-        static ProjectsHelper.ProjectModel SignInAndBrowse(DiContainer frontend, CancellationToken token)
-        {
-            var login = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Login("alice", "alice-pass"));
-            ApiHelper.AccessToken = login.AccessToken;
-            ApiHelper.UserId = FrontendTests.Frames(frontend.Resolve<PortalHelper>().GetCurrentUser(login.AccessToken)).id;
-            var projects = frontend.Resolve<ProjectsHelper>();
-            Assert.True(FrontendTests.Frames(projects.RefreshOnlineProjects(token)));
-            return Assert.Single(projects.GetAllProjects(), p => p.IsOnline);
         }
     }
 }
