@@ -183,7 +183,10 @@ namespace Mellevo.Tests
             layouts.Files["UiExports/rooms/roomsrow/Layout"] = @"{ ""Name"": ""RoomsRow"", ""GlobalId"": ""RoomsRow"", ""Type"": ""panel"", ""Width"": 100, ""Height"": 20 }";
             var builder = InstallLayoutBuilder(layouts);
             // The list template's art gives its lists a row template.
-            ((GameObject)Resources.Load("UiTemplates/MgList")).GetComponent<MgList>().RowViewTemplate = new GameObject("Row", typeof(RectTransform), typeof(MgUiControl));
+            var template = ((GameObject)Resources.Load("UiTemplates/MgList")).GetComponent<MgList>();
+            template.RowViewTemplate = new GameObject("Row", typeof(RectTransform), typeof(MgUiControl));
+            // Held by the template as its art holds it, not by a scene that a later test unloads.
+            template.RowViewTemplate.transform.SetParent(template.transform, false);
 
             var registry = builder.BuildUi("Rooms@Rooms");
 
