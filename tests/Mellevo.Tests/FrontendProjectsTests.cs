@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ModestTree.Common;
+using ModestTree.Mellevo;
+using ModestTree.Frontend;
+using ModestTree.DorriZa;
+using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Unity;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using ModestTree.Dalrelor.Input;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    public class FrontendProjectsTests
+    {
+        [Fact]
+        public void TheProjectsScreenListsTheSignedInUsersPublishedProjects()
+        {
+            using var run = new SignedIn();
+            var view = run.Views.Resolve<ProjectsView.Factory>().Create(Screen("ProjectsScreen"));
+
+            var browse = run.Frontend.Resolve<ProjectsController>().StartProjects(run.Stop.Token);
+            for (var frame = 0; frame < 5; frame++)
+            {
+                PlayerLoop.RunFrame();
+            }
+
+            Assert.Equal("Sample Project", run.Project.Name);
+            Assert.Equal(ProjectsHelper.ProjectModel.Status.Download, run.Project.DownloadStatus.Value);
+            // The screen's project list shows it in one of its rows (local projects may stand beside it).
+            Assert.Contains(view.Panel.ProjectList.Rows, row => ((ProjectsController.ProjectRowModel)row.Tags.MainTag).Projects.Contains(run.Project));
+            Assert.False(view.Panel.NoProjectsText.gameObject.activeSelf);
+            Assert.False(browse.IsCompleted);
+            view.Dispose();
+        }
+
+        [Fact]
+        public void AHostPicksWhomToInviteAndTheRoomIsMadeOnThePortalBeforeTheLicenceRefusesTheLaunch()
+        {
+            using var run = new SignedIn();
+            var lesson = new LessonsHelper.LessonModel { Path = "Lessons/Intro.lesson", Name = "Intro", Key = Guid.NewGuid() };
+            var launch = run.Frontend.Resolve<LaunchController>().TryLaunchMultiplayer(run.Project, lesson, run.Stop.Token);
+            var selectAll = Until(() => UnityEngine.Object.FindObjectsOfType<MgToggle>()
+                .FirstOrDefault(t => t.name == "SelectAllToggle" && t.gameObject.activeInHierarchy), launch);
+
+            // The host ticks "select all" (the project's members) and presses launch.
+            selectAll.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+            Click(selectAll.transform.parent.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
+
+            Assert.False(FrontendTests.Frames(launch));
+            var room = Assert.Single(FrontendTests.Frames(run.Portal.GetAllHostedRooms()));
+            Assert.Equal("1", room.ProjectId);
+            Assert.Equal(lesson.Key.ToString(), room.StartingLesson);
+            Assert.Equal(2, room.Users.Count);
+            Assert.Equal("Invalid License", run.Toast.Title);
+        }
+
+        [Fact]
+        public void AnInvitedUserSeesTheRoomOnTheInvitesScreenAndTheLicenceRefusesEnteringIt()
+        {
+            using var run = new SignedIn();
+            var view = run.Views.Resolve<InvitesView.Factory>().Create(Screen("InvitesScreen"));
+            var alice = ApiHelper.AccessToken;
+            // Bob hosts a room for the sample project and invites Alice.
+            ApiHelper.AccessToken = FrontendTests.Frames(run.Portal.Login("bob", "bob-pass")).AccessToken;
+            var room = FrontendTests.Frames(run.Portal.CreateRoom(1, new[] { ApiHelper.UserId }, Guid.NewGuid().ToString()));
+            ApiHelper.AccessToken = alice;
+
+            view.Show();
+            var controller = run.Frontend.Resolve<InvitesController>();
+            var invites = controller.StartInvite(run.Stop.Token);
+            // The frontend facade's kernel late-ticks the controller each frame.
+            var row = Until(() => { controller.LateTick(); return view.Panel.InvitedRoomsList.Rows.FirstOrDefault(); }, invites);
+            Assert.False(view.Panel.NoInvitesText.gameObject.activeSelf);
+
+            // As a press on the room's row raises it.
+            var invite = (InvitesController.RoomModel)row.Tags.MainTag;
+            Assert.Equal(room.id, invite.Room.Id);
+            invite.RoomClickedStream.OnNext(invite);
+
+            Assert.False(FrontendTests.Frames(invites));
+            Assert.Equal("Failed to Launch Multiplayer", run.Toast.Title);
+            view.Dispose();
+        }
+
+        [Fact]
+        public void AnOnlineProjectIsPublishedDownloadedToDiskAndDeletedAgain()
+        {
+            using var run = new SignedIn(DataWithAPublishedFile("Notes/Welcome.txt", "Productions/Notes/Welcome.txt", "hello"));
+            var downloads = run.Frontend.Resolve<ProjectDownloadController>();
+            var project = run.Project;
+
+            try
+            {
+                var result = FrontendTests.Frames(downloads.StartProjectDownloadNoConfirmation(project, false, run.Stop.Token));
+
+                Assert.True(result.Status == ProjectDownloadController.DownloadStatuses.Succeeded, $"{result.Status}: {result.Reason}");
+                Assert.Equal("hello", File.ReadAllText(Path.Combine(project.LocalPath, "Productions", "Notes", "Welcome.txt")));
+                Assert.True(File.Exists(Path.Combine(project.LocalPath, "filemanifest_StandaloneWindows64_en.xml")));
+                // The download asked the portal for a publish and keeps it as the synced one.
+                Assert.Equal(ProjectsHelper.ProjectModel.Status.None, project.DownloadStatus.Value);
+                Assert.True(project.IsSynced);
+
+                Assert.True(downloads.DeleteProjectNoConfirmation(project));
+                Assert.False(Directory.Exists(project.LocalPath));
+            }
+            finally
+            {
+                if (project.LocalPath != null && Directory.Exists(project.LocalPath))
+                {
+                    Directory.Delete(project.LocalPath, true);
+                }
+                Directory.Delete(run.Data, true);
+            }
+        }
+
+        // The frontend started against the server stand-in (its data folder given or the shipped one),
+        // its views' container with the popups' view registered, and Alice signed in as the log-in
+        // screen leaves her: the online projects refreshed. Disposing resets what the run set.
+        sealed class SignedIn : IDisposable
+        {
+            public readonly string Data;
+            public readonly Servers.Host Servers;
+            public readonly DiContainer Frontend;
+            public readonly DiContainer Views;
+            public readonly PortalHelper Portal;
+            public readonly ProjectsHelper.ProjectModel Project;
+            public readonly CancellationTokenSource Stop = new CancellationTokenSource();
+            public FrontendToastMessageSignal Toast;
+
+            public SignedIn(string data = null)
+            {
+                Data = data ?? Path.Combine(AppContext.BaseDirectory, "data");
+                Servers = global::Servers.Host.Start("http://127.0.0.1:0", Data);
+                Frontend = FrontendTests.StartFrontend(Servers.ApiUrl);
+                // The manifests' serializers, as 035 ExplorerPlayerManagerInstaller installs them for the runner.
+                FileSystemSerializersInstaller.Install(Frontend.ParentContainer);
+                Views = Frontend.CreateSubContainer();
+                ExplorerPlayerFrontendViewInstaller.Install(Views);
+                Views.Resolve<PopupView>().Initialize();
+                Frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => Toast = signal);
+                Portal = Frontend.Resolve<PortalHelper>();
+
+                try
+                {
+                    var login = FrontendTests.Frames(Portal.Login("alice", "alice-pass"));
+                    ApiHelper.AccessToken = login.AccessToken;
+                    ApiHelper.UserId = FrontendTests.Frames(Portal.GetCurrentUser(login.AccessToken)).id;
+                    var projects = Frontend.Resolve<ProjectsHelper>();
+                    Assert.True(FrontendTests.Frames(projects.RefreshOnlineProjects(Stop.Token)));
+                    Project = Assert.Single(projects.GetAllProjects(), p => p.IsOnline);
+                }
+                catch
+                {
+                    Dispose();
+                    throw;
+                }
+            }
+
+            public void Dispose()
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                Stop.Cancel();
+                FrontendTests.Stop();
+                Servers.Dispose();
+            }
+        }
+
+        static RectTransform Screen(string name) => new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+
+        // The server stand-in's data with one file in the sample project and its publish's file
+        // manifest (placing it under the publish's Productions folder), written by the program's own serializer.
+        static string DataWithAPublishedFile(string path, string localPath, string text)
+        {
+            var data = Directory.CreateTempSubdirectory().FullName;
+            var from = Path.Combine(AppContext.BaseDirectory, "data");
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                var to = Path.Combine(data, Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(file, to);
+            }
+            var project = Path.Combine(data, "projects", "1");
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(project, "files", path)));
+            File.WriteAllText(Path.Combine(project, "files", path), text);
+
+            var container = new DiContainer();
+            SerializationInstaller.Install(container);
+            FileSystemSerializersInstaller.Install(container);
+            var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), path);
+            var entry = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, localPath, path,
+                new Guid[0], DateTime.UtcNow, text.Length, Path.GetFileNameWithoutExtension(path), "en");
+            var manifest = new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { entry }, entry.Key, false);
+            Directory.CreateDirectory(Path.Combine(project, "publish"));
+            File.WriteAllText(Path.Combine(project, "publish", "manifest.xml"),
+                container.Resolve<SerializationManager>().SerializeToXml("FileManifest", manifest).ToString());
+            return data;
+        }
+
+        // Runs frames until the program shows what is looked for (or the task it runs ends).
+        static T Until<T>(Func<T> find, System.Threading.Tasks.Task running) where T : class
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            T found;
+            while ((found = find()) == null && !running.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(1);
+            }
+            Assert.False(running.IsFaulted, running.Exception?.ToString());
+            return Assert.IsAssignableFrom<T>(found);
+        }
+
+        // As the input system dispatches a left click on a button.
+        static void Click(MgButton button)
+        {
+            var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
+            click.SetEventTarget(button);
+            button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+        }
+    }
+}
