@@ -5,6 +5,7 @@ using Zenject;
 using ModestTree.Util;
 using ModestTree.Mellevo;
 using ModestTree.Common;
+using ModestTree.Teak.Engine;
 
 namespace ModestTree.Mellevo.Explorer
 {
@@ -27,6 +28,7 @@ namespace ModestTree.Mellevo.Explorer
         private readonly SignalBus _signalBus;
         private readonly FileManifestCache _fileManifestCache;
         private readonly HttpAssetProvider _httpAssetProvider;
+        private readonly TeakAssemblyLoader _teakAssemblyLoader;
 
         private readonly Guid _initialLesson;
 
@@ -54,6 +56,7 @@ namespace ModestTree.Mellevo.Explorer
             SignalBus signalBus,
             FileManifestCache fileManifestCache,
             HttpAssetProvider httpAssetProvider,
+            TeakAssemblyLoader teakAssemblyLoader,
             [InjectOptional] Guid initialLesson)
         {
             _quitHandler = quitHandler;
@@ -69,6 +72,7 @@ namespace ModestTree.Mellevo.Explorer
             _signalBus = signalBus;
             _fileManifestCache = fileManifestCache;
             _httpAssetProvider = httpAssetProvider;
+            _teakAssemblyLoader = teakAssemblyLoader;
             _initialLesson = initialLesson;
         }
 
@@ -334,7 +338,15 @@ namespace ModestTree.Mellevo.Explorer
                 _playerFacade = _explorerPlayerFacade.Create();
                 _playerFacade.Initialize();
 
-                await _playerFacade.InitPlayer(lessonAssetKey, null, new System.Collections.Generic.Dictionary<ModelLoadResult, int> { { _modelHandle.LoadContent, 0 } }, null, _publishHandle.LoadContent, null, default);
+                // The lesson's scripts run in a runtime of the project's script assemblies.
+                _teakAssemblyLoader.ClearAssemblies();
+                if (_projectManifest != null)
+                {
+                    _teakAssemblyLoader.AddAssembliesFromManifest(_projectManifest);
+                }
+                var runtime = await _teakAssemblyLoader.CreateRuntime();
+
+                await _playerFacade.InitPlayer(lessonAssetKey, null, new System.Collections.Generic.Dictionary<ModelLoadResult, int> { { _modelHandle.LoadContent, 0 } }, runtime, _publishHandle.LoadContent, _projectManifest, default);
 
                 // The keys are recorded only after InitPlayer succeeds; a failed load leaves the
                 // previous keys in place.
