@@ -23,6 +23,7 @@ namespace ModestTree.Mellevo
             Container.InstallSerializer<SourceKey, SourceKey.Serializer>("SourceKey", 731940562);
             Container.InstallSerializer<EntryKey, EntryKey.Serializer>("EntryKey", 829315074);
             Container.InstallSerializer<FileSystemEntry, FileSystemEntry.Serializer>("FileMetadata", 319466811);
+            Container.InstallSerializer<ProductionHashes, ProductionHashes.Serializer>("ProductionHashes", 628417395);
             Container.InstallSerializer<ProjectSettings, ProjectSettings.Serializer>("ProjectSettings", 541124151);
             Container.InstallSerializer<TextureSettings, TextureSettings.Serializer>("TextureSettings", 961823123);
             Container.InstallSerializer<TextureSettings.PlatformSettings, TextureSettings.PlatformSettings.Serializer>("TextureSettings.PlatformSettings", 893143140);

@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ModestTree.Mellevo;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Common;
+using ModestTree.Util;
+using Xunit;
+using Zenject;
+
+namespace Mellevo.Tests
+{
+    public class FrontendDownloadTests
+    {
+        [Fact]
+        public void ADownloadedProjectIsUpdatedAfterThePortalsFileChanges()
+        {
+            var data = CopyOfTheData();
+            var servers = Servers.Host.Start("http://127.0.0.1:0", data);
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var stop = new CancellationTokenSource();
+            ProjectsHelper.ProjectModel project = null;
+            try
+            {
+                FileSystemSerializersInstaller.Install(frontend.ParentContainer);
+                var serializer = frontend.Resolve<SerializationManager>();
+                Publish(data, serializer, "en", "hello", "hash-1");
+                project = SignInAndFindTheProject(frontend, stop.Token);
+                var downloads = frontend.Resolve<ProjectDownloadController>();
+                var file = "Productions/Notes/Welcome.txt";
+
+                Assert.True(FrontendTests.Frames(downloads.StartUpdateProjectNoConfirmation(project, stop.Token)));
+                Publish(data, serializer, "en", "hello again", "hash-2");
+                Assert.True(FrontendTests.Frames(downloads.StartUpdateProjectNoConfirmation(project, stop.Token)));
+
+                Assert.Equal("hello again", File.ReadAllText(Path.Combine(project.LocalPath, file)));
+                // The portal's hashes are kept beside the manifest: the next update compares against them.
+                var hashes = FrontendTests.Frames(frontend.Resolve<FileManifestCache>().LoadProductionHashes(
+                    Path.Combine(project.LocalPath, "productionhashes_StandaloneWindows64_en.xml")));
+                Assert.Equal("hash-2", hashes.PathHashLookup[ModestTree.PathUtil.NormalizeDirectorySeparators(file)]);
+            }
+            finally
+            {
+                End(project, data, servers, stop);
+            }
+        }
+
+        static ProjectsHelper.ProjectModel SignInAndFindTheProject(DiContainer frontend, CancellationToken token)
+        {
+            var portal = frontend.Resolve<PortalHelper>();
+            var login = FrontendTests.Frames(portal.Login("alice", "alice-pass"));
+            ApiHelper.AccessToken = login.AccessToken;
+            ApiHelper.UserId = FrontendTests.Frames(portal.GetCurrentUser(login.AccessToken)).id;
+            var projects = frontend.Resolve<ProjectsHelper>();
+            Assert.True(FrontendTests.Frames(projects.RefreshOnlineProjects(token)));
+            return Assert.Single(projects.GetAllProjects(), p => p.IsOnline);
+        }
+
+        static void End(ProjectsHelper.ProjectModel project, string data, Servers.Host servers, CancellationTokenSource stop)
+        {
+            ApiHelper.AccessToken = string.Empty;
+            ApiHelper.UserId = string.Empty;
+            stop.Cancel();
+            FrontendTests.Stop();
+            servers.Dispose();
+            if (project?.LocalPath != null && Directory.Exists(project.LocalPath))
+            {
+                Directory.Delete(project.LocalPath, true);
+            }
+            Directory.Delete(data, true);
+        }
+
+        static string CopyOfTheData()
+        {
+            var data = Directory.CreateTempSubdirectory().FullName;
+            var from = Path.Combine(AppContext.BaseDirectory, "data");
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                var to = Path.Combine(data, Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(file, to);
+            }
+            return data;
+        }
+
+        // Puts a file of the given text in project 1 (under Notes/<language>.txt) and publishes it for
+        // that language: its file manifest and production hashes, written by the program's serializer.
+        static void Publish(string data, SerializationManager serializer, string language, string text, string hash)
+        {
+            var project = Path.Combine(data, "projects", "1");
+            var path = "Notes/Welcome.txt";
+            var localPath = "Productions/" + path;
+            Directory.CreateDirectory(Path.Combine(project, "files", "Notes"));
+            File.WriteAllText(Path.Combine(project, "files", path), text);
+
+            var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), path);
+            var entry = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, localPath, path,
+                new Guid[0], DateTime.UtcNow, text.Length, Path.GetFileNameWithoutExtension(path), language);
+            var manifest = new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { entry }, entry.Key, false);
+            var publish = Path.Combine(project, "publish", "StandaloneWindows64", language);
+            Directory.CreateDirectory(publish);
+            File.WriteAllText(Path.Combine(publish, "manifest.xml"), serializer.SerializeToXml("FileManifest", manifest).ToString());
+            var hashes = new ProductionHashes { PathHashLookup = new Dictionary<string, string> { [localPath] = hash } };
+            File.WriteAllText(Path.Combine(publish, "productionhashes.xml"), serializer.SerializeToXml("ProductionHashes", hashes).ToString());
+        }
+    }
+}
