@@ -19,6 +19,7 @@ namespace Mellevo.Tests
         {
             var data = CopyOfTheData();
             var servers = Servers.Host.Start("http://127.0.0.1:0", data);
+            var apiUrl = ApiHelper.ApiUrl;
             var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
             var stop = new CancellationTokenSource();
             ProjectsHelper.ProjectModel project = null;
@@ -44,6 +45,7 @@ namespace Mellevo.Tests
             finally
             {
                 End(project, data, servers, stop);
+                ApiHelper.ApiUrl = apiUrl;
             }
         }
 
