@@ -161,6 +161,7 @@ namespace ModestTree.Mellevo.Explorer
 
             switch (fileEntry.FileType)
             {
+                case MtFileTypes.Image:
                 case MtFileTypes.Jpeg:
                 case MtFileTypes.Png:
                 case MtFileTypes.Gif:

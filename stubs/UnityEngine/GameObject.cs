@@ -38,6 +38,9 @@ namespace UnityEngine
         // A prefab that stands in for a missing asset: not in any scene, and its GetComponent (and
         // GetComponentInChildren) adds the component asked for; its clones do the same.
         internal bool IsPlaceholderPrefab;
+        // A placeholder copied by the DI container: a component it carries on first ask is injected
+        // by that container before it wakes, as the container injects a prefab's components.
+        internal Action<Component> InjectCarried;
         internal bool Destroying;
 
         public Transform transform => (Transform)ComponentList[0];
@@ -95,13 +98,16 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type componentType)
+        public Component AddComponent(Type componentType) => AddComponent(componentType, null);
+
+        Component AddComponent(Type componentType, Action<Component> inject)
         {
             foreach (RequireComponent require in componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var t in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
                     if (t != null && GetComponent(t) == null)
                         AddComponent(t);
             var component = AddComponentWithoutMessages(componentType);
+            if (component is MonoBehaviour) inject?.Invoke(component);
             if (component is Behaviour b && activeInHierarchy)
                 PlayerLoop.Activate(b);
             return component;
@@ -156,7 +162,7 @@ namespace UnityEngine
             // An abstract or interface type asked of a placeholder: its plainest concrete component.
             var carried = type.IsAbstract || type.IsInterface ? Resources.Plainest(type) : type;
             if (found == null && IsPlaceholderPrefab && carried != null && typeof(Component).IsAssignableFrom(carried))
-                found = AddComponent(carried);
+                found = AddComponent(carried, InjectCarried);
             return found;
         }
         Component Existing(Type type) => ComponentList.FirstOrDefault(c => !c.IsDestroyed && type.IsInstanceOfType(c));

@@ -53,6 +53,7 @@ namespace Zenject
         {
             var gameObject = CopyPrefab(prefab, parentTransform ?? DefaultParent, null, out var wasActive);
             InjectGameObject(gameObject);
+            InjectCarriedLater(gameObject);
             gameObject.SetActive(wasActive);
             return gameObject;
         }
@@ -139,6 +140,19 @@ namespace Zenject
             return gameObject;
         }
 
+        // Once the copy's components are injected: a component that a placeholder in it carries
+        // on a later first ask is injected by this container too.
+        void InjectCarriedLater(GameObject gameObject)
+        {
+            foreach (var copy in gameObject.GetComponentsInChildren<Transform>(true))
+            {
+                if (copy.gameObject.IsPlaceholderPrefab)
+                {
+                    copy.gameObject.InjectCarried = component => Inject(component);
+                }
+            }
+        }
+
         internal object InstantiatePrefabForComponentInternal(Type componentType, UnityEngine.Object prefab,
             Transform parent, string name, List<TypeValuePair> args, InjectContext context)
         {
@@ -169,6 +183,7 @@ namespace Zenject
                     Inject(behaviour);
                 }
             }
+            InjectCarriedLater(gameObject);
             gameObject.SetActive(wasActive);
             return component;
         }
