@@ -175,6 +175,18 @@ namespace UnityEngine.Networking
         {
             try
             {
+                // A file:// URL (a downloaded project's file) is read from the disk, as the engine reads it.
+                if (url.StartsWith("file://"))
+                {
+                    var bytes = await File.ReadAllBytesAsync(new Uri(url).LocalPath, token);
+                    _pendingCode = 200;
+                    downloadHandler?.Begin(bytes.Length);
+                    downloadHandler?.Receive(bytes, bytes.Length);
+                    Interlocked.Add(ref _downloadedBytes, bytes.Length);
+                    downloadHandler?.End(true);
+                    _pendingResult = Result.Success;
+                    return;
+                }
                 using var handler = new HttpClientHandler { AllowAutoRedirect = redirectLimit > 0, MaxAutomaticRedirections = Math.Max(1, redirectLimit) };
                 if (certificateHandler != null)
                     handler.ServerCertificateCustomValidationCallback = (message, certificate, chain, errors)
