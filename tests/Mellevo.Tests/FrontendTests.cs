@@ -55,6 +55,8 @@ namespace Mellevo.Tests
             {
                 ApiHelper.AccessToken = string.Empty;
                 await hub.Disconnect();
+                // Its server stops here: the hub no longer follows the access token of later tests.
+                hub.Dispose();
             }
         }
 
