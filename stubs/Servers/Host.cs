@@ -19,12 +19,10 @@ namespace Servers
     public sealed class Host : IDisposable
     {
         readonly WebApplication _app;
-        readonly Multiplayer _multiplayer;
 
-        Host(WebApplication app, Data data, Multiplayer multiplayer)
+        Host(WebApplication app, Data data)
         {
             _app = app;
-            _multiplayer = multiplayer;
             Data = data;
         }
 
@@ -38,13 +36,6 @@ namespace Servers
         public string LrsUrl => Url + Lrs.Path;
 
         public Data Data { get; }
-
-        /// <summary>Reads and writes the multiplayer frames; without one a multiplayer client is refused.</summary>
-        public IMultiplayerCodec MultiplayerCodec
-        {
-            get => _multiplayer.Codec;
-            set => _multiplayer.Codec = value;
-        }
 
         /// <summary>The mail sent to an address (confirmation codes, password resets).</summary>
         public IReadOnlyList<string> MailTo(string address)
@@ -112,7 +103,7 @@ namespace Servers
             app.MapHub<UserActivityHub>(UserActivityHub.Path);
 
             await app.StartAsync();
-            return new Host(app, data, multiplayer);
+            return new Host(app, data);
         }
 
         internal Task WaitForShutdownAsync()

@@ -5,7 +5,7 @@
 // state update is kept as that user's state, and the room's full state (every player's) goes to the
 // others. A room's first command makes its presenter (the portal room's, or a test room's first user)
 // the presenter. Frames are the program's own Message envelopes; the stand-in reads and writes them
-// through an IMultiplayerCodec (see Host.MultiplayerCodec).
+// through an IMultiplayerCodec (MultiplayerCodec, the program's own serialization).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -70,7 +70,7 @@ namespace Servers
         readonly Data _data;
         readonly Dictionary<string, Room> _rooms = new Dictionary<string, Room>();
 
-        public IMultiplayerCodec Codec { get; set; }
+        public IMultiplayerCodec Codec { get; } = new MultiplayerCodec();
 
         readonly CancellationToken _stopping;
 
@@ -96,11 +96,6 @@ namespace Servers
 
         async Task Run(WebSocket socket, IMultiplayerCodec codec)
         {
-            if (codec == null)
-            {
-                await socket.CloseOutputAsync(WebSocketCloseStatus.InternalServerError, "No message codec is set", _stopping);
-                return;
-            }
             var client = new Client { Socket = socket };
             await Send(client, codec.AuthChallenge(ProtocolVersion));
 
