@@ -24,6 +24,7 @@ namespace Mellevo.Tests
         /// </summary>
         internal class BuiltPlayer : IDisposable
         {
+            public DiContainer Project;
             public DiContainer Scene;
             public ExplorerPlayerFacade Player;
             public DiContainer Container;
@@ -73,6 +74,9 @@ namespace Mellevo.Tests
                 ticks.RemoveLate(Player);
                 Player.Dispose();
                 Player.LateDispose();
+                // As the project context's kernel does when it is destroyed (its hub client stops
+                // following the access token).
+                Project.Resolve<DisposableManager>().Dispose();
                 UnityEngine.Object.DestroyImmediate(Model);
                 if (System.IO.Directory.Exists(ProjectPath))
                 {
@@ -171,6 +175,7 @@ namespace Mellevo.Tests
             runner.InstallBindings();
 
             var built = new BuiltPlayer { Scene = scene, Lesson = lesson, ProductName = productName, Context = System.Threading.SynchronizationContext.Current };
+            built.Project = project;
             built.Ticks.Add(project.Resolve<TickableManager>());
             built.Ticks.Add(scene.Resolve<TickableManager>());
             built.Player = scene.Resolve<ExplorerPlayerFacade.Factory>().Create();
