@@ -38,6 +38,8 @@ namespace Mellevo.Player
             }
 
             SceneManager.sceneLoaded += (scene, mode) => Debug.Log($"Scene '{scene.name}' loaded");
+            // The player's build ships its voice installer asset (059's VoipInstaller); the tests' runs have none.
+            Resources.RegisterAsset("Installers/VoipInstaller", ScriptableObject.CreateInstance<ModestTree.VoipClient.VoipInstaller>());
             Start(args);
 
             for (int frame = 0; frame != frames && !PlayerLoop.QuitRequested; frame++)

@@ -4,7 +4,8 @@
 // (GameObject) is a blank placeholder that carries the components asked of it, anything else is null.
 // A loaded ScriptableObject's [SerializeField] prefab fields (GameObject or a component type), and those of
 // the serializable classes it holds, get such placeholders, carrying the component the field names; a
-// component a placeholder carries gets placeholder children for its own such fields.
+// component a placeholder carries gets placeholder children for its own such fields. An asset the host registers
+// at a path (one the build ships) is given for it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,12 +17,18 @@ namespace UnityEngine
     public static class Resources
     {
         static readonly Dictionary<(string, Type), Object> _loaded = new Dictionary<(string, Type), Object>();
+        static readonly Dictionary<string, Object> _registered = new Dictionary<string, Object>();
+
+        // Host call: an asset that the build ships at a Resources path (e.g. an installer asset of a given
+        // script), found by a load of any type it fits.
+        public static void RegisterAsset(string path, Object asset) => _registered[path] = asset;
 
         public static Object Load(string path) => Load(path, typeof(Object));
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
 
         public static Object Load(string path, Type systemTypeInstance)
         {
+            if (_registered.TryGetValue(path, out var shipped) && systemTypeInstance.IsInstanceOfType(shipped)) return shipped;
             var key = (path, systemTypeInstance);
             if (_loaded.TryGetValue(key, out var cached) && cached) return cached;
             var asset = Placeholder(path, systemTypeInstance);

@@ -4,8 +4,10 @@ using System.IO;
 using System.Threading;
 using ModestTree.JitsiWebrtcFacade;
 using ModestTree.Mellevo;
+using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using ModestTree.VoipClient;
+using UnityEngine;
 using Xunit;
 using Zenject;
 
@@ -50,6 +52,46 @@ namespace Mellevo.Tests
 
             voip.Disconnect();
             Assert.Null(room.XmppClient);
+        }
+    
+
+        [Fact]
+        public void ThePlayersVoiceInstallerAssetGivesTheProgramTheVoiceClientThatJoinsTheRoom()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var productName = Application.productName;
+            // As the player's start gives the assets and ships this one.
+            Mellevo.Player.Program.GiveAssets();
+            Resources.RegisterAsset("Installers/VoipInstaller", ScriptableObject.CreateInstance<VoipInstaller>());
+            try
+            {
+                Application.productName = Mellevo.Player.Program.ProductName;
+                var project = new DiContainer();
+                project.Bind<ZenjectSceneLoader>().AsSingle();
+                ExplorerPlayerProjectWideInstaller.InstallFromResource(project);
+                project.Resolve<InitializableManager>().Initialize();
+                var voip = project.Resolve<IVoipClient>();
+                var connected = false;
+                voip.Connected += () => connected = true;
+
+                var server = new Uri(servers.Url);
+                voip.Connect(server.Host, server.Port, "alice", null, "lesson-room");
+                var clock = Stopwatch.StartNew();
+                while (!connected && clock.Elapsed < TimeSpan.FromSeconds(10))
+                {
+                    project.Resolve<AsyncProcessor>().Tick();
+                    Thread.Sleep(10);
+                }
+
+                Assert.IsType<UnityWebrtcVoipClient>(voip);
+                Assert.True(connected);
+                voip.Disconnect();
+            }
+            finally
+            {
+                Resources.RegisterAsset("Installers/VoipInstaller", null);
+                Application.productName = productName;
+            }
         }
     }
 }
