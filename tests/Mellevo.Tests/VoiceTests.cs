@@ -93,5 +93,26 @@ namespace Mellevo.Tests
                 Application.productName = productName;
             }
         }
+
+        [Fact]
+        public void TheInLessonVoiceModeDecidesWhenTheMicrophoneGoesOut()
+        {
+            using var built = PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro")));
+            var settings = built.Resolve<PlayerSettingsModel>();
+            var voip = built.Resolve<IVoipClient>();
+
+            // Push to talk at first: the microphone goes out while any talk key is held.
+            Assert.False(voip.PushToTalkPressed);
+            settings.SetPushToTalkPressed(true, "keyboard");
+            settings.SetPushToTalkPressed(true, "controller");
+            settings.SetPushToTalkPressed(false, "keyboard");
+            Assert.True(voip.PushToTalkPressed);
+
+            settings.SetVoipMethod(PlayerSettingsModel.Method.AlwaysOff);
+            Assert.False(voip.PushToTalkPressed);
+            settings.SetVoipMethod(PlayerSettingsModel.Method.AlwaysOn);
+            settings.SetPushToTalkPressed(false, "controller");
+            Assert.True(voip.PushToTalkPressed);
+        }
     }
 }
