@@ -169,6 +169,8 @@ namespace Zenject
             var extraBindings = NextExtraBindings;
             NextExtraBindings = null;
             Container = new DiContainer(ProjectContext.Instance.Container);
+            // The game objects that the scene's container makes belong to the scene, and go with it.
+            Container.DefaultParent = transform;
             Container.BindInstance(this);
             InstallInstallers(extraBindings);
             Finish<SceneKernel>(gameObject.scene.GetRootGameObjects().Where(g => g.GetComponent<ProjectContext>() == null));
