@@ -4,7 +4,8 @@
 // (GameObject) is a blank placeholder that carries the components asked of it, anything else is null.
 // A loaded ScriptableObject's [SerializeField] prefab fields (GameObject or a component type), and those of
 // the serializable classes it holds, get such placeholders, carrying the component the field names; a
-// component a placeholder carries gets placeholder children for its own such fields.
+// component a placeholder carries gets placeholder children for its own such fields, but for the view's root
+// (a field marked UiTagRoot), which is the placeholder itself.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -106,6 +107,12 @@ namespace UnityEngine
                         || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type) || type.IsInterface)) continue;
                     if (type.IsAbstract) type = Plainest(type);
                     if (type == null || _filling.Contains(type)) continue;
+                    // A view's root (marked UiTagRoot) is, in the engine's prefab, the view's own object.
+                    if (f.GetCustomAttributes(false).Any(a => a.GetType().Name == "UiTagRootAttribute"))
+                    {
+                        f.SetValue(component, type == typeof(GameObject) ? (object)placeholder : placeholder.GetComponent(type));
+                        continue;
+                    }
                     var child = PlaceholderPrefab(f.Name);
                     if (placeholder.transform is RectTransform || component is EventSystems.UIBehaviour) child.AddComponent<RectTransform>();
                     child.transform.SetParent(placeholder.transform, false);

@@ -49,7 +49,7 @@ namespace Mellevo.Tests
             }
         }
 
-        static ProjectsHelper.ProjectModel SignInAndFindTheProject(DiContainer frontend, CancellationToken token)
+        internal static ProjectsHelper.ProjectModel SignInAndFindTheProject(DiContainer frontend, CancellationToken token)
         {
             var portal = frontend.Resolve<PortalHelper>();
             var login = FrontendTests.Frames(portal.Login("alice", "alice-pass"));

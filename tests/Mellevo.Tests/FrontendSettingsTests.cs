@@ -279,7 +279,7 @@ namespace Mellevo.Tests
         }
 
         // As the input system dispatches a left click on the button.
-        static void Press(IMgButton pressed)
+        internal static void Press(IMgButton pressed)
         {
             var button = (MgButton)pressed;
             var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
@@ -288,7 +288,7 @@ namespace Mellevo.Tests
         }
 
         // Runs frames until the condition holds or the task fails.
-        static void Until(Func<bool> condition, Task task)
+        internal static void Until(Func<bool> condition, Task task)
         {
             var clock = Stopwatch.StartNew();
             while (!condition() && !task.IsFaulted && clock.Elapsed < TimeSpan.FromSeconds(20))
