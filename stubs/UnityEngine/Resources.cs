@@ -1,5 +1,5 @@
 // Stand-in of the game engine's asset loading (Resources, AssetBundle, TextAsset). No art is here: a text
-// asset is read from the Resources folder shipped beside the program (path + ".json" or ".txt"), a sprite
+// asset is read from the Resources folder shipped beside the program (path + ".json" or ".txt", its case ignored), a sprite
 // is a blank one (missing art), a ScriptableObject type asked for gives a new instance with the engine's defaults, a prefab
 // (GameObject) is a blank placeholder that carries the components asked of it, anything else is null.
 // A loaded ScriptableObject's [SerializeField] prefab fields (GameObject or a component type), and those of
@@ -35,7 +35,7 @@ namespace UnityEngine
             var name = Path.GetFileName(path ?? "");
             if (type == typeof(TextAsset))
             {
-                var file = new[] { ".json", ".txt" }.Select(x => Path.Combine(AppContext.BaseDirectory, "Resources", path + x)).FirstOrDefault(File.Exists);
+                var file = new[] { ".json", ".txt" }.Select(x => FindIgnoringCase(path + x)).FirstOrDefault(x => x != null);
                 return file == null ? null : new TextAsset(File.ReadAllText(file)) { name = name };
             }
             if (type == typeof(Sprite))
@@ -56,6 +56,19 @@ namespace UnityEngine
                 return PlaceholderPrefab(name);
             }
             return null;
+        }
+
+        // The engine finds a resource whatever the case of its path: each part of the path matched ignoring case.
+        static string FindIgnoringCase(string path)
+        {
+            var found = Path.Combine(AppContext.BaseDirectory, "Resources");
+            foreach (var part in path.Split('/', '\\'))
+            {
+                if (!Directory.Exists(found)) return null;
+                found = Directory.EnumerateFileSystemEntries(found).FirstOrDefault(x => string.Equals(Path.GetFileName(x), part, StringComparison.OrdinalIgnoreCase));
+                if (found == null) return null;
+            }
+            return File.Exists(found) ? found : null;
         }
 
         // A blank prefab standing in for missing art: in no scene (inactive), its instances active.

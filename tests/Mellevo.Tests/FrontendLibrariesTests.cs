@@ -4,8 +4,12 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using ModestTree.Common;
+using ModestTree.Dalrelor;
+using ModestTree.DorriZa;
+using ModestTree.Util;
 using ModestTree.Mellevo.Explorer;
 using Xunit;
+using Zenject;
 
 namespace Mellevo.Tests
 {
@@ -60,6 +64,75 @@ namespace Mellevo.Tests
                 view?.Dispose();
                 view?.LateDispose();
                 FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
+        public void AWindowOpensInTheDockPinsToItsEdgeAndClosesFromItsTab()
+        {
+            var container = new DiContainer();
+            CommonGlobalInstaller.InstallFromResource(container);
+            UnityUtilInstaller.InstallFromResource(container);
+            MguiInstaller.InstallFromResource(container);
+            UiImporterInstaller.Install(container, null);
+            // As the workspace scene's UnityUtilCommonInstaller binds the cursor the tab drags set.
+            container.BindInterfacesAndSelfTo<CursorManager>().AsSingle();
+            container.BindInstance(new CursorManager.Settings());
+            // A localizer with an empty table, which the pins take.
+            var table = Path.Combine(UnityEngine.Application.dataPath, "StreamingAssets", "Dock" + Guid.NewGuid().ToString("N") + ".csv");
+            Directory.CreateDirectory(Path.GetDirectoryName(table));
+            File.WriteAllText(table, "KEY|en-CA\n");
+            container.Bind<ILocalizationLoader>().FromInstance(new LocalizationReaderStreamingAssets(Path.GetFileName(table)));
+            StandardLocalizerInstaller.Install(container, "en-CA");
+            // The editor's settings asset: the pins', splitters' and windows' settings.
+            ModestTree.Mellevo.MellevoCommonSettingsInstaller.InstallFromResource(container);
+            UiImporterMguiInstaller.Install(container);
+            DorriZaInstaller.Install(container);
+            DockRootInstaller.Install(container);
+            // The workspace's canvas and 009's own layout of the dock under the window menu.
+            container.Bind<MgCanvas>().WithId("WindowCanvas").FromComponentInNewPrefabResource("StandardBlankCanvas").AsSingle();
+            container.BindInterfacesTo<WindowLayoutInitializerDockRootAndMenu>().AsSingle();
+            container.Resolve<InitializableManager>().Initialize();
+            var dock = container.Resolve<DockRoot>();
+            var nodes = container.Resolve<DockNodeFactory>();
+            var windows = container.Resolve<WindowManager>();
+            var tabs = container.Resolve<TabButtonRegistry>();
+            // The workspace's tickables run each frame: the window layout and the handlers' queued events.
+            var ticks = container.Resolve<TickableManager>();
+            var notes = nodes.CreatePlaceholderWindow("Notes");
+            var map = nodes.CreatePlaceholderWindow("Map");
+
+            try
+            {
+                dock.RootNode = nodes.CreateTabGroup(notes, map);
+                ticks.Update();
+                Assert.Equal(new[] { "Map", "Notes" }, tabs.AllTabs.Select(tab => tab.Label.Text).OrderBy(title => title));
+                Assert.True(notes.MainPanel.gameObject.activeInHierarchy);
+
+                // The map is docked as a pin on the left edge, out of its tab group.
+                dock.DetachWindow(map);
+                dock.AddLeftPin(map, 150);
+                dock.OptimizeDockLayout();
+                windows.InvalidateLayout();
+                ticks.Update();
+                Assert.Equal(new[] { "Notes" }, ((DockTabGroup)dock.RootNode).Windows.Select(window => window.Title));
+                Assert.Equal(map, dock.LeftPins.Single().Window);
+                Assert.Contains(tabs.AllTabs, tab => tab.Window == map && tab.Label.Text == "Map");
+
+                // The user closes the notes from its tab's close button: the input manager's click on it.
+                var close = tabs.AllTabs.Single(tab => tab.Window == notes).CloseButton.MonoControl;
+                var hit = container.Resolve<MgRaycastHit.Pool>().Spawn(close, null, null, null, null);
+                close.TriggerMouseClick(new MgMouseClickArgs(hit, null, null, null, null, MouseButtons.Left, close, default));
+                ticks.Update();
+                UnityEngine.PlayerLoop.RunFrame();
+                Assert.Null(dock.FindNode(notes));
+                Assert.True(notes.MainPanel == null);
+            }
+            finally
+            {
+                File.Delete(table);
+                UnityEngine.Object.Destroy(dock.ContentPanel.gameObject);
+                UnityEngine.Object.Destroy(container.ResolveId<MgCanvas>("WindowCanvas").gameObject);
             }
         }
     }

@@ -22,6 +22,7 @@ namespace ModestTree.Util
     {
         readonly TickableManager _tickableManager;
         readonly Dictionary<Delegate, Delegate> _wrappers = new Dictionary<Delegate, Delegate>();
+        readonly Dictionary<Delegate, int> _adds = new Dictionary<Delegate, int>();
         readonly List<Action> _queue = new List<Action>();
         bool _isDisposed;
 
@@ -35,22 +36,19 @@ namespace ModestTree.Util
         public Action Add(Action handler, EventQueueMode mode = EventQueueMode.FlushTicking)
         {
             Action wrapper = () => Dispatch(handler, () => handler(), mode);
-            Register(handler, wrapper);
-            return wrapper;
+            return (Action)Register(handler, wrapper);
         }
 
         public Action<T> Add<T>(Action<T> handler, EventQueueMode mode = EventQueueMode.FlushTicking)
         {
             Action<T> wrapper = x => Dispatch(handler, () => handler(x), mode);
-            Register(handler, wrapper);
-            return wrapper;
+            return (Action<T>)Register(handler, wrapper);
         }
 
         public Action<T1, T2> Add<T1, T2>(Action<T1, T2> handler, EventQueueMode mode = EventQueueMode.FlushTicking)
         {
             Action<T1, T2> wrapper = (x, y) => Dispatch(handler, () => handler(x, y), mode);
-            Register(handler, wrapper);
-            return wrapper;
+            return (Action<T1, T2>)Register(handler, wrapper);
         }
 
         public Action Remove(Action handler)
@@ -121,19 +119,31 @@ namespace ModestTree.Util
             _tickableManager?.Remove(this);
             _queue.Clear();
             _wrappers.Clear();
+            _adds.Clear();
         }
 
-        void Register(Delegate handler, Delegate wrapper)
+        // A handler added again (one handler on several sources) shares its first delegate, and stays
+        // until it is removed as often as it was added.
+        Delegate Register(Delegate handler, Delegate wrapper)
         {
             Assert.That(!_isDisposed, "Handler added to a disposed event manager");
-            Assert.That(!_wrappers.ContainsKey(handler), "Handler '{0}' was added twice", handler.Method.Name);
+            _adds[handler] = _adds.TryGetValue(handler, out var adds) ? adds + 1 : 1;
+            if (_wrappers.TryGetValue(handler, out var added))
+            {
+                return added;
+            }
             _wrappers.Add(handler, wrapper);
+            return wrapper;
         }
 
         Delegate Unregister(Delegate handler)
         {
             var wrapper = GetWrapper(handler);
-            _wrappers.Remove(handler);
+            if (--_adds[handler] == 0)
+            {
+                _adds.Remove(handler);
+                _wrappers.Remove(handler);
+            }
             return wrapper;
         }
 

@@ -32,6 +32,8 @@ namespace UnityEngine.UI
         }
     }
 
+    // As in the engine, a graphic lives on a UI element (RectTransform).
+    [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : EventSystems.UIBehaviour, ICanvasElement
     {
         static Material s_DefaultUI;
