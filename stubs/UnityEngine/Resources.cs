@@ -1,11 +1,12 @@
 // Stand-in of the game engine's asset loading (Resources, AssetBundle, TextAsset). No art is here: a text
-// asset is read from the Resources folder shipped beside the program (path + ".json" or ".txt"), a sprite
+// asset is read from the Resources folder shipped beside the program (path + ".json" or ".txt", its case ignored), a sprite
 // is a blank one (missing art), a ScriptableObject type asked for gives a new instance with the engine's defaults, a prefab
 // (GameObject) is a blank placeholder that carries the components asked of it, anything else is null.
 // A loaded ScriptableObject's [SerializeField] prefab fields (GameObject or a component type), and those of
 // the serializable classes it holds, get such placeholders, carrying the component the field names; a
-// component a placeholder carries gets placeholder children for its own such fields. An asset the host registers
-// at a path (one the build ships) is given for it.
+// component a placeholder carries gets placeholder children for its own such fields, but for the view's root
+// (a field marked UiTagRoot), which is the placeholder itself. An asset the host registers at a path (one the
+// build ships) is given for it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -41,7 +42,7 @@ namespace UnityEngine
             var name = Path.GetFileName(path ?? "");
             if (type == typeof(TextAsset))
             {
-                var file = new[] { ".json", ".txt" }.Select(x => Path.Combine(AppContext.BaseDirectory, "Resources", path + x)).FirstOrDefault(File.Exists);
+                var file = new[] { ".json", ".txt" }.Select(x => FindIgnoringCase(path + x)).FirstOrDefault(x => x != null);
                 return file == null ? null : new TextAsset(File.ReadAllText(file)) { name = name };
             }
             if (type == typeof(Sprite))
@@ -62,6 +63,19 @@ namespace UnityEngine
                 return PlaceholderPrefab(name);
             }
             return null;
+        }
+
+        // The engine finds a resource whatever the case of its path: each part of the path matched ignoring case.
+        static string FindIgnoringCase(string path)
+        {
+            var found = Path.Combine(AppContext.BaseDirectory, "Resources");
+            foreach (var part in path.Split('/', '\\'))
+            {
+                if (!Directory.Exists(found)) return null;
+                found = Directory.EnumerateFileSystemEntries(found).FirstOrDefault(x => string.Equals(Path.GetFileName(x), part, StringComparison.OrdinalIgnoreCase));
+                if (found == null) return null;
+            }
+            return File.Exists(found) ? found : null;
         }
 
         // A blank prefab standing in for missing art: in no scene (inactive), its instances active.
@@ -113,6 +127,12 @@ namespace UnityEngine
                         || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type) || type.IsInterface)) continue;
                     if (type.IsAbstract) type = Plainest(type);
                     if (type == null || _filling.Contains(type)) continue;
+                    // A view's root (marked UiTagRoot) is, in the engine's prefab, the view's own object.
+                    if (f.GetCustomAttributes(false).Any(a => a.GetType().Name == "UiTagRootAttribute"))
+                    {
+                        f.SetValue(component, type == typeof(GameObject) ? (object)placeholder : placeholder.GetComponent(type));
+                        continue;
+                    }
                     var child = PlaceholderPrefab(f.Name);
                     if (placeholder.transform is RectTransform || component is EventSystems.UIBehaviour) child.AddComponent<RectTransform>();
                     child.transform.SetParent(placeholder.transform, false);
