@@ -48,7 +48,7 @@ namespace ModestTree.Util
         {
             // With no rows, the index wrap below would divide by zero, so the key is left
             // unhandled.
-            if (_treeList.Rows.Count == 0)
+            if (!_treeList.Rows.Any())
             {
                 return;
             }
@@ -63,14 +63,15 @@ namespace ModestTree.Util
                     // Steps at most once round all rows, wrapping at both ends, and skips clipped
                     // rows and rows without a selectable controller. With 5 rows, Up from index 0
                     // goes to 4.
-                    var index = _treeList.Rows.IndexOf(selected);
+                    var rows = _treeList.Rows.ToList();
+                    var index = rows.IndexOf(selected);
 
-                    for (int i = 0; i < _treeList.Rows.Count; i++)
+                    for (int i = 0; i < rows.Count; i++)
                     {
                         index = MathUtil.Mod(
-                            index + (args.KeyCode == KeyCode.DownArrow ? 1 : -1), _treeList.Rows.Count);
+                            index + (args.KeyCode == KeyCode.DownArrow ? 1 : -1), rows.Count);
 
-                        var nextRow = _treeList.Rows[index];
+                        var nextRow = rows[index];
 
                         if (!nextRow.IsClipped && TrySelectRow(nextRow))
                         {
@@ -118,7 +119,7 @@ namespace ModestTree.Util
             }
         }
 
-        bool TrySelectRow(MgTreeList.RowModel row)
+        bool TrySelectRow(IMgTreeListRowModel row)
         {
             // Rows without a selectable controller cannot take the selection, and TrySelectRow
             // returns false.
@@ -133,9 +134,9 @@ namespace ModestTree.Util
             return false;
         }
 
-        MgTreeList.RowModel TryGetSelectedRow()
+        IMgTreeListRowModel TryGetSelectedRow()
         {
-            var rows = _treeList.Rows;
+            var rows = _treeList.Rows.ToList();
 
             for (int i = 0; i < rows.Count; i++)
             {

@@ -8,7 +8,7 @@ namespace ModestTree.Util
 {
     // Attached to each row and responsible for the mouse clicks on those rows, and also
     // for keeping the row colors up to date when it is selected
-    public class UiTreeListSelectableRowController : IPoolable<MgTreeList.RowModel, object>, IDisposable
+    public class UiTreeListSelectableRowController : IPoolable<IMgTreeListRowModel, object>, IDisposable
     {
         readonly DisposeGroup _subs = new DisposeGroup();
         readonly Pool _pool;
@@ -17,7 +17,7 @@ namespace ModestTree.Util
         readonly SelectionManager _selectionManager;
         object _selectable;
         UiTreeListStandardRowController _standardController;
-        MgTreeList.RowModel _row;
+        IMgTreeListRowModel _row;
 
         public UiTreeListSelectableRowController(
             SelectionManager selectionManager,
@@ -50,17 +50,17 @@ namespace ModestTree.Util
             _pool.Despawn(this);
         }
 
-        public static UiTreeListSelectableRowController TryGet(MgTreeList.RowModel rowModel)
+        public static UiTreeListSelectableRowController TryGet(IMgTreeListRowModel rowModel)
         {
-            return rowModel.TryGetTag<UiTreeListSelectableRowController>(RowTag);
+            return rowModel.Tags.TryGetTag<UiTreeListSelectableRowController>(RowTag);
         }
 
-        public static UiTreeListSelectableRowController Get(MgTreeList.RowModel rowModel)
+        public static UiTreeListSelectableRowController Get(IMgTreeListRowModel rowModel)
         {
             return rowModel.GetTag<UiTreeListSelectableRowController>(RowTag);
         }
 
-        public void OnSpawned(MgTreeList.RowModel row, object selectable)
+        public void OnSpawned(IMgTreeListRowModel row, object selectable)
         {
             Assert.That(_subs.IsEmpty);
             Assert.IsNotNull(selectable);
@@ -72,7 +72,7 @@ namespace ModestTree.Util
             _standardController = UiTreeListStandardRowController.Get(row);
             _row = row;
 
-            row.MouseClickStream.Subscribe(OnClicked).AddTo(_subs);
+            row.Events.PointerClick.Subscribe(OnClicked).AddTo(_subs);
 
             // Mirrors the selection manager's state onto the standard controller, which updates
             // colours and scrolls into view.
@@ -83,7 +83,7 @@ namespace ModestTree.Util
                 }).AddTo(_subs);
         }
 
-        void OnClicked(MgMouseClickArgs args)
+        void OnClicked(IMgPointerClickArgs args)
         {
             // Every click is consumed, including other buttons that do nothing here.
             args.Use();
@@ -103,7 +103,7 @@ namespace ModestTree.Util
             SetDefaults();
         }
 
-        public class Pool : PoolableMemoryPool<MgTreeList.RowModel, object, UiTreeListSelectableRowController>
+        public class Pool : PoolableMemoryPool<IMgTreeListRowModel, object, UiTreeListSelectableRowController>
         {
         }
     }

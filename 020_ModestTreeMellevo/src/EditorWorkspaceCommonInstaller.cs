@@ -2,6 +2,7 @@ using ModestTree;
 using ModestTree.Dalrelor;
 using ModestTree.Util;
 using ModestTree.DorriZa;
+using ModestTree.Common;
 using Zenject;
 using UnityEngine;
 using UnityEngine.UI;
