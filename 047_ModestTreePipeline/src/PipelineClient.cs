@@ -39,6 +39,8 @@ namespace ModestTree.Pipeline
             _productionCache = productionCache;
             _hashCache = hashCache;
             _tempFileSystem = new TempFileSystemProvider(Path.Combine(settings.ProjectTempPath, "Temp"));
+            // Productions kept by an earlier run over the same temp folder are read back now.
+            _productionCache.Load(true);
             ProductionResolverFactory = productionResolverFactory;
             ImportBuilderFactory = importBuilderFactory;
             ProcessBuilderFactory = processBuilderFactory;
@@ -195,8 +197,12 @@ namespace ModestTree.Pipeline
         public Task<ProductionInfo> ProcessExport(PipelineLog log, CancellationToken cancel, MetaNode node, ToolchainInfo toolchain)
         {
             var cached = _productionCache.FindProduction(_registry, node, toolchain, BindingDeclaration.Usages.Process);
-            if (cached != null && cached.IsValid)
+            // The cache matches on the node, its toolchain and what the toolchain looked up, not on
+            // the node's own file: a production older than that file is made again.
+            if (cached != null && cached.IsValid && !(node.SourceContent?.LastModified > cached.LastModified))
                 return Task.FromResult(cached);
+            if (cached != null)
+                _productionCache.CleanSpecific(new HashSet<ProductionInfo> { cached });
 
             return RunProcess(log, cancel, node, toolchain, null, BindingDeclaration.Usages.Process);
         }
@@ -211,17 +217,23 @@ namespace ModestTree.Pipeline
             ToolchainInfo toolchain, object value, BindingDeclaration.Usages usage)
         {
             var key = Guid.NewGuid();
-            var workingDirectory = Path.Combine(TempDirectoryPath, "Process", key.ToString());
-            Directory.CreateDirectory(workingDirectory);
+            // Built in its own folder of the production cache; a valid export stays there, where
+            // the next export of the node and a later pipeline over the same temp folder find it.
+            var item = _productionCache.Start(node);
 
-            var builder = ProcessBuilderFactory.Create(log, node, toolchain.Platforms, key, workingDirectory);
+            var builder = ProcessBuilderFactory.Create(log, node, toolchain.Platforms, key, item.WorkingPath);
             if (value != null)
                 builder.InitializeValue(toolchain.InputBindingKey, value);
             else
                 builder.InitializeContent(node.BindingKey, node.Content);
 
             var isValid = await builder.RunProcessToolchain(log, cancel, toolchain);
-            return CreateProduction(builder, node, toolchain, isValid, usage);
+            var production = CreateProduction(builder, node, toolchain, isValid, usage);
+            if (isValid && value == null)
+                _productionCache.EndBuild(item, production, PathUtil.GetFileOrDirectorySize(item.WorkingPath));
+            else
+                _productionCache.EndEvaluate(item, production, 0, true);
+            return production;
         }
 
         ProductionInfo CreateProduction(PipelineBuilder builder, MetaNode node, ToolchainInfo toolchain,

@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using ModestTree.Pipeline;
+using Xunit;
+
+namespace Mellevo.Tests
+{
+    public class PipelineCacheTests : IDisposable
+    {
+        readonly string _root = Path.Combine(Path.GetTempPath(), "pipeline-cache-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            Directory.Delete(_root, true);
+        }
+
+        PipelineFacade CreateFacade()
+        {
+            return PipelineFacade.Create(new PipelineFacadeSettings
+            {
+                ProjectKey = new Guid("5d0c7b1e-2a43-4f8e-b6a1-93e2c4d5f607"),
+                ProjectPath = Path.Combine(_root, "Project"),
+                ProjectTempPath = Path.Combine(_root, "Temp"),
+                ProjectCommitHash = "",
+                ProjectSources = new[] { ProjectProviderSource.Local },
+            });
+        }
+
+        static async Task<ProductionInfo> Export(PipelineFacade facade)
+        {
+            await facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+            var node = facade.MetaRoot.FindPath("targets.platforms");
+            var toolchain = facade.MetaRegistry.SolveToolchain(node.BindingKey, BindingKey.FromType<PipelinePlatforms>(), PipelinePlatforms.Pc);
+            return await facade.ProcessExport(new PipelineLog(), CancellationToken.None, node, toolchain);
+        }
+
+        [Fact]
+        public async Task AnExportIsKeptInTheProductionCacheReadByALaterPipelineAndMadeAgainOnceItsFileChanges()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "Project"));
+            ProductionInfo first;
+            using (var facade = CreateFacade())
+            {
+                facade.MetaUtil.SerializeToXml("Value", PipelinePlatforms.Android)
+                    .Save(Path.Combine(_root, "Project", "targets.platforms"));
+                first = await Export(facade);
+                Assert.Same(first, await Export(facade));
+            }
+
+            using (var facade = CreateFacade())
+            {
+                var again = await Export(facade);
+
+                Assert.Equal(first.ProductionKey, again.ProductionKey);
+                Assert.Equal(PipelinePlatforms.Android, again.Value);
+                facade.MetaUtil.SerializeToXml("Value", PipelinePlatforms.Pc)
+                    .Save(Path.Combine(_root, "Project", "targets.platforms"));
+                var changed = await Export(facade);
+                Assert.Equal(PipelinePlatforms.Pc, changed.Value);
+            }
+        }
+    }
+}
