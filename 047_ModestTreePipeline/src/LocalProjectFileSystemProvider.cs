@@ -1,4 +1,8 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
 
 namespace ModestTree.Pipeline
 {
@@ -23,5 +27,43 @@ namespace ModestTree.Pipeline
 
         public new Guid ProjectKey => _projectKey;
         public new string Commit => "";
+
+        public new ContentProvider OpenPath(string path) => Hashed(base.OpenPath(path));
+        public new ContentProvider OpenPath(string path, bool isDirectory) => Hashed(base.OpenPath(path, isDirectory));
+        public new ContentProvider OpenForCreate(string path, bool isDirectory) => Hashed(base.OpenForCreate(path, isDirectory));
+        public new ContentProvider[] GetContents() => base.GetContents().Select(Hashed).ToArray();
+        public new ContentProvider[] GetContents(string parentPath) => base.GetContents(parentPath).Select(Hashed).ToArray();
+
+        /// <summary>
+        /// The content with its hash, so a scan sees what changed since the last one: a file's
+        /// hash is over its bytes, a folder's over its entries' names and hashes (a change anywhere
+        /// below a folder changes it). Content that does not exist yet keeps an empty hash.
+        /// </summary>
+        ContentProvider Hashed(ContentProvider content)
+        {
+            if (content == null || !content.Exists)
+            {
+                return content;
+            }
+
+            return new ContentProvider(this, content.LocalPath, content.IsDirectory, Hash(content.LocalPath, content.IsDirectory));
+        }
+
+        string Hash(string path, bool isDirectory)
+        {
+            if (!isDirectory)
+            {
+                using (var stream = GetFileReadStream(null, CancellationToken.None, path, false).Result)
+                {
+                    return _contentHashProvider.CalculateFileHash(stream, false).GetAwaiter().GetResult();
+                }
+            }
+
+            var entries = string.Concat(base.GetContents(path).Select(x => x.LocalPath + " " + Hash(x.LocalPath, x.IsDirectory) + "\n"));
+            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(entries)))
+            {
+                return _contentHashProvider.CalculateDirectoryHash(stream).GetAwaiter().GetResult();
+            }
+        }
     }
 }

@@ -61,5 +61,23 @@ namespace Mellevo.Tests
                 Assert.Equal(PipelinePlatforms.Pc, changed.Value);
             }
         }
+
+        [Fact]
+        public async Task FilesAddedAfterAScanAreFoundByTheNextScanOfTheSamePipeline()
+        {
+            // Local content is hashed, a folder over what it holds, so the next scan sees the
+            // project and its subfolder changed and reads them again.
+            Directory.CreateDirectory(Path.Combine(_root, "Project", "Scripts"));
+            using (var facade = CreateFacade())
+            {
+                await facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+                File.WriteAllText(Path.Combine(_root, "Project", "notes.txt"), "first lesson");
+                File.WriteAllText(Path.Combine(_root, "Project", "Scripts", "door.txt"), "open");
+                await facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+
+                Assert.NotNull(facade.MetaRoot.FindPath("notes.txt"));
+                Assert.NotNull(facade.MetaRoot.FindPath("Scripts/door.txt"));
+            }
+        }
     }
 }
