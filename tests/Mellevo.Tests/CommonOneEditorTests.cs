@@ -1,52 +1,67 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using ModestTree.Common;
+using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
 using ModestTree.Mellevo;
 using ModestTree.Util;
 using UniRx;
+using UnityEngine;
 using Xunit;
 using Zenject;
 
 namespace Mellevo.Tests
 {
-    public class CommonOneEditorTests
+    public class CommonOneEditorTests : IDisposable
     {
+        readonly Gizmo3dSystemInstaller.Settings _gizmos =
+            Resources.Load<MellevoCommonSettingsInstaller>("Installers/MellevoCommonSettingsInstaller").Gizmo3dSystemInstaller;
+
+        public CommonOneEditorTests()
+        {
+            // The editor product's settings asset holds a gizmo control prefab for each style.
+            _gizmos.Prefabs = EnumHelper.Iterate<GizmoStyle>().Select(x => new Gizmo3dSystemInstaller.Settings.ControlInfo
+                { Style = x, Prefab = new GameObject(x + "Control") }).ToList();
+        }
+
+        public void Dispose()
+        {
+            _gizmos.Prefabs.ForEach(x => UnityEngine.Object.DestroyImmediate(x.Prefab));
+            _gizmos.Prefabs = new List<Gizmo3dSystemInstaller.Settings.ControlInfo>();
+        }
+
+        // The editor workspace as the editor product installs it: a child of its global context.
+        static DiContainer InstallWorkspace()
+        {
+            var global = new DiContainer();
+            SignalBusInstaller.Install(global);
+            CommonGlobalInstaller.InstallFromResource(global);
+            // The editor product's localization tables are assets this project does not hold.
+            global.Bind<ILocalizer>().To<NullLocalizer>().AsSingle();
+            UnityUtilInstaller.InstallFromResource(global);
+            MguiInstaller.InstallFromResource(global);
+            UiImporterInstaller.Install(global, null);
+            UiImporterMguiInstaller.Install(global);
+            global.BindInterfacesAndSelfTo<CursorManager>().AsSingle();
+            global.BindInstance(new CursorManager.Settings());
+            var workspace = global.CreateSubContainer();
+            SignalBusInstaller.Install(workspace);
+            EditorWorkspaceCommonInstaller.InstallFromResource(workspace);
+            workspace.ResolveRoots();
+            return workspace;
+        }
+
         [Fact]
         public void TheEditorWorkspaceTellsUndoneCommandsAndSignalledMessagesOnItsStatusBar()
         {
-            // The editor product's settings asset holds a gizmo control prefab for each style.
-            var gizmos = UnityEngine.Resources.Load<MellevoCommonSettingsInstaller>("Installers/MellevoCommonSettingsInstaller").Gizmo3dSystemInstaller;
-            gizmos.Prefabs = EnumHelper.Iterate<GizmoStyle>().Select(x => new Gizmo3dSystemInstaller.Settings.ControlInfo
-                { Style = x, Prefab = new UnityEngine.GameObject(x + "Control") }).ToList();
-            var global = new DiContainer();
-            DiContainer workspace;
-            try
-            {
-                // What the editor product's global context installs; the workspace is its child.
-                SignalBusInstaller.Install(global);
-                CommonGlobalInstaller.InstallFromResource(global);
-                // The editor product's localization tables are assets this project does not hold.
-                global.Bind<ILocalizer>().To<NullLocalizer>().AsSingle();
-                UnityUtilInstaller.InstallFromResource(global);
-                ModestTree.Dalrelor.MguiInstaller.InstallFromResource(global);
-                UiImporterInstaller.Install(global, null);
-                UiImporterMguiInstaller.Install(global);
-                global.BindInterfacesAndSelfTo<CursorManager>().AsSingle();
-                global.BindInstance(new CursorManager.Settings());
-                workspace = global.CreateSubContainer();
-                SignalBusInstaller.Install(workspace);
-                EditorWorkspaceCommonInstaller.InstallFromResource(workspace);
-                workspace.ResolveRoots();
-                // Every start-up part the workspace binds is built; the dock root's start needs the
-                // editor's exported window layouts (art this project does not hold), so only the status
-                // bar's undo teller is started.
-                workspace.ResolveAll<IInitializable>().OfType<StatusBarUndoRedoMessageHandler>().Single().Initialize();
-            }
-            finally
-            {
-                gizmos.Prefabs.ForEach(x => UnityEngine.Object.DestroyImmediate(x.Prefab));
-                gizmos.Prefabs = new List<Gizmo3dSystemInstaller.Settings.ControlInfo>();
-            }
+            var workspace = InstallWorkspace();
+            // Every start-up part the workspace binds is built; the dock root's start needs the
+            // editor's exported window layouts (art this project does not hold), so only the status
+            // bar's undo teller is started.
+            workspace.ResolveAll<IInitializable>().OfType<StatusBarUndoRedoMessageHandler>().Single().Initialize();
             var posted = new List<string>();
             workspace.Resolve<StatusBar>().MessageStream.Subscribe(posted.Add);
             var name = workspace.Resolve<Undoable<string>>();
@@ -59,6 +74,44 @@ namespace Mellevo.Tests
             workspace.Resolve<SignalBus>().Fire(new StatusBarMessageSignal("Saved"));
 
             Assert.Equal(new[] { "Rename", "Undid 'Rename'", "Saved" }, posted);
+        }
+
+        [Fact]
+        public void AClickedTreeRowIsSelectedAndTheDownKeyMovesTheSelectionToTheNextRow()
+        {
+            var workspace = InstallWorkspace();
+            var tree = new GameObject("Objects").AddComponent<MgTreeList>();
+            try
+            {
+                // What the tree's layout gives it: a content panel.
+                typeof(MgTreeList).GetField("_contentPanel", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .SetValue(tree, new GameObject("Content").AddComponent<MgViewport>());
+                tree.ContentPanel.gameObject.transform.SetParent(tree.transform);
+                tree.Initialize(null);
+                var door = new object();
+                var window = new object();
+                var rows = new[] { door, window }.Select(x =>
+                {
+                    var row = tree.RootRow.AddRow(x);
+                    row.IsClipped = false;
+                    UiTreeListStandardRowController.Pool.Spawn(row);
+                    workspace.Resolve<UiTreeListSelectableRowController.Pool>().Spawn(row, x);
+                    return row;
+                }).ToList();
+                workspace.Resolve<UiTreeListSelectableController.Pool>().Spawn(tree);
+                var selection = workspace.Resolve<SelectionManager>();
+
+                ((MgControlEvents)rows[0].Events).TriggerEvent(MgControlEventsEnum.PointerClick,
+                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+                Assert.Equal(new[] { door }, selection.Selected);
+
+                Assert.True(tree.TriggerKeyPress(new MgKeyPressArgs(default, default, KeyCode.DownArrow, '\0', default) { Control = tree }));
+                Assert.Equal(new[] { window }, selection.Selected);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(tree.gameObject);
+            }
         }
     }
 }
