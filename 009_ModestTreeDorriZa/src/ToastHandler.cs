@@ -175,6 +175,7 @@ namespace ModestTree.DorriZa
 					await Awaiters.NextFrame;
 				}
 
+				_args.OnDismissed?.Invoke();
 				CloseInternal();
 			}
 			finally
@@ -250,6 +251,7 @@ namespace ModestTree.DorriZa
 
                 public string ToastTitle;
 				public string ToastMessage;
+				public Action OnDismissed;
 
 				public Vector2 AnchoredPosition = new(0, -12);
 			}
