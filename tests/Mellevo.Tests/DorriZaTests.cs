@@ -140,7 +140,9 @@ namespace Mellevo.Tests
             view.MessageText = Part<MgText>(prefab, "MessageText");
             view.BackgroundFill = Part<MgImage>(prefab, "BackgroundFill");
             view.BackgroundBorder = Part<MgImage>(prefab, "BackgroundBorder");
-            Resources.Load<ToastInstaller>("Installers/ToastInstaller").ToastSettings.ToastView = view;
+            var settings = Resources.Load<ToastInstaller>("Installers/ToastInstaller").ToastSettings;
+            var givenView = settings.ToastView;
+            settings.ToastView = view;
             var container = new DiContainer();
             UnityUtilInstaller.InstallFromResource(container);
             MguiInstaller.InstallFromResource(container);
@@ -161,6 +163,8 @@ namespace Mellevo.Tests
             PlayerLoop.RunFrame();
 
             Assert.True(shown == null);
+            // The installer asset is shared by later tests: it holds its own toast prefab again.
+            settings.ToastView = givenView;
         }
 
         static DiContainer InstallAccountDeletion()
