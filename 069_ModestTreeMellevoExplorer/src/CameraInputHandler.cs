@@ -496,6 +496,7 @@ namespace ModestTree.Mellevo.Explorer
                         _playerCamera.SyncImmediate();
                         break;
                     }
+                case CameraSettingsData.CameraType.FirstPerson:
                 case CameraSettingsData.CameraType.FreeFlight:
                     {
                         _stateManager.ChangeState(_freeFlightCameraState);
