@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using ModestTree;
 using ModestTree.Common;
+using ModestTree.Dalrelor;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using UniRx;
@@ -59,6 +60,84 @@ namespace Mellevo.Tests
 
             Assert.Equal(new[] { "Engine", "Outro" }, visited);
             Assert.False(built.Resolve<ModestTree.Dalrelor.MgInputManager>().IsPaused);
+        }
+
+        [Fact]
+        public void ADeepLinkToAnotherStateOfTheOpenLessonMovesThePlayerThere()
+        {
+            var engine = State("Engine");
+            using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
+            var settings = built.Resolve<ProductSceneSettings>();
+            var apiUrl = ApiHelper.ApiUrl;
+            // The player was launched from a shared link.
+            settings.DeepLink.Options = new System.Collections.Generic.Dictionary<string, string> { { "sharedlink", "ABC" } };
+            // The link then reloads the entry scene through the loading scene (left blank here).
+            UnityEngine.SceneManagement.SceneManager.RegisterScene("LoadingScene", null);
+            try
+            {
+                // The player takes deep links once its loading screen is closed, as the notifier
+                // closes it when a shared session's commands are caught up.
+                built.Resolve<ExplorerLoadingScreenNotifier>().CloseLoadScreen();
+                built.Resolve<DeepLinkHandler>().ActivateManually(settings.GetDeepLinkProtocol() + "://portal.example/?sharedlink=ABC&lesson="
+                    + built.LessonSourceKey + "&state=" + engine.Id);
+
+                Assert.Equal("Engine", built.Resolve<StateManager>().ActiveState.Name);
+            }
+            finally
+            {
+                // The link set the portal's address from its host.
+                ApiHelper.ApiUrl = apiUrl;
+            }
+        }
+
+        // The drag events' arguments as the engine's input module gives them (no class of the
+        // program implements the drag start and end arguments; the module is not in the files).
+        class DragStart : MgDragEventArgs, IMgDragStartArgs
+        {
+            public void UseForDrag(object dragData) => Use();
+        }
+
+        class DragEnd : MgDragEventArgs, IMgDragEndArgs
+        {
+        }
+
+        static void Raise(Component control, MgControlEventsEnum type, MgDragEventArgs args)
+        {
+            args.Button = MouseButtons.Left;
+            args.DragSource = (IMgControlBase)control;
+            args.RawEventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(null);
+            MgInputDispatcherUtil.Execute(control, type, args);
+        }
+
+        [Fact]
+        public void TheGrabToolMovesADraggedPartWithThePointer()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            built.Frames(120);
+            var body = built.Resolve<SceneManager>().SceneObjectViews.Single(view => view.Id == Body);
+            var before = body.Position;
+            // The main camera's prefab carries the input's raycaster (the art is not here).
+            built.Container.InstantiateComponent<MgCameraRaycaster>(built.Resolve<PlayerCamera>().UnityCamera.gameObject);
+            var grab = built.Resolve<FreeGrabToolHandler>();
+            grab.OnSelected();
+            built.Resolve<CurrentToolSignal>().Fire(grab.Type);
+            try
+            {
+                // The pointer over the middle of the view, then dragged to the right.
+                Input.mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
+                built.Frames(2);
+                Raise((Component)body.Control, MgControlEventsEnum.DragSourceStart, new DragStart());
+                Input.mousePosition = new Vector3(Screen.width * 0.75f, Screen.height / 2f, 0);
+                built.Frames(2);
+                Raise((Component)body.Control, MgControlEventsEnum.DragSourceEnd, new DragEnd());
+                built.Frames(120);
+            }
+            finally
+            {
+                Input.mousePosition = Vector3.zero;
+            }
+
+            Assert.True(body.Position.x > before.x + 0.1f, before + " -> " + body.Position);
         }
     }
 }
