@@ -139,5 +139,39 @@ namespace Mellevo.Tests
 
             Assert.True(body.Position.x > before.x + 0.1f, before + " -> " + body.Position);
         }
+
+        [Fact]
+        public void ThePresentersBeaconComesBackFromTheRoomAndStandsWhereItWasPlaced()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", System.IO.Path.Combine(AppContext.BaseDirectory, "data"));
+            servers.MultiplayerCodec = new MultiplayerTests.MultiplayerCodec();
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            var client = built.Resolve<ExplorerClient>();
+            // As the main scene's kernel starts them.
+            client.Initialize();
+            built.Resolve<ExplorerUserManager>().Initialize();
+            var apiUrl = ApiHelper.ApiUrl;
+            ApiHelper.ApiUrl = servers.ApiUrl;
+            try
+            {
+                // The player joins a room (alone, so it presents) and takes its commands, as its
+                // init handler lets it in a room.
+                var server = new Uri(servers.Url);
+                client.Connect("ws://" + server.Host, (ushort)server.Port, Protocol.TestRoomIds[0], "alice", string.Empty);
+                client.CanProcessCommands = true;
+                Assert.True(MultiplayerTests.Frames(() => client.IsConnected.Value && client.CommandCatchUpCompleted.Value && client.IsPresenter, () => built.Frames(1)));
+
+                var place = new Vector3(1, 0, 2);
+                built.Resolve<BeaconClientHandler>().PlaceBeacon(new BeaconViewData { LocalPosition = place, LocalRotation = Quaternion.identity, ShowLights = true, AreaRadius = 2 });
+
+                Assert.True(MultiplayerTests.Frames(() => UnityEngine.Object.FindObjectsOfType<BeaconView>()
+                    .Any(beacon => beacon.gameObject.activeInHierarchy && beacon.transform.localPosition == place && beacon.ShowLights), () => built.Frames(1)));
+            }
+            finally
+            {
+                client.Dispose();
+                ApiHelper.ApiUrl = apiUrl;
+            }
+        }
     }
 }
