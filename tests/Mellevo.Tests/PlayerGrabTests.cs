@@ -51,6 +51,9 @@ namespace Mellevo.Tests
             try
             {
                 settings.Benchmark.StateDelaySeconds = 0.01f;
+                // The benchmark waits on the clock and its steps come back to the frame thread, as
+                // in the host's player loop: a frame makes the loop's context current.
+                built.Frames(1);
                 built.Run(built.Player.RunBenchmark(), 3000);
             }
             finally
@@ -75,6 +78,9 @@ namespace Mellevo.Tests
             UnityEngine.SceneManagement.SceneManager.RegisterScene("LoadingScene", null);
             try
             {
+                // The link's scene load goes on in the player loop's frames (a frame makes the
+                // loop's context current).
+                built.Frames(1);
                 // The player takes deep links once its loading screen is closed, as the notifier
                 // closes it when a shared session's commands are caught up.
                 built.Resolve<ExplorerLoadingScreenNotifier>().CloseLoadScreen();
@@ -156,6 +162,8 @@ namespace Mellevo.Tests
             {
                 // The player joins a room (alone, so it presents) and takes its commands, as its
                 // init handler lets it in a room.
+                // The sockets hand their messages to the player loop's thread.
+                built.Frames(1);
                 var server = new Uri(servers.Url);
                 client.Connect("ws://" + server.Host, (ushort)server.Port, Protocol.TestRoomIds[0], "alice", string.Empty);
                 client.CanProcessCommands = true;
