@@ -1,0 +1,185 @@
+using System;
+using System.Linq;
+using ModestTree;
+using ModestTree.Common;
+using ModestTree.Dalrelor;
+using ModestTree.Mellevo;
+using ModestTree.Mellevo.Explorer;
+using UniRx;
+using UnityEngine;
+using Xunit;
+using Zenject;
+using Assert = Xunit.Assert;
+using static Mellevo.Tests.PlayerLessonTests;
+
+namespace Mellevo.Tests
+{
+    public class PlayerGrabTests
+    {
+        [Fact]
+        public void WithNoCameraModeInTheLessonTheWKeyFliesTheCameraForward()
+        {
+            var lesson = MakeLesson(State("Intro"));
+            // A lesson that names no camera mode gets the data model's default, first person.
+            lesson.CameraData.DefaultCameraMode = null;
+            using var built = BuildPlayer(lesson);
+            var camera = built.Resolve<PlayerCamera>();
+            built.Frames(60);
+            var before = camera.Position;
+
+            try
+            {
+                Input.SetKey(KeyCode.W, true);
+                built.Frames(10);
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.W, false);
+            }
+
+            Assert.True(camera.Position.z > before.z + 0.01f, before + " -> " + camera.Position);
+        }
+
+        [Fact]
+        public void TheBenchmarkStepsThroughEachStateOnceAndGivesBackTheInput()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro"), State("Engine"), State("Outro")));
+            var settings = built.Resolve<ProductSceneSettings>();
+            var states = built.Resolve<StateManager>();
+            var visited = new System.Collections.Generic.List<string>();
+            states.ActiveStateChangedStream.Subscribe(e => visited.Add(e.StateData.Name));
+            try
+            {
+                settings.Benchmark.StateDelaySeconds = 0.01f;
+                // The benchmark waits on the clock and its steps come back to the frame thread, as
+                // in the host's player loop: a frame makes the loop's context current.
+                built.Frames(1);
+                built.Run(built.Player.RunBenchmark(), 3000);
+            }
+            finally
+            {
+                settings.Benchmark.StateDelaySeconds = 0;
+            }
+
+            Assert.Equal(new[] { "Engine", "Outro" }, visited);
+            Assert.False(built.Resolve<ModestTree.Dalrelor.MgInputManager>().IsPaused);
+        }
+
+        [Fact]
+        public void ADeepLinkToAnotherStateOfTheOpenLessonMovesThePlayerThere()
+        {
+            var engine = State("Engine");
+            using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
+            var settings = built.Resolve<ProductSceneSettings>();
+            var apiUrl = ApiHelper.ApiUrl;
+            // The player was launched from a shared link.
+            settings.DeepLink.Options = new System.Collections.Generic.Dictionary<string, string> { { "sharedlink", "ABC" } };
+            // The link then reloads the entry scene through the loading scene (left blank here).
+            UnityEngine.SceneManagement.SceneManager.RegisterScene("LoadingScene", null);
+            try
+            {
+                // The link's scene load goes on in the player loop's frames (a frame makes the
+                // loop's context current).
+                built.Frames(1);
+                // The player takes deep links once its loading screen is closed, as the notifier
+                // closes it when a shared session's commands are caught up.
+                built.Resolve<ExplorerLoadingScreenNotifier>().CloseLoadScreen();
+                built.Resolve<DeepLinkHandler>().ActivateManually(settings.GetDeepLinkProtocol() + "://portal.example/?sharedlink=ABC&lesson="
+                    + built.LessonSourceKey + "&state=" + engine.Id);
+
+                Assert.Equal("Engine", built.Resolve<StateManager>().ActiveState.Name);
+            }
+            finally
+            {
+                // The link set the portal's address from its host.
+                ApiHelper.ApiUrl = apiUrl;
+            }
+        }
+
+        // The drag events' arguments as the engine's input module gives them (no class of the
+        // program implements the drag start and end arguments; the module is not in the files).
+        class DragStart : MgDragEventArgs, IMgDragStartArgs
+        {
+            public void UseForDrag(object dragData) => Use();
+        }
+
+        class DragEnd : MgDragEventArgs, IMgDragEndArgs
+        {
+        }
+
+        static void Raise(Component control, MgControlEventsEnum type, MgDragEventArgs args)
+        {
+            args.Button = MouseButtons.Left;
+            args.DragSource = (IMgControlBase)control;
+            args.RawEventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(null);
+            MgInputDispatcherUtil.Execute(control, type, args);
+        }
+
+        [Fact]
+        public void TheGrabToolMovesADraggedPartWithThePointer()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            built.Frames(120);
+            var body = built.Resolve<SceneManager>().SceneObjectViews.Single(view => view.Id == Body);
+            var before = body.Position;
+            // The main camera's prefab carries the input's raycaster (the art is not here).
+            built.Container.InstantiateComponent<MgCameraRaycaster>(built.Resolve<PlayerCamera>().UnityCamera.gameObject);
+            var grab = built.Resolve<FreeGrabToolHandler>();
+            grab.OnSelected();
+            built.Resolve<CurrentToolSignal>().Fire(grab.Type);
+            try
+            {
+                // The pointer over the middle of the view, then dragged to the right.
+                Input.mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
+                built.Frames(2);
+                Raise((Component)body.Control, MgControlEventsEnum.DragSourceStart, new DragStart());
+                Input.mousePosition = new Vector3(Screen.width * 0.75f, Screen.height / 2f, 0);
+                built.Frames(2);
+                Raise((Component)body.Control, MgControlEventsEnum.DragSourceEnd, new DragEnd());
+                built.Frames(120);
+            }
+            finally
+            {
+                Input.mousePosition = Vector3.zero;
+            }
+
+            Assert.True(body.Position.x > before.x + 0.1f, before + " -> " + body.Position);
+        }
+
+        [Fact]
+        public void ThePresentersBeaconComesBackFromTheRoomAndStandsWhereItWasPlaced()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", System.IO.Path.Combine(AppContext.BaseDirectory, "data"));
+            servers.MultiplayerCodec = new MultiplayerTests.MultiplayerCodec();
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            var client = built.Resolve<ExplorerClient>();
+            // As the main scene's kernel starts them.
+            client.Initialize();
+            built.Resolve<ExplorerUserManager>().Initialize();
+            var apiUrl = ApiHelper.ApiUrl;
+            ApiHelper.ApiUrl = servers.ApiUrl;
+            try
+            {
+                // The player joins a room (alone, so it presents) and takes its commands, as its
+                // init handler lets it in a room.
+                // The sockets hand their messages to the player loop's thread.
+                built.Frames(1);
+                var server = new Uri(servers.Url);
+                client.Connect("ws://" + server.Host, (ushort)server.Port, Protocol.TestRoomIds[0], "alice", string.Empty);
+                client.CanProcessCommands = true;
+                Assert.True(MultiplayerTests.Frames(() => client.IsConnected.Value && client.CommandCatchUpCompleted.Value && client.IsPresenter, () => built.Frames(1)));
+
+                var place = new Vector3(1, 0, 2);
+                built.Resolve<BeaconClientHandler>().PlaceBeacon(new BeaconViewData { LocalPosition = place, LocalRotation = Quaternion.identity, ShowLights = true, AreaRadius = 2 });
+
+                Assert.True(MultiplayerTests.Frames(() => UnityEngine.Object.FindObjectsOfType<BeaconView>()
+                    .Any(beacon => beacon.gameObject.activeInHierarchy && beacon.transform.localPosition == place && beacon.ShowLights), () => built.Frames(1)));
+            }
+            finally
+            {
+                client.Dispose();
+                ApiHelper.ApiUrl = apiUrl;
+            }
+        }
+    }
+}
