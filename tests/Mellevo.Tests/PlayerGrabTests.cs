@@ -150,7 +150,6 @@ namespace Mellevo.Tests
         public void ThePresentersBeaconComesBackFromTheRoomAndStandsWhereItWasPlaced()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", System.IO.Path.Combine(AppContext.BaseDirectory, "data"));
-            servers.MultiplayerCodec = new MultiplayerTests.MultiplayerCodec();
             using var built = BuildPlayer(MakeLesson(State("Intro")));
             var client = built.Resolve<ExplorerClient>();
             // As the main scene's kernel starts them.
