@@ -3,20 +3,67 @@ using UnityEngine;
 namespace ModestTree.Dalrelor
 {
     /// <summary>
-    /// A scroll rect whose content shows through a separate viewport child.
+    /// A scroll rect whose content shows through a separate viewport child. The scroll position
+    /// is kept normalized (0 to 1 on each axis, vertical 1 at the top); in pixels it is that part
+    /// of the content that does not fit in the viewport.
     /// </summary>
-    public class MgScrollPanel : MgScrollRect
+    public class MgScrollPanel : MgScrollRect, IMgScrollPanel
     {
-        MgControlImpl _impl;
+        Vector2 _normalizedPosition = new Vector2(0, 1);
 
-        MgControlImpl Impl => _impl ?? (_impl = new MgControlImpl(this));
+        public RectTransform Content { get => content; set => content = value; }
 
-        public RectTransform RectTransform => Impl.RectTransform;
+        public RectTransform Viewport { get => viewport; set => viewport = value; }
 
-        public bool IsFocusable
+        public bool Vertical { get => vertical; set => vertical = value; }
+
+        public bool Horizontal { get => horizontal; set => horizontal = value; }
+
+        public IMgScrollbar VerticalScrollbar { get => verticalScrollbar; set => verticalScrollbar = (MgScrollbar)value; }
+
+        public IMgScrollbar HorizontalScrollbar { get => horizontalScrollbar; set => horizontalScrollbar = (MgScrollbar)value; }
+
+        public MgScrollbarVisibility VerticalScrollbarVisibility
         {
-            get => Impl.IsFocusable;
-            set => Impl.IsFocusable = value;
+            get => (MgScrollbarVisibility)verticalScrollbarVisibility;
+            set => verticalScrollbarVisibility = (ScrollbarVisibility)value;
+        }
+
+        public MgScrollbarVisibility HorizontalScrollbarVisibility
+        {
+            get => (MgScrollbarVisibility)horizontalScrollbarVisibility;
+            set => horizontalScrollbarVisibility = (ScrollbarVisibility)value;
+        }
+
+        public MgScrollPanelVerticalEdge VerticalEdge { get; set; }
+
+        public MgScrollPanelHorizontalEdge HorizontalEdge { get; set; }
+
+        public float VerticalPixelScrollValue
+        {
+            get => (1 - _normalizedPosition.y) * HiddenSize(1);
+            set => _normalizedPosition.y = HiddenSize(1) > 0 ? 1 - value / HiddenSize(1) : 1;
+        }
+
+        public float HorizontalPixelScrollValue
+        {
+            get => _normalizedPosition.x * HiddenSize(0);
+            set => _normalizedPosition.x = HiddenSize(0) > 0 ? value / HiddenSize(0) : 0;
+        }
+
+        public float VerticalScrollbarSpacing { get; set; }
+
+        public float HorizontalScrollbarSpacing { get; set; }
+
+        public float VerticalNormalizedPosition { get => _normalizedPosition.y; set => _normalizedPosition.y = value; }
+
+        public float HorizontalNormalizedPosition { get => _normalizedPosition.x; set => _normalizedPosition.x = value; }
+
+        public Vector2 NormalizedPosition { get => _normalizedPosition; set => _normalizedPosition = value; }
+
+        float HiddenSize(int axis)
+        {
+            return content == null ? 0 : Mathf.Max(0, content.rect.size[axis] - viewport.rect.size[axis]);
         }
     }
 }

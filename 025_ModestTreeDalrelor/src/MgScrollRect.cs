@@ -7,7 +7,7 @@ namespace ModestTree.Dalrelor
     /// Scrolls its content within its area. Laying it out sizes each scrollbar to the part of the
     /// content that shows and, unless the scrollbar is permanent, hides it when the content fits.
     /// </summary>
-    public class MgScrollRect : UIBehaviour
+    public class MgScrollRect : MgControl
     {
         public enum MovementType
         {

@@ -26,6 +26,7 @@ namespace UnityEngine
         Vector2 _sizeDelta = new Vector2(100f, 100f);
         Vector2 _anchoredPosition;
         Vector2 _lastSize = new Vector2(100f, 100f);
+        bool _sendingDimensionsChange;
 
 
 
@@ -96,8 +97,14 @@ namespace UnityEngine
                 pr.y + pr.height * Mathf.LerpUnclamped(_anchorMin.y, _anchorMax.y, _pivot.y));
             SetLocalPositionRaw(new Vector3(anchorReference.x + _anchoredPosition.x, anchorReference.y + _anchoredPosition.y, localPosition.z));
             var size = rect.size;
-            if (_lastSize != size) gameObject.SendEngineMessage("OnRectTransformDimensionsChange");
-            _lastSize = size;
+            // A handler that resizes its own rect is not sent the message again while it runs.
+            if (_lastSize != size && !_sendingDimensionsChange)
+            {
+                _sendingDimensionsChange = true;
+                try { gameObject.SendEngineMessage("OnRectTransformDimensionsChange"); }
+                finally { _sendingDimensionsChange = false; }
+            }
+            _lastSize = rect.size;
             foreach (var child in Children)
                 if (child is RectTransform r) r.Refresh();
         }

@@ -90,6 +90,11 @@ namespace UnityEngine
 
         [ThreadStatic] static HashSet<Type> _filling;
 
+        // Parts of UI control templates that the layout building the control gives: a dropdown's list and an
+        // editable one's caption field (the dropdown asserts its list unset before it takes one), and a tree's
+        // row template (its rows are read for named parts, a label and icons, that a blank one has not).
+        static readonly HashSet<string> _givenByBuilder = new HashSet<string> { "MgTreeList._rowViewTemplate", "MgDropdown._dropdownItemsList", "MgDropdown._captionInputField" };
+
         // A component carried by a placeholder: its own [SerializeField] fields of GameObject or component type
         // (not the engine's) get blank placeholder children named after the field, carrying that component; for
         // an abstract or interface type, the plainest concrete one deriving from it. Under a UI element they are UI elements.
@@ -104,6 +109,7 @@ namespace UnityEngine
                     var type = f.FieldType;
                     if (f.GetValue(component) != null || f.DeclaringType.Namespace?.StartsWith("UnityEngine") == true
                         || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type) || type.IsInterface)) continue;
+                    if (_givenByBuilder.Contains(component.GetType().Name + "." + f.Name)) continue;
                     if (type.IsAbstract) type = Plainest(type);
                     if (type == null || _filling.Contains(type)) continue;
                     var child = PlaceholderPrefab(f.Name);

@@ -32,6 +32,7 @@ namespace UnityEngine.UI
         }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : EventSystems.UIBehaviour, ICanvasElement
     {
         static Material s_DefaultUI;
