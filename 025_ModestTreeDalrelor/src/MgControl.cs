@@ -10,7 +10,7 @@ namespace ModestTree.Dalrelor
     /// both a C# event and a UniRx stream. Subclasses supply name, enabled state, lifetime and the
     /// event bubbling order.
     /// </summary>
-    public abstract partial class MgControl : MgControlBase, IMgControl
+    public partial class MgControl : MgControlBase, IMgControl
     {
         public event Action<MgMouseRaycastArgs> MouseRaycast;
         public event Action<MgMouseEnterArgs> MouseEnter;

@@ -6,9 +6,10 @@ namespace ModestTree.Dalrelor
     /// <summary>
     /// The engine side of a control: the component it lives on gives its name, enabled state,
     /// lifetime and RectTransform, and the controls on its object and on the objects above it
-    /// take part in event bubbling.
+    /// take part in event bubbling. A control is a UI element: its object gets a RectTransform.
     /// </summary>
-    public abstract partial class MgControl : IMgElement
+    [RequireComponent(typeof(RectTransform))]
+    public partial class MgControl : IMgElement
     {
         public RectTransform RectTransform => _impl.GetRectTransform(this);
 

@@ -92,8 +92,9 @@ namespace UnityEngine
 
         // Parts of UI control templates that the layout building the control gives: a dropdown's list and an
         // editable one's caption field (the dropdown asserts its list unset before it takes one), and a tree's
-        // row template (its rows are read for named parts, a label and icons, that a blank one has not).
-        static readonly HashSet<string> _givenByBuilder = new HashSet<string> { "MgTreeList._rowViewTemplate", "MgDropdown._dropdownItemsList", "MgDropdown._captionInputField" };
+        // row template (its rows are read for named parts, a label and icons, that a blank one has not) and its
+        // scrollbar (optional; a blank one has no handle graphic).
+        static readonly HashSet<string> _givenByBuilder = new HashSet<string> { "MgTreeList._rowViewTemplate", "MgTreeList._scrollbar", "MgDropdown._dropdownItemsList", "MgDropdown._captionInputField" };
 
         // A component carried by a placeholder: its own [SerializeField] fields of GameObject or component type
         // (not the engine's) get blank placeholder children named after the field, carrying that component; for

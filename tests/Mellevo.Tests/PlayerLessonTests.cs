@@ -30,7 +30,6 @@ namespace Mellevo.Tests
             public PublishData Lesson;
             public GameObject Model;
             public string ProductName;
-            public Exception MenuError;
             public Guid LessonKey;
             public Guid LessonSourceKey;
             public string ProjectPath;
@@ -208,20 +207,7 @@ namespace Mellevo.Tests
             built.LessonKey = lessonKey;
             var init = built.Player.InitPlayer(lessonKey, null, new Dictionary<ModelLoadResult, int> { { model, 0 } },
                 runtime ?? new TeakRuntime(), lesson, manifest, default);
-            try
-            {
-                built.Run(init);
-            }
-            catch (Exception e) when (e.StackTrace.Contains(nameof(PlayerUiFacade.InitializeUi)))
-            {
-                // The player's menu is not built yet (README: its layout and the scroll panel that
-                // its view takes are missing). InitPlayer stops there, with the lesson's scene,
-                // states and services set up; its steps after the menu are taken here.
-                built.MenuError = e;
-                built.Resolve<TeakExecutionManager>().IsActionsEnabled = true;
-                built.Resolve<StateManager>().SetState(lesson.InitialStateId);
-                built.Resolve<SceneManager>().SyncImmediate();
-            }
+            built.Run(init);
             // As the player manager does once the player is loaded.
             built.Ticks[1].Add(built.Player);
             built.Ticks[1].AddLate(built.Player);
@@ -263,13 +249,14 @@ namespace Mellevo.Tests
             var autoplay = built.Resolve<AutoplayStateController>();
             var states = built.Resolve<StateManager>();
 
-            autoplay.SetAutoplayDelay(0.01f);
+            // The shortest delay that the menu's autoplay dropdown offers (it shows the delay set).
+            autoplay.SetAutoplayDelay(1);
             autoplay.StartAutoplay();
             // The delay is counted on the clock; each state waits it out before the next.
             for (var frame = 0; frame < 2000 && autoplay.IsAutoplayActive.Value; frame++)
             {
                 built.Frames(1);
-                System.Threading.Thread.Sleep(1);
+                System.Threading.Thread.Sleep(5);
             }
 
             Assert.Equal("Outro", states.ActiveState?.Name);
