@@ -90,10 +90,10 @@ namespace UnityEngine
 
         [ThreadStatic] static HashSet<Type> _filling;
 
-        // Parts of UI control templates that the layout building the control gives: a dropdown's list and an
-        // editable one's caption field (the dropdown asserts its list unset before it takes one), and a tree's
-        // row template (its rows are read for named parts, a label and icons, that a blank one has not) and its
-        // scrollbar (optional; a blank one has no handle graphic).
+        // Parts of UI control templates (the prefab named after the control that a layout builder copies) that the
+        // layout building the control gives: a dropdown's list and an editable one's caption field (the dropdown
+        // asserts its list unset before it takes one), and a tree's row template (its rows are read for named parts,
+        // a label and icons, that a blank one has not) and its scrollbar (optional; a blank one has no handle graphic).
         static readonly HashSet<string> _givenByBuilder = new HashSet<string> { "MgTreeList._rowViewTemplate", "MgTreeList._scrollbar", "MgDropdown._dropdownItemsList", "MgDropdown._captionInputField" };
 
         // A component carried by a placeholder: its own [SerializeField] fields of GameObject or component type
@@ -110,7 +110,7 @@ namespace UnityEngine
                     var type = f.FieldType;
                     if (f.GetValue(component) != null || f.DeclaringType.Namespace?.StartsWith("UnityEngine") == true
                         || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type) || type.IsInterface)) continue;
-                    if (_givenByBuilder.Contains(component.GetType().Name + "." + f.Name)) continue;
+                    if (placeholder.name.StartsWith(component.GetType().Name) && _givenByBuilder.Contains(component.GetType().Name + "." + f.Name)) continue;
                     if (type.IsAbstract) type = Plainest(type);
                     if (type == null || _filling.Contains(type)) continue;
                     var child = PlaceholderPrefab(f.Name);
