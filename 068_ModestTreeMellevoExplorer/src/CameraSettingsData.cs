@@ -50,13 +50,14 @@ namespace ModestTree.Mellevo.Explorer
             // Use on screen joystick with navmesh first person controls
             NavMeshOnScreenFirstPerson,
 
-            // Camera modes of the newer camera input handler and settings list
+            // Camera modes of the newer camera input handler and settings list; the input handler
+            // names the modes that the settings list and the lesson scripts set by other names
             FreeFlight,
             OnScreenFreeFlight,
-            WalkingFlight,
-            FixedLock,
-            NavMesh,
-            Human3d,
+            WalkingFlight = OnScreenFreeFlight,
+            FixedLock = Fixed,
+            NavMesh = FirstPerson,
+            Human3d = OnScreenFirstPerson,
             OnScreenNavMeshFP = NavMeshOnScreenFirstPerson,
 
             // The camera types a lesson script asks for

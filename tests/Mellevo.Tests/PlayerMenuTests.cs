@@ -1,20 +1,63 @@
+using System.Linq;
+using ModestTree.Dalrelor;
+using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
+using UnityEngine;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
 using Xunit;
+using Zenject;
 using Assert = Xunit.Assert;
 
 namespace Mellevo.Tests
 {
     public class PlayerMenuTests
     {
+        static PlayerLessonTests.BuiltPlayer Build()
+        {
+            return PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"), PlayerLessonTests.State("Engine")));
+        }
+
+        static void Press(object control)
+        {
+            MgInputDispatcherUtil.Execute((Component)control, MgControlEventsEnum.PointerClick,
+                new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+        }
+
+        // The shown row of a list under the root whose main tag the condition takes.
+        static IMgListRowModel Row(Transform root, System.Func<object, bool> condition)
+        {
+            return root.GetComponentsInChildren<MgList>().SelectMany(list => list.Rows)
+                .Single(row => row.View != null && condition(row.Tags.MainTag));
+        }
+
         [Fact]
         public void InitPlayerRunsThroughToTheMenuShown()
         {
-            using var built = PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"), PlayerLessonTests.State("Engine")));
+            using var built = Build();
 
             Assert.True(built.Player.IsLoaded.Value);
             var ui = built.Resolve<PlayerUiFacade>().PlayerUi;
             Assert.True(ui.IsViewInitialized.Value);
             Assert.True(ui.View.Root.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void TheSettingsPanelsCameraPageSwitchesTheCameraMode()
+        {
+            using var built = Build();
+            var view = built.Resolve<PlayerUiFacade>().PlayerUi.View;
+            var settings = view.SettingsPanelRect.transform;
+
+            Press(view.OpenSettingsButton);
+            built.Frames(2);
+            Press(Row(settings, tag => tag is PlayerUiSettingsNavBar.NavBarButtonModel nav
+                && nav.ButtonType == PlayerUiSettingsNavBar.NavButton.Camera).View.Root);
+            built.Frames(2);
+            Press(Row(settings, tag => tag is PlayerUiSettingsList.ListRowModel row
+                && Equals(row.Data, CameraSettingsData.CameraType.Fixed)).View.Root);
+
+            Assert.Equal(CameraSettingsData.CameraType.Fixed, built.Resolve<ExplorerSceneController>().ActiveCameraType.Value);
         }
     }
 }
