@@ -59,5 +59,26 @@ namespace Mellevo.Tests
 
             Assert.Equal(CameraSettingsData.CameraType.Fixed, built.Resolve<ExplorerSceneController>().ActiveCameraType.Value);
         }
+
+        [Fact]
+        public void TheBracketKeysStepThroughTheLessonsStates()
+        {
+            using var built = Build();
+            var states = built.Resolve<StateManager>();
+
+            // The input manager compares each frame's keys with the last frame's.
+            built.Frames(1);
+            Input.SetKey(KeyCode.RightBracket, true);
+            try
+            {
+                built.Frames(1);
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.RightBracket, false);
+            }
+
+            Assert.Equal("Engine", states.ActiveState.Name);
+        }
     }
 }
