@@ -157,8 +157,9 @@ namespace ModestTree.Mellevo.Explorer
             ChangeLesson,
             Hide,
             Toggle,
-            Zoom,
-            Animation,
+            // The info popup (title, text, an image or a video): the action handler's name for it
+            Zoom = DisplayInfo,
+            Animation = Toggle + 2,
             Script,
             FrontEnd,
             ObjectClick

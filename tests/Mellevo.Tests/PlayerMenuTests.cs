@@ -2,12 +2,14 @@ using System.Linq;
 using ModestTree.Dalrelor;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
 using UnityEngine;
 using ModestTree.Dalrelor.Input;
 using ModestTree.Dalrelor.Unity;
 using Xunit;
 using Zenject;
 using Assert = Xunit.Assert;
+using Object = UnityEngine.Object;
 
 namespace Mellevo.Tests
 {
@@ -79,6 +81,28 @@ namespace Mellevo.Tests
             }
 
             Assert.Equal("Engine", states.ActiveState.Name);
+        }
+
+        [Fact]
+        public void AHotspotsTextOpensItsInfoWindowWithItsTitleAndText()
+        {
+            var intro = PlayerLessonTests.State("Intro");
+            var hotspot = intro.GetHitPointChangeData(new Pid(0, "Hotspot"), true);
+            hotspot.Name = "Valve";
+            hotspot.LayerChanges.Add(new HitPointTextLayerChangeData
+            {
+                LayerId = HitPointUpgradeDefaults.TextLayer.LayerId, TextInteractable = true,
+                TextActionData = new ActionData { ActionType = ActionData.ActionTypes.DisplayInfo, Title = "Valve", Description = "Turn it to open the line." },
+            });
+            using var built = PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(intro, PlayerLessonTests.State("Engine")));
+            built.Frames(2);
+
+            Press(Object.FindObjectsOfType<MgButton>().Single(button => button.name.StartsWith("Text layer")));
+
+            var window = built.Resolve<PlayerUiFacade>().PlayerUi.View.MenuWindowParentPanel.transform.GetComponentsInChildren<MgText>()
+                .Where(text => text.gameObject.activeInHierarchy).Select(text => text.Text).ToList();
+            Assert.Contains("Valve", window);
+            Assert.Contains("Turn it to open the line.", window);
         }
     }
 }
