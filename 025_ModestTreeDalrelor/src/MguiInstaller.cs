@@ -38,7 +38,6 @@ namespace ModestTree.Dalrelor
                 .AsCached();
 
             Container.Bind<MgCanvasRegistry>().AsSingle();
-            Container.Bind<CursorManager>().AsSingle().WithArguments(new CursorManager.Settings());
             Container.Bind<MgCameraRegistry>().AsSingle();
             Container.BindFactory<Transform, UiView, UiPrefabListRowFactory, UiPrefabListRowFactory.Factory>();
 

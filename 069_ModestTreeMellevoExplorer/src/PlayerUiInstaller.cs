@@ -41,6 +41,7 @@ namespace ModestTree.Mellevo.Explorer
             Container.BindUiFactory("PlayerUiDisplayInfoPopup@DisplayInfoPopup").WhenInjectedInto<ContentWindow>();
 
             Container.BindFactory<MgCanvas, Transform, PlayerUiContentWindow, PlayerUiContentWindow.Factory>().WhenInjectedInto<PlayerUiContentHandler>();
+            Container.Bind<CursorManager>().AsSingle().WithArguments(new CursorManager.Settings()).WhenInjectedInto<PlayerUiContentWindow>();
             Container.BindInterfacesAndSelfTo<PlayerUiContentHandler>().AsSingle();
 
             Container.BindFactory<Transform, MenuBar, MenuBar.Factory>().WhenInjectedInto<PlayerUiView>();
