@@ -1,15 +1,14 @@
 using System.Linq;
 using ModestTree.Dalrelor;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using UnityEngine;
-using ModestTree.Dalrelor.Input;
-using ModestTree.Dalrelor.Unity;
 using Xunit;
 using Zenject;
 using Assert = Xunit.Assert;
-using Object = UnityEngine.Object;
 
 namespace Mellevo.Tests
 {
@@ -87,7 +86,8 @@ namespace Mellevo.Tests
         public void AHotspotsTextOpensItsInfoWindowWithItsTitleAndText()
         {
             var intro = PlayerLessonTests.State("Intro");
-            var hotspot = intro.GetHitPointChangeData(new Pid(0, "Hotspot"), true);
+            var id = new Pid(0, "Hotspot");
+            var hotspot = intro.GetHitPointChangeData(id, true);
             hotspot.Name = "Valve";
             hotspot.LayerChanges.Add(new HitPointTextLayerChangeData
             {
@@ -97,7 +97,8 @@ namespace Mellevo.Tests
             using var built = PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(intro, PlayerLessonTests.State("Engine")));
             built.Frames(2);
 
-            Press(Object.FindObjectsOfType<MgButton>().Single(button => button.name.StartsWith("Text layer")));
+            Press(built.Resolve<SceneManager>().GetHitPointView(id).GameObject.GetComponentsInChildren<MgButton>()
+                .Single(button => button.name.StartsWith("Text layer")));
 
             var window = built.Resolve<PlayerUiFacade>().PlayerUi.View.MenuWindowParentPanel.transform.GetComponentsInChildren<MgText>()
                 .Where(text => text.gameObject.activeInHierarchy).Select(text => text.Text).ToList();
