@@ -1,11 +1,11 @@
 using System.Linq;
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Input;
-using ModestTree.Dalrelor.Unity;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using UnityEngine;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
 using Xunit;
 using Zenject;
 using Assert = Xunit.Assert;
