@@ -1,0 +1,109 @@
+using System.Linq;
+using ModestTree.Dalrelor;
+using ModestTree.Mellevo;
+using ModestTree.Mellevo.Explorer;
+using ModestTree.Util;
+using UnityEngine;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
+using Xunit;
+using Zenject;
+using Assert = Xunit.Assert;
+
+namespace Mellevo.Tests
+{
+    public class PlayerMenuTests
+    {
+        static PlayerLessonTests.BuiltPlayer Build()
+        {
+            return PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"), PlayerLessonTests.State("Engine")));
+        }
+
+        static void Press(object control)
+        {
+            MgInputDispatcherUtil.Execute((Component)control, MgControlEventsEnum.PointerClick,
+                new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+        }
+
+        // The shown row of a list under the root whose main tag the condition takes.
+        static IMgListRowModel Row(Transform root, System.Func<object, bool> condition)
+        {
+            return root.GetComponentsInChildren<MgList>().SelectMany(list => list.Rows)
+                .Single(row => row.View != null && condition(row.Tags.MainTag));
+        }
+
+        [Fact]
+        public void InitPlayerRunsThroughToTheMenuShown()
+        {
+            using var built = Build();
+
+            Assert.True(built.Player.IsLoaded.Value);
+            var ui = built.Resolve<PlayerUiFacade>().PlayerUi;
+            Assert.True(ui.IsViewInitialized.Value);
+            Assert.True(ui.View.Root.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void TheSettingsPanelsCameraPageSwitchesTheCameraMode()
+        {
+            using var built = Build();
+            var view = built.Resolve<PlayerUiFacade>().PlayerUi.View;
+            var settings = view.SettingsPanelRect.transform;
+
+            Press(view.OpenSettingsButton);
+            built.Frames(2);
+            Press(Row(settings, tag => tag is PlayerUiSettingsNavBar.NavBarButtonModel nav
+                && nav.ButtonType == PlayerUiSettingsNavBar.NavButton.Camera).View.Root);
+            built.Frames(2);
+            Press(Row(settings, tag => tag is PlayerUiSettingsList.ListRowModel row
+                && Equals(row.Data, CameraSettingsData.CameraType.Fixed)).View.Root);
+
+            Assert.Equal(CameraSettingsData.CameraType.Fixed, built.Resolve<ExplorerSceneController>().ActiveCameraType.Value);
+        }
+
+        [Fact]
+        public void TheBracketKeysStepThroughTheLessonsStates()
+        {
+            using var built = Build();
+            var states = built.Resolve<StateManager>();
+
+            // The input manager compares each frame's keys with the last frame's.
+            built.Frames(1);
+            Input.SetKey(KeyCode.RightBracket, true);
+            try
+            {
+                built.Frames(1);
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.RightBracket, false);
+            }
+
+            Assert.Equal("Engine", states.ActiveState.Name);
+        }
+
+        [Fact]
+        public void AHotspotsTextOpensItsInfoWindowWithItsTitleAndText()
+        {
+            var intro = PlayerLessonTests.State("Intro");
+            var id = new Pid(0, "Hotspot");
+            var hotspot = intro.GetHitPointChangeData(id, true);
+            hotspot.Name = "Valve";
+            hotspot.LayerChanges.Add(new HitPointTextLayerChangeData
+            {
+                LayerId = HitPointUpgradeDefaults.TextLayer.LayerId, TextInteractable = true,
+                TextActionData = new ActionData { ActionType = ActionData.ActionTypes.DisplayInfo, Title = "Valve", Description = "Turn it to open the line." },
+            });
+            using var built = PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(intro, PlayerLessonTests.State("Engine")));
+            built.Frames(2);
+
+            Press(built.Resolve<SceneManager>().GetHitPointView(id).GameObject.GetComponentsInChildren<MgButton>()
+                .Single(button => button.name.StartsWith("Text layer")));
+
+            var window = built.Resolve<PlayerUiFacade>().PlayerUi.View.MenuWindowParentPanel.transform.GetComponentsInChildren<MgText>()
+                .Where(text => text.gameObject.activeInHierarchy).Select(text => text.Text).ToList();
+            Assert.Contains("Valve", window);
+            Assert.Contains("Turn it to open the line.", window);
+        }
+    }
+}
