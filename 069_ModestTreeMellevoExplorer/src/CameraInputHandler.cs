@@ -496,7 +496,6 @@ namespace ModestTree.Mellevo.Explorer
                         _playerCamera.SyncImmediate();
                         break;
                     }
-                case CameraSettingsData.CameraType.FirstPerson:
                 case CameraSettingsData.CameraType.FreeFlight:
                     {
                         _stateManager.ChangeState(_freeFlightCameraState);

@@ -17,11 +17,10 @@ namespace Mellevo.Tests
     public class PlayerGrabTests
     {
         [Fact]
-        public void WithNoCameraModeInTheLessonTheWKeyFliesTheCameraForward()
+        public void InALessonOfFreeFlightTheWKeyFliesTheCameraForward()
         {
             var lesson = MakeLesson(State("Intro"));
-            // A lesson that names no camera mode gets the data model's default, first person.
-            lesson.CameraData.DefaultCameraMode = null;
+            lesson.CameraData.DefaultCameraMode = CameraSettingsData.CameraType.FreeFlight;
             using var built = BuildPlayer(lesson);
             var camera = built.Resolve<PlayerCamera>();
             built.Frames(60);
@@ -118,7 +117,9 @@ namespace Mellevo.Tests
         [Fact]
         public void TheGrabToolMovesADraggedPartWithThePointer()
         {
-            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            var lesson = MakeLesson(State("Intro"));
+            lesson.CameraData.DefaultCameraMode = CameraSettingsData.CameraType.FreeFlight;
+            using var built = BuildPlayer(lesson);
             built.Frames(120);
             var body = built.Resolve<SceneManager>().SceneObjectViews.Single(view => view.Id == Body);
             var before = body.Position;
