@@ -66,15 +66,16 @@ namespace ModestTree.Mellevo
         /// </summary>
         public bool HasFileLoader(MtFileTypes fileType, Type handleType)
         {
-            Definition definition;
-            return _typedDefinitions.TryGetValue(fileType, out definition) && handleType.IsAssignableFrom(definition.HandleType);
+            return _definitions.Exists(cur => cur.FileType == fileType && handleType.IsAssignableFrom(cur.HandleType));
         }
 
-        public IAssetLoader CreateFileLoader(MtFileTypes fileType, Guid assetKey)
+        public IAssetLoader CreateFileLoader(MtFileTypes fileType, Guid assetKey, Type handleType = null)
         {
-            Definition definition = null;
+            // Of the loaders of one file type (an image is read as a texture or a sprite), the one
+            // that gives out the handle's type.
+            var definition = handleType == null ? null : _definitions.Find(cur => cur.FileType == fileType && handleType.IsAssignableFrom(cur.HandleType));
 
-            if (!_typedDefinitions.TryGetValue(fileType, out definition))
+            if (definition == null && !_typedDefinitions.TryGetValue(fileType, out definition))
             {
                 throw Assert.CreateException("Unable to find AssetLoader definition for '{0}'", fileType);
             }

@@ -30,8 +30,10 @@ namespace ModestTree.Mellevo
             Container.InstallAssetLoader<ModelLoadResult, MtModelAssetLoader>(MtFileTypes.Mellevo);
             Container.InstallAssetLoader<AudioClip, AudioAssetLoader>(MtFileTypes.Audio);
             Container.InstallAssetLoader<Texture2D, ImageAssetLoader>(MtFileTypes.Image);
+            Container.InstallAssetLoader<Sprite, SpriteAssetLoader>(MtFileTypes.Image);
             Container.InstallAssetLoader<Texture2D, ImageAssetLoader>(MtFileTypes.ThreeSixtyImage);
             Container.InstallAssetLoader<VideoLoadResult, VideoAssetLoader>(MtFileTypes.ThreeSixtyVideo);
+            Container.InstallAssetLoader<VideoLoadResult, VideoAssetLoader>(MtFileTypes.Video);
 
             // Each fallback loader lives in its own subcontainer, so its "Message" and "Content"
             // ids do not clash with the other fallbacks.
@@ -95,6 +97,7 @@ namespace ModestTree.Mellevo
             Container.BindInstance(_settings.AssetBundleLoader).AsSingle();
             Container.BindInstance(_settings.MtModelAssetLoader).AsSingle();
             Container.BindInstance(_settings.ImageAssetLoader).AsSingle();
+            Container.BindInstance(_settings.SpriteAssetLoader).AsSingle();
         }
 
         [Serializable]
@@ -104,6 +107,7 @@ namespace ModestTree.Mellevo
             public AssetBundleLoader.Settings AssetBundleLoader;
             public MtModelAssetLoader.Settings MtModelAssetLoader;
             public ImageAssetLoader.Settings ImageAssetLoader;
+            public SpriteAssetLoader.Settings SpriteAssetLoader;
             public Texture2D MissingImage;
             public AudioClip MissingAudioClip;
             public GameObject MissingModelPrefab;

@@ -193,7 +193,7 @@ namespace ModestTree.Mellevo
                     request = CreateAssetRequest();
                     request.RequestedEntry = entry;
                     request.Loader = entry != null
-                        ? _registry.CreateFileLoader(entry.FileType, entry.Key)
+                        ? _registry.CreateFileLoader(entry.FileType, entry.Key, handle.HandleType)
                         : _registry.CreateMissingLoader(handle.HandleType, handle.AssetKey);
                 }
                 catch (Exception e)
