@@ -75,7 +75,7 @@ namespace ModestTree.Mellevo
             // that gives out the handle's type.
             var definition = handleType == null ? null : _definitions.Find(cur => cur.FileType == fileType && handleType.IsAssignableFrom(cur.HandleType));
 
-            if (definition == null && !_typedDefinitions.TryGetValue(fileType, out definition))
+            if (definition == null && (handleType != null || !_typedDefinitions.TryGetValue(fileType, out definition)))
             {
                 throw Assert.CreateException("Unable to find AssetLoader definition for '{0}'", fileType);
             }
