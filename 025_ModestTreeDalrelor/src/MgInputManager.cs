@@ -2057,6 +2057,10 @@ namespace ModestTree.Dalrelor
                             _rootRaycastHit, buffer);
                     }
                 }
+                else
+                {
+                    RaycastViewportCamera(cam, screenPos, buffer);
+                }
             }
         }
 

@@ -130,11 +130,13 @@ namespace Mellevo.Tests
             built.Resolve<CurrentToolSignal>().Fire(grab.Type);
             try
             {
-                // The pointer over the middle of the view, then dragged to the right.
-                Input.mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
+                // The pointer over the middle of the view (the menu's viewport, which shows the main
+                // camera), then dragged to the right.
+                var view = built.Resolve<ExplorerViewport>().Viewport.RectTransform.GetWorldCornersRect();
+                Input.mousePosition = new Vector3(view.center.x, view.center.y, 0);
                 built.Frames(2);
                 Raise((Component)body.Control, MgControlEventsEnum.DragSourceStart, new DragStart());
-                Input.mousePosition = new Vector3(Screen.width * 0.75f, Screen.height / 2f, 0);
+                Input.mousePosition = new Vector3(view.x + view.width * 0.75f, view.center.y, 0);
                 built.Frames(2);
                 Raise((Component)body.Control, MgControlEventsEnum.DragSourceEnd, new DragEnd());
                 built.Frames(120);
