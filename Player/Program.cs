@@ -42,9 +42,12 @@ namespace Mellevo.Player
             Resources.RegisterAsset("Installers/VoipInstaller", ScriptableObject.CreateInstance<ModestTree.VoipClient.VoipInstaller>());
             Start(args);
 
+            // Frames come at the display's rate (60 a second, as the engine's default vertical sync gives them).
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             for (int frame = 0; frame != frames && !PlayerLoop.QuitRequested; frame++)
             {
                 PlayerLoop.RunFrame();
+                System.Threading.Thread.Sleep(Math.Max(0, (int)((frame + 1) * 1000L / 60 - clock.ElapsedMilliseconds)));
             }
             // The engine draws the screens; this host draws nothing, so it names the layout screens that stand shown.
             var shown = Resources.FindObjectsOfTypeAll<Transform>().Where(t => t.gameObject.scene.IsValid() && t.gameObject.activeInHierarchy
