@@ -198,6 +198,9 @@ namespace ModestTree.Dalrelor
                             _raycastTemp[i].collider.CompareTag("RaycastPriority");
                         var monoControls = ListPool<MgMonoControl>.Instance.Spawn();
                         _raycastTemp[i].collider.GetComponents(monoControls);
+                        // A newer control (a scene part's) is hit through an MgMonoControl beside it, as MgGraphic's is.
+                        if (monoControls.Count == 0 && _raycastTemp[i].collider.GetComponent<MgControlBase>() != null)
+                            monoControls.Add(_raycastTemp[i].collider.gameObject.AddComponent<MgMonoControl>());
 
                         foreach (var control in monoControls)
                         {

@@ -96,6 +96,45 @@ namespace ModestTree.Dalrelor
         }
 
         /// <summary>
+        /// The drags found here reach the newer event set of the control they start from (a scene
+        /// part's): each control the start bubbles to is offered it there too, and the one that
+        /// takes it gets the ticks and the end.
+        /// </summary>
+        [Inject]
+        void RaiseDragsOnControlEvents()
+        {
+            AllControlEvents.DragStart += args => RaiseDrag(new MgDragStartEventArgs(), MgControlEventsEnum.DragSourceStart, args,
+                used => args.Use(used.DragData));
+            AllControlEvents.DragTick += args => RaiseDrag(new MgDragTickEventArgs { DragDelta = args.Mouse.ScreenDelta },
+                MgControlEventsEnum.DragSourceTick, args, null);
+            AllControlEvents.DragEnd += args => RaiseDrag(new MgDragEndEventArgs(), MgControlEventsEnum.DragSourceEnd, args, null);
+        }
+
+        void RaiseDrag<TArgs>(TArgs dragArgs, MgControlEventsEnum kind, MgDragArgsBase args, System.Action<TArgs> use)
+            where TArgs : MgDragEventArgs
+        {
+            // Virtual controls (the roots) stand on no object.
+            if (!(args.DragSource is Component source) || source == null || source.gameObject == null)
+            {
+                return;
+            }
+
+            var eventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(EventSystem.current);
+            eventData.allRaycastHits.AddRange(args.AllRaycastHits);
+            dragArgs.RawEventData = eventData;
+            dragArgs.PointerScreenPosition = args.Mouse.ScreenPosition;
+            dragArgs.Button = args.Button;
+            dragArgs.KeyMods = ModifiersOf(args);
+            dragArgs.DragSource = source.gameObject.TryGetControl();
+            dragArgs.DragData = args.DragData;
+            MgInputDispatcherUtil.Execute(source, kind, dragArgs);
+            if (dragArgs.IsUsed)
+            {
+                use?.Invoke(dragArgs);
+            }
+        }
+
+        /// <summary>
         /// The pointer as last read: its state, and Dragging while a drag goes on, Down while a
         /// button is held, else None.
         /// </summary>

@@ -95,25 +95,6 @@ namespace Mellevo.Tests
             }
         }
 
-        // The drag events' arguments as the engine's input module gives them (no class of the
-        // program implements the drag start and end arguments; the module is not in the files).
-        class DragStart : MgDragEventArgs, IMgDragStartArgs
-        {
-            public void UseForDrag(object dragData) => Use();
-        }
-
-        class DragEnd : MgDragEventArgs, IMgDragEndArgs
-        {
-        }
-
-        static void Raise(Component control, MgControlEventsEnum type, MgDragEventArgs args)
-        {
-            args.Button = MouseButtons.Left;
-            args.DragSource = (IMgControlBase)control;
-            args.RawEventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(null);
-            MgInputDispatcherUtil.Execute(control, type, args);
-        }
-
         [Fact]
         public void TheGrabToolMovesADraggedPartWithThePointer()
         {
@@ -123,26 +104,33 @@ namespace Mellevo.Tests
             built.Frames(120);
             var body = built.Resolve<SceneManager>().SceneObjectViews.Single(view => view.Id == Body);
             var before = body.Position;
-            // The main camera's prefab carries the input's raycaster (the art is not here).
+            // The main camera's prefab carries the input's raycaster, and the part's model its
+            // collider, up to the camera's height (the art is not here).
             built.Container.InstantiateComponent<MgCameraRaycaster>(built.Resolve<PlayerCamera>().UnityCamera.gameObject);
+            ((Component)body.Control).gameObject.AddComponent<BoxCollider>().size = new Vector3(1, 3, 1);
             var grab = built.Resolve<FreeGrabToolHandler>();
             grab.OnSelected();
             built.Resolve<CurrentToolSignal>().Fire(grab.Type);
             try
             {
-                // The pointer over the middle of the view (the menu's viewport, which shows the main
-                // camera), then dragged to the right.
+                // The mouse pressed over the middle of the view (the menu's viewport, which shows
+                // the main camera), where the part stands, dragged to the right and let go.
                 var view = built.Resolve<ExplorerViewport>().Viewport.RectTransform.GetWorldCornersRect();
                 Input.mousePosition = new Vector3(view.center.x, view.center.y, 0);
                 built.Frames(2);
-                Raise((Component)body.Control, MgControlEventsEnum.DragSourceStart, new DragStart());
+                Input.SetMouseButton(0, true);
+                built.Frames(2);
+                // A few pixels start the drag; the part then follows the pointer.
+                Input.mousePosition = new Vector3(view.center.x + 5, view.center.y, 0);
+                built.Frames(2);
                 Input.mousePosition = new Vector3(view.x + view.width * 0.75f, view.center.y, 0);
                 built.Frames(2);
-                Raise((Component)body.Control, MgControlEventsEnum.DragSourceEnd, new DragEnd());
+                Input.SetMouseButton(0, false);
                 built.Frames(120);
             }
             finally
             {
+                Input.SetMouseButton(0, false);
                 Input.mousePosition = Vector3.zero;
             }
 
