@@ -66,21 +66,34 @@ namespace ModestTree.Mellevo
         /// </summary>
         public bool HasFileLoader(MtFileTypes fileType, Type handleType)
         {
-            return _definitions.Exists(cur => cur.FileType == fileType && handleType.IsAssignableFrom(cur.HandleType));
+            return FindFileLoader(fileType, handleType) != null;
         }
 
         public IAssetLoader CreateFileLoader(MtFileTypes fileType, Guid assetKey, Type handleType = null)
         {
-            // Of the loaders of one file type (an image is read as a texture or a sprite), the one
-            // that gives out the handle's type.
-            var definition = handleType == null ? null : _definitions.Find(cur => cur.FileType == fileType && handleType.IsAssignableFrom(cur.HandleType));
+            Definition definition;
+            if (handleType != null)
+            {
+                definition = FindFileLoader(fileType, handleType);
+            }
+            else
+            {
+                _typedDefinitions.TryGetValue(fileType, out definition);
+            }
 
-            if (definition == null && (handleType != null || !_typedDefinitions.TryGetValue(fileType, out definition)))
+            if (definition == null)
             {
                 throw Assert.CreateException("Unable to find AssetLoader definition for '{0}'", fileType);
             }
 
             return (IAssetLoader)definition.Container.Instantiate(definition.LoaderType, new object[]{ assetKey });
+        }
+
+        // Of the loaders of one file type (an image is read as a texture or a sprite), the one that
+        // gives out the handle's type.
+        Definition FindFileLoader(MtFileTypes fileType, Type handleType)
+        {
+            return _definitions.Find(cur => cur.FileType == fileType && handleType.IsAssignableFrom(cur.HandleType));
         }
 
         /// <summary>
