@@ -55,20 +55,25 @@ namespace ModestTree.Dalrelor
 
         void RaiseFallbackPointerDown(MgMouseDownArgs args)
         {
-            var eventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(EventSystem.current);
-            eventData.allRaycastHits.AddRange(args.AllRaycastHits);
-            var fallbackArgs = new MgPointerDownArgs
-            {
-                RawEventData = eventData,
-                PointerScreenPosition = args.Mouse.ScreenPosition,
-                Button = args.Button,
-                KeyMods = ModifiersOf(args),
-            };
+            var fallbackArgs = PointerArgs(new MgPointerDownArgs(), args, args.Button);
             _fallbackEvents.TriggerEvent(MgControlEventsEnum.PointerDown, fallbackArgs);
             if (fallbackArgs.IsUsed)
             {
                 args.Use();
             }
+        }
+
+        // The pointer arguments of the newer events for a press or drag found here: its hits,
+        // place, button and keys.
+        static T PointerArgs<T>(T pointerArgs, MgMouseArgsBase args, MouseButtons button) where T : MgPointerEventArgs
+        {
+            var eventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(EventSystem.current);
+            eventData.allRaycastHits.AddRange(args.AllRaycastHits);
+            pointerArgs.RawEventData = eventData;
+            pointerArgs.PointerScreenPosition = args.Mouse.ScreenPosition;
+            pointerArgs.Button = button;
+            pointerArgs.KeyMods = ModifiersOf(args);
+            return pointerArgs;
         }
 
         static MgKeyModifiers ModifiersOf(MgArgsBase args)
@@ -119,12 +124,7 @@ namespace ModestTree.Dalrelor
                 return;
             }
 
-            var eventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(EventSystem.current);
-            eventData.allRaycastHits.AddRange(args.AllRaycastHits);
-            dragArgs.RawEventData = eventData;
-            dragArgs.PointerScreenPosition = args.Mouse.ScreenPosition;
-            dragArgs.Button = args.Button;
-            dragArgs.KeyMods = ModifiersOf(args);
+            PointerArgs(dragArgs, args, args.Button);
             dragArgs.DragSource = source.gameObject.TryGetControl();
             dragArgs.DragData = args.DragData;
             MgInputDispatcherUtil.Execute(source, kind, dragArgs);
