@@ -9,13 +9,39 @@ namespace UnityEngine
 {
     public static class PlayerPrefs
     {
-        static readonly object _lock = new object();
-        static Dictionary<string, JToken> _values;
-        static string _loadedFrom;
+        static readonly PrefsFile _file = new PrefsFile("PlayerPrefs.json");
 
-        static string FilePath => Path.Combine(Application.DataFolder, "PlayerPrefs.json");
+        public static void SetString(string key, string value) => _file.Set(key, value);
+        public static string GetString(string key) => _file.Get(key, "");
+        public static string GetString(string key, string defaultValue) => _file.Get(key, defaultValue);
+        public static void SetInt(string key, int value) => _file.Set(key, value);
+        public static int GetInt(string key) => _file.Get(key, 0);
+        public static int GetInt(string key, int defaultValue) => _file.Get(key, defaultValue);
+        public static void SetFloat(string key, float value) => _file.Set(key, value);
+        public static float GetFloat(string key) => _file.Get(key, 0f);
+        public static float GetFloat(string key, float defaultValue) => _file.Get(key, defaultValue);
+        public static bool HasKey(string key) => _file.HasKey(key);
+        public static void DeleteKey(string key) => _file.DeleteKey(key);
+        public static void Save() => _file.Save();
+    }
 
-        static Dictionary<string, JToken> Values
+    // Values kept by key in a JSON file of the data folder, read again when the data folder changes and
+    // written on every change (PlayerPrefs, the editor's EditorPrefs).
+    internal class PrefsFile
+    {
+        readonly object _lock = new object();
+        readonly string _fileName;
+        Dictionary<string, JToken> _values;
+        string _loadedFrom;
+
+        public PrefsFile(string fileName)
+        {
+            _fileName = fileName;
+        }
+
+        string FilePath => Path.Combine(Application.DataFolder, _fileName);
+
+        Dictionary<string, JToken> Values
         {
             get
             {
@@ -30,7 +56,7 @@ namespace UnityEngine
             }
         }
 
-        static void Set(string key, JToken value)
+        public void Set(string key, JToken value)
         {
             lock (_lock)
             {
@@ -39,7 +65,7 @@ namespace UnityEngine
             }
         }
 
-        static T Get<T>(string key, T defaultValue)
+        public T Get<T>(string key, T defaultValue)
         {
             lock (_lock)
             {
@@ -55,22 +81,12 @@ namespace UnityEngine
             }
         }
 
-        public static void SetString(string key, string value) => Set(key, value);
-        public static string GetString(string key) => Get(key, "");
-        public static string GetString(string key, string defaultValue) => Get(key, defaultValue);
-        public static void SetInt(string key, int value) => Set(key, value);
-        public static int GetInt(string key) => Get(key, 0);
-        public static int GetInt(string key, int defaultValue) => Get(key, defaultValue);
-        public static void SetFloat(string key, float value) => Set(key, value);
-        public static float GetFloat(string key) => Get(key, 0f);
-        public static float GetFloat(string key, float defaultValue) => Get(key, defaultValue);
-
-        public static bool HasKey(string key)
+        public bool HasKey(string key)
         {
             lock (_lock) return Values.ContainsKey(key);
         }
 
-        public static void DeleteKey(string key)
+        public void DeleteKey(string key)
         {
             lock (_lock)
             {
@@ -78,8 +94,7 @@ namespace UnityEngine
             }
         }
 
-
-        public static void Save()
+        public void Save()
         {
             lock (_lock)
             {
