@@ -193,11 +193,12 @@ namespace ModestTree.Mellevo.Explorer
         {
             // A log-in kept by "Remember me" (its saved token, which the frontend's start took
             // back) signs in again with that token.
-            if (tryAutoLogin && !string.IsNullOrEmpty(_portalHelper.GetSavedUsername())
+            var savedUsername = _portalHelper.GetSavedUsername();
+            if (tryAutoLogin && !string.IsNullOrEmpty(savedUsername)
                 && !string.IsNullOrEmpty(_portalHelper.GetSavedRefeshToken()))
             {
                 _rememberMe = true;
-                _username = _portalHelper.GetSavedUsername();
+                _username = savedUsername;
                 _password = "Token";
                 _autoLogin = true;
             }
