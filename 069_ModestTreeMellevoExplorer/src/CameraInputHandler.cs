@@ -370,6 +370,8 @@ namespace ModestTree.Mellevo.Explorer
                 // them.
                 if (_activeCameraType == CameraSettingsData.CameraType.NavMesh ||
                     _activeCameraType == CameraSettingsData.CameraType.Human3d ||
+                    _activeCameraType == CameraSettingsData.CameraType.NavMeshFirstPerson ||
+                    _activeCameraType == CameraSettingsData.CameraType.NavMeshOnScreenFirstPerson ||
                     _activeCameraType == CameraSettingsData.CameraType.FixedLock)
                 {
                     return;
@@ -512,8 +514,10 @@ namespace ModestTree.Mellevo.Explorer
                     }
                 case CameraSettingsData.CameraType.NavMesh:
                 case CameraSettingsData.CameraType.Human3d:
+                case CameraSettingsData.CameraType.NavMeshFirstPerson:
+                case CameraSettingsData.CameraType.NavMeshOnScreenFirstPerson:
                     {
-                        if (cameraType == CameraSettingsData.CameraType.NavMesh)
+                        if (cameraType == CameraSettingsData.CameraType.NavMesh || cameraType == CameraSettingsData.CameraType.NavMeshFirstPerson)
                         {
                             _stateManager.ChangeState(_navMeshCameraState);
                             _navMeshCameraState.UseKeyboardInput = true;

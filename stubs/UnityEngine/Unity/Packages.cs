@@ -114,6 +114,7 @@ namespace UnityEngine.AI
             agentClimb = 0.75f,
         };
 
+        // Nothing keeps the settings by their id (no nav mesh is baked), so none is removed.
         public static void RemoveSettings(int agentTypeID) { }
     }
 }
