@@ -28,4 +28,8 @@ namespace ModestTree.Dalrelor
     public class MgDragEndEventArgs : MgDragEventArgs, IMgDragEndArgs
     {
     }
+
+    public class MgDragDropEventArgs : MgDragEventArgs, IMgDragDropArgs
+    {
+    }
 }

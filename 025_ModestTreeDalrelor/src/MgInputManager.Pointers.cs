@@ -33,9 +33,9 @@ namespace ModestTree.Dalrelor
         public IMgControlEvents PreviewEvents => _previewEvents ??= new MgControlEvents(this);
 
         /// <summary>
-        /// The keys and pointer presses that no control used: the global root ends the focus chain
-        /// and every bubble chain, so what it hears is passed on here; used here, it counts as used
-        /// by the root.
+        /// The keys and pointer presses that no control used, and the drags such a press asked: the
+        /// global root ends the focus chain and every bubble chain, so what it hears is passed on
+        /// here; used here, it counts as used by the root.
         /// </summary>
         public IMgControlEvents FallbackEvents
         {
@@ -48,6 +48,9 @@ namespace ModestTree.Dalrelor
                     _rootControl.KeyUp += args => RaiseFallbackKey(new MgKeyUpEventArgs(), MgControlEventsEnum.KeyUp, args, null);
                     _rootControl.KeyPress += args => RaiseFallbackKey(new MgKeyPressEventArgs(), MgControlEventsEnum.KeyPress, args, args.Use);
                     _rootControl.MouseDown += RaiseFallbackPointerDown;
+                    _rootControl.DragSourceTick += args => RaiseFallbackDrag(new MgDragTickEventArgs { DragDelta = args.Mouse.ScreenDelta },
+                        MgControlEventsEnum.DragSourceTick, args, null);
+                    _rootControl.DragSourceDrop += args => RaiseFallbackDrag(new MgDragDropEventArgs(), MgControlEventsEnum.DragSourceDrop, args, args.Use);
                 }
                 return _fallbackEvents;
             }
@@ -56,10 +59,30 @@ namespace ModestTree.Dalrelor
         void RaiseFallbackPointerDown(MgMouseDownArgs args)
         {
             var fallbackArgs = PointerArgs(new MgPointerDownArgs(), args, args.Button);
+            // The root stands on no object; the event system's is the target a drag asked here
+            // starts from, and the drag goes on with the root as its source.
+            fallbackArgs.SetEventTarget(EventSystem.current);
             _fallbackEvents.TriggerEvent(MgControlEventsEnum.PointerDown, fallbackArgs);
-            if (fallbackArgs.IsUsed)
+            var eventData = (Internal.IPointerEventData)fallbackArgs.RawEventData;
+            if (eventData.pendingDrag)
+            {
+                args.UseForDrag(eventData.pendingDragData);
+            }
+            else if (fallbackArgs.IsUsed)
             {
                 args.Use();
+            }
+        }
+
+        // The ticks and the drop of a drag that the root took (asked by a fallback press).
+        void RaiseFallbackDrag(MgDragEventArgs dragArgs, MgControlEventsEnum kind, MgDragArgsBase args, System.Action use)
+        {
+            PointerArgs(dragArgs, args, args.Button);
+            dragArgs.DragData = args.DragData;
+            _fallbackEvents.TriggerEvent(kind, dragArgs);
+            if (dragArgs.IsUsed)
+            {
+                use?.Invoke();
             }
         }
 

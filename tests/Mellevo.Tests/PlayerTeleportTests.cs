@@ -1,8 +1,10 @@
 using System;
+using System.Linq;
 using ModestTree.Common;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 using Zenject;
 using static Mellevo.Tests.PlayerLessonTests;
@@ -66,6 +68,59 @@ namespace Mellevo.Tests
             {
                 aliceClient?.Dispose();
                 bobClient?.Dispose();
+                ApiHelper.ApiUrl = apiUrl;
+            }
+        }
+
+        [Fact]
+        public void ThePresenterPlacesABeaconOnAPartWithTheMouseAndItComesBackFromTheRoom()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            // The scene's event system takes the presses that no control used (the root's).
+            var eventSystem = new GameObject("EventSystem").AddComponent<EventSystem>();
+            EventSystem.current = eventSystem;
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", System.IO.Path.Combine(AppContext.BaseDirectory, "data"));
+            var apiUrl = ApiHelper.ApiUrl;
+            ApiHelper.ApiUrl = servers.ApiUrl;
+            ExplorerClient client = null;
+            try
+            {
+                client = Join(built.Container, servers, "alice", () => built.Frames(1));
+                Assert.True(client.IsPresenter);
+                // The part's model carries its collider, on ground a beacon may stand on (the art is
+                // not here).
+                var body = built.Resolve<SceneManager>().SceneObjectViews.Single(view => view.Id == Body);
+                var part = ((Component)body.Control).gameObject;
+                part.AddComponent<BoxCollider>().size = new Vector3(1, 3, 1);
+                part.tag = "VrTeleport";
+                // The beacon tool, with its lights on.
+                var tool = built.Resolve<BeaconToolHandler>();
+                tool.OnSelected();
+                built.Resolve<CurrentToolSignal>().Fire(tool.Type);
+                tool.ToolOptionsModels[1].ToolOption.ClickAction();
+
+                // Pressed on the part below the middle of the screen, dragged to the right and let go.
+                Input.mousePosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.4f, 0);
+                built.Frames(2);
+                Input.SetMouseButton(0, true);
+                built.Frames(2);
+                Input.mousePosition = new Vector3(Screen.width * 0.7f, Screen.height * 0.4f, 0);
+                built.Frames(2);
+                Input.SetMouseButton(0, false);
+
+                // The room's beacon (lit; the tool's preview is not) stands where the pointer
+                // pressed on the part's face, below the camera, facing the drag.
+                Assert.True(MultiplayerTests.Frames(() => UnityEngine.Object.FindObjectsOfType<BeaconView>().Any(beacon =>
+                    beacon.gameObject.activeInHierarchy && beacon.ShowLights && Math.Abs(beacon.transform.position.z + 0.5f) < 0.01f
+                    && beacon.transform.position.y < 1 && Vector3.Angle(beacon.transform.forward, Vector3.right) < 1), () => built.Frames(1)));
+            }
+            finally
+            {
+                Input.SetMouseButton(0, false);
+                Input.mousePosition = Vector3.zero;
+                UnityEngine.Object.DestroyImmediate(eventSystem.gameObject);
+                EventSystem.current = null;
+                client?.Dispose();
                 ApiHelper.ApiUrl = apiUrl;
             }
         }
