@@ -255,22 +255,34 @@ namespace Mellevo.Tests
         [Fact]
         public void AScreenshotIsSavedInTheProductsAlbumOfThePictures()
         {
-            // A user's machine has a Pictures folder.
-            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Pictures"));
-            using var start = new Start();
-            var player = start.Project.CreateSubContainer();
-            player.BindInstance(DispatchProxy.Create<ICommonPopupHandler, NoPopups>());
-            CommonInstaller.Install(player);
-            player.Resolve<DefaultScreenCaptureHandler>().Initialize();
-            var album = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), Application.productName.Replace(" ", ""));
-            var asked = DateTime.UtcNow.AddSeconds(-1);
+            // A user's machine has a Pictures folder; this test's user has a home of its own, as
+            // the machine's is shared by every run on it (another's screenshot lands in the album).
+            var home = Environment.GetEnvironmentVariable("HOME");
+            var ownHome = Path.Combine(Application.persistentDataPath, "CommonStartTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(ownHome, "Pictures"));
+            Environment.SetEnvironmentVariable("HOME", ownHome);
+            try
+            {
+                using var start = new Start();
+                var player = start.Project.CreateSubContainer();
+                player.BindInstance(DispatchProxy.Create<ICommonPopupHandler, NoPopups>());
+                CommonInstaller.Install(player);
+                player.Resolve<DefaultScreenCaptureHandler>().Initialize();
+                var album = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), Application.productName.Replace(" ", ""));
+                var asked = DateTime.UtcNow.AddSeconds(-1);
 
-            player.Resolve<SignalBus>().Fire(new CommonSignals.CaptureScreenshot(null));
+                player.Resolve<SignalBus>().Fire(new CommonSignals.CaptureScreenshot(null));
 
-            string[] Taken() => Directory.Exists(album)
-                ? Array.FindAll(Directory.GetFiles(album, "Screenshot_*"), f => File.GetLastWriteTimeUtc(f) >= asked) : new string[0];
-            Assert.True(Start.RunUntil(() => Taken().Length == 1));
-            File.Delete(Taken()[0]);
+                string[] Taken() => Directory.Exists(album)
+                    ? Array.FindAll(Directory.GetFiles(album, "Screenshot_*"), f => File.GetLastWriteTimeUtc(f) >= asked) : new string[0];
+                Assert.True(Start.RunUntil(() => Taken().Length == 1));
+                File.Delete(Taken()[0]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HOME", home);
+                Directory.Delete(ownHome, true);
+            }
         }
 
         [Fact]
