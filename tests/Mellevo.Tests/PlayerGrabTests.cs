@@ -87,6 +87,13 @@ namespace Mellevo.Tests
                     + built.LessonSourceKey + "&state=" + engine.Id);
 
                 Assert.Equal("Engine", built.Resolve<StateManager>().ActiveState.Name);
+                // The reload runs in this test's frames, not in a later test's (whose objects it
+                // would destroy).
+                for (var frame = 0; frame < 100 && UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != "LoadingScene"; frame++)
+                {
+                    built.Frames(1);
+                }
+                Assert.Equal("LoadingScene", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
             }
             finally
             {
