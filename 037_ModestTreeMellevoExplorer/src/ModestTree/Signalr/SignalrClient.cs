@@ -15,6 +15,7 @@ namespace ModestTree.Signalr
         readonly string _bearerToken;
 
         HubConnection _connection;
+        volatile bool _disposed;
 
         public SignalrClient(string hubUrl, string bearerToken)
         {
@@ -53,9 +54,18 @@ namespace ModestTree.Signalr
         /// <summary>
         /// Throws when the hub cannot be reached or refuses the token.
         /// </summary>
-        public Task TryConnecting()
+        public async Task TryConnecting()
         {
-            return _connection.StartAsync();
+            try
+            {
+                await _connection.StartAsync();
+            }
+            catch (Exception) when (_disposed)
+            {
+                // Disposed while connecting (a newer connection replaced it): the package tells
+                // that as a failure of each transport or as a cancel, by when it came.
+                throw new OperationCanceledException();
+            }
         }
 
         public Task Close()
@@ -65,6 +75,7 @@ namespace ModestTree.Signalr
 
         public void Dispose()
         {
+            _disposed = true;
             if (_connection != null)
             {
                 _connection.DisposeAsync().AsTask().Wait();
