@@ -64,6 +64,7 @@ namespace Mellevo.Tests
             var quits = 0;
             Action quitting = () => quits++;
             Application.quitting += quitting;
+            var context = SynchronizationContext.Current;
             try
             {
                 var editor = ProjectContext.Instance.Container.CreateSubContainer();
@@ -74,8 +75,10 @@ namespace Mellevo.Tests
                 CommonFileMenuInstaller.Install(editor, "FileMenu");
                 editor.ResolveRoots();
 
+                // The user quits in a frame, as on the engine's main thread: the prompt's steps go on
+                // in the later frames (else on any thread, beside this one's frames).
+                PlayerLoop.RunFrame();
                 Application.Quit();
-                // The prompt's steps go on between frames, on whatever thread finishes them.
                 for (var frame = 0; frame < 2000 && quits == 0; frame++)
                 {
                     PlayerLoop.RunFrame();
@@ -88,6 +91,7 @@ namespace Mellevo.Tests
             }
             finally
             {
+                SynchronizationContext.SetSynchronizationContext(context);
                 Application.quitting -= quitting;
                 if (ProjectContext.HasInstance)
                 {
