@@ -63,10 +63,11 @@ namespace Mellevo.Tests
             // As the player's start gives the assets and ships this one.
             Mellevo.Player.Program.GiveAssets();
             Resources.RegisterAsset("Installers/VoipInstaller", ScriptableObject.CreateInstance<VoipInstaller>());
+            DiContainer project = null;
             try
             {
                 Application.productName = Mellevo.Player.Program.ProductName;
-                var project = new DiContainer();
+                project = new DiContainer();
                 project.Bind<ZenjectSceneLoader>().AsSingle();
                 ExplorerPlayerProjectWideInstaller.InstallFromResource(project);
                 project.Resolve<InitializableManager>().Initialize();
@@ -89,6 +90,9 @@ namespace Mellevo.Tests
             }
             finally
             {
+                // As the project context's kernel does when it is destroyed: its services (the hub
+                // client among them) stop following the sign-in of later tests.
+                project?.Resolve<DisposableManager>().Dispose();
                 Resources.RegisterAsset("Installers/VoipInstaller", null);
                 Application.productName = productName;
             }
