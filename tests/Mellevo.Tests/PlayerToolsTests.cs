@@ -207,9 +207,14 @@ namespace Mellevo.Tests
                 built.Resolve<StateManager>().NextState();
                 built.Frames(1);
 
-                // The player's sends and this request go on in the player loop's frames.
-                var sent = Wait(Task.Delay(1000).ContinueWith(_ => true), built);
-                var stored = Wait(built.Resolve<XapiManager>().GetStatements(matchAgent: true), built);
+                // The player's sends and the store's answers go on in the player loop's frames; the
+                // store is asked until both statements are in.
+                var xapi = built.Resolve<XapiManager>();
+                var stored = Wait(xapi.GetStatements(matchAgent: true), built);
+                for (var clock = System.Diagnostics.Stopwatch.StartNew(); stored.Statements?.Count != 2 && clock.Elapsed < TimeSpan.FromSeconds(20);)
+                {
+                    stored = Wait(xapi.GetStatements(matchAgent: true), built);
+                }
                 Assert.Equal(new[] { "Engine", "Intro" }, stored.Statements
                     .Select(statement => ((ActivityData)statement.ObjectData).LanguageDisplayNamePairs["en-US"]).OrderBy(name => name));
             }
