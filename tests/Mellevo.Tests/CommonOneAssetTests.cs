@@ -28,6 +28,9 @@ namespace Mellevo.Tests
             readonly List<FileManifestSource> _sources = new List<FileManifestSource>();
             readonly List<FileManifestEntry> _entries = new List<FileManifestEntry>();
             FileManifest _manifest;
+            // The player loop takes this thread's synchronization context for its frames; the test's
+            // own is given back at the end, where the test runner awaits the work still posted to it.
+            readonly SynchronizationContext _context = SynchronizationContext.Current;
 
             public Project()
             {
@@ -127,6 +130,7 @@ namespace Mellevo.Tests
                     Container.Resolve<HttpAssetProvider>().RemoveProject(_manifest);
                 }
                 Directory.Delete(Dir, true);
+                SynchronizationContext.SetSynchronizationContext(_context);
             }
         }
 
