@@ -67,6 +67,9 @@ namespace Mellevo.Tests
 
             public void Dispose()
             {
+                // A frame makes the player loop's context current (a test may have run none), so
+                // the cleanup's awaits come back in the frames, not on another thread beside them.
+                Frames(1);
                 Run(Player.CleanupPlayer());
                 var ticks = Scene.Resolve<TickableManager>();
                 ticks.Remove(Player);
