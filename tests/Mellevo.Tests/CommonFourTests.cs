@@ -37,9 +37,6 @@ namespace Mellevo.Tests
             Application.quitting += quitting;
             try
             {
-                // The engine's main thread has the player loop's context before the start: the start's
-                // awaits come back in the frames, not on other threads beside them.
-                PlayerLoop.RunFrame();
                 Program.Start("--apiUrl", servers.ApiUrl);
                 Assert.True(Until(() => Array.Exists(UnityEngine.Object.FindObjectsOfType<SceneContext>(), c => c.gameObject.scene.name == Program.MainScene)));
                 for (var frame = 0; frame < 20; frame++)

@@ -46,9 +46,6 @@ namespace Mellevo.Tests
         // The program started on the server stand-in, up to its main scene's frontend.
         static DiContainer StartToTheMainScene(string apiUrl)
         {
-            // The engine's main thread has the player loop's context before the start: the start's
-            // awaits come back in the frames, not on other threads beside them.
-            PlayerLoop.RunFrame();
             Program.Start("--apiUrl", apiUrl);
             Frames(() => Scene(Program.MainScene) != null);
             for (var frame = 0; frame < 20; frame++)

@@ -139,9 +139,6 @@ namespace Mellevo.Tests
         // ExplorerPlayerFrontendInstaller in a subcontainer.
         internal static DiContainer StartFrontend(string apiUrl)
         {
-            // The engine's main thread has the player loop's context before the start: the start's
-            // awaits come back in the frames, not on other threads beside them.
-            PlayerLoop.RunFrame();
             Program.Start("--apiUrl", apiUrl);
             for (var frame = 0; frame < 200 && SceneManager.GetActiveScene().name != Program.MainScene; frame++)
             {

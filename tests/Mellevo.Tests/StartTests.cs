@@ -136,9 +136,6 @@ namespace Mellevo.Tests
 
         static void StartToTheMainScene(string apiUrl)
         {
-            // The engine's main thread has the player loop's context before the start: the start's
-            // awaits come back in the frames, not on other threads beside them.
-            PlayerLoop.RunFrame();
             Program.Start("--apiUrl", apiUrl);
             for (var frame = 0; frame < 200 && SceneManager.GetActiveScene().name != Program.MainScene; frame++)
             {
