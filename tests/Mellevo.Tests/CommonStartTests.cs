@@ -75,15 +75,7 @@ namespace Mellevo.Tests
 
             public void Dispose()
             {
-                SceneManager.LoadScene("Empty");
-                if (ProjectContext.HasInstance)
-                {
-                    UnityEngine.Object.DestroyImmediate(ProjectContext.Instance.gameObject);
-                }
-                ProjectContext.DefaultScriptableObjectInstallers.Clear();
-                // The frames took this thread's synchronization context; the test runner awaits the
-                // work still posted to its own after the test, which the player loop would not run.
-                System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+                FrontendTests.Stop();
             }
         }
 

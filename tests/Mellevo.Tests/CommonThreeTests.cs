@@ -67,20 +67,6 @@ namespace Mellevo.Tests
                 new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
         }
 
-        static void Stop()
-        {
-            SceneManager.RegisterScene("Empty", null);
-            SceneManager.LoadScene("Empty");
-            if (ProjectContext.HasInstance)
-            {
-                UnityEngine.Object.DestroyImmediate(ProjectContext.Instance.gameObject);
-            }
-            ProjectContext.DefaultScriptableObjectInstallers.Clear();
-            // The frames took this thread's synchronization context; the test runner awaits the
-            // work still posted to its own after the test, which the player loop would not run.
-            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
-        }
-
         [Fact]
         public void ALostConnectionShowsTheErrorScreenWhoseReconnectReturnsToTheLessonChoice()
         {
@@ -107,7 +93,7 @@ namespace Mellevo.Tests
             {
                 ApiHelper.AccessToken = string.Empty;
                 ApiHelper.UserId = string.Empty;
-                Stop();
+                FrontendTests.Stop();
             }
         }
 
@@ -147,7 +133,7 @@ namespace Mellevo.Tests
             {
                 ApiHelper.AccessToken = string.Empty;
                 ApiHelper.UserId = string.Empty;
-                Stop();
+                FrontendTests.Stop();
             }
         }
 
@@ -172,7 +158,7 @@ namespace Mellevo.Tests
             }
             finally
             {
-                Stop();
+                FrontendTests.Stop();
             }
         }
 

@@ -180,7 +180,10 @@ namespace Mellevo.Tests
         {
             SceneManager.RegisterScene("Empty", null);
             SceneManager.LoadScene("Empty");
-            UnityEngine.Object.DestroyImmediate(ProjectContext.Instance.gameObject);
+            if (ProjectContext.HasInstance)
+            {
+                UnityEngine.Object.DestroyImmediate(ProjectContext.Instance.gameObject);
+            }
             ProjectContext.DefaultScriptableObjectInstallers.Clear();
             // The frames took this thread's synchronization context; the test runner awaits the
             // work still posted to its own after the test, which the player loop would not run.

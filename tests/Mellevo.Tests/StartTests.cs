@@ -43,7 +43,7 @@ namespace Mellevo.Tests
             finally
             {
                 SceneManager.sceneLoaded -= Loaded;
-                Stop();
+                FrontendTests.Stop();
             }
         }
 
@@ -73,7 +73,7 @@ namespace Mellevo.Tests
             }
             finally
             {
-                Stop();
+                FrontendTests.Stop();
             }
         }
 
@@ -100,7 +100,7 @@ namespace Mellevo.Tests
             }
             finally
             {
-                Stop();
+                FrontendTests.Stop();
             }
         }
 
@@ -130,7 +130,7 @@ namespace Mellevo.Tests
             }
             finally
             {
-                Stop();
+                FrontendTests.Stop();
             }
         }
 
@@ -141,17 +141,6 @@ namespace Mellevo.Tests
             {
                 PlayerLoop.RunFrame();
             }
-        }
-
-        static void Stop()
-        {
-            SceneManager.RegisterScene("Empty", null);
-            SceneManager.LoadScene("Empty");
-            UnityEngine.Object.DestroyImmediate(ProjectContext.Instance.gameObject);
-            ProjectContext.DefaultScriptableObjectInstallers.Clear();
-            // The frames took this thread's synchronization context; the test runner awaits the
-            // work still posted to its own after the test, which the player loop would not run.
-            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
         }
     }
 }
