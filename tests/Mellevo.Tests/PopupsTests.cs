@@ -11,7 +11,6 @@ using ModestTree.Frontend;
 using ModestTree.Mellevo;
 using ModestTree.Util;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 using Zenject;
 
@@ -32,8 +31,7 @@ namespace Mellevo.Tests
                 new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
         }
 
-        // The common popups' art, as the installer asset holds it: the click-blocking window
-        // frame and the text dialog with its two hidden button templates.
+        // The click-blocking window frame of a popup's art.
         static PopupBaseView WindowPrefab()
         {
             var root = new GameObject("ClickBlockerWindow", typeof(RectTransform), typeof(MgMonoControl));
@@ -44,30 +42,6 @@ namespace Mellevo.Tests
             Part<MgMonoControl>(root, "Body");
             Part<MgMonoControl>(root, "Clickblocker");
             return root.AddComponent<PopupBaseView>();
-        }
-
-        static GameObject OptionTemplate(GameObject row, string name)
-        {
-            var option = Part<DialogOptionView>(row, name);
-            option.Button = option.gameObject.AddComponent<MgButton>();
-            option.Label = Part<MgText>(option.gameObject, "Label");
-            option.OutlineImage = Part<Image>(option.gameObject, "Outline");
-            option.gameObject.SetActive(false);
-            return option.gameObject;
-        }
-
-        static TextDialogPopupView TextDialogPrefab()
-        {
-            var root = new GameObject("TextDialog", typeof(RectTransform));
-            var view = root.AddComponent<TextDialogPopupView>();
-            view.Root = root.AddComponent<MgViewport>();
-            view.Title = Part<MgText>(root, "Title");
-            view.BodyText = Part<MgText>(root, "BodyText");
-            var row = new GameObject("Buttons", typeof(RectTransform));
-            row.transform.SetParent(root.transform, false);
-            view.HighlightDialogButtonPrefab = OptionTemplate(row, "HighlightButton");
-            view.DefaultDialogButtonPrefab = OptionTemplate(row, "DefaultButton");
-            return view;
         }
 
         // The UI services a popup draws with, as the player's global installers give them.
@@ -87,11 +61,8 @@ namespace Mellevo.Tests
         [Fact]
         public async Task ACommonTextDialogShowsItsChoicesAndAnswersThePressedOne()
         {
-            var settings = Resources.Load<LegacyCommonPopupsInstaller>("Installers/LegacyCommonPopupsInstaller").CommonPopupSettings;
-            settings.ClickBlockerWindowView = WindowPrefab();
-            settings.TextDialogPopupView = TextDialogPrefab();
             var container = InstallUi();
-            // As the player's frontend installs the common popups and binds their handler.
+            // As the player's frontend installs the common popups (their installer asset's art) and binds their handler.
             CommonPopupsInstaller.Install(container, false);
             container.Bind<ICommonPopupHandler>().To<CommonPopupHandler>().AsSingle();
 
