@@ -3,13 +3,11 @@
 // to the player loop (SyncContextUtil).
 using System;
 using System.Collections.Concurrent;
-using System.Threading;
 using UnityEngine;
 
 public class AsyncCoroutineRunner : MonoBehaviour
 {
     static AsyncCoroutineRunner _instance;
-    static int _playerLoopThreadId;
     static readonly ConcurrentQueue<Action> _posted = new ConcurrentQueue<Action>();
 
     /// <summary>
@@ -30,7 +28,6 @@ public class AsyncCoroutineRunner : MonoBehaviour
         {
             return;
         }
-        _playerLoopThreadId = Thread.CurrentThread.ManagedThreadId;
         var runner = new GameObject("AsyncCoroutineRunner");
         runner.hideFlags = HideFlags.HideAndDontSave;
         DontDestroyOnLoad(runner);
@@ -39,7 +36,7 @@ public class AsyncCoroutineRunner : MonoBehaviour
 
     internal static bool OnPlayerLoopThread
     {
-        get { return _instance != null && Thread.CurrentThread.ManagedThreadId == _playerLoopThreadId; }
+        get { return _instance != null && PlayerLoop.OnLoopThread; }
     }
 
     /// <summary>

@@ -33,10 +33,24 @@ namespace UnityEngine
 
         static PlayerLoopSynchronizationContext _context;
 
-        // Runs one frame of deltaTime seconds (1/60 when not given). The first call makes this thread
-        // the player loop's: await continuations posted to it run in its frames.
+        // The thread that runs the frames: the one that ran the last frame (a host may go on from another
+        // thread, as a test runner does from one test to the next), before the first frame the first that asks.
+        static int _threadId;
+
+        internal static bool OnLoopThread
+        {
+            get
+            {
+                if (_threadId == 0) _threadId = Thread.CurrentThread.ManagedThreadId;
+                return Thread.CurrentThread.ManagedThreadId == _threadId;
+            }
+        }
+
+        // Runs one frame of deltaTime seconds (1/60 when not given). Each call makes this thread the
+        // player loop's: await continuations posted to it run in its frames.
         public static void RunFrame(float deltaTime = 1f / 60f)
         {
+            _threadId = Thread.CurrentThread.ManagedThreadId;
             if (_context == null || SynchronizationContext.Current != _context)
             {
                 _context ??= new PlayerLoopSynchronizationContext();

@@ -8,13 +8,12 @@ namespace UnityEngine
     internal sealed class PlayerLoopSynchronizationContext : SynchronizationContext
     {
         readonly ConcurrentQueue<(SendOrPostCallback callback, object state)> _posted = new ConcurrentQueue<(SendOrPostCallback, object)>();
-        readonly int _threadId = Thread.CurrentThread.ManagedThreadId;
 
         public override void Post(SendOrPostCallback d, object state) => _posted.Enqueue((d, state));
 
         public override void Send(SendOrPostCallback d, object state)
         {
-            if (Thread.CurrentThread.ManagedThreadId == _threadId)
+            if (PlayerLoop.OnLoopThread)
             {
                 d(state);
                 return;
