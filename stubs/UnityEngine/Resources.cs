@@ -87,8 +87,8 @@ namespace UnityEngine
         }
 
         // An asset's [SerializeField] prefab fields (GameObject or a component type), and the prefab fields of
-        // the serializable classes it holds (an installer's Settings, also one nested in a generic installer), each
-        // get a placeholder named after the field, carrying the component the field names.
+        // the serializable classes it holds (an installer's Settings, not its lists), each get a placeholder
+        // named after the field, carrying the component the field names.
         static void PlaceholderPrefabFields(object holder, bool inAsset = true)
         {
             foreach (var f in Object.SerializedFields(holder.GetType()))
@@ -101,8 +101,8 @@ namespace UnityEngine
                     var prefab = PlaceholderPrefab(f.Name);
                     f.SetValue(holder, type == typeof(GameObject) ? (object)prefab : prefab.GetComponent(type));
                 }
-                else if (value != null && !(value is Object) && type.IsClass && type != typeof(string) && !type.IsArray
-                         && (!type.IsGenericType || type.IsNested) && type.IsDefined(typeof(SerializableAttribute), false))
+                else if (value != null && !(value is Object) && !(value is System.Collections.IEnumerable) && type.IsClass
+                         && type.IsDefined(typeof(SerializableAttribute), false))
                 {
                     PlaceholderPrefabFields(value, false);
                 }
