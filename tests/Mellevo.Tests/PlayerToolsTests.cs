@@ -210,11 +210,13 @@ namespace Mellevo.Tests
                 // The player's sends and the store's answers go on in the player loop's frames; the
                 // store is asked until both statements are in.
                 var xapi = built.Resolve<XapiManager>();
-                var stored = Wait(xapi.GetStatements(matchAgent: true), built);
-                for (var clock = System.Diagnostics.Stopwatch.StartNew(); stored.Statements?.Count != 2 && clock.Elapsed < TimeSpan.FromSeconds(20);)
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                GetStatementsLrsResponse stored;
+                do
                 {
                     stored = Wait(xapi.GetStatements(matchAgent: true), built);
                 }
+                while (stored.Statements?.Count != 2 && clock.Elapsed < TimeSpan.FromSeconds(20));
                 Assert.Equal(new[] { "Engine", "Intro" }, stored.Statements
                     .Select(statement => ((ActivityData)statement.ObjectData).LanguageDisplayNamePairs["en-US"]).OrderBy(name => name));
             }
