@@ -1,7 +1,9 @@
 // Stand-in of the voice signalling server (XMPP over WebSocket at /xmpp-websocket, "xmpp"
 // subprotocol): stream open, SASL (anonymous, or plain with a portal user), resource binding,
 // the conference focus request, and multi-user chat rooms in which each client sees the others'
-// presence, messages and the iq stanzas addressed to it. Media is not handled.
+// presence, messages and the iq stanzas addressed to it. As the conference's focus, it offers each
+// occupant of a room of two or more a Jingle session naming the others' audio sources (again at each
+// join) and takes the answer; no media is carried.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -46,6 +48,9 @@ namespace Servers
             public string Affiliation;
             public string Role;
             public XElement Presence;
+            // The audio source that the conference names for this occupant.
+            public readonly uint AudioSsrc = (uint)Random.Shared.NextInt64(1, uint.MaxValue);
+            public readonly string AudioTrack = Guid.NewGuid().ToString();
         }
 
         class MucRoom
@@ -311,7 +316,17 @@ namespace Servers
                 self = room?.Occupants.FirstOrDefault(o => o.Connection == connection);
                 target = room?.Occupants.FirstOrDefault(o => o.Nick == nick);
             }
-            // The focus has no occupant here: its mute requests go to the named participant.
+            // The focus has no occupant here: it takes the answers to its offers, and its mute
+            // requests go to the named participant.
+            if (nick == "focus" && self != null && iq.Attribute("type")?.Value == "result")
+            {
+                return;
+            }
+            if (nick == "focus" && self != null && iq.Elements().Any(e => e.Name.LocalName == "jingle"))
+            {
+                await Send(connection, Result(iq));
+                return;
+            }
             if (nick == "focus" && self != null)
             {
                 var mute = iq.Elements().FirstOrDefault(e => e.Name.LocalName == "mute");
@@ -413,6 +428,35 @@ namespace Servers
                 await Send(other.Connection, PresenceOf(roomJid, self, other.Connection, null, null));
             }
             await Send(connection, PresenceOf(roomJid, self, connection, null, created ? 201 : (int?)null));
+            if (joined && others.Count > 0)
+            {
+                var everyone = others.Append(self).ToList();
+                foreach (var occupant in everyone)
+                {
+                    await Send(occupant.Connection, SessionInitiate(roomJid, occupant, everyone.Where(o => o != occupant)));
+                }
+            }
+        }
+
+        // The focus's offer to one occupant (Plan B, one bundled audio content): the senders' audio
+        // sources, each with its msid and its owner, the sender's occupant address.
+        static XElement SessionInitiate(string roomJid, Occupant receiver, IEnumerable<Occupant> senders)
+        {
+            XNamespace jingle = "urn:xmpp:jingle:1";
+            XNamespace rtp = "urn:xmpp:jingle:apps:rtp:1";
+            XNamespace ssma = "urn:xmpp:jingle:apps:rtp:ssma:0";
+            XNamespace grouping = "urn:xmpp:jingle:apps:grouping:0";
+            var description = new XElement(rtp + "description", new XAttribute("media", "audio"),
+                new XElement(rtp + "payload-type", new XAttribute("id", "111"), new XAttribute("name", "opus"), new XAttribute("clockrate", "48000"), new XAttribute("channels", "2")),
+                senders.Select(o => new XElement(ssma + "source", new XAttribute("ssrc", o.AudioSsrc),
+                    new XElement(XName.Get("ssrc-info", "http://jitsi.org/jitmeet"), new XAttribute("owner", roomJid + "/" + o.Nick)),
+                    new XElement(ssma + "parameter", new XAttribute("name", "msid"), new XAttribute("value", o.Nick + "-audio " + o.AudioTrack)))));
+            return new XElement(Client + "iq", new XAttribute("type", "set"), new XAttribute("id", Data.NewToken()),
+                new XAttribute("from", roomJid + "/focus"), new XAttribute("to", receiver.Connection.Jid),
+                new XElement(jingle + "jingle", new XAttribute("action", "session-initiate"), new XAttribute("initiator", roomJid + "/focus"), new XAttribute("sid", Data.NewToken()),
+                    new XElement(jingle + "content", new XAttribute("creator", "initiator"), new XAttribute("name", "audio"), new XAttribute("senders", "both"),
+                        description, new XElement(XName.Get("transport", "urn:xmpp:jingle:transports:ice-udp:1"))),
+                    new XElement(grouping + "group", new XAttribute("semantics", "BUNDLE"), new XElement(grouping + "content", new XAttribute("name", "audio")))));
         }
 
         // A room that the portal made is guarded by its voice password.

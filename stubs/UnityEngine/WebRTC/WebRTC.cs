@@ -1,9 +1,11 @@
 // Stand-in of the engine's WebRTC package: peer connections never connect to a remote peer (they
-// gather no ICE candidates, receive no tracks and open no data channels); descriptions are kept,
-// and every asynchronous operation is done at once. Tracks and streams keep their state.
+// gather no ICE candidates and open no data channels; the remote tracks that a remote description
+// names arrive, and carry nothing); descriptions are kept, and every asynchronous operation is done
+// at once. Tracks and streams keep their state.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Unity.Collections;
 using UnityEngine;
@@ -153,10 +155,10 @@ namespace Unity.WebRTC
 
     public abstract class MediaStreamTrack : IDisposable
     {
-        internal MediaStreamTrack(TrackKind kind)
+        internal MediaStreamTrack(TrackKind kind, string id = null)
         {
             Kind = kind;
-            Id = Guid.NewGuid().ToString();
+            Id = id ?? Guid.NewGuid().ToString();
         }
 
         public string Id { get; }
@@ -170,6 +172,8 @@ namespace Unity.WebRTC
     {
         public AudioStreamTrack() : base(TrackKind.Audio) { }
 
+        internal AudioStreamTrack(string id) : base(TrackKind.Audio, id) { }
+
         /// <summary>Takes the samples; there is no peer to send them to.</summary>
         public void SetData(ref float[] array, int channels, int sampleRate) { }
 
@@ -179,6 +183,8 @@ namespace Unity.WebRTC
     public class VideoStreamTrack : MediaStreamTrack
     {
         public VideoStreamTrack(Texture texture) : base(TrackKind.Video) { Texture = texture; }
+
+        internal VideoStreamTrack(string id) : base(TrackKind.Video, id) { }
 
         public event OnVideoReceived OnVideoReceived;
 
@@ -302,11 +308,12 @@ namespace Unity.WebRTC
 
         public void AddIceCandidate(RTCIceCandidate candidate) { }
 
-        /// <summary>A description with the session's media lines (one per transceiver); it carries no address.</summary>
+        /// <summary>A description with the session's media lines (one per transceiver, all bundled); it carries no address.</summary>
         RTCSessionDescription Describe(RTCSdpType type)
         {
             var sdp = new System.Text.StringBuilder();
             sdp.Append("v=0\r\no=- 0 0 IN IP4 127.0.0.1\r\ns=-\r\nt=0 0\r\n");
+            sdp.Append($"a=group:BUNDLE {string.Join(" ", m_Transceivers.Select(t => t.Mid))}\r\n");
             foreach (var transceiver in m_Transceivers)
             {
                 var kind = transceiver.Sender?.Track?.Kind == TrackKind.Video ? "video" : "audio";
@@ -331,9 +338,20 @@ namespace Unity.WebRTC
             return new RTCSetSessionDescriptionAsyncOperation();
         }
 
+        /// <summary>Each media line that the remote side sends on, with a track id (its msid), gives a remote track.</summary>
         public RTCSetSessionDescriptionAsyncOperation SetRemoteDescription(ref RTCSessionDescription desc)
         {
             RemoteDescription = desc;
+            foreach (var media in (desc.sdp ?? "").Split("\r\nm=").Skip(1))
+            {
+                var lines = media.Split("\r\n");
+                var msid = lines.Select(l => l.StartsWith("a=msid:") ? l.Substring(7) : l.StartsWith("a=ssrc:") && l.Contains(" msid:") ? l.Substring(l.IndexOf(" msid:") + 6) : null).FirstOrDefault(m => m != null);
+                if (msid != null && !lines.Contains("a=recvonly") && !lines.Contains("a=inactive"))
+                {
+                    var trackId = msid.Substring(msid.IndexOf(' ') + 1);
+                    OnTrack?.Invoke(new RTCTrackEvent { Track = media.StartsWith("video") ? new VideoStreamTrack(trackId) : new AudioStreamTrack(trackId) });
+                }
+            }
             return new RTCSetSessionDescriptionAsyncOperation();
         }
 
