@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -9,15 +11,16 @@ namespace ModestTree.JitsiWebrtcFacade
     /// <summary>
     /// One voice room: connects the XMPP client, lets XmppJitsi run the conference requests and
     /// the join presence, hands every iq it receives to IqReceived and keeps the room's state
-    /// (who we are, the room, audio and video mute). Mute changes go out as presence.
+    /// (who we are, the room, audio and video mute, the others' nicknames). Mute changes go out as
+    /// presence.
     /// </summary>
     public class JitsiFacade : IDisposable
     {
         readonly XmppJitsi _xmppJitsi;
 
-        public JitsiFacade(AsyncProcessor asyncProcessor)
+        public JitsiFacade(AsyncProcessor asyncProcessor, WebrtcHandlerBase webrtcHandler, SdpParser parser)
         {
-            _xmppJitsi = new XmppJitsi(this, asyncProcessor);
+            _xmppJitsi = new XmppJitsi(this, asyncProcessor, webrtcHandler, parser);
             _xmppJitsi.ConnectionCompleted += OnJoined;
         }
 
@@ -33,6 +36,10 @@ namespace ModestTree.JitsiWebrtcFacade
         public bool PasswordProtectedRoom => !string.IsNullOrEmpty(RoomPassword);
         public bool AudioMuted { get; private set; }
         public bool VideoMuted { get; private set; } = true;
+        /// <summary>
+        /// The nickname of each occupant of the room by its resource there, its endpoint id.
+        /// </summary>
+        public Dictionary<string, string> Nicknames { get; } = new Dictionary<string, string>();
 
         /// <summary>
         /// Every iq stanza, raised on the thread that received it.
@@ -116,6 +123,11 @@ namespace ModestTree.JitsiWebrtcFacade
             if (stanza.Name.LocalName == "iq")
             {
                 IqReceived?.Invoke(stanza);
+            }
+            var nick = stanza.Element((XNamespace)"http://jabber.org/protocol/nick" + "nick");
+            if (stanza.Name.LocalName == "presence" && nick != null)
+            {
+                Nicknames[stanza.Attribute("from").Value.Split('/').Last()] = nick.Value;
             }
         }
     }

@@ -47,14 +47,22 @@ namespace ModestTree.JitsiWebrtcFacade
         }
 
         private readonly AsyncProcessor _asyncProcessor;
+        private readonly WebrtcHandlerBase _webrtcHandler;
+        private readonly SdpParser _parser;
 
         public XmppJitsi(
             JitsiFacade jitsiFacade,
-            AsyncProcessor asyncProcessor
+            AsyncProcessor asyncProcessor,
+            WebrtcHandlerBase webrtcHandler,
+            SdpParser parser
         ) {
             _jitsiFacade = jitsiFacade;
             _asyncProcessor = asyncProcessor;
+            _webrtcHandler = webrtcHandler;
+            _parser = parser;
             _jitsiFacade.IqReceived += HandleXmppIq;
+            _webrtcHandler.JingleSessionAcceptEvent += SendXmppJingleSessionAccept;
+            _webrtcHandler.JingleTransportInfoEvent += SendXmppJingleTransportInfo;
         }
 
         #region moderator
@@ -572,10 +580,16 @@ namespace ModestTree.JitsiWebrtcFacade
         public Action ConnectionCompleted;
 
         /// <summary>
-        /// Only replies whose id was registered in _iqIdDelegates are handled; every other iq is
-        /// ignored here.
+        /// The conference's Jingle offer and transport info go to the WebRTC handler and are
+        /// acknowledged; of the other iq, only replies whose id was registered in _iqIdDelegates are
+        /// handled.
         /// </summary>
         public void HandleXmppIq(XElement element) {
+            var jingle = element.Element((XNamespace)"urn:xmpp:jingle:1" + "jingle");
+            if (jingle != null) {
+                HandleXmppJingle(element, jingle);
+                return;
+            }
             string inStr = element.ToString(SaveOptions.DisableFormatting);
 
             // The element is serialized and parsed again to read its id; an iq without an id
@@ -591,6 +605,55 @@ namespace ModestTree.JitsiWebrtcFacade
             _iqIdDelegates.Remove(iqId);
 
 
+        }
+
+        void HandleXmppJingle(XElement iq, XElement jingle) {
+            SendXmppIqAck(iq);
+            var action = jingle.Attribute("action")?.Value;
+            if (action == "session-initiate") {
+                // The sources' owners name the endpoint that each remote track comes from.
+                foreach (var owner in _parser.JingleToOwners(iq)) {
+                    _webrtcHandler.TrackIdToEndpointId[owner.Key] = owner.Value;
+                }
+                var bridgeSession = jingle.Element((XNamespace)"http://jitsi.org/protocol/focus" + "bridge-session");
+                _webrtcHandler.HandleXmppJingleSessionInitiate(_parser.JingleToSdp(iq).Sdp, iq.Attribute("from")?.Value, iq.Attribute("to")?.Value,
+                    jingle.Attribute("sid")?.Value, bridgeSession?.Attribute("id")?.Value);
+            }
+            else if (action == "transport-info") {
+                _webrtcHandler.HandleXmppJingleTransportInfo(_parser.GetSdpCandidates(_parser.JingleToSdp(iq).Sdp));
+            }
+        }
+
+        void SendXmppJingleSessionAccept(WebrtcHandlerBase.JingleSessionAcceptParameters accept) {
+            XNamespace jns = "urn:xmpp:jingle:1";
+            var jingle = new XElement(jns + "jingle", new XAttribute("action", "session-accept"), new XAttribute("initiator", accept.RemoteJingleId ?? ""),
+                new XAttribute("responder", accept.LocalJingleId ?? ""), new XAttribute("sid", accept.SessionId ?? ""));
+            // The answer's group and contents, one per media name; "sid" is the SDP's own.
+            foreach (var part in _parser.SdpToJingle(accept.sdp, "responder").Where(p => p.Key != "sid" && p.Value != "")) {
+                jingle.Add(XElement.Parse(part.Value));
+            }
+            if (accept.bridgeSessionId != null) {
+                jingle.Add(new XElement((XNamespace)"http://jitsi.org/protocol/focus" + "bridge-session", new XAttribute("id", accept.bridgeSessionId)));
+            }
+            XmppSendJingle(accept.RemoteJingleId, jingle);
+        }
+
+        void SendXmppJingleTransportInfo(WebrtcHandlerBase.JingleTransportInfo info) {
+            XNamespace jns = "urn:xmpp:jingle:1";
+            XNamespace iceUdp = "urn:xmpp:jingle:transports:ice-udp:1";
+            var candidate = new XElement(iceUdp + "candidate");
+            _parser.CandidateToXml(candidate, info.CandidateSdp);
+            var transport = new XElement(iceUdp + "transport", new XAttribute("ufrag", info.Ufrag), new XAttribute("pwd", info.Pwd),
+                new XElement((XNamespace)"urn:xmpp:jingle:apps:dtls:0" + "fingerprint", new XAttribute("hash", info.Fingerprint.keyType),
+                    new XAttribute("setup", info.Fingerprint.setup), info.Fingerprint.fingerprint), candidate);
+            // One bundled transport: it is sent with the first content of the offer, the audio.
+            XmppSendJingle(info.RemoteJingleId, new XElement(jns + "jingle", new XAttribute("action", "transport-info"), new XAttribute("initiator", info.RemoteJingleId ?? ""),
+                new XAttribute("sid", info.SessionId ?? ""), new XElement(jns + "content", new XAttribute("creator", "initiator"), new XAttribute("name", "audio"), transport)));
+        }
+
+        void XmppSendJingle(string to, XElement jingle) {
+            XmppSend(new XElement((XNamespace)"jabber:client" + "iq", new XAttribute("type", "set"), new XAttribute("to", to ?? ""),
+                new XAttribute("id", Guid.NewGuid().ToString()), jingle).ToString(SaveOptions.DisableFormatting));
         }
 
         [Conditional("WEBRTCDEBUG")]

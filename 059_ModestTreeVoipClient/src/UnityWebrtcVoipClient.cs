@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ModestTree.Common;
 using ModestTree.JitsiWebrtcFacade;
 using ModestTree.Mellevo;
 using ModestTree.Util;
@@ -11,11 +12,14 @@ namespace ModestTree.VoipClient
     /// Voice chat through a Jitsi room: the room is the channel, the user name the nickname and the
     /// password the room's. The microphone goes out only while talking (PushToTalkPressed, which
     /// the settings set for always-on too) and not muted; the room sees that as the audio mute in
-    /// the presence. Muting a user or deafening silences the audio sources of the others here.
+    /// the presence. The handler sends the bound microphone's stream and plays each other user's
+    /// audio on its own source; muting a user or deafening silences those sources here.
     /// </summary>
     public class UnityWebrtcVoipClient : IVoipClient, IDisposable
     {
         readonly JitsiFacade _jitsiFacade;
+        readonly WebrtcHandlerBase _webrtcHandler;
+        readonly IMicrophoneProvider _microphoneProvider;
         readonly AsyncProcessor _asyncProcessor;
         readonly Dictionary<string, AudioSource> _userAudioSources = new Dictionary<string, AudioSource>();
         readonly HashSet<string> _mutedUsers = new HashSet<string>();
@@ -25,14 +29,16 @@ namespace ModestTree.VoipClient
         bool _isDeafened;
         Action _reconnect;
 
-        public UnityWebrtcVoipClient(JitsiFacade jitsiFacade, WebrtcHandlerBase webrtcHandler, AsyncProcessor asyncProcessor)
+        public UnityWebrtcVoipClient(JitsiFacade jitsiFacade, WebrtcHandlerBase webrtcHandler, IMicrophoneProvider microphoneProvider, AsyncProcessor asyncProcessor)
         {
             _jitsiFacade = jitsiFacade;
+            _webrtcHandler = webrtcHandler;
+            _microphoneProvider = microphoneProvider;
             _asyncProcessor = asyncProcessor;
             _jitsiFacade.Joined += () => Connected?.Invoke();
             _jitsiFacade.Left += () => Disconnected?.Invoke();
             webrtcHandler.DoEndpointAudioSourceAdded += OnUserAudioSourceAdded;
-            webrtcHandler.DoEndpointAudioEnd += userId => _userAudioSources.Remove(userId);
+            webrtcHandler.DoEndpointAudioEnd += endpointId => _userAudioSources.Remove(UserOf(endpointId));
             ApplyMicrophoneMute();
         }
 
@@ -90,6 +96,8 @@ namespace ModestTree.VoipClient
         {
             _reconnect = () => Connect(host, port, username, password, channel);
             var settings = JitsiSettings.Create(host, port);
+            _webrtcHandler.SetupAudioSource(_microphoneProvider.Create(null, true, 1, 48000));
+            _webrtcHandler.SetupReceiverStream();
             _asyncProcessor.Process(_jitsiFacade.Join(settings, channel, username, password),
                 exceptionHandler: e => ConnectionError?.Invoke(e.Message));
         }
@@ -102,6 +110,8 @@ namespace ModestTree.VoipClient
         public void Disconnect()
         {
             _jitsiFacade.Leave();
+            _webrtcHandler.TearDownWebrtc();
+            _userAudioSources.Clear();
         }
 
         public void Dispose()
@@ -114,10 +124,18 @@ namespace ModestTree.VoipClient
             _jitsiFacade.SetAudioMuted(_isMuted || !_pushToTalkPressed);
         }
 
-        void OnUserAudioSourceAdded(string userId, AudioSource audioSource)
+        void OnUserAudioSourceAdded(string endpointId, AudioSource audioSource)
         {
-            _userAudioSources[userId] = audioSource;
+            _userAudioSources[UserOf(endpointId)] = audioSource;
             ApplySpeakerMute();
+        }
+
+        /// <summary>
+        /// The user name is the nickname that the user joined the room with.
+        /// </summary>
+        string UserOf(string endpointId)
+        {
+            return _jitsiFacade.Nicknames.TryGetValue(endpointId, out var nickname) ? nickname : endpointId;
         }
 
         void ApplySpeakerMute()

@@ -1,3 +1,4 @@
+using ModestTree.Common;
 using ModestTree.JitsiWebrtcFacade;
 using UnityEngine;
 using Zenject;
@@ -9,9 +10,10 @@ namespace ModestTree.VoipClient
     {
         public override void InstallBindings()
         {
-            // The WebRTC layer and conferencing facade are installed before the voice client,
-            // whose bindings come last.
+            // The WebRTC layer, the microphone and the conferencing facade are installed before the
+            // voice client, whose bindings come last.
             Container.Install<UnityWebrtcInstaller>();
+            UnityMicrophoneProviderInstaller.InstallFromResource(Container);
             Container.Install<JitsiFacadeInstaller>();
 
             UnityWebrtcVoipClientInstaller.Install(Container);

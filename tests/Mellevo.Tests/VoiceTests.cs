@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -16,44 +17,82 @@ namespace Mellevo.Tests
     public class VoiceTests
     {
         [Fact]
-        public void JoiningAVoiceRoomAndTheMicrophoneFollowsMuteAndPushToTalk()
+        public void TwoUsersInARoomGetEachOthersAudioWhichMutingAUserAndDeafeningSilence()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var container = new DiContainer();
-            AsyncProcessorInstaller.Install(container);
-            VoipInstaller.InstallFromResource(container);
-            var voip = container.Resolve<IVoipClient>();
-            var room = container.Resolve<JitsiFacade>();
-            var asyncProcessor = container.Resolve<AsyncProcessor>();
-            string error = null;
-            var connected = false;
-            voip.Connected += () => connected = true;
-            voip.ConnectionError += e => error = e;
-
             var server = new Uri(servers.Url);
-            voip.Connect(server.Host, server.Port, "alice", null, "lesson-room");
-            var clock = Stopwatch.StartNew();
-            while (!connected && error == null && clock.Elapsed < TimeSpan.FromSeconds(10))
+            var alice = new DiContainer();
+            var bob = new DiContainer();
+            var voices = new Dictionary<DiContainer, List<AudioSource>>();
+            foreach (var container in new[] { alice, bob })
             {
-                asyncProcessor.Tick();
-                Thread.Sleep(10);
+                AsyncProcessorInstaller.Install(container);
+                VoipInstaller.InstallFromResource(container);
+                var heard = voices[container] = new List<AudioSource>();
+                container.Resolve<WebrtcHandlerBase>().DoEndpointAudioSourceAdded += (endpoint, source) => heard.Add(source);
             }
+            // The two clients share the process's one FMOD system, which the first one's kernel runs.
+            alice.Bind<Kernel>().AsSingle();
+            var aliceKernel = alice.Resolve<Kernel>();
+            aliceKernel.Initialize();
+            var aliceVoip = alice.Resolve<IVoipClient>();
+            var bobVoip = bob.Resolve<IVoipClient>();
+            var aliceRoom = alice.Resolve<JitsiFacade>();
+            string error = null;
+            aliceVoip.ConnectionError += e => error = e;
+            bobVoip.ConnectionError += e => error = e;
+            try
+            {
+                // As the player's loop runs them: the voice traffic is handled in its frames.
+                PlayerLoop.RunFrame();
+                aliceVoip.Connect(server.Host, server.Port, "alice", null, "lesson-room");
+                bobVoip.Connect(server.Host, server.Port, "bob", null, "lesson-room");
+                var clock = Stopwatch.StartNew();
+                while ((voices[alice].Count == 0 || voices[bob].Count == 0) && error == null && clock.Elapsed < TimeSpan.FromSeconds(10))
+                {
+                    PlayerLoop.RunFrame();
+                    aliceKernel.Tick();
+                    bob.Resolve<AsyncProcessor>().Tick();
+                    Thread.Sleep(10);
+                }
 
-            Assert.Null(error);
-            Assert.True(connected);
-            Assert.Equal("lesson-room", room.RoomName);
-            Assert.True(room.AudioMuted);
+                Assert.Null(error);
+                var bobsVoice = Assert.Single(voices[alice]);
+                var alicesVoice = Assert.Single(voices[bob]);
+                Assert.True(alice.Resolve<WebrtcHandlerBase>().HasAudioStream);
+                Assert.Equal("lesson-room", aliceRoom.RoomName);
 
-            voip.PushToTalkPressed = true;
-            Assert.False(room.AudioMuted);
-            voip.Mute(true);
-            Assert.True(voip.IsMuted);
-            Assert.True(room.AudioMuted);
+                // The microphone goes out while talking and not muted.
+                Assert.True(aliceRoom.AudioMuted);
+                aliceVoip.PushToTalkPressed = true;
+                Assert.False(aliceRoom.AudioMuted);
+                aliceVoip.Mute(true);
+                Assert.True(aliceVoip.IsMuted);
+                Assert.True(aliceRoom.AudioMuted);
 
-            voip.Disconnect();
-            Assert.Null(room.XmppClient);
+                aliceVoip.MuteUser("alice", true);
+                Assert.False(bobsVoice.mute);
+                aliceVoip.MuteUser("bob", true);
+                Assert.True(bobsVoice.mute);
+                Assert.False(alicesVoice.mute);
+                aliceVoip.MuteUser("bob", false);
+                Assert.False(bobsVoice.mute);
+                bobVoip.Deafen();
+                Assert.True(alicesVoice.mute);
+                bobVoip.Undeafen();
+                Assert.False(alicesVoice.mute);
+            }
+            finally
+            {
+                aliceVoip.Disconnect();
+                bobVoip.Disconnect();
+                PlayerLoop.RunFrame();
+                aliceKernel.Dispose();
+                SynchronizationContext.SetSynchronizationContext(null);
+            }
+            Assert.Null(aliceRoom.XmppClient);
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<AudioSource>());
         }
-    
 
         [Fact]
         public void ThePlayersVoiceInstallerAssetGivesTheProgramTheVoiceClientThatJoinsTheRoom()
