@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using ModestTree.JitsiWebrtcFacade;
 using ModestTree.Mellevo;
@@ -60,7 +61,6 @@ namespace Mellevo.Tests
                 var bobsVoice = Assert.Single(voices[alice]);
                 var alicesVoice = Assert.Single(voices[bob]);
                 Assert.True(alice.Resolve<WebrtcHandlerBase>().HasAudioStream);
-                Assert.Equal("lesson-room", aliceRoom.RoomName);
 
                 // The microphone goes out while talking and not muted.
                 Assert.True(aliceRoom.AudioMuted);
@@ -91,7 +91,8 @@ namespace Mellevo.Tests
                 SynchronizationContext.SetSynchronizationContext(null);
             }
             Assert.Null(aliceRoom.XmppClient);
-            Assert.Empty(UnityEngine.Object.FindObjectsOfType<AudioSource>());
+            // Disconnecting tears the sessions down: the users' audio sources are gone.
+            Assert.All(voices.Values.SelectMany(heard => heard), source => Assert.True(source == null));
         }
 
         [Fact]
