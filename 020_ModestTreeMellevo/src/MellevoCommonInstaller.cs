@@ -23,6 +23,13 @@ namespace ModestTree.Mellevo
 
             // Popups
             CommonPopupsInstaller.Install(Container, false);
+            // Beside the common dialogs, the editor's own popups and colour picker menus.
+            FileBrowserPopupInstaller.Install(Container);
+            AssetSelectionPopupInstaller.Install(Container);
+            Container.BindUiFactory("Menu", "ColorPicker@ColorPickerWindow").WhenInjectedInto<ColorPickerMenu>();
+            Container.BindUiFactory("Menu", "ColorPicker@ColorPickerWithoutAlphaWindow").WhenInjectedInto<ColorPickerWithoutAlphaMenu>();
+            Container.BindFactory<Color, ColorPickerMenu, ColorPickerMenu.Factory>();
+            Container.BindFactory<Color, ColorPickerWithoutAlphaMenu, ColorPickerWithoutAlphaMenu.Factory>();
 
             // Ui Importer
             Container.BindUiFactory("List", "List@List");

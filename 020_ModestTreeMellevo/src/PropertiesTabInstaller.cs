@@ -125,8 +125,8 @@ namespace ModestTree.Mellevo
             Container.BindMemoryPool<ListPropertyEditorRowController, ListPropertyEditorRowController.Pool>();
 
             Container.BindPropertyEditor<ListPropertyEditor>(null, true);
-            // The list editor handles both List<> and IReadOnlyList<> properties.
-            Container.BindEditTypesToEditor<ListPropertyEditor>(typeof(List<>), typeof(IReadOnlyList<>));
+            // The list editor handles List<>, IReadOnlyList<> and UndoableList<> properties.
+            Container.BindEditTypesToEditor<ListPropertyEditor>(typeof(List<>), typeof(IReadOnlyList<>), typeof(UndoableList<>));
 
             Container.BindPropertyEditor<StandardObjectReferenceEditor>("StandardObjectReferenceEditor");
         }

@@ -63,11 +63,12 @@ namespace ModestTree.Mellevo
             }
         }
 
+        // The list's own type, whose argument the list editor takes as its element type.
         public Type ValueType
         {
             get
             {
-                return _valueType;
+                return _undoableList.GetType();
             }
         }
 

@@ -6,6 +6,7 @@ using ModestTree.Common;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
 using ModestTree.Dalrelor.Unity;
+using ModestTree.DorriZa;
 using ModestTree.Mellevo;
 using ModestTree.Util;
 using UniRx;
@@ -45,6 +46,7 @@ namespace Mellevo.Tests
             MguiInstaller.InstallFromResource(global);
             UiImporterInstaller.Install(global, null);
             UiImporterMguiInstaller.Install(global);
+            UiGenericControlFactoryInstaller.Install(global);
             global.BindInterfacesAndSelfTo<CursorManager>().AsSingle();
             global.BindInstance(new CursorManager.Settings());
             var workspace = global.CreateSubContainer();
@@ -74,6 +76,60 @@ namespace Mellevo.Tests
             workspace.Resolve<SignalBus>().Fire(new StatusBarMessageSignal("Saved"));
 
             Assert.Equal(new[] { "Rename", "Undid 'Rename'", "Saved" }, posted);
+        }
+
+        [Serializable]
+        public class Hinge
+        {
+        }
+
+        public class Gate
+        {
+            [EditProperty]
+            public UndoableList<Hinge> Hinges;
+        }
+
+        [Fact]
+        public void AnItemAddedToAListPropertyInThePropertiesTabIsUndone()
+        {
+            var workspace = InstallWorkspace();
+            // The editor product installs the properties tab, and its settings asset, into its workspace.
+            ModestTree.Mellevo.PropertiesTester.PropertiesSettingsInstaller.InstallFromResource(workspace);
+            PropertiesTabInstaller.Install(workspace);
+            // Its own user complexity setting, which nothing here binds.
+            workspace.Bind<IUserComplexityProvider>().To<DummyComplexityProvider>().AsSingle();
+            var ticks = workspace.Resolve<TickableManager>();
+            var gate = new Gate { Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>() };
+            // The dock opens the tab from its window factory.
+            var tab = workspace.ResolveId<IFactory<IWindow>>(PropertiesTabInstaller.WindowId).Create();
+            try
+            {
+                workspace.Resolve<InitializableManager>().Initialize();
+                workspace.Resolve<SelectionManager>().ToggleSelected(gate);
+                ticks.Update();
+                var panel = tab.TryGetFocusControl().gameObject;
+                MgText Named(string name) => panel.GetComponentsInChildren<MgText>().Single(x => x.name == name);
+                Assert.Equal("Hinges", Named("txt_Title").text);
+                Assert.Equal("0 Items", Named("txt_Count").text);
+
+                var add = panel.GetComponentsInChildren<MgButton>().Single(x => x.name == "btn_Add");
+                MgInputDispatcherUtil.Execute(add, MgControlEventsEnum.PointerClick,
+                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+                ticks.Update();
+                Assert.IsType<Hinge>(gate.Hinges.Single());
+                Assert.Equal("1 Items", Named("txt_Count").text);
+
+                workspace.Resolve<UndoManager>().Undo();
+                ticks.Update();
+                Assert.Empty(gate.Hinges);
+                Assert.Equal("0 Items", Named("txt_Count").text);
+            }
+            finally
+            {
+                ((IDisposable)tab).Dispose();
+                UnityEngine.Object.Destroy(workspace.Resolve<DockRoot>().ContentPanel.gameObject);
+                UnityEngine.Object.Destroy(workspace.ResolveId<MgCanvas>("WindowCanvas").gameObject);
+            }
         }
 
         [Fact]
