@@ -33,6 +33,8 @@ namespace ModestTree.Mellevo
             // The settings instance is visible only to TalsalioPipelinePromptsUtil, so other bound
             // settings of the same type are untouched.
             Container.BindInstance(settings).WhenInjectedInto<TalsalioPipelinePromptsUtil>();
+            // The file browser dialogs its prompts open over the pipeline's project.
+            Container.Bind<FilePopupUtil>().AsSingle();
 
             Container.Bind<PipelineLogRoot>().AsSingle();
 

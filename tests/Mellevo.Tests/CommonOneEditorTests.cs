@@ -1,13 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
 using ModestTree.Dalrelor.Unity;
 using ModestTree.DorriZa;
 using ModestTree.Mellevo;
+using ModestTree.NativeUtils;
+using ModestTree.Pipeline;
 using ModestTree.Util;
 using UniRx;
 using UnityEngine;
@@ -44,6 +49,8 @@ namespace Mellevo.Tests
             global.Bind<ILocalizer>().To<NullLocalizer>().AsSingle();
             UnityUtilInstaller.InstallFromResource(global);
             MguiInstaller.InstallFromResource(global);
+            // The global settings give the builder's scheme, as the player's global installer does.
+            global.BindInstance("").WithId("UiSchemeName").WhenInjectedInto<UiBuilderPrefab>();
             UiImporterInstaller.Install(global, null);
             UiImporterMguiInstaller.Install(global);
             UiGenericControlFactoryInstaller.Install(global);
@@ -129,6 +136,55 @@ namespace Mellevo.Tests
                 ((IDisposable)tab).Dispose();
                 UnityEngine.Object.Destroy(workspace.Resolve<DockRoot>().ContentPanel.gameObject);
                 UnityEngine.Object.Destroy(workspace.ResolveId<MgCanvas>("WindowCanvas").gameObject);
+            }
+        }
+
+        [Fact]
+        public async Task TheFileBrowserOpensFromTheWorkspaceOnTheProjectFolderAndGivesTheClickedFile()
+        {
+            var project = Path.Combine(Path.GetTempPath(), "editor-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(project, "Scripts"));
+            File.WriteAllText(Path.Combine(project, "notes.txt"), "first lesson");
+            var workspace = InstallWorkspace();
+            // The editor's pipeline over its scene settings' project, as the editor installs it.
+            ProductSceneSettingsInstaller.Install(workspace);
+            workspace.Bind<INativeFileBrowser>().To<MockFileBrowser>().AsSingle();
+            TalsalioPipelineInstaller.Install(workspace, null, true);
+            var settings = workspace.Resolve<ProductSceneSettings>();
+            settings.Project.FileSystemProjectPath = project;
+            settings.Pipeline.ProjectKey = "0b6f2a3c-51d4-4e1a-9a52-7d2f3c1e8a10";
+            settings.Pipeline.ProjectTempPath = project + "-temp";
+            var pipeline = workspace.Resolve<PipelineWrapper>();
+            MgList list = null;
+            try
+            {
+                await pipeline.Facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+
+                // The pipeline asks for a file to open: the file browser shows the project's root.
+                var opening = workspace.Resolve<PipelinePromptUtil>().OpenProjectFile(
+                    new PipelineLog(), CancellationToken.None, "Open", null, null);
+                list = UnityEngine.Object.FindObjectsOfType<MgList>().Single(x => x.name == "FileList");
+                var rows = list.Rows;
+                FileBrowserPopup.FileBrowserEntry Entry(IMgListRowModel row) => ((FileBrowserPopup.RowController)row.Tags.MainTag).FileEntry;
+                Assert.Equal(new[] { "Scripts", "notes.txt" }, rows.Select(x => Entry(x).FileName));
+
+                ((MgControlEvents)rows.Single(x => Entry(x).FileName == "notes.txt").Events).TriggerEvent(MgControlEventsEnum.PointerClick,
+                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+                MgInputDispatcherUtil.Execute(list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"),
+                    MgControlEventsEnum.PointerClick, new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+
+                Assert.Equal("notes.txt", (await opening).LocalPath);
+            }
+            finally
+            {
+                // The popup's body goes under its window when the window manager lays it out.
+                if (list != null)
+                {
+                    UnityEngine.Object.Destroy(list.transform.root.gameObject);
+                }
+                pipeline.Dispose();
+                Directory.Delete(project, true);
+                Directory.Delete(project + "-temp", true);
             }
         }
 
