@@ -64,25 +64,15 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void TheEditorWorkspaceTellsUndoneCommandsAndSignalledMessagesOnItsStatusBar()
+        public void ASignalledMessageIsToldOnTheWorkspacesStatusBar()
         {
             var workspace = InstallWorkspace();
-            // Every start-up part the workspace binds is built; the dock root's start needs the
-            // editor's exported window layouts (art this project does not hold), so only the status
-            // bar's undo teller is started.
-            workspace.ResolveAll<IInitializable>().OfType<StatusBarUndoRedoMessageHandler>().Single().Initialize();
             var posted = new List<string>();
             workspace.Resolve<StatusBar>().MessageStream.Subscribe(posted.Add);
-            var name = workspace.Resolve<Undoable<string>>();
 
-            using (workspace.Resolve<UndoWrapper>().Start("Rename"))
-            {
-                name.Value = "Door";
-            }
-            workspace.Resolve<UndoManager>().Undo();
             workspace.Resolve<SignalBus>().Fire(new StatusBarMessageSignal("Saved"));
 
-            Assert.Equal(new[] { "Rename", "Undid 'Rename'", "Saved" }, posted);
+            Assert.Equal(new[] { "Saved" }, posted);
         }
 
         [Serializable]
@@ -107,11 +97,13 @@ namespace Mellevo.Tests
             workspace.Bind<IUserComplexityProvider>().To<DummyComplexityProvider>().AsSingle();
             var ticks = workspace.Resolve<TickableManager>();
             var gate = new Gate { Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>() };
-            // The dock opens the tab from its window factory.
-            var tab = workspace.ResolveId<IFactory<IWindow>>(PropertiesTabInstaller.WindowId).Create();
+            workspace.Resolve<InitializableManager>().Initialize();
+            var posted = new List<string>();
+            workspace.Resolve<StatusBar>().MessageStream.Subscribe(posted.Add);
+            // The tab is opened as the dock's add-tab menu opens it.
+            var tab = workspace.Resolve<DockTabFactory>().CreateWindow(PropertiesTabInstaller.WindowId);
             try
             {
-                workspace.Resolve<InitializableManager>().Initialize();
                 workspace.Resolve<SelectionManager>().ToggleSelected(gate);
                 ticks.Update();
                 var panel = tab.TryGetFocusControl().gameObject;
@@ -130,6 +122,8 @@ namespace Mellevo.Tests
                 ticks.Update();
                 Assert.Empty(gate.Hinges);
                 Assert.Equal("0 Items", Named("txt_Count").text);
+                // The workspace's status bar tells the command and its undoing.
+                Assert.Equal(new[] { "Changed Hinges", "Undid 'Changed Hinges'" }, posted);
             }
             finally
             {
