@@ -1,12 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
 using ModestTree.Dalrelor.Unity;
+using ModestTree.DorriZa;
 using ModestTree.Mellevo;
+using ModestTree.NativeUtils;
+using ModestTree.Pipeline;
 using ModestTree.Util;
 using UniRx;
 using UnityEngine;
@@ -43,8 +49,11 @@ namespace Mellevo.Tests
             global.Bind<ILocalizer>().To<NullLocalizer>().AsSingle();
             UnityUtilInstaller.InstallFromResource(global);
             MguiInstaller.InstallFromResource(global);
+            // The global settings give the builder's scheme, as the player's global installer does.
+            global.BindInstance("").WithId("UiSchemeName").WhenInjectedInto<UiBuilderPrefab>();
             UiImporterInstaller.Install(global, null);
             UiImporterMguiInstaller.Install(global);
+            UiGenericControlFactoryInstaller.Install(global);
             global.BindInterfacesAndSelfTo<CursorManager>().AsSingle();
             global.BindInstance(new CursorManager.Settings());
             var workspace = global.CreateSubContainer();
@@ -55,25 +64,122 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void TheEditorWorkspaceTellsUndoneCommandsAndSignalledMessagesOnItsStatusBar()
+        public void ASignalledMessageIsToldOnTheWorkspacesStatusBar()
         {
             var workspace = InstallWorkspace();
-            // Every start-up part the workspace binds is built; the dock root's start needs the
-            // editor's exported window layouts (art this project does not hold), so only the status
-            // bar's undo teller is started.
-            workspace.ResolveAll<IInitializable>().OfType<StatusBarUndoRedoMessageHandler>().Single().Initialize();
             var posted = new List<string>();
             workspace.Resolve<StatusBar>().MessageStream.Subscribe(posted.Add);
-            var name = workspace.Resolve<Undoable<string>>();
 
-            using (workspace.Resolve<UndoWrapper>().Start("Rename"))
-            {
-                name.Value = "Door";
-            }
-            workspace.Resolve<UndoManager>().Undo();
             workspace.Resolve<SignalBus>().Fire(new StatusBarMessageSignal("Saved"));
 
-            Assert.Equal(new[] { "Rename", "Undid 'Rename'", "Saved" }, posted);
+            Assert.Equal(new[] { "Saved" }, posted);
+        }
+
+        [Serializable]
+        public class Hinge
+        {
+        }
+
+        public class Gate
+        {
+            [EditProperty]
+            public UndoableList<Hinge> Hinges;
+        }
+
+        [Fact]
+        public void AnItemAddedToAListPropertyInThePropertiesTabIsUndone()
+        {
+            var workspace = InstallWorkspace();
+            // The editor product installs the properties tab, and its settings asset, into its workspace.
+            ModestTree.Mellevo.PropertiesTester.PropertiesSettingsInstaller.InstallFromResource(workspace);
+            PropertiesTabInstaller.Install(workspace);
+            // Its own user complexity setting, which nothing here binds.
+            workspace.Bind<IUserComplexityProvider>().To<DummyComplexityProvider>().AsSingle();
+            var ticks = workspace.Resolve<TickableManager>();
+            var gate = new Gate { Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>() };
+            workspace.Resolve<InitializableManager>().Initialize();
+            var posted = new List<string>();
+            workspace.Resolve<StatusBar>().MessageStream.Subscribe(posted.Add);
+            // The tab is opened as the dock's add-tab menu opens it.
+            var tab = workspace.Resolve<DockTabFactory>().CreateWindow(PropertiesTabInstaller.WindowId);
+            try
+            {
+                workspace.Resolve<SelectionManager>().ToggleSelected(gate);
+                ticks.Update();
+                var panel = tab.TryGetFocusControl().gameObject;
+                MgText Named(string name) => panel.GetComponentsInChildren<MgText>().Single(x => x.name == name);
+                Assert.Equal("Hinges", Named("txt_Title").text);
+                Assert.Equal("0 Items", Named("txt_Count").text);
+
+                var add = panel.GetComponentsInChildren<MgButton>().Single(x => x.name == "btn_Add");
+                MgInputDispatcherUtil.Execute(add, MgControlEventsEnum.PointerClick,
+                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+                ticks.Update();
+                Assert.IsType<Hinge>(gate.Hinges.Single());
+                Assert.Equal("1 Items", Named("txt_Count").text);
+
+                workspace.Resolve<UndoManager>().Undo();
+                ticks.Update();
+                Assert.Empty(gate.Hinges);
+                Assert.Equal("0 Items", Named("txt_Count").text);
+                // The workspace's status bar tells the command and its undoing.
+                Assert.Equal(new[] { "Changed Hinges", "Undid 'Changed Hinges'" }, posted);
+            }
+            finally
+            {
+                ((IDisposable)tab).Dispose();
+                UnityEngine.Object.Destroy(workspace.Resolve<DockRoot>().ContentPanel.gameObject);
+                UnityEngine.Object.Destroy(workspace.ResolveId<MgCanvas>("WindowCanvas").gameObject);
+            }
+        }
+
+        [Fact]
+        public async Task TheFileBrowserOpensFromTheWorkspaceOnTheProjectFolderAndGivesTheClickedFile()
+        {
+            var project = Path.Combine(Path.GetTempPath(), "editor-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(project, "Scripts"));
+            File.WriteAllText(Path.Combine(project, "notes.txt"), "first lesson");
+            var workspace = InstallWorkspace();
+            // The editor's pipeline over its scene settings' project, as the editor installs it.
+            ProductSceneSettingsInstaller.Install(workspace);
+            workspace.Bind<INativeFileBrowser>().To<MockFileBrowser>().AsSingle();
+            TalsalioPipelineInstaller.Install(workspace, null, true);
+            var settings = workspace.Resolve<ProductSceneSettings>();
+            settings.Project.FileSystemProjectPath = project;
+            settings.Pipeline.ProjectKey = "0b6f2a3c-51d4-4e1a-9a52-7d2f3c1e8a10";
+            settings.Pipeline.ProjectTempPath = project + "-temp";
+            var pipeline = workspace.Resolve<PipelineWrapper>();
+            MgList list = null;
+            try
+            {
+                await pipeline.Facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+
+                // The pipeline asks for a file to open: the file browser shows the project's root.
+                var opening = workspace.Resolve<PipelinePromptUtil>().OpenProjectFile(
+                    new PipelineLog(), CancellationToken.None, "Open", null, null);
+                list = UnityEngine.Object.FindObjectsOfType<MgList>().Single(x => x.name == "FileList");
+                var rows = list.Rows;
+                FileBrowserPopup.FileBrowserEntry Entry(IMgListRowModel row) => ((FileBrowserPopup.RowController)row.Tags.MainTag).FileEntry;
+                Assert.Equal(new[] { "Scripts", "notes.txt" }, rows.Select(x => Entry(x).FileName));
+
+                ((MgControlEvents)rows.Single(x => Entry(x).FileName == "notes.txt").Events).TriggerEvent(MgControlEventsEnum.PointerClick,
+                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+                MgInputDispatcherUtil.Execute(list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"),
+                    MgControlEventsEnum.PointerClick, new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+
+                Assert.Equal("notes.txt", (await opening).LocalPath);
+            }
+            finally
+            {
+                // The popup's body goes under its window when the window manager lays it out.
+                if (list != null)
+                {
+                    UnityEngine.Object.Destroy(list.transform.root.gameObject);
+                }
+                pipeline.Dispose();
+                Directory.Delete(project, true);
+                Directory.Delete(project + "-temp", true);
+            }
         }
 
         [Fact]
