@@ -138,7 +138,8 @@ namespace ModestTree.Pipeline
 
         /// <summary>
         /// The default toolchain of content of a key: one per set of platforms that solves to the
-        /// same chain. Only valid toolchains are given.
+        /// same chain. Platforms with no importer get an invalid toolchain, so plain content is
+        /// scanned as a node without an import (and solved again on the next scan).
         /// </summary>
         public ToolchainInfo[] SolveDefaultToolchains(BindingKey inputBinding, PipelineConfiguration[] configs)
         {
@@ -147,23 +148,17 @@ namespace ModestTree.Pipeline
             foreach (var platform in PipelinePlatformsExtensions.UniquePlatforms)
             {
                 var toolchain = SolveToolchain(inputBinding, true, null, platform, null, configs, null, true);
-
-                if (!toolchain.IsValid)
-                {
-                    continue;
-                }
-
                 var same = result.FindIndex(x => BindingDeclaration.Comparer.Instance.Equals(x.Bindings, toolchain.Bindings));
 
                 if (same < 0)
                 {
-                    result.Add(new ToolchainInfo(platform, toolchain.Bindings, inputBinding, toolchain.OutputBindingKey, true));
+                    result.Add(new ToolchainInfo(platform, toolchain.Bindings, inputBinding, toolchain.OutputBindingKey, toolchain.IsValid));
                 }
                 else
                 {
                     var merged = result[same];
                     result[same] = new ToolchainInfo(
-                        merged.Platforms | platform, merged.Bindings, inputBinding, merged.OutputBindingKey, true);
+                        merged.Platforms | platform, merged.Bindings, inputBinding, merged.OutputBindingKey, merged.IsValid);
                 }
             }
 

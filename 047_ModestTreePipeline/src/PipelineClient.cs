@@ -253,7 +253,7 @@ namespace ModestTree.Pipeline
                 References = builder.References.ToArray(),
                 WorkingDirectory = builder.WorkingDirectory,
                 LastModified = DateTime.UtcNow,
-                Value = builder.OutputValue,
+                Value = builder.OutputBinding.IsValue ? builder.OutputValue : null,
                 DisplayName = builder.DisplayName,
                 Language = builder.Language,
             };

@@ -11,8 +11,9 @@ namespace ModestTree.Pipeline
     {
         readonly string _workingDirectory;
 
+        // A command's builder has no working directory of its own.
         public TempFileSystemProvider(string workingDirectory)
-            : base(workingDirectory)
+            : base(workingDirectory ?? "")
         {
             _workingDirectory = workingDirectory;
         }
