@@ -8,6 +8,11 @@ namespace ModestTree.Pipeline
 	{
 		ProductionInfo _production;
 
+		public EvaluatedManifest(System.Collections.Generic.List<Mellevo.FileManifestSource> sources, System.Collections.Generic.List<Mellevo.FileManifestEntry> files)
+			: base(sources, files, Mellevo.EntryKey.Empty, false)
+		{
+		}
+
 		public ProductionInfo Production 
 		{
 			get 

@@ -263,9 +263,11 @@ namespace ModestTree.Pipeline
             bool recursivePublish, PipelinePlatforms platform,
             PipelinePublishHandler applyCallback, PipelineRemotePathHandler remotePathCallback)
         {
-            var manifest = new FileManifest();
-            await Publish(log, cancel, manifest, buildPairs, platform, applyCallback);
-            manifest.Close(default(EntryKey), false);
+            var sources = new List<FileManifestSource>();
+            var files = new List<FileManifestEntry>();
+            var isValid = await Publish(log, cancel, sources, files, buildPairs, null, recursivePublish, platform, applyCallback, remotePathCallback);
+            var manifest = new FileManifest(sources, files, default(EntryKey), false);
+            manifest.Close(default(EntryKey), !isValid);
             return manifest;
         }
 
@@ -275,22 +277,72 @@ namespace ModestTree.Pipeline
             PipelinePublishHandler applyCallback, PipelineRemotePathHandler remotePathCallback)
         {
             var production = await ProcessEvaluate(log, cancel, node, toolchain, value);
-            var manifest = new EvaluatedManifest();
-            await Publish(log, cancel, manifest, buildPairs, platform, applyCallback);
+            var sources = new List<FileManifestSource>();
+            var files = new List<FileManifestEntry>();
+            var evaluated = new ProductionResolver.Result(node, toolchain, production);
+            await Publish(log, cancel, sources, files, buildPairs, evaluated, recursivePublish, platform, applyCallback, remotePathCallback);
+            var manifest = new EvaluatedManifest(sources, files);
             manifest.CloseValue(production, default(EntryKey), !production.IsValid);
             return manifest;
         }
 
-        async Task Publish(PipelineLog log, CancellationToken cancel, FileManifest manifest, PipelineBuildPair[] buildPairs,
-            PipelinePlatforms platform, PipelinePublishHandler applyCallback)
+        /// <summary>
+        /// Exports the pairs and lists each production in the manifest: its node as a source and
+        /// each file it exported as an entry, whose remote path the callback gives. With
+        /// recursivePublish, what the productions (and the evaluated one) depend on and refer to
+        /// is exported and listed too, once each. Returns whether every listed production is
+        /// valid.
+        /// </summary>
+        async Task<bool> Publish(PipelineLog log, CancellationToken cancel, List<FileManifestSource> sources, List<FileManifestEntry> files,
+            PipelineBuildPair[] buildPairs, ProductionResolver.Result? evaluated, bool recursivePublish, PipelinePlatforms platform,
+            PipelinePublishHandler applyCallback, PipelineRemotePathHandler remotePathCallback)
         {
-            foreach (var pair in buildPairs)
+            var results = new List<ProductionResolver.Result>();
+            foreach (var pair in buildPairs ?? new PipelineBuildPair[0])
             {
                 var toolchain = pair.Toolchain ?? pair.Node.SolveToolchain(platform);
                 pair.SelectedToolchain = toolchain;
-                var production = await ProcessExport(log, cancel, pair.Node, toolchain);
-                applyCallback?.Invoke(pair.Node, production);
+                results.Add(new ProductionResolver.Result(pair.Node, toolchain, await ProcessExport(log, cancel, pair.Node, toolchain)));
             }
+
+            if (recursivePublish)
+            {
+                var resolver = ProductionResolverFactory.Create(true, true, true);
+                foreach (var result in evaluated == null ? results.ToArray() : results.Append(evaluated.Value).ToArray())
+                {
+                    foreach (var dependency in result.Production.References.Concat(result.Production.Dependencies))
+                        await resolver.Include(log, cancel, result.Node, dependency, result.Production.Platforms);
+                }
+                results.AddRange(resolver.Results);
+            }
+
+            var published = new HashSet<ProductionInfo>();
+            var isValid = true;
+            foreach (var result in results.Where(cur => published.Add(cur.Production)))
+            {
+                var production = result.Production;
+                applyCallback?.Invoke(result.Node, production);
+                isValid &= production.IsValid;
+
+                var source = new FileManifestSource((SourceKey)production.AssetKey, (SourceKey)production.ProductionKey,
+                    PathUtil.NormalizeDirectorySeparators(result.Node.Path, '/'));
+                if (!sources.Contains(source))
+                    sources.Add(source);
+
+                var dependencies = production.Dependencies.Where(cur => cur.ProductionKey.HasValue).Select(cur => cur.ProductionKey.Value).ToArray();
+                foreach (var key in production.OutputKeys.Where(production.PathTable.ContainsKey))
+                {
+                    var fullPath = production.PathTable[key];
+                    var localPath = PathUtil.NormalizeDirectorySeparators(
+                        PathUtil.Combine(production.ProductionKey.ToString(), PathUtil.GetRelativePath(fullPath, production.WorkingDirectory)), '/');
+                    var info = new FileInfo(fullPath);
+                    files.Add(FileManifestEntry.CreateAssetEntry((EntryKey)key, source.AssetKey, localPath,
+                        remotePathCallback?.Invoke(localPath) ?? localPath, dependencies, info.LastWriteTimeUtc, info.Length,
+                        production.DisplayName, production.Language, production.IsValid));
+                }
+            }
+
+            return isValid;
         }
 
         /// <summary>

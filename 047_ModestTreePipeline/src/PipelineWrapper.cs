@@ -47,8 +47,10 @@ namespace ModestTree.Pipeline
 
         /// <summary>
         /// Project key, commit and temp path come from the scene's pipeline settings, the project
-        /// folder from its project settings. Plugins are left out when the settings say to ignore
-        /// them; debug delays are given in seconds and only taken when enabled.
+        /// folder from its project settings, the portal's address and sign-in token from its server
+        /// settings. Plugins are left out when the settings say to ignore them; the debug delays
+        /// that the pipeline reads (network, toolchain) are given in seconds and only taken when
+        /// enabled.
         /// </summary>
         public void CreateFromSceneSettings()
         {
@@ -61,6 +63,8 @@ namespace ModestTree.Pipeline
                 ProjectCommitHash = pipeline.ProjectCommit,
                 ProjectPath = _sceneSettings.Project.FileSystemProjectPath,
                 ProjectTempPath = pipeline.ProjectTempPath,
+                PortalServer = _sceneSettings.Server.ApiUrl,
+                ConnectionToken = _sceneSettings.Server.AccessToken,
                 PipelineServers = pipeline.BuildServers,
                 AutoCleanProductions = !pipeline.PreserveOldProductions,
                 PromptsUtil = _promptUtil,
@@ -81,9 +85,8 @@ namespace ModestTree.Pipeline
 
             if (pipeline.EnableDebugDelays)
             {
-                settings.DebugInitializationDelay = TimeSpan.FromSeconds(pipeline.DebugInitializationDelay);
                 settings.DebugNetworkDelay = TimeSpan.FromSeconds(pipeline.DebugNetworkDelay);
-                settings.DebugScanDelay = TimeSpan.FromSeconds(pipeline.DebugScanDelay);
+                settings.DebugToolchainDelay = TimeSpan.FromSeconds(pipeline.DebugToolchainDelay);
             }
 
             _facade = PipelineFacade.Create(settings);

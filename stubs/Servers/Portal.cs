@@ -2,10 +2,12 @@
 // PortalHelper sends, from the data folder and what clients did since start. Licence calls always
 // refuse.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -78,7 +80,10 @@ namespace Servers
             api.MapGet("projects/{id}/users", (HttpContext c, string id) => WithProject(c, data, id, (user, project) =>
                 Ok(new JsonArray(data.Users.Where(u => !u.IsGuest && data.CanSee(project, u)).Select(u => (JsonNode)u.Id).ToArray()))));
             api.MapGet("projects/{id}/contents", (HttpContext c, string id) => WithProject(c, data, id, (user, project) =>
-                Ok(Contents(c, data, id))));
+                Contents(c, data, project)));
+            api.MapGet("projects/{id}/contents/{**path}", (HttpContext c, string id, string path) => WithProject(c, data, id, (user, project) =>
+                Files(data, project, c.Request.Query["ref"]) is { } files && files.TryGetValue(path ?? "", out var bytes)
+                    ? Results.Bytes(bytes, "application/octet-stream") : Results.NotFound()));
             api.MapGet("projects/{id}/files/{**path}", (HttpContext c, string id, string path) => WithProject(c, data, id, (user, project) =>
                 ServeFile(data, id, path)));
             api.MapPost("projects/{id}/files", async c => await Write(c, await AddFile(c, data)));
@@ -610,11 +615,20 @@ namespace Servers
             return Results.NotFound();
         }
 
-        static JsonArray Contents(HttpContext context, Data data, string projectId)
+        // The files of each project's commits that a later commit replaced, by "<project id>/<commit>".
+        static readonly ConditionalWeakTable<Data, ConcurrentDictionary<string, SortedDictionary<string, byte[]>>> Replaced = new();
+
+        // A project's files at a commit: at its head (no ref, or the head's id) the data folder's
+        // files with those committed since start over them, at an earlier commit the files kept when
+        // it was replaced; null for a commit this server never had.
+        static SortedDictionary<string, byte[]> Files(Data data, JsonObject project, string commit)
         {
-            var result = new JsonArray();
+            var projectId = Data.Str(project, "id");
+            if (!string.IsNullOrEmpty(commit) && commit != Data.Str(project, "headCommit"))
+            {
+                return Replaced.GetOrCreateValue(data).TryGetValue(projectId + "/" + commit, out var kept) ? kept : null;
+            }
             var root = Path.Combine(data.ProjectFolder(projectId), "files");
-            var baseUrl = $"{context.Request.Scheme}://{context.Request.Host}{ApiPath}/projects/{projectId}/files/";
             var files = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
             if (Directory.Exists(root))
             {
@@ -627,6 +641,25 @@ namespace Servers
             {
                 files[pair.Key.Substring(projectId.Length + 1)] = pair.Value;
             }
+            return files;
+        }
+
+        // A file's id as a git host lists it: the SHA-1 of "blob <length>\0" and the file's bytes.
+        static string BlobSha(byte[] bytes)
+        {
+            return Sha1(Encoding.ASCII.GetBytes($"blob {bytes.Length}\0").Concat(bytes).ToArray());
+        }
+
+        static IResult Contents(HttpContext context, Data data, JsonObject project)
+        {
+            var result = new JsonArray();
+            var projectId = Data.Str(project, "id");
+            var baseUrl = $"{context.Request.Scheme}://{context.Request.Host}{ApiPath}/projects/{projectId}/files/";
+            var files = Files(data, project, context.Request.Query["ref"]);
+            if (files == null)
+            {
+                return Results.NotFound();
+            }
             foreach (var pair in files)
             {
                 result.Add(new JsonObject
@@ -635,12 +668,12 @@ namespace Servers
                     ["lfsSize"] = 0,
                     ["name"] = Path.GetFileName(pair.Key),
                     ["path"] = pair.Key,
-                    ["sha"] = Sha1(pair.Value),
+                    ["sha"] = BlobSha(pair.Value),
                     ["url"] = baseUrl + pair.Key,
                     ["gitUrl"] = baseUrl + pair.Key,
                 });
             }
-            return result;
+            return Ok(result);
         }
 
         static async Task<IResult> AddFile(HttpContext context, Data data)
@@ -690,6 +723,7 @@ namespace Servers
                 return Results.BadRequest();
             }
             var hash = new StringBuilder(Data.Str(project, "headCommit") ?? "");
+            Replaced.GetOrCreateValue(data)[projectId + "/" + hash] = Files(data, project, null);
             for (int i = 0; i < files.Count; i++)
             {
                 var bytes = await ReadAll(files[i]);
