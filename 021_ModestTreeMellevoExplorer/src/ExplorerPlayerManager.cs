@@ -94,7 +94,7 @@ namespace ModestTree.Mellevo.Explorer
             _signalBus.Subscribe<LoadFrontendSignal>(OnLoadFrontend);
             _signalBus.Subscribe<LoadLessonSignal>(OnLoadLesson);
             _signalBus.Subscribe<QuitSignal>(OnQuit);
-            _signalBus.Subscribe<ApplicationQuitSignal>(OnApplicationQuit);
+            _signalBus.Subscribe<ApplicationWantsToQuitSignal>(OnApplicationQuit);
 
             _explorerClient.SubscribeToCommand(CommandTypes.Lesson, OnLessonChanged);
         }
@@ -105,7 +105,7 @@ namespace ModestTree.Mellevo.Explorer
             _signalBus.Unsubscribe<LoadFrontendSignal>(OnLoadFrontend);
             _signalBus.Unsubscribe<LoadLessonSignal>(OnLoadLesson);
             _signalBus.Unsubscribe<QuitSignal>(OnQuit);
-            _signalBus.Unsubscribe<ApplicationQuitSignal>(OnApplicationQuit);
+            _signalBus.Unsubscribe<ApplicationWantsToQuitSignal>(OnApplicationQuit);
 
             _explorerClient.UnsubscribeFromCommand(CommandTypes.Lesson, OnLessonChanged);
 

@@ -134,6 +134,70 @@ namespace Mellevo.Tests
             }
         }
 
+        [Fact]
+        public void TheNavigationBarsExitConfirmedQuitsTheRunningProgram()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            try
+            {
+                // The program started; the user signs in on its log-in screen.
+                Program.Start("--apiUrl", servers.ApiUrl);
+                Until(() => Shown<MgInputField>("Username")).SetTextModified("alice");
+                Shown<MgInputField>("Password").SetTextModified("alice-pass");
+                Press(Shown<MgButton>("LoginButton"));
+
+                // Once the signed-in screens run, the navigation bar's Exit (a panel of its layout,
+                // which the frontend's view keeps), then Exit in the popup that asks.
+                var main = Array.Find(UnityEngine.Object.FindObjectsOfType<SceneContext>(), c => c.gameObject.scene.name == Program.MainScene).Container;
+                var navigation = Field(Field(Field(Field(main.Resolve<ExplorerPlayerManager>(), "_frontendFacade"), "_controller"), "_loginController"), "_navigationBarController");
+                var bar = Until(() => (NavigationBarController.SidebarButton)Field(navigation, "_currentSidebarButton") == NavigationBarController.SidebarButton.Projects
+                    ? ((System.Collections.Generic.List<NavigationBarView>)Field(navigation, "_activeViews")).Single() : null);
+                Press((Component)bar.Panel.ExitButton);
+                Press(Until(() => UnityEngine.Object.FindObjectsOfType<DialogOptionView>().FirstOrDefault(
+                    option => option.gameObject.activeInHierarchy && option.Label.text == "Exit")).Button);
+
+                Assert.NotNull(Until(() => PlayerLoop.QuitRequested ? "quit" : null));
+            }
+            finally
+            {
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.UserId = string.Empty;
+                typeof(PlayerLoop).GetProperty(nameof(PlayerLoop.QuitRequested)).SetValue(null, false);
+                Stop();
+            }
+        }
+
+        static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        static T Shown<T>(string name) where T : Component
+        {
+            return UnityEngine.Object.FindObjectsOfType<T>().FirstOrDefault(c => c.name == name && c.gameObject.activeInHierarchy);
+        }
+
+        // Runs frames until the program shows what is looked for.
+        static T Until<T>(Func<T> find) where T : class
+        {
+            var clock = Stopwatch.StartNew();
+            T found;
+            while ((found = find()) == null && clock.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(1);
+            }
+            return Assert.IsAssignableFrom<T>(found);
+        }
+
+        // As the input system dispatches a left click on a control.
+        static void Press(Component target)
+        {
+            var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
+            click.SetEventTarget(target);
+            target.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+        }
+
         // The frontend's container as the runner scene makes it for the frontend facade: the
         // project-wide context from the program's own start, the runner's services, and
         // ExplorerPlayerFrontendInstaller in a subcontainer.
