@@ -62,6 +62,8 @@ namespace ModestTree.Mellevo.Explorer
             string roomId,
             CancellationToken token)
         {
+            _sceneSettings.Server.MultiplayerRoomId = roomId;
+            _sceneSettings.Server.OnlineProjectId = projectModel.OnlineId;
             ShowClickBlocker();
 
             await _vrSelectionHandler.AwaitCurrentDetectionTask();

@@ -104,15 +104,25 @@ namespace Mellevo.Tests
             ApiHelper.UserId = Frames(portal.GetCurrentUser(ApiHelper.AccessToken)).id;
         }
 
-        // The program started, alice signed in and in the room she hosts for her project, alone.
+        // The program started, alice signed in, and the room she hosts for her project, alone, entered
+        // through the frontend's launch, which the licence check then refuses.
         static DiContainer StartInAliceRoom(string apiUrl)
         {
             var main = StartToTheMainScene(apiUrl);
             var portal = main.Resolve<PortalHelper>();
             SignIn(portal, "alice", "alice-pass");
             var project = Frames(portal.GetUserProjectsAndPublishes(PortalHelper.JobType.XplorerPublish))[0].Project;
-            main.Resolve<ProductSceneSettings>().Server.MultiplayerRoomId = Frames(portal.CreateRoom(int.Parse(project.Id), new string[0], "Intro")).id;
+            var room = Frames(portal.CreateRoom(int.Parse(project.Id), new string[0], "Intro")).id;
+            var frontend = Field(Field(main.Resolve<ExplorerPlayerManager>(), "_frontendFacade"), "_controller");
+            var local = ((ProjectsHelper)Field(frontend, "_projectsHelper")).CreateTempLocalProject(Directory.CreateTempSubdirectory().FullName);
+            local.OnlineId = project.Id;
+            Assert.False(Frames(((LaunchController)Field(frontend, "_launchController")).TryLaunchMultiplayer(local, room, System.Threading.CancellationToken.None)));
             return main;
+        }
+
+        static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
         }
 
         [Fact]
