@@ -83,7 +83,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // Both links need a sharedlink; if either lacks one the change is ignored without
             // restarting.
-            if (oldOptions.TryGetValue("sharedlink", out var oldSharedLink) &&
+            if (oldOptions != null && oldOptions.TryGetValue("sharedlink", out var oldSharedLink) &&
                 options.TryGetValue("sharedlink", out var newSharedLink))
             {
                 // If we need to change states or lesson

@@ -59,7 +59,8 @@ namespace UnityEngine
             }
         }
 
-        // The engine's serializer leaves no serialized field of a serializable class, list or array null.
+        // The engine's serializer leaves no serialized field of a serializable class, list or array null
+        // (a dictionary it does not serialize: it stays null).
         internal static void FillDefaults(object target)
         {
             foreach (var f in SerializedFields(target.GetType()))
@@ -69,7 +70,7 @@ namespace UnityEngine
                 if (type == typeof(string)) f.SetValue(target, "");
                 else if (type.IsArray) f.SetValue(target, Array.CreateInstance(type.GetElementType(), 0));
                 else if (typeof(IList).IsAssignableFrom(type) && type.IsGenericType && !type.IsInterface) f.SetValue(target, Activator.CreateInstance(type));
-                else if (type.IsClass && !type.IsAbstract && !typeof(Object).IsAssignableFrom(type) && type.IsDefined(typeof(SerializableAttribute), false)
+                else if (type.IsClass && !type.IsAbstract && !typeof(Object).IsAssignableFrom(type) && !typeof(IDictionary).IsAssignableFrom(type) && type.IsDefined(typeof(SerializableAttribute), false)
                          && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
                 {
                     var value = Activator.CreateInstance(type, true);

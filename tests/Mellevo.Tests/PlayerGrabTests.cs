@@ -65,15 +65,14 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void ADeepLinkToAnotherStateOfTheOpenLessonMovesThePlayerThere()
+        public void ADeepLinkInALessonEnteredWithoutOneIsReparsedAndReloadsTheEntryScene()
         {
             var engine = State("Engine");
             using var built = BuildPlayer(MakeLesson(State("Intro"), engine));
             var settings = built.Resolve<ProductSceneSettings>();
             var apiUrl = ApiHelper.ApiUrl;
-            // The player was launched from a shared link.
-            settings.DeepLink.Options = new System.Collections.Generic.Dictionary<string, string> { { "sharedlink", "ABC" } };
-            // The link then reloads the entry scene through the loading scene (left blank here).
+            // Entered without a link (no link's options to compare the new one's with), the lesson
+            // leaves the link to the entry scene, reloaded through the loading scene (blank here).
             UnityEngine.SceneManagement.SceneManager.RegisterScene("LoadingScene", null);
             try
             {
@@ -83,10 +82,13 @@ namespace Mellevo.Tests
                 // The player takes deep links once its loading screen is closed, as the notifier
                 // closes it when a shared session's commands are caught up.
                 built.Resolve<ExplorerLoadingScreenNotifier>().CloseLoadScreen();
-                built.Resolve<DeepLinkHandler>().ActivateManually(settings.GetDeepLinkProtocol() + "://portal.example/?sharedlink=ABC&lesson="
-                    + built.LessonSourceKey + "&state=" + engine.Id);
+                var link = settings.GetDeepLinkProtocol() + "://portal.example/?sharedlink=ABC&lesson=" + built.LessonSourceKey + "&state=" + engine.Id;
+                built.Resolve<DeepLinkHandler>().ActivateManually(link);
 
-                Assert.Equal("Engine", built.Resolve<StateManager>().ActiveState.Name);
+                // The link's options reach the scene settings and the parser, whose reload follows.
+                Assert.Equal("ABC", settings.DeepLink.Options["sharedlink"]);
+                Assert.True(((CommandLineOptions)built.Resolve<ICommandLineParser>().Options).IsDeepLink);
+                Assert.Equal("Intro", built.Resolve<StateManager>().ActiveState.Name);
                 // The reload runs in this test's frames, not in a later test's (whose objects it
                 // would destroy).
                 for (var frame = 0; frame < 100 && UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != "LoadingScene"; frame++)
