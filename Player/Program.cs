@@ -66,10 +66,18 @@ namespace Mellevo.Player
             ProjectContext.DefaultScriptableObjectInstallers.Add(
                 ScriptableObject.CreateInstance<ExplorerPlayerProjectWideInstaller>());
             // In the editor's play mode (this build) the parser reads the command line from a field
-            // of the global installer asset; the host hands it the program's own arguments.
+            // of the global installer asset when the entry scene first asks for it, once that scene
+            // has set the product whose link protocol it checks. The host hands it the program's own
+            // arguments (not its --frames and --product): one (a link is one) through that field,
+            // more at once, as they are never a link.
+            var own = arguments.Where((argument, i) => !IsHostOption(arguments, i) && (i == 0 || !IsHostOption(arguments, i - 1))).ToArray();
             if (ProjectContext.Instance.Container.Resolve<ICommandLineParser>() is EditorCommandLineParser parser)
             {
-                parser.ParseArguments(new[] { "" }.Concat(arguments).ToArray());
+                ProjectContext.Instance.Container.Resolve<EditorCommandLineParser.Settings>().Arguments = own.Length == 1 ? own[0] : string.Empty;
+                if (own.Length > 1)
+                {
+                    parser.ParseArguments(new[] { "" }.Concat(own).ToArray());
+                }
             }
 
             RegisterScene(EntryScene, "ModestTree.Mellevo.ProductConfigurationInstaller", "ModestTree.Mellevo.CommonConfigurationInstaller");
@@ -81,6 +89,8 @@ namespace Mellevo.Player
 
             SceneManager.LoadScene(Application.productName == ClientTester ? ClientTesterScene : EntryScene);
         }
+
+        static bool IsHostOption(string[] arguments, int i) => arguments[i] == "--frames" || arguments[i] == "--product";
 
         // The asset parts that the code looks up by name, as the engine's asset files give them:
         // the loading panel prefab's parts, listed on its UI mock.

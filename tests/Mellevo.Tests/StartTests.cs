@@ -48,6 +48,34 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void ADeepLinkGivenAsTheProgramsArgumentReachesTheSceneSettings()
+        {
+            var apiUrl = ApiHelper.ApiUrl;
+            try
+            {
+                // As the system starts the program for a link, the host's frame count beside it.
+                Program.Start("xplorerplayer://127.0.0.1/?sharedlink=SAMPLELINK", "--frames", "600");
+                for (var frame = 0; frame < 200 && SceneManager.GetActiveScene().name != Program.MainScene; frame++)
+                {
+                    PlayerLoop.RunFrame();
+                }
+
+                // The entry scene read the link: its options, and the portal at the link's host.
+                var settings = ProjectContext.Instance.Container.Resolve<ProductSceneSettings>();
+                Assert.True(settings.DeepLink.IsDeepLink);
+                Assert.Equal("SAMPLELINK", settings.DeepLink.Options["sharedlink"]);
+                Assert.Equal("https://127.0.0.1/api/v1", settings.Server.ApiUrl);
+            }
+            finally
+            {
+                // The global installer asset's field held the link for the parser.
+                ProjectContext.Instance.Container.Resolve<EditorCommandLineParser.Settings>().Arguments = string.Empty;
+                ApiHelper.ApiUrl = apiUrl;
+                FrontendTests.Stop();
+            }
+        }
+
+        [Fact]
         public void TheFrontendAsksThePortalGivenAtLaunchForItsFeaturesAndShowsTheLogInScreenFirst()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
