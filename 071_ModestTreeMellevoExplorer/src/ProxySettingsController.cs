@@ -153,7 +153,7 @@ namespace ModestTree.Mellevo.Explorer
             proxy.Username = _proxyUsername;
             proxy.Password = _proxyPassword;
             proxy.DisableCertPinning = _disableCertPinning;
-            _jsonWebServiceProxy.SaveProxyDetails(proxy.Url, proxy.Username, proxy.Password);
+            _jsonWebServiceProxy.SaveProxyDetails(proxy.Url, proxy.Username, proxy.Password, proxy.DisableCertPinning);
 
             Hide();
         }

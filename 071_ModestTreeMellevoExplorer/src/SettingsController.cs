@@ -718,7 +718,7 @@ namespace ModestTree.Mellevo.Explorer
 			_sceneSettings.Proxy.Password = _proxyPassword;
 			_sceneSettings.Proxy.DisableCertPinning = _disableCertPinning;
 
-			_jsonWebServiceProxy.SaveProxyDetails(_sceneSettings.Proxy.Url, _sceneSettings.Proxy.Username, _sceneSettings.Proxy.Password);
+			_jsonWebServiceProxy.SaveProxyDetails(_sceneSettings.Proxy.Url, _sceneSettings.Proxy.Username, _sceneSettings.Proxy.Password, _sceneSettings.Proxy.DisableCertPinning);
 		}
 	}
 }

@@ -86,6 +86,7 @@ namespace Mellevo.Tests
                 Type(view.Panel.ProxyPort, "3128");
                 Type(view.Panel.ProxyUsername, "carol");
                 Type(view.Panel.ProxyPassword, "carol-pass");
+                view.Panel.CertificatePinToggle.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
                 Press(view.Panel.ContinueButton);
                 RunUntil(() => !view.Panel.Root.gameObject.activeInHierarchy);
 
@@ -93,10 +94,12 @@ namespace Mellevo.Tests
                 Assert.Equal("127.0.0.1:3128", webService.GetSavedProxyUrl());
                 Assert.Equal("carol", webService.GetSavedProxyUsername());
                 Assert.Equal("carol-pass", webService.GetSavedProxyPassword());
+                Assert.True(frontend.Resolve<ProductSceneSettings>().Proxy.DisableCertPinning);
+                Assert.True(new SavedSettingsHelper(frontend.Resolve<SavedSettingsHelper>().FilePath).GetSettings().Proxy.DisableCertPinning);
             }
             finally
             {
-                webService.SaveProxyDetails(null, null, null);
+                webService.SaveProxyDetails(null, null, null, false);
                 stop.Cancel();
                 view.Dispose();
                 serverView.Dispose();

@@ -79,6 +79,7 @@ namespace ModestTree.Util
             public string Username;
             // Encrypted by the caller.
             public string Password;
+            public bool DisableCertPinning;
         }
     }
 }

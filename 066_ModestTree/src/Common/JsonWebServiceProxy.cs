@@ -304,7 +304,7 @@ namespace ModestTree.Common
             return requestInfo;
         }
 
-        public void SaveProxyDetails(string proxyUrl, string proxyUsername, string proxyPassword)
+        public void SaveProxyDetails(string proxyUrl, string proxyUsername, string proxyPassword, bool disableCertPinning)
         {
             var settings = _savedSettingsHelper.GetSettings();
 
@@ -313,6 +313,7 @@ namespace ModestTree.Common
             // An empty or null password is stored as an empty string, never encrypted.
             // GetSavedProxyPassword relies on this to skip decryption.
             settings.Proxy.Password = string.IsNullOrEmpty(proxyPassword) ? "" : _stringEncryptor.Encrypt(proxyPassword);
+            settings.Proxy.DisableCertPinning = disableCertPinning;
 
             _savedSettingsHelper.SaveSettings();
         }
@@ -623,9 +624,10 @@ namespace ModestTree.Common
                     throw Assert.CreateException($"HttpRequest sender of type '{sender.GetType()}' is not supported");
             }
                 
-            // Only hosts that ApiHelper reports as pinned are checked against PinnedCerts. Other
-            // hosts pass whenever the standard validation reported no errors.
-            return !ApiHelper.IsDomainPinned(host) 
+            // Only hosts that ApiHelper reports as pinned are checked against PinnedCerts, and none
+            // when the proxy settings disable pinning. Other hosts pass whenever the standard
+            // validation reported no errors.
+            return _sceneSettings.Proxy.DisableCertPinning || !ApiHelper.IsDomainPinned(host) 
                    || JsonWebServiceProxy.PinnedCerts.Contains(certificate.GetPublicKeyString());
         }
         

@@ -18,7 +18,8 @@ namespace ModestTree.Common
 {
     /// <summary>
     /// Unity transport for the JSON service proxy. Every request gets the version and product
-    /// headers, and gets certificate pinning when the URL's host is on the pinned list.
+    /// headers, and gets certificate pinning when the URL's host is on the pinned list and the proxy
+    /// settings do not disable pinning.
     /// </summary>
     public class JsonWebServiceProxyUnity : JsonWebServiceProxy
     {
@@ -353,7 +354,8 @@ namespace ModestTree.Common
         }
 
         /// <summary>
-        /// Any malformed or relative URL counts as not pinned instead of throwing.
+        /// Any malformed or relative URL counts as not pinned instead of throwing, and every URL
+        /// while the proxy settings disable pinning.
         /// </summary>
         private bool IsUrlHostnameCertificatePinned(string url)
         {
@@ -361,7 +363,7 @@ namespace ModestTree.Common
             {
                 string hostname = new Uri(url).Host;
                 var isDomainPinned = ApiHelper.IsDomainPinned(hostname);
-                return isDomainPinned;
+                return isDomainPinned && !_sceneSettings.Proxy.DisableCertPinning;
             }
             catch (Exception)
             {

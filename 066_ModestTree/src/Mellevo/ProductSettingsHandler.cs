@@ -407,6 +407,7 @@ namespace ModestTree.Mellevo
             ApplySetting(ref settings.Proxy.Url, _jsonWebServiceProxy.GetSavedProxyUrl());
             ApplySetting(ref settings.Proxy.Username, _jsonWebServiceProxy.GetSavedProxyUsername());
             ApplySetting(ref settings.Proxy.Password, _jsonWebServiceProxy.GetSavedProxyPassword());
+            settings.Proxy.DisableCertPinning = _settingsHelper.GetSettings().Proxy.DisableCertPinning;
         }
 
         void ApplyEntryPointSettings(ProductSceneSettings settings)
