@@ -115,7 +115,7 @@ namespace ModestTree.Mellevo.Explorer
             UnloadFrontend();
         }
 
-        public void LoadLesson(Guid assetKey)
+        public void LoadLesson(Guid assetKey, StateId? stateId = null)
         {
             // UnloadPlayer also copes with a null facade; this check only skips the teardown when
             // nothing is running.
@@ -126,7 +126,7 @@ namespace ModestTree.Mellevo.Explorer
             UnloadFrontend();
 
             // The load runs as a coroutine-style task, so this returns before the lesson is ready.
-            _asyncProcessor.Process(LoadLessonInternal(assetKey));
+            _asyncProcessor.Process(LoadLessonInternal(assetKey, stateId));
         }
 
         /// <summary>
@@ -185,6 +185,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 settings.Frontend.PromptForLesson = true;
             }
+            settings.Frontend.ClearDeepLink = signal.ClearDeepLink;
             LoadFrontend();
         }
 
@@ -219,7 +220,7 @@ namespace ModestTree.Mellevo.Explorer
                 UnloadPlayer();
             }
 
-            LoadLesson(signal.LessonKey);
+            LoadLesson(signal.LessonKey, signal.StateId);
         }
 
         private void OnQuit(QuitSignal signal)
@@ -281,7 +282,7 @@ namespace ModestTree.Mellevo.Explorer
             _modelHandle = null;
         }
 
-        private async Task LoadLessonInternal(Guid lessonAssetKey)
+        private async Task LoadLessonInternal(Guid lessonAssetKey, StateId? stateId)
         {
             try
             {
@@ -346,7 +347,7 @@ namespace ModestTree.Mellevo.Explorer
                 }
                 var runtime = await _teakAssemblyLoader.CreateRuntime();
 
-                await _playerFacade.InitPlayer(lessonAssetKey, null, new System.Collections.Generic.Dictionary<ModelLoadResult, int> { { _modelHandle.LoadContent, 0 } }, runtime, _publishHandle.LoadContent, _projectManifest, default);
+                await _playerFacade.InitPlayer(lessonAssetKey, stateId, new System.Collections.Generic.Dictionary<ModelLoadResult, int> { { _modelHandle.LoadContent, 0 } }, runtime, _publishHandle.LoadContent, _projectManifest, default);
 
                 // The keys are recorded only after InitPlayer succeeds; a failed load leaves the
                 // previous keys in place.

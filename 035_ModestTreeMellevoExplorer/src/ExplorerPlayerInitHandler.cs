@@ -12,6 +12,7 @@ namespace ModestTree.Mellevo.Explorer
 
     public class ExplorerPlayerInitHandler : IExplorerPlayerInitHander, IDisposable
     {
+        readonly ExplorerLoadingScreenNotifier _explorerLoadingScreenNotifier;
         readonly ExplorerPlayerDeepLinkHandler _explorerPlayerDeepLinkHandler;
         readonly PlayerUiVisibilityController _playerUiVisibilityController;
         readonly ModelExpanderController _modelExpanderController;
@@ -39,6 +40,7 @@ namespace ModestTree.Mellevo.Explorer
         readonly ReactiveProperty<bool> _isCleanedUp = new ReactiveProperty<bool>();
 
         public ExplorerPlayerInitHandler(
+            ExplorerLoadingScreenNotifier explorerLoadingScreenNotifier,
             ExplorerPlayerDeepLinkHandler explorerPlayerDeepLinkHandler,
             PlayerUiVisibilityController playerUiVisibilityController,
             ModelExpanderController modelExpanderController,
@@ -62,6 +64,7 @@ namespace ModestTree.Mellevo.Explorer
             IVoipClient voipClient,
             SignalBus signalBus)
         {
+            _explorerLoadingScreenNotifier = explorerLoadingScreenNotifier;
             _explorerPlayerDeepLinkHandler = explorerPlayerDeepLinkHandler;
             _playerUiVisibilityController = playerUiVisibilityController;
             _modelExpanderController = modelExpanderController;
@@ -216,6 +219,7 @@ namespace ModestTree.Mellevo.Explorer
                 token.ThrowIfCancellationRequested();
             }
 
+            _explorerLoadingScreenNotifier.CloseLoadScreen();
             // Voice is enabled only after catch-up, and muted again in CleanupPlayer.
             _voipClient.Undeafen();
 

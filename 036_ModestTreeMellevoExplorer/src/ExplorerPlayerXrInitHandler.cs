@@ -20,6 +20,7 @@ namespace ModestTree.Mellevo.Explorer
 		readonly ReactiveProperty<bool> _isLoaded = new ReactiveProperty<bool>();
 		readonly ReactiveProperty<bool> _isCleanedUp = new ReactiveProperty<bool>();
 		readonly ExplorerLoadingScreenNotifier _explorerLoadingScreenNotifier;
+		readonly ExplorerPlayerDeepLinkHandler _explorerPlayerDeepLinkHandler;
 		readonly PlayerUiVisibilityController _playerUiVisibilityController;
 		readonly ExplorerXrInteractionHandler _explorerXrInteractionHandler;
 		readonly ExplorerXrTeleportHandler _explorerXrTeleportHandler;
@@ -46,6 +47,7 @@ namespace ModestTree.Mellevo.Explorer
 
 		public ExplorerPlayerXrInitHandler(
 			ExplorerLoadingScreenNotifier explorerLoadingScreenNotifier,
+			ExplorerPlayerDeepLinkHandler explorerPlayerDeepLinkHandler,
 			PlayerUiVisibilityController playerUiVisibilityController,
 			ExplorerXrInteractionHandler explorerXrInteractionHandler,
 			ExplorerXrTeleportHandler explorerXrTeleportHandler,
@@ -71,6 +73,7 @@ namespace ModestTree.Mellevo.Explorer
 			SignalBus signalBus)
 		{
 			_explorerLoadingScreenNotifier = explorerLoadingScreenNotifier;
+			_explorerPlayerDeepLinkHandler = explorerPlayerDeepLinkHandler;
 			_playerUiVisibilityController = playerUiVisibilityController;
 			_explorerXrInteractionHandler = explorerXrInteractionHandler;
 			_explorerXrTeleportHandler = explorerXrTeleportHandler;
@@ -132,6 +135,7 @@ namespace ModestTree.Mellevo.Explorer
 
 			_modelManager.Reinitialize(modelResults);
 			_sceneManager.Reinitialize();
+			_explorerPlayerDeepLinkHandler.Reinitialize(lessonAssetKey, publishData, projectManifest);
 
 			_teakExecutionManager.StartPlayer(runtime);
 			_highlightManager.Reinitialize();

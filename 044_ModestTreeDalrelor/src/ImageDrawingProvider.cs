@@ -57,6 +57,22 @@ namespace ModestTree.Dalrelor
 			_canvas = canvas;
 			
 			_textureDrawOptions = new TextureDrawOptions();
+
+			SetPointsForShapes();
+			imageAnnotationsView.FreeDrawToggle.Events.PointerClick.Subscribe(OnFreeDrawClick).AddTo(this);
+			imageAnnotationsView.RectangleToggle.Events.PointerClick.Subscribe(OnRectangleClick).AddTo(this);
+			imageAnnotationsView.EllipseToggle.Events.PointerClick.Subscribe(OnEllipseClick).AddTo(this);
+			imageAnnotationsView.ArrowToggle.Events.PointerClick.Subscribe(OnArrowClick).AddTo(this);
+			imageAnnotationsView.DrawingPanel.Events.DragSourceStart.Subscribe(OnDragStart).AddTo(this);
+			imageAnnotationsView.DrawingPanel.Events.DragSourceTick.Subscribe(OnDragTick).AddTo(this);
+			imageAnnotationsView.DrawingPanel.Events.DragSourceEnd.Subscribe(_ => OnDragEnd()).AddTo(this);
+			imageAnnotationsView.ColorButton.ColorChangeStream.Subscribe(OnColorChanged).AddTo(this);
+			imageAnnotationsView.LineThicknessSlider.ValueChangeStream.Subscribe(OnLineWidthChange).AddTo(this);
+			imageAnnotationsView.LineThicknessToggle.ValueChangeStream.Subscribe(OnLineThicknessToggled).AddTo(this);
+			imageAnnotationsView.ZoomInOutToggle.ValueChangeStream.Subscribe(OnZoomInOutToggled).AddTo(this);
+			imageAnnotationsView.DeleteButton.Events.ControlPress.Subscribe(_ => OnDeleteAllClick()).AddTo(this);
+			imageAnnotationsView.UndoButton.Events.ControlPress.Subscribe(_ => _undoStream.OnNext(Unit.Default)).AddTo(this);
+			imageAnnotationsView.RedoButton.Events.ControlPress.Subscribe(_ => _redoStream.OnNext(Unit.Default)).AddTo(this);
 		}
 
 		public IMgRawImage ImageLayer
