@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using ModestTree.Util;
 using UnityEngine;
+using UnityEngine.UI;
 using Zenject;
 
 namespace ModestTree.Dalrelor
@@ -19,12 +20,12 @@ namespace ModestTree.Dalrelor
         class GraphicRaycastHitInfo : IDisposable
         {
             public static readonly StaticMemoryPool
-                <MgGraphic, Vector2, GraphicRaycastHitInfo> Pool
-                    = new StaticMemoryPool<MgGraphic, Vector2, GraphicRaycastHitInfo>(
+                <Graphic, Vector2, GraphicRaycastHitInfo> Pool
+                    = new StaticMemoryPool<Graphic, Vector2, GraphicRaycastHitInfo>(
                         OnSpawned, OnDespawned);
 
             static void OnSpawned(
-                MgGraphic graphic, Vector2 normalizedHitPos,
+                Graphic graphic, Vector2 normalizedHitPos,
                 GraphicRaycastHitInfo that)
             {
                 that.Graphic = graphic;
@@ -37,7 +38,7 @@ namespace ModestTree.Dalrelor
                 that.NormalizedHitPos = Vector2.zero;
             }
 
-            public MgGraphic Graphic
+            public Graphic Graphic
             {
                 get; private set;
             }
@@ -214,15 +215,14 @@ namespace ModestTree.Dalrelor
             MgRaycastHit parentHit,
             List<RaycastControlHitInfo> buffer)
         {
-            // Each graphic must yield exactly one control that is itself an MgGraphic, and that
-            // control must be the graphic itself.
+            // Each graphic must yield exactly one control that is its own: the MgMonoControl beside
+            // it (its MonoControl), added on first hit.
             var hasFoundParent = false;
-
-            foreach (var control in graphicHit.Graphic.MonoControl.gameObject.GetComponents<MgMonoControl>())
+            var graphicControl = graphicHit.Graphic.gameObject.GetOrAddComp<MgMonoControl>();
+            foreach (var control in graphicControl.gameObject.GetComponents<MgMonoControl>())
             {
-                if (control == graphicHit.Graphic.MonoControl)
+                if (control == graphicControl)
                 {
-                    Assert.IsEqual(control, (MgMonoControl)graphicHit.Graphic);
                     Assert.That(!hasFoundParent);
                     hasFoundParent = true;
                 }
@@ -254,7 +254,7 @@ namespace ModestTree.Dalrelor
 
                 // The rect is flattened into canvas space so rotated or nested rects can be tested
                 // with a plain 0..1 range check.
-                var rectTransform = _canvas.CoordHelper.FlattenRectTransform(graphic.RectTransform);
+                var rectTransform = _canvas.CoordHelper.FlattenRectTransform(graphic.rectTransform);
                 var normalizedHitPos = rectTransform.GetNormalizedLocalPosition(rayCanvasPos);
 
                 if (normalizedHitPos.x >= 0f && normalizedHitPos.x <= 1f
@@ -262,7 +262,7 @@ namespace ModestTree.Dalrelor
                 {
                     // The cheap rect-bounds check runs first; IsValidRaycast is only called for
                     // points already inside the rect.
-                    if (graphic.IsValidRaycast(rayCanvasPos))
+                    if (graphic is MgGraphic mgGraphic ? mgGraphic.IsValidRaycast(rayCanvasPos) : graphic.raycastTarget)
                     {
                         buffer.Add(GraphicRaycastHitInfo.Pool.Spawn(graphic, normalizedHitPos));
                     }

@@ -32,4 +32,16 @@ namespace ModestTree.Dalrelor
     public class MgDragDropEventArgs : MgDragEventArgs, IMgDragDropArgs
     {
     }
+
+    public class MgDragEnterEventArgs : MgDragEventArgs, IMgDragEnterArgs
+    {
+        public void AcceptDragData(bool accepted = true)
+        {
+            this.SetDragDataStatus(accepted);
+        }
+    }
+
+    public class MgDragExitEventArgs : MgDragEventArgs, IMgDragExitArgs
+    {
+    }
 }

@@ -25,6 +25,11 @@ namespace ModestTree.Dalrelor
         IMgPointerStateProvider _pointerProvider;
         readonly MgPointerInfo _pointerInfo = new MgPointerInfo();
         readonly EventBubbleChain _pointerBubbleChain = new EventBubbleChain();
+        readonly EventBubbleChain _pointerEnterChain = new EventBubbleChain();
+        readonly EventBubbleChain _dragEnterChain = new EventBubbleChain();
+        object _lastOfferedArgs;
+        GameObject _pointerOver;
+        GameObject _pointerEnterTarget;
 
         public CursorManager CursorManager => _cursorManager;
 
@@ -92,6 +97,9 @@ namespace ModestTree.Dalrelor
         {
             var eventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(EventSystem.current);
             eventData.allRaycastHits.AddRange(args.AllRaycastHits);
+            eventData.position = args.Mouse.ScreenPosition;
+            eventData.button = button == MouseButtons.Right ? PointerEventData.InputButton.Right
+                : button == MouseButtons.Middle ? PointerEventData.InputButton.Middle : PointerEventData.InputButton.Left;
             pointerArgs.RawEventData = eventData;
             pointerArgs.PointerScreenPosition = args.Mouse.ScreenPosition;
             pointerArgs.Button = button;
@@ -150,10 +158,146 @@ namespace ModestTree.Dalrelor
             PointerArgs(dragArgs, args, args.Button);
             dragArgs.DragSource = source.gameObject.TryGetControl();
             dragArgs.DragData = args.DragData;
-            MgInputDispatcherUtil.Execute(source, kind, dragArgs);
+            _previewEvents?.TriggerEvent(kind, dragArgs);
+            if (!dragArgs.IsUsed)
+            {
+                MgInputDispatcherUtil.Execute(source, kind, dragArgs);
+            }
             if (dragArgs.IsUsed)
             {
                 use?.Invoke(dragArgs);
+            }
+        }
+
+        /// <summary>
+        /// The pointer's presses, clicks, wheel, hover and drag-over found here reach the newer event
+        /// sets too, once each (the older events are offered control by control): PreviewEvents
+        /// first, then the objects under the pointer from the innermost out
+        /// (MgInputDispatcherUtil.ExecuteHierarchy). Used there, the older event counts as used by the
+        /// control it was offered to, and goes no further (nor to FallbackEvents).
+        /// </summary>
+        [Inject]
+        void RaisePointerEventsOnControlEvents()
+        {
+            AllControlEvents.MouseDown += args =>
+            {
+                var down = new MgPointerDownArgs();
+                if (IsFirstOffer(args) && RaisePointer(down, MgControlEventsEnum.PointerDown, args, args.Button, GetEventBubbleChain()))
+                {
+                    var eventData = (Internal.IPointerEventData)down.RawEventData;
+                    if (eventData.pendingDrag)
+                    {
+                        args.UseForDrag(eventData.pendingDragData);
+                    }
+                    else
+                    {
+                        args.Use();
+                    }
+                }
+            };
+            AllControlEvents.MouseUp += args => RaisePointer(new MgPointerUpArgs(), MgControlEventsEnum.PointerUp, args, args.Button, GetEventBubbleChain());
+            AllControlEvents.MouseClick += args => RaiseUsable(args, new MgPointerClickArgs(), MgControlEventsEnum.PointerClick, args.Button, args.Use);
+            AllControlEvents.MouseDoubleClick += args => RaiseUsable(args, new MgPointerClickArgs { IsDoubleClick = true },
+                MgControlEventsEnum.PointerClick, args.Button, args.Use);
+            AllControlEvents.MouseWheel += args => RaiseUsable(args, new MgScrollEventArgs { ScrollDelta = args.WheelDelta },
+                MgControlEventsEnum.ScrollEvent, MouseButtons.None, args.Use);
+            AllControlEvents.MouseEnter += args =>
+            {
+                if (IsFirstOffer(args))
+                {
+                    RaisePointerEnterExit(args);
+                }
+            };
+            AllControlEvents.DragEnter += args =>
+            {
+                if (IsFirstOffer(args) && RaisePointer(DragArgs(new MgDragEnterEventArgs(), args), MgControlEventsEnum.DragDestEnter, args, args.Button, GetEventBubbleChain()))
+                {
+                    _dragEnterChain.CopyFrom(_pointerBubbleChain);
+                    args.Use();
+                }
+            };
+            AllControlEvents.DragExit += args =>
+            {
+                RaisePointer(DragArgs(new MgDragExitEventArgs(), args), MgControlEventsEnum.DragDestExit, args, args.Button, _dragEnterChain);
+                _dragEnterChain.Clear();
+            };
+            AllControlEvents.DragDrop += args => RaiseUsable(args, DragArgs(new MgDragDropEventArgs(), args), MgControlEventsEnum.DragDestDrop, args.Button, args.Use);
+        }
+
+        // The older events are offered to each control up their chain with the same arguments.
+        bool IsFirstOffer(object args)
+        {
+            if (ReferenceEquals(args, _lastOfferedArgs))
+            {
+                return false;
+            }
+            _lastOfferedArgs = args;
+            return true;
+        }
+
+        void RaiseUsable<T>(MgMouseArgsBase args, T pointerArgs, MgControlEventsEnum kind, MouseButtons button, System.Action use)
+            where T : MgPointerEventArgs
+        {
+            if (IsFirstOffer(args) && RaisePointer(pointerArgs, kind, args, button, GetEventBubbleChain()))
+            {
+                use();
+            }
+        }
+
+        static T DragArgs<T>(T dragArgs, MgDragArgsBase args) where T : MgDragEventArgs
+        {
+            dragArgs.RawEventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(EventSystem.current);
+            dragArgs.DragSource = ObjectOf(args.DragSource)?.TryGetControl();
+            dragArgs.DragData = args.DragData;
+            return dragArgs;
+        }
+
+        // Virtual controls (the roots) stand on no object.
+        static GameObject ObjectOf(object control)
+        {
+            return control is Component component && component != null && component.gameObject != null ? component.gameObject : null;
+        }
+
+        // True when a preview handler or an object up the chain used it.
+        bool RaisePointer<T>(T pointerArgs, MgControlEventsEnum kind, MgMouseArgsBase args, MouseButtons button, EventBubbleChain chain)
+            where T : MgPointerEventArgs
+        {
+            var dragData = (pointerArgs as MgDragEventArgs)?.DragData;
+            PointerArgs(pointerArgs, args, button);
+            var eventData = (Internal.IPointerEventData)pointerArgs.RawEventData;
+            eventData.dragging = pointerArgs is MgDragEventArgs;
+            eventData.dragData = dragData;
+            eventData.eventBubbleChain.CopyFrom(chain);
+            _previewEvents?.TriggerEvent(kind, pointerArgs);
+            return pointerArgs.IsUsed || MgInputDispatcherUtil.ExecuteHierarchy(eventData.eventBubbleChain, kind, pointerArgs) != null;
+        }
+
+        // The object that took the pointer's enter hears its exit once the pointer is over
+        // neither it nor what lies inside it; then the objects newly under the pointer are
+        // offered the enter.
+        void RaisePointerEnterExit(MgMouseEnterArgs args)
+        {
+            var chain = GetEventBubbleChain();
+            var over = chain.Count > 0 ? chain[0].gameObject : null;
+            if (over == _pointerOver)
+            {
+                return;
+            }
+            _pointerOver = over;
+            if (_pointerEnterTarget != null && chain.Contains(_pointerEnterTarget))
+            {
+                return;
+            }
+            if (_pointerEnterTarget != null)
+            {
+                RaisePointer(new MgPointerExitArgs(), MgControlEventsEnum.PointerExit, args, MouseButtons.None, _pointerEnterChain);
+            }
+            _pointerEnterChain.CopyFrom(chain);
+            _pointerEnterTarget = null;
+            var enterArgs = new MgPointerEnterArgs();
+            if (RaisePointer(enterArgs, MgControlEventsEnum.PointerEnter, args, MouseButtons.None, _pointerEnterChain))
+            {
+                _pointerEnterTarget = enterArgs.UsedBy;
             }
         }
 
@@ -256,20 +400,25 @@ namespace ModestTree.Dalrelor
         }
 
         /// <summary>
-        /// The controls under the pointer from the innermost out, each with the hit it was found
-        /// by; the global root, which is no scene object, is left out.
+        /// The objects under the pointer from the innermost out, each with the hit it was found
+        /// by: from the top hit's object up to its canvas, then on from the hit it was found
+        /// within (a viewport's); the global root, which is no scene object, is left out.
         /// </summary>
         public EventBubbleChain GetEventBubbleChain(int pointerOrTouchId = -1)
         {
             _pointerBubbleChain.Clear();
-            foreach (var control in EventBubbleChain)
+            for (var hit = TopRaycastHit; hit != null; hit = hit.ParentHit)
             {
-                if (control is Component component && component != null)
+                for (var t = ObjectOf(hit.Control)?.transform; t != null; t = t.parent)
                 {
-                    var hit = AllRaycastHits.FirstOrDefault(x => x.Control == control);
-                    _pointerBubbleChain.Add(hit != null
-                        ? EventTarget.Spawn(component.gameObject, hit)
-                        : EventTarget.Spawn(component));
+                    if (t.gameObject.activeInHierarchy)
+                    {
+                        _pointerBubbleChain.Add(EventTarget.Spawn(t.gameObject, hit));
+                    }
+                    if (t.GetComponent<Canvas>() != null)
+                    {
+                        break;
+                    }
                 }
             }
             return _pointerBubbleChain;

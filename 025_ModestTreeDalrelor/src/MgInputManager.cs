@@ -2237,9 +2237,11 @@ namespace ModestTree.Dalrelor
                 return;
             }
 
+            // A drag provider, when one overrides it, tells when the drag starts.
             if (_currentMouseInfo.ButtonState.IsDown(_previousMouseDownInfo.Button)
-                && (_previousMouseDownInfo.ScreenPosition - _currentMouseInfo.ScreenPosition).magnitude
-                > _settings.DragStartDistance)
+                && (_dragProvider != null ? _dragProvider.GetDragShouldStart()
+                    : (_previousMouseDownInfo.ScreenPosition - _currentMouseInfo.ScreenPosition).magnitude
+                > _settings.DragStartDistance))
             {
                 var args = new MgDragStartArgs(
                     _previousMouseDownInfo.TopRaycastHit,

@@ -1,6 +1,7 @@
 // Stand-in of the game engine's legacy Input: no keys, buttons or touches are held unless the host or a
 // test sets them (Input.SetKey, SetMouseButton, SetTouches, mousePosition); a key set down is "down" in
-// the next frame the player loop runs.
+// the next frame the player loop runs. The mouse is one device: its position, wheel and buttons here
+// are those of the input system's Mouse.current (InputState.Change sets them as well).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -108,8 +109,8 @@ namespace UnityEngine
         static readonly Dictionary<string, float> _axes = new Dictionary<string, float>();
         static Touch[] _touches = new Touch[0];
 
-        public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
+        public static Vector3 mousePosition { get => InputSystem.Mouse.current.position.Value; set => InputSystem.Mouse.current.position.Value = value; }
+        public static Vector2 mouseScrollDelta { get => InputSystem.Mouse.current.scroll.Value; set => InputSystem.Mouse.current.scroll.Value = value; }
         public static bool mousePresent => true;
         public static bool touchSupported { get; set; }
         public static Touch[] touches => (Touch[])_touches.Clone();
@@ -121,7 +122,9 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => _held.TryGetValue(key, out var frame) && frame == Time.frameCount;
         public static bool GetKeyUp(KeyCode key) => _released.TryGetValue(key, out var frame) && frame == Time.frameCount;
 
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button)
+            || (button == 0 ? InputSystem.Mouse.current.leftButton : button == 1 ? InputSystem.Mouse.current.rightButton
+                : button == 2 ? InputSystem.Mouse.current.middleButton : null)?.isPressed == true;
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 

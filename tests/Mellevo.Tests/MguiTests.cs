@@ -40,6 +40,42 @@ namespace Mellevo.Tests
             Assert.Equal(1, presses);
         }
 
+        // A blank canvas over the screen as the program's canvas prefab makes it, its raycaster
+        // beside it, with a button drawn by an image.
+        static MgButton ButtonOnACanvas(DiContainer container)
+        {
+            var canvas = container.InstantiateComponentOnNewGameObject<MgCanvas>("Canvas");
+            canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
+            container.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+            var button = container.InstantiateComponentOnNewGameObject<MgButton>("OkButton");
+            button.transform.SetParent(canvas.transform, false);
+            ((RectTransform)button.transform).sizeDelta = new Vector2(100, 40);
+            button.targetGraphic = button.gameObject.AddComponent<MgImage>();
+            return button;
+        }
+
+        [Fact]
+        public void AMouseClickOnAButtonReachesItsClick()
+        {
+            var container = InstallMgui();
+            container.BindInstance(new ColorSchemeManager.Settings());
+            UnityUtilInstaller.InstallFromResource(container);
+            var ticks = container.Resolve<TickableManager>();
+            var button = ButtonOnACanvas(container);
+            var clicks = 0;
+            button.onClick.AddListener(() => clicks++);
+            try
+            {
+                MouseInput.Click(button, () => { PlayerLoop.RunFrame(); ticks.Update(); });
+            }
+            finally
+            {
+                Object.Destroy(button.transform.parent.gameObject);
+            }
+
+            Assert.Equal(1, clicks);
+        }
+
         [Fact]
         public void AClickOnAButtonComesToItsMouseClickSubscriberWithItsButtonAndCanBeUsed()
         {
