@@ -80,9 +80,6 @@ namespace Mellevo.Tests
                 // The link's scene load goes on in the player loop's frames (a frame makes the
                 // loop's context current).
                 built.Frames(1);
-                // The player takes deep links once its loading screen is closed, as the notifier
-                // closes it when a shared session's commands are caught up.
-                built.Resolve<ExplorerLoadingScreenNotifier>().CloseLoadScreen();
                 built.Resolve<DeepLinkHandler>().ActivateManually(settings.GetDeepLinkProtocol() + "://portal.example/?sharedlink=ABC&lesson="
                     + built.LessonSourceKey + "&state=" + engine.Id);
 

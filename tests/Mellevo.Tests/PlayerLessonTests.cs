@@ -145,7 +145,7 @@ namespace Mellevo.Tests
 
         // The art that the player's installer assets hold and that the code uses (the engine's
         // asset files give it; the stand-in's loaded assets have none).
-        static void GiveAssets()
+        internal static void GiveAssets()
         {
             Mellevo.Player.Program.GiveAssets();
             var core = Resources.Load<ExplorerCoreSettingsInstaller>("Installers/" + nameof(ExplorerCoreSettingsInstaller));
