@@ -42,9 +42,39 @@ namespace ModestTree.Dalrelor
 
         public float scrollSensitivity { get; set; } = 1.0f;
 
-        public MgScrollbar horizontalScrollbar { get; set; }
+        MgScrollbar _horizontalScrollbar;
+        MgScrollbar _verticalScrollbar;
 
-        public MgScrollbar verticalScrollbar { get; set; }
+        // As the engine's scroll rect: a scrollbar the user moves scrolls the content.
+        public MgScrollbar horizontalScrollbar
+        {
+            get => _horizontalScrollbar;
+            set
+            {
+                _horizontalScrollbar?.onValueChanged.RemoveListener(OnHorizontalScrollbar);
+                _horizontalScrollbar = value;
+                _horizontalScrollbar?.onValueChanged.AddListener(OnHorizontalScrollbar);
+            }
+        }
+
+        public MgScrollbar verticalScrollbar
+        {
+            get => _verticalScrollbar;
+            set
+            {
+                _verticalScrollbar?.onValueChanged.RemoveListener(OnVerticalScrollbar);
+                _verticalScrollbar = value;
+                _verticalScrollbar?.onValueChanged.AddListener(OnVerticalScrollbar);
+            }
+        }
+
+        protected virtual void OnHorizontalScrollbar(float value)
+        {
+        }
+
+        protected virtual void OnVerticalScrollbar(float value)
+        {
+        }
 
         public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
 

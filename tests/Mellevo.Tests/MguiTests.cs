@@ -22,88 +22,101 @@ namespace Mellevo.Tests
             return container;
         }
 
-        static MgPointerClickArgs Click(MouseButtons button)
+        // The program's input over a blank canvas that spans the screen (as its canvas prefab
+        // makes it), the canvas raycaster beside it; the input manager reads the mouse in the
+        // frames. Each control added is drawn by an image unless it is a graphic.
+        sealed class MouseScreen : System.IDisposable
         {
-            return new MgPointerClickArgs { Button = button, RawEventData = new ExtendedPointerEventData(null) };
+            public readonly DiContainer Container = InstallMgui();
+            readonly MgCanvas _canvas;
+            readonly TickableManager _ticks;
+
+            public MouseScreen()
+            {
+                Container.BindInstance(new ColorSchemeManager.Settings());
+                UnityUtilInstaller.InstallFromResource(Container);
+                _ticks = Container.Resolve<TickableManager>();
+                _canvas = Container.InstantiateComponentOnNewGameObject<MgCanvas>("Canvas");
+                _canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
+                Container.InstantiateComponent<MgCanvasRaycaster>(_canvas.gameObject);
+            }
+
+            public T Add<T>(string name, Transform parent = null) where T : Component
+            {
+                var control = Container.InstantiateComponentOnNewGameObject<T>(name);
+                control.transform.SetParent(parent ?? _canvas.transform, false);
+                ((RectTransform)control.transform).sizeDelta = new Vector2(100, 40);
+                if (control.GetComponent<UnityEngine.UI.Graphic>() == null)
+                {
+                    control.gameObject.AddComponent<MgImage>();
+                }
+                return control;
+            }
+
+            public void Frame()
+            {
+                PlayerLoop.RunFrame();
+                _ticks.Update();
+            }
+
+            public void Dispose()
+            {
+                Object.Destroy(_canvas.gameObject);
+            }
         }
 
         [Fact]
-        public void ALeftClickOnAButtonRaisesItsPressToTheSubscriber()
+        public void AMouseClickOnAButtonReachesItsClickAndItsPressWhenLeftAndInteractable()
         {
-            var button = InstallMgui().InstantiateComponentOnNewGameObject<MgButton>("OkButton");
-            var presses = 0;
-            button.Events.ControlPress.Subscribe(_ => presses++);
-
-            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick, Click(MouseButtons.Left));
-            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick, Click(MouseButtons.Right));
-
-            Assert.Equal(1, presses);
-        }
-
-        // A blank canvas over the screen as the program's canvas prefab makes it, its raycaster
-        // beside it, with a button drawn by an image.
-        static MgButton ButtonOnACanvas(DiContainer container)
-        {
-            var canvas = container.InstantiateComponentOnNewGameObject<MgCanvas>("Canvas");
-            canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
-            container.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
-            var button = container.InstantiateComponentOnNewGameObject<MgButton>("OkButton");
-            button.transform.SetParent(canvas.transform, false);
-            ((RectTransform)button.transform).sizeDelta = new Vector2(100, 40);
-            button.targetGraphic = button.gameObject.AddComponent<MgImage>();
-            return button;
-        }
-
-        [Fact]
-        public void AMouseClickOnAButtonReachesItsClick()
-        {
-            var container = InstallMgui();
-            container.BindInstance(new ColorSchemeManager.Settings());
-            UnityUtilInstaller.InstallFromResource(container);
-            var ticks = container.Resolve<TickableManager>();
-            var button = ButtonOnACanvas(container);
+            using var screen = new MouseScreen();
+            var button = screen.Add<MgButton>("OkButton");
             var clicks = 0;
+            var presses = 0;
+            var mouseClicks = new List<MouseButtons>();
             button.onClick.AddListener(() => clicks++);
-            try
-            {
-                MouseInput.Click(button, () => { PlayerLoop.RunFrame(); ticks.Update(); });
-            }
-            finally
-            {
-                Object.Destroy(button.transform.parent.gameObject);
-            }
+            button.Events.ControlPress.Subscribe(_ => presses++);
+            button.MouseClickStream.Subscribe(args => mouseClicks.Add(args.Button));
+
+            MouseInput.Click(button, screen.Frame);
+            MouseInput.Click(button, MouseButtons.Right, screen.Frame);
+            button.interactable = false;
+            MouseInput.Click(button, screen.Frame);
 
             Assert.Equal(1, clicks);
+            Assert.Equal(1, presses);
+            Assert.Equal(new[] { MouseButtons.Left, MouseButtons.Right }, mouseClicks);
         }
 
         [Fact]
-        public void AClickOnAButtonComesToItsMouseClickSubscriberWithItsButtonAndCanBeUsed()
+        public void APressUsedOnThePreviewEventsReachesNoControl()
         {
-            var button = InstallMgui().InstantiateComponentOnNewGameObject<MgButton>("OkButton");
-            var clicks = new List<MgMouseClickArgs>();
-            button.MouseClickStream.Subscribe(args =>
+            using var screen = new MouseScreen();
+            var button = screen.Add<MgButton>("OkButton");
+            var clicks = 0;
+            var previewed = new List<GameObject>();
+            button.onClick.AddListener(() => clicks++);
+            screen.Container.Resolve<IMgInputManager>().PreviewEvents.PointerClick.Subscribe(args =>
             {
-                clicks.Add(args);
+                previewed.Add(args.EventBubbleChain.First().gameObject);
                 args.Use();
             });
-            var click = Click(MouseButtons.Right);
 
-            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick, click);
+            MouseInput.Click(button, screen.Frame);
 
-            Assert.Equal(MouseButtons.Right, clicks.Single().Button);
-            Assert.True(click.IsUsed);
+            Assert.Equal(new[] { button.gameObject }, previewed);
+            Assert.Equal(0, clicks);
         }
 
         [Fact]
-        public void ALeftClickOnAToggleFlipsItAndRaisesItsChangeAsTheUsers()
+        public void AMouseClickOnAToggleFlipsItAndRaisesItsChangeAsTheUsers()
         {
-            IMgToggle toggle = InstallMgui().InstantiateComponentOnNewGameObject<MgToggle>("Mute");
+            using var screen = new MouseScreen();
+            IMgToggle toggle = screen.Add<MgToggle>("Mute");
             var changes = new List<ToggleValueChange>();
             toggle.ValueChangeStream.Subscribe(changes.Add);
             toggle.IsOn = false;
-            PlayerLoop.RunFrame();
 
-            MgInputDispatcherUtil.Execute((Component)toggle, MgControlEventsEnum.PointerClick, Click(MouseButtons.Left));
+            MouseInput.Click((Component)toggle, screen.Frame);
 
             Assert.Equal(MgToggleStates.Checked, toggle.State);
             Assert.Equal(MgToggleStates.Checked, changes.Last().State);
@@ -111,33 +124,63 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void APointerEnteringAToggleReachesItsMouseEnterSubscriberWhoMayUseIt()
+        public void ThePointerOverAToggleReachesItsMouseEnterOnceAndItsExitWhenItLeaves()
         {
-            var toggle = InstallMgui().InstantiateComponentOnNewGameObject<MgToggle>("Expand");
-            var enters = new List<MgMouseEnterArgs>();
-            toggle.MouseEnterStream.Subscribe(args =>
-            {
-                enters.Add(args);
-                args.Use();
-            });
+            using var screen = new MouseScreen();
+            var toggle = screen.Add<MgToggle>("Expand");
+            var heard = new List<string>();
+            toggle.MouseEnterStream.Subscribe(args => heard.Add("enter"));
+            toggle.Events.PointerExit.Subscribe(args => heard.Add("exit"));
 
-            MgInputDispatcherUtil.Execute(toggle, MgControlEventsEnum.PointerEnter,
-                new MgPointerEnterArgs { RawEventData = new ExtendedPointerEventData(null) });
+            MouseInput.Hover(toggle, screen.Frame);
+            MouseInput.Hover(toggle, screen.Frame);
+            screen.Frame();
 
-            Assert.True(enters.Single().IsUsed);
+            Assert.Equal(new[] { "enter", "exit" }, heard);
+        }
+
+        // A panel of 100x40 showing a column of 100x100 through its viewport (an image), a
+        // scrollbar beside it.
+        static MgScrollPanel ScrollPanel(MouseScreen screen)
+        {
+            var panel = screen.Add<MgScrollPanel>("Panel");
+            panel.Horizontal = false;
+            panel.Viewport = screen.Add<MgViewport>("Viewport", panel.transform).RectTransform;
+            var content = new GameObject("Content", typeof(RectTransform)).GetComponent<RectTransform>();
+            content.SetParent(panel.Viewport, false);
+            content.sizeDelta = new Vector2(100, 100);
+            panel.Content = content;
+            panel.VerticalScrollbar = screen.Add<MgScrollbar>("Scrollbar", panel.transform);
+            return panel;
         }
 
         [Fact]
-        public void AButtonThatIsNotInteractableTakesNoPress()
+        public void TheWheelOverAScrollPanelMovesItsContentNoFurtherThanItsEndsAndItsScrollbarFollows()
         {
-            var button = InstallMgui().InstantiateComponentOnNewGameObject<MgButton>("OkButton");
-            var presses = 0;
-            button.Events.ControlPress.Subscribe(_ => presses++);
-            button.interactable = false;
+            using var screen = new MouseScreen();
+            var panel = ScrollPanel(screen);
 
-            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick, Click(MouseButtons.Left));
+            MouseInput.Scroll(panel.Viewport, -20, screen.Frame);
+            Assert.Equal(20, panel.Content.anchoredPosition.y, 3);
+            Assert.Equal(1 - 20 / 60f, panel.VerticalScrollbar.Value, 3);
 
-            Assert.Equal(0, presses);
+            MouseInput.Scroll(panel.Viewport, -100, screen.Frame);
+            Assert.Equal(60, panel.Content.anchoredPosition.y, 3);
+            Assert.Equal(0, panel.VerticalNormalizedPosition);
+
+            panel.VerticalNormalizedPosition = 2;
+            Assert.Equal(0, panel.Content.anchoredPosition.y, 3);
+        }
+
+        [Fact]
+        public void MovingAScrollPanelsScrollbarMovesItsContent()
+        {
+            using var screen = new MouseScreen();
+            var panel = ScrollPanel(screen);
+
+            panel.VerticalScrollbar.Value = 0.5f;
+
+            Assert.Equal(30, panel.Content.anchoredPosition.y, 3);
         }
 
         [Fact]

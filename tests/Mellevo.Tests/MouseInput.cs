@@ -20,8 +20,13 @@ namespace Mellevo.Tests
     {
         public static void Click(Component control, Action frame = null)
         {
+            Click(control, MouseButtons.Left, frame);
+        }
+
+        public static void Click(Component control, MouseButtons button, Action frame = null)
+        {
             Move(ScreenPoint(control), frame);
-            Press(MouseButtons.Left, frame);
+            Press(button, frame);
             Leave();
         }
 
