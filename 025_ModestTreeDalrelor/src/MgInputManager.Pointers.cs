@@ -415,7 +415,7 @@ namespace ModestTree.Dalrelor
                     {
                         _pointerBubbleChain.Add(EventTarget.Spawn(t.gameObject, hit));
                     }
-                    if (t.GetComponent<Canvas>() != null)
+                    if (t.TryGetComponent<Canvas>(out _))
                     {
                         break;
                     }

@@ -220,7 +220,7 @@ namespace Mellevo.Tests
             // As the frontend installer's view factory makes the views' subcontainer.
             var views = frontend.CreateSubContainer();
             ExplorerPlayerFrontendViewInstaller.Install(views);
-            var screen = new GameObject("LoginScreen", typeof(RectTransform)).GetComponent<RectTransform>();
+            var screen = MouseInput.OnCanvas(views, "LoginScreen");
             var view = views.Resolve<LoginView.Factory>().Create(screen);
             using var stop = new CancellationTokenSource();
 
@@ -239,11 +239,19 @@ namespace Mellevo.Tests
                 // The user types and presses "Log in"; the portal stand-in takes the credentials.
                 ((MgInputField)view.Panel.UsernameField).SetTextModified("alice");
                 ((MgInputField)view.Panel.PasswordField).SetTextModified("alice-pass");
-                // As the input system dispatches a left click on the button.
-                var button = (MgButton)view.Panel.LoginButton;
-                var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
-                click.SetEventTarget(button);
-                button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+                // The layout shipped is the plainest (each control the screen's size, stacked): the
+                // button is given its place, over the screen in front, as the art would have it.
+                var place = (RectTransform)view.Panel.LoginButton.transform;
+                place.anchorMin = Vector2.zero;
+                place.anchorMax = Vector2.one;
+                place.pivot = new Vector2(0.5f, 0.5f);
+                place.sizeDelta = Vector2.zero;
+                place.anchoredPosition = Vector2.zero;
+                place.SetAsLastSibling();
+                // The frontend facade, a kernel, ticks the frontend's container (its input manager) in
+                // the frames.
+                var ticks = frontend.Resolve<TickableManager>();
+                MouseInput.Click((MgButton)view.Panel.LoginButton, () => { PlayerLoop.RunFrame(); ticks.Update(); });
                 var settings = frontend.Resolve<ProductSceneSettings>();
                 var clock = Stopwatch.StartNew();
                 while (view.Panel.Root.gameObject.activeInHierarchy && !login.IsFaulted && clock.Elapsed < TimeSpan.FromSeconds(20))

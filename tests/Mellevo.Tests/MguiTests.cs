@@ -28,7 +28,7 @@ namespace Mellevo.Tests
         sealed class MouseScreen : System.IDisposable
         {
             public readonly DiContainer Container = InstallMgui();
-            readonly MgCanvas _canvas;
+            readonly Transform _screen;
             readonly TickableManager _ticks;
 
             public MouseScreen()
@@ -36,15 +36,13 @@ namespace Mellevo.Tests
                 Container.BindInstance(new ColorSchemeManager.Settings());
                 UnityUtilInstaller.InstallFromResource(Container);
                 _ticks = Container.Resolve<TickableManager>();
-                _canvas = Container.InstantiateComponentOnNewGameObject<MgCanvas>("Canvas");
-                _canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
-                Container.InstantiateComponent<MgCanvasRaycaster>(_canvas.gameObject);
+                _screen = MouseInput.OnCanvas(Container, "Screen");
             }
 
             public T Add<T>(string name, Transform parent = null) where T : Component
             {
                 var control = Container.InstantiateComponentOnNewGameObject<T>(name);
-                control.transform.SetParent(parent ?? _canvas.transform, false);
+                control.transform.SetParent(parent ?? _screen, false);
                 ((RectTransform)control.transform).sizeDelta = new Vector2(100, 40);
                 if (control.GetComponent<UnityEngine.UI.Graphic>() == null)
                 {
@@ -61,7 +59,7 @@ namespace Mellevo.Tests
 
             public void Dispose()
             {
-                Object.Destroy(_canvas.gameObject);
+                Object.Destroy(_screen.parent.gameObject);
             }
         }
 

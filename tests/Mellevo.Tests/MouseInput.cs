@@ -73,8 +73,25 @@ namespace Mellevo.Tests
         }
 
         /// <summary>
-        /// The control's centre on the screen, as a root canvas raycast maps it: the screen
-        /// spans the outermost canvas, the control's rect flattened into it.
+        /// A screen on a canvas that spans the screen, with the canvas's raycaster, as a scene
+        /// lays them out (the art, which is not here); destroying its parent ends both.
+        /// </summary>
+        public static RectTransform OnCanvas(DiContainer container, string name)
+        {
+            var canvas = container.InstantiateComponentOnNewGameObject<MgCanvas>(name + "Canvas");
+            canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
+            container.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+            var screen = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+            screen.SetParent(canvas.transform, false);
+            screen.anchorMin = Vector2.zero;
+            screen.anchorMax = Vector2.one;
+            screen.sizeDelta = Vector2.zero;
+            return screen;
+        }
+
+        /// <summary>
+        /// The centre of the part of the control on the screen, as a root canvas raycast maps
+        /// it: the screen spans the outermost canvas, the control's rect flattened into it.
         /// </summary>
         public static Vector2 ScreenPoint(Component control)
         {
@@ -85,7 +102,10 @@ namespace Mellevo.Tests
                 return rect.GetWorldCornersRect().center;
             }
             var helper = canvas.CoordHelper;
-            var normalized = helper.CanvasPositionToNormalizedCanvasPosition(helper.FlattenRectTransform(rect).Center);
+            var flat = helper.FlattenRectTransform(rect);
+            var size = canvas.RectTransform.rect.size;
+            var shown = Rect.MinMaxRect(Mathf.Max(flat.Left, 0), Mathf.Max(flat.Bottom, 0), Mathf.Min(flat.Right, size.x), Mathf.Min(flat.Top, size.y));
+            var normalized = helper.CanvasPositionToNormalizedCanvasPosition(shown.center);
             return new Vector2(normalized.x * Screen.width, normalized.y * Screen.height);
         }
 
