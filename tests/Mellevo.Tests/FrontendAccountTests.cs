@@ -271,10 +271,10 @@ namespace Mellevo.Tests
                 RunUntil(() => Shown<MgInputField>("dan@example.com", "ValidationCodeField") != null);
 
                 Type(Shown<MgInputField>("dan@example.com", "ValidationCodeField"), "000000");
-                Press(Shown<MgButton>("dan@example.com", "ConfirmButton"));
+                Dispatch(Shown<MgButton>("dan@example.com", "ConfirmButton"));
                 RunUntil(() => Shown<MgText>("dan@example.com", "Status").Text == "Failed to validate account");
                 Type(Shown<MgInputField>("dan@example.com", "ValidationCodeField"), servers.Data.FindUser("dan").ConfirmationCode);
-                Press(Shown<MgButton>("dan@example.com", "ConfirmButton"));
+                Dispatch(Shown<MgButton>("dan@example.com", "ConfirmButton"));
                 RunUntil(() => validation.IsCompleted);
 
                 Assert.True(validation.Result);
@@ -322,7 +322,7 @@ namespace Mellevo.Tests
                 var launch = frontend.Resolve<AnonymousLessonController>().StartAnonymousLesson(project, stop.Token);
                 RunUntil(() => LessonRow(view, "Engine") != null);
 
-                Press(LessonRow(view, "Engine"));
+                Dispatch(LessonRow(view, "Engine"));
                 RunUntil(() => launch.IsCompleted);
 
                 Assert.False(launch.Result);
@@ -398,26 +398,48 @@ namespace Mellevo.Tests
             return frame;
         }
 
-        // As the frontend installer's view factory makes the views' subcontainer.
+        // The frontend's views and their frames: as the frontend installer's view factory makes
+        // the views' subcontainer, and as the frontend facade, a kernel, ticks the frontend's
+        // container (its input manager) in the frames.
+        static DiContainer _views;
+        static TickableManager _ticks;
+        static RectTransform _screen;
+
         static DiContainer Views(DiContainer frontend)
         {
-            var views = frontend.CreateSubContainer();
-            ExplorerPlayerFrontendViewInstaller.Install(views);
-            return views;
+            _views = frontend.CreateSubContainer();
+            _ticks = frontend.Resolve<TickableManager>();
+            _screen = null;
+            ExplorerPlayerFrontendViewInstaller.Install(_views);
+            return _views;
         }
 
+        // The screens share one canvas, the later in front.
         static RectTransform Screen(string name)
         {
-            return new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+            return _screen = MouseInput.OnCanvas(_views, name, _screen);
         }
 
-        // As the input system dispatches a left click on the control.
-        static void Press(object control)
+        // As the input system dispatches a left click on the control: the validation popup stands
+        // on the program's popup canvas (a placeholder, with no raycaster), and a lesson row's
+        // click is not reached with the mouse here (left open).
+        static void Dispatch(object control)
         {
             var target = (Component)control;
             var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
             click.SetEventTarget(target);
             target.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+        }
+
+        // The user clicks the control with the mouse.
+        static void Press(object control)
+        {
+            MouseInput.Front((Component)control);
+            MouseInput.Click((Component)control, () =>
+            {
+                PlayerLoop.RunFrame();
+                _ticks.Update();
+            });
         }
 
         static void Type(IMgInputField field, string text)

@@ -239,15 +239,7 @@ namespace Mellevo.Tests
                 // The user types and presses "Log in"; the portal stand-in takes the credentials.
                 ((MgInputField)view.Panel.UsernameField).SetTextModified("alice");
                 ((MgInputField)view.Panel.PasswordField).SetTextModified("alice-pass");
-                // The layout shipped is the plainest (each control the screen's size, stacked): the
-                // button is given its place, over the screen in front, as the art would have it.
-                var place = (RectTransform)view.Panel.LoginButton.transform;
-                place.anchorMin = Vector2.zero;
-                place.anchorMax = Vector2.one;
-                place.pivot = new Vector2(0.5f, 0.5f);
-                place.sizeDelta = Vector2.zero;
-                place.anchoredPosition = Vector2.zero;
-                place.SetAsLastSibling();
+                MouseInput.Front(view.Panel.LoginButton.transform);
                 // The frontend facade, a kernel, ticks the frontend's container (its input manager) in
                 // the frames.
                 var ticks = frontend.Resolve<TickableManager>();

@@ -74,19 +74,45 @@ namespace Mellevo.Tests
 
         /// <summary>
         /// A screen on a canvas that spans the screen, with the canvas's raycaster, as a scene
-        /// lays them out (the art, which is not here); destroying its parent ends both.
+        /// lays them out (the art, which is not here); destroying its parent ends both. Given
+        /// another screen, the new one is put on its canvas, in front.
         /// </summary>
-        public static RectTransform OnCanvas(DiContainer container, string name)
+        public static RectTransform OnCanvas(DiContainer container, string name, RectTransform beside = null)
         {
-            var canvas = container.InstantiateComponentOnNewGameObject<MgCanvas>(name + "Canvas");
-            canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
-            container.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+            var canvas = beside != null ? beside.parent : null;
+            if (canvas == null)
+            {
+                var mgCanvas = container.InstantiateComponentOnNewGameObject<MgCanvas>(name + "Canvas");
+                mgCanvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
+                container.InstantiateComponent<MgCanvasRaycaster>(mgCanvas.gameObject);
+                canvas = mgCanvas.transform;
+            }
             var screen = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
-            screen.SetParent(canvas.transform, false);
+            screen.SetParent(canvas, false);
             screen.anchorMin = Vector2.zero;
             screen.anchorMax = Vector2.one;
             screen.sizeDelta = Vector2.zero;
             return screen;
+        }
+
+        /// <summary>
+        /// The shipped layouts are the plainest, each control the screen's size and stacked, and a
+        /// prefab's placeholder control draws nothing: the control is given its place over its
+        /// parent, in front, and an image, as the art would have it.
+        /// </summary>
+        public static void Front(Component control)
+        {
+            if (!control.TryGetComponent<UnityEngine.UI.Graphic>(out _))
+            {
+                control.gameObject.AddComponent<MgImage>();
+            }
+            var place = (RectTransform)control.transform;
+            place.anchorMin = Vector2.zero;
+            place.anchorMax = Vector2.one;
+            place.pivot = new Vector2(0.5f, 0.5f);
+            place.sizeDelta = Vector2.zero;
+            place.anchoredPosition = Vector2.zero;
+            place.SetAsLastSibling();
         }
 
         /// <summary>
