@@ -25,41 +25,66 @@ namespace Mellevo.Tests
 
         public static void Click(Component control, MouseButtons button, Action frame = null)
         {
-            Move(ScreenPoint(control), frame);
-            Press(button, frame);
-            Leave();
+            try
+            {
+                Move(ScreenPoint(control), frame);
+                Press(button, frame);
+            }
+            finally
+            {
+                Leave();
+            }
         }
 
         // Leaves the pointer over the control until the next frame.
         public static void Hover(Component control, Action frame = null)
         {
-            Move(ScreenPoint(control), frame);
-            Leave();
+            try
+            {
+                Move(ScreenPoint(control), frame);
+            }
+            finally
+            {
+                Leave();
+            }
         }
 
         public static void Scroll(Component control, float delta, Action frame = null)
         {
-            Move(ScreenPoint(control), frame);
-            InputState.Change(Mouse.current.scroll, new Vector2(0, delta));
-            Run(frame);
-            InputState.Change(Mouse.current.scroll, Vector2.zero);
-            Run(frame);
-            Leave();
+            try
+            {
+                Move(ScreenPoint(control), frame);
+                InputState.Change(Mouse.current.scroll, new Vector2(0, delta));
+                Run(frame);
+                InputState.Change(Mouse.current.scroll, Vector2.zero);
+                Run(frame);
+            }
+            finally
+            {
+                Leave();
+            }
         }
 
-        // Presses at from (a screen point), moves to to in a few steps and lets go there.
+        // Presses at from (a screen point, over the control dragged), moves to to in a few steps
+        // and lets go there.
         public static void Drag(Component control, Vector2 from, Vector2 to, Action frame = null)
         {
-            Move(from, frame);
-            InputState.Change(Mouse.current.leftButton, 1f);
-            Run(frame);
-            for (var step = 1; step <= 4; step++)
+            try
             {
-                Move(Vector2.Lerp(from, to, step / 4f), frame);
+                Move(from, frame);
+                InputState.Change(Mouse.current.leftButton, 1f);
+                Run(frame);
+                for (var step = 1; step <= 4; step++)
+                {
+                    Move(Vector2.Lerp(from, to, step / 4f), frame);
+                }
+                InputState.Change(Mouse.current.leftButton, 0f);
+                Run(frame);
             }
-            InputState.Change(Mouse.current.leftButton, 0f);
-            Run(frame);
-            Leave();
+            finally
+            {
+                Leave();
+            }
         }
 
         public static void Press(MouseButtons button, Action frame = null)
@@ -67,8 +92,14 @@ namespace Mellevo.Tests
             var control = button == MouseButtons.Right ? Mouse.current.rightButton
                 : button == MouseButtons.Middle ? Mouse.current.middleButton : Mouse.current.leftButton;
             InputState.Change(control, 1f);
-            Run(frame);
-            InputState.Change(control, 0f);
+            try
+            {
+                Run(frame);
+            }
+            finally
+            {
+                InputState.Change(control, 0f);
+            }
             Run(frame);
         }
 
@@ -141,8 +172,13 @@ namespace Mellevo.Tests
             Run(frame);
         }
 
+        // The buttons and wheel let go, the pointer back at the corner.
         static void Leave()
         {
+            InputState.Change(Mouse.current.leftButton, 0f);
+            InputState.Change(Mouse.current.rightButton, 0f);
+            InputState.Change(Mouse.current.middleButton, 0f);
+            InputState.Change(Mouse.current.scroll, Vector2.zero);
             InputState.Change(Mouse.current.position, Vector2.zero);
         }
 

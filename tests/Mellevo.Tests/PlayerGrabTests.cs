@@ -118,28 +118,11 @@ namespace Mellevo.Tests
             var grab = built.Resolve<FreeGrabToolHandler>();
             grab.OnSelected();
             built.Resolve<CurrentToolSignal>().Fire(grab.Type);
-            try
-            {
-                // The mouse pressed over the middle of the view (the menu's viewport, which shows
-                // the main camera), where the part stands, dragged to the right and let go.
-                var view = built.Resolve<ExplorerViewport>().Viewport.RectTransform.GetWorldCornersRect();
-                Input.mousePosition = new Vector3(view.center.x, view.center.y, 0);
-                built.Frames(2);
-                Input.SetMouseButton(0, true);
-                built.Frames(2);
-                // A few pixels start the drag; the part then follows the pointer.
-                Input.mousePosition = new Vector3(view.center.x + 5, view.center.y, 0);
-                built.Frames(2);
-                Input.mousePosition = new Vector3(view.x + view.width * 0.75f, view.center.y, 0);
-                built.Frames(2);
-                Input.SetMouseButton(0, false);
-                built.Frames(120);
-            }
-            finally
-            {
-                Input.SetMouseButton(0, false);
-                Input.mousePosition = Vector3.zero;
-            }
+            // The mouse pressed over the middle of the view (the menu's viewport, which shows the
+            // main camera), where the part stands, dragged to the right and let go.
+            var view = built.Resolve<ExplorerViewport>().Viewport.RectTransform.GetWorldCornersRect();
+            MouseInput.Drag((Component)body.Control, view.center, new Vector2(view.x + view.width * 0.75f, view.center.y), () => built.Frames(2));
+            built.Frames(120);
 
             Assert.True(body.Position.x > before.x + 0.1f, before + " -> " + body.Position);
         }

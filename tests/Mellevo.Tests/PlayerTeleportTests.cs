@@ -100,13 +100,8 @@ namespace Mellevo.Tests
                 tool.ToolOptionsModels[1].ToolOption.ClickAction();
 
                 // Pressed on the part below the middle of the screen, dragged to the right and let go.
-                Input.mousePosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.4f, 0);
-                built.Frames(2);
-                Input.SetMouseButton(0, true);
-                built.Frames(2);
-                Input.mousePosition = new Vector3(Screen.width * 0.7f, Screen.height * 0.4f, 0);
-                built.Frames(2);
-                Input.SetMouseButton(0, false);
+                MouseInput.Drag(part.transform, new Vector2(Screen.width * 0.5f, Screen.height * 0.4f),
+                    new Vector2(Screen.width * 0.7f, Screen.height * 0.4f), () => built.Frames(2));
 
                 // The room's beacon (lit; the tool's preview is not) stands where the pointer
                 // pressed on the part's face, below the camera, facing the drag.
@@ -116,8 +111,6 @@ namespace Mellevo.Tests
             }
             finally
             {
-                Input.SetMouseButton(0, false);
-                Input.mousePosition = Vector3.zero;
                 UnityEngine.Object.DestroyImmediate(eventSystem.gameObject);
                 EventSystem.current = null;
                 client?.Dispose();
