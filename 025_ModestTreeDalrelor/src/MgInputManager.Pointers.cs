@@ -268,6 +268,11 @@ namespace ModestTree.Dalrelor
             eventData.dragging = pointerArgs is MgDragEventArgs;
             eventData.dragData = dragData;
             eventData.eventBubbleChain.CopyFrom(chain);
+            if (pointerArgs is MgDragEventArgs dragArgs && chain.Count > 0 && chain[0].gameObject != null)
+            {
+                // The drag's target is what lies under the pointer.
+                dragArgs.DragTarget = chain[0].gameObject.TryGetControl();
+            }
             _previewEvents?.TriggerEvent(kind, pointerArgs);
             return pointerArgs.IsUsed || MgInputDispatcherUtil.ExecuteHierarchy(eventData.eventBubbleChain, kind, pointerArgs) != null;
         }
