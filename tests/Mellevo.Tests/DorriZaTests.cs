@@ -147,24 +147,30 @@ namespace Mellevo.Tests
             UnityUtilInstaller.InstallFromResource(container);
             MguiInstaller.InstallFromResource(container);
             ToastInstaller.InstallFromResource(container);
-            var screen = new GameObject("Screen", typeof(RectTransform)).transform;
+            var screen = MouseInput.OnCanvas(container, "Screen");
+            var ticks = container.Resolve<TickableManager>();
 
             container.Resolve<ToastHandler.Factory>().Create(new ToastHandler.Factory.Args
             {
-                Parent = (RectTransform)screen, Type = ToastHandler.Types.Warning, ToastTitle = "Maintenance",
+                Parent = screen, Type = ToastHandler.Types.Warning, ToastTitle = "Maintenance",
                 ToastMessage = "The server restarts at noon", ToastDurationSeconds = -1, ClosingFadeDurationSeconds = 0,
             });
             var shown = screen.GetChild(0).GetComponent<ToastView>();
             Assert.Equal("Maintenance", shown.TitleText.Text);
             Assert.Equal("The server restarts at noon", shown.MessageText.Text);
 
-            MgInputDispatcherUtil.Execute(shown.CloseButton, MgControlEventsEnum.PointerClick,
-                new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+            MouseInput.Front(shown.CloseButton);
+            MouseInput.Click(shown.CloseButton, () =>
+            {
+                PlayerLoop.RunFrame();
+                ticks.Update();
+            });
             PlayerLoop.RunFrame();
 
             Assert.True(shown == null);
             // The installer asset is shared by later tests: it holds its own toast prefab again.
             settings.ToastView = givenView;
+            UnityEngine.Object.Destroy(screen.parent.gameObject);
         }
 
         static DiContainer InstallAccountDeletion()
