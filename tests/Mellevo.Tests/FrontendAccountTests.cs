@@ -398,27 +398,11 @@ namespace Mellevo.Tests
             return frame;
         }
 
-        // The frontend's views and their frames: as the frontend installer's view factory makes
-        // the views' subcontainer, and as the frontend facade, a kernel, ticks the frontend's
-        // container (its input manager) in the frames.
-        static DiContainer _views;
-        static TickableManager _ticks;
-        static RectTransform _screen;
+        static DiContainer Views(DiContainer frontend) => FrontendTests.Views(frontend);
 
-        static DiContainer Views(DiContainer frontend)
-        {
-            _views = frontend.CreateSubContainer();
-            _ticks = frontend.Resolve<TickableManager>();
-            _screen = null;
-            ExplorerPlayerFrontendViewInstaller.Install(_views);
-            return _views;
-        }
+        static RectTransform Screen(string name) => FrontendTests.Screen(name);
 
-        // The screens share one canvas, the later in front.
-        static RectTransform Screen(string name)
-        {
-            return _screen = MouseInput.OnCanvas(_views, name, _screen);
-        }
+        static void Press(object control) => FrontendTests.Press(control);
 
         // As the input system dispatches a left click on the control: the validation popup stands
         // on the program's popup canvas (a placeholder, with no raycaster), and a lesson row's
@@ -429,17 +413,6 @@ namespace Mellevo.Tests
             var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
             click.SetEventTarget(target);
             target.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
-        }
-
-        // The user clicks the control with the mouse.
-        static void Press(object control)
-        {
-            MouseInput.Front((Component)control);
-            MouseInput.Click((Component)control, () =>
-            {
-                PlayerLoop.RunFrame();
-                _ticks.Update();
-            });
         }
 
         static void Type(IMgInputField field, string text)

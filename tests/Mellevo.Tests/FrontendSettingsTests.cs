@@ -40,9 +40,9 @@ namespace Mellevo.Tests
                 Assert.True(view.Panel.NextButton.gameObject.activeSelf);
 
                 // The user picks the human and presses "Next"; the choice goes to the portal.
-                Press(view.Panel.SelectHumanButton);
+                FrontendTests.Press(view.Panel.SelectHumanButton);
                 Assert.True(view.Panel.Color5Panel.gameObject.activeSelf);
-                Press(view.Panel.NextButton);
+                FrontendTests.Press(view.Panel.NextButton);
                 Assert.True(FrontendTests.Frames(avatar));
                 Until(() => (string)alice.Profile["avatarName"] != "Droid1", avatar);
 
@@ -79,11 +79,11 @@ namespace Mellevo.Tests
                 Assert.False(view.Panel.VrToggleCheck.gameObject.activeSelf);
 
                 // VR on, the next language down the list, then a server typed and connected to.
-                Press(view.Panel.VrToggleButton);
+                FrontendTests.Press(view.Panel.VrToggleButton);
                 view.Panel.LanguageDropdown.SelectNext();
                 var language = ((System.Globalization.CultureInfo)view.Panel.LanguageDropdown.SelectedOption.Tag).Name;
                 view.Panel.ServerUrlField.SetTextModified(servers.ApiUrl + "/");
-                Press(view.Panel.ConnectToServerButton);
+                FrontendTests.Press(view.Panel.ConnectToServerButton);
                 Assert.True(FrontendTests.Frames(settings));
 
                 Assert.True(view.Panel.VrToggleCheck.gameObject.activeSelf);
@@ -131,9 +131,9 @@ namespace Mellevo.Tests
                 Assert.Equal("A", view.ProfilePanel.UserProfileImageText.Text);
 
                 // The profile menu opens, and "Sign out" in it ends the signed-in screens.
-                Press(view.ProfilePanel.ProfileOptionsButton);
+                Dispatch(view.ProfilePanel.ProfileOptionsButton);
                 Assert.True(view.ProfilePanel.ProfileOptionsList.gameObject.activeSelf);
-                Press(view.ProfilePanel.SignoutButton);
+                Dispatch(view.ProfilePanel.SignoutButton);
 
                 Assert.Equal(NavigationBarController.Result.Logout, FrontendTests.Frames(navigation));
                 Assert.False(view.ProfilePanel.ProfileOptionsList.gameObject.activeSelf);
@@ -166,7 +166,7 @@ namespace Mellevo.Tests
                 var update = frontend.Resolve<PopupController>().ShowUpdatePopup(false, "Would you like to update?", "1.0.0", "1.1.0");
                 var updateButton = UnityEngine.Object.FindObjectsOfType<MgButton>().Except(before).Single(button => button.name == "UpdateButton");
                 Assert.Contains(updateButton.transform.parent.GetComponentsInChildren<MgText>(), text => text.Text == "1.1.0");
-                Press(updateButton);
+                Dispatch(updateButton);
                 Assert.True(FrontendTests.Frames(update));
 
                 installer = FrontendTests.Frames(frontend.Resolve<InstallerDownloadController>().StartDownload(
@@ -265,21 +265,14 @@ namespace Mellevo.Tests
             input.Tick();
         }
 
-        // As the frontend installer's view factory makes the views' subcontainer.
-        static DiContainer Views(DiContainer frontend)
-        {
-            var views = frontend.CreateSubContainer();
-            ExplorerPlayerFrontendViewInstaller.Install(views);
-            return views;
-        }
+        static DiContainer Views(DiContainer frontend) => FrontendTests.Views(frontend);
 
-        static RectTransform Screen(string name)
-        {
-            return new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
-        }
+        static RectTransform Screen(string name) => FrontendTests.Screen(name);
 
-        // As the input system dispatches a left click on the button.
-        internal static void Press(IMgButton pressed)
+        // As the input system dispatches a left click on the button: the popups and the
+        // frontend view facade's panels stand on the program's placeholder canvases (no raycaster),
+        // and a canvas raycast finds none of the navigation bar's graphics here (left open).
+        internal static void Dispatch(IMgButton pressed)
         {
             var button = (MgButton)pressed;
             var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };

@@ -164,6 +164,39 @@ namespace Mellevo.Tests
             return frontend;
         }
 
+        // The frontend's views and their frames: as the frontend installer's view factory makes
+        // the views' subcontainer, and as the frontend facade, a kernel, ticks the frontend's
+        // container (its input manager) in the frames.
+        static DiContainer _views;
+        static TickableManager _ticks;
+        static RectTransform _screen;
+
+        internal static DiContainer Views(DiContainer frontend)
+        {
+            _views = frontend.CreateSubContainer();
+            _ticks = frontend.Resolve<TickableManager>();
+            _screen = null;
+            ExplorerPlayerFrontendViewInstaller.Install(_views);
+            return _views;
+        }
+
+        // The screens share one canvas over the screen, the later in front.
+        internal static RectTransform Screen(string name)
+        {
+            return _screen = MouseInput.OnCanvas(_views, name, _screen);
+        }
+
+        // The user clicks the control with the mouse.
+        internal static void Press(object control)
+        {
+            MouseInput.Front((Component)control);
+            MouseInput.Click((Component)control, () =>
+            {
+                PlayerLoop.RunFrame();
+                _ticks.Update();
+            });
+        }
+
         // Runs frames until the task ends: the program's awaits come back in the player loop.
         internal static T Frames<T>(Task<T> task)
         {
@@ -218,10 +251,7 @@ namespace Mellevo.Tests
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var frontend = StartFrontend(servers.ApiUrl);
             // As the frontend installer's view factory makes the views' subcontainer.
-            var views = frontend.CreateSubContainer();
-            ExplorerPlayerFrontendViewInstaller.Install(views);
-            var screen = MouseInput.OnCanvas(views, "LoginScreen");
-            var view = views.Resolve<LoginView.Factory>().Create(screen);
+            var view = Views(frontend).Resolve<LoginView.Factory>().Create(Screen("LoginScreen"));
             using var stop = new CancellationTokenSource();
 
             try
@@ -239,11 +269,7 @@ namespace Mellevo.Tests
                 // The user types and presses "Log in"; the portal stand-in takes the credentials.
                 ((MgInputField)view.Panel.UsernameField).SetTextModified("alice");
                 ((MgInputField)view.Panel.PasswordField).SetTextModified("alice-pass");
-                MouseInput.Front(view.Panel.LoginButton.transform);
-                // The frontend facade, a kernel, ticks the frontend's container (its input manager) in
-                // the frames.
-                var ticks = frontend.Resolve<TickableManager>();
-                MouseInput.Click((MgButton)view.Panel.LoginButton, () => { PlayerLoop.RunFrame(); ticks.Update(); });
+                Press(view.Panel.LoginButton);
                 var settings = frontend.Resolve<ProductSceneSettings>();
                 var clock = Stopwatch.StartNew();
                 while (view.Panel.Root.gameObject.activeInHierarchy && !login.IsFaulted && clock.Elapsed < TimeSpan.FromSeconds(20))

@@ -129,7 +129,7 @@ namespace Mellevo.Tests
         /// <summary>
         /// The shipped layouts are the plainest, each control the screen's size and stacked, and a
         /// prefab's placeholder control draws nothing: the control is given its place over its
-        /// parent, in front, and an image, as the art would have it.
+        /// parent, in front (its screen too), and an image, as the art would have it.
         /// </summary>
         public static void Front(Component control)
         {
@@ -143,7 +143,10 @@ namespace Mellevo.Tests
             place.pivot = new Vector2(0.5f, 0.5f);
             place.sizeDelta = Vector2.zero;
             place.anchoredPosition = Vector2.zero;
-            place.SetAsLastSibling();
+            for (var t = control.transform; t.parent != null && !t.TryGetComponent<Canvas>(out _); t = t.parent)
+            {
+                t.SetAsLastSibling();
+            }
         }
 
         /// <summary>
