@@ -25,41 +25,66 @@ namespace Mellevo.Tests
 
         public static void Click(Component control, MouseButtons button, Action frame = null)
         {
-            Move(ScreenPoint(control), frame);
-            Press(button, frame);
-            Leave();
+            try
+            {
+                Move(ScreenPoint(control), frame);
+                Press(button, frame);
+            }
+            finally
+            {
+                Leave();
+            }
         }
 
         // Leaves the pointer over the control until the next frame.
         public static void Hover(Component control, Action frame = null)
         {
-            Move(ScreenPoint(control), frame);
-            Leave();
+            try
+            {
+                Move(ScreenPoint(control), frame);
+            }
+            finally
+            {
+                Leave();
+            }
         }
 
         public static void Scroll(Component control, float delta, Action frame = null)
         {
-            Move(ScreenPoint(control), frame);
-            InputState.Change(Mouse.current.scroll, new Vector2(0, delta));
-            Run(frame);
-            InputState.Change(Mouse.current.scroll, Vector2.zero);
-            Run(frame);
-            Leave();
+            try
+            {
+                Move(ScreenPoint(control), frame);
+                InputState.Change(Mouse.current.scroll, new Vector2(0, delta));
+                Run(frame);
+                InputState.Change(Mouse.current.scroll, Vector2.zero);
+                Run(frame);
+            }
+            finally
+            {
+                Leave();
+            }
         }
 
-        // Presses at from (a screen point), moves to to in a few steps and lets go there.
+        // Presses at from (a screen point, over the control dragged), moves to to in a few steps
+        // and lets go there.
         public static void Drag(Component control, Vector2 from, Vector2 to, Action frame = null)
         {
-            Move(from, frame);
-            InputState.Change(Mouse.current.leftButton, 1f);
-            Run(frame);
-            for (var step = 1; step <= 4; step++)
+            try
             {
-                Move(Vector2.Lerp(from, to, step / 4f), frame);
+                Move(from, frame);
+                InputState.Change(Mouse.current.leftButton, 1f);
+                Run(frame);
+                for (var step = 1; step <= 4; step++)
+                {
+                    Move(Vector2.Lerp(from, to, step / 4f), frame);
+                }
+                InputState.Change(Mouse.current.leftButton, 0f);
+                Run(frame);
             }
-            InputState.Change(Mouse.current.leftButton, 0f);
-            Run(frame);
-            Leave();
+            finally
+            {
+                Leave();
+            }
         }
 
         public static void Press(MouseButtons button, Action frame = null)
@@ -67,26 +92,61 @@ namespace Mellevo.Tests
             var control = button == MouseButtons.Right ? Mouse.current.rightButton
                 : button == MouseButtons.Middle ? Mouse.current.middleButton : Mouse.current.leftButton;
             InputState.Change(control, 1f);
-            Run(frame);
-            InputState.Change(control, 0f);
+            try
+            {
+                Run(frame);
+            }
+            finally
+            {
+                InputState.Change(control, 0f);
+            }
             Run(frame);
         }
 
         /// <summary>
         /// A screen on a canvas that spans the screen, with the canvas's raycaster, as a scene
-        /// lays them out (the art, which is not here); destroying its parent ends both.
+        /// lays them out (the art, which is not here); destroying its parent ends both. Given
+        /// another screen, the new one is put on its canvas, in front.
         /// </summary>
-        public static RectTransform OnCanvas(DiContainer container, string name)
+        public static RectTransform OnCanvas(DiContainer container, string name, RectTransform beside = null)
         {
-            var canvas = container.InstantiateComponentOnNewGameObject<MgCanvas>(name + "Canvas");
-            canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
-            container.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+            var canvas = beside != null ? beside.parent : null;
+            if (canvas == null)
+            {
+                var mgCanvas = container.InstantiateComponentOnNewGameObject<MgCanvas>(name + "Canvas");
+                mgCanvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
+                container.InstantiateComponent<MgCanvasRaycaster>(mgCanvas.gameObject);
+                canvas = mgCanvas.transform;
+            }
             var screen = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
-            screen.SetParent(canvas.transform, false);
+            screen.SetParent(canvas, false);
             screen.anchorMin = Vector2.zero;
             screen.anchorMax = Vector2.one;
             screen.sizeDelta = Vector2.zero;
             return screen;
+        }
+
+        /// <summary>
+        /// The shipped layouts are the plainest, each control the screen's size and stacked, and a
+        /// prefab's placeholder control draws nothing: the control is given its place over its
+        /// parent, in front (its screen too), and an image, as the art would have it.
+        /// </summary>
+        public static void Front(Component control)
+        {
+            if (!control.TryGetComponent<UnityEngine.UI.Graphic>(out _))
+            {
+                control.gameObject.AddComponent<MgImage>();
+            }
+            var place = (RectTransform)control.transform;
+            place.anchorMin = Vector2.zero;
+            place.anchorMax = Vector2.one;
+            place.pivot = new Vector2(0.5f, 0.5f);
+            place.sizeDelta = Vector2.zero;
+            place.anchoredPosition = Vector2.zero;
+            for (var t = control.transform; t.parent != null && !t.TryGetComponent<Canvas>(out _); t = t.parent)
+            {
+                t.SetAsLastSibling();
+            }
         }
 
         /// <summary>
@@ -115,8 +175,13 @@ namespace Mellevo.Tests
             Run(frame);
         }
 
+        // The buttons and wheel let go, the pointer back at the corner.
         static void Leave()
         {
+            InputState.Change(Mouse.current.leftButton, 0f);
+            InputState.Change(Mouse.current.rightButton, 0f);
+            InputState.Change(Mouse.current.middleButton, 0f);
+            InputState.Change(Mouse.current.scroll, Vector2.zero);
             InputState.Change(Mouse.current.position, Vector2.zero);
         }
 
