@@ -228,6 +228,39 @@ namespace Mellevo.Tests
             return frontend;
         }
 
+        // The frontend's views and their frames: as the frontend installer's view factory makes
+        // the views' subcontainer, and as the frontend facade, a kernel, ticks the frontend's
+        // container (its input manager) in the frames.
+        static DiContainer _views;
+        static TickableManager _ticks;
+        static RectTransform _screen;
+
+        internal static DiContainer Views(DiContainer frontend)
+        {
+            _views = frontend.CreateSubContainer();
+            _ticks = frontend.Resolve<TickableManager>();
+            _screen = null;
+            ExplorerPlayerFrontendViewInstaller.Install(_views);
+            return _views;
+        }
+
+        // The screens share one canvas over the screen, the later in front.
+        internal static RectTransform Screen(string name)
+        {
+            return _screen = MouseInput.OnCanvas(_views, name, _screen);
+        }
+
+        // The user clicks the control with the mouse.
+        internal static void Press(object control)
+        {
+            MouseInput.Front((Component)control);
+            MouseInput.Click((Component)control, () =>
+            {
+                PlayerLoop.RunFrame();
+                _ticks.Update();
+            });
+        }
+
         // Runs frames until the task ends: the program's awaits come back in the player loop.
         internal static T Frames<T>(Task<T> task)
         {
@@ -282,10 +315,7 @@ namespace Mellevo.Tests
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var frontend = StartFrontend(servers.ApiUrl);
             // As the frontend installer's view factory makes the views' subcontainer.
-            var views = frontend.CreateSubContainer();
-            ExplorerPlayerFrontendViewInstaller.Install(views);
-            var screen = new GameObject("LoginScreen", typeof(RectTransform)).GetComponent<RectTransform>();
-            var view = views.Resolve<LoginView.Factory>().Create(screen);
+            var view = Views(frontend).Resolve<LoginView.Factory>().Create(Screen("LoginScreen"));
             using var stop = new CancellationTokenSource();
 
             try
@@ -303,11 +333,7 @@ namespace Mellevo.Tests
                 // The user types and presses "Log in"; the portal stand-in takes the credentials.
                 ((MgInputField)view.Panel.UsernameField).SetTextModified("alice");
                 ((MgInputField)view.Panel.PasswordField).SetTextModified("alice-pass");
-                // As the input system dispatches a left click on the button.
-                var button = (MgButton)view.Panel.LoginButton;
-                var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
-                click.SetEventTarget(button);
-                button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+                Press(view.Panel.LoginButton);
                 var settings = frontend.Resolve<ProductSceneSettings>();
                 var clock = Stopwatch.StartNew();
                 while (view.Panel.Root.gameObject.activeInHierarchy && !login.IsFaulted && clock.Elapsed < TimeSpan.FromSeconds(20))
