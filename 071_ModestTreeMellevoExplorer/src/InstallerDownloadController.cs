@@ -121,6 +121,7 @@ namespace ModestTree.Mellevo.Explorer
             var popups = _popupController.GetInstallerDownloadPopups();
             foreach (var popup in popups)
             {
+                RegisterView(popup);
                 popup.Show();
             }
 
@@ -149,6 +150,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 foreach (var popup in popups)
                 {
+                    UnregisterView(popup);
                     popup.Close(true);
                 }
             }

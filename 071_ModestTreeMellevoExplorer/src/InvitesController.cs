@@ -154,16 +154,31 @@ namespace ModestTree.Mellevo.Explorer
 
         public async Task<bool> StartInvite(CancellationToken token)
         {
-            // The screen lists the rooms the user hosts or is invited to as it opens.
-            await UpdateRoomsList(token);
-            RoomModel invite = await _selectRoomStream.FirstOrDefault(_ => !token.IsCancellationRequested);
-
-            if (token.IsCancellationRequested)
+            foreach (var view in _activeViews)
             {
-                return false;
+                view.Show();
             }
 
-            return await TryEnterRoom(invite, token);
+            try
+            {
+                // The screen lists the rooms the user hosts or is invited to as it opens.
+                await UpdateRoomsList(token);
+                RoomModel invite = await _selectRoomStream.Take(1).ToTask(token);
+
+                if (token.IsCancellationRequested)
+                {
+                    return false;
+                }
+
+                return await TryEnterRoom(invite, token);
+            }
+            finally
+            {
+                foreach (var view in _activeViews)
+                {
+                    view.Hide();
+                }
+            }
         }
 
         private async Task UpdateAllRoomTimes(CancellationToken token)

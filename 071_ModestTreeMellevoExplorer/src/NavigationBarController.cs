@@ -20,6 +20,8 @@ namespace ModestTree.Mellevo.Explorer
     /// </summary>
     public class NavigationBarController : DisposableCollectorBase, IInitializable
     {
+        const int InvitePollTimer = 5;
+
         readonly UserNotificationController _userNotificationController;
         readonly AvatarSettingsController _avatarSettingsController;
         readonly ExplorerSignalrClient _explorerSignalrClient;
@@ -151,14 +153,23 @@ namespace ModestTree.Mellevo.Explorer
         /// <summary>
         /// Runs the signed-in screens from Projects on: a sidebar press swaps the screen, Exit asks
         /// before quitting, the offline button goes offline (or back online from offline mode).
-        /// Ends with Logout on sign-out or a revoked session, GoOnline, or None when a screen ends.
+        /// A screen that ends without a launch starts again; one that ends by launching ends with
+        /// None, and Settings ending (the server changed) ends with Logout, back to the log-in.
+        /// Ends with Logout on sign-out or a revoked session, or GoOnline.
         /// </summary>
         public async Task<Result> StartNavigationBar(CancellationToken token)
         {
+            foreach (var view in _activeViews)
+            {
+                view.Show();
+            }
             RefreshProfile();
 
             var screen = SidebarButton.Projects;
             var screenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
+            var pollSource = CancellationTokenSource.CreateLinkedTokenSource(token);
+            _ = _userNotificationController.StartPollingNotifications(null, pollSource.Token);
+            _ = ContinuouslyPollingInvites(pollSource.Token);
             var screenTask = StartScreen(screen, screenSource.Token);
 
             try
@@ -175,8 +186,12 @@ namespace ModestTree.Mellevo.Explorer
 
                     if (finished == screenTask)
                     {
-                        await screenTask;
-                        return Result.None;
+                        if (!await screenTask)
+                        {
+                            screenTask = StartScreen(screen, screenSource.Token);
+                            continue;
+                        }
+                        return screen == SidebarButton.Settings ? Result.Logout : Result.None;
                     }
 
                     if (finished == logoutTask)
@@ -230,7 +245,34 @@ namespace ModestTree.Mellevo.Explorer
             {
                 screenSource.Cancel();
                 screenSource.Dispose();
+                pollSource.Cancel();
+                pollSource.Dispose();
                 _currentSidebarButton = SidebarButton.None;
+                foreach (var view in _activeViews)
+                {
+                    view.Hide();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Polls the user's room invites every InvitePollTimer seconds for the invites badge;
+        /// offline or without an access token the count is cleared instead.
+        /// </summary>
+        async Task ContinuouslyPollingInvites(CancellationToken token)
+        {
+            while (!token.IsCancellationRequested)
+            {
+                if (!_sceneSettings.Server.OfflineMode && !string.IsNullOrEmpty(ApiHelper.AccessToken))
+                {
+                    _userDataModel.UpdateInvites(await _portalHelper.PollInvitedRooms());
+                }
+                else
+                {
+                    _userDataModel.UpdateInvites(null);
+                }
+
+                await Awaiters.Seconds(InvitePollTimer);
             }
         }
 

@@ -797,6 +797,26 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         public async Task<bool> StartProjects(CancellationToken token)
         {
+            foreach (var view in _activeViews)
+            {
+                view.Show();
+            }
+
+            try
+            {
+                return await RunProjects(token);
+            }
+            finally
+            {
+                foreach (var view in _activeViews)
+                {
+                    view.Hide();
+                }
+            }
+        }
+
+        async Task<bool> RunProjects(CancellationToken token)
+        {
             // Started without awaiting; local projects are handled in the background while the
             // loop runs.
             _ = _projectsHelper.HandleLocalProjectsAsync(this, null, token);
@@ -811,7 +831,8 @@ namespace ModestTree.Mellevo.Explorer
             {
                 // The 2-second delay acts as a poll: when nothing else fires, every task is
                 // recreated and the local list is rescanned.
-                var completedTask = await AsyncUtil.WhenAny(Task.Delay(2000), pickedProjectTask, refreshTask, addProjectTask, deleteProjectTask);
+                var completedTask = await AsyncUtil.WhenAny(Task.Delay(2000, token), pickedProjectTask, refreshTask, addProjectTask, deleteProjectTask);
+                token.ThrowIfCancellationRequested();
 
                 if (completedTask == pickedProjectTask)
                 {

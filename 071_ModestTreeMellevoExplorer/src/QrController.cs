@@ -87,6 +87,7 @@ namespace ModestTree.Mellevo.Explorer
             var popups = _popupController.GetQrScannerPopups();
             foreach (var popup in popups)
             {
+                RegisterView(popup);
                 popup.Show();
             }
 
@@ -111,6 +112,7 @@ namespace ModestTree.Mellevo.Explorer
                 _qrCameraController.StopCamera();
                 foreach (var popup in popups)
                 {
+                    UnregisterView(popup);
                     popup.Close(true);
                 }
             }

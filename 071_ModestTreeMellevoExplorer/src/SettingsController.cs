@@ -282,6 +282,10 @@ namespace ModestTree.Mellevo.Explorer
 			finally
 			{
 				_allowInput = false;
+				foreach (var view in _activeViews)
+				{
+					view.Hide();
+				}
 			}
 		}
 
