@@ -98,11 +98,18 @@ namespace ModestTree.Mellevo.Explorer
 
             _allowInput = true;
 
-            // Ends on the first full-login request or accepted name; the caller tells which by its
-            // own state, as this method only reports cancellation.
-            await Task.WhenAny(
-                _useFullLogin.FirstAsync().ToTask(token),
-                _loginStream.FirstAsync().ToTask(token));
+            // Ends on an accepted name; a full-login request goes on to the log-in form for the
+            // shared link and ends as it does.
+            var fullLoginTask = _useFullLogin.FirstAsync().ToTask(token);
+            if (await Task.WhenAny(fullLoginTask, _loginStream.FirstAsync().ToTask(token)) == fullLoginTask
+                && !token.IsInterrupted())
+            {
+                foreach (var v in _activeViews)
+                {
+                    v.Hide();
+                }
+                return await _loginController.StartAnonymousLogin(token);
+            }
 
             return !token.IsInterrupted();
         }

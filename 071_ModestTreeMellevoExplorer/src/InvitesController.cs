@@ -90,6 +90,9 @@ namespace ModestTree.Mellevo.Explorer
             _updateRoomTimesTokenSource = new CancellationTokenSource();
 
             _asyncProcessor.Process(UpdateAllRoomTimes(_updateRoomTimesTokenSource.Token));
+
+            _closeRoomsStream.Subscribe(() => _asyncProcessor.Process(CloseAllRoomsAsync(_invitePollCancelationTokenSource.Token))).AddTo(this);
+            _closeInvitesStream.Subscribe(() => _asyncProcessor.Process(ClearAllInvitesAsync(_invitePollCancelationTokenSource.Token))).AddTo(this);
         }
 
         public override void Dispose()

@@ -6,7 +6,8 @@ namespace ModestTree.Mellevo.Explorer
     /// <summary>
     /// The project prompts of the projects menu. The buttons are given as one string of labels
     /// split by '|': two labels open the two-button prompt, three the three-button one. The
-    /// first label answers First, any other label Second, the close button Cancel.
+    /// first label answers First (open without an update), any other label Second, the close
+    /// button Cancel; "Download Update" is an update and answers Second wherever it stands.
     /// </summary>
     public static class PopupControllerProjectPrompts
     {
@@ -19,7 +20,9 @@ namespace ModestTree.Mellevo.Explorer
             switch (choice)
             {
                 case ProjectPromptTwoButtonPopup.SelectedActions.Left:
-                    return ProjectPromptOneButtonPopup.SelectedActions.First;
+                    return labels[0] == "Download Update"
+                        ? ProjectPromptOneButtonPopup.SelectedActions.Second
+                        : ProjectPromptOneButtonPopup.SelectedActions.First;
                 case ProjectPromptTwoButtonPopup.SelectedActions.Right:
                     return ProjectPromptOneButtonPopup.SelectedActions.Second;
                 default:

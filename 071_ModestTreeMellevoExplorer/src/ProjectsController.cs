@@ -850,7 +850,7 @@ namespace ModestTree.Mellevo.Explorer
                             // Cancel all together - return to the menu immediately 
                             return false;
                         }
-                        else if (await TryStartLesson(clickedProjectModel, token))
+                        else if (await TryStartLesson(clickedProjectModel, token, selectedLesson))
                         {
                             break;
                         }
@@ -876,7 +876,7 @@ namespace ModestTree.Mellevo.Explorer
                                     // Cancel all together - return to the menu immediately 
                                     return false;
                                 }
-                                else if (await TryStartLesson(clickedProjectModel, token))
+                                else if (await TryStartLesson(clickedProjectModel, token, selectedLesson))
                                 {
                                     break;
                                 }
@@ -942,7 +942,7 @@ namespace ModestTree.Mellevo.Explorer
                                     // Cancel all together - return to the menu immediately 
                                     return false;
                                 }
-                                else if (await TryStartLesson(clickedProjectModel, token))
+                                else if (await TryStartLesson(clickedProjectModel, token, selectedLesson))
                                 {
                                     break;
                                 }
@@ -1069,6 +1069,7 @@ namespace ModestTree.Mellevo.Explorer
 
                 // launch lessons window
                 AddPathToSavedProjects(projectModel.LocalPath);
+                await PopulateLessonsList(projectModel, token);
 
                 // The task is created before the panel opens so a selection made at once cannot be
                 // missed.
@@ -1089,10 +1090,10 @@ namespace ModestTree.Mellevo.Explorer
 
         /// <summary>
         /// Builds the language list from the languages downloaded into the project folder, prompts
-        /// for a lesson, then picks single or multiplayer. Returns true only when a launch
-        /// succeeds; any cancel returns false.
+        /// for a lesson (unless one was picked already), then picks single or multiplayer. Returns
+        /// true only when a launch succeeds; any cancel returns false.
         /// </summary>
-        private async Task<bool> TryStartLesson(ProjectsHelper.ProjectModel projectModel, CancellationToken token)
+        private async Task<bool> TryStartLesson(ProjectsHelper.ProjectModel projectModel, CancellationToken token, LessonsHelper.LessonModel lessonModel = null)
         {
             var downloadedLanguages = _fileManifestCache.GetDownloadedLanguagesFromManifestsInDir(projectModel.LocalPath);
             var popupLanguageEntries = new List<LanguageEntry>(downloadedLanguages.Count);
@@ -1126,7 +1127,7 @@ namespace ModestTree.Mellevo.Explorer
             popupLanguageEntries = popupLanguageEntries.OrderBy(x => x.Name == _sceneSettings.LanguageInfo.UserPreferredLanguage)
                 .ThenBy(x => x.DisplayName).ToList();
 
-            LessonsHelper.LessonModel lessonModel = await PromptForLesson(projectModel, token);
+            lessonModel ??= await PromptForLesson(projectModel, token);
 
             if (lessonModel == null)
             {
@@ -1483,12 +1484,17 @@ namespace ModestTree.Mellevo.Explorer
         }
 
         /// <summary>
-        /// Appends to _lessonRows without clearing it, so each call adds rows on top of those from
-        /// earlier calls.
+        /// Replaces the rows of the previous prompt with the project's lessons.
         /// </summary>
         private async Task PopulateLessonsList(ProjectsHelper.ProjectModel projectModel, CancellationToken token)
         {
             var lessonModels = await _lessonHelper.GenerateLessonModelsForProject(projectModel.LocalPath);
+
+            foreach (var row in _lessonRows)
+            {
+                row.Dispose();
+            }
+            _lessonRows.Clear();
 
             foreach (var lessonModel in lessonModels)
             {

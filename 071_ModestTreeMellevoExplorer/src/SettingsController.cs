@@ -267,7 +267,12 @@ namespace ModestTree.Mellevo.Explorer
 					}
 					else if (result == deleteAccountTask)
 					{
-						await _popupController.ShowAccountDeletionPopup();
+						// A cancel has its own toast and a result of type None.
+						var deletion = await _popupController.ShowAccountDeletionPopup();
+						if (deletion.ToastType != ToastHandler.Types.None)
+						{
+							_signalBus.Fire(new FrontendToastMessageSignal("Account Deletion", deletion.Message, deletion.ToastType));
+						}
 					}
 					else if (result == sendLogsTask)
 					{

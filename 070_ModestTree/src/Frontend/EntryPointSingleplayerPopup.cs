@@ -39,6 +39,8 @@ namespace ModestTree.Frontend
         {
             _view = _uiRegistry.CreateView<SinglePlayerPromptView>();
             _view.LaunchButton.Events.ControlPress.Subscribe(this.OnSubmit).AddTo(this);
+            // The close button's cancel ends the popup as its chosen action.
+            CancelChosenSubject.Subscribe(() => SelectedActionChosenSubject.OnNext(Unit.Default)).AddTo(this);
             // In the editor the title and button read "Edit", and the language choice is hidden.
             bool isEditor = _sceneSettings.IsEditor;
             SetTitle(isEditor ? "Edit Lesson" : "Launch Single Player Lesson");
