@@ -190,7 +190,8 @@ namespace ModestTree.Mellevo.Explorer
 
         /// <summary>
         /// The frontend is a subcontainer made by its factory; its licence steps and first screen
-        /// run as a task, and it is ticked like the player until it is disposed.
+        /// run as a task, and it is ticked and late-ticked (the invites list is drawn then) until it is
+        /// disposed.
         /// </summary>
         private void LoadFrontend()
         {
@@ -198,6 +199,7 @@ namespace ModestTree.Mellevo.Explorer
             _frontendFacade = _frontendFacadeFactory.Create();
             _frontendFacade.Initialize();
             _tickableManager.Add(_frontendFacade);
+            _tickableManager.AddLate(_frontendFacade);
             _asyncProcessor.Process(_frontendFacade.InitializeFrontend());
         }
 
@@ -206,6 +208,7 @@ namespace ModestTree.Mellevo.Explorer
             if (_frontendFacade != null)
             {
                 _tickableManager.Remove(_frontendFacade);
+                _tickableManager.RemoveLate(_frontendFacade);
                 _frontendFacade.Dispose();
                 _frontendFacade.LateDispose();
                 _frontendFacade = null;
