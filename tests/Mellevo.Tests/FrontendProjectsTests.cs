@@ -65,34 +65,6 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void AnInvitedUserSeesTheRoomOnTheInvitesScreenAndTheLicenceRefusesEnteringIt()
-        {
-            using var run = new SignedIn();
-            var view = run.Views.Resolve<InvitesView.Factory>().Create(Screen("InvitesScreen"));
-            var alice = ApiHelper.AccessToken;
-            // Bob hosts a room for the sample project and invites Alice.
-            ApiHelper.AccessToken = FrontendTests.Frames(run.Portal.Login("bob", "bob-pass")).AccessToken;
-            var room = FrontendTests.Frames(run.Portal.CreateRoom(1, new[] { ApiHelper.UserId }, Guid.NewGuid().ToString()));
-            ApiHelper.AccessToken = alice;
-
-            view.Show();
-            var controller = run.Frontend.Resolve<InvitesController>();
-            var invites = controller.StartInvite(run.Stop.Token);
-            // The frontend facade's kernel late-ticks the controller each frame.
-            var row = Until(() => { controller.LateTick(); return view.Panel.InvitedRoomsList.Rows.FirstOrDefault(); }, invites);
-            Assert.False(view.Panel.NoInvitesText.gameObject.activeSelf);
-
-            // As a press on the room's row raises it.
-            var invite = (InvitesController.RoomModel)row.Tags.MainTag;
-            Assert.Equal(room.id, invite.Room.Id);
-            invite.RoomClickedStream.OnNext(invite);
-
-            Assert.False(FrontendTests.Frames(invites));
-            Assert.Equal("Failed to Launch Multiplayer", run.Toast.Title);
-            view.Dispose();
-        }
-
-        [Fact]
         public void AnOnlineProjectIsPublishedDownloadedToDiskAndDeletedAgain()
         {
             using var run = new SignedIn(DataWithAPublishedFile("Notes/Welcome.txt", "Productions/Notes/Welcome.txt", "hello"));

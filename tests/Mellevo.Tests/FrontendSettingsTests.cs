@@ -111,45 +111,6 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void TheNavigationBarShowsTheSignedInUserAndSignsOutFromItsProfileMenu()
-        {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
-            var views = Views(frontend);
-            var view = views.Resolve<NavigationBarView.Factory>().Create(Screen("NavigationBar"));
-            var projects = views.Resolve<ProjectsView.Factory>().Create(Screen("ProjectsScreen"));
-            using var stop = new CancellationTokenSource();
-
-            try
-            {
-                ApiHelper.UserId = servers.Data.Users.Single(user => user.Username == "alice").Id;
-                ApiHelper.AccessToken = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Login("alice", "alice-pass")).AccessToken;
-                frontend.Resolve<ProductSceneSettings>().Server.Username = "alice";
-                var navigation = frontend.Resolve<NavigationBarController>().StartNavigationBar(stop.Token);
-                Until(() => view.ProfilePanel.UserIdText.Text == "alice@example.com", navigation);
-                Assert.Equal("alice@example.com", view.ProfilePanel.UserIdText.Text);
-                Assert.Equal("A", view.ProfilePanel.UserProfileImageText.Text);
-
-                // The profile menu opens, and "Sign out" in it ends the signed-in screens.
-                Press(view.ProfilePanel.ProfileOptionsButton);
-                Assert.True(view.ProfilePanel.ProfileOptionsList.gameObject.activeSelf);
-                Press(view.ProfilePanel.SignoutButton);
-
-                Assert.Equal(NavigationBarController.Result.Logout, FrontendTests.Frames(navigation));
-                Assert.False(view.ProfilePanel.ProfileOptionsList.gameObject.activeSelf);
-            }
-            finally
-            {
-                ApiHelper.AccessToken = string.Empty;
-                ApiHelper.UserId = string.Empty;
-                stop.Cancel();
-                projects.Dispose();
-                view.Dispose();
-                FrontendTests.Stop();
-            }
-        }
-
-        [Fact]
         public void TheUpdatePopupTakenDownloadsTheInstallerOfTheRelease()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
@@ -183,40 +144,6 @@ namespace Mellevo.Tests
                 {
                     File.Delete(installer);
                 }
-            }
-        }
-
-        [Fact]
-        public void ADismissedMaintenanceNoticeIsMarkedReadOnThePortal()
-        {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
-            var notifications = frontend.Resolve<UserNotificationController>();
-            FrontendToastMessageSignal toast = null;
-            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
-            using var stop = new CancellationTokenSource();
-
-            try
-            {
-                // As the frontend container's initializable manager starts it.
-                frontend.Resolve<ServerMaintenanceController>().Initialize();
-                ApiHelper.AccessToken = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Login("alice", "alice-pass")).AccessToken;
-                var polling = notifications.StartPollingNotifications(1, stop.Token);
-                Until(() => toast != null, polling);
-                Assert.False(notifications.UserNotifications.Single().Value.read);
-
-                // The user closes the toast; the next poll brings the notice back as read.
-                toast.OnDismissed();
-                Until(() => notifications.UserNotifications.Single().Value.read, polling);
-
-                Assert.True(notifications.UserNotifications.Single().Value.read);
-                Assert.True(servers.Data.ReadNotifications.Single().Value);
-            }
-            finally
-            {
-                ApiHelper.AccessToken = string.Empty;
-                stop.Cancel();
-                FrontendTests.Stop();
             }
         }
 

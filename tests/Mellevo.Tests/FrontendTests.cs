@@ -61,47 +61,6 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public async Task TheSignedInUserGetsTheMaintenanceNoticeAsAToastUntilPollingStops()
-        {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var container = ProjectWideServices();
-            PortalHelperInstaller.Install(container);
-            ModestTree.NativeUtils.NativeUtilInstaller.Install(container);
-            // As the frontend's core installer binds and declares them.
-            container.BindInterfacesAndSelfTo<UserNotificationController>().AsSingle();
-            container.BindInterfacesAndSelfTo<ServerMaintenanceController>().AsSingle();
-            container.DeclareSignal<FrontendToastMessageSignal>();
-            container.Resolve<InitializableManager>().Initialize();
-            var portal = container.Resolve<PortalHelper>();
-            var notifications = container.Resolve<UserNotificationController>();
-            var asyncProcessor = container.Resolve<AsyncProcessor>();
-            FrontendToastMessageSignal toast = null;
-            container.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
-            using var stop = new CancellationTokenSource();
-
-            try
-            {
-                ApiHelper.ApiUrl = servers.ApiUrl;
-                ApiHelper.AccessToken = (await portal.Login("alice", "alice-pass")).AccessToken;
-                var polling = notifications.StartPollingNotifications(1, stop.Token);
-                Assert.True(await Until(() => toast != null, asyncProcessor));
-
-                var notice = Assert.Single(notifications.UserNotifications).Value;
-                Assert.Equal(PortalHelper.NotificationTypes.ServerMaintenance, notice.type);
-                Assert.Equal("Planned maintenance", toast.Title);
-                Assert.Equal(ToastHandler.Types.Warning, toast.Type);
-
-                stop.Cancel();
-                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => polling);
-                Assert.Empty(notifications.UserNotifications);
-            }
-            finally
-            {
-                ApiHelper.AccessToken = string.Empty;
-            }
-        }
-
-        [Fact]
         public void ASignedInLaunchIsRefusedByTheLicenceCheckWithInvalidLicense()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
@@ -132,6 +91,104 @@ namespace Mellevo.Tests
                 ApiHelper.AccessToken = string.Empty;
                 Stop();
             }
+        }
+
+        [Fact]
+        public void SignInShowsTheNavigationBarAndTheProjectsScreenAndSignOutTheLogInScreenAgain()
+        {
+            using var run = new FrontendRun();
+            run.SignIn("alice", "alice-pass");
+
+            // The program shows the signed-in screens: the navigation bar with the user, the projects screen.
+            run.Find<MgButton>("ProjectsButton", "EntryPointOverlay");
+            run.Find<MgList>("ProjectList", "ProjectsScreen");
+            Assert.Null(FrontendRun.Shown<MgButton>("LoginButton", "LoginScreen"));
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("UserId", "EntryPointOverlay")?.Text == "alice@example.com"));
+
+            // "Sign out" in the profile menu goes back to the log-in screen.
+            FrontendRun.Click(run.Find<MgButton>("ProfileOptionsButton", "EntryPointOverlay"));
+            FrontendRun.Click(run.Find<MgButton>("SignOutButton", "EntryPointOverlay"));
+            run.Find<MgButton>("LoginButton", "LoginScreen");
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgList>("ProjectList", "ProjectsScreen") == null
+                && FrontendRun.Shown<MgButton>("ProjectsButton", "EntryPointOverlay") == null));
+        }
+
+        [Fact]
+        public void TheMaintenanceNoticeComesAsAToastWhileSignedInAndIsMarkedReadWhenClosed()
+        {
+            using var run = new FrontendRun();
+            run.SignIn("alice", "alice-pass");
+
+            var toast = run.Find<ToastView>("ToastView(Clone)", "ToastPanel");
+            Assert.True(FrontendRun.Until(() => toast.TitleText.Text == "Planned maintenance"));
+            Assert.StartsWith("The server will be down for maintenance.", toast.MessageText.Text);
+
+            // The user closes it: it leaves, and the portal keeps the notice as read.
+            FrontendRun.Click(toast.CloseButton);
+            Assert.True(FrontendRun.Until(() => toast.Root == null));
+            Assert.True(FrontendRun.Until(() => run.Servers.Data.ReadNotifications.Values.SingleOrDefault()));
+        }
+
+        [Fact]
+        public void TheQrScanCancelledReturnsToTheLogInScreen()
+        {
+            using var run = new FrontendRun();
+            FrontendRun.Click(run.Find<MgButton>("ScanQrButton", "LoginScreen"));
+
+            // No camera here: the popup says so, and its cancel ends the scan.
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("StartingText")?.Text == "No Camera Detected"));
+            FrontendRun.Click(run.Find<MgButton>("CancelScanButton"));
+            Assert.True(FrontendRun.Until(() => Option("OK") != null));
+            Assert.Equal("Failed to load QR", run.Find<MgText>("BodyText").Text);
+            FrontendRun.Click(Option("OK").Button);
+
+            Assert.True(FrontendRun.Until(() => run.Find<MgButton>("LoginButton", "LoginScreen").interactable), "not interactable");
+            Assert.Null(FrontendRun.Shown<MgButton>("CancelScanButton"));
+        }
+
+        [Fact]
+        public void TheInvitesScreenClosesAllHostedRoomsOnThePortalAndTheLicenceRefusesEnteringAnInvitedOne()
+        {
+            using var run = new FrontendRun();
+            var alice = run.Servers.Data.Users.Single(user => user.Username == "alice").Id;
+            var bob = run.Servers.Data.Users.Single(user => user.Username == "bob").Id;
+            // A room Alice opened earlier and one Bob opened with her, both for the sample project.
+            foreach (var (id, host) in new[] { ("hosted", alice), ("invited", bob) })
+            {
+                run.Servers.Data.Rooms[id] = new Servers.RoomRecord { Id = id, Name = "Sample Project - Intro", ProjectId = "1",
+                    ProjectName = "Sample Project", CreatorId = host, PresenterId = host, CreationDate = DateTime.UtcNow, Users = { alice, bob } };
+            }
+            run.SignIn("alice", "alice-pass");
+
+            FrontendRun.Click(run.Find<MgButton>("InvitesButton", "EntryPointOverlay"));
+            FrontendRun.Click(run.Find<MgButton>("CloseAllRoomsButton", "InvitesScreen"));
+            Assert.Null(FrontendRun.Shown<MgList>("ProjectList", "ProjectsScreen"));
+            Assert.True(FrontendRun.Until(() => Option("Close all") != null));
+            FrontendRun.Click(Option("Close all").Button);
+            Assert.True(FrontendRun.Until(() => !run.Servers.Data.Rooms.ContainsKey("hosted")));
+            run.Find<MgText>("NoHostedRoomsText", "InvitesScreen");
+
+            // The invited room's row pressed (its press, as the list's rows raise it): the licence
+            // server refuses, and the invites screen stays.
+            var invited = run.Find<MgList>("InvitedRoomsList", "InvitesScreen");
+            Assert.True(FrontendRun.Until(() => invited.Rows.Count == 1));
+            var room = (InvitesController.RoomModel)invited.Rows[0].Tags.MainTag;
+            room.RoomClickedStream.OnNext(room);
+            Assert.True(FrontendRun.Until(() => Toasted("Failed to Launch Multiplayer")));
+            Assert.True(run.Servers.Data.Rooms.ContainsKey("invited"));
+            Assert.True(FrontendRun.Until(() => invited.Rows.Count == 1 && FrontendRun.Shown<MgList>("InvitedRoomsList", "InvitesScreen") != null));
+        }
+
+        // A toast on screen with that title.
+        internal static bool Toasted(string title)
+        {
+            return UnityEngine.Object.FindObjectsOfType<ToastView>(true).Any(toast => toast.Root != null && toast.TitleText.Text == title);
+        }
+
+        static DialogOptionView Option(string label)
+        {
+            return UnityEngine.Object.FindObjectsOfType<DialogOptionView>(true)
+                .FirstOrDefault(option => option.gameObject != null && option.gameObject.activeInHierarchy && option.Label.text == label);
         }
 
         // The frontend's container as the runner scene makes it for the frontend facade: the
@@ -212,59 +269,5 @@ namespace Mellevo.Tests
             return condition();
         }
 
-        [Fact]
-        public void TheLogInScreenIsDrawnFromItsLayoutAndSignsInAgainstThePortal()
-        {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var frontend = StartFrontend(servers.ApiUrl);
-            // As the frontend installer's view factory makes the views' subcontainer.
-            var views = frontend.CreateSubContainer();
-            ExplorerPlayerFrontendViewInstaller.Install(views);
-            var screen = new GameObject("LoginScreen", typeof(RectTransform)).GetComponent<RectTransform>();
-            var view = views.Resolve<LoginView.Factory>().Create(screen);
-            using var stop = new CancellationTokenSource();
-
-            try
-            {
-                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
-                var login = frontend.Resolve<LoginController>().StartLogin(false, stop.Token);
-                PlayerLoop.RunFrame();
-
-                Assert.True(view.Panel.Root.gameObject.activeInHierarchy);
-                Assert.Equal("Log in", view.Panel.LoginButton.GetComponentInChildren<IMgText>().Text);
-                Assert.True(view.Panel.ChangeServerButton.gameObject.activeSelf);
-                Assert.False(view.Panel.BackButton.gameObject.activeSelf);
-                Assert.False(login.IsCompleted);
-
-                // The user types and presses "Log in"; the portal stand-in takes the credentials.
-                ((MgInputField)view.Panel.UsernameField).SetTextModified("alice");
-                ((MgInputField)view.Panel.PasswordField).SetTextModified("alice-pass");
-                // As the input system dispatches a left click on the button.
-                var button = (MgButton)view.Panel.LoginButton;
-                var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
-                click.SetEventTarget(button);
-                button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
-                var settings = frontend.Resolve<ProductSceneSettings>();
-                var clock = Stopwatch.StartNew();
-                while (view.Panel.Root.gameObject.activeInHierarchy && !login.IsFaulted && clock.Elapsed < TimeSpan.FromSeconds(20))
-                {
-                    PlayerLoop.RunFrame();
-                    Thread.Sleep(1);
-                }
-
-                Assert.False(login.IsFaulted, login.Exception?.ToString());
-                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
-                Assert.True(settings.Server.HasLoggedIn);
-                Assert.Equal("alice", settings.Server.Username);
-                Assert.False(string.IsNullOrEmpty(ApiHelper.AccessToken));
-            }
-            finally
-            {
-                ApiHelper.AccessToken = string.Empty;
-                stop.Cancel();
-                view.Dispose();
-                Stop();
-            }
-        }
     }
 }

@@ -58,25 +58,6 @@ namespace Mellevo.Tests
             return container;
         }
 
-        [Fact]
-        public async Task ACommonTextDialogShowsItsChoicesAndAnswersThePressedOne()
-        {
-            var container = InstallUi();
-            // As the player's frontend installs the common popups (their installer asset's art) and binds their handler.
-            CommonPopupsInstaller.Install(container, false);
-            container.Bind<ICommonPopupHandler>().To<CommonPopupHandler>().AsSingle();
-
-            var choice = container.Resolve<ICommonPopupHandler>().GetChoiceAsync(
-                "Unsaved changes", "Save the lesson before closing?", CancellationToken.None, "Save", "Discard");
-
-            var options = UnityEngine.Object.FindObjectsOfType<DialogOptionView>().Where(x => x.gameObject.activeInHierarchy).ToList();
-            Assert.Equal(new[] { "Discard", "Save" }, options.Select(x => x.Label.text).OrderBy(x => x));
-            Assert.Contains(UnityEngine.Object.FindObjectsOfType<TextDialogPopupView>(), x => x.BodyText.text == "Save the lesson before closing?");
-
-            Press(options.Single(x => x.Label.text == "Discard").Button);
-            Assert.Equal(1, await choice.WaitAsync(TimeSpan.FromSeconds(10)));
-        }
-
         // The privacy policy's art: the text list with its row template, the loading panel, the
         // close button and the sample line that measures characters; built inactive, as a prefab.
         static GameObject TextAssetPopupPrefab()

@@ -1,0 +1,97 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ModestTree.Dalrelor;
+using ModestTree.DorriZa;
+using ModestTree.Common;
+using Zenject;
+using ModestTree.Dalrelor.Input;
+using ModestTree.Dalrelor.Unity;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Program = Mellevo.Player.Program;
+
+namespace Mellevo.Tests
+{
+    // The program started against the server stand-in (its shipped data or the folder given), run
+    // frame by frame as the engine runs it; the user's controls are found on screen by their names.
+    internal sealed class FrontendRun : IDisposable
+    {
+        public readonly Servers.Host Servers;
+
+        public FrontendRun(string data = null)
+        {
+            Servers = global::Servers.Host.Start("http://127.0.0.1:0", data ?? Path.Combine(AppContext.BaseDirectory, "data"));
+            Program.Start("--apiUrl", Servers.ApiUrl);
+        }
+
+        // Runs frames until a control of that name is on screen (under a screen of that name if given).
+        public T Find<T>(string name, string under = null) where T : Component
+        {
+            var clock = Stopwatch.StartNew();
+            T found;
+            while ((found = Shown<T>(name, under)) == null && clock.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(1);
+            }
+            Assert.True(found != null, $"{name} not shown");
+            return found;
+        }
+
+        public static T Shown<T>(string name, string under = null) where T : Component
+        {
+            return UnityEngine.Object.FindObjectsOfType<T>(true).FirstOrDefault(c => c.gameObject != null
+                && c.gameObject.activeInHierarchy && c.name == name && (under == null || Above(c.transform, under)));
+        }
+
+        static bool Above(Transform transform, string name)
+        {
+            for (var parent = transform.parent; parent != null; parent = parent.parent)
+            {
+                if (parent.name == name)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        // Runs frames until the condition holds.
+        public static bool Until(Func<bool> condition)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(1);
+            }
+            return condition();
+        }
+
+        // As a user types into the log-in screen and presses "Log in".
+        public void SignIn(string username, string password)
+        {
+            Find<MgInputField>("Username", "LoginScreen").SetTextModified(username);
+            Find<MgInputField>("Password", "LoginScreen").SetTextModified(password);
+            FrontendRun.Click(Find<MgButton>("LoginButton", "LoginScreen"));
+        }
+
+        // As the input manager hands a left click to the control. The running frontend's placeholder
+        // layouts give its controls no place on the screen, so the mouse (MouseInput) cannot point at them.
+        public static void Click(Component control)
+        {
+            MgInputDispatcherUtil.Execute(control, MgControlEventsEnum.PointerClick,
+                new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+        }
+
+        public void Dispose()
+        {
+            FrontendTests.Stop();
+            Servers.Dispose();
+        }
+    }
+}
