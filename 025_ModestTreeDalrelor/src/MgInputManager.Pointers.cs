@@ -268,6 +268,11 @@ namespace ModestTree.Dalrelor
             eventData.dragging = pointerArgs is MgDragEventArgs;
             eventData.dragData = dragData;
             eventData.eventBubbleChain.CopyFrom(chain);
+            if (pointerArgs is MgDragEventArgs dragArgs && chain.Count > 0 && chain[0].gameObject != null)
+            {
+                // The drag's target is what lies under the pointer.
+                dragArgs.DragTarget = chain[0].gameObject.TryGetControl();
+            }
             _previewEvents?.TriggerEvent(kind, pointerArgs);
             return pointerArgs.IsUsed || MgInputDispatcherUtil.ExecuteHierarchy(eventData.eventBubbleChain, kind, pointerArgs) != null;
         }
@@ -415,7 +420,7 @@ namespace ModestTree.Dalrelor
                     {
                         _pointerBubbleChain.Add(EventTarget.Spawn(t.gameObject, hit));
                     }
-                    if (t.GetComponent<Canvas>() != null)
+                    if (t.TryGetComponent<Canvas>(out _))
                     {
                         break;
                     }

@@ -80,8 +80,9 @@ namespace Mellevo.Tests
             FrontendRun.Click(Find<MgButton>("LoginButton", "LoginScreen"));
         }
 
-        // As the input manager hands a left click to the control. The running frontend's placeholder
-        // layouts give its controls no place on the screen, so the mouse (MouseInput) cannot point at them.
+        // As the input manager hands a left click to the control. The running program's window canvas
+        // is not laid over the screen (its placeholder layouts give the mouse nothing to point at), so
+        // MouseInput cannot reach its controls.
         public static void Click(Component control)
         {
             MgInputDispatcherUtil.Execute(control, MgControlEventsEnum.PointerClick,
