@@ -42,9 +42,10 @@ namespace Mellevo.Tests
             return found;
         }
 
+        // The newest shown (a popup an earlier test left may still stand).
         public static T Shown<T>(string name, string under = null) where T : Component
         {
-            return UnityEngine.Object.FindObjectsOfType<T>(true).FirstOrDefault(c => c.gameObject != null
+            return UnityEngine.Object.FindObjectsOfType<T>(true).LastOrDefault(c => c.gameObject != null
                 && c.gameObject.activeInHierarchy && c.name == name && (under == null || Above(c.transform, under)));
         }
 

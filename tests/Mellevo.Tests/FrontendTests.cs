@@ -137,13 +137,14 @@ namespace Mellevo.Tests
 
             // No camera here: the popup says so, and its cancel ends the scan.
             Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("StartingText")?.Text == "No Camera Detected"));
-            FrontendRun.Click(run.Find<MgButton>("CancelScanButton"));
+            var cancel = run.Find<MgButton>("CancelScanButton");
+            FrontendRun.Click(cancel);
             Assert.True(FrontendRun.Until(() => Option("OK") != null));
             Assert.Equal("Failed to load QR", run.Find<MgText>("BodyText").Text);
             FrontendRun.Click(Option("OK").Button);
 
             Assert.True(FrontendRun.Until(() => run.Find<MgButton>("LoginButton", "LoginScreen").interactable), "not interactable");
-            Assert.Null(FrontendRun.Shown<MgButton>("CancelScanButton"));
+            Assert.False(cancel.gameObject.activeInHierarchy);
         }
 
         [Fact]
@@ -188,7 +189,7 @@ namespace Mellevo.Tests
         static DialogOptionView Option(string label)
         {
             return UnityEngine.Object.FindObjectsOfType<DialogOptionView>(true)
-                .FirstOrDefault(option => option.gameObject != null && option.gameObject.activeInHierarchy && option.Label.text == label);
+                .LastOrDefault(option => option.gameObject != null && option.gameObject.activeInHierarchy && option.Label.text == label);
         }
 
         // The frontend's container as the runner scene makes it for the frontend facade: the
