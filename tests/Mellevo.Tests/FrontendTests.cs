@@ -181,7 +181,7 @@ namespace Mellevo.Tests
         }
 
         // A toast on screen with that title.
-        internal static bool Toasted(string title)
+        static bool Toasted(string title)
         {
             return UnityEngine.Object.FindObjectsOfType<ToastView>(true).Any(toast => toast.Root != null && toast.TitleText.Text == title);
         }
@@ -220,6 +220,39 @@ namespace Mellevo.Tests
             // As the frontend controller's start copies the scene settings' server to ApiHelper.
             ApiHelper.ApiUrl = frontend.Resolve<ProductSceneSettings>().Server.ApiUrl;
             return frontend;
+        }
+
+        // The frontend's views and their frames: as the frontend installer's view factory makes
+        // the views' subcontainer, and as the frontend facade, a kernel, ticks the frontend's
+        // container (its input manager) in the frames.
+        static DiContainer _views;
+        static TickableManager _ticks;
+        static RectTransform _screen;
+
+        internal static DiContainer Views(DiContainer frontend)
+        {
+            _views = frontend.CreateSubContainer();
+            _ticks = frontend.Resolve<TickableManager>();
+            _screen = null;
+            ExplorerPlayerFrontendViewInstaller.Install(_views);
+            return _views;
+        }
+
+        // The screens share one canvas over the screen, the later in front.
+        internal static RectTransform Screen(string name)
+        {
+            return _screen = MouseInput.OnCanvas(_views, name, _screen);
+        }
+
+        // The user clicks the control with the mouse.
+        internal static void Press(object control)
+        {
+            MouseInput.Front((Component)control);
+            MouseInput.Click((Component)control, () =>
+            {
+                PlayerLoop.RunFrame();
+                _ticks.Update();
+            });
         }
 
         // Runs frames until the task ends: the program's awaits come back in the player loop.
