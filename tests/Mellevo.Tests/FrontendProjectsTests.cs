@@ -23,27 +23,6 @@ namespace Mellevo.Tests
     public class FrontendProjectsTests
     {
         [Fact]
-        public void TheProjectsScreenListsTheSignedInUsersPublishedProjects()
-        {
-            using var run = new SignedIn();
-            var view = run.Views.Resolve<ProjectsView.Factory>().Create(Screen("ProjectsScreen"));
-
-            var browse = run.Frontend.Resolve<ProjectsController>().StartProjects(run.Stop.Token);
-            for (var frame = 0; frame < 5; frame++)
-            {
-                PlayerLoop.RunFrame();
-            }
-
-            Assert.Equal("Sample Project", run.Project.Name);
-            Assert.Equal(ProjectsHelper.ProjectModel.Status.Download, run.Project.DownloadStatus.Value);
-            // The screen's project list shows it in one of its rows (local projects may stand beside it).
-            Assert.Contains(view.Panel.ProjectList.Rows, row => ((ProjectsController.ProjectRowModel)row.Tags.MainTag).Projects.Contains(run.Project));
-            Assert.False(view.Panel.NoProjectsText.gameObject.activeSelf);
-            Assert.False(browse.IsCompleted);
-            view.Dispose();
-        }
-
-        [Fact]
         public void AHostPicksWhomToInviteAndTheRoomIsMadeOnThePortalBeforeTheLicenceRefusesTheLaunch()
         {
             using var run = new SignedIn();
@@ -147,8 +126,6 @@ namespace Mellevo.Tests
                 Servers.Dispose();
             }
         }
-
-        static RectTransform Screen(string name) => new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
 
         // The server stand-in's data with one file in the sample project and its publish's file
         // manifest (placing it under the publish's Productions folder), written by the program's own serializer.

@@ -101,7 +101,11 @@ namespace Mellevo.Tests
 
             // The program shows the signed-in screens: the navigation bar with the user, the projects screen.
             run.Find<MgButton>("ProjectsButton", "EntryPointOverlay");
-            run.Find<MgList>("ProjectList", "ProjectsScreen");
+            var projects = run.Find<MgList>("ProjectList", "ProjectsScreen");
+            // The list shows her published project, to be downloaded (local projects may stand beside it).
+            Assert.True(FrontendRun.Until(() => projects.Rows.Select(row => ((ProjectsController.ProjectRowModel)row.Tags.MainTag).Projects)
+                .Any(pair => pair.Any(project => project?.Name == "Sample Project" && project.DownloadStatus.Value == ProjectsHelper.ProjectModel.Status.Download))));
+            Assert.Null(FrontendRun.Shown<MgText>("NoProjectsText", "ProjectsScreen"));
             Assert.Null(FrontendRun.Shown<MgButton>("LoginButton", "LoginScreen"));
             Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("UserId", "EntryPointOverlay")?.Text == "alice@example.com"));
 
