@@ -118,6 +118,38 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void ConnectingToAServerInSettingsReturnsToTheLogInScreen()
+        {
+            using var run = new FrontendRun();
+            var savedSettings = ProjectContext.Instance.Container.Resolve<SavedSettingsHelper>();
+            var savedBefore = File.Exists(savedSettings.FilePath) ? File.ReadAllText(savedSettings.FilePath) : null;
+            try
+            {
+                run.SignIn("alice", "alice-pass");
+                FrontendRun.Click(run.Find<MgButton>("SettingsButton", "EntryPointOverlay"));
+                run.Find<MgInputField>("ServerUrlField", "SettingsScreen").SetTextModified(run.Servers.ApiUrl + "/");
+                FrontendRun.Click(run.Find<MgButton>("ConnectToServerButton", "SettingsScreen"));
+
+                // "Connected to the server. Returning to login screen": the log-in screen, the settings gone.
+                Assert.True(FrontendRun.Until(() => Toasted("Connect to Server")));
+                run.Find<MgButton>("LoginButton", "LoginScreen");
+                Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgButton>("ConnectToServerButton", "SettingsScreen") == null
+                    && FrontendRun.Shown<MgButton>("ProjectsButton", "EntryPointOverlay") == null));
+            }
+            finally
+            {
+                if (savedBefore == null)
+                {
+                    File.Delete(savedSettings.FilePath);
+                }
+                else
+                {
+                    File.WriteAllText(savedSettings.FilePath, savedBefore);
+                }
+            }
+        }
+
+        [Fact]
         public void TheMaintenanceNoticeComesAsAToastWhileSignedInAndIsMarkedReadWhenClosed()
         {
             using var run = new FrontendRun();
