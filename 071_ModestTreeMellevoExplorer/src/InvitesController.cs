@@ -90,6 +90,9 @@ namespace ModestTree.Mellevo.Explorer
             _updateRoomTimesTokenSource = new CancellationTokenSource();
 
             _asyncProcessor.Process(UpdateAllRoomTimes(_updateRoomTimesTokenSource.Token));
+
+            _closeRoomsStream.Subscribe(() => _asyncProcessor.Process(CloseAllRoomsAsync(_invitePollCancelationTokenSource.Token))).AddTo(this);
+            _closeInvitesStream.Subscribe(() => _asyncProcessor.Process(ClearAllInvitesAsync(_invitePollCancelationTokenSource.Token))).AddTo(this);
         }
 
         public override void Dispose()
@@ -154,16 +157,31 @@ namespace ModestTree.Mellevo.Explorer
 
         public async Task<bool> StartInvite(CancellationToken token)
         {
-            // The screen lists the rooms the user hosts or is invited to as it opens.
-            await UpdateRoomsList(token);
-            RoomModel invite = await _selectRoomStream.FirstOrDefault(_ => !token.IsCancellationRequested);
-
-            if (token.IsCancellationRequested)
+            foreach (var view in _activeViews)
             {
-                return false;
+                view.Show();
             }
 
-            return await TryEnterRoom(invite, token);
+            try
+            {
+                // The screen lists the rooms the user hosts or is invited to as it opens.
+                await UpdateRoomsList(token);
+                RoomModel invite = await _selectRoomStream.Take(1).ToTask(token);
+
+                if (token.IsCancellationRequested)
+                {
+                    return false;
+                }
+
+                return await TryEnterRoom(invite, token);
+            }
+            finally
+            {
+                foreach (var view in _activeViews)
+                {
+                    view.Hide();
+                }
+            }
         }
 
         private async Task UpdateAllRoomTimes(CancellationToken token)

@@ -797,6 +797,26 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         public async Task<bool> StartProjects(CancellationToken token)
         {
+            foreach (var view in _activeViews)
+            {
+                view.Show();
+            }
+
+            try
+            {
+                return await RunProjects(token);
+            }
+            finally
+            {
+                foreach (var view in _activeViews)
+                {
+                    view.Hide();
+                }
+            }
+        }
+
+        async Task<bool> RunProjects(CancellationToken token)
+        {
             // Started without awaiting; local projects are handled in the background while the
             // loop runs.
             _ = _projectsHelper.HandleLocalProjectsAsync(this, null, token);
@@ -811,7 +831,8 @@ namespace ModestTree.Mellevo.Explorer
             {
                 // The 2-second delay acts as a poll: when nothing else fires, every task is
                 // recreated and the local list is rescanned.
-                var completedTask = await AsyncUtil.WhenAny(Task.Delay(2000), pickedProjectTask, refreshTask, addProjectTask, deleteProjectTask);
+                var completedTask = await AsyncUtil.WhenAny(Task.Delay(2000, token), pickedProjectTask, refreshTask, addProjectTask, deleteProjectTask);
+                token.ThrowIfCancellationRequested();
 
                 if (completedTask == pickedProjectTask)
                 {
@@ -829,7 +850,7 @@ namespace ModestTree.Mellevo.Explorer
                             // Cancel all together - return to the menu immediately 
                             return false;
                         }
-                        else if (await TryStartLesson(clickedProjectModel, token))
+                        else if (await TryStartLesson(clickedProjectModel, token, selectedLesson))
                         {
                             break;
                         }
@@ -855,7 +876,7 @@ namespace ModestTree.Mellevo.Explorer
                                     // Cancel all together - return to the menu immediately 
                                     return false;
                                 }
-                                else if (await TryStartLesson(clickedProjectModel, token))
+                                else if (await TryStartLesson(clickedProjectModel, token, selectedLesson))
                                 {
                                     break;
                                 }
@@ -921,7 +942,7 @@ namespace ModestTree.Mellevo.Explorer
                                     // Cancel all together - return to the menu immediately 
                                     return false;
                                 }
-                                else if (await TryStartLesson(clickedProjectModel, token))
+                                else if (await TryStartLesson(clickedProjectModel, token, selectedLesson))
                                 {
                                     break;
                                 }
@@ -1048,6 +1069,7 @@ namespace ModestTree.Mellevo.Explorer
 
                 // launch lessons window
                 AddPathToSavedProjects(projectModel.LocalPath);
+                await PopulateLessonsList(projectModel, token);
 
                 // The task is created before the panel opens so a selection made at once cannot be
                 // missed.
@@ -1068,10 +1090,10 @@ namespace ModestTree.Mellevo.Explorer
 
         /// <summary>
         /// Builds the language list from the languages downloaded into the project folder, prompts
-        /// for a lesson, then picks single or multiplayer. Returns true only when a launch
-        /// succeeds; any cancel returns false.
+        /// for a lesson (unless one was picked already), then picks single or multiplayer. Returns
+        /// true only when a launch succeeds; any cancel returns false.
         /// </summary>
-        private async Task<bool> TryStartLesson(ProjectsHelper.ProjectModel projectModel, CancellationToken token)
+        private async Task<bool> TryStartLesson(ProjectsHelper.ProjectModel projectModel, CancellationToken token, LessonsHelper.LessonModel lessonModel = null)
         {
             var downloadedLanguages = _fileManifestCache.GetDownloadedLanguagesFromManifestsInDir(projectModel.LocalPath);
             var popupLanguageEntries = new List<LanguageEntry>(downloadedLanguages.Count);
@@ -1105,7 +1127,7 @@ namespace ModestTree.Mellevo.Explorer
             popupLanguageEntries = popupLanguageEntries.OrderBy(x => x.Name == _sceneSettings.LanguageInfo.UserPreferredLanguage)
                 .ThenBy(x => x.DisplayName).ToList();
 
-            LessonsHelper.LessonModel lessonModel = await PromptForLesson(projectModel, token);
+            lessonModel ??= await PromptForLesson(projectModel, token);
 
             if (lessonModel == null)
             {
@@ -1462,12 +1484,17 @@ namespace ModestTree.Mellevo.Explorer
         }
 
         /// <summary>
-        /// Appends to _lessonRows without clearing it, so each call adds rows on top of those from
-        /// earlier calls.
+        /// Replaces the rows of the previous prompt with the project's lessons.
         /// </summary>
         private async Task PopulateLessonsList(ProjectsHelper.ProjectModel projectModel, CancellationToken token)
         {
             var lessonModels = await _lessonHelper.GenerateLessonModelsForProject(projectModel.LocalPath);
+
+            foreach (var row in _lessonRows)
+            {
+                row.Dispose();
+            }
+            _lessonRows.Clear();
 
             foreach (var lessonModel in lessonModels)
             {

@@ -23,27 +23,6 @@ namespace Mellevo.Tests
     public class FrontendProjectsTests
     {
         [Fact]
-        public void TheProjectsScreenListsTheSignedInUsersPublishedProjects()
-        {
-            using var run = new SignedIn();
-            var view = run.Views.Resolve<ProjectsView.Factory>().Create(Screen("ProjectsScreen"));
-
-            var browse = run.Frontend.Resolve<ProjectsController>().StartProjects(run.Stop.Token);
-            for (var frame = 0; frame < 5; frame++)
-            {
-                PlayerLoop.RunFrame();
-            }
-
-            Assert.Equal("Sample Project", run.Project.Name);
-            Assert.Equal(ProjectsHelper.ProjectModel.Status.Download, run.Project.DownloadStatus.Value);
-            // The screen's project list shows it in one of its rows (local projects may stand beside it).
-            Assert.Contains(view.Panel.ProjectList.Rows, row => ((ProjectsController.ProjectRowModel)row.Tags.MainTag).Projects.Contains(run.Project));
-            Assert.False(view.Panel.NoProjectsText.gameObject.activeSelf);
-            Assert.False(browse.IsCompleted);
-            view.Dispose();
-        }
-
-        [Fact]
         public void AHostPicksWhomToInviteAndTheRoomIsMadeOnThePortalBeforeTheLicenceRefusesTheLaunch()
         {
             using var run = new SignedIn();
@@ -62,34 +41,6 @@ namespace Mellevo.Tests
             Assert.Equal(lesson.Key.ToString(), room.StartingLesson);
             Assert.Equal(2, room.Users.Count);
             Assert.Equal("Invalid License", run.Toast.Title);
-        }
-
-        [Fact]
-        public void AnInvitedUserSeesTheRoomOnTheInvitesScreenAndTheLicenceRefusesEnteringIt()
-        {
-            using var run = new SignedIn();
-            var view = run.Views.Resolve<InvitesView.Factory>().Create(Screen("InvitesScreen"));
-            var alice = ApiHelper.AccessToken;
-            // Bob hosts a room for the sample project and invites Alice.
-            ApiHelper.AccessToken = FrontendTests.Frames(run.Portal.Login("bob", "bob-pass")).AccessToken;
-            var room = FrontendTests.Frames(run.Portal.CreateRoom(1, new[] { ApiHelper.UserId }, Guid.NewGuid().ToString()));
-            ApiHelper.AccessToken = alice;
-
-            view.Show();
-            var controller = run.Frontend.Resolve<InvitesController>();
-            var invites = controller.StartInvite(run.Stop.Token);
-            // The frontend facade's kernel late-ticks the controller each frame.
-            var row = Until(() => { controller.LateTick(); return view.Panel.InvitedRoomsList.Rows.FirstOrDefault(); }, invites);
-            Assert.False(view.Panel.NoInvitesText.gameObject.activeSelf);
-
-            // As a press on the room's row raises it.
-            var invite = (InvitesController.RoomModel)row.Tags.MainTag;
-            Assert.Equal(room.id, invite.Room.Id);
-            invite.RoomClickedStream.OnNext(invite);
-
-            Assert.False(FrontendTests.Frames(invites));
-            Assert.Equal("Failed to Launch Multiplayer", run.Toast.Title);
-            view.Dispose();
         }
 
         [Fact]
@@ -175,8 +126,6 @@ namespace Mellevo.Tests
                 Servers.Dispose();
             }
         }
-
-        static RectTransform Screen(string name) => new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
 
         // The server stand-in's data with one file in the sample project and its publish's file
         // manifest (placing it under the publish's Productions folder), written by the program's own serializer.

@@ -61,47 +61,6 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public async Task TheSignedInUserGetsTheMaintenanceNoticeAsAToastUntilPollingStops()
-        {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var container = ProjectWideServices();
-            PortalHelperInstaller.Install(container);
-            ModestTree.NativeUtils.NativeUtilInstaller.Install(container);
-            // As the frontend's core installer binds and declares them.
-            container.BindInterfacesAndSelfTo<UserNotificationController>().AsSingle();
-            container.BindInterfacesAndSelfTo<ServerMaintenanceController>().AsSingle();
-            container.DeclareSignal<FrontendToastMessageSignal>();
-            container.Resolve<InitializableManager>().Initialize();
-            var portal = container.Resolve<PortalHelper>();
-            var notifications = container.Resolve<UserNotificationController>();
-            var asyncProcessor = container.Resolve<AsyncProcessor>();
-            FrontendToastMessageSignal toast = null;
-            container.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
-            using var stop = new CancellationTokenSource();
-
-            try
-            {
-                ApiHelper.ApiUrl = servers.ApiUrl;
-                ApiHelper.AccessToken = (await portal.Login("alice", "alice-pass")).AccessToken;
-                var polling = notifications.StartPollingNotifications(1, stop.Token);
-                Assert.True(await Until(() => toast != null, asyncProcessor));
-
-                var notice = Assert.Single(notifications.UserNotifications).Value;
-                Assert.Equal(PortalHelper.NotificationTypes.ServerMaintenance, notice.type);
-                Assert.Equal("Planned maintenance", toast.Title);
-                Assert.Equal(ToastHandler.Types.Warning, toast.Type);
-
-                stop.Cancel();
-                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => polling);
-                Assert.Empty(notifications.UserNotifications);
-            }
-            finally
-            {
-                ApiHelper.AccessToken = string.Empty;
-            }
-        }
-
-        [Fact]
         public void ASignedInLaunchIsRefusedByTheLicenceCheckWithInvalidLicense()
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
@@ -137,65 +96,158 @@ namespace Mellevo.Tests
         [Fact]
         public void TheNavigationBarsExitConfirmedQuitsTheRunningProgram()
         {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            using var run = new FrontendRun();
             try
             {
-                // The program started; the user signs in on its log-in screen.
-                Program.Start("--apiUrl", servers.ApiUrl);
-                Until(() => Shown<MgInputField>("Username")).SetTextModified("alice");
-                Shown<MgInputField>("Password").SetTextModified("alice-pass");
-                Press(Shown<MgButton>("LoginButton"));
+                run.SignIn("alice", "alice-pass");
+                // The navigation bar's Exit, then Exit in the popup that asks.
+                FrontendRun.Click(run.Find<MgButton>("ExitButton", "EntryPointOverlay"));
+                Assert.True(FrontendRun.Until(() => UnityEngine.Object.FindObjectsOfType<DialogOptionView>().Any(
+                    option => option.gameObject.activeInHierarchy && option.Label.text == "Exit")));
+                FrontendRun.Click(UnityEngine.Object.FindObjectsOfType<DialogOptionView>().Last(
+                    option => option.gameObject.activeInHierarchy && option.Label.text == "Exit").Button);
 
-                // Once the signed-in screens run, the navigation bar's Exit (a panel of its layout,
-                // which the frontend's view keeps), then Exit in the popup that asks.
-                var main = Array.Find(UnityEngine.Object.FindObjectsOfType<SceneContext>(), c => c.gameObject.scene.name == Program.MainScene).Container;
-                var navigation = Field(Field(Field(Field(main.Resolve<ExplorerPlayerManager>(), "_frontendFacade"), "_controller"), "_loginController"), "_navigationBarController");
-                var bar = Until(() => (NavigationBarController.SidebarButton)Field(navigation, "_currentSidebarButton") == NavigationBarController.SidebarButton.Projects
-                    ? ((System.Collections.Generic.List<NavigationBarView>)Field(navigation, "_activeViews")).Single() : null);
-                Press((Component)bar.Panel.ExitButton);
-                Press(Until(() => UnityEngine.Object.FindObjectsOfType<DialogOptionView>().FirstOrDefault(
-                    option => option.gameObject.activeInHierarchy && option.Label.text == "Exit")).Button);
-
-                Assert.NotNull(Until(() => PlayerLoop.QuitRequested ? "quit" : null));
+                Assert.True(FrontendRun.Until(() => PlayerLoop.QuitRequested));
             }
             finally
             {
-                ApiHelper.AccessToken = string.Empty;
-                ApiHelper.UserId = string.Empty;
                 typeof(PlayerLoop).GetProperty(nameof(PlayerLoop.QuitRequested)).SetValue(null, false);
-                Stop();
             }
         }
 
-        static object Field(object owner, string name)
+        [Fact]
+        public void SignInShowsTheNavigationBarAndTheProjectsScreenAndSignOutTheLogInScreenAgain()
         {
-            return owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+            using var run = new FrontendRun();
+            run.SignIn("alice", "alice-pass");
+
+            // The program shows the signed-in screens: the navigation bar with the user, the projects screen.
+            run.Find<MgButton>("ProjectsButton", "EntryPointOverlay");
+            var projects = run.Find<MgList>("ProjectList", "ProjectsScreen");
+            // The list shows her published project, to be downloaded (local projects may stand beside it).
+            Assert.True(FrontendRun.Until(() => projects.Rows.Select(row => ((ProjectsController.ProjectRowModel)row.Tags.MainTag).Projects)
+                .Any(pair => pair.Any(project => project?.Name == "Sample Project" && project.DownloadStatus.Value == ProjectsHelper.ProjectModel.Status.Download))));
+            Assert.Null(FrontendRun.Shown<MgText>("NoProjectsText", "ProjectsScreen"));
+            Assert.Null(FrontendRun.Shown<MgButton>("LoginButton", "LoginScreen"));
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("UserId", "EntryPointOverlay")?.Text == "alice@example.com"));
+
+            // "Sign out" in the profile menu goes back to the log-in screen.
+            FrontendRun.Click(run.Find<MgButton>("ProfileOptionsButton", "EntryPointOverlay"));
+            FrontendRun.Click(run.Find<MgButton>("SignOutButton", "EntryPointOverlay"));
+            run.Find<MgButton>("LoginButton", "LoginScreen");
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgList>("ProjectList", "ProjectsScreen") == null
+                && FrontendRun.Shown<MgButton>("ProjectsButton", "EntryPointOverlay") == null));
         }
 
-        static T Shown<T>(string name) where T : Component
+        [Fact]
+        public void ConnectingToAServerInSettingsReturnsToTheLogInScreen()
         {
-            return UnityEngine.Object.FindObjectsOfType<T>().FirstOrDefault(c => c.name == name && c.gameObject.activeInHierarchy);
-        }
-
-        // Runs frames until the program shows what is looked for.
-        static T Until<T>(Func<T> find) where T : class
-        {
-            var clock = Stopwatch.StartNew();
-            T found;
-            while ((found = find()) == null && clock.Elapsed < TimeSpan.FromSeconds(30))
+            using var run = new FrontendRun();
+            var savedSettings = ProjectContext.Instance.Container.Resolve<SavedSettingsHelper>();
+            var savedBefore = File.Exists(savedSettings.FilePath) ? File.ReadAllText(savedSettings.FilePath) : null;
+            try
             {
-                PlayerLoop.RunFrame();
-                Thread.Sleep(1);
+                run.SignIn("alice", "alice-pass");
+                FrontendRun.Click(run.Find<MgButton>("SettingsButton", "EntryPointOverlay"));
+                run.Find<MgInputField>("ServerUrlField", "SettingsScreen").SetTextModified(run.Servers.ApiUrl + "/");
+                FrontendRun.Click(run.Find<MgButton>("ConnectToServerButton", "SettingsScreen"));
+
+                // "Connected to the server. Returning to login screen": the log-in screen, the settings gone.
+                Assert.True(FrontendRun.Until(() => Toasted("Connect to Server")));
+                run.Find<MgButton>("LoginButton", "LoginScreen");
+                Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgButton>("ConnectToServerButton", "SettingsScreen") == null
+                    && FrontendRun.Shown<MgButton>("ProjectsButton", "EntryPointOverlay") == null));
             }
-            return Assert.IsAssignableFrom<T>(found);
+            finally
+            {
+                if (savedBefore == null)
+                {
+                    File.Delete(savedSettings.FilePath);
+                }
+                else
+                {
+                    File.WriteAllText(savedSettings.FilePath, savedBefore);
+                }
+            }
         }
 
-        // As the input system dispatches a left click on a control.
-        static void Press(Component target)
+        [Fact]
+        public void TheMaintenanceNoticeComesAsAToastWhileSignedInAndIsMarkedReadWhenClosed()
         {
-            var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
-            click.SetEventTarget(target);
-            target.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+            using var run = new FrontendRun();
+            run.SignIn("alice", "alice-pass");
+
+            var toast = run.Find<ToastView>("ToastView(Clone)", "ToastPanel");
+            Assert.True(FrontendRun.Until(() => toast.TitleText.Text == "Planned maintenance"));
+            Assert.StartsWith("The server will be down for maintenance.", toast.MessageText.Text);
+
+            // The user closes it: it leaves, and the portal keeps the notice as read.
+            FrontendRun.Click(toast.CloseButton);
+            Assert.True(FrontendRun.Until(() => toast.Root == null));
+            Assert.True(FrontendRun.Until(() => run.Servers.Data.ReadNotifications.Values.SingleOrDefault()));
+        }
+
+        [Fact]
+        public void TheQrScanCancelledReturnsToTheLogInScreen()
+        {
+            using var run = new FrontendRun();
+            FrontendRun.Click(run.Find<MgButton>("ScanQrButton", "LoginScreen"));
+
+            // No camera here: the popup says so, and its cancel ends the scan.
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("StartingText")?.Text == "No Camera Detected"));
+            var cancel = run.Find<MgButton>("CancelScanButton");
+            FrontendRun.Click(cancel);
+            Assert.True(FrontendRun.Until(() => Option("OK") != null));
+            Assert.Equal("Failed to load QR", run.Find<MgText>("BodyText").Text);
+            FrontendRun.Click(Option("OK").Button);
+
+            Assert.True(FrontendRun.Until(() => run.Find<MgButton>("LoginButton", "LoginScreen").interactable), "not interactable");
+            Assert.False(cancel.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void TheInvitesScreenClosesAllHostedRoomsOnThePortalAndTheLicenceRefusesEnteringAnInvitedOne()
+        {
+            using var run = new FrontendRun();
+            var alice = run.Servers.Data.Users.Single(user => user.Username == "alice").Id;
+            var bob = run.Servers.Data.Users.Single(user => user.Username == "bob").Id;
+            // A room Alice opened earlier and one Bob opened with her, both for the sample project.
+            foreach (var (id, host) in new[] { ("hosted", alice), ("invited", bob) })
+            {
+                run.Servers.Data.Rooms[id] = new Servers.RoomRecord { Id = id, Name = "Sample Project - Intro", ProjectId = "1",
+                    ProjectName = "Sample Project", CreatorId = host, PresenterId = host, CreationDate = DateTime.UtcNow, Users = { alice, bob } };
+            }
+            run.SignIn("alice", "alice-pass");
+
+            FrontendRun.Click(run.Find<MgButton>("InvitesButton", "EntryPointOverlay"));
+            FrontendRun.Click(run.Find<MgButton>("CloseAllRoomsButton", "InvitesScreen"));
+            Assert.Null(FrontendRun.Shown<MgList>("ProjectList", "ProjectsScreen"));
+            Assert.True(FrontendRun.Until(() => Option("Close all") != null));
+            FrontendRun.Click(Option("Close all").Button);
+            Assert.True(FrontendRun.Until(() => !run.Servers.Data.Rooms.ContainsKey("hosted")));
+            run.Find<MgText>("NoHostedRoomsText", "InvitesScreen");
+
+            // The invited room's row pressed (its press, as the list's rows raise it): the licence
+            // server refuses, and the invites screen stays.
+            var invited = run.Find<MgList>("InvitedRoomsList", "InvitesScreen");
+            Assert.True(FrontendRun.Until(() => invited.Rows.Count == 1));
+            var room = (InvitesController.RoomModel)invited.Rows[0].Tags.MainTag;
+            room.RoomClickedStream.OnNext(room);
+            Assert.True(FrontendRun.Until(() => Toasted("Failed to Launch Multiplayer")));
+            Assert.True(run.Servers.Data.Rooms.ContainsKey("invited"));
+            Assert.True(FrontendRun.Until(() => invited.Rows.Count == 1 && FrontendRun.Shown<MgList>("InvitedRoomsList", "InvitesScreen") != null));
+        }
+
+        // A toast on screen with that title.
+        static bool Toasted(string title)
+        {
+            return UnityEngine.Object.FindObjectsOfType<ToastView>(true).Any(toast => toast.Root != null && toast.TitleText.Text == title);
+        }
+
+        static DialogOptionView Option(string label)
+        {
+            return UnityEngine.Object.FindObjectsOfType<DialogOptionView>(true)
+                .LastOrDefault(option => option.gameObject != null && option.gameObject.activeInHierarchy && option.Label.text == label);
         }
 
         // The frontend's container as the runner scene makes it for the frontend facade: the
@@ -309,52 +361,5 @@ namespace Mellevo.Tests
             return condition();
         }
 
-        [Fact]
-        public void TheLogInScreenIsDrawnFromItsLayoutAndSignsInAgainstThePortal()
-        {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var frontend = StartFrontend(servers.ApiUrl);
-            // As the frontend installer's view factory makes the views' subcontainer.
-            var view = Views(frontend).Resolve<LoginView.Factory>().Create(Screen("LoginScreen"));
-            using var stop = new CancellationTokenSource();
-
-            try
-            {
-                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
-                var login = frontend.Resolve<LoginController>().StartLogin(false, stop.Token);
-                PlayerLoop.RunFrame();
-
-                Assert.True(view.Panel.Root.gameObject.activeInHierarchy);
-                Assert.Equal("Log in", view.Panel.LoginButton.GetComponentInChildren<IMgText>().Text);
-                Assert.True(view.Panel.ChangeServerButton.gameObject.activeSelf);
-                Assert.False(view.Panel.BackButton.gameObject.activeSelf);
-                Assert.False(login.IsCompleted);
-
-                // The user types and presses "Log in"; the portal stand-in takes the credentials.
-                ((MgInputField)view.Panel.UsernameField).SetTextModified("alice");
-                ((MgInputField)view.Panel.PasswordField).SetTextModified("alice-pass");
-                Press(view.Panel.LoginButton);
-                var settings = frontend.Resolve<ProductSceneSettings>();
-                var clock = Stopwatch.StartNew();
-                while (view.Panel.Root.gameObject.activeInHierarchy && !login.IsFaulted && clock.Elapsed < TimeSpan.FromSeconds(20))
-                {
-                    PlayerLoop.RunFrame();
-                    Thread.Sleep(1);
-                }
-
-                Assert.False(login.IsFaulted, login.Exception?.ToString());
-                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
-                Assert.True(settings.Server.HasLoggedIn);
-                Assert.Equal("alice", settings.Server.Username);
-                Assert.False(string.IsNullOrEmpty(ApiHelper.AccessToken));
-            }
-            finally
-            {
-                ApiHelper.AccessToken = string.Empty;
-                stop.Cancel();
-                view.Dispose();
-                Stop();
-            }
-        }
     }
 }
