@@ -101,7 +101,7 @@ namespace Mellevo.Tests
             {
                 run.SignIn("alice", "alice-pass");
                 // The navigation bar's Exit, then Exit in the popup that asks.
-                FrontendRun.Click(run.Find<MgButton>("ExitButton", "EntryPointOverlay"));
+                FrontendRun.Click(run.Find<MgUiControl>("ExitButton", "EntryPointOverlay"));
                 Assert.True(FrontendRun.Until(() => UnityEngine.Object.FindObjectsOfType<DialogOptionView>().Any(
                     option => option.gameObject.activeInHierarchy && option.Label.text == "Exit")));
                 FrontendRun.Click(UnityEngine.Object.FindObjectsOfType<DialogOptionView>().Last(
