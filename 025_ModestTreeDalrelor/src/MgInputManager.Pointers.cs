@@ -365,29 +365,6 @@ namespace ModestTree.Dalrelor
             }
         }
 
-        /// <summary>
-        /// A camera that renders into a viewport's texture is reached through that viewport: it is
-        /// raycast at the pointer's place within the viewport (0..1 across it).
-        /// </summary>
-        void RaycastViewportCamera(Camera camera, Vector2 screenPos, List<MgRaycastHit> buffer)
-        {
-            var subRaycaster = camera.GetComponent<ISubRaycaster>();
-            if (subRaycaster == null)
-            {
-                return;
-            }
-
-            foreach (var viewport in UnityEngine.Object.FindObjectsOfType<Internal.MgViewportGraphic>())
-            {
-                if (viewport.ViewportCamera == camera && viewport.isActiveAndEnabled)
-                {
-                    var rect = viewport.rectTransform.GetWorldCornersRect();
-                    var viewportPos = new Vector2((screenPos.x - rect.x) / rect.width, (screenPos.y - rect.y) / rect.height);
-                    subRaycaster.Raycast(viewportPos, null, null, null, _rootRaycastHit, buffer);
-                }
-            }
-        }
-
         public Vector2? TryGetPointerViewportPosition(Camera camera)
         {
             return TryGetMouseViewportPosition(camera);

@@ -2057,10 +2057,6 @@ namespace ModestTree.Dalrelor
                             _rootRaycastHit, buffer);
                     }
                 }
-                else
-                {
-                    RaycastViewportCamera(cam, screenPos, buffer);
-                }
             }
         }
 

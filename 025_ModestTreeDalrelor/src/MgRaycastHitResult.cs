@@ -13,7 +13,14 @@ namespace ModestTree.Dalrelor
 
         public MgRaycastContext Context { get; set; }
 
-        public Component HitComponent { get; set; }
+        Component _hitComponent;
+
+        // For a hit of the input manager's own raycasters, the control it found.
+        public Component HitComponent
+        {
+            get => _hitComponent != null ? _hitComponent : Control as Component;
+            set => _hitComponent = value;
+        }
 
         public GameObject gameObject => RaycastResult.gameObject;
 

@@ -96,8 +96,9 @@ namespace ModestTree.Dalrelor
     {
         public static bool IsValid(this MgRaycastHit hit)
         {
-            // Null-safe, so callers may pass the result of a lookup that found nothing.
-            return hit != null && hit.RaycastResult.isValid;
+            // Null-safe, so callers may pass the result of a lookup that found nothing. A hit of the
+            // input manager's own raycasters is valid when it found a control that takes the pointer.
+            return hit != null && (hit.RaycastResult.isValid || hit.Control is Component && hit.Control.UseRaycastEvent);
         }
 
         public static bool IsValid(this RaycastHit hit)

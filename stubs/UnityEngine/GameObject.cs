@@ -98,22 +98,22 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type componentType) => AddComponent(componentType, null);
+        public Component AddComponent(Type componentType) => AddComponent(componentType, null, false);
 
-        Component AddComponent(Type componentType, Action<Component> inject)
+        Component AddComponent(Type componentType, Action<Component> inject, bool carried = true)
         {
             foreach (RequireComponent require in componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var t in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
                     if (t != null && GetComponent(t) == null)
                         AddComponent(t);
-            var component = AddComponentWithoutMessages(componentType);
+            var component = AddComponentWithoutMessages(componentType, carried);
             if (component is MonoBehaviour) inject?.Invoke(component);
             if (component is Behaviour b && activeInHierarchy)
                 PlayerLoop.Activate(b);
             return component;
         }
 
-        internal Component AddComponentWithoutMessages(Type componentType)
+        internal Component AddComponentWithoutMessages(Type componentType, bool carried = true)
         {
             if (componentType == typeof(RectTransform) && ComponentList.Count > 0 && !(ComponentList[0] is RectTransform))
                 return ReplaceTransform();
@@ -134,11 +134,11 @@ namespace UnityEngine
             }
             if (!ComponentList.Contains(component)) ComponentList.Add(component);
             // A component carried by a placeholder comes as from an asset: its serialized fields made, its
-            // prefab fields given placeholder children.
+            // prefab fields given placeholder children; one added at run time has no made-up references.
             if (IsPlaceholderPrefab)
             {
                 ScriptableObject.FillDefaults(component);
-                Resources.PlaceholderChildren(this, component);
+                if (carried) Resources.PlaceholderChildren(this, component);
             }
             return component;
         }

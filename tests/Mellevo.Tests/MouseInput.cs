@@ -65,20 +65,35 @@ namespace Mellevo.Tests
             }
         }
 
-        // Presses at from (a screen point, over the control dragged), moves to to in a few steps
-        // and lets go there.
-        public static void Drag(Component control, Vector2 from, Vector2 to, Action frame = null)
+        // Clicks at a screen point (over a part in the view, which has no rect of its own).
+        public static void Click(Vector2 screenPoint, MouseButtons button, Action frame = null)
         {
             try
             {
+                Move(screenPoint, frame);
+                Press(button, frame);
+            }
+            finally
+            {
+                Leave();
+            }
+        }
+
+        // Presses at from (a screen point, over the control dragged), moves to to in a few steps
+        // and lets go there.
+        public static void Drag(Component control, Vector2 from, Vector2 to, Action frame = null, MouseButtons button = MouseButtons.Left)
+        {
+            var pressed = ButtonOf(button);
+            try
+            {
                 Move(from, frame);
-                InputState.Change(Mouse.current.leftButton, 1f);
+                InputState.Change(pressed, 1f);
                 Run(frame);
                 for (var step = 1; step <= 4; step++)
                 {
                     Move(Vector2.Lerp(from, to, step / 4f), frame);
                 }
-                InputState.Change(Mouse.current.leftButton, 0f);
+                InputState.Change(pressed, 0f);
                 Run(frame);
             }
             finally
@@ -89,8 +104,7 @@ namespace Mellevo.Tests
 
         public static void Press(MouseButtons button, Action frame = null)
         {
-            var control = button == MouseButtons.Right ? Mouse.current.rightButton
-                : button == MouseButtons.Middle ? Mouse.current.middleButton : Mouse.current.leftButton;
+            var control = ButtonOf(button);
             InputState.Change(control, 1f);
             try
             {
@@ -167,6 +181,12 @@ namespace Mellevo.Tests
             var shown = Rect.MinMaxRect(Mathf.Max(flat.Left, 0), Mathf.Max(flat.Bottom, 0), Mathf.Min(flat.Right, size.x), Mathf.Min(flat.Top, size.y));
             var normalized = helper.CanvasPositionToNormalizedCanvasPosition(shown.center);
             return new Vector2(normalized.x * Screen.width, normalized.y * Screen.height);
+        }
+
+        static UnityEngine.InputSystem.Controls.ButtonControl ButtonOf(MouseButtons button)
+        {
+            return button == MouseButtons.Right ? Mouse.current.rightButton
+                : button == MouseButtons.Middle ? Mouse.current.middleButton : Mouse.current.leftButton;
         }
 
         static void Move(Vector2 screenPoint, Action frame)

@@ -110,17 +110,16 @@ namespace Mellevo.Tests
             built.Frames(120);
             var body = built.Resolve<SceneManager>().SceneObjectViews.Single(view => view.Id == Body);
             var before = body.Position;
-            // The main camera's prefab carries the input's raycaster, and the part's model its
-            // collider, up to the camera's height (the art is not here).
-            built.Container.InstantiateComponent<MgCameraRaycaster>(built.Resolve<PlayerCamera>().UnityCamera.gameObject);
+            // The part's model has its collider, up to the camera's height (the art is not here).
+            var viewport = PlayerToolsTests.ViewOnScreen(built);
             ((Component)body.Control).gameObject.AddComponent<BoxCollider>().size = new Vector3(1, 3, 1);
             var grab = built.Resolve<FreeGrabToolHandler>();
             grab.OnSelected();
             built.Resolve<CurrentToolSignal>().Fire(grab.Type);
             // The mouse pressed over the middle of the view (the menu's viewport, which shows the
             // main camera), where the part stands, dragged to the right and let go.
-            var view = built.Resolve<ExplorerViewport>().Viewport.RectTransform.GetWorldCornersRect();
-            MouseInput.Drag((Component)body.Control, view.center, new Vector2(view.x + view.width * 0.75f, view.center.y), () => built.Frames(2));
+            var center = MouseInput.ScreenPoint(viewport);
+            MouseInput.Drag((Component)body.Control, center, center + new Vector2(Screen.width / 4f, 0), () => built.Frames(2));
             built.Frames(120);
 
             Assert.True(body.Position.x > before.x + 0.1f, before + " -> " + body.Position);

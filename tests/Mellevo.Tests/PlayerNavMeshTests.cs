@@ -36,9 +36,7 @@ namespace Mellevo.Tests
             try
             {
                 // A press on the view takes the mouse look and the keys, as a user clicks into it.
-                MgInputDispatcherUtil.Execute((Component)built.Resolve<ExplorerViewport>().Viewport, MgControlEventsEnum.PointerDown,
-                    new MgPointerDownArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
-                built.Frames(2);
+                MouseInput.Click(PlayerToolsTests.ViewOnScreen(built), () => built.Frames(2));
                 Input.SetKey(KeyCode.W, true);
                 built.Frames(10);
             }

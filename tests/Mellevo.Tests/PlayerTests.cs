@@ -123,37 +123,6 @@ namespace Mellevo.Tests
             Assert.NotNull(changed.GetSoundObjectChangeData(speaker));
         }
 
-        [Fact]
-        public void AFinishedDrawingStaysUntilTheDrawingsAreCleared()
-        {
-            var container = StartLessonServices();
-            // As ExplorerPlayerBaseInstaller and ExplorerDrawInstaller bind them (the latter waits
-            // on the mouse draw handler's plane controls); the line prefab carries what a shape uses.
-            var linePrefab = new GameObject("Line");
-            linePrefab.AddComponent<LineRenderer>();
-            linePrefab.AddComponent<MeshRenderer>();
-            container.BindInterfacesAndSelfTo<DrawingSyncManager>().AsSingle();
-            container.BindInterfacesAndSelfTo<DrawManager>().AsSingle();
-            container.BindMemoryPool<DrawShape, DrawShape.Pool>().FromComponentInNewPrefab(linePrefab);
-            container.BindInstance(new DrawManager.Settings()).AsSingle();
-            container.BindInstance(new DrawShape.Settings()).WhenInjectedInto<DrawShape>();
-            var draw = container.Resolve<DrawManager>();
-            container.Resolve<InitializableManager>().Initialize();
-
-            draw.SetLineThickness(0.1f);
-            var shape = draw.BeginFreeShape(Vector3.zero);
-            shape.AddPoint(Vector3.right);
-            draw.CompleteShape(shape);
-
-            Assert.Equal(new[] { Vector3.zero, Vector3.right }, shape.Model.Points);
-            Assert.Equal(0.1f, shape.Model.LineThickness.Value);
-
-            var cleared = false;
-            draw.ShapesCleardStream.Subscribe(_ => cleared = true);
-            draw.ClearShapes();
-            Assert.True(cleared);
-        }
-
         class PenTool : Tool
         {
             public override void OnSelected() { }

@@ -37,6 +37,26 @@ namespace Mellevo.Tests
             Raise(view, MgControlEventsEnum.PointerClick, new MgPointerClickArgs { Button = MouseButtons.Left });
         }
 
+        // The main camera's and the view's canvas's prefabs carry the input's raycasters, and the
+        // scene lays the view over the screen (the art is not here, and the part's model has no
+        // collider: the caller gives it one). The view is given back.
+        internal static Component ViewOnScreen(BuiltPlayer built)
+        {
+            built.Container.InstantiateComponent<MgCameraRaycaster>(built.Resolve<PlayerCamera>().UnityCamera.gameObject);
+            var viewport = (Component)built.Resolve<ExplorerViewport>().Viewport;
+            var canvas = viewport.GetComponentsInParent<MgCanvas>().Last();
+            canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
+            built.Container.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+            MouseInput.Front(viewport);
+            for (var t = (RectTransform)viewport.transform.parent; t != canvas.transform; t = (RectTransform)t.parent)
+            {
+                t.anchorMin = Vector2.zero;
+                t.anchorMax = Vector2.one;
+                t.sizeDelta = t.anchoredPosition = Vector2.zero;
+            }
+            return viewport;
+        }
+
         // As the tool list changes the current tool: the one before is deselected, the new one
         // selected and announced.
         static T Select<T>(BuiltPlayer built, ITool current = null) where T : ITool
@@ -46,6 +66,34 @@ namespace Mellevo.Tests
             tool.OnSelected();
             built.Resolve<CurrentToolSignal>().Fire(tool.Type);
             return tool;
+        }
+
+        [Fact]
+        public void WithTheDrawToolAPlaneIsAcceptedAndAMouseStrokeLeavesADrawing()
+        {
+            var lesson = MakeLesson(State("Intro"));
+            lesson.CameraData.DefaultCameraMode = CameraSettingsData.CameraType.FreeFlight;
+            using var built = BuildPlayer(lesson);
+            built.Frames(120);
+            var body = Part(built, Body);
+            ((Component)body.Control).gameObject.AddComponent<BoxCollider>().size = new Vector3(1, 3, 1);
+            var viewport = ViewOnScreen(built);
+            // A stroke reaches as far from the plane's centre as the settings asset lets it.
+            built.Resolve<MouseDrawHandler.Settings>().proportionOfDrawingDistance = 3;
+            Select<DrawToolHandler>(built);
+            Action frames = () => built.Frames(2);
+            var center = MouseInput.ScreenPoint(viewport);
+
+            // A right press on the part places the plane; its handles' accept button takes it.
+            MouseInput.Click(center, MouseButtons.Right, frames);
+            built.Frames(2);
+            var accept = viewport.GetComponentsInChildren<MgButton>(true).Single(button => button.name == "AcceptButton");
+            MouseInput.Front(accept);
+            MouseInput.Click(accept, frames);
+            Assert.False(accept.gameObject.activeInHierarchy);
+            MouseInput.Drag(viewport, center, center + new Vector2(Screen.width / 4f, 0), frames, MouseButtons.Right);
+
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<DrawShape>(), shape => shape.Model.Points.Count > 1);
         }
 
         [Fact]

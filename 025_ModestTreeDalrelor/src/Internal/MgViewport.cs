@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ModestTree.Dalrelor.Internal;
 using ModestTree.Util;
 using UnityEngine;
@@ -5,7 +6,7 @@ using UnityEngine;
 namespace ModestTree.Dalrelor
 {
     [AddComponentMenu("MGUI/Mg Viewport", 12), RequireComponent(typeof(MgViewportGraphic))]
-    public class MgViewport : MgControl, IMgViewport
+    public class MgViewport : MgControl, IMgViewport, ISubRaycaster
     {
         MgViewportGraphic _viewportGraphic;
 
@@ -29,6 +30,20 @@ namespace ModestTree.Dalrelor
                 // enabled only if this control is enabled.
                 _viewportGraphic.enabled = enabled;
             }
+        }
+
+        /// <summary>
+        /// Forwards the hit into the camera's own raycaster, if any, keeping the caller's parent
+        /// hit (this viewport's) so the camera's hits bubble out through this panel.
+        /// </summary>
+        public void Raycast(
+            Vector2 viewportPos, Vector2? worldPos,
+            MgRaycastCanvasContext canvasContext,
+            MgRaycastCameraContext cameraContext,
+            MgRaycastHit parentHit, List<MgRaycastHit> buffer)
+        {
+            var subRaycaster = ViewportCamera != null ? ViewportCamera.GetComponent<ISubRaycaster>() : null;
+            subRaycaster?.Raycast(viewportPos, worldPos, canvasContext, cameraContext, parentHit, buffer);
         }
 
         /// <summary>

@@ -115,7 +115,7 @@ namespace UnityEngine.UI
         {
             if (node == target)
                 return true;
-            if (node.GetComponent<Graphic>() != null)
+            if (node.TryGetComponent<Graphic>(out _))
                 order++;
             for (var i = 0; i < node.childCount; i++)
             {
