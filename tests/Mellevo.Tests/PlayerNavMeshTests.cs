@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Unity;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using UnityEngine;
