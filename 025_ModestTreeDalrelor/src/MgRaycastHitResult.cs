@@ -22,7 +22,7 @@ namespace ModestTree.Dalrelor
             set => _hitComponent = value;
         }
 
-        public GameObject gameObject => RaycastResult.gameObject;
+        public GameObject gameObject => RaycastResult.gameObject != null ? RaycastResult.gameObject : HitComponent?.gameObject;
 
         /// <summary>
         /// A hit that the engine's own raycast found on a component, outside the Mgui raycasters.
