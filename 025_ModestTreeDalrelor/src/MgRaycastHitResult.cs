@@ -13,9 +13,16 @@ namespace ModestTree.Dalrelor
 
         public MgRaycastContext Context { get; set; }
 
-        public Component HitComponent { get; set; }
+        Component _hitComponent;
 
-        public GameObject gameObject => RaycastResult.gameObject;
+        // For a hit of the input manager's own raycasters, the control it found.
+        public Component HitComponent
+        {
+            get => _hitComponent != null ? _hitComponent : Control as Component;
+            set => _hitComponent = value;
+        }
+
+        public GameObject gameObject => RaycastResult.gameObject != null ? RaycastResult.gameObject : HitComponent?.gameObject;
 
         /// <summary>
         /// A hit that the engine's own raycast found on a component, outside the Mgui raycasters.
