@@ -7,14 +7,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Input;
-using ModestTree.Dalrelor.Unity;
 using ModestTree.Frontend;
 using ModestTree.Mellevo;
 using ModestTree.Util;
 using ModestTree.Mellevo.Explorer;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 using Zenject;
 
@@ -86,7 +83,7 @@ namespace Mellevo.Tests
                 Type(view.Panel.ProxyPort, "3128");
                 Type(view.Panel.ProxyUsername, "carol");
                 Type(view.Panel.ProxyPassword, "carol-pass");
-                view.Panel.CertificatePinToggle.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+                Press(view.Panel.CertificatePinToggle);
                 Press(view.Panel.ContinueButton);
                 RunUntil(() => !view.Panel.Root.gameObject.activeInHierarchy);
 
@@ -261,7 +258,7 @@ namespace Mellevo.Tests
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
-            Views(frontend).Resolve<PopupView>().Initialize();
+            StartViews(frontend);
             var registered = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Register(new PortalHelper.ApiRegisterModel
             {
                 Name = "Dan", Email = "dan@example.com", Username = "dan", Password = "dan-pass", ConfirmPassword = "dan-pass",
@@ -274,10 +271,10 @@ namespace Mellevo.Tests
                 RunUntil(() => Shown<MgInputField>("dan@example.com", "ValidationCodeField") != null);
 
                 Type(Shown<MgInputField>("dan@example.com", "ValidationCodeField"), "000000");
-                Dispatch(Shown<MgButton>("dan@example.com", "ConfirmButton"));
+                PressOnPopup(frontend, Shown<MgButton>("dan@example.com", "ConfirmButton"));
                 RunUntil(() => Shown<MgText>("dan@example.com", "Status").Text == "Failed to validate account");
                 Type(Shown<MgInputField>("dan@example.com", "ValidationCodeField"), servers.Data.FindUser("dan").ConfirmationCode);
-                Dispatch(Shown<MgButton>("dan@example.com", "ConfirmButton"));
+                PressOnPopup(frontend, Shown<MgButton>("dan@example.com", "ConfirmButton"));
                 RunUntil(() => validation.IsCompleted);
 
                 Assert.True(validation.Result);
@@ -325,7 +322,7 @@ namespace Mellevo.Tests
                 var launch = frontend.Resolve<AnonymousLessonController>().StartAnonymousLesson(project, stop.Token);
                 RunUntil(() => LessonRow(view, "Engine") != null);
 
-                Dispatch(LessonRow(view, "Engine"));
+                Press(LessonRow(view, "Engine"));
                 RunUntil(() => launch.IsCompleted);
 
                 Assert.False(launch.Result);
@@ -407,15 +404,37 @@ namespace Mellevo.Tests
 
         static void Press(object control) => FrontendTests.Press(control);
 
-        // As the input system dispatches a left click on the control: the validation popup stands
-        // on the program's popup canvas (a placeholder, with no raycaster), and a lesson row's
-        // click is not reached with the mouse here (left open).
-        static void Dispatch(object control)
+        // The frontend's views as its controller starts them: a view facade made, initialized and
+        // ticked with the frontend (a popup is laid out on the program's popup canvas). The
+        // frontend's toasts, as the player manager's installer binds them for the runner.
+        internal static void StartViews(DiContainer frontend)
         {
-            var target = (Component)control;
-            var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
-            click.SetEventTarget(target);
-            target.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
+            ToastInstaller.InstallFromResource(frontend.ParentContainer);
+            var facade = frontend.Resolve<ExplorerPlayerFrontendViewFacade.Factory>().Create();
+            facade.Initialize();
+            frontend.Resolve<TickableManager>().Add(facade);
+        }
+
+        // The user clicks a popup's control with the mouse: the popup canvas's prefab carries the
+        // raycaster and the scene lays it over the screen (the art, which is not here).
+        internal static void PressOnPopup(DiContainer frontend, Component control)
+        {
+            Action frame = () =>
+            {
+                PlayerLoop.RunFrame();
+                frontend.Resolve<TickableManager>().Update();
+            };
+            // A frame lays the popup out on its canvas.
+            frame();
+            var canvas = control.GetComponentsInParent<MgCanvas>().Last();
+            if (!canvas.TryGetComponent<MgCanvasRaycaster>(out _))
+            {
+                canvas.RectTransform.sizeDelta = new Vector2(UnityEngine.Screen.width, UnityEngine.Screen.height);
+                frontend.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+                frame();
+            }
+            MouseInput.Front(control);
+            MouseInput.Click(control, frame);
         }
 
         static void Type(IMgInputField field, string text)

@@ -170,7 +170,10 @@ namespace Mellevo.Tests
             return Assert.IsAssignableFrom<T>(found);
         }
 
-        // As the input system dispatches a left click on a button.
+        // As the input system dispatches a left click on a button. The host popup is not pressed
+        // with the mouse: laid out on its canvas, its list shows its rows, which the shipped
+        // layout builds from a row layout (025 MgList.RowViewLegacy), while 070 FrontendPopupList
+        // asks each row for its prefab view (MgListRowView) and throws (left open).
         static void Click(MgButton button)
         {
             var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };

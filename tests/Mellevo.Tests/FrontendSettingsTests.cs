@@ -115,19 +115,17 @@ namespace Mellevo.Tests
         {
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
-            var popups = Views(frontend).Resolve<PopupView>();
+            FrontendAccountTests.StartViews(frontend);
             var before = UnityEngine.Object.FindObjectsOfType<MgButton>(true);
             string installer = null;
 
             try
             {
-                // As the view container's initializable manager starts it.
-                popups.Initialize();
                 // As ProductVersionController asks when the server's release is newer than the app.
                 var update = frontend.Resolve<PopupController>().ShowUpdatePopup(false, "Would you like to update?", "1.0.0", "1.1.0");
                 var updateButton = UnityEngine.Object.FindObjectsOfType<MgButton>().Except(before).Single(button => button.name == "UpdateButton");
                 Assert.Contains(updateButton.transform.parent.GetComponentsInChildren<MgText>(), text => text.Text == "1.1.0");
-                Dispatch(updateButton);
+                FrontendAccountTests.PressOnPopup(frontend, updateButton);
                 Assert.True(FrontendTests.Frames(update));
 
                 installer = FrontendTests.Frames(frontend.Resolve<InstallerDownloadController>().StartDownload(
@@ -138,7 +136,6 @@ namespace Mellevo.Tests
             }
             finally
             {
-                popups.Dispose();
                 FrontendTests.Stop();
                 if (installer != null)
                 {
@@ -196,9 +193,8 @@ namespace Mellevo.Tests
 
         static RectTransform Screen(string name) => FrontendTests.Screen(name);
 
-        // As the input system dispatches a left click on the button: the popups and the
-        // frontend view facade's panels stand on the program's placeholder canvases (no raycaster),
-        // and a canvas raycast finds none of the navigation bar's graphics here (left open).
+        // As the input system dispatches a left click on the button (the download languages panel
+        // in FrontendLibrariesTests; a popup is pressed with the mouse, FrontendAccountTests.PressOnPopup).
         internal static void Dispatch(IMgButton pressed)
         {
             var button = (MgButton)pressed;
