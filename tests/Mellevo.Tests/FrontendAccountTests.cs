@@ -223,7 +223,7 @@ namespace Mellevo.Tests
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
             var views = Views(frontend);
-            views.Resolve<PopupView>().Initialize();
+            StartViews(frontend);
             var view = views.Resolve<AccountRegistrationView.Factory>().Create(Screen("AccountRegisterScreen"));
             using var stop = new CancellationTokenSource();
 
@@ -350,7 +350,7 @@ namespace Mellevo.Tests
             using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
             var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
             var views = Views(frontend);
-            views.Resolve<PopupView>().Initialize();
+            StartViews(frontend);
             var view = views.Resolve<LoginView.Factory>().Create(Screen("LoginScreen"));
             // The code that the portal shows for a sign-in alice approved, held up to the camera.
             var code = frontend.Resolve<IQrScanner>().Encode("{\"sessionCode\":\"QR-ALICE-1\",\"apiUrl\":\"" + servers.ApiUrl + "\"}", out var width, out var height);
