@@ -269,16 +269,16 @@ namespace ModestTree.Dalrelor
 		}
 		
 		/// <summary>
-		/// The pointer position is turned into RawImage local space and divided by its size; with a
-		/// centred pivot, the result runs from about -0.5 to 0.5 over the image.
+		/// The pointer position is turned into RawImage local space and taken from its rect's lower
+		/// left corner, divided by its size: 0 to 1 over the image, whatever the pivot.
 		/// </summary>
 		private Vector2 GetNormalizedImagePosition(IMgDragEventArgs args)
 		{
 			var pos = args.PointerScreenPosition;
 			var imagePos = _imageAnnotationsView.RawImage.RectTransform.InverseTransformPoint(new Vector3(pos.x, pos.y, 0));
 
-			var normalizedX = imagePos.x / _imageAnnotationsView.RawImage.RectTransform.rect.width;
-			var normalizedY = imagePos.y / _imageAnnotationsView.RawImage.RectTransform.rect.height;
+			var normalizedX = (imagePos.x - _imageAnnotationsView.RawImage.RectTransform.rect.x) / _imageAnnotationsView.RawImage.RectTransform.rect.width;
+			var normalizedY = (imagePos.y - _imageAnnotationsView.RawImage.RectTransform.rect.y) / _imageAnnotationsView.RawImage.RectTransform.rect.height;
 
 			return new Vector2(normalizedX, normalizedY);
 		}
