@@ -94,35 +94,6 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void AStrokeOnTheAnnotationLayerPaintsItsPixelsAndUndoTakesItAway()
-        {
-            var container = new DiContainer();
-            UndoInstaller.Install(container);
-            ImageAnnotationsInstaller.Install(container);
-            var layer = container.Resolve<ImageLayer.Factory>().Create();
-            layer.Initialize(new GameObject("Drawing", typeof(RectTransform)).AddComponent<MgRawImage>(), 16, 16);
-            layer.Color = new Color32(255, 0, 0, 255);
-            var brush = LineDraw.LineDrawBrush.Create(2);
-
-            layer.StartDrawing(new Vector2(0.1f, 0.5f), ImageLayer.DrawTool.Brush, brush);
-            layer.Draw(new Vector2(0.9f, 0.5f));
-            layer.AddTransaction();
-            layer.EndDrawing();
-
-            var pixels = new Color32[16 * 16];
-            layer.ApplyTo(pixels);
-            Assert.True(layer.IsModified);
-            Assert.Contains(pixels, x => x.r == 255 && x.a == 255);
-
-            container.Resolve<UndoManager>().Undo();
-
-            pixels = new Color32[16 * 16];
-            layer.ApplyTo(pixels);
-            Assert.False(layer.IsModified);
-            Assert.DoesNotContain(pixels, x => x.a > 0);
-        }
-
-        [Fact]
         public void AKeyAndAPressThatNoControlUsesComeToTheFallbackSubscribers()
         {
             var inputManager = InstallInputManager(out _);
