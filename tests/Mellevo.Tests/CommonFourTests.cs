@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Input;
-using ModestTree.Dalrelor.Unity;
 using ModestTree.Mellevo;
 using UnityEngine;
 using Xunit;
@@ -46,8 +44,7 @@ namespace Mellevo.Tests
                 ProjectContext.Instance.Container.Resolve<CriticalErrorHandler>().TriggerCriticalError("Out of disk space");
                 Assert.True(Until(() => Shown<MgText>("txt_ButtonQuit")?.text == "Quit"));
 
-                MgInputDispatcherUtil.Execute(Shown<MgButton>("btn_ButtonQuit"), MgControlEventsEnum.PointerClick,
-                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+                CommonThreeTests.Press(Shown<MgButton>("btn_ButtonQuit"));
 
                 Assert.True(quit);
             }

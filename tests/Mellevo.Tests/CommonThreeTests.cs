@@ -1,10 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
-using ModestTree.Dalrelor.Unity;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
@@ -61,10 +61,16 @@ namespace Mellevo.Tests
             return Array.Find(UnityEngine.Object.FindObjectsOfType<T>(), c => c.gameObject.name == name && c.gameObject.activeInHierarchy);
         }
 
-        static void Press(MgButton button)
+        // The user clicks the error screen's button with the mouse. Its blank canvas prefab is given
+        // what the art's has: the screen's size and the input's raycaster; the error scene's kernel
+        // ticks its input manager in the frames.
+        internal static void Press(MgButton button)
         {
-            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick,
-                new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+            var canvas = button.GetComponentsInParent<MgCanvas>().Last();
+            canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
+            Scene("CriticalErrorScene").Container.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+            MouseInput.Front(button);
+            MouseInput.Click(button);
         }
 
         [Fact]

@@ -1,6 +1,4 @@
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Input;
-using ModestTree.Dalrelor.Unity;
 using ModestTree.Common;
 using ModestTree.DorriZa;
 using ModestTree.Frontend;
@@ -113,17 +111,19 @@ namespace Mellevo.Tests
             {
                 ApiHelper.ApiUrl = servers.ApiUrl;
                 ApiHelper.AccessToken = (await container.Resolve<PortalHelper>().Login("alice", "alice-pass")).AccessToken;
+                PopupsTests.PopupCanvas(container);
                 var prompt = container.Resolve<AccountDeletionHelper>().PromptForAccountDeletion();
                 var built = ((Screen)container.ResolveId<IUiFactory>(screen)).Built;
                 var pressed = (button == null ? built.transform : built.transform.Find(button)).GetComponent<MgButton>();
 
-                MgInputDispatcherUtil.Execute(pressed, MgControlEventsEnum.PointerClick,
-                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+                PopupsTests.Press(container, pressed);
+                // The frames run the program's awaits, which come back in the player loop.
                 var clock = Stopwatch.StartNew();
                 while (!prompt.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(10))
                 {
                     asyncProcessor.Tick();
-                    await Task.Delay(10);
+                    PlayerLoop.RunFrame();
+                    System.Threading.Thread.Sleep(10);
                 }
                 return (await prompt, servers);
             }

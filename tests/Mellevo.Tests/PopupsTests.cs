@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Input;
-using ModestTree.Dalrelor.Unity;
 using ModestTree.DorriZa;
 using ModestTree.Frontend;
 using ModestTree.Mellevo;
@@ -25,10 +22,28 @@ namespace Mellevo.Tests
             return part.AddComponent<T>();
         }
 
-        static void Press(MgButton button)
+        // The user clicks the button with the mouse once the popup is shown: the window manager
+        // lays it out on its canvas in a frame. The frames tick the container (its input manager
+        // and window manager).
+        internal static void Press(DiContainer container, MgButton button)
         {
-            MgInputDispatcherUtil.Execute(button, MgControlEventsEnum.PointerClick,
-                new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+            var ticks = container.Resolve<TickableManager>();
+            Action frame = () =>
+            {
+                PlayerLoop.RunFrame();
+                ticks.Update();
+            };
+            frame();
+            MouseInput.Front(button);
+            MouseInput.Click(button, frame);
+        }
+
+        // As the frontend view gives the window manager its window stack and the popup canvas.
+        internal static void PopupCanvas(DiContainer container)
+        {
+            var windows = container.Resolve<WindowManager>();
+            windows.RootWindow = container.Resolve<WindowStack>();
+            windows.Container = MouseInput.OnCanvas(container, "Popups");
         }
 
         // The click-blocking window frame of a popup's art.
@@ -79,7 +94,7 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public async Task ThePrivacyPolicyStaysOpenUntilItsCloseButtonIsPressed()
+        public void ThePrivacyPolicyStaysOpenUntilItsCloseButtonIsPressed()
         {
             var container = InstallUi();
             var builder = container.Resolve<IUiBuilder>();
@@ -91,13 +106,21 @@ namespace Mellevo.Tests
             container.Bind<PrivacyPolicyHelper>().AsSingle();
             container.BindFactory<PrivacyPolicyPopup, PrivacyPolicyPopup.Factory>();
 
+            PopupCanvas(container);
             var earlier = UnityEngine.Object.FindObjectsOfType<MgButton>();
             var shown = container.Resolve<PrivacyPolicyHelper>().ShowPrivacyPolicy(new TextAsset("We keep your lesson progress.\nNothing else."));
             var close = UnityEngine.Object.FindObjectsOfType<MgButton>().Except(earlier).Single(x => x.name == "CloseButton");
             Assert.False(shown.IsCompleted);
 
-            Press(close);
-            await shown.WaitAsync(TimeSpan.FromSeconds(10));
+            Press(container, close);
+            // The frames run the program's awaits, which come back in the player loop.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!shown.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(1);
+            }
+            Assert.True(shown.IsCompletedSuccessfully);
         }
     }
 }
