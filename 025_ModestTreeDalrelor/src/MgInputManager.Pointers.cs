@@ -30,6 +30,7 @@ namespace ModestTree.Dalrelor
         object _lastOfferedArgs;
         GameObject _pointerOver;
         GameObject _pointerEnterTarget;
+        GameObject _selected;
 
         public CursorManager CursorManager => _cursorManager;
 
@@ -303,6 +304,37 @@ namespace ModestTree.Dalrelor
             if (RaisePointer(enterArgs, MgControlEventsEnum.PointerEnter, args, MouseButtons.None, _pointerEnterChain))
             {
                 _pointerEnterTarget = enterArgs.UsedBy;
+            }
+        }
+
+        /// <summary>
+        /// Focus given is previewed too (PreviewEvents), as the pointer's events are: the focus
+        /// chain's, and the engine's selection (an input field, a button), seen each frame.
+        /// </summary>
+        [Inject]
+        void RaiseFocusOnPreviewEvents()
+        {
+            AllControlEvents.FocusLost += control => PreviewFocus(new MgFocusLostArgs(), MgControlEventsEnum.FocusLost, ObjectOf(control));
+            AllControlEvents.FocusGained += control => PreviewFocus(new MgFocusGainedArgs(), MgControlEventsEnum.FocusGained, ObjectOf(control));
+        }
+
+        void PreviewSelection()
+        {
+            var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+            if (selected != _selected)
+            {
+                PreviewFocus(new MgFocusLostArgs(), MgControlEventsEnum.FocusLost, _selected);
+                PreviewFocus(new MgFocusGainedArgs(), MgControlEventsEnum.FocusGained, _selected = selected);
+            }
+        }
+
+        void PreviewFocus(MgFocusEventArgs focusArgs, MgControlEventsEnum kind, GameObject target)
+        {
+            if (target != null && _previewEvents != null)
+            {
+                focusArgs.RawEventData = new BaseEventData(EventSystem.current);
+                focusArgs.SetEventTarget(target.transform);
+                _previewEvents.TriggerEvent(kind, focusArgs);
             }
         }
 

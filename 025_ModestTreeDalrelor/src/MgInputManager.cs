@@ -692,6 +692,8 @@ namespace ModestTree.Dalrelor
                 return;
             }
 
+            PreviewSelection();
+
             // Move the current mouse info into the previous mouse info
             _previousMouseInfo = _currentMouseInfo;
 

@@ -5,6 +5,7 @@ using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using Unity.XR.CoreUtils;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.XR.Interaction.Toolkit.Locomotion.Teleportation;
 using Xunit;
@@ -58,6 +59,48 @@ namespace Mellevo.Tests
 
             Assert.False(xrManager.StartXr());
             Assert.False(rig.activeSelf);
+        }
+
+        [Fact]
+        public void ClickingAnInputFieldWithTheMouseShowsTheXrKeyboard()
+        {
+            // The XR player's keyboard as its installer binds it, over the UI it follows, with the
+            // player's input manager and UI importer and the project-wide localizer; its container's
+            // kernel initializes and ticks it.
+            var container = new DiContainer();
+            container.BindInterfacesAndSelfTo<NullLocalizer>().AsSingle();
+            container.BindInstance(new ColorSchemeManager.Settings());
+            UnityUtilInstaller.InstallFromResource(container);
+            MguiInstaller.InstallFromResource(container);
+            UiImporterInstaller.Install(container, null);
+            UiImporterMguiInstaller.Install(container);
+            container.Bind<Transform>().WithId("UiGameObject").FromInstance(new GameObject("XrUi").transform);
+            XrKeyboardInstaller.InstallFromResource(container);
+            container.Resolve<InitializableManager>().Initialize();
+            var ticks = container.Resolve<TickableManager>();
+            var keyboard = container.Resolve<XrKeyboard>();
+
+            // A screen's input field, and the scene's event system, which keeps the selection.
+            var events = new GameObject("EventSystem").AddComponent<EventSystem>();
+            var screen = MouseInput.OnCanvas(container, "LoginScreen");
+            var field = container.InstantiateComponentOnNewGameObject<MgInputField>("UsernameField");
+            field.transform.SetParent(screen, false);
+            try
+            {
+                Assert.False(keyboard.IsKeyboardVisible);
+                MouseInput.Front(field);
+                MouseInput.Click(field, () =>
+                {
+                    PlayerLoop.RunFrame();
+                    ticks.Update();
+                });
+                Assert.True(keyboard.IsKeyboardVisible);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(events.gameObject);
+                UnityEngine.Object.DestroyImmediate(screen.parent.gameObject);
+            }
         }
     }
 }
