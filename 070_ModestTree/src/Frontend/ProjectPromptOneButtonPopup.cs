@@ -106,7 +106,7 @@ namespace ModestTree.Frontend
             Cancel,
             Close = Cancel,
             First = Confirm,
-            Second
+            Second = Cancel + 1
         };
 
         public class Factory : PlaceholderFactory<ProjectPromptOneButtonPopup>
