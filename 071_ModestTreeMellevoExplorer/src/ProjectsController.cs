@@ -122,7 +122,7 @@ namespace ModestTree.Mellevo.Explorer
             /// </summary>
             private void OnProjectViewAttached(ProjectsView view, IMgListRowModel rowModel)
             {
-                var rowView = rowModel.View.GetView<LessonRowView>();
+                var rowView = rowModel.View.Root.GetComponent<LessonRowView>();
 
                 _lessonRowViews.Add(view, rowView);
 
@@ -355,7 +355,7 @@ namespace ModestTree.Mellevo.Explorer
             /// </summary>
             private void OnProjectViewAttached(ProjectsView view, ProjectRowData row)
             {
-                row.View = row.RowModel.View.GetView<ProjectRowView>();
+                row.View = row.RowModel.View.Root.GetComponent<ProjectRowView>();
 
                 row.View.Project1.Events.PointerClick
                     .Subscribe(args => OnProjectClicked(args, 0))

@@ -198,7 +198,7 @@ namespace ModestTree.Mellevo.Explorer
             // Row views are recycled, so all subscriptions below go to ViewDisposables and are
             // released when this view is detached.
             var languageModel = rowModel.Tags.GetTag<LanguageModel>();
-            var rowView = rowModel.View.GetView<LanguageRowView>();
+            var rowView = rowModel.View.Root.GetComponent<LanguageRowView>();
 
             rowView.LanguageName.SetTextWithEllipsis(languageModel.DisplayName);
             rowView.Toggle.ToggleOnClick = false;
