@@ -61,39 +61,6 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void ASignedInLaunchIsRefusedByTheLicenceCheckWithInvalidLicense()
-        {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var frontend = StartFrontend(servers.ApiUrl);
-            var portal = frontend.Resolve<PortalHelper>();
-            var licenses = frontend.Resolve<LicenseHelper>();
-            FrontendToastMessageSignal toast = null;
-            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
-            var login = Frames(portal.Login("alice", "alice-pass"));
-            ApiHelper.UserId = "alice";
-            ApiHelper.AccessToken = login.AccessToken;
-            var project = frontend.Resolve<ProjectsHelper>().CreateTempLocalProject(Directory.CreateTempSubdirectory().FullName);
-            project.OnlineId = "1";
-
-            try
-            {
-                var launched = Frames(frontend.Resolve<LaunchController>().TryLaunchSinglePlayer(
-                    project, new LessonsHelper.LessonModel(), null, CancellationToken.None));
-
-                Assert.False(launched);
-                Assert.Equal("Invalid License", toast.Title);
-                Assert.Equal("Cannot enter lesson without a valid license. Please contact your license admin.", toast.Message);
-                Assert.True(licenses.IsLicenseRequired);
-                Assert.False(licenses.IsLicenseValid);
-            }
-            finally
-            {
-                ApiHelper.AccessToken = string.Empty;
-                Stop();
-            }
-        }
-
-        [Fact]
         public void TheNavigationBarsExitConfirmedQuitsTheRunningProgram()
         {
             using var run = new FrontendRun();
@@ -236,6 +203,114 @@ namespace Mellevo.Tests
             Assert.True(FrontendRun.Until(() => Toasted("Failed to Launch Multiplayer")));
             Assert.True(run.Servers.Data.Rooms.ContainsKey("invited"));
             Assert.True(FrontendRun.Until(() => invited.Rows.Count == 1 && FrontendRun.Shown<MgList>("InvitedRoomsList", "InvitesScreen") != null));
+        }
+
+        [Fact]
+        public void TheLessonPromptCancelledGoesBackToTheProjectsScreen()
+        {
+            using var run = Downloaded(out _, out var project);
+            try
+            {
+                FrontendRun.Click(run.Find<MgButton>("CancelButton", "ProjectsScreen"));
+                // Asked again about the downloaded project: "No Update Required" opens its lessons again.
+                Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("LeftButtonText")?.Text == "No Update Required"));
+                FrontendRun.Click(run.Find<MgButton>("LeftButton"));
+                FrontendRun.Click(run.Find<MgButton>("CancelButton", "ProjectsScreen"));
+
+                // The projects screen ends (its lessons panel hidden) and the navigation bar shows it again.
+                Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgList>("LessonList", "ProjectsScreen") == null));
+                run.Find<MgButton>("Project1", "ProjectsScreen");
+            }
+            finally
+            {
+                Forget(run, project);
+            }
+        }
+
+        [Fact]
+        public void AProjectWithTwoLessonsListsBothAndLaunchesThePressedOneToTheLicenceRefusal()
+        {
+            using var run = Downloaded(out var lessons, out var project);
+            try
+            {
+                Assert.Equal(new[] { "Intro", "Second" }, lessons.Rows.Select(row => ((ProjectsController.LessonRowModel)row.Tags.MainTag).LessonModel.Name));
+                // The row on screen pressed: the launch popup names its lesson; launched as one player,
+                // the licence server refuses it.
+                var intro = run.Find<MgText>("LessonName", "ProjectsScreen");
+                Assert.True(FrontendRun.Until(() => intro.Text == "Intro"));
+                FrontendRun.Click(intro.transform.parent.GetComponent<MgButton>());
+                Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("HeaderText")?.Text == "Sample Project: Intro"));
+                FrontendRun.Click(FrontendRun.Shown<MgButton>("LaunchButton") ?? run.Find<MgButton>("LaunchButtonFullSize"));
+
+                Assert.True(FrontendRun.Until(() => Toasted("Invalid License")));
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<ToastView>(true), toast => toast.Root != null
+                    && toast.MessageText.Text == "Cannot enter lesson without a valid license. Please contact your license admin.");
+            }
+            finally
+            {
+                Forget(run, project);
+            }
+        }
+
+        // Alice signed in, the sample project (published with two lessons) downloaded by its
+        // download button and "Download Update", and its lessons listed.
+        static FrontendRun Downloaded(out MgList lessons, out ProjectsHelper.ProjectModel project)
+        {
+            var run = new FrontendRun(DataWithTwoLessons());
+            run.SignIn("alice", "alice-pass");
+            var card = run.Find<MgButton>("StatusButton1", "ProjectsScreen");
+            project = ((ProjectsController.ProjectRowModel)run.Find<MgList>("ProjectList", "ProjectsScreen").Rows
+                .Single(row => row.View?.Root.gameObject == card.transform.parent.gameObject).Tags.MainTag).Projects[0];
+            FrontendRun.Click(card);
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("LeftButtonText")?.Text == "Download Update"));
+            FrontendRun.Click(run.Find<MgButton>("LeftButton"));
+            var list = lessons = run.Find<MgList>("LessonList", "ProjectsScreen");
+            Assert.True(FrontendRun.Until(() => list.Rows.Count == 2));
+            return run;
+        }
+
+        // The downloaded project's folder and the data copy go, so later runs find it to be downloaded.
+        static void Forget(FrontendRun run, ProjectsHelper.ProjectModel project)
+        {
+            if (project.LocalPath != null && Directory.Exists(project.LocalPath))
+            {
+                Directory.Delete(project.LocalPath, true);
+            }
+            Directory.Delete(run.Servers.Data.Folder, true);
+        }
+
+        // The server stand-in's data with the sample project published with two lessons.
+        static string DataWithTwoLessons()
+        {
+            var data = Directory.CreateTempSubdirectory().FullName;
+            var from = Path.Combine(AppContext.BaseDirectory, "data");
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                var to = Path.Combine(data, Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(file, to);
+            }
+            var project = Path.Combine(data, "projects", "1");
+            var sources = new System.Collections.Generic.List<FileManifestSource>();
+            var entries = new System.Collections.Generic.List<FileManifestEntry>();
+            foreach (var name in new[] { "Intro", "Second" })
+            {
+                Directory.CreateDirectory(Path.Combine(project, "files", "Lessons"));
+                File.WriteAllText(Path.Combine(project, "files", "Lessons", name + ".lesson"), name);
+                var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), "Lessons/" + name + ".lesson");
+                var asset = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, "Productions/Lessons/" + name + ".lesson",
+                    "Lessons/" + name + ".lesson", new Guid[0], DateTime.UtcNow, name.Length, name, "en");
+                sources.Add(source);
+                entries.Add(asset);
+                entries.Add(FileManifestEntry.CreateReferenceEntry(EntryKey.NewAssetKey(), source.AssetKey, asset.Key, MtFileTypes.Lesson, true));
+            }
+            var container = new DiContainer();
+            SerializationInstaller.Install(container);
+            FileSystemSerializersInstaller.Install(container);
+            Directory.CreateDirectory(Path.Combine(project, "publish"));
+            File.WriteAllText(Path.Combine(project, "publish", "manifest.xml"), container.Resolve<SerializationManager>()
+                .SerializeToXml("FileManifest", new FileManifest(sources, entries, entries[0].Key, false)).ToString());
+            return data;
         }
 
         // A toast on screen with that title.
