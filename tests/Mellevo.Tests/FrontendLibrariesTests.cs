@@ -50,7 +50,7 @@ namespace Mellevo.Tests
                 Assert.Equal(new[] { "en", "fr" }, panel.LanguagesList.Rows.Select(row => row.Tags.GetTag<LanguageModel>().Code).OrderBy(code => code));
                 Assert.Equal("Select Languages to Download", panel.Title.Text);
                 // The user cancels the choice: nothing is downloaded.
-                FrontendSettingsTests.Dispatch(panel.CancelButton);
+                FrontendAccountTests.PressOnPopup(frontend, (UnityEngine.Component)panel.CancelButton);
                 FrontendTests.Frames(languages.ContinueWith(_ => true));
                 Assert.True(languages.IsCompletedSuccessfully);
                 Assert.Null(model.LocalPath);

@@ -12,9 +12,6 @@ using ModestTree.Dalrelor.Unity;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
-using ModestTree.Dalrelor.Input;
 using Xunit;
 using Zenject;
 
@@ -32,8 +29,8 @@ namespace Mellevo.Tests
                 .FirstOrDefault(t => t.name == "SelectAllToggle" && t.gameObject.activeInHierarchy), launch);
 
             // The host ticks "select all" (the project's members) and presses launch.
-            selectAll.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
-            Click(selectAll.transform.parent.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
+            FrontendAccountTests.PressOnPopup(run.Frontend, selectAll);
+            FrontendAccountTests.PressOnPopup(run.Frontend, selectAll.transform.parent.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
 
             Assert.False(FrontendTests.Frames(launch));
             var room = Assert.Single(FrontendTests.Frames(run.Portal.GetAllHostedRooms()));
@@ -75,14 +72,13 @@ namespace Mellevo.Tests
         }
 
         // The frontend started against the server stand-in (its data folder given or the shipped one),
-        // its views' container with the popups' view registered, and Alice signed in as the log-in
+        // its views started as the frontend controller starts them, and Alice signed in as the log-in
         // screen leaves her: the online projects refreshed. Disposing resets what the run set.
         sealed class SignedIn : IDisposable
         {
             public readonly string Data;
             public readonly Servers.Host Servers;
             public readonly DiContainer Frontend;
-            public readonly DiContainer Views;
             public readonly PortalHelper Portal;
             public readonly ProjectsHelper.ProjectModel Project;
             public readonly CancellationTokenSource Stop = new CancellationTokenSource();
@@ -95,9 +91,7 @@ namespace Mellevo.Tests
                 Frontend = FrontendTests.StartFrontend(Servers.ApiUrl);
                 // The manifests' serializers, as 035 ExplorerPlayerManagerInstaller installs them for the runner.
                 FileSystemSerializersInstaller.Install(Frontend.ParentContainer);
-                Views = Frontend.CreateSubContainer();
-                ExplorerPlayerFrontendViewInstaller.Install(Views);
-                Views.Resolve<PopupView>().Initialize();
+                FrontendAccountTests.StartViews(Frontend);
                 Frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => Toast = signal);
                 Portal = Frontend.Resolve<PortalHelper>();
 
@@ -168,17 +162,6 @@ namespace Mellevo.Tests
             }
             Assert.False(running.IsFaulted, running.Exception?.ToString());
             return Assert.IsAssignableFrom<T>(found);
-        }
-
-        // As the input system dispatches a left click on a button. The host popup is not pressed
-        // with the mouse: laid out on its canvas, its list shows its rows, which the shipped
-        // layout builds from a row layout (025 MgList.RowViewLegacy), while 070 FrontendPopupList
-        // asks each row for its prefab view (MgListRowView) and throws (left open).
-        static void Click(MgButton button)
-        {
-            var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
-            click.SetEventTarget(button);
-            button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
         }
     }
 }

@@ -12,7 +12,6 @@ using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 using Zenject;
 using UserProfile = ModestTree.Common.PortalHelper.UserProfile;
@@ -192,16 +191,6 @@ namespace Mellevo.Tests
         static DiContainer Views(DiContainer frontend) => FrontendTests.Views(frontend);
 
         static RectTransform Screen(string name) => FrontendTests.Screen(name);
-
-        // As the input system dispatches a left click on the button (the download languages panel
-        // in FrontendLibrariesTests; a popup is pressed with the mouse, FrontendAccountTests.PressOnPopup).
-        internal static void Dispatch(IMgButton pressed)
-        {
-            var button = (MgButton)pressed;
-            var click = new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) };
-            click.SetEventTarget(button);
-            button.GetComponents<Component>().OfType<IMgInputDispatcher>().Single().TriggerEvent(MgControlEventsEnum.PointerClick, click);
-        }
 
         // Runs frames until the condition holds or the task fails.
         internal static void Until(Func<bool> condition, Task task)

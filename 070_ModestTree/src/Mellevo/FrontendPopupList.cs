@@ -187,7 +187,7 @@ namespace ModestTree.Mellevo
                 return null;
             }
 
-            var listRow = rowModel.View.GetView<MgListRowView>();
+            var listRow = rowModel.View.Root.GetComponent<MgListRowView>();
             const string toggleBoxId = "UserToggleBox";
             return listRow.GetItem<IMgToggle>(toggleBoxId);
         }
