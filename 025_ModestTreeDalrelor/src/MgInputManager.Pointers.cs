@@ -277,9 +277,9 @@ namespace ModestTree.Dalrelor
             return pointerArgs.IsUsed || MgInputDispatcherUtil.ExecuteHierarchy(eventData.eventBubbleChain, kind, pointerArgs) != null;
         }
 
-        // The object that took the pointer's enter hears its exit once the pointer is over
-        // neither it nor what lies inside it; then the objects newly under the pointer are
-        // offered the enter.
+        // The objects offered the pointer's enter hear its exit once the pointer is over neither
+        // the one that took it nor what lies inside it (over another object, when none took
+        // it); then the objects newly under the pointer are offered the enter.
         void RaisePointerEnterExit(MgMouseEnterArgs args)
         {
             var chain = GetEventBubbleChain();
@@ -293,7 +293,7 @@ namespace ModestTree.Dalrelor
             {
                 return;
             }
-            if (_pointerEnterTarget != null)
+            if (_pointerEnterChain.Count > 0)
             {
                 RaisePointer(new MgPointerExitArgs(), MgControlEventsEnum.PointerExit, args, MouseButtons.None, _pointerEnterChain);
             }
