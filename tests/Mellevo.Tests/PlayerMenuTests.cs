@@ -4,8 +4,6 @@ using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using UnityEngine;
-using ModestTree.Dalrelor.Input;
-using ModestTree.Dalrelor.Unity;
 using Xunit;
 using Zenject;
 using Assert = Xunit.Assert;
@@ -19,10 +17,22 @@ namespace Mellevo.Tests
             return PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"), PlayerLessonTests.State("Engine")));
         }
 
-        static void Press(object control)
+        // The user clicks the control with the mouse on the menu's canvas (given its raycaster and
+        // the screen's size by PlayerToolsTests.ViewOnScreen). The shipped layouts are the
+        // plainest: the panels the control lies in are given the screen, and the control its
+        // place in front, as the art would have them; a list lays its rows out in a frame.
+        static void Press(PlayerLessonTests.BuiltPlayer built, object control)
         {
-            MgInputDispatcherUtil.Execute((Component)control, MgControlEventsEnum.PointerClick,
-                new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+            var pressed = (Component)control;
+            for (var t = (RectTransform)pressed.transform.parent; !t.TryGetComponent<Canvas>(out _); t = (RectTransform)t.parent)
+            {
+                t.anchorMin = Vector2.zero;
+                t.anchorMax = Vector2.one;
+                t.sizeDelta = t.anchoredPosition = Vector2.zero;
+            }
+            MouseInput.Front(pressed);
+            built.Frames(1);
+            MouseInput.Click(pressed, () => built.Frames(2));
         }
 
         // The shown row of a list under the root whose main tag the condition takes.
@@ -49,13 +59,14 @@ namespace Mellevo.Tests
             using var built = Build();
             var view = built.Resolve<PlayerUiFacade>().PlayerUi.View;
             var settings = view.SettingsPanelRect.transform;
+            PlayerToolsTests.ViewOnScreen(built);
 
-            Press(view.OpenSettingsButton);
+            Press(built, view.OpenSettingsButton);
             built.Frames(2);
-            Press(Row(settings, tag => tag is PlayerUiSettingsNavBar.NavBarButtonModel nav
+            Press(built, Row(settings, tag => tag is PlayerUiSettingsNavBar.NavBarButtonModel nav
                 && nav.ButtonType == PlayerUiSettingsNavBar.NavButton.Camera).View.Root);
             built.Frames(2);
-            Press(Row(settings, tag => tag is PlayerUiSettingsList.ListRowModel row
+            Press(built, Row(settings, tag => tag is PlayerUiSettingsList.ListRowModel row
                 && Equals(row.Data, CameraSettingsData.CameraType.Fixed)).View.Root);
 
             Assert.Equal(CameraSettingsData.CameraType.Fixed, built.Resolve<ExplorerSceneController>().ActiveCameraType.Value);
@@ -95,10 +106,15 @@ namespace Mellevo.Tests
                 TextActionData = new ActionData { ActionType = ActionData.ActionTypes.DisplayInfo, Title = "Valve", Description = "Turn it to open the line." },
             });
             using var built = PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(intro, PlayerLessonTests.State("Engine")));
+            PlayerToolsTests.ViewOnScreen(built);
             built.Frames(2);
 
-            Press(built.Resolve<SceneManager>().GetHitPointView(id).GameObject.GetComponentsInChildren<MgButton>()
-                .Single(button => button.name.StartsWith("Text layer")));
+            // The hotspot's text stands in the scene at its 3-D place: the mouse clicks where the
+            // camera shows it.
+            var layer = built.Resolve<SceneManager>().GetHitPointView(id).GameObject.GetComponentsInChildren<MgButton>()
+                .Single(button => button.name.StartsWith("Text layer"));
+            var shown = built.Resolve<PlayerCamera>().UnityCamera.WorldToScreenPoint(layer.transform.position);
+            MouseInput.Click(new Vector2(shown.x, shown.y), MouseButtons.Left, () => built.Frames(2));
 
             var window = built.Resolve<PlayerUiFacade>().PlayerUi.View.MenuWindowParentPanel.transform.GetComponentsInChildren<MgText>()
                 .Where(text => text.gameObject.activeInHierarchy).Select(text => text.Text).ToList();

@@ -26,15 +26,27 @@ namespace Mellevo.Tests
             return built.Resolve<SceneManager>().SceneObjectViews.Single(view => view.Id == id);
         }
 
-        static void Raise(SceneObjectView view, MgControlEventsEnum type, MgPointerEventArgs args)
+        // The part's model has its collider, up to the camera's height (the art is not here), and
+        // the view is on the screen: the part stands in the middle of the view, where the mouse
+        // is pointed. The view is given back.
+        static Component Aim(BuiltPlayer built, SceneObjectView view)
         {
-            args.RawEventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(null);
-            MgInputDispatcherUtil.Execute((Component)view.Control, type, args);
+            ((Component)view.Control).gameObject.AddComponent<BoxCollider>().size = new Vector3(1, 3, 1);
+            return ViewOnScreen(built);
         }
 
+        static void Click(BuiltPlayer built, Component viewport)
+        {
+            MouseInput.Click(viewport, () => built.Frames(2));
+        }
+
+        // Still clicked through the part's dispatcher: a mouse click on a part goes on up to the
+        // views that hold it (the model's root and the scene's), which no handler stops and the
+        // laser tool takes as well, so the laser ends on the outermost view.
         static void Click(SceneObjectView view)
         {
-            Raise(view, MgControlEventsEnum.PointerClick, new MgPointerClickArgs { Button = MouseButtons.Left });
+            MgInputDispatcherUtil.Execute((Component)view.Control, MgControlEventsEnum.PointerClick, new MgPointerClickArgs
+                { Button = MouseButtons.Left, RawEventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(null) });
         }
 
         // The main camera's and the view's canvas's prefabs carry the input's raycasters, and the
@@ -101,9 +113,10 @@ namespace Mellevo.Tests
         {
             using var built = BuildPlayer(MakeLesson(State("Intro")));
             var body = Part(built, Body);
+            var view = Aim(built, body);
 
             var tool = Select<HighlightToolHandler>(built);
-            Click(body);
+            Click(built, view);
             Assert.True(body.IsHighlighted);
 
             tool.ToolOptionsModels[0].ToolOption.ClickAction();
@@ -115,25 +128,26 @@ namespace Mellevo.Tests
         {
             using var built = BuildPlayer(MakeLesson(State("Intro")));
             var body = Part(built, Body);
+            var view = Aim(built, body);
 
             ITool tool = Select<XRayToolHandler>(built);
-            Click(body);
+            Click(built, view);
             Assert.Equal(SceneObjectChangeData.OverlayTypes.Overlay, body.OverlayType);
 
             tool = Select<GlowToolHandler>(built, tool);
-            Click(body);
+            Click(built, view);
             Assert.Equal(SceneObjectChangeData.OverlayTypes.Glow, body.OverlayType);
 
             tool = Select<ColorToolHandler>(built, tool);
-            Click(body);
+            Click(built, view);
             Assert.Equal(SceneObjectChangeData.OverlayTypes.ShadowHighlight, body.OverlayType);
 
             tool = Select<ClearEffectToolHandler>(built, tool);
-            Click(body);
+            Click(built, view);
             Assert.Equal(SceneObjectChangeData.OverlayTypes.None, body.OverlayType);
 
             Select<VisibilityToolHandler>(built, tool);
-            Click(body);
+            Click(built, view);
             Assert.False(body.IsVisible);
         }
 
@@ -145,9 +159,10 @@ namespace Mellevo.Tests
             intro.GetSceneObjectChangeData(Body, true).ActionData =
                 new ActionData { ActionType = ActionData.ActionTypes.ChangeState, StateId = engine.Id };
             using var built = BuildPlayer(MakeLesson(intro, engine));
+            var view = Aim(built, Part(built, Body));
 
             Select<InteractToolHandler>(built);
-            Click(Part(built, Body));
+            Click(built, view);
 
             Assert.Equal("Engine", built.Resolve<StateManager>().ActiveState.Name);
         }
@@ -157,12 +172,14 @@ namespace Mellevo.Tests
         {
             using var built = BuildPlayer(MakeLesson(State("Intro")));
             var body = Part(built, Body);
+            var view = Aim(built, body);
             Select<HighlightToolHandler>(built);
 
-            Raise(body, MgControlEventsEnum.PointerEnter, new MgPointerEnterArgs());
+            // The pointer is held over the part, then moved off it (to the view's corner).
+            MouseInput.Hover(view, () => built.Frames(2));
             Assert.True(body.IsHovered);
 
-            Raise(body, MgControlEventsEnum.PointerExit, new MgPointerExitArgs());
+            built.Frames(2);
             Assert.False(body.IsHovered);
         }
 
