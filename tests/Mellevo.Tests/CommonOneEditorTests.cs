@@ -63,6 +63,36 @@ namespace Mellevo.Tests
             return workspace;
         }
 
+        // The window manager lays its windows out on the window canvas from the root window, as
+        // the editor's layout initializer (the editor product's) gives them; the canvas has its
+        // prefab's raycaster and the screen's size (art not here).
+        static void OnScreen(DiContainer workspace, IWindow root)
+        {
+            var canvas = workspace.ResolveId<MgCanvas>("WindowCanvas");
+            canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
+            workspace.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+            var windows = workspace.Resolve<WindowManager>();
+            windows.Container = canvas.RectTransform;
+            windows.RootWindow = root;
+        }
+
+        // The user clicks the control with the mouse where the layouts put it, in front and drawn
+        // (MouseInput.Front); the global container's input manager and the workspace tick in each
+        // frame.
+        static void Press(DiContainer workspace, Component control)
+        {
+            MouseInput.Front(control);
+            Frame(workspace);
+            MouseInput.Click(control, () => Frame(workspace));
+        }
+
+        static void Frame(DiContainer workspace)
+        {
+            PlayerLoop.RunFrame();
+            workspace.ParentContainer.Resolve<TickableManager>().Update();
+            workspace.Resolve<TickableManager>().Update();
+        }
+
         [Fact]
         public void ASignalledMessageIsToldOnTheWorkspacesStatusBar()
         {
@@ -100,8 +130,9 @@ namespace Mellevo.Tests
             workspace.Resolve<InitializableManager>().Initialize();
             var posted = new List<string>();
             workspace.Resolve<StatusBar>().MessageStream.Subscribe(posted.Add);
-            // The tab is opened as the dock's add-tab menu opens it.
+            // The tab is opened as the dock's add-tab menu opens it, and shown.
             var tab = workspace.Resolve<DockTabFactory>().CreateWindow(PropertiesTabInstaller.WindowId);
+            OnScreen(workspace, tab);
             try
             {
                 workspace.Resolve<SelectionManager>().ToggleSelected(gate);
@@ -112,9 +143,7 @@ namespace Mellevo.Tests
                 Assert.Equal("0 Items", Named("txt_Count").text);
 
                 var add = panel.GetComponentsInChildren<MgButton>().Single(x => x.name == "btn_Add");
-                MgInputDispatcherUtil.Execute(add, MgControlEventsEnum.PointerClick,
-                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
-                ticks.Update();
+                Press(workspace, add);
                 Assert.IsType<Hinge>(gate.Hinges.Single());
                 Assert.Equal("1 Items", Named("txt_Count").text);
 
@@ -149,6 +178,10 @@ namespace Mellevo.Tests
             settings.Pipeline.ProjectKey = "0b6f2a3c-51d4-4e1a-9a52-7d2f3c1e8a10";
             settings.Pipeline.ProjectTempPath = project + "-temp";
             var pipeline = workspace.Resolve<PipelineWrapper>();
+            var context = SynchronizationContext.Current;
+            // The workspace's kernel starts its services before its frames.
+            workspace.Resolve<InitializableManager>().Initialize();
+            OnScreen(workspace, workspace.Resolve<WindowStack>());
             MgList list = null;
             try
             {
@@ -162,12 +195,22 @@ namespace Mellevo.Tests
                 FileBrowserPopup.FileBrowserEntry Entry(IMgListRowModel row) => ((FileBrowserPopup.RowController)row.Tags.MainTag).FileEntry;
                 Assert.Equal(new[] { "Scripts", "notes.txt" }, rows.Select(x => Entry(x).FileName));
 
-                ((MgControlEvents)rows.Single(x => Entry(x).FileName == "notes.txt").Events).TriggerEvent(MgControlEventsEnum.PointerClick,
-                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
-                MgInputDispatcherUtil.Execute(list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"),
-                    MgControlEventsEnum.PointerClick, new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+                // The window manager lays the popup out on the screen. Its plainest layout leaves
+                // the list's content one row high: the art gives it the popup's room, where the
+                // list shows its rows.
+                Frame(workspace);
+                PlayerMenuTests.Place((Component)list.ContentPanel);
+                Frame(workspace);
+                Press(workspace, (Component)rows.Single(x => Entry(x).FileName == "notes.txt").View.Root);
+                Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
 
-                Assert.Equal("notes.txt", (await opening).LocalPath);
+                // The answer comes back in the frames (their context is the player loop's).
+                for (var frame = 0; frame < 100 && !opening.IsCompleted; frame++)
+                {
+                    Frame(workspace);
+                }
+                Assert.True(opening.IsCompleted);
+                Assert.Equal("notes.txt", opening.Result.LocalPath);
             }
             finally
             {
@@ -177,6 +220,8 @@ namespace Mellevo.Tests
                     UnityEngine.Object.Destroy(list.transform.root.gameObject);
                 }
                 pipeline.Dispose();
+                // The frames took this thread's synchronization context.
+                SynchronizationContext.SetSynchronizationContext(context);
                 Directory.Delete(project, true);
                 Directory.Delete(project + "-temp", true);
             }

@@ -18,21 +18,26 @@ namespace Mellevo.Tests
         }
 
         // The user clicks the control with the mouse on the menu's canvas (given its raycaster and
-        // the screen's size by PlayerToolsTests.ViewOnScreen). The shipped layouts are the
-        // plainest: the panels the control lies in are given the screen, and the control its
-        // place in front, as the art would have them; a list lays its rows out in a frame.
+        // the screen's size by PlayerToolsTests.ViewOnScreen).
         static void Press(PlayerLessonTests.BuiltPlayer built, object control)
         {
-            var pressed = (Component)control;
-            for (var t = (RectTransform)pressed.transform.parent; !t.TryGetComponent<Canvas>(out _); t = (RectTransform)t.parent)
+            Place((Component)control);
+            built.Frames(1);
+            MouseInput.Click((Component)control, () => built.Frames(2));
+        }
+
+        // The shipped layouts are the plainest: the panels the control lies in are given their
+        // canvas's place, and the control its place in front, as the art would have them (a list
+        // lays its rows out again in the next frame).
+        internal static void Place(Component control)
+        {
+            for (var t = (RectTransform)control.transform.parent; !t.TryGetComponent<Canvas>(out _); t = (RectTransform)t.parent)
             {
                 t.anchorMin = Vector2.zero;
                 t.anchorMax = Vector2.one;
                 t.sizeDelta = t.anchoredPosition = Vector2.zero;
             }
-            MouseInput.Front(pressed);
-            built.Frames(1);
-            MouseInput.Click(pressed, () => built.Frames(2));
+            MouseInput.Front(control);
         }
 
         // The shown row of a list under the root whose main tag the condition takes.
