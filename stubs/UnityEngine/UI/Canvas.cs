@@ -23,17 +23,34 @@ namespace UnityEngine
         public static event WillRenderCanvases willRenderCanvases;
 
         static bool s_Rendering;
+        static readonly List<Canvas> s_Enabled = new List<Canvas>();
 
-        /// <summary>Once a canvas is enabled, willRenderCanvases is raised every frame, as before a render.</summary>
+        /// <summary>Once a canvas is enabled, willRenderCanvases is raised every frame, as before a render,
+        /// after the enabled root overlay canvases are laid over the screen.</summary>
         internal override void CallMessage(string message)
         {
-            if (message != "OnEnable" || s_Rendering) return;
+            if (message == "OnDisable") s_Enabled.Remove(this);
+            if (message != "OnEnable") return;
+            s_Enabled.Add(this);
+            if (s_Rendering) return;
             s_Rendering = true;
             PlayerLoop.AddPending(() =>
             {
+                foreach (var canvas in s_Enabled.ToArray()) canvas.FitScreen();
                 willRenderCanvases?.Invoke();
                 return false;
             });
+        }
+
+        // The engine drives a root (no canvas above) screen-space overlay canvas's rect: the screen's size over its scale
+        // factor, centred on the screen, scaled by that factor (a world point is then a screen point).
+        void FitScreen()
+        {
+            if (renderMode != RenderMode.ScreenSpaceOverlay || transform.parent?.GetComponentInParent<Canvas>() != null || !(transform is RectTransform rect)) return;
+            var screen = new Vector2(Screen.width, Screen.height);
+            if (rect.sizeDelta != screen / scaleFactor) rect.sizeDelta = screen / scaleFactor;
+            if (rect.anchoredPosition != screen / 2) rect.anchoredPosition = screen / 2;
+            if (rect.localScale != Vector3.one * scaleFactor) rect.localScale = Vector3.one * scaleFactor;
         }
 
         public RenderMode renderMode { get; set; }
