@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using ModestTree.Common;
+using ModestTree.Dalrelor;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
@@ -93,9 +94,15 @@ namespace Mellevo.Player
         static bool IsHostOption(string[] arguments, int i) => arguments[i] == "--frames" || arguments[i] == "--product";
 
         // The asset parts that the code looks up by name, as the engine's asset files give them:
-        // the loading panel prefab's parts, listed on its UI mock.
+        // the blank canvas prefab's raycaster (the frontend's window and popup canvases, made from
+        // it, are raycast through it) and the loading panel prefab's parts, listed on its UI mock.
         public static void GiveAssets()
         {
+            var canvas = Resources.Load<GameObject>("StandardBlankCanvas");
+            if (!canvas.TryGetComponent<MgCanvasRaycaster>(out _))
+            {
+                canvas.AddComponent<MgCanvasRaycaster>();
+            }
             var popupUi = Resources.Load<ExplorerPlayerLoadingPopupUiInstaller>("Installers/" + nameof(ExplorerPlayerLoadingPopupUiInstaller));
             var panel = (GameObject)typeof(ExplorerPlayerLoadingPopupUiInstaller)
                 .GetField("LoadingPanel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(popupUi);
