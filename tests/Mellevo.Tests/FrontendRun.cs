@@ -7,10 +7,7 @@ using ModestTree.Dalrelor;
 using ModestTree.DorriZa;
 using ModestTree.Common;
 using Zenject;
-using ModestTree.Dalrelor.Input;
-using ModestTree.Dalrelor.Unity;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 using Program = Mellevo.Player.Program;
 
@@ -81,13 +78,24 @@ namespace Mellevo.Tests
             FrontendRun.Click(Find<MgButton>("LoginButton", "LoginScreen"));
         }
 
-        // As the input manager hands a left click to the control. The running program's window canvas
-        // is not laid over the screen (its placeholder layouts give the mouse nothing to point at), so
-        // MouseInput cannot reach its controls.
+        // As the user clicks the control with the mouse once its screen is drawn (a frame): the
+        // pointer over it, pressed, a frame, released. A control stands where its shipped layout puts it; a prefab copy's stands as its
+        // placeholder does (the art is not here), so it is given its place in front and an image
+        // (MouseInput.Front), and a dialog's option row is put in the dialog's Root, where the
+        // dialog's art nests it (the placeholder holds it beside Root, off the popup canvas).
         public static void Click(Component control)
         {
-            MgInputDispatcherUtil.Execute(control, MgControlEventsEnum.PointerClick,
-                new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+            if (control.GetComponentsInParent<Transform>(true).Any(t => t.name.EndsWith("(Clone)")))
+            {
+                var dialog = control.GetComponentInParent<DialogPopupViewBase>();
+                if (dialog != null)
+                {
+                    control.GetComponentInParent<DialogOptionView>().transform.SetParent(dialog.Root.transform, false);
+                }
+                MouseInput.Front(control);
+            }
+            PlayerLoop.RunFrame();
+            MouseInput.Click(control);
         }
 
         public void Dispose()

@@ -143,10 +143,18 @@ namespace Mellevo.Tests
         /// <summary>
         /// The shipped layouts are the plainest, each control the screen's size and stacked, and a
         /// prefab's placeholder control draws nothing: the control is given its place over its
-        /// parent, in front (its screen too), and an image, as the art would have it.
+        /// parent, in front (its screen too), and an image, as the art would have it (its
+        /// placeholder parents on a plain transform a RectTransform, as UI art's parts have).
         /// </summary>
         public static void Front(Component control)
         {
+            for (var t = control.transform.parent; t != null && !t.TryGetComponent<Canvas>(out _); t = t.parent)
+            {
+                if (!(t is RectTransform))
+                {
+                    t = t.gameObject.AddComponent<RectTransform>();
+                }
+            }
             if (!control.TryGetComponent<UnityEngine.UI.Graphic>(out _))
             {
                 control.gameObject.AddComponent<MgImage>();
