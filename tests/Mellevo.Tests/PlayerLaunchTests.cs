@@ -150,9 +150,12 @@ namespace Mellevo.Tests
                 var text = launched.Player.Resolve<SceneManager>().GetHitPointView(id).GameObject.GetComponentsInChildren<MgButton>()
                     .Single(button => button.name.StartsWith("Text layer"));
 
-                // A left click on the hotspot's text as the input system dispatches it (the hotspot
-                // stands in the scene at its 3-D place, where the screen's mouse does not reach it
-                // here).
+                // A left click on the hotspot's text as the input system dispatches it: the mouse
+                // does not reach it here. The program raycasts a world-space canvas through the main
+                // camera's raycaster, which hits the canvas's collider; the camera's prefab (with its
+                // raycaster) is art that is not here, and the hotspot's canvas is a placeholder left
+                // in the engine's default screen-space overlay mode (its prefab's world-space mode is
+                // art), so it has no collider and, carrying no raycaster, no root canvas raycast.
                 MgInputDispatcherUtil.Execute(text, MgControlEventsEnum.PointerClick,
                     new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
                 bool LogInShown()
