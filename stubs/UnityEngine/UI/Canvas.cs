@@ -42,11 +42,13 @@ namespace UnityEngine
             });
         }
 
-        // The engine drives a root (no canvas above) screen-space overlay canvas's rect: the screen's size over its scale
-        // factor, centred on the screen, scaled by that factor (a world point is then a screen point).
+        // The engine drives a root (no canvas above) screen-space overlay canvas's rect: the screen's
+        // size over its scale factor, centred on the screen, scaled by that factor (a world point is
+        // then a screen point).
         void FitScreen()
         {
-            if (renderMode != RenderMode.ScreenSpaceOverlay || transform.parent?.GetComponentInParent<Canvas>() != null || !(transform is RectTransform rect)) return;
+            if (renderMode != RenderMode.ScreenSpaceOverlay || transform.parent?.GetComponentInParent<Canvas>() != null
+                || !(transform is RectTransform rect)) return;
             var screen = new Vector2(Screen.width, Screen.height);
             if (rect.sizeDelta != screen / scaleFactor) rect.sizeDelta = screen / scaleFactor;
             if (rect.anchoredPosition != screen / 2) rect.anchoredPosition = screen / 2;
