@@ -69,6 +69,34 @@ namespace Mellevo.Tests
             return viewport;
         }
 
+        // The user clicks the control with the mouse in the player's UI (its canvas on the screen by
+        // ViewOnScreen). A list row's placeholder images (its template's size) reach over the rows
+        // beside it, and the list lays its rows out again: the row is put back in front.
+        static void Press(BuiltPlayer built, object control)
+        {
+            var placed = (Component)control;
+            PlayerMenuTests.Place(placed);
+            built.Frames(1);
+            placed.transform.SetAsLastSibling();
+            MouseInput.Click(placed, () => built.Frames(2));
+        }
+
+        // The user opens the tool list with the current tool's button and clicks the tool's row;
+        // the tool's options are listed beside it. The tool list is given back.
+        static ToolList.ToolListView Choose(BuiltPlayer built, Tool.ToolType type)
+        {
+            var tools = built.Resolve<PlayerUiFacade>().PlayerUi.ToolList.View;
+            Press(built, tools.CurrentToolButton);
+            Press(built, tools.ToolList.Rows.Single(row => ((ToolList.ToolModel)row.Tags.MainTag).ToolData.Type == type).View.Root);
+            return tools;
+        }
+
+        // The option's row in the tool's option list.
+        static object Option(ToolList.ToolListView tools, ITool tool, int index)
+        {
+            return tools.ToolOptionList.Rows.Single(row => row.Tags.MainTag == tool.ToolOptionsModels[index]).View.Root;
+        }
+
         // As the tool list changes the current tool: the one before is deselected, the new one
         // selected and announced.
         static T Select<T>(BuiltPlayer built, ITool current = null) where T : ITool
@@ -115,11 +143,13 @@ namespace Mellevo.Tests
             var body = Part(built, Body);
             var view = Aim(built, body);
 
-            var tool = Select<HighlightToolHandler>(built);
+            // The tool is chosen from the tool list, and the view put back in front of it.
+            var tools = Choose(built, Tool.ToolType.Highlight);
+            MouseInput.Front(view);
             Click(built, view);
             Assert.True(body.IsHighlighted);
 
-            tool.ToolOptionsModels[0].ToolOption.ClickAction();
+            Press(built, Option(tools, built.Resolve<HighlightToolHandler>(), 0));
             Assert.False(body.IsHighlighted);
         }
 
@@ -209,8 +239,8 @@ namespace Mellevo.Tests
             built.Resolve<DefaultScreenCaptureHandler>().ScreenshotInProgressStream.Where(settings => settings != null).Subscribe(captures.Add);
             try
             {
-                var tool = Select<ScreenshotToolHandler>(built);
-                tool.ToolOptionsModels[1].ToolOption.ClickAction();
+                ViewOnScreen(built);
+                Press(built, Option(Choose(built, Tool.ToolType.Screenshot), built.Resolve<ScreenshotToolHandler>(), 1));
 
                 // As the player's screenshot button asks for one, with the saved choices.
                 var settings = new ScreenCaptureSettings(saved);
