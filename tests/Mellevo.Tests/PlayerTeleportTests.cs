@@ -93,11 +93,17 @@ namespace Mellevo.Tests
                 var part = ((Component)body.Control).gameObject;
                 part.AddComponent<BoxCollider>().size = new Vector3(1, 3, 1);
                 part.tag = "VrTeleport";
-                // The beacon tool, with its lights on.
+                // The tool list is opened with the current tool's button and scrolled down with the
+                // wheel to the beacon tool's row (the tools above it fill the list's placeholder
+                // height); the row is clicked, then the tool's option that turns its lights on.
+                PlayerToolsTests.ViewOnScreen(built);
+                var tools = built.Resolve<PlayerUiFacade>().PlayerUi.ToolList.View;
                 var tool = built.Resolve<BeaconToolHandler>();
-                tool.OnSelected();
-                built.Resolve<CurrentToolSignal>().Fire(tool.Type);
-                tool.ToolOptionsModels[1].ToolOption.ClickAction();
+                PlayerToolsTests.Press(built, tools.CurrentToolButton);
+                MouseInput.Front((Component)tools.ToolList);
+                MouseInput.Scroll((Component)tools.ToolList, -3, () => built.Frames(2));
+                PlayerToolsTests.Press(built, tools.ToolList.Rows.Single(row => ((ToolList.ToolModel)row.Tags.MainTag).ToolData == tool).View.Root);
+                PlayerToolsTests.Press(built, PlayerToolsTests.Option(tools, tool, 1));
 
                 // Pressed on the part below the middle of the screen, dragged to the right and let go.
                 MouseInput.Drag(part.transform, new Vector2(Screen.width * 0.5f, Screen.height * 0.4f),

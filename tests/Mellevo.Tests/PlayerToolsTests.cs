@@ -72,7 +72,7 @@ namespace Mellevo.Tests
         // The user clicks the control with the mouse in the player's UI (its canvas on the screen by
         // ViewOnScreen). A list row's placeholder images (its template's size) reach over the rows
         // beside it, and the list lays its rows out again: the row is put back in front.
-        static void Press(BuiltPlayer built, object control)
+        internal static void Press(BuiltPlayer built, object control)
         {
             var placed = (Component)control;
             PlayerMenuTests.Place(placed);
@@ -92,7 +92,7 @@ namespace Mellevo.Tests
         }
 
         // The option's row in the tool's option list.
-        static object Option(ToolList.ToolListView tools, ITool tool, int index)
+        internal static object Option(ToolList.ToolListView tools, ITool tool, int index)
         {
             return tools.ToolOptionList.Rows.Single(row => row.Tags.MainTag == tool.ToolOptionsModels[index]).View.Root;
         }
