@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using ModestTree;
 using ModestTree.Common;
@@ -10,6 +11,7 @@ using ModestTree.Teak.Engine;
 using ModestTree.Util;
 using ModestTree.Xapi;
 using UniRx;
+using UnityEngine;
 using Xunit;
 using Zenject;
 using Assert = Xunit.Assert;
@@ -153,33 +155,26 @@ namespace Mellevo.Tests
         [Fact]
         public void AStateActionOfTheToolListRunsItsScript()
         {
-            var container = StartPlayer();
-            UiImporterInstaller.Install(container, "Explorer");
-            PcPlayerToolsInstaller.Install(container);
-            var states = container.Resolve<StateManager>();
-            var scripts = container.Resolve<TeakExecutionManager>();
-            var tool = container.Resolve<StateActionToolHandler>();
-            states.Initialize();
-            scripts.Initialize();
-            container.Resolve<MenuActionHandler>().Initialize();
-            tool.Initialize();
-
             var action = new ActionData { Id = Guid.NewGuid(), ActionType = ActionData.ActionTypes.Script, Label = "Run",
                 Scripts = new List<ScriptCallSettings> { new ScriptCallSettings { Id = Guid.NewGuid(), Script = Ref("Clicked") } } };
-            var intro = State("Intro");
-            intro.ToolActions = new List<ToolActionData> { new ToolActionData { Id = Guid.NewGuid(), ActionData = action } };
-            var publishData = new PublishData();
-            publishData.States.Add(intro);
-            states.Reinitialize(publishData);
-            scripts.StartPlayer(new TeakRuntime(CompileLesson()));
-            scripts.IsActionsEnabled = true;
+            // Given after the lesson is read back (the lesson services' serializers know no script
+            // references).
+            var lesson = PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"));
+            lesson.States[0].ToolActions = new List<ToolActionData> { new ToolActionData { Id = Guid.NewGuid(), ActionData = action } };
+            using var built = PlayerLessonTests.BuildPlayer(lesson, new TeakRuntime(CompileLesson()));
             var logged = new List<string>();
-            scripts.ConsoleMessageAdded += args => logged.Add(args.Text);
+            built.Resolve<TeakExecutionManager>().ConsoleMessageAdded += args => logged.Add(args.Text);
 
-            states.FirstState();
-            var option = Assert.Single(tool.ToolOptionsModels);
-            option.ToolOption.ClickAction();
-            scripts.Tick();
+            // The tool list is opened with the current tool's button and scrolled down with the
+            // wheel to the state tool's row, the last; the row is clicked, then the action's option.
+            PlayerToolsTests.ViewOnScreen(built);
+            var tools = built.Resolve<PlayerUiFacade>().PlayerUi.ToolList.View;
+            var tool = built.Resolve<StateActionToolHandler>();
+            PlayerToolsTests.Press(built, tools.CurrentToolButton);
+            MouseInput.Front((Component)tools.ToolList);
+            MouseInput.Scroll((Component)tools.ToolList, -5, () => built.Frames(2));
+            PlayerToolsTests.Press(built, tools.ToolList.Rows.Single(row => ((ToolList.ToolModel)row.Tags.MainTag).ToolData == tool).View.Root);
+            PlayerToolsTests.Press(built, PlayerToolsTests.Option(tools, tool, 0));
 
             Assert.Equal(new[] { "clicked" }, logged);
         }
