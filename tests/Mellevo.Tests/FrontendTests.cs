@@ -253,20 +253,29 @@ namespace Mellevo.Tests
         }
 
         // Alice signed in, the sample project (published with two lessons) downloaded by its
-        // download button and "Download Update", and its lessons listed.
+        // download button and "Download Update", and its lessons listed. Failing here, the run
+        // ends (its program and server), as the caller's using would.
         static FrontendRun Downloaded(out MgList lessons, out ProjectsHelper.ProjectModel project)
         {
             var run = new FrontendRun(DataWithTwoLessons());
-            run.SignIn("alice", "alice-pass");
-            var card = run.Find<MgButton>("StatusButton1", "ProjectsScreen");
-            project = ((ProjectsController.ProjectRowModel)run.Find<MgList>("ProjectList", "ProjectsScreen").Rows
-                .Single(row => row.View?.Root.gameObject == card.transform.parent.gameObject).Tags.MainTag).Projects[0];
-            FrontendRun.Click(card);
-            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("LeftButtonText")?.Text == "Download Update"));
-            FrontendRun.Click(run.Find<MgButton>("LeftButton"));
-            var list = lessons = run.Find<MgList>("LessonList", "ProjectsScreen");
-            Assert.True(FrontendRun.Until(() => list.Rows.Count == 2));
-            return run;
+            try
+            {
+                run.SignIn("alice", "alice-pass");
+                var card = run.Find<MgButton>("StatusButton1", "ProjectsScreen");
+                project = ((ProjectsController.ProjectRowModel)run.Find<MgList>("ProjectList", "ProjectsScreen").Rows
+                    .Single(row => row.View?.Root.gameObject == card.transform.parent.gameObject).Tags.MainTag).Projects[0];
+                FrontendRun.Click(card);
+                Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("LeftButtonText")?.Text == "Download Update"));
+                FrontendRun.Click(run.Find<MgButton>("LeftButton"));
+                var list = lessons = run.Find<MgList>("LessonList", "ProjectsScreen");
+                Assert.True(FrontendRun.Until(() => list.Rows.Count == 2));
+                return run;
+            }
+            catch
+            {
+                run.Dispose();
+                throw;
+            }
         }
 
         // The downloaded project's folder and the data copy go, so later runs find it to be downloaded.
@@ -409,6 +418,9 @@ namespace Mellevo.Tests
                 UnityEngine.Object.DestroyImmediate(ProjectContext.Instance.gameObject);
             }
             ProjectContext.DefaultScriptableObjectInstallers.Clear();
+            // The signed-in user's access token, a static the program's process would end with:
+            // left set, a later container's hub client connects with it as it starts.
+            ApiHelper.AccessToken = string.Empty;
             // The frames took this thread's synchronization context; the test runner awaits the
             // work still posted to its own after the test, which the player loop would not run.
             System.Threading.SynchronizationContext.SetSynchronizationContext(null);
