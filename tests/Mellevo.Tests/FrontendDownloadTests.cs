@@ -74,7 +74,7 @@ namespace Mellevo.Tests
             Directory.Delete(data, true);
         }
 
-        static string CopyOfTheData()
+        internal static string CopyOfTheData()
         {
             var data = Directory.CreateTempSubdirectory().FullName;
             var from = Path.Combine(AppContext.BaseDirectory, "data");

@@ -125,14 +125,7 @@ namespace Mellevo.Tests
         // manifest (placing it under the publish's Productions folder), written by the program's own serializer.
         static string DataWithAPublishedFile(string path, string localPath, string text)
         {
-            var data = Directory.CreateTempSubdirectory().FullName;
-            var from = Path.Combine(AppContext.BaseDirectory, "data");
-            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            {
-                var to = Path.Combine(data, Path.GetRelativePath(from, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(file, to);
-            }
+            var data = FrontendDownloadTests.CopyOfTheData();
             var project = Path.Combine(data, "projects", "1");
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(project, "files", path)));
             File.WriteAllText(Path.Combine(project, "files", path), text);

@@ -291,14 +291,7 @@ namespace Mellevo.Tests
         // The server stand-in's data with the sample project published with two lessons.
         static string DataWithTwoLessons()
         {
-            var data = Directory.CreateTempSubdirectory().FullName;
-            var from = Path.Combine(AppContext.BaseDirectory, "data");
-            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            {
-                var to = Path.Combine(data, Path.GetRelativePath(from, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(file, to);
-            }
+            var data = FrontendDownloadTests.CopyOfTheData();
             var project = Path.Combine(data, "projects", "1");
             var sources = new System.Collections.Generic.List<FileManifestSource>();
             var entries = new System.Collections.Generic.List<FileManifestEntry>();
