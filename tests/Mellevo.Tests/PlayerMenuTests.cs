@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using ModestTree.Dalrelor;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
@@ -110,6 +111,11 @@ namespace Mellevo.Tests
                 LayerId = HitPointUpgradeDefaults.TextLayer.LayerId, TextInteractable = true,
                 TextActionData = new ActionData { ActionType = ActionData.ActionTypes.DisplayInfo, Title = "Valve", Description = "Turn it to open the line." },
             });
+            // The hotspot's prefab (art that is not here) holds a world-space canvas, which the engine
+            // leaves where the program puts it.
+            var settings = typeof(HitPointInstaller).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(Resources.Load<HitPointInstaller>("Installers/" + nameof(HitPointInstaller)));
+            ((HitPointInstaller.Settings)settings).HitPointMock.GetComponent<Canvas>().renderMode = RenderMode.WorldSpace;
             using var built = PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(intro, PlayerLessonTests.State("Engine")));
             PlayerToolsTests.ViewOnScreen(built);
             built.Frames(2);

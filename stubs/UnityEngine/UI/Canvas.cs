@@ -55,7 +55,8 @@ namespace UnityEngine
             if (rect.localScale != Vector3.one * scaleFactor) rect.localScale = Vector3.one * scaleFactor;
         }
 
-        public RenderMode renderMode { get; set; }
+        // Serialized, as the engine's: a copy of a prefab has the prefab's render mode.
+        [field: SerializeField] public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
         public float scaleFactor { get; set; } = 1f;
