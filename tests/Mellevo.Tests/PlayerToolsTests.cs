@@ -121,6 +121,8 @@ namespace Mellevo.Tests
             // A stroke reaches as far from the plane's centre as the settings asset lets it.
             built.Resolve<MouseDrawHandler.Settings>().proportionOfDrawingDistance = 3;
             Select<DrawToolHandler>(built);
+            // Drawings an earlier player left in the scene are not this stroke's.
+            var earlier = UnityEngine.Object.FindObjectsOfType<DrawShape>();
             Action frames = () => built.Frames(2);
             var center = MouseInput.ScreenPoint(viewport);
 
@@ -133,7 +135,7 @@ namespace Mellevo.Tests
             Assert.False(accept.gameObject.activeInHierarchy);
             MouseInput.Drag(viewport, center, center + new Vector2(Screen.width / 4f, 0), frames, MouseButtons.Right);
 
-            Assert.Single(UnityEngine.Object.FindObjectsOfType<DrawShape>(), shape => shape.Model.Points.Count > 1);
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<DrawShape>().Except(earlier), shape => shape.Model.Points.Count > 1);
         }
 
         [Fact]
