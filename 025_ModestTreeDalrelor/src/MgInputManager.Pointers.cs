@@ -174,8 +174,9 @@ namespace ModestTree.Dalrelor
         /// The pointer's presses, clicks, wheel, hover and drag-over found here reach the newer event
         /// sets too, once each (the older events are offered control by control): PreviewEvents
         /// first, then the objects under the pointer from the innermost out
-        /// (MgInputDispatcherUtil.ExecuteHierarchy). Used there, the older event counts as used by the
-        /// control it was offered to, and goes no further (nor to FallbackEvents).
+        /// (MgInputDispatcherUtil.ExecuteHierarchy; a click only the nearest that takes clicks). Used
+        /// there, the older event counts as used by the control it was offered to, and goes no
+        /// further (nor to FallbackEvents).
         /// </summary>
         [Inject]
         void RaisePointerEventsOnControlEvents()
@@ -269,6 +270,14 @@ namespace ModestTree.Dalrelor
             eventData.dragging = pointerArgs is MgDragEventArgs;
             eventData.dragData = dragData;
             eventData.eventBubbleChain.CopyFrom(chain);
+            // A click goes to the nearest object under the pointer that takes clicks and no
+            // further, as the engine's event system sends it (MgInputDispatcherUtil.GetEventHandler):
+            // a part's click is not its model's.
+            var clicked = eventData.eventBubbleChain;
+            while (kind == MgControlEventsEnum.PointerClick && clicked.Count > 1)
+            {
+                clicked.RemoveAt(MgInputDispatcherUtil.GetEventHandler(clicked[0].gameObject, kind) == clicked[0].gameObject ? 1 : 0);
+            }
             if (pointerArgs is MgDragEventArgs dragArgs && chain.Count > 0 && chain[0].gameObject != null)
             {
                 // The drag's target is what lies under the pointer.

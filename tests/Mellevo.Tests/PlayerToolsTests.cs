@@ -40,15 +40,6 @@ namespace Mellevo.Tests
             MouseInput.Click(viewport, () => built.Frames(2));
         }
 
-        // Still clicked through the part's dispatcher: a mouse click on a part goes on up to the
-        // views that hold it (the model's root and the scene's), which no handler stops and the
-        // laser tool takes as well, so the laser ends on the outermost view.
-        static void Click(SceneObjectView view)
-        {
-            MgInputDispatcherUtil.Execute((Component)view.Control, MgControlEventsEnum.PointerClick, new MgPointerClickArgs
-                { Button = MouseButtons.Left, RawEventData = new ModestTree.Dalrelor.Unity.ExtendedPointerEventData(null) });
-        }
-
         // The main camera's and the view's canvas's prefabs carry the input's raycasters, and the
         // scene lays the view over the screen (the art is not here, and the part's model has no
         // collider: the caller gives it one). The view is given back.
@@ -220,14 +211,14 @@ namespace Mellevo.Tests
         {
             using var built = BuildPlayer(MakeLesson(State("Intro")));
             var body = Part(built, Body);
+            var view = Aim(built, body);
 
+            // The part is marked, not the views that hold it.
             Select<LaserPointerToolHandler>(built);
-            Click(body);
-            built.Frames(1);
-            Assert.True(body.IsLasered);
+            Click(built, view);
+            Assert.Same(body, Assert.Single(built.Resolve<SceneManager>().SceneObjectViews, part => part.IsLasered));
 
-            Click(body);
-            built.Frames(1);
+            Click(built, view);
             Assert.False(body.IsLasered);
         }
 
