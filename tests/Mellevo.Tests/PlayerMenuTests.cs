@@ -41,6 +41,15 @@ namespace Mellevo.Tests
             MouseInput.Front(control);
         }
 
+        // The hotspot's prefab (art that is not here) holds a world-space canvas, which the engine
+        // leaves where the program puts it.
+        internal static void HotspotsInWorldSpace()
+        {
+            var settings = typeof(HitPointInstaller).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(Resources.Load<HitPointInstaller>("Installers/" + nameof(HitPointInstaller)));
+            ((HitPointInstaller.Settings)settings).HitPointMock.GetComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+        }
+
         // The shown row of a list under the root whose main tag the condition takes.
         static IMgListRowModel Row(Transform root, System.Func<object, bool> condition)
         {
@@ -111,11 +120,7 @@ namespace Mellevo.Tests
                 LayerId = HitPointUpgradeDefaults.TextLayer.LayerId, TextInteractable = true,
                 TextActionData = new ActionData { ActionType = ActionData.ActionTypes.DisplayInfo, Title = "Valve", Description = "Turn it to open the line." },
             });
-            // The hotspot's prefab (art that is not here) holds a world-space canvas, which the engine
-            // leaves where the program puts it.
-            var settings = typeof(HitPointInstaller).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic)
-                .GetValue(Resources.Load<HitPointInstaller>("Installers/" + nameof(HitPointInstaller)));
-            ((HitPointInstaller.Settings)settings).HitPointMock.GetComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+            HotspotsInWorldSpace();
             using var built = PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(intro, PlayerLessonTests.State("Engine")));
             PlayerToolsTests.ViewOnScreen(built);
             built.Frames(2);
