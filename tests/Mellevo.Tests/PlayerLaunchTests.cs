@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
 using ModestTree.Dalrelor.Input;
-using ModestTree.Dalrelor.Unity;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
@@ -137,6 +136,7 @@ namespace Mellevo.Tests
                 LayerId = HitPointUpgradeDefaults.TextLayer.LayerId, TextInteractable = true,
                 TextActionData = new ActionData { ActionType = ActionData.ActionTypes.FrontEnd },
             });
+            PlayerMenuTests.HotspotsInWorldSpace();
             ProductSceneSettings.DeepLinkSettings deepLink = null;
             // The player was opened from a shared link.
             using var launched = Launch(MakeLesson(intro), null, settings =>
@@ -150,14 +150,14 @@ namespace Mellevo.Tests
                 var text = launched.Player.Resolve<SceneManager>().GetHitPointView(id).GameObject.GetComponentsInChildren<MgButton>()
                     .Single(button => button.name.StartsWith("Text layer"));
 
-                // A left click on the hotspot's text as the input system dispatches it: the mouse
-                // does not reach it here. The program raycasts a world-space canvas through the main
-                // camera's raycaster, which hits the canvas's collider; the camera's prefab (with its
-                // raycaster) is art that is not here, and the hotspot's canvas is a placeholder left
-                // in the engine's default screen-space overlay mode (its prefab's world-space mode is
-                // art), so it has no collider and, carrying no raycaster, no root canvas raycast.
-                MgInputDispatcherUtil.Execute(text, MgControlEventsEnum.PointerClick,
-                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
+                // The hotspot's text stands in the scene at its 3-D place (its text layer has its own
+                // box collider): the mouse clicks where the camera shows it, in the view that the
+                // player's canvas shows over the screen (the camera's and the canvas's raycasters
+                // are art that is not here; ViewOnScreen gives them).
+                PlayerToolsTests.ViewOnScreen(new BuiltPlayer { Container = launched.Player });
+                Frames(() => false, 1);
+                var shown = launched.Player.Resolve<PlayerCamera>().UnityCamera.WorldToScreenPoint(text.transform.position);
+                MouseInput.Click(new Vector2(shown.x, shown.y), MouseButtons.Left);
                 bool LogInShown()
                 {
                     var frontend = Field(launched.Manager, "_frontendFacade");
