@@ -210,10 +210,14 @@ namespace Zenject
         public void Update()
         {
             Collect();
-            // a copy, so a tickable may add or remove tickables while it ticks
+            // a copy, so a tickable may add or remove tickables while it ticks; one removed
+            // meanwhile (its container disposed by an earlier tick) is not ticked
             foreach (var tickable in _tickables.ToList())
             {
-                tickable.Tick();
+                if (_tickables.Contains(tickable))
+                {
+                    tickable.Tick();
+                }
             }
             OnTicked();
         }
