@@ -33,15 +33,25 @@ namespace Mellevo.Tests
             var second = Project("second");
             var gone = Project("gone");
             var recent = StartFrontend();
-            recent.Save(new[] { first, second, gone }.ToList());
+            try
+            {
+                recent.Save(new[] { first, second, gone }.ToList());
 
-            recent.AddToPublishedProjectsList(second);
-            Directory.Delete(gone.FullPath);
+                recent.AddToPublishedProjectsList(second);
+                Directory.Delete(gone.FullPath);
 
-            var reloaded = StartFrontend().GetRecentFiles();
-            Assert.Equal(new[] { "second", "first" }, reloaded.Select(p => p.DisplayName));
-            // The project's languages come back with it, for the download screen.
-            Assert.Equal(new[] { "en", "fr" }, reloaded[1].AllLanguages);
+                var reloaded = StartFrontend().GetRecentFiles();
+                Assert.Equal(new[] { "second", "first" }, reloaded.Select(p => p.DisplayName));
+                // The project's languages come back with it, for the download screen.
+                Assert.Equal(new[] { "en", "fr" }, reloaded[1].AllLanguages);
+            }
+            finally
+            {
+                // Gone, they are dropped from the saved list when it is read next: the frontend
+                // tests' projects screen lists no project of this test.
+                Directory.Delete(first.FullPath);
+                Directory.Delete(second.FullPath);
+            }
         }
     }
 }
