@@ -165,16 +165,10 @@ namespace Mellevo.Tests
             var logged = new List<string>();
             built.Resolve<TeakExecutionManager>().ConsoleMessageAdded += args => logged.Add(args.Text);
 
-            // The tool list is opened with the current tool's button and scrolled down with the
-            // wheel to the state tool's row, the last; the row is clicked, then the action's option.
+            // The state tool (the last in the tool list, scrolled down to) is chosen, then the action's option.
             PlayerToolsTests.ViewOnScreen(built);
-            var tools = built.Resolve<PlayerUiFacade>().PlayerUi.ToolList.View;
             var tool = built.Resolve<StateActionToolHandler>();
-            PlayerToolsTests.Press(built, tools.CurrentToolButton);
-            MouseInput.Front((Component)tools.ToolList);
-            MouseInput.Scroll((Component)tools.ToolList, -5, () => built.Frames(2));
-            PlayerToolsTests.Press(built, tools.ToolList.Rows.Single(row => ((ToolList.ToolModel)row.Tags.MainTag).ToolData == tool).View.Root);
-            PlayerToolsTests.Press(built, PlayerToolsTests.Option(tools, tool, 0));
+            PlayerToolsTests.Press(built, PlayerToolsTests.Option(PlayerToolsTests.Choose(built, tool.Type, -5), tool, 0));
 
             Assert.Equal(new[] { "clicked" }, logged);
         }

@@ -93,17 +93,11 @@ namespace Mellevo.Tests
                 var part = ((Component)body.Control).gameObject;
                 part.AddComponent<BoxCollider>().size = new Vector3(1, 3, 1);
                 part.tag = "VrTeleport";
-                // The tool list is opened with the current tool's button and scrolled down with the
-                // wheel to the beacon tool's row (the tools above it fill the list's placeholder
-                // height); the row is clicked, then the tool's option that turns its lights on.
+                // The beacon tool (scrolled down to in the tool list) is chosen, then its option that
+                // turns its lights on.
                 PlayerToolsTests.ViewOnScreen(built);
-                var tools = built.Resolve<PlayerUiFacade>().PlayerUi.ToolList.View;
                 var tool = built.Resolve<BeaconToolHandler>();
-                PlayerToolsTests.Press(built, tools.CurrentToolButton);
-                MouseInput.Front((Component)tools.ToolList);
-                MouseInput.Scroll((Component)tools.ToolList, -3, () => built.Frames(2));
-                PlayerToolsTests.Press(built, tools.ToolList.Rows.Single(row => ((ToolList.ToolModel)row.Tags.MainTag).ToolData == tool).View.Root);
-                PlayerToolsTests.Press(built, PlayerToolsTests.Option(tools, tool, 1));
+                PlayerToolsTests.Press(built, PlayerToolsTests.Option(PlayerToolsTests.Choose(built, tool.Type, -3), tool, 1));
 
                 // Pressed on the part below the middle of the screen, dragged to the right and let go.
                 MouseInput.Drag(part.transform, new Vector2(Screen.width * 0.5f, Screen.height * 0.4f),

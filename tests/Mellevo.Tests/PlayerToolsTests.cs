@@ -72,12 +72,18 @@ namespace Mellevo.Tests
             MouseInput.Click(placed, () => built.Frames(2));
         }
 
-        // The user opens the tool list with the current tool's button and clicks the tool's row;
-        // the tool's options are listed beside it. The tool list is given back.
-        static ToolList.ToolListView Choose(BuiltPlayer built, Tool.ToolType type)
+        // The user opens the tool list with the current tool's button, scrolls it with the wheel
+        // where the tools above fill the list's placeholder height, and clicks the tool's row; the
+        // tool's options are listed beside it. The tool list is given back.
+        internal static ToolList.ToolListView Choose(BuiltPlayer built, Tool.ToolType type, float scroll = 0)
         {
             var tools = built.Resolve<PlayerUiFacade>().PlayerUi.ToolList.View;
             Press(built, tools.CurrentToolButton);
+            if (scroll != 0)
+            {
+                MouseInput.Front((Component)tools.ToolList);
+                MouseInput.Scroll((Component)tools.ToolList, scroll, () => built.Frames(2));
+            }
             Press(built, tools.ToolList.Rows.Single(row => ((ToolList.ToolModel)row.Tags.MainTag).ToolData.Type == type).View.Root);
             return tools;
         }
