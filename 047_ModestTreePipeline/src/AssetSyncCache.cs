@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
 using ModestTree.Util;
 using Zenject;
 
@@ -29,6 +32,52 @@ namespace ModestTree.Pipeline
             }
             path = null;
             return false;
+        }
+
+        /// <summary>
+        /// The file of that hash: write fills it in a new item's working area unless a copy of it
+        /// is here already. One writer a hash: others wait for it and then take its copy.
+        /// </summary>
+        public async Task<string> FindOrWrite(string hash, string fileName, Func<string, Task> write)
+        {
+            string path;
+
+            if (TryFind(hash, out path))
+            {
+                return path;
+            }
+
+            if (!TryLock(hash))
+            {
+                await Lock(hash);
+            }
+
+            try
+            {
+                if (TryFind(hash, out path))
+                {
+                    return path;
+                }
+
+                var item = Start(hash, fileName);
+
+                try
+                {
+                    path = Path.Combine(item.WorkingPath, fileName);
+                    await write(path);
+                    EndBuild(item, path, new FileInfo(path).Length);
+                    return path;
+                }
+                catch
+                {
+                    Abort(item);
+                    throw;
+                }
+            }
+            finally
+            {
+                UnlockProduction(hash);
+            }
         }
     }
 }

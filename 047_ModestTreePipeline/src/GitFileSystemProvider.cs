@@ -248,8 +248,7 @@ namespace ModestTree.Pipeline
         }
 
         /// <summary>
-        /// Writes the blob into the sync cache unless a copy of it is there already. One writer a
-        /// hash: others wait for it and then take its copy.
+        /// Writes the blob into the sync cache unless a copy of it is there already.
         /// </summary>
         async Task<string> GetSyncedPath(PipelineLog log, CancellationToken cancel, string path, GitObject target)
         {
@@ -260,50 +259,14 @@ namespace ModestTree.Pipeline
                 throw new FileNotFoundException("no file at this path in commit " + Commit, path);
             }
 
-            string fullPath;
-
-            if (_syncCache.TryFind(blob.Sha, out fullPath))
+            return await _syncCache.FindOrWrite(blob.Sha, Path.GetFileName(path), async fullPath =>
             {
-                return fullPath;
-            }
-
-            if (!_syncCache.TryLock(blob.Sha))
-            {
-                await _syncCache.Lock(blob.Sha);
-            }
-
-            try
-            {
-                if (_syncCache.TryFind(blob.Sha, out fullPath))
+                using (var readStream = PipelineUtil.GetStreamFromGit(_repository, blob))
+                using (var writeStream = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    return fullPath;
+                    await readStream.CopyToAsync(writeStream, 81920, cancel);
                 }
-
-                var item = _syncCache.Start(blob.Sha, Path.GetFileName(path));
-
-                try
-                {
-                    fullPath = Path.Combine(item.WorkingPath, Path.GetFileName(path));
-
-                    using (var readStream = PipelineUtil.GetStreamFromGit(_repository, blob))
-                    using (var writeStream = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.None))
-                    {
-                        await readStream.CopyToAsync(writeStream, 81920, cancel);
-                    }
-
-                    _syncCache.EndBuild(item, fullPath, new FileInfo(fullPath).Length);
-                    return fullPath;
-                }
-                catch
-                {
-                    _syncCache.Abort(item);
-                    throw;
-                }
-            }
-            finally
-            {
-                _syncCache.UnlockProduction(blob.Sha);
-            }
+            });
         }
 
         public Task CopyFile(PipelineLog log, CancellationToken cancel, string fromPath, string toPath, bool isDirectory)

@@ -263,7 +263,7 @@ namespace ModestTree.Pipeline
 
         /// <summary>
         /// Fetches the file of this commit into the sync cache unless a copy of its sha is there
-        /// already. One writer a sha: others wait for it and then take its copy.
+        /// already.
         /// </summary>
         async Task<string> GetSyncedPath(PipelineLog log, CancellationToken cancel, string path, PortalCommunicationClient.PortalItem file)
         {
@@ -272,62 +272,27 @@ namespace ModestTree.Pipeline
                 throw new FileNotFoundException("no file at this path in portal commit " + _commit, path);
             }
 
-            string fullPath;
-
-            if (_syncCache.TryFind(file.sha, out fullPath))
+            return await _syncCache.FindOrWrite(file.sha, Path.GetFileName(path), async fullPath =>
             {
-                return fullPath;
-            }
-
-            if (!_syncCache.TryLock(file.sha))
-            {
-                await _syncCache.Lock(file.sha);
-            }
-
-            try
-            {
-                if (_syncCache.TryFind(file.sha, out fullPath))
+                var url = "projects/{0}/contents/{1}".Fmt(_remoteId, string.Join("/", ToKey(file.path).Split('/').Select(Uri.EscapeDataString)));
+                if (!string.IsNullOrEmpty(_commit))
                 {
-                    return fullPath;
+                    url += "?ref=" + _commit;
                 }
 
-                var item = _syncCache.Start(file.sha, Path.GetFileName(path));
-
-                try
+                using (var readStream = await _remotePortal.GetFile(log, cancel, "file from portal", url))
                 {
-                    fullPath = Path.Combine(item.WorkingPath, Path.GetFileName(path));
-                    var url = "projects/{0}/contents/{1}".Fmt(_remoteId, string.Join("/", ToKey(file.path).Split('/').Select(Uri.EscapeDataString)));
-                    if (!string.IsNullOrEmpty(_commit))
+                    if (readStream == null)
                     {
-                        url += "?ref=" + _commit;
+                        throw new PipelineException("could not fetch '{0}' of portal project {1}".Fmt(file.path, _remoteId));
                     }
 
-                    using (var readStream = await _remotePortal.GetFile(log, cancel, "file from portal", url))
+                    using (var writeStream = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
-                        if (readStream == null)
-                        {
-                            throw new PipelineException("could not fetch '{0}' of portal project {1}".Fmt(file.path, _remoteId));
-                        }
-
-                        using (var writeStream = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.None))
-                        {
-                            await readStream.CopyToAsync(writeStream, 81920, cancel);
-                        }
+                        await readStream.CopyToAsync(writeStream, 81920, cancel);
                     }
-
-                    _syncCache.EndBuild(item, fullPath, new FileInfo(fullPath).Length);
-                    return fullPath;
                 }
-                catch
-                {
-                    _syncCache.Abort(item);
-                    throw;
-                }
-            }
-            finally
-            {
-                _syncCache.UnlockProduction(file.sha);
-            }
+            });
         }
 
         public Task CopyFile(PipelineLog log, CancellationToken cancel, string fromPath, string toPath, bool isDirectory)
