@@ -110,9 +110,7 @@ namespace Mellevo.Tests
             built.Frames(120);
             var body = built.Resolve<SceneManager>().SceneObjectViews.Single(view => view.Id == Body);
             var before = body.Position;
-            // The part's model has its collider, up to the camera's height (the art is not here).
-            var viewport = PlayerToolsTests.ViewOnScreen(built);
-            ((Component)body.Control).gameObject.AddComponent<BoxCollider>().size = new Vector3(1, 3, 1);
+            var viewport = PlayerToolsTests.Aim(built, body);
             var grab = built.Resolve<FreeGrabToolHandler>();
             grab.OnSelected();
             built.Resolve<CurrentToolSignal>().Fire(grab.Type);

@@ -91,11 +91,10 @@ namespace Mellevo.Tests
                 // not here).
                 var body = built.Resolve<SceneManager>().SceneObjectViews.Single(view => view.Id == Body);
                 var part = ((Component)body.Control).gameObject;
-                part.AddComponent<BoxCollider>().size = new Vector3(1, 3, 1);
+                PlayerToolsTests.Aim(built, body);
                 part.tag = "VrTeleport";
                 // The beacon tool (scrolled down to in the tool list) is chosen, then its option that
                 // turns its lights on.
-                PlayerToolsTests.ViewOnScreen(built);
                 var tool = built.Resolve<BeaconToolHandler>();
                 PlayerToolsTests.Press(built, PlayerToolsTests.Option(PlayerToolsTests.Choose(built, tool.Type, -3), tool, 1));
 

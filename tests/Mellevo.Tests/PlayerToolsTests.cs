@@ -29,7 +29,7 @@ namespace Mellevo.Tests
         // The part's model has its collider, up to the camera's height (the art is not here), and
         // the view is on the screen: the part stands in the middle of the view, where the mouse
         // is pointed. The view is given back.
-        static Component Aim(BuiltPlayer built, SceneObjectView view)
+        internal static Component Aim(BuiltPlayer built, SceneObjectView view)
         {
             ((Component)view.Control).gameObject.AddComponent<BoxCollider>().size = new Vector3(1, 3, 1);
             return ViewOnScreen(built);
@@ -112,9 +112,7 @@ namespace Mellevo.Tests
             lesson.CameraData.DefaultCameraMode = CameraSettingsData.CameraType.FreeFlight;
             using var built = BuildPlayer(lesson);
             built.Frames(120);
-            var body = Part(built, Body);
-            ((Component)body.Control).gameObject.AddComponent<BoxCollider>().size = new Vector3(1, 3, 1);
-            var viewport = ViewOnScreen(built);
+            var viewport = Aim(built, Part(built, Body));
             // A stroke reaches as far from the plane's centre as the settings asset lets it.
             built.Resolve<MouseDrawHandler.Settings>().proportionOfDrawingDistance = 3;
             Select<DrawToolHandler>(built);
