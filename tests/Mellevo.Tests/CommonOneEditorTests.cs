@@ -69,8 +69,7 @@ namespace Mellevo.Tests
         static void OnScreen(DiContainer workspace, IWindow root)
         {
             var canvas = workspace.ResolveId<MgCanvas>("WindowCanvas");
-            canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
-            workspace.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+            MouseInput.OverScreen(workspace, canvas);
             var windows = workspace.Resolve<WindowManager>();
             windows.Container = canvas.RectTransform;
             windows.RootWindow = root;

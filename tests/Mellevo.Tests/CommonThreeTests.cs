@@ -67,8 +67,7 @@ namespace Mellevo.Tests
         internal static void Press(MgButton button)
         {
             var canvas = button.GetComponentsInParent<MgCanvas>().Last();
-            canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
-            Scene("CriticalErrorScene").Container.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+            MouseInput.OverScreen(Scene("CriticalErrorScene").Container, canvas);
             MouseInput.Front(button);
             MouseInput.Click(button);
         }

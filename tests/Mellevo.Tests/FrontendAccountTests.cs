@@ -429,8 +429,7 @@ namespace Mellevo.Tests
             var canvas = control.GetComponentsInParent<MgCanvas>().Last();
             if (!canvas.TryGetComponent<MgCanvasRaycaster>(out _))
             {
-                canvas.RectTransform.sizeDelta = new Vector2(UnityEngine.Screen.width, UnityEngine.Screen.height);
-                frontend.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+                MouseInput.OverScreen(frontend, canvas);
                 frame();
             }
             MouseInput.Front(control);

@@ -128,8 +128,7 @@ namespace Mellevo.Tests
             if (canvas == null)
             {
                 var mgCanvas = container.InstantiateComponentOnNewGameObject<MgCanvas>(name + "Canvas");
-                mgCanvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
-                container.InstantiateComponent<MgCanvasRaycaster>(mgCanvas.gameObject);
+                OverScreen(container, mgCanvas);
                 canvas = mgCanvas.transform;
             }
             var screen = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
@@ -138,6 +137,19 @@ namespace Mellevo.Tests
             screen.anchorMax = Vector2.one;
             screen.sizeDelta = Vector2.zero;
             return screen;
+        }
+
+        /// <summary>
+        /// The canvas as a scene lays it over the screen, with the raycaster its prefab carries
+        /// unless it has one (the art, which is not here).
+        /// </summary>
+        public static void OverScreen(DiContainer container, MgCanvas canvas)
+        {
+            canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
+            if (!canvas.TryGetComponent<MgCanvasRaycaster>(out _))
+            {
+                container.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+            }
         }
 
         /// <summary>

@@ -48,8 +48,7 @@ namespace Mellevo.Tests
             built.Container.InstantiateComponent<MgCameraRaycaster>(built.Resolve<PlayerCamera>().UnityCamera.gameObject);
             var viewport = (Component)built.Resolve<ExplorerViewport>().Viewport;
             var canvas = viewport.GetComponentsInParent<MgCanvas>().Last();
-            canvas.RectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
-            built.Container.InstantiateComponent<MgCanvasRaycaster>(canvas.gameObject);
+            MouseInput.OverScreen(built.Container, canvas);
             MouseInput.Front(viewport);
             for (var t = (RectTransform)viewport.transform.parent; t != canvas.transform; t = (RectTransform)t.parent)
             {
