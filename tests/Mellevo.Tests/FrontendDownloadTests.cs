@@ -27,16 +27,16 @@ namespace Mellevo.Tests
             {
                 FileSystemSerializersInstaller.Install(frontend.ParentContainer);
                 var serializer = frontend.Resolve<SerializationManager>();
-                Publish(data, serializer, "en", "hello", "hash-1");
                 project = SignInAndFindTheProject(frontend, stop.Token);
                 var downloads = frontend.Resolve<ProjectDownloadController>();
-                var file = "Productions/Notes/Welcome.txt";
+                var file = "Productions/Lessons/Intro.xpub";
 
+                // The shipped publish, then the portal's lesson changed.
                 Assert.True(FrontendTests.Frames(downloads.StartUpdateProjectNoConfirmation(project, stop.Token)));
-                Publish(data, serializer, "en", "hello again", "hash-2");
+                var changed = ChangeTheLesson(data, serializer, "hash-2");
                 Assert.True(FrontendTests.Frames(downloads.StartUpdateProjectNoConfirmation(project, stop.Token)));
 
-                Assert.Equal("hello again", File.ReadAllText(Path.Combine(project.LocalPath, file)));
+                Assert.Equal(changed, File.ReadAllBytes(Path.Combine(project.LocalPath, file)));
                 // The portal's hashes are kept beside the manifest: the next update compares against them.
                 var hashes = FrontendTests.Frames(frontend.Resolve<FileManifestCache>().LoadProductionHashes(
                     Path.Combine(project.LocalPath, "productionhashes_StandaloneWindows64_en.xml")));
@@ -87,25 +87,24 @@ namespace Mellevo.Tests
             return data;
         }
 
-        // Puts a file of the given text in project 1 (under Notes/<language>.txt) and publishes it for
-        // that language: its file manifest and production hashes, written by the program's serializer.
-        static void Publish(string data, SerializationManager serializer, string language, string text, string hash)
+        // The sample project's lesson published again with a state more: the lesson and its production
+        // hash written by the program's serializers, and its new size put in the publish's file manifest.
+        static byte[] ChangeTheLesson(string data, SerializationManager serializer, string hash)
         {
             var project = Path.Combine(data, "projects", "1");
-            var path = "Notes/Welcome.txt";
-            var localPath = "Productions/" + path;
-            Directory.CreateDirectory(Path.Combine(project, "files", "Notes"));
-            File.WriteAllText(Path.Combine(project, "files", path), text);
+            var file = Path.Combine(project, "files", "Lessons", "Intro.xpub");
+            var lessons = PlayerTests.StartLessonServices().Resolve<SerializationManager>();
+            var lesson = lessons.DeserializeFromBinary<PublishData>(File.ReadAllBytes(file));
+            lesson.States.Add(PlayerLessonTests.State("Details"));
+            var bytes = lessons.SerializeToBinaryArray(lesson);
 
-            var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), path);
-            var entry = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, localPath, path,
-                new Guid[0], DateTime.UtcNow, text.Length, Path.GetFileNameWithoutExtension(path), language);
-            var manifest = new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { entry }, entry.Key, false);
-            var publish = Path.Combine(project, "publish", "StandaloneWindows64", language);
-            Directory.CreateDirectory(publish);
-            File.WriteAllText(Path.Combine(publish, "manifest.xml"), serializer.SerializeToXml("FileManifest", manifest).ToString());
-            var hashes = new ProductionHashes { PathHashLookup = new Dictionary<string, string> { [localPath] = hash } };
+            var publish = Path.Combine(project, "publish", "StandaloneWindows64", "en");
+            var manifest = Path.Combine(publish, "manifest.xml");
+            File.WriteAllText(manifest, File.ReadAllText(manifest).Replace($">{new FileInfo(file).Length}<", $">{bytes.Length}<"));
+            File.WriteAllBytes(file, bytes);
+            var hashes = new ProductionHashes { PathHashLookup = new Dictionary<string, string> { ["Productions/Lessons/Intro.xpub"] = hash } };
             File.WriteAllText(Path.Combine(publish, "productionhashes.xml"), serializer.SerializeToXml("ProductionHashes", hashes).ToString());
+            return bytes;
         }
     }
 }

@@ -43,7 +43,7 @@ namespace Mellevo.Tests
         [Fact]
         public void AnOnlineProjectIsPublishedDownloadedToDiskAndDeletedAgain()
         {
-            using var run = new SignedIn(DataWithAPublishedFile("Notes/Welcome.txt", "Productions/Notes/Welcome.txt", "hello"));
+            using var run = new SignedIn();
             var downloads = run.Frontend.Resolve<ProjectDownloadController>();
             var project = run.Project;
 
@@ -52,7 +52,9 @@ namespace Mellevo.Tests
                 var result = FrontendTests.Frames(downloads.StartProjectDownloadNoConfirmation(project, false, run.Stop.Token));
 
                 Assert.True(result.Status == ProjectDownloadController.DownloadStatuses.Succeeded, $"{result.Status}: {result.Reason}");
-                Assert.Equal("hello", File.ReadAllText(Path.Combine(project.LocalPath, "Productions", "Notes", "Welcome.txt")));
+                // The shipped publish's lesson, at the place its file manifest gives it.
+                Assert.Equal(File.ReadAllBytes(Path.Combine(run.Servers.Data.Folder, "projects", "1", "files", "Lessons", "Intro.xpub")),
+                    File.ReadAllBytes(Path.Combine(project.LocalPath, "Productions", "Lessons", "Intro.xpub")));
                 Assert.True(File.Exists(Path.Combine(project.LocalPath, "filemanifest_StandaloneWindows64_en.xml")));
                 // The download asked the portal for a publish and keeps it as the synced one.
                 Assert.Equal(ProjectsHelper.ProjectModel.Status.None, project.DownloadStatus.Value);
@@ -67,16 +69,14 @@ namespace Mellevo.Tests
                 {
                     Directory.Delete(project.LocalPath, true);
                 }
-                Directory.Delete(run.Data, true);
             }
         }
 
-        // The frontend started against the server stand-in (its data folder given or the shipped one),
+        // The frontend started against the server stand-in (its shipped data),
         // its views started as the frontend controller starts them, and Alice signed in as the log-in
         // screen leaves her: the online projects refreshed. Disposing resets what the run set.
         sealed class SignedIn : IDisposable
         {
-            public readonly string Data;
             public readonly Servers.Host Servers;
             public readonly DiContainer Frontend;
             public readonly PortalHelper Portal;
@@ -84,10 +84,9 @@ namespace Mellevo.Tests
             public readonly CancellationTokenSource Stop = new CancellationTokenSource();
             public FrontendToastMessageSignal Toast;
 
-            public SignedIn(string data = null)
+            public SignedIn()
             {
-                Data = data ?? Path.Combine(AppContext.BaseDirectory, "data");
-                Servers = global::Servers.Host.Start("http://127.0.0.1:0", Data);
+                Servers = global::Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
                 Frontend = FrontendTests.StartFrontend(Servers.ApiUrl);
                 // The manifests' serializers, as 035 ExplorerPlayerManagerInstaller installs them for the runner.
                 FileSystemSerializersInstaller.Install(Frontend.ParentContainer);
@@ -119,28 +118,6 @@ namespace Mellevo.Tests
                 FrontendTests.Stop();
                 Servers.Dispose();
             }
-        }
-
-        // The server stand-in's data with one file in the sample project and its publish's file
-        // manifest (placing it under the publish's Productions folder), written by the program's own serializer.
-        static string DataWithAPublishedFile(string path, string localPath, string text)
-        {
-            var data = FrontendDownloadTests.CopyOfTheData();
-            var project = Path.Combine(data, "projects", "1");
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(project, "files", path)));
-            File.WriteAllText(Path.Combine(project, "files", path), text);
-
-            var container = new DiContainer();
-            SerializationInstaller.Install(container);
-            FileSystemSerializersInstaller.Install(container);
-            var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), path);
-            var entry = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, localPath, path,
-                new Guid[0], DateTime.UtcNow, text.Length, Path.GetFileNameWithoutExtension(path), "en");
-            var manifest = new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { entry }, entry.Key, false);
-            Directory.CreateDirectory(Path.Combine(project, "publish"));
-            File.WriteAllText(Path.Combine(project, "publish", "manifest.xml"),
-                container.Resolve<SerializationManager>().SerializeToXml("FileManifest", manifest).ToString());
-            return data;
         }
 
         // Runs frames until the program shows what is looked for (or the task it runs ends).

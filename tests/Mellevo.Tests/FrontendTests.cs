@@ -252,21 +252,30 @@ namespace Mellevo.Tests
             }
         }
 
-        // Alice signed in, the sample project (published with two lessons) downloaded by its
-        // download button and "Download Update", and its lessons listed. Failing here, the run
-        // ends (its program and server), as the caller's using would.
+        [Fact]
+        public void TheShippedSampleProjectDownloadedByItsButtonOffersItsLessonToLaunch()
+        {
+            using var run = new FrontendRun();
+            var project = Download(run);
+            try
+            {
+                // Its one lesson is not listed to pick: the launch popup names it at once.
+                Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("HeaderText")?.Text == "Sample Project: Intro"));
+            }
+            finally
+            {
+                Forget(run, project);
+            }
+        }
+
+        // Alice signed in, the sample project (published with two lessons) downloaded and its
+        // lessons listed. Failing here, the run ends (its program and server), as the caller's using would.
         static FrontendRun Downloaded(out MgList lessons, out ProjectsHelper.ProjectModel project)
         {
             var run = new FrontendRun(DataWithTwoLessons());
             try
             {
-                run.SignIn("alice", "alice-pass");
-                var card = run.Find<MgButton>("StatusButton1", "ProjectsScreen");
-                project = ((ProjectsController.ProjectRowModel)run.Find<MgList>("ProjectList", "ProjectsScreen").Rows
-                    .Single(row => row.View?.Root.gameObject == card.transform.parent.gameObject).Tags.MainTag).Projects[0];
-                FrontendRun.Click(card);
-                Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("LeftButtonText")?.Text == "Download Update"));
-                FrontendRun.Click(run.Find<MgButton>("LeftButton"));
+                project = Download(run);
                 var list = lessons = run.Find<MgList>("LessonList", "ProjectsScreen");
                 Assert.True(FrontendRun.Until(() => list.Rows.Count == 2));
                 return run;
@@ -278,40 +287,54 @@ namespace Mellevo.Tests
             }
         }
 
-        // The downloaded project's folder and the data copy go, so later runs find it to be downloaded.
+        // Alice signed in and the sample project downloaded by its download button and "Download Update".
+        static ProjectsHelper.ProjectModel Download(FrontendRun run)
+        {
+            run.SignIn("alice", "alice-pass");
+            var card = run.Find<MgButton>("StatusButton1", "ProjectsScreen");
+            var project = ((ProjectsController.ProjectRowModel)run.Find<MgList>("ProjectList", "ProjectsScreen").Rows
+                .Single(row => row.View?.Root.gameObject == card.transform.parent.gameObject).Tags.MainTag).Projects[0];
+            FrontendRun.Click(card);
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("LeftButtonText")?.Text == "Download Update"));
+            FrontendRun.Click(run.Find<MgButton>("LeftButton"));
+            return project;
+        }
+
+        // The downloaded project's folder and a data copy go, so later runs find it to be downloaded.
         static void Forget(FrontendRun run, ProjectsHelper.ProjectModel project)
         {
             if (project.LocalPath != null && Directory.Exists(project.LocalPath))
             {
                 Directory.Delete(project.LocalPath, true);
             }
-            Directory.Delete(run.Servers.Data.Folder, true);
+            if (run.Servers.Data.Folder != Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "data")))
+            {
+                Directory.Delete(run.Servers.Data.Folder, true);
+            }
         }
 
-        // The server stand-in's data with the sample project published with two lessons.
+        // The server stand-in's data with a second lesson (a copy of the sample lesson's file) in
+        // the sample project's publish, its manifest written by the program's own serializer.
         static string DataWithTwoLessons()
         {
             var data = FrontendDownloadTests.CopyOfTheData();
             var project = Path.Combine(data, "projects", "1");
-            var sources = new System.Collections.Generic.List<FileManifestSource>();
-            var entries = new System.Collections.Generic.List<FileManifestEntry>();
-            foreach (var name in new[] { "Intro", "Second" })
-            {
-                Directory.CreateDirectory(Path.Combine(project, "files", "Lessons"));
-                File.WriteAllText(Path.Combine(project, "files", "Lessons", name + ".lesson"), name);
-                var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), "Lessons/" + name + ".lesson");
-                var asset = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, "Productions/Lessons/" + name + ".lesson",
-                    "Lessons/" + name + ".lesson", new Guid[0], DateTime.UtcNow, name.Length, name, "en");
-                sources.Add(source);
-                entries.Add(asset);
-                entries.Add(FileManifestEntry.CreateReferenceEntry(EntryKey.NewAssetKey(), source.AssetKey, asset.Key, MtFileTypes.Lesson, true));
-            }
+            var path = "Lessons/Second.xpub";
+            File.Copy(Path.Combine(project, "files", "Lessons", "Intro.xpub"), Path.Combine(project, "files", path));
             var container = new DiContainer();
             SerializationInstaller.Install(container);
             FileSystemSerializersInstaller.Install(container);
-            Directory.CreateDirectory(Path.Combine(project, "publish"));
-            File.WriteAllText(Path.Combine(project, "publish", "manifest.xml"), container.Resolve<SerializationManager>()
-                .SerializeToXml("FileManifest", new FileManifest(sources, entries, entries[0].Key, false)).ToString());
+            var serializer = container.Resolve<SerializationManager>();
+            var file = Path.Combine(project, "publish", "StandaloneWindows64", "en", "manifest.xml");
+            var shipped = serializer.DeserializeFromXml<FileManifest>(File.ReadAllText(file), null, file);
+            var source = new FileManifestSource((SourceKey)Guid.NewGuid(), (SourceKey)Guid.NewGuid(), path);
+            var asset = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), source.AssetKey, "Productions/" + path, path,
+                new Guid[0], DateTime.UtcNow, new FileInfo(Path.Combine(project, "files", path)).Length, "Second", "en");
+            var listed = FileManifestEntry.CreateReferenceEntry(EntryKey.NewAssetKey(), source.AssetKey, asset.Key, MtFileTypes.Lesson, true);
+            // Typed as the shipped lesson's entry is (its file's name gives no type); the entrypoint stays the shipped lesson's.
+            File.WriteAllText(file, serializer.SerializeToXml("FileManifest", new FileManifest(shipped.Sources.Append(source).ToList(),
+                shipped.Files.Append(asset).Append(listed).ToList(), shipped.Files[0].Key, false)).ToString()
+                .Replace(">" + MtFileTypes.Unknown + "<", ">" + MtFileTypes.XlfmPublishData + "<"));
             return data;
         }
 
