@@ -95,7 +95,8 @@ namespace Mellevo.Player
 
         // The asset parts that the code looks up by name, as the engine's asset files give them:
         // the blank canvas prefab's raycaster (the frontend's window and popup canvases, made from
-        // it, are raycast through it) and the loading panel prefab's parts, listed on its UI mock.
+        // it, are raycast through it), the draw installer's reach of a stroke (three times the
+        // camera's distance from the plane) and the loading panel prefab's parts, listed on its UI mock.
         public static void GiveAssets()
         {
             var canvas = Resources.Load<GameObject>("StandardBlankCanvas");
@@ -103,6 +104,9 @@ namespace Mellevo.Player
             {
                 canvas.AddComponent<MgCanvasRaycaster>();
             }
+            var draw = (ExplorerDrawInstaller.Settings)typeof(ExplorerDrawInstaller).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(Resources.Load<ExplorerDrawInstaller>("Installers/" + nameof(ExplorerDrawInstaller)));
+            draw.MouseDrawSettings.proportionOfDrawingDistance = 3;
             var popupUi = Resources.Load<ExplorerPlayerLoadingPopupUiInstaller>("Installers/" + nameof(ExplorerPlayerLoadingPopupUiInstaller));
             var panel = (GameObject)typeof(ExplorerPlayerLoadingPopupUiInstaller)
                 .GetField("LoadingPanel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(popupUi);

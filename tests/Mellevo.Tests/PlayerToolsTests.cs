@@ -112,8 +112,6 @@ namespace Mellevo.Tests
             using var built = BuildPlayer(lesson);
             built.Frames(120);
             var viewport = Aim(built, Part(built, Body));
-            // A stroke reaches as far from the plane's centre as the settings asset lets it.
-            built.Resolve<MouseDrawHandler.Settings>().proportionOfDrawingDistance = 3;
             Select<DrawToolHandler>(built);
             // Drawings an earlier player left in the scene are not this stroke's.
             var earlier = UnityEngine.Object.FindObjectsOfType<DrawShape>();
