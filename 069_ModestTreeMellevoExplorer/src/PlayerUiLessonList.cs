@@ -66,7 +66,7 @@ namespace ModestTree.Mellevo.Explorer
         private void PopulateLessonList()
         {
             var lessonRowModels = new List<PlayerUiSettingsList.ListRowModel>();
-            foreach (var lesson in _fileManifest.FindListableEntriesByType(MtFileTypes.GalmeliaLesson))
+            foreach (var lesson in _fileManifest.FindListableEntriesByType(MtFileTypes.Lesson))
             {
                 var validatedLesson = _fileManifest.ResolveEntry(lesson);
                 // Entries that fail to resolve or are invalid get no row.

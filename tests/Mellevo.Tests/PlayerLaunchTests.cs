@@ -75,10 +75,10 @@ namespace Mellevo.Tests
             }
         }
 
-        // The program started to its main scene, and the lesson written into a downloaded
-        // project's folder (its manifest lists the lesson; the model's file is not there, so the
-        // player shows the missing model's placeholder).
-        internal static Launched Launch(PublishData lesson, StateId? state, Action<ProductSceneSettings> started = null)
+        // The program started to its main scene, and the lesson (and another, when given) written
+        // into a downloaded project's folder (its manifest lists the lessons; the model's file is not
+        // there, so the player shows the missing model's placeholder).
+        internal static Launched Launch(PublishData lesson, StateId? state, Action<ProductSceneSettings> started = null, PublishData other = null)
         {
             var launched = new Launched { Servers = global::Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data")) };
             // The art of the player's installer assets (the engine's asset files give it).
@@ -92,15 +92,29 @@ namespace Mellevo.Tests
 
             var dir = launched.ProjectPath = Directory.CreateTempSubdirectory().FullName;
             var serializers = launched.Scene.Resolve<SerializationManager>();
-            // The published lesson's entry as the publishing pipeline lists it (its type is written
-            // in the manifest; the lesson file's name gives none).
-            var sourceKey = (SourceKey)Guid.NewGuid();
-            var file = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), sourceKey, "Engine lesson.xpub", "Engine lesson.xpub",
-                new Guid[0], DateTime.UtcNow, 1, "Engine lesson", "en");
-            var source = new FileManifestSource(sourceKey, (SourceKey)(Guid)file.Key, "Lessons/Engine lesson.xpub");
-            File.WriteAllBytes(Path.Combine(dir, "Engine lesson.xpub"), serializers.SerializeToBinaryArray(lesson));
+            var sources = new List<FileManifestSource>();
+            var files = new List<FileManifestEntry>();
+            // A published lesson's entry as the publishing pipeline lists it (its type is written
+            // in the manifest; the lesson file's name gives none), and the project's listed lesson
+            // that refers to it.
+            FileManifestSource Write(string name, PublishData data)
+            {
+                var sourceKey = (SourceKey)Guid.NewGuid();
+                var file = FileManifestEntry.CreateAssetEntry(EntryKey.NewAssetKey(), sourceKey, name + ".xpub", name + ".xpub",
+                    new Guid[0], DateTime.UtcNow, 1, name, "en");
+                File.WriteAllBytes(Path.Combine(dir, name + ".xpub"), serializers.SerializeToBinaryArray(data));
+                files.Add(file);
+                files.Add(FileManifestEntry.CreateReferenceEntry(EntryKey.NewAssetKey(), sourceKey, file.Key, MtFileTypes.Lesson, true));
+                sources.Add(new FileManifestSource(sourceKey, (SourceKey)(Guid)file.Key, "Lessons/" + name + ".xpub"));
+                return sources.Last();
+            }
+            var source = Write("Engine lesson", lesson);
+            if (other != null)
+            {
+                Write("Other lesson", other);
+            }
             File.WriteAllText(Path.Combine(dir, "filemanifest.xml"), serializers.SerializeToXml("FileManifest",
-                new FileManifest(new List<FileManifestSource> { source }, new List<FileManifestEntry> { file }, file.Key, false)).ToString()
+                new FileManifest(sources, files, files[0].Key, false)).ToString()
                 .Replace(">" + MtFileTypes.Unknown + "<", ">" + MtFileTypes.XlfmPublishData + "<"));
 
             // As the launch controller loads it once the licence is granted.

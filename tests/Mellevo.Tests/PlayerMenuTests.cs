@@ -68,23 +68,39 @@ namespace Mellevo.Tests
             Assert.True(ui.View.Root.gameObject.activeInHierarchy);
         }
 
-        [Fact]
-        public void TheSettingsPanelsCameraPageSwitchesTheCameraMode()
+        // The settings panel's page chosen on its nav bar.
+        static void Page(PlayerLessonTests.BuiltPlayer built, Transform settings, PlayerUiSettingsNavBar.NavButton page)
         {
-            using var built = Build();
+            Press(built, Row(settings, tag => tag is PlayerUiSettingsNavBar.NavBarButtonModel nav && nav.ButtonType == page).View.Root);
+            built.Frames(2);
+        }
+
+        [Fact]
+        public void TheSettingsPanelsCameraPageSwitchesTheCameraModeAndItsLessonsPageLoadsTheProjectsOtherLesson()
+        {
+            // The program's player, launched on a project of two lessons.
+            using var launched = PlayerLaunchTests.Launch(PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro")), null,
+                other: PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Other")));
+            var built = new PlayerLessonTests.BuiltPlayer { Container = launched.Player };
             var view = built.Resolve<PlayerUiFacade>().PlayerUi.View;
             var settings = view.SettingsPanelRect.transform;
             PlayerToolsTests.ViewOnScreen(built);
 
             Press(built, view.OpenSettingsButton);
             built.Frames(2);
-            Press(built, Row(settings, tag => tag is PlayerUiSettingsNavBar.NavBarButtonModel nav
-                && nav.ButtonType == PlayerUiSettingsNavBar.NavButton.Camera).View.Root);
-            built.Frames(2);
+            Page(built, settings, PlayerUiSettingsNavBar.NavButton.Camera);
             Press(built, Row(settings, tag => tag is PlayerUiSettingsList.ListRowModel row
                 && Equals(row.Data, CameraSettingsData.CameraType.Fixed)).View.Root);
-
             Assert.Equal(CameraSettingsData.CameraType.Fixed, built.Resolve<ExplorerSceneController>().ActiveCameraType.Value);
+
+            Page(built, settings, PlayerUiSettingsNavBar.NavButton.Lessons);
+            Press(built, Row(settings, tag => tag is PlayerUiSettingsList.ListRowModel row && row.Label == "Other lesson").View.Root);
+            for (var frame = 0; frame < 600 && launched.Player?.Resolve<StateManager>().ActiveState?.Name != "Other"; frame++)
+            {
+                built.Frames(1);
+            }
+
+            Assert.Equal("Other", launched.Player?.Resolve<StateManager>().ActiveState?.Name);
         }
 
         [Fact]
