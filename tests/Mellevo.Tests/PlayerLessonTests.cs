@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using ModestTree;
@@ -256,10 +257,16 @@ namespace Mellevo.Tests
             using var built = BuildPlayer(MakeLesson(State("Intro"), State("Engine"), State("Outro")));
             var autoplay = built.Resolve<AutoplayStateController>();
             var states = built.Resolve<StateManager>();
+            var view = built.Resolve<PlayerUiFacade>().PlayerUi.View;
+            PlayerToolsTests.ViewOnScreen(built);
+            built.Frames(1);
 
-            // The shortest delay that the menu's autoplay dropdown offers (it shows the delay set).
-            autoplay.SetAutoplayDelay(1);
-            autoplay.StartAutoplay();
+            // The Modes menu opens on its first mode; the one before it is Autoplay, whose play
+            // button starts it at its first delay, a second.
+            PlayerToolsTests.Press(built, view.MenuBar.View.List.Rows
+                .Single(row => ((MenuBar.MenuOptionModel)row.Tags.MainTag).Option == MenuBar.MenuOption.Modes).View.Root);
+            PlayerToolsTests.Press(built, view.CollapsedContentPreviousButton);
+            PlayerToolsTests.Press(built, view.CollapsedAutoplayStateToggle);
             // The delay is counted on the clock; each state waits it out before the next.
             for (var frame = 0; frame < 2000 && autoplay.IsAutoplayActive.Value; frame++)
             {
