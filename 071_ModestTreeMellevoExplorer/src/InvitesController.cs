@@ -657,7 +657,7 @@ namespace ModestTree.Mellevo.Explorer
 
             private void OnInvitesViewAttached(InvitesView view, IMgListRowModel rowModel)
             {
-                var roomView = rowModel.View.GetView<InvitesRoomView>();
+                var roomView = rowModel.View.Root.GetComponent<InvitesRoomView>();
 
                 _roomViews.Add(view, roomView);
                 rowModel.Events.ControlPress.Subscribe(_ => OnRoomClicked()).AddTo(rowModel.ViewDisposables);
