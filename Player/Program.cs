@@ -95,13 +95,25 @@ namespace Mellevo.Player
 
         // The asset parts that the code looks up by name, as the engine's asset files give them:
         // the blank canvas prefab's raycaster (the frontend's window and popup canvases, made from
-        // it, are raycast through it) and the loading panel prefab's parts, listed on its UI mock.
+        // it, are raycast through it), the settings screen prefab's language list row (its root
+        // button and its text) and the loading panel prefab's parts, listed on its UI mock.
         public static void GiveAssets()
         {
             var canvas = Resources.Load<GameObject>("StandardBlankCanvas");
             if (!canvas.TryGetComponent<MgCanvasRaycaster>(out _))
             {
                 canvas.AddComponent<MgCanvasRaycaster>();
+            }
+            var languages = Resources.Load<GameObject>("SettingsScreen").GetComponent<ModestTree.Frontend.SettingsScreenView>().LanguageDropdown.ListControl;
+            var row = (GameObject)typeof(MgList).GetField("_rowViewTemplate", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(languages);
+            if (!row.TryGetComponent<MgButton>(out _))
+            {
+                row.AddComponent<MgButton>();
+                var text = new GameObject("text", typeof(RectTransform)).AddComponent<MgText>();
+                text.transform.SetParent(row.transform, false);
+                text.rectTransform.anchorMin = Vector2.zero;
+                text.rectTransform.anchorMax = Vector2.one;
+                text.rectTransform.sizeDelta = Vector2.zero;
             }
             var popupUi = Resources.Load<ExplorerPlayerLoadingPopupUiInstaller>("Installers/" + nameof(ExplorerPlayerLoadingPopupUiInstaller));
             var panel = (GameObject)typeof(ExplorerPlayerLoadingPopupUiInstaller)
