@@ -159,7 +159,7 @@ namespace ModestTree.Frontend
             // text rows.
             if(rowModel.ViewFactory == _inLineButtonRowFactory)
             {
-                var rowView = rowModel.View.GetView<MgListRowView>();
+                var rowView = rowModel.View.Root.GetComponent<MgListRowView>();
                 var item = rowView.GetItem<IMgButton>(View.InlineRowCloseButton);
                 item.Events.ControlPress
                     .Subscribe(_ => OnCancel())
