@@ -150,33 +150,16 @@ namespace Mellevo.Tests
         [Fact]
         public void APasswordResetIsAskedForByEMail()
         {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
-            var view = Views(frontend).Resolve<PasswordResetView.Factory>().Create(Screen("PasswordResetScreen"));
-            using var stop = new CancellationTokenSource();
+            using var run = new FrontendRun();
+            FrontendRun.Click(run.Find<MgButton>("ForgotPasswordButton", "LoginScreen"));
+            run.Find<MgInputField>("EmailField", "PasswordResetScreen").SetTextModified("alice@example.com");
+            FrontendRun.Click(run.Find<MgButton>("ResetPasswordButton", "PasswordResetScreen"));
 
-            try
-            {
-                var reset = frontend.Resolve<PasswordResetController>().Start(stop.Token);
-                PlayerLoop.RunFrame();
-                Assert.True(view.Panel.Root.gameObject.activeInHierarchy);
-
-                Type(view.Panel.EmailField, "alice@example.com");
-                Press(view.Panel.ResetPasswordButton);
-                RunUntil(() => view.Panel.EmailSentText.gameObject.activeSelf);
-
-                Assert.Contains(servers.MailTo("alice@example.com"), mail => mail.Contains("password reset"));
-                Assert.StartsWith("Request sent to alice@example.com.", view.Panel.EmailSentText.Text);
-                Press(view.Panel.ReturnButton);
-                RunUntil(() => reset.IsCompleted);
-                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
-            }
-            finally
-            {
-                stop.Cancel();
-                view.Dispose();
-                FrontendTests.Stop();
-            }
+            Assert.StartsWith("Request sent to alice@example.com.", run.Find<MgText>("EmailSentText", "PasswordResetScreen").Text);
+            Assert.Contains(run.Servers.MailTo("alice@example.com"), mail => mail.Contains("password reset"));
+            FrontendRun.Click(run.Find<MgButton>("ReturnButton", "PasswordResetScreen"));
+            run.Find<MgButton>("LoginButton", "LoginScreen");
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgButton>("ResetPasswordButton", "PasswordResetScreen") == null));
         }
 
         [Fact]
@@ -218,72 +201,35 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void ARegisteredAccountIsAskedForTheCodeSentToItsEMail()
+        public void ARegisteredAccountIsValidatedWithTheCodeSentToItsEMail()
         {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
-            var views = Views(frontend);
-            StartViews(frontend);
-            var view = views.Resolve<AccountRegistrationView.Factory>().Create(Screen("AccountRegisterScreen"));
-            using var stop = new CancellationTokenSource();
+            using var run = new FrontendRun();
+            FrontendRun.Click(run.Find<MgButton>("RegisterButton", "LoginScreen"));
+            // The privacy policy, opened from the registration screen and closed.
+            FrontendRun.Click(run.Find<MgButton>("PrivacyPolicyButton", "AccountRegisterScreen"));
+            FrontendRun.Click(run.Find<MgButton>("CloseButton", "TextLineList"));
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgButton>("CloseButton", "TextLineList") == null));
 
-            try
+            foreach (var (field, text) in new[] { ("FullName", "Carol Jones"), ("Email", "carol@example.com"), ("Username", "carol"), ("Password", "carol-pass") })
             {
-                var register = frontend.Resolve<AccountRegistrationController>().Start(stop.Token);
-                PlayerLoop.RunFrame();
-                Type(view.FullNameField.InputField, "Carol Jones");
-                Type(view.EmailField.InputField, "carol@example.com");
-                Type(view.UsernameField.InputField, "carol");
-                Type(view.PasswordField.InputField, "carol-pass");
-                Press(view.Panel.RegisterButton);
-                RunUntil(() => Shown<MgText>("carol@example.com", "Message") != null);
-
-                var carol = servers.Data.FindUser("carol");
-                Assert.Equal("carol@example.com", carol.Email);
-                Assert.False(carol.EmailConfirmed);
-                Assert.Contains(servers.MailTo("carol@example.com"), mail => mail.Contains(carol.ConfirmationCode));
-                Assert.Equal("Enter the validation code that was sent to carol@example.com", Shown<MgText>("carol@example.com", "Message").Text);
-                Assert.False(register.IsCompleted);
+                run.Find<MgInputField>(field, "AccountRegisterScreen").SetTextModified(text);
             }
-            finally
-            {
-                stop.Cancel();
-                view.Dispose();
-                FrontendTests.Stop();
-            }
-        }
+            FrontendRun.Click(run.Find<MgButton>("RegisterButton", "AccountRegisterScreen"));
+            Assert.True(FrontendRun.Until(() => Shown<MgText>("carol@example.com", "Message") != null));
 
-        [Fact]
-        public void TheCodeFromTheEMailValidatesTheAccount()
-        {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
-            StartViews(frontend);
-            var registered = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Register(new PortalHelper.ApiRegisterModel
-            {
-                Name = "Dan", Email = "dan@example.com", Username = "dan", Password = "dan-pass", ConfirmPassword = "dan-pass",
-            }));
+            var carol = run.Servers.Data.FindUser("carol");
+            Assert.Equal("carol@example.com", carol.Email);
+            Assert.False(carol.EmailConfirmed);
+            Assert.Contains(run.Servers.MailTo("carol@example.com"), mail => mail.Contains(carol.ConfirmationCode));
+            Assert.Equal("Enter the validation code that was sent to carol@example.com", Shown<MgText>("carol@example.com", "Message").Text);
 
-            try
-            {
-                Assert.True(registered.Succeeded);
-                var validation = frontend.Resolve<PopupController>().ShowAccountValidationPopup("dan@example.com");
-                RunUntil(() => Shown<MgInputField>("dan@example.com", "ValidationCodeField") != null);
-
-                Type(Shown<MgInputField>("dan@example.com", "ValidationCodeField"), "000000");
-                PressOnPopup(frontend, Shown<MgButton>("dan@example.com", "ConfirmButton"));
-                RunUntil(() => Shown<MgText>("dan@example.com", "Status").Text == "Failed to validate account");
-                Type(Shown<MgInputField>("dan@example.com", "ValidationCodeField"), servers.Data.FindUser("dan").ConfirmationCode);
-                PressOnPopup(frontend, Shown<MgButton>("dan@example.com", "ConfirmButton"));
-                RunUntil(() => validation.IsCompleted);
-
-                Assert.True(validation.Result);
-                Assert.True(servers.Data.FindUser("dan").EmailConfirmed);
-            }
-            finally
-            {
-                FrontendTests.Stop();
-            }
+            // A wrong code is refused; the code from the e-mail validates the account.
+            Type(Shown<MgInputField>("carol@example.com", "ValidationCodeField"), "000000");
+            FrontendRun.Click(Shown<MgButton>("carol@example.com", "ConfirmButton"));
+            Assert.True(FrontendRun.Until(() => Shown<MgText>("carol@example.com", "Status").Text == "Failed to validate account"));
+            Type(Shown<MgInputField>("carol@example.com", "ValidationCodeField"), carol.ConfirmationCode);
+            FrontendRun.Click(Shown<MgButton>("carol@example.com", "ConfirmButton"));
+            Assert.True(FrontendRun.Until(() => carol.EmailConfirmed));
         }
 
         // A control of the validation popup shown for the address, found by its layout name.
@@ -432,8 +378,7 @@ namespace Mellevo.Tests
                 MouseInput.OverScreen(frontend, canvas);
                 frame();
             }
-            MouseInput.Front(control);
-            MouseInput.Click(control, frame);
+            FrontendRun.Click(control, frame);
         }
 
         static void Type(IMgInputField field, string text)

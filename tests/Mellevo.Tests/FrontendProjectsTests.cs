@@ -22,22 +22,32 @@ namespace Mellevo.Tests
         [Fact]
         public void AHostPicksWhomToInviteAndTheRoomIsMadeOnThePortalBeforeTheLicenceRefusesTheLaunch()
         {
-            using var run = new SignedIn();
-            var lesson = new LessonsHelper.LessonModel { Path = "Lessons/Intro.lesson", Name = "Intro", Key = Guid.NewGuid() };
-            var launch = run.Frontend.Resolve<LaunchController>().TryLaunchMultiplayer(run.Project, lesson, run.Stop.Token);
-            var selectAll = Until(() => UnityEngine.Object.FindObjectsOfType<MgToggle>()
-                .FirstOrDefault(t => t.name == "SelectAllToggle" && t.gameObject.activeInHierarchy), launch);
+            using var run = FrontendTests.Downloaded(out var lessons, out var project);
+            try
+            {
+                var intro = run.Find<MgText>("LessonName", "ProjectsScreen");
+                Assert.True(FrontendRun.Until(() => intro.Text == "Intro"));
+                FrontendRun.Click(intro.transform.parent.GetComponent<MgButton>());
+                // Multiplayer chosen in the launch popup, then launch.
+                var prompt = run.Find<MgButton>("MultiPlayerButton").transform.parent;
+                FrontendRun.Click(prompt.Find("MultiPlayerButton"));
+                FrontendRun.Click(prompt.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
 
-            // The host ticks "select all" (the project's members) and presses launch.
-            FrontendAccountTests.PressOnPopup(run.Frontend, selectAll);
-            FrontendAccountTests.PressOnPopup(run.Frontend, selectAll.transform.parent.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
+                // The host ticks "select all" (the project's members) and presses launch.
+                var selectAll = run.Find<MgToggle>("SelectAllToggle");
+                FrontendRun.Click(selectAll);
+                FrontendRun.Click(selectAll.transform.parent.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
 
-            Assert.False(FrontendTests.Frames(launch));
-            var room = Assert.Single(FrontendTests.Frames(run.Portal.GetAllHostedRooms()));
-            Assert.Equal("1", room.ProjectId);
-            Assert.Equal(lesson.Key.ToString(), room.StartingLesson);
-            Assert.Equal(2, room.Users.Count);
-            Assert.Equal("Invalid License", run.Toast.Title);
+                Assert.True(FrontendRun.Until(() => FrontendTests.Toasted("Invalid License")));
+                var room = Assert.Single(run.Servers.Data.Rooms.Values);
+                Assert.Equal("1", room.ProjectId);
+                Assert.Equal(((ProjectsController.LessonRowModel)lessons.Rows[0].Tags.MainTag).LessonModel.Key.ToString(), room.StartingLesson);
+                Assert.Equal(2, room.Users.Count);
+            }
+            finally
+            {
+                FrontendTests.Forget(run, project);
+            }
         }
 
         [Fact]
@@ -71,18 +81,16 @@ namespace Mellevo.Tests
             }
         }
 
-        // The frontend started against the server stand-in (its data folder given or the shipped one),
-        // its views started as the frontend controller starts them, and Alice signed in as the log-in
-        // screen leaves her: the online projects refreshed. Disposing resets what the run set.
+        // The frontend started against the server stand-in (its data folder given or the shipped one)
+        // and Alice signed in as the log-in screen leaves her: the online projects refreshed.
+        // Disposing resets what the run set.
         sealed class SignedIn : IDisposable
         {
             public readonly string Data;
             public readonly Servers.Host Servers;
             public readonly DiContainer Frontend;
-            public readonly PortalHelper Portal;
             public readonly ProjectsHelper.ProjectModel Project;
             public readonly CancellationTokenSource Stop = new CancellationTokenSource();
-            public FrontendToastMessageSignal Toast;
 
             public SignedIn(string data = null)
             {
@@ -91,15 +99,13 @@ namespace Mellevo.Tests
                 Frontend = FrontendTests.StartFrontend(Servers.ApiUrl);
                 // The manifests' serializers, as 035 ExplorerPlayerManagerInstaller installs them for the runner.
                 FileSystemSerializersInstaller.Install(Frontend.ParentContainer);
-                FrontendAccountTests.StartViews(Frontend);
-                Frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => Toast = signal);
-                Portal = Frontend.Resolve<PortalHelper>();
+                var portal = Frontend.Resolve<PortalHelper>();
 
                 try
                 {
-                    var login = FrontendTests.Frames(Portal.Login("alice", "alice-pass"));
+                    var login = FrontendTests.Frames(portal.Login("alice", "alice-pass"));
                     ApiHelper.AccessToken = login.AccessToken;
-                    ApiHelper.UserId = FrontendTests.Frames(Portal.GetCurrentUser(login.AccessToken)).id;
+                    ApiHelper.UserId = FrontendTests.Frames(portal.GetCurrentUser(login.AccessToken)).id;
                     var projects = Frontend.Resolve<ProjectsHelper>();
                     Assert.True(FrontendTests.Frames(projects.RefreshOnlineProjects(Stop.Token)));
                     Project = Assert.Single(projects.GetAllProjects(), p => p.IsOnline);
@@ -141,20 +147,6 @@ namespace Mellevo.Tests
             File.WriteAllText(Path.Combine(project, "publish", "manifest.xml"),
                 container.Resolve<SerializationManager>().SerializeToXml("FileManifest", manifest).ToString());
             return data;
-        }
-
-        // Runs frames until the program shows what is looked for (or the task it runs ends).
-        static T Until<T>(Func<T> find, System.Threading.Tasks.Task running) where T : class
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            T found;
-            while ((found = find()) == null && !running.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(20))
-            {
-                PlayerLoop.RunFrame();
-                Thread.Sleep(1);
-            }
-            Assert.False(running.IsFaulted, running.Exception?.ToString());
-            return Assert.IsAssignableFrom<T>(found);
         }
     }
 }

@@ -78,12 +78,13 @@ namespace Mellevo.Tests
             FrontendRun.Click(Find<MgButton>("LoginButton", "LoginScreen"));
         }
 
-        // As the user clicks the control with the mouse once its screen is drawn (a frame): the
-        // pointer over it, pressed, a frame, released. A control stands where its shipped layout puts it; a prefab copy's stands as its
+        // As the user clicks the control with the mouse once its screen is drawn (a frame, the
+        // caller's if given): the pointer over it, pressed, a frame, released. A control of a
+        // shipped layout is pressed where the layout puts it. A prefab copy's stands as its
         // placeholder does (the art is not here), so it is given its place in front and an image
         // (MouseInput.Front), and a dialog's option row is put in the dialog's Root, where the
         // dialog's art nests it (the placeholder holds it beside Root, off the popup canvas).
-        public static void Click(Component control)
+        public static void Click(Component control, Action frame = null)
         {
             if (control.GetComponentsInParent<Transform>(true).Any(t => t.name.EndsWith("(Clone)")))
             {
@@ -94,8 +95,8 @@ namespace Mellevo.Tests
                 }
                 MouseInput.Front(control);
             }
-            PlayerLoop.RunFrame();
-            MouseInput.Click(control);
+            (frame ?? (() => PlayerLoop.RunFrame()))();
+            MouseInput.Click(control, frame);
         }
 
         public void Dispose()

@@ -23,39 +23,18 @@ namespace Mellevo.Tests
         [Fact]
         public void TheAvatarScreenSavesThePickedAvatarToTheUsersProfile()
         {
-            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
-            var views = Views(frontend);
-            var view = views.Resolve<AvatarSettingsView.Factory>().Create(Screen("AvatarSettingsScreen"));
-            var alice = servers.Data.Users.Single(user => user.Username == "alice");
-            using var stop = new CancellationTokenSource();
+            using var run = new FrontendRun();
+            var alice = run.Servers.Data.Users.Single(user => user.Username == "alice");
+            run.SignIn("alice", "alice-pass");
+            FrontendRun.Click(run.Find<MgButton>("AvatarSettingsButton", "EntryPointOverlay"));
 
-            try
-            {
-                ApiHelper.UserId = alice.Id;
-                ApiHelper.AccessToken = FrontendTests.Frames(frontend.Resolve<PortalHelper>().Login("alice", "alice-pass")).AccessToken;
-                var avatar = frontend.Resolve<AvatarSettingsController>().StartAvatarSettings(true, stop.Token);
-                Until(() => view.Panel.Root.gameObject.activeInHierarchy, avatar);
-                Assert.True(view.Panel.NextButton.gameObject.activeSelf);
+            // The user picks the human and leaves for the projects screen; the choice goes to the portal.
+            FrontendRun.Click(run.Find<MgButton>("SelectHumanButton", "AvatarSettingsScreen"));
+            run.Find<RectTransform>("Color5Panel", "AvatarSettingsScreen");
+            FrontendRun.Click(run.Find<MgButton>("ProjectsButton", "EntryPointOverlay"));
 
-                // The user picks the human and presses "Next"; the choice goes to the portal.
-                FrontendTests.Press(view.Panel.SelectHumanButton);
-                Assert.True(view.Panel.Color5Panel.gameObject.activeSelf);
-                FrontendTests.Press(view.Panel.NextButton);
-                Assert.True(FrontendTests.Frames(avatar));
-                Until(() => (string)alice.Profile["avatarName"] != "Droid1", avatar);
-
-                Assert.False(view.Panel.Root.gameObject.activeInHierarchy);
-                Assert.Equal(UserProfile.AvatarNames.HumanMale, Enum.Parse<UserProfile.AvatarNames>((string)alice.Profile["avatarName"]));
-            }
-            finally
-            {
-                ApiHelper.AccessToken = string.Empty;
-                ApiHelper.UserId = string.Empty;
-                stop.Cancel();
-                view.Dispose();
-                FrontendTests.Stop();
-            }
+            Assert.True(FrontendRun.Until(() => (string)alice.Profile["avatarName"] == UserProfile.AvatarNames.HumanMale.ToString()));
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgButton>("SelectHumanButton", "AvatarSettingsScreen") == null));
         }
 
         [Fact]
@@ -77,9 +56,15 @@ namespace Mellevo.Tests
                 Until(() => view.Panel.Root.gameObject.activeInHierarchy, settings);
                 Assert.False(view.Panel.VrToggleCheck.gameObject.activeSelf);
 
-                // VR on, the next language down the list, then a server typed and connected to.
+                // VR on, a language picked from the opened list, then a server typed and connected to.
                 FrontendTests.Press(view.Panel.VrToggleButton);
-                view.Panel.LanguageDropdown.SelectNext();
+                FrontendTests.Press(view.Panel.LanguageDropdown);
+                var rows = view.Panel.LanguageDropdown.ListControl.Rows;
+                Assert.True(FrontendRun.Until(() => rows.Any(r => r.View != null)));
+                var row = (Component)rows.First(r => r.View != null).View.Root;
+                var picked = row.GetComponentInChildren<MgText>().Text;
+                FrontendTests.Press(row);
+                Assert.Equal(picked, view.Panel.LanguageDropdown.SelectedOption.Text);
                 var language = ((System.Globalization.CultureInfo)view.Panel.LanguageDropdown.SelectedOption.Tag).Name;
                 view.Panel.ServerUrlField.SetTextModified(servers.ApiUrl + "/");
                 FrontendTests.Press(view.Panel.ConnectToServerButton);

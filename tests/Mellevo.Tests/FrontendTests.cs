@@ -194,12 +194,10 @@ namespace Mellevo.Tests
             Assert.True(FrontendRun.Until(() => !run.Servers.Data.Rooms.ContainsKey("hosted")));
             run.Find<MgText>("NoHostedRoomsText", "InvitesScreen");
 
-            // The invited room's row pressed (its press, as the list's rows raise it): the licence
-            // server refuses, and the invites screen stays.
+            // The invited room's row pressed: the licence server refuses, and the invites screen stays.
             var invited = run.Find<MgList>("InvitedRoomsList", "InvitesScreen");
-            Assert.True(FrontendRun.Until(() => invited.Rows.Count == 1));
-            var room = (InvitesController.RoomModel)invited.Rows[0].Tags.MainTag;
-            room.RoomClickedStream.OnNext(room);
+            Assert.True(FrontendRun.Until(() => invited.Rows.Count == 1 && invited.Rows[0].View != null));
+            FrontendRun.Click((Component)invited.Rows[0].View.Root);
             Assert.True(FrontendRun.Until(() => Toasted("Failed to Launch Multiplayer")));
             Assert.True(run.Servers.Data.Rooms.ContainsKey("invited"));
             Assert.True(FrontendRun.Until(() => invited.Rows.Count == 1 && FrontendRun.Shown<MgList>("InvitedRoomsList", "InvitesScreen") != null));
@@ -255,7 +253,7 @@ namespace Mellevo.Tests
         // Alice signed in, the sample project (published with two lessons) downloaded by its
         // download button and "Download Update", and its lessons listed. Failing here, the run
         // ends (its program and server), as the caller's using would.
-        static FrontendRun Downloaded(out MgList lessons, out ProjectsHelper.ProjectModel project)
+        internal static FrontendRun Downloaded(out MgList lessons, out ProjectsHelper.ProjectModel project)
         {
             var run = new FrontendRun(DataWithTwoLessons());
             try
@@ -279,7 +277,7 @@ namespace Mellevo.Tests
         }
 
         // The downloaded project's folder and the data copy go, so later runs find it to be downloaded.
-        static void Forget(FrontendRun run, ProjectsHelper.ProjectModel project)
+        internal static void Forget(FrontendRun run, ProjectsHelper.ProjectModel project)
         {
             if (project.LocalPath != null && Directory.Exists(project.LocalPath))
             {
@@ -316,7 +314,7 @@ namespace Mellevo.Tests
         }
 
         // A toast on screen with that title.
-        static bool Toasted(string title)
+        internal static bool Toasted(string title)
         {
             return UnityEngine.Object.FindObjectsOfType<ToastView>(true).Any(toast => toast.Root != null && toast.TitleText.Text == title);
         }
@@ -379,11 +377,10 @@ namespace Mellevo.Tests
             return _screen = MouseInput.OnCanvas(_views, name, _screen);
         }
 
-        // The user clicks the control with the mouse.
+        // The user clicks the control with the mouse, in the views' frames.
         internal static void Press(object control)
         {
-            MouseInput.Front((Component)control);
-            MouseInput.Click((Component)control, () =>
+            FrontendRun.Click((Component)control, () =>
             {
                 PlayerLoop.RunFrame();
                 _ticks.Update();
