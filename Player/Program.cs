@@ -96,7 +96,8 @@ namespace Mellevo.Player
         // The asset parts that the code looks up by name, as the engine's asset files give them:
         // the blank canvas prefab's raycaster (the frontend's window and popup canvases, made from
         // it, are raycast through it), the draw installer's reach of a stroke (three times the
-        // camera's distance from the plane) and the loading panel prefab's parts, listed on its UI mock.
+        // camera's distance from the plane), the settings screen prefab's language list row (its
+        // root button and its text) and the loading panel prefab's parts, listed on its UI mock.
         public static void GiveAssets()
         {
             var canvas = Resources.Load<GameObject>("StandardBlankCanvas");
@@ -107,6 +108,17 @@ namespace Mellevo.Player
             var draw = (ExplorerDrawInstaller.Settings)typeof(ExplorerDrawInstaller).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic)
                 .GetValue(Resources.Load<ExplorerDrawInstaller>("Installers/" + nameof(ExplorerDrawInstaller)));
             draw.MouseDrawSettings.proportionOfDrawingDistance = 3;
+            var languages = Resources.Load<GameObject>("SettingsScreen").GetComponent<ModestTree.Frontend.SettingsScreenView>().LanguageDropdown.ListControl;
+            var row = (GameObject)typeof(MgList).GetField("_rowViewTemplate", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(languages);
+            if (!row.TryGetComponent<MgButton>(out _))
+            {
+                row.AddComponent<MgButton>();
+                var text = new GameObject("text", typeof(RectTransform)).AddComponent<MgText>();
+                text.transform.SetParent(row.transform, false);
+                text.rectTransform.anchorMin = Vector2.zero;
+                text.rectTransform.anchorMax = Vector2.one;
+                text.rectTransform.sizeDelta = Vector2.zero;
+            }
             var popupUi = Resources.Load<ExplorerPlayerLoadingPopupUiInstaller>("Installers/" + nameof(ExplorerPlayerLoadingPopupUiInstaller));
             var panel = (GameObject)typeof(ExplorerPlayerLoadingPopupUiInstaller)
                 .GetField("LoadingPanel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(popupUi);
