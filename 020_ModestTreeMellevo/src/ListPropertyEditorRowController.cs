@@ -116,10 +116,10 @@ namespace ModestTree.Mellevo
             rectTransform.pivot = new Vector2(0, 1);
             rectTransform.FillToParentHorizontal();
 
-            _view.DragButton.MonoControl.DragSourceStartStream.Subscribe(OnDragStart).AddTo(_subscriptions);
-            _view.DragButton.MonoControl.DragSourceEnterStream.Subscribe(OnDragEnter).AddTo(_subscriptions);
-            _view.DragButton.MonoControl.DragSourceExitStream.Subscribe(OnDragExit).AddTo(_subscriptions);
-            _view.DragButton.MonoControl.DragSourceDropStream.Subscribe(OnDragDrop).AddTo(_subscriptions);
+            _view.DragButton.DragSourceStartStream.Subscribe(OnDragStart).AddTo(_subscriptions);
+            _view.DragButton.DragSourceEnterStream.Subscribe(OnDragEnter).AddTo(_subscriptions);
+            _view.DragButton.DragSourceExitStream.Subscribe(OnDragExit).AddTo(_subscriptions);
+            _view.DragButton.DragSourceDropStream.Subscribe(OnDragDrop).AddTo(_subscriptions);
 
             _view.Remove.MouseClickStream.Subscribe(OnRemoveClicked).AddTo(_subscriptions);
 

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace ModestTree.Dalrelor
 {
-    public interface IMgSelectable : IMgControlBase, IMgElement
+    public interface IMgSelectable : IMgControl
     {
         /// <summary>
         /// Graphics beyond targetGraphic that react to selection transitions.

@@ -8,7 +8,7 @@ namespace ModestTree.Dalrelor
     {
         MgControlImpl _impl;
 
-        MgControlImpl Impl => _impl ?? (_impl = new MgControlImpl(this));
+        protected MgControlImpl Impl => _impl ?? (_impl = new MgControlImpl(this));
 
         MgControlImpl IMgControlBase.Impl => Impl;
 

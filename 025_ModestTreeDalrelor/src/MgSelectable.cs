@@ -9,14 +9,13 @@ using UnityEngine.UI;
 namespace ModestTree.Dalrelor
 {
     /// <summary>
-    /// A Selectable that is an Mgui control: it carries the control state (tags, events,
-    /// subscriptions), the cursor shown while hovered and extra graphics tinted with the target
-    /// graphic.
+    /// A Selectable that is an Mgui control (its control state is the MgMonoControl's it derives
+    /// from): the cursor shown while hovered, extra graphics tinted with the target graphic, and
+    /// its pointer clicks, enters and exits as the older mouse arguments.
     /// </summary>
     [RequireComponent(typeof(MgUnityInputDispatcher))]
     public class MgSelectable : Unity.Selectable, IMgSelectable
     {
-        MgControlImpl _impl;
         MgMouseClickStream _mouseClicks;
 
         [SerializeField]
@@ -42,14 +41,10 @@ namespace ModestTree.Dalrelor
             }
         }
 
-        MgControlImpl Impl => _impl ?? (_impl = new MgControlImpl(this));
-
-        public IMgControlEvents Events => Impl.Events;
-
         /// <summary>
         /// Every pointer click on the control (any button) as mouse click arguments.
         /// </summary>
-        public IObservableRx<MgMouseClickArgs> MouseClickStream
+        public new IObservableRx<MgMouseClickArgs> MouseClickStream
         {
             get
             {
@@ -65,27 +60,21 @@ namespace ModestTree.Dalrelor
         /// <summary>
         /// Each pointer entering the control as mouse enter arguments.
         /// </summary>
-        public IObservableRx<MgMouseEnterArgs> MouseEnterStream => Events.PointerEnter.Select(ToMouseEnterArgs);
+        public new IObservableRx<MgMouseEnterArgs> MouseEnterStream => Events.PointerEnter.Select(ToMouseEnterArgs);
 
         /// <summary>
         /// Each pointer leaving the control as mouse exit arguments.
         /// </summary>
-        public IObservableRx<MgMouseExitArgs> MouseExitStream => Events.PointerExit.Select(ToMouseExitArgs);
-
-        public RectTransform RectTransform => Impl.RectTransform;
+        public new IObservableRx<MgMouseExitArgs> MouseExitStream => Events.PointerExit.Select(ToMouseExitArgs);
 
         /// <summary>
         /// The text the tooltip handler shows while the control is hovered.
         /// </summary>
-        public string Tooltip
+        public new string Tooltip
         {
             get => Impl.Tooltip;
             set => Impl.Tooltip = value;
         }
-
-        MgControlImpl IMgControlBase.Impl => Impl;
-
-        MgElementImpl IMgElementBase.Impl => Impl;
 
         MgMouseEnterArgs ToMouseEnterArgs(IMgPointerEnterArgs args)
         {
@@ -135,23 +124,7 @@ namespace ModestTree.Dalrelor
         protected override void OnDestroy()
         {
             base.OnDestroy();
-            _impl?.FlushDisposables();
-        }
-
-        string IMgElementBase.name
-        {
-            get => name;
-            set => name = value;
-        }
-
-        GameObject IMgElementBase.gameObject => gameObject;
-
-        Transform IMgElementBase.transform => transform;
-
-        bool IMgElementBase.enabled
-        {
-            get => enabled;
-            set => enabled = value;
+            Impl.FlushDisposables();
         }
     }
 }

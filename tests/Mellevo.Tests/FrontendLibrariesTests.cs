@@ -120,7 +120,7 @@ namespace Mellevo.Tests
                 Assert.Contains(tabs.AllTabs, tab => tab.Window == map && tab.Label.Text == "Map");
 
                 // The user closes the notes from its tab's close button: the input manager's click on it.
-                var close = tabs.AllTabs.Single(tab => tab.Window == notes).CloseButton.MonoControl;
+                var close = tabs.AllTabs.Single(tab => tab.Window == notes).CloseButton;
                 var hit = container.Resolve<MgRaycastHit.Pool>().Spawn(close, null, null, null, null);
                 close.TriggerMouseClick(new MgMouseClickArgs(hit, null, null, null, null, MouseButtons.Left, close, default));
                 ticks.Update();

@@ -31,36 +31,7 @@ namespace ModestTree.Dalrelor
 			eventData.Use();
 		}
 
-		MgMonoControl _monoControl;
-
-		/// <summary>
-		/// The control that the input manager raises this button's mouse and drag events on, and
-		/// that keeps its tags: an MgMonoControl on the same object, added on first ask.
-		/// </summary>
-		public MgMonoControl MonoControl
-			=> _monoControl != null ? _monoControl : (_monoControl = gameObject.GetOrAddComp<MgMonoControl>());
-
 		public MgCanvas MgCanvas => GetComponentInParent<MgCanvas>();
-
-		public void AddTag(object key, object value)
-		{
-			MonoControl.AddTag(key, value);
-		}
-
-		public void RemoveTag(object key)
-		{
-			MonoControl.RemoveTag(key);
-		}
-
-		// The mouse and drag events of the control beside it, which the input manager raises.
-		public event Action<MgMouseClickArgs> MouseClick { add => MonoControl.MouseClick += value; remove => MonoControl.MouseClick -= value; }
-		public event Action<MgMouseClickArgs> MouseDoubleClick { add => MonoControl.MouseDoubleClick += value; remove => MonoControl.MouseDoubleClick -= value; }
-		public event Action<MgDragStartArgs> DragSourceStart { add => MonoControl.DragSourceStart += value; remove => MonoControl.DragSourceStart -= value; }
-		public event Action<MgDragEndArgs> DragSourceEnd { add => MonoControl.DragSourceEnd += value; remove => MonoControl.DragSourceEnd -= value; }
-		public event Action<MgDragEnterArgs> DragDestEnter { add => MonoControl.DragDestEnter += value; remove => MonoControl.DragDestEnter -= value; }
-		public event Action<MgDragTickArgs> DragDestTick { add => MonoControl.DragDestTick += value; remove => MonoControl.DragDestTick -= value; }
-		public event Action<MgDragExitArgs> DragDestExit { add => MonoControl.DragDestExit += value; remove => MonoControl.DragDestExit -= value; }
-		public event Action<MgDragDropArgs> DragDestDrop { add => MonoControl.DragDestDrop += value; remove => MonoControl.DragDestDrop -= value; }
 	}
 	
 	public static class MgButtonExtensions

@@ -388,10 +388,5 @@ namespace ModestTree.Dalrelor
         readonly ReactiveProperty<bool> _isModifiedStream = new ReactiveProperty<bool>();
         readonly Subject<string> _valueChangeStream = new Subject<string>();
         readonly Subject<Unit> _submitStream = new Subject<Unit>();
-
-        /// <summary>
-        /// The older key-down events, raised on an MgMonoControl on the same object, added on first ask.
-        /// </summary>
-        public IObservableRx<MgKeyDownArgs> KeyDownStream => gameObject.GetOrAddComp<MgMonoControl>().KeyDownStream;
     }
 }

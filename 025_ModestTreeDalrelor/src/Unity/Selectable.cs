@@ -8,9 +8,10 @@ namespace ModestTree.Dalrelor.Unity
     /// The program's copy of the engine's Selectable: it keeps the interactable flag, the
     /// transition settings and the pointer and selection state, and tells derived controls when
     /// the selection state changes, so they can tint their graphics. It is no engine Selectable,
-    /// so the engine's own selection handling never sees these controls.
+    /// so the engine's own selection handling never sees these controls; it is an Mgui control
+    /// (MgMonoControl), as every selectable is (IMgSelectable : IMgControl).
     /// </summary>
-    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler,
+    public class Selectable : MgMonoControl, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler,
         IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
@@ -67,6 +68,11 @@ namespace ModestTree.Dalrelor.Unity
                 return SelectionState.Normal;
             }
         }
+
+        // The engine's UIBehaviour checks, which the fork's controls call.
+        public new bool IsActive() => base.IsActive;
+
+        public new bool IsDestroyed() => base.IsDestroyed;
 
         public virtual bool IsInteractable()
         {
