@@ -261,12 +261,14 @@ namespace Mellevo.Tests
             PlayerToolsTests.ViewOnScreen(built);
             built.Frames(1);
 
-            // The Modes menu opens on its first mode; the one before it is Autoplay, whose play
-            // button starts it at its first delay, a second.
-            PlayerToolsTests.Press(built, view.MenuBar.View.List.Rows
-                .Single(row => ((MenuBar.MenuOptionModel)row.Tags.MainTag).Option == MenuBar.MenuOption.Modes).View.Root);
-            PlayerToolsTests.Press(built, view.CollapsedContentPreviousButton);
-            PlayerToolsTests.Press(built, view.CollapsedAutoplayStateToggle);
+            // Modes pressed twice opens its expanded list; Autoplay's row shows its panel, whose
+            // play button starts it at its first delay, a second.
+            var modes = view.MenuBar.View.List.Rows
+                .Single(row => ((MenuBar.MenuOptionModel)row.Tags.MainTag).Option == MenuBar.MenuOption.Modes).View.Root;
+            PlayerToolsTests.Press(built, modes);
+            PlayerToolsTests.Press(built, modes);
+            PlayerToolsTests.Press(built, view.LeftContentList.Rows.Single(row => row.Tags.MainTag == view.FreePlayModeAutoPlayOption).View.Root);
+            PlayerToolsTests.Press(built, view.AutoplayStateToggle);
             // The delay is counted on the clock; each state waits it out before the next.
             for (var frame = 0; frame < 2000 && autoplay.IsAutoplayActive.Value; frame++)
             {
