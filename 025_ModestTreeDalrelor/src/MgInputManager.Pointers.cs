@@ -198,9 +198,9 @@ namespace ModestTree.Dalrelor
                 }
             };
             AllControlEvents.MouseUp += args => RaisePointer(new MgPointerUpArgs(), MgControlEventsEnum.PointerUp, args, args.Button, GetEventBubbleChain());
-            AllControlEvents.MouseClick += args => RaiseUsable(args, new MgPointerClickArgs(), MgControlEventsEnum.PointerClick, args.Button, args.Use);
-            AllControlEvents.MouseDoubleClick += args => RaiseUsable(args, new MgPointerClickArgs { IsDoubleClick = true },
-                MgControlEventsEnum.PointerClick, args.Button, args.Use);
+            AllControlEvents.MouseClick += args => RaiseClick(args, new MgPointerClickArgs(), (taker, click) => taker.TriggerMouseClick(click));
+            AllControlEvents.MouseDoubleClick += args => RaiseClick(args, new MgPointerClickArgs { IsDoubleClick = true },
+                (taker, click) => taker.TriggerMouseDoubleClick(click));
             AllControlEvents.MouseWheel += args => RaiseUsable(args, new MgScrollEventArgs { ScrollDelta = args.WheelDelta },
                 MgControlEventsEnum.ScrollEvent, MouseButtons.None, args.Use);
             AllControlEvents.MouseEnter += args =>
@@ -224,6 +224,22 @@ namespace ModestTree.Dalrelor
                 _dragEnterChain.Clear();
             };
             AllControlEvents.DragDrop += args => RaiseUsable(args, DragArgs(new MgDragDropEventArgs(), args), MgControlEventsEnum.DragDestDrop, args.Button, args.Use);
+        }
+
+        // A click taken by an object out from the control it was offered to (a button over its
+        // image) is that object's: its control's older click is raised too, which its listeners
+        // subscribe to (with their own arguments, which a queued listener reads later).
+        void RaiseClick(MgMouseClickArgs args, MgPointerClickArgs pointerArgs, System.Action<IMgControl, MgMouseClickArgs> raise)
+        {
+            RaiseUsable(args, pointerArgs, MgControlEventsEnum.PointerClick, args.Button, () =>
+            {
+                args.Use();
+                if (pointerArgs.UsedBy != null && pointerArgs.UsedBy.TryGetFirstComp<IMgControl>() is IMgControl taker && taker != args.Control)
+                {
+                    raise(taker, new MgMouseClickArgs(args.TopRaycastHit, args.AllRaycastHits, args.EventBubbleChain, args.Mouse, this,
+                        args.Button, taker, ModifiersOf(args)));
+                }
+            });
         }
 
         // The older events are offered to each control up their chain with the same arguments.

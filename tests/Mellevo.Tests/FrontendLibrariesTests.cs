@@ -93,6 +93,7 @@ namespace Mellevo.Tests
             container.Bind<MgCanvas>().WithId("WindowCanvas").FromComponentInNewPrefabResource("StandardBlankCanvas").AsSingle();
             container.BindInterfacesTo<WindowLayoutInitializerDockRootAndMenu>().AsSingle();
             container.Resolve<InitializableManager>().Initialize();
+            MouseInput.OverScreen(container, container.ResolveId<MgCanvas>("WindowCanvas"));
             var dock = container.Resolve<DockRoot>();
             var nodes = container.Resolve<DockNodeFactory>();
             var windows = container.Resolve<WindowManager>();
@@ -119,11 +120,16 @@ namespace Mellevo.Tests
                 Assert.Equal(map, dock.LeftPins.Single().Window);
                 Assert.Contains(tabs.AllTabs, tab => tab.Window == map && tab.Label.Text == "Map");
 
-                // The user closes the notes from its tab's close button: the input manager's click on it.
-                var close = tabs.AllTabs.Single(tab => tab.Window == notes).CloseButton.MonoControl;
-                var hit = container.Resolve<MgRaycastHit.Pool>().Spawn(close, null, null, null, null);
-                close.TriggerMouseClick(new MgMouseClickArgs(hit, null, null, null, null, MouseButtons.Left, close, default));
-                ticks.Update();
+                // The user closes the notes with a mouse click on its tab's close button, on the image
+                // the button's layout puts over it (the tab well given its canvas's place).
+                var close = tabs.AllTabs.Single(tab => tab.Window == notes).CloseButton;
+                var image = close.GetComponentsInChildren<MgImage>().Single(x => x.name == "img_CloseBackground");
+                PlayerMenuTests.Place(image);
+                MouseInput.Click(image, () =>
+                {
+                    UnityEngine.PlayerLoop.RunFrame();
+                    ticks.Update();
+                });
                 UnityEngine.PlayerLoop.RunFrame();
                 Assert.Null(dock.FindNode(notes));
                 Assert.True(notes.MainPanel == null);
