@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace ModestTree.Pipeline
 {
@@ -55,15 +56,22 @@ namespace ModestTree.Pipeline
             {
                 using (var stream = GetFileReadStream(null, CancellationToken.None, path, false).Result)
                 {
-                    return _contentHashProvider.CalculateFileHash(stream, false).GetAwaiter().GetResult();
+                    return Wait(() => _contentHashProvider.CalculateFileHash(stream, false));
                 }
             }
 
             var entries = string.Concat(base.GetContents(path).Select(x => x.LocalPath + " " + Hash(x.LocalPath, x.IsDirectory) + "\n"));
             using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(entries)))
             {
-                return _contentHashProvider.CalculateDirectoryHash(stream).GetAwaiter().GetResult();
+                return Wait(() => _contentHashProvider.CalculateDirectoryHash(stream));
             }
+        }
+
+        // The hash provider's awaits go on in the context they start in: the player loop's, when a
+        // scan runs in a frame, which waiting here would stall. They start on the thread pool.
+        static string Wait(Func<Task<string>> hash)
+        {
+            return Task.Run(hash).GetAwaiter().GetResult();
         }
     }
 }

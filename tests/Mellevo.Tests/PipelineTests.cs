@@ -45,11 +45,25 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public async Task AScanOfAProjectFolderWritesAMetaFileForEachFileAndFolder()
+        public void AScanOfAProjectFolderWritesAMetaFileForEachFileAndFolder()
         {
             using (var facade = CreateFacade())
             {
-                await facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+                // The scan starts on the player loop's thread, as the editor's frames start it, and
+                // ends in the later frames (its awaits continue on that loop).
+                Task scan = null;
+                var loop = new Thread(() =>
+                {
+                    UnityEngine.PlayerLoop.RunFrame();
+                    scan = facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+                    for (var frame = 0; frame < 1000 && !scan.IsCompleted; frame++)
+                    {
+                        UnityEngine.PlayerLoop.RunFrame();
+                    }
+                }) { IsBackground = true };
+                loop.Start();
+                Assert.True(loop.Join(TimeSpan.FromSeconds(10)));
+                Assert.True(scan.IsCompletedSuccessfully);
 
                 Assert.NotNull(facade.MetaRoot.FindPath("Scripts/door.txt"));
                 Assert.True(File.Exists(Path.Combine(_project, "notes.txt.mtmeta")));
