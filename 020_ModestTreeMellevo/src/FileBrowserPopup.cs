@@ -54,11 +54,13 @@ namespace ModestTree.Mellevo
 
         /// <summary>
         /// Only the onValueChange listener is removed by hand; the Rx subscriptions were added to
-        /// this object and go with base.Dispose.
+        /// this object and go with base.Dispose. The rows go back to their builder's pool before
+        /// base.Dispose destroys the view that holds them, so the next popup reuses live rows.
         /// </summary>
         public override void Dispose()
         {
             _view.FileName.onValueChanged.RemoveListener(RepopulateAutocompleteDropdown);
+            ClearRows();
             base.Dispose();
         }
 

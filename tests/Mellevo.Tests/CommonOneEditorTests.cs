@@ -186,30 +186,36 @@ namespace Mellevo.Tests
             {
                 await pipeline.Facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
 
-                // The pipeline asks for a file to open: the file browser shows the project's root.
-                var opening = workspace.Resolve<PipelinePromptUtil>().OpenProjectFile(
-                    new PipelineLog(), CancellationToken.None, "Open", null, null);
-                list = UnityEngine.Object.FindObjectsOfType<MgList>().Single(x => x.name == "FileList");
-                var rows = list.Rows;
-                FileBrowserPopup.FileBrowserEntry Entry(IMgListRowModel row) => ((FileBrowserPopup.RowController)row.Tags.MainTag).FileEntry;
-                Assert.Equal(new[] { "Scripts", "notes.txt" }, rows.Select(x => Entry(x).FileName));
-
-                // The window manager lays the popup out on the screen. Its plainest layout leaves
-                // the list's content one row high: the art gives it the popup's room, where the
-                // list shows its rows.
-                Frame(workspace);
-                PlayerMenuTests.Place((Component)list.ContentPanel);
-                Frame(workspace);
-                Press(workspace, (Component)rows.Single(x => Entry(x).FileName == "notes.txt").View.Root);
-                Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
-
-                // The answer comes back in the frames (their context is the player loop's).
-                for (var frame = 0; frame < 100 && !opening.IsCompleted; frame++)
+                // The pipeline asks for a file to open, in a frame of the player loop (whose context
+                // its answer comes back in): the file browser shows the project's root. Asked
+                // again, it opens again.
+                for (var time = 0; time < 2; time++)
                 {
                     Frame(workspace);
+                    var opening = workspace.Resolve<PipelinePromptUtil>().OpenProjectFile(
+                        new PipelineLog(), CancellationToken.None, "Open", null, null);
+                    list = UnityEngine.Object.FindObjectsOfType<MgList>().Single(x => x.name == "FileList");
+                    var rows = list.Rows;
+                    FileBrowserPopup.FileBrowserEntry Entry(IMgListRowModel row) => ((FileBrowserPopup.RowController)row.Tags.MainTag).FileEntry;
+                    Assert.Equal(new[] { "Scripts", "notes.txt" }, rows.Select(x => Entry(x).FileName));
+
+                    // The window manager lays the popup out on the screen. Its plainest layout leaves
+                    // the list's content one row high: the art gives it the popup's room, where the
+                    // list shows its rows.
+                    Frame(workspace);
+                    PlayerMenuTests.Place((Component)list.ContentPanel);
+                    Frame(workspace);
+                    Press(workspace, (Component)rows.Single(x => Entry(x).FileName == "notes.txt").View.Root);
+                    Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
+
+                    // The answer comes back in the frames.
+                    for (var frame = 0; frame < 100 && !opening.IsCompleted; frame++)
+                    {
+                        Frame(workspace);
+                    }
+                    Assert.True(opening.IsCompleted);
+                    Assert.Equal("notes.txt", opening.Result.LocalPath);
                 }
-                Assert.True(opening.IsCompleted);
-                Assert.Equal("notes.txt", opening.Result.LocalPath);
             }
             finally
             {
