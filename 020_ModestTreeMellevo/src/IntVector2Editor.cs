@@ -98,9 +98,9 @@ namespace ModestTree.Mellevo
                 subProperty.Hints.Add("Max", UnityHelper.StringToVector2(maxString, CultureInfo.InvariantCulture)[index]);
             }
 
-            // The sub-editor is requested as an int primitive editor explicitly, so it applies the
-            // Min and Max hints added above.
-            var subEditor = _editorSpawner.SpawnEditorExplicit<PrimitivePropertyEditor<int>>(subProperty, panel.transform);
+            // The sub-editor is requested as the int editor explicitly, so it applies the Min and
+            // Max hints added above.
+            var subEditor = _editorSpawner.SpawnEditorExplicit<IntPropertyEditor>(subProperty, panel.transform);
 
             subEditor.RootPanel.RectTransform.FillToParent();
 

@@ -334,7 +334,9 @@ namespace ModestTree.Dalrelor
 
         /// <summary>
         /// Focus given is previewed too (PreviewEvents), as the pointer's events are: the focus
-        /// chain's, and the engine's selection (an input field, a button), seen each frame.
+        /// chain's, and the engine's selection (an input field, a button), seen each frame, which
+        /// then reaches the selected object's own focus events (an input field's editor hears
+        /// them) unless a preview handler used it.
         /// </summary>
         [Inject]
         void RaiseFocusOnPreviewEvents()
@@ -348,18 +350,23 @@ namespace ModestTree.Dalrelor
             var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
             if (selected != _selected)
             {
-                PreviewFocus(new MgFocusLostArgs(), MgControlEventsEnum.FocusLost, _selected);
-                PreviewFocus(new MgFocusGainedArgs(), MgControlEventsEnum.FocusGained, _selected = selected);
+                PreviewFocus(new MgFocusLostArgs(), MgControlEventsEnum.FocusLost, _selected, true);
+                PreviewFocus(new MgFocusGainedArgs(), MgControlEventsEnum.FocusGained, _selected = selected, true);
             }
         }
 
-        void PreviewFocus(MgFocusEventArgs focusArgs, MgControlEventsEnum kind, GameObject target)
+        void PreviewFocus(MgFocusEventArgs focusArgs, MgControlEventsEnum kind, GameObject target, bool onTarget = false)
         {
-            if (target != null && _previewEvents != null)
+            if (target == null)
             {
-                focusArgs.RawEventData = new BaseEventData(EventSystem.current);
-                focusArgs.SetEventTarget(target.transform);
-                _previewEvents.TriggerEvent(kind, focusArgs);
+                return;
+            }
+            focusArgs.RawEventData = new BaseEventData(EventSystem.current);
+            focusArgs.SetEventTarget(target.transform);
+            _previewEvents?.TriggerEvent(kind, focusArgs);
+            if (onTarget && !focusArgs.IsUsed)
+            {
+                MgInputDispatcherUtil.Execute(target.transform, kind, focusArgs);
             }
         }
 

@@ -85,6 +85,14 @@ namespace Mellevo.Tests
             MouseInput.Click(control, () => Frame(workspace));
         }
 
+        // The dock lays its tab groups' parts off the screen here: the panels the control lies in
+        // are given their canvas's place (PlayerMenuTests.Place) before it is clicked.
+        static void PressInDock(DiContainer workspace, Component control)
+        {
+            PlayerMenuTests.Place(control);
+            Press(workspace, control);
+        }
+
         static void Frame(DiContainer workspace)
         {
             PlayerLoop.RunFrame();
@@ -112,11 +120,17 @@ namespace Mellevo.Tests
         public class Gate
         {
             [EditProperty]
+            public int Width;
+
+            [EditProperty]
+            public string Label;
+
+            [EditProperty]
             public UndoableList<Hinge> Hinges;
         }
 
         [Fact]
-        public void AnItemAddedToAListPropertyInThePropertiesTabIsUndone()
+        public void ThePropertiesTabAddedFromTheDockEditsAnObjectsPropertiesAndUndoesAnItemAddedToItsList()
         {
             var workspace = InstallWorkspace();
             // The editor product installs the properties tab, and its settings asset, into its workspace.
@@ -124,30 +138,59 @@ namespace Mellevo.Tests
             PropertiesTabInstaller.Install(workspace);
             // Its own user complexity setting, which nothing here binds.
             workspace.Bind<IUserComplexityProvider>().To<DummyComplexityProvider>().AsSingle();
-            var ticks = workspace.Resolve<TickableManager>();
-            var gate = new Gate { Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>() };
+            // The dock and its window menu on the window canvas, in 009's own layout of them.
+            workspace.BindInterfacesTo<WindowLayoutInitializerDockRootAndMenu>().AsSingle();
+            var gate = new Gate { Width = 4, Label = "Side", Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>() };
             workspace.Resolve<InitializableManager>().Initialize();
+            MouseInput.OverScreen(workspace, workspace.ResolveId<MgCanvas>("WindowCanvas"));
             var posted = new List<string>();
             workspace.Resolve<StatusBar>().MessageStream.Subscribe(posted.Add);
-            // The tab is opened as the dock's add-tab menu opens it, and shown.
-            var tab = workspace.Resolve<DockTabFactory>().CreateWindow(PropertiesTabInstaller.WindowId);
-            OnScreen(workspace, tab);
+            var dock = workspace.Resolve<DockRoot>();
+            dock.RootNode = workspace.Resolve<DockNodeFactory>().CreateTabGroup();
+            // The scene's event system, which keeps the selection (a clicked input field).
+            var events = new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             try
             {
+                // The user adds the tab from the dock's add-tab button (on the image its layout puts
+                // over it) and the menu's Properties row.
+                Frame(workspace);
+                PressInDock(workspace, dock.ContentPanel.GetComponentsInChildren<MgImage>().Single(x => x.name == "img_AddButton"));
+                // The menu opens in the next frames (the add-tab handler queues the click, its menu
+                // runs as a coroutine).
+                Frame(workspace);
+                Frame(workspace);
+                var title = workspace.ParentContainer.Resolve<ILocalizer>().Localize(PropertiesTabInstaller.WindowTitle);
+                Press(workspace, workspace.Resolve<WindowMenu>().MainPanel.GetComponentsInChildren<MgText>().Single(x => x.text == title));
+                Frame(workspace);
+                var tab = ((DockTabGroup)dock.RootNode).Windows.Single();
+                Assert.Equal(PropertiesTabInstaller.WindowId, tab.Id);
+
                 workspace.Resolve<SelectionManager>().ToggleSelected(gate);
-                ticks.Update();
                 var panel = tab.TryGetFocusControl().gameObject;
+                PlayerMenuTests.Place(panel.transform);
+                Frame(workspace);
                 MgText Named(string name) => panel.GetComponentsInChildren<MgText>().Single(x => x.name == name);
                 Assert.Equal("Hinges", Named("txt_Title").text);
                 Assert.Equal("0 Items", Named("txt_Count").text);
 
+                // The user types a width and a label into their fields, each taken when the field
+                // loses focus.
+                MgInputField Field(string shown) => panel.GetComponentsInChildren<MgInputField>().Single(x => x.text == shown);
+                var width = Field("4");
+                var label = Field("Side");
+                Press(workspace, width);
+                width.SetTextModified("7");
+                Press(workspace, label);
+                Assert.Equal(7, gate.Width);
+                label.SetTextModified("Front");
                 var add = panel.GetComponentsInChildren<MgButton>().Single(x => x.name == "btn_Add");
                 Press(workspace, add);
+                Assert.Equal("Front", gate.Label);
                 Assert.IsType<Hinge>(gate.Hinges.Single());
                 Assert.Equal("1 Items", Named("txt_Count").text);
 
                 workspace.Resolve<UndoManager>().Undo();
-                ticks.Update();
+                Frame(workspace);
                 Assert.Empty(gate.Hinges);
                 Assert.Equal("0 Items", Named("txt_Count").text);
                 // The workspace's status bar tells the command and its undoing.
@@ -155,8 +198,8 @@ namespace Mellevo.Tests
             }
             finally
             {
-                ((IDisposable)tab).Dispose();
-                UnityEngine.Object.Destroy(workspace.Resolve<DockRoot>().ContentPanel.gameObject);
+                UnityEngine.Object.DestroyImmediate(events.gameObject);
+                UnityEngine.Object.Destroy(dock.ContentPanel.gameObject);
                 UnityEngine.Object.Destroy(workspace.ResolveId<MgCanvas>("WindowCanvas").gameObject);
             }
         }

@@ -138,49 +138,5 @@ namespace Mellevo.Tests
             Assert.Equal("R1", options.Room);
             Assert.Equal("ada", options.Username);
         }
-
-        public class Door
-        {
-            public int Width { get; set; }
-        }
-
-        // The property controls' layout as the exporter writes it: a background and a text field in
-        // its content panel.
-        sealed class PropertyControls : ModestTree.Util.IUiResourceLoader
-        {
-            public UnityEngine.Sprite LoadSprite(string path) =>
-                UnityEngine.Sprite.Create(new UnityEngine.Texture2D(1, 1), new UnityEngine.Rect(0, 0, 1, 1), UnityEngine.Vector2.zero);
-            public UnityEngine.Texture2D LoadTexture2D(string path) => null;
-            public string LoadJson(string path) => path != "UiExports/propertycontrols/string/Layout" ? null
-                : @"{ ""Name"": ""String"", ""GlobalId"": ""String"", ""Type"": ""panel"", ""Width"": 200, ""Height"": 20, ""Items"": [
-                    { ""Name"": ""Background"", ""Id"": ""Background"", ""Type"": ""image"", ""Width"": 200, ""Height"": 20, ""Properties"": { ""resourcename"": ""white"" } },
-                    { ""Name"": ""Content"", ""Id"": ""Content"", ""Type"": ""panel"", ""Width"": 200, ""Height"": 20, ""Items"": [
-                        { ""Name"": ""Input"", ""Id"": ""inputfield_input"", ""Type"": ""inputfield"", ""Width"": 200, ""Height"": 20 } ] } ] }";
-        }
-
-        [Fact]
-        public void ThePropertiesTabShowsAnIntPropertyOfTheObjectInAnIntEditor()
-        {
-            var container = new DiContainer();
-            SignalBusInstaller.Install(container);
-            SerializationInstaller.Install(container);
-            // What the editor workspace and the program's global settings install before the tab.
-            MellevoCommonInstaller.Install(container);
-            container.BindInstance(new ColorSchemeManager.Settings());
-            container.Bind<IUiResourceLoader>().FromInstance(new PropertyControls());
-            UnityUtilInstaller.InstallFromResource(container);
-            ModestTree.Dalrelor.MguiInstaller.InstallFromResource(container);
-            UiImporterInstaller.Install(container, null);
-            UiImporterMguiInstaller.Install(container);
-            PropertiesTabInstaller.Install(container);
-
-            var door = new Door { Width = 4 };
-            var context = container.Resolve<ContextSpawner>().SpawnForMember(door, "Width", false);
-            var property = container.Resolve<EditPropertySpawner>().SpawnProperty("Width", "Width", context, null);
-            var editor = container.Resolve<PropertyEditorSpawner>().SpawnEditor(property, null, false, false);
-
-            Assert.IsType<IntPropertyEditor>(editor);
-            Assert.Equal("4", editor.RootPanel.GetComponentInChildren<ModestTree.Dalrelor.MgInputField>().text);
-        }
     }
 }
