@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Input;
-using ModestTree.Dalrelor.Unity;
 using ModestTree.DorriZa;
 using ModestTree.Mellevo;
 using ModestTree.NativeUtils;
@@ -276,40 +273,36 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void AClickedTreeRowIsSelectedAndTheDownKeyMovesTheSelectionToTheNextRow()
+        public void AnAssetIsPickedFromTheAssetSelectionPopupByClickingItsTreeRow()
         {
             var workspace = InstallWorkspace();
-            var tree = new GameObject("Objects").AddComponent<MgTreeList>();
+            workspace.Resolve<InitializableManager>().Initialize();
+            OnScreen(workspace, workspace.Resolve<WindowStack>());
+            var door = new object();
+            var window = new object();
+            var picked = new List<object>();
+            // A caller asks for an asset through the handler and fills the popup's tree.
+            var popup = workspace.Resolve<AssetSelectionPopupHandler>().ShowTreeListSelectionPopup();
+            popup.ResultStream.Subscribe(picked.Add);
+            popup.AddAssetToTreeList(null, door, "Door");
+            popup.AddAssetToTreeList(null, window, "Window");
+            var tree = (MgTreeList)popup.PopupBody.GetComponentsInChildren<IMgTreeList>().Single();
             try
             {
-                // What the tree's layout gives it: a content panel.
-                typeof(MgTreeList).GetField("_contentPanel", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .SetValue(tree, new GameObject("Content").AddComponent<MgViewport>());
-                tree.ContentPanel.gameObject.transform.SetParent(tree.transform);
-                tree.Initialize(null);
-                var door = new object();
-                var window = new object();
-                var rows = new[] { door, window }.Select(x =>
-                {
-                    var row = tree.RootRow.AddRow(x);
-                    row.IsClipped = false;
-                    UiTreeListStandardRowController.Pool.Spawn(row);
-                    workspace.Resolve<UiTreeListSelectableRowController.Pool>().Spawn(row, x);
-                    return row;
-                }).ToList();
-                workspace.Resolve<UiTreeListSelectableController.Pool>().Spawn(tree);
-                var selection = workspace.Resolve<SelectionManager>();
+                // The window manager lays the popup out and the tree shows its rows.
+                Frame(workspace);
+                PlayerMenuTests.Place((Component)tree.ContentPanel);
+                Frame(workspace);
+                // The user clicks the door's row, on its label.
+                var row = tree.Rows.Single(x => ((AssetSelectionPopup.AssetTreeRowModel)x.Tags.MainTag).Asset == door);
+                Press(workspace, row.View.Registry.Get<MgText>("txt_label2"));
+                Press(workspace, popup.PopupBody.GetComponentsInChildren<MgButton>().Single(x => x.name == "SelectButton"));
 
-                ((MgControlEvents)rows[0].Events).TriggerEvent(MgControlEventsEnum.PointerClick,
-                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
-                Assert.Equal(new[] { door }, selection.Selected);
-
-                Assert.True(tree.TriggerKeyPress(new MgKeyPressArgs(default, default, KeyCode.DownArrow, '\0', default) { Control = tree }));
-                Assert.Equal(new[] { window }, selection.Selected);
+                Assert.Equal(new[] { door }, picked);
             }
             finally
             {
-                UnityEngine.Object.DestroyImmediate(tree.gameObject);
+                UnityEngine.Object.Destroy(tree.transform.root.gameObject);
             }
         }
     }
