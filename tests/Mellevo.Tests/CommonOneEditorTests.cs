@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
-using ModestTree.Dalrelor.Input;
-using ModestTree.Dalrelor.Unity;
 using ModestTree.DorriZa;
 using ModestTree.Mellevo;
 using ModestTree.NativeUtils;
@@ -85,6 +82,14 @@ namespace Mellevo.Tests
             MouseInput.Click(control, () => Frame(workspace));
         }
 
+        // The dock lays its tab groups' parts off the screen here: the panels the control lies in
+        // are given their canvas's place (PlayerMenuTests.Place) before it is clicked.
+        static void PressInDock(DiContainer workspace, Component control)
+        {
+            PlayerMenuTests.Place(control);
+            Press(workspace, control);
+        }
+
         static void Frame(DiContainer workspace)
         {
             PlayerLoop.RunFrame();
@@ -112,11 +117,17 @@ namespace Mellevo.Tests
         public class Gate
         {
             [EditProperty]
+            public int Width;
+
+            [EditProperty]
+            public string Label;
+
+            [EditProperty]
             public UndoableList<Hinge> Hinges;
         }
 
         [Fact]
-        public void AnItemAddedToAListPropertyInThePropertiesTabIsUndone()
+        public void ThePropertiesTabAddedFromTheDockEditsAnObjectsPropertiesAndUndoesAnItemAddedToItsList()
         {
             var workspace = InstallWorkspace();
             // The editor product installs the properties tab, and its settings asset, into its workspace.
@@ -124,30 +135,59 @@ namespace Mellevo.Tests
             PropertiesTabInstaller.Install(workspace);
             // Its own user complexity setting, which nothing here binds.
             workspace.Bind<IUserComplexityProvider>().To<DummyComplexityProvider>().AsSingle();
-            var ticks = workspace.Resolve<TickableManager>();
-            var gate = new Gate { Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>() };
+            // The dock and its window menu on the window canvas, in 009's own layout of them.
+            workspace.BindInterfacesTo<WindowLayoutInitializerDockRootAndMenu>().AsSingle();
+            var gate = new Gate { Width = 4, Label = "Side", Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>() };
             workspace.Resolve<InitializableManager>().Initialize();
+            MouseInput.OverScreen(workspace, workspace.ResolveId<MgCanvas>("WindowCanvas"));
             var posted = new List<string>();
             workspace.Resolve<StatusBar>().MessageStream.Subscribe(posted.Add);
-            // The tab is opened as the dock's add-tab menu opens it, and shown.
-            var tab = workspace.Resolve<DockTabFactory>().CreateWindow(PropertiesTabInstaller.WindowId);
-            OnScreen(workspace, tab);
+            var dock = workspace.Resolve<DockRoot>();
+            dock.RootNode = workspace.Resolve<DockNodeFactory>().CreateTabGroup();
+            // The scene's event system, which keeps the selection (a clicked input field).
+            var events = new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             try
             {
+                // The user adds the tab from the dock's add-tab button (on the image its layout puts
+                // over it) and the menu's Properties row.
+                Frame(workspace);
+                PressInDock(workspace, dock.ContentPanel.GetComponentsInChildren<MgImage>().Single(x => x.name == "img_AddButton"));
+                // The menu opens in the next frames (the add-tab handler queues the click, its menu
+                // runs as a coroutine).
+                Frame(workspace);
+                Frame(workspace);
+                var title = workspace.ParentContainer.Resolve<ILocalizer>().Localize(PropertiesTabInstaller.WindowTitle);
+                Press(workspace, workspace.Resolve<WindowMenu>().MainPanel.GetComponentsInChildren<MgText>().Single(x => x.text == title));
+                Frame(workspace);
+                var tab = ((DockTabGroup)dock.RootNode).Windows.Single();
+                Assert.Equal(PropertiesTabInstaller.WindowId, tab.Id);
+
                 workspace.Resolve<SelectionManager>().ToggleSelected(gate);
-                ticks.Update();
                 var panel = tab.TryGetFocusControl().gameObject;
+                PlayerMenuTests.Place(panel.transform);
+                Frame(workspace);
                 MgText Named(string name) => panel.GetComponentsInChildren<MgText>().Single(x => x.name == name);
                 Assert.Equal("Hinges", Named("txt_Title").text);
                 Assert.Equal("0 Items", Named("txt_Count").text);
 
+                // The user types a width and a label into their fields, each taken when the field
+                // loses focus.
+                MgInputField Field(string shown) => panel.GetComponentsInChildren<MgInputField>().Single(x => x.text == shown);
+                var width = Field("4");
+                var label = Field("Side");
+                Press(workspace, width);
+                width.SetTextModified("7");
+                Press(workspace, label);
+                Assert.Equal(7, gate.Width);
+                label.SetTextModified("Front");
                 var add = panel.GetComponentsInChildren<MgButton>().Single(x => x.name == "btn_Add");
                 Press(workspace, add);
+                Assert.Equal("Front", gate.Label);
                 Assert.IsType<Hinge>(gate.Hinges.Single());
                 Assert.Equal("1 Items", Named("txt_Count").text);
 
                 workspace.Resolve<UndoManager>().Undo();
-                ticks.Update();
+                Frame(workspace);
                 Assert.Empty(gate.Hinges);
                 Assert.Equal("0 Items", Named("txt_Count").text);
                 // The workspace's status bar tells the command and its undoing.
@@ -155,8 +195,8 @@ namespace Mellevo.Tests
             }
             finally
             {
-                ((IDisposable)tab).Dispose();
-                UnityEngine.Object.Destroy(workspace.Resolve<DockRoot>().ContentPanel.gameObject);
+                UnityEngine.Object.DestroyImmediate(events.gameObject);
+                UnityEngine.Object.Destroy(dock.ContentPanel.gameObject);
                 UnityEngine.Object.Destroy(workspace.ResolveId<MgCanvas>("WindowCanvas").gameObject);
             }
         }
@@ -186,30 +226,36 @@ namespace Mellevo.Tests
             {
                 await pipeline.Facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
 
-                // The pipeline asks for a file to open: the file browser shows the project's root.
-                var opening = workspace.Resolve<PipelinePromptUtil>().OpenProjectFile(
-                    new PipelineLog(), CancellationToken.None, "Open", null, null);
-                list = UnityEngine.Object.FindObjectsOfType<MgList>().Single(x => x.name == "FileList");
-                var rows = list.Rows;
-                FileBrowserPopup.FileBrowserEntry Entry(IMgListRowModel row) => ((FileBrowserPopup.RowController)row.Tags.MainTag).FileEntry;
-                Assert.Equal(new[] { "Scripts", "notes.txt" }, rows.Select(x => Entry(x).FileName));
-
-                // The window manager lays the popup out on the screen. Its plainest layout leaves
-                // the list's content one row high: the art gives it the popup's room, where the
-                // list shows its rows.
-                Frame(workspace);
-                PlayerMenuTests.Place((Component)list.ContentPanel);
-                Frame(workspace);
-                Press(workspace, (Component)rows.Single(x => Entry(x).FileName == "notes.txt").View.Root);
-                Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
-
-                // The answer comes back in the frames (their context is the player loop's).
-                for (var frame = 0; frame < 100 && !opening.IsCompleted; frame++)
+                // The pipeline asks for a file to open, in a frame of the player loop (whose context
+                // its answer comes back in): the file browser shows the project's root. Asked
+                // again, it opens again.
+                for (var time = 0; time < 2; time++)
                 {
                     Frame(workspace);
+                    var opening = workspace.Resolve<PipelinePromptUtil>().OpenProjectFile(
+                        new PipelineLog(), CancellationToken.None, "Open", null, null);
+                    list = UnityEngine.Object.FindObjectsOfType<MgList>().Single(x => x.name == "FileList");
+                    var rows = list.Rows;
+                    FileBrowserPopup.FileBrowserEntry Entry(IMgListRowModel row) => ((FileBrowserPopup.RowController)row.Tags.MainTag).FileEntry;
+                    Assert.Equal(new[] { "Scripts", "notes.txt" }, rows.Select(x => Entry(x).FileName));
+
+                    // The window manager lays the popup out on the screen. Its plainest layout leaves
+                    // the list's content one row high: the art gives it the popup's room, where the
+                    // list shows its rows.
+                    Frame(workspace);
+                    PlayerMenuTests.Place((Component)list.ContentPanel);
+                    Frame(workspace);
+                    Press(workspace, (Component)rows.Single(x => Entry(x).FileName == "notes.txt").View.Root);
+                    Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
+
+                    // The answer comes back in the frames.
+                    for (var frame = 0; frame < 100 && !opening.IsCompleted; frame++)
+                    {
+                        Frame(workspace);
+                    }
+                    Assert.True(opening.IsCompleted);
+                    Assert.Equal("notes.txt", opening.Result.LocalPath);
                 }
-                Assert.True(opening.IsCompleted);
-                Assert.Equal("notes.txt", opening.Result.LocalPath);
             }
             finally
             {
@@ -227,40 +273,36 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void AClickedTreeRowIsSelectedAndTheDownKeyMovesTheSelectionToTheNextRow()
+        public void AnAssetIsPickedFromTheAssetSelectionPopupByClickingItsTreeRow()
         {
             var workspace = InstallWorkspace();
-            var tree = new GameObject("Objects").AddComponent<MgTreeList>();
+            workspace.Resolve<InitializableManager>().Initialize();
+            OnScreen(workspace, workspace.Resolve<WindowStack>());
+            var door = new object();
+            var window = new object();
+            var picked = new List<object>();
+            // A caller asks for an asset through the handler and fills the popup's tree.
+            var popup = workspace.Resolve<AssetSelectionPopupHandler>().ShowTreeListSelectionPopup();
+            popup.ResultStream.Subscribe(picked.Add);
+            popup.AddAssetToTreeList(null, door, "Door");
+            popup.AddAssetToTreeList(null, window, "Window");
+            var tree = (MgTreeList)popup.PopupBody.GetComponentsInChildren<IMgTreeList>().Single();
             try
             {
-                // What the tree's layout gives it: a content panel.
-                typeof(MgTreeList).GetField("_contentPanel", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .SetValue(tree, new GameObject("Content").AddComponent<MgViewport>());
-                tree.ContentPanel.gameObject.transform.SetParent(tree.transform);
-                tree.Initialize(null);
-                var door = new object();
-                var window = new object();
-                var rows = new[] { door, window }.Select(x =>
-                {
-                    var row = tree.RootRow.AddRow(x);
-                    row.IsClipped = false;
-                    UiTreeListStandardRowController.Pool.Spawn(row);
-                    workspace.Resolve<UiTreeListSelectableRowController.Pool>().Spawn(row, x);
-                    return row;
-                }).ToList();
-                workspace.Resolve<UiTreeListSelectableController.Pool>().Spawn(tree);
-                var selection = workspace.Resolve<SelectionManager>();
+                // The window manager lays the popup out and the tree shows its rows.
+                Frame(workspace);
+                PlayerMenuTests.Place((Component)tree.ContentPanel);
+                Frame(workspace);
+                // The user clicks the door's row, on its label.
+                var row = tree.Rows.Single(x => ((AssetSelectionPopup.AssetTreeRowModel)x.Tags.MainTag).Asset == door);
+                Press(workspace, row.View.Registry.Get<MgText>("txt_label2"));
+                Press(workspace, popup.PopupBody.GetComponentsInChildren<MgButton>().Single(x => x.name == "SelectButton"));
 
-                ((MgControlEvents)rows[0].Events).TriggerEvent(MgControlEventsEnum.PointerClick,
-                    new MgPointerClickArgs { Button = MouseButtons.Left, RawEventData = new ExtendedPointerEventData(null) });
-                Assert.Equal(new[] { door }, selection.Selected);
-
-                Assert.True(tree.TriggerKeyPress(new MgKeyPressArgs(default, default, KeyCode.DownArrow, '\0', default) { Control = tree }));
-                Assert.Equal(new[] { window }, selection.Selected);
+                Assert.Equal(new[] { door }, picked);
             }
             finally
             {
-                UnityEngine.Object.DestroyImmediate(tree.gameObject);
+                UnityEngine.Object.Destroy(tree.transform.root.gameObject);
             }
         }
     }
