@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using ModestTree;
 using ModestTree.Common;
 using ModestTree.Dalrelor;
 using ModestTree.Mellevo;
@@ -115,9 +116,7 @@ namespace Mellevo.Player
                 row.AddComponent<MgButton>();
                 var text = new GameObject("text", typeof(RectTransform)).AddComponent<MgText>();
                 text.transform.SetParent(row.transform, false);
-                text.rectTransform.anchorMin = Vector2.zero;
-                text.rectTransform.anchorMax = Vector2.one;
-                text.rectTransform.sizeDelta = Vector2.zero;
+                text.rectTransform.FillToParent();
             }
             var popupUi = Resources.Load<ExplorerPlayerLoadingPopupUiInstaller>("Installers/" + nameof(ExplorerPlayerLoadingPopupUiInstaller));
             var panel = (GameObject)typeof(ExplorerPlayerLoadingPopupUiInstaller)

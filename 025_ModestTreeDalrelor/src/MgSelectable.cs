@@ -67,15 +67,6 @@ namespace ModestTree.Dalrelor
         /// </summary>
         public new IObservableRx<MgMouseExitArgs> MouseExitStream => Events.PointerExit.Select(ToMouseExitArgs);
 
-        /// <summary>
-        /// The text the tooltip handler shows while the control is hovered.
-        /// </summary>
-        public new string Tooltip
-        {
-            get => Impl.Tooltip;
-            set => Impl.Tooltip = value;
-        }
-
         MgMouseEnterArgs ToMouseEnterArgs(IMgPointerEnterArgs args)
         {
             var pointerArgs = (MgPointerEventArgs)args;
