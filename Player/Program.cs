@@ -97,8 +97,10 @@ namespace Mellevo.Player
         // The asset parts that the code looks up by name, as the engine's asset files give them:
         // the blank canvas prefab's raycaster (the frontend's window and popup canvases, made from
         // it, are raycast through it), the draw installer's reach of a stroke (three times the
-        // camera's distance from the plane), the settings screen prefab's language list row (its
-        // root button and its text) and the loading panel prefab's parts, listed on its UI mock.
+        // camera's distance from the plane), the input manager's key repeat (a held key repeats
+        // after half a second, twenty times a second), the settings screen prefab's language list
+        // row (its root button and its text) and the loading panel prefab's parts, listed on its
+        // UI mock.
         public static void GiveAssets()
         {
             var canvas = Resources.Load<GameObject>("StandardBlankCanvas");
@@ -109,6 +111,10 @@ namespace Mellevo.Player
             var draw = (ExplorerDrawInstaller.Settings)typeof(ExplorerDrawInstaller).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic)
                 .GetValue(Resources.Load<ExplorerDrawInstaller>("Installers/" + nameof(ExplorerDrawInstaller)));
             draw.MouseDrawSettings.proportionOfDrawingDistance = 3;
+            var keys = ((MguiInstaller.Settings)typeof(MguiInstaller).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(Resources.Load<MguiInstaller>("Installers/" + nameof(MguiInstaller)))).MgInputPcSettings;
+            keys.KeyPressDelay = 0.5f;
+            keys.KeyRepeatDelay = 0.05f;
             var languages = Resources.Load<GameObject>("SettingsScreen").GetComponent<ModestTree.Frontend.SettingsScreenView>().LanguageDropdown.ListControl;
             var row = (GameObject)typeof(MgList).GetField("_rowViewTemplate", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(languages);
             if (!row.TryGetComponent<MgButton>(out _))

@@ -1,6 +1,6 @@
 // Stand-in of the game engine's player loop. This is the host's side: the start program and tests call
 // PlayerLoop.RunFrame() once a frame; it advances Time, then runs FixedUpdate, Start for new behaviours,
-// Update, coroutines, the pending operations (scene loads, web requests), LateUpdate,
+// Update, coroutines, the pending operations (scene loads, web requests), LateUpdate, OnGUI,
 // end-of-frame coroutines and the destroys that were asked for. Application.Quit sets QuitRequested.
 using System;
 using System.Collections;
@@ -71,6 +71,10 @@ namespace UnityEngine
             RunPending();
             _context.RunPosted();
             CallAll("LateUpdate");
+            // The GUI pass after the frame's updates: one repaint event, with the modifier keys held.
+            Event.current = new Event { type = EventType.Repaint, shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift),
+                control = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl), alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) };
+            CallAll("OnGUI");
             RunRoutines(r => r.Waiting is WaitForEndOfFrame);
             RunDestroys();
         }

@@ -70,11 +70,13 @@ namespace Mellevo.Tests
             return condition();
         }
 
-        // As a user types into the log-in screen and presses "Log in".
+        // As a user clicks each field of the log-in screen, types into it and presses "Log in".
         public void SignIn(string username, string password)
         {
-            Find<MgInputField>("Username", "LoginScreen").SetTextModified(username);
-            Find<MgInputField>("Password", "LoginScreen").SetTextModified(password);
+            FrontendRun.Click(Find<MgInputField>("Username", "LoginScreen"));
+            KeyboardInput.Type(username);
+            FrontendRun.Click(Find<MgInputField>("Password", "LoginScreen"));
+            KeyboardInput.Type(password);
             FrontendRun.Click(Find<MgButton>("LoginButton", "LoginScreen"));
         }
 

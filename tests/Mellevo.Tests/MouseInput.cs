@@ -230,4 +230,46 @@ namespace Mellevo.Tests
             (frame ?? (() => PlayerLoop.RunFrame()))();
         }
     }
+
+    /// <summary>
+    /// The user's keyboard, through the engine's input only: each character's key (Shift held a
+    /// frame first for a capital or a shifted sign) is pressed for a frame and let go the next, as
+    /// the input manager reads keys in its frames; '\b' is Backspace, '\n' Return.
+    /// </summary>
+    static class KeyboardInput
+    {
+        const string Signs = "`-=[]\\;',./", ShiftedSigns = "~_+{}|:\"<>?", ShiftedDigits = ")!@#$%^&*(";
+        static readonly KeyCode[] SignKeys = { KeyCode.BackQuote, KeyCode.Minus, KeyCode.Equals, KeyCode.LeftBracket, KeyCode.RightBracket,
+            KeyCode.Backslash, KeyCode.Semicolon, KeyCode.Quote, KeyCode.Comma, KeyCode.Period, KeyCode.Slash };
+
+        public static void Type(string text, Action frame = null)
+        {
+            var run = frame ?? (() => PlayerLoop.RunFrame());
+            foreach (var c in text)
+            {
+                var shift = char.IsUpper(c) || ShiftedSigns.IndexOf(c) >= 0 || ShiftedDigits.IndexOf(c) >= 0;
+                var key = char.IsLetter(c) ? KeyCode.A + (char.ToLower(c) - 'a')
+                    : char.IsDigit(c) ? KeyCode.Alpha0 + (c - '0')
+                    : ShiftedDigits.IndexOf(c) >= 0 ? KeyCode.Alpha0 + ShiftedDigits.IndexOf(c)
+                    : c == ' ' ? KeyCode.Space : c == '\n' ? KeyCode.Return : c == '\b' ? KeyCode.Backspace
+                    : SignKeys[Math.Max(Signs.IndexOf(c), ShiftedSigns.IndexOf(c))];
+                try
+                {
+                    if (shift)
+                    {
+                        UnityEngine.Input.SetKey(KeyCode.LeftShift, true);
+                        run();
+                    }
+                    UnityEngine.Input.SetKey(key, true);
+                    run();
+                }
+                finally
+                {
+                    UnityEngine.Input.SetKey(key, false);
+                    UnityEngine.Input.SetKey(KeyCode.LeftShift, false);
+                }
+                run();
+            }
+        }
+    }
 }

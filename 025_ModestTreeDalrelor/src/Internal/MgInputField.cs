@@ -45,11 +45,6 @@ namespace ModestTree.Dalrelor
         }
 
         /// <summary>
-        /// The key presses that reach the field.
-        /// </summary>
-        public IObservableRx<IMgKeyPressArgs> KeyPressStream => Events.KeyPress;
-
-        /// <summary>
         /// The field itself each time it gains focus.
         /// </summary>
         public IObservableRx<IMgControl> FocusGainedStream => Events.FocusGained.Select(_ => this as IMgControl);

@@ -9,8 +9,9 @@ namespace ModestTree.Dalrelor.Unity
     /// <summary>
     /// The program's copy of the engine's InputField: keeps the text, the caret and the selection,
     /// takes typed characters through DoAppendChar and DoBackspace (checked by onValidateInput,
-    /// the character validation and the character limit) and raises onValueChanged, telling
-    /// derived fields whether the change was an edit. Submitting or leaving the field raises onEndEdit.
+    /// the character validation and the character limit), the keys pressed while it has the
+    /// focus among them, and raises onValueChanged, telling derived fields whether the change was
+    /// an edit. Submitting or leaving the field raises onEndEdit.
     /// </summary>
     public class InputField : MgSelectable
     {
@@ -265,6 +266,24 @@ namespace ModestTree.Dalrelor.Unity
             _anchor = _focus = _focus - 1;
             UpdateLabel();
             SendOnValueChanged(true);
+        }
+
+        /// <summary>
+        /// A key pressed while the field has the focus types into it, as the VR keyboard's keys do:
+        /// Backspace removes a character, any other key's character is appended (Return submits).
+        /// </summary>
+        protected override void OnMgKeyPress(MgKeyPressArgs args)
+        {
+            base.OnMgKeyPress(args);
+            if (args.IsUsed || _isVrKeyboardManaged)
+                return;
+            if (args.KeyCode == KeyCode.Backspace)
+                DoBackspace();
+            else if (args.Character != 0)
+                DoAppendChar(args.Character);
+            else
+                return;
+            args.Use();
         }
 
         char Validate(char input)

@@ -129,7 +129,7 @@ namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
 
-    /// <summary>A GUI event: no device sends one here, so every key and modifier reads as up.</summary>
+    /// <summary>A GUI event: the player loop sends a repaint a frame, carrying the modifier keys held (Input).</summary>
     public sealed class Event
     {
         public static Event current { get; set; }
