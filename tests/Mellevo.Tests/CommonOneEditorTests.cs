@@ -53,6 +53,8 @@ namespace Mellevo.Tests
             UiGenericControlFactoryInstaller.Install(global);
             global.BindInterfacesAndSelfTo<CursorManager>().AsSingle();
             global.BindInstance(new CursorManager.Settings());
+            // The global context's kernel starts its services (the input manager).
+            global.Resolve<InitializableManager>().Initialize();
             var workspace = global.CreateSubContainer();
             SignalBusInstaller.Install(workspace);
             EditorWorkspaceCommonInstaller.InstallFromResource(workspace);
@@ -176,10 +178,10 @@ namespace Mellevo.Tests
                 var width = Field("4");
                 var label = Field("Side");
                 Press(workspace, width);
-                width.SetTextModified("7");
+                KeyboardInput.Type("7", () => Frame(workspace));
                 Press(workspace, label);
                 Assert.Equal(7, gate.Width);
-                label.SetTextModified("Front");
+                KeyboardInput.Type("Front", () => Frame(workspace));
                 var add = panel.GetComponentsInChildren<MgButton>().Single(x => x.name == "btn_Add");
                 Press(workspace, add);
                 Assert.Equal("Front", gate.Label);
@@ -293,7 +295,11 @@ namespace Mellevo.Tests
                 Frame(workspace);
                 PlayerMenuTests.Place((Component)tree.ContentPanel);
                 Frame(workspace);
-                // The user clicks the door's row, on its label.
+                // The user types a filter, which hides the window's row, and clicks the door's row,
+                // on its label.
+                Press(workspace, popup.PopupBody.GetComponentsInChildren<MgInputField>().Single(x => x.name == "inp_Input"));
+                KeyboardInput.Type("Door", () => Frame(workspace));
+                Assert.False(tree.Rows.Single(x => ((AssetSelectionPopup.AssetTreeRowModel)x.Tags.MainTag).Asset == window).IsVisible);
                 var row = tree.Rows.Single(x => ((AssetSelectionPopup.AssetTreeRowModel)x.Tags.MainTag).Asset == door);
                 Press(workspace, row.View.Registry.Get<MgText>("txt_label2"));
                 Press(workspace, popup.PopupBody.GetComponentsInChildren<MgButton>().Single(x => x.name == "SelectButton"));

@@ -152,7 +152,8 @@ namespace Mellevo.Tests
         {
             using var run = new FrontendRun();
             FrontendRun.Click(run.Find<MgButton>("ForgotPasswordButton", "LoginScreen"));
-            run.Find<MgInputField>("EmailField", "PasswordResetScreen").SetTextModified("alice@example.com");
+            FrontendRun.Click(run.Find<MgInputField>("EmailField", "PasswordResetScreen"));
+            KeyboardInput.Type("alice@example.com");
             FrontendRun.Click(run.Find<MgButton>("ResetPasswordButton", "PasswordResetScreen"));
 
             Assert.StartsWith("Request sent to alice@example.com.", run.Find<MgText>("EmailSentText", "PasswordResetScreen").Text);
@@ -212,7 +213,8 @@ namespace Mellevo.Tests
 
             foreach (var (field, text) in new[] { ("FullName", "Carol Jones"), ("Email", "carol@example.com"), ("Username", "carol"), ("Password", "carol-pass") })
             {
-                run.Find<MgInputField>(field, "AccountRegisterScreen").SetTextModified(text);
+                FrontendRun.Click(run.Find<MgInputField>(field, "AccountRegisterScreen"));
+                KeyboardInput.Type(text);
             }
             FrontendRun.Click(run.Find<MgButton>("RegisterButton", "AccountRegisterScreen"));
             Assert.True(FrontendRun.Until(() => Shown<MgText>("carol@example.com", "Message") != null));
@@ -224,10 +226,12 @@ namespace Mellevo.Tests
             Assert.Equal("Enter the validation code that was sent to carol@example.com", Shown<MgText>("carol@example.com", "Message").Text);
 
             // A wrong code is refused; the code from the e-mail validates the account.
-            Type(Shown<MgInputField>("carol@example.com", "ValidationCodeField"), "000000");
+            FrontendRun.Click(Shown<MgInputField>("carol@example.com", "ValidationCodeField"));
+            KeyboardInput.Type("000000");
             FrontendRun.Click(Shown<MgButton>("carol@example.com", "ConfirmButton"));
             Assert.True(FrontendRun.Until(() => Shown<MgText>("carol@example.com", "Status").Text == "Failed to validate account"));
-            Type(Shown<MgInputField>("carol@example.com", "ValidationCodeField"), carol.ConfirmationCode);
+            FrontendRun.Click(Shown<MgInputField>("carol@example.com", "ValidationCodeField"));
+            KeyboardInput.Type(carol.ConfirmationCode);
             FrontendRun.Click(Shown<MgButton>("carol@example.com", "ConfirmButton"));
             Assert.True(FrontendRun.Until(() => carol.EmailConfirmed));
         }
@@ -381,10 +385,7 @@ namespace Mellevo.Tests
             FrontendRun.Click(control, frame);
         }
 
-        static void Type(IMgInputField field, string text)
-        {
-            ((MgInputField)field).SetTextModified(text);
-        }
+        static void Type(IMgInputField field, string text) => FrontendTests.Type(field, text);
 
         static void RunUntil(Func<bool> condition)
         {

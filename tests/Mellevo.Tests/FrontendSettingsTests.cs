@@ -66,7 +66,7 @@ namespace Mellevo.Tests
                 FrontendTests.Press(row);
                 Assert.Equal(picked, view.Panel.LanguageDropdown.SelectedOption.Text);
                 var language = ((System.Globalization.CultureInfo)view.Panel.LanguageDropdown.SelectedOption.Tag).Name;
-                view.Panel.ServerUrlField.SetTextModified(servers.ApiUrl + "/");
+                FrontendTests.Type(view.Panel.ServerUrlField, servers.ApiUrl + "/");
                 FrontendTests.Press(view.Panel.ConnectToServerButton);
                 Assert.True(FrontendTests.Frames(settings));
 
@@ -159,7 +159,7 @@ namespace Mellevo.Tests
             }
         }
 
-        // As the engine reports Ctrl held (its GUI event, which the engine's stand-in does not send) and L pressed.
+        // As the engine reports Ctrl held (its GUI event, given here between the input manager's ticks) and L pressed.
         static void PressCtrlL(MgInputManager input, UnityEventManager events)
         {
             input.Tick();

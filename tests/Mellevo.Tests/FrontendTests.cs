@@ -86,6 +86,9 @@ namespace Mellevo.Tests
         public void SignInShowsTheNavigationBarAndTheProjectsScreenAndSignOutTheLogInScreenAgain()
         {
             using var run = new FrontendRun();
+            // A wrong password is refused, the password field emptied; the right one signs in.
+            run.SignIn("alice", "alice-wrong");
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgInputField>("Password", "LoginScreen").Text == ""));
             run.SignIn("alice", "alice-pass");
 
             // The program shows the signed-in screens: the navigation bar with the user, the projects screen.
@@ -116,7 +119,8 @@ namespace Mellevo.Tests
             {
                 run.SignIn("alice", "alice-pass");
                 FrontendRun.Click(run.Find<MgButton>("SettingsButton", "EntryPointOverlay"));
-                run.Find<MgInputField>("ServerUrlField", "SettingsScreen").SetTextModified(run.Servers.ApiUrl + "/");
+                FrontendRun.Click(run.Find<MgInputField>("ServerUrlField", "SettingsScreen"));
+                KeyboardInput.Type(run.Servers.ApiUrl + "/");
                 FrontendRun.Click(run.Find<MgButton>("ConnectToServerButton", "SettingsScreen"));
 
                 // "Connected to the server. Returning to login screen": the log-in screen, the settings gone.
@@ -379,8 +383,8 @@ namespace Mellevo.Tests
         }
 
         // The frontend's views and their frames: as the frontend installer's view factory makes
-        // the views' subcontainer, and as the frontend facade, a kernel, ticks the frontend's
-        // container (its input manager) in the frames.
+        // the views' subcontainer, and as the frontend facade, a kernel, starts the frontend's
+        // container (its input manager) and ticks it in the frames.
         static DiContainer _views;
         static TickableManager _ticks;
         static RectTransform _screen;
@@ -388,6 +392,7 @@ namespace Mellevo.Tests
         internal static DiContainer Views(DiContainer frontend)
         {
             _views = frontend.CreateSubContainer();
+            frontend.Resolve<InitializableManager>().Initialize();
             _ticks = frontend.Resolve<TickableManager>();
             _screen = null;
             ExplorerPlayerFrontendViewInstaller.Install(_views);
@@ -404,6 +409,17 @@ namespace Mellevo.Tests
         internal static void Press(object control)
         {
             FrontendRun.Click((Component)control, () =>
+            {
+                PlayerLoop.RunFrame();
+                _ticks.Update();
+            });
+        }
+
+        // The user clicks the field and types the text with the keyboard, in the same frames.
+        internal static void Type(object field, string text)
+        {
+            Press(field);
+            KeyboardInput.Type(text, () =>
             {
                 PlayerLoop.RunFrame();
                 _ticks.Update();

@@ -184,15 +184,15 @@ namespace Mellevo.Tests
         [Fact]
         public void TypingInATextFieldRaisesItsChangeAsAnEdit()
         {
-            var field = InstallMgui().InstantiateComponentOnNewGameObject<MgInputField>("Name");
+            using var screen = new MouseScreen();
+            var field = screen.Add<MgInputField>("Name");
             var changes = new List<string>();
             var edits = new List<bool>();
             field.ValueChangeStream.Subscribe(changes.Add);
             field.onValueChanged.AddListener(_ => edits.Add(field.IsModified));
 
-            field.DoAppendChar('h');
-            field.DoAppendChar('i');
-            field.DoBackspace();
+            MouseInput.Click(field, screen.Frame);
+            KeyboardInput.Type("hi\b", screen.Frame);
             field.Text = "set";
 
             Assert.Equal(new[] { "h", "hi", "h", "set" }, changes);
@@ -203,13 +203,14 @@ namespace Mellevo.Tests
         [Fact]
         public void ATextFieldKeepsToItsValidationAndLimit()
         {
-            var field = InstallMgui().InstantiateComponentOnNewGameObject<MgInputField>("Age");
+            using var screen = new MouseScreen();
+            var field = screen.Add<MgInputField>("Age");
             IMgInputField mgField = field;
             mgField.CharacterValidation = MgInputFieldTypes.CharacterValidation.Integer;
             mgField.CharacterLimit = 2;
 
-            foreach (var c in "4x25")
-                field.DoAppendChar(c);
+            MouseInput.Click(field, screen.Frame);
+            KeyboardInput.Type("4x25", screen.Frame);
 
             Assert.Equal("42", field.Text);
         }
@@ -217,12 +218,13 @@ namespace Mellevo.Tests
         [Fact]
         public void ASingleLineFieldSubmitsOnEnter()
         {
-            var field = InstallMgui().InstantiateComponentOnNewGameObject<MgInputField>("Search");
+            using var screen = new MouseScreen();
+            var field = screen.Add<MgInputField>("Search");
             var submits = 0;
             field.SubmitStream.Subscribe(_ => submits++);
 
-            field.DoAppendChar('a');
-            field.DoAppendChar('\n');
+            MouseInput.Click(field, screen.Frame);
+            KeyboardInput.Type("a\n", screen.Frame);
 
             Assert.Equal(1, submits);
             Assert.Equal("a", field.Text);

@@ -309,6 +309,16 @@ namespace ModestTree.Dalrelor.Unity
             }
         }
 
+        /// <summary>
+        /// Given the focus, the field selects its whole text, as the engine's field does, so what is
+        /// typed replaces it.
+        /// </summary>
+        protected override void OnMgFocusGained()
+        {
+            SelectAll();
+            base.OnMgFocusGained();
+        }
+
         public override void OnDeselect(BaseEventData eventData)
         {
             SendOnSubmit();
