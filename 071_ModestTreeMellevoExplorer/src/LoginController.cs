@@ -209,7 +209,6 @@ namespace ModestTree.Mellevo.Explorer
             while (true)
             {
                 SetInteractableState(true);
-                SetStatusText();
 
                 if ((tryAutoLogin && _autoLogin) 
                     || ApiHelper.AllowAutoLogin
@@ -259,6 +258,8 @@ namespace ModestTree.Mellevo.Explorer
                         passwordResetTask,
                         qrTask);
                     token.ThrowIfCancellationRequested();
+                    // The last message stays shown until the user's next press.
+                    SetStatusText();
 
                     if (result == serverSelectTask)
                     {

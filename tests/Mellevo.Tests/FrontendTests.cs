@@ -86,6 +86,11 @@ namespace Mellevo.Tests
         public void SignInShowsTheNavigationBarAndTheProjectsScreenAndSignOutTheLogInScreenAgain()
         {
             using var run = new FrontendRun();
+            // Slips first: each's message stays shown.
+            run.SignIn("", "");
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("Status", "LoginScreen").Text == "Username/Password cannot be empty"));
+            run.SignIn("alice", "wrong-pass");
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("Status", "LoginScreen").Text == "The username or password is incorrect."));
             run.SignIn("alice", "alice-pass");
 
             // The program shows the signed-in screens: the navigation bar with the user, the projects screen.
