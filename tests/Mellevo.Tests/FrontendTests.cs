@@ -194,6 +194,11 @@ namespace Mellevo.Tests
             FrontendRun.Click(run.Find<MgButton>("InvitesButton", "EntryPointOverlay"));
             FrontendRun.Click(run.Find<MgButton>("CloseAllRoomsButton", "InvitesScreen"));
             Assert.Null(FrontendRun.Shown<MgList>("ProjectList", "ProjectsScreen"));
+            // Answered Cancel, the question leaves; asked again, Close all.
+            Assert.True(FrontendRun.Until(() => Option("Cancel") != null));
+            FrontendRun.Click(Option("Cancel").Button);
+            Assert.True(FrontendRun.Until(() => Option("Close all") == null));
+            FrontendRun.Click(run.Find<MgButton>("CloseAllRoomsButton", "InvitesScreen"));
             Assert.True(FrontendRun.Until(() => Option("Close all") != null));
             FrontendRun.Click(Option("Close all").Button);
             Assert.True(FrontendRun.Until(() => !run.Servers.Data.Rooms.ContainsKey("hosted")));

@@ -122,7 +122,7 @@ namespace ModestTree.DorriZa
                 // Awaiting an observable completes with its last value, so the stream must emit
                 // and complete for this line to return.
                 int result = await popup.ResultStream;
-                popup.Close();
+                popup.Close(true);
 
                 return result;
             }
