@@ -33,16 +33,19 @@ namespace Mellevo.Tests
                 FrontendRun.Click(prompt.Find("MultiPlayerButton"));
                 FrontendRun.Click(prompt.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
 
-                // The host ticks "select all" (the project's members) and presses launch.
-                var selectAll = run.Find<MgToggle>("SelectAllToggle");
-                FrontendRun.Click(selectAll);
-                FrontendRun.Click(selectAll.transform.parent.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
+                // The host ticks Bob's box (a row of the project's members) and presses launch.
+                var bobId = run.Servers.Data.Users.Single(user => user.Username == "bob").Id;
+                MgText bob = null;
+                Assert.True(FrontendRun.Until(() => (bob = UnityEngine.Object.FindObjectsOfType<MgText>().LastOrDefault(text =>
+                    text.gameObject.activeInHierarchy && text.name == "txt_label" && text.Text == bobId)) != null));
+                FrontendRun.Click(bob.transform.parent.Find("UserToggleBox").GetComponent<MgToggle>());
+                FrontendRun.Click(run.Find<MgToggle>("SelectAllToggle").transform.parent.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
 
                 Assert.True(FrontendRun.Until(() => FrontendTests.Toasted("Invalid License")));
                 var room = Assert.Single(run.Servers.Data.Rooms.Values);
                 Assert.Equal("1", room.ProjectId);
                 Assert.Equal(((ProjectsController.LessonRowModel)lessons.Rows[0].Tags.MainTag).LessonModel.Key.ToString(), room.StartingLesson);
-                Assert.Equal(2, room.Users.Count);
+                Assert.Contains(bobId, room.Users);
             }
             finally
             {

@@ -151,6 +151,15 @@ namespace ModestTree.Mellevo
                 SetPlayerToggle(rowModel, rowModel.Tags.GetTag<bool>(SelectedKey));
             }
 
+            // The box takes its own click: the user's change of it selects the row, as the row's
+            // press does.
+            GetUserToggleBox(rowModel).ValueChangeStream.Where(change => change.UserModified)
+                .Subscribe(change =>
+                {
+                    SetPlayerToggle(rowModel, change.IsOn);
+                    RefreshSelectAllToggleAndNoUsersFoundText();
+                }).AddTo(rowModel.ViewDisposables);
+
             RefreshSelectAllToggleAndNoUsersFoundText();
         }
 
