@@ -156,6 +156,7 @@ namespace Mellevo.Tests
             FrontendRun.Click(run.Find<MgButton>("ResetPasswordButton", "PasswordResetScreen"));
 
             Assert.StartsWith("Request sent to alice@example.com.", run.Find<MgText>("EmailSentText", "PasswordResetScreen").Text);
+            Assert.Null(FrontendRun.Shown<MgInputField>("EmailField", "PasswordResetScreen"));
             Assert.Contains(run.Servers.MailTo("alice@example.com"), mail => mail.Contains("password reset"));
             FrontendRun.Click(run.Find<MgButton>("ReturnButton", "PasswordResetScreen"));
             run.Find<MgButton>("LoginButton", "LoginScreen");
