@@ -261,14 +261,41 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void TheShippedSampleProjectDownloadedByItsButtonOffersItsLessonToLaunch()
+        public void TheSampleProjectInTwoLanguagesOffersItsLessonToLaunchInTheLanguagePickedFromThePopupsList()
         {
-            using var run = new FrontendRun();
+            // The sample project published in German too.
+            var data = FrontendDownloadTests.CopyOfTheData();
+            var publish = Path.Combine(data, "projects", "1", "publish", "StandaloneWindows64");
+            Directory.CreateDirectory(Path.Combine(publish, "de"));
+            foreach (var file in Directory.GetFiles(Path.Combine(publish, "en")))
+            {
+                File.Copy(file, Path.Combine(publish, "de", Path.GetFileName(file)));
+            }
+            using var run = new FrontendRun(data);
+            run.Servers.Data.FindProject("1")["allLanguages"] = new System.Text.Json.Nodes.JsonArray("en", "de");
             var project = Download(run);
             try
             {
                 // Its one lesson is not listed to pick: the launch popup names it at once.
                 Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("HeaderText")?.Text == "Sample Project: Intro"));
+                // Its language list opened, German pressed (a row of the list, with its support level), then launch.
+                FrontendRun.Click(run.Find<MgButton>("<InteractButton>", "LanguageDropDown"));
+                MgText name = null;
+                Assert.True(FrontendRun.Until(() => (name = UnityEngine.Object.FindObjectsOfType<MgText>().LastOrDefault(text =>
+                    text.gameObject.activeInHierarchy && text.name == "text" && text.Text == "German")) != null));
+                var german = name.transform.parent;
+                Assert.Equal("Partial Support", german.Find("SupportLevelText").GetComponent<MgText>().Text);
+                // The row lies inside the opened list.
+                var row = new Vector3[4];
+                var list = new Vector3[4];
+                ((RectTransform)german).GetWorldCorners(row);
+                ((RectTransform)german.GetComponentInParent<MgList>().transform).GetWorldCorners(list);
+                Assert.True(row[0].x >= list[0].x && row[0].y >= list[0].y && row[2].x <= list[2].x && row[2].y <= list[2].y);
+                FrontendRun.Click(german.GetComponent<MgButton>());
+                FrontendRun.Click(FrontendRun.Shown<MgButton>("LaunchButton") ?? run.Find<MgButton>("LaunchButtonFullSize"));
+
+                Assert.True(FrontendRun.Until(() => Toasted("Invalid License")));
+                Assert.Equal("de", ProjectContext.Instance.Container.Resolve<ProductSceneSettings>().Project.Language);
             }
             finally
             {

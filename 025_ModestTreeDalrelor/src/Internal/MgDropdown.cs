@@ -625,7 +625,8 @@ namespace ModestTree.Dalrelor
                     }
 
                     _postViewAttachedAction?.Invoke(optionRow.Text, optionRow.Image, isSelected);
-                    _rowViewPostUpdateAction?.Invoke(row.View.GetView<MgListRowView>(), isSelected);
+                    // A row built from its layout has no prefab view: the row's view is its root's.
+                    _rowViewPostUpdateAction?.Invoke(row.View.Root.GetComponent<MgListRowView>(), isSelected);
                 }).AddTo(row);
                 row.ViewDetachedStream.Subscribe(optionRow.CleanupView).AddTo(row);
                 optionRow.SelectedStream.Subscribe(OnSelectItem).AddTo(row);

@@ -132,15 +132,14 @@ namespace ModestTree.Frontend
 
         void OnLanguageDropdownRowUpdated(MgListRowView rowView, bool _, Dictionary<string, LanguageEntry> languageByDisplayName)
         {
-            var view = rowView.GetView<LanguageDropdownRowView>();
-
+            // The row's parts by their ids: the dropdown writes the language's name into its text.
             LanguageEntry entry;
-            if (!languageByDisplayName.TryGetValue(view.Label.Text, out entry))
+            if (!languageByDisplayName.TryGetValue(rowView.GetItem<IMgText>("text").Text, out entry))
             {
                 return;
             }
 
-            view.SupportLevelText.Text = entry.GetSupportLevelText();
+            rowView.GetItem<IMgText>(nameof(LanguageDropdownRowView.SupportLevelText)).Text = entry.GetSupportLevelText();
         }
     }
 }
