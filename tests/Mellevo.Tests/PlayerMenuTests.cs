@@ -22,7 +22,6 @@ namespace Mellevo.Tests
         // the screen's size by PlayerToolsTests.ViewOnScreen).
         static void Press(PlayerLessonTests.BuiltPlayer built, object control)
         {
-            Place((Component)control);
             built.Frames(1);
             MouseInput.Click((Component)control, () => built.Frames(2));
         }

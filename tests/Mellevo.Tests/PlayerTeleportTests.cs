@@ -96,7 +96,7 @@ namespace Mellevo.Tests
                 // The beacon tool (scrolled down to in the tool list) is chosen, then its option that
                 // turns its lights on.
                 var tool = built.Resolve<BeaconToolHandler>();
-                PlayerToolsTests.Press(built, PlayerToolsTests.Option(PlayerToolsTests.Choose(built, tool.Type, -3), tool, 1));
+                PlayerToolsTests.Press(built, PlayerToolsTests.Option(PlayerToolsTests.Choose(built, tool.Type, -6), tool, 1));
 
                 // Pressed on the part below the middle of the screen, dragged to the right and let go.
                 MouseInput.Drag(part.transform, new Vector2(Screen.width * 0.5f, Screen.height * 0.4f),

@@ -41,34 +41,22 @@ namespace Mellevo.Tests
         }
 
         // The main camera's and the view's canvas's prefabs carry the input's raycasters, and the
-        // scene lays the view over the screen (the art is not here, and the part's model has no
+        // scene lays the canvas over the screen (the art is not here, and the part's model has no
         // collider: the caller gives it one). The view is given back.
         internal static Component ViewOnScreen(BuiltPlayer built)
         {
             built.Container.InstantiateComponent<MgCameraRaycaster>(built.Resolve<PlayerCamera>().UnityCamera.gameObject);
             var viewport = (Component)built.Resolve<ExplorerViewport>().Viewport;
-            var canvas = viewport.GetComponentsInParent<MgCanvas>().Last();
-            MouseInput.OverScreen(built.Container, canvas);
-            MouseInput.Front(viewport);
-            for (var t = (RectTransform)viewport.transform.parent; t != canvas.transform; t = (RectTransform)t.parent)
-            {
-                t.anchorMin = Vector2.zero;
-                t.anchorMax = Vector2.one;
-                t.sizeDelta = t.anchoredPosition = Vector2.zero;
-            }
+            MouseInput.OverScreen(built.Container, viewport.GetComponentsInParent<MgCanvas>().Last());
             return viewport;
         }
 
         // The user clicks the control with the mouse in the player's UI (its canvas on the screen by
-        // ViewOnScreen). A list row's placeholder images (its template's size) reach over the rows
-        // beside it, and the list lays its rows out again: the row is put back in front.
+        // ViewOnScreen), where its layout puts it (a list lays its rows out in the next frame).
         internal static void Press(BuiltPlayer built, object control)
         {
-            var placed = (Component)control;
-            PlayerMenuTests.Place(placed);
             built.Frames(1);
-            placed.transform.SetAsLastSibling();
-            MouseInput.Click(placed, () => built.Frames(2));
+            MouseInput.Click((Component)control, () => built.Frames(2));
         }
 
         // The user opens the tool list with the current tool's button, scrolls it with the wheel
@@ -80,7 +68,6 @@ namespace Mellevo.Tests
             Press(built, tools.CurrentToolButton);
             if (scroll != 0)
             {
-                MouseInput.Front((Component)tools.ToolList);
                 MouseInput.Scroll((Component)tools.ToolList, scroll, () => built.Frames(2));
             }
             Press(built, tools.ToolList.Rows.Single(row => ((ToolList.ToolModel)row.Tags.MainTag).ToolData.Type == type).View.Root);
@@ -122,7 +109,6 @@ namespace Mellevo.Tests
             MouseInput.Click(center, MouseButtons.Right, frames);
             built.Frames(2);
             var accept = viewport.GetComponentsInChildren<MgButton>(true).Single(button => button.name == "AcceptButton");
-            MouseInput.Front(accept);
             MouseInput.Click(accept, frames);
             Assert.False(accept.gameObject.activeInHierarchy);
             MouseInput.Drag(viewport, center, center + new Vector2(Screen.width / 4f, 0), frames, MouseButtons.Right);
@@ -137,9 +123,8 @@ namespace Mellevo.Tests
             var body = Part(built, Body);
             var view = Aim(built, body);
 
-            // The tool is chosen from the tool list, and the view put back in front of it.
+            // The tool is chosen from the tool list.
             var tools = Choose(built, Tool.ToolType.Highlight);
-            MouseInput.Front(view);
             Click(built, view);
             Assert.True(body.IsHighlighted);
 
@@ -234,7 +219,7 @@ namespace Mellevo.Tests
             try
             {
                 ViewOnScreen(built);
-                Press(built, Option(Choose(built, Tool.ToolType.Screenshot), built.Resolve<ScreenshotToolHandler>(), 1));
+                Press(built, Option(Choose(built, Tool.ToolType.Screenshot, -3), built.Resolve<ScreenshotToolHandler>(), 1));
 
                 // As the player's screenshot button asks for one, with the saved choices.
                 var settings = new ScreenCaptureSettings(saved);
