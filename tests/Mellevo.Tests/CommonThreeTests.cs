@@ -61,14 +61,13 @@ namespace Mellevo.Tests
             return Array.Find(UnityEngine.Object.FindObjectsOfType<T>(), c => c.gameObject.name == name && c.gameObject.activeInHierarchy);
         }
 
-        // The user clicks the error screen's button with the mouse. Its blank canvas prefab is given
-        // what the art's has: the screen's size and the input's raycaster; the error scene's kernel
-        // ticks its input manager in the frames.
+        // The user clicks the error screen's button with the mouse where its layout puts it. Its
+        // blank canvas prefab is given what the art's has: the screen's size and the input's
+        // raycaster; the error scene's kernel ticks its input manager in the frames.
         internal static void Press(MgButton button)
         {
             var canvas = button.GetComponentsInParent<MgCanvas>().Last();
             MouseInput.OverScreen(Scene("CriticalErrorScene").Container, canvas);
-            MouseInput.Front(button);
             MouseInput.Click(button);
         }
 
