@@ -119,7 +119,7 @@ namespace ModestTree
 
         /// <summary>
         /// Copies the stream, telling the progress after each block: the bytes copied so far and
-        /// the source's length (null when the source cannot tell it).
+        /// the source's length (null when the source cannot tell it); a null onProgress is told nothing.
         /// </summary>
         public static async Task CopyToAsync(
             this Stream source, Stream destination, Action<long?, long?> onProgress, CancellationToken cancel)
@@ -129,13 +129,13 @@ namespace ModestTree
             long position = 0;
             int read;
 
-            onProgress(position, length);
+            onProgress?.Invoke(position, length);
 
             while ((read = await source.ReadAsync(buffer, 0, buffer.Length, cancel)) > 0)
             {
                 await destination.WriteAsync(buffer, 0, read, cancel);
                 position += read;
-                onProgress(position, length);
+                onProgress?.Invoke(position, length);
             }
         }
     }

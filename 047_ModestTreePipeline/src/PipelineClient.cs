@@ -228,6 +228,12 @@ namespace ModestTree.Pipeline
                 builder.InitializeContent(node.BindingKey, node.Content);
 
             var isValid = await builder.RunProcessToolchain(log, cancel, toolchain);
+            // The toolchain's final output is the production's main output, under its own key.
+            if (isValid && builder.OutputBinding.IsPath)
+            {
+                builder.OutputKeys.Add(builder.ProductionKey);
+                builder.PathsTable[builder.ProductionKey] = await builder.OutputContent.GetFileFullPath(log, cancel);
+            }
             var production = CreateProduction(builder, node, toolchain, isValid, usage);
             if (isValid && value == null)
                 _productionCache.EndBuild(item, production, PathUtil.GetFileOrDirectorySize(item.WorkingPath));

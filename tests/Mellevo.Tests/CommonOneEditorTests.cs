@@ -60,6 +60,21 @@ namespace Mellevo.Tests
             return workspace;
         }
 
+        // The workspace with the editor's pipeline over its scene settings' project, as the editor
+        // installs it.
+        static DiContainer InstallPipelineWorkspace(string project)
+        {
+            var workspace = InstallWorkspace();
+            ProductSceneSettingsInstaller.Install(workspace);
+            workspace.Bind<INativeFileBrowser>().To<MockFileBrowser>().AsSingle();
+            TalsalioPipelineInstaller.Install(workspace, null, true);
+            var settings = workspace.Resolve<ProductSceneSettings>();
+            settings.Project.FileSystemProjectPath = project;
+            settings.Pipeline.ProjectKey = "0b6f2a3c-51d4-4e1a-9a52-7d2f3c1e8a10";
+            settings.Pipeline.ProjectTempPath = project + "-temp";
+            return workspace;
+        }
+
         // The window manager lays its windows out on the window canvas from the root window, as
         // the editor's layout initializer (the editor product's) gives them; the canvas has its
         // prefab's raycaster and the screen's size (art not here).
@@ -207,15 +222,7 @@ namespace Mellevo.Tests
             var project = Path.Combine(Path.GetTempPath(), "editor-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(project, "Scripts"));
             File.WriteAllText(Path.Combine(project, "notes.txt"), "first lesson");
-            var workspace = InstallWorkspace();
-            // The editor's pipeline over its scene settings' project, as the editor installs it.
-            ProductSceneSettingsInstaller.Install(workspace);
-            workspace.Bind<INativeFileBrowser>().To<MockFileBrowser>().AsSingle();
-            TalsalioPipelineInstaller.Install(workspace, null, true);
-            var settings = workspace.Resolve<ProductSceneSettings>();
-            settings.Project.FileSystemProjectPath = project;
-            settings.Pipeline.ProjectKey = "0b6f2a3c-51d4-4e1a-9a52-7d2f3c1e8a10";
-            settings.Pipeline.ProjectTempPath = project + "-temp";
+            var workspace = InstallPipelineWorkspace(project);
             var pipeline = workspace.Resolve<PipelineWrapper>();
             var context = SynchronizationContext.Current;
             // The workspace's kernel starts its services before its frames.
@@ -266,6 +273,61 @@ namespace Mellevo.Tests
                 }
                 pipeline.Dispose();
                 // The frames took this thread's synchronization context.
+                SynchronizationContext.SetSynchronizationContext(context);
+                Directory.Delete(project, true);
+                Directory.Delete(project + "-temp", true);
+            }
+        }
+
+        [Fact]
+        public async Task AFileConvertedIntoAFolderChosenInTheFileBrowserIsWrittenThereWithItsMeta()
+        {
+            var project = Path.Combine(Path.GetTempPath(), "editor-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(project, "Converted"));
+            var workspace = InstallPipelineWorkspace(project);
+            var pipeline = workspace.Resolve<PipelineWrapper>();
+            pipeline.Facade.MetaUtil.SerializeToXml("Value", PipelinePlatforms.Pc).Save(Path.Combine(project, "fleet.platforms"));
+            var context = SynchronizationContext.Current;
+            workspace.Resolve<InitializableManager>().Initialize();
+            OnScreen(workspace, workspace.Resolve<WindowStack>());
+            MgList list = null;
+            try
+            {
+                await pipeline.Facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+                var fleet = pipeline.MetaRoot.FindPath("fleet.platforms");
+
+                // The file's Convert To command asks for its folder in the file browser, where the
+                // user clicks the Converted folder's row and Select.
+                Frame(workspace);
+                var convert = pipeline.Facade.GetCommands(new[] { fleet }, PipelinePlatforms.Pc)
+                    .Single(x => x.Binding.DisplayName == "Convert To/.platforms")
+                    .RunCommand(new PipelineLog(), CancellationToken.None);
+                for (var frame = 0; frame < 100 && list == null; frame++)
+                {
+                    Frame(workspace);
+                    list = UnityEngine.Object.FindObjectsOfType<MgList>().SingleOrDefault(x => x.name == "FileList");
+                }
+                Frame(workspace);
+                PlayerMenuTests.Place((Component)list.ContentPanel);
+                Frame(workspace);
+                Press(workspace, (Component)list.Rows.Single(x => ((FileBrowserPopup.RowController)x.Tags.MainTag).FileEntry.FileName == "Converted").View.Root);
+                Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
+                for (var frame = 0; frame < 100 && !convert.IsCompleted; frame++)
+                {
+                    Frame(workspace);
+                }
+
+                Assert.True(convert.IsCompletedSuccessfully);
+                Assert.True(File.Exists(Path.Combine(project, "Converted", "fleet.platforms")));
+                Assert.True(File.Exists(Path.Combine(project, "Converted", "fleet.platforms.mtmeta")));
+            }
+            finally
+            {
+                if (list != null)
+                {
+                    UnityEngine.Object.Destroy(list.transform.root.gameObject);
+                }
+                pipeline.Dispose();
                 SynchronizationContext.SetSynchronizationContext(context);
                 Directory.Delete(project, true);
                 Directory.Delete(project + "-temp", true);

@@ -245,7 +245,7 @@ namespace Mellevo.Tests
         }
 
         // A ".list" file names other lists of the project, one a line: its production depends on
-        // each (processed as a list) and exports its text.
+        // each (processed as a list) and gives its text as its output.
         public class ListProcessor : PipelineCallProcessor
         {
             protected override bool TrackDependency => false;
@@ -257,8 +257,7 @@ namespace Mellevo.Tests
                 {
                     Builder.CreateDependency(MetaNode.Tree.RootNode.FindPath(line), BindingKey.FromExtension(".list"));
                 }
-                await Builder.ExportAllText(log, cancel, InputFileName + ".txt", text);
-                return Input;
+                return await Builder.WriteAllText(log, cancel, InputFileName, text);
             }
         }
 
