@@ -39,6 +39,7 @@ namespace ModestTree.Mellevo
             Container.BindPropertyEditorAndEditType<IntVector2Editor, IntVector2>();
             Container.BindPropertyEditorAndEditType<Vector2Editor, Vector2>();
             Container.BindPropertyEditorAndEditType<QuaternionEditor, Quaternion>();
+            Container.BindPropertyEditorAndEditType<ColorPropertyEditor, Color>();
 
             Container.BindPropertyEditor<NullableValuePropertyEditor>();
             // Binding the open generic Nullable<> lets this editor cover nullable forms of value

@@ -184,7 +184,12 @@ namespace ModestTree.Dalrelor
             AllControlEvents.MouseDown += args =>
             {
                 var down = new MgPointerDownArgs();
-                if (IsFirstOffer(args) && RaisePointer(down, MgControlEventsEnum.PointerDown, args, args.Button, GetEventBubbleChain()))
+                if (!IsFirstOffer(args))
+                {
+                    return;
+                }
+                DeselectIfSelectionChanged(GetEventBubbleChain());
+                if (RaisePointer(down, MgControlEventsEnum.PointerDown, args, args.Button, GetEventBubbleChain()))
                 {
                     var eventData = (Internal.IPointerEventData)down.RawEventData;
                     if (eventData.pendingDrag)
@@ -224,6 +229,19 @@ namespace ModestTree.Dalrelor
                 _dragEnterChain.Clear();
             };
             AllControlEvents.DragDrop += args => RaiseUsable(args, DragArgs(new MgDragDropEventArgs(), args), MgControlEventsEnum.DragDestDrop, args.Button, args.Use);
+        }
+
+        // As the engine's input module does before a press goes out: a press off the selected
+        // object (on another control, a button, or nothing) clears the engine's selection, so the
+        // selected input field's edit ends; a selectable pressed then takes the selection itself.
+        static void DeselectIfSelectionChanged(EventBubbleChain chain)
+        {
+            var over = chain.Count > 0 ? chain[0].gameObject : null;
+            var handler = over != null ? over.GetComponentInParent<ISelectHandler>() as Component : null;
+            if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != (handler != null ? handler.gameObject : null))
+            {
+                EventSystem.current.SetSelectedGameObject(null);
+            }
         }
 
         // A click taken by an object out from the control it was offered to (a button over its

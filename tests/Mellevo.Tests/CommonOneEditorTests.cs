@@ -139,6 +139,9 @@ namespace Mellevo.Tests
 
             [EditProperty]
             public UndoableList<Hinge> Hinges;
+
+            [EditProperty]
+            public Color Paint;
         }
 
         [Fact]
@@ -152,7 +155,7 @@ namespace Mellevo.Tests
             workspace.Bind<IUserComplexityProvider>().To<DummyComplexityProvider>().AsSingle();
             // The dock and its window menu on the window canvas, in 009's own layout of them.
             workspace.BindInterfacesTo<WindowLayoutInitializerDockRootAndMenu>().AsSingle();
-            var gate = new Gate { Width = 4, Label = "Side", Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>() };
+            var gate = new Gate { Width = 4, Label = "Side", Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>(), Paint = new Color(0.2f, 0.4f, 0.6f) };
             workspace.Resolve<InitializableManager>().Initialize();
             MouseInput.OverScreen(workspace, workspace.ResolveId<MgCanvas>("WindowCanvas"));
             var posted = new List<string>();
@@ -185,8 +188,19 @@ namespace Mellevo.Tests
                 Assert.Equal("Hinges", Named("txt_Title").text);
                 Assert.Equal("0 Items", Named("txt_Count").text);
 
+                // The colour's swatch shows it; a click on it opens the picker on that colour.
+                Press(workspace, panel.GetComponentsInChildren<MgImage>().Single(x => x.color == gate.Paint));
+                var picker = UnityEngine.Object.FindObjectsOfType<AdvancedColorPicker.ColorPicker>().Single();
+                Assert.Equal(gate.Paint, picker.CurrentColor);
+                // A click beside the picker closes it; the window manager lays the dock out again
+                // (off the screen here).
+                Press(workspace, picker.transform.root.GetComponentsInChildren<MgMonoControl>().Single(x => x.name == "Clickblocker"));
+                Frame(workspace);
+                PlayerMenuTests.Place(panel.transform);
+
                 // The user types a width and a label into their fields, each taken when the field
-                // loses focus.
+                // loses focus: to the next field, or to a button pressed (text that is no number
+                // then gives way to the value).
                 MgInputField Field(string shown) => panel.GetComponentsInChildren<MgInputField>().Single(x => x.text == shown);
                 var width = Field("4");
                 var label = Field("Side");
@@ -195,9 +209,12 @@ namespace Mellevo.Tests
                 Press(workspace, label);
                 Assert.Equal(7, gate.Width);
                 label.SetTextModified("Front");
+                Press(workspace, width);
+                Assert.Equal("Front", gate.Label);
+                width.SetTextModified("seven");
                 var add = panel.GetComponentsInChildren<MgButton>().Single(x => x.name == "btn_Add");
                 Press(workspace, add);
-                Assert.Equal("Front", gate.Label);
+                Assert.Equal("7", width.text);
                 Assert.IsType<Hinge>(gate.Hinges.Single());
                 Assert.Equal("1 Items", Named("txt_Count").text);
 
