@@ -194,6 +194,16 @@ namespace ModestTree.Mellevo
         }
 
         /// <summary>
+        /// The tree's rows give their views back before base.Dispose destroys the view that holds
+        /// them, as the file browser's do, so the next popup builds its tree afresh.
+        /// </summary>
+        public override void Dispose()
+        {
+            _view.AssetTreeList.ClearRows();
+            base.Dispose();
+        }
+
+        /// <summary>
         /// Every tree row's main tag is expected to be an AssetTreeRowModel.
         /// </summary>
         private void OnViewAttached(IMgTreeListRowModel rowModel)

@@ -360,28 +360,34 @@ namespace Mellevo.Tests
             var door = new object();
             var window = new object();
             var picked = new List<object>();
-            // A caller asks for an asset through the handler and fills the popup's tree.
-            var popup = workspace.Resolve<AssetSelectionPopupHandler>().ShowTreeListSelectionPopup();
-            popup.ResultStream.Subscribe(picked.Add);
-            popup.AddAssetToTreeList(null, door, "Door");
-            popup.AddAssetToTreeList(null, window, "Window");
-            var tree = (MgTreeList)popup.PopupBody.GetComponentsInChildren<IMgTreeList>().Single();
             try
             {
-                // The window manager lays the popup out and the tree shows its rows.
-                Frame(workspace);
-                PlayerMenuTests.Place((Component)tree.ContentPanel);
-                Frame(workspace);
-                // The user clicks the door's row, on its label.
-                var row = tree.Rows.Single(x => ((AssetSelectionPopup.AssetTreeRowModel)x.Tags.MainTag).Asset == door);
-                Press(workspace, row.View.Registry.Get<MgText>("txt_label2"));
-                Press(workspace, popup.PopupBody.GetComponentsInChildren<MgButton>().Single(x => x.name == "SelectButton"));
+                // A caller asks for an asset through the handler, fills the popup's tree and closes
+                // the popup on its answer. Asked again, it opens again.
+                for (var time = 0; time < 2; time++)
+                {
+                    var popup = workspace.Resolve<AssetSelectionPopupHandler>().ShowTreeListSelectionPopup();
+                    popup.ResultStream.Subscribe(asset => { picked.Add(asset); popup.Close(true); });
+                    popup.AddAssetToTreeList(null, door, "Door");
+                    popup.AddAssetToTreeList(null, window, "Window");
+                    var tree = (MgTreeList)popup.PopupBody.GetComponentsInChildren<IMgTreeList>().Single();
 
-                Assert.Equal(new[] { door }, picked);
+                    // The window manager lays the popup out and the tree shows its rows.
+                    Frame(workspace);
+                    PlayerMenuTests.Place((Component)tree.ContentPanel);
+                    Frame(workspace);
+                    // The user clicks the door's row, on its label.
+                    var row = tree.Rows.Single(x => ((AssetSelectionPopup.AssetTreeRowModel)x.Tags.MainTag).Asset == door);
+                    Press(workspace, row.View.Registry.Get<MgText>("txt_label2"));
+                    Press(workspace, popup.PopupBody.GetComponentsInChildren<MgButton>().Single(x => x.name == "SelectButton"));
+                    Frame(workspace);
+                }
+
+                Assert.Equal(new[] { door, door }, picked);
             }
             finally
             {
-                UnityEngine.Object.Destroy(tree.transform.root.gameObject);
+                UnityEngine.Object.Destroy(workspace.ResolveId<MgCanvas>("WindowCanvas").gameObject);
             }
         }
     }

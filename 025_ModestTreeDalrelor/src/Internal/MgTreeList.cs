@@ -1064,10 +1064,12 @@ namespace ModestTree.Dalrelor
 
                 // The view is detached while _owner is still set, because ViewFactory falls back
                 // to the owner's factory. SetDefaults clears _owner last, which is also why
-                // SetDirty is called before it.
+                // SetDirty is called before it. Its listeners hear it, as when a clipped row's
+                // view is detached, before the row is removed.
                 if (View != null)
                 {
                     DetachView();
+                    _owner._viewDetachedStream.OnNext(this);
                 }
 
                 _disposables.Flush();
