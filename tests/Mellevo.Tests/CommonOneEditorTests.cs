@@ -60,6 +60,21 @@ namespace Mellevo.Tests
             return workspace;
         }
 
+        // The workspace with the editor's pipeline over its scene settings' project, as the editor
+        // installs it.
+        static DiContainer InstallPipelineWorkspace(string project)
+        {
+            var workspace = InstallWorkspace();
+            ProductSceneSettingsInstaller.Install(workspace);
+            workspace.Bind<INativeFileBrowser>().To<MockFileBrowser>().AsSingle();
+            TalsalioPipelineInstaller.Install(workspace, null, true);
+            var settings = workspace.Resolve<ProductSceneSettings>();
+            settings.Project.FileSystemProjectPath = project;
+            settings.Pipeline.ProjectKey = "0b6f2a3c-51d4-4e1a-9a52-7d2f3c1e8a10";
+            settings.Pipeline.ProjectTempPath = project + "-temp";
+            return workspace;
+        }
+
         // The window manager lays its windows out on the window canvas from the root window, as
         // the editor's layout initializer (the editor product's) gives them; the canvas has its
         // prefab's raycaster and the screen's size (art not here).
@@ -124,6 +139,9 @@ namespace Mellevo.Tests
 
             [EditProperty]
             public UndoableList<Hinge> Hinges;
+
+            [EditProperty]
+            public Color Paint;
         }
 
         [Fact]
@@ -137,7 +155,7 @@ namespace Mellevo.Tests
             workspace.Bind<IUserComplexityProvider>().To<DummyComplexityProvider>().AsSingle();
             // The dock and its window menu on the window canvas, in 009's own layout of them.
             workspace.BindInterfacesTo<WindowLayoutInitializerDockRootAndMenu>().AsSingle();
-            var gate = new Gate { Width = 4, Label = "Side", Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>() };
+            var gate = new Gate { Width = 4, Label = "Side", Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>(), Paint = new Color(0.2f, 0.4f, 0.6f) };
             workspace.Resolve<InitializableManager>().Initialize();
             MouseInput.OverScreen(workspace, workspace.ResolveId<MgCanvas>("WindowCanvas"));
             var posted = new List<string>();
@@ -170,8 +188,19 @@ namespace Mellevo.Tests
                 Assert.Equal("Hinges", Named("txt_Title").text);
                 Assert.Equal("0 Items", Named("txt_Count").text);
 
+                // The colour's swatch shows it; a click on it opens the picker on that colour.
+                Press(workspace, panel.GetComponentsInChildren<MgImage>().Single(x => x.color == gate.Paint));
+                var picker = UnityEngine.Object.FindObjectsOfType<AdvancedColorPicker.ColorPicker>().Single();
+                Assert.Equal(gate.Paint, picker.CurrentColor);
+                // A click beside the picker closes it; the window manager lays the dock out again
+                // (off the screen here).
+                Press(workspace, picker.transform.root.GetComponentsInChildren<MgMonoControl>().Single(x => x.name == "Clickblocker"));
+                Frame(workspace);
+                PlayerMenuTests.Place(panel.transform);
+
                 // The user types a width and a label into their fields, each taken when the field
-                // loses focus.
+                // loses focus: to the next field, or to a button pressed (text that is no number
+                // then gives way to the value).
                 MgInputField Field(string shown) => panel.GetComponentsInChildren<MgInputField>().Single(x => x.text == shown);
                 var width = Field("4");
                 var label = Field("Side");
@@ -180,9 +209,12 @@ namespace Mellevo.Tests
                 Press(workspace, label);
                 Assert.Equal(7, gate.Width);
                 label.SetTextModified("Front");
+                Press(workspace, width);
+                Assert.Equal("Front", gate.Label);
+                width.SetTextModified("seven");
                 var add = panel.GetComponentsInChildren<MgButton>().Single(x => x.name == "btn_Add");
                 Press(workspace, add);
-                Assert.Equal("Front", gate.Label);
+                Assert.Equal("7", width.text);
                 Assert.IsType<Hinge>(gate.Hinges.Single());
                 Assert.Equal("1 Items", Named("txt_Count").text);
 
@@ -207,15 +239,7 @@ namespace Mellevo.Tests
             var project = Path.Combine(Path.GetTempPath(), "editor-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(project, "Scripts"));
             File.WriteAllText(Path.Combine(project, "notes.txt"), "first lesson");
-            var workspace = InstallWorkspace();
-            // The editor's pipeline over its scene settings' project, as the editor installs it.
-            ProductSceneSettingsInstaller.Install(workspace);
-            workspace.Bind<INativeFileBrowser>().To<MockFileBrowser>().AsSingle();
-            TalsalioPipelineInstaller.Install(workspace, null, true);
-            var settings = workspace.Resolve<ProductSceneSettings>();
-            settings.Project.FileSystemProjectPath = project;
-            settings.Pipeline.ProjectKey = "0b6f2a3c-51d4-4e1a-9a52-7d2f3c1e8a10";
-            settings.Pipeline.ProjectTempPath = project + "-temp";
+            var workspace = InstallPipelineWorkspace(project);
             var pipeline = workspace.Resolve<PipelineWrapper>();
             var context = SynchronizationContext.Current;
             // The workspace's kernel starts its services before its frames.
@@ -273,6 +297,61 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public async Task AFileConvertedIntoAFolderChosenInTheFileBrowserIsWrittenThereWithItsMeta()
+        {
+            var project = Path.Combine(Path.GetTempPath(), "editor-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(project, "Converted"));
+            var workspace = InstallPipelineWorkspace(project);
+            var pipeline = workspace.Resolve<PipelineWrapper>();
+            pipeline.Facade.MetaUtil.SerializeToXml("Value", PipelinePlatforms.Pc).Save(Path.Combine(project, "fleet.platforms"));
+            var context = SynchronizationContext.Current;
+            workspace.Resolve<InitializableManager>().Initialize();
+            OnScreen(workspace, workspace.Resolve<WindowStack>());
+            MgList list = null;
+            try
+            {
+                await pipeline.Facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+                var fleet = pipeline.MetaRoot.FindPath("fleet.platforms");
+
+                // The file's Convert To command asks for its folder in the file browser, where the
+                // user clicks the Converted folder's row and Select.
+                Frame(workspace);
+                var convert = pipeline.Facade.GetCommands(new[] { fleet }, PipelinePlatforms.Pc)
+                    .Single(x => x.Binding.DisplayName == "Convert To/.platforms")
+                    .RunCommand(new PipelineLog(), CancellationToken.None);
+                for (var frame = 0; frame < 100 && list == null; frame++)
+                {
+                    Frame(workspace);
+                    list = UnityEngine.Object.FindObjectsOfType<MgList>().SingleOrDefault(x => x.name == "FileList");
+                }
+                Frame(workspace);
+                PlayerMenuTests.Place((Component)list.ContentPanel);
+                Frame(workspace);
+                Press(workspace, (Component)list.Rows.Single(x => ((FileBrowserPopup.RowController)x.Tags.MainTag).FileEntry.FileName == "Converted").View.Root);
+                Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
+                for (var frame = 0; frame < 100 && !convert.IsCompleted; frame++)
+                {
+                    Frame(workspace);
+                }
+
+                Assert.True(convert.IsCompletedSuccessfully);
+                Assert.True(File.Exists(Path.Combine(project, "Converted", "fleet.platforms")));
+                Assert.True(File.Exists(Path.Combine(project, "Converted", "fleet.platforms.mtmeta")));
+            }
+            finally
+            {
+                if (list != null)
+                {
+                    UnityEngine.Object.Destroy(list.transform.root.gameObject);
+                }
+                pipeline.Dispose();
+                SynchronizationContext.SetSynchronizationContext(context);
+                Directory.Delete(project, true);
+                Directory.Delete(project + "-temp", true);
+            }
+        }
+
+        [Fact]
         public void AnAssetIsPickedFromTheAssetSelectionPopupByClickingItsTreeRow()
         {
             var workspace = InstallWorkspace();
@@ -281,28 +360,34 @@ namespace Mellevo.Tests
             var door = new object();
             var window = new object();
             var picked = new List<object>();
-            // A caller asks for an asset through the handler and fills the popup's tree.
-            var popup = workspace.Resolve<AssetSelectionPopupHandler>().ShowTreeListSelectionPopup();
-            popup.ResultStream.Subscribe(picked.Add);
-            popup.AddAssetToTreeList(null, door, "Door");
-            popup.AddAssetToTreeList(null, window, "Window");
-            var tree = (MgTreeList)popup.PopupBody.GetComponentsInChildren<IMgTreeList>().Single();
             try
             {
-                // The window manager lays the popup out and the tree shows its rows.
-                Frame(workspace);
-                PlayerMenuTests.Place((Component)tree.ContentPanel);
-                Frame(workspace);
-                // The user clicks the door's row, on its label.
-                var row = tree.Rows.Single(x => ((AssetSelectionPopup.AssetTreeRowModel)x.Tags.MainTag).Asset == door);
-                Press(workspace, row.View.Registry.Get<MgText>("txt_label2"));
-                Press(workspace, popup.PopupBody.GetComponentsInChildren<MgButton>().Single(x => x.name == "SelectButton"));
+                // A caller asks for an asset through the handler, fills the popup's tree and closes
+                // the popup on its answer. Asked again, it opens again.
+                for (var time = 0; time < 2; time++)
+                {
+                    var popup = workspace.Resolve<AssetSelectionPopupHandler>().ShowTreeListSelectionPopup();
+                    popup.ResultStream.Subscribe(asset => { picked.Add(asset); popup.Close(true); });
+                    popup.AddAssetToTreeList(null, door, "Door");
+                    popup.AddAssetToTreeList(null, window, "Window");
+                    var tree = (MgTreeList)popup.PopupBody.GetComponentsInChildren<IMgTreeList>().Single();
 
-                Assert.Equal(new[] { door }, picked);
+                    // The window manager lays the popup out and the tree shows its rows.
+                    Frame(workspace);
+                    PlayerMenuTests.Place((Component)tree.ContentPanel);
+                    Frame(workspace);
+                    // The user clicks the door's row, on its label.
+                    var row = tree.Rows.Single(x => ((AssetSelectionPopup.AssetTreeRowModel)x.Tags.MainTag).Asset == door);
+                    Press(workspace, row.View.Registry.Get<MgText>("txt_label2"));
+                    Press(workspace, popup.PopupBody.GetComponentsInChildren<MgButton>().Single(x => x.name == "SelectButton"));
+                    Frame(workspace);
+                }
+
+                Assert.Equal(new[] { door, door }, picked);
             }
             finally
             {
-                UnityEngine.Object.Destroy(tree.transform.root.gameObject);
+                UnityEngine.Object.Destroy(workspace.ResolveId<MgCanvas>("WindowCanvas").gameObject);
             }
         }
     }
