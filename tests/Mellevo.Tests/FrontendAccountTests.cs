@@ -152,11 +152,11 @@ namespace Mellevo.Tests
         {
             using var run = new FrontendRun();
             FrontendRun.Click(run.Find<MgButton>("ForgotPasswordButton", "LoginScreen"));
-            FrontendRun.Click(run.Find<MgInputField>("EmailField", "PasswordResetScreen"));
-            KeyboardInput.Type("alice@example.com");
+            run.Find<MgInputField>("EmailField", "PasswordResetScreen").SetTextModified("alice@example.com");
             FrontendRun.Click(run.Find<MgButton>("ResetPasswordButton", "PasswordResetScreen"));
 
             Assert.StartsWith("Request sent to alice@example.com.", run.Find<MgText>("EmailSentText", "PasswordResetScreen").Text);
+            Assert.Null(FrontendRun.Shown<MgInputField>("EmailField", "PasswordResetScreen"));
             Assert.Contains(run.Servers.MailTo("alice@example.com"), mail => mail.Contains("password reset"));
             FrontendRun.Click(run.Find<MgButton>("ReturnButton", "PasswordResetScreen"));
             run.Find<MgButton>("LoginButton", "LoginScreen");
