@@ -340,12 +340,13 @@ namespace ModestTree.Mellevo.Explorer
             while (true)
             {
                 SetInteractableState(true);
-                SetStatusText();
 
                 var backTask = _backStream.First().AsTask();
                 var loginTask = _loginStream.First().AsTask();
                 var result = await Task.WhenAny(backTask, loginTask);
                 token.ThrowIfCancellationRequested();
+                // The last message stays shown until the user's next press.
+                SetStatusText();
 
                 if (result == backTask)
                 {
