@@ -89,12 +89,18 @@ namespace ModestTree.DorriZa
                 rowObj.transform.SetParent(_backdrop.RectTransform, false);
                 var button = rowObj.AddComponent<MgButton>();
                 button.interactable = item.IsEnabled;
+                // Positions are the canvas's, from its bottom-left corner; a row hangs from its
+                // top-left corner.
+                button.RectTransform.anchorMin = button.RectTransform.anchorMax = Vector2.zero;
+                button.RectTransform.pivot = new Vector2(0, 1);
                 button.RectTransform.anchoredPosition = position;
                 button.RectTransform.sizeDelta = new Vector2(ColumnWidth, RowHeight);
 
                 var labelObj = new GameObject("Label");
                 labelObj.transform.SetParent(rowObj.transform, false);
-                labelObj.AddComponent<MgText>().text = item.Children.Count > 0 ? item.Text + " >" : item.Text;
+                var label = labelObj.AddComponent<MgText>();
+                label.text = item.Children.Count > 0 ? item.Text + " >" : item.Text;
+                label.RectTransform.FillToParent();
 
                 var columnNextToRow = position + new Vector2(ColumnWidth, 0);
                 button.Events.ControlPress

@@ -178,7 +178,7 @@ namespace ModestTree.Dalrelor
                 // LayoutPriority.
                 _layoutRebuildQueue.Sort(s_SortLayoutFunction);
 
-                for (var i = (int) MgCanvasUpdate.Layout; i <= (int) MgCanvasUpdate.PostLayout; ++i)
+                for (var i = (int) MgCanvasUpdate.Prelayout; i <= (int) MgCanvasUpdate.PostLayout; ++i)
                 {
                     var executing = (MgCanvasUpdate) i;
 

@@ -20,6 +20,7 @@ namespace ModestTree
         /// <summary>
         /// Places the rect horizontally: the given edge lies offset from the anchor (Left and
         /// Center measure rightwards, Right and CenterInverse leftwards) and the rect is size wide.
+        /// A centred or stretched rect measures from the parent's side that the edge names.
         /// </summary>
         public void SetRect(HorzAnchor anchor, HorzEdge edge, float offset, float size)
         {
@@ -31,7 +32,7 @@ namespace ModestTree
                 case HorzAnchor.Right: anchorMin = anchorMax = 1; break;
                 default: anchorMin = 0; anchorMax = 1; break;
             }
-            var reference = anchor == HorzAnchor.Stretch || anchor == HorzAnchor.Proportional
+            var reference = anchor == HorzAnchor.Stretch || anchor == HorzAnchor.Proportional || anchor == HorzAnchor.Center
                 ? (edge == HorzEdge.Right ? 1 : edge == HorzEdge.Left ? 0 : 0.5f)
                 : anchorMin;
             SetAxis(0, anchor == HorzAnchor.Proportional, anchorMin, anchorMax,
@@ -39,8 +40,12 @@ namespace ModestTree
         }
 
         /// <summary>
-        /// Places the rect vertically: the given edge lies offset from the anchor (Bottom and
-        /// Center measure upwards, Top and CenterInverse downwards) and the rect is size high.
+        /// Places the rect vertically and size high: the given edge lies offset from the parent's
+        /// side of that name (Bottom measures up from its bottom, Top down from its top); a centred
+        /// edge lies offset from the anchor, or from the middle of a centred or stretched rect
+        /// (Center upwards, CenterInverse downwards). Rows laid out against their anchor alone,
+        /// with no parent size (MgTreeList's, MgList's), lie inside from a top or bottom anchor,
+        /// whichever of the two edges is named.
         /// </summary>
         public void SetRect(VertAnchor anchor, VertEdge edge, float offset, float size)
         {
@@ -52,8 +57,13 @@ namespace ModestTree
                 case VertAnchor.Top: anchorMin = anchorMax = 1; break;
                 default: anchorMin = 0; anchorMax = 1; break;
             }
-            var reference = anchor == VertAnchor.Stretch || anchor == VertAnchor.Proportional
-                ? (edge == VertEdge.Top ? 1 : edge == VertEdge.Bottom ? 0 : 0.5f)
+            var sideEdge = edge == VertEdge.Top || edge == VertEdge.Bottom;
+            if (ParentSize.y == 0 && sideEdge && (anchor == VertAnchor.Top || anchor == VertAnchor.Bottom))
+            {
+                edge = anchor == VertAnchor.Top ? VertEdge.Top : VertEdge.Bottom;
+            }
+            var reference = sideEdge ? (edge == VertEdge.Top ? 1 : 0)
+                : anchor == VertAnchor.Stretch || anchor == VertAnchor.Proportional ? 0.5f
                 : anchorMin;
             SetAxis(1, anchor == VertAnchor.Proportional, anchorMin, anchorMax,
                 EdgeStart(reference * ParentSize.y, (int)edge, offset, size), size);
