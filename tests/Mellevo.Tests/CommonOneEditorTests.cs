@@ -72,22 +72,12 @@ namespace Mellevo.Tests
             windows.RootWindow = root;
         }
 
-        // The user clicks the control with the mouse where the layouts put it, in front and drawn
-        // (MouseInput.Front); the global container's input manager and the workspace tick in each
-        // frame.
+        // The user clicks the control with the mouse where the layouts put it; the global
+        // container's input manager and the workspace tick in each frame.
         static void Press(DiContainer workspace, Component control)
         {
-            MouseInput.Front(control);
             Frame(workspace);
             MouseInput.Click(control, () => Frame(workspace));
-        }
-
-        // The dock lays its tab groups' parts off the screen here: the panels the control lies in
-        // are given their canvas's place (PlayerMenuTests.Place) before it is clicked.
-        static void PressInDock(DiContainer workspace, Component control)
-        {
-            PlayerMenuTests.Place(control);
-            Press(workspace, control);
         }
 
         static void Frame(DiContainer workspace)
@@ -151,7 +141,7 @@ namespace Mellevo.Tests
                 // The user adds the tab from the dock's add-tab button (on the image its layout puts
                 // over it) and the menu's Properties row.
                 Frame(workspace);
-                PressInDock(workspace, dock.ContentPanel.GetComponentsInChildren<MgImage>().Single(x => x.name == "img_AddButton"));
+                Press(workspace, dock.ContentPanel.GetComponentsInChildren<MgImage>().Single(x => x.name == "img_AddButton"));
                 // The menu opens in the next frames (the add-tab handler queues the click, its menu
                 // runs as a coroutine).
                 Frame(workspace);
@@ -164,7 +154,6 @@ namespace Mellevo.Tests
 
                 workspace.Resolve<SelectionManager>().ToggleSelected(gate);
                 var panel = tab.TryGetFocusControl().gameObject;
-                PlayerMenuTests.Place(panel.transform);
                 Frame(workspace);
                 MgText Named(string name) => panel.GetComponentsInChildren<MgText>().Single(x => x.name == name);
                 Assert.Equal("Hinges", Named("txt_Title").text);
@@ -239,11 +228,7 @@ namespace Mellevo.Tests
                     FileBrowserPopup.FileBrowserEntry Entry(IMgListRowModel row) => ((FileBrowserPopup.RowController)row.Tags.MainTag).FileEntry;
                     Assert.Equal(new[] { "Scripts", "notes.txt" }, rows.Select(x => Entry(x).FileName));
 
-                    // The window manager lays the popup out on the screen. Its plainest layout leaves
-                    // the list's content one row high: the art gives it the popup's room, where the
-                    // list shows its rows.
-                    Frame(workspace);
-                    PlayerMenuTests.Place((Component)list.ContentPanel);
+                    // The window manager lays the popup out on the screen.
                     Frame(workspace);
                     Press(workspace, (Component)rows.Single(x => Entry(x).FileName == "notes.txt").View.Root);
                     Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
@@ -289,9 +274,8 @@ namespace Mellevo.Tests
             var tree = (MgTreeList)popup.PopupBody.GetComponentsInChildren<IMgTreeList>().Single();
             try
             {
-                // The window manager lays the popup out and the tree shows its rows.
+                // The window manager lays the popup out, and the tree shows its rows in the next frame.
                 Frame(workspace);
-                PlayerMenuTests.Place((Component)tree.ContentPanel);
                 Frame(workspace);
                 // The user clicks the door's row, on its label.
                 var row = tree.Rows.Single(x => ((AssetSelectionPopup.AssetTreeRowModel)x.Tags.MainTag).Asset == door);

@@ -121,10 +121,9 @@ namespace Mellevo.Tests
                 Assert.Contains(tabs.AllTabs, tab => tab.Window == map && tab.Label.Text == "Map");
 
                 // The user closes the notes with a mouse click on its tab's close button, on the image
-                // the button's layout puts over it (the tab well given its canvas's place).
+                // the button's layout puts over it.
                 var close = tabs.AllTabs.Single(tab => tab.Window == notes).CloseButton;
                 var image = close.GetComponentsInChildren<MgImage>().Single(x => x.name == "img_CloseBackground");
-                PlayerMenuTests.Place(image);
                 MouseInput.Click(image, () =>
                 {
                     UnityEngine.PlayerLoop.RunFrame();
