@@ -89,22 +89,12 @@ namespace Mellevo.Tests
             windows.RootWindow = root;
         }
 
-        // The user clicks the control with the mouse where the layouts put it, in front and drawn
-        // (MouseInput.Front); the global container's input manager and the workspace tick in each
-        // frame.
+        // The user clicks the control with the mouse where the layouts put it; the global
+        // container's input manager and the workspace tick in each frame.
         static void Press(DiContainer workspace, Component control)
         {
-            MouseInput.Front(control);
             Frame(workspace);
             MouseInput.Click(control, () => Frame(workspace));
-        }
-
-        // The dock lays its tab groups' parts off the screen here: the panels the control lies in
-        // are given their canvas's place (PlayerMenuTests.Place) before it is clicked.
-        static void PressInDock(DiContainer workspace, Component control)
-        {
-            PlayerMenuTests.Place(control);
-            Press(workspace, control);
         }
 
         static void Frame(DiContainer workspace)
@@ -171,7 +161,7 @@ namespace Mellevo.Tests
                 // The user adds the tab from the dock's add-tab button (on the image its layout puts
                 // over it) and the menu's Properties row.
                 Frame(workspace);
-                PressInDock(workspace, dock.ContentPanel.GetComponentsInChildren<MgImage>().Single(x => x.name == "img_AddButton"));
+                Press(workspace, dock.ContentPanel.GetComponentsInChildren<MgImage>().Single(x => x.name == "img_AddButton"));
                 // The menu opens in the next frames (the add-tab handler queues the click, its menu
                 // runs as a coroutine).
                 Frame(workspace);
@@ -184,7 +174,6 @@ namespace Mellevo.Tests
 
                 workspace.Resolve<SelectionManager>().ToggleSelected(gate);
                 var panel = tab.TryGetFocusControl().gameObject;
-                PlayerMenuTests.Place(panel.transform);
                 Frame(workspace);
                 MgText Named(string name) => panel.GetComponentsInChildren<MgText>().Single(x => x.name == name);
                 Assert.Equal("Hinges", Named("txt_Title").text);
@@ -194,11 +183,9 @@ namespace Mellevo.Tests
                 Press(workspace, panel.GetComponentsInChildren<MgImage>().Single(x => x.color == gate.Paint));
                 var picker = UnityEngine.Object.FindObjectsOfType<AdvancedColorPicker.ColorPicker>().Single();
                 Assert.Equal(gate.Paint, picker.CurrentColor);
-                // A click beside the picker closes it; the window manager lays the dock out again
-                // (off the screen here).
+                // A click beside the picker closes it; the window manager lays the dock out again.
                 Press(workspace, picker.transform.root.GetComponentsInChildren<MgMonoControl>().Single(x => x.name == "Clickblocker"));
                 Frame(workspace);
-                PlayerMenuTests.Place(panel.transform);
 
                 // The user types a width and a label into their fields, each taken when the field
                 // loses focus: to the next field, or to a button pressed (text that is no number
@@ -265,11 +252,7 @@ namespace Mellevo.Tests
                     FileBrowserPopup.FileBrowserEntry Entry(IMgListRowModel row) => ((FileBrowserPopup.RowController)row.Tags.MainTag).FileEntry;
                     Assert.Equal(new[] { "Scripts", "notes.txt" }, rows.Select(x => Entry(x).FileName));
 
-                    // The window manager lays the popup out on the screen. Its plainest layout leaves
-                    // the list's content one row high: the art gives it the popup's room, where the
-                    // list shows its rows.
-                    Frame(workspace);
-                    PlayerMenuTests.Place((Component)list.ContentPanel);
+                    // The window manager lays the popup out on the screen.
                     Frame(workspace);
                     Press(workspace, (Component)rows.Single(x => Entry(x).FileName == "notes.txt").View.Root);
                     Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
@@ -327,8 +310,6 @@ namespace Mellevo.Tests
                     list = UnityEngine.Object.FindObjectsOfType<MgList>().SingleOrDefault(x => x.name == "FileList");
                 }
                 Frame(workspace);
-                PlayerMenuTests.Place((Component)list.ContentPanel);
-                Frame(workspace);
                 Press(workspace, (Component)list.Rows.Single(x => ((FileBrowserPopup.RowController)x.Tags.MainTag).FileEntry.FileName == "Converted").View.Root);
                 Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
                 for (var frame = 0; frame < 100 && !convert.IsCompleted; frame++)
@@ -374,9 +355,8 @@ namespace Mellevo.Tests
                     popup.AddAssetToTreeList(null, window, "Window");
                     var tree = (MgTreeList)popup.PopupBody.GetComponentsInChildren<IMgTreeList>().Single();
 
-                    // The window manager lays the popup out and the tree shows its rows.
+                    // The window manager lays the popup out, and the tree shows its rows in the next frame.
                     Frame(workspace);
-                    PlayerMenuTests.Place((Component)tree.ContentPanel);
                     Frame(workspace);
                     // The user types a filter, which hides the window's row, and clicks the door's
                     // row, on its label.
