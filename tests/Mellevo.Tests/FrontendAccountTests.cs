@@ -152,7 +152,8 @@ namespace Mellevo.Tests
         {
             using var run = new FrontendRun();
             FrontendRun.Click(run.Find<MgButton>("ForgotPasswordButton", "LoginScreen"));
-            run.Find<MgInputField>("EmailField", "PasswordResetScreen").SetTextModified("alice@example.com");
+            FrontendRun.Click(run.Find<MgInputField>("EmailField", "PasswordResetScreen"));
+            KeyboardInput.Type("alice@example.com");
             FrontendRun.Click(run.Find<MgButton>("ResetPasswordButton", "PasswordResetScreen"));
 
             Assert.StartsWith("Request sent to alice@example.com.", run.Find<MgText>("EmailSentText", "PasswordResetScreen").Text);
