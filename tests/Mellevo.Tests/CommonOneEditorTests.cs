@@ -236,7 +236,7 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public async Task TheFileBrowserOpensFromTheWorkspaceOnTheProjectFolderAndGivesTheClickedFile()
+        public async Task TheFileBrowserOpensFromTheWorkspaceOnTheProjectFolderAndGivesTheTypedFile()
         {
             var project = Path.Combine(Path.GetTempPath(), "editor-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(project, "Scripts"));
@@ -271,7 +271,8 @@ namespace Mellevo.Tests
                     Frame(workspace);
                     PlayerMenuTests.Place((Component)list.ContentPanel);
                     Frame(workspace);
-                    Press(workspace, (Component)rows.Single(x => Entry(x).FileName == "notes.txt").View.Root);
+                    Press(workspace, list.transform.root.GetComponentsInChildren<MgInputField>().Single(x => x.name == "FilenameInput"));
+                    KeyboardInput.Type("notes.txt", () => Frame(workspace));
                     Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
 
                     // The answer comes back in the frames.
