@@ -255,8 +255,9 @@ namespace Mellevo.Tests
                     // The window manager lays the popup out on the screen.
                     Frame(workspace);
                     Press(workspace, list.transform.root.GetComponentsInChildren<MgInputField>().Single(x => x.name == "FilenameInput"));
-                    KeyboardInput.Type("notes.txt", () => Frame(workspace));
-                    Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
+                    // Return takes the typed name (a click elsewhere would first close the name's
+                    // autocomplete list).
+                    KeyboardInput.Type("notes.txt\n", () => Frame(workspace));
 
                     // The answer comes back in the frames.
                     for (var frame = 0; frame < 100 && !opening.IsCompleted; frame++)
