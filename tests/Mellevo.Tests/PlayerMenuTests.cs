@@ -26,20 +26,6 @@ namespace Mellevo.Tests
             MouseInput.Click((Component)control, () => built.Frames(2));
         }
 
-        // The shipped layouts are the plainest: the panels the control lies in are given their
-        // canvas's place, and the control its place in front, as the art would have them (a list
-        // lays its rows out again in the next frame).
-        internal static void Place(Component control)
-        {
-            for (var t = (RectTransform)control.transform.parent; !t.TryGetComponent<Canvas>(out _); t = (RectTransform)t.parent)
-            {
-                t.anchorMin = Vector2.zero;
-                t.anchorMax = Vector2.one;
-                t.sizeDelta = t.anchoredPosition = Vector2.zero;
-            }
-            MouseInput.Front(control);
-        }
-
         // The hotspot's prefab (art that is not here) holds a world-space canvas, which the engine
         // leaves where the program puts it.
         internal static void HotspotsInWorldSpace()
