@@ -94,6 +94,13 @@ namespace Mellevo.Player
 
         static bool IsHostOption(string[] arguments, int i) => arguments[i] == "--frames" || arguments[i] == "--product";
 
+        // A serialized field of an installer asset, as its asset file gives it.
+        static TField InstallerField<TInstaller, TField>(string field) where TInstaller : UnityEngine.Object
+        {
+            return (TField)typeof(TInstaller).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(Resources.Load<TInstaller>("Installers/" + typeof(TInstaller).Name));
+        }
+
         // The asset parts that the code looks up by name, as the engine's asset files give them:
         // the blank canvas prefab's raycaster (the frontend's window and popup canvases, made from
         // it, are raycast through it), the draw installer's reach of a stroke (three times the
@@ -108,11 +115,8 @@ namespace Mellevo.Player
             {
                 canvas.AddComponent<MgCanvasRaycaster>();
             }
-            var draw = (ExplorerDrawInstaller.Settings)typeof(ExplorerDrawInstaller).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic)
-                .GetValue(Resources.Load<ExplorerDrawInstaller>("Installers/" + nameof(ExplorerDrawInstaller)));
-            draw.MouseDrawSettings.proportionOfDrawingDistance = 3;
-            var keys = ((MguiInstaller.Settings)typeof(MguiInstaller).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic)
-                .GetValue(Resources.Load<MguiInstaller>("Installers/" + nameof(MguiInstaller)))).MgInputPcSettings;
+            InstallerField<ExplorerDrawInstaller, ExplorerDrawInstaller.Settings>("_settings").MouseDrawSettings.proportionOfDrawingDistance = 3;
+            var keys = InstallerField<MguiInstaller, MguiInstaller.Settings>("_settings").MgInputPcSettings;
             keys.KeyPressDelay = 0.5f;
             keys.KeyRepeatDelay = 0.05f;
             var languages = Resources.Load<GameObject>("SettingsScreen").GetComponent<ModestTree.Frontend.SettingsScreenView>().LanguageDropdown.ListControl;
@@ -124,9 +128,7 @@ namespace Mellevo.Player
                 text.transform.SetParent(row.transform, false);
                 text.rectTransform.FillToParent();
             }
-            var popupUi = Resources.Load<ExplorerPlayerLoadingPopupUiInstaller>("Installers/" + nameof(ExplorerPlayerLoadingPopupUiInstaller));
-            var panel = (GameObject)typeof(ExplorerPlayerLoadingPopupUiInstaller)
-                .GetField("LoadingPanel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(popupUi);
+            var panel = InstallerField<ExplorerPlayerLoadingPopupUiInstaller, GameObject>("LoadingPanel");
             if (panel.transform.childCount > 0)
             {
                 return;
