@@ -33,8 +33,16 @@ namespace Mellevo.Tests
                 FrontendRun.Click(prompt.Find("MultiPlayerButton"));
                 FrontendRun.Click(prompt.GetComponentsInChildren<MgButton>().Single(b => b.name == "LaunchButton"));
 
-                // The host ticks Bob's box (a row of the project's members) and presses launch.
+                // The host types the start of Bob's id in the filter: of the project's members, his row alone stays.
                 var bobId = run.Servers.Data.Users.Single(user => user.Username == "bob").Id;
+                var filter = run.Find<MgInputField>("InviteUsersInputField");
+                var users = filter.transform.parent.GetComponentInChildren<MgList>();
+                Assert.True(FrontendRun.Until(() => users.Rows.Count == 2));
+                FrontendRun.Click(filter);
+                KeyboardInput.Type(bobId.Substring(0, 8));
+                Assert.True(FrontendRun.Until(() => users.VisibleRows.Select(row => row.View?.Label.Text).SequenceEqual(new[] { bobId })));
+
+                // He ticks Bob's box and presses launch.
                 MgText bob = null;
                 Assert.True(FrontendRun.Until(() => (bob = UnityEngine.Object.FindObjectsOfType<MgText>().LastOrDefault(text =>
                     text.gameObject.activeInHierarchy && text.name == "txt_label" && text.Text == bobId)) != null));

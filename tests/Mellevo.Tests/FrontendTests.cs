@@ -212,6 +212,14 @@ namespace Mellevo.Tests
             Assert.True(FrontendRun.Until(() => Toasted("Failed to Launch Multiplayer")));
             Assert.True(run.Servers.Data.Rooms.ContainsKey("invited"));
             Assert.True(FrontendRun.Until(() => invited.Rows.Count == 1 && FrontendRun.Shown<MgList>("InvitedRoomsList", "InvitesScreen") != null));
+
+            // Its invites cleared too, no rooms are left, and the navigation bar's Settings opens its screen.
+            FrontendRun.Click(run.Find<MgButton>("ClearAllInvitesButton", "InvitesScreen"));
+            Assert.True(FrontendRun.Until(() => Option("Clear all") != null));
+            FrontendRun.Click(Option("Clear all").Button);
+            run.Find<MgText>("NoInvitesText", "InvitesScreen");
+            FrontendRun.Click(run.Find<MgButton>("SettingsButton", "EntryPointOverlay"));
+            run.Find<MgButton>("ConnectToServerButton", "SettingsScreen");
         }
 
         [Fact]
