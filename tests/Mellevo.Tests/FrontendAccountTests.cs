@@ -37,6 +37,8 @@ namespace Mellevo.Tests
                 var select = frontend.Resolve<ServerSelectController>().StartServerSelect(ApiHelper.ApiUrl, null, stop.Token);
                 PlayerLoop.RunFrame();
                 Assert.True(view.Panel.Root.gameObject.activeInHierarchy);
+                // The basic mode shows no port field, as it reads none.
+                Assert.False(view.Panel.ServerPortField.gameObject.activeInHierarchy);
 
                 // The user opens the advanced fields and types the stand-in's address in parts.
                 Press(view.Panel.AdvancedFieldButton);
