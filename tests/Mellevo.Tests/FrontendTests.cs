@@ -269,13 +269,18 @@ namespace Mellevo.Tests
             }
         }
 
-        [Fact]
-        public void TheSampleProjectInTwoLanguagesOffersItsLessonToLaunchInTheLanguagePickedFromThePopupsList()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TheSampleProjectInTwoLanguagesOffersItsLessonToLaunchInTheLanguagePickedFromThePopupsList(bool multiplayer)
         {
-            // The sample project published in German too, on a portal whose multiplayer feature is
-            // off: the launch popup is the single-player one.
+            // The sample project published in German too; on a portal whose multiplayer feature is
+            // off, the launch popup is the single-player one.
             var data = FrontendDownloadTests.CopyOfTheData();
-            File.WriteAllText(Path.Combine(data, "features.json"), "{ \"items\": [ { \"id\": 1, \"name\": \"Multiplayer\", \"isEnabled\": false } ] }");
+            if (!multiplayer)
+            {
+                File.WriteAllText(Path.Combine(data, "features.json"), "{ \"items\": [ { \"id\": 1, \"name\": \"Multiplayer\", \"isEnabled\": false } ] }");
+            }
             var publish = Path.Combine(data, "projects", "1", "publish", "StandaloneWindows64");
             Directory.CreateDirectory(Path.Combine(publish, "de"));
             foreach (var file in Directory.GetFiles(Path.Combine(publish, "en")))
@@ -288,7 +293,9 @@ namespace Mellevo.Tests
             try
             {
                 // Its one lesson is not listed to pick: the launch popup names it at once.
-                Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("BottomText")?.Text == "Intro"));
+                Assert.True(FrontendRun.Until(() => multiplayer
+                    ? FrontendRun.Shown<MgText>("HeaderText")?.Text == "Sample Project: Intro"
+                    : FrontendRun.Shown<MgText>("BottomText")?.Text == "Intro"));
                 // Its language list opened, German pressed (a row of the list, with its support level), then launch.
                 FrontendRun.Click(run.Find<MgButton>("<InteractButton>", "LanguageDropDown"));
                 MgText name = null;
@@ -303,7 +310,9 @@ namespace Mellevo.Tests
                 ((RectTransform)german.GetComponentInParent<MgList>().transform).GetWorldCorners(list);
                 Assert.True(row[0].x >= list[0].x && row[0].y >= list[0].y && row[2].x <= list[2].x && row[2].y <= list[2].y);
                 FrontendRun.Click(german.GetComponent<MgButton>());
-                FrontendRun.Click(run.Find<MgButton>("LaunchButton", "FooterPlaceholder"));
+                FrontendRun.Click(multiplayer
+                    ? FrontendRun.Shown<MgButton>("LaunchButton") ?? run.Find<MgButton>("LaunchButtonFullSize")
+                    : run.Find<MgButton>("LaunchButton", "FooterPlaceholder"));
 
                 Assert.True(FrontendRun.Until(() => Toasted("Invalid License")));
                 Assert.Equal("de", ProjectContext.Instance.Container.Resolve<ProductSceneSettings>().Project.Language);
