@@ -222,6 +222,115 @@ namespace Mellevo.Tests
             }
         }
 
+        public enum Finish
+        {
+            Oak,
+            Pine,
+            Steel,
+            Glass,
+        }
+
+        [Serializable]
+        public class Latch
+        {
+            [EditProperty]
+            public int Turns;
+        }
+
+        public class Post
+        {
+            [EditProperty]
+            public Finish Finish;
+
+            [EditProperty]
+            public bool Open;
+
+            [EditProperty]
+            public Vector3 Place;
+
+            [EditProperty]
+            public int? Height;
+
+            [EditProperty]
+            public Latch Latch;
+
+            [EditProperty, EditHint("MultiLine")]
+            public string Notes;
+        }
+
+        [Fact]
+        public void ThePropertiesTabEditsAnEnumABoolAVectorANullableANestedObjectAndAMultiLineText()
+        {
+            var workspace = InstallWorkspace();
+            ModestTree.Mellevo.PropertiesTester.PropertiesSettingsInstaller.InstallFromResource(workspace);
+            PropertiesTabInstaller.Install(workspace);
+            workspace.Bind<IUserComplexityProvider>().To<DummyComplexityProvider>().AsSingle();
+            workspace.BindInterfacesTo<WindowLayoutInitializerDockRootAndMenu>().AsSingle();
+            var post = new Post { Latch = new Latch() };
+            workspace.Resolve<InitializableManager>().Initialize();
+            MouseInput.OverScreen(workspace, workspace.ResolveId<MgCanvas>("WindowCanvas"));
+            var dock = workspace.Resolve<DockRoot>();
+            dock.RootNode = workspace.Resolve<DockNodeFactory>().CreateTabGroup();
+            var events = new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            try
+            {
+                Frame(workspace);
+                Press(workspace, dock.ContentPanel.GetComponentsInChildren<MgImage>().Single(x => x.name == "img_AddButton"));
+                Frame(workspace);
+                Frame(workspace);
+                var title = workspace.ParentContainer.Resolve<ILocalizer>().Localize(PropertiesTabInstaller.WindowTitle);
+                Press(workspace, workspace.Resolve<WindowMenu>().MainPanel.GetComponentsInChildren<MgText>().Single(x => x.text == title));
+                Frame(workspace);
+                var panel = ((DockTabGroup)dock.RootNode).Windows.Single().TryGetFocusControl().gameObject;
+                workspace.Resolve<SelectionManager>().ToggleSelected(post);
+                Frame(workspace);
+                Frame(workspace);
+                // The control in the row of the property shown under that name.
+                T In<T>(string name) where T : Component => panel.GetComponentsInChildren<MgText>().Single(x => x.text == name).transform.parent.parent.parent.GetComponentInChildren<T>();
+
+                // The enum's list opens below it; a press on a row chooses its value.
+                var finish = In<MgDropdown>("Finish");
+                Press(workspace, finish);
+                Frame(workspace);
+                Press(workspace, ((Component)finish.ListControl).GetComponentsInChildren<MgText>().Single(x => x.name == "text" && x.text == "Steel"));
+                Assert.Equal(Finish.Steel, post.Finish);
+
+                // The bool's box toggles it.
+                Press(workspace, In<MgToggle>("Open"));
+                Assert.True(post.Open);
+
+                // A vector's component is typed into its own field, taken when the field loses
+                // focus (to the nullable's box, whose tick gives the value its default).
+                Press(workspace, In<Transform>("Place").GetComponentsInChildren<MgUiControl>().Single(x => x.name == "InputY").GetComponentInChildren<MgInputField>());
+                KeyboardInput.Type("2.5", () => Frame(workspace));
+                Press(workspace, In<MgToggle>("Height"));
+                Assert.Equal(new Vector3(0, 2.5f, 0), post.Place);
+                Assert.Equal(0, post.Height);
+                Press(workspace, In<MgInputField>("Height"));
+                KeyboardInput.Type("12", () => Frame(workspace));
+
+                // The nested object opens from its title's box; its field is typed.
+                Press(workspace, panel.GetComponentsInChildren<MgToggle>().Single(x => x.name == "tgl_Title"));
+                Assert.Equal(12, post.Height);
+                Frame(workspace);
+                Press(workspace, In<MgInputField>("Turns"));
+                KeyboardInput.Type("3", () => Frame(workspace));
+
+                // A text of two lines is typed into the multi-line field.
+                Press(workspace, In<MgInputField>("Notes"));
+                Assert.Equal(3, post.Latch.Turns);
+                KeyboardInput.Type("Two\nlines", () => Frame(workspace));
+                Press(workspace, In<MgToggle>("Open"));
+                Assert.Equal("Two\nlines", post.Notes);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(events.gameObject);
+                UnityEngine.Object.Destroy(dock.ContentPanel.gameObject);
+                UnityEngine.Object.Destroy(workspace.ResolveId<MgCanvas>("WindowCanvas").gameObject);
+            }
+        }
+
         [Fact]
         public async Task TheFileBrowserOpensFromTheWorkspaceOnTheProjectFolderAndGivesTheTypedFile()
         {
