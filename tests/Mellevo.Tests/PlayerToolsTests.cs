@@ -119,13 +119,18 @@ namespace Mellevo.Tests
         [Fact]
         public void TheHighlightToolHighlightsAClickedPartAndItsClearButtonTakesItOff()
         {
-            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            // The state's view shows the part low at its left, where the menu's mode options stand
+            // when a mode is open (none is): the mouse clicks where the camera shows it.
+            var intro = State("Intro");
+            intro.CameraChange.Position = new Vector3(1.5f, 1.5f, -5);
+            using var built = BuildPlayer(MakeLesson(intro));
             var body = Part(built, Body);
-            var view = Aim(built, body);
+            Aim(built, body);
+            var shown = built.Resolve<PlayerCamera>().UnityCamera.WorldToScreenPoint(((Component)body.Control).transform.position);
 
             // The tool is chosen from the tool list.
             var tools = Choose(built, Tool.ToolType.Highlight);
-            Click(built, view);
+            MouseInput.Click(new Vector2(shown.x, shown.y), MouseButtons.Left, () => built.Frames(2));
             Assert.True(body.IsHighlighted);
 
             Press(built, Option(tools, built.Resolve<HighlightToolHandler>(), 0));
