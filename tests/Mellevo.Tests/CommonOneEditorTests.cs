@@ -179,13 +179,19 @@ namespace Mellevo.Tests
                 Assert.Equal("Hinges", Named("txt_Title").text);
                 Assert.Equal("0 Items", Named("txt_Count").text);
 
-                // The colour's swatch shows it; a click on it opens the picker on that colour.
+                // The colour's swatch shows it; a click on it opens the picker on that colour, and a
+                // colour typed into the picker's hex field is the object's.
                 Press(workspace, panel.GetComponentsInChildren<MgImage>().Single(x => x.color == gate.Paint));
                 var picker = UnityEngine.Object.FindObjectsOfType<AdvancedColorPicker.ColorPicker>().Single();
                 Assert.Equal(gate.Paint, picker.CurrentColor);
-                // A click beside the picker closes it; the window manager lays the dock out again.
+                Press(workspace, picker.GetComponentsInChildren<MgInputField>().Single(x => x.name == "ColorInput"));
+                KeyboardInput.Type("FF8000", () => Frame(workspace));
+                Assert.Equal(new Color32(255, 128, 0, 255), (Color32)gate.Paint);
+                // A click beside the picker, on its click blocker over the screen, closes it; the
+                // window manager lays the dock out again.
                 Press(workspace, picker.transform.root.GetComponentsInChildren<MgMonoControl>().Single(x => x.name == "Clickblocker"));
                 Frame(workspace);
+                Assert.Empty(UnityEngine.Object.FindObjectsOfType<AdvancedColorPicker.ColorPicker>());
 
                 // The user types a width and a label into their fields, each taken when the field
                 // loses focus: to the next field, or to a button pressed (text that is no number
