@@ -121,15 +121,37 @@ namespace ModestTree.Dalrelor
 
         void RaiseFallbackKey(MgKeyEventArgs fallbackArgs, MgControlEventsEnum kind, MgKeyArgsBase args, System.Action use)
         {
+            RaiseKey(fallbackArgs, kind, args, use, null);
+        }
+
+        // The focused control's own event set hears its keys too, as its pointer and focus events
+        // reach it; used there, the key counts as used.
+        bool RaiseKeyOnControlEvents(MgKeyEventArgs keyArgs, MgControlEventsEnum kind, MgKeyArgsBase args, System.Action use)
+        {
+            var target = ObjectOf(args.Control);
+            return target != null && RaiseKey(keyArgs, kind, args, use, target.transform);
+        }
+
+        // To the fallback events when there is no target.
+        bool RaiseKey(MgKeyEventArgs fallbackArgs, MgControlEventsEnum kind, MgKeyArgsBase args, System.Action use, Component target)
+        {
             var key = ModestTree.Dalrelor.Input.KeyConversions.ConvertKeyCode(args.KeyCode);
             fallbackArgs.InputControl = key != UnityEngine.InputSystem.Key.None ? UnityEngine.InputSystem.Keyboard.current?[key] : null;
             fallbackArgs.RawEventData = new BaseEventData(EventSystem.current);
             fallbackArgs.KeyMods = ModifiersOf(args);
-            _fallbackEvents.TriggerEvent(kind, fallbackArgs);
+            if (target != null)
+            {
+                MgInputDispatcherUtil.Execute(target, kind, fallbackArgs);
+            }
+            else
+            {
+                _fallbackEvents.TriggerEvent(kind, fallbackArgs);
+            }
             if (fallbackArgs.IsUsed)
             {
                 use?.Invoke();
             }
+            return fallbackArgs.IsUsed;
         }
 
         /// <summary>

@@ -1843,6 +1843,7 @@ namespace ModestTree.Dalrelor
             if (args.Control != null && !args.Control.IsDestroyed)
             {
                 args.Control.TriggerKeyUp(args);
+                RaiseKeyOnControlEvents(new MgKeyUpEventArgs(), MgControlEventsEnum.KeyUp, args, null);
             }
         }
 
@@ -1877,7 +1878,8 @@ namespace ModestTree.Dalrelor
                 // The single | calls both the global and the control's handler every time; ||
                 // would skip the control when a global handler used the event.
                 if (_allControlEvents.TriggerKeyPress(args)
-                    | control.TriggerKeyPress(args))
+                    | control.TriggerKeyPress(args)
+                    || RaiseKeyOnControlEvents(new MgKeyPressEventArgs(), MgControlEventsEnum.KeyPress, args, args.Use))
                 {
                     return true;
                 }
@@ -1907,7 +1909,8 @@ namespace ModestTree.Dalrelor
                     _stringBuilder.Append("'");
                 }
 
-                if (_allControlEvents.TriggerKeyDown(args) | control.TriggerKeyDown(args))
+                if (_allControlEvents.TriggerKeyDown(args) | control.TriggerKeyDown(args)
+                    || RaiseKeyOnControlEvents(new MgKeyDownEventArgs(), MgControlEventsEnum.KeyDown, args, args.Use))
                 {
                     return true;
                 }

@@ -212,11 +212,9 @@ namespace Mellevo.Tests
             FrontendRun.Click(run.Find<MgButton>("CloseButton", "TextLineList"));
             Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgButton>("CloseButton", "TextLineList") == null));
 
-            foreach (var (field, text) in new[] { ("FullName", "Carol Jones"), ("Email", "carol@example.com"), ("Username", "carol"), ("Password", "carol-pass") })
-            {
-                FrontendRun.Click(run.Find<MgInputField>(field, "AccountRegisterScreen"));
-                KeyboardInput.Type(text);
-            }
+            // Tab goes from each field to the next.
+            FrontendRun.Click(run.Find<MgInputField>("FullName", "AccountRegisterScreen"));
+            KeyboardInput.Type("Carol Jones\tcarol@example.com\tcarol\tcarol-pass");
             FrontendRun.Click(run.Find<MgButton>("RegisterButton", "AccountRegisterScreen"));
             Assert.True(FrontendRun.Until(() => Shown<MgText>("carol@example.com", "Message") != null));
 

@@ -70,13 +70,12 @@ namespace Mellevo.Tests
             return condition();
         }
 
-        // As a user clicks each field of the log-in screen, types into it and presses "Log in".
+        // As a user clicks the log-in screen's username, types it, goes on to the password with Tab,
+        // types it and presses "Log in".
         public void SignIn(string username, string password)
         {
             FrontendRun.Click(Find<MgInputField>("Username", "LoginScreen"));
-            KeyboardInput.Type(username);
-            FrontendRun.Click(Find<MgInputField>("Password", "LoginScreen"));
-            KeyboardInput.Type(password);
+            KeyboardInput.Type(username + "\t" + password);
             FrontendRun.Click(Find<MgButton>("LoginButton", "LoginScreen"));
         }
 

@@ -234,7 +234,7 @@ namespace Mellevo.Tests
     /// <summary>
     /// The user's keyboard, through the engine's input only: each character's key (Shift held a
     /// frame first for a capital or a shifted sign) is pressed for a frame and let go the next, as
-    /// the input manager reads keys in its frames; '\b' is Backspace, '\n' Return.
+    /// the input manager reads keys in its frames; '\b' is Backspace, '\n' Return, '\t' Tab.
     /// </summary>
     static class KeyboardInput
     {
@@ -251,7 +251,7 @@ namespace Mellevo.Tests
                 var key = char.IsLetter(c) ? KeyCode.A + (char.ToLower(c) - 'a')
                     : char.IsDigit(c) ? KeyCode.Alpha0 + (c - '0')
                     : ShiftedDigits.IndexOf(c) >= 0 ? KeyCode.Alpha0 + ShiftedDigits.IndexOf(c)
-                    : c == ' ' ? KeyCode.Space : c == '\n' ? KeyCode.Return : c == '\b' ? KeyCode.Backspace
+                    : c == ' ' ? KeyCode.Space : c == '\n' ? KeyCode.Return : c == '\b' ? KeyCode.Backspace : c == '\t' ? KeyCode.Tab
                     : SignKeys[Math.Max(Signs.IndexOf(c), ShiftedSigns.IndexOf(c))];
                 try
                 {

@@ -214,10 +214,17 @@ namespace ModestTree.Dalrelor.Unity
             _focus = _text.Length;
         }
 
+        /// <summary>
+        /// The field activated takes the keys (the focus chain of its canvas's input manager), as a
+        /// press on it gives them.
+        /// </summary>
         public void ActivateInputField()
         {
             if (IsActive() && IsInteractable())
+            {
                 Select();
+                GetComponentInParent<MgCanvas>()?.InputManager?.SetFocus(this);
+            }
         }
 
         /// <summary>
@@ -270,7 +277,8 @@ namespace ModestTree.Dalrelor.Unity
 
         /// <summary>
         /// A key pressed while the field has the focus types into it, as the VR keyboard's keys do:
-        /// Backspace removes a character, any other key's character is appended (Return submits).
+        /// Backspace removes a character, any other key's character is appended (Return submits);
+        /// a single-line field takes no Tab, which passes on.
         /// </summary>
         protected override void OnMgKeyPress(MgKeyPressArgs args)
         {
@@ -279,7 +287,7 @@ namespace ModestTree.Dalrelor.Unity
                 return;
             if (args.KeyCode == KeyCode.Backspace)
                 DoBackspace();
-            else if (args.Character != 0)
+            else if (args.Character != 0 && (args.Character != '\t' || lineType != LineType.SingleLine))
                 DoAppendChar(args.Character);
             else
                 return;
