@@ -111,11 +111,14 @@ namespace UnityEngine
 
         [ThreadStatic] static HashSet<Type> _filling;
 
-        // Parts of UI control templates (the prefab named after the control that a layout builder copies) that the
-        // layout building the control gives: a dropdown's list and an editable one's caption field (the dropdown
-        // asserts its list unset before it takes one), and a tree's row template (its rows are read for named parts,
-        // a label and icons, that a blank one has not) and its scrollbar (optional; a blank one has no handle graphic).
-        static readonly HashSet<string> _givenByBuilder = new HashSet<string> { "MgTreeList._rowViewTemplate", "MgTreeList._scrollbar", "MgDropdown._dropdownItemsList", "MgDropdown._captionInputField" };
+        // Parts of UI control templates (the prefab named after the control that a layout builder copies, by the
+        // template's name and the field of a component it carries) that the layout building the control gives: a
+        // dropdown's list and its caption text or an editable one's caption field (the dropdown asserts them unset
+        // before it takes them; the caption view the template carries, whose text is that caption, gets none), and a
+        // tree's row template (its rows are read for named parts, a label and icons, that a blank one has not) and
+        // its scrollbar (optional; a blank one has no handle graphic).
+        static readonly HashSet<string> _givenByBuilder = new HashSet<string> { "MgTreeList._rowViewTemplate", "MgTreeList._scrollbar",
+            "MgDropdown._dropdownItemsList", "MgDropdown._captionInputField", "MgDropdown._captionText", "MgDropdown.CaptionText" };
 
         // A component carried by a placeholder: its own [SerializeField] fields of GameObject or component type
         // (not the engine's) get blank placeholder children named after the field, carrying that component; for
@@ -131,7 +134,7 @@ namespace UnityEngine
                     var type = f.FieldType;
                     if (f.GetValue(component) != null || f.DeclaringType.Namespace?.StartsWith("UnityEngine") == true
                         || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type) || type.IsInterface)) continue;
-                    if (placeholder.name.StartsWith(component.GetType().Name) && _givenByBuilder.Contains(component.GetType().Name + "." + f.Name)) continue;
+                    if (_givenByBuilder.Contains(placeholder.name.Split('(')[0] + "." + f.Name)) continue;
                     if (type.IsAbstract) type = Plainest(type);
                     if (type == null || _filling.Contains(type)) continue;
                     // A view's root (marked UiTagRoot) is, in the engine's prefab, the view's own object.

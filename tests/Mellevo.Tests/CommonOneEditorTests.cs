@@ -294,6 +294,12 @@ namespace Mellevo.Tests
                 Frame(workspace);
                 Press(workspace, ((Component)finish.ListControl).GetComponentsInChildren<MgText>().Single(x => x.name == "text" && x.text == "Steel"));
                 Assert.Equal(Finish.Steel, post.Finish);
+                // Its caption, its one text while the list is closed, shows the value inside its row.
+                var caption = finish.GetComponentsInChildren<MgText>().Single();
+                var row = finish.CalculateFlatRectTransform();
+                var shown = caption.CalculateFlatRectTransform();
+                Assert.Equal("Steel", caption.Text);
+                Assert.True(shown.Left >= row.Left && shown.Bottom >= row.Bottom && shown.Right <= row.Right && shown.Top <= row.Top);
 
                 // The bool's box toggles it.
                 Press(workspace, In<MgToggle>("Open"));
