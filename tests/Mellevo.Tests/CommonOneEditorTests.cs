@@ -136,30 +136,27 @@ namespace Mellevo.Tests
             public Color Paint;
         }
 
-        [Fact]
-        public void ThePropertiesTabAddedFromTheDockEditsAnObjectsPropertiesAndUndoesAnItemAddedToItsList()
+        // The editor product's workspace with the properties tab, and its settings asset, installed,
+        // its own user complexity setting (which nothing here binds), and the dock and its window menu
+        // on the window canvas, in 009's own layout of them. The user adds the tab from the dock's
+        // add-tab button (on the image its layout puts over it) and the menu's Properties row, and the
+        // object made for it is selected; the test is given the tab's panel.
+        static void WithPropertiesTab(Func<DiContainer, object> edited, Action<DiContainer, GameObject> test)
         {
             var workspace = InstallWorkspace();
-            // The editor product installs the properties tab, and its settings asset, into its workspace.
             ModestTree.Mellevo.PropertiesTester.PropertiesSettingsInstaller.InstallFromResource(workspace);
             PropertiesTabInstaller.Install(workspace);
-            // Its own user complexity setting, which nothing here binds.
             workspace.Bind<IUserComplexityProvider>().To<DummyComplexityProvider>().AsSingle();
-            // The dock and its window menu on the window canvas, in 009's own layout of them.
             workspace.BindInterfacesTo<WindowLayoutInitializerDockRootAndMenu>().AsSingle();
-            var gate = new Gate { Width = 4, Label = "Side", Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>(), Paint = new Color(0.2f, 0.4f, 0.6f) };
+            var selected = edited(workspace);
             workspace.Resolve<InitializableManager>().Initialize();
             MouseInput.OverScreen(workspace, workspace.ResolveId<MgCanvas>("WindowCanvas"));
-            var posted = new List<string>();
-            workspace.Resolve<StatusBar>().MessageStream.Subscribe(posted.Add);
             var dock = workspace.Resolve<DockRoot>();
             dock.RootNode = workspace.Resolve<DockNodeFactory>().CreateTabGroup();
             // The scene's event system, which keeps the selection (a clicked input field).
             var events = new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             try
             {
-                // The user adds the tab from the dock's add-tab button (on the image its layout puts
-                // over it) and the menu's Properties row.
                 Frame(workspace);
                 Press(workspace, dock.ContentPanel.GetComponentsInChildren<MgImage>().Single(x => x.name == "img_AddButton"));
                 // The menu opens in the next frames (the add-tab handler queues the click, its menu
@@ -172,9 +169,27 @@ namespace Mellevo.Tests
                 var tab = ((DockTabGroup)dock.RootNode).Windows.Single();
                 Assert.Equal(PropertiesTabInstaller.WindowId, tab.Id);
 
-                workspace.Resolve<SelectionManager>().ToggleSelected(gate);
-                var panel = tab.TryGetFocusControl().gameObject;
+                workspace.Resolve<SelectionManager>().ToggleSelected(selected);
                 Frame(workspace);
+                Frame(workspace);
+                test(workspace, tab.TryGetFocusControl().gameObject);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(events.gameObject);
+                UnityEngine.Object.Destroy(dock.ContentPanel.gameObject);
+                UnityEngine.Object.Destroy(workspace.ResolveId<MgCanvas>("WindowCanvas").gameObject);
+            }
+        }
+
+        [Fact]
+        public void ThePropertiesTabAddedFromTheDockEditsAnObjectsPropertiesAndUndoesAnItemAddedToItsList()
+        {
+            Gate gate = null;
+            WithPropertiesTab(workspace => gate = new Gate { Width = 4, Label = "Side", Hinges = workspace.Resolve<UndoableFactory>().CreateList<Hinge>(), Paint = new Color(0.2f, 0.4f, 0.6f) }, (workspace, panel) =>
+            {
+                var posted = new List<string>();
+                workspace.Resolve<StatusBar>().MessageStream.Subscribe(posted.Add);
                 MgText Named(string name) => panel.GetComponentsInChildren<MgText>().Single(x => x.name == name);
                 Assert.Equal("Hinges", Named("txt_Title").text);
                 Assert.Equal("0 Items", Named("txt_Count").text);
@@ -219,13 +234,7 @@ namespace Mellevo.Tests
                 Assert.Equal("0 Items", Named("txt_Count").text);
                 // The workspace's status bar tells the command and its undoing.
                 Assert.Equal(new[] { "Changed Hinges", "Undid 'Changed Hinges'" }, posted);
-            }
-            finally
-            {
-                UnityEngine.Object.DestroyImmediate(events.gameObject);
-                UnityEngine.Object.Destroy(dock.ContentPanel.gameObject);
-                UnityEngine.Object.Destroy(workspace.ResolveId<MgCanvas>("WindowCanvas").gameObject);
-            }
+            });
         }
 
         public enum Finish
@@ -267,30 +276,9 @@ namespace Mellevo.Tests
         [Fact]
         public void ThePropertiesTabEditsAnEnumABoolAVectorANullableANestedObjectAndAMultiLineText()
         {
-            var workspace = InstallWorkspace();
-            ModestTree.Mellevo.PropertiesTester.PropertiesSettingsInstaller.InstallFromResource(workspace);
-            PropertiesTabInstaller.Install(workspace);
-            workspace.Bind<IUserComplexityProvider>().To<DummyComplexityProvider>().AsSingle();
-            workspace.BindInterfacesTo<WindowLayoutInitializerDockRootAndMenu>().AsSingle();
             var post = new Post { Latch = new Latch() };
-            workspace.Resolve<InitializableManager>().Initialize();
-            MouseInput.OverScreen(workspace, workspace.ResolveId<MgCanvas>("WindowCanvas"));
-            var dock = workspace.Resolve<DockRoot>();
-            dock.RootNode = workspace.Resolve<DockNodeFactory>().CreateTabGroup();
-            var events = new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
-            try
+            WithPropertiesTab(_ => post, (workspace, panel) =>
             {
-                Frame(workspace);
-                Press(workspace, dock.ContentPanel.GetComponentsInChildren<MgImage>().Single(x => x.name == "img_AddButton"));
-                Frame(workspace);
-                Frame(workspace);
-                var title = workspace.ParentContainer.Resolve<ILocalizer>().Localize(PropertiesTabInstaller.WindowTitle);
-                Press(workspace, workspace.Resolve<WindowMenu>().MainPanel.GetComponentsInChildren<MgText>().Single(x => x.text == title));
-                Frame(workspace);
-                var panel = ((DockTabGroup)dock.RootNode).Windows.Single().TryGetFocusControl().gameObject;
-                workspace.Resolve<SelectionManager>().ToggleSelected(post);
-                Frame(workspace);
-                Frame(workspace);
                 // The control in the row of the property shown under that name.
                 T In<T>(string name) where T : Component => panel.GetComponentsInChildren<MgText>().Single(x => x.text == name).transform.parent.parent.parent.GetComponentInChildren<T>();
 
@@ -334,13 +322,7 @@ namespace Mellevo.Tests
                 KeyboardInput.Type("Two\nlines", () => Frame(workspace));
                 Press(workspace, In<MgToggle>("Open"));
                 Assert.Equal("Two\nlines", post.Notes);
-            }
-            finally
-            {
-                UnityEngine.Object.DestroyImmediate(events.gameObject);
-                UnityEngine.Object.Destroy(dock.ContentPanel.gameObject);
-                UnityEngine.Object.Destroy(workspace.ResolveId<MgCanvas>("WindowCanvas").gameObject);
-            }
+            });
         }
 
         [Fact]
