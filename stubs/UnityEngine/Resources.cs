@@ -114,11 +114,13 @@ namespace UnityEngine
         // Parts of UI control templates (the prefab named after the control that a layout builder copies, by the
         // template's name and the field of a component it carries) that the layout building the control gives: a
         // dropdown's list and its caption text or an editable one's caption field (the dropdown asserts them unset
-        // before it takes them; the caption view the template carries, whose text is that caption, gets none), and a
-        // tree's row template (its rows are read for named parts, a label and icons, that a blank one has not) and
-        // its scrollbar (optional; a blank one has no handle graphic).
+        // before it takes them; the caption view the template carries, whose text is that caption, gets none), a
+        // toggle's group (a blank one, that may not switch off, keeps its one toggle on), and a tree's row template
+        // (its rows are read for named parts, a label and icons, that a blank one has not) and its scrollbar
+        // (optional; a blank one has no handle graphic).
         static readonly HashSet<string> _givenByBuilder = new HashSet<string> { "MgTreeList._rowViewTemplate", "MgTreeList._scrollbar",
-            "MgDropdown._dropdownItemsList", "MgDropdown._captionInputField", "MgDropdown._captionText", "MgDropdown.CaptionText" };
+            "MgDropdown._dropdownItemsList", "MgDropdown._captionInputField", "MgDropdown._captionText", "MgDropdown.CaptionText",
+            "MgToggle._group" };
 
         // A component carried by a placeholder: its own [SerializeField] fields of GameObject or component type
         // (not the engine's) get blank placeholder children named after the field, carrying that component; for

@@ -271,16 +271,21 @@ namespace Mellevo.Tests
 
             [EditProperty, EditHint("MultiLine")]
             public string Notes;
+
+            [EditProperty]
+            public List<Latch> Latches;
         }
 
         [Fact]
         public void ThePropertiesTabEditsAnEnumABoolAVectorANullableANestedObjectAndAMultiLineText()
         {
-            var post = new Post { Latch = new Latch() };
+            var post = new Post { Latch = new Latch(), Latches = new List<Latch>() };
             WithPropertiesTab(_ => post, (workspace, panel) =>
             {
-                // The control in the row of the property shown under that name.
-                T In<T>(string name) where T : Component => panel.GetComponentsInChildren<MgText>().Single(x => x.text == name).transform.parent.parent.parent.GetComponentInChildren<T>();
+                // The control in the (nth) row of the property shown under that name.
+                T In<T>(string name, int nth = 0) where T : Component => panel.GetComponentsInChildren<MgText>().Where(x => x.text == name).ElementAt(nth).transform.parent.parent.parent.GetComponentInChildren<T>();
+                // The control in the header of the group or list of that title.
+                T Beside<T>(string title) where T : Component => panel.GetComponentsInChildren<MgText>().Single(x => x.text == title).transform.parent.GetComponentInChildren<T>();
 
                 // The enum's list opens below it; a press on a row chooses its value.
                 var finish = In<MgDropdown>("Finish");
@@ -310,7 +315,7 @@ namespace Mellevo.Tests
                 KeyboardInput.Type("12", () => Frame(workspace));
 
                 // The nested object opens from its title's box; its field is typed.
-                Press(workspace, panel.GetComponentsInChildren<MgToggle>().Single(x => x.name == "tgl_Title"));
+                Press(workspace, Beside<MgToggle>("Latch"));
                 Assert.Equal(12, post.Height);
                 Frame(workspace);
                 Press(workspace, In<MgInputField>("Turns"));
@@ -322,6 +327,25 @@ namespace Mellevo.Tests
                 KeyboardInput.Type("Two\nlines", () => Frame(workspace));
                 Press(workspace, In<MgToggle>("Open"));
                 Assert.Equal("Two\nlines", post.Notes);
+
+                // That second press unticked the bool's box; the nullable's box clears its value,
+                // and the nested object closes from its title.
+                Assert.False(post.Open || In<MgToggle>("Open").isOn);
+                Press(workspace, In<MgToggle>("Height"));
+                Assert.False(post.Height.HasValue || In<MgToggle>("Height").isOn);
+                Press(workspace, Beside<MgToggle>("Latch"));
+                Assert.DoesNotContain(panel.GetComponentsInChildren<MgText>(), x => x.text == "Turns");
+
+                // Two items are added to the list, the second's field is typed (taken as the list
+                // closes from its title).
+                Press(workspace, Beside<MgButton>("Latches"));
+                Press(workspace, Beside<MgButton>("Latches"));
+                Frame(workspace);
+                Press(workspace, In<MgInputField>("Turns", 1));
+                KeyboardInput.Type("5", () => Frame(workspace));
+                Press(workspace, Beside<MgToggle>("Latches"));
+                Assert.Equal(new[] { 0, 5 }, post.Latches.Select(x => x.Turns));
+                Assert.DoesNotContain(panel.GetComponentsInChildren<MgText>(), x => x.text == "Turns");
             });
         }
 
