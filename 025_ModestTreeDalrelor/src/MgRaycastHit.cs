@@ -98,7 +98,8 @@ namespace ModestTree.Dalrelor
         /// <summary>
         /// Reinitialize overwrites every field, so a reused hit never keeps the contexts, position
         /// or parent of its last use. Control must be non-null, and the last argument is the pooled
-        /// instance being filled.
+        /// instance being filled. The hit's raycast context holds the pointer where it was hit: on
+        /// its camera's screen, or on the screen for a root canvas's hit.
         /// </summary>
         public class Pool : MemoryPool<IMgControl, MgRaycastCameraContext, MgRaycastCanvasContext, Vector3?, MgRaycastHit, MgRaycastHit>
         {
@@ -111,6 +112,12 @@ namespace ModestTree.Dalrelor
                 value._canvasContext = canvasContext;
                 value.WorldPosition = worldPos;
                 value.ParentHit = parentHit;
+                value.Context = new MgRaycastContext
+                {
+                    localPointerPosition = cameraContext != null
+                        ? (Vector2)cameraContext.Camera.ViewportToScreenPoint(cameraContext.ViewportPosition)
+                        : canvasContext != null ? Vector2.Scale(canvasContext.NormalizedCanvasPosition, new Vector2(Screen.width, Screen.height)) : Vector2.zero,
+                };
             }
         }
     }

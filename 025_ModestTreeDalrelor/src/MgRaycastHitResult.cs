@@ -5,7 +5,7 @@ namespace ModestTree.Dalrelor
 {
     /// <summary>
     /// What a raycaster found for a hit: the engine's raycast result, the context it was cast in
-    /// (pointer position local to the hit object) and the component that was hit.
+    /// (the pointer where it was hit, on the screen of the raycast) and the component that was hit.
     /// </summary>
     public partial class MgRaycastHit
     {

@@ -57,6 +57,10 @@ namespace ModestTree.Dalrelor
 
             if (this.HasComp<IBeginDragHandler  >())
                 SubscribeToEvent<IMgDragStartArgs, IBeginDragHandler  >(ControlEvents.DragSourceStart, ExecuteEvents.beginDragHandler);
+            // As the engine's event system, a drag is taken by the object that takes its moves,
+            // whether or not it hears the drag's beginning.
+            else if (this.HasComp<IDragHandler>())
+                SubscribeToEvent<IMgDragStartArgs, IDragHandler       >(ControlEvents.DragSourceStart, (handler, eventData) => { });
 
             if (this.HasComp<IEndDragHandler    >())
                 SubscribeToEvent<IMgDragEndArgs,   IEndDragHandler    >(ControlEvents.DragSourceEnd,   ExecuteEvents.endDragHandler);

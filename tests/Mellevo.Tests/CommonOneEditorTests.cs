@@ -202,6 +202,15 @@ namespace Mellevo.Tests
                 Press(workspace, picker.GetComponentsInChildren<MgInputField>().Single(x => x.name == "ColorInput"));
                 KeyboardInput.Type("FF8000", () => Frame(workspace));
                 Assert.Equal(new Color32(255, 128, 0, 255), (Color32)gate.Paint);
+                // The red slider, pressed at its middle and dragged on a quarter of its width, gives
+                // three quarters red; a press in the middle of the gradient box, half saturation and
+                // value of that hue.
+                var red = picker.GetComponentsInChildren<MgSlider>().Single(x => x.name == "RSlider");
+                var middle = MouseInput.ScreenPoint(red);
+                MouseInput.Drag(red, middle, middle + new Vector2(red.RectTransform.rect.width / 4, 0), () => Frame(workspace));
+                Assert.Equal(new Color32(191, 128, 0, 255), (Color32)gate.Paint);
+                Press(workspace, picker.GetComponentsInChildren<MgSlider2D>().Single());
+                Assert.Equal(new Color32(128, 106, 64, 255), (Color32)gate.Paint);
                 // A click beside the picker, on its click blocker over the screen, closes it; the
                 // window manager lays the dock out again.
                 Press(workspace, picker.transform.root.GetComponentsInChildren<MgMonoControl>().Single(x => x.name == "Clickblocker"));

@@ -103,6 +103,10 @@ namespace Mellevo.Tests
             door.AddComponent<MeshFilter>();
             door.AddComponent<MeshRenderer>();
             door.transform.SetParent(body.transform);
+            // The body's animation slides its door a metre out in a second.
+            var open = new AnimationClip();
+            open.SetCurve("Door", typeof(Transform), "localPosition.x", new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1)));
+            body.AddComponent<Animation>().AddClip(open, "Open");
             return new ModelLoadResult
             {
                 RootObject = root,

@@ -214,6 +214,35 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void TheBodysAnimationChosenInTheModesMenuIsScrubbedWithItsTimeSlider()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            var view = built.Resolve<PlayerUiFacade>().PlayerUi.View;
+            ViewOnScreen(built);
+            built.Frames(1);
+
+            // Modes pressed twice opens its expanded list; Animation's row shows its panel, where
+            // the body and its animation are chosen from their lists.
+            var modes = view.MenuBar.View.List.Rows
+                .Single(row => ((MenuBar.MenuOptionModel)row.Tags.MainTag).Option == MenuBar.MenuOption.Modes).View.Root;
+            Press(built, modes);
+            Press(built, modes);
+            Press(built, view.LeftContentList.Rows.Single(row => row.Tags.MainTag == view.FreePlayModeAnimationOption).View.Root);
+            foreach (var (list, option) in new[] { (view.AnimationRootDropdown, "Body"), (view.AnimationDropdown, "Open") })
+            {
+                Press(built, list);
+                Press(built, ((Component)list.ListControl).GetComponentsInChildren<MgText>().Single(text => text.text == option));
+            }
+            // The time slider, pressed at its middle and dragged on a quarter of its width, puts the
+            // animation at three quarters of its time.
+            var slider = view.AnimationTimeSlider;
+            var middle = MouseInput.ScreenPoint((Component)slider);
+            MouseInput.Drag((Component)slider, middle, middle + new Vector2(slider.RectTransform.rect.width / 4, 0), () => built.Frames(2));
+
+            Assert.Equal(0.75f, Part(built, Body).Animator.AnimationTime.Value, 3);
+        }
+
+        [Fact]
         public void TheScreenshotToolsIncludeUiChoiceIsSavedForTheNextScreenshot()
         {
             using var built = BuildPlayer(MakeLesson(State("Intro")));

@@ -7,10 +7,11 @@ namespace ModestTree.Dalrelor.Unity
 {
     /// <summary>
     /// The program's copy of the engine's Slider: it keeps a value clamped to its range and raises
-    /// onValueChanged when it changes; onUserModified tells when the user starts (true) and stops
-    /// (false) pressing it.
+    /// onValueChanged when it changes; a press sets it where the pointer lies along its direction
+    /// within its rect, and a drag moves it; onUserModified tells when the user starts (true) and
+    /// stops (false) pressing it.
     /// </summary>
-    public class Slider : MgSelectable
+    public class Slider : MgSelectable, IDragHandler, IEndDragHandler
     {
         public enum Direction
         {
@@ -104,7 +105,43 @@ namespace ModestTree.Dalrelor.Unity
         {
             base.OnPointerDown(eventData);
             if (IsInteractable())
+            {
                 onUserModified.Invoke(true);
+                SetFromPointer(eventData);
+            }
+        }
+
+        /// <summary>
+        /// The input lets go of the press when a drag begins (the engine does at the release), so
+        /// the drag's moves tell onUserModified again, and its end lets go.
+        /// </summary>
+        public void OnDrag(PointerEventData eventData)
+        {
+            if (IsInteractable())
+            {
+                onUserModified.Invoke(true);
+                SetFromPointer(eventData);
+            }
+        }
+
+        public void OnEndDrag(PointerEventData eventData)
+        {
+            onUserModified.Invoke(false);
+        }
+
+        // As the engine's slider: the value where the pointer lies along the direction within the rect.
+        void SetFromPointer(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left)
+                return;
+            var rectTransform = (RectTransform)transform;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(rectTransform, eventData.position, null, out var local);
+            var axis = _direction == Direction.LeftToRight || _direction == Direction.RightToLeft ? 0 : 1;
+            var rect = rectTransform.rect;
+            if (rect.size[axis] <= 0)
+                return;
+            var along = Mathf.Clamp01((local[axis] - rect.position[axis]) / rect.size[axis]);
+            normalizedValue = _direction == Direction.RightToLeft || _direction == Direction.TopToBottom ? 1 - along : along;
         }
 
         public override void OnPointerUp(PointerEventData eventData)
