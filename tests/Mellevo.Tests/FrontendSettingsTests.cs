@@ -35,6 +35,13 @@ namespace Mellevo.Tests
 
             Assert.True(FrontendRun.Until(() => (string)alice.Profile["avatarName"] == UserProfile.AvatarNames.HumanMale.ToString()));
             Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgButton>("SelectHumanButton", "AvatarSettingsScreen") == null));
+
+            // Back on the avatar screen, its preview shown, the profile menu's Sign out goes back to the log-in screen.
+            FrontendRun.Click(run.Find<MgButton>("AvatarSettingsButton", "EntryPointOverlay"));
+            run.Find<RectTransform>("Color5Panel", "AvatarSettingsScreen");
+            FrontendRun.Click(run.Find<MgButton>("ProfileOptionsButton", "EntryPointOverlay"));
+            FrontendRun.Click(run.Find<MgButton>("SignOutButton", "EntryPointOverlay"));
+            run.Find<MgButton>("LoginButton", "LoginScreen");
         }
 
         [Fact]

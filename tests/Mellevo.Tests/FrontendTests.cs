@@ -213,13 +213,15 @@ namespace Mellevo.Tests
             Assert.True(run.Servers.Data.Rooms.ContainsKey("invited"));
             Assert.True(FrontendRun.Until(() => invited.Rows.Count == 1 && FrontendRun.Shown<MgList>("InvitedRoomsList", "InvitesScreen") != null));
 
-            // Its invites cleared too, no rooms are left, and the navigation bar's Settings opens its screen.
+            // Its invites cleared too, both lists say no rooms are left, and the profile menu's Sign out goes back to the log-in screen.
             FrontendRun.Click(run.Find<MgButton>("ClearAllInvitesButton", "InvitesScreen"));
             Assert.True(FrontendRun.Until(() => Option("Clear all") != null));
             FrontendRun.Click(Option("Clear all").Button);
-            run.Find<MgText>("NoInvitesText", "InvitesScreen");
-            FrontendRun.Click(run.Find<MgButton>("SettingsButton", "EntryPointOverlay"));
-            run.Find<MgButton>("ConnectToServerButton", "SettingsScreen");
+            Assert.Equal("No invites", run.Find<MgText>("NoInvitesText", "InvitesScreen").Text);
+            Assert.Equal("No hosted rooms", run.Find<MgText>("NoHostedRoomsText", "InvitesScreen").Text);
+            FrontendRun.Click(run.Find<MgButton>("ProfileOptionsButton", "EntryPointOverlay"));
+            FrontendRun.Click(run.Find<MgButton>("SignOutButton", "EntryPointOverlay"));
+            run.Find<MgButton>("LoginButton", "LoginScreen");
         }
 
         [Fact]
