@@ -880,7 +880,7 @@ namespace ModestTree.Mellevo.Explorer
             if (state == StateData.ModelStates.Expand)
             {
                 var expandChange = stateData.GetSceneObjectChangeData(
-                    _sceneManager.ExpandRootView.Value.Id);
+                    _sceneManager.ExpandRootView.Value.Id, true);
                 expandChange.ExpandData = GetExpandData();
             }
             else if (state == StateData.ModelStates.Animation)
@@ -891,7 +891,7 @@ namespace ModestTree.Mellevo.Explorer
                     animationRootView.Animator.AnimationName.Value !=
                     AnimationData.Defaults.AnimationName)
                 {
-                    var animationChange = stateData.GetSceneObjectChangeData(animationRootView.Id);
+                    var animationChange = stateData.GetSceneObjectChangeData(animationRootView.Id, true);
                     animationChange.AnimationData = GetSelectedAnimationRootChange().AnimationData;
                     animationChange.AnimationData.IsPaused = true;
                 }
