@@ -21,8 +21,8 @@ namespace ModestTree.Mellevo.Explorer
 		private ExpandData.ExpansionMethods _method;
 		private Vector3 _expandCullAxis;
 		/// <summary>
-		/// Set on method or cull-axis changes and after Reinitialize. Only the flag is kept here;
-		/// callers read and clear it.
+		/// Set on method, cull-axis or expand point changes and after Reinitialize. Only the flag is
+		/// kept here; callers read and clear it.
 		/// </summary>
 		private bool _transformCacheDirty = true;
 		private Bounds _initialBounds;

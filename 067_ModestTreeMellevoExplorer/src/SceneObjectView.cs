@@ -712,6 +712,7 @@ namespace ModestTree.Mellevo.Explorer
                     }
                     _expansionMethod.Value = expandData.ExpansionMethod.Value;
                     _expandPercent.Value = expandData.ExpandPercent.Value;
+                    _modelExpanderController.TransformCacheDirty |= _expandPoint.Value != expandData.ExpandPoint.Value;
                     _expandPoint.Value = expandData.ExpandPoint.Value;
                     _expandAxisCull.Value = expandData.ExpandAxisCull.Value;
                     _isExpandDirty = expandData.ExpandEnabled.Value;
