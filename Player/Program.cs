@@ -104,10 +104,11 @@ namespace Mellevo.Player
         // The asset parts that the code looks up by name, as the engine's asset files give them:
         // the blank canvas prefab's raycaster (the frontend's window and popup canvases, made from
         // it, are raycast through it), the draw installer's reach of a stroke (three times the
-        // camera's distance from the plane), the input manager's key repeat (a held key repeats
+        // camera's distance from the plane), the expander's reach (a fully expanded part moves by
+        // its offset from where it expands from), the input manager's key repeat (a held key repeats
         // after half a second, twenty times a second), the settings screen prefab's language list
-        // row (its root button and its text) and the loading panel prefab's parts, listed on its
-        // UI mock.
+        // row (its root button and its text) and content (focusable: a row pressed keeps the list
+        // open) and the loading panel prefab's parts, listed on its UI mock.
         public static void GiveAssets()
         {
             var canvas = Resources.Load<GameObject>("StandardBlankCanvas");
@@ -116,10 +117,12 @@ namespace Mellevo.Player
                 canvas.AddComponent<MgCanvasRaycaster>();
             }
             InstallerField<ExplorerDrawInstaller, ExplorerDrawInstaller.Settings>("_settings").MouseDrawSettings.proportionOfDrawingDistance = 3;
+            Resources.Load<ExplorerCoreSettingsInstaller>("Installers/" + nameof(ExplorerCoreSettingsInstaller)).ModelExpanderController.MaxDistance = 1;
             var keys = InstallerField<MguiInstaller, MguiInstaller.Settings>("_settings").MgInputPcSettings;
             keys.KeyPressDelay = 0.5f;
             keys.KeyRepeatDelay = 0.05f;
             var languages = Resources.Load<GameObject>("SettingsScreen").GetComponent<ModestTree.Frontend.SettingsScreenView>().LanguageDropdown.ListControl;
+            languages.ContentPanel.IsFocusable = true;
             var row = (GameObject)typeof(MgList).GetField("_rowViewTemplate", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(languages);
             if (!row.TryGetComponent<MgButton>(out _))
             {
@@ -158,12 +161,17 @@ namespace Mellevo.Player
             panel.GetComponent<UiMock>().Components = parts.ToArray();
         }
 
+        // The event system each scene carries for this UI: the input manager reads its selection,
+        // and its input module (Mgui's) handles no input itself.
+        public static GameObject GiveEventSystem() => new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem), typeof(MgNullInputModule));
+
         // A scene's context names its installers; one whose class is not in the build is missing,
         // as the engine warns of a missing script.
         static void RegisterScene(string name, params string[] installerNames)
         {
             SceneManager.RegisterScene(name, () =>
             {
+                GiveEventSystem();
                 var root = new GameObject("SceneContext");
                 root.SetActive(false);
                 var context = root.AddComponent<SceneContext>();

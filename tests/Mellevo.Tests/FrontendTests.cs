@@ -415,6 +415,8 @@ namespace Mellevo.Tests
             {
                 PlayerLoop.RunFrame();
             }
+            // The program's own frontend stands behind the test's: one frontend takes the input.
+            MgInputManager.Instance.IsPaused = true;
             // As 035 ExplorerPlayerManagerInstaller binds them for the runner.
             var runner = ProjectContext.Instance.Container.CreateSubContainer();
             runner.BindInterfacesAndSelfTo<LicenseHelper>().AsSingle();

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using ModestTree;
+using ModestTree.Dalrelor;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Teak.Engine;
@@ -31,6 +32,7 @@ namespace Mellevo.Tests
             public DiContainer Container;
             public PublishData Lesson;
             public GameObject Model;
+            public GameObject Events;
             public string ProductName;
             public Guid LessonKey;
             public Guid LessonSourceKey;
@@ -81,6 +83,7 @@ namespace Mellevo.Tests
                 // following the access token).
                 Project.Resolve<DisposableManager>().Dispose();
                 UnityEngine.Object.DestroyImmediate(Model);
+                UnityEngine.Object.DestroyImmediate(Events);
                 if (System.IO.Directory.Exists(ProjectPath))
                 {
                     System.IO.Directory.Delete(ProjectPath, true);
@@ -174,10 +177,12 @@ namespace Mellevo.Tests
 
             var scene = project.CreateSubContainer();
             var runner = new GameObject("SceneContext").AddComponent<ExplorerPlayerRunnerInstaller>();
+            // The scene's event system, as the program gives each scene.
+            var events = Mellevo.Player.Program.GiveEventSystem();
             scene.Inject(runner);
             runner.InstallBindings();
 
-            var built = new BuiltPlayer { Scene = scene, Lesson = lesson, ProductName = productName, Context = System.Threading.SynchronizationContext.Current };
+            var built = new BuiltPlayer { Scene = scene, Lesson = lesson, ProductName = productName, Context = System.Threading.SynchronizationContext.Current, Events = events };
             built.Project = project;
             built.Ticks.Add(project.Resolve<TickableManager>());
             built.Ticks.Add(scene.Resolve<TickableManager>());
@@ -252,9 +257,12 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void AutoplayGoesThroughTheStatesAndStopsAtTheLast()
+        public void AutoplayGoesThroughTheStatesAndStopsAtTheLastWhereExpandModeExpandsFromTheTypedPoint()
         {
-            using var built = BuildPlayer(MakeLesson(State("Intro"), State("Engine"), State("Outro")));
+            var outro = State("Outro");
+            outro.ExpandRoot = Body;
+            outro.GetSceneObjectChangeData(Body, true).ExpandData = new ExpandData { ExpandEnabled = true, ExpandPercent = 1 };
+            using var built = BuildPlayer(MakeLesson(State("Intro"), State("Engine"), outro));
             var autoplay = built.Resolve<AutoplayStateController>();
             var states = built.Resolve<StateManager>();
             var view = built.Resolve<PlayerUiFacade>().PlayerUi.View;
@@ -278,6 +286,27 @@ namespace Mellevo.Tests
 
             Assert.Equal("Outro", states.ActiveState?.Name);
             Assert.False(autoplay.IsAutoplayActive.Value);
+
+            // Expand Mode's row, its method "Pivot to World Point", then a point typed field by field.
+            PlayerToolsTests.Press(built, view.LeftContentList.Rows.Single(row => row.Tags.MainTag == view.FreePlayModeExpandOption).View.Root);
+            PlayerToolsTests.Press(built, view.ExpansionMethodDropdown);
+            MouseInput.Scroll((Component)view.ExpansionMethodDropdown.ListControl, -6, () => built.Frames(2));
+            PlayerToolsTests.Press(built, view.ExpansionMethodDropdown.ListControl.Rows.Select(row => (Component)row.View?.Root)
+                .Single(root => root != null && root.GetComponentsInChildren<MgText>().Any(text => text.Text == "Pivot to World Point")));
+            var door = built.Model.transform.Find("Body/Door");
+            built.Frames(60);
+            var first = door.position;
+            foreach (var (field, value) in new[] { (view.ExpandPointX, "1"), (view.ExpandPointY, "2"), (view.ExpandPointZ, "3") })
+            {
+                PlayerToolsTests.Press(built, field);
+                KeyboardInput.Type(value + "\n", () => built.Frames(1));
+            }
+            built.Frames(60);
+
+            var scene = built.Resolve<SceneManager>();
+            Assert.Equal(StateData.ModelStates.Expand, scene.ModelState.Value);
+            Assert.Equal(new Vector3(1, 2, 3), scene.ExpandRootView.Value.ExpandPoint.Value);
+            Assert.NotEqual(first, door.position);
         }
 
         [Fact]
