@@ -119,9 +119,9 @@ namespace Mellevo.Tests
             {
                 frontend.Resolve<LoginController>().StartLogin(false, stop.Token);
                 PlayerLoop.RunFrame();
-                Press(view.Panel.RememberMeButton);
                 Type(view.Panel.UsernameField, "alice");
                 Type(view.Panel.PasswordField, "alice-pass");
+                Press(view.Panel.RememberMeButton);
                 Press(view.Panel.LoginButton);
                 RunUntil(() => !view.Panel.Root.gameObject.activeInHierarchy);
                 var remembered = portal.GetSavedRefeshToken();

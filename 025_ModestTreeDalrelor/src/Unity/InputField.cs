@@ -329,7 +329,7 @@ namespace ModestTree.Dalrelor.Unity
 
         public override void OnDeselect(BaseEventData eventData)
         {
-            SendOnSubmit();
+            onEndEdit.Invoke(_text);
             base.OnDeselect(eventData);
         }
     }
