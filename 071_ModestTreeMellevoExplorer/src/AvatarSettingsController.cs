@@ -109,6 +109,9 @@ namespace ModestTree.Mellevo.Explorer
                 view.Show();
             }
 
+            // Left by its token, the screen saves at once, while the user id still stands (a sign-out
+            // clears it after).
+            var saveOnLeave = token.Register(() => _asyncProcessor.Process(SaveAvatarSettings()));
             try
             {
                 await _nextStream.Take(1).ToTask(token);
@@ -116,11 +119,15 @@ namespace ModestTree.Mellevo.Explorer
             }
             finally
             {
+                saveOnLeave.Dispose();
                 foreach (var view in _activeViews)
                 {
                     view.Hide();
                 }
-                _asyncProcessor.Process(SaveAvatarSettings());
+                if (!token.IsCancellationRequested)
+                {
+                    _asyncProcessor.Process(SaveAvatarSettings());
+                }
             }
         }
 

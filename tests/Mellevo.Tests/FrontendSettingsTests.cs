@@ -36,12 +36,15 @@ namespace Mellevo.Tests
             Assert.True(FrontendRun.Until(() => (string)alice.Profile["avatarName"] == UserProfile.AvatarNames.HumanMale.ToString()));
             Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgButton>("SelectHumanButton", "AvatarSettingsScreen") == null));
 
-            // Back on the avatar screen, its preview shown, the profile menu's Sign out goes back to the log-in screen.
+            // Back on the avatar screen, its preview shown, the droid picked and at once the profile menu's Sign out:
+            // the log-in screen again, and the pick on the portal.
             FrontendRun.Click(run.Find<MgButton>("AvatarSettingsButton", "EntryPointOverlay"));
             run.Find<RectTransform>("Color5Panel", "AvatarSettingsScreen");
+            FrontendRun.Click(run.Find<MgButton>("SelectDroidButton", "AvatarSettingsScreen"));
             FrontendRun.Click(run.Find<MgButton>("ProfileOptionsButton", "EntryPointOverlay"));
             FrontendRun.Click(run.Find<MgButton>("SignOutButton", "EntryPointOverlay"));
             run.Find<MgButton>("LoginButton", "LoginScreen");
+            Assert.True(FrontendRun.Until(() => (string)alice.Profile["avatarName"] == UserProfile.AvatarNames.DefaultDroid.ToString()));
         }
 
         [Fact]
