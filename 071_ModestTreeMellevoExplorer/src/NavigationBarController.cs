@@ -201,6 +201,7 @@ namespace ModestTree.Mellevo.Explorer
 
                     if (finished == offlineTask)
                     {
+                        HideSubMenus();
                         if (_sceneSettings.Server.OfflineMode)
                         {
                             return Result.GoOnline;
@@ -247,6 +248,7 @@ namespace ModestTree.Mellevo.Explorer
                 screenSource.Dispose();
                 pollSource.Cancel();
                 pollSource.Dispose();
+                HideSubMenus();
                 _currentSidebarButton = SidebarButton.None;
                 foreach (var view in _activeViews)
                 {

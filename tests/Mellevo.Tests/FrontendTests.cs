@@ -103,7 +103,11 @@ namespace Mellevo.Tests
             Assert.Null(FrontendRun.Shown<MgButton>("LoginButton", "LoginScreen"));
             Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("UserId", "EntryPointOverlay")?.Text == "alice@example.com"));
 
-            // "Sign out" in the profile menu goes back to the log-in screen.
+            // Offline Mode, which the licence server refuses; then one press opens the profile menu again,
+            // and its "Sign out" goes back to the log-in screen.
+            FrontendRun.Click(run.Find<MgButton>("ProfileOptionsButton", "EntryPointOverlay"));
+            FrontendRun.Click(run.Find<MgButton>("OfflineButton", "EntryPointOverlay"));
+            Assert.True(FrontendRun.Until(() => Toasted("Offline License Not Granted")));
             FrontendRun.Click(run.Find<MgButton>("ProfileOptionsButton", "EntryPointOverlay"));
             FrontendRun.Click(run.Find<MgButton>("SignOutButton", "EntryPointOverlay"));
             run.Find<MgButton>("LoginButton", "LoginScreen");
