@@ -103,6 +103,11 @@ namespace Mellevo.Tests
             Assert.Null(FrontendRun.Shown<MgButton>("LoginButton", "LoginScreen"));
             Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("UserId", "EntryPointOverlay")?.Text == "alice@example.com"));
 
+            // The profile menu opened, a press outside it closes it.
+            FrontendRun.Click(run.Find<MgButton>("ProfileOptionsButton", "EntryPointOverlay"));
+            FrontendRun.Click(run.Find<MgUiControl>("SubMenuClickBlocker", "EntryPointOverlay"));
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgButton>("SignOutButton", "EntryPointOverlay") == null));
+
             // "Sign out" in the profile menu goes back to the log-in screen.
             FrontendRun.Click(run.Find<MgButton>("ProfileOptionsButton", "EntryPointOverlay"));
             FrontendRun.Click(run.Find<MgButton>("SignOutButton", "EntryPointOverlay"));
