@@ -114,13 +114,13 @@ namespace UnityEngine
         // Parts of UI control templates (the prefab named after the control that a layout builder copies, by the
         // template's name and the field of a component it carries) that the layout building the control gives: a
         // dropdown's list and its caption text or an editable one's caption field (the dropdown asserts them unset
-        // before it takes them; the caption view the template carries, whose text is that caption, gets none), a
-        // toggle's group (a blank one, that may not switch off, keeps its one toggle on), and a tree's row template
-        // (its rows are read for named parts, a label and icons, that a blank one has not) and its scrollbar
-        // (optional; a blank one has no handle graphic).
+        // before it takes them; the caption view the template carries, whose text is that caption, gets none), and a
+        // tree's row template (its rows are read for named parts, a label and icons, that a blank one has not) and its
+        // scrollbar (optional; a blank one has no handle graphic). A toggle's group is left to the layout wherever the
+        // toggle's placeholder stands, a template or a prefab's field (a blank one, that may not switch off, keeps its
+        // one toggle on).
         static readonly HashSet<string> _givenByBuilder = new HashSet<string> { "MgTreeList._rowViewTemplate", "MgTreeList._scrollbar",
-            "MgDropdown._dropdownItemsList", "MgDropdown._captionInputField", "MgDropdown._captionText", "MgDropdown.CaptionText",
-            "MgToggle._group" };
+            "MgDropdown._dropdownItemsList", "MgDropdown._captionInputField", "MgDropdown._captionText", "MgDropdown.CaptionText" };
 
         // A component carried by a placeholder: its own [SerializeField] fields of GameObject or component type
         // (not the engine's) get blank placeholder children named after the field, carrying that component; for
@@ -136,7 +136,8 @@ namespace UnityEngine
                     var type = f.FieldType;
                     if (f.GetValue(component) != null || f.DeclaringType.Namespace?.StartsWith("UnityEngine") == true
                         || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type) || type.IsInterface)) continue;
-                    if (_givenByBuilder.Contains(placeholder.name.Split('(')[0] + "." + f.Name)) continue;
+                    if (_givenByBuilder.Contains(placeholder.name.Split('(')[0] + "." + f.Name)
+                        || f.DeclaringType.Name == "MgToggle" && f.Name == "_group") continue;
                     if (type.IsAbstract) type = Plainest(type);
                     if (type == null || _filling.Contains(type)) continue;
                     // A view's root (marked UiTagRoot) is, in the engine's prefab, the view's own object.

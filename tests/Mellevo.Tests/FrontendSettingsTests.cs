@@ -65,6 +65,11 @@ namespace Mellevo.Tests
 
                 // VR on, a language picked from the opened list, then a server typed and connected to.
                 FrontendTests.Press(view.Panel.VrToggleButton);
+                // Certificate pinning ticked, then unticked again.
+                FrontendTests.Press(view.Panel.CertificatePinToggle);
+                Assert.True(view.Panel.CertificatePinToggle.IsOn);
+                FrontendTests.Press(view.Panel.CertificatePinToggle);
+                Assert.False(view.Panel.CertificatePinToggle.IsOn);
                 FrontendTests.Press(view.Panel.LanguageDropdown);
                 var rows = view.Panel.LanguageDropdown.ListControl.Rows;
                 Assert.True(FrontendRun.Until(() => rows.Any(r => r.View != null)));
