@@ -104,10 +104,14 @@ namespace Mellevo.Tests
             Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("UserId", "EntryPointOverlay")?.Text == "alice@example.com"));
 
             // Offline Mode, which the licence server refuses; then one press opens the profile menu again,
-            // and its "Sign out" goes back to the log-in screen.
+            // a press outside it closes it, and its "Sign out" goes back to the log-in screen.
             FrontendRun.Click(run.Find<MgButton>("ProfileOptionsButton", "EntryPointOverlay"));
             FrontendRun.Click(run.Find<MgButton>("OfflineButton", "EntryPointOverlay"));
             Assert.True(FrontendRun.Until(() => Toasted("Offline License Not Granted")));
+            FrontendRun.Click(run.Find<MgButton>("ProfileOptionsButton", "EntryPointOverlay"));
+            run.Find<MgButton>("SignOutButton", "EntryPointOverlay");
+            FrontendRun.Click(run.Find<MgUiControl>("SubMenuClickBlocker", "EntryPointOverlay"));
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgButton>("SignOutButton", "EntryPointOverlay") == null));
             FrontendRun.Click(run.Find<MgButton>("ProfileOptionsButton", "EntryPointOverlay"));
             FrontendRun.Click(run.Find<MgButton>("SignOutButton", "EntryPointOverlay"));
             run.Find<MgButton>("LoginButton", "LoginScreen");
