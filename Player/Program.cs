@@ -131,6 +131,28 @@ namespace Mellevo.Player
                 text.transform.SetParent(row.transform, false);
                 text.rectTransform.FillToParent();
             }
+            // The avatar installer's name tag prefab (its canvas and text) and, for the active render
+            // pipeline (the built-in one: no pipeline asset is set), a blank model of each avatar type
+            // the avatar screen offers, holding the parts the avatar handler looks up by name.
+            var avatars = Resources.Load<AvatarInstaller>("Installers/" + nameof(AvatarInstaller)).AvatarSettings;
+            if (!avatars.AvatarInfo.UsernamePrefab.TryGetComponent<MgCanvas>(out _))
+            {
+                avatars.AvatarInfo.UsernamePrefab.AddComponent<MgCanvas>();
+                new GameObject("Text", typeof(RectTransform), typeof(MgText)).transform.SetParent(avatars.AvatarInfo.UsernamePrefab.transform, false);
+            }
+            foreach (var type in Enum.GetValues<PortalHelper.UserProfile.AvatarNames>().Distinct())
+            {
+                var model = Resources.Load<GameObject>("Avatars/" + type);
+                if (model.transform.childCount > 0)
+                {
+                    continue;
+                }
+                foreach (var part in new[] { "Body", "HandLeft", "HandRight", "Username" })
+                {
+                    new GameObject(part).transform.SetParent(model.transform, false);
+                }
+                avatars.AvatarModelPool.AvatarPrefabs.Add(new AvatarModelPool.AvatarPrefab { Type = type.ToString(), RenderPipelineType = RenderPipelineType.BuiltIn, Prefab = model });
+            }
             var panel = InstallerField<ExplorerPlayerLoadingPopupUiInstaller, GameObject>("LoadingPanel");
             if (panel.transform.childCount > 0)
             {

@@ -90,6 +90,7 @@ namespace ModestTree.Mellevo.Explorer
                 GameObject model = pool.Peek();
                 GameObject item = _gameObjectInstantiator.InstantiatePrefab(model);
                 item.name = model.name;
+                item.SetActive(true);
                 return item;
             }
 

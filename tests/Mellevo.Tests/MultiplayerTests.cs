@@ -208,21 +208,58 @@ namespace Mellevo.Tests
         [Fact]
         public void AUsersPoseReachesTheOthersInTheRoomAndTheirLeavingIsSeen()
         {
-            var lesson = Lesson("Intro");
-            InRoom(() => StartLesson(lesson), (alice, bob) =>
+            // Bob watches in a launched lesson, signed in; alice joins his room and moves.
+            var lesson = PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"));
+            using var servers = StartServers();
+            var apiUrl = ApiHelper.ApiUrl;
+            ApiHelper.ApiUrl = servers.ApiUrl;
+            // Exceptions logged, but for the canvases' check that the placeholder texts fail (see the README).
+            var exceptions = new List<string>();
+            Application.LogCallback log = (message, stack, type) =>
             {
-                var aliceClient = alice.Resolve<ExplorerClient>();
+                if (type == LogType.Exception && !message.Contains("Found UGUI control underneath MGUI canvas"))
+                {
+                    exceptions.Add(message);
+                }
+            };
+            var bob = PlayerLessonTests.BuildPlayer(lesson);
+            var alice = StartLesson(lesson);
+            try
+            {
+                var login = bob.Resolve<PortalHelper>().Login("bob", "bob-pass");
+                bob.Run(login);
+                ApiHelper.AccessToken = login.Result.AccessToken;
+                // As the main scene's kernel starts them and the player's init handler lets it in a room.
+                bob.Resolve<ExplorerClient>().Initialize();
+                bob.Resolve<ExplorerUserManager>().Initialize();
+                bob.Resolve<ExplorerClient>().CanProcessCommands = true;
+                Join(servers, bob.Container, "bob", () => bob.Frames(1));
+                var aliceClient = Join(servers, alice, "alice", Ticks(alice));
                 var users = bob.Resolve<ExplorerUserManager>().UserDictionary;
 
                 // As the avatar handler gives the camera's pose each frame.
                 aliceClient.SetPlayerState(new Vector3(1, 2, 3), Quaternion.Euler(0, 90, 0), Vector3.one);
-                Assert.True(Frames(() => users.TryGetValue("alice", out var user) && user.Avatar.BasePosition == new Vector3(1, 2, 3), Ticks(alice), Ticks(bob)));
+                Transform Avatar() => UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == "Avatar - alice");
+                Assert.True(Frames(() => Avatar()?.Find("Body").localPosition == new Vector3(1, 2, 3), Ticks(alice), () => bob.Frames(1)));
+                Assert.Equal("Alice", Avatar().Find("Username").GetComponentInChildren<ModestTree.Dalrelor.MgText>().text);
                 Assert.True(users["alice"].IsConnected.Value);
                 Assert.Equal(Vector3.one, users["alice"].Avatar.BaseScale);
 
+                Application.logMessageReceived += log;
                 aliceClient.Disconnect();
-                Assert.True(Frames(() => !users["alice"].IsConnected.Value, Ticks(alice), Ticks(bob)));
-            });
+                Assert.True(Frames(() => !users["alice"].IsConnected.Value, Ticks(alice), () => bob.Frames(1)));
+            }
+            finally
+            {
+                // Bob leaves the lesson.
+                bob.Dispose();
+                Application.logMessageReceived -= log;
+                bob.Resolve<ExplorerClient>().Dispose();
+                alice.Resolve<ExplorerClient>().Dispose();
+                ApiHelper.AccessToken = string.Empty;
+                ApiHelper.ApiUrl = apiUrl;
+            }
+            Assert.Empty(exceptions);
         }
 
         [Fact]
