@@ -106,7 +106,8 @@ namespace Mellevo.Player
         // it, are raycast through it), the draw installer's reach of a stroke (three times the
         // camera's distance from the plane), the expander's reach (a fully expanded part moves by
         // its offset from where it expands from), the input manager's key repeat (a held key repeats
-        // after half a second, twenty times a second), the settings screen prefab's language list
+        // after half a second, twenty times a second) and double click (a second click within
+        // 0.3 s of the first), the settings screen prefab's language list
         // row (its root button and its text) and content (focusable: a row pressed keeps the list
         // open) and the loading panel prefab's parts, listed on its UI mock.
         public static void GiveAssets()
@@ -121,6 +122,7 @@ namespace Mellevo.Player
             var keys = InstallerField<MguiInstaller, MguiInstaller.Settings>("_settings").MgInputPcSettings;
             keys.KeyPressDelay = 0.5f;
             keys.KeyRepeatDelay = 0.05f;
+            keys.DoubleClickIntervalMin = 0.3f;
             var languages = Resources.Load<GameObject>("SettingsScreen").GetComponent<ModestTree.Frontend.SettingsScreenView>().LanguageDropdown.ListControl;
             languages.ContentPanel.IsFocusable = true;
             var row = (GameObject)typeof(MgList).GetField("_rowViewTemplate", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(languages);

@@ -41,12 +41,13 @@ namespace ModestTree.Dalrelor
         public IObservableRx<IMgPointerExitArgs> PointerExit => GetStream(ref _pointerExit);
         public IObservableRx<IMgPointerDownArgs> PointerDown => GetStream(ref _pointerDown);
         public IObservableRx<IMgPointerUpArgs> PointerUp => GetStream(ref _pointerUp);
-        public IObservableRx<IMgPointerClickArgs> PointerClick => GetStream(ref _pointerClick);
+        public IObservableRx<IMgPointerClickArgs> PointerClick => GetStream(ref _pointerClick).Where(x => !x.IsDoubleClick);
 
         /// <summary>
-        /// Built from PointerClick, so subscribing to it creates the click stream.
+        /// The double clicks, which PointerClick leaves to it (one that none uses comes again as a
+        /// click). Built from the click event, so subscribing to it creates the click stream.
         /// </summary>
-        public IObservableRx<IMgPointerClickArgs> PointerDoubleClick => PointerClick.DoubleClick();
+        public IObservableRx<IMgPointerClickArgs> PointerDoubleClick => GetStream(ref _pointerClick).DoubleClick();
         #endregion
 
         #region Keyboard Events

@@ -45,6 +45,8 @@ namespace Mellevo.Tests
             // The editor product's localization tables are assets this project does not hold.
             global.Bind<ILocalizer>().To<NullLocalizer>().AsSingle();
             UnityUtilInstaller.InstallFromResource(global);
+            // The input manager's settings asset (its double-click interval), as the host gives it.
+            Mellevo.Player.Program.GiveAssets();
             MguiInstaller.InstallFromResource(global);
             // The global settings give the builder's scheme, as the player's global installer does.
             global.BindInstance("").WithId("UiSchemeName").WhenInjectedInto<UiBuilderPrefab>();
@@ -309,9 +311,10 @@ namespace Mellevo.Tests
                 Assert.Equal("Steel", caption.Text);
                 Assert.True(shown.Left >= row.Left && shown.Bottom >= row.Bottom && shown.Right <= row.Right && shown.Top <= row.Top);
 
-                // The bool's box toggles it.
+                // The bool's box toggles it, its check shown while it is ticked.
+                float Check() => In<MgToggle>("Open").GetComponentsInChildren<MgImage>().Single(x => x.name == "check").canvasRenderer.GetAlpha();
                 Press(workspace, In<MgToggle>("Open"));
-                Assert.True(post.Open);
+                Assert.True(post.Open && Check() == 1);
 
                 // A vector's component is typed into its own field, taken when the field loses
                 // focus (to the nullable's box, whose tick gives the value its default).
@@ -337,23 +340,25 @@ namespace Mellevo.Tests
                 Press(workspace, In<MgToggle>("Open"));
                 Assert.Equal("Two\nlines", post.Notes);
 
-                // That second press unticked the bool's box; the nullable's box clears its value,
-                // and the nested object closes from its title.
-                Assert.False(post.Open || In<MgToggle>("Open").isOn);
+                // That second press unticked the bool's box and hid its check; the nullable's box
+                // clears its value, and the nested object closes from its title.
+                Assert.False(post.Open || In<MgToggle>("Open").isOn || Check() > 0);
                 Press(workspace, In<MgToggle>("Height"));
                 Assert.False(post.Height.HasValue || In<MgToggle>("Height").isOn);
                 Press(workspace, Beside<MgToggle>("Latch"));
                 Assert.DoesNotContain(panel.GetComponentsInChildren<MgText>(), x => x.text == "Turns");
 
-                // Two items are added to the list, the second's field is typed (taken as the list
-                // closes from its title).
+                // Two items are added to the list, the second's field is typed (taken as the first
+                // item is removed by its row's remove button, the rows standing in order from the
+                // top), and the list closes from its title.
                 Press(workspace, Beside<MgButton>("Latches"));
                 Press(workspace, Beside<MgButton>("Latches"));
                 Frame(workspace);
                 Press(workspace, In<MgInputField>("Turns", 1));
                 KeyboardInput.Type("5", () => Frame(workspace));
+                Press(workspace, panel.GetComponentsInChildren<MgButton>().First(x => x.name == "btn_Remove"));
+                Assert.Equal(new[] { 5 }, post.Latches.Select(x => x.Turns));
                 Press(workspace, Beside<MgToggle>("Latches"));
-                Assert.Equal(new[] { 0, 5 }, post.Latches.Select(x => x.Turns));
                 Assert.DoesNotContain(panel.GetComponentsInChildren<MgText>(), x => x.text == "Turns");
             });
         }
@@ -364,6 +369,7 @@ namespace Mellevo.Tests
             var project = Path.Combine(Path.GetTempPath(), "editor-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(project, "Scripts"));
             File.WriteAllText(Path.Combine(project, "notes.txt"), "first lesson");
+            File.WriteAllText(Path.Combine(project, "Scripts", "door.txt"), "opens");
             var workspace = InstallPipelineWorkspace(project);
             var pipeline = workspace.Resolve<PipelineWrapper>();
             var context = SynchronizationContext.Current;
@@ -388,7 +394,15 @@ namespace Mellevo.Tests
                     FileBrowserPopup.FileBrowserEntry Entry(IMgListRowModel row) => ((FileBrowserPopup.RowController)row.Tags.MainTag).FileEntry;
                     Assert.Equal(new[] { "Scripts", "notes.txt" }, rows.Select(x => Entry(x).FileName));
 
-                    // The window manager lays the popup out on the screen.
+                    // The window manager lays the popup out on the screen; a double click on the
+                    // folder's row enters it, and the containing folder button goes back up.
+                    Frame(workspace);
+                    var scripts = (Component)rows.Single(x => Entry(x).FileName == "Scripts").View.Root;
+                    Press(workspace, scripts);
+                    MouseInput.Click(scripts, () => Frame(workspace));
+                    Frame(workspace);
+                    Assert.Equal(new[] { @"Scripts\door.txt" }, list.Rows.Select(x => Entry(x).ProjectPath));
+                    Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "ContainingFolderButtonPH"));
                     Frame(workspace);
                     Press(workspace, list.transform.root.GetComponentsInChildren<MgInputField>().Single(x => x.name == "FilenameInput"));
                     // Return takes the typed name (a click elsewhere would first close the name's
