@@ -245,6 +245,25 @@ namespace Mellevo.Tests
                 Assert.Equal("0 Items", Named("txt_Count").text);
                 // The workspace's status bar tells the command and its undoing.
                 Assert.Equal(new[] { "Changed Hinges", "Undid 'Changed Hinges'" }, posted);
+
+                // With a second window in the tab's group, a press on either tab's button where the
+                // tab well shows it switches the group to that tab's window (the right button
+                // selects a tab, and opens its menu, which a press beside it closes).
+                var group = (DockTabGroup)workspace.Resolve<DockRoot>().RootNode;
+                var notes = workspace.Resolve<DockNodeFactory>().CreatePlaceholderWindow("Notes");
+                group.AddWindow(notes);
+                Frame(workspace);
+                Assert.True(panel.activeInHierarchy);
+                MgButton Tab(IWindow window) => workspace.Resolve<TabButtonRegistry>().AllTabs.Single(x => x.Window == window).Button;
+                MouseInput.Click(Tab(notes), MouseButtons.Right, () => Frame(workspace));
+                Assert.Same(notes, group.TryGetFocusedWindow());
+                Assert.True(notes.MainPanel.gameObject.activeInHierarchy);
+                Assert.False(panel.activeInHierarchy);
+                Press(workspace, workspace.Resolve<WindowMenu>().MainPanel);
+                MouseInput.Click(Tab(group.GetWindow(0)), MouseButtons.Right, () => Frame(workspace));
+                Assert.Equal(0, group.SelectedWindow);
+                Assert.True(panel.activeInHierarchy);
+                Assert.False(notes.MainPanel.gameObject.activeInHierarchy);
             });
         }
 

@@ -38,9 +38,14 @@ namespace ModestTree
             SetRect(transform, anchor, edge, bounds.x, bounds.width);
         }
 
+        // The bounds run up from the parent's bottom whichever edge is named: the rect is anchored
+        // by that edge and then moved to start at bounds.y.
         public static void SetRect(this RectTransform transform, VertAnchor anchor, VertEdge edge, Rect bounds)
         {
-            SetRect(transform, anchor, edge, bounds.y, bounds.height);
+            var locals = transform.GetLocals();
+            locals.SetRect(anchor, edge, 0, bounds.height);
+            locals.AnchoredPosition.y += bounds.y - locals.GetRect().y;
+            transform.SetLocals(locals);
         }
 
         public static void FillToParent(RectTransform transform)
