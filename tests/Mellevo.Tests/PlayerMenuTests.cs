@@ -53,6 +53,35 @@ namespace Mellevo.Tests
             Assert.True(ui.View.Root.gameObject.activeInHierarchy);
         }
 
+        [Fact]
+        public void ThePartsTreesExpandIconsOpenTheirRows()
+        {
+            using var built = Build();
+            var view = built.Resolve<PlayerUiFacade>().PlayerUi.View;
+            PlayerToolsTests.ViewOnScreen(built);
+            built.Frames(1);
+
+            // The parts list opens its tree, each part collapsed. The user opens the top row and
+            // the part under it by their expand icons (the tree shows an opened row's children in
+            // the next frame), then closes the top row by its icon, above the part's.
+            var parts = view.MenuBar.View.List.Rows
+                .Single(row => ((MenuBar.MenuOptionModel)row.Tags.MainTag).Option == MenuBar.MenuOption.PartsList).View.Root;
+            Press(built, parts);
+            var top = ((MgTreeList)view.LeftContentTreeView).RootRow.Children.Single();
+            Press(built, top.View.Registry.Get<MgUiControl>("img_IconButton"));
+            Assert.True(top.IsExpanded);
+            built.Frames(1);
+            var part = top.Children.Single();
+            Press(built, part.View.Registry.Get<MgUiControl>("img_IconButton"));
+            Assert.True(part.IsExpanded);
+            built.Frames(1);
+            Assert.NotNull(part.Children.Single().View);
+            Press(built, top.View.Registry.Get<MgUiControl>("img_IconButton"));
+
+            Assert.False(top.IsExpanded);
+            Assert.True(part.IsExpanded);
+        }
+
         // The settings panel's page chosen on its nav bar.
         static void Page(PlayerLessonTests.BuiltPlayer built, Transform settings, PlayerUiSettingsNavBar.NavButton page)
         {
