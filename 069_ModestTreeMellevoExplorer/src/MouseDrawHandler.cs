@@ -676,7 +676,8 @@ namespace ModestTree.Mellevo.Explorer
                 .Subscribe(OnViewportMouseDown)
                 .AddTo(_viewportSubscriptions);
 
-            _viewport.Events.DragSourceStart
+            // Previewed, so a right drag reaches the draw tool before the camera's pan or look.
+            _inputManager.PreviewEvents.DragSourceStart
                 .Subscribe(OnViewportDragStart)
                 .AddTo(_viewportSubscriptions);
 

@@ -7,7 +7,8 @@ namespace ModestTree.Mellevo.Explorer
     /// <summary>
     /// The face of the player's UI subcontainer (PlayerUiInstaller): its kernel runs the UI's
     /// initializables and disposables when the player asks, and InitializeUi builds the UI for a
-    /// lesson. The viewport and the camera input are those of the player, when it has them.
+    /// lesson and gives the camera input the lesson's camera settings. The viewport and the camera
+    /// input are those of the player, when it has them.
     /// </summary>
     public class PlayerUiFacade : Kernel
     {
@@ -33,6 +34,9 @@ namespace ModestTree.Mellevo.Explorer
         public void InitializeUi(Guid lessonAssetKey, PublishData publishData, FileManifest projectManifest)
         {
             _playerUi.Reinitialize(lessonAssetKey, publishData, projectManifest);
+            // The UI's Initialize, run before this, reset the camera input to the defaults; the
+            // lesson's own camera settings are given after it.
+            _cameraInputHandler?.Reinitialize(publishData.CameraData);
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in of the game engine's legacy Input: no keys, buttons or touches are held unless the host or a
 // test sets them (Input.SetKey, SetMouseButton, SetTouches, mousePosition); a key set down is "down" in
 // the next frame the player loop runs. The mouse is one device: its position, wheel and buttons here
-// are those of the input system's Mouse.current (InputState.Change sets them as well).
+// are those of the input system's Mouse.current (InputState.Change sets them as well); the axes "Mouse X"
+// and "Mouse Y" give its movement in the frame, 0.1 a pixel, as the engine's default input settings do.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -108,6 +109,7 @@ namespace UnityEngine
         static readonly Dictionary<KeyCode, int> _released = new Dictionary<KeyCode, int>();
         static readonly Dictionary<string, float> _axes = new Dictionary<string, float>();
         static Touch[] _touches = new Touch[0];
+        static Vector2 _mouseDelta, _framePosition;
 
         public static Vector3 mousePosition { get => InputSystem.Mouse.current.position.Value; set => InputSystem.Mouse.current.position.Value = value; }
         public static Vector2 mouseScrollDelta { get => InputSystem.Mouse.current.scroll.Value; set => InputSystem.Mouse.current.scroll.Value = value; }
@@ -128,7 +130,16 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
-        public static float GetAxis(string axisName) => _axes.TryGetValue(axisName, out var value) ? value : 0f;
+        public static float GetAxis(string axisName) => axisName == "Mouse X" ? _mouseDelta.x * 0.1f : axisName == "Mouse Y" ? _mouseDelta.y * 0.1f
+            : _axes.TryGetValue(axisName, out var value) ? value : 0f;
+
+        // As each frame begins (PlayerLoop.RunFrame): the pointer's movement since the last one.
+        internal static void BeginFrame()
+        {
+            var position = (Vector2)mousePosition;
+            _mouseDelta = position - _framePosition;
+            _framePosition = position;
+        }
 
         // Host and test calls.
         public static void SetKey(KeyCode key, bool down)

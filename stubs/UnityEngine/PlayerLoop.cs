@@ -1,7 +1,7 @@
 // Stand-in of the game engine's player loop. This is the host's side: the start program and tests call
-// PlayerLoop.RunFrame() once a frame; it advances Time, then runs FixedUpdate, Start for new behaviours,
-// Update, coroutines, the pending operations (scene loads, web requests), LateUpdate, OnGUI,
-// end-of-frame coroutines and the destroys that were asked for. Application.Quit sets QuitRequested.
+// PlayerLoop.RunFrame() once a frame; it advances Time and takes the mouse's movement, then runs FixedUpdate,
+// Start for new behaviours, Update, coroutines, the pending operations (scene loads, web requests), LateUpdate,
+// OnGUI, end-of-frame coroutines and the destroys that were asked for. Application.Quit sets QuitRequested.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -57,6 +57,7 @@ namespace UnityEngine
                 SynchronizationContext.SetSynchronizationContext(_context);
             }
             Time.Advance(deltaTime);
+            Input.BeginFrame();
 
             while (Time.fixedTime + Time.fixedDeltaTime <= Time.time)
             {

@@ -92,28 +92,41 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void WithTheDrawToolAPlaneIsAcceptedAndAMouseStrokeLeavesADrawing()
+        public void InOrbitTheMouseTurnsAndZoomsTheCameraAndWithTheDrawToolAPlaneIsAcceptedAndAStrokeLeavesADrawing()
         {
-            var lesson = MakeLesson(State("Intro"));
-            lesson.CameraData.DefaultCameraMode = CameraSettingsData.CameraType.FreeFlight;
-            using var built = BuildPlayer(lesson);
+            // The lesson opens in Orbit.
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
             built.Frames(120);
             var viewport = Aim(built, Part(built, Body));
-            Select<DrawToolHandler>(built);
-            // Drawings an earlier player left in the scene are not this stroke's.
-            var earlier = UnityEngine.Object.FindObjectsOfType<DrawShape>();
+            var camera = built.Resolve<PlayerCamera>().UnityCamera.transform;
             Action frames = () => built.Frames(2);
             var center = MouseInput.ScreenPoint(viewport);
 
+            // A left drag beside the part turns the camera about it; the wheel takes it nearer.
+            var aside = center - new Vector2(Screen.width / 4f, 0);
+            MouseInput.Drag(viewport, aside, aside + new Vector2(Screen.width / 8f, 0), frames);
+            built.Frames(60);
+            Assert.True(Quaternion.Angle(Quaternion.identity, camera.rotation) > 1);
+            var distance = camera.position.magnitude;
+            MouseInput.Scroll(viewport, 1, frames);
+            built.Frames(60);
+            Assert.True(camera.position.magnitude < distance - 0.1f);
+
+            Select<DrawToolHandler>(built);
+            // Drawings an earlier player left in the scene are not this stroke's.
+            var earlier = UnityEngine.Object.FindObjectsOfType<DrawShape>();
             // A right press on the part places the plane; its handles' accept button takes it.
             MouseInput.Click(center, MouseButtons.Right, frames);
             built.Frames(2);
             var accept = viewport.GetComponentsInChildren<MgButton>(true).Single(button => button.name == "AcceptButton");
             MouseInput.Click(accept, frames);
             Assert.False(accept.gameObject.activeInHierarchy);
+            var (position, rotation) = (camera.position, camera.rotation);
             MouseInput.Drag(viewport, center, center + new Vector2(Screen.width / 4f, 0), frames, MouseButtons.Right);
+            built.Frames(60);
 
             Assert.Single(UnityEngine.Object.FindObjectsOfType<DrawShape>().Except(earlier), shape => shape.Model.Points.Count > 1);
+            Assert.True(Vector3.Distance(position, camera.position) < 0.01f && Quaternion.Angle(rotation, camera.rotation) < 0.1f);
         }
 
         [Fact]
