@@ -103,22 +103,31 @@ namespace Mellevo.Player
 
         // The asset parts that the code looks up by name, as the engine's asset files give them:
         // the blank canvas prefab's raycaster (the frontend's window and popup canvases, made from
-        // it, are raycast through it), the draw installer's reach of a stroke (three times the
-        // camera's distance from the plane), the expander's reach (a fully expanded part moves by
-        // its offset from where it expands from), the input manager's key repeat (a held key repeats
-        // after half a second, twenty times a second) and double click (a second click within
-        // 0.3 s of the first), the settings screen prefab's language list
-        // row (its root button and its text) and content (focusable: a row pressed keeps the list
-        // open) and the loading panel prefab's parts, listed on its UI mock.
+        // it, are raycast through it), the lesson player's main camera prefab's raycaster and its
+        // main panel prefab's (the player's screen canvas: the 3-D view and the player's menus are
+        // raycast through them), the player camera's easing speeds, the hotspot prefab's canvas
+        // (in world space, at the hotspot's place), the draw installer's reach of a stroke (three
+        // times the camera's distance from the plane), the expander's reach (a fully expanded part
+        // moves by its offset from where it expands from), the highlight manager's materials, the
+        // input manager's key repeat (a held key repeats after half a second, twenty times a
+        // second) and double click (a second click within 0.3 s of the first), the settings screen
+        // prefab's language list row (its root button and its text) and content (focusable: a row
+        // pressed keeps the list open) and the loading panel prefab's parts, listed on its UI mock.
         public static void GiveAssets()
         {
-            var canvas = Resources.Load<GameObject>("StandardBlankCanvas");
-            if (!canvas.TryGetComponent<MgCanvasRaycaster>(out _))
-            {
-                canvas.AddComponent<MgCanvasRaycaster>();
-            }
+            Carry<MgCanvasRaycaster>(Resources.Load<GameObject>("StandardBlankCanvas"));
+            Carry<MgCameraRaycaster>(InstallerField<ExplorerPlayerCameraInstaller, ExplorerPlayerCameraInstaller.Settings>("_settings").MainCameraPrefab.gameObject);
+            Carry<MgCanvasRaycaster>(InstallerField<ExplorerPlayerInstaller, ExplorerPlayerInstaller.Settings>("_settings").MainPanelPrefab.gameObject);
+            var speeds = Resources.Load<ExplorerPlayerSettingsInstaller>("Installers/" + nameof(ExplorerPlayerSettingsInstaller)).PlayerCamera.InterpolationSpeeds;
+            speeds.Slow = 2;
+            speeds.Fast = 5;
+            speeds.Immediate = 60;
+            InstallerField<HitPointInstaller, HitPointInstaller.Settings>("_settings").HitPointMock.GetComponent<Canvas>().renderMode = RenderMode.WorldSpace;
             InstallerField<ExplorerDrawInstaller, ExplorerDrawInstaller.Settings>("_settings").MouseDrawSettings.proportionOfDrawingDistance = 3;
-            Resources.Load<ExplorerCoreSettingsInstaller>("Installers/" + nameof(ExplorerCoreSettingsInstaller)).ModelExpanderController.MaxDistance = 1;
+            var core = Resources.Load<ExplorerCoreSettingsInstaller>("Installers/" + nameof(ExplorerCoreSettingsInstaller));
+            core.ModelExpanderController.MaxDistance = 1;
+            core.HighlightManager.HighlightRenderMaterial ??= new Material(Shader.Find("Hidden/HighlightRender"));
+            core.HighlightManager.HighlightBlitMaterial ??= new Material(Shader.Find("Hidden/HighlightBlit"));
             var keys = InstallerField<MguiInstaller, MguiInstaller.Settings>("_settings").MgInputPcSettings;
             keys.KeyPressDelay = 0.5f;
             keys.KeyRepeatDelay = 0.05f;
@@ -183,6 +192,15 @@ namespace Mellevo.Player
             var bar = Part<Slider>("LoadingProgressBar", panel.transform);
             bar.fillRect = Part<Image>("Fill", bar.transform).rectTransform;
             panel.GetComponent<UiMock>().Components = parts.ToArray();
+        }
+
+        // A component the prefab carries.
+        static void Carry<T>(GameObject prefab) where T : Component
+        {
+            if (!prefab.TryGetComponent<T>(out _))
+            {
+                prefab.AddComponent<T>();
+            }
         }
 
         // The event system each scene carries for this UI: the input manager reads its selection,

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using ModestTree;
 using ModestTree.Common;
+using ModestTree.Dalrelor;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
 using ModestTree.Mellevo.Explorer.PlayerApi;
@@ -96,6 +97,8 @@ namespace Mellevo.Tests
             container.BindInterfacesAndSelfTo<RenderingPipelineManager>().AsSingle();
             MaterialCacheInstaller.InstallFromResource(container);
             ExplorerCoreInstaller.Install(container);
+            // The player's input, whose raycaster the main camera's prefab carries.
+            MguiInstaller.InstallFromResource(container);
             ExplorerPlayerCameraInstaller.InstallFromResource(container);
             ExplorerPlayerSettingsInstaller.InstallFromResource(container);
             container.BindInterfacesAndSelfTo<ExplorerSceneController>().AsSingle();
@@ -166,7 +169,6 @@ namespace Mellevo.Tests
             built.Resolve<TeakExecutionManager>().ConsoleMessageAdded += args => logged.Add(args.Text);
 
             // The state tool (the last in the tool list, scrolled down to) is chosen, then the action's option.
-            PlayerToolsTests.ViewOnScreen(built);
             var tool = built.Resolve<StateActionToolHandler>();
             PlayerToolsTests.Press(built, PlayerToolsTests.Option(PlayerToolsTests.Choose(built, tool.Type, -5), tool, 0));
 

@@ -81,8 +81,6 @@ namespace Mellevo.Tests
         internal static Launched Launch(PublishData lesson, StateId? state, Action<ProductSceneSettings> started = null, PublishData other = null)
         {
             var launched = new Launched { Servers = global::Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data")) };
-            // The art of the player's installer assets (the engine's asset files give it).
-            GiveAssets();
             Program.Start("--apiUrl", launched.Servers.ApiUrl);
             SceneContext main = null;
             Frames(() => (main = Array.Find(UnityEngine.Object.FindObjectsOfType<SceneContext>(), c => c.gameObject.scene.name == Program.MainScene)) != null);
@@ -150,7 +148,6 @@ namespace Mellevo.Tests
                 LayerId = HitPointUpgradeDefaults.TextLayer.LayerId, TextInteractable = true,
                 TextActionData = new ActionData { ActionType = ActionData.ActionTypes.FrontEnd },
             });
-            PlayerMenuTests.HotspotsInWorldSpace();
             ProductSceneSettings.DeepLinkSettings deepLink = null;
             // The player was opened from a shared link.
             using var launched = Launch(MakeLesson(intro), null, settings =>
@@ -166,9 +163,7 @@ namespace Mellevo.Tests
 
                 // The hotspot's text stands in the scene at its 3-D place (its text layer has its own
                 // box collider): the mouse clicks where the camera shows it, in the view that the
-                // player's canvas shows over the screen (the camera's and the canvas's raycasters
-                // are art that is not here; ViewOnScreen gives them).
-                PlayerToolsTests.ViewOnScreen(new BuiltPlayer { Container = launched.Player });
+                // player's canvas shows over the screen.
                 Frames(() => false, 1);
                 var shown = launched.Player.Resolve<PlayerCamera>().UnityCamera.WorldToScreenPoint(text.transform.position);
                 MouseInput.Click(new Vector2(shown.x, shown.y), MouseButtons.Left);

@@ -151,25 +151,12 @@ namespace Mellevo.Tests
             return serializers.DeserializeFromBinary<PublishData>(serializers.SerializeToBinaryArray(lesson));
         }
 
-        // The art that the player's installer assets hold and that the code uses (the engine's
-        // asset files give it; the stand-in's loaded assets have none).
-        internal static void GiveAssets()
-        {
-            Mellevo.Player.Program.GiveAssets();
-            var core = Resources.Load<ExplorerCoreSettingsInstaller>("Installers/" + nameof(ExplorerCoreSettingsInstaller));
-            core.HighlightManager.HighlightRenderMaterial ??= new Material(Shader.Find("Hidden/HighlightRender"));
-            core.HighlightManager.HighlightBlitMaterial ??= new Material(Shader.Find("Hidden/HighlightBlit"));
-            var speeds = Resources.Load<ExplorerPlayerSettingsInstaller>("Installers/" + nameof(ExplorerPlayerSettingsInstaller)).PlayerCamera.InterpolationSpeeds;
-            speeds.Slow = 2;
-            speeds.Fast = 5;
-            speeds.Immediate = 60;
-        }
-
         internal static BuiltPlayer BuildPlayer(PublishData lesson, TeakRuntime runtime = null, params (Guid Key, string Path, byte[] Content)[] files)
         {
+            // The art of the player's assets, as the program gives it.
+            Mellevo.Player.Program.GiveAssets();
             // The engine's build settings name the product; the project-wide installer looks up its
             // global installers by it.
-            GiveAssets();
             var productName = Application.productName;
             Application.productName = Mellevo.Player.Program.ProductName;
             var project = new DiContainer();
@@ -270,7 +257,6 @@ namespace Mellevo.Tests
             var autoplay = built.Resolve<AutoplayStateController>();
             var states = built.Resolve<StateManager>();
             var view = built.Resolve<PlayerUiFacade>().PlayerUi.View;
-            PlayerToolsTests.ViewOnScreen(built);
             built.Frames(1);
 
             // Modes pressed twice opens its expanded list; Autoplay's row shows its panel, whose

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using ModestTree.Dalrelor;
 using ModestTree.Mellevo;
 using ModestTree.Mellevo.Explorer;
@@ -18,21 +17,11 @@ namespace Mellevo.Tests
             return PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"), PlayerLessonTests.State("Engine")));
         }
 
-        // The user clicks the control with the mouse on the menu's canvas (given its raycaster and
-        // the screen's size by PlayerToolsTests.ViewOnScreen).
+        // The user clicks the control with the mouse on the menu's canvas.
         static void Press(PlayerLessonTests.BuiltPlayer built, object control)
         {
             built.Frames(1);
             MouseInput.Click((Component)control, () => built.Frames(2));
-        }
-
-        // The hotspot's prefab (art that is not here) holds a world-space canvas, which the engine
-        // leaves where the program puts it.
-        internal static void HotspotsInWorldSpace()
-        {
-            var settings = typeof(HitPointInstaller).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic)
-                .GetValue(Resources.Load<HitPointInstaller>("Installers/" + nameof(HitPointInstaller)));
-            ((HitPointInstaller.Settings)settings).HitPointMock.GetComponent<Canvas>().renderMode = RenderMode.WorldSpace;
         }
 
         // The shown row of a list under the root whose main tag the condition takes.
@@ -69,7 +58,6 @@ namespace Mellevo.Tests
             var built = new PlayerLessonTests.BuiltPlayer { Container = launched.Player };
             var view = built.Resolve<PlayerUiFacade>().PlayerUi.View;
             var settings = view.SettingsPanelRect.transform;
-            PlayerToolsTests.ViewOnScreen(built);
 
             Press(built, view.OpenSettingsButton);
             built.Frames(2);
@@ -121,9 +109,7 @@ namespace Mellevo.Tests
                 LayerId = HitPointUpgradeDefaults.TextLayer.LayerId, TextInteractable = true,
                 TextActionData = new ActionData { ActionType = ActionData.ActionTypes.DisplayInfo, Title = "Valve", Description = "Turn it to open the line." },
             });
-            HotspotsInWorldSpace();
             using var built = PlayerLessonTests.BuildPlayer(PlayerLessonTests.MakeLesson(intro, PlayerLessonTests.State("Engine")));
-            PlayerToolsTests.ViewOnScreen(built);
             built.Frames(2);
 
             // The hotspot's text stands in the scene at its 3-D place: the mouse clicks where the

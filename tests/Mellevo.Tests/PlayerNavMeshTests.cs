@@ -35,7 +35,7 @@ namespace Mellevo.Tests
             try
             {
                 // A press on the view takes the mouse look and the keys, as a user clicks into it.
-                MouseInput.Click(PlayerToolsTests.ViewOnScreen(built), () => built.Frames(2));
+                MouseInput.Click((Component)built.Resolve<ExplorerViewport>().Viewport, () => built.Frames(2));
                 Input.SetKey(KeyCode.W, true);
                 built.Frames(10);
             }

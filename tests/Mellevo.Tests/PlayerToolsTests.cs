@@ -26,13 +26,12 @@ namespace Mellevo.Tests
             return built.Resolve<SceneManager>().SceneObjectViews.Single(view => view.Id == id);
         }
 
-        // The part's model has its collider, up to the camera's height (the art is not here), and
-        // the view is on the screen: the part stands in the middle of the view, where the mouse
-        // is pointed. The view is given back.
+        // The part's model has its collider, up to the camera's height (the art is not here): the
+        // part stands in the middle of the view, where the mouse is pointed. The view is given back.
         internal static Component Aim(BuiltPlayer built, SceneObjectView view)
         {
             ((Component)view.Control).gameObject.AddComponent<BoxCollider>().size = new Vector3(1, 3, 1);
-            return ViewOnScreen(built);
+            return (Component)built.Resolve<ExplorerViewport>().Viewport;
         }
 
         static void Click(BuiltPlayer built, Component viewport)
@@ -40,19 +39,8 @@ namespace Mellevo.Tests
             MouseInput.Click(viewport, () => built.Frames(2));
         }
 
-        // The main camera's and the view's canvas's prefabs carry the input's raycasters, and the
-        // scene lays the canvas over the screen (the art is not here, and the part's model has no
-        // collider: the caller gives it one). The view is given back.
-        internal static Component ViewOnScreen(BuiltPlayer built)
-        {
-            built.Container.InstantiateComponent<MgCameraRaycaster>(built.Resolve<PlayerCamera>().UnityCamera.gameObject);
-            var viewport = (Component)built.Resolve<ExplorerViewport>().Viewport;
-            MouseInput.OverScreen(built.Container, viewport.GetComponentsInParent<MgCanvas>().Last());
-            return viewport;
-        }
-
-        // The user clicks the control with the mouse in the player's UI (its canvas on the screen by
-        // ViewOnScreen), where its layout puts it (a list lays its rows out in the next frame).
+        // The user clicks the control with the mouse in the player's UI, where its layout puts it
+        // (a list lays its rows out in the next frame).
         internal static void Press(BuiltPlayer built, object control)
         {
             built.Frames(1);
@@ -218,7 +206,6 @@ namespace Mellevo.Tests
         {
             using var built = BuildPlayer(MakeLesson(State("Intro")));
             var view = built.Resolve<PlayerUiFacade>().PlayerUi.View;
-            ViewOnScreen(built);
             built.Frames(1);
 
             // Modes pressed twice opens its expanded list; Animation's row shows its panel, where
@@ -252,7 +239,6 @@ namespace Mellevo.Tests
             built.Resolve<DefaultScreenCaptureHandler>().ScreenshotInProgressStream.Where(settings => settings != null).Subscribe(captures.Add);
             try
             {
-                ViewOnScreen(built);
                 Press(built, Option(Choose(built, Tool.ToolType.Screenshot, -3), built.Resolve<ScreenshotToolHandler>(), 1));
 
                 // As the player's screenshot button asks for one, with the saved choices.
