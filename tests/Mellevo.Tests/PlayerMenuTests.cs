@@ -47,7 +47,6 @@ namespace Mellevo.Tests
         {
             using var built = Build();
             var view = built.Resolve<PlayerUiFacade>().PlayerUi.View;
-            PlayerToolsTests.ViewOnScreen(built);
             built.Frames(1);
 
             // The parts list opens its tree, each part collapsed. The user opens the top row and
