@@ -109,7 +109,7 @@ namespace UnityEngine
         static readonly Dictionary<KeyCode, int> _released = new Dictionary<KeyCode, int>();
         static readonly Dictionary<string, float> _axes = new Dictionary<string, float>();
         static Touch[] _touches = new Touch[0];
-        static Vector2 _mouseDelta, _framePosition;
+        static Vector2 _framePosition;
 
         public static Vector3 mousePosition { get => InputSystem.Mouse.current.position.Value; set => InputSystem.Mouse.current.position.Value = value; }
         public static Vector2 mouseScrollDelta { get => InputSystem.Mouse.current.scroll.Value; set => InputSystem.Mouse.current.scroll.Value = value; }
@@ -130,14 +130,14 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
-        public static float GetAxis(string axisName) => axisName == "Mouse X" ? _mouseDelta.x * 0.1f : axisName == "Mouse Y" ? _mouseDelta.y * 0.1f
-            : _axes.TryGetValue(axisName, out var value) ? value : 0f;
+        public static float GetAxis(string axisName) => _axes.TryGetValue(axisName, out var value) ? value : 0f;
 
         // As each frame begins (PlayerLoop.RunFrame): the pointer's movement since the last one.
         internal static void BeginFrame()
         {
             var position = (Vector2)mousePosition;
-            _mouseDelta = position - _framePosition;
+            _axes["Mouse X"] = (position.x - _framePosition.x) * 0.1f;
+            _axes["Mouse Y"] = (position.y - _framePosition.y) * 0.1f;
             _framePosition = position;
         }
 
