@@ -63,7 +63,11 @@ namespace Mellevo.Tests
             Press(built, part.View.Registry.Get<MgUiControl>("img_IconButton"));
             Assert.True(part.IsExpanded);
             built.Frames(1);
-            Assert.NotNull(part.Children.Single().View);
+            var housing = part.Children.Single();
+            Assert.NotNull(housing.View);
+            // A press on the row's middle, where the tree shows it, selects its part.
+            Press(built, housing.View.Root);
+            Assert.Same(housing.Tags.MainTag, Assert.Single(built.Resolve<SceneManager>().SceneObjectViews, view => view.IsSelected));
             Press(built, top.View.Registry.Get<MgUiControl>("img_IconButton"));
 
             Assert.False(top.IsExpanded);

@@ -58,10 +58,10 @@ namespace ModestTree.Dalrelor
         ////////////////
         // Unity Inspector Properties
         ////////////////
-        [SerializeField]
-        MgControl _contentPanel;
+        [SerializeField, InjectOptional]
+        IMgControl _contentPanel;
 
-        [SerializeField]
+        [SerializeField, InjectOptional]
         MgScrollbar _scrollbar;
 
         [SerializeField]
@@ -181,7 +181,7 @@ namespace ModestTree.Dalrelor
         public IMgControl ContentPanel
         {
             get { return _contentPanel; }
-            set { _contentPanel = (MgControl)value; }
+            set { _contentPanel = value; }
         }
 
         public float LayoutTotalHeight
