@@ -15,10 +15,11 @@ namespace ModestTree.Dalrelor
 
         Component _hitComponent;
 
-        // For a hit of the input manager's own raycasters, the control it found.
+        // For a hit of the input manager's own raycasters, the control it found; on a viewport's
+        // raycast blocker, the viewport.
         public Component HitComponent
         {
-            get => _hitComponent != null ? _hitComponent : Control as Component;
+            get => _hitComponent != null ? _hitComponent : (Control as Component)?.TryGetComp<MgViewport>() ?? Control as Component;
             set => _hitComponent = value;
         }
 

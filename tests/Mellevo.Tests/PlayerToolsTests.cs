@@ -103,6 +103,15 @@ namespace Mellevo.Tests
             Select<DrawToolHandler>(built);
             // Drawings an earlier player left in the scene are not this stroke's.
             var earlier = UnityEngine.Object.FindObjectsOfType<DrawShape>();
+            // A right press on the empty view beside the part places no plane and throws nothing.
+            var exceptions = new List<string>();
+            Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
+            Application.logMessageReceived += log;
+            MouseInput.Click(aside, MouseButtons.Right, frames);
+            built.Frames(2);
+            Application.logMessageReceived -= log;
+            Assert.Empty(exceptions);
+            Assert.DoesNotContain(viewport.GetComponentsInChildren<MgButton>(), button => button.name == "AcceptButton");
             // A right press on the part places the plane; its handles' accept button takes it.
             MouseInput.Click(center, MouseButtons.Right, frames);
             built.Frames(2);
