@@ -456,7 +456,12 @@ namespace Servers
 
         static IResult ForgotPassword(JsonObject body, Data data)
         {
-            var user = data.FindUser(Field(body, "email") ?? "");
+            var email = Field(body, "email");
+            if (string.IsNullOrWhiteSpace(email) || !email.Contains('@'))
+            {
+                return Results.Json(new JsonObject { ["email"] = new JsonArray("The Email field is not a valid e-mail address.") }, Data.Json, statusCode: 400);
+            }
+            var user = data.FindUser(email);
             if (user != null && user.Email != null)
             {
                 data.SendMail(user.Email, $"A password reset was asked for '{user.Username}'.");

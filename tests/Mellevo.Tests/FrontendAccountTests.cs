@@ -154,6 +154,11 @@ namespace Mellevo.Tests
         {
             using var run = new FrontendRun();
             FrontendRun.Click(run.Find<MgButton>("ForgotPasswordButton", "LoginScreen"));
+            // Reset with the field empty: the server's message, the field stays and no mail goes.
+            FrontendRun.Click(run.Find<MgButton>("ResetPasswordButton", "PasswordResetScreen"));
+            Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgText>("Status", "PasswordResetScreen").Text == "The Email field is not a valid e-mail address."));
+            Assert.NotNull(FrontendRun.Shown<MgInputField>("EmailField", "PasswordResetScreen"));
+            Assert.Empty(run.Servers.Data.Mail);
             FrontendRun.Click(run.Find<MgInputField>("EmailField", "PasswordResetScreen"));
             KeyboardInput.Type("alice@example.com");
             FrontendRun.Click(run.Find<MgButton>("ResetPasswordButton", "PasswordResetScreen"));
