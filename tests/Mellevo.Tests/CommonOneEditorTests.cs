@@ -429,10 +429,7 @@ namespace Mellevo.Tests
                     KeyboardInput.Type("notes.txt\n", () => Frame(workspace));
 
                     // The answer comes back in the frames.
-                    for (var frame = 0; frame < 100 && !opening.IsCompleted; frame++)
-                    {
-                        Frame(workspace);
-                    }
+                    MultiplayerTests.Frames(() => opening.IsCompleted, () => Frame(workspace));
                     Assert.True(opening.IsCompleted);
                     Assert.Equal("notes.txt", opening.Result.LocalPath);
                 }
@@ -475,18 +472,12 @@ namespace Mellevo.Tests
                 var convert = pipeline.Facade.GetCommands(new[] { fleet }, PipelinePlatforms.Pc)
                     .Single(x => x.Binding.DisplayName == "Convert To/.platforms")
                     .RunCommand(new PipelineLog(), CancellationToken.None);
-                for (var frame = 0; frame < 100 && list == null; frame++)
-                {
-                    Frame(workspace);
-                    list = UnityEngine.Object.FindObjectsOfType<MgList>().SingleOrDefault(x => x.name == "FileList");
-                }
+                Assert.True(MultiplayerTests.Frames(() => (list = UnityEngine.Object.FindObjectsOfType<MgList>().SingleOrDefault(x => x.name == "FileList")) != null,
+                    () => Frame(workspace)));
                 Frame(workspace);
                 Press(workspace, (Component)list.Rows.Single(x => ((FileBrowserPopup.RowController)x.Tags.MainTag).FileEntry.FileName == "Converted").View.Root);
                 Press(workspace, list.transform.root.GetComponentsInChildren<MgButton>().Single(x => x.name == "SaveButton"));
-                for (var frame = 0; frame < 100 && !convert.IsCompleted; frame++)
-                {
-                    Frame(workspace);
-                }
+                MultiplayerTests.Frames(() => convert.IsCompleted, () => Frame(workspace));
 
                 Assert.True(convert.IsCompletedSuccessfully);
                 Assert.True(File.Exists(Path.Combine(project, "Converted", "fleet.platforms")));
