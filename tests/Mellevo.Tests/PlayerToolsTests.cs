@@ -53,7 +53,10 @@ namespace Mellevo.Tests
         internal static ToolList.ToolListView Choose(BuiltPlayer built, Tool.ToolType type, float scroll = 0)
         {
             var tools = built.Resolve<PlayerUiFacade>().PlayerUi.ToolList.View;
-            Press(built, tools.CurrentToolButton);
+            if (!((Component)tools.ToolList).gameObject.activeInHierarchy)
+            {
+                Press(built, tools.CurrentToolButton);
+            }
             if (scroll != 0)
             {
                 MouseInput.Scroll((Component)tools.ToolList, scroll, () => built.Frames(2));
@@ -66,17 +69,6 @@ namespace Mellevo.Tests
         internal static object Option(ToolList.ToolListView tools, ITool tool, int index)
         {
             return tools.ToolOptionList.Rows.Single(row => row.Tags.MainTag == tool.ToolOptionsModels[index]).View.Root;
-        }
-
-        // As the tool list changes the current tool: the one before is deselected, the new one
-        // selected and announced.
-        static T Select<T>(BuiltPlayer built, ITool current = null) where T : ITool
-        {
-            current?.OnDeselected();
-            var tool = built.Resolve<T>();
-            tool.OnSelected();
-            built.Resolve<CurrentToolSignal>().Fire(tool.Type);
-            return tool;
         }
 
         [Fact]
@@ -100,7 +92,7 @@ namespace Mellevo.Tests
             built.Frames(60);
             Assert.True(camera.position.magnitude < distance - 0.1f);
 
-            Select<DrawToolHandler>(built);
+            Choose(built, Tool.ToolType.Draw);
             // Drawings an earlier player left in the scene are not this stroke's.
             var earlier = UnityEngine.Object.FindObjectsOfType<DrawShape>();
             // A right press on the empty view beside the part places no plane and throws nothing.
@@ -154,23 +146,23 @@ namespace Mellevo.Tests
             var body = Part(built, Body);
             var view = Aim(built, body);
 
-            ITool tool = Select<XRayToolHandler>(built);
+            Choose(built, Tool.ToolType.XRay);
             Click(built, view);
             Assert.Equal(SceneObjectChangeData.OverlayTypes.Overlay, body.OverlayType);
 
-            tool = Select<GlowToolHandler>(built, tool);
+            Choose(built, Tool.ToolType.Glow, -4);
             Click(built, view);
             Assert.Equal(SceneObjectChangeData.OverlayTypes.Glow, body.OverlayType);
 
-            tool = Select<ColorToolHandler>(built, tool);
+            Choose(built, Tool.ToolType.Color);
             Click(built, view);
             Assert.Equal(SceneObjectChangeData.OverlayTypes.ShadowHighlight, body.OverlayType);
 
-            tool = Select<ClearEffectToolHandler>(built, tool);
+            Choose(built, Tool.ToolType.ClearEffect);
             Click(built, view);
             Assert.Equal(SceneObjectChangeData.OverlayTypes.None, body.OverlayType);
 
-            Select<VisibilityToolHandler>(built, tool);
+            Choose(built, Tool.ToolType.Visibility);
             Click(built, view);
             Assert.False(body.IsVisible);
         }
@@ -185,7 +177,7 @@ namespace Mellevo.Tests
             using var built = BuildPlayer(MakeLesson(intro, engine));
             var view = Aim(built, Part(built, Body));
 
-            Select<InteractToolHandler>(built);
+            // The lesson starts with the interact tool.
             Click(built, view);
 
             Assert.Equal("Engine", built.Resolve<StateManager>().ActiveState.Name);
@@ -197,7 +189,7 @@ namespace Mellevo.Tests
             using var built = BuildPlayer(MakeLesson(State("Intro")));
             var body = Part(built, Body);
             var view = Aim(built, body);
-            Select<HighlightToolHandler>(built);
+            Choose(built, Tool.ToolType.Highlight);
 
             // The pointer is held over the part, then moved off it (to the view's corner).
             MouseInput.Hover(view, () => built.Frames(2));
@@ -215,7 +207,7 @@ namespace Mellevo.Tests
             var view = Aim(built, body);
 
             // The part is marked, not the views that hold it.
-            Select<LaserPointerToolHandler>(built);
+            Choose(built, Tool.ToolType.LaserPointer);
             Click(built, view);
             Assert.Same(body, Assert.Single(built.Resolve<SceneManager>().SceneObjectViews, part => part.IsLasered));
 
