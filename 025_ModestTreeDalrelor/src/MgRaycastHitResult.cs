@@ -16,10 +16,10 @@ namespace ModestTree.Dalrelor
         Component _hitComponent;
 
         // For a hit of the input manager's own raycasters, the control it found; on a viewport's
-        // raycast blocker, the viewport.
+        // raycast blocker, the viewport; none for a control with no game object.
         public Component HitComponent
         {
-            get => _hitComponent != null ? _hitComponent : (Control as Component)?.TryGetComp<MgViewport>() ?? Control as Component;
+            get => _hitComponent != null ? _hitComponent : Control is Component control && control.gameObject != null ? control.TryGetComp<MgViewport>() ?? control : null;
             set => _hitComponent = value;
         }
 

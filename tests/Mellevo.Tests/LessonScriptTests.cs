@@ -35,30 +35,46 @@ namespace Mellevo.Tests
             };
         }
 
-        // What the editor's compiler writes for a lesson with three scripts:
+        // A method of the script API, as the editor's compiler imports it.
+        static SymbolData Import(string type, string name, string parameterName, string parameterType, string returnType, TeakCodegen codegen)
+        {
+            return new SymbolData
+            {
+                Assembly = "Lesson", RuntimeLabel = type + "." + name, Name = name,
+                SymbolClass = SymbolClasses.ImportMethod, OpenTypes = new SymbolData[0],
+                DeclaringType = Ref(type),
+                ParameterNames = new[] { parameterName }, ParameterTypes = new[] { Ref(parameterType) }, ReturnType = Ref(returnType),
+                Codegen = codegen,
+            };
+        }
+
+        // What the editor's compiler writes for a lesson with four scripts:
         //   Entered() { Util.Log("entered"); }   Left() { Util.Log("left"); }   Clicked() { Util.Log("clicked"); }
+        //   Housing() { Scene.Find(body).WaitForClick(); Util.Log("housing"); }
         static TeakAssembly CompileLesson()
         {
             var assembly = new TeakAssembly("Lesson");
-            var log = new SymbolData
-            {
-                Assembly = "Lesson", RuntimeLabel = "TeakUtil.Log", Name = "Log",
-                SymbolClass = SymbolClasses.ImportMethod, OpenTypes = new SymbolData[0],
-                DeclaringType = Ref("TeakUtil"),
-                ParameterNames = new[] { "message" }, ParameterTypes = new[] { Ref("object") }, ReturnType = Ref("void"),
-                Codegen = new ImportMethodCodegen("Log", new[] { -1, 0 }),
-            };
             var symbols = new List<SymbolData>
             {
-                Type("object", typeof(object)), Type("void", typeof(void)), Type("TeakUtil", typeof(TeakUtil)), log,
+                Type("object", typeof(object)), Type("void", typeof(void)), Type("bool", typeof(bool)), Type("Pid", typeof(Pid)),
+                Type("TeakUtil", typeof(TeakUtil)), Type("TeakScene", typeof(TeakScene)), Type("TeakModel", typeof(TeakModel)),
+                Import("TeakUtil", "Log", "message", "object", "void", new ImportMethodCodegen("Log", new[] { -1, 0 })),
+                Import("TeakScene", "Find", "sceneId", "Pid", "object", new ImportMethodCodegen("Find", null)),
+                Import("TeakModel", "WaitForClick", "captureMissedClicks", "bool", "bool",
+                    new ImportCoroutineCodegen("WaitForClick", new[] { -3, 0 }, ImportCoroutineCodegen.CoroutineTypes.ValueAwaitableCall)),
             };
-            foreach (var name in new[] { "Entered", "Left", "Clicked" })
+            foreach (var name in new[] { "Entered", "Left", "Clicked", "Housing" })
             {
-                var body = new BlockSyntax(new TeakSyntax[]
+                var statements = new List<TeakSyntax>
                 {
                     new InvokeSyntax(Ref("TeakUtil.Log"), false, new ExternSyntax("Util"),
                         new TeakSyntax[] { new ConstSyntax(name.ToLowerInvariant()) }, null),
-                });
+                };
+                if (name == "Housing")
+                {
+                    var housing = new InvokeSyntax(Ref("TeakScene.Find"), false, new ExternSyntax("Scene"), new TeakSyntax[] { new ConstSyntax(PlayerLessonTests.Body) }, null);
+                    statements.Insert(0, new DiscardSyntax(new InvokeSyntax(Ref("TeakModel.WaitForClick"), false, housing, new TeakSyntax[] { new ConstSyntax(false) }, null)));
+                }
                 symbols.Add(new SymbolData
                 {
                     Assembly = "Lesson", RuntimeLabel = name, Name = name, IsStatic = true,
@@ -66,7 +82,7 @@ namespace Mellevo.Tests
                     ParameterNames = new string[0], ParameterTypes = new SymbolReference[0], ReturnType = Ref("void"),
                     NestedTypes = new SymbolReference[0], NestedProperties = new SymbolReference[0],
                     NestedMethods = new SymbolReference[0], NestedIndexers = new SymbolReference[0],
-                    CallEntrypoint = new ScriptedMethodEntrypoint(body, true, 0, 0, true),
+                    CallEntrypoint = new ScriptedMethodEntrypoint(new BlockSyntax(statements.ToArray()), true, 0, 0, true),
                     Codegen = new ScriptedMethodInvoke(),
                 });
             }
@@ -173,6 +189,38 @@ namespace Mellevo.Tests
             PlayerToolsTests.Press(built, PlayerToolsTests.Option(PlayerToolsTests.Choose(built, tool.Type, -5), tool, 0));
 
             Assert.Equal(new[] { "clicked" }, logged);
+        }
+
+        [Fact]
+        public void AStatesScriptWaitingForAClickOnThePartGoesOnWhenTheInteractToolPressesIt()
+        {
+            // Given after the lesson is read back, as the tool action above.
+            var lesson = PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"));
+            lesson.States[0].OnStateEnteredScripts = new List<ScriptCallSettings> { new ScriptCallSettings { Id = Guid.NewGuid(), Script = Ref("Housing") } };
+            using var built = PlayerLessonTests.BuildPlayer(lesson, new TeakRuntime(CompileLesson()));
+            var logged = new List<string>();
+            built.Resolve<TeakExecutionManager>().ConsoleMessageAdded += args => logged.Add(args.Text);
+            var view = PlayerToolsTests.Aim(built, built.Resolve<SceneManager>().GetSceneObjectView(PlayerLessonTests.Body));
+            var center = MouseInput.ScreenPoint(view);
+            // Exceptions logged, but for the canvases' check that the placeholder texts fail.
+            var exceptions = new List<string>();
+            Application.LogCallback log = (message, stack, type) =>
+            {
+                if (type == LogType.Exception && !message.Contains("Found UGUI control underneath MGUI canvas"))
+                {
+                    exceptions.Add(message);
+                }
+            };
+            Application.logMessageReceived += log;
+
+            // The lesson starts with the interact tool: a press beside the part, then one on it.
+            MouseInput.Click(center - new Vector2(Screen.width / 4f, 0), MouseButtons.Left, () => built.Frames(2));
+            Assert.Empty(logged);
+            MouseInput.Click(center, MouseButtons.Left, () => built.Frames(2));
+            Application.logMessageReceived -= log;
+
+            Assert.Equal(new[] { "housing" }, logged);
+            Assert.Empty(exceptions);
         }
     }
 }
