@@ -69,7 +69,10 @@ namespace ModestTree.Mellevo.Explorer
             {
                 var resetPasswordTask = _resetPasswordStream.Take(1).ToTask(token);
 
-                if (await Task.WhenAny(returnTask, resetPasswordTask) != resetPasswordTask)
+                // Awaiting the wait that ended throws when the frontend ends, before a send or Hide.
+                var ended = await Task.WhenAny(returnTask, resetPasswordTask);
+                await ended;
+                if (ended != resetPasswordTask)
                 {
                     break;
                 }

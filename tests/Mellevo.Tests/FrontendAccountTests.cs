@@ -169,6 +169,18 @@ namespace Mellevo.Tests
             FrontendRun.Click(run.Find<MgButton>("ReturnButton", "PasswordResetScreen"));
             run.Find<MgButton>("LoginButton", "LoginScreen");
             Assert.True(FrontendRun.Until(() => FrontendRun.Shown<MgButton>("ResetPasswordButton", "PasswordResetScreen") == null));
+
+            // The screen opened again and her address typed, the user closes the program (its quit
+            // ends the frontend): no reset goes out in the frames after.
+            FrontendRun.Click(run.Find<MgButton>("ForgotPasswordButton", "LoginScreen"));
+            FrontendRun.Click(run.Find<MgInputField>("EmailField", "PasswordResetScreen"));
+            KeyboardInput.Type("alice@example.com");
+            Application.Quit();
+            Assert.True(FrontendRun.Until(() => PlayerLoop.QuitRequested));
+            typeof(PlayerLoop).GetProperty(nameof(PlayerLoop.QuitRequested)).SetValue(null, false);
+            var closed = Stopwatch.StartNew();
+            FrontendRun.Until(() => closed.Elapsed > TimeSpan.FromSeconds(1));
+            Assert.Single(run.Servers.MailTo("alice@example.com"));
         }
 
         [Fact]
