@@ -202,15 +202,8 @@ namespace Mellevo.Tests
             built.Resolve<TeakExecutionManager>().ConsoleMessageAdded += args => logged.Add(args.Text);
             var view = PlayerToolsTests.Aim(built, built.Resolve<SceneManager>().GetSceneObjectView(PlayerLessonTests.Body));
             var center = MouseInput.ScreenPoint(view);
-            // Exceptions logged, but for the canvases' check that the placeholder texts fail.
             var exceptions = new List<string>();
-            Application.LogCallback log = (message, stack, type) =>
-            {
-                if (type == LogType.Exception && !message.Contains("Found UGUI control underneath MGUI canvas"))
-                {
-                    exceptions.Add(message);
-                }
-            };
+            var log = MultiplayerTests.RecordExceptions(exceptions);
             Application.logMessageReceived += log;
 
             // The lesson starts with the interact tool: a press beside the part, then one on it.

@@ -17,6 +17,16 @@ namespace Mellevo.Tests
 {
     public class MultiplayerTests
     {
+        // A log callback that records the exceptions logged, but for the canvases' check that the
+        // placeholder texts fail (see the README).
+        internal static Application.LogCallback RecordExceptions(List<string> exceptions) => (message, stack, type) =>
+        {
+            if (type == LogType.Exception && !message.Contains("Found UGUI control underneath MGUI canvas"))
+            {
+                exceptions.Add(message);
+            }
+        };
+
         /// <summary>
         /// Runs frames of the player loop (which hands the sockets' messages to the clients) and
         /// each lesson's ticks until the condition holds or ten seconds pass.
@@ -213,15 +223,8 @@ namespace Mellevo.Tests
             using var servers = StartServers();
             var apiUrl = ApiHelper.ApiUrl;
             ApiHelper.ApiUrl = servers.ApiUrl;
-            // Exceptions logged, but for the canvases' check that the placeholder texts fail (see the README).
             var exceptions = new List<string>();
-            Application.LogCallback log = (message, stack, type) =>
-            {
-                if (type == LogType.Exception && !message.Contains("Found UGUI control underneath MGUI canvas"))
-                {
-                    exceptions.Add(message);
-                }
-            };
+            var log = RecordExceptions(exceptions);
             var bob = PlayerLessonTests.BuildPlayer(lesson);
             var alice = StartLesson(lesson);
             try

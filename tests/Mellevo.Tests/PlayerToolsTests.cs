@@ -97,13 +97,7 @@ namespace Mellevo.Tests
             var earlier = UnityEngine.Object.FindObjectsOfType<DrawShape>();
             // A right press on the empty view beside the part places no plane and throws nothing.
             var exceptions = new List<string>();
-            Application.LogCallback log = (message, stack, type) =>
-            {
-                if (type == LogType.Exception && !message.Contains("Found UGUI control underneath MGUI canvas"))
-                {
-                    exceptions.Add(message);
-                }
-            };
+            var log = MultiplayerTests.RecordExceptions(exceptions);
             Application.logMessageReceived += log;
             MouseInput.Click(aside, MouseButtons.Right, frames);
             built.Frames(2);
