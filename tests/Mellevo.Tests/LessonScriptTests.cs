@@ -43,14 +43,16 @@ namespace Mellevo.Tests
                 Assembly = "Lesson", RuntimeLabel = type + "." + name, Name = name,
                 SymbolClass = SymbolClasses.ImportMethod, OpenTypes = new SymbolData[0],
                 DeclaringType = Ref(type),
-                ParameterNames = new[] { parameterName }, ParameterTypes = new[] { Ref(parameterType) }, ReturnType = Ref(returnType),
+                ParameterNames = parameterName == null ? new string[0] : new[] { parameterName },
+                ParameterTypes = parameterName == null ? new SymbolReference[0] : new[] { Ref(parameterType) }, ReturnType = Ref(returnType),
                 Codegen = codegen,
             };
         }
 
-        // What the editor's compiler writes for a lesson with four scripts:
+        // What the editor's compiler writes for a lesson with five scripts:
         //   Entered() { Util.Log("entered"); }   Left() { Util.Log("left"); }   Clicked() { Util.Log("clicked"); }
         //   Housing() { Scene.Find(body).WaitForClick(); Util.Log("housing"); }
+        //   AnyClick() { Scene.WaitForAnyClick(); Util.Log("anyclick"); }
         static TeakAssembly CompileLesson()
         {
             var assembly = new TeakAssembly("Lesson");
@@ -62,8 +64,10 @@ namespace Mellevo.Tests
                 Import("TeakScene", "Find", "sceneId", "Pid", "object", new ImportMethodCodegen("Find", null)),
                 Import("TeakModel", "WaitForClick", "captureMissedClicks", "bool", "bool",
                     new ImportCoroutineCodegen("WaitForClick", new[] { -3, 0 }, ImportCoroutineCodegen.CoroutineTypes.ValueAwaitableCall)),
+                Import("TeakScene", "WaitForAnyClick", null, null, "object",
+                    new ImportCoroutineCodegen("WaitForAnyClick", new[] { -3 }, ImportCoroutineCodegen.CoroutineTypes.ValueAwaitableCall)),
             };
-            foreach (var name in new[] { "Entered", "Left", "Clicked", "Housing" })
+            foreach (var name in new[] { "Entered", "Left", "Clicked", "Housing", "AnyClick" })
             {
                 var statements = new List<TeakSyntax>
                 {
@@ -74,6 +78,10 @@ namespace Mellevo.Tests
                 {
                     var housing = new InvokeSyntax(Ref("TeakScene.Find"), false, new ExternSyntax("Scene"), new TeakSyntax[] { new ConstSyntax(PlayerLessonTests.Body) }, null);
                     statements.Insert(0, new DiscardSyntax(new InvokeSyntax(Ref("TeakModel.WaitForClick"), false, housing, new TeakSyntax[] { new ConstSyntax(false) }, null)));
+                }
+                if (name == "AnyClick")
+                {
+                    statements.Insert(0, new DiscardSyntax(new InvokeSyntax(Ref("TeakScene.WaitForAnyClick"), false, new ExternSyntax("Scene"), new TeakSyntax[0], null)));
                 }
                 symbols.Add(new SymbolData
                 {
@@ -191,12 +199,15 @@ namespace Mellevo.Tests
             Assert.Equal(new[] { "clicked" }, logged);
         }
 
-        [Fact]
-        public void AStatesScriptWaitingForAClickOnThePartGoesOnWhenTheInteractToolPressesIt()
+        // A wait for a click on the part, and a wait for any click, which a part's press ends too.
+        [Theory]
+        [InlineData("Housing")]
+        [InlineData("AnyClick")]
+        public void AStatesScriptWaitingForAClickOnThePartGoesOnWhenTheInteractToolPressesIt(string script)
         {
             // Given after the lesson is read back, as the tool action above.
             var lesson = PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"));
-            lesson.States[0].OnStateEnteredScripts = new List<ScriptCallSettings> { new ScriptCallSettings { Id = Guid.NewGuid(), Script = Ref("Housing") } };
+            lesson.States[0].OnStateEnteredScripts = new List<ScriptCallSettings> { new ScriptCallSettings { Id = Guid.NewGuid(), Script = Ref(script) } };
             using var built = PlayerLessonTests.BuildPlayer(lesson, new TeakRuntime(CompileLesson()));
             var logged = new List<string>();
             built.Resolve<TeakExecutionManager>().ConsoleMessageAdded += args => logged.Add(args.Text);
@@ -212,7 +223,7 @@ namespace Mellevo.Tests
             MouseInput.Click(center, MouseButtons.Left, () => built.Frames(2));
             Application.logMessageReceived -= log;
 
-            Assert.Equal(new[] { "housing" }, logged);
+            Assert.Equal(new[] { script.ToLowerInvariant() }, logged);
             Assert.Empty(exceptions);
         }
     }

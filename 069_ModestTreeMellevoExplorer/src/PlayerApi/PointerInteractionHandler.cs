@@ -120,11 +120,10 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
                 }
             }
 
-            // CaptureAnyClick claims every hit at the lowest priority, so real targets found
-            // earlier still win. It expects the hit component to carry a TeakPlayerHandle.
-            if (_args.CaptureAnyClick)
+            // CaptureAnyClick claims every hit whose hit component carries a TeakPlayerHandle at
+            // the lowest priority, so real targets found earlier still win.
+            if (_args.CaptureAnyClick && raycastHit.HitComponent != null && raycastHit.HitComponent.TryGetComponent<TeakPlayerHandle>(out var playerHandle))
             {
-                var playerHandle = raycastHit.HitComponent.GetComponent<TeakPlayerHandle>();
                 target = playerHandle.PlayerObject as ITeakTransform;
                 return float.MaxValue;
             }
