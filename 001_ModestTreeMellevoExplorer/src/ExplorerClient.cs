@@ -368,8 +368,9 @@ namespace ModestTree.Mellevo.Explorer
 
 
             // Anything still queued from an earlier session is discarded, and only the server's
-            // history is replayed.
+            // history is replayed. Catch-up starts again for this session.
             _commandsQueue.Clear();
+            _commandCatchUpCompleted.Value = false;
             foreach (var command in message.Commands)
             {
                 // Kick commands in the history are skipped, so a past kick is never replayed on
@@ -389,7 +390,7 @@ namespace ModestTree.Mellevo.Explorer
                     }
                 }
             }
-            // Set directly, not through the setter, so the catch-up flag is left as it is and the
+            // Set directly, not through the setter, so the catch-up flag is not cleared again and the
             // following Ticks can replay the history.
             _canProcessCommands = true;
         }
@@ -947,11 +948,12 @@ namespace ModestTree.Mellevo.Explorer
 
         public void Tick()
         {
-            // Nothing is sent or replayed while offline or while command processing is disabled.
-            if (_isOnline && _canProcessCommands)
+            // Nothing is sent or replayed while command processing is disabled. Player updates are
+            // sent only while online.
+            if (_canProcessCommands)
             {
                 var currentTime = DateTime.UtcNow;
-                if ((currentTime - _lastSyncTime).TotalMilliseconds > _syncIntervalMS)
+                if (_isOnline && (currentTime - _lastSyncTime).TotalMilliseconds > _syncIntervalMS)
                 {
                     _client.SendByChannel(ExplorerMessageTypes.PlayerUpdateMessage, _playerUpdate, 1);
                     _lastSyncTime = currentTime;
