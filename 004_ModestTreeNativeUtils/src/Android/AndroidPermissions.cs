@@ -104,7 +104,7 @@ namespace ModestTree.NativeUtils.Android
             }
             // Waits for whatever prompt is in flight, of any kind, so only one system dialog is
             // shown at a time.
-            if (_pendingRequest != null)
+            while (_pendingRequest != null && !_pendingRequest.Task.IsCompleted)
             {
                 await _pendingRequest.Task;
             }
@@ -140,7 +140,7 @@ namespace ModestTree.NativeUtils.Android
             {
                 return true;
             }
-            if (_pendingRequest != null)
+            while (_pendingRequest != null && !_pendingRequest.Task.IsCompleted)
             {
                 await _pendingRequest.Task;
             }
@@ -169,7 +169,7 @@ namespace ModestTree.NativeUtils.Android
             {
                 return true;
             }
-            if (_pendingRequest != null)
+            while (_pendingRequest != null && !_pendingRequest.Task.IsCompleted)
             {
                 await _pendingRequest.Task;
             }
@@ -198,7 +198,7 @@ namespace ModestTree.NativeUtils.Android
             {
                 return true;
             }
-            if (_pendingRequest != null)
+            while (_pendingRequest != null && !_pendingRequest.Task.IsCompleted)
             {
                 await _pendingRequest.Task;
             }
