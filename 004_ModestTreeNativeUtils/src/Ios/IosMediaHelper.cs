@@ -36,9 +36,8 @@ namespace ModestTree.NativeUtils.Ios
                 {
                     await fs.WriteAsync(mediaBytes, 0, mediaBytes.Length);
                 }
-                // Returns false even after a successful write, so callers cannot tell success from
-                // failure.
-                return false;
+                // Returns true after a successful write.
+                return true;
             }
             catch (System.Exception ex)
             {
