@@ -201,7 +201,7 @@ namespace ModestTree.Dalrelor.Input
 
         public static int TouchCount
         {
-            get { return Touch.activeTouches.Count; }
+            get { return EnhancedTouchSupport.enabled ? Touch.activeTouches.Count : 0; }
         }
 
         public static IReadOnlyList<MtTouch> Touches
