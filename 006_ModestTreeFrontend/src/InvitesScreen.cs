@@ -214,9 +214,10 @@ namespace ModestTree.Frontend
 				return;
 			}
 
-			// This flag is reset on every return path. An exception from the awaited calls would
-			// leave it set and block all later updates.
+			// This flag is reset on every return path, and also when an awaited call throws.
 			_updatingInvites = true;
+			try
+			{
 
 			// Without a token the lists are emptied. Removing each key disposes its model, which
 			// stops that model's one-second polling loop.
@@ -259,14 +260,14 @@ namespace ModestTree.Frontend
 			foreach (var room in CurrentUserRooms)
 			{
 				// A room the server returns again is not rebuilt, so its model and running timer
-				// survive the refresh. Only unseen ids are fetched and added.
-				if (hostedRoomsSet.Contains(room.Id)) { hostedRoomsSet.Remove(room.Id); } //rooms with that Id have already been added and do not need to be added twice.
+				// survive the refresh. It is fetched again only to update its existing model.
+				if (hostedRoomsSet.Contains(room.Id)) { hostedRoomsSet.Remove(room.Id); roomsAddedToHostedList.Add(room); } //rooms with that Id have already been added and do not need to be added twice.
 				else { roomsAddedToHostedList.Add(room); } // new reference -> add it
 			}
 
 			foreach (var room in InvitesRooms)
 			{
-				if (invitedRoomsSet.Contains(room.Id)) { invitedRoomsSet.Remove(room.Id); }
+				if (invitedRoomsSet.Contains(room.Id)) { invitedRoomsSet.Remove(room.Id); roomsAddedToInvitedList.Add(room); }
 				else { roomsAddedToInvitedList.Add(room); }
 			}
 
@@ -293,6 +294,11 @@ namespace ModestTree.Frontend
 			
 			_updatingInvites = false;
 			SetStatusText(""); 
+			}
+			finally
+			{
+				_updatingInvites = false;
+			}
 		}
 
 		private async Task AddRoomToList(PortalHelper.ApiRoom room, RxDictionary<string, RoomModel> modelDictionnairy)
