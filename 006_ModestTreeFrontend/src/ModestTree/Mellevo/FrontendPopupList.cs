@@ -60,10 +60,10 @@ namespace ModestTree.Mellevo
 
         public ListItemType this[int index]
         {
-            get { return List.Rows[index].GetTag<ListItemType>(); }
-            // This stores the raw item under RowIdKey, but the filter and selection code read a
-            // FrontendPopupListItem from that key.
-            set { List.Rows[index].SetTag(RowIdKey, value); }
+            get { return List.Rows[index].GetTag<FrontendPopupListItem>(RowIdKey).Item; }
+            // This stores the item in the row's FrontendPopupListItem, which the filter and
+            // selection code read from RowIdKey.
+            set { List.Rows[index].GetTag<FrontendPopupListItem>(RowIdKey).Item = value; }
         }
 
         /// <summary>
