@@ -72,7 +72,7 @@ namespace ModestTree.Frontend
             // Awaiting the subject completes on its first value. The stream is shared by both
             // dialogs, so a value published for one dialog also releases any other dialog awaiting
             // at that moment.
-            await _resultStream;
+            await _resultStream.First();
 
             // Restores normal sleep only after a result arrives; until then the screen stays awake
             // for the whole download.
@@ -111,7 +111,7 @@ namespace ModestTree.Frontend
             popup.StartDownloadSubject.Subscribe(_ => LeftButtonClicked(projectDownloader)).AddTo(popup);
             popup.ClosePopupSubject.Subscribe(_ => _asyncProcessor.Process(RightButtonClicked(projectDownloader))).AddTo(popup);
 
-            var result = await _resultStream;
+            var result = await _resultStream.First();
 
             // let the screen sleep again
             Screen.sleepTimeout = SleepTimeout.SystemSetting;
