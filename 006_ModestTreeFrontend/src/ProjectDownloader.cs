@@ -169,9 +169,9 @@ namespace ModestTree.Frontend
                 }
 
                 // A file counts as current only when the manifest's LastModified is strictly
-                // earlier than the file's last access time in UTC. Equal times count as out of
+                // earlier than the file's last write time in UTC. Equal times count as out of
                 // date.
-                if (fileSystemEntry.LastModified < File.GetLastAccessTimeUtc(fullFilePath))
+                if (fileSystemEntry.LastModified < File.GetLastWriteTimeUtc(fullFilePath))
                 {
                     return true;
                 }
@@ -679,6 +679,10 @@ namespace ModestTree.Frontend
 
                     await Awaiters.NextFrame;
                 }
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
             }
             catch (Exception e)
             {
