@@ -890,7 +890,7 @@ namespace ModestTree.Frontend
             {
                 // The root folder is removed only when its contents are fully gone. Either way the
                 // entry is dropped from the recent list.
-                if(DeleteFilesRecursive(_selectedProject.LocalPath.Value))
+                if(_selectedProject.HasValidLocalPath && DeleteFilesRecursive(_selectedProject.LocalPath.Value))
                 {
                     Directory.Delete(_selectedProject.LocalPath.Value);
                 }
