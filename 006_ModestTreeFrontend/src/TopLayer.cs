@@ -333,6 +333,14 @@ namespace ModestTree.Frontend
                 await Awaiters.NextFrame;
             }
 
+            statusTextColor = _view.StatusText.color;
+            statusTextColor.a = 1 - _targetAlpha;
+            _view.StatusText.color = statusTextColor;
+
+            statusPanelColor = _view.StatusButtonPanel.targetGraphic.color;
+            statusPanelColor.a = 1 - _targetAlpha;
+            _view.StatusButtonPanel.targetGraphic.color = statusPanelColor;
+
             // Cleared only after the loop ends, so FadeTo starts a new task only when none is
             // running.
             _fadeTask = null;
