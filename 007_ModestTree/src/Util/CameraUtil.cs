@@ -63,8 +63,8 @@ namespace ModestTree.Util
         public static bool HasColliderAtScreenPosOnLayer(
             Camera cam, Vector2 screenPos, Collider collider, int layer)
         {
-            // The value passed as layer is used directly as the raycast mask.
-            var hits = Physics.RaycastAll(cam.ScreenPointToRay(screenPos), float.PositiveInfinity, layer);
+            // The layer index is turned into a single-layer raycast mask.
+            var hits = Physics.RaycastAll(cam.ScreenPointToRay(screenPos), float.PositiveInfinity, 1 << layer);
 
             // Colliders on children count too, so a hit on any part of the object's hierarchy
             // returns true.
