@@ -105,15 +105,15 @@ namespace ModestTree.Util
 
             if (type == typeof(bool))
             {
-                // We can delete the key from editor prefs if it's the same as the default
-                // value just to reduce clutter
+                // We store the key in editor prefs even if it's the same as the default
+                // value, since callers may read it with a different default
                 if ((bool)value)
                 {
                     UnityEditor.EditorPrefs.SetBool(key, (bool)value);
                 }
                 else
                 {
-                    Unset(key);
+                    UnityEditor.EditorPrefs.SetBool(key, (bool)value);
                 }
             }
             else if (type == typeof(int))
@@ -124,7 +124,7 @@ namespace ModestTree.Util
                 }
                 else
                 {
-                    Unset(key);
+                    UnityEditor.EditorPrefs.SetInt(key, (int)value);
                 }
             }
             else if (type == typeof(float))
@@ -135,7 +135,7 @@ namespace ModestTree.Util
                 }
                 else
                 {
-                    Unset(key);
+                    UnityEditor.EditorPrefs.SetFloat(key, (float)value);
                 }
             }
             else if (type == typeof(string))
@@ -146,7 +146,7 @@ namespace ModestTree.Util
                 }
                 else
                 {
-                    Unset(key);
+                    UnityEditor.EditorPrefs.SetString(key, (string)value);
                 }
             }
             else if (type.IsEnum())
