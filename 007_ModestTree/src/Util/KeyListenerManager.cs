@@ -44,9 +44,9 @@ namespace ModestTree.Util
             {
                 if (Input.GetKeyDown(pair.Key))
                 {
-                    // Handlers run while the list is enumerated, so a handler that adds or removes
-                    // a listener for this key during dispatch makes the foreach throw.
-                    foreach (var handler in pair.Value)
+                    // Handlers run over a copy of the list, so a handler may add or remove
+                    // a listener for this key during dispatch.
+                    foreach (var handler in new List<Action>(pair.Value))
                     {
                         handler();
                     }
