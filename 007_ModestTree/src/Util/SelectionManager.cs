@@ -49,7 +49,7 @@ namespace ModestTree.Util
         public IObservableRx<bool> GetChangeStreamForSelectable(object selectable, bool startWithCurrent = false)
         {
             IObservableRx<bool> stream =
-                _selectionChangeStream.Select(x => x.Contains(selectable));
+                _selectionChangeStream.Select(x => x.Contains(SwapSelectable(selectable)));
 
             if (startWithCurrent)
             {
