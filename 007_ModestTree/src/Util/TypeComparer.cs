@@ -14,6 +14,11 @@ namespace ModestTree.Util
         /// </summary>
         public int Compare(Type x, Type y)
         {
+            if (x == y)
+            {
+                return 0;
+            }
+
             if (x.DerivesFromOrEqual(y))
             {
                 return -1;
