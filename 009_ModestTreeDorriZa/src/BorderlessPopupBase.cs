@@ -116,6 +116,11 @@ namespace ModestTree.DorriZa
 
         public void Close()
         {
+            if (_isDisposed)
+            {
+                return;
+            }
+            
             Hide();
             
             if (!_isClosed)
