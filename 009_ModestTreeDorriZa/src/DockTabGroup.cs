@@ -338,12 +338,13 @@ namespace ModestTree.DorriZa
 					// negative when the tab is under 2 wide.
 					var closeButtonWidth = Mathf.Min(_tabs[i].CloseButton.RectTransform.rect.width, desiredTabWidth - 2);
 
+					// A pooled tab button may have been left in either state, so the close button
+					// is reactivated for closeable windows.
+					_tabs[i].CloseButton.gameObject.SetActive(window.IsCloseable);
+
 					if (!window.IsCloseable)
 					{
 						closeButtonWidth = 0.0f;
-						// The close button is only ever deactivated here and never reactivated, so
-						// a pooled tab button keeps whatever state it was left in.
-						_tabs[i].CloseButton.gameObject.SetActive(false);
 					}
 
 					_tabs[i].CloseMask.SetRect(
