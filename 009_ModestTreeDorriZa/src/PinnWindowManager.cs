@@ -168,7 +168,7 @@ namespace ModestTree.DorriZa
             _leftTabGroup = _tabGroupRegistry.Alloc(TabGroupTypes.PinLeftGroup).View;
             _leftTabGroup.Background.MouseDown += _eventManager.Add<MgMouseDownArgs>(ClickBlockerMouseDown);
             _leftTabGroup.RectTransform.gameObject.SetActive(false);
-            _leftTabGroup.RectTransform.SetParent(layout);
+            _leftTabGroup.RectTransform.SetParent(layout, false);
 
             _rightTabGroup = _tabGroupRegistry.Alloc(TabGroupTypes.PinRightGroup).View;
             _rightTabGroup.Background.MouseDown += _eventManager.Add<MgMouseDownArgs>(ClickBlockerMouseDown);
