@@ -339,7 +339,7 @@ namespace ModestTree.DorriZa
                 yield return null;
             }
 
-            if (dispose)
+            if (dispose && !_isDisposed)
             {
                 Dispose();
             }
