@@ -156,7 +156,7 @@ namespace ModestTree.DorriZa
 
         public override string Title
         {
-            get { return _view.Title.Text; }
+            get { return _view.Title != null ? _view.Title.Text : string.Empty; }
         }
 
         public Vector2 MainPanelSize
@@ -166,7 +166,11 @@ namespace ModestTree.DorriZa
 
         public virtual Vector2 TitlebarSize
         {
-            get { return _view.TitleBackground.RectTransform.rect.size; }
+            get
+            {
+                return _view.TitleBackground != null
+                    ? _view.TitleBackground.RectTransform.rect.size : Vector2.zero;
+            }
         }
 
         public virtual Vector2 WindowSize
@@ -217,7 +221,10 @@ namespace ModestTree.DorriZa
 
         public virtual void SetTitle(string value)
         {
-            _view.Title.Text = value;
+            if (_view.Title != null)
+            {
+                _view.Title.Text = value;
+            }
         }
 
         public void SetChildWindow(IWindow childWindow)
