@@ -10,7 +10,7 @@ namespace ModestTree.DorriZa
     /// </summary>
     public class PopupStack : WindowStack
     {
-        Vector3 _scaleFactor;
+        Vector3 _scaleFactor = Vector3.one;
         RectTransform _contentPanel;
 
         public Vector3 Scale
