@@ -26,6 +26,7 @@ namespace ModestTree.DorriZa
         Vector2 _touchOneLastPosition;
         Vector2 _touchTwoLastPosition;
         Vector2 _touchCenter;
+        bool _pausedInput;
         const float PinchZoomFactor = 2f;
 
         public ScrollPanelTouchPanAndZoomHandler(
@@ -62,6 +63,11 @@ namespace ModestTree.DorriZa
         {
             if (!_scrollPanel.gameObject.activeInHierarchy)
             {
+                if (_pausedInput)
+                {
+                    _inputManager.IsPaused = false;
+                    _pausedInput = false;
+                }
                 return;
             }
 
@@ -70,6 +76,7 @@ namespace ModestTree.DorriZa
             // Normal input stays paused for as long as two or more fingers are down, so
             // single-pointer controls do not also react.
             _inputManager.IsPaused = isTouchGesture;
+            _pausedInput = isTouchGesture;
 
             if (!isTouchGesture)
             {
