@@ -436,9 +436,9 @@ namespace ModestTree.DorriZa
                         splitNodeX.DockBounds = bounds;
 
                         Rect left, right;
-                        // Top and bottom splits use the same width split as left and right; only
-                        // the kind of flow node differs.
-                        SplitHorizontal(bounds, out left, out right);
+                        // Top and bottom splits halve the height; left receives the top half and
+                        // right the bottom half.
+                        SplitVertical(bounds, out left, out right);
                         insertTabGroup.DockBounds = left;
                         splitNode.DockBounds = right;
 
@@ -454,7 +454,7 @@ namespace ModestTree.DorriZa
                         splitNodeX.DockBounds = bounds;
 
                         Rect left, right;
-                        SplitHorizontal(bounds, out left, out right);
+                        SplitVertical(bounds, out left, out right);
                         splitNode.DockBounds = left;
                         insertTabGroup.DockBounds = right;
 
@@ -480,6 +480,16 @@ namespace ModestTree.DorriZa
             var half = rect.width / 2.0f;
             left = new Rect(rect.x, rect.y, half, rect.height);
             right = new Rect(rect.x + half, rect.y, half, rect.height);
+        }
+
+        /// <summary>
+        /// Splits only the height in two equal halves; the width and x stay as they were.
+        /// </summary>
+        static void SplitVertical(Rect rect, out Rect top, out Rect bottom)
+        {
+            var half = rect.height / 2.0f;
+            top = new Rect(rect.x, rect.y, rect.width, half);
+            bottom = new Rect(rect.x, rect.y + half, rect.width, half);
         }
 
         public class Factory : PlaceholderFactory<TabDragHandler>
