@@ -44,7 +44,10 @@ namespace ModestTree.DorriZa
                     _container = value;
                     _layoutDirty = true;
 
-                    ListenToContainer();
+                    if (_container != null)
+                    {
+                        ListenToContainer();
+                    }
                 }
             }
         }
