@@ -39,6 +39,9 @@ namespace ModestTree.Util
             // Rows are added in order, so the list ends up in the row-major order that SetPixels
             // expects.
             List<Color> colors = new List<Color>();
+            Color[] sourcePixels = texture.GetPixels();
+            int sourceWidth = texture.width;
+            int sourceHeight = texture.height;
             await Task.Run(() =>
             {
                 for (int y = 0; y < cubeWidth; y++)
@@ -66,10 +69,10 @@ namespace ModestTree.Util
                         float mu = uf - ui; // Fraction of way across pixel
                         float nu = vf - vi;
                         // U wraps around the seam with modulo, while v is clamped at the poles.
-                        Color A = texture.GetPixel(ui % texture.width, Mathf.Clamp(vi, 0, texture.height - 1));
-                        Color B = texture.GetPixel(u2 % texture.width, Mathf.Clamp(vi, 0, texture.height - 1));
-                        Color C = texture.GetPixel(ui % texture.width, Mathf.Clamp(v2, 0, texture.height - 1));
-                        Color D = texture.GetPixel(u2 % texture.width, Mathf.Clamp(v2, 0, texture.height - 1));
+                        Color A = sourcePixels[Mathf.Clamp(vi, 0, sourceHeight - 1) * sourceWidth + ui % sourceWidth];
+                        Color B = sourcePixels[Mathf.Clamp(vi, 0, sourceHeight - 1) * sourceWidth + u2 % sourceWidth];
+                        Color C = sourcePixels[Mathf.Clamp(v2, 0, sourceHeight - 1) * sourceWidth + ui % sourceWidth];
+                        Color D = sourcePixels[Mathf.Clamp(v2, 0, sourceHeight - 1) * sourceWidth + u2 % sourceWidth];
 
                         // Interpolate between the four surrounding pixels
                         Color interpolatedColor = new Color(

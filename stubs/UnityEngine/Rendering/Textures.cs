@@ -103,6 +103,8 @@ namespace UnityEngine
                     SetPixel(x + i, y + j, colors[j * blockWidth + i]);
         }
 
+        public Color[] GetPixels() => Array.ConvertAll(m_Pixels, c => (Color)c);
+
         public Color32[] GetPixels32() => (Color32[])m_Pixels.Clone();
 
         public void SetPixels32(Color32[] colors)
