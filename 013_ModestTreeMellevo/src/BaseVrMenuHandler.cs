@@ -233,19 +233,18 @@ namespace ModestTree.Mellevo
         }
 
         public void Toggle() {
-            // While fading out the canvas is still active, so Toggle in that window calls
-            // Show(false) again instead of reopening the menu.
-            Show(!_canvasTransform.gameObject.activeSelf);
+            // A menu still fading out counts as hidden, so Toggle reopens it.
+            Show(_fadingOut || !_canvasTransform.gameObject.activeSelf);
         }
 
         public virtual void Show(bool show = true) {
             if(show) {
+                _fadingOut = false;
                 _canvasTransform.gameObject.SetActive(show);
                 _uiObject.SetActive(show);
                 
             } else {
-                // Setting the flag starts the fade; showing again while this flag is set keeps
-                // fading out, because the flag is cleared only in LateTick.
+                // Setting the flag starts the fade; showing again clears the flag and fades back in.
                 _fadingOut = true;
                 return;
             }
