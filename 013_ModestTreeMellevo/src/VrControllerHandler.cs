@@ -757,7 +757,7 @@ namespace ModestTree.Mellevo
             // If the alias lookup returns null, _model stays null and nothing is set up. The dirty
             // flags below are raised so visibility, colour and skin are applied to the new
             // renderers.
-            if (_model == null && modelChanged)
+            if (_model == null && modelChanged && model != null)
             {
                 _model = model;
                 _model.GetComponentsInChildren<MeshRenderer>(_controllerRenderers);
