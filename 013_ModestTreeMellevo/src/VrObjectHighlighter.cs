@@ -163,9 +163,9 @@ namespace ModestTree.Mellevo
                         var newCombine = new CombineInstance();
                         newCombine.mesh = originalMesh.mesh;
                         newCombine.subMeshIndex = a;
-                        // The submeshes are combined in world space, and the result is set on a
-                        // model that has its own transform again.
-                        newCombine.transform = originalMesh.transform.localToWorldMatrix;
+                        // The submeshes are combined in the mesh's own space, as the model applies
+                        // its own transform.
+                        newCombine.transform = Matrix4x4.identity;
                         combinedMesh.Add(newCombine);
 
                     }
@@ -226,11 +226,11 @@ namespace ModestTree.Mellevo
 
 			//Copy the transform
 			newModel.transform.SetParent(copyModel.transform.parent, false);
-			newModel.transform.localPosition = copyModel.transform.localPosition;
+			newModel.transform.localPosition = copyModel.transform.localPosition + copyModel.transform.localRotation * Vector3.Scale(copyModel.transform.localScale, collider.center);
 			newModel.transform.localRotation = copyModel.transform.localRotation;
-			// The cube takes the object's scale only; the box collider's center and size are not
-			// applied.
-			newModel.transform.localScale = copyModel.transform.localScale;
+			// The unit cube takes the object's scale times the box collider's size, offset by its
+			// center.
+			newModel.transform.localScale = Vector3.Scale(copyModel.transform.localScale, collider.size);
 			newModel.transform.SetParent(this.transform);
 
 			//Copy all the components from the given model that are required
