@@ -146,6 +146,10 @@ namespace ModestTree.Mellevo
                 {
                     meta.ForceUpdate = true;
                 }
+                else
+                {
+                    meta.ForceUpdate = reader.Read<bool>("ForceUpdate");
+                }
 
                 return meta;
             }
