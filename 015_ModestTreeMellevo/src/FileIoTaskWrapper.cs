@@ -190,8 +190,8 @@ namespace ModestTree.Mellevo
         }
 
         /// <summary>
-        /// Yields nothing when done; a failed delete is never observed here, because Result is not
-        /// read.
+        /// Yields nothing when done; Wait rethrows a failed delete's exception wrapped in an
+        /// AggregateException.
         /// </summary>
         public IEnumerator DeleteAsync(FileSystemEntry entry)
         {
@@ -201,6 +201,8 @@ namespace ModestTree.Mellevo
             {
                 yield return null;
             }
+
+            task.Wait();
         }
 
         public IEnumerator<FileSystemEntry> CreateFolder(string projectPath)
