@@ -555,7 +555,7 @@ namespace ModestTree.Mellevo
             // A trailing separator is skipped so a folder's parent is returned. For example,
             // "a/b/" gives "a/", "a/b.txt" gives "a/", and "b" gives "".
             var lastIndex = projectPath.LastIndexOf(PathSeparator,
-                projectPath.EndsWith(PathSeparator) ? projectPath.Length - 1 : projectPath.Length);
+                projectPath.EndsWith(PathSeparator) ? projectPath.Length - 2 : projectPath.Length);
 
             if (lastIndex < 0)
             {
@@ -592,7 +592,7 @@ namespace ModestTree.Mellevo
         {
             // "a/b/" gives "b/", keeping the trailing separator, and "a/b" gives "b".
             var lastIndex = projectPath.LastIndexOf(PathSeparator,
-                projectPath.EndsWith(PathSeparator) ? projectPath.Length - 1 : projectPath.Length);
+                projectPath.EndsWith(PathSeparator) ? projectPath.Length - 2 : projectPath.Length);
 
             if (lastIndex < 0)
             {
