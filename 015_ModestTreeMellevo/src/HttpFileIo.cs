@@ -48,9 +48,10 @@ namespace ModestTree.Mellevo
         {
             using (var client = new HttpClient())
             {
-                // The status code is not checked, so an error page's body is returned as if it
-                // were the file.
+                // A non-success status code throws rather than returning an error page's body as
+                // if it were the file.
                 var response = await client.GetAsync(new Uri(url));
+                response.EnsureSuccessStatusCode();
                 var bytes = await response.Content.ReadAsByteArrayAsync();
                 return bytes;
             }
