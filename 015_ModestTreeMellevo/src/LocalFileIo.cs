@@ -113,7 +113,7 @@ namespace ModestTree.Mellevo
 
         public IEnumerator<AssetBundle> ReadAssetBundleAsync(FileSystemEntry entry)
         {
-            string path = this.GetAbsolutePath(entry.ProjectPath).EscapeUrl();
+            string path = this.GetAbsolutePath(entry.ProjectPath);
 			
             AssetBundleCreateRequest request = AssetBundle.LoadFromFileAsync(path);
 
@@ -370,11 +370,11 @@ namespace ModestTree.Mellevo
 			// "Foo/" + extension and the project path ends in "/".
 			absolutePath = this.StandardizeAbsolutePath(absolutePath, true);
 
-            FileInfo fileInfo = new FileInfo(absolutePath);
+            DirectoryInfo fileInfo = new DirectoryInfo(absolutePath);
 
 			string projectPath = this.GetProjectPath(absolutePath);
             DateTime lastModified = fileInfo.LastWriteTimeUtc;
-            long fileSize = fileInfo.Length;
+            long fileSize = 0;
 
             FileMetaBase meta = null;
             if (!forceRecreate)
@@ -384,6 +384,7 @@ namespace ModestTree.Mellevo
 
             if (meta == null)
             {
+                meta = FileMetaUtil.GetMetaType(Guid.NewGuid(), MtFileTypes.Folder, Path.GetFileName(absolutePath.TrimEnd('/')));
                 this.WriteMeta(absolutePath + LocalFileIo.MetadataExtension, meta);
             }
 
@@ -410,6 +411,7 @@ namespace ModestTree.Mellevo
 
 			if (meta == null)
 			{
+				meta = FileMetaUtil.GetMetaType(Guid.NewGuid(), fileType, Path.GetFileName(absolutePath));
 				this._inputTable[meta.Asset] = fileInfo;
                 this.WriteMeta(absolutePath + LocalFileIo.MetadataExtension, meta);
 			}
@@ -680,7 +682,7 @@ namespace ModestTree.Mellevo
                         if (metadataFileType == MtFileTypes.Folder)
                         {
                             this.GetProjectPath(this.StandardizeAbsolutePath(absPath, true));
-                            meta = null;
+                            meta = FileMetaUtil.GetMetaType(assetId, metadataFileType, Path.GetFileName(absPath.TrimEnd('/')));
                         }
                         else
                         {
