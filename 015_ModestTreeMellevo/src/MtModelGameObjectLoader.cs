@@ -294,22 +294,24 @@ namespace ModestTree.Mellevo
                                 var meshCollider = go.AddComponent<MeshCollider>();
 
                                 //hack to get round FBX/Collada import shenanigans
-                                if (collInfo.ColliderMeshIndex == -1)
+                                var colliderMeshIndex = collInfo.ColliderMeshIndex;
+                                var colliderMesh = collInfo.ColliderMesh;
+                                if (colliderMeshIndex == -1)
                                 {
-                                    int meshIndex = model.Meshes.IndexOf(collInfo.ColliderMesh);
+                                    int meshIndex = model.Meshes.IndexOf(colliderMesh);
                                     if (meshIndex != -1)
                                     {
-                                        collInfo.ColliderMeshIndex = meshIndex;
-                                        collInfo.ColliderMesh = Guid.NewGuid();
+                                        colliderMeshIndex = meshIndex;
+                                        colliderMesh = Guid.Empty;
                                     }
                                 }
 
                                 Mesh sharedMesh;
-                                if (collInfo.ColliderMeshIndex >= 0 && collInfo.ColliderMeshIndex < model.Meshes.Count)
+                                if (colliderMeshIndex >= 0 && colliderMeshIndex < model.Meshes.Count)
                                 {
-                                    var meshId = collInfo.ColliderMesh;
+                                    var meshId = colliderMesh;
                                     var meshPercent = collInfo.Percent;
-                                    var tmpMeshKey = model.Meshes[collInfo.ColliderMeshIndex];
+                                    var tmpMeshKey = model.Meshes[colliderMeshIndex];
 
                                     if (meshId != Guid.Empty)
                                     {
