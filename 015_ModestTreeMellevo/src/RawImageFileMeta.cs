@@ -104,6 +104,10 @@ namespace ModestTree.Mellevo
                 {
                     meta.ForceUpdate = true;
                 }
+                else
+                {
+                    meta.ForceUpdate = reader.Read<bool>("ForceUpdate");
+                }
 
                 return meta;
             }
