@@ -10,7 +10,7 @@ namespace ModestTree.Mellevo
 {
     /// <summary>
     /// XML source addressed by project path; it remembers the file key after the first successful
-    /// load so later saves and deletes target that entry.
+    /// load or save so later saves and deletes target that entry.
     /// </summary>
     public class XmlSourceFileIo : IXmlSource
     {
@@ -27,7 +27,7 @@ namespace ModestTree.Mellevo
 
         public IEnumerator ClearSavedDataAsync()
         {
-            // Nothing is deleted until a load has found the file.
+            // Nothing is deleted until a load or save has found the file.
             if (_fileKey != Guid.Empty)
             {
                 yield return _fileSystem.DeleteAsync(_fileKey);
@@ -65,16 +65,19 @@ namespace ModestTree.Mellevo
         }
 
         /// <summary>
-        /// Before any load the key is empty, so the file is written by path; afterwards it is
-        /// written by key. _fileKey is not updated here, so a first save by path leaves later saves
-        /// still writing by path.
+        /// Before any load or save the key is empty, so the file is written by path and its key
+        /// kept; afterwards it is written by key.
         /// </summary>
         public IEnumerator SaveXmlAsync(string xmlStr)
         {
             if (_fileKey == Guid.Empty)
             {
                 // Assume no previously saved game
-                yield return _fileSystem.WriteTextAsync(_settings.ProjectPath, xmlStr);
+                var writer = _fileSystem.WriteTextAsync(_settings.ProjectPath, xmlStr);
+
+                yield return writer;
+
+                _fileKey = writer.Current.Key;
             }
             else
             {
