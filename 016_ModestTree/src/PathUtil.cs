@@ -839,6 +839,10 @@ namespace ModestTree
             {
                 start++;
             }
+            else if (start < fullPath.Length && start > 0 && !IsDirectorySeperator(fullPath[start]) && !IsDirectorySeperator(relativeToPath[start - 1]))
+            {
+                throw new ArgumentException("fullPath is not a subpath of relativeToPath");
+            }
 
             if (start >= fullPath.Length)
             {
@@ -874,6 +878,10 @@ namespace ModestTree
             if (start < fullPath.Length && fullPath[start] == '\\')
             {
                 start++;
+            }
+            else if (start < fullPath.Length && start > 0 && !IsDirectorySeperator(fullPath[start]) && !IsDirectorySeperator(relativeToPath[start - 1]))
+            {
+                throw new ArgumentException(string.Format("fullPath {0} is not a subpath of relativeToPath {1}", fullPath, relativeToPath));
             }
 
             if (start >= fullPath.Length)
