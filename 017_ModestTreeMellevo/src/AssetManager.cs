@@ -39,6 +39,8 @@ namespace ModestTree.Mellevo
 
         protected readonly List<IAssetLoader> _loaders = new List<IAssetLoader>();
 
+        readonly HashSet<IAssetLoader> _missingLoaders = new HashSet<IAssetLoader>();
+
         bool _isDisposed;
 
         bool _isUpdatingHandlesActive;
@@ -94,6 +96,7 @@ namespace ModestTree.Mellevo
                 // that the handle may re-attach a new loader before we can
                 // finish the dispose.
                 _loaders.RemoveAt(i);
+                _missingLoaders.Remove(loader);
                 loader.Dispose();
             }
         }
@@ -108,6 +111,7 @@ namespace ModestTree.Mellevo
                 if (loader.ReferenceCount == 0)
                 {
                     _loaders.RemoveAt(i);
+                    _missingLoaders.Remove(loader);
                     loader.Dispose();
                 }
             }
@@ -144,7 +148,7 @@ namespace ModestTree.Mellevo
         {
             foreach (var loader in _loaders)
             {
-                if (loader.AssetKey == entry.Key && loader.IsCompatableWith(targetType))
+                if (loader.AssetKey == entry.Key && loader.IsCompatableWith(targetType) && !_missingLoaders.Contains(loader))
                 {
                     return loader;
                 }
@@ -172,7 +176,7 @@ namespace ModestTree.Mellevo
         {
             foreach (var loader in _loaders)
             {
-                if (loader.AssetKey == assetKey && loader.IsCompatableWith(targetType))
+                if (loader.AssetKey == assetKey && loader.IsCompatableWith(targetType) && _missingLoaders.Contains(loader))
                 {
                     return loader;
                 }
@@ -183,6 +187,7 @@ namespace ModestTree.Mellevo
                 Log.Info("creating {0} missing AssetLoader for key {1}", targetType.FullName, assetKey);
                 var loader = _registry.CreateMissingLoader(targetType, assetKey);
                 _loaders.Add(loader);
+                _missingLoaders.Add(loader);
                 loader.Initialize();
                 return loader;
             }
@@ -225,6 +230,11 @@ namespace ModestTree.Mellevo
                     // keys or available keys changes.
                     for (var i = _handles.Count - 1; i >= 0; --i)
                     {
+                        if (i >= _handles.Count)
+                        {
+                            continue;
+                        }
+
                         var handle = _handles[i];
 
                         if (handle.IsDisposed)
