@@ -42,6 +42,10 @@ namespace ModestTree.Mellevo
 			using (var request = UnityWebRequestMultimedia.GetAudioClip(source.UnescapeUrl(), AudioType.OGGVORBIS))
 			{
 				await request.SendWebRequest();
+				if (!string.IsNullOrEmpty(request.error))
+				{
+					throw new Exception("Failed to load audio clip '" + referenceKey + "': " + request.error);
+				}
 				_cachedValue = DownloadHandlerAudioClip.GetContent(request);
 			}
 		}
