@@ -74,6 +74,10 @@ namespace ModestTree.Mellevo
 				.Subscribe(args => OnAnyKeyAvailabilityChanged(args.Key, args.NewValue))
 				.AddTo(this);
 
+			_assetManager.AvailableKeys.ObserveAdd()
+				.Subscribe(args => OnAnyKeyAvailabilityChanged(args.Key, args.Value))
+				.AddTo(this);
+
 			// Cleanup/reload if the main key becomes available/unavailable
 			ObserveAsset(_fileKey).Subscribe(args => OnFileKeyAvailabilityChanged(args))
 				.AddTo(this);
@@ -185,13 +189,19 @@ namespace ModestTree.Mellevo
 			}
 			catch (Exception ex)
 			{
-				SetLoadException(ex);
+				if (!cancelToken.IsCancellationRequested)
+				{
+					SetLoadException(ex);
+				}
 				Log.ErrorException("'{0}' failed reloading {1}".Fmt(this.GetType(), _fileKey), ex);
 			}
 			finally
 			{
 				// During this loader's lifetime, make handles think isLoading is false
-				SetIsLoading(false);
+				if (!cancelToken.IsCancellationRequested)
+				{
+					SetIsLoading(false);
+				}
 			}
 		}
 
