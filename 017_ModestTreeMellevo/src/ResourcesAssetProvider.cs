@@ -83,7 +83,7 @@ namespace ModestTree.Mellevo
                 // resolvable, but looking up their path will throw.
                 if (entry.LocalPath != null)
                 {
-                    var path = resourcePath + "/" + entry.RemotePath;
+                    var path = resourcePath + "/" + entry.LocalPath;
                     // Separators are normalized to '/', the form Resources.Load paths use.
                     path = PathUtil.NormalizeDirectorySeparators(path, '/');
                     _pathLookup.Add((Guid)entry.Key, path);
