@@ -45,7 +45,7 @@ namespace ModestTree.Mellevo
 
         protected override void UnloadImpl()
         {
-            if (_texture != null)
+            if (_texture != null && _texture != _errorTexture)
             {
                 // DestroyImmediate with allowDestroyingAssets true, so this also removes the
                 // texture if it is an asset.
