@@ -71,13 +71,13 @@ namespace ModestTree.Util
                 UnityEngine.Vector4 border;
                 if (info.TryGetProperty(PropertyNames.Slices, out border))
                 {
-                    // Slicing needs a new sprite over the whole texture with the border applied.
-                    // The pivot is the texture centre in pixels, for example 64,32 for a 128x64
-                    // texture.
+                    // Slicing needs a new sprite over the sprite's own region with the border applied.
+                    // The pivot is the region centre in normalized coordinates, that is 0.5,0.5
+                    // for any region size.
                     sprite = UnityEngine.Sprite.Create(
                         sprite.texture,
-                        new UnityEngine.Rect(0, 0, sprite.texture.width, sprite.texture.height),
-                        new UnityEngine.Vector2(sprite.texture.width / 2f, sprite.texture.height / 2f),
+                        sprite.rect,
+                        new UnityEngine.Vector2(0.5f, 0.5f),
                         sprite.pixelsPerUnit, 0, UnityEngine.SpriteMeshType.Tight, border);
                     imageType = UnityEngine.UI.Image.Type.Sliced;
                 }
