@@ -61,8 +61,8 @@ namespace ModestTree.Util
 			if (info.TryGetProperty<Vector4>(PropertyNames.Slices, out slices))
 			{
 				// need to re-create sprite sans the border - there isn't an easy way to modify border later on when using it
-				sprite = Sprite.Create(sprite.texture, new Rect(0, 0, sprite.texture.width, sprite.texture.height),
-					new Vector2((sprite.texture.width / 2f), (sprite.texture.height / 2f)), sprite.pixelsPerUnit, 0,
+				sprite = Sprite.Create(sprite.texture, sprite.textureRect,
+					new Vector2(0.5f, 0.5f), sprite.pixelsPerUnit, 0,
 					SpriteMeshType.FullRect, slices);
 
 				control.type = MgImage.Type.Sliced;
