@@ -36,6 +36,7 @@ namespace ModestTree.Util
 		{
 			base.GetValidProperties(properties);
 
+			properties.Add(PropertyNames.Scrollable);
 			properties.Add(PropertyNames.HScrollbar);
 			properties.Add(PropertyNames.VScrollbar);
 			properties.Add(PropertyNames.Content);
