@@ -113,11 +113,11 @@ namespace ModestTree.Util
                 scrollRect.vertical = value;
             });
 
-            // DecelerationRate is written to scroll sensitivity here and to the deceleration rate
-            // further down, so one value sets both.
+            // DecelerationRate is written to the deceleration rate here and again further down;
+            // scroll sensitivity keeps its default.
             info.ApplyProperty<float>(PropertyNames.DecelerationRate, value =>
             {
-                scrollRect.scrollSensitivity = value;
+                scrollRect.decelerationRate = value;
             });
 
             info.ApplyProperty<MgScrollRect.MovementType>(PropertyNames.MovementType, value =>
