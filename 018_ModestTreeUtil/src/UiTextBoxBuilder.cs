@@ -39,6 +39,8 @@ namespace ModestTree.Util
             properties.Add(PropertyNames.Text);
 
             properties.Add(PropertyNames.LineType);
+            properties.Add(PropertyNames.MultiLine);
+            properties.Add(PropertyNames.AllowScroll);
 
             properties.Add(PropertyNames.Masked);
 
