@@ -123,10 +123,9 @@ namespace ModestTree.Util
             text.VerticalOverflow = item.GetProperty(PropertyNames.WrappingMode, verticalOverflowDefault);
             item.ApplyProperty(PropertyNames.Color, (Color value) => { text.Color = value; });
 
-            // Align and VTextAlign are read with no fallback here, so both are expected on every
-            // text.
-            var horizAlignment = item.GetProperty<HorizontalAlignments>(PropertyNames.Align);
-            var vertAlignment = item.GetProperty<VerticalAlignments>(PropertyNames.VTextAlign);
+            // Align and VTextAlign fall back to the middle-center default when not declared.
+            var horizAlignment = item.GetProperty(PropertyNames.Align, HorizontalAlignments.Center);
+            var vertAlignment = item.GetProperty(PropertyNames.VTextAlign, VerticalAlignments.Middle);
             text.Alignment = GetTextAnchor(vertAlignment, horizAlignment);
 
             if (item.HasProperty(PropertyNames.FontSize))
