@@ -137,9 +137,9 @@ namespace ModestTree.Util
                 _loadedAtlaTextures.Add(info.AtlasIndex, atlas);
             }
 
-            // The pivot is passed as Rect.center, in pixels, while Sprite.Create expects a
-            // normalised pivot.
-            retval = Sprite.Create(atlas, info.Rect, info.Rect.center);
+            // The pivot is the centre of the rect, given in the normalised units that
+            // Sprite.Create expects.
+            retval = Sprite.Create(atlas, info.Rect, new Vector2(0.5f, 0.5f));
 
             _spritepool[keyPair + "@" + resName] = retval;
             return retval;
