@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using Zenject;
 
@@ -7,6 +8,7 @@ namespace ModestTree.Util
     {
         readonly DiContainer _instantiator;
         readonly GameObject _prefab;
+        readonly Dictionary<IUiRegistry, GameObject> _prefabInstances = new Dictionary<IUiRegistry, GameObject>();
 
         [Inject]
         public UiFactoryPrefabMock(GameObject prefab, DiContainer instantiator)
@@ -32,7 +34,11 @@ namespace ModestTree.Util
 
             // A UiMock on the prefab root is preferred; otherwise the first found on a child is
             // used.
-            var mock = prefabInstance.GetComponent<UiMock>() ?? prefabInstance.GetComponentInChildren<UiMock>();
+            var mock = prefabInstance.GetComponent<UiMock>();
+            if (mock == null)
+            {
+                mock = prefabInstance.GetComponentInChildren<UiMock>();
+            }
 
             if (parent != null)
             {
@@ -41,13 +47,24 @@ namespace ModestTree.Util
 
             // Set after reparenting so the mock sits at its parent's origin.
             mock.transform.localPosition = Vector3.zero;
-            return mock.CreateObjectRegistry();
+            var reg = mock.CreateObjectRegistry();
+            _prefabInstances[reg] = prefabInstance;
+            return reg;
         }
 
         public void Despawn(IUiRegistry reg)
         {
             // Destroys the registry root, which CreateObjectRegistry sets to the UiMock's own game
-            // object.
+            // object, along with the instantiated prefab root when that is a different object.
+            GameObject prefabInstance;
+            if (_prefabInstances.TryGetValue(reg, out prefabInstance))
+            {
+                _prefabInstances.Remove(reg);
+                if (prefabInstance != reg.Root)
+                {
+                    GameObject.Destroy(prefabInstance);
+                }
+            }
             GameObject.Destroy(reg.Root);
         }
 
