@@ -54,9 +54,9 @@ namespace ModestTree.Util
 
             if (indexOfAt == -1)
             {
-                // Without "@", "V8Login" becomes file "V8Login" with global id "v8login"; the file
-                // id is not lower-cased on this path.
-                return new UiKeyPair(uiKey, uiKey);
+                // Without "@", "V8Login" becomes file "v8login" with global id "v8login"; the file
+                // id is lower-cased on this path as well.
+                return new UiKeyPair(uiKey.ToLower(), uiKey);
             }
 
             var fileId = uiKey.Substring(0, indexOfAt);
