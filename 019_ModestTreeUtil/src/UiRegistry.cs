@@ -192,7 +192,7 @@ namespace ModestTree.Util
             var prefabRegistry = gameObject.TryGetComp<UiPrefabRegistry>();
             if (prefabRegistry != null) {
                 var value = prefabRegistry.Find(reqId, reqType);
-                if (value != null) {
+                if (DoesTypeMatch(value, reqType)) {
                     return value;
                 }
             }
