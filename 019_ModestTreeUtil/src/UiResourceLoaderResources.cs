@@ -15,7 +15,7 @@ namespace ModestTree.Util
         /// </summary>
         string GetFullPath(string path, string extension)
         {
-            path = Path.Combine(Path.GetFullPath(Application.dataPath + @"\..\"),
+            path = Path.Combine(Path.GetFullPath(Path.Combine(Application.dataPath, "..")),
                                 path + extension);
             return path;
         }
