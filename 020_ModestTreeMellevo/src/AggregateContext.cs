@@ -239,8 +239,13 @@ namespace ModestTree.Mellevo
 
         bool AllValuesAreEqual()
         {
-            // Index 0 is compared only by value; its CanGetValue is not checked.
+            // Index 0 must itself be able to give a value before the others are compared to it.
             var initialVal = _subContexts[0];
+
+            if (!initialVal.CanGetValue)
+            {
+                return false;
+            }
 
             for (int i = 1; i < _subContexts.Count; i++)
             {
