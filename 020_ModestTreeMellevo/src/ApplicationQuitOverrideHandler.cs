@@ -30,10 +30,15 @@ namespace ModestTree.Mellevo
         }
 
         /// <summary>
-        /// Each quit request fires the signal. Quit is refused until ActualQuit has set the flag.
+        /// Each quit request before ActualQuit fires the signal. Quit is refused until ActualQuit has set the flag.
         /// </summary>
         bool WantsToQuit()
         {
+            if (_actuallyQuitting)
+            {
+                return true;
+            }
+
             _signalBus.Fire(new ApplicationQuitSignal());
             return _actuallyQuitting;
         }
