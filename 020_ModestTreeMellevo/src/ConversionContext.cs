@@ -121,7 +121,7 @@ namespace ModestTree.Mellevo
         {
             get
             {
-                return _subContext.ValueType.GetDefaultValue();
+                return ValueType.GetDefaultValue();
             }
         }
 
