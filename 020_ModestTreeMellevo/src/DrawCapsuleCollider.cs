@@ -117,9 +117,9 @@ namespace ModestTree.Mellevo
                     if (Vector3.Angle(currentLocal - drawLocal, axisY) > 90f)
                         depthAxisY = -depthAxisY;
 
-                    // The centre moves by only half the drag along this side axis, so the handle
-                    // lags the pointer.
-                    capsuleColliderCenter = capsuleColliderCenter + axisY * (depthAxisY / 2f);
+                    // The centre moves by the full drag along this side axis, so the handle
+                    // follows the pointer.
+                    capsuleColliderCenter = capsuleColliderCenter + axisY * depthAxisY;
 
                 }
                 else if (sender == _middleYGizmoHandle)
@@ -128,7 +128,7 @@ namespace ModestTree.Mellevo
                     if (Vector3.Angle(currentLocal - drawLocal, axisZ) > 90f)
                         depthAxisZ = -depthAxisZ;
 
-                    capsuleColliderCenter = capsuleColliderCenter + axisZ * (depthAxisZ / 2f);
+                    capsuleColliderCenter = capsuleColliderCenter + axisZ * depthAxisZ;
                 }
                 else
                 {
