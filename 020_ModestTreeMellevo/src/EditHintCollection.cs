@@ -57,9 +57,9 @@ namespace ModestTree.Mellevo
             {
                 if (_hints[i].Name == name)
                 {
-                    // For reference types any non-null value is taken and then cast, so a value of
-                    // another class makes the cast throw.
-                    if ((_hints[i].Value != null && !typeof(T).IsValueType) || _hints[i].Value is T)
+                    // Only a non-null value that is already T is taken here; other values fall
+                    // through to the parsing pass.
+                    if (_hints[i].Value is T)
                     {
                         result = _hints[i];
                         break;
@@ -271,8 +271,8 @@ namespace ModestTree.Mellevo
         public void ChangeHint(string name, object value)
         {
             // Skips the update, and its event, when the first non-null value already equals the
-            // new one. Get fails if the hint exists with only null values.
-            if (HasHint(name) && object.Equals(Get(name), value))
+            // new one. A hint with only null values counts as null.
+            if (HasHint(name) && object.Equals(TryGet<object>(name), value))
             {
                 return;
             }
