@@ -15,8 +15,8 @@ namespace ModestTree.Mellevo
 
         public override IEnumerable<EditHint> SpawnHints()
         {
-            // Spawns a flag hint named "EditorType" with a null value.
-            yield return EditHint.Pool.Spawn("EditorType");
+            // Spawns a flag hint named "Revert" with a null value.
+            yield return EditHint.Pool.Spawn("Revert");
         }
     }
 }
