@@ -119,6 +119,7 @@ namespace ModestTree.Mellevo
                 if (!that.HasUnregistered)
                 {
                     that._owner._visibilityControllers.RemoveWithConfirm(that);
+                    that._owner.OnVisibilityControllerChanged();
                 }
 
                 that._owner = null;
@@ -614,12 +615,12 @@ namespace ModestTree.Mellevo
         }
 
         /// <summary>
-        /// Removes the child first, then disposes it. Child.OnDespawned finds the child already
-        /// gone from this list.
+        /// Confirms the child is present, then disposes it. Child.OnDespawned removes the child
+        /// from this list.
         /// </summary>
         public void DespawnChild(EditProperty prop)
         {
-            _children.RemoveWithConfirm(prop);
+            Assert.That(_children.Contains(prop));
             prop.Dispose();
         }
 
