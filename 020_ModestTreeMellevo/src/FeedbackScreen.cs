@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using ModestTree.Util;
 using UniRx;
 using ModestTree.Dalrelor;
@@ -104,6 +105,7 @@ namespace ModestTree.Mellevo
 		readonly IUiFactory _uiFactory;
 		readonly Sprite _logoOverride;
 		readonly DisposeGroup _disposeGroup = new DisposeGroup();
+		readonly Dictionary<MgButton, IDisposable> _buttonSubscriptions = new Dictionary<MgButton, IDisposable>();
 
 		public FeedbackScreen(
 			IUiFactory uiFactory,
@@ -161,6 +163,7 @@ namespace ModestTree.Mellevo
 			// Flushing first drops every button subscription, so callbacks from this view cannot
 			// fire after it is destroyed.
 			_disposeGroup.Flush();
+			_buttonSubscriptions.Clear();
 
 			_view.Root.gameObject.SetActive(false);
 			UnityEngine.Object.Destroy(_view.Root.gameObject);
@@ -178,9 +181,15 @@ namespace ModestTree.Mellevo
 			button.gameObject.SetActive(true);
 			button.interactable = interactable;
 			text.text = buttonText;
-			button.MouseClickStream
-				.Subscribe(args => OnConfirmClicked(args, callBack))
-				.AddTo(_disposeGroup);
+			IDisposable previous;
+			if (_buttonSubscriptions.TryGetValue(button, out previous))
+			{
+				previous.Dispose();
+			}
+			IDisposable subscription = button.MouseClickStream
+				.Subscribe(args => OnConfirmClicked(args, callBack));
+			subscription.AddTo(_disposeGroup);
+			_buttonSubscriptions[button] = subscription;
 		}
 
 		void OnConfirmClicked(MgMouseClickArgs args, Action callBack)
@@ -238,8 +247,8 @@ namespace ModestTree.Mellevo
 		void ShowInternal(RectTransform root, string message)
 		{
 			// Repeated Show calls reuse the existing view and only update logos, message and
-			// buttons; each SetButton call adds another subscription, so a button can collect
-			// several until Hide.
+			// buttons; each SetButton call replaces the button's previous subscription, so a
+			// button keeps only its latest callback.
 			if (_view == null)
 			{
 				_view = _uiFactory.Create(root).CreateView<View>();
