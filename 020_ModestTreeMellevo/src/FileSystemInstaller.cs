@@ -130,6 +130,11 @@ namespace ModestTree.Mellevo
         {
             var editorSceneProjectPath = ProductSceneSettings.GetSceneSettings().Project.FileSystemProjectPath;
 
+            if (string.IsNullOrEmpty(editorSceneProjectPath))
+            {
+                return Path.Combine(Application.dataPath, "../ProjectData");
+            }
+
             if (Path.IsPathRooted(editorSceneProjectPath))
             {
                 return editorSceneProjectPath;
