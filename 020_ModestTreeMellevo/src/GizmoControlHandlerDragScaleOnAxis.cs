@@ -261,9 +261,9 @@ namespace ModestTree.Mellevo
                 var distance2 = GizmoHandlerUtil.TryGetDistanceFromPointToPlane(
                     _camera.transform.position, _planeNormal2, CurrentPosition);
 
-                // Despite the comment above, this keeps plane 1 when it is farther from the camera
-                // than plane 2.
-                if (distance1 > distance2)
+                // Keeps plane 1 when it is nearer the camera than plane 2, or when plane 2 was not
+                // hit.
+                if (_startPointOnAxis2 == null || distance1 < distance2)
                 {
                     _startPointOnAxis2 = null;
                     _handleOffset = _startPointOnAxis1.Value - _controlTransform.position;
