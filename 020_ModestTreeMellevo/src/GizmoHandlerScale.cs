@@ -148,7 +148,7 @@ namespace ModestTree.Mellevo
 
         void GetAxes(out Vector3 rightDir, out Vector3 upDir, out Vector3 forwardDir)
         {
-            var rotation = _rotationContext.GetValue<Quaternion>();
+            var rotation = CurrentRotation;
             rightDir = rotation * Vector3.right;
             upDir = rotation * Vector3.up;
             forwardDir = rotation * Vector3.forward;
