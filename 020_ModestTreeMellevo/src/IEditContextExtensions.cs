@@ -81,9 +81,9 @@ namespace ModestTree.Mellevo
         {
             T result;
 
-            // Value is read before CanGetValue is checked, so a context whose getter fails when
-            // unreadable throws here.
-            var value = context.Value;
+            // Value is read only after CanGetValue is checked, so a context whose getter fails when
+            // unreadable is never read here.
+            var value = context.CanGetValue ? context.Value : null;
 
             if (!context.CanGetValue || context.Value == null)
             {
