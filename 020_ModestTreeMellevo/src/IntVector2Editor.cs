@@ -89,13 +89,13 @@ namespace ModestTree.Mellevo
             // field takes its own component; e.g. a Min of "(1, 2)" would give field 1 a Min of 2.
             if (_property.Hints.TryGet<string>("Min", out minString))
             {
-                subProperty.Hints.Add("Min", UnityHelper.StringToVector2(minString, CultureInfo.InvariantCulture)[index]);
+                subProperty.Hints.Add("Min", (int)UnityHelper.StringToVector2(minString, CultureInfo.InvariantCulture)[index]);
             }
 
             string maxString;
             if (_property.Hints.TryGet<string>("Max", out maxString))
             {
-                subProperty.Hints.Add("Max", UnityHelper.StringToVector2(maxString, CultureInfo.InvariantCulture)[index]);
+                subProperty.Hints.Add("Max", (int)UnityHelper.StringToVector2(maxString, CultureInfo.InvariantCulture)[index]);
             }
 
             // The sub-editor is requested as the int editor explicitly, so it applies the Min and
