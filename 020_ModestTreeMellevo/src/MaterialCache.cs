@@ -92,14 +92,15 @@ namespace ModestTree.Mellevo
         private readonly StringBuilder _stringBuilder = new StringBuilder();
         
         /// <summary>
-        /// Destroys every cached material, including any entry whose value is the caller's own
+        /// Destroys every cached material, except for an entry whose value is the caller's own
         /// shared material.
         /// </summary>
         public void Dispose()
         {
             foreach (var reference in _lookup.Values)
             {
-                Object.Destroy(reference.Value);
+                if (reference.Value != reference.Key.SharedMaterial)
+                    Object.Destroy(reference.Value);
             }
             _lookup.Clear();
             _materialLookup.Clear();
@@ -146,7 +147,8 @@ namespace ModestTree.Mellevo
             {
                 _lookup.Remove(cachedMaterial.Key);
                 _materialLookup.Remove(cachedMaterial.Value);
-                Object.Destroy(cachedMaterial.Value);
+                if (cachedMaterial.Value != cachedMaterial.Key.SharedMaterial)
+                    Object.Destroy(cachedMaterial.Value);
             }
             
             ListPool<ReferenceInfo>.Instance.Despawn(toDelete);
@@ -297,6 +299,11 @@ namespace ModestTree.Mellevo
             if (properties != null)
             {
                 properties.TryGetValue("Shader", out shader);
+            }
+
+            if (properties != null && properties.Count == 0)
+            {
+                properties = null;
             }
 
             if (cloneProperties && properties != null)
