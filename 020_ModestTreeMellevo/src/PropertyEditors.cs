@@ -100,11 +100,14 @@ namespace ModestTree.Mellevo
             _view.AbsoluteToggle.ToggleOnClick = false;
             _view.RelativeToggle.ToggleOnClick = false;
 
-            _view.RelativeToggle.MouseClickStream
-                .Subscribe(SetToRelative).AddTo(_subs);
+            if (!isReadOnly)
+            {
+                _view.RelativeToggle.MouseClickStream
+                    .Subscribe(SetToRelative).AddTo(_subs);
 
-            _view.AbsoluteToggle.MouseClickStream
-                .Subscribe(SetToAbsolute).AddTo(_subs);
+                _view.AbsoluteToggle.MouseClickStream
+                    .Subscribe(SetToAbsolute).AddTo(_subs);
+            }
 
             _property.Context.ValueChangeStream
                 .Subscribe(UpdateToggleStates).AddTo(_subs);
