@@ -27,13 +27,13 @@ namespace ModestTree.Mellevo
             _tabView = tabView;
             _uiBuilder = uiBuilder;
             _instantiator = instantiator;
-            _preloadedKeys = preloadedKeys;
+            _preloadedKeys = preloadedKeys ?? new List<string>();
         }
 
         public void Initialize()
         {
             // Warms the pool with one spare instance per preloaded key. The constructor takes the
-            // list as optional, so this loop assumes it was bound.
+            // list as optional and substitutes an empty list when it is not bound.
             foreach (var key in _preloadedKeys)
             {
                 GetPoolDefinition(key);
