@@ -141,6 +141,12 @@ namespace ModestTree.Mellevo
                 _tabView.RootPanel.RectTransform.FillToParent();
             }
 
+            if (_miniButtonView != null)
+            {
+                _miniButtonView.RootPanel.RectTransform.SetParent(MiniButtonsRoot);
+                _miniButtonView.RootPanel.RectTransform.FillToParent();
+            }
+
             // Sizes are measured once here; layout changes to the ribbon afterwards are not picked
             // up.
             _fullSize = this.RootPanel.RectTransform.rect.height;
