@@ -47,6 +47,7 @@ namespace ModestTree.Mellevo
         /// </summary>
         void OnDespawned()
         {
+            _subscriptions.Dispose();
             _contextData.Dispose();
             _contextData = null;
         }
