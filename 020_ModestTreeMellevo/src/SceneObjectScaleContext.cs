@@ -42,6 +42,7 @@ namespace ModestTree.Mellevo
         /// </summary>
         void OnDespawned()
         {
+            _subscriptions.Dispose();
             _contextData = null;
         }
         public void Despawn()
