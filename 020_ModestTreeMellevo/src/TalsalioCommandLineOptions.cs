@@ -240,7 +240,7 @@ namespace ModestTree.Mellevo
             var args = Environment.GetCommandLineArgs();
 
             Assert.IsNotNull(args);
-            Log.Info("Received command line arguments '{0}'", args.Join(" "));
+            Log.Info("Received {0} command line arguments", args.Length);
 
             if (parser.ParseArguments(args, options))
             {
