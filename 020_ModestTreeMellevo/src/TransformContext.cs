@@ -442,12 +442,11 @@ namespace ModestTree.Mellevo
         }
 
         /// <summary>
-        /// CanGetValue is always true, so only the first branch runs. It reads PositionValue, which
-        /// throws if there is no position context.
+        /// The default value is sent when the position value cannot currently be read.
         /// </summary>
         void TriggerPositionChangeEvent()
         {
-            if(CanGetValue)
+            if(CanGetPositionValue)
             {
                 _valueChangeStream.OnNext(PositionValue);
             }
@@ -458,7 +457,7 @@ namespace ModestTree.Mellevo
         }
         void TriggerRotationChangeEvent()
         {
-            if(CanGetValue)
+            if(CanGetRotationValue)
             {
                 _valueChangeStream.OnNext(RotationValue);
             }
@@ -469,7 +468,7 @@ namespace ModestTree.Mellevo
         }
         void TriggerScaleChangeEvent()
         {
-            if(CanGetValue)
+            if(CanGetScaleValue)
             {
                 _valueChangeStream.OnNext(ScaleValue);
             }
