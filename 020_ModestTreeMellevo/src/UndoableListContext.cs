@@ -81,6 +81,10 @@ namespace ModestTree.Mellevo
             set
             {
                 Assert.That(!IsReadOnly);
+                if (ReferenceEquals(value, _undoableList))
+                {
+                    return;
+                }
                 // The list is cleared and refilled rather than swapped, so the same list instance
                 // stays bound and each change goes through the undoable list.
                 _undoableList.Clear();
