@@ -144,9 +144,8 @@ namespace ModestTree.Mellevo.Explorer
 
         private void ClientGroupTeleportedRecieved(ExCommandMessage msg)
         {
-            // FirstOrDefault gives null when this user is not in the list, so the comparison below
-            // reads UserId from null and throws. CommandComplete is then never called for that
-            // command.
+            // BeaconTeleportData is a struct, so FirstOrDefault gives an entry with a null UserId
+            // when this user is not in the list, and the test below treats it as another user's.
             var data = _serializationManager.DeserializeFromBinary<List<BeaconTeleportData>>(msg.Bytes).FirstOrDefault(curr => curr.UserId == _client.UserId);
             // Any entry that gets past this test is for this user. On every path the client is
             // told the command is complete, including when nothing is applied.
@@ -636,12 +635,17 @@ namespace ModestTree.Mellevo.Explorer
                         rendererInfo.Renderer.sharedMaterials = rendererInfo.Materials;
                     }
 
-                    // This assumes that a loaded root always had a "Username" transform, so
-                    // _canvas and _nameTransform are set.
-                    UnityEngine.Object.Destroy(_canvas.gameObject);
+                    // A root without a "Username" transform has no canvas or name anchor to reset.
+                    if (_canvas != null)
+                    {
+                        UnityEngine.Object.Destroy(_canvas.gameObject);
+                    }
 
-                    _nameTransform.localPosition = _nameOffset;
-                    _nameTransform.localRotation = Quaternion.identity;
+                    if (_nameTransform != null)
+                    {
+                        _nameTransform.localPosition = _nameOffset;
+                        _nameTransform.localRotation = Quaternion.identity;
+                    }
 
                     _avatarModelPool.Return(_avatarType, _root.gameObject);
                     _root = null;
@@ -674,7 +678,11 @@ namespace ModestTree.Mellevo.Explorer
                 var gameObject = await _avatarModelPool.Alloc(avatarType);
                 // A rebuild or a disconnect that happens during the await cancels the token.
                 // Cancellation is checked before any state is touched. The model allocated by that
-                // cancelled build is not returned here.
+                // cancelled build is returned to the pool here.
+                if (token.IsCancellationRequested)
+                {
+                    _avatarModelPool.Return(avatarType, gameObject);
+                }
                 token.ThrowIfCancellationRequested();
 
                 var canvasObject = UnityEngine.Object.Instantiate(_settings.UsernamePrefab).transform;
