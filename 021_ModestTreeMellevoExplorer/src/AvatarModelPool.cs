@@ -128,6 +128,7 @@ namespace ModestTree.Mellevo.Explorer
                 var source = currentPool.Peek();
                 var avatar = _gameObjectInstantiator.InstantiatePrefab(source);
                 avatar.name = source.name;
+                avatar.SetActive(true);
                 return avatar;
 
             }
