@@ -425,8 +425,8 @@ namespace ModestTree.Mellevo.Explorer
         }
 
         /// <summary>
-        /// Middle button pans and right button looks around. The return value is the drag flag, so
-        /// it can still be true from an earlier drag even when the button is neither of these.
+        /// Middle button pans and right button looks around. Any other button starts nothing and
+        /// returns false.
         /// </summary>
         bool TryStartAdvancedCamera(Zenject.MouseButtons button)
         {
@@ -442,6 +442,8 @@ namespace ModestTree.Mellevo.Explorer
                     _playerCamera.MovementMode = PlayerCamera.MovementModes.Immediate;
                     _dragStarted = true;
                     break;
+                default:
+                    return false;
             }
             return _dragStarted;
         }
