@@ -250,6 +250,10 @@ namespace ModestTree.Mellevo.Explorer
                 }
             }
             scale = Mathf.Sqrt(maxLengthSquared) * 2;
+            if (scale == 0.0f)
+            {
+                scale = 1.0f;
+            }
 
             for (var i = 0; i < _points.Count; i++)
             {
