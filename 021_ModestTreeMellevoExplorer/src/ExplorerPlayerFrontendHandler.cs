@@ -613,6 +613,11 @@ namespace ModestTree.Mellevo.Explorer
 
             var manifest = _fileManifestCache.Lookup(_projectSelector.SelectedProject.LocalPath.Value);
             var file = LocalFilePathToFileManifestEntry(manifest, lessonFile);
+            if (file == null)
+            {
+                SetStatusText("'{0}' is not linked to a valid lesson".Fmt(lessonFile), true);
+                return null;
+            }
             var room = await _portalHelper.CreateRoom(projectId, userList.ToArray(), file.Key);
 
             if (room == null)
