@@ -76,9 +76,12 @@ namespace ModestTree.Mellevo.Explorer
                 InstallNonVr();
             }
 
-            // Runs after the branch, so in the non-VR path the RefreshRate and SleepTimeout bound
-            // in InstallNonVr are bound a second time here.
-            InstallQaulitySettings();
+            // Runs after the branch; the non-VR path binds RefreshRate and SleepTimeout in
+            // InstallNonVr instead.
+            if (sceneSettings.Devices.IsVrRequired || (sceneSettings.Devices.IsVrSupported && sceneSettings.Devices.IsVrDetected))
+            {
+                InstallQaulitySettings();
+            }
         }
 
         void InstallNonVr()
