@@ -121,6 +121,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             // Mirrors InitPlayer in reverse: loading is shown and commands and voice stopped
             // before the scene is torn down.
+            _isLoaded.Value = false;
             _explorerLoadingScreenNotifier.OpenLoadScreen();
             _loadingPopupController.SetForceShowLoadingScreen(true);
             _explorerClient.CanProcessCommands = false;
