@@ -227,6 +227,7 @@ namespace ModestTree.Mellevo.Explorer
             }
             else
             {
+                _arData = null;
                 _arRootView = _sceneManager.RootView.Value;
                 _isImageTrackingEnabled.Value = ArData.Defaults.IsImageTrackingEnabled;
                 _isSurfaceTrackingEnabled.Value = ArData.Defaults.IsSurfaceTrackingEnabled;
@@ -467,7 +468,15 @@ namespace ModestTree.Mellevo.Explorer
                 case SceneMode.Ar:
 
                     {
-                        success = await StartArMode();
+                        try
+                        {
+                            success = await StartArMode();
+                        }
+                        catch (Exception e)
+                        {
+                            ModestTree.Log.Error(e.Message);
+                            success = false;
+                        }
                         break;
                     }
 
@@ -477,14 +486,19 @@ namespace ModestTree.Mellevo.Explorer
                     }
             }
 
-            // On failure the controller re-enters previousMode, and that recursion is not bounded.
-            // If previousMode is Ar and AR fails again, it keeps retrying. _activeSceneMode
+            // On failure the controller re-enters previousMode. If previousMode is the mode that
+            // just failed, it falls back to None instead of retrying. _activeSceneMode
             // changes only after a mode succeeds, so a failed switch leaves the old value in
             // place.
             if (!success)
             {
+                if (desiredMode == SceneMode.Ar && previousMode != SceneMode.Ar)
+                {
+                    StopArMode();
+                }
+
                 // Fall back to the previous mode
-                await SetModeAsync(previousMode);
+                await SetModeAsync(previousMode == desiredMode ? SceneMode.None : previousMode);
                 return;
             }
 
@@ -531,8 +545,8 @@ namespace ModestTree.Mellevo.Explorer
 
             SetRendersEnabled(false);
             // If every step before this succeeded but the device still did not start, the camera
-            // swap has already happened. The false result then triggers the fallback, whose
-            // cleanup stops the device.
+            // swap has already happened. The false result then triggers the fallback, which
+            // stops the device.
             return arEnabled;
         }
 
@@ -598,8 +612,8 @@ namespace ModestTree.Mellevo.Explorer
             // Wait for the tracker image to download
             await _asyncProcessor.ProcessAsync(() => !_textureHandle.IsLoading.Value);
 
-            // A load failure is thrown rather than caught, so it propagates out of StartArMode and
-            // SetModeAsync and skips the fallback to the previous mode.
+            // A load failure is thrown rather than caught here, so it propagates out of
+            // StartArMode and SetModeAsync catches it and falls back to the previous mode.
             if (_textureHandle.LoadException.Value != null)
             {
                 throw Assert.CreateException(
