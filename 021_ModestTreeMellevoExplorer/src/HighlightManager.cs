@@ -81,6 +81,8 @@ namespace ModestTree.Mellevo.Explorer
 
         public override void Dispose()
         {
+            base.Dispose();
+
             if (_camera != null)
             {
                 // Unsubscribes and detaches from the camera before the shader camera and material
