@@ -73,6 +73,7 @@ namespace ModestTree.Mellevo.Explorer
 
         private AssetHandle<Texture2D> _textureHandle;
         private VideoPlayerManager.VideoPlayerHandle _videoHandle;
+        private int _backgroundLoadVersion;
 
         public HitPointView(VideoPlayerManager videoPlayerManager, LineRendererPool lineRendererPool,
             AsyncProcessor asyncProcessor, IAssetManager assetManager, SceneManager sceneManager,
@@ -216,6 +217,7 @@ namespace ModestTree.Mellevo.Explorer
             _transform = null;
             _gameObject = null;
             _lineRenderer = null;
+            _backgroundLoadVersion++;
             _textureHandle = null;
             _videoHandle = null;
         }
@@ -647,6 +649,7 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         private async Task UpdateBackground()
         {
+            var loadVersion = ++_backgroundLoadVersion;
             if (_textureHandle != null)
             {
                 _textureHandle.Dispose();
@@ -661,6 +664,11 @@ namespace ModestTree.Mellevo.Explorer
             _videoHandle = null;
 
             var entry = await _assetManager.ResolveEntry(_backgroundFileId);
+            if (loadVersion != _backgroundLoadVersion)
+            {
+                return;
+            }
+
             if (entry == null || entry.Key == Guid.Empty)
             {
                 OnContentChanged(_settings.DefaultSprite);
