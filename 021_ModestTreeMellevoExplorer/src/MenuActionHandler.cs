@@ -346,6 +346,7 @@ namespace ModestTree.Mellevo.Explorer
 				case ActionData.ActionTypes.ShowView:
 				case ActionData.ActionTypes.ShowText:
 				case ActionData.ActionTypes.ShowArt:
+				case ActionData.ActionTypes.ShowVideo:
 				case ActionData.ActionTypes.PlayAudio:
 				{
 					ProcessAction(actionData, actionSource, isSceneObject, position, rotation);
@@ -500,6 +501,8 @@ namespace ModestTree.Mellevo.Explorer
 			{
 				HideDisplayInternal();
 			}
+
+			_lastInitialMessage = null;
 		}
 
 		void OnClientActionTriggered(ExCommandMessage message)
