@@ -199,7 +199,13 @@ namespace ModestTree.Mellevo.Explorer
 
                 if (duplicates > 1)
                 {
-                    children[i].name = children[i].name + (duplicates - 1);
+                    int suffix = duplicates - 1;
+                    string baseName = children[i].name;
+                    while (children.Any(x => x.name == baseName + suffix))
+                    {
+                        suffix++;
+                    }
+                    children[i].name = baseName + suffix;
                 }
 
                 // Recurses into every child, not only interactive ones, so all sibling groups are
