@@ -233,11 +233,12 @@ namespace ModestTree.Mellevo.Explorer
             {
                 foreach (var entry in _oldLayerInfo)
                 {
-                    // Entries are never removed from _oldLayerInfo, so every id seen so far must
-                    // still resolve to a scene object view here.
+                    // Entries are cleared after each restore, so every id here was swapped during
+                    // this render and still resolves to a scene object view.
                     _sceneManager.GetSceneObjectView(entry.Key).GameObject.layer = entry.Value;
                 }
 
+                _oldLayerInfo.Clear();
                 _oldLayersUsed = true;
             }
 
