@@ -626,9 +626,9 @@ namespace ModestTree.Mellevo.Explorer
             // Focus distance is measured from the desired Position, which can differ from the
             // transform while easing.
             this.FocusDistance = (position - this.Position).magnitude;
-            // This turns the transform directly, but _desiredRotation is untouched, so Tick will
-            // turn the camera back to the old target.
+            // This turns the transform directly and makes the result the new target rotation.
             _camera.transform.LookAt(position, up);
+            _desiredRotation = _camera.transform.rotation;
             RotationChanged();
         }
 
