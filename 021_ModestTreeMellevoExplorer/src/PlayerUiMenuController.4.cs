@@ -797,7 +797,7 @@ namespace ModestTree.Mellevo.Explorer
 
         void ExpandContentPanels()
         {
-            ShowToolDetails();
+            _view.HideToolDetailsPanel();
 
             _view.LeftContentPanel.gameObject.SetActive(true);
             _view.RightContentPanel.gameObject.SetActive(true);
