@@ -443,6 +443,8 @@ namespace ModestTree.Mellevo.Explorer
 			_focusSelectedHandler.FocusSelected();
 		}
 
+		private readonly Dictionary<object, CompositeDisposable> _slideRowSubscriptions = new Dictionary<object, CompositeDisposable>();
+
 		void SlideListPopulator(MgList.RowModel model)
 		{
 			if (model.MainTag is StateData state)
@@ -452,9 +454,14 @@ namespace ModestTree.Mellevo.Explorer
 				controller.View.Label.text = string.IsNullOrEmpty(state.Name) ? "Untitled State" : state.Name;
 				controller.View.Label.color = active ? _view.HighlightedTextColor : _view.DefaultTextColor;
 				controller.View.Registry.Get<MgImage>("SlideRowSelected").gameObject.SetActive(active);
-				// Each time a row is populated, this adds a subscription tied to the controller's
-				// own lifetime, not to the row.
-				_permissionsManager.ChangeSlidesEnabledStream.Subscribe(value => controller.View.Button.interactable = value).AddTo(this);
+				// Each row view holds one subscription, which is replaced each time the row is populated.
+				if (!_slideRowSubscriptions.TryGetValue(controller.View, out var rowSubscriptions))
+				{
+					rowSubscriptions = new CompositeDisposable().AddTo(this);
+					_slideRowSubscriptions.Add(controller.View, rowSubscriptions);
+				}
+				rowSubscriptions.Clear();
+				_permissionsManager.ChangeSlidesEnabledStream.Subscribe(value => controller.View.Button.interactable = value).AddTo(rowSubscriptions);
 			}
 		}
 
