@@ -393,6 +393,13 @@ namespace ModestTree.Mellevo.Explorer
                 .MouseClickStream.Use().Subscribe(_ => QuitToMenu(false))
                 .AddTo(_rightContentSubscriptions);
 
+            if (presenterQuitEnabled)
+            {
+                _view.RightContentList.AddRow("Quit and Close Room")
+                    .MouseClickStream.Use().Subscribe(_ => QuitToMenu(true))
+                    .AddTo(_rightContentSubscriptions);
+            }
+
             _view.RightContentList.AddRow("Quit Xplorer")
                 .MouseClickStream.Use().Subscribe(_ =>  QuitExplorer())
                 .AddTo(_rightContentSubscriptions);
