@@ -464,9 +464,12 @@ namespace ModestTree.Mellevo.Explorer
                 PopulateActionData(_currentStateImageData);
             }
 
-            // The dropdown is reset to 0 here. PopulateActionData has already set the index of the
-            // active item, so this overrides that choice.
-            _view.CollapsedSlideContentDropdown.value = 0;
+            // The dropdown is reset to 0 here only when PopulateActionData found no active item,
+            // so the index it chose for the active item is kept.
+            if (_currentStateImageData == null || !_currentStateImageData.Any(x => _activeSlideContent == x))
+            {
+                _view.CollapsedSlideContentDropdown.value = 0;
+            }
 
             ColapsedSlideContentToggleRefresh();
         }
