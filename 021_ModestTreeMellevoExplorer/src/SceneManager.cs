@@ -275,6 +275,7 @@ namespace ModestTree.Mellevo.Explorer
 
 			_sceneObjectViews.Clear();
 			_hitPointViews.Clear();
+			_animationRootView.Value = null;
 		}
 
 		public void Reinitialize(ModelLoadResult loadResult)
