@@ -189,7 +189,7 @@ namespace ModestTree.Mellevo.Explorer
             // pinching keeps moving the camera rather than stopping at the focus.
             if (desiredDistance < _settings.MinZoomDistance)
             {
-                _desiredDistance += _settings.MinZoomDistance;
+                _desiredDistance = _settings.MinZoomDistance;
                 _desiredPosition += _settings.MinZoomDistance * _camera.LookDirection;
                 return;
             }
