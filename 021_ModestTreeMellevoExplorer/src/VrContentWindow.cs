@@ -255,7 +255,7 @@ namespace ModestTree.Mellevo.Explorer
             Vector3 grabState = _activeController.GetAttachTransform(VrControllerAttachPoint.GrabAnchor).position;
             // Hand movement is measured from the start of the drag, within the canvas plane and in
             // the canvas's own axes, then scaled by 1000 to panel units.
-            Vector3 directionFromController = Quaternion.LookRotation(_canvasTransform.forward, _canvasTransform.up) * Vector3.ProjectOnPlane(grabState - _controllerStart, -_canvasTransform.forward);
+            Vector3 directionFromController = Quaternion.Inverse(Quaternion.LookRotation(_canvasTransform.forward, _canvasTransform.up)) * Vector3.ProjectOnPlane(grabState - _controllerStart, -_canvasTransform.forward);
             float deltaX = directionFromController.x * _vrDragSensitivity;
             float deltaY = -directionFromController.y * _vrDragSensitivity;
 
