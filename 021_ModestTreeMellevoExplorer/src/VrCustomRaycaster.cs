@@ -398,7 +398,7 @@ namespace ModestTree.Mellevo.Explorer
             // left one supplies scroll and click.
             foreach (var selector in _leftController.Selectors)
             {
-                if (selector.SelectionType != _leftController.SelectionType)
+                if (!_leftConnected || selector.SelectionType != _leftController.SelectionType)
                 {
                     continue;
                 }
