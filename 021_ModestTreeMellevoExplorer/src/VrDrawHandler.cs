@@ -175,12 +175,12 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         void OnDrawModeChanged(DrawMode mode)
         {
-            _mode = mode;
-
             if (_activeShape != null)
             {
                 EndEditShape();
             }
+
+            _mode = mode;
         }
 
         void OnColorChanged(Color newValue)
@@ -317,7 +317,7 @@ namespace ModestTree.Mellevo.Explorer
             }
 
             // If we stop holding down the trigger, and we're dragging a shape around, then stop this process
-            if (!newValue && _activeShape != null)
+            if (!newValue && _activeShape != null && _mode != DrawMode.AddPointOnPress)
             {
                 EndEditShape();
             }
@@ -334,6 +334,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             switch (_mode)
             {
+                case DrawMode.AddPointOnPress:
                 case DrawMode.AddPointsWhilePressed:
                     _activeShape.Simplify();
                     _activeShape.ChangeToUnitPositions();
