@@ -188,6 +188,10 @@ namespace ModestTree.Mellevo.Explorer
                 _mainCanvas.GetComponent<BoxCollider>().enabled = false;
 
                 _controllerBodyTransform = _controller.GetAttachTransform(VrControllerAttachPoint.Body);
+                if (_dummy != null)
+                {
+                    _dummy.SetParent(_controllerBodyTransform);
+                }
 
                 //This is how we initalize our tool wheel and pass in our controller for use
                 _vrToolWheel?.Attach(_controller);
