@@ -38,6 +38,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             // States with VrTeleport unset or false get no teleport point; the initial state is
             // also teleported to at once.
+            DestroyTeleporters();
             foreach (var state in publishData.States)
             {
                 if (state.VrTeleport.HasValue && state.VrTeleport.Value)
