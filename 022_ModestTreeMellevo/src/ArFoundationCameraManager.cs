@@ -65,7 +65,7 @@ namespace ModestTree.Mellevo
         {
             // No change events are raised while disabled, so movement during that time is reported
             // on the first tick after re-enabling.
-            if (_camera == null || !_cameraEnabled)
+            if (_camera == null || _camera.UnityCamera == null || !_cameraEnabled)
                 return;
 
             // Compares local pose, so moving the parent root alone does not raise
