@@ -420,8 +420,8 @@ namespace ModestTree.Mellevo
 
             var position = m.MultiplyPoint(anchorPose.position);
             // Rebuilds the inverse rotation from the matrix's forward and up columns, then applies
-            // it on the right of the pose rotation.
-            var rotation = anchorPose.rotation * Quaternion.LookRotation(m.GetColumn(2), m.GetColumn(1));
+            // it on the left of the pose rotation.
+            var rotation = Quaternion.LookRotation(m.GetColumn(2), m.GetColumn(1)) * anchorPose.rotation;
 
             return new Pose(position, rotation);
         }
