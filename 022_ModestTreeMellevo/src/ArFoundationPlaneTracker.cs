@@ -107,10 +107,13 @@ namespace ModestTree.Mellevo
 
                     TrackedAnchorTransformChanged?.Invoke();
                 }
+                else
+                {
+                    StopTracking();
+                }
             }
 
-            // If the raycast misses, any earlier anchor is already gone while IsTracking can still
-            // be true, leaving TrackingAnchor without an object.
+            // If the raycast misses, any earlier anchor is already gone and tracking ends.
             return IsTracking;
         }
 
