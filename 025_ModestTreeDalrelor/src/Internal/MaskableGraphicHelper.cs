@@ -25,7 +25,7 @@ namespace ModestTree.Dalrelor.Internal
             if (Mathf.Approximately(0f, duration))
             {
                 colorTweenRunner.StopTween();
-                canvasRenderer.SetColor(targetColor);
+                canvasRenderer.SetColor(new Color(useRGB ? targetColor.r : currentColor.r, useRGB ? targetColor.g : currentColor.g, useRGB ? targetColor.b : currentColor.b, useAlpha ? targetColor.a : currentColor.a));
                 return;
             }
 
