@@ -86,6 +86,7 @@ namespace ModestTree.Dalrelor
 				if (_boardOrigin != value)
 				{
 					_boardOrigin = value;
+					RefreshContentBounds();
 					SetDirty();
 				}
 			}
@@ -665,8 +666,8 @@ namespace ModestTree.Dalrelor
 			var boardSize = new Vector2(_contentTotalWidth, _contentTotalHeight);
 			var boardOrigin = GetBoardOrigin(boardSize);
 
-			var left = boardOrigin.x - boardSize.x;
-			var bottom = boardOrigin.y - boardSize.y;
+			var left = -boardOrigin.x;
+			var bottom = -boardOrigin.y;
 			
 			return new Rect(left, bottom, boardSize.x, boardSize.y);
 		}
@@ -682,7 +683,7 @@ namespace ModestTree.Dalrelor
 			var boardOrigin = GetBoardOrigin(boardSize);
 			
 			var x = boardOrigin.x + rectLocals.AnchoredPosition.x;
-			var y = boardOrigin.y - rectLocals.AnchoredPosition.y;
+			var y = boardOrigin.y + rectLocals.AnchoredPosition.y - rectLocals.SizeDelta.y;
 
 			// This doesn't take zoom into account but zoom should only matter for viewing purposes
 			var width = rectLocals.SizeDelta.x;
