@@ -243,6 +243,10 @@ namespace ModestTree.Dalrelor
         {
             SetDropdownItemsListVisible(false);
             UpdateListParent();
+            // Back under the dropdown, the list goes with it when it is destroyed, so its rows
+            // are given back now and rebuilt on the next open.
+            _dropdownItemsList.ClearRows();
+            _dropdownListDirty = true;
             DestroyBlocker();
             RefreshCaptions();
             _visibleStream.OnNext(false);
@@ -443,7 +447,8 @@ namespace ModestTree.Dalrelor
 
         private void RefreshContentPosition()
         {
-            if (!_dropdownItemsListVisible)
+            // The list is only moved once it has been shown.
+            if (_originalListHeight == null)
             {
                 return;
             }
@@ -578,17 +583,20 @@ namespace ModestTree.Dalrelor
         {
             // If the selected option was removed, fall back to the first option, or to no
             // selection when the list is empty.
-            if (_selectedOption != null && !_options.Options.Contains(_selectedOption))
+            if (_selectedOption != null && _options.Options.IndexOf(_selectedOption) != _value)
             {
-                Value = _options.Options.Count == 0 ? -1 : 0;
+                var selectedIndex = _options.Options.IndexOf(_selectedOption);
+                Value = selectedIndex >= 0 ? selectedIndex : (_options.Options.Count == 0 ? -1 : 0);
             }
 
-            // Value already 0 with no selected option means index 0 was set before any options
+            // A set index with no selected option means the index was set before the options
             // existed; bind it now and report it as a non-user change.
-            if (Value == 0 && _selectedOption == null && _options.Count > 0)
+            if (Value >= 0 && _selectedOption == null && Value < _options.Count)
             {
-                int index = 0;
+                int index = Value;
                 _selectedOption = _options[index];
+                _optionsTextUpdatedStream?.Dispose();
+                _optionsTextUpdatedStream = _selectedOption.TextUpdatedStream.Subscribe(RefreshCaptions);
                 SendSelectedItemChanged(index, false);
             }
             
