@@ -1047,7 +1047,7 @@ namespace ModestTree.Dalrelor
                     boxRowWidth = _rows[0].ViewFactory.GetRowViewWidth();
                 }
                 //how many elements in a row
-                maxRowsPerCol = Mathf.Min(Mathf.FloorToInt(allocatedGridBoxWidth / boxRowWidth));
+                maxRowsPerCol = Mathf.Max(1, Mathf.FloorToInt(allocatedGridBoxWidth / boxRowWidth));
                 //we count the cell width together with the inner gap to know the full width occupied by the list
                 _layoutTotalWidth = maxRowsPerCol * boxRowWidth;
             }
@@ -1732,9 +1732,9 @@ namespace ModestTree.Dalrelor
                 }
                 else if (_owner.IsHorizontalLayout)
                 {
-                    // Horizontal scroll is not inverted, yet 1 - x / width is used here too, so a
-                    // row near the left gives a value near 1.
-                    _owner.SetScroll(Mathf.Clamp01(1.0f - Layout.x / _owner._layoutTotalWidth));
+                    // Horizontal scroll is not inverted, so x / width is used directly, and a
+                    // row near the left gives a value near 0.
+                    _owner.SetScroll(Mathf.Clamp01(Layout.x / _owner._layoutTotalWidth));
                 }
             }
 
