@@ -1142,6 +1142,7 @@ namespace ModestTree.Dalrelor
                 _isClipped = true;
                 _parent = null;
                 _sortDirty = true;
+                _restoreState = null;
                 _tags.ClearTags();
             }
 
@@ -1173,7 +1174,7 @@ namespace ModestTree.Dalrelor
 
                     parent._childrenChangeStream.OnNext(Unit.Default);
                     parent.UpdateViewState();
-                    MarkSortDirty();
+                    parent.MarkSortDirty();
 
                     owner._rows.Add(this);
                     owner._rowAddedStream.OnNext(this);
