@@ -107,6 +107,11 @@ namespace ModestTree.Dalrelor.Internal
             }
             set
             {
+                if (_camera != null && _camera != value && _renderTexture != null)
+                {
+                    _camera.targetTexture = null;
+                }
+
                 _camera = value;
 
                 if (_camera == null)
