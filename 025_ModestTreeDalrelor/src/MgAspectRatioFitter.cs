@@ -199,7 +199,7 @@ namespace ModestTree.Dalrelor
 
 			// Apply parent-relative minimum sizes
 			RectTransform.SetRect(HorzAnchor.Center, _hAlign, 0.0f, Mathf.Max(newSize.x, minWidth));
-			RectTransform.SetRect(VertAnchor.Top, _vAlign, 0.0f, Mathf.Max(newSize.y, minHeight));
+			RectTransform.SetRect(VertAnchor.Middle, _vAlign, 0.0f, Mathf.Max(newSize.y, minHeight));
 
 			MgCanvasUpdateRegistry.RegisterTransformForLayoutRebuild(transform);
 		}
