@@ -232,7 +232,7 @@ namespace ModestTree.Dalrelor
 
 			foreach (var item in _items)
 			{
-				if(item.Tags.MainTag == tag)
+				if(Equals(item.Tags.MainTag, tag))
 				{
 					return item;
 				}
