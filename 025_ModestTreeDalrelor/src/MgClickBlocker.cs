@@ -59,6 +59,13 @@ namespace ModestTree.Dalrelor
 
             Assert.IsNotNull(popup);
 
+            if (_popup != null)
+            {
+                // Returns the popup already showing to its original parent before another is shown.
+                _popup.gameObject.SetActive(false);
+                _popup.SetParent(_popupParent);
+            }
+
             // The popup's original parent is stored so that HidePopup can put the popup back under
             // it.
             _popupParent = popup.parent;
