@@ -83,7 +83,10 @@ namespace ModestTree.Dalrelor
         public int IndexOf(T item)
         {
             int index = -1;
-            _dictionary.TryGetValue(item, out index);
+            if (!_dictionary.TryGetValue(item, out index))
+            {
+                return -1;
+            }
             return index;
         }
 
