@@ -38,6 +38,7 @@ namespace ModestTree.Dalrelor
                 {
                     _lineColor = value;
                     SetMaterialDirty();
+                    SetVerticesDirty();
                 }
             }
         }
@@ -95,7 +96,7 @@ namespace ModestTree.Dalrelor
 
         protected override void OnPopulateMesh(VertexHelper vh)
         {
-            base.OnPopulateMesh(vh);
+            vh.Clear();
 
             float thickness = _lineThickness;
 
