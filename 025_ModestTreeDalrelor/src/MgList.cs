@@ -398,10 +398,11 @@ namespace ModestTree.Dalrelor
                 case Layout.Horizontal:
                 case Layout.RightAlignedHorizontal:
                 {
-                    // Only the sign of the matching axis is used. The magnitude comes from the
-                    // full wheel vector, so a diagonal wheel input still scrolls by its whole
-                    // length.
-                    PixelScrollValue = PixelScrollValue + Mathf.Sign(args.Mouse.WheelDelta.x) * args.Mouse.WheelDelta.magnitude * wheelScrollMultiplier;
+                    // Only the sign of the matching axis is used, or of the vertical axis when the
+                    // matching one is zero. The magnitude comes from the full wheel vector, so a
+                    // diagonal wheel input still scrolls by its whole length.
+                    float wheelAxis = args.Mouse.WheelDelta.x != 0f ? args.Mouse.WheelDelta.x : args.Mouse.WheelDelta.y;
+                    PixelScrollValue = PixelScrollValue + Mathf.Sign(wheelAxis) * args.Mouse.WheelDelta.magnitude * wheelScrollMultiplier;
                     break;
                 }
 
