@@ -45,9 +45,9 @@ namespace ModestTree.Dalrelor
         }
 
         /// <summary>
-        /// FirstOrDefault on a sequence of Vector2 yields Vector2.zero rather than null when no hit
-        /// matches, so a missing canvas reads as (0, 0), not as no value; the first match wins when
-        /// the canvas appears more than once.
+        /// FirstOrDefault on a sequence of Nullable Vector2 yields null when no hit matches, so a
+        /// missing canvas reads as no value; the first match wins when the canvas appears more
+        /// than once.
         /// </summary>
         public Nullable<UnityEngine.Vector2> TryGetMouseCanvasPosition(MgCanvas canvas)
         {
