@@ -75,7 +75,7 @@ namespace ModestTree.Dalrelor
             this IMgPointerEventArgs args, GameObject controlGo)
         {
             var goGraphic = controlGo.GetComponent<Graphic>();
-            var topCanvas = goGraphic?.canvas;
+            var topCanvas = goGraphic != null ? goGraphic.canvas : null;
             return args.TryGetCanvasPosition(topCanvas);
         }
 
