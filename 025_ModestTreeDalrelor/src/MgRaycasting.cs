@@ -18,7 +18,7 @@ namespace ModestTree.Dalrelor
             {
                 // If our raycaster is a Unity Component, the object may be destroyed
                 // instead of being assigned null.
-                if (_raycasterComp != null && _raycasterComp == null)
+                if (!ReferenceEquals(_raycasterComp, null) && _raycasterComp == null)
                 {
                     return null;
                 }
