@@ -79,6 +79,8 @@ namespace ModestTree.Dalrelor
 
         bool _isContentRectDirty = true;
 
+        bool _isDragScrolling;
+
         Settings _settings = Settings.Defaults;
 
         [Serializable]
@@ -516,11 +518,12 @@ namespace ModestTree.Dalrelor
 
             // Marks the drag as taken so other listeners that check IsUsed skip it.
             args.Use();
+            _isDragScrolling = true;
         }
 
         void OnDragTick(IMgDragTickArgs args)
         {
-            if (args.Button != MouseButtons.Right || !_allowDragScrolling)
+            if (args.Button != MouseButtons.Right || !_allowDragScrolling || !_isDragScrolling)
             {
                 return;
             }
@@ -536,6 +539,7 @@ namespace ModestTree.Dalrelor
 
         void OnDragEnd()
         {
+            _isDragScrolling = false;
         }
 
         void OnScroll(IMgScrollArgs args)
