@@ -287,8 +287,7 @@ namespace ModestTree.Dalrelor
             }
             set
             {
-                _group = value;
-                SetToggleGroup(_group, true);
+                SetToggleGroup(value, true);
                 PlayEffect(true);
             }
         }
