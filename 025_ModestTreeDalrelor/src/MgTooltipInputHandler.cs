@@ -76,7 +76,7 @@ namespace ModestTree.Dalrelor
 
                 // The delay restarts only when the tooltip is fully hidden. Moving between tooltip
                 // controls while it is visible switches the text with no new delay.
-                if (Mathf.Approximately(_tooltipModel.Alpha, 0))
+                if (((Color32)new Color(0, 0, 0, _tooltipModel.Alpha)).a == 0)
                 {
                     _delayStartTime = Time.realtimeSinceStartup;
                 }
