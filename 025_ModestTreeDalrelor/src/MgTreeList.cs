@@ -1091,10 +1091,11 @@ namespace ModestTree.Dalrelor
             beginPosition = Mathf.Clamp(beginPosition, 0, totalScrollableHeight);
 
             // If the row's bottom is below the window, scroll so that its bottom sits at the
-            // window's end. For example, with LayoutTop 300 and a total of 500: 1 - 350/500 = 0.3.
+            // window's end. For example, with LayoutTop 300, a total of 500 and a height of 200:
+            // 1 - (350 - 200)/(500 - 200) = 0.5.
             if (focusRow.LayoutTop + rowSize > endPosition)
             {
-                SetScroll(Mathf.Clamp01(1 - (focusRow.LayoutTop + rowSize) / totalScrollableHeight));
+                SetScroll(Mathf.Clamp01(1 - (focusRow.LayoutTop + rowSize - height) / (totalScrollableHeight - height)));
             }
 
             // If the row's top is above the window, scroll so that its top becomes the reference
