@@ -105,6 +105,11 @@ namespace ModestTree.Dalrelor
         {
             set
             {
+                if (_camera != null && _camera != value && _camera.targetTexture == _renderTexture)
+                {
+                    _camera.targetTexture = null;
+                }
+
                 _camera = value;
 
                 if (_camera == null)
@@ -115,6 +120,10 @@ namespace ModestTree.Dalrelor
                 // Binds whatever texture exists now, even null, which makes the new camera render
                 // to the screen until the next resize creates one.
                 _camera.targetTexture = _renderTexture;
+                if (_renderTexture != null)
+                {
+                    _camera.aspect = ((float)_renderTexture.width) / _renderTexture.height;
+                }
             }
             get
             {
@@ -204,9 +213,10 @@ namespace ModestTree.Dalrelor
             float viewportHeight = corners[2].y - corners[0].y;
 
             // The position of the vertex in the new local frame
-            float newLocalPosX = localPosInParent.x + viewportWidth * 0.5f;
-            // Example: a 200-wide panel, point at x = 50 gives (50 + 100) / 200 = 0.75.
-            float newLocalPosY = localPosInParent.y + viewportHeight * 0.5f;
+            float newLocalPosX = localPosInParent.x - corners[0].x;
+            // Example: a 200-wide panel with its left edge at x = -100, point at x = 50 gives
+            // (50 + 100) / 200 = 0.75.
+            float newLocalPosY = localPosInParent.y - corners[0].y;
 
             // Return the normalized viewport coordinates
             return new Vector2(newLocalPosX / viewportWidth, newLocalPosY / viewportHeight);
