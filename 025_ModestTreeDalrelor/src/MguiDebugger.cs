@@ -117,7 +117,7 @@ namespace ModestTree.Dalrelor
 
         /// <summary>
         /// Hits without a RectTransform fall back to a fixed 50 by 50 box at the raycast screen
-        /// position, which is not flipped like the RectTransform path.
+        /// position, flipped to IMGUI space like the RectTransform path.
         /// </summary>
         public static Rect RaycastResultToScreenSpace(MgRaycastHit hit)
         {
@@ -130,8 +130,10 @@ namespace ModestTree.Dalrelor
             {
                 return
                     new Rect(
-                        hit.RaycastResult.screenPosition,
-                        new Vector2(50, 50));
+                        hit.RaycastResult.screenPosition.x,
+                        Screen.height - (hit.RaycastResult.screenPosition.y + 50),
+                        50,
+                        50);
             }
         }
 
