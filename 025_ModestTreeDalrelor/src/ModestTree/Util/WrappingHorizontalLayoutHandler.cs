@@ -109,6 +109,7 @@ namespace ModestTree.Util
 
                     rowHeight  = 0f;
                     cellXPos   = 0f;
+                    childWidth = Mathf.Min(child.rect.width, containerWidth);
                 }
 
                 child.SetInsetAndSizeFromParentEdge(
@@ -148,10 +149,10 @@ namespace ModestTree.Util
         {
             if (child.TryGetComponent<IMgText>(out var component))
             {
-                // Text height is measured against this container's width, not the child's width.
+                // Text height is measured against the child's own width.
                 return component.GetPreferredHeightForText(
                     component.Text, 
-                    RectTransform.rect.width);
+                    child.rect.width);
             }
             return child.rect.height;
         }
