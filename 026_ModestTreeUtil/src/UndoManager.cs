@@ -373,7 +373,7 @@ namespace ModestTree.Util
             {
                 var truncatedLength = _history.Count - _maxHistorySize;
                 _history.RemoveRange(0, truncatedLength);
-                _currentPosition -= truncatedLength;
+                _currentPosition = Math.Max(_currentPosition - truncatedLength, -1);
 
                 _undoPositionChangeStream.OnNext(_currentPosition);
             }
