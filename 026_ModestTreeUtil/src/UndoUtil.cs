@@ -69,11 +69,11 @@ namespace ModestTree.Util
                 return fallback;
             }
 
-            // A null tag passes for any T, and the cast then yields default for value types.
+            // A null tag passes for any T, and default is then returned for value types.
             Assert.That(tag == null || tag is T,
                 "Expected tag with key '{0}' to be type '{1}'", key, typeof(T).Name);
 
-            return (T)tag;
+            return tag == null ? default(T) : (T)tag;
         }
 
         public T GetTag<T>(string key)
