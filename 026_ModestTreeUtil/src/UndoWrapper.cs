@@ -54,7 +54,7 @@ namespace ModestTree.Util
                 return context;
             }
 
-            return new UndoContext(compiled);
+            return new UndoContext("{0}", compiled);
         }
     }
 }
