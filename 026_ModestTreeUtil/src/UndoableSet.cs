@@ -132,15 +132,16 @@ namespace ModestTree.Util
 
             _set.Clear();
 
-            // The per-item removed stream is only pushed when a RemovedItem handler exists, so
-            // stream subscribers alone receive nothing here.
-            if (RemovedItem != null)
+            // The per-item removed stream is pushed for each item, whether or not a RemovedItem
+            // handler exists.
+            foreach (var item in copy)
             {
-                foreach (var item in copy)
+                if (RemovedItem != null)
                 {
                     RemovedItem(item);
-                    _removedStream.OnNext(item);
                 }
+
+                _removedStream.OnNext(item);
             }
 
             if (Changed != null)
@@ -178,12 +179,13 @@ namespace ModestTree.Util
                         });
                 }
 
-                // As in Clear, _removedStream only fires when RemovedItem has a handler.
+                // As in Clear, _removedStream fires whether or not RemovedItem has a handler.
                 if (RemovedItem != null)
                 {
                     RemovedItem(item);
-                    _removedStream.OnNext(item);
                 }
+
+                _removedStream.OnNext(item);
 
                 if (Changed != null)
                 {
@@ -240,27 +242,29 @@ namespace ModestTree.Util
 
         void TriggerChangeEvents(HashSet<T> oldValue)
         {
-            // Each diff is only computed when its handler exists; the streams for it are skipped
-            // otherwise.
-            var addedItems = AddedItem == null ? null : _set.Except(oldValue).ToList();
-            var removedItems = RemovedItem == null ? null : oldValue.Except(_set).ToList();
+            // Both diffs are always computed, so the streams are pushed even when no handler
+            // exists.
+            var addedItems = _set.Except(oldValue).ToList();
+            var removedItems = oldValue.Except(_set).ToList();
 
-            if (AddedItem != null)
+            foreach (var addedItem in addedItems)
             {
-                foreach (var addedItem in addedItems)
+                if (AddedItem != null)
                 {
                     AddedItem(addedItem);
-                    _addedStream.OnNext(addedItem);
                 }
+
+                _addedStream.OnNext(addedItem);
             }
 
-            if (RemovedItem != null)
+            foreach (var removedItem in removedItems)
             {
-                foreach (var removedItem in removedItems)
+                if (RemovedItem != null)
                 {
                     RemovedItem(removedItem);
-                    _removedStream.OnNext(removedItem);
                 }
+
+                _removedStream.OnNext(removedItem);
             }
 
             if (Changed != null)
