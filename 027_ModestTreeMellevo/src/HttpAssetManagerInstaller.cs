@@ -147,6 +147,12 @@ namespace ModestTree.Mellevo
         {
             var path = ProductSceneSettings.GetSceneSettings().Project.FileSystemProjectPath;
 
+            if (string.IsNullOrEmpty(path))
+            {
+                // With no custom path the editor uses the project data folder beside Assets.
+                return Path.Combine(Application.dataPath, "../ProjectData");
+            }
+
             if (Path.IsPathRooted(path))
             {
                 return path;
