@@ -559,14 +559,14 @@ namespace ModestTree.Mellevo
 
             public override async Task<byte[]> ReadBytes(Guid assetKey, CancellationToken cancelToken)
             {
-                // Headers are looked up by the key as passed in, before any reference is followed.
-                var requestHeaders = _owner._requestHeaders.TryGetValue(assetKey);
+                // Headers are looked up by the key the reference chain resolves to.
+                var requestHeaders = _owner._requestHeaders.TryGetValue(_owner.GetReferencedKey(assetKey));
                 return await _owner.DownloadBinary(assetKey, requestHeaders, cancelToken);
             }
 
             public override async Task<string> ReadText(Guid assetKey, CancellationToken cancelToken)
             {
-                var requestHeaders = _owner._requestHeaders.TryGetValue(assetKey);
+                var requestHeaders = _owner._requestHeaders.TryGetValue(_owner.GetReferencedKey(assetKey));
                 return await _owner.DownloadText(assetKey, requestHeaders, cancelToken);
             }
         }
