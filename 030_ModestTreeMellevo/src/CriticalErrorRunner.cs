@@ -126,7 +126,7 @@ namespace ModestTree.Mellevo
                 _feedback.Show(
                     _canvas.RectTransform, _settings.ErrorMessage, returnToMenuText, () => ReturnToFrontend());
             }
-            else if (_settings.CanReconnectToRoom || canReconnectRoomCheck)
+            else if ((_settings.CanReconnectToRoom || canReconnectRoomCheck) && !string.IsNullOrEmpty(frontendSceneName))
             {
                 _feedback.Show(
                     _canvas.RectTransform, _settings.ErrorMessage, showReconnectMessage, () => Reconnect());
