@@ -47,8 +47,10 @@ namespace ModestTree.Common
             Container.BindUiFactory("details", "ErrorPopup@Details")
                 .WhenInjectedInto<ErrorPopupHandler>();
 
-            // Binds the Shift+Alt+Ctrl+F9 test error in every build using this installer.
+            // Binds the Shift+Alt+Ctrl+F9 test error in every non-WebGL build using this installer.
+#if !UNITY_WEBGL
             Container.BindInterfacesTo<ErrorTriggerer>().AsSingle();
+#endif
         }
 
         [Serializable]
