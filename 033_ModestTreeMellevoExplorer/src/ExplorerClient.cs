@@ -210,10 +210,10 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         public void Tick()
         {
-            if (!_isConnected.Value || !_canProcessCommands)
+            if (!_canProcessCommands)
                 return;
 
-            if ((DateTime.UtcNow - _lastSyncTime).TotalMilliseconds > _syncIntervalMs)
+            if (_isConnected.Value && (DateTime.UtcNow - _lastSyncTime).TotalMilliseconds > _syncIntervalMs)
             {
                 _lastSyncTime = DateTime.UtcNow;
 
@@ -228,7 +228,7 @@ namespace ModestTree.Mellevo.Explorer
                 });
             }
 
-            if (_sceneObjectUpdateMessage != null)
+            if (_isConnected.Value && _sceneObjectUpdateMessage != null)
             {
                 if ((DateTime.UtcNow - _lastSceneObjectSyncTime).TotalMilliseconds > _syncIntervalMs)
                 {
@@ -244,7 +244,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // This becomes true only on a tick where the queue is drained and no command is
             // active. After that, IssueCommand and IssueSceneObjectUpdate start accepting calls.
-            if (!_commandCatchUpCompleted.Value && _commandsQueue.Count == 0 && !_commandProcessing)
+            if (_isConnected.Value && !_commandCatchUpCompleted.Value && _commandsQueue.Count == 0 && !_commandProcessing)
             {
                 Log.Info("Initial Command queue finished");
                 _commandCatchUpCompleted.Value = true;
@@ -529,12 +529,12 @@ namespace ModestTree.Mellevo.Explorer
         }
 
         /// <summary>
-        /// While a backlog exists, new commands join the back of it to keep the order. Otherwise
-        /// the command is dispatched immediately, even if another command is still active.
+        /// While a backlog exists or another command is still active, new commands join the back
+        /// of the queue to keep the order. Otherwise the command is dispatched immediately.
         /// </summary>
         void OnCommandReceived(CommandMessage commandMessage)
         {
-            if (_commandsQueue.Count > 0)
+            if (_commandsQueue.Count > 0 || _commandProcessing)
             {
                 _commandsQueue.Enqueue(commandMessage);
             }
