@@ -393,11 +393,10 @@ namespace ModestTree.Mellevo.Explorer
                 }
                 else if (count < _clients.Count)
                 {
-                    // Clients are taken in dictionary enumeration order, which for a dictionary
-                    // that only gains entries follows insertion order, so the highest-numbered
+                    // Clients are looked up by id from Qa{count} upwards, so the highest-numbered
                     // users are removed. The list is copied first because the loop removes entries
-                    // from the dictionary it would otherwise still be enumerating.
-                    foreach (var data in _clients.Values.Skip(count).ToList())
+                    // from the dictionary it would otherwise still be reading.
+                    foreach (var data in Enumerable.Range(count, _clients.Count - count).Select(i => _clients[$"Qa{i}"]).ToList())
                     {
                         DisposeClient(data);
                         _clients.Remove(data.UserId);
