@@ -27,12 +27,12 @@ namespace ModestTree.Mellevo.Explorer
         private string _email;
         private string _username;
         private string _password;
-        private bool _allowInput;
+        private bool _allowInput = true;
         private bool _showPassword;
 
         /// <summary>
-        /// Starts with _allowInput false; every button handler returns early until
-        /// SetInteractable(true) runs, and only the register flow's completion callback calls it.
+        /// Starts with _allowInput true; every button handler returns early while a register
+        /// request runs, and only the register flow's completion callback calls SetInteractable(true).
         /// </summary>
         public AccountRegistrationController(
             PopupController popupController,
