@@ -199,7 +199,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // A destroyed Unity object compares equal to null, so this skips the destroy when the
             // root is already gone, for example during scene teardown.
-            if (_view.Root != null)
+            if ((_view.Root as UnityEngine.Object) != null)
             {
                 GameObject.Destroy(_view.Root.gameObject);
             }
