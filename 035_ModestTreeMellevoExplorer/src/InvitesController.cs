@@ -419,8 +419,7 @@ namespace ModestTree.Mellevo.Explorer
                         token);
 
 
-                    // A failed download only sets a message; the launch below still depends solely
-                    // on whether the manifest is valid.
+                    // A failed download sets a message and stops the join.
                     if (downloadResult.Status != ProjectDownloadController.DownloadStatuses.Succeeded)
                     {
                         if (project.HasValidLocalPath)
@@ -431,6 +430,7 @@ namespace ModestTree.Mellevo.Explorer
                         {
                             SetStatusText("You do not have the room's project", true);
                         }
+                        return false;
                     }
                 }
 
