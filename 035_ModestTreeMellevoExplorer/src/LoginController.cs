@@ -185,6 +185,7 @@ namespace ModestTree.Mellevo.Explorer
             else
             {
                 _password = string.Empty;
+                _autoLogin = false;
             }
 
             Common.ApiHelper.RevokableSessionId = string.Empty;
@@ -201,11 +202,14 @@ namespace ModestTree.Mellevo.Explorer
                 _allowInput = true;
 
                 // Clean up tokens from last time if we failed
-                Common.ApiHelper.UserId = string.Empty;
-                Common.ApiHelper.AccessToken = string.Empty;
-                Common.ApiHelper.RefreshToken = string.Empty;
+                if (!_autoLogin)
+                {
+                    Common.ApiHelper.UserId = string.Empty;
+                    Common.ApiHelper.AccessToken = string.Empty;
+                    Common.ApiHelper.RefreshToken = string.Empty;
+                }
 
-                var waitTask = TaskUtil.WhenAny(_backStream, _serverSelectStream, _qrStream, _loginStream);
+                var waitTask = TaskUtil.WhenAny(_backStream, _serverSelectStream, _qrStream, _loginStream, _accountRegistrationStream, _passwordResetStream);
 
                 // Wait for the user to press either the login, change server or register buttons
                 // (We wait in a special way so that any errors in these observable streams are handled)
@@ -286,8 +290,9 @@ namespace ModestTree.Mellevo.Explorer
 
                     var finishedLogin = await ProcessLogin(token);
                     token.ThrowIfCancellationRequested();
+                    _autoLogin = false;
 
-                    if (await LaunchNavigationBar(token))
+                    if (finishedLogin && await LaunchNavigationBar(token))
                     {
                         return true;
                     }
@@ -300,10 +305,13 @@ namespace ModestTree.Mellevo.Explorer
             SetStatusText();
             _username = "AnonymousLogin";
             _password = "Token";
+            _isAnon = true;
 
             Show();
 
+            _allowInput = true;
             await TaskUtil.WhenAny(_backStream, _loginStream).AsAsyncTask(token);
+            _allowInput = false;
 
             Hide();
 
