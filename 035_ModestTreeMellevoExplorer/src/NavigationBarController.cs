@@ -625,10 +625,10 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         bool FadeToInternal()
         {
-            if (_startTime >= _endTime)
+            if (DateTime.Now >= _endTime)
             {
                 _fadeTask = null;
-                SetStatusAlpha(_targetAlpha);
+                SetStatusAlpha(1f - _targetAlpha);
                 return true;
             }
 
@@ -636,7 +636,7 @@ namespace ModestTree.Mellevo.Explorer
                 (float)
                 ((DateTime.Now - _startTime).TotalSeconds / (_endTime - _startTime).TotalSeconds);
 
-            // Linear blend from (1 - target) to target as fraction goes from 0 to 1. The fraction
+            // Linear blend from target to (1 - target) as fraction goes from 0 to 1. The fraction
             // is not clamped here.
             var alpha = (1f - _targetAlpha) * fraction + _targetAlpha * (1f - fraction);
             SetStatusAlpha(alpha);
