@@ -39,10 +39,9 @@ namespace ModestTree.Mellevo
 
         public ListItemType this[int index]
         {
-            // GetTag is called with no key here, while Add stores a FrontendPopupListItem under
-            // RowIdKey, so this getter does not read through that key.
-            get { return (ListItemType)List.Rows[index].Tags.GetTag<ListItemType>(); }
-            set { List.Rows[index].Tags.SetTag(RowIdKey, value); }
+            // The item lives in the FrontendPopupListItem that Add stores under RowIdKey.
+            get { return List.Rows[index].Tags.GetTag<FrontendPopupListItem>(RowIdKey).Item; }
+            set { List.Rows[index].Tags.GetTag<FrontendPopupListItem>(RowIdKey).Item = value; }
         }
 
         public FrontendPopupList(IUiRegistry uiRegistry, string inputFieldId, string selectAllToggle, string noUsersFoundText)
