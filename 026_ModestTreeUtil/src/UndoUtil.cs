@@ -90,7 +90,7 @@ namespace ModestTree.Util
             Assert.That(tag == null || tag is T,
                 "Expected tag with key '{0}' to be type '{1}'", key, typeof(T).Name);
 
-            return (T)tag;
+            return tag == null ? default(T) : (T)tag;
         }
 
         public T TryGetTag<T>(string key) where T : class
