@@ -65,6 +65,52 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void RemovedSetItemsAndUndoneOnesAreToldToStreamSubscribersAlone()
+        {
+            var container = InstallUndo();
+            var undoWrapper = container.Resolve<UndoWrapper>();
+            var undoManager = container.Resolve<UndoManager>();
+            var parts = container.Resolve<UndoableSet<string>>();
+            var told = new List<string>();
+            parts.AddedStream.Subscribe(x => told.Add("+" + x));
+            parts.RemovedStream.Subscribe(x => told.Add("-" + x));
+
+            using (undoWrapper.Start("Pick"))
+            {
+                parts.Add("a");
+            }
+
+            using (undoWrapper.Start("Drop"))
+            {
+                parts.Remove("a");
+            }
+
+            undoManager.Undo();
+            using (undoWrapper.Start("Clear"))
+            {
+                parts.Clear();
+            }
+
+            Assert.Equal(new[] { "+a", "-a", "+a", "-a" }, told);
+        }
+
+        [Fact]
+        public void AnUndoStepKeepsBracesOfItsDescriptionsArgument()
+        {
+            var container = InstallUndo();
+            var undoWrapper = container.Resolve<UndoWrapper>();
+            var undoManager = container.Resolve<UndoManager>();
+            var name = container.Resolve<Undoable<string>>();
+
+            using (undoWrapper.Start("Renamed to {0}", "{Door}"))
+            {
+                name.Value = "{Door}";
+            }
+
+            Assert.Equal("Renamed to {Door}", Assert.Single(undoManager.UndoCommands).Description);
+        }
+
+        [Fact]
         public void UndoOfAReplacedDictionaryValueGivesTheOldOneBack()
         {
             var container = InstallUndo();
