@@ -97,9 +97,9 @@ namespace ModestTree.Mellevo
                     scale = -scale;
                 }
 
-                // The center moves by half the drag. With an axis handle drawn at center + radius,
-                // this moves it half as far as the mouse.
-                centerTemp.x += scale / 2;
+                // The center moves by the full drag, so the axis handle drawn at center + radius
+                // follows the mouse.
+                centerTemp.x += scale;
             }
             else if (sender == _yAxisGizmoHandle)
             {
@@ -110,7 +110,7 @@ namespace ModestTree.Mellevo
                     scale = -scale;
                 }
 
-                centerTemp.y += scale / 2;
+                centerTemp.y += scale;
             }
             else if (sender == _zAxisGizmoHandle)
             {
@@ -122,7 +122,7 @@ namespace ModestTree.Mellevo
                     scale = -scale;
                 }
 
-                centerTemp.z += scale / 2;
+                centerTemp.z += scale;
             }
             else
             {
