@@ -115,7 +115,7 @@ namespace ModestTree.Mellevo
 
             // The Uri constructor throws on a malformed link, and nothing here catches it.
             var destinationUri = new Uri(deepLink);
-            Log.Info("Parsing deep link '{0}'", deepLink);
+            Log.Info("Parsing deep link '{0}'", destinationUri.GetLeftPart(UriPartial.Path));
             if (destinationUri.Scheme == _productSettings.GetDeepLinkProtocol())
             {
                 _options.IsDeepLink = true;
@@ -219,7 +219,7 @@ namespace ModestTree.Mellevo
             });
 
             Assert.IsNotNull(arguments);
-            Log.Info("Received command line arguments '{0}'", arguments.Join(" "));
+            Log.Info("Received {0} command line arguments", arguments.Length);
 
             if (parser.ParseArguments(arguments, result))
             {

@@ -94,7 +94,7 @@ namespace ModestTree.Mellevo
             // leaves an empty options object.
             _options = new CommandLineOptions();
             var destinationUri = new Uri(deepLink);
-            Log.Info("Parsing deep link '{0}'", deepLink);
+            Log.Info("Parsing deep link '{0}'", destinationUri.GetLeftPart(UriPartial.Path));
             if (destinationUri.Scheme == _productSettings.GetDeepLinkProtocol())
             {
                 _options.IsDeepLink = true;
@@ -159,7 +159,7 @@ namespace ModestTree.Mellevo
                 IgnoreUnknownArguments = true
             });
             
-            Log.Info($"Received command line arguments '{arguments.Join(" ")}'");
+            Log.Info($"Received {arguments.Length} command line arguments");
             if (parser.ParseArguments(arguments, _options))
             {
                 if (!string.IsNullOrEmpty(_options.Project))
