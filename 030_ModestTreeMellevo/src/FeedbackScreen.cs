@@ -105,8 +105,7 @@ namespace ModestTree.Mellevo
             _disposeGroup.Flush();
             _view.Root.gameObject.SetActive(false);
             GameObject.Destroy(_view.Root.gameObject);
-            // Clearing the reference makes the next ShowInternal build a new view and re-wire the
-            // quit button.
+            // Clearing the reference makes the next ShowInternal build a new view.
             _view = null;
         }
 
@@ -116,8 +115,8 @@ namespace ModestTree.Mellevo
         }
 
         /// <summary>
-        /// Each call adds a new subscription to the button, so calling Show twice without Hide
-        /// leaves both callbacks attached and a press runs both.
+        /// Each call adds a new subscription to the button; ShowInternal flushes the earlier ones,
+        /// so a press runs only the callback of the latest Show.
         /// </summary>
         void SetButton(IMgText text, string buttonText, IMgButton button, Action callBack, bool interactable)
         {
@@ -187,19 +186,17 @@ namespace ModestTree.Mellevo
         }
 
         /// <summary>
-        /// Logo visibility, message and activation run on every call, while view creation, the quit
-        /// handler and logo override run only when no view exists.
+        /// Button handlers, logo visibility, message and activation are set on every call, while
+        /// view creation and logo override run only when no view exists.
         /// </summary>
         void ShowInternal(RectTransform root, string message)
         {
+            _disposeGroup.Flush();
+
             if (_view == null)
             {
                 _view = _uiFactory.Create(root).CreateView<View>();
                 _view.Root.RectTransform.FillToParent();
-
-                // Wired once per view; Hide flushes this subscription along with the others, and
-                // the next creation re-adds it.
-                SetButton(_view.ButtonQuitText, "Quit", _view.ButtonQuit, Exit);
 
                 // With an override sprite every product logo except the designer logo shows the
                 // same image, pinned by its bottom-centre pivot to the top-right at its current
@@ -230,6 +227,8 @@ namespace ModestTree.Mellevo
                         HorzAnchor.Right, HorzEdge.Right, 0, _view.TechCompanionLogo.RectTransform.sizeDelta.x);
                 }
             }
+
+            SetButton(_view.ButtonQuitText, "Quit", _view.ButtonQuit, Exit);
 
             // Each flag toggles its own logo independently, so several or none may show at once.
             _view.DesignerLogo.gameObject.SetActive(_sceneSettings.IsDesigner);
