@@ -382,6 +382,29 @@ namespace Mellevo.Tests
             });
         }
 
+        public class Shutter
+        {
+            [EditProperty, EditHint("Min", "(1, 2)"), EditHint("Max", "(8, 9)")]
+            public IntVector2 Slats;
+        }
+
+        [Fact]
+        public void AWholeNumberVectorsFieldsKeepTheirTypedComponentsWithinItsMinAndMax()
+        {
+            var shutter = new Shutter { Slats = new IntVector2(4, 4) };
+            WithPropertiesTab(_ => shutter, (workspace, panel) =>
+            {
+                MgInputField Input(string name) => panel.GetComponentsInChildren<MgUiControl>().Single(x => x.name == name).GetComponentInChildren<MgInputField>();
+                // Each component is typed into its own field, taken when the field loses focus.
+                Press(workspace, Input("InputX"));
+                KeyboardInput.Type("20", () => Frame(workspace));
+                Press(workspace, Input("InputY"));
+                KeyboardInput.Type("0", () => Frame(workspace));
+                Press(workspace, Input("InputX"));
+                Assert.Equal(new IntVector2(8, 2), shutter.Slats);
+            });
+        }
+
         [Fact]
         public async Task TheFileBrowserOpensFromTheWorkspaceOnTheProjectFolderAndGivesTheTypedFile()
         {
