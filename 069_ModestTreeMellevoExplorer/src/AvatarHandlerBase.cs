@@ -662,11 +662,15 @@ namespace ModestTree.Mellevo.Explorer
                         rendererInfo.Renderer.sharedMaterials = rendererInfo.Materials;
                     }
 
-                    GameObject.Destroy(_canvas.gameObject);
-                    // The nametag anchor is reset to its original local pose because it was moved
-                    // and rotated while this avatar was live.
-                    _nameTransform.localPosition = _nameOffset;
-                    _nameTransform.localRotation = Quaternion.identity;
+                    // A model without a nametag anchor got no canvas.
+                    if (_nameTransform != null)
+                    {
+                        GameObject.Destroy(_canvas.gameObject);
+                        // The nametag anchor is reset to its original local pose because it was
+                        // moved and rotated while this avatar was live.
+                        _nameTransform.localPosition = _nameOffset;
+                        _nameTransform.localRotation = Quaternion.identity;
+                    }
                     _avatarModelPool.Return(_avatarType, _pipelineType, _root.gameObject);
                     _root = null;
                     _nameTransform = null;
