@@ -237,9 +237,12 @@ namespace ModestTree.Mellevo.Explorer
                 if (furtherCoordinate < t)
                     furtherCoordinate = t;
             }
-            // If all points are equal this is zero, and the division below yields non-finite
-            // values.
+            // If all points are equal this is zero, and a scale of one is used instead.
             newScale = Mathf.Sqrt(furtherCoordinate) * 2;
+            if (newScale == 0f)
+            {
+                newScale = 1f;
+            }
 
             for (int i = 0; i < _points.Count; i++)
             {
