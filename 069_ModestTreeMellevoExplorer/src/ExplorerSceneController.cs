@@ -219,6 +219,7 @@ namespace ModestTree.Mellevo.Explorer
             }
             else
             {
+                _arData = null;
                 _arRootViews = new SceneObjectView[] { _sceneManager.RootView.Value };
 
                 _isImageTrackingEnabled.Value = ArData.Defaults.IsImageTrackingEnabled;
