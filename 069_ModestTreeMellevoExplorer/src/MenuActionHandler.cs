@@ -726,8 +726,8 @@ namespace ModestTree.Mellevo.Explorer
                 return;
             }
 
-            // The buffered message is not cleared after replay; a later catch-up with no new
-            // command would replay it again.
+            // The buffered message is cleared after replay, so a later catch-up with no new
+            // command closes the display.
             if (_lastInitialMessage != null)
             {
                 var actionId = _lastInitialMessage.Name;
@@ -741,6 +741,8 @@ namespace ModestTree.Mellevo.Explorer
             {
                 HideDisplayInternal();
             }
+
+            _lastInitialMessage = null;
         }
 
         private void OnClientActionTriggered(CommandMessage message)
