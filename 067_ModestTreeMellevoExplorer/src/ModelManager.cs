@@ -289,7 +289,14 @@ namespace ModestTree.Mellevo.Explorer
                 count = children.Count(x => x.name == children[i].name);
                 if (count > 1)
                 {
-                    children[i].name = children[i].name + (count - 1).ToString();
+                    // A suffix that a sibling already carries is skipped, e.g. "Arm", "Arm", "Arm1"
+                    // become "Arm", "Arm2", "Arm1".
+                    var suffix = count - 1;
+                    while (children.Any(x => x.name == children[i].name + suffix))
+                    {
+                        suffix++;
+                    }
+                    children[i].name = children[i].name + suffix.ToString();
                 }
                 MakeChildrenNamesUnique(children[i]);
             }
