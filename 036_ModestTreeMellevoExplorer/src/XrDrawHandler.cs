@@ -83,13 +83,13 @@ namespace ModestTree.Mellevo.Explorer
 		}
 		private void OnDrawModeChanged(DrawMode mode)
 		{
-			_mode = mode;
 			if (_activeShape != null)
 			{
 				// Changing mode, color or thickness completes the current shape with its old
 				// settings, so one shape never mixes two settings.
 				EndEditShape();
 			}
+			_mode = mode;
 		}
 		private void OnDrawColorChanged(Color newValue)
 		{
