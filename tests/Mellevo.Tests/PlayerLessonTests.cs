@@ -229,6 +229,28 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void SiblingPartsNamedAlikeBesideOneWithTheSuffixTheyWouldGetEachGetAViewOfTheirOwn()
+        {
+            using var built = BuildPlayer(MakeLesson(State("Intro")));
+            // A model with two parts named "Arm" beside one named "Arm1", loaded as the player's
+            // init handler loads a lesson's model.
+            var model = MakeModel();
+            var arms = new[] { "Arm", "Arm", "Arm1" }.Select(name => new GameObject(name).transform).ToArray();
+            foreach (var arm in arms)
+            {
+                arm.gameObject.AddComponent<MeshRenderer>();
+                arm.SetParent(model.RootObject.transform);
+            }
+            model.InteractiveTransforms = model.InteractiveTransforms.Concat(arms).ToArray();
+            built.Resolve<ModelManager>().Reinitialize(new Dictionary<ModelLoadResult, int> { { model, 0 } });
+            var scene = built.Resolve<SceneManager>();
+            scene.Reinitialize();
+
+            var views = new[] { "Arm", "Arm1", "Arm2" }.Select(name => scene.GetSceneObjectView(new Pid(0, name)));
+            Assert.Equal(3, views.Where(view => view != null).Distinct().Count());
+        }
+
+        [Fact]
         public void AStateHidesAndOverlaysItsSceneObjects()
         {
             var engine = State("Engine");
