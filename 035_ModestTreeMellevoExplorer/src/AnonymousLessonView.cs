@@ -66,7 +66,7 @@ namespace ModestTree.Mellevo.Explorer
             // game object.
             _changeListener.RectTransformDimensionsChange -= CenterBackgroundImage;
 
-            if (Panel != null && Panel.Root != null)
+            if (Panel != null && (Panel.Root as UnityEngine.Object) != null)
             {
                 UnityEngine.Object.Destroy(Panel.Root.gameObject);
                 // Panel is cleared so a late resize callback finds a null panel and returns early

@@ -120,7 +120,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // Panel is null if Construct never ran, so Dispose can still be called safely in that
             // case without throwing.
-            if (Panel != null && Panel.Root != null)
+            if (Panel != null && (Panel.Root as UnityEngine.Object) != null)
             {
                 UnityEngine.Object.Destroy(Panel.Root.gameObject);
             }

@@ -55,7 +55,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // Construct may not have run or the panel may already be destroyed. Both cases skip
             // the destroy.
-            if (Panel != null && Panel.Root != null)
+            if (Panel != null && (Panel.Root as Object) != null)
             {
                 Object.Destroy(Panel.Root.gameObject);
             }

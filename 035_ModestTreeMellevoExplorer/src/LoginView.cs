@@ -73,7 +73,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             _controller.UnregisterView(this);
 
-            if (Panel != null && Panel.Root != null)
+            if (Panel != null && (Panel.Root as Object) != null)
             {
                 Object.Destroy(Panel.Root.gameObject);
             }

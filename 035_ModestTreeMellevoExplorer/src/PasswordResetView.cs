@@ -56,7 +56,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // Panel is null if Construct never ran. Root can already be destroyed along with its
             // parent, which Unity's null check reports as null.
-            if (Panel != null && Panel.Root != null)
+            if (Panel != null && (Panel.Root as Object) != null)
             {
                 Object.Destroy(Panel.Root.gameObject);
             }

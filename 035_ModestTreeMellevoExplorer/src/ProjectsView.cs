@@ -110,7 +110,7 @@ namespace ModestTree.Mellevo.Explorer
             _controller.UnregisterView(this);
 
             // Panel stays null if Construct never ran, so Dispose must tolerate that.
-            if (Panel != null && Panel.Root != null)
+            if (Panel != null && (Panel.Root as Object) != null)
             {
                 GameObject.Destroy(Panel.Root.gameObject);
             }

@@ -66,7 +66,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             _controller.UnregisterView(this);
 
-            if (Panel != null && Panel.Root != null)
+            if (Panel != null && (Panel.Root as Object) != null)
             {
                 GameObject.Destroy(Panel.Root.gameObject);
             }

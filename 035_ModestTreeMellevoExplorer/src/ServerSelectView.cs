@@ -63,7 +63,7 @@ namespace ModestTree.Mellevo.Explorer
 
 			// Panel is null if Construct never ran, so the null checks let Dispose run safely
 			// either way.
-			if (Panel != null && Panel.Root != null)
+			if (Panel != null && (Panel.Root as UnityEngine.Object) != null)
 				UnityEngine.Object.Destroy(Panel.Root.gameObject);
 
 			base.Dispose();

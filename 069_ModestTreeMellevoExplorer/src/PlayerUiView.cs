@@ -930,7 +930,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // Root is set to null after destroy, so a second Dispose call does not destroy the
             // root again.
-            if (Root != null)
+            if ((Root as UnityEngine.Object) != null)
             {
                 UnityEngine.Object.Destroy(Root.gameObject);
             }

@@ -228,7 +228,7 @@ namespace ModestTree.Mellevo.Explorer
 
             // Root may already be destroyed by Unity during shutdown, so it is checked before
             // Destroy.
-            if (_view.Root != null)
+            if ((_view.Root as UnityEngine.Object) != null)
             {
                 UnityEngine.Object.Destroy(_view.Root.gameObject);
             }

@@ -40,7 +40,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             _controller.UnregisterView(this);
 
-            if (Panel != null && (Panel.Root != null))
+            if (Panel != null && (Panel.Root as UnityEngine.Object) != null)
             {
                 UnityEngine.Object.Destroy(Panel.Root.gameObject);
             }
