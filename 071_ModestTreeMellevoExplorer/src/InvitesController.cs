@@ -305,6 +305,7 @@ namespace ModestTree.Mellevo.Explorer
                         {
                             _signalBus.Fire(new FrontendToastMessageSignal(header: "Failed to Launch Multiplayer", body: "Missing the room's project", toastType: DorriZa.ToastHandler.Types.Error));
                         }
+                        return false;
                     }
                 }
 
