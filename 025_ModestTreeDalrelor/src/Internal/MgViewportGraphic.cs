@@ -179,9 +179,8 @@ namespace ModestTree.Dalrelor.Internal
         public Vector2 WorldToViewportPoint(Vector3 worldPos)
         {
             // Works in the parent's local space, so no camera is needed. The result spans 0..1
-            // over the rect only when the rect is centred on the parent's origin, because the
-            // rect's own offset is not subtracted. Example: width 200 maps local x -100, 0 and 100
-            // to 0, 0.5 and 1.
+            // over the rect, measured from its bottom-left corner. Example: width 200 with the
+            // left edge at local x 300 maps local x 300, 400 and 500 to 0, 0.5 and 1.
             Vector3 localPoint = this.transform.parent.InverseTransformPoint(worldPos);
 
             // Points outside the rect give values outside 0..1. A zero width or height gives
@@ -197,8 +196,8 @@ namespace ModestTree.Dalrelor.Internal
             float width = corners[2].x - corners[0].x;
             float height = corners[2].y - corners[0].y;
 
-            float x = localPoint.x + (width * 0.5f);
-            float y = localPoint.y + (height * 0.5f);
+            float x = localPoint.x - corners[0].x;
+            float y = localPoint.y - corners[0].y;
 
             return new Vector2(x / width, y / height);
         }
