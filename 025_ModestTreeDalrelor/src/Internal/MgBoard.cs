@@ -272,8 +272,7 @@ namespace ModestTree.Dalrelor
 		}
 
 		/// <summary>
-		/// Matches by reference, not Equals, so boxed value types or equal strings that are
-		/// separate instances will not be found.
+		/// Matches with Equals, as RemoveItem does, so a boxed value type tag is found.
 		/// </summary>
 		public IMgBoardItem FindItemByTag(object tag)
 		{
@@ -281,7 +280,7 @@ namespace ModestTree.Dalrelor
 			
 			foreach (var item in _items)
 			{
-				if (item.Tags.MainTag == tag)
+				if (Equals(item.Tags.MainTag, tag))
 				{
 					return item;
 				}
