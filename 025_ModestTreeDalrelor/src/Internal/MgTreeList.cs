@@ -375,9 +375,9 @@ namespace ModestTree.Dalrelor
             {
                 // This scrolls so the row's bottom edge meets the bottom of the view. For example,
                 // with 20 rows of 20 (total 400), a view of 100 and scroll 1, a row at 200 gives 1
-                // - 220 / 400 = 0.45, so the window becomes 165..265.
+                // - (220 - 100) / (400 - 100) = 0.6, so the window becomes 120..220.
                 SetScroll(Mathf.Clamp01(1
-                    - (focusRow.LayoutTop + rowHeight) / totalScrollArea));
+                    - (focusRow.LayoutTop + rowHeight - viewHeight) / (totalScrollArea - viewHeight)));
             }
 
             if (focusRow.LayoutTop < viewBottom)
