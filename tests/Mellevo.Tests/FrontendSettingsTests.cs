@@ -73,6 +73,8 @@ namespace Mellevo.Tests
                 Assert.True(view.Panel.CertificatePinToggle.IsOn);
                 FrontendTests.Press(view.Panel.CertificatePinToggle);
                 Assert.False(view.Panel.CertificatePinToggle.IsOn);
+                var list = ((Component)view.Panel.LanguageDropdown.ListControl).transform;
+                var listParent = list.parent;
                 FrontendTests.Press(view.Panel.LanguageDropdown);
                 var rows = view.Panel.LanguageDropdown.ListControl.Rows;
                 Assert.True(FrontendRun.Until(() => rows.Any(r => r.View != null)));
@@ -80,6 +82,8 @@ namespace Mellevo.Tests
                 var picked = row.GetComponentInChildren<MgText>().Text;
                 FrontendTests.Press(row);
                 Assert.Equal(picked, view.Panel.LanguageDropdown.SelectedOption.Text);
+                // The closed list is back under its own parent, not left on the canvas.
+                Assert.Same(listParent, list.parent);
                 var language = ((System.Globalization.CultureInfo)view.Panel.LanguageDropdown.SelectedOption.Tag).Name;
                 FrontendTests.Type(view.Panel.ServerUrlField, servers.ApiUrl + "/");
                 FrontendTests.Press(view.Panel.ConnectToServerButton);
