@@ -93,6 +93,9 @@ namespace Mellevo.Tests
 
             Press(built, view.OpenSettingsButton);
             built.Frames(2);
+            // The settings view's panel stands in the middle of its parent, where its fitter aligns it.
+            var fitted = (RectTransform)settings.GetComponentsInChildren<MgAspectRatioFitter>().Single(fitter => fitter.transform != settings).transform;
+            Assert.Equal(((RectTransform)fitted.parent).rect.center.y, fitted.localPosition.y + fitted.rect.center.y, 1);
             Page(built, settings, PlayerUiSettingsNavBar.NavButton.Camera);
             Press(built, Row(settings, tag => tag is PlayerUiSettingsList.ListRowModel row
                 && Equals(row.Data, CameraSettingsData.CameraType.Fixed)).View.Root);
