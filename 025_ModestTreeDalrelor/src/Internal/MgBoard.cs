@@ -86,6 +86,7 @@ namespace ModestTree.Dalrelor
 				if (_boardOrigin != value)
 				{
 					_boardOrigin = value;
+					RefreshContentBounds();
 					SetDirty();
 				}
 			}
@@ -271,8 +272,7 @@ namespace ModestTree.Dalrelor
 		}
 
 		/// <summary>
-		/// Matches by reference, not Equals, so boxed value types or equal strings that are
-		/// separate instances will not be found.
+		/// Matches with Equals, as RemoveItem does, so a boxed value type tag is found.
 		/// </summary>
 		public IMgBoardItem FindItemByTag(object tag)
 		{
@@ -280,7 +280,7 @@ namespace ModestTree.Dalrelor
 			
 			foreach (var item in _items)
 			{
-				if (item.Tags.MainTag == tag)
+				if (Equals(item.Tags.MainTag, tag))
 				{
 					return item;
 				}
@@ -665,8 +665,8 @@ namespace ModestTree.Dalrelor
 			var boardSize = new Vector2(_contentTotalWidth, _contentTotalHeight);
 			var boardOrigin = GetBoardOrigin(boardSize);
 
-			var left = boardOrigin.x - boardSize.x;
-			var bottom = boardOrigin.y - boardSize.y;
+			var left = -boardOrigin.x;
+			var bottom = -boardOrigin.y;
 			
 			return new Rect(left, bottom, boardSize.x, boardSize.y);
 		}
@@ -682,7 +682,7 @@ namespace ModestTree.Dalrelor
 			var boardOrigin = GetBoardOrigin(boardSize);
 			
 			var x = boardOrigin.x + rectLocals.AnchoredPosition.x;
-			var y = boardOrigin.y - rectLocals.AnchoredPosition.y;
+			var y = boardOrigin.y + rectLocals.AnchoredPosition.y - rectLocals.SizeDelta.y;
 
 			// This doesn't take zoom into account but zoom should only matter for viewing purposes
 			var width = rectLocals.SizeDelta.x;

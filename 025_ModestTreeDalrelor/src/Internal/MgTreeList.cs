@@ -375,9 +375,9 @@ namespace ModestTree.Dalrelor
             {
                 // This scrolls so the row's bottom edge meets the bottom of the view. For example,
                 // with 20 rows of 20 (total 400), a view of 100 and scroll 1, a row at 200 gives 1
-                // - 220 / 400 = 0.45, so the window becomes 165..265.
+                // - (220 - 100) / (400 - 100) = 0.6, so the window becomes 120..220.
                 SetScroll(Mathf.Clamp01(1
-                    - (focusRow.LayoutTop + rowHeight) / totalScrollArea));
+                    - (focusRow.LayoutTop + rowHeight - viewHeight) / (totalScrollArea - viewHeight)));
             }
 
             if (focusRow.LayoutTop < viewBottom)
@@ -1142,6 +1142,7 @@ namespace ModestTree.Dalrelor
                 _isClipped = true;
                 _parent = null;
                 _sortDirty = true;
+                _restoreState = null;
                 _tags.ClearTags();
             }
 
@@ -1173,7 +1174,7 @@ namespace ModestTree.Dalrelor
 
                     parent._childrenChangeStream.OnNext(Unit.Default);
                     parent.UpdateViewState();
-                    MarkSortDirty();
+                    parent.MarkSortDirty();
 
                     owner._rows.Add(this);
                     owner._rowAddedStream.OnNext(this);
