@@ -107,47 +107,19 @@ namespace ModestTree.Util
             {
                 // We store the key in editor prefs even if it's the same as the default
                 // value, since callers may read it with a different default
-                if ((bool)value)
-                {
-                    UnityEditor.EditorPrefs.SetBool(key, (bool)value);
-                }
-                else
-                {
-                    UnityEditor.EditorPrefs.SetBool(key, (bool)value);
-                }
+                UnityEditor.EditorPrefs.SetBool(key, (bool)value);
             }
             else if (type == typeof(int))
             {
-                if ((int)value != 0)
-                {
-                    UnityEditor.EditorPrefs.SetInt(key, (int)value);
-                }
-                else
-                {
-                    UnityEditor.EditorPrefs.SetInt(key, (int)value);
-                }
+                UnityEditor.EditorPrefs.SetInt(key, (int)value);
             }
             else if (type == typeof(float))
             {
-                if ((float)value != 0)
-                {
-                    UnityEditor.EditorPrefs.SetFloat(key, (float)value);
-                }
-                else
-                {
-                    UnityEditor.EditorPrefs.SetFloat(key, (float)value);
-                }
+                UnityEditor.EditorPrefs.SetFloat(key, (float)value);
             }
             else if (type == typeof(string))
             {
-                if ((string)value != String.Empty)
-                {
-                    UnityEditor.EditorPrefs.SetString(key, (string)value);
-                }
-                else
-                {
-                    UnityEditor.EditorPrefs.SetString(key, (string)value);
-                }
+                UnityEditor.EditorPrefs.SetString(key, (string)value);
             }
             else if (type.IsEnum())
             {
