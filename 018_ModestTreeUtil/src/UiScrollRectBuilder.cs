@@ -113,13 +113,6 @@ namespace ModestTree.Util
                 scrollRect.vertical = value;
             });
 
-            // DecelerationRate is written to the deceleration rate here and again further down;
-            // scroll sensitivity keeps its default.
-            info.ApplyProperty<float>(PropertyNames.DecelerationRate, value =>
-            {
-                scrollRect.decelerationRate = value;
-            });
-
             info.ApplyProperty<MgScrollRect.MovementType>(PropertyNames.MovementType, value =>
             {
                 scrollRect.movementType = value;
