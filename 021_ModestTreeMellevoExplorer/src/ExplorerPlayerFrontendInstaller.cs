@@ -62,25 +62,21 @@ namespace ModestTree.Mellevo.Explorer
             Container.DeclareSignal<FrontendProductHandler.FrontendView>();
 
             // VR required wins over detection; mixed needs both support and a detected device,
-            // otherwise plain desktop.
+            // otherwise plain desktop, whose InstallNonVr binds RefreshRate and SleepTimeout in
+            // place of InstallQaulitySettings.
             if (sceneSettings.Devices.IsVrRequired)
             {
                 InstallVr();
+                InstallQaulitySettings();
             }
             else if (sceneSettings.Devices.IsVrSupported && sceneSettings.Devices.IsVrDetected)
             {
                 InstallMixed();
+                InstallQaulitySettings();
             }
             else
             {
                 InstallNonVr();
-            }
-
-            // Runs after the branch; the non-VR path binds RefreshRate and SleepTimeout in
-            // InstallNonVr instead.
-            if (sceneSettings.Devices.IsVrRequired || (sceneSettings.Devices.IsVrSupported && sceneSettings.Devices.IsVrDetected))
-            {
-                InstallQaulitySettings();
             }
         }
 
