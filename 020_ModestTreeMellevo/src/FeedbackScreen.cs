@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using ModestTree.Util;
 using UniRx;
 using ModestTree.Dalrelor;
@@ -105,7 +104,6 @@ namespace ModestTree.Mellevo
 		readonly IUiFactory _uiFactory;
 		readonly Sprite _logoOverride;
 		readonly DisposeGroup _disposeGroup = new DisposeGroup();
-		readonly Dictionary<MgButton, IDisposable> _buttonSubscriptions = new Dictionary<MgButton, IDisposable>();
 
 		public FeedbackScreen(
 			IUiFactory uiFactory,
@@ -163,7 +161,6 @@ namespace ModestTree.Mellevo
 			// Flushing first drops every button subscription, so callbacks from this view cannot
 			// fire after it is destroyed.
 			_disposeGroup.Flush();
-			_buttonSubscriptions.Clear();
 
 			_view.Root.gameObject.SetActive(false);
 			UnityEngine.Object.Destroy(_view.Root.gameObject);
@@ -181,15 +178,9 @@ namespace ModestTree.Mellevo
 			button.gameObject.SetActive(true);
 			button.interactable = interactable;
 			text.text = buttonText;
-			IDisposable previous;
-			if (_buttonSubscriptions.TryGetValue(button, out previous))
-			{
-				previous.Dispose();
-			}
-			IDisposable subscription = button.MouseClickStream
-				.Subscribe(args => OnConfirmClicked(args, callBack));
-			subscription.AddTo(_disposeGroup);
-			_buttonSubscriptions[button] = subscription;
+			button.MouseClickStream
+				.Subscribe(args => OnConfirmClicked(args, callBack))
+				.AddTo(_disposeGroup);
 		}
 
 		void OnConfirmClicked(MgMouseClickArgs args, Action callBack)
@@ -247,17 +238,15 @@ namespace ModestTree.Mellevo
 		void ShowInternal(RectTransform root, string message)
 		{
 			// Repeated Show calls reuse the existing view and only update logos, message and
-			// buttons; each SetButton call replaces the button's previous subscription, so a
-			// button keeps only its latest callback.
+			// buttons; the earlier button subscriptions are flushed first, so a button keeps only
+			// its latest callback.
+			_disposeGroup.Flush();
+
 			if (_view == null)
 			{
 				_view = _uiFactory.Create(root).CreateView<View>();
 				_view.Root.RectTransform.FillToParent();
 
-				// The quit button is wired only once per view, since its subscription lives in the
-				// same dispose group that Hide flushes.
-				SetButton(_view.ButtonQuitText, "Quit", _view.ButtonQuit, () => Exit());
-				
 				// A logo override replaces both product logos and anchors them at their bottom
 				// centre, keeping their current width.
 				if (_logoOverride != null)
@@ -275,6 +264,10 @@ namespace ModestTree.Mellevo
 					_view.EditorLogo.RectTransform.SetRect(HorzAnchor.Center, HorzEdge.Center, 0f, _view.EditorLogo.RectTransform.sizeDelta.x);
 				}
 			}
+
+			// The quit button is wired on every call, since the flush above drops its subscription
+			// too.
+			SetButton(_view.ButtonQuitText, "Quit", _view.ButtonQuit, () => Exit());
 
 			// Only the logos whose product flags are set stay visible, so several or none can
 			// show.
