@@ -88,15 +88,18 @@ namespace ModestTree.Mellevo.Explorer
             // view is hidden.
             await await Task.WhenAny(returnToken, resetPasswordToken);
 
-            // Runs after the reset task ends (completed or not) to re-enable input and clear the
-            // status, so a screen left by Return is usable the next time it is shown.
-            resetPasswordToken
-                .AsCancellableTask(new CancellationTokenSource())
-                .ContinueWith(
-                    _ => {
-                        SetInteractableState(true);
-                        SetStatusText();
-                    }).Ignore();
+            // When the screen is left by Return, runs after the reset task ends to re-enable input
+            // and clear the status, so the screen is usable the next time it is shown.
+            if (!resetPasswordToken.IsCompleted)
+            {
+                resetPasswordToken
+                    .AsCancellableTask(new CancellationTokenSource())
+                    .ContinueWith(
+                        _ => {
+                            SetInteractableState(true);
+                            SetStatusText();
+                        }, TaskScheduler.FromCurrentSynchronizationContext()).Ignore();
+            }
 
             Hide();
 
@@ -116,6 +119,7 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         void Show()
         {
+            _email = null;
             SetStatusText();
             foreach (var view in _activeViews)
             {
