@@ -359,7 +359,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 // The top folder is removed only when every file below it was deleted. On a
                 // partial failure the folder is kept, but the recent entry is still removed.
-                if (DeleteFilesRecursive(projectPath))
+                if (Directory.Exists(projectPath) && DeleteFilesRecursive(projectPath))
                 {
                     _fileSystemAccess.DeleteDirectory(projectPath);
                 }
