@@ -74,11 +74,26 @@ namespace ModestTree.Mellevo.Explorer
 
 		public async Task<string> StartQrScanning(CancellationToken token)
 		{
-			await _qrCameraController.EnableWebcam(token);
-			await UpdateScanning(token);
-			// The result is awaited only after UpdateScanning returns, so a result published while
-			// the loop is still running is missed by this FirstAsync.
-			return await _resultStream.FirstAsync();
+			var completion = new TaskCompletionSource<string>();
+			// Results are subscribed before scanning starts, so none published while the loop runs
+			// is missed. Cancelling the popup ends the returned task with null, cancelling the token
+			// ends it as cancelled.
+			using (_resultStream.Subscribe(r => completion.TrySetResult(r)))
+			using (_cancelStream.Subscribe(() => completion.TrySetResult(null)))
+			using (token.Register(() => completion.TrySetCanceled()))
+			{
+				_scanning = true;
+				try
+				{
+					await _qrCameraController.EnableWebcam(token);
+					var scanTask = UpdateScanning(token);
+					return await completion.Task;
+				}
+				finally
+				{
+					_scanning = false;
+				}
+			}
 		}
 
 		private async Task UpdateScanning(CancellationToken token)
