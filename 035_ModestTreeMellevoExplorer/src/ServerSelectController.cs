@@ -100,14 +100,16 @@ namespace ModestTree.Mellevo.Explorer
                 {
                     _fullUrl = "https://app.portal.example";
                 }
+#else
+                _fullUrl ??= string.Empty;
 #endif
             }
 
             UpdateApiUrlFields();
 
             var checkConnectivityTask = CheckNetworkConnectivityAsync(linkedToken.Token);
-            var continueTask = _continueStream.ToTask();
-            var proxyTask = _proxyStream.ToTask();
+            var continueTask = _continueStream.First().ToTask();
+            var proxyTask = _proxyStream.First().ToTask();
             Task waitTask;
 
             if (_sceneSettings.Server.AutoConnect
