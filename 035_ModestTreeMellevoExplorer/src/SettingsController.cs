@@ -226,7 +226,7 @@ namespace ModestTree.Mellevo.Explorer
                 UpdateProxyUi(view);
 
                 // Works only because the dropdown options were added in _cultures order.
-                view.Panel.LanguageDropdown.SelectedOption = view.Panel.LanguageDropdown.Options[_cultures.FindIndex(cultureInfo => cultureInfo.Name == _preferredLanguage)];
+                view.Panel.LanguageDropdown.SelectedOption = view.Panel.LanguageDropdown.Options[Math.Max(0, _cultures.FindIndex(cultureInfo => cultureInfo.Name == _preferredLanguage))];
                 view.Panel.AutoDetectVrToggleCheck.gameObject.SetActive(_autoDetectVr);
                 view.Panel.VrToggleCheck.gameObject.SetActive(_vrPreference);
             }
@@ -299,9 +299,15 @@ namespace ModestTree.Mellevo.Explorer
                     _sceneSettings.Proxy.Url = "";
                     _sceneSettings.Proxy.Username = "";
                     _sceneSettings.Proxy.Password = "";
-                    // Only the server view is refreshed. The cached _proxy* fields are left
-                    // unchanged.
-                    UpdateProxyUi(serverView);
+                    _proxyDomain = string.Empty;
+                    _proxyPort = string.Empty;
+                    _proxyUsername = string.Empty;
+                    _proxyPassword = string.Empty;
+                    // The cached _proxy* fields are cleared and every view is refreshed.
+                    foreach (var view in _activeViews)
+                    {
+                        UpdateProxyUi(view);
+                    }
 
                     _jsonWebServiceProxy.SaveProxyDetails("", "", "");
                     SetStatusText("Reset proxy to default.", false);
