@@ -23,12 +23,19 @@ namespace ModestTree.Mellevo.Explorer
             ScriptableObjectInstaller<ExplorerPlayerFrontendCoreInstaller>.InstallFromResource(Container);
             ScriptableObjectInstaller<MguiInstaller>.InstallFromResource(Container);
 
-            // Both branches bind the same factory type, so headset and desktop view facades are
-            // registered together here.
-            InstallVr();
-            InstallNonVr();
-            // Only the desktop quality settings are bound here.
-            InstallNonVrQualitySettings();
+            // Both branches bind the same factory type, so only one of headset or desktop view
+            // facades is registered here.
+            if (CanInstallVr())
+            {
+                InstallVr();
+                InstallVrQualitySettings();
+            }
+            else
+            {
+                InstallNonVr();
+                // The quality settings follow the chosen branch.
+                InstallNonVrQualitySettings();
+            }
         }
         
         private void InstallNonVr()
