@@ -236,6 +236,7 @@ namespace ModestTree.Mellevo.Explorer
 				_playerUiFacade.Dispose();
 				_playerUiFacade.LateDispose();
 			}
+			_isLoaded.Value = false;
 			_isCleanedUp.Value = true;
 		}
 	}
