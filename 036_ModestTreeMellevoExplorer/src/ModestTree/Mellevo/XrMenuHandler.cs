@@ -337,6 +337,7 @@ namespace ModestTree.Mellevo
         {
             if (show)
             {
+                _fadingOut = false;
                 IsShowing = show;
                 _uiObject.SetActive(show);
             }
