@@ -112,9 +112,10 @@ namespace ModestTree.Mellevo.Explorer
             }
 
             bool hitSelf = false;
-            // Assumes a field is selected whenever the keyboard is visible; showing it through
-            // Show(true) with no selection leaves this reference null.
-            if (rayTest.gameObject != null && rayTest.gameObject.transform.IsChildOf(_selectedInputField.transform))
+            // Showing the keyboard through Show(true) with no selection leaves this reference
+            // null, so the selected field is checked before its transform is read.
+            if (rayTest.gameObject != null && _selectedInputField != null
+                && rayTest.gameObject.transform.IsChildOf(_selectedInputField.transform))
             {
                 hitSelf = true;
             }
@@ -123,7 +124,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 UnselectCurrentField();
             }
-            else if (isInKeyboard)
+            else if (isInKeyboard && _selectedInputField != null)
             {
                 // The close key is excluded so that pressing it does not refocus a field that the
                 // close handler is about to unselect.
