@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Common;
 using ModestTree.Signalr;
@@ -16,6 +17,7 @@ namespace ModestTree.Mellevo.Explorer
         private readonly SignalrClient.Factory _signalrClientFactory;
         private readonly AsyncProcessor _asyncProcessor;
         private readonly ProductSceneSettings _sceneSettings;
+        private readonly SemaphoreSlim _connectionLock = new SemaphoreSlim(1, 1);
 
         private SignalrClient _signalrClient;
         private bool _connected;
@@ -143,6 +145,7 @@ namespace ModestTree.Mellevo.Explorer
 
         public async Task ChangeSocketConnection(string apiUrl, string bearerToken)
         {
+            await _connectionLock.WaitAsync();
             try
             {
                 _connecting = true;
@@ -187,6 +190,10 @@ namespace ModestTree.Mellevo.Explorer
                 // sees the failure.
                 await Disconnect();
                 throw;
+            }
+            finally
+            {
+                _connectionLock.Release();
             }
         }
 
