@@ -14,8 +14,10 @@ namespace Mellevo.Tests
 {
     public class FrontendDownloadTests
     {
-        [Fact]
-        public void ADownloadedProjectIsUpdatedAfterThePortalsFileChanges()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ADownloadedProjectIsUpdatedAfterThePortalsFileChanges(bool savedHashesLeftEmpty)
         {
             var data = CopyOfTheData();
             var servers = Servers.Host.Start("http://127.0.0.1:0", data);
@@ -33,6 +35,11 @@ namespace Mellevo.Tests
 
                 // The shipped publish, then the portal's lesson changed.
                 Assert.True(FrontendTests.Frames(downloads.StartUpdateProjectNoConfirmation(project, stop.Token)));
+                if (savedHashesLeftEmpty)
+                {
+                    // The saved hashes were cut off (the program stopped while writing them).
+                    File.WriteAllText(Path.Combine(project.LocalPath, "productionhashes_StandaloneWindows64_en.xml"), "");
+                }
                 var changed = ChangeTheLesson(data, serializer, "hash-2");
                 Assert.True(FrontendTests.Frames(downloads.StartUpdateProjectNoConfirmation(project, stop.Token)));
 

@@ -85,7 +85,7 @@ namespace ModestTree.Mellevo
             // Always return the default filemanifest if available because it is the fallback filemanifest
             if (!String.IsNullOrEmpty(defaultFilePath))
             {
-                return defaultFilePath;
+                return Path.GetFileName(defaultFilePath);
             }
 
             return Path.GetFileName(files.First());
@@ -369,6 +369,26 @@ namespace ModestTree.Mellevo
             return manifest;
         }
 
+        async Task<T> LoadRemoteFile<T>(string fullPath)
+            where T : new()
+        {
+            T result = default(T);
+
+            try
+            {
+                var xml = await _fileDownloadHelper.LoadTextFromFile(fullPath);
+
+                result = _serializationManager.DeserializeFromXml<T>(xml);
+                Assert.That(result != null);
+            }
+            catch (Exception e)
+            {
+                Log.Error("Unable to deserialize the file at '" + fullPath + "' - " + e.Message);
+            }
+
+            return result;
+        }
+
         async Task<T> LoadLocal<T>(string fullPath)
             where T : new()
         {
@@ -403,7 +423,7 @@ namespace ModestTree.Mellevo
             ProductionHashes productionHashes;
             if (UnityPlatformHelper.IsWebGL && !await _fileSystemAccess.FileExists(fullPath))
             {
-                productionHashes = await LoadRemote<ProductionHashes>(fullPath);
+                productionHashes = await LoadRemoteFile<ProductionHashes>(fullPath);
             }
             else
             {
@@ -414,6 +434,11 @@ namespace ModestTree.Mellevo
             {
                 PathHashLookup = new Dictionary<string, string>(),
             };
+
+            if (productionHashes == null || productionHashes.PathHashLookup == null)
+            {
+                return result;
+            }
 
             // Keys are rewritten with normalized separators. If two source keys normalize to the
             // same path, the one enumerated later wins.
