@@ -107,11 +107,11 @@ namespace ModestTree.JitsiWebrtcFacade
             var query = new XElement((XNamespace)"http://jabber.org/protocol/muc#admin" + "query");
             request.Add(query);
             query.Add(new XAttribute("xmlns", "http://jabber.org/protocol/muc#admin"));
-            var item = new XElement("item");
+            var item = new XElement((XNamespace)"http://jabber.org/protocol/muc#admin" + "item");
             query.Add(item);
             item.Add(new XAttribute("affiliation", "owner"));
             item.Add(new XAttribute("nick", endpointId));
-            var reason = new XElement("reason");
+            var reason = new XElement((XNamespace)"http://jabber.org/protocol/muc#admin" + "reason");
             item.Add(reason);
             reason.Add(message);
             var iqStr = request.ToString(SaveOptions.DisableFormatting);
@@ -310,7 +310,7 @@ namespace ModestTree.JitsiWebrtcFacade
             // join.
             if (PasswordProtectedRoom)
             {
-                var password = new XElement("password");
+                var password = new XElement((XNamespace)"http://jabber.org/protocol/muc" + "password");
                 password.Add(RoomPassword);
                 muc.Add(password);
             }
