@@ -44,6 +44,11 @@ namespace ModestTree.Util
         /// </summary>
         private event FMOD.DSP_READ_CALLBACK OnDspCallback;
 
+        // Delegates handed to native code are held here so they stay alive while FMOD may call them.
+        private static readonly FMOD.DSP_READ_CALLBACK _captureDspReadCallback = CaptureDspReadCallback;
+        private static readonly FMOD.DEBUG_CALLBACK _debugCallback = DEBUG_CALLBACK;
+        private static readonly FMOD.SYSTEM_CALLBACK _errorCallback = ERROR_CALLBACK;
+
         private readonly List<DriverInfo> _driversCache = new List<DriverInfo>();
 
         const int MaxDeviceNameStringCapacity = 256;
@@ -95,7 +100,7 @@ namespace ModestTree.Util
         /// </summary>
         ~FmodApiHelper()
         {
-            if (Instance._initialized)
+            if (ReferenceEquals(_instance, this) && _initialized)
             {
                 Uninitialize();
             }
@@ -150,7 +155,7 @@ namespace ModestTree.Util
         {
             lock (_lock)
             {
-                if (!_instance._initialized)
+                if (_instance == null || !_instance._initialized)
                 {
                     return; // nothing to do, nothing initialized
                 }
@@ -300,7 +305,7 @@ namespace ModestTree.Util
             {
                 numinputbuffers = 1,
                 numoutputbuffers = 1,
-                read = CaptureDspReadCallback, // static function called back from FMOD unsafe external callback
+                read = _captureDspReadCallback, // static function called back from FMOD unsafe external callback
                 userdata = IntPtr.Zero // unused for now
             };
 
@@ -437,7 +442,7 @@ namespace ModestTree.Util
             // Init debugging when on Windows in Editor or on Standalone Windows Platform
             if (UnityPlatformHelper.IsEditor || UnityPlatformHelper.CurrentBuild == UnityPlatformHelper.Build.Windows)
             {
-                FMOD.DEBUG_CALLBACK debugLog = DEBUG_CALLBACK;
+                FMOD.DEBUG_CALLBACK debugLog = _debugCallback;
                 FMOD.RESULT result = FMOD.Debug.Initialize(FMOD.DEBUG_FLAGS.LOG, FMOD.DEBUG_MODE.CALLBACK, debugLog);
                 AssertFmodErrors("Debug.Initialize", result);
             }
@@ -448,7 +453,7 @@ namespace ModestTree.Util
             // Init debugging when on Windows in Editor or on Standalone Windows Platform
             if (UnityPlatformHelper.IsEditor || UnityPlatformHelper.CurrentBuild == UnityPlatformHelper.Build.Windows)
             {
-                FMOD.SYSTEM_CALLBACK apiErrorCallback = ERROR_CALLBACK;
+                FMOD.SYSTEM_CALLBACK apiErrorCallback = _errorCallback;
                 FMOD.RESULT result = Instance._coreSystem.setCallback(apiErrorCallback, SYSTEM_CALLBACK_TYPE.ERROR);
                 AssertFmodErrors($"_coreSystem.setCallback", result);
             }
@@ -486,11 +491,12 @@ namespace ModestTree.Util
         [MonoPInvokeCallback(typeof(FMOD.DSP_READ_CALLBACK))]
         static FMOD.RESULT CaptureDspReadCallback(ref FMOD.DSP_STATE dsp_state, IntPtr inbuffer, IntPtr outbuffer, uint length, int inchannels, ref int outchannels)
         {
-            if (Instance.OnDspCallback != null)
+            var callback = Instance.OnDspCallback;
+            if (callback != null)
             {
                 // With several listeners, every one runs but only the last one's result is
                 // returned. With no listeners the method returns OK and leaves the buffers alone.
-                var result = Instance.OnDspCallback(ref dsp_state, inbuffer, outbuffer, length, inchannels, ref outchannels);
+                var result = callback(ref dsp_state, inbuffer, outbuffer, length, inchannels, ref outchannels);
                 AssertFmodErrors("OnDspCallback", result);
                 return result;
             }
