@@ -179,11 +179,12 @@ namespace ModestTree.Util
                 FMOD.DSP_STATE_FUNCTIONS functions = (FMOD.DSP_STATE_FUNCTIONS)Marshal.PtrToStructure(dsp_state.functions, typeof(FMOD.DSP_STATE_FUNCTIONS));
                 functions.getuserdata(ref dsp_state, out var userData);
 
-                // Fixed 1024-float working buffer; input of more than 1024 interleaved samples
-                // would overflow the copy.
-                if (_theFloats == null || _theFloats.Length != 1024)
+                // Working buffer of at least 1024 floats, grown to hold all interleaved samples of
+                // the block.
+                int needed = Math.Max(1024, (int)length * Math.Max(inchannels, outchannels));
+                if (_theFloats == null || _theFloats.Length != needed)
                 {
-                    _theFloats = new float[1024];
+                    _theFloats = new float[needed];
                 }
                 Marshal.Copy(inbuffer, _theFloats, 0, (int)length * inchannels);
 
@@ -202,8 +203,8 @@ namespace ModestTree.Util
                 if (_microphoneReady)
                 {
                     NativeArray<float> data = new NativeArray<float>(_theFloats, Allocator.Persistent);
-                    // Passed as one channel at the chosen rate whatever the input channel count.
-                    SetStreamData(data, 1, _sampleRate);
+                    // Passed with the input channel count at the chosen rate.
+                    SetStreamData(data, inchannels, _sampleRate);
                     data.Dispose();
                 }
 
