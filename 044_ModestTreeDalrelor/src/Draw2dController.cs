@@ -70,13 +70,13 @@ namespace ModestTree.Dalrelor
 		}
 
 		/// <summary>
-		/// Requires SetTexture to have run first; otherwise _brush and _imageLayer are null here.
+		/// Before SetTexture has run, _brush and _imageLayer are null here and are skipped.
 		/// </summary>
 		public override void Dispose()
 		{
-			_brush.Dispose();
+			_brush?.Dispose();
 
-			_imageLayer.Dispose();
+			_imageLayer?.Dispose();
 
 			base.Dispose();
 		}
