@@ -100,6 +100,7 @@ namespace ModestTree.Dalrelor
 
 		public override void Dispose()
 		{
+			RemoveTextureDrawHandler();
 			// Released before the double-dispose assert, so a repeated Dispose still disposes the
 			// drawing provider before failing.
 			_textureDrawingProvider?.Dispose();
