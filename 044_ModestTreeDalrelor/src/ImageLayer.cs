@@ -80,6 +80,7 @@ namespace ModestTree.Dalrelor
         {
             _paintColor = UnityEngine.Random.ColorHSV();
             SetTexture(NewEmptyTexture(width,height));
+            _textureAllocated = true;
             SetRawImage(rawImage);
         }
 
@@ -182,8 +183,8 @@ namespace ModestTree.Dalrelor
                 _hasData = true;
             }
 
-            // Any texture set through here is treated as not owned, including one just made by
-            // NewEmptyTexture. Because of this, Dispose will not destroy it.
+            // Any texture set through here is treated as not owned; Initialize marks one just made
+            // by NewEmptyTexture as owned afterwards, so Dispose destroys only that one.
             _textureAllocated = false;
         }
 
@@ -402,8 +403,10 @@ namespace ModestTree.Dalrelor
         {
             SaveState();
             ClearTexture();
+            var paintColor = _paintColor;
             foreach (var imageLayerTransaction in _transactions)
             {
+                _paintColor = imageLayerTransaction.Color;
                 // The first point appears both here and again in the loop; redrawing it onto the
                 // same pixels is harmless.
                 StartDrawing(imageLayerTransaction.NormalizedCoords[0], imageLayerTransaction.DrawTool, imageLayerTransaction.Brush);
@@ -415,6 +418,7 @@ namespace ModestTree.Dalrelor
                 DiscardTransaction();
                 EndDrawing();
             }
+            _paintColor = paintColor;
             RestoreState();
         }
 
