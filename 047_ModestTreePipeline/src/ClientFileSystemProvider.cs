@@ -250,9 +250,9 @@ namespace ModestTree.Pipeline
 			}
 			catch
 			{
-				// A failed fetch aborts the cache item and is not rethrown, so fullPath can be
-				// returned as null.
+				// A failed fetch aborts the cache item and the failure is passed on to the caller.
 				_assetSyncCache.Abort(item);
+				throw;
 			}
 			finally
 			{
