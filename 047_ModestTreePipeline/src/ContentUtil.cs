@@ -313,10 +313,9 @@ namespace ModestTree.Pipeline
 					{
 						try
 						{
-							// On one file system CopyMeta copies the folder meta as is and
-							// makeKeysUnique is not applied to it; the file branch below has no
-							// such gap.
-							if (source.FileSystem == dest.FileSystem)
+							// On one file system without makeKeysUnique, CopyMeta copies the
+							// folder meta as is, the same as the file branch below.
+							if (source.FileSystem == dest.FileSystem && !makeKeysUnique)
 							{
 								await source.FileSystem.CopyMeta(copyLog, cancel, source.LocalPath, dest.LocalPath, source.IsDirectory);
 							}
