@@ -235,7 +235,7 @@ namespace ModestTree.Pipeline
                 // On failure the out toolchain may already be set when only the chain solve
                 // failed; a dependency that was missing before and is still missing is not
                 // modified.
-                isModified = (this.ContentHash != null) || referencedToolchain != null;
+                isModified = (this.ContentHash != null) || this.Toolchain != null;
                 this.ContentHash = null;
                 this.Toolchain = null;
                 return false;
