@@ -264,12 +264,16 @@ namespace ModestTree.Pipeline
         }
 
         /// <summary>
-        /// The overwrite flag is ignored. File.Move throws if the destination already exists.
+        /// When overwrite is set, an existing destination file is deleted first. Otherwise File.Move throws if the destination already exists.
         /// </summary>
         public Task MoveFile(PipelineLog log, CancellationToken cancel, string fromPath, string toPath, bool isDirectory, bool overwrite)
         {
             var fullFrom = GetContentFullPath(fromPath, isDirectory);
             var fullTo = GetContentFullPath(toPath, isDirectory);
+            if (overwrite && File.Exists(fullTo))
+            {
+                File.Delete(fullTo);
+            }
             File.Move(fullFrom, fullTo);
             return Task.CompletedTask;
         }
@@ -291,12 +295,16 @@ namespace ModestTree.Pipeline
         }
 
         /// <summary>
-        /// Same as MoveFile: overwrite is ignored and an existing target makes File.Move throw.
+        /// Same as MoveFile: when overwrite is set, an existing target is deleted first.
         /// </summary>
         public Task MoveMeta(PipelineLog log, CancellationToken cancel, string fromPath, string toPath, bool isDirectory, bool overwrite)
         {
             var fullFrom = GetMetaFullPath(fromPath, isDirectory);
             var fullTo = GetMetaFullPath(toPath, isDirectory);
+            if (overwrite && File.Exists(fullTo))
+            {
+                File.Delete(fullTo);
+            }
             File.Move(fullFrom, fullTo);
             return Task.CompletedTask;
         }

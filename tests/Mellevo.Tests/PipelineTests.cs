@@ -93,6 +93,24 @@ namespace Mellevo.Tests
             Assert.Equal(doorBefore, File.ReadAllText(doorMeta));
         }
 
+        [Fact]
+        public async Task MovingAFileOntoAnotherWithOverwriteReplacesItAndItsMeta()
+        {
+            File.WriteAllText(Path.Combine(_project, "old.txt"), "old lesson");
+            using (var facade = CreateFacade())
+            {
+                await facade.UpdateFileSystems(new PipelineLog(), CancellationToken.None, false);
+                var notesMeta = File.ReadAllText(Path.Combine(_project, "notes.txt.mtmeta"));
+
+                await new ContentUtil(facade.MetaUtil).Move(new PipelineLog(), CancellationToken.None,
+                    facade.MetaRoot.FindPath("notes.txt").Content, facade.MetaRoot.FindPath("old.txt").Content, true);
+
+                Assert.False(File.Exists(Path.Combine(_project, "notes.txt")));
+                Assert.Equal("first lesson", File.ReadAllText(Path.Combine(_project, "old.txt")));
+                Assert.Equal(notesMeta, File.ReadAllText(Path.Combine(_project, "old.txt.mtmeta")));
+            }
+        }
+
         // The editor's container with 049's pipeline installer over the scene settings of this
         // project, which the caller then sets further; the pipeline is made when the wrapper is
         // first resolved, since the installer was told to create it on inject.
