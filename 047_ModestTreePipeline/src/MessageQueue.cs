@@ -364,7 +364,7 @@ namespace ModestTree.Pipeline
                         }
 
                         // Send ACK for serialized inItems and the closeItem
-                        if (!string.IsNullOrEmpty(item.Payload))
+                        if (!string.IsNullOrEmpty(item.Payload) || item.ByteData != null)
                         {
                             SendAck(item.Index);
                         }
