@@ -473,8 +473,9 @@ namespace ModestTree.Pipeline
 
         public void Remove()
         {
-            // Throws on the root because it has no parent. The node's own _parent is left set.
+            // Throws on the root because it has no parent. The node's own _parent is cleared.
             _parent._children.Remove(this);
+            _parent = null;
         }
 
         public string GetPathFromParent(string seperator, MetaNode parentNode)
