@@ -207,6 +207,8 @@ namespace ModestTree.Pipeline
             {
                 if (!_newProductionHash.Contains(production))
                 {
+                    anyProductionsChanged = true;
+
                     try
                     {
                         if (ProductionRemoved != null)
@@ -225,6 +227,8 @@ namespace ModestTree.Pipeline
             {
                 if (!_oldProductionHash.Contains(production))
                 {
+                    anyProductionsChanged = true;
+
                     try
                     {
                         if (ProductionAdded != null)
