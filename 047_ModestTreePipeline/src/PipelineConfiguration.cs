@@ -63,7 +63,7 @@ namespace ModestTree.Pipeline
 			{
 				return (value == null || innerType.IsInstanceOfType(value));
 			}
-			else if (type.IsClass)
+			else if (!type.IsValueType)
 			{
 				return (value == null || type.IsInstanceOfType(value));
 			}
@@ -280,7 +280,7 @@ namespace ModestTree.Pipeline
 			}
 			else
 			{
-				return Convert.ChangeType(value, destinationType);
+				return Convert.ChangeType(value, Nullable.GetUnderlyingType(destinationType) ?? destinationType);
 			}
 		}
 		public class Comparer : IEqualityComparer<PipelineConfiguration>
@@ -305,21 +305,19 @@ namespace ModestTree.Pipeline
 				{
 					return false;
 				}
-				if (x._name != y._name || x._properties.Count != y._properties.Count)
+				var xProps = x._properties.Where(p => p.Value.IsSerialized).ToList();
+				var yProps = y._properties.Where(p => p.Value.IsSerialized).ToList();
+				if (x._name != y._name || xProps.Count != yProps.Count)
 				{
 					return false;
 				}
-				for (var i = 0; i < x._properties.Count; i++)
+				for (var i = 0; i < xProps.Count; i++)
 				{
-					// Position i matches because both lists are sorted by key and have the same
-					// count. A pair is compared only when both entries are serialized; otherwise
-					// it is ignored.
-					if (x._properties.Values[i].IsSerialized && y._properties.Values[i].IsSerialized)
+					// Position i matches because both lists are sorted by key, hold only the
+					// serialized entries and have the same count.
+					if ((xProps[i].Key != yProps[i].Key || !Equals(xProps[i].Value, yProps[i].Value)))
 					{
-						if ((x._properties.Keys[i] != y._properties.Keys[i] || !Equals(x._properties.Values[i], y._properties.Values[i])))
-						{
-							return false;
-						}
+						return false;
 					}
 				}
 				return true;
@@ -330,7 +328,7 @@ namespace ModestTree.Pipeline
 				{
 					return false;
 				}
-				if (x.ValueType.IsGenericType && x.ValueType.GetGenericTypeDefinition() == typeof(List<>))
+				if (x.Value != null && y.Value != null && x.ValueType.IsGenericType && x.ValueType.GetGenericTypeDefinition() == typeof(List<>))
 				{
 					return ((x.Value as IList).Cast<object>().SequenceEqual((y.Value as IList).Cast<object>()));
 				}
@@ -360,7 +358,14 @@ namespace ModestTree.Pipeline
 					{
 						hash = (hash * 23) + obj._properties.Values[i].ValueType.GetHashCode();
 					}
-					if (obj._properties.Values[i].Value != null)
+					if (obj._properties.Values[i].Value is IList list)
+					{
+						foreach (var item in list)
+						{
+							hash = (hash * 23) + (item != null ? item.GetHashCode() : 0);
+						}
+					}
+					else if (obj._properties.Values[i].Value != null)
 					{
 						hash = (hash * 23) + obj._properties.Values[i].Value.GetHashCode();
 					}
