@@ -601,13 +601,11 @@ namespace ModestTree.Pipeline
             var bindings = _metaRegistry.FindCommandBinding();
             foreach (var binding in bindings)
             {
-                // If nodes is empty, All returns true, so the first binding whose name matches
-                // nothing at all would still be accepted, because the name check sits inside the
-                // lambda. This differs from the string overload.
-                var matches = nodes.All(node =>
-                    binding.InBinding.IsConvertableTo(node.BindingKey) &&
-                    binding.LookupName.CaseInsensitiveEquals(config.Name) &&
-                    binding.Platforms.HasAnyFlags(platform));
+                // The name and platform are checked outside the lambda, so an empty nodes array
+                // still only accepts a binding with the matching name and platform.
+                var matches = binding.LookupName.CaseInsensitiveEquals(config.Name) &&
+                    binding.Platforms.HasAnyFlags(platform) &&
+                    nodes.All(node => binding.InBinding.IsConvertableTo(node.BindingKey));
 
                 if (!matches)
                     continue;
