@@ -240,6 +240,8 @@ namespace ModestTree.Pipeline
             catch (Exception e)
             {
                 _send.ThreadException = e;
+                if (_send.Complete.CurrentCount == 0)
+                    _send.Complete.Release();
             }
             finally
             {
@@ -300,6 +302,8 @@ namespace ModestTree.Pipeline
                             {
                                 var count = (int)Math.Min(_chunkSize, length - head);
                                 var read = reader.Read(_recieveChunk, 0, count);
+                                if (read <= 0)
+                                    throw new EndOfStreamException();
                                 stream.WritePage(_recieveChunk, 0, read);
                                 head += read;
                                 if (progress != null)
@@ -329,6 +333,8 @@ namespace ModestTree.Pipeline
             catch (Exception e)
             {
                 _recieve.ThreadException = e;
+                if (_recieve.Complete.CurrentCount == 0)
+                    _recieve.Complete.Release();
             }
             finally
             {
