@@ -99,7 +99,7 @@ namespace ModestTree.Pipeline
                 }
 
                 int begin = (int)(_readPos - _readPage.Head);
-                int available = (int)((_readPage.Head + _pageSize) - _readPos);
+                int available = (int)((_readPage.Head + _readPage.Length) - _readPos);
                 int copy = Math.Min(count, available);
                 Buffer.BlockCopy(_readPage.Buffer, begin, buffer, offset, copy);
                 _readPos += copy;
