@@ -247,7 +247,7 @@ namespace ModestTree.Pipeline
                 await Registry.CreateHandler<IPipelineProcessor>(_activeDeclaration)
                     .ProcessSelf(activeLog, cancel, this);
             }
-            catch (TaskCanceledException e)
+            catch (OperationCanceledException e)
             {
                 Log.ErrorException(e);
                 activeLog.Error("task cancelled by user");
