@@ -108,20 +108,27 @@ namespace ModestTree.Pipeline
 			{
 				foreach (var childDir in Directory.GetDirectories(path))
 				{
-					// A child is deleted only when its whole subtree holds no files. Such a child
-					// therefore contains only empty folders, so the recursive delete removes
-					// nothing else.
-					if (CleanEmptyDirectories(childDir))
-						Directory.Delete(childDir, true);
-					else
+					try
+					{
+						// A child is deleted only when its whole subtree holds no files. Such a child
+						// therefore contains only empty folders, so the recursive delete removes
+						// nothing else.
+						if (CleanEmptyDirectories(childDir))
+							Directory.Delete(childDir, true);
+						else
+							nonEmpty = true;
+					}
+					catch
+					{
 						nonEmpty = true;
+					}
 				}
 			}
 			catch
-			{}
-			// This is evaluated even if enumeration threw above; a failure there leaves nonEmpty
-			// as it was. A path that cannot be listed makes GetFiles throw out of this method, and
-			// the caller's catch treats it like any other error.
+			{
+				nonEmpty = true;
+			}
+			// A failure to list or clean above marks the path as non-empty, so it is kept.
 			return !nonEmpty && Directory.GetFiles(path).Length == 0;
 		}
 
