@@ -255,7 +255,7 @@ namespace ModestTree.Pipeline
             if (UrlUtil.TrySplitUrl(_proxyUrl, out proxyScheme, out proxyAddress, out proxyPort, out proxyPath))
             {
                 proxyScheme = proxyScheme ?? "http://";
-                proxyPort = proxyPort ?? 443;
+                proxyPort = proxyPort ?? (proxyScheme.StartsWith("https", StringComparison.OrdinalIgnoreCase) ? 443 : 80);
 
                 handler.Proxy = new WebProxy()
                                     {
