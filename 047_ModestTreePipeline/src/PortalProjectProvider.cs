@@ -908,8 +908,7 @@ namespace ModestTree.Pipeline
 
             // The path is resolved in priority order: first the root project path, then the local
             // service sync. A root key match takes precedence and skips the sync request. If both
-            // steps fail, projectPath stays "" or becomes null, depending on what GetSyncPath
-            // returned.
+            // steps fail, projectPath stays "".
             if (projectPath == ""
                 && projectKey == _settings.RootProjectKey)
             {
@@ -921,7 +920,7 @@ namespace ModestTree.Pipeline
                 // Sync project at local portal if it isn't "local-only"
                 using (var portalLog = log.OpenItem(PipelineLogTypes.FileSystem, "requesting project path from portal"))
                 {
-                    projectPath = await GetSyncPath(portalLog, cancel, projectKey);
+                    projectPath = await GetSyncPath(portalLog, cancel, projectKey) ?? "";
                     if (!string.IsNullOrEmpty(projectPath))
                     {
                         portalLog.Info("project synced to '" + projectPath + "'");
