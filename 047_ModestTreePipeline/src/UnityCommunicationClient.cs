@@ -90,7 +90,7 @@ namespace ModestTree.Pipeline
             }
 
             // "enable" and an empty value both leave the OOM-killer flag out.
-            if (oomKill.Equals("enable") || string.IsNullOrEmpty(oomKill))
+            if (string.IsNullOrEmpty(oomKill) || oomKill.Equals("enable"))
             {
                 _dockerOomKill = "";
             }
@@ -280,7 +280,7 @@ namespace ModestTree.Pipeline
             {
                 // The remaining time is recomputed each pass, so ignored broadcasts do not extend
                 // the total wait.
-                var response = await RecieveNextBroadcast(client, (endTime - DateTime.Now));
+                var response = await RecieveNextBroadcast(client, TimeSpan.FromTicks(Math.Max(0, (endTime - DateTime.Now).Ticks)));
                 if (response != null)
                 {
                     //if its not our connection we wait for another connection
