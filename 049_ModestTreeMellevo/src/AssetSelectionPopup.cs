@@ -360,6 +360,7 @@ namespace ModestTree.Mellevo
 
                     if (shouldStopSelectAsset)
                     {
+                        UpdateSelectChildrenToggleStates();
                         return;
                     }
                 }
