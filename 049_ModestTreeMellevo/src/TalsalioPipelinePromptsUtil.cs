@@ -455,9 +455,8 @@ namespace ModestTree.Mellevo
             string title, string initialDir, string defaultName)
         {
             var path = await _fileBrowser.OpenFolder(title, null);
-            // Only null is treated as a dismissed dialog here, unlike the open variant, which also
-            // treats an empty path as dismissed.
-            if (path == null)
+            // An empty or null path means the folder dialog was dismissed, as in the open variant.
+            if (String.IsNullOrEmpty(path))
                 return null;
 
             var topmostDir = Path.GetDirectoryName(path);
