@@ -43,10 +43,11 @@ namespace ModestTree.Mellevo
         }
 
         /// <summary>
-        /// Cleared on Hide, which drops both the button subscriptions made at creation and the
-        /// camera subscriptions made in Show.
+        /// Holds the button subscriptions made at creation; the camera subscriptions made in Show
+        /// are held separately and cleared on Hide.
         /// </summary>
         private readonly CompositeDisposable _disposables = new CompositeDisposable();
+        private readonly CompositeDisposable _cameraDisposables = new CompositeDisposable();
         private readonly Subject<string> _resultStream = new Subject<string>();
 
         /// <summary>
@@ -164,8 +165,8 @@ namespace ModestTree.Mellevo
                 // Scanning stays off until OnCameraInitialized knows the crop size, so no frame is
                 // decoded with a stale crop.
                 _qrCameraController.DisableScanning();
-                _qrCameraController.CameraInitializedStream.Subscribe(OnCameraInitialized).AddTo(_disposables);
-                _qrCameraController.ResultStream.Subscribe(OnResultFound).AddTo(_disposables);
+                _qrCameraController.CameraInitializedStream.Subscribe(OnCameraInitialized).AddTo(_cameraDisposables);
+                _qrCameraController.ResultStream.Subscribe(OnResultFound).AddTo(_cameraDisposables);
                 _qrCameraController.StartCamera();
             }
             else
@@ -243,8 +244,8 @@ namespace ModestTree.Mellevo
                     // Converts the target frame from UI units into texture pixels, so only the
                     // area under the frame is decoded.
                     var crop = new Vector2Int(
-                        Mathf.CeilToInt(scanRect.width / renderWidth * webCamTexture.width),
-                        Mathf.CeilToInt(scanRect.height / renderHeight * webCamTexture.height));
+                        Mathf.CeilToInt(scanRect.width * ratio),
+                        Mathf.CeilToInt(scanRect.height * ratio));
                     
                     _qrCameraController.EnableScanning(crop);
                 }
@@ -259,7 +260,7 @@ namespace ModestTree.Mellevo
 
         public override void Hide()
         {
-            _disposables.Clear();
+            _cameraDisposables.Clear();
             _qrCameraController.StopCamera();
 
             base.Hide();
