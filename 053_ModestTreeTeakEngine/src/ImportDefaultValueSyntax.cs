@@ -5,8 +5,8 @@ using UnityEngine;
 namespace ModestTree.Teak.Engine
 {
 	/// <summary>
-	/// Pushes the default value of a script-referenced host type; for reference types without a
-	/// parameterless constructor Activator throws.
+	/// Pushes the default value of a script-referenced host type; for reference types this is
+	/// null.
 	/// </summary>
 	public class ImportDefaultValueSyntax : TeakSyntax
 	{
@@ -28,7 +28,7 @@ namespace ModestTree.Teak.Engine
 			// so a reference resolves against whichever bytecode executes it.
 			var typeInfo = vm.TopFrame.Bytecode.Resolve(_typeReference);
 			var type = typeInfo.GetSystemType();
-			vm.Push(Activator.CreateInstance(type));
+			vm.Push(type.IsValueType ? Activator.CreateInstance(type) : null);
 		}
 
 		public class Serializer : ModestTree.Util.Serializer<ImportDefaultValueSyntax>
