@@ -135,9 +135,9 @@ namespace ModestTree.Teak.Engine
 			void OpImportedIndexerPeekInstance(TeakVm vm)
 			{
 				var parameters = ImportUtil.PeekParameters(vm, _autoParameters, _paramCount);
-				// The target sits beneath the auto parameters and indices, e.g. 1 auto parameter
-				// and 2 indices put it at depth 3.
-				var target = vm.PeekSingleAt(_autoParameters.Length + _paramCount);
+				// The target sits beneath the indices (auto parameters are not on the stack),
+				// e.g. 2 indices put it at depth 2.
+				var target = vm.PeekSingleAt(_paramCount);
 				var value = _getterInfo.Invoke(target, parameters);
 				vm.Push(value);
 				vm.FreeObjectArray(parameters);
