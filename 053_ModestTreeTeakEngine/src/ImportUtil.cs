@@ -68,9 +68,16 @@ namespace ModestTree.Teak.Engine
                 if (declaringType.BaseType != null && !declaringType.IsArray)
                 {
                     // The recursive call throws on failure instead of returning null, so a miss in
-                    // the base chain ends the search before the interfaces are tried.
-                    info = FindProperty(declaringType.BaseType, propertyName,
-                        autoParameters, parameterTypes);
+                    // the base chain is caught and the search goes on to the interfaces.
+                    try
+                    {
+                        info = FindProperty(declaringType.BaseType, propertyName,
+                            autoParameters, parameterTypes);
+                    }
+                    catch (Exception)
+                    {
+                        info = null;
+                    }
 
                     if (info != null)
                         return info;
@@ -118,8 +125,15 @@ namespace ModestTree.Teak.Engine
             {
                 if (declaringType.BaseType != null && !declaringType.IsArray)
                 {
-                    info = FindMethod(declaringType.BaseType, methodName, autoParameters,
-                        genericArgs, parameterTypes);
+                    try
+                    {
+                        info = FindMethod(declaringType.BaseType, methodName, autoParameters,
+                            genericArgs, parameterTypes);
+                    }
+                    catch (Exception)
+                    {
+                        info = null;
+                    }
 
                     if (info != null)
                         return info;
@@ -175,8 +189,15 @@ namespace ModestTree.Teak.Engine
                 {
                     // The base-type search calls the overload without a return type, so a
                     // base-class match is accepted whatever its return type.
-                    info = FindMethod(declaringType.BaseType, methodName, autoParameters,
-                        genericArgs, parameterTypes);
+                    try
+                    {
+                        info = FindMethod(declaringType.BaseType, methodName, autoParameters,
+                            genericArgs, parameterTypes);
+                    }
+                    catch (Exception)
+                    {
+                        info = null;
+                    }
 
                     if (info != null)
                         return info;
