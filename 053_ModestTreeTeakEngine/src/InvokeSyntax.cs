@@ -91,7 +91,8 @@ namespace ModestTree.Teak.Engine
 
             // The parameter count is used as the depth of the receiver, which lies just below the
             // parameters.
-            sb.EmitOp(vm => OpVirtualInvoke(vm, _parameters.Length, method.VirtualIndex));
+            var parameterCount = _parameters != null ? _parameters.Length : 0;
+            sb.EmitOp(vm => OpVirtualInvoke(vm, parameterCount, method.VirtualIndex));
         }
 
         public override void BuildExit(TeakBytecode sb)
