@@ -19,6 +19,7 @@ namespace ModestTree.Teak.Engine
 			// The null sentinel makes addresses outside any scope resolve to null and keeps Peek
 			// valid on an empty table.
 			_stack.Push(null);
+			_lookup[0] = null;
 		}
 
 		public int StackCount
