@@ -35,7 +35,7 @@ namespace ModestTree.Mellevo
 
         public override int GetHashCode()
         {
-            return ((unchecked(-1086590719 * -1521134295) + HashOf(Assembly)) * -1521134295 + HashOf(Label)) * -1521134295 + HashOf(Name);
+            return (unchecked(-1086590719 * -1521134295) + HashOf(Assembly)) * -1521134295 + HashOf(Label);
         }
 
         private static int HashOf(string value)
