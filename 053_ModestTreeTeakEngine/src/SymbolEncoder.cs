@@ -95,10 +95,13 @@ namespace ModestTree.Teak.Engine {
 			return symbol;
 		}
 		static SymbolInfo? TryDecode(TeakRuntime runtime, SymbolReference reference, SymbolInfo[] templateTable, ref int referenceIndex) {
+			if(referenceIndex >= reference.Data.Length)
+				return null;
 			var index = reference.Data[referenceIndex++];
 			if(index.Assembly == "#") { // see SymbolicCompilationLogging.cs
 				// index.Label = SymbolInfo.Index in root template table
-				int i = int.Parse(index.Label);
+				if(!int.TryParse(index.Label, out var i) || i < 0 || i >= templateTable.Length)
+					return null;
 				var templateSymbol = templateTable[i];
 				return templateSymbol;
 			}
