@@ -251,17 +251,17 @@ namespace ModestTree.Teak.Engine
 
         public bool Equals(SymbolInfo other)
         {
+            // untyped leaves have no symbol info
+            if (IsEmpty || other.IsEmpty)
+            {
+                return IsEmpty && other.IsEmpty;
+            }
+
             // Runtime and AssemblyIndex must match before template tables are compared. Reading
             // AssemblyIndex runs the register phase as a side effect.
             if (_runtime != other._runtime || AssemblyIndex != other.AssemblyIndex)
             {
                 return false;
-            }
-
-            // untyped leaves have no symbol info
-            if (IsEmpty && other.IsEmpty)
-            {
-                return true;
             }
 
             // Entries are compared one by one over this symbol's table length, and each entry
@@ -1142,7 +1142,7 @@ namespace ModestTree.Teak.Engine
             }
 
             templateIndex = symbol.TemplateTableOffset;
-            for (int i = 0; i < symbol.TemplateTableLength; i++, templateIndex++)
+            for (int i = 0; i < symbol.OpenTypes.Length; i++, templateIndex++)
             {
                 // we just want the open version of the type.
                 var openType = new SymbolInfo(
@@ -1566,7 +1566,7 @@ namespace ModestTree.Teak.Engine
 
                     for (int i = 0; i < templateTypes.Length; i++)
                     {
-                        var template = GetTemplateArgument(i);
+                        var template = GetTemplateTable(i);
                         // Returning here skips the store into _systemType, so the next call on
                         // this value repeats the whole resolution.
                         if (template.SymbolClass == SymbolClasses.Void)
