@@ -660,6 +660,7 @@ namespace ModestTree.Teak.Engine
             _awaitableState = TeakAwaitableStates.Animating;
             _lastException = null;
             _lastExceptionTrace = null;
+            _cancelSource = null;
             _vm.Reset();
         }
 
