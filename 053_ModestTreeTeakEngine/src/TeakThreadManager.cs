@@ -382,7 +382,7 @@ namespace ModestTree.Teak.Engine
                                 curHandle.LastException?.GetType().FullName ?? "fork cancel"));
 
                         _currentFrameIndex++;
-                        continue;
+                        return false;
                     }
 
                     if (curHandle.IsThreadFinished)

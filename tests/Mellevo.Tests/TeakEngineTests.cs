@@ -214,5 +214,44 @@ namespace Mellevo.Tests
             Assert.Contains("'dor'", reported.LastException.Message);
             Assert.Equal(3, Assert.Single(reported.LastExceptionSources.OfType<TeakFileSource>()).StartLine);
         }
+
+        [Fact]
+        public void AScriptErrorStopsTheProgramBeforeTheNextScriptRuns()
+        {
+            var open = Method("Open", 0, 0, new ReturnSyntax(new InvalidSyntax(null, "the name 'dor' does not exist"), null));
+            var close = Method("Close", 0, 0, new ReturnSyntax(new ConstSyntax(1), null));
+            var intType = new SymbolData
+            {
+                Assembly = "Lesson", RuntimeLabel = "int", Name = "int", SystemName = "System.Int32",
+                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
+            };
+            var assembly = new TeakAssembly("Lesson");
+            foreach (var symbol in new[] { intType, open, close })
+            {
+                assembly.AddSymbolData(symbol);
+                assembly.RegisterSymbolData(symbol);
+            }
+            assembly.AddGlobalReference("Open");
+            assembly.AddGlobalReference("Close");
+            assembly.FinalizeAssembly();
+            var runtime = new TeakRuntime(assembly);
+            Assert.True(runtime.TryLookupGlobalMethodByName("Open", out var openMethod));
+            Assert.True(runtime.TryLookupGlobalMethodByName("Close", out var closeMethod));
+
+            var threads = new TeakThreadManager();
+            threads.LoadProgram(runtime);
+            TeakFork reported = null;
+            threads.UncaughtExceptionStream.Subscribe(fork => reported = fork);
+            threads.StartProgram(true);
+            threads.StartRootFork(new TeakDelegate(null, openMethod, openMethod.GetRuntimeSyntax(runtime)));
+            var closing = threads.StartRootFork(new TeakDelegate(null, closeMethod, closeMethod.GetRuntimeSyntax(runtime)));
+            for (var i = 0; i < 5 && reported == null; i++)
+            {
+                threads.AdvanceTeakExecution();
+            }
+
+            Assert.NotNull(reported);
+            Assert.False(closing.IsThreadFinished);
+        }
     }
 }
