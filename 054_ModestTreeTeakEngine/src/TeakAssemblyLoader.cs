@@ -399,13 +399,18 @@ namespace ModestTree.Teak.Engine
                 // loader stream that fires at once, only set _isUpdateRequired and return; the
                 // loop then runs the whole pass again, so the result always reflects the latest
                 // request lists and loader states.
-                while (_isUpdateRequired)
+                try
                 {
-                    _isUpdateRequired = false;
-                    isReady = UpdateCurrentAssemblies();
+                    while (_isUpdateRequired)
+                    {
+                        _isUpdateRequired = false;
+                        isReady = UpdateCurrentAssemblies();
+                    }
                 }
-
-                _isUpdating = false;
+                finally
+                {
+                    _isUpdating = false;
+                }
 
                 // Only the result of the last pass counts. If any loader was still loading,
                 // _isLoading stays true until a later loader stream event brings a pass that finds
