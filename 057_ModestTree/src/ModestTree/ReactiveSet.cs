@@ -141,10 +141,12 @@ namespace ModestTree
 
         public void Add(T item)
         {
-            // The add event fires even if the item was already in the set and nothing changed.
-            _set.Add(item);
-            _addedStream.OnNext(item);
-            _changedStream.OnNext(this);
+            // The add event fires only if the item was not already in the set.
+            if (_set.Add(item))
+            {
+                _addedStream.OnNext(item);
+                _changedStream.OnNext(this);
+            }
         }
 
         public void AddRange(IEnumerable<T> items)
