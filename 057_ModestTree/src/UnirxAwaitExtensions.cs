@@ -35,6 +35,14 @@ public static class UnirxAwaitExtensions
                     subscription.Dispose();
                 }
                 tcs.TrySetException(ex);
+            },
+            () =>
+            {
+                if (subscription != null)
+                {
+                    subscription.Dispose();
+                }
+                tcs.TrySetException(new InvalidOperationException("Sequence contains no elements."));
             });
 
         // The stream may have fired synchronously while subscribing

@@ -38,6 +38,11 @@ namespace UniRx
             return source.Subscribe(Observer.Create(onNext, onError, null));
         }
 
+        public static IDisposable Subscribe<T>(this IObservableRx<T> source, Action<T> onNext, Action<Exception> onError, Action onCompleted)
+        {
+            return source.Subscribe(Observer.Create(onNext, onError, onCompleted));
+        }
+
         /// <summary>Pushes Unit.Default: says that something happened.</summary>
         public static void OnNext(this IObserverRx<Unit> observer)
         {
