@@ -337,6 +337,11 @@ namespace ModestTree.JitsiWebrtcFacade
 
             _incomingDataChannels.Clear();
 
+            if (_audioStreamSource != null)
+            {
+                _audioStreamSource.StreamCallback = null;
+            }
+
             _audioStreamSource = null;
             _videoStreamSource = null;
 
