@@ -132,6 +132,11 @@ namespace ModestTree
                     var readAmount = await fileStream.ReadAsync(
                         bytes, totalRead, length - totalRead, cancel);
                     totalRead = lastTotalRead + readAmount;
+
+                    if (readAmount == 0)
+                    {
+                        break;
+                    }
                 }
 
                 // Throws if the file shrank and a read returned zero before the buffer was full.
