@@ -42,6 +42,12 @@ namespace ModestTree.Mellevo.Explorer
 
                 Func<Task> asyncTask = async () =>
                 {
+                    if (cancelToken.IsCancellationRequested)
+                    {
+                        wrappingTask.TrySetCanceled();
+                        return;
+                    }
+
                     try
                     {
                         await task();
@@ -94,8 +100,9 @@ namespace ModestTree.Mellevo.Explorer
                                 break;
                             }
 
-                            // We ran into a canceled task - skip it
+                            // We ran into a canceled task - skip its work and mark the caller's task canceled
                             _canceledTasks.Remove(task);
+                            task();
                             task = null;
                         }
                     }
