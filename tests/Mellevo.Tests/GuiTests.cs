@@ -94,6 +94,22 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void InputIsFreedWhenABlockingJobFailsWithNoHandler()
+        {
+            InstallInputManager(out var container);
+            var asyncProcessor = container.Resolve<AsyncProcessor>();
+            var job = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            asyncProcessor.Process((System.Threading.Tasks.Task)job.Task, AsyncBlockModes.BlockInput);
+            asyncProcessor.Tick();
+            Assert.Equal(AsyncBlockModes.BlockInput, asyncProcessor.BlockMode.Value);
+
+            job.SetException(new System.InvalidOperationException("the download failed"));
+
+            Assert.ThrowsAny<System.Exception>(() => asyncProcessor.Tick());
+            Assert.Equal(AsyncBlockModes.None, asyncProcessor.BlockMode.Value);
+        }
+
+        [Fact]
         public void AKeyAndAPressThatNoControlUsesComeToTheFallbackSubscribers()
         {
             var inputManager = InstallInputManager(out _);

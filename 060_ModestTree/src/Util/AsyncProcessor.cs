@@ -173,6 +173,7 @@ namespace ModestTree.Util
                 {
                     // An exception that reaches here had no handler and no CompletionSource. The
                     // Tick is aborted and the jobs after this one are not stepped this frame.
+                    UpdateOverallBlockMode();
                     throw new AsyncOperationException(
                         string.Format("unhandled exception during async task started in {0} line {1}",
                             currentInfo.GetFileName(), currentInfo.CallerLineNumber), exception);
