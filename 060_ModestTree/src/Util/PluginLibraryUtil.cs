@@ -115,14 +115,13 @@ namespace ModestTree.Util
 
         public static void LoadDirectory(string pluginsDirectoryPath)
         {
-            // Every .dll under the tree is named, but LoadAssembly looks only in the top folder,
-            // so files in subfolders load only if a copy with that name sits at the top.
+            // Every .dll under the tree is named and looked for in the folder it sits in.
             var paths = Directory.GetFiles(pluginsDirectoryPath, "*.dll", SearchOption.AllDirectories);
 
             foreach (var fullPath in paths)
             {
                 string assemblyName = Path.GetFileNameWithoutExtension(fullPath);
-                LoadAssembly(pluginsDirectoryPath, assemblyName);
+                LoadAssembly(Path.GetDirectoryName(fullPath), assemblyName);
             }
         }
 
