@@ -89,7 +89,7 @@ namespace ModestTree.JitsiWebrtcFacade
         {
             var newLines = GetSdpLines(newSdp);
             var outLines = new List<string>();
-            var foundMsidSemantic = true;
+            var foundMsidSemantic = false;
             foreach (var line in newLines)
             {
                 if (foundMsidSemantic)
@@ -1821,10 +1821,9 @@ namespace ModestTree.JitsiWebrtcFacade
             {
                 if (source.Name?.LocalName == "source")
                 {
-                    // The owner is taken from an ssrc-info that appears before the msid parameter.
-                    // If the parameter comes first, the owner is still null when it is used as the
-                    // dictionary key.
-                    string owner = null;
+                    // The owner is taken from the source's ssrc-info, wherever it appears. A
+                    // source without an owner is not recorded in the dictionary.
+                    string owner = source.Elements().FirstOrDefault(e => e.Name?.LocalName == "ssrc-info")?.Attribute("owner")?.Value;
                     foreach (var child in source.Elements())
                     {
                         if (child.Name?.LocalName == "ssrc-info")
@@ -1836,6 +1835,10 @@ namespace ModestTree.JitsiWebrtcFacade
                             if (child.Attribute("name")?.Value == "msid")
                             {
                                 msid = child.Attribute("value")?.Value ?? "";
+                                if (owner == null)
+                                {
+                                    return msid;
+                                }
                                 List<string> msids;
                                 if (!jitsiToMsids.TryGetValue(owner, out msids))
                                 {
