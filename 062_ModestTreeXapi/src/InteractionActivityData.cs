@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using ModestTree.Util;
@@ -380,20 +381,20 @@ namespace ModestTree.Xapi
                     Assert.That(!(containsMatch && containsMinOrMax), "Cannot be both an exact numeric and specified range response pattern, has to be one or the other");
                     Assert.That(containsMatch || containsMinOrMax, "Has to be at least an exact numeric or a specified range response pattern, not neither");
 
-                    // The float is appended with the current culture's number format.
+                    // The float is appended with the invariant culture's number format.
                     if (containsMatch)
-                        responseBuilder.Append(options[NumericOptions.MatchExact]);
+                        responseBuilder.Append(options[NumericOptions.MatchExact].ToString(CultureInfo.InvariantCulture));
                     else
                     {
                         if (containsMinimum)
-                            responseBuilder.Append(options[NumericOptions.Minimum]);
+                            responseBuilder.Append(options[NumericOptions.Minimum].ToString(CultureInfo.InvariantCulture));
 
                         // The "[:]" separator is always written in range mode, so only Minimum 1
                         // gives "1[:]", only Maximum 5 gives "[:]5", and both give "1[:]5".
                         responseBuilder.Append("[:]");
 
                         if (containsMaximum)
-                            responseBuilder.Append(options[NumericOptions.Maximum]);
+                            responseBuilder.Append(options[NumericOptions.Maximum].ToString(CultureInfo.InvariantCulture));
                     }
 
                     instance.CorrectResponsePatterns.Add(responseBuilder.ToString());
