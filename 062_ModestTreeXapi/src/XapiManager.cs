@@ -465,11 +465,11 @@ namespace ModestTree.Xapi
 
             Assert.IsNotNull(remoteResourceHash, "Requires a remote resource hash if updating shared resource, use value \"*\" if forcing overwrite");
 
-            // Here "*" sends no condition header at all, unlike the byte-array update which
-            // forwards "*" as If-Match.
+            // Here "*" is forwarded as If-Match, like the byte-array update, so it matches any
+            // existing document.
             var customHeaders = new Dictionary<string, string>();
 
-            if (remoteResourceHash != "*")
+            if (remoteResourceHash != null)
             {
                 customHeaders.Add("If-Match", remoteResourceHash);
             }
@@ -566,8 +566,7 @@ namespace ModestTree.Xapi
 
             Assert.IsNotNull(remoteResourceHash, "Requires a remote resource hash if updating shared resource, use value \"*\" if forcing overwrite");
 
-            // Unlike the activity profile JSON update, "*" is sent as If-Match here rather than
-            // omitted.
+            // As in the activity profile JSON update, "*" is sent as If-Match.
             var customHeaders = new Dictionary<string, string> {{ "If-Match", remoteResourceHash }};
 
             var jsonData = System.Text.Encoding.UTF8.GetBytes(jsonPayload);
