@@ -151,13 +151,13 @@ namespace ModestTree.Xapi.Encoding
             }
             if (queryData.RelatedActivities != null)
             {
-                // bool.ToString gives "True" or "False" with a capital letter; the same applies to
+                // Booleans are sent lowercase, as "true" or "false"; the same applies to
                 // attachments and ascending below.
-                arguments.Add("related_activities", queryData.RelatedActivities.Value.ToString());
+                arguments.Add("related_activities", queryData.RelatedActivities.Value ? "true" : "false");
             }
             if (queryData.RelatedAgents != null)
             {
-                arguments.Add("related_agents", queryData.RelatedAgents.Value.ToString());
+                arguments.Add("related_agents", queryData.RelatedAgents.Value ? "true" : "false");
             }
             if (queryData.SinceDate != null)
             {
@@ -179,11 +179,11 @@ namespace ModestTree.Xapi.Encoding
             }
             if (queryData.IncludeAttachments != null)
             {
-                arguments.Add("attachments", queryData.IncludeAttachments.Value.ToString());
+                arguments.Add("attachments", queryData.IncludeAttachments.Value ? "true" : "false");
             }
             if (queryData.SortAscending != null)
             {
-                arguments.Add("ascending", queryData.SortAscending.Value.ToString());
+                arguments.Add("ascending", queryData.SortAscending.Value ? "true" : "false");
             }
 
             return arguments;
