@@ -366,9 +366,10 @@ namespace ModestTree.Common
                 }
                 else
                 {
-                    // This branch reads InnerException without a null check.
-                    Log.Error(StringExtensions.Fmt("Unhandled HttpRequestException error type {0}: {1}", ex1.InnerException.GetType(), ex1.InnerException.Message));
-                    throw new ApiHelper.ApiException(StringExtensions.Fmt("Network error: {0}", ex1.InnerException.Message), ex1);
+                    // This branch falls back to the request exception itself when there is no inner exception.
+                    Exception inner = ex1.InnerException ?? ex1;
+                    Log.Error(StringExtensions.Fmt("Unhandled HttpRequestException error type {0}: {1}", inner.GetType(), inner.Message));
+                    throw new ApiHelper.ApiException(StringExtensions.Fmt("Network error: {0}", inner.Message), ex1);
                 }
             }
             catch (UriFormatException ex)
