@@ -158,8 +158,16 @@ namespace ModestTree.Common
 
                 Texture2D screenshotTexture = null;
 
-                // When VR is selected and no camera is given, this falls through to the branches
-                // that dereference the camera.
+                if (_sceneSettings.Project.IsVrSelected && settings.Camera.Value == null)
+                {
+                    Log.Error("No camera available for screenshot while VR is selected");
+                    _screenshotInProgressStream.OnNext(null);
+                    _processing = false;
+                    return;
+                }
+
+                // When VR is selected a camera is always present here, since requests without one
+                // end above.
                 if (!_sceneSettings.Project.IsVrSelected && (settings.Camera.Value == null || settings.CaptureUi.Value))
                 {
                     // ReadPixels does not work when the screenshot is in the middle of VR rendering
