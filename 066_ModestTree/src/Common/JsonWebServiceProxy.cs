@@ -813,11 +813,11 @@ namespace ModestTree.Common
                     requestInfo.SetFileSize(result.Content.Headers.ContentLength.Value);
 
                     using (var contentStream = await result.Content.ReadAsStreamAsync().ConfigureAwait(false))
-                    using (var fileStream = new FileStream(requestInfo.FullPath, FileMode.OpenOrCreate))
+                    using (var fileStream = new FileStream(requestInfo.FullPath,
+                        requestInfo.DownloadOffset > 0 ? FileMode.OpenOrCreate : FileMode.Create))
                     {
-                        // Resuming writes from DownloadOffset into the existing file. OpenOrCreate
-                        // never truncates, so bytes past the new data stay if the old file was
-                        // longer.
+                        // Resuming writes from DownloadOffset into the existing file. A zero offset
+                        // truncates the file first; OpenOrCreate for a resume never truncates.
                         fileStream.Seek(requestInfo.DownloadOffset, SeekOrigin.Begin);
                         await contentStream.CopyToAsync(fileStream,
                             (progress, length) =>
