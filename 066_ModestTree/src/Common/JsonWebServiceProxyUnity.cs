@@ -83,10 +83,10 @@ namespace ModestTree.Common
             {
                 var putBody = FillPostBodyWwwForm(requestDesc, formOverParam, cancelToken);
 
-                // Put takes raw bytes, not a form, so the form's encoded data is passed. This
-                // reads .data on the value FillPostBodyWwwForm returned, which is null when there
-                // is no body, files or formOverParam.
-                webRequest = UnityWebRequest.Put(url, putBody.data);
+                // Put takes raw bytes, not a form, so the form's encoded data is passed. The
+                // value FillPostBodyWwwForm returned is null when there is no body, files or
+                // formOverParam, and then no data is passed.
+                webRequest = UnityWebRequest.Put(url, putBody?.data);
                 if (requestDesc.Files.Count == 0 && !formOverParam)
                 {
                     UploadHandler uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(JsonSerializerHelper.Serialize(requestDesc.BodyModel)));
@@ -210,9 +210,9 @@ namespace ModestTree.Common
                 // behind. If no Content-Length was seen, FileSize keeps whatever value it had.
                 requestInfo.SetProgress(requestInfo.FileSize);
 
-                // Only network errors are reported here. An HTTP error status still goes to the
-                // success branch, with its status code recorded above.
-                if (webOperation.webRequest.isNetworkError)
+                // Network errors and HTTP error statuses are both reported here, with the status
+                // code recorded above.
+                if (webOperation.webRequest.isNetworkError || webOperation.webRequest.isHttpError)
                 {
                     var message = string.Format("Request finished Successfully, but the server sent an error. Status Code: '{0}' Error: '{1}'",
                         webOperation.webRequest.responseCode, webOperation.webRequest.error);
