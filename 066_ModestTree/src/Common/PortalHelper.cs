@@ -325,8 +325,8 @@ namespace ModestTree.Common
             {
                 var apiResult = await ApiRemoteGet<ApiUserContainer>(restRequest, cancelToken.Token);
 
-                // Succeeded is not set here even when users are returned, so callers should read
-                // Users and the error fields rather than Succeeded.
+                // Succeeded is set here when users are returned, as with the other result calls.
+                result.Succeeded = true;
                 result.Users = apiResult.items;
             }
             catch (ApiException e)
