@@ -281,6 +281,19 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void ADeepLinkRepeatingAParameterIsParsedWithItsLastValue()
+        {
+            using var start = new Start();
+            var settings = start.Project.Resolve<ProductSceneSettings>();
+            var parser = start.Project.Resolve<CommandLineParser>();
+
+            var options = parser.ParseDeepLink<CommandLineOptions>(settings.GetDeepLinkProtocol() + "://portal.example/?sharedlink=ABC&sharedlink=DEF");
+
+            Assert.True(options.IsDeepLink);
+            Assert.Equal("DEF", options.OptionsDictionary["sharedlink"]);
+        }
+
+        [Fact]
         public void ALinkOfAnotherSchemeGivesNoDeepLink()
         {
             using var start = new Start();

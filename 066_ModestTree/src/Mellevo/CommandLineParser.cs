@@ -97,14 +97,13 @@ namespace ModestTree.Mellevo
         Dictionary<string, string> ParseQueryParams(string uri)
         {
             // Captures key=value pairs after ? or &. For "?Token=a%20b&x=1" it gives {"token":"a
-            // b","x":"1"}. A pair with no '=' is skipped, and a repeated key throws on Add.
+            // b","x":"1"}. A pair with no '=' is skipped, and a repeated key keeps its last value.
             var queryParams = Regex.Matches(uri, @"[\?&](([^&=]+)=([^&=#]*))", RegexOptions.Compiled);
             var queryParameterDictionary = new Dictionary<string, string>();
             foreach (Match m in queryParams)
             {
-                queryParameterDictionary.Add(
-                    Uri.UnescapeDataString(m.Groups[2].Value.ToLower()),
-                    Uri.UnescapeDataString(m.Groups[3].Value));
+                queryParameterDictionary[Uri.UnescapeDataString(m.Groups[2].Value.ToLower())] =
+                    Uri.UnescapeDataString(m.Groups[3].Value);
             }
             return queryParameterDictionary;
         }
