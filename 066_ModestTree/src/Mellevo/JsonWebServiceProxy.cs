@@ -239,7 +239,7 @@ namespace ModestTree.Mellevo
             else if (requestDesc.Method == RequestMethods.Put)
             {
                 var wwwForm = FillPostBodyWwwForm(requestDesc, formOverParam);
-                unityWebRequest = UnityWebRequest.Put(url, wwwForm.data);
+                unityWebRequest = UnityWebRequest.Put(url, wwwForm?.data);
 
                 if (requestDesc.Files.Count == 0 && !formOverParam)
                 {
