@@ -122,7 +122,7 @@ namespace ModestTree.Mellevo
                     SyncCamera(settings.Camera.Value);
                     // Renders at screen size through the hidden camera, then frees the temporary
                     // texture right after the copy.
-                    var renderTex = RenderTexture.GetTemporary(Screen.width, Screen.height);
+                    var renderTex = RenderTexture.GetTemporary(Screen.width, Screen.height, 24);
                     _screenshotCamera.targetTexture = renderTex;
                     _screenshotCamera.Render();
                     tex = UnityTextureUtil.ConvertRenderTextureToTexture2d(renderTex);
