@@ -417,7 +417,7 @@ namespace ModestTree.Mellevo.Explorer
 
                 // In editor mode the camera transform is not overwritten, so the editor can move
                 // it freely.
-                if (_camera != null && !_isEditor)
+                if (_camera.Value != null && !_isEditor)
                 {
                     _cameraTransform.position = _transform.position;
                     _cameraTransform.rotation = _transform.rotation;
@@ -431,7 +431,7 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         public void LateTick()
         {
-            if (_camera != null && _isInXr)
+            if (_camera.Value != null && _isInXr)
             {
                 _transform.position = _cameraTransform.position;
                 _transform.rotation = _cameraTransform.rotation;
