@@ -12,7 +12,7 @@ namespace ModestTree.Mellevo.Explorer
 {
   /// <summary>
   /// Manager that keeps one stencil layer per state and feeds them to the render pass, hooked
-  /// either to the camera's image effect chain or to the universal pipeline's end-of-camera event.
+  /// either to the camera's image effect chain or to the universal pipeline's begin-of-camera event.
   /// </summary>
   public class CommandBufferHighlightManager : DisposableCollectorBase, IInitializable, ILateTickable, IHighlightManager, ICameraImageEffect
   {
@@ -192,7 +192,7 @@ namespace ModestTree.Mellevo.Explorer
           case Statuses.UniversalEnabled:
             // Must remove the same handler that was added below, or the pass would be enqueued
             // twice per camera.
-            RenderPipelineManager.endCameraRendering -= OnBeginCameraRendering;
+            RenderPipelineManager.beginCameraRendering -= OnBeginCameraRendering;
             break;
         }
 
@@ -210,7 +210,7 @@ namespace ModestTree.Mellevo.Explorer
           _camera.AddImageEffect(this, 0);
         } else 
         {
-          RenderPipelineManager.endCameraRendering += OnBeginCameraRendering;
+          RenderPipelineManager.beginCameraRendering += OnBeginCameraRendering;
           _status = Statuses.UniversalEnabled;
         }
       }

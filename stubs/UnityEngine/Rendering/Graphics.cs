@@ -116,7 +116,7 @@ namespace UnityEngine.Rendering
 
         public static event Action activeRenderPipelineCreated;
         public static event Action activeRenderPipelineDisposed;
-        public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
+        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
     }
 
     public sealed class GraphicsSettings : Object
