@@ -251,8 +251,8 @@ namespace ModestTree.Mellevo.Explorer
       }
 
       // After the loop swap points away from the last written texture, so this picks the final
-      // result. With no layers it copies temp2, which was never written.
-      Graphics.Blit(swap ? temp2 : temp1, destination);
+      // result. With no layers the camera image is copied as is.
+      Graphics.Blit(_orderedStencilLayers.Count == 0 ? source : swap ? temp2 : temp1, destination);
 
       RenderTexture.ReleaseTemporary(temp1);
       RenderTexture.ReleaseTemporary(temp2);
