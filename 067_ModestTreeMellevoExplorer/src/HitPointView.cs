@@ -826,11 +826,11 @@ namespace ModestTree.Mellevo.Explorer
 
                 // Only a change to enabled or visible triggers a play or pause check. This keeps
                 // LateTick from restarting a video that was paused for another reason every frame.
-                if (_owner.Enabled && !_cachedOwnerEnabled)
+                if (_owner.Enabled != _cachedOwnerEnabled)
                 {
                     _isEnabledDirty = true;
                 }
-                else if (_owner.IsVisible && !_cachedOwnerVisible)
+                else if (_owner.IsVisible != _cachedOwnerVisible)
                 {
                     _isEnabledDirty = true;
                 }
@@ -1434,6 +1434,11 @@ namespace ModestTree.Mellevo.Explorer
                     if (data.LineColor != null)
                     {
                         ApplyLineColor(data.LineColor.Value);
+                    }
+
+                    if (data.LineAnchor != null)
+                    {
+                        ApplyLineAnchor(data.LineAnchor.Value);
                     }
 
                     if (data.TargetObjectId != null)
