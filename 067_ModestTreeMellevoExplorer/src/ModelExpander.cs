@@ -52,8 +52,9 @@ namespace ModestTree.Mellevo.Explorer
 				// movement.
 				direction = CullAxis(direction, _expandCullAxis);
 
-				_minExpanded = _transformData.InitialGlobalToLocalMatrix * _transformData.InitialPosition;
-				_maxExpanded = _transformData.InitialGlobalToLocalMatrix * (_transformData.InitialPosition + (direction * _settings.MaxDistance));
+				// The position is local; only the world-space offset is turned into local space.
+				_minExpanded = _transformData.InitialPosition;
+				_maxExpanded = _transformData.InitialPosition + _transformData.InitialGlobalToLocalMatrix.MultiplyVector(direction * _settings.MaxDistance);
 			}
 			else
 			{

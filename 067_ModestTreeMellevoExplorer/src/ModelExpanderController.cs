@@ -124,13 +124,12 @@ namespace ModestTree.Mellevo.Explorer
 				InitialLocalRotation = Transform.localRotation;
 				if (parent != null)
 				{
-					// The identity is passed down from the root and never changed, so every node
-					// ends up with the identity matrix.
-					InitialGlobalToLocalMatrix = parent.InitialGlobalToLocalMatrix;
+					// Converts world-space values into the parent's space, where the position lives.
+					InitialGlobalToLocalMatrix = parent.Transform.worldToLocalMatrix;
 				}
 				else
 				{
-					InitialGlobalToLocalMatrix = Matrix4x4.identity;
+					InitialGlobalToLocalMatrix = Transform.parent != null ? Transform.parent.worldToLocalMatrix : Matrix4x4.identity;
 				}
 
 				var renderer = Transform.GetComponent<Renderer>();
