@@ -37,7 +37,6 @@ namespace ModestTree.Mellevo.Explorer
         public void Initialize()
         {
             _navMeshBuildSettings = NavMesh.CreateSettings();
-            _navMeshBuildSettings.agentTypeID = 2;
 
             // Each active state change reapplies the teleport areas from the last published camera
             // data.
