@@ -445,6 +445,11 @@ namespace ModestTree.Mellevo.Explorer
 				return Single.PositiveInfinity;
 			}
 
+			if (_animation.GetClip(animationName) == null)
+			{
+				return 0;
+			}
+
 			return _animation[animationName].length;
 		}
 
@@ -490,9 +495,25 @@ namespace ModestTree.Mellevo.Explorer
 			// disposed below either way.
 			if (_externalAnimationNames.ContainsKey(guid))
 			{
-				_animation.RemoveClip(_externalAnimationNames[guid]);
-				_animationNames.Remove(_externalAnimationNames[guid]);
+				var removedName = _externalAnimationNames[guid];
+				_animation.RemoveClip(removedName);
+				_animationNames.Remove(removedName);
 				_externalAnimationNames.Remove(guid);
+
+				if (_currentAnimationName == removedName)
+				{
+					_currentAnimationName = AnimationData.Defaults.AnimationName;
+				}
+
+				if (_desiredAnimationName == removedName)
+				{
+					_desiredAnimationName = AnimationData.Defaults.AnimationName;
+				}
+
+				if (_animationName.Value == removedName)
+				{
+					_animationName.Value = AnimationData.Defaults.AnimationName;
+				}
 			}
 
 			foreach (var animationHandle in _animationHandles)
