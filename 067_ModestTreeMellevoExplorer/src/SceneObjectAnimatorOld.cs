@@ -458,7 +458,7 @@ namespace ModestTree.Mellevo.Explorer
             }
 
             // The length comes from the state and is not divided by the play speed.
-            return _animation[animationName].length;
+            return _animation.GetClip(animationName) != null ? _animation[animationName].length : 0f;
         }
 
         public void PlayAnimationPreview()
