@@ -1122,6 +1122,7 @@ namespace ModestTree.Mellevo.Explorer
                 if (_renderEnabled)
                 {
 
+                    _videoHandle.Mute(_mediaSettings.Mute.HasValue ? _mediaSettings.Mute.Value : MediaSettings.Defaults.Mute);
                     if (_videoHandle.LoopVideo || !_videoHandle.IsLoopPointReached)
                     {
                         _videoHandle.Play();
