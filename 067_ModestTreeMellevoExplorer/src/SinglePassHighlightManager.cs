@@ -184,6 +184,7 @@ namespace ModestTree.Mellevo.Explorer
 
 		private void CleanupTextures()
 		{
+			_descriptor = null;
 			if (_isHighlightedStencilTex != null)
 			{
 				UnityEngine.Object.Destroy(_isHighlightedStencilTex);
