@@ -120,6 +120,7 @@ namespace ModestTree.Mellevo.Explorer
         public void ApplyData(SoundObjectData data, StateData state, bool applyFull, bool stateChange)
         {
             bool wasContinuous = _continuous;
+            bool wasEnabled = _enabled;
             bool contentChanged = false;
 
             // Non-continuous sounds stop on a state change and may restart at the end of this
@@ -217,6 +218,19 @@ namespace ModestTree.Mellevo.Explorer
                 }
             }
 
+            // A sound disabled while playing pauses, and goes on from there when enabled again.
+            if (_enabled != wasEnabled)
+            {
+                if (_enabled)
+                {
+                    _audioSource.UnPause();
+                }
+                else
+                {
+                    _audioSource.Pause();
+                }
+            }
+
             _audioSource.mute = _mediaSettings.Mute ?? MediaSettings.Defaults.Mute;
             _audioSource.loop = (_mediaSettings.PlaybackMode ?? MediaSettings.Defaults.PlaybackMode) == MediaSettings.PlaybackModes.Loop;
             _audioSource.spatialBlend = _mediaSettings.Spatial == true ? 1f : 0f;
@@ -236,11 +250,20 @@ namespace ModestTree.Mellevo.Explorer
                 _audioClipSubscriptions.Flush();
                 _audioClipHandle?.Dispose();
 
-                // FileId must have a value here; contentChanged means it differs from the previous
-                // id, which may be null.
-                _audioClipHandle = _assetManager.Load<AudioClip>(_mediaSettings.FileId.Value);
-                _audioClipHandle.LoadContentStream.Subscribe(OnContentChanged).AddTo(_audioClipSubscriptions);
-                _audioClipHandle.IsLoadingStream.Subscribe(OnIsLoadingChanged).AddTo(_audioClipSubscriptions);
+                // contentChanged means FileId differs from the previous id; either may be null,
+                // and a null id leaves the sound without a clip.
+                _audioClipHandle = null;
+                if (_mediaSettings.FileId.HasValue)
+                {
+                    _audioClipHandle = _assetManager.Load<AudioClip>(_mediaSettings.FileId.Value);
+                    _audioClipHandle.LoadContentStream.Subscribe(OnContentChanged).AddTo(_audioClipSubscriptions);
+                    _audioClipHandle.IsLoadingStream.Subscribe(OnIsLoadingChanged).AddTo(_audioClipSubscriptions);
+                }
+                else
+                {
+                    _audioSource.Stop();
+                    _audioSource.clip = null;
+                }
             }
 
             if (stateChange && !wasContinuous)
