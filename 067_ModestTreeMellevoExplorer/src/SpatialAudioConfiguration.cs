@@ -41,7 +41,7 @@ namespace ModestTree.Mellevo.Explorer
         private static AnimationCurve BuildCurve(float minDistance, float maxDistance, float logarithmicDecay, int curveResolution)
         {
             var curve = new AnimationCurve();
-            curve.AddKey(new Keyframe(minDistance, 1));
+            curve.AddKey(new Keyframe(minDistance / maxDistance, 1));
 
             var curveResolutionChange = curveResolution - 1.0f;
             for (int curveKeyframeIndex = 1; curveKeyframeIndex < curveResolutionChange; curveKeyframeIndex++)
@@ -51,10 +51,10 @@ namespace ModestTree.Mellevo.Explorer
                 float percentage = Mathf.Pow(curveKeyframeIndex / curveResolutionChange, 2);
                 var distance = Mathf.Lerp(minDistance, maxDistance, percentage);
                 var value = CalculateValueOnCurveAtPercentage(percentage, logarithmicDecay);
-                curve.AddKey(new Keyframe(distance, value));
+                curve.AddKey(new Keyframe(distance / maxDistance, value));
             }
 
-            curve.AddKey(new Keyframe(maxDistance, 0));
+            curve.AddKey(new Keyframe(1f, 0));
             SmoothCurveTangents(curve);
             return curve;
         }
