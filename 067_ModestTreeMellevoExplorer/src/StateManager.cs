@@ -311,6 +311,7 @@ namespace ModestTree.Mellevo.Explorer
             if (_explorerClient.IsConnected.Value)
             {
                 _hasChangesToSync = true;
+                _syncImmediate |= syncImmediate;
                 _changesToSync.AddSceneObjectChange(change);
             }
             else
@@ -333,6 +334,7 @@ namespace ModestTree.Mellevo.Explorer
             if (_explorerClient.IsConnected.Value)
             {
                 _hasChangesToSync = true;
+                _syncImmediate |= syncImmediate;
                 _changesToSync.AddSceneObjectChange(pids, change);
             }
             else
@@ -363,6 +365,7 @@ namespace ModestTree.Mellevo.Explorer
                 }
 
                 _hasChangesToSync = true;
+                _syncImmediate = true;
                 _changesToSync.StateData.Apply(change);
             }
             else
