@@ -496,8 +496,10 @@ namespace ModestTree.Mellevo.Explorer
 				// frames through VideoTexture.
 				_videoPlayer.renderMode = VideoRenderMode.APIOnly;
 				_videoPlayer.isLooping = _loopVideo;
-				_videoPlayer.audioOutputMode = VideoAudioOutputMode.Direct;
-				// Track 0 is routed directly to the AudioSource; the mute state is applied through
+				_videoPlayer.audioOutputMode = UnityPlatformHelper.IsWebGL
+					? VideoAudioOutputMode.Direct
+					: VideoAudioOutputMode.AudioSource;
+				// Outside WebGL, track 0 is routed to the AudioSource; the mute state is applied through
 				// the source.
 				_videoPlayer.EnableAudioTrack(0, true);
 				_videoPlayer.SetTargetAudioSource(0, _audioSource);
