@@ -70,13 +70,12 @@ namespace ModestTree.Mellevo.Explorer
                 HitPointUpgradeDefaults.RectLayerBase.LegacyNormalizedAnchor;
 
             /// <summary>
-            /// X and Y are computed once, during type initialization, from whatever Width and
-            /// Height return at that moment, and they do not change when DefaultsVersion changes
-            /// later.
+            /// X and Y are computed on each read from the current Width and Height, so they
+            /// follow DefaultsVersion changes.
             /// </summary>
-            public static readonly float X = Width * NormalizedAnchor.x;
+            public static float X { get { return Width * NormalizedAnchor.x; } }
 
-            public static readonly float Y = Height * NormalizedAnchor.y;
+            public static float Y { get { return Height * NormalizedAnchor.y; } }
         }
 
         public static class ImageLayer
