@@ -168,7 +168,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             var targetTime = DateTime.UtcNow.AddSeconds(delay);
 
-            while (targetTime.CompareTo(DateTime.UtcNow) > 0)
+            do
             {
                 await Awaiters.NextFrame;
 
@@ -177,6 +177,7 @@ namespace ModestTree.Mellevo.Explorer
                     return;
                 }
             }
+            while (targetTime.CompareTo(DateTime.UtcNow) > 0);
 
             // The flag must be set before NextState, because the state change handler may run
             // inside that call.
