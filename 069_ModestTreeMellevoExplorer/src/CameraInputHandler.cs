@@ -778,6 +778,7 @@ namespace ModestTree.Mellevo.Explorer
         }
         void UpdateMovementDisabled()
         {
+            _navMeshCameraState.MovementEnabled = !MovementDisabled;
             _freeFlightCameraState.MovementEnabled = !MovementDisabled;
             // Nav-mesh and free-flight states stay active while movement is locked. Only their
             // movement flag is turned off.
