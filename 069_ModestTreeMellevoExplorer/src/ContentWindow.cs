@@ -209,7 +209,7 @@ namespace ModestTree.Mellevo.Explorer
             // the top anchor, and position.y grows downward from the top.
             var rt = _view.RootPanel.RectTransform;
             rt.SetRect(HorzAnchor.Left, HorzEdge.Left, _position.x, newWidth);
-            rt.SetRect(VertAnchor.Top, VertEdge.Bottom, _position.y, newHeight);
+            rt.SetRect(VertAnchor.Top, VertEdge.Top, _position.y, newHeight);
 
             // Listeners are notified on every refresh, including refreshes that only move the
             // window.
