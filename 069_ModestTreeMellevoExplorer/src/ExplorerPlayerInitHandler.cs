@@ -250,6 +250,7 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         public async Task CleanupPlayer()
         {
+            _isLoaded.Value = false;
             _teakExecutionManager.ClearState();
             // Wait until all polling is complete before shutting down the matrix, as that can cause exceptions
             await _asyncProcessor.ProcessAsync(
