@@ -87,6 +87,7 @@ namespace ModestTree.Mellevo.Explorer
 						{
 							mgPointerButtonStates = MgPointerButtonStates.LeftButton;
 							_rightMousePressed = false;
+							_longHoldElapsedTime = LongPressTimeInterval;
 						}
 						else if (_longHoldElapsedTime > LongPressTimeInterval)
 						{
