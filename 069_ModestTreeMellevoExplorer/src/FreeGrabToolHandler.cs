@@ -156,8 +156,8 @@ namespace ModestTree.Mellevo.Explorer
 
         protected override void OnDragEnd(SceneManager.SceneObjectHandlerArgs<IMgDragEndArgs> args)
         {
-            // In VR this handler never ends the move, so the drag stays in progress.
-            if (_interactedObject == null || _productSceneSettings.Project.IsVrSelected)
+            // A drag end with no part being moved is ignored.
+            if (_interactedObject == null)
                 return;
 
             if (_isMoving)
