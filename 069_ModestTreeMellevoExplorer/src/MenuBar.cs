@@ -483,7 +483,7 @@ namespace ModestTree.Mellevo.Explorer
             var size = _view.List.LayoutTotalWidth;
 
             _view.List.RectTransform.SetRect(HorzAnchor.Center, HorzEdge.Center, 0, size);
-            _view.List.ContentPanel.RectTransform.SetRect(HorzAnchor.Left, HorzEdge.Center, 0, size);
+            _view.List.ContentPanel.RectTransform.SetRect(HorzAnchor.Left, HorzEdge.Left, 0, size);
             _view.Background.RectTransform.SetRect(HorzAnchor.Center, HorzEdge.Center, 0, size);
 
             MenuBarSizeChangedStream.OnNext();
