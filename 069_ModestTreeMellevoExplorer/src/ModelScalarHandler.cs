@@ -119,6 +119,9 @@ namespace ModestTree.Mellevo.Explorer
             // Find the difference in the distances between each frame.
             var deltaMagnitudeDiff = (prevFingerDistance - fingerDistance) * _settings.Instensity * DeltaMultiply;
 
+            if (deltaMagnitudeDiff == 0f)
+                return;
+
             // constraining the deltas
             deltaMagnitudeDiff = Mathf.Sign(deltaMagnitudeDiff) * Mathf.Clamp(Mathf.Abs(deltaMagnitudeDiff), _settings.MinScale, _settings.MaxScale);
 
