@@ -199,8 +199,7 @@ namespace ModestTree.Mellevo.Explorer
             _rotationLock?.Dispose();
             _rotationLock = null;
 
-            // Detaching also destroys the grid, so the following block then only runs if no
-            // viewport was ever attached.
+            // Detaching leaves the grid, so the following block destroys it.
             if (_viewport != null){
                 DetatchFromViewport();
                 _viewport = null;
@@ -347,6 +346,7 @@ namespace ModestTree.Mellevo.Explorer
         private void OnStateChanged()
         {
             AbortAllDrawingShapes();
+            _activeShapes.Clear();
         }
 
         /// <summary>
@@ -1070,15 +1070,9 @@ namespace ModestTree.Mellevo.Explorer
 
         private void DetatchFromViewport()
         {
-            // Viewport event subscriptions end here; the grid object goes with the viewport, so
-            // later uses of _gridView find null.
+            // Viewport event subscriptions end here; the grid object is kept for the next
+            // viewport.
             _viewportSubscriptions.Clear();
-            
-            if(_gridView != null)
-            {
-                GameObject.Destroy(_gridView.gameObject);
-                _gridView = null;
-            }
         }
     }
 }
