@@ -161,7 +161,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
             var newPosition = Mathf.Clamp(
                 _startAxisPosition + mousePosition.Value - _startMousePosition, 0, _axisTotalLength);
 
-            SetCurrentValue(newPosition, true, true);
+            SetCurrentValue(newPosition, _isMoving, true);
         }
 
         void SetCurrentValue(float newValue, bool isMoving, bool snap)
@@ -235,8 +235,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
                 }
                 else
                 {
-                    // _isMoving is already false here, so this still applies the dragged snap
-                    // step, not the dropped one.
+                    // _isMoving is already false here, so this applies the dropped snap step.
                     UpdateCurrentValue();
                 }
             }
