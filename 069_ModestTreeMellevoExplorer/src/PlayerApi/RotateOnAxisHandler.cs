@@ -194,7 +194,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
                 }
                 else
                 {
-                    UpdateCurrentValue();
+                    SetCurrentValue(_currentAxisPosition, false, true);
                 }
             }
         }
