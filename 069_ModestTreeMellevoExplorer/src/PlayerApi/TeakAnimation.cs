@@ -542,7 +542,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
             {
                 // The axis comes from the start-to-end difference and is the same for every
                 // fraction.
-                var difference = Quaternion.Inverse(StartRotation) * EndRotation;
+                var difference = EndRotation * Quaternion.Inverse(StartRotation);
 
                 float angle;
                 Vector3 axis;
