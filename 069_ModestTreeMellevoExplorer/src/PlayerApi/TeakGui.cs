@@ -128,6 +128,18 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         {
             if (!_enabled)
             {
+                // Hidden GUI has no focused field, so give hotkeys and camera movement back.
+                if (_inputFieldFocused)
+                {
+                    _inputFieldFocused = false;
+                    _explorerPlayerHotkeyHandler.Enabled = true;
+
+                    if (_movementLock != null)
+                    {
+                        _movementLock.Dispose();
+                        _movementLock = null;
+                    }
+                }
                 return;
             }
 
