@@ -1883,23 +1883,26 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
             get
             {
                 var targetId = new Pid();
+                var hasPendingTarget = false;
                 foreach (var layerChangeData in _change.LayerChanges)
                 {
                     if (layerChangeData is HitPointTargetLineLayerChangeData targetLineLayerChangeData && targetLineLayerChangeData.TargetObjectId != null)
                     {
                         targetId = targetLineLayerChangeData.TargetObjectId.Value;
+                        hasPendingTarget = true;
                         break;
                     }
                 }
 
                 foreach (var hitPointLayerChange in _hitPointView.LayerViews.Values)
                 {
-                    if (hitPointLayerChange is HitPointView.TargetLineLayerView targetLineLayerView)
+                    if (!hasPendingTarget && hitPointLayerChange is HitPointView.TargetLineLayerView targetLineLayerView)
                     {
                         if (targetLineLayerView.TargetObjectId != null)
                         {
                             targetId = targetLineLayerView.TargetObjectId.Value;
                         }
+                        break;
                     }
                 }
 
