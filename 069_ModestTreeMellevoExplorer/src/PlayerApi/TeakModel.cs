@@ -604,10 +604,11 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         {
             if (_animating)
             {
-                // Reading LocalToGlobal also flushes pending changes. The local pose is mapped
-                // through this object's own local-to-world matrix before being sent as a world
+                // Pending changes are flushed first. The parent-relative pose is mapped through
+                // the inverse of the view's global-to-local matrix before being sent as a world
                 // pose.
-                var matToGlobal = this.LocalToGlobal;
+                _teakScene.SubmitChange();
+                var matToGlobal = _sceneObjectView.GetGlobalToLocalMatrix().inverse;
 
                 _sceneObjectTransformSyncManager.UpdateSceneObjectMove(
                     SceneId, matToGlobal.MultiplyPoint(position), matToGlobal.rotation * rotation);
