@@ -72,11 +72,11 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
                 }
                 // Maps [0,1] to [-1,1] before scaling by the half-extents, so 0.5 is the origin
                 // and 0 or 1 are the edges; with extents (2,1), normalized (0.75,0) gives local
-                // (1,-1). The plane rotation is not applied to this offset, only to the depth.
+                // (1,-1). The plane rotation is applied to this offset as well as to the depth.
                 position = normalized * 2f - Vector2.one;
                 position.x *= PlaneExtents.x;
                 position.y *= PlaneExtents.y;
-                position = position + PlaneOrigin;
+                position = (PlaneRotation * position) + PlaneOrigin;
                 position = position + (PlaneRotation * new Vector3(0f, 0f, lockToDepth.Value));
                 rotation = Quaternion.LookRotation(PlaneRotation * Vector3.back, UpDirection);
                 return success;
@@ -90,11 +90,11 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
                 bool isFrontFace;
                 float raycastDistance;
                 // Plane.Raycast returns false both for a ray pointing away and for one parallel to
-                // the plane; for a ray starting behind the plane it still reports a negative
-                // distance, so the hit point is valid and only the face flag is false.
+                // the plane; for a ray pointing away it reports a negative distance, a point
+                // behind the origin, which never counts as a hit.
                 isFrontFace = plane.Raycast(ray, out raycastDistance);
                 Vector3 hitPosition = ray.GetPoint(raycastDistance);
-                return SolveHit(isFrontFace, hitPosition, plane, lockToExtents, lockToDepth, out position, out rotation);
+                return SolveHit(isFrontFace, hitPosition, plane, lockToExtents, lockToDepth, out position, out rotation) && raycastDistance >= 0f;
             }
 
             public override bool EvaluateClosestPoint(Vector3 toPosition, bool lockToExtents, float? lockToDepth, out Vector3 position, out Quaternion rotation)
@@ -104,7 +104,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
                 // face; UseBackFace decides whether the other side still counts as a success.
                 bool isFrontFace = plane.GetSide(toPosition);
                 Vector3 hitPosition = plane.ClosestPointOnPlane(toPosition);
-                return SolveHit(isFrontFace, hitPosition, plane, lockToExtents, lockToDepth, out position, out rotation);
+                return SolveHit(isFrontFace, hitPosition, plane, lockToExtents, lockToDepth ?? plane.GetDistanceToPoint(toPosition), out position, out rotation);
             }
 
             bool SolveHit(bool isFrontFace, Vector3 hitPosition, Plane plane, bool lockToExtents, float? lockToDepth, out Vector3 position, out Quaternion rotation)
@@ -116,9 +116,9 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
                 // half-extents.
                 Vector3 denormalizedOffset = Quaternion.Inverse( PlaneRotation ) * projectedPosition;
                 bool success = isFrontFace || UseBackFace;
-                // Without a locked depth, the hit's own signed distance to the plane is kept, so
-                // closest-point alignment preserves how far the object already sat off the
-                // surface; for a ray hit this distance is about zero.
+                // Without a locked depth, the hit's own signed distance to the plane is kept; for a
+                // ray hit this distance is about zero. Closest-point alignment passes the target's
+                // own distance instead, so the object keeps how far it sat off the surface.
                 if (!lockToDepth.HasValue)
                 {
                     lockToDepth = plane.GetDistanceToPoint(hitPosition);
