@@ -164,20 +164,25 @@ namespace ModestTree.Mellevo.Explorer
 		}
 
 		/// <summary>
-		/// Builds the whole UI for one lesson. Subscriptions added in earlier calls are still held
-		/// by this object, and ViewSubscriptions subscribes the signal handlers again on each call,
-		/// so they remain until Dispose.
+		/// Builds the whole UI for one lesson. Stream subscriptions added in earlier calls are still
+		/// held by this object until Dispose, while the signal handlers are removed before
+		/// ViewSubscriptions subscribes them again.
 		/// </summary>
 		public void Reinitialize(Guid lessonAssetKey, PublishData publishData, FileManifest projectManifest)
 		{
-			// Only the menu controller, settings controller and view are released before
-			// rebuilding. The previous state list, tool list and popup panel are replaced without
-			// being disposed here.
+			// Only the menu controller, settings controller, view and signal handlers are released
+			// before rebuilding. The previous state list, tool list and popup panel are replaced
+			// without being disposed here.
 			if (_view != null)
 			{
 				_menuController.Dispose();
 				_settingsController.Dispose();
 				_view.Dispose();
+
+				_signalBus.Unsubscribe<PromptColorChangeSignal>(PromptColorChange);
+				_signalBus.Unsubscribe<GoToQuitSignal>(GoToQuit);
+				_signalBus.Unsubscribe<PlayerUiResetSignal>(ResetPlayerUi);
+				_signalBus.Unsubscribe<LoadFrontendSignal>(OnLoadFrontend);
 			}
 
 			_view = _viewFactory.Create();
