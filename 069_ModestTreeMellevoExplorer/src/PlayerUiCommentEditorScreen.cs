@@ -58,6 +58,8 @@ namespace ModestTree.Mellevo.Explorer
 
 		private bool _isAllStatesPressed;
 
+		private Vector2? _screenshotAreaSize;
+
 		public PlayerUiCommentEditorScreen(
 			StateRowModel.Factory stateRowModelFactory, IUiFactory uiFactory, Transform parent)
 		{
@@ -230,6 +232,7 @@ namespace ModestTree.Mellevo.Explorer
 			{
 				stateRowModel.IsSelected = false;
 			}
+			_view.AllStatesToggle.IsOn = AreAllStatesSelected();
 			RefreshUi();
 		}
 
@@ -267,10 +270,14 @@ namespace ModestTree.Mellevo.Explorer
 
 			if (hasImage)
 			{
-				// Fits the image rect to the texture's aspect within the current rect, e.g. a
+				// Fits the image rect to the texture's aspect within the original rect, e.g. a
 				// 1920x1080 texture in a 400x400 rect gives about 400x225, centred.
+				if (!_screenshotAreaSize.HasValue)
+				{
+					_screenshotAreaSize = _view.ScreenshotImage.RectTransform.rect.size;
+				}
 				var envelopeSize = new Vector2(_commentData.Image.width, _commentData.Image.height);
-				var imageSize = _view.ScreenshotImage.RectTransform.rect.size.GetBestFitEnvelopeSize(envelopeSize);
+				var imageSize = _screenshotAreaSize.Value.GetBestFitEnvelopeSize(envelopeSize);
 				_view.ScreenshotImage.RectTransform.SetRect(
 					HorzAnchor.Center, HorzEdge.Center, 0f, imageSize.x);
 				_view.ScreenshotImage.RectTransform.SetRect(
