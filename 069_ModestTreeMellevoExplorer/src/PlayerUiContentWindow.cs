@@ -20,6 +20,7 @@ namespace ModestTree.Mellevo.Explorer
         Vector2 _lastPosition;
         bool _isMouseOverScale;
         bool _isDraggingScale;
+        bool _isDraggingMove;
 
         [Inject]
         public void Construct(CursorManager cursorManager)
@@ -107,6 +108,7 @@ namespace ModestTree.Mellevo.Explorer
 
         void OnDragEnd(IMgDragEndArgs args)
         {
+            _isDraggingMove = false;
         }
 
         void OnScaleDragTick(IMgDragTickArgs args)
@@ -132,7 +134,7 @@ namespace ModestTree.Mellevo.Explorer
 
         void OnMoveDragTick(IMgDragTickArgs args)
         {
-            if (_canvas == null)
+            if (!_isDraggingMove || _canvas == null)
                 return;
 
             var mousePosition = args.TryGetCanvasPosition(_canvas);
@@ -184,6 +186,7 @@ namespace ModestTree.Mellevo.Explorer
             // Seeds the reference point so the first tick's delta is measured from where the drag
             // began rather than from an older drag.
             _lastPosition = mousePosition.Value;
+            _isDraggingMove = true;
             args.Use();
         }
 
