@@ -56,6 +56,7 @@ namespace ModestTree.Mellevo.Explorer
         private bool _isDirty;
         private bool _isVr;
         private bool _isAutoPlayModeSelected;
+        private bool _isPushToTalkHeld;
         private ScreenCaptureSettings _screenCaptureSettings;
 
         public PlayerUiView.MainMenuItemOption SelectedMenuOption => _selectedMenuOption;
@@ -774,8 +775,8 @@ namespace ModestTree.Mellevo.Explorer
 
                 // Index 0 is the "None" option, so each rebuild starts with no root selected.
                 _view.AnimationRootDropdown.Value = animationRootIndex;
-                // RefreshAnimationDropdowns flushes _animatorSubscriptions again, which drops the
-                // watchers made just above.
+                // RefreshAnimationDropdowns leaves _animatorSubscriptions alone, so the watchers
+                // made just above stay active.
                 RefreshAnimationDropdowns();
             }
 
@@ -1581,10 +1582,9 @@ namespace ModestTree.Mellevo.Explorer
             _view.AnimationDropdown.ClearOptions();
             _view.CollapsedAnimationDropdown.ClearOptions();
 
-            // Both groups are flushed, so per-animator watchers from OnAnimationRootViewsChanged
-            // do not survive a rebuild.
+            // Only the selected root's subscriptions are flushed. Per-animator watchers from
+            // OnAnimationRootViewsChanged survive a rebuild.
             _animationRootSubscriptions.Flush();
-            _animatorSubscriptions.Flush();
 
             if (_view.AnimationRootDropdown.SelectedOption?.Tag is SceneObjectView animationRootView)
             {
@@ -2190,8 +2190,9 @@ namespace ModestTree.Mellevo.Explorer
             }
 
             // Press first asks for microphone permission, and the pressed state is set only if it
-            // is granted. Release is sent at once, so a release during the request can come before
-            // the press.
+            // is granted and the input is still held. Release is sent at once.
+            _isPushToTalkHeld = isPushed;
+
             if (isPushed)
             {
                 var requestPermissionProcess =
@@ -2201,7 +2202,7 @@ namespace ModestTree.Mellevo.Explorer
                     {
                         var canUseMic = (bool)result;
 
-                        if (canUseMic)
+                        if (canUseMic && _isPushToTalkHeld)
                         {
                             // The key identifies this source of push-to-talk, separate from other
                             // handles of the model.
