@@ -214,7 +214,7 @@ namespace ModestTree.Mellevo.Explorer
                 .Subscribe(() => MuteAllToggleClick())
                 .AddTo(userModel.CurrentRowSubscriptions);
         
-            if(userModel.UserId != _currentRoom.CreatorId)
+            if(userModel.UserId != _currentRoom?.CreatorId)
                 view.KickButton.Events.ControlPress.Subscribe(() => KickPlayer(userModel.UserId)).AddTo(userModel.CurrentRowSubscriptions);
         
             view.ChangePresenterToggle.Events.ControlPress.Subscribe(() => SetPresenter(userModel.UserId)).AddTo(userModel.CurrentRowSubscriptions);
@@ -443,7 +443,7 @@ namespace ModestTree.Mellevo.Explorer
     
         private void KickUserEnableChangedForUser(UserModel user, bool value)
         {
-            user.KickButtonActive.Value = _explorerClient.IsPresenter && user.UserId != _explorerClient.Presenter.Value && user.UserId != _currentRoom.CreatorId;
+            user.KickButtonActive.Value = _explorerClient.IsPresenter && user.UserId != _explorerClient.Presenter.Value && user.UserId != _currentRoom?.CreatorId;
             user.KickButtonInteractable.Value = value;
         }
 
@@ -655,7 +655,7 @@ namespace ModestTree.Mellevo.Explorer
                 {
                     if (UserId == presenter)
                         visibleSelectables.Add(_view.MuteAllToggle);
-                    else if (UserId != _currentRoom.CreatorId)
+                    else if (UserId != _currentRoom?.CreatorId)
                         visibleSelectables.Add(_view.KickButton);
                 
                     visibleSelectables.Add(_view.MuteToggle);
