@@ -343,12 +343,11 @@ namespace ModestTree.Mellevo.Explorer
         }
         
         /// <summary>
-        /// Updates are applied only for users who have started at least one move. The id itself is
-        /// not checked against that user's moves.
+        /// Updates are applied only for objects that the user has a started move for.
         /// </summary>
         private void OnSceneObjectMoveUpdated(Pid id, string username, Vector3 offsetPosition, Quaternion offsetRotation)
         {
-            if (_movingSceneObjects.TryGetValue(username, out var objects))
+            if (_movingSceneObjects.TryGetValue(username, out var objects) && objects.ContainsKey(id))
             {
                 SceneObjectChangeData change = new SceneObjectChangeData
                 {

@@ -359,5 +359,36 @@ namespace Mellevo.Tests
                 DefaultsVersion.SetCurrentValue(null);
             }
         }
+
+        [Fact]
+        public void AMoveUpdateAfterTheMoveEndedLeavesThePartWhereItWasReturned()
+        {
+            var lesson = PlayerLessonTests.MakeLesson(PlayerLessonTests.State("Intro"));
+            var models = new List<GameObject>();
+            try
+            {
+                var player = StartModelLesson(lesson, models);
+                var door = PlayerLessonTests.Door;
+                var sync = player.Resolve<SceneObjectTransformSyncManager>();
+                var states = player.Resolve<StateManager>();
+                Vector3? Offset() => states.ActiveState.GetSceneObjectChangeData(door)?.OffsetPosition;
+
+                // A move that ends with a return puts the part back where the move started.
+                sync.StartSceneObjectMove(door);
+                sync.UpdateSceneObjectMove(door, new Vector3(0, 1, 0), Quaternion.identity);
+                var moved = Offset();
+                sync.EndSceneObjectMove(door, new Vector3(0, 1, 0), Quaternion.identity);
+                var returned = Offset();
+                Assert.NotEqual(moved, returned);
+
+                sync.UpdateSceneObjectMove(door, new Vector3(0, 3, 0), Quaternion.identity);
+                Assert.Equal(returned, Offset());
+            }
+            finally
+            {
+                models.ForEach(UnityEngine.Object.DestroyImmediate);
+                DefaultsVersion.SetCurrentValue(null);
+            }
+        }
     }
 }
