@@ -200,12 +200,17 @@ namespace ModestTree.Mellevo.Explorer
             // With 0 or 1 visible states there is nowhere to step, so next and previous are
             // hidden.
             var stateCount = _view.StateList.VisibleRows.Count();
-            // Only the current-state button's presence is checked before the next and previous
-            // buttons are used, even though all three tags are optional.
+            // All three tags are optional, so each button's presence is checked before it is used.
             if (_view.CurrentStateButton != null)
             {
-                _view.NextButton.gameObject.SetActive((stateCount > 1));
-                _view.PrevButton.gameObject.SetActive((stateCount > 1));
+                if (_view.NextButton != null)
+                {
+                    _view.NextButton.gameObject.SetActive((stateCount > 1));
+                }
+                if (_view.PrevButton != null)
+                {
+                    _view.PrevButton.gameObject.SetActive((stateCount > 1));
+                }
             }
         }
 
