@@ -917,7 +917,7 @@ namespace ModestTree.Mellevo.Explorer
             // The slider is hidden on every tool change. A tool that needs it must send
             // ShowLineSliderSignal again.
             PopulateToolOptionList(tool);
-            ShowToolOptionSlider(false);
+            HideLineSlider();
         }
 
         /// <summary>
