@@ -39,9 +39,9 @@ namespace ModestTree.Mellevo.Explorer
 
             var buttonLocals = buttonTransform.GetLocals();
 
-            // Centre is the negated anchored position, so the box is offset back against where the
-            // button is anchored.
-            boxCollider.center = -buttonLocals.AnchoredPosition;
+            // Centre is the centre of the button's rect in its own local space, so the box sits
+            // over the button wherever it is anchored.
+            boxCollider.center = buttonTransform.rect.center;
             boxCollider.size = buttonLocals.SizeDelta;
         }
 
