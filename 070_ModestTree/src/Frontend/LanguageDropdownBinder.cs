@@ -19,7 +19,7 @@ namespace ModestTree.Frontend
         {
             // The resolved name is only used to pick the starting row; a null entry list is passed
             // on as null, not as an empty list.
-            var languageResolved = LanguageHelper.TryGetPreferredLanguageOrFallback(languageEntries?.Select(x => x.Name).ToList(),
+            var languageResolved = LanguageHelper.TryGetPreferredLanguageOrFallback(languageEntries?.Where(x => x != null).Select(x => x.Name).ToList(),
                 preferredLanguageName);
 
             var newlanguageEntries = languageEntries ?? new List<LanguageEntry>();
