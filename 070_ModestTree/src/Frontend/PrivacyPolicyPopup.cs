@@ -89,6 +89,11 @@ namespace ModestTree.Frontend
                 // are kept.
                 if(c == '\n')
                 {
+                    if(lineBuffer.Length > 0 && lineWidth + wordWidth > maxWidth)
+                    {
+                        _view.TextLineList.AddRow(lineBuffer.ToString());
+                        lineBuffer.Clear();
+                    }
                     lineBuffer.Append(buffer);
                     lineWidth += wordWidth;
                     buffer.Clear();
@@ -114,7 +119,7 @@ namespace ModestTree.Frontend
                             wordWidth = 0;
                         }
                     }
-                    else if(!isWhiteSpace)
+                    else
                     {
                         _view.TextLineList.AddRow(lineBuffer.ToString());
                         lineBuffer.Clear();
