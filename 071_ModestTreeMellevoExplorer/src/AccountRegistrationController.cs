@@ -26,6 +26,8 @@ namespace ModestTree.Mellevo.Explorer
         /// over this list, so a view that was never unregistered still gets updates.
         /// </summary>
         private readonly List<AccountRegistrationView> _activeViews = new List<AccountRegistrationView>();
+        private readonly Dictionary<AccountRegistrationView, CompositeDisposable> _viewButtonSubscriptions =
+            new Dictionary<AccountRegistrationView, CompositeDisposable>();
         /// <summary>
         /// Emits null when the user backs out and the registered email after a successful
         /// registration.
@@ -54,13 +56,15 @@ namespace ModestTree.Mellevo.Explorer
         public void RegisterView(AccountRegistrationView view)
         {
             _activeViews.Add(view);
-            // Button subscriptions are tied to the controller's lifetime, while the field
-            // subscriptions below are tied to the view, so unregistering a view does not drop its
-            // button handlers.
-            view.Panel.RegisterButton.Events.ControlPress.Subscribe(OnRegisterButtonPressed).AddTo(this);
-            view.Panel.ReturnButton.Events.ControlPress.Subscribe(OnReturnButtonPressed).AddTo(this);
-            view.Panel.ShowPasswordButton.Events.ControlPress.Subscribe(OnShowPasswordPressed).AddTo(this);
-            view.Panel.PrivacyPolicyButton.Events.ControlPress.Subscribe(OnPrivacyPolicyPressed).AddTo(this);
+            // Button subscriptions are tied to the controller's lifetime and are also dropped when
+            // the view is unregistered, while the field subscriptions below are tied to the view.
+            var buttonSubscriptions = new CompositeDisposable();
+            buttonSubscriptions.AddTo(this);
+            _viewButtonSubscriptions[view] = buttonSubscriptions;
+            view.Panel.RegisterButton.Events.ControlPress.Subscribe(OnRegisterButtonPressed).AddTo(buttonSubscriptions);
+            view.Panel.ReturnButton.Events.ControlPress.Subscribe(OnReturnButtonPressed).AddTo(buttonSubscriptions);
+            view.Panel.ShowPasswordButton.Events.ControlPress.Subscribe(OnShowPasswordPressed).AddTo(buttonSubscriptions);
+            view.Panel.PrivacyPolicyButton.Events.ControlPress.Subscribe(OnPrivacyPolicyPressed).AddTo(buttonSubscriptions);
 
             view.FullNameField.InputField.Events.FocusGained.Subscribe(OnFullNameFocusGained).AddTo(view);
             view.EmailField.InputField.Events.FocusGained.Subscribe(OnEmailFocusGained).AddTo(view);
@@ -92,6 +96,12 @@ namespace ModestTree.Mellevo.Explorer
         public void UnregisterView(AccountRegistrationView view)
         {
             _activeViews.Remove(view);
+            CompositeDisposable buttonSubscriptions;
+            if (_viewButtonSubscriptions.TryGetValue(view, out buttonSubscriptions))
+            {
+                buttonSubscriptions.Dispose();
+                _viewButtonSubscriptions.Remove(view);
+            }
         }
 
         /// <summary>
