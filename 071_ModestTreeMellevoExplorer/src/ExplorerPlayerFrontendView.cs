@@ -224,6 +224,8 @@ namespace ModestTree.Mellevo.Explorer
             _invitesView.Dispose();
             _loginView.Dispose();
 
+            _signalBus.Unsubscribe<FrontendToastMessageSignal>(OnToastSignal);
+
             _activeToast?.Close(true);
 
             // Root may already be destroyed by Unity during shutdown, so it is checked before
