@@ -195,7 +195,7 @@ namespace ModestTree.Mellevo.Explorer
             using var client = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
             using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
-            var totalBytes = response.Content.Headers.ContentLength.Value;
+            var totalBytes = response.Content.Headers.ContentLength ?? 0;
             _fileProgress.Value = 0f;
             _fileSize.Value = totalBytes;
 
@@ -233,7 +233,9 @@ namespace ModestTree.Mellevo.Explorer
                             else if (DateTime.UtcNow >= nextSampleTime)
                             {
                                 // Periodically calculate download speed and update the UI
-                                _fileProgress.Value = (float)Math.Round(((float)totalBytesRead / (float)(totalBytes) * 100), 2);
+                                _fileProgress.Value = totalBytes > 0
+                                    ? (float)Math.Round(((float)totalBytesRead / (float)(totalBytes) * 100), 2)
+                                    : 0f;
                                 CalculateDownloadSpeed(totalBytesLastSample, prevSampleTime);
                                 totalBytesLastSample = 0;
 
