@@ -555,6 +555,23 @@ namespace ModestTree.Mellevo.Explorer
                 return;
             }
 
+            try
+            {
+                await downloadTask;
+            }
+            catch (OperationCanceledException)
+            {
+                projectInfo.Result.Status = DownloadStatuses.Cancelled;
+                return;
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"Failed to download the project with ID '{projectInfo.Id}'.\nError: {ex}");
+                projectInfo.Result.Status = DownloadStatuses.Failed;
+                projectInfo.Result.Reason = DownloadFailures.Generic;
+                return;
+            }
+
             // Sync counts as successful only when the status is Succeeded. Partial language
             // failures still qualify.
             projectInfo.SyncSuccessful = projectInfo.Result.Status == DownloadStatuses.Succeeded;
@@ -1375,7 +1392,10 @@ namespace ModestTree.Mellevo.Explorer
             // name, that production will have a directory named after the production ID
             // so we get all first levels in the `Productions` folder, and remove the ones we know are in use,
             // without needing to keep track of the names of the new productions
-            var productionDirectories = Directory.GetDirectories(Path.Combine(projectInfo.ProjectPath, "Productions"));
+            var productionsPath = Path.Combine(projectInfo.ProjectPath, "Productions");
+            var productionDirectories = Directory.Exists(productionsPath)
+                ? Directory.GetDirectories(productionsPath)
+                : new string[0];
 
             // Check for stale files because language seletions may have changed
             var projectFiles = Directory.GetFiles(projectInfo.ProjectPath, "*.xml");
