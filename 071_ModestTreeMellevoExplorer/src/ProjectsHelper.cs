@@ -346,7 +346,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 // The top folder is only removed when every file and subfolder inside it went;
                 // otherwise it is left so the remaining files stay reachable.
-                if (DeleteFilesRecursive(projectPath))
+                if (Directory.Exists(projectPath) && DeleteFilesRecursive(projectPath))
                 {
                     _fileSystemAccess.DeleteDirectory(projectPath);
                 }
@@ -366,6 +366,11 @@ namespace ModestTree.Mellevo.Explorer
                     {
                         onlineModel.DownloadStatus.Value = ProjectModel.Status.None;
                     }
+                }
+
+                if (string.IsNullOrEmpty(projectToRemove.OnlineId))
+                {
+                    _localModels.Remove(projectPath);
                 }
 
                 if (recentProjects.Remove(projectToRemove))
