@@ -170,7 +170,8 @@ namespace ModestTree.Mellevo.Explorer
             }
 
             // With no validator, every result is accepted.
-            if (_validate?.Invoke(verificationValue) ?? true)
+            _resultValid = _validate?.Invoke(verificationValue) ?? true;
+            if (_resultValid)
             {
                 _resultStream.OnNext(verificationValue);
             }
