@@ -168,7 +168,7 @@ namespace ModestTree.Mellevo.Explorer
                 SetStatusText($"Encountered the following error: '{error}'.\nAttempt connecting to another server.", true);
             }
 
-            var connectivityToken = new CancellationTokenSource();
+            var connectivityToken = CancellationTokenSource.CreateLinkedTokenSource(token);
             var connectivityTask = CheckNetworkConnectivityAsync(connectivityToken.Token);
 
             // Both tasks are created before the loop, so each completes on the first press of its
@@ -177,10 +177,16 @@ namespace ModestTree.Mellevo.Explorer
             // Task.Yield until Continue is pressed.
             var serverUrlPanelTask = _continueStream.FirstAsync().ToTask();
             var proxyPanelTask = _proxyStream.FirstAsync().ToTask();
+            var cancelTask = Task.Delay(Timeout.Infinite, token);
 
             while (true)
             {
-                var completedTask = await Task.WhenAny(serverUrlPanelTask, proxyPanelTask);
+                var completedTask = await Task.WhenAny(serverUrlPanelTask, proxyPanelTask, cancelTask);
+                if (token.IsCancellationRequested)
+                {
+                    Hide();
+                    token.ThrowIfCancellationRequested();
+                }
                 if (completedTask == serverUrlPanelTask)
                 {
                     var hello = serverUrlPanelTask;
@@ -188,8 +194,8 @@ namespace ModestTree.Mellevo.Explorer
                     {
                         Hide();
 
-                        // Cancelled only on Continue. If the caller's token is cancelled, the wait
-                        // and the probe are not stopped.
+                        // Cancelled on Continue. The caller's token also stops the wait and, through
+                        // the linked source, the probe.
                         connectivityToken.Cancel();
 
                         ApiHelper.ApiUrl = _fullUrl;
