@@ -403,7 +403,7 @@ namespace ModestTree.Mellevo.Explorer
 					_sceneSettings.Proxy.Password = currentProxyPassword;
 					_sceneSettings.Proxy.DisableCertPinning = disableCertPinning;
 
-					SaveProxySettings();
+					_jsonWebServiceProxy.SaveProxyDetails(_sceneSettings.Proxy.Url, _sceneSettings.Proxy.Username, _sceneSettings.Proxy.Password, _sceneSettings.Proxy.DisableCertPinning);
 					_signalBus.Fire(new FrontendToastMessageSignal("Failed to Update Proxy Settings", result.ErrorMessage, ToastHandler.Types.Error));
 				}
 

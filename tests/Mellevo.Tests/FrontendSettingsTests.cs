@@ -102,14 +102,47 @@ namespace Mellevo.Tests
                 stop.Cancel();
                 view.Dispose();
                 FrontendTests.Stop();
-                if (savedBefore == null)
-                {
-                    File.Delete(savedSettings.FilePath);
-                }
-                else
-                {
-                    File.WriteAllText(savedSettings.FilePath, savedBefore);
-                }
+                Restore(savedSettings.FilePath, savedBefore);
+            }
+        }
+
+        [Fact]
+        public void AProxyThatFailsItsCheckIsNotLeftSaved()
+        {
+            using var servers = Servers.Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
+            var frontend = FrontendTests.StartFrontend(servers.ApiUrl);
+            var view = Views(frontend).Resolve<SettingsView.Factory>().Create(Screen("SettingsScreen"));
+            var savedSettings = frontend.Resolve<SavedSettingsHelper>();
+            var savedBefore = File.Exists(savedSettings.FilePath) ? File.ReadAllText(savedSettings.FilePath) : null;
+            var proxyBefore = frontend.Resolve<ProductSceneSettings>().Proxy.Url;
+            FrontendToastMessageSignal toast = null;
+            frontend.Resolve<SignalBus>().Subscribe<FrontendToastMessageSignal>(signal => toast = signal);
+            using var stop = new CancellationTokenSource();
+            // The portal is reached through a proxy, typed with a port that nothing listens on.
+            var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            closed.Start();
+            var port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+
+            try
+            {
+                var settings = frontend.Resolve<SettingsController>().StartSettings(stop.Token);
+                Until(() => view.Panel.Root.gameObject.activeInHierarchy, settings);
+                FrontendTests.Type(view.Panel.ServerUrlField, "http://portal.invalid/api/v1");
+                FrontendTests.Type(view.Panel.ProxyDomainField, "127.0.0.1");
+                FrontendTests.Type(view.Panel.ProxyPortField, port.ToString());
+                FrontendTests.Press(view.Panel.VerifyProxyButton);
+                Until(() => toast?.Title == "Failed to Update Proxy Settings", settings);
+
+                Assert.Equal("Failed to Update Proxy Settings", toast.Title);
+                Assert.Equal(proxyBefore, new SavedSettingsHelper(savedSettings.FilePath).GetSettings().Proxy.Url);
+            }
+            finally
+            {
+                stop.Cancel();
+                view.Dispose();
+                FrontendTests.Stop();
+                Restore(savedSettings.FilePath, savedBefore);
             }
         }
 
@@ -190,6 +223,19 @@ namespace Mellevo.Tests
             Event.current = new Event();
             events.SendMessage("OnGUI");
             input.Tick();
+        }
+
+        // Puts back the saved settings file as the test found it.
+        static void Restore(string path, string before)
+        {
+            if (before == null)
+            {
+                File.Delete(path);
+            }
+            else
+            {
+                File.WriteAllText(path, before);
+            }
         }
 
         static DiContainer Views(DiContainer frontend) => FrontendTests.Views(frontend);
