@@ -111,7 +111,7 @@ namespace ModestTree.Frontend
 
             // This toast is fired directly with type Failure, independent of the result's
             // ToastType.
-            _signalBus.Fire(new FrontendToastMessageSignal("Failed to Launch Multiplayer", result.Message,
+            _signalBus.Fire(new FrontendToastMessageSignal("Account Deletion", result.Message,
                 ToastHandler.Types.Failure));
 
             _resultStream.OnNext(result);
