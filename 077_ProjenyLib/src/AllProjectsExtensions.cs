@@ -40,7 +40,7 @@ namespace ProjenyLib
         {
             string projectsFolder = "[UnityProjectsDir]";
 
-            if (!pc.Vars.ContainsKey(projectsFolder))
+            if (!pc.Vars.ContainsKey("UnityProjectsDir"))
                 throw new ProjenyException(
                     "Could not find '" + projectsFolder + "' in PathVars.  Have you set up your " + ProjenyConstants.ProjectConfigFileName + " file?");
 
@@ -87,7 +87,7 @@ namespace ProjenyLib
             if (_cachedPackageNames != null)
                 return _cachedPackageNames;
 
-            _cachedPackageNames = new List<string>();
+            List<string> packageNames = new List<string>();
 
             IEnumerable<string> expandedPackageFolders = pc.Config.AllPackagesSettings.PackagesFolders.Select(x => pc.Vars.Expand(x));
 
@@ -95,10 +95,11 @@ namespace ProjenyLib
             {
                 foreach (string folderName in Directory.EnumerateDirectories(packageDir))
                 {
-                    _cachedPackageNames.Add(Path.GetFileName(folderName));
+                    packageNames.Add(Path.GetFileName(folderName));
                 }
             }
 
+            _cachedPackageNames = packageNames;
             return _cachedPackageNames;
         }
 

@@ -90,6 +90,27 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void ListAllProjectsNamesEachProjectOfItsFolder()
+        {
+            using var folder = new ProjenyFolder();
+            folder.Write("UnityProjects/Demo-custom.yaml", "Packages:\n  - App\n");
+            var lines = new List<string>();
+            System.EventHandler<Logger.WriteLineEventArgs> capture = (sender, args) => lines.Add(args.Message);
+            Logger.Shared.OnWriteLine += capture;
+            try
+            {
+                folder.OpenContext().ListAllProjects();
+            }
+            finally
+            {
+                Logger.Shared.OnWriteLine -= capture;
+            }
+
+            Assert.Contains(lines, x => x.Contains("Found 2 Projects:"));
+            Assert.Contains(lines, x => x.TrimEnd() == "    Demo");
+        }
+
+        [Fact]
         public void NuGetVersionsAndRangesParseAndMatch()
         {
             NuGetUnitTests.RunUnitTests();
