@@ -25,19 +25,10 @@ namespace ProjenyLib.BuildManager.Builders
 						$"{mkDocsExecutable}.\nPossible solution: Install {mkDocsExecutable} or add to PATH.");
 
 				var sourceDir = context.Vars.Expand($"[PlayerApiDir]");
-				var yamlFile = Path.Combine(sourceDir, "mkdocs.yml");
-				var yamlText = File.ReadAllText(yamlFile);
-				// Only the four mapped keys survive the round trip; mkdocs.yml is rewritten in
-				// place with just these fields.
-				var yamlObj = YamlSerializer.Deserialize<MkDocsConfig>(yamlText);
-				// Pointing site_dir at the bin folder makes mkdocs write the site into the build
-				// output.
-				yamlObj.SiteDir = context.GenericBinDir;
-				yamlText = YamlSerializer.Serialize(yamlObj);
-				File.WriteAllText(yamlFile, yamlText);
 
-				// Runs in sourceDir so mkdocs finds the rewritten mkdocs.yml there.
-				context.Sys.ExecuteAndWait($"{mkDocsExecutable} build", sourceDir);
+				// Runs in sourceDir so mkdocs finds mkdocs.yml there, left as it is; --site-dir
+				// makes mkdocs write the site into the build output.
+				context.Sys.ExecuteAndWait($"{mkDocsExecutable} build --site-dir \"{context.GenericBinDir}\"", sourceDir);
 			}
 		}
 
