@@ -55,6 +55,8 @@ namespace ProjenyLib.FlashProjects
                 }
                 else
                 {
+                    string packagesSourcePath = string.IsNullOrEmpty(copyUnityPackages) ? null : ResolveSourcePath(context, copyUnityPackages);
+
                     // Handle CopyUnityProjectSettings or ProjectSettings folder
                     if (!string.IsNullOrEmpty(copyUnityProjectSettings))
                     {
@@ -62,13 +64,17 @@ namespace ProjenyLib.FlashProjects
                         // before any config file exists.
                         string sourcePath = ResolveSourcePath(context, copyUnityProjectSettings);
                         string outputPath = ProjenyConstants.GetProjectUnityProjectSettingsPath();
+                        if (packagesSourcePath != null)
+                        {
+                            ValidateSpecialUnityPackage(context, packagesSourcePath, ProjenyConstants.GetProjectUnityPackagesPath(), FolderTypes.UnityPackages);
+                        }
                         CopySpecialUnityPackage(context, sourcePath, outputPath, FolderTypes.ProjectSettings);
                     }
 
                     // Handle CopyUnityPackages or UnityPackages folder
                     if (!string.IsNullOrEmpty(copyUnityPackages))
                     {
-                        string sourcePath = ResolveSourcePath(context, copyUnityPackages);
+                        string sourcePath = packagesSourcePath;
                         string outputPath = ProjenyConstants.GetProjectUnityPackagesPath();
                         CopySpecialUnityPackage(context, sourcePath, outputPath, FolderTypes.UnityPackages);
                     }
@@ -134,6 +140,19 @@ namespace ProjenyLib.FlashProjects
             }
             context.Sys.CopyDirectory(sourcePath, outputPath);
             context.Log.Info(string.Format("Copied {0} from '{1}'.", folderType, sourcePath));
+        }
+
+        private static void ValidateSpecialUnityPackage(IProjectContext context, string sourcePath, string outputPath, FolderTypes folderType)
+        {
+            string problemStr = string.Format("Cannot copy {0}", folderType);
+            if (!context.Sys.DirectoryExists(sourcePath))
+            {
+                throw new ProjenyException(problemStr + ": Source directory not found at '" + sourcePath + "'");
+            }
+            if (context.Sys.DirectoryExists(outputPath))
+            {
+                throw new ProjenyException(problemStr + ": Output directory already exists at '" + outputPath + "'");
+            }
         }
 
     }
