@@ -65,6 +65,20 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void DeleteProjectRemovesItsFolderAndSettings()
+        {
+            using var folder = new ProjenyFolder();
+            folder.Write("UnityProjects/Demo/Notes.txt", "kept with the project\n");
+
+            var project = new ProjectContext(folder.OpenContext(), "Demo", Platforms.Windows);
+            project.DeleteProject();
+
+            Assert.False(Directory.Exists(folder.PathOf("UnityProjects/Demo")));
+            Assert.False(File.Exists(folder.PathOf("UnityProjects/Demo.yaml")));
+            Assert.True(File.Exists(folder.PathOf("Packages/App/App.cs")));
+        }
+
+        [Fact]
         public void UpdateCustomSolutionWritesTheSolutionAndAProjectPerPackage()
         {
             using var folder = new ProjenyFolder();

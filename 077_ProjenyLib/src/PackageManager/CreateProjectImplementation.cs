@@ -115,9 +115,9 @@ namespace ProjenyLib.PackageManager
 
                 // Project settings doesn't necessarily live inside of our normal project root
                 const string varName = "[ProjectRoot]";
-                // The directory check is given the literal variable name, not the expanded path,
-                // so the folder is deleted only when a directory with that literal name exists.
-                if (context.Vars.ContainsKey(varName) && context.Sys.DirectoryExists(varName))
+                // The variable is looked up by its name without brackets; the directory check
+                // expands it, so the folder is deleted only when it exists on disk.
+                if (context.Vars.ContainsKey("ProjectRoot") && context.Sys.DirectoryExists(varName))
                 {
                     var dir = context.Vars.ExpandPath(varName);
                     context.Sys.DeleteDirectory(dir);
