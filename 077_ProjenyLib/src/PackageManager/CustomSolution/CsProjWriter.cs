@@ -358,7 +358,7 @@ namespace ProjenyLib.PackageManager.CustomSolution
 			var commandList = new List<string>();
 			foreach (var pbElem in postBuildElems)
 			{
-				commandList.Add(pbElem.Value);
+				commandList.Add(new XText(pbElem.Value).ToString());
 
 				var parentElem = pbElem.Parent;
 				pbElem.Remove();
