@@ -456,8 +456,11 @@ namespace ProjenyLib.PackageManager.CustomSolution
 
             foreach (var name in customProject.PackageSchema.ExplicitDependencies)
             {
-                // Throws if an explicit dependency has no project of its own in the map.
-                allRefs.AddRange(this.IncludeRefsFromProject(_projectMap[name].PackageSchema));
+                // Skips an explicit dependency that has no project of its own in the map.
+                if (_projectMap.TryGetValue(name, out VsProjectInfo depProject))
+                {
+                    allRefs.AddRange(this.IncludeRefsFromProject(depProject.PackageSchema));
+                }
             }
 
             return allRefs;
