@@ -596,11 +596,12 @@ namespace ProjenyLib
             {
                 foreach (var subDepName in packageInfo.GroupedDependencies)
                 {
-                    // Add runs before the recursive call, but nothing here skips names that were
-                    // already collected. Termination therefore relies on group chains not looping
-                    // back.
-                    collected.Add(subDepName);
-                    CollectGroupDependenciesRecursively(packageMap, subDepName, collected);
+                    // Add runs before the recursive call, and names that were already collected
+                    // are not followed again, so group chains that loop back still terminate.
+                    if (collected.Add(subDepName))
+                    {
+                        CollectGroupDependenciesRecursively(packageMap, subDepName, collected);
+                    }
                 }
             }
         }
