@@ -114,9 +114,9 @@ namespace ProjenyLib.Util
             // Otherwise if both are candidates then we compare alphabetically
             if (aIsCandidate && bIsCandidate)
             {
-                // The arguments are swapped, so suffixes sort in reverse order, ignoring case:
-                // "-alpha" compares greater than "-beta".
-                return string.Compare(versionB._suffix, versionA._suffix, System.StringComparison.InvariantCultureIgnoreCase);
+                // Suffixes sort in alphabetical order, ignoring case:
+                // "-alpha" compares less than "-beta".
+                return string.Compare(versionA._suffix, versionB._suffix, System.StringComparison.InvariantCultureIgnoreCase);
             }
 
             // Otherwise they are equal
