@@ -115,10 +115,9 @@ namespace ProjenyLib.Util
             get
             {
                 // Output is only buffered when ReturnOutput is set. The buffer is created on the
-                // first non-empty line, so a command that prints nothing fails this check.
+                // first non-empty line, so a command that prints nothing gives an empty string.
                 Assert.That(_options.ReturnOutput);
-                Assert.That(_outputStr != null);
-                return _outputStr.ToString();
+                return _outputStr == null ? String.Empty : _outputStr.ToString();
             }
         }
 
@@ -139,10 +138,21 @@ namespace ProjenyLib.Util
 
                 if (_options.TimeoutInSeconds > 0)
                 {
-                    // The timeout only bounds this first wait. The loop below still waits until
-                    // exit. Example: 2.5 s gives 2500 ms.
+                    // A process still running when the timeout ends is killed with the commands
+                    // it started, so the loop and the wait below end. Example: 2.5 s gives 2500 ms.
                     var timeoutMilliseconds = (int)Math.Truncate(_options.TimeoutInSeconds * 1000);
-                    _process.WaitForExit(timeoutMilliseconds);
+                    if (!_process.WaitForExit(timeoutMilliseconds))
+                    {
+                        _logger.Error(string.Format("Process timed out: CommandLine={0}", _commandLine));
+                        try
+                        {
+                            _process.Kill(true);
+                        }
+                        catch (InvalidOperationException)
+                        {
+                            // The process exited on its own just after the timeout.
+                        }
+                    }
                 }
 
                 // Polls every 250 ms so the external log keeps being read while the process runs.
