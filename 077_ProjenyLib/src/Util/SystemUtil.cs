@@ -613,6 +613,13 @@ namespace ProjenyLib.Util
 
                 foreach (var subDir in Directory.EnumerateDirectories(path).ToList())
                 {
+                    // Remove only the link itself, never the folder it points at.
+                    if (IsJunction(subDir))
+                    {
+                        DeleteJunction(subDir);
+                        continue;
+                    }
+
                     DeleteRecursive(subDir, true, wait);
                 }
             }
