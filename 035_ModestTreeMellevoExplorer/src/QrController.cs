@@ -144,7 +144,8 @@ namespace ModestTree.Mellevo.Explorer
 			}
 
 			// With no validator set, every result is accepted.
-			if(_validate?.Invoke(result) ?? true)
+			_resultValid = _validate?.Invoke(result) ?? true;
+			if(_resultValid)
 			{
 				_resultStream.OnNext(result);
 			}
