@@ -108,8 +108,8 @@ namespace ModestTree.Mellevo.Explorer
             UpdateApiUrlFields();
 
             var checkConnectivityTask = CheckNetworkConnectivityAsync(linkedToken.Token);
-            var continueTask = _continueStream.First().ToTask();
-            var proxyTask = _proxyStream.First().ToTask();
+            var continueTask = _continueStream.First().ToTask(token);
+            var proxyTask = _proxyStream.First().ToTask(token);
             Task waitTask;
 
             if (_sceneSettings.Server.AutoConnect
