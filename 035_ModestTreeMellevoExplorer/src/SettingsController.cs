@@ -418,7 +418,7 @@ namespace ModestTree.Mellevo.Explorer
                     _sceneSettings.Proxy.Url = currentProxyUrl;
                     _sceneSettings.Proxy.Username = currentProxyUsername;
                     _sceneSettings.Proxy.Password = currentProxyPassword;
-                    SaveProxySettings();
+                    _jsonWebServiceProxy.SaveProxyDetails(_sceneSettings.Proxy.Url, _sceneSettings.Proxy.Username, _sceneSettings.Proxy.Password);
                     SetStatusText(serverInfoResult.ErrorMessage, true);
                 }
 
