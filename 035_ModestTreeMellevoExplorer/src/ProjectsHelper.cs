@@ -380,6 +380,11 @@ namespace ModestTree.Mellevo.Explorer
                     }
                 }
 
+                if (string.IsNullOrEmpty(recentProject.OnlineId))
+                {
+                    _localModels.Remove(projectPath);
+                }
+
                 if (recentProjectItems.Remove(recentProject))
                 {
                     _recentProjectsHelper.Save(recentProjectItems);
