@@ -78,6 +78,7 @@ namespace ModestTree.Mellevo.Explorer
 			if (_activeShape != null)
 			{
 				_drawManager.AbortShape(_activeShape);
+				_controllerHandler.RightNearFarInteractor.enabled = true;
 			}
 			_activeShape = null;
 		}
@@ -107,6 +108,10 @@ namespace ModestTree.Mellevo.Explorer
 		}
 		private void OnShapesCleared()
 		{
+			if (_activeShape != null)
+			{
+				_controllerHandler.RightNearFarInteractor.enabled = true;
+			}
 			_activeShape = null;
 		}
 		private void OnFreeDrawChanged(bool newValue)
@@ -119,7 +124,7 @@ namespace ModestTree.Mellevo.Explorer
 		}
 		private void OnControllerTriggerPressed(bool newValue)
 		{
-			if (_freeDrawActive && _enabled)
+			if ((_freeDrawActive && _enabled) || !newValue)
 			{
 				if (newValue)
 				{
@@ -135,7 +140,7 @@ namespace ModestTree.Mellevo.Explorer
 						{
 							case DrawMode.AddPointsWhilePressed:
 								// The ray interactor is turned off while drawing and turned back
-								// on only in EndEditShape.
+								// on when the shape ends, is aborted or is cleared.
 								_controllerHandler.RightNearFarInteractor.enabled = false;
 								_activeShape = _drawManager.BeginFreeShape(pos1);
 								_activeShape.AddPoint(pos1);
