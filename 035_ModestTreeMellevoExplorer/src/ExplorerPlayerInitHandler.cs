@@ -241,6 +241,7 @@ namespace ModestTree.Mellevo.Explorer
         /// </summary>
         public async Task CleanupPlayer()
         {
+            _isLoaded.Value = false;
             _teakExecutionManager.ClearState();
             await _asyncProcessor.ProcessAsync(
                 () => !_teakExecutionManager.IsExecuting);
