@@ -186,7 +186,7 @@ namespace ModestTree.Pipeline
                     .ScanSelf(log, cancel, this);
                 return true;
             }
-            catch (TaskCanceledException e)
+            catch (OperationCanceledException e)
             {
                 Log.ErrorException(e);
                 log.Error("task cancelled by user");
@@ -270,7 +270,7 @@ namespace ModestTree.Pipeline
                     .ImportSelf(activeLog, cancel, this);
                 return true;
             }
-            catch (TaskCanceledException e)
+            catch (OperationCanceledException e)
             {
                 Log.ErrorException(e);
                 activeLog.Error("task cancelled by user");
