@@ -167,7 +167,7 @@ namespace ModestTree.Pipeline
 				return await _command.CommandValidate(
 					log, cancel, this);
 			}
-			catch (TaskCanceledException e)
+			catch (OperationCanceledException e)
 			{
 				Log.ErrorException(e);
 
@@ -228,7 +228,7 @@ namespace ModestTree.Pipeline
 
 					return result;
 				}
-				catch (TaskCanceledException)
+				catch (OperationCanceledException)
 				{
 					activeLog.Error("task cancelled by user");
 					throw;
