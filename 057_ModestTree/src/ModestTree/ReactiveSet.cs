@@ -151,15 +151,22 @@ namespace ModestTree
 
         public void AddRange(IEnumerable<T> items)
         {
+            var anyAdded = false;
             foreach (var item in items)
             {
-                // Items already present still produce an add event, and the change event fires
-                // once even for an empty sequence.
-                _set.Add(item);
-                _addedStream.OnNext(item);
+                // Items already present produce no add event, and the change event fires once
+                // only if something was added.
+                if (_set.Add(item))
+                {
+                    _addedStream.OnNext(item);
+                    anyAdded = true;
+                }
             }
 
-            _changedStream.OnNext(this);
+            if (anyAdded)
+            {
+                _changedStream.OnNext(this);
+            }
         }
 
         public virtual IEnumerator<T> GetEnumerator()
