@@ -471,7 +471,7 @@ namespace ModestTree.Mellevo
             // Only the first extension is passed to the native dialog, so the array must hold at
             // least one entry.
             var fileHandle = await _fileBrowser.SaveFile(title, defaultName, extensions[0]);
-            if (fileHandle.Path == null)
+            if (String.IsNullOrEmpty(fileHandle.Path))
                 return null;
 
             var path = fileHandle.Path;
