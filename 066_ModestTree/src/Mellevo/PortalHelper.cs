@@ -862,8 +862,9 @@ namespace ModestTree.Mellevo
                 }
                 else
                 {
-                    Log.Error("Unhandled HttpRequestException error type {0}: {1}", ex.InnerException.GetType(), ex.InnerException.Message);
-                    throw new PortalHelperApiCallRunnerException("Network error: {0}".Fmt(ex.InnerException.Message), ex);
+                    var inner = ex.InnerException ?? ex;
+                    Log.Error("Unhandled HttpRequestException error type {0}: {1}", inner.GetType(), inner.Message);
+                    throw new PortalHelperApiCallRunnerException("Network error: {0}".Fmt(inner.Message), ex);
                 }
             }
             catch (UriFormatException ex)
