@@ -532,7 +532,7 @@ namespace ModestTree.Mellevo
                 // stay 0.
                 requestInfo.CurrentProgress = requestInfo.FileSize;
 
-                if (webOp.webRequest.isNetworkError)
+                if (webOp.webRequest.isNetworkError || webOp.webRequest.isHttpError)
                 {
                     requestInfo.StatusMessage =
                         $"Request finished Successfully, but the server sent an error. Status Code: '{webOp.webRequest.responseCode}' Error: '{webOp.webRequest.error}'";
