@@ -134,12 +134,11 @@ namespace ModestTree.Mellevo.Explorer
             float signedAngleExceptX = Vector3.SignedAngle(
                 Vector3.forward, end, Vector3.up);
 
-            // The scale is larger for a longer pointer drag and gets smaller as the stored segment
-            // nears length 2.
-            var adjustScale = (2f - bindingDist) * mouseDist;
+            // The scale is the pointer length divided by the stored segment length.
             // A zero-length stored segment makes this a division by zero.
-            _model.Position.Value = mouseCenter + bindingCenter * (mouseDist/ bindingDist);
+            var adjustScale = mouseDist / bindingDist;
             _model.Rotation.Value = Quaternion.LookRotation(mouseDir, up) * Quaternion.Euler(0, signedAngleExceptX, 0);
+            _model.Position.Value = mouseCenter - _model.Rotation.Value * (bindingCenter * adjustScale);
             _model.Scale.Value = new Vector3(adjustScale, adjustScale, adjustScale);
         }
 
