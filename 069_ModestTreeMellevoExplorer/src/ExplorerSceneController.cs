@@ -493,8 +493,9 @@ namespace ModestTree.Mellevo.Explorer
 
             if (!firstSuccess)
             {
-                Assert.That(previousMode != desiredMode);
-                await SetModeInternalAsync(previousMode);
+                var fallbackMode = previousMode != desiredMode ? previousMode : SceneManager.SceneMode.Normal;
+                Assert.That(fallbackMode != desiredMode);
+                await SetModeInternalAsync(fallbackMode);
             }
         }
 
