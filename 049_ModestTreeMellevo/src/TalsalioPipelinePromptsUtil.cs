@@ -455,9 +455,8 @@ namespace ModestTree.Mellevo
             string title, string initialDir, string defaultName)
         {
             var path = await _fileBrowser.OpenFolder(title, null);
-            // Only null is treated as a dismissed dialog here, unlike the open variant, which also
-            // treats an empty path as dismissed.
-            if (path == null)
+            // An empty or null path means the folder dialog was dismissed, as in the open variant.
+            if (String.IsNullOrEmpty(path))
                 return null;
 
             var topmostDir = Path.GetDirectoryName(path);
@@ -472,7 +471,7 @@ namespace ModestTree.Mellevo
             // Only the first extension is passed to the native dialog, so the array must hold at
             // least one entry.
             var fileHandle = await _fileBrowser.SaveFile(title, defaultName, extensions[0]);
-            if (fileHandle.Path == null)
+            if (String.IsNullOrEmpty(fileHandle.Path))
                 return null;
 
             var path = fileHandle.Path;

@@ -65,6 +65,20 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void DeleteProjectRemovesItsFolderAndSettings()
+        {
+            using var folder = new ProjenyFolder();
+            folder.Write("UnityProjects/Demo/Notes.txt", "kept with the project\n");
+
+            var project = new ProjectContext(folder.OpenContext(), "Demo", Platforms.Windows);
+            project.DeleteProject();
+
+            Assert.False(Directory.Exists(folder.PathOf("UnityProjects/Demo")));
+            Assert.False(File.Exists(folder.PathOf("UnityProjects/Demo.yaml")));
+            Assert.True(File.Exists(folder.PathOf("Packages/App/App.cs")));
+        }
+
+        [Fact]
         public void UpdateCustomSolutionWritesTheSolutionAndAProjectPerPackage()
         {
             using var folder = new ProjenyFolder();
@@ -87,6 +101,27 @@ namespace Mellevo.Tests
             Assert.Contains("<AssemblyName>App</AssemblyName>", appProject);
             Assert.Matches("<ProjectReference Include=\"[^\"]*Core\\.csproj\"", appProject);
             Assert.DoesNotContain("ProjectReference", File.ReadAllText(folder.PathOf("Packages/Core/Core.csproj")));
+        }
+
+        [Fact]
+        public void ListAllProjectsNamesEachProjectOfItsFolder()
+        {
+            using var folder = new ProjenyFolder();
+            folder.Write("UnityProjects/Demo-custom.yaml", "Packages:\n  - App\n");
+            var lines = new List<string>();
+            System.EventHandler<Logger.WriteLineEventArgs> capture = (sender, args) => lines.Add(args.Message);
+            Logger.Shared.OnWriteLine += capture;
+            try
+            {
+                folder.OpenContext().ListAllProjects();
+            }
+            finally
+            {
+                Logger.Shared.OnWriteLine -= capture;
+            }
+
+            Assert.Contains(lines, x => x.Contains("Found 2 Projects:"));
+            Assert.Contains(lines, x => x.TrimEnd() == "    Demo");
         }
 
         [Fact]

@@ -141,23 +141,32 @@ namespace ModestTree
 
         public void Add(T item)
         {
-            // The add event fires even if the item was already in the set and nothing changed.
-            _set.Add(item);
-            _addedStream.OnNext(item);
-            _changedStream.OnNext(this);
+            // The add event fires only if the item was not already in the set.
+            if (_set.Add(item))
+            {
+                _addedStream.OnNext(item);
+                _changedStream.OnNext(this);
+            }
         }
 
         public void AddRange(IEnumerable<T> items)
         {
+            var anyAdded = false;
             foreach (var item in items)
             {
-                // Items already present still produce an add event, and the change event fires
-                // once even for an empty sequence.
-                _set.Add(item);
-                _addedStream.OnNext(item);
+                // Items already present produce no add event, and the change event fires once
+                // only if something was added.
+                if (_set.Add(item))
+                {
+                    _addedStream.OnNext(item);
+                    anyAdded = true;
+                }
             }
 
-            _changedStream.OnNext(this);
+            if (anyAdded)
+            {
+                _changedStream.OnNext(this);
+            }
         }
 
         public virtual IEnumerator<T> GetEnumerator()

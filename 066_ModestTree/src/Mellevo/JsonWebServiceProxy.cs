@@ -239,7 +239,7 @@ namespace ModestTree.Mellevo
             else if (requestDesc.Method == RequestMethods.Put)
             {
                 var wwwForm = FillPostBodyWwwForm(requestDesc, formOverParam);
-                unityWebRequest = UnityWebRequest.Put(url, wwwForm.data);
+                unityWebRequest = UnityWebRequest.Put(url, wwwForm?.data);
 
                 if (requestDesc.Files.Count == 0 && !formOverParam)
                 {
@@ -532,7 +532,7 @@ namespace ModestTree.Mellevo
                 // stay 0.
                 requestInfo.CurrentProgress = requestInfo.FileSize;
 
-                if (webOp.webRequest.isNetworkError)
+                if (webOp.webRequest.isNetworkError || webOp.webRequest.isHttpError)
                 {
                     requestInfo.StatusMessage =
                         $"Request finished Successfully, but the server sent an error. Status Code: '{webOp.webRequest.responseCode}' Error: '{webOp.webRequest.error}'";
