@@ -273,7 +273,7 @@ namespace ModestTree.Mellevo
             // In a browser the local file may be absent, so it is downloaded instead.
             if (UnityPlatformHelper.IsWebGL && !await _fileSystemAccess.FileExists(oldFileManifestPath))
             {
-                return await LoadRemote<FileManifest>(dirPath);
+                return await LoadRemote<FileManifest>(UrlUtil.Combine(dirPath, OldFileManifestFileName));
             }
 
             return await LoadLocal<FileManifest>(oldFileManifestPath);
@@ -339,20 +339,18 @@ namespace ModestTree.Mellevo
             // fetches filemanifest.xml under dirPath, whichever language file was chosen above.
             if (UnityPlatformHelper.IsWebGL && !await _fileSystemAccess.FileExists(fullFileManifestPath))
             {
-                return await LoadRemote<FileManifest>(dirPath);
+                return await LoadRemote<FileManifest>(UrlUtil.Combine(dirPath, OldFileManifestFileName));
             }
 
             return await LoadLocal<FileManifest>(fullFileManifestPath);
         }
 
-        async Task<T> LoadRemote<T>(string path)
+        async Task<T> LoadRemote<T>(string fullPath)
             where T : new()
         {
             // Returns default(T), which is null for these classes, when the download or
             // deserialization fails. The error is logged rather than thrown.
             T manifest = default(T);
-
-            var fullPath = UrlUtil.Combine(path, OldFileManifestFileName);
 
             try
             {
@@ -367,26 +365,6 @@ namespace ModestTree.Mellevo
             }
 
             return manifest;
-        }
-
-        async Task<T> LoadRemoteFile<T>(string fullPath)
-            where T : new()
-        {
-            T result = default(T);
-
-            try
-            {
-                var xml = await _fileDownloadHelper.LoadTextFromFile(fullPath);
-
-                result = _serializationManager.DeserializeFromXml<T>(xml);
-                Assert.That(result != null);
-            }
-            catch (Exception e)
-            {
-                Log.Error("Unable to deserialize the file at '" + fullPath + "' - " + e.Message);
-            }
-
-            return result;
         }
 
         async Task<T> LoadLocal<T>(string fullPath)
@@ -423,7 +401,7 @@ namespace ModestTree.Mellevo
             ProductionHashes productionHashes;
             if (UnityPlatformHelper.IsWebGL && !await _fileSystemAccess.FileExists(fullPath))
             {
-                productionHashes = await LoadRemoteFile<ProductionHashes>(fullPath);
+                productionHashes = await LoadRemote<ProductionHashes>(fullPath);
             }
             else
             {
