@@ -605,10 +605,9 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
             if (_animating)
             {
                 // Pending changes are flushed first. The parent-relative pose is mapped through
-                // the inverse of the view's global-to-local matrix before being sent as a world
-                // pose.
+                // the view's local-to-global matrix before being sent as a world pose.
                 _teakScene.SubmitChange();
-                var matToGlobal = _sceneObjectView.GetGlobalToLocalMatrix().inverse;
+                var matToGlobal = _sceneObjectView.GetLocalToGlobalMatrix();
 
                 _sceneObjectTransformSyncManager.UpdateSceneObjectMove(
                     SceneId, matToGlobal.MultiplyPoint(position), matToGlobal.rotation * rotation);
