@@ -26,8 +26,6 @@ namespace ModestTree.Mellevo.Explorer
         /// over this list, so a view that was never unregistered still gets updates.
         /// </summary>
         private readonly List<AccountRegistrationView> _activeViews = new List<AccountRegistrationView>();
-        private readonly Dictionary<AccountRegistrationView, CompositeDisposable> _viewButtonSubscriptions =
-            new Dictionary<AccountRegistrationView, CompositeDisposable>();
         /// <summary>
         /// Emits null when the user backs out and the registered email after a successful
         /// registration.
@@ -56,15 +54,12 @@ namespace ModestTree.Mellevo.Explorer
         public void RegisterView(AccountRegistrationView view)
         {
             _activeViews.Add(view);
-            // Button subscriptions are tied to the controller's lifetime and are also dropped when
-            // the view is unregistered, while the field subscriptions below are tied to the view.
-            var buttonSubscriptions = new CompositeDisposable();
-            buttonSubscriptions.AddTo(this);
-            _viewButtonSubscriptions[view] = buttonSubscriptions;
-            view.Panel.RegisterButton.Events.ControlPress.Subscribe(OnRegisterButtonPressed).AddTo(buttonSubscriptions);
-            view.Panel.ReturnButton.Events.ControlPress.Subscribe(OnReturnButtonPressed).AddTo(buttonSubscriptions);
-            view.Panel.ShowPasswordButton.Events.ControlPress.Subscribe(OnShowPasswordPressed).AddTo(buttonSubscriptions);
-            view.Panel.PrivacyPolicyButton.Events.ControlPress.Subscribe(OnPrivacyPolicyPressed).AddTo(buttonSubscriptions);
+            // Button subscriptions are tied to the view, as the field subscriptions below are, so
+            // they end when the view is disposed.
+            view.Panel.RegisterButton.Events.ControlPress.Subscribe(OnRegisterButtonPressed).AddTo(view);
+            view.Panel.ReturnButton.Events.ControlPress.Subscribe(OnReturnButtonPressed).AddTo(view);
+            view.Panel.ShowPasswordButton.Events.ControlPress.Subscribe(OnShowPasswordPressed).AddTo(view);
+            view.Panel.PrivacyPolicyButton.Events.ControlPress.Subscribe(OnPrivacyPolicyPressed).AddTo(view);
 
             view.FullNameField.InputField.Events.FocusGained.Subscribe(OnFullNameFocusGained).AddTo(view);
             view.EmailField.InputField.Events.FocusGained.Subscribe(OnEmailFocusGained).AddTo(view);
@@ -96,12 +91,6 @@ namespace ModestTree.Mellevo.Explorer
         public void UnregisterView(AccountRegistrationView view)
         {
             _activeViews.Remove(view);
-            CompositeDisposable buttonSubscriptions;
-            if (_viewButtonSubscriptions.TryGetValue(view, out buttonSubscriptions))
-            {
-                buttonSubscriptions.Dispose();
-                _viewButtonSubscriptions.Remove(view);
-            }
         }
 
         /// <summary>
