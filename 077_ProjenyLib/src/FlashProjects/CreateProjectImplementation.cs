@@ -128,16 +128,7 @@ namespace ProjenyLib.FlashProjects
 
         private static void CopySpecialUnityPackage(IProjectContext context, string sourcePath, string outputPath, FolderTypes folderType)
         {
-            string problemStr = string.Format("Cannot copy {0}", folderType);
-            if (!context.Sys.DirectoryExists(sourcePath))
-            {
-                throw new ProjenyException(problemStr + ": Source directory not found at '" + sourcePath + "'");
-            }
-            // An existing output folder is never merged into or overwritten.
-            if (context.Sys.DirectoryExists(outputPath))
-            {
-                throw new ProjenyException(problemStr + ": Output directory already exists at '" + outputPath + "'");
-            }
+            ValidateSpecialUnityPackage(context, sourcePath, outputPath, folderType);
             context.Sys.CopyDirectory(sourcePath, outputPath);
             context.Log.Info(string.Format("Copied {0} from '{1}'.", folderType, sourcePath));
         }
@@ -149,6 +140,7 @@ namespace ProjenyLib.FlashProjects
             {
                 throw new ProjenyException(problemStr + ": Source directory not found at '" + sourcePath + "'");
             }
+            // An existing output folder is never merged into or overwritten.
             if (context.Sys.DirectoryExists(outputPath))
             {
                 throw new ProjenyException(problemStr + ": Output directory already exists at '" + outputPath + "'");
