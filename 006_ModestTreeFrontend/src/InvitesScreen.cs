@@ -261,14 +261,14 @@ namespace ModestTree.Frontend
 			{
 				// A room the server returns again is not rebuilt, so its model and running timer
 				// survive the refresh. It is fetched again only to update its existing model.
-				if (hostedRoomsSet.Contains(room.Id)) { hostedRoomsSet.Remove(room.Id); roomsAddedToHostedList.Add(room); } //rooms with that Id have already been added and do not need to be added twice.
-				else { roomsAddedToHostedList.Add(room); } // new reference -> add it
+				hostedRoomsSet.Remove(room.Id);
+				roomsAddedToHostedList.Add(room);
 			}
 
 			foreach (var room in InvitesRooms)
 			{
-				if (invitedRoomsSet.Contains(room.Id)) { invitedRoomsSet.Remove(room.Id); roomsAddedToInvitedList.Add(room); }
-				else { roomsAddedToInvitedList.Add(room); }
+				invitedRoomsSet.Remove(room.Id);
+				roomsAddedToInvitedList.Add(room);
 			}
 
 			// Removal runs before the adds so that stale rows and their timers are disposed even
