@@ -74,9 +74,10 @@ namespace ModestTree.Dalrelor
             {
                 args.Use();
 
-                // The delay restarts only when the tooltip is fully hidden. Moving between tooltip
-                // controls while it is visible switches the text with no new delay.
-                if (((Color32)new Color(0, 0, 0, _tooltipModel.Alpha)).a == 0)
+                // The delay restarts only when the tooltip is fully hidden: its fading alpha, drawn
+                // in 255 steps, rounds to 0. Moving between tooltip controls while it is visible
+                // switches the text with no new delay.
+                if (Mathf.RoundToInt(_tooltipModel.Alpha * 255) == 0)
                 {
                     _delayStartTime = Time.realtimeSinceStartup;
                 }
