@@ -301,8 +301,6 @@ namespace ModestTree.Frontend
 
         async Task FadeToInternal()
         {
-            var statusTextColor = _view.StatusText.color;
-            var statusPanelColor = _view.StatusButtonPanel.targetGraphic.color;
             // The loop reads _startTime, _endTime and _targetAlpha on every frame, so a FadeTo
             // call made while this task is running restarts the 0.2 s window in place instead of
             // starting a second task.
@@ -320,30 +318,29 @@ namespace ModestTree.Frontend
                 // Each frame the current colour is read again and only its alpha is written, so a
                 // colour change made by SetStatusText during the fade, such as switching to the
                 // error colour, is kept.
-                statusTextColor = _view.StatusText.color;
-                statusTextColor.a = alpha;
-                _view.StatusText.color = statusTextColor;
-
-                statusPanelColor = _view.StatusButtonPanel.targetGraphic.color;
-                statusPanelColor.a = alpha;
-                _view.StatusButtonPanel.targetGraphic.color = statusPanelColor;
+                SetStatusAlpha(alpha);
 
                 // Waits a single frame so that each step of the fade is drawn. The loop ends once
                 // DateTime.Now reaches _endTime.
                 await Awaiters.NextFrame;
             }
 
-            statusTextColor = _view.StatusText.color;
-            statusTextColor.a = 1 - _targetAlpha;
-            _view.StatusText.color = statusTextColor;
-
-            statusPanelColor = _view.StatusButtonPanel.targetGraphic.color;
-            statusPanelColor.a = 1 - _targetAlpha;
-            _view.StatusButtonPanel.targetGraphic.color = statusPanelColor;
+            SetStatusAlpha(1 - _targetAlpha);
 
             // Cleared only after the loop ends, so FadeTo starts a new task only when none is
             // running.
             _fadeTask = null;
+        }
+
+        void SetStatusAlpha(float alpha)
+        {
+            var statusTextColor = _view.StatusText.color;
+            statusTextColor.a = alpha;
+            _view.StatusText.color = statusTextColor;
+
+            var statusPanelColor = _view.StatusButtonPanel.targetGraphic.color;
+            statusPanelColor.a = alpha;
+            _view.StatusButtonPanel.targetGraphic.color = statusPanelColor;
         }
 
         void FadeTo(float targetAlpha)
