@@ -174,51 +174,16 @@ namespace Mellevo.Tests
         }
 
         [Fact]
-        public void AScriptErrorIsReportedWithTheLineOfItsSource()
+        public void AScriptErrorIsReportedWithTheLineOfItsSourceAndStopsTheProgramBeforeTheNextScriptRuns()
         {
             // What the compiler writes for line 3 of Door.teak, "return dor.Open();", when "dor"
-            // names nothing: the error stands in the code and is raised where it runs.
+            // names nothing: the error stands in the code and is raised where it runs. A second
+            // script, Close, is started after it.
             var source = new TeakFileSource(Guid.NewGuid(), "Door.teak", 3, 12, 3, 15);
             var open = Method("Open", 0, 0, new BlockSyntax(new TeakSyntax[]
             {
                 new SourceSyntax(source, new ReturnSyntax(new InvalidSyntax(null, "the name 'dor' does not exist"), null)),
             }));
-            var intType = new SymbolData
-            {
-                Assembly = "Lesson", RuntimeLabel = "int", Name = "int", SystemName = "System.Int32",
-                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
-            };
-            var assembly = new TeakAssembly("Lesson");
-            foreach (var symbol in new[] { intType, open })
-            {
-                assembly.AddSymbolData(symbol);
-                assembly.RegisterSymbolData(symbol);
-            }
-            assembly.AddGlobalReference("Open");
-            assembly.FinalizeAssembly();
-            var runtime = new TeakRuntime(assembly);
-            Assert.True(runtime.TryLookupGlobalMethodByName("Open", out var method));
-
-            var threads = new TeakThreadManager();
-            threads.LoadProgram(runtime);
-            TeakFork reported = null;
-            threads.UncaughtExceptionStream.Subscribe(fork => reported = fork);
-            threads.StartProgram(true);
-            threads.StartRootFork(new TeakDelegate(null, method, method.GetRuntimeSyntax(runtime)));
-            for (var i = 0; i < 5 && reported == null; i++)
-            {
-                threads.AdvanceTeakExecution();
-            }
-
-            Assert.NotNull(reported);
-            Assert.Contains("'dor'", reported.LastException.Message);
-            Assert.Equal(3, Assert.Single(reported.LastExceptionSources.OfType<TeakFileSource>()).StartLine);
-        }
-
-        [Fact]
-        public void AScriptErrorStopsTheProgramBeforeTheNextScriptRuns()
-        {
-            var open = Method("Open", 0, 0, new ReturnSyntax(new InvalidSyntax(null, "the name 'dor' does not exist"), null));
             var close = Method("Close", 0, 0, new ReturnSyntax(new ConstSyntax(1), null));
             var intType = new SymbolData
             {
@@ -235,7 +200,7 @@ namespace Mellevo.Tests
             assembly.AddGlobalReference("Close");
             assembly.FinalizeAssembly();
             var runtime = new TeakRuntime(assembly);
-            Assert.True(runtime.TryLookupGlobalMethodByName("Open", out var openMethod));
+            Assert.True(runtime.TryLookupGlobalMethodByName("Open", out var method));
             Assert.True(runtime.TryLookupGlobalMethodByName("Close", out var closeMethod));
 
             var threads = new TeakThreadManager();
@@ -243,7 +208,7 @@ namespace Mellevo.Tests
             TeakFork reported = null;
             threads.UncaughtExceptionStream.Subscribe(fork => reported = fork);
             threads.StartProgram(true);
-            threads.StartRootFork(new TeakDelegate(null, openMethod, openMethod.GetRuntimeSyntax(runtime)));
+            threads.StartRootFork(new TeakDelegate(null, method, method.GetRuntimeSyntax(runtime)));
             var closing = threads.StartRootFork(new TeakDelegate(null, closeMethod, closeMethod.GetRuntimeSyntax(runtime)));
             for (var i = 0; i < 5 && reported == null; i++)
             {
@@ -251,6 +216,8 @@ namespace Mellevo.Tests
             }
 
             Assert.NotNull(reported);
+            Assert.Contains("'dor'", reported.LastException.Message);
+            Assert.Equal(3, Assert.Single(reported.LastExceptionSources.OfType<TeakFileSource>()).StartLine);
             Assert.False(closing.IsThreadFinished);
         }
     }
