@@ -124,7 +124,7 @@ namespace ModestTree
         public static async Task CopyToAsync(
             this Stream source, Stream destination, Action<long?, long?> onProgress, CancellationToken cancel)
         {
-            long? length = source.CanSeek ? source.Length - source.Position : (long?)null;
+            long? length = source.CanSeek ? source.Length - source.Position : null;
             var buffer = new byte[81920];
             long position = 0;
             int read;

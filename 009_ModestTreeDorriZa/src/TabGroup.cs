@@ -81,7 +81,7 @@ namespace ModestTree.DorriZa
             yield return newWindow;
             if (newWindow.Current != null)
             {
-                WindowAdded(newWindow.Current as IWindow);
+                WindowAdded(newWindow.Current);
             }
         }
 

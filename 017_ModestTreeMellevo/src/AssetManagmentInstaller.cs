@@ -80,7 +80,7 @@ namespace ModestTree.Mellevo
             subcontainer.BindInstance("Model not found").WithId("Message").AsCached();
             // Cast to GameObject so the prefab is bound under that type, unlike the others bound
             // as object.
-            subcontainer.BindInstance((GameObject)_settings.MissingModelPrefab).WithId("Content").AsCached();
+            subcontainer.BindInstance(_settings.MissingModelPrefab).WithId("Content").AsCached();
         }
 
         void InstallMissingSkyboxDataLoader(DiContainer subcontainer)

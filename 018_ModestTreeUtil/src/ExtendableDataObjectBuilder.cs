@@ -59,7 +59,7 @@ namespace ModestTree.Util
 				return (T)(object)"";
 			}
 
-			return (T)(object)typeof(T).GetDefaultValue();
+			return (T)typeof(T).GetDefaultValue();
 		}
 
 		/// <summary>

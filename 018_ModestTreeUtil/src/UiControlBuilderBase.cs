@@ -145,7 +145,7 @@ namespace ModestTree.Util
 		public virtual void FinalizeObjectPropertiesFirstPass(UiObjectInfo info)
 		{
 			// Requires info.Value to be a Component on an object that has a RectTransform.
-			var control = ((Component)(object)info.Value).gameObject.GetComponent<RectTransform>();
+			var control = ((Component)info.Value).gameObject.GetComponent<RectTransform>();
 			Assert.IsNotNull(control);
 			Transform parentTransform = null;
 			if (info.Parent != null)

@@ -79,7 +79,7 @@ namespace ModestTree.Util
             base.ApplyProperties(rawControl, info, rootKeyPair, objectRegistry);
 
             info.ApplyProperty(PropertyNames.Text, (IMgText value) => { control.TextComponent = value; });
-            info.ApplyProperty(PropertyNames.PlaceholderText, (IMgText value) => { control.Placeholder = (IMgGraphic)value; });
+            info.ApplyProperty(PropertyNames.PlaceholderText, (IMgText value) => { control.Placeholder = value; });
 
             var transition = info.TryGetPropertyNullable<ColorBlock>(PropertyNames.Transition);
             if (transition != null)

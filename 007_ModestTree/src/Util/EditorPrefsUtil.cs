@@ -12,7 +12,7 @@ namespace ModestTree.Util
         public static T GetVariable<T>(string key, T defaultValue)
         {
             // Sadly we seem to be stuggling to find some way of doing this properly without boxing
-            return (T)GetVariableInternal(typeof(T), key, (object)defaultValue);
+            return (T)GetVariableInternal(typeof(T), key, defaultValue);
         }
 
         public static object GetVariableInternal(Type type, string key, object defaultValue)
@@ -96,7 +96,7 @@ namespace ModestTree.Util
 
         public static void SetVariable<T>(string key, T value)
         {
-            SetVariableInternal(typeof(T), key, (object)value);
+            SetVariableInternal(typeof(T), key, value);
         }
 
         static void SetVariableInternal(Type type, string key, object value)

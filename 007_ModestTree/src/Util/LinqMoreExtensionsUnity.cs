@@ -28,7 +28,7 @@ namespace ModestTree.Util
                     "Cannot compute average for an empty set.");
             }
 
-            return sum / (float)count;
+            return sum / count;
         }
     }
 }

@@ -134,7 +134,7 @@ namespace ModestTree.Util
 
                 protected override void OnSpawned(TFacade item)
                 {
-                    ((PooledFacade<TFacade>)item)._despawnCallback = Despawn;
+                    item._despawnCallback = Despawn;
                     item.OnSpawned();
                 }
             }
@@ -272,7 +272,7 @@ namespace ModestTree.Util
                 {
                     // Reinitialize comes first, so Initialize on the first spawn already sees the
                     // argument.
-                    ((PooledFacade<TParam1, TFacade>)item)._despawnCallback = Despawn;
+                    item._despawnCallback = Despawn;
                     item.Reinitialize(arg);
                     item.OnSpawned();
                 }
@@ -404,7 +404,7 @@ namespace ModestTree.Util
                 {
                     // Arguments are applied before OnSpawned, so first-time Initialize and the
                     // spawn hooks see them.
-                    ((PooledFacade<TParam1, TParam2, TFacade>)item)._despawnCallback = Despawn;
+                    item._despawnCallback = Despawn;
                     item.Reinitialize(p1, p2);
                     item.OnSpawned();
                 }
