@@ -812,8 +812,6 @@ namespace ModestTree.Mellevo
 
         IEnumerator ReadAsyncInternal(FileSystemEntry existingEntry, FileModes mode)
         {
-            var start = Time.realtimeSinceStartup;
-
             switch (mode)
             {
                 case FileModes.Text:

@@ -129,8 +129,6 @@ namespace ModestTree.Mellevo
         {
             string path = this.GetAbsolutePath(entry.ProjectPath).EscapeUrl();
 
-            var lastModified = entry.LastModified.GetUnixEpoch();
-
             var transfer = FileSystemHelper.DownloadAssetBundle("file:///" + path, 0, false);
 
             while(transfer.Pump())

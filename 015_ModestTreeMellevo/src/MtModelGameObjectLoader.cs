@@ -140,7 +140,6 @@ namespace ModestTree.Mellevo
 
                         {
                             var meshId = modelInfo.Mesh;
-                            var meshPercent = modelInfo.Percent;
                             var tmpMeshKey = model.Meshes[modelInfo.MeshIndex];
 
                             // Any non-empty mesh id means the data asks for runtime reduction,
@@ -310,7 +309,6 @@ namespace ModestTree.Mellevo
                                 if (colliderMeshIndex >= 0 && colliderMeshIndex < model.Meshes.Count)
                                 {
                                     var meshId = colliderMesh;
-                                    var meshPercent = collInfo.Percent;
                                     var tmpMeshKey = model.Meshes[colliderMeshIndex];
 
                                     if (meshId != Guid.Empty)

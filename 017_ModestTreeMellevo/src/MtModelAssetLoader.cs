@@ -310,7 +310,6 @@ namespace ModestTree.Mellevo
                             if (modelInfo.MeshIndex < 0 || modelInfo.MeshIndex >= model.Meshes.Count) continue;
 
                             var meshGuid = modelInfo.Mesh;
-                            var polyload = modelInfo.Percent;
                             var meshKey = model.Meshes[modelInfo.MeshIndex];
 
                             Assert.That(meshGuid == Guid.Empty, "runtime polycrunching has been depricated");
@@ -387,8 +386,7 @@ namespace ModestTree.Mellevo
                                     if (colliderInfo.ColliderMeshIndex >= 0 &&
                                         colliderInfo.ColliderMeshIndex < model.Meshes.Count)
                                     {
-                                        var polyload = colliderInfo.ColliderMesh;
-                                        Assert.IsEqual(polyload, Guid.Empty,
+                                        Assert.IsEqual(colliderInfo.ColliderMesh, Guid.Empty,
                                             "runtime polycrunching has been depricated");
 
                                         var matKey = model.Meshes[colliderInfo.ColliderMeshIndex];
