@@ -46,11 +46,11 @@ namespace ModestTree.Mellevo
                 RootObject = gameObject,
             };
 
-            var lTran = new List<Transform>();
+            var transforms = new List<Transform>();
 
             // Fills the list with every Transform under the clone, the root included.
-            gameObject.GetComponentsInChildren(lTran);
-            result.InteractiveTransforms = lTran.ToArray();
+            gameObject.GetComponentsInChildren(transforms);
+            result.InteractiveTransforms = transforms.ToArray();
             
             return result;
 

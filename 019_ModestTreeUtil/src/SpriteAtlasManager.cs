@@ -27,7 +27,7 @@ namespace ModestTree.Util
         /// <summary>
         /// Keyed by atlas index, so each sheet texture is loaded only once.
         /// </summary>
-        readonly Dictionary<int, Texture2D> _loadedAtlaTextures = new Dictionary<int, Texture2D>();
+        readonly Dictionary<int, Texture2D> _loadedAtlasTextures = new Dictionary<int, Texture2D>();
         readonly Dictionary<string, Sprite> _spritepool = new Dictionary<string, Sprite>();
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace ModestTree.Util
         {
             _loadedAtlasInfoes.Clear();
             _spritepool.Clear();
-            foreach (var item in _loadedAtlaTextures)
+            foreach (var item in _loadedAtlasTextures)
             {
                 GameObject.Destroy(item.Value);
             }
@@ -118,7 +118,7 @@ namespace ModestTree.Util
 
             Texture2D atlas;
             // Load texture
-            if (!_loadedAtlaTextures.TryGetValue(info.AtlasIndex, out atlas))
+            if (!_loadedAtlasTextures.TryGetValue(info.AtlasIndex, out atlas))
             {
                 var atlasPath = ModestTree.StringExtensions.Fmt(
                     "{0}/Atlas_{1}", AtlasDirName, info.AtlasIndex);
@@ -134,7 +134,7 @@ namespace ModestTree.Util
 
                 Log.Info("Texture Size: {0} {1}".Fmt(atlas.width, atlas.height));
 
-                _loadedAtlaTextures.Add(info.AtlasIndex, atlas);
+                _loadedAtlasTextures.Add(info.AtlasIndex, atlas);
             }
 
             // The pivot is the centre of the rect, given in the normalised units that
@@ -152,7 +152,7 @@ namespace ModestTree.Util
         {
             _useAtlas = false;
             _loadedAtlasInfoes.Clear();
-            _loadedAtlaTextures.Clear();
+            _loadedAtlasTextures.Clear();
             _spritepool.Clear();
         }
 
