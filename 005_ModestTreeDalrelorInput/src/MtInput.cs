@@ -80,8 +80,7 @@ namespace ModestTree.Dalrelor.Input
         {
             get
             {
-                var value = Mouse.current?.delta.ReadValue() ?? Vector2.zero;
-                return value;
+                return Mouse.current?.delta.ReadValue() ?? Vector2.zero;
             }
         }
 
@@ -89,8 +88,7 @@ namespace ModestTree.Dalrelor.Input
         {
             get
             {
-                var value = Mouse.current?.scroll.ReadValue() ?? Vector2.zero;
-                return value;
+                return Mouse.current?.scroll.ReadValue() ?? Vector2.zero;
             }
         }
 
@@ -292,9 +290,7 @@ namespace ModestTree.Dalrelor.Input
                 return null;
             }
 
-            var control = Keyboard.current[code];
-
-            return control;
+            return Keyboard.current[code];
         }
 
         /// <summary>

@@ -1221,8 +1221,7 @@ namespace ModestTree.Mellevo
             {
                 var rotation = Transform.rotation;
                 var center = Transform.TransformPoint(CenterOffset);
-                var refPoint = center + rotation * new Vector3(0, 0, HalfExtents.z);
-                return refPoint;
+                return center + rotation * new Vector3(0, 0, HalfExtents.z);
             }
 
             public Vector3 GetRayEndPosition()

@@ -274,8 +274,7 @@ namespace ModestTree
         {
             var directoryPath = Path.GetDirectoryName(fullPath);
             var modelName = Path.GetFileNameWithoutExtension(fullPath);
-            var modelPath = Path.Combine(directoryPath, modelName);
-            return modelPath;
+            return Path.Combine(directoryPath, modelName);
         }
 
         /// <summary>
