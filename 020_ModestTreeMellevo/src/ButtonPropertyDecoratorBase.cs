@@ -115,7 +115,7 @@ namespace ModestTree.Mellevo
 
             if (parent == null)
             {
-                parent = (RectTransform)cur.Editor.RootPanel.RectTransform;
+                parent = cur.Editor.RootPanel.RectTransform;
             }
 
             var propView = cur.Hints.Get<PropertyTabView>("PropertyView");

@@ -43,7 +43,7 @@ namespace ModestTree.Mellevo
             _windowStack = windowStack;
             _mainCanvas = mainCanvas;
             // Falls back to the dock root when no content window is bound.
-            _contentRoot = contentRoot ?? (IWindow)dockRoot;
+            _contentRoot = contentRoot ?? dockRoot;
             _fixedVerticalSplitFactory = fixedVerticalSplitFactory;
             _statusWindow = statusWindow;
             _ribbonWindow = ribbonWindow;

@@ -455,7 +455,7 @@ namespace ModestTree.Mellevo
         int? TryGetCategorySortOrder(string catName)
         {
             int sortOrder;
-            return _categorySortOrder.TryGetValue(catName, out sortOrder) ? (int?)sortOrder : null;
+            return _categorySortOrder.TryGetValue(catName, out sortOrder) ? sortOrder : null;
         }
 
         int GetSortingOrder(EditProperty prop)

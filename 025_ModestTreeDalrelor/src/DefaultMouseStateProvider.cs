@@ -33,7 +33,7 @@ namespace ModestTree.Dalrelor
                 if (UnityEngine.Input.GetMouseButton(_buttonIds[i]))
                 {
                     // A button's id is its bit index, so id 0 sets value 1 and id 2 sets value 4.
-                    btnBitMask |= (int)(1 << _buttonIds[i]);
+                    btnBitMask |= 1 << _buttonIds[i];
                 }
             }
 

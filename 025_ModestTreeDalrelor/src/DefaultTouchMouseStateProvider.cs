@@ -107,7 +107,7 @@ namespace ModestTree.Dalrelor
                 {
                     if (UnityEngine.Input.GetMouseButton(_buttonIds[i]))
                     {
-                        btnBitMask |= (int)(1 << _buttonIds[i]);
+                        btnBitMask |= 1 << _buttonIds[i];
                     }
                 }
 

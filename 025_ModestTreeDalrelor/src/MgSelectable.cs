@@ -74,7 +74,7 @@ namespace ModestTree.Dalrelor
                 pointerArgs.TopRaycastHit ?? MgRaycastHit.FromRaycastResult(
                     ((UnityEngine.EventSystems.PointerEventData)pointerArgs.RawEventData).pointerCurrentRaycast, this),
                 pointerArgs.AllRaycastHits.ToList().AsReadOnly(), BubbleChain(pointerArgs),
-                MouseInfo(pointerArgs), null, this as IMgControl, pointerArgs.KeyMods);
+                MouseInfo(pointerArgs), null, this, pointerArgs.KeyMods);
         }
 
         MgMouseExitArgs ToMouseExitArgs(IMgPointerExitArgs args)
@@ -82,7 +82,7 @@ namespace ModestTree.Dalrelor
             var pointerArgs = (MgPointerEventArgs)args;
             return new MgMouseExitArgs(
                 pointerArgs.TopRaycastHit, pointerArgs.AllRaycastHits.ToList().AsReadOnly(), BubbleChain(pointerArgs),
-                MouseInfo(pointerArgs), null, pointerArgs.KeyMods) { Control = this as IMgControl };
+                MouseInfo(pointerArgs), null, pointerArgs.KeyMods) { Control = this };
         }
 
         static System.Collections.ObjectModel.ReadOnlyCollection<IMgControl> BubbleChain(MgPointerEventArgs pointerArgs)

@@ -66,8 +66,8 @@ namespace ModestTree.Dalrelor
 					horzAnchor = HorzAnchor.Right;
 					horzEdge = HorzEdge.Right;
 				}
-				child.SetRect(horzAnchor, horzEdge, (float)(currentOffsetX + paddingX), (float)sizeX);
-				child.SetRect(VertAnchor.Top, VertEdge.Middle, 0.0f, (float)sizeY);
+				child.SetRect(horzAnchor, horzEdge, currentOffsetX + paddingX, sizeX);
+				child.SetRect(VertAnchor.Top, VertEdge.Middle, 0.0f, sizeY);
 
 				int paddingY = DefaultPadding.y;
 				if (def != null)
