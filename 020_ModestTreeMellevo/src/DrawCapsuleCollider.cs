@@ -254,33 +254,33 @@ namespace ModestTree.Mellevo
                     linePositions.Add(new Vector3(-edge, 0, 0 - radius));
                     // This ring and the next one sit at the two ends of the cylinder part, at
                     // -edge and +edge.
-                    for (int i = 0; i < 36; i++)
+                    for (int i = 0; i < SampleLinesCount; i++)
                     {
-                        linePositions.Add(new Vector3(-edge, radius * Mathf.Cos(i * 2 * Mathf.PI / 36), radius * Mathf.Sin(i * 2 * Mathf.PI / 36)));
-                        linePositions.Add(new Vector3(-edge, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / 36), radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / 36)));
+                        linePositions.Add(new Vector3(-edge, radius * Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount), radius * Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount)));
+                        linePositions.Add(new Vector3(-edge, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount), radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount)));
                     }
 
-                    for (int i = 0; i < 36; i++)
+                    for (int i = 0; i < SampleLinesCount; i++)
                     {
-                        linePositions.Add(new Vector3(edge, radius * Mathf.Cos(i * 2 * Mathf.PI / 36), radius * Mathf.Sin(i * 2 * Mathf.PI / 36)));
-                        linePositions.Add(new Vector3(edge, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / 36), radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / 36)));
+                        linePositions.Add(new Vector3(edge, radius * Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount), radius * Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount)));
+                        linePositions.Add(new Vector3(edge, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount), radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount)));
                     }
 
-                    for (int i = 0; i < 36; i++)
+                    for (int i = 0; i < SampleLinesCount; i++)
                     {
                         // The outline ring is split into two half circles, each pushed out to one
                         // cap. Sign(i - 18 + 0.5) is -1 for i from 0 to 17 and +1 for i from 18 to
                         // 35, so each half moves by edge to its own end. The two endpoints of a
                         // segment always share the same i's sign, so no segment crosses the gap;
                         // the straight side lines fill it instead.
-                        linePositions.Add(new Vector3(radius * Mathf.Sin(i * 2 * Mathf.PI / 36) - Mathf.Sign(i - (36 / 2) + 0.5f) * edge, 0, radius * Mathf.Cos(i * 2 * Mathf.PI / 36)));
-                        linePositions.Add(new Vector3(radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) - Mathf.Sign(i - (36 / 2) + 0.5f) * edge, 0, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / 36)));
+                        linePositions.Add(new Vector3(radius * Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) - Mathf.Sign(i - (SampleLinesCount / 2) + 0.5f) * edge, 0, radius * Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount)));
+                        linePositions.Add(new Vector3(radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) - Mathf.Sign(i - (SampleLinesCount / 2) + 0.5f) * edge, 0, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount)));
                     }
 
-                    for (int i = 0; i < 36; i++)
+                    for (int i = 0; i < SampleLinesCount; i++)
                     {
-                        linePositions.Add(new Vector3(radius * Mathf.Sin(i * 2 * Mathf.PI / 36) - Mathf.Sign(i - (36 / 2) + 0.5f) * edge, radius * Mathf.Cos(i * 2 * Mathf.PI / 36), 0));
-                        linePositions.Add(new Vector3(radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) - Mathf.Sign(i - (36 / 2) + 0.5f) * edge, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / 36), 0));
+                        linePositions.Add(new Vector3(radius * Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) - Mathf.Sign(i - (SampleLinesCount / 2) + 0.5f) * edge, radius * Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount), 0));
+                        linePositions.Add(new Vector3(radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) - Mathf.Sign(i - (SampleLinesCount / 2) + 0.5f) * edge, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount), 0));
                     }
                     break;
                 case 1:
@@ -292,28 +292,28 @@ namespace ModestTree.Mellevo
                     linePositions.Add(new Vector3(radius, -edge, 0));
                     linePositions.Add(new Vector3(-radius, edge, 0));
                     linePositions.Add(new Vector3(-radius, -edge, 0));
-                    for (int i = 0; i < 36; i++)
+                    for (int i = 0; i < SampleLinesCount; i++)
                     {
-                        linePositions.Add(new Vector3(radius * Mathf.Sin(i * 2 * Mathf.PI / 36), -edge, radius * Mathf.Cos(i * 2 * Mathf.PI / 36)));
-                        linePositions.Add(new Vector3(radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / 36), -edge, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / 36)));
+                        linePositions.Add(new Vector3(radius * Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount), -edge, radius * Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount)));
+                        linePositions.Add(new Vector3(radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount), -edge, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount)));
                     }
 
-                    for (int i = 0; i < 36; i++)
+                    for (int i = 0; i < SampleLinesCount; i++)
                     {
-                        linePositions.Add(new Vector3(radius * Mathf.Sin(i * 2 * Mathf.PI / 36), edge, radius * Mathf.Cos(i * 2 * Mathf.PI / 36)));
-                        linePositions.Add(new Vector3(radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / 36), edge, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / 36)));
+                        linePositions.Add(new Vector3(radius * Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount), edge, radius * Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount)));
+                        linePositions.Add(new Vector3(radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount), edge, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount)));
                     }
 
-                    for (int i = 0; i < 36; i++)
+                    for (int i = 0; i < SampleLinesCount; i++)
                     {
-                        linePositions.Add(new Vector3(0, radius * Mathf.Sin(i * 2 * Mathf.PI / 36) - Mathf.Sign(i - (36 / 2) + 0.5f) * edge, radius * Mathf.Cos(i * 2 * Mathf.PI / 36)));
-                        linePositions.Add(new Vector3(0, radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) - Mathf.Sign(i - (36 / 2) + 0.5f) * edge, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / 36)));
+                        linePositions.Add(new Vector3(0, radius * Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) - Mathf.Sign(i - (SampleLinesCount / 2) + 0.5f) * edge, radius * Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount)));
+                        linePositions.Add(new Vector3(0, radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) - Mathf.Sign(i - (SampleLinesCount / 2) + 0.5f) * edge, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount)));
                     }
 
-                    for (int i = 0; i < 36; i++)
+                    for (int i = 0; i < SampleLinesCount; i++)
                     {
-                        linePositions.Add(new Vector3(radius * Mathf.Cos(i * 2 * Mathf.PI / 36), radius * Mathf.Sin(i * 2 * Mathf.PI / 36) - Mathf.Sign(i - (36 / 2) + 0.5f) * edge, 0));
-                        linePositions.Add(new Vector3(radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / 36), radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) - Mathf.Sign(i - (36 / 2) + 0.5f) * edge, 0));
+                        linePositions.Add(new Vector3(radius * Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount), radius * Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) - Mathf.Sign(i - (SampleLinesCount / 2) + 0.5f) * edge, 0));
+                        linePositions.Add(new Vector3(radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount), radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) - Mathf.Sign(i - (SampleLinesCount / 2) + 0.5f) * edge, 0));
                     }
                     break;
                 case 2:
@@ -325,28 +325,28 @@ namespace ModestTree.Mellevo
                     linePositions.Add(new Vector3(0, radius, -edge));
                     linePositions.Add(new Vector3(0, -radius, edge));
                     linePositions.Add(new Vector3(0, -radius, -edge));
-                    for (int i = 0; i < 36; i++)
+                    for (int i = 0; i < SampleLinesCount; i++)
                     {
-                        linePositions.Add(new Vector3(radius * Mathf.Cos(i * 2 * Mathf.PI / 36), radius * Mathf.Sin(i * 2 * Mathf.PI / 36), -edge));
-                        linePositions.Add(new Vector3(radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / 36), radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / 36), -edge));
+                        linePositions.Add(new Vector3(radius * Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount), radius * Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount), -edge));
+                        linePositions.Add(new Vector3(radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount), radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount), -edge));
                     }
 
-                    for (int i = 0; i < 36; i++)
+                    for (int i = 0; i < SampleLinesCount; i++)
                     {
-                        linePositions.Add(new Vector3(radius * Mathf.Cos(i * 2 * Mathf.PI / 36), radius * Mathf.Sin(i * 2 * Mathf.PI / 36), edge));
-                        linePositions.Add(new Vector3(radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / 36), radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / 36), edge));
+                        linePositions.Add(new Vector3(radius * Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount), radius * Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount), edge));
+                        linePositions.Add(new Vector3(radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount), radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount), edge));
                     }
 
-                    for (int i = 0; i < 36; i++)
+                    for (int i = 0; i < SampleLinesCount; i++)
                     {
-                        linePositions.Add(new Vector3(radius * Mathf.Cos(i * 2 * Mathf.PI / 36), 0, radius * Mathf.Sin(i * 2 * Mathf.PI / 36) - Mathf.Sign(i - (36 / 2) + 0.5f) * edge));
-                        linePositions.Add(new Vector3(radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / 36), 0, radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) - Mathf.Sign(i - (36 / 2) + 0.5f) * edge));
+                        linePositions.Add(new Vector3(radius * Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount), 0, radius * Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) - Mathf.Sign(i - (SampleLinesCount / 2) + 0.5f) * edge));
+                        linePositions.Add(new Vector3(radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount), 0, radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) - Mathf.Sign(i - (SampleLinesCount / 2) + 0.5f) * edge));
                     }
 
-                    for (int i = 0; i < 36; i++)
+                    for (int i = 0; i < SampleLinesCount; i++)
                     {
-                        linePositions.Add(new Vector3(0, radius * Mathf.Cos(i * 2 * Mathf.PI / 36), radius * Mathf.Sin(i * 2 * Mathf.PI / 36) - Mathf.Sign(i - (36 / 2) + 0.5f) * edge));
-                        linePositions.Add(new Vector3(0, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / 36), radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) - Mathf.Sign(i - (36 / 2) + 0.5f) * edge));
+                        linePositions.Add(new Vector3(0, radius * Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount), radius * Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) - Mathf.Sign(i - (SampleLinesCount / 2) + 0.5f) * edge));
+                        linePositions.Add(new Vector3(0, radius * Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount), radius * Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) - Mathf.Sign(i - (SampleLinesCount / 2) + 0.5f) * edge));
                     }
                     break;
                 default:

@@ -125,19 +125,19 @@ namespace ModestTree.Mellevo
             var points = new List<Vector3>();
 
             // 光源
-            for (var i = 0; i < 36; i++)
+            for (var i = 0; i < SampleLinesCount; i++)
             {
                 // Ring of 36 segments with radius scale/4, placed one scale length behind the
                 // center along the light.
-                points.Add(rot * Vector3.back * scale + center + rot * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / 36) * scale / 4, Mathf.Sin(i * 2 * Mathf.PI / 36) * scale / 4, 0));
-                points.Add(rot * Vector3.back * scale + center + rot * new Vector3(Mathf.Cos((i + 1) * 2 * Mathf.PI / 36) * scale / 4, Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) * scale / 4, 0));
+                points.Add(rot * Vector3.back * scale + center + rot * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * scale / 4, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * scale / 4, 0));
+                points.Add(rot * Vector3.back * scale + center + rot * new Vector3(Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount) * scale / 4, Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) * scale / 4, 0));
 
                 // Every sixth segment (60 degrees, so 6 rays) adds a ray one scale length forward
                 // along the light.
                 if (i % 6 == 0)
                 {
-                    points.Add(rot * Vector3.back * scale + center + rot * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / 36) * scale / 4, Mathf.Sin(i * 2 * Mathf.PI / 36) * scale / 4, 0));
-                    points.Add(rot * Vector3.back * scale + center + rot * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / 36) * scale / 4, Mathf.Sin(i * 2 * Mathf.PI / 36) * scale / 4, scale));
+                    points.Add(rot * Vector3.back * scale + center + rot * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * scale / 4, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * scale / 4, 0));
+                    points.Add(rot * Vector3.back * scale + center + rot * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * scale / 4, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * scale / 4, scale));
                 }
             }
 
@@ -145,16 +145,16 @@ namespace ModestTree.Mellevo
             points.Clear();
 
             // 擬似的な球体
-            for (var i = 0; i < 36; i++)
+            for (var i = 0; i < SampleLinesCount; i++)
             {
-                points.Add(center + new Vector3(Mathf.Cos(i * 2 * Mathf.PI / 36) * scale, 0, Mathf.Sin(i * 2 * Mathf.PI / 36) * scale));
-                points.Add(center + new Vector3(Mathf.Cos((i + 1) * 2 * Mathf.PI / 36) * scale, 0, Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) * scale));
+                points.Add(center + new Vector3(Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * scale, 0, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * scale));
+                points.Add(center + new Vector3(Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount) * scale, 0, Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) * scale));
 
                 // Every third step (30 degrees) adds a tick pointing inward to 90% of the radius.
                 if (i % 3 == 0)
                 {
-                    points.Add(center + new Vector3(Mathf.Cos(i * 2 * Mathf.PI / 36) * scale, 0, Mathf.Sin(i * 2 * Mathf.PI / 36) * scale));
-                    points.Add(center + 0.9f * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / 36) * scale, 0, Mathf.Sin(i * 2 * Mathf.PI / 36) * scale));
+                    points.Add(center + new Vector3(Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * scale, 0, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * scale));
+                    points.Add(center + 0.9f * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * scale, 0, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * scale));
                 }
             }
 
@@ -164,15 +164,15 @@ namespace ModestTree.Mellevo
             // 擬似的な球体
             var localRot = Quaternion.AngleAxis(rot.eulerAngles.y, Vector3.up);
 
-            for (var i = 0; i < 36; i++)
+            for (var i = 0; i < SampleLinesCount; i++)
             {
-                points.Add(center + localRot * (scale * new Vector3(0, Mathf.Cos(i * 2 * Mathf.PI / 36), Mathf.Sin(i * 2 * Mathf.PI / 36))));
-                points.Add(center + localRot * (scale * new Vector3(0, Mathf.Cos((i + 1) * 2 * Mathf.PI / 36), Mathf.Sin((i + 1) * 2 * Mathf.PI / 36))));
+                points.Add(center + localRot * (scale * new Vector3(0, Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount), Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount))));
+                points.Add(center + localRot * (scale * new Vector3(0, Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount), Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount))));
 
                 if (i % 3 == 0)
                 {
-                    points.Add(center + localRot * (scale * new Vector3(0, Mathf.Cos(i * 2 * Mathf.PI / 36), Mathf.Sin(i * 2 * Mathf.PI / 36))));
-                    points.Add(center + localRot * (0.9f * scale * new Vector3(0, Mathf.Cos(i * 2 * Mathf.PI / 36), Mathf.Sin(i * 2 * Mathf.PI / 36))));
+                    points.Add(center + localRot * (scale * new Vector3(0, Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount), Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount))));
+                    points.Add(center + localRot * (0.9f * scale * new Vector3(0, Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount), Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount))));
                 }
             }
 

@@ -147,10 +147,10 @@ namespace ModestTree.Mellevo
 
 		    Matrix4x4 localToWorldMatrix = _gizmoManager.LocalToWorldMatrix;
 
-		    for(int i = 0; i < 36; i++)
+		    for(int i = 0; i < SampleLinesCount; i++)
 		    {
-		    	lineVertexPositions.Add(new Vector3(Mathf.Cos(i * 2 * Mathf.PI / 36) * desiredLength / 3, Mathf.Sin(i * 2 * Mathf.PI / 36) * desiredLength / 3, 0));
-		    	lineVertexPositions.Add(new Vector3(Mathf.Cos((i + 1) * 2 * Mathf.PI / 36) * desiredLength / 3, Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) * desiredLength / 3, 0));
+		    	lineVertexPositions.Add(new Vector3(Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * desiredLength / 3, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * desiredLength / 3, 0));
+		    	lineVertexPositions.Add(new Vector3(Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount) * desiredLength / 3, Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) * desiredLength / 3, 0));
 		    }
 
 		    Vector3 localPosition = localToWorldMatrix.MultiplyPoint3x4(deltaPosition);

@@ -85,22 +85,22 @@ namespace ModestTree.Mellevo
 
 		    var lineVertexPositions = new List<Vector3>();
 
-		    for(int i = 0; i < 36; i++)
+		    for(int i = 0; i < SampleLinesCount; i++)
 		    {
-		    	lineVertexPositions.Add(centerPosition + centerRotation * new Vector3(0, Mathf.Cos(i * 2 * Mathf.PI / 36) * range, Mathf.Sin(i * 2 * Mathf.PI / 36) * range));
-		    	lineVertexPositions.Add(centerPosition + centerRotation * new Vector3(0, Mathf.Cos((i + 1 )* 2 * Mathf.PI / 36) * range, Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) * range));
+		    	lineVertexPositions.Add(centerPosition + centerRotation * new Vector3(0, Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * range, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * range));
+		    	lineVertexPositions.Add(centerPosition + centerRotation * new Vector3(0, Mathf.Cos((i + 1 )* 2 * Mathf.PI / SampleLinesCount) * range, Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) * range));
 		    }
 
-		    for(int i = 0; i < 36; i++)
+		    for(int i = 0; i < SampleLinesCount; i++)
 		    {
-		    	lineVertexPositions.Add(centerPosition + centerRotation * new Vector3(Mathf.Sin(i * 2 * Mathf.PI / 36) * range, 0, Mathf.Cos(i * 2 * Mathf.PI / 36) * range));
-		    	lineVertexPositions.Add(centerPosition + centerRotation * new Vector3(Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) * range, 0, Mathf.Cos((i + 1) * 2 * Mathf.PI / 36) * range));
+		    	lineVertexPositions.Add(centerPosition + centerRotation * new Vector3(Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * range, 0, Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * range));
+		    	lineVertexPositions.Add(centerPosition + centerRotation * new Vector3(Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) * range, 0, Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount) * range));
 		    }
 
-		    for(int i = 0; i < 36; i++)
+		    for(int i = 0; i < SampleLinesCount; i++)
 		    {
-		    	lineVertexPositions.Add(centerPosition + centerRotation * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / 36) * range, Mathf.Sin(i * 2 * Mathf.PI / 36) * range, 0));
-		    	lineVertexPositions.Add(centerPosition + centerRotation * new Vector3(Mathf.Cos((i + 1) * 2 * Mathf.PI / 36) * range, Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) * range, 0));
+		    	lineVertexPositions.Add(centerPosition + centerRotation * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * range, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * range, 0));
+		    	lineVertexPositions.Add(centerPosition + centerRotation * new Vector3(Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount) * range, Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) * range, 0));
 		    }
 
 		    GizmoUtil.DrawLines(lineVertexPositions, GizmoSettings.LightColor);

@@ -133,7 +133,7 @@ namespace ModestTree.Mellevo
 			float length = _gizmoManager.GetDesiredLength(_currentCamera) * 1.25f;
 			// 36 segments of 10 degrees each. Each segment adds its own start and end point,
 			// giving 72 points per ring.
-			float slices = 36;
+			float slices = SampleLinesCount;
 
 			// Calculate the points
 			for (int i = 0; i < slices; i++)

@@ -163,27 +163,27 @@ namespace ModestTree.Mellevo
 
             // 36 segments of 10 degrees each. Every segment adds both of its end points, which
             // gives a closed ring of 72 vertices.
-            for (int i = 0; i < 36; i++)
+            for (int i = 0; i < SampleLinesCount; i++)
             {
-                vertices.Add(center + r * new Vector3(0, Mathf.Cos((i * 2 * Mathf.PI) / 36) * radius, Mathf.Sin(i * 2 * Mathf.PI / 36) * radius));
-                vertices.Add(center + r * new Vector3(0, Mathf.Cos(((i + 1) * 2 * Mathf.PI) / 36) * radius, Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) * radius));
+                vertices.Add(center + r * new Vector3(0, Mathf.Cos((i * 2 * Mathf.PI) / SampleLinesCount) * radius, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * radius));
+                vertices.Add(center + r * new Vector3(0, Mathf.Cos(((i + 1) * 2 * Mathf.PI) / SampleLinesCount) * radius, Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) * radius));
             }
             GizmoUtil.DrawLines(vertices, GizmoSettings.XAxisColor);
             vertices.Clear();
 
-            for (int i = 0; i < 36; i++)
+            for (int i = 0; i < SampleLinesCount; i++)
             {
-                vertices.Add(center + r * new Vector3(Mathf.Sin(i * 2 * Mathf.PI / 36) * radius, 0, Mathf.Cos((i * 2 * Mathf.PI) / 36) * radius));
-                vertices.Add(center + r * new Vector3(Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) * radius, 0, Mathf.Cos(((i + 1) * 2 * Mathf.PI) / 36) * radius));
+                vertices.Add(center + r * new Vector3(Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * radius, 0, Mathf.Cos((i * 2 * Mathf.PI) / SampleLinesCount) * radius));
+                vertices.Add(center + r * new Vector3(Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) * radius, 0, Mathf.Cos(((i + 1) * 2 * Mathf.PI) / SampleLinesCount) * radius));
             }
             GizmoUtil.DrawLines(vertices, GizmoSettings.YAxisColor);
             vertices.Clear();
 
             vertices.Clear();
-            for (int i = 0; i < 36; i++)
+            for (int i = 0; i < SampleLinesCount; i++)
             {
-                vertices.Add(center + r * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / 36) * radius, Mathf.Sin(i * 2 * Mathf.PI / 36) * radius, 0f));
-                vertices.Add(center + r * new Vector3(Mathf.Cos((i + 1) * 2 * Mathf.PI / 36) * radius, Mathf.Sin((i + 1) * 2 * Mathf.PI / 36) * radius, 0f));
+                vertices.Add(center + r * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * radius, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * radius, 0f));
+                vertices.Add(center + r * new Vector3(Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount) * radius, Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) * radius, 0f));
             }
             GizmoUtil.DrawLines(vertices, GizmoSettings.ZAxisColor);
             vertices.Clear();

@@ -115,17 +115,17 @@ namespace ModestTree.Mellevo
 
             var lines = new List<Vector3>();
 
-            for (int i = 0; i < 36; i++)
+            for (int i = 0; i < SampleLinesCount; i++)
             {
-                lines.Add(pos + rotation * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / 36f) * radius, Mathf.Sin(i * 2 * Mathf.PI / 36f) * radius, range));
-                lines.Add(pos + rotation * new Vector3(Mathf.Cos((i + 1) * 2 * Mathf.PI / 36f) * radius, Mathf.Sin((i + 1) * 2 * Mathf.PI / 36f) * radius, range));
+                lines.Add(pos + rotation * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * radius, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * radius, range));
+                lines.Add(pos + rotation * new Vector3(Mathf.Cos((i + 1) * 2 * Mathf.PI / SampleLinesCount) * radius, Mathf.Sin((i + 1) * 2 * Mathf.PI / SampleLinesCount) * radius, range));
 
                 // Every 9th of 36 segments, at 0, 90, 180 and 270 degrees, a line also runs from
                 // the apex to the rim to outline the cone.
                 if (i % 9 == 0)
                 {
                     lines.Add(pos + rotation * new Vector3(0, 0, 0));
-                    lines.Add(pos + rotation * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / 36f) * radius, Mathf.Sin(i * 2 * Mathf.PI / 36f) * radius, range));
+                    lines.Add(pos + rotation * new Vector3(Mathf.Cos(i * 2 * Mathf.PI / SampleLinesCount) * radius, Mathf.Sin(i * 2 * Mathf.PI / SampleLinesCount) * radius, range));
                 }
             }
             GizmoUtil.DrawLines(lines, GizmoSettings.LightColor);
