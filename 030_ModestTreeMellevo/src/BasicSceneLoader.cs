@@ -119,7 +119,7 @@ namespace ModestTree.Mellevo
                     {
                         // Overall progress spreads scenes evenly: with 4 scenes and the third at
                         // 0.5, (2 + 0.5) / 4 = 0.625.
-                        float progress = (float)((float)i + loader.progress) / _sceneIndices.Length;
+                        float progress = (i + loader.progress) / _sceneIndices.Length;
                         _progress.Value = progress;
                         yield return null;
                     }
@@ -160,7 +160,7 @@ namespace ModestTree.Mellevo
 
                     while (!loader.isDone)
                     {
-                        float progress = (float)((float)i + loader.progress) / (float)_sceneNames.Length;
+                        float progress = (i + loader.progress) / _sceneNames.Length;
                         _progress.Value = progress;
                         yield return null;
                     }

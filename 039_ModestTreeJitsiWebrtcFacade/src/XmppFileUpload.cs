@@ -53,7 +53,7 @@ namespace ModestTree.JitsiWebrtcFacade
         /// </summary>
         void OnXmppBinded(object obj)
         {
-            SendServiceDiscoveryItemsRequest((string)_jitsiFacade.XmppClient.MyJID,
+            SendServiceDiscoveryItemsRequest(_jitsiFacade.XmppClient.MyJID,
                 _jitsiFacade.JitsiSettings.Server);
         }
         /// <summary>

@@ -124,7 +124,7 @@ namespace ModestTree.Pipeline
 			do
 			{
 				reader.NextPage();
-				hashProvider.Update(reader.Page, (long)reader.Count);
+				hashProvider.Update(reader.Page, reader.Count);
 			}
 			while (!reader.IsLastPage) ;
 			return PipelineUtil.HashToString(hashProvider.GetFinalHash());

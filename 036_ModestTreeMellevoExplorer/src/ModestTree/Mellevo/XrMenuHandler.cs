@@ -230,7 +230,7 @@ namespace ModestTree.Mellevo
             // Quad count scales with the share of the width covered, with at least one; a control
             // spanning 0.25 of the width gets 4 quads at 16 subdivisions.
             int numQuads = Mathf.Max(Mathf.RoundToInt(_settings.subdivisions * (xEnd - xStart)), 1);
-            float aspectRatio = (float) _settings.xResolution / (float) _settings.yResolution;
+            float aspectRatio = (float) _settings.xResolution / _settings.yResolution;
             float quadWidth = 1f / numQuads;
 
             var vertices = new Vector3[(numQuads + 1) * 2];
