@@ -54,8 +54,7 @@ namespace ModestTree.Mellevo
             Assert.That(UrlUtil.TrySplitUrl(fileManifestPath, out _, out _, out _, out _),
                 $"Invalid project path URL: '{fileManifestPath}'");
 
-            var text = await DownloadText(fileManifestPath, requestHeaders, cancel);
-            return text;
+            return await DownloadText(fileManifestPath, requestHeaders, cancel);
         }
 
         public async Task<FileManifest> LoadFileManifest(string fileManifestPath, Dictionary<string, string> requestHeaders, CancellationToken cancel)
@@ -69,8 +68,7 @@ namespace ModestTree.Mellevo
                 return null;
             }
 
-            var manifest = _serializationManager.DeserializeFromXml<FileManifest>(fileManifestText, null);
-            return manifest;
+            return _serializationManager.DeserializeFromXml<FileManifest>(fileManifestText, null);
         }
 
         public void AddProject(string projectPath, string cachePath, Dictionary<string, string> requestHeaders, FileManifest fileManifest)

@@ -181,8 +181,7 @@ namespace ModestTree.JitsiWebrtcFacade
             // its await, so a reply arriving immediately still finds its entry.
             var awaiter = AwaitIqId(uuid);
             SendXmppRequest(str);
-            var response = await awaiter;
-            return response;
+            return await awaiter;
         }
 
 

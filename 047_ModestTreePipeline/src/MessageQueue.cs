@@ -307,8 +307,7 @@ namespace ModestTree.Pipeline
                     dataStream.Write(item.ByteData, 0, readBytes);
                     remainingBytes -= readBytes;
                 }
-                var result = dataStream.ToArray();
-                return result;
+                return dataStream.ToArray();
             }
         }
 

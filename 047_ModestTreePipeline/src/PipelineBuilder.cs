@@ -1043,16 +1043,14 @@ namespace ModestTree.Pipeline
             // T.
             var production = await _client.ProcessExport(log, cancel, node, toolchain);
 
-            var content = await OpenProduction<T>(log, cancel, production);
-            return content;
+            return await OpenProduction<T>(log, cancel, production);
         }
 
         public async Task<T> OpenProduction<T>(PipelineLog log, System.Threading.CancellationToken cancel, MetaNode node, ToolchainInfo toolchain)
         {
             Assert.That(toolchain.IsValid, "toolchain is not valid");
             var production = await _client.ProcessExport(log, cancel, node, toolchain);
-            var content = await OpenProduction<T>(log, cancel, production);
-            return content;
+            return await OpenProduction<T>(log, cancel, production);
         }
 
         public Task<T> OpenProduction<T>(PipelineLog log, System.Threading.CancellationToken cancel, ProductionInfo production)

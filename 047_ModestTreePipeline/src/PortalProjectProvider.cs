@@ -212,8 +212,7 @@ namespace ModestTree.Pipeline
                 Log.Info("Fetching local portal auth token from \"{0}\"", uri);
                 using (var request = await _localPortal.GetClient().GetAsync(uri))
                 {
-                    string response = await request.Content.ReadAsStringAsync();
-                    return response;
+                    return await request.Content.ReadAsStringAsync();
                 }
             }
             catch
@@ -238,8 +237,7 @@ namespace ModestTree.Pipeline
                 Log.Info("Fetching local portal server address from \"{0}\"", uri);
                 using (var request = await _localPortal.GetClient().GetAsync(uri))
                 {
-                    string response = await request.Content.ReadAsStringAsync();
-                    return response;
+                    return await request.Content.ReadAsStringAsync();
                 }
             }
             catch

@@ -497,8 +497,7 @@ namespace ModestTree.Pipeline
                 using (MemoryStream writeStream = new MemoryStream(recieveTask.Result.Buffer))
                 using (var reader = new BinaryReader(writeStream))
                 {
-                    var response = UnityCommunicationProtocol.ServerBroadcast.Read(reader);
-                    return response;
+                    return UnityCommunicationProtocol.ServerBroadcast.Read(reader);
                 }
             }
             else if (finished == waitTask)
@@ -547,9 +546,7 @@ namespace ModestTree.Pipeline
             // The handler is attached before Start, so an early exit is still observed.
             process.Exited += (sender, args) =>
             {
-                int exitcode = -1;
-                exitcode = process.ExitCode;
-                tcs.SetResult(exitcode);
+                tcs.SetResult(process.ExitCode);
             };
 
             process.Start();

@@ -221,8 +221,7 @@ namespace ModestTree.Util
         /// </summary>
         public static string[] GetAllDeviceNames()
         {
-            var recordNames = Instance._driversCache.Select(x => x.Name).ToArray();
-            return recordNames;
+            return Instance._driversCache.Select(x => x.Name).ToArray();
         }
 
         /// <summary>
