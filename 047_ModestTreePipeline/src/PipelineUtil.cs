@@ -29,7 +29,7 @@ namespace ModestTree.Pipeline
 		public static readonly List<string> ReservedPathExtensions = new List<string>
 		{
 			".mtproj",
-			".mtmeta",
+			MetaExtension,
 		};
 		public static readonly List<string> LfsFileExtensions = new List<string>
 		{
