@@ -22,7 +22,7 @@ namespace ModestTree.Pipeline
         static string _dockerCpuCount;
         static string _dockerOomKill;
         static string _dockerMemoryLimit;
-        static Process _processHACK;
+        static Process _lastStartedProcess;
 
         bool _killUnity;
         bool _isBatchMode;
@@ -52,7 +52,7 @@ namespace ModestTree.Pipeline
             _exePath = exePath;
             // Cleared so that a process started by an earlier call is not handed to this client
             // when an existing editor is reused.
-            _processHACK = null;
+            _lastStartedProcess = null;
             UnityCommunicationProtocol.ServerBroadcast unityServer =
                 await GetUnityServerPort(projectPath, batchmode, reducePriority);
             if (unityServer == null)
@@ -61,7 +61,7 @@ namespace ModestTree.Pipeline
             }
 
             Log.Info("UnityCommunicationClient connected to project at '{0}' on RecvPort '{1}' and SendPort '{2}'", projectPath, unityServer.RecvPort, unityServer.SendPort);
-            return new UnityCommunicationClient(unityServer.RecvPort, unityServer.SendPort, projectPath, unityServer.Batchmode, _processHACK);
+            return new UnityCommunicationClient(unityServer.RecvPort, unityServer.SendPort, projectPath, unityServer.Batchmode, _lastStartedProcess);
         }
 
         public class ExportResult
@@ -228,7 +228,7 @@ namespace ModestTree.Pipeline
 
             // One UdpClient serves as both the receiving and the sending side of the message
             // queue.
-            return new UnityCommunicationClient(localEndPoint, remoteConnection, remoteEndPoint, remoteConnection, projectPath, true, _processHACK);
+            return new UnityCommunicationClient(localEndPoint, remoteConnection, remoteEndPoint, remoteConnection, projectPath, true, _lastStartedProcess);
         }
 
         /// <summary>
@@ -511,7 +511,7 @@ namespace ModestTree.Pipeline
         /// <summary>
         /// Starts a process without waiting for it. The returned task completes with the exit code.
         /// Empty arguments are dropped, so optional flags passed as "" leave no gap on the command
-        /// line. Every process started here replaces _processHACK, which means the last one
+        /// line. Every process started here replaces _lastStartedProcess, which means the last one
         /// launched is what a later client will own and may kill.
         /// </summary>
         public static Task<int> StartInvoke(bool reducePriority, bool privileged, string exePath,
@@ -556,7 +556,7 @@ namespace ModestTree.Pipeline
                 process.PriorityClass = ProcessPriorityClass.BelowNormal;
             }
 
-            _processHACK = process;
+            _lastStartedProcess = process;
 
             return tcs.Task;
         }
