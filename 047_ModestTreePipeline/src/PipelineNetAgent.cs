@@ -12,7 +12,7 @@ namespace ModestTree.Pipeline
     public class PipelineNetAgent : IDisposable
     {
         const int _chunkSize = 4096;
-        private class Chanel
+        private class Channel
         {
             // Asynchronous communication
             public readonly SemaphoreSlim Ready = new SemaphoreSlim(0, 1);
@@ -33,8 +33,8 @@ namespace ModestTree.Pipeline
         readonly TcpClient _tcp;
         readonly byte[] _sendChunk = new byte[_chunkSize];
         readonly byte[] _recieveChunk = new byte[_chunkSize];
-        readonly Chanel _send = new Chanel();
-        readonly Chanel _recieve = new Chanel();
+        readonly Channel _send = new Channel();
+        readonly Channel _recieve = new Channel();
         bool _isClosed;
         bool _isGoodbye;
 
