@@ -494,8 +494,8 @@ namespace ModestTree.Pipeline
 
             if (finished == recieveTask)
             {
-                using (MemoryStream writeStream = new MemoryStream(recieveTask.Result.Buffer))
-                using (var reader = new BinaryReader(writeStream))
+                using (MemoryStream readStream = new MemoryStream(recieveTask.Result.Buffer))
+                using (var reader = new BinaryReader(readStream))
                 {
                     return UnityCommunicationProtocol.ServerBroadcast.Read(reader);
                 }
@@ -879,8 +879,8 @@ namespace ModestTree.Pipeline
             for (int i = 0; i < total; ++i)
             {
                 var pathsArray = MessageQueue.ReceiveData();
-                using (MemoryStream writeStream = new MemoryStream(pathsArray))
-                using (var reader = new BinaryReader(writeStream))
+                using (MemoryStream readStream = new MemoryStream(pathsArray))
+                using (var reader = new BinaryReader(readStream))
                 {
                     ModelInfoTypes type = (ModelInfoTypes)reader.ReadInt32();
 
@@ -969,8 +969,8 @@ namespace ModestTree.Pipeline
             MessageQueue.Send(path);
 
             var item = MessageQueue.ReceiveData();
-            using (MemoryStream writeStream = new MemoryStream(item))
-            using (var reader = new BinaryReader(writeStream))
+            using (MemoryStream readStream = new MemoryStream(item))
+            using (var reader = new BinaryReader(readStream))
             {
                 int numVertices = ReadCount(reader, 12);
                 var verts = new Vector3[numVertices];
