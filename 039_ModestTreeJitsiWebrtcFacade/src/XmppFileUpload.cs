@@ -121,8 +121,7 @@ namespace ModestTree.JitsiWebrtcFacade
         /// advertises the "urn:xmpp:http:upload:0" feature. If several services qualify, the last
         /// reply processed wins.
         /// </summary>
-        void ReceiveIqQuery(XElement element) {
-            var iq = element;
+        void ReceiveIqQuery(XElement iq) {
             var from = iq.Attribute("from")?.Value;
             XNamespace ns = "http://jabber.org/protocol/disco#info";
             var list = iq.Descendants(ns + "identity").ToList();
@@ -188,21 +187,18 @@ namespace ModestTree.JitsiWebrtcFacade
         public async Task<string> PerformUpload(string filename, byte[] bytes,
             string contentType = "application/octet-stream") {
             var slot = await RequestSlot(filename, bytes.Length, contentType);
-            XNamespace ns1 = "jabber:client";
-            var el = slot;
             // An iq of type "error" aborts the upload before any HTTP request is made.
             if (slot.Attribute("type")?.Value == "error") {
-                var aerror = el.Descendants(ns1 + "error").ToList();
                 throw new System.Exception("PerformUpload - error returned from server.");
             }
 
             XNamespace ns2 = "urn:xmpp:http:upload:0";
-            var put = el.Descendants(ns2 + "put").ToList();
+            var put = slot.Descendants(ns2 + "put").ToList();
             // The PUT is synchronous and blocks this call until the upload finishes or WebClient
             // throws. A slot without a put element skips the upload but still returns the get URL.
             if (put.Count > 0)
                 PerformPut(put[0], contentType, bytes);
-            var get = el.Descendants(ns2 + "get").ToList();
+            var get = slot.Descendants(ns2 + "get").ToList();
             if (get.Count > 0) {
                 return get[0].Attribute("url")?.Value;
             }
