@@ -1017,10 +1017,10 @@ namespace ModestTree.Pipeline
             {
                 return OpenProduction<T>(log, cancel, platform, node);
             }
-            var existinfProduction = _productionCache.FindOutput(key);
-            if (existinfProduction != null)
+            var existingProduction = _productionCache.FindOutput(key);
+            if (existingProduction != null)
             {
-                return OpenProduction<T>(log, cancel, existinfProduction, key);
+                return OpenProduction<T>(log, cancel, existingProduction, key);
             }
             throw new PipelineException("Missing Asset Reference", key);
         }
