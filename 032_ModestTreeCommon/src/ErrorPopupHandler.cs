@@ -224,9 +224,9 @@ namespace ModestTree.Common
                 {
                     var detailsLayer = CreateLayer("Error Details");
 
-                    var root2 = _detailsUiFactory.Create(detailsLayer.transform);
+                    var detailsRoot = _detailsUiFactory.Create(detailsLayer.transform);
 
-                    var detailsView = root2.CreateView<DetailsView>();
+                    var detailsView = detailsRoot.CreateView<DetailsView>();
 
                     detailsView.Root.RectTransform.sizeDelta = new Vector2(-230, -230);
                     detailsView.Root.RectTransform.anchoredPosition = new Vector2(130, 130);

@@ -54,17 +54,17 @@ namespace ModestTree.Mellevo.Explorer
 			{
 				return;
 			}
-			var pos1 = _controllerHandler.RightControllerInteractPoint.position;
+			var interactPosition = _controllerHandler.RightControllerInteractPoint.position;
 			switch (_mode)
 			{
 				case DrawMode.AddPointsWhilePressed:
-					_activeShape.AddPoint(pos1);
+					_activeShape.AddPoint(interactPosition);
 					break;
 				case DrawMode.Shape:
 					var updateRotation = _controllerHandler.RightControllerInteractPoint.up;
 					// In clone mode the shape is stretched from the press point to the current
 					// controller point, using the controller's up vector for orientation.
-					_activeShape.UpdateShapeAlignment(_startPosition, pos1, updateRotation);
+					_activeShape.UpdateShapeAlignment(_startPosition, interactPosition, updateRotation);
 					break;
 			}
 		}
@@ -135,21 +135,21 @@ namespace ModestTree.Mellevo.Explorer
 					// or a UI hit, leaves the interactor free to use the UI.
 					if (raycastResult != null && raycastResult.gameObject.layer != LayerMask.NameToLayer("UI"))
 					{
-						var pos1 = _controllerHandler.RightControllerInteractPoint.position;
+						var interactPosition = _controllerHandler.RightControllerInteractPoint.position;
 						switch (_mode)
 						{
 							case DrawMode.AddPointsWhilePressed:
 								// The ray interactor is turned off while drawing and turned back
 								// on when the shape ends, is aborted or is cleared.
 								_controllerHandler.RightNearFarInteractor.enabled = false;
-								_activeShape = _drawManager.BeginFreeShape(pos1);
-								_activeShape.AddPoint(pos1);
+								_activeShape = _drawManager.BeginFreeShape(interactPosition);
+								_activeShape.AddPoint(interactPosition);
 								break;
 							case DrawMode.Shape:
 								_controllerHandler.RightNearFarInteractor.enabled = false;
 								_activeShape = _drawManager.BeginClonedShape(_currentBaseShape);
-								_activeShape.PositionValue = pos1;
-								_startPosition = pos1;
+								_activeShape.PositionValue = interactPosition;
+								_startPosition = interactPosition;
 
 								break;
 						}

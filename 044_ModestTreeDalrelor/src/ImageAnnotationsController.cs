@@ -562,12 +562,12 @@ namespace ModestTree.Dalrelor
 				_zoom.Value = Mathf.Clamp(_zoom.Value, MinZoomValue, MaxZoomValue);
 
 				var size = _originalSize * _zoom.Value;
-				var r = _drawingPanelLocals;
-				r.SetRect(HorzAnchor.Center, HorzEdge.Center, 0, size.x);
-				r.SetRect(VertAnchor.Middle, VertEdge.Middle, 0, size.y);
+				var panelLocals = _drawingPanelLocals;
+				panelLocals.SetRect(HorzAnchor.Center, HorzEdge.Center, 0, size.x);
+				panelLocals.SetRect(VertAnchor.Middle, VertEdge.Middle, 0, size.y);
 
 				var normPos = ScrollPanel.NormalizedPosition;
-				DrawingPanel.RectTransform.SetLocals(r);
+				DrawingPanel.RectTransform.SetLocals(panelLocals);
 				ScrollPanel.NormalizedPosition = normPos;
 			}
 
