@@ -460,7 +460,7 @@ namespace ModestTree.Mellevo
 
             // Phase index changes every 0.33 s and cycles 0–3; for example, 1.0 s elapsed gives
             // floor(3.03) = 3, which shows "...".
-            var textIndex = (int)(Mathf.FloorToInt((float)DateTime.Now.Subtract(_startLoadingTime).TotalSeconds / _phaseInterval) % _phaseText.Length);
+            var textIndex = Mathf.FloorToInt((float)DateTime.Now.Subtract(_startLoadingTime).TotalSeconds / _phaseInterval) % _phaseText.Length;
             _messageField.text = currentMessage + _phaseText[textIndex];
         }
 

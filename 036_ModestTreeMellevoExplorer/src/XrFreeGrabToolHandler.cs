@@ -97,7 +97,7 @@ namespace ModestTree.Mellevo.Explorer
 
         private void TryStartMove(IMgDragStartArgs args, SceneObjectView view)
         {
-            if (args.IsUsed || (args as IMgPointerEventArgs).Button != MouseButtons.Left)
+            if (args.IsUsed || args.Button != MouseButtons.Left)
             {
                 return;
             }

@@ -431,7 +431,7 @@ namespace ModestTree.JitsiWebrtcFacade
         /// </summary>
         public void TerminatePeerToPeerXmppSession(XElement element) {
 
-            XElement iq = element as XElement;
+            XElement iq = element;
             // The Jingle element is expected as the first child of the iq; a different first
             // child, or one without a sid, throws here.
             XElement originalJingle = iq.FirstNode as XElement;
@@ -462,7 +462,7 @@ namespace ModestTree.JitsiWebrtcFacade
         }
 
         public void RespondToXmppQuery(XElement element) {
-            XElement iq = element as XElement;
+            XElement iq = element;
             var child = iq.FirstNode as XElement;
 
             // Only a bare query with no children is answered; queries that carry content are

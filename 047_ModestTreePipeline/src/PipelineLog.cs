@@ -111,15 +111,15 @@ namespace ModestTree.Pipeline
         /// </summary>
         public void SetProgress(int? position, int? length)
         {
-            SetProgressInternal((double?)position, (double?)length);
+            SetProgressInternal(position, length);
         }
         public void SetProgress(long? position, long? length)
         {
-            SetProgressInternal((double?)position, (double?)length);
+            SetProgressInternal(position, length);
         }
         public void SetProgress(float? position, float? length)
         {
-            SetProgressInternal((double?)position, (double?)length);
+            SetProgressInternal(position, length);
         }
         public void SetProgress(double? position, double? length)
         {

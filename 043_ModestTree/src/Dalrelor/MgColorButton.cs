@@ -47,7 +47,7 @@ namespace ModestTree.Dalrelor
 
             // The starting colour is read from the button graphic, and a change event is pushed
             // with UserModified false.
-            Color initialColor = ((IMgSelectable)_button).targetGraphic.color;
+            Color initialColor = _button.targetGraphic.color;
             SetColorInternal(initialColor, false);
         }
 
@@ -68,13 +68,13 @@ namespace ModestTree.Dalrelor
 
         void RefreshColorButton()
         {
-            ((IMgSelectable)_button).targetGraphic.color = new Color(_color.r, _color.g, _color.b, 1f);
+            _button.targetGraphic.color = new Color(_color.r, _color.g, _color.b, 1f);
         }
 
         public void ShowColorPicker()
         {
             // A disabled button opens no popup, even when ShowColorPicker is called directly.
-            if (!((IMgSelectable)_button).interactable)
+            if (!_button.interactable)
             {
                 return;
             }
@@ -192,11 +192,11 @@ namespace ModestTree.Dalrelor
         {
             set
             {
-                ((IMgSelectable)_button).interactable = value;
+                _button.interactable = value;
             }
             get
             {
-                return ((IMgSelectable)_button).interactable;
+                return _button.interactable;
             }
         }
 
