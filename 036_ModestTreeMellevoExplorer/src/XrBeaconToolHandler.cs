@@ -222,7 +222,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 var attachTransform = _controllerHandler.RightNearFarInteractor.attachTransform;
                 Ray ray = new Ray(attachTransform.position, attachTransform.forward);
-                Vector3? hitPoint = _triggerDownPlane.Value.Raycast(ray, out float distanceToPoint) || _triggerDownPlane.Value.flipped.Raycast(ray, out distanceToPoint) ? ray.GetPoint(distanceToPoint) : (Vector3?)null;
+                Vector3? hitPoint = _triggerDownPlane.Value.Raycast(ray, out float distanceToPoint) || _triggerDownPlane.Value.flipped.Raycast(ray, out distanceToPoint) ? ray.GetPoint(distanceToPoint) : null;
                 var distance = hitPoint != null ? Vector3.Distance(_savedPosition.Value, hitPoint.Value) : MaxSize;
                 _currentSize = Mathf.Clamp(distance, MinSize, MaxSize);
                 

@@ -195,12 +195,12 @@ namespace ModestTree.Pipeline
         /// </summary>
         public DateTime? GetFileLastModified(string path, bool isDirectory)
         {
-            return Find(path, isDirectory) == null ? (DateTime?)null : _resolvedCommit.Committer.When.UtcDateTime;
+            return Find(path, isDirectory) == null ? null : _resolvedCommit.Committer.When.UtcDateTime;
         }
 
         public DateTime? GetMetaLastModified(string path, bool isDirectory)
         {
-            return FindMeta(path, isDirectory) == null ? (DateTime?)null : _resolvedCommit.Committer.When.UtcDateTime;
+            return FindMeta(path, isDirectory) == null ? null : _resolvedCommit.Committer.When.UtcDateTime;
         }
 
         public Task<string> GetFileFullPath(PipelineLog log, CancellationToken cancel, string path, bool isDirectory)

@@ -59,7 +59,7 @@ namespace ModestTree.Pipeline
             var pipeline = _sceneSettings.Pipeline;
             var settings = new PipelineFacadeSettings
             {
-                ProjectKey = string.IsNullOrEmpty(pipeline.ProjectKey) ? (Guid?)null : new Guid(pipeline.ProjectKey),
+                ProjectKey = string.IsNullOrEmpty(pipeline.ProjectKey) ? null : new Guid(pipeline.ProjectKey),
                 ProjectCommitHash = pipeline.ProjectCommit,
                 ProjectPath = _sceneSettings.Project.FileSystemProjectPath,
                 ProjectTempPath = pipeline.ProjectTempPath,
