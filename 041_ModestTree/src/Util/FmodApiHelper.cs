@@ -206,7 +206,6 @@ namespace ModestTree.Util
         {
             var driverInfo = new DriverInfoResult();
             Instance._coreSystem.getRecordDriverInfo(deviceIndex, out driverInfo.MicName, MaxDeviceNameStringCapacity, out driverInfo.DeviceGuid, out driverInfo.SystemRate, out driverInfo.SpeakerMode, out driverInfo.NumberOfChannels, out driverInfo.DriverState);
-            var state = string.Concat(driverInfo.DriverState.HasFlag(DRIVER_STATE.CONNECTED) ? "C" : string.Empty, driverInfo.DriverState.HasFlag(DRIVER_STATE.DEFAULT) ? "D" : string.Empty);
             return driverInfo;
         }
 
@@ -461,10 +460,6 @@ namespace ModestTree.Util
         [MonoPInvokeCallback(typeof(FMOD.DEBUG_CALLBACK))]
         static FMOD.RESULT DEBUG_CALLBACK(FMOD.DEBUG_FLAGS flags, IntPtr filePtr, int line, IntPtr funcPtr, IntPtr messagePtr)
         {
-            FMOD.StringWrapper func = new FMOD.StringWrapper(funcPtr);
-
-            FMOD.StringWrapper message = new FMOD.StringWrapper(messagePtr);
-
             return FMOD.RESULT.OK;
         }
 
@@ -475,7 +470,6 @@ namespace ModestTree.Util
 
             if(message.instancetype == ERRORCALLBACK_INSTANCETYPE.CHANNEL || message.instancetype == ERRORCALLBACK_INSTANCETYPE.CHANNELCONTROL)
             {
-                var result = message.result;
                 return FMOD.RESULT.OK;
             }
 
