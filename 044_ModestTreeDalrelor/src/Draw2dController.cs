@@ -172,38 +172,38 @@ namespace ModestTree.Dalrelor
 						{
 							// Points are normalized; multiplying by Size gives pixels, so the
 							// angle is measured in real pixel space on non-square images.
-							var _point = _imageLayer.Size * point;
-							var _startPointConverted = _imageLayer.Size * _startPoint;
-							var a = Vector2.SignedAngle(-Vector2.right, (_startPointConverted - _point));
+							var pixelPoint = _imageLayer.Size * point;
+							var pixelStartPoint = _imageLayer.Size * _startPoint;
+							var angle = Vector2.SignedAngle(-Vector2.right, (pixelStartPoint - pixelPoint));
 
 							// Shape scale is the drag length in normalized units, later multiplied
 							// by a pixel size between width and height.
-							var l = (_startPoint - point).magnitude;
+							var length = (_startPoint - point).magnitude;
 
 							// PingPong maps the angle to 0..90..0, blending from width at 0° to
 							// height at 90°, so a rotated shape keeps roughly the same length on
 							// screen.
-							var sizeLerp = Mathf.Lerp(_imageLayer.Size.x, _imageLayer.Size.y, Mathf.PingPong(a, 90) / 90f);
+							var sizeLerp = Mathf.Lerp(_imageLayer.Size.x, _imageLayer.Size.y, Mathf.PingPong(angle, 90) / 90f);
 
 							var shapePoint = MathHelper.RotatePoint(
-								l * sizeLerp * _currentShape[i] + _startPointConverted, _startPointConverted, a);
+								length * sizeLerp * _currentShape[i] + pixelStartPoint, pixelStartPoint, angle);
 
 							_imageLayer.Draw(shapePoint / _imageLayer.Size);
 						}
 					}
 					else
 					{
-						var _point = _imageLayer.Size * point;
-						var _startPointConverted = _imageLayer.Size * _startPoint;
-						Vector2 diff = _point - _startPointConverted;
+						var pixelPoint = _imageLayer.Size * point;
+						var pixelStartPoint = _imageLayer.Size * _startPoint;
+						Vector2 diff = pixelPoint - pixelStartPoint;
 
 						// Without rotation the shape is stretched on each axis by the drag vector,
 						// so dragging left or up mirrors it.
 						for (int i = 0; i < _currentShape.Length; i++)
 						{
 							var intShapePoint = new IntVector2(
-								(int) (_currentShape[i].x * diff.x + _startPointConverted.x),
-								(int) (_currentShape[i].y * diff.y + _startPointConverted.y));
+								(int) (_currentShape[i].x * diff.x + pixelStartPoint.x),
+								(int) (_currentShape[i].y * diff.y + pixelStartPoint.y));
 							_imageLayer.Draw(_imageLayer.NormalizeCoordinates(intShapePoint));
 						}
 					}
