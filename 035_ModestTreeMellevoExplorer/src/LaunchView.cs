@@ -62,22 +62,22 @@ namespace ModestTree.Mellevo.Explorer
 
 			public View(RectTransform root)
 			{
-				var _root = new GameObject("Launch View Root");
+				var rootObject = new GameObject("Launch View Root");
 				// Assigning the parent keeps world transform, so the local scale is reset to one
 				// after it.
-				_root.transform.parent = root;
-				_root.transform.localScale = Vector3.one;
-				_root.GetOrAddComp<RectTransform>();
-				this.Root = _root.AddComponent<MgViewport>();
+				rootObject.transform.parent = root;
+				rootObject.transform.localScale = Vector3.one;
+				rootObject.GetOrAddComp<RectTransform>();
+				this.Root = rootObject.AddComponent<MgViewport>();
 				this.Root.RectTransform.FillToParent();
 				// The root is interactable so pointer clicks stop at the overlay.
 				this.Root.SetInteractable(true);
 
-				var _clickBlocker = new GameObject("Click Blocker");
-				_clickBlocker.transform.parent = this.Root.RectTransform;
-				_clickBlocker.transform.localScale = Vector3.one;
-				_clickBlocker.GetOrAddComp<RectTransform>();
-				this.ClickBlocker = _clickBlocker.AddComponent<MgImage>();
+				var clickBlockerObject = new GameObject("Click Blocker");
+				clickBlockerObject.transform.parent = this.Root.RectTransform;
+				clickBlockerObject.transform.localScale = Vector3.one;
+				clickBlockerObject.GetOrAddComp<RectTransform>();
+				this.ClickBlocker = clickBlockerObject.AddComponent<MgImage>();
 				this.ClickBlocker.RectTransform.FillToParent();
 				// The blocker is 30% opaque black, which dims the screens while catching clicks.
 				this.ClickBlocker.Color = new Color(0, 0, 0, 0.3f);
