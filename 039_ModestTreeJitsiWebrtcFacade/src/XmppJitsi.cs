@@ -429,9 +429,8 @@ namespace ModestTree.JitsiWebrtcFacade
         /// Declines any incoming peer-to-peer Jingle offer. The sid must match the offer for the
         /// peer to tie this terminate to it.
         /// </summary>
-        public void TerminatePeerToPeerXmppSession(XElement element) {
+        public void TerminatePeerToPeerXmppSession(XElement iq) {
 
-            XElement iq = element;
             // The Jingle element is expected as the first child of the iq; a different first
             // child, or one without a sid, throws here.
             XElement originalJingle = iq.FirstNode as XElement;
@@ -461,8 +460,7 @@ namespace ModestTree.JitsiWebrtcFacade
             XmppSend(iqStr);
         }
 
-        public void RespondToXmppQuery(XElement element) {
-            XElement iq = element;
+        public void RespondToXmppQuery(XElement iq) {
             var child = iq.FirstNode as XElement;
 
             // Only a bare query with no children is answered; queries that carry content are
