@@ -301,10 +301,10 @@ namespace ModestTree.Util
 
                 // The field is cleared before raising the event so listeners may start a new
                 // command.
-                var temp = _currentCommand;
+                var committedCommand = _currentCommand;
                 _currentCommand = null;
 
-                RaiseCommandDoneEvent(temp, CommandDoneType.Commit);
+                RaiseCommandDoneEvent(committedCommand, CommandDoneType.Commit);
                 _undoPositionChangeStream.OnNext(_currentPosition);
             }
             else

@@ -359,21 +359,21 @@ namespace ModestTree.Pipeline
         /// </summary>
         public static void AddItemSet(this PipelineLog log, PipelineLogSet logSet, string newMessage, params object[] param)
         {
-            using (var temp = OpenItem(log, logSet.Contents.LogType, newMessage, param))
+            using (var item = OpenItem(log, logSet.Contents.LogType, newMessage, param))
             {
                 foreach (var child in logSet.Children)
                 {
-                    AddItemSet(temp, child);
+                    AddItemSet(item, child);
                 }
             }
         }
         public static void AddItemSet(this PipelineLog log, PipelineLogSet logSet)
         {
-            using (var temp = log.OpenItem(logSet.Contents))
+            using (var item = log.OpenItem(logSet.Contents))
             {
                 foreach (var child in logSet.Children)
                 {
-                    AddItemSet(temp, child);
+                    AddItemSet(item, child);
                 }
             }
         }
