@@ -87,13 +87,13 @@ namespace ModestTree.Teak.Engine
         {
             // The seed 17 * 23 folds to 391 at compile time. Each later field is added and the sum
             // multiplied by 23, so the order of the fields changes the result.
-            int _hash = unchecked(17 * 23);
-            int _rt = (_hash + _key.GetHashCode()) * 23;
-            int _fn = ((_rt + _filename?.GetHashCode()) ?? 0) * 23;
-            int _sl = (_fn + _startLine.GetHashCode()) * 23;
-            int _sc =  (_sl + _startColumn.GetHashCode()) * 23;
-            int _el = (_sc + _endLine.GetHashCode()) * 23;
-            return _el + _endColumn.GetHashCode();
+            int hash = unchecked(17 * 23);
+            int keyHash = (hash + _key.GetHashCode()) * 23;
+            int filenameHash = ((keyHash + _filename?.GetHashCode()) ?? 0) * 23;
+            int startLineHash = (filenameHash + _startLine.GetHashCode()) * 23;
+            int startColumnHash =  (startLineHash + _startColumn.GetHashCode()) * 23;
+            int endLineHash = (startColumnHash + _endLine.GetHashCode()) * 23;
+            return endLineHash + _endColumn.GetHashCode();
         }
 
         public override bool Equals(object other)

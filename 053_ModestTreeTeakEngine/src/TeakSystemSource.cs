@@ -38,11 +38,11 @@ namespace ModestTree.Teak.Engine
 
         public override int GetHashCode()
         {
-            int _hash = unchecked(17 * 23);
+            int hash = unchecked(17 * 23);
             // Starts from the same 391 seed as the other sources. Equality and hash both cover
             // only the path and the line.
-            int _fn = ((_hash + _fileName?.GetHashCode()) ?? 0) * 23;
-            return (_fn + _line.GetHashCode());
+            int fileNameHash = ((hash + _fileName?.GetHashCode()) ?? 0) * 23;
+            return (fileNameHash + _line.GetHashCode());
         }
 
         public override bool Equals(object other)
