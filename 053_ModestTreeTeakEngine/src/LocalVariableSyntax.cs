@@ -19,17 +19,17 @@ namespace ModestTree.Teak.Engine
 
         public override void BuildGet(TeakBytecode sb)
         {
-            sb.EmitOp(_lambdaDepth == 0 ? (TeakVm.Op)OpGetDirect : (TeakVm.Op)OpGetLambda);
+            sb.EmitOp(_lambdaDepth == 0 ? OpGetDirect : OpGetLambda);
         }
 
         public override void BuildSet(TeakBytecode sb)
         {
-            sb.EmitOp(_lambdaDepth == 0 ? (TeakVm.Op)OpSetDirect : (TeakVm.Op)OpSetLambda);
+            sb.EmitOp(_lambdaDepth == 0 ? OpSetDirect : OpSetLambda);
         }
 
         public override void BuildPeek(TeakBytecode sb)
         {
-            sb.EmitOp(_lambdaDepth == 0 ? (TeakVm.Op)OpPeekDirect : (TeakVm.Op)OpPeekLambda);
+            sb.EmitOp(_lambdaDepth == 0 ? OpPeekDirect : OpPeekLambda);
         }
 
         void OpGetDirect(TeakVm vm)

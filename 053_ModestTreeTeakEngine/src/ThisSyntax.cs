@@ -19,7 +19,7 @@ namespace ModestTree.Teak.Engine
 
         public override void BuildGet(TeakBytecode sb)
         {
-            sb.EmitOp(_lambdaDepth == 0 ? (TeakVm.Op)OpGetDirect : (TeakVm.Op)OpGetLambda);
+            sb.EmitOp(_lambdaDepth == 0 ? OpGetDirect : OpGetLambda);
         }
 
         static void OpGetDirect(TeakVm vm)

@@ -1248,8 +1248,8 @@ namespace ModestTree.JitsiWebrtcFacade
                     // nackCount and pliCount are narrowed to int before subtracting, and the saved
                     // values are stored as int, so both sides of the difference are truncated the
                     // same way.
-                    var nackThisPass = (int) ((int) outboundRtp.nackCount - _performanceCounters.LastNackCount);
-                    var pliThisPass = (int) ((int) outboundRtp.pliCount - _performanceCounters.LastPliCount);
+                    var nackThisPass = (int) outboundRtp.nackCount - _performanceCounters.LastNackCount;
+                    var pliThisPass = (int) outboundRtp.pliCount - _performanceCounters.LastPliCount;
 
                     // NACK and PLI deltas keep building up across passes until a bandwidth branch
                     // consumes them. The PLI branch clears only the PLI total, so pending NACKs
