@@ -1264,10 +1264,7 @@ namespace ModestTree.JitsiWebrtcFacade
                     _performanceCounters.LastNackCount = (int) outboundRtp.nackCount;
                     _performanceCounters.LastPliCount = (int) outboundRtp.pliCount;
 
-                    // Despite its name, this holds the raw encode-time delta for the pass and is
-                    // not divided by any frame count.
-                    var millReportMinusTotalDivFrames = totalEncodeTimeThisPass;
-                    _encodeBandwidthStats.RecordValue(millReportMinusTotalDivFrames);
+                    _encodeBandwidthStats.RecordValue(totalEncodeTimeThisPass);
 
                     double n = _encodeBandwidthStats.Count;
                     var mean = _encodeBandwidthStats.Average;
