@@ -593,10 +593,10 @@ namespace ModestTree.Teak.Engine
                     valueType.WriteVmLabel(sb);
                     sb.Append(" ");
 
-                    var declaringType0 = GetDeclaringType();
-                    if (declaringType0.IsEmpty == false && declaringType0.SymbolClass != SymbolClasses.Global)
+                    var memberDeclaringType = GetDeclaringType();
+                    if (memberDeclaringType.IsEmpty == false && memberDeclaringType.SymbolClass != SymbolClasses.Global)
                     {
-                        declaringType0.WriteVmLabel(sb);
+                        memberDeclaringType.WriteVmLabel(sb);
                         sb.Append(".");
                     }
 

@@ -167,10 +167,10 @@ namespace ModestTree.JitsiWebrtcFacade
             }
             else
             {
-                var width1 = IncrementToEven(_preferredIncomingVideoSize.x);
-                var height1 = IncrementToEven(_preferredIncomingVideoSize.y);
+                var width = IncrementToEven(_preferredIncomingVideoSize.x);
+                var height = IncrementToEven(_preferredIncomingVideoSize.y);
 
-                _videoStreamDestination = new RenderTexture(width1, height1, 32, renderTextureMode);
+                _videoStreamDestination = new RenderTexture(width, height, 32, renderTextureMode);
             }
         }
 

@@ -126,11 +126,11 @@ namespace ModestTree.Xapi
                     result.IfiType = ActorData.IfiTypes.Account;
                     result.Account = new ActorData.ActorAccountData();
 
-                    var account2 = account as JArray;
+                    var accountArray = account as JArray;
 
                     // If account is neither an object nor an array whose first element is an
                     // object, jsonAccount is null and the next line throws.
-                    var jsonAccount = account2 != null ? account2 [0] as JObject : account as JObject;
+                    var jsonAccount = accountArray != null ? accountArray [0] as JObject : account as JObject;
 
                     JToken homePage;
                     // Both the long and short key spellings are accepted. The long form is checked

@@ -195,11 +195,11 @@ namespace ModestTree.Common
             else
             {
                 var deviceFound = false;
-                foreach (var device2 in devices)
+                foreach (var availableDevice in devices)
                 {
-                    if (device2.name == camera)
+                    if (availableDevice.name == camera)
                     {
-                        device = device2;
+                        device = availableDevice;
                         deviceFound = true;
                     }
                 }
