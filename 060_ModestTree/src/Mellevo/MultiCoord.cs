@@ -123,9 +123,9 @@ namespace ModestTree.Mellevo
         {
             unchecked
             {
-                int num1 = 17;
-                int num2 = num1 * 29 + this.Value.GetHashCode();
-                return num2 * 29 + this.IsRelative.GetHashCode();
+                int hash = 17;
+                int valueHash = hash * 29 + this.Value.GetHashCode();
+                return valueHash * 29 + this.IsRelative.GetHashCode();
             }
         }
 
