@@ -10,11 +10,7 @@ namespace ModestTree.Mellevo.Explorer
     /// </summary>
     public class LoadingScreenSettingsView : UiView
     {
-        /// <summary>
-        /// The constant is named HitTitleRoot but holds "HintTitlePanel"; the tags use it exactly
-        /// as written.
-        /// </summary>
-        private const string HitTitleRoot = "HintTitlePanel";
+        private const string HintTitleRoot = "HintTitlePanel";
         private const string HintContentRoot = "HintContentPanel";
 
         public MgControl BackgroundPanel;
@@ -40,20 +36,20 @@ namespace ModestTree.Mellevo.Explorer
         /// Title and content are built the same way: a StringContent panel with a text input and
         /// toggle, and an IdContent panel with an id input.
         /// </summary>
-        [UiTag2(HitTitleRoot)]
+        [UiTag2(HintTitleRoot)]
         public MgControl HintTitlePanel;
-        [UiTag2(HitTitleRoot, "StringContent")]
+        [UiTag2(HintTitleRoot, "StringContent")]
         public MgControl TitleTextFieldPanel;
         /// <summary>
         /// Three-level tag path; renaming any node along it stops this field from binding.
         /// </summary>
-        [UiTag2(HitTitleRoot, "StringContent", "InputField_Input")]
+        [UiTag2(HintTitleRoot, "StringContent", "InputField_Input")]
         public MgInputField TitleTextField;
-        [UiTag2(HitTitleRoot, "StringContent", "Toggle")]
+        [UiTag2(HintTitleRoot, "StringContent", "Toggle")]
         public MgToggle TitleToggle;
-        [UiTag2(HitTitleRoot, "IdContent")]
+        [UiTag2(HintTitleRoot, "IdContent")]
         public MgControl TitleIdFieldPanel;
-        [UiTag2(HitTitleRoot, "IdContent", "InputField_Input")]
+        [UiTag2(HintTitleRoot, "IdContent", "InputField_Input")]
         public MgInputField TitleIdField;
 
         /// <summary>
