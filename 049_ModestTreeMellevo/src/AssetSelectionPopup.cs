@@ -335,10 +335,10 @@ namespace ModestTree.Mellevo
             // In single-select mode no more than one asset may ever be selected.
             Assert.That(_multiSelect || !_multiSelect && !(_selectedAssets.Count > 1));
 
-            var trmodel = assetModel as AssetTreeRowModel;
+            var treeRowModel = assetModel as AssetTreeRowModel;
             // Rows under a selected parent that were created with isInteractableWhenParentSelected
             // false ignore clicks entirely.
-            if (trmodel != null && !(trmodel.IsInteractable))
+            if (treeRowModel != null && !(treeRowModel.IsInteractable))
             {
                 return;
             }
@@ -387,8 +387,8 @@ namespace ModestTree.Mellevo
 
         private void DoubleClickAsset(AssetRowModel assetModel)
         {
-            var trmodel = assetModel as AssetTreeRowModel;
-            if (trmodel != null && !(trmodel.IsInteractable))
+            var treeRowModel = assetModel as AssetTreeRowModel;
+            if (treeRowModel != null && !(treeRowModel.IsInteractable))
             {
                 return;
             }
