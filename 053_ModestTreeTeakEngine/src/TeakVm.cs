@@ -312,25 +312,25 @@ namespace ModestTree.Teak.Engine
         {
             // Depth 0 is the top frame and depth d is the d-th caller. For example, with 3 entries
             // on _callStack, depth 1 reads index 2.
-            var sm = depth != 0 ? _callStack[_callStack.Count - depth].Bytecode : _topFrame.Bytecode;
-            return sm.GetSourceAt(opIndex);
+            var bytecode = depth != 0 ? _callStack[_callStack.Count - depth].Bytecode : _topFrame.Bytecode;
+            return bytecode.GetSourceAt(opIndex);
         }
 
         public ISource GetStackSource(int depth)
         {
             var opIndex = -1;
-            TeakBytecode sm;
+            TeakBytecode bytecode;
             if (depth != 0)
             {
                 opIndex = _callStack[_callStack.Count - depth].CurrentOp;
-                sm = _callStack[_callStack.Count - depth].Bytecode;
+                bytecode = _callStack[_callStack.Count - depth].Bytecode;
             }
             else
             {
                 opIndex = _topFrame.CurrentOp;
-                sm = _topFrame.Bytecode;
+                bytecode = _topFrame.Bytecode;
             }
-            return sm.GetSourceAt(opIndex);
+            return bytecode.GetSourceAt(opIndex);
         }
 
         public ISource[] GetStackTrace()
