@@ -182,10 +182,10 @@ namespace ModestTree.Mellevo.Explorer
                 Log.Error("Loaded model has negative scales. Colliders and other things may not work correctly! Please only use models with proper scales");
             }
 
-            var bottomUpCmpnts = root.GetComponentsInChildren<SkinnedMeshRenderer>();
-            foreach (var bottomUpCmpnt in bottomUpCmpnts)
+            var skinnedRenderers = root.GetComponentsInChildren<SkinnedMeshRenderer>();
+            foreach (var skinnedRenderer in skinnedRenderers)
             {
-                bottomUpCmpnt.updateWhenOffscreen = true;
+                skinnedRenderer.updateWhenOffscreen = true;
             }
 
             var animators = root.GetComponentsInChildren<Animator>();

@@ -430,10 +430,10 @@ namespace ModestTree.Mellevo.Explorer
                     // Nametag always faces user
                     if (_nameTransform != null)
                     {
-                        var nvp = _body.position;
+                        var bodyPosition = _body.position;
                         // Height is zeroed so the nametag only turns about the vertical axis and
                         // stays upright.
-                        var vectorToCamera = new Vector3(nvp.x - cameraPosition.x, 0, nvp.z - cameraPosition.z);
+                        var vectorToCamera = new Vector3(bodyPosition.x - cameraPosition.x, 0, bodyPosition.z - cameraPosition.z);
 
                         _nameTransform.localScale = _body.localScale;
 

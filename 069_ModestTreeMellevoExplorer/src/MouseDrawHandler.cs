@@ -1010,14 +1010,14 @@ namespace ModestTree.Mellevo.Explorer
         {
             if (_controlsEnabled)
             {
-                var modelVily = _camera.WorldToViewportPoint(_gridView.ControlObject.transform.position);
+                var controlViewportPoint = _camera.WorldToViewportPoint(_gridView.ControlObject.transform.position);
                 // Only a positive viewport z means the handles are in front of the camera;
                 // otherwise they are hidden.
-                if (modelVily.z > 0)
+                if (controlViewportPoint.z > 0)
                 {
                     _gridView.ControlObject.SetActive(true);
                     _drawPlaneControls.ShowControls(true);
-                    _drawPlaneControls.SetPosition(modelVily);
+                    _drawPlaneControls.SetPosition(controlViewportPoint);
                 }
                 else
                 {

@@ -116,10 +116,10 @@ namespace ModestTree.Mellevo.Explorer
 
             // The view is marked selected only while the focus signal fires, then its prior
             // selection state is restored.
-            var tmp = view.IsSelected;
+            var wasSelected = view.IsSelected;
             view.IsSelected = true;
             _signalBus.TryFire<FocusSignal>();
-            view.IsSelected = tmp;
+            view.IsSelected = wasSelected;
         }
 
         void OnMouseEnter(IMgPointerEnterArgs args, SceneObjectView view)
