@@ -164,8 +164,8 @@ namespace ModestTree.Mellevo.Explorer
 				CleanupTextures();
 
 				var desc = source.descriptor;
-				desc.width = (int) (source.descriptor.width);
-				desc.height = (int) (source.descriptor.height);
+				desc.width = source.descriptor.width;
+				desc.height = source.descriptor.height;
 				_descriptor = desc;
 				_isHoveredStencilTex = new RenderTexture(_descriptor.Value);
 				_isHoveredStencilTex.name = "HoveredStencilTex";

@@ -104,7 +104,7 @@ namespace ModestTree.Mellevo.Explorer
 
                 // The segment count grows with the radius; for example, a radius of 2.7 gives 30 +
                 // 5 * 2 = 40 points per ring.
-                var circleLineCount = 30 + 5 * (int)Mathf.FloorToInt(LightCircleRadius);
+                var circleLineCount = 30 + 5 * Mathf.FloorToInt(LightCircleRadius);
                 var bottomPointsLocations = GetCircle(new Vector3(0, 0, 0), circleLineCount, LightCircleRadius);
                 var topPointsLocations = GetCircle(new Vector3(0, _settings.LightCircleHeight, 0), circleLineCount, LightCircleRadius);
 

@@ -266,7 +266,7 @@ namespace ModestTree.Mellevo.Explorer
             Assert.That(_texture == null);
             // The render texture matches the video's native size; Stretch fills it, and the aspect
             // fitter keeps the on-screen ratio.
-            _texture = RenderTexture.GetTemporary((int)source.texture.width, (int)source.texture.height);
+            _texture = RenderTexture.GetTemporary(source.texture.width, source.texture.height);
             _texture.name = "PlayerUiVideo";
             SetTexture(_texture);
 

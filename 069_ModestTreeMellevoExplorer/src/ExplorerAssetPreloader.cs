@@ -151,7 +151,7 @@ namespace ModestTree.Mellevo.Explorer
                 return;
             }
 
-            var fileEntry = (FileManifestEntry) _assetManager.FindEntry(assetKey);
+            var fileEntry = _assetManager.FindEntry(assetKey);
 
             if (fileEntry == null)
             {

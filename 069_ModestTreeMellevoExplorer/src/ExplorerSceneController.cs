@@ -140,7 +140,7 @@ namespace ModestTree.Mellevo.Explorer
         {
             if (_arCameraRaycaster != null)
             {
-                UnityEngine.Object.Destroy((UnityEngine.Object)_arCameraRaycaster);
+                UnityEngine.Object.Destroy(_arCameraRaycaster);
                 _arCameraRaycaster = null;
             }
 
@@ -715,7 +715,7 @@ namespace ModestTree.Mellevo.Explorer
 
             if (_arCameraRaycaster != null)
             {
-                UnityEngine.Object.DestroyImmediate((UnityEngine.Object)_arCameraRaycaster);
+                UnityEngine.Object.DestroyImmediate(_arCameraRaycaster);
                 _arCameraRaycaster = null;
             }
 

@@ -142,7 +142,7 @@ namespace ModestTree.Mellevo.Explorer
             }
 
             // A Control press is left to other handlers.
-            if(!_isEnabled || (args as IMgEventArgs).IsControlDown)
+            if(!_isEnabled || args.IsControlDown)
             {
                 return;
             }

@@ -354,7 +354,7 @@ namespace ModestTree.Mellevo.Explorer
             }
             // The parameters array is passed as the argument list itself, not wrapped as a single
             // argument.
-            StartExternalScript(sender, scriptCallSettings.Script, (object[]) scriptCallSettings.ParametersArray);
+            StartExternalScript(sender, scriptCallSettings.Script, scriptCallSettings.ParametersArray);
         }
 
         /// <summary>
