@@ -506,13 +506,13 @@ namespace ModestTree.Mellevo.Explorer
                 _enableCameraTransition = stateData?.EnableCameraTransition ?? true;
                 _cameraTransitionOrder = stateData?.CameraTransitionOrder ?? StateData.Defaults.CameraTransitionOrder;
                 _cameraTransitionStyle = stateData?.CameraTransitionStyle ?? StateData.Defaults.CameraTransitionStyle;
-                _cameraTransitionTime = stateData?.CameraTransitionTime ?? 1;
+                _cameraTransitionTime = stateData?.CameraTransitionTime ?? StateData.Defaults.CameraTransitionTime;
 
                 // With camera-then-model order the start waits for the state transition time, e.g.
                 // 1 s delay plus 1 s transition ends at 2 s.
                 if (_cameraTransitionOrder == StateData.CameraTransitionOrders.CameraAfter)
                 {
-                    _transitionDelayTime = stateData?.StateTransitionTime ?? 1;
+                    _transitionDelayTime = stateData?.StateTransitionTime ?? StateData.Defaults.StateTransitionTime;
                 }
                 else
                 {

@@ -1389,8 +1389,8 @@ namespace ModestTree.Mellevo.Explorer
                     ApplyIsVisible(data.IsVisible ?? true);
                     ApplyLayerOrder(data.LayerOrder ?? 2);
                     ApplyAnchorLayer(data.AnchorLayer ?? HitPointUpgradeDefaults.TargetLineLayer.AnchorLayer);
-                    ApplyLineStartWidth(data.LineStartWidth ?? 10f);
-                    ApplyLineEndWidth(data.LineEndWidth ?? 10f);
+                    ApplyLineStartWidth(data.LineStartWidth ?? HitPointDefaults.TargetLineLayer.LineStartWidth);
+                    ApplyLineEndWidth(data.LineEndWidth ?? HitPointDefaults.TargetLineLayer.LineEndWidth);
                     // Line colour falls back from the layer data to the state's label line colour
                     // and then to the default.
                     ApplyLineColor(data.LineColor ?? state?.LabelLineColor ?? HitPointDefaults.TargetLineLayer.LineColor);

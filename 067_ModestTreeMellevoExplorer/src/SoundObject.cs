@@ -236,8 +236,8 @@ namespace ModestTree.Mellevo.Explorer
             _audioSource.spatialBlend = _mediaSettings.Spatial == true ? 1f : 0f;
 
             // Range defaults are 3 to 30 units with linear rolloff when the settings omit them.
-            _audioSource.minDistance = _mediaSettings.MinRange ?? 3f;
-            _audioSource.maxDistance = _mediaSettings.MaxRange ?? 30f;
+            _audioSource.minDistance = _mediaSettings.MinRange ?? MediaSettings.Defaults.MinRange;
+            _audioSource.maxDistance = _mediaSettings.MaxRange ?? MediaSettings.Defaults.MaxRange;
             _audioSource.rolloffMode = MediaSettings.ConvertRolloffMode(_mediaSettings.RolloffMode ?? MediaSettings.SoundRolloffMode.Linear);
 
             // The offset is local, so the sound follows its parent view.

@@ -247,7 +247,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         {
             get
             {
-                return _data.MediaSettings?.MinRange ?? _soundObject.MediaSettings.MinRange ?? 3f;
+                return _data.MediaSettings?.MinRange ?? _soundObject.MediaSettings.MinRange ?? MediaSettings.Defaults.MinRange;
             }
             set
             {
@@ -262,7 +262,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         public float MaxRange {
             get
             {
-                return _data.MediaSettings?.MaxRange ?? _soundObject.MediaSettings.MaxRange ?? 30f;
+                return _data.MediaSettings?.MaxRange ?? _soundObject.MediaSettings.MaxRange ?? MediaSettings.Defaults.MaxRange;
             }
             set
             {
