@@ -316,8 +316,7 @@ namespace ModestTree.Mellevo.Explorer
             int lastSlash = name.LastIndexOf('/');
 
             // Example: "rootPath/Car.unity" gives "Car"; a name with no slash is used whole.
-            var newName = (lastSlash >= 0 ? name.Substring(lastSlash + 1) : name).RemoveFromEnd(".unity", StringComparison.OrdinalIgnoreCase);
-            return newName;
+            return (lastSlash >= 0 ? name.Substring(lastSlash + 1) : name).RemoveFromEnd(".unity", StringComparison.OrdinalIgnoreCase);
         }
 
         public class PidHierarchyObject
