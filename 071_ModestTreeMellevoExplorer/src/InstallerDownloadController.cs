@@ -72,7 +72,7 @@ namespace ModestTree.Mellevo.Explorer
             {
                 var downloadRateDisplay = $"{HumanReadableUtil.GetBytes(_downloadRate.Value, 2) + "/s"}";
                 var downloadProgressDisplay = $"{HumanReadableUtil.GetBytes((long)(_fileSize.Value * (_fileProgress.Value / 100)), 2)}";
-                var downloadSizeleftToDownload = $"{HumanReadableUtil.GetBytes((long)(_fileSize.Value), 2)}";
+                var downloadSizeleftToDownload = $"{HumanReadableUtil.GetBytes(_fileSize.Value, 2)}";
 
                 var speedAndTimeLeft = _fileSize.Value > 0
                     ? string.Format("{0} | {1} of {2}",
@@ -234,7 +234,7 @@ namespace ModestTree.Mellevo.Explorer
                             {
                                 // Periodically calculate download speed and update the UI
                                 _fileProgress.Value = totalBytes > 0
-                                    ? (float)Math.Round(((float)totalBytesRead / (float)(totalBytes) * 100), 2)
+                                    ? (float)Math.Round(((float)totalBytesRead / totalBytes * 100), 2)
                                     : 0f;
                                 CalculateDownloadSpeed(totalBytesLastSample, prevSampleTime);
                                 totalBytesLastSample = 0;
@@ -307,7 +307,7 @@ namespace ModestTree.Mellevo.Explorer
 
             _sampleIndex += 1;
 
-            _downloadRate.Value = (long)(double)(_samples.Sum() / Math.Min(_sampleIndex, _samples.Length));
+            _downloadRate.Value = (long)(_samples.Sum() / Math.Min(_sampleIndex, _samples.Length));
         }
 
         void SetState(ViewState newState, string newMessage)

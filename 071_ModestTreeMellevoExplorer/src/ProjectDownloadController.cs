@@ -218,7 +218,7 @@ namespace ModestTree.Mellevo.Explorer
                     // A zero total, such as before the manifests load, shows 0 so the division is
                     // avoided.
                     var progress = _totalDownloadSize != 0
-                        ? (float)_downloadSizeProgress.Value / (float)_totalDownloadSize
+                        ? (float)_downloadSizeProgress.Value / _totalDownloadSize
                         : 0;
 
                     activeView.Panel.DownloadProjectProgressPanel.Progressbar.Value = progress;
