@@ -53,9 +53,7 @@ namespace ModestTree.Mellevo.Explorer
             }
 
 
-            var selectedAction = await DisplayEntryPointPopups(popups);
-
-            return selectedAction;
+            return await DisplayEntryPointPopups(popups);
         }
 
         public async Task<UniRx.Tuple<MultiplayerPromptPopup.PlayerModes, MultiplayerPromptPopup.SelectedActions>> ShowMultiplayerPromptPopup(string project, string lesson, List<LanguageEntry> availableLanguages)
@@ -168,9 +166,7 @@ namespace ModestTree.Mellevo.Explorer
                 popups.Add(popupView.GetMultiplayerEntryPopup(host, project, availableLanguages, isHost));
             }
 
-            var selectedAction = await DisplayEntryPointPopups(popups);
-
-            return selectedAction;
+            return await DisplayEntryPointPopups(popups);
         }
 
         /// <summary>

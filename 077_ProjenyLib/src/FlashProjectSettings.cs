@@ -155,8 +155,7 @@ namespace ProjenyLib
 
             // The array order sets precedence: command-line values override extra args from
             // config.
-            var result = YamlMergeUtil.MergeConfigs(mergeList);
-            return result;
+            return YamlMergeUtil.MergeConfigs(mergeList);
         }
 
         public ProjectSettings_Yaml ResolveProjectSettings(IProjenyContext context, string projectName, Platforms platform)

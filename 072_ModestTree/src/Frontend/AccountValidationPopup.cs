@@ -168,8 +168,7 @@ namespace ModestTree.Frontend
                 @"^(?!\.)(""([^""\r\\]|\\[""\r\\])*""|([-a-z0-9!#$%&'*+/=?^_`{|}~]|(?<!\.)\.)*)(?<!\.)@[a-z0-9][\w\.-]*[a-z0-9]\.[a-z][a-z\.]*[a-z]$";
             // The pattern uses lowercase classes with no ignore-case option, so addresses with
             // capitals fall to the account wording.
-            var match = Regex.IsMatch(email, pattern);
-            return match;
+            return Regex.IsMatch(email, pattern);
         }
 
         /// <summary>

@@ -132,8 +132,7 @@ public static class BuildManager
     {
         var buildSettings = context.Config.BuildSettings;
         var patterns = buildSettings.ProductFolderNamePatterns;
-        var result = TextPatternUtil.Replace(patterns, productBuildId);
-        return result;
+        return TextPatternUtil.Replace(patterns, productBuildId);
     }
 
     /// <summary>

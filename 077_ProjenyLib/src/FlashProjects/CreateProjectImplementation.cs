@@ -111,10 +111,7 @@ namespace ProjenyLib.FlashProjects
             // package root is returned without checking that it exists.
             if (NameUtil.IsValid(copySource))
             {
-                string pkgName = copySource;
-                string packageSettingsPath = PackageSettingsLoader.ResolvePackageRoot(context, pkgName);
-                string path = packageSettingsPath;
-                return path;
+                return PackageSettingsLoader.ResolvePackageRoot(context, copySource);
             }
             string localPath = context.Vars.ExpandPath(copySource);
             if (context.Sys.DirectoryExists(localPath))

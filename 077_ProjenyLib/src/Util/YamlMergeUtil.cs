@@ -20,8 +20,7 @@ namespace ProjenyLib.Util
             where T : class, new()
         {
             var configs = LoadConfigs<T>(yamlPaths);
-            var result = MergeConfigs(configs);
-            return result;
+            return MergeConfigs(configs);
         }
 
         /// <summary>

@@ -23,11 +23,9 @@ namespace ModestTree.Mellevo.Explorer
             SelectionMode selectionMode = SelectionMode.Multiple, string title = null, bool canBeDismissed = true, 
             bool showBackground = true)
         {
-            // Ensure that the list is never null
-            IEnumerable<LanguageModel> tempLanguages = languages ?? new List<LanguageModel>();
             // Copied once so every handler below shares the same list; a null input yields an
             // empty panel with no rows.
-            var allLanguages = tempLanguages.ToList();
+            var allLanguages = (languages ?? new List<LanguageModel>()).ToList();
 
             view.SelectAllToggle.Events.ControlPress.Subscribe(() =>
             {
