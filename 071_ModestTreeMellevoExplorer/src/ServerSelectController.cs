@@ -189,8 +189,7 @@ namespace ModestTree.Mellevo.Explorer
                 }
                 if (completedTask == serverUrlPanelTask)
                 {
-                    var hello = serverUrlPanelTask;
-                    if (hello.IsCompleted)
+                    if (serverUrlPanelTask.IsCompleted)
                     {
                         Hide();
 
