@@ -72,11 +72,11 @@ namespace ModestTree.Mellevo.Explorer
             {
                 var downloadRateDisplay = $"{HumanReadableUtil.GetBytes(_downloadRate.Value, 2) + "/s"}";
                 var downloadProgressDisplay = $"{HumanReadableUtil.GetBytes((long)(_fileSize.Value * (_fileProgress.Value / 100)), 2)}";
-                var downloadSizeleftToDownload = $"{HumanReadableUtil.GetBytes(_fileSize.Value, 2)}";
+                var downloadSizeDisplay = $"{HumanReadableUtil.GetBytes(_fileSize.Value, 2)}";
 
                 var speedAndTimeLeft = _fileSize.Value > 0
                     ? string.Format("{0} | {1} of {2}",
-                        downloadRateDisplay, downloadProgressDisplay, downloadSizeleftToDownload)
+                        downloadRateDisplay, downloadProgressDisplay, downloadSizeDisplay)
                     : downloadRateDisplay;
 
                 foreach (var view in _activeViews)

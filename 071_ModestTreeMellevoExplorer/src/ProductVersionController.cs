@@ -207,11 +207,11 @@ namespace ModestTree.Mellevo.Explorer
 			return true;
 		}
 
-		private async Task<bool> ShowVersionUpdatePopup(string apiUrl, bool hasSerializationError, BuildVersionInfo serverVerion, string url, CancellationToken token)
+		private async Task<bool> ShowVersionUpdatePopup(string apiUrl, bool hasSerializationError, BuildVersionInfo serverVersion, string url, CancellationToken token)
 		{
 			var myVersion = BuildVersionHelper.VersionInfo;
 			string myVersionString = $"{myVersion.SuperMajor}.{myVersion.Major}.{myVersion.Minor}";
-			string serverVersionString = $"{serverVerion.SuperMajor}.{serverVerion.Major}.{serverVerion.Minor}";
+			string serverVersionString = $"{serverVersion.SuperMajor}.{serverVersion.Major}.{serverVersion.Minor}";
 			string updatePopupHeaderText = null;
 			if (UnityPlatformHelper.IsAndroid)
 			{
