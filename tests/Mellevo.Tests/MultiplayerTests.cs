@@ -48,8 +48,7 @@ namespace Mellevo.Tests
 
         static Host StartServers()
         {
-            var servers = Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
-            return servers;
+            return Host.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data"));
         }
 
         // A client joins a test room on the stand-in and has run through the room's startup commands.
