@@ -1,3 +1,0 @@
-namespace ModestTree.Pipeline
-{
-}
