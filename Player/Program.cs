@@ -40,7 +40,7 @@ namespace Mellevo.Player
             }
 
             SceneManager.sceneLoaded += (scene, mode) => Debug.Log($"Scene '{scene.name}' loaded");
-            // The player's build ships its voice installer asset (059's VoipInstaller); the tests' runs have none.
+            // The player's build ships its voice installer asset (ModestTree.VoipClient's VoipInstaller); the tests' runs have none.
             Resources.RegisterAsset("Installers/VoipInstaller", ScriptableObject.CreateInstance<ModestTree.VoipClient.VoipInstaller>());
             Start(args);
 
