@@ -131,14 +131,7 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
                 // Hidden GUI has no focused field, so give hotkeys and camera movement back.
                 if (_inputFieldFocused)
                 {
-                    _inputFieldFocused = false;
-                    _explorerPlayerHotkeyHandler.Enabled = true;
-
-                    if (_movementLock != null)
-                    {
-                        _movementLock.Dispose();
-                        _movementLock = null;
-                    }
+                    ReleaseInputFieldFocus();
                 }
                 return;
             }
@@ -166,15 +159,21 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
             }
             else if (_inputFieldFocused)
             {
-                _inputFieldFocused = false;
-                _explorerPlayerHotkeyHandler.Enabled = true;
+                ReleaseInputFieldFocus();
+            }
+        }
 
-                // Releasing the lock lets the camera move again once focus leaves the field.
-                if (_movementLock != null)
-                {
-                    _movementLock.Dispose();
-                    _movementLock = null;
-                }
+        [TeakIgnore]
+        void ReleaseInputFieldFocus()
+        {
+            _inputFieldFocused = false;
+            _explorerPlayerHotkeyHandler.Enabled = true;
+
+            // Releasing the lock lets the camera move again once focus leaves the field.
+            if (_movementLock != null)
+            {
+                _movementLock.Dispose();
+                _movementLock = null;
             }
         }
 
