@@ -324,8 +324,7 @@ namespace ModestTree.Dalrelor
             // renames; the old subscription is disposed first so a deselected option no longer
             // drives the caption.
             _selectedOption = _value == -1 ? null : _options[_value];
-            _optionsTextUpdatedStream?.Dispose();
-            _optionsTextUpdatedStream = _selectedOption?.TextUpdatedStream.Subscribe(RefreshCaptions);
+            SubscribeToSelectedOptionText();
             // The change event fires only when the index moves, but the UI is refreshed either
             // way.
             if (previousValue != value)
@@ -336,6 +335,12 @@ namespace ModestTree.Dalrelor
             RefreshUi();
         }
         
+        private void SubscribeToSelectedOptionText()
+        {
+            _optionsTextUpdatedStream?.Dispose();
+            _optionsTextUpdatedStream = _selectedOption?.TextUpdatedStream.Subscribe(RefreshCaptions);
+        }
+
         private void RefreshUi()
         {
             RefreshCaptions();
@@ -595,8 +600,7 @@ namespace ModestTree.Dalrelor
             {
                 int index = Value;
                 _selectedOption = _options[index];
-                _optionsTextUpdatedStream?.Dispose();
-                _optionsTextUpdatedStream = _selectedOption.TextUpdatedStream.Subscribe(RefreshCaptions);
+                SubscribeToSelectedOptionText();
                 SendSelectedItemChanged(index, false);
             }
             
