@@ -78,8 +78,7 @@ namespace ModestTree.Mellevo
         {
             subcontainer.InstallAssetLoader<ModelLoadResult, MissingPrefabLoader>(null);
             subcontainer.BindInstance("Model not found").WithId("Message").AsCached();
-            // Cast to GameObject so the prefab is bound under that type, unlike the others bound
-            // as object.
+            // The prefab is bound under its GameObject type, unlike the others bound as object.
             subcontainer.BindInstance(_settings.MissingModelPrefab).WithId("Content").AsCached();
         }
 
