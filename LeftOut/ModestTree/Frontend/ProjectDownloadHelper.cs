@@ -59,13 +59,10 @@ namespace ModestTree.Frontend
             projectDownloader.StateMessage = "Syncing the project";
             popup.Show();
 
-            // Start downloading in background and monitor its state
-            _asyncProcessor.Process(projectDownloader.StartDownload());
+            // Nothing is synced yet; the sync begins only when the user confirms with the Start
+            // button. Monitor the downloader's state meanwhile.
             _asyncProcessor.Process(PollProgress(popup, projectDownloader));
 
-            // The Start button starts a sync rather than a download; the download is already
-            // started above, so the two may both run depending on what the downloader does with
-            // it.
             popup.StartDownloadSubject.Subscribe(_ => LeftButtonClickedSync(projectDownloader)).AddTo(popup);
             popup.ClosePopupSubject.Subscribe(_ => _asyncProcessor.Process(RightButtonClicked(projectDownloader))).AddTo(popup);
             
