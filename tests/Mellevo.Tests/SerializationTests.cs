@@ -1,4 +1,5 @@
 using System.Linq;
+using ModestTree.Mellevo.Explorer;
 using ModestTree.Util;
 using UnityEngine;
 using Xunit;
@@ -69,6 +70,15 @@ namespace Mellevo.Tests
                 .Replace("version=\"" + SerializationVersion.Value + "\"", "version=\"" + (SerializationVersion.Value + 1) + "\"");
 
             Assert.Throws<DeserializationException>(() => manager.DeserializeFromXml<Gradient>(xml));
+        }
+
+        [Fact]
+        public void OldHitPointChangeKeepsRelativeToTargetThroughARoundTrip()
+        {
+            var manager = PlayerTests.StartLessonServices().Resolve<SerializationManager>();
+            var xml = manager.SerializeToXml("HitPointChangeData", new LegacyHitPointChangeData { RelativeToTarget = true }).ToString();
+
+            Assert.True(manager.DeserializeFromXml<LegacyHitPointChangeData>(xml).RelativeToTarget);
         }
     }
 }

@@ -287,8 +287,6 @@ namespace ModestTree.Mellevo.Explorer
 
                 hitPointData.BackgroundFileId = reader.Read<Guid?>("BackgroundFileId");
 
-                // RelativeToTarget is written but not read here, so it comes back null after a
-                // load and falls back to its default.
                 hitPointData.Enabled = reader.Read<bool?>("Enabled");
                 hitPointData.EnabledInXr = reader.Read<bool?>("EnabledInXr");
                 hitPointData.ScaleWithCameraDistance = reader.Read<bool?>("ScaleWithCameraDistance");
@@ -297,6 +295,7 @@ namespace ModestTree.Mellevo.Explorer
                 hitPointData.MediaSettingsId = reader.Read<string>("MediaSettingsId");
                 hitPointData.FaceCamera = reader.Read<bool?>("FaceCamera");
                 hitPointData.RenderOnTop = reader.Read<bool?>("RenderOnTop");
+                hitPointData.RelativeToTarget = reader.Read<bool?>("RelativeToTarget");
                 hitPointData.DisplayLine = reader.Read<bool?>("DisplayLine");
                 hitPointData.DisplayText = reader.Read<bool?>("DisplayText");
                 hitPointData.DisplayBackground = reader.Read<bool?>("DisplayBackground");
