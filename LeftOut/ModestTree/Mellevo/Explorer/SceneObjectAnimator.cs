@@ -317,10 +317,11 @@ namespace ModestTree.Mellevo.Explorer
         public void PlayAnimationPreview()
         {
             // A preview always starts from 0, and StopAnimationPreview puts back the time that was
-            // set before the preview.
-            _animation[_currentAnimationName].normalizedTime = 0f;
+            // set before the preview. The 0 is set after PlayAnimation, which applies the stored
+            // time.
             _previewing = true;
             PlayAnimation();
+            _animation[_currentAnimationName].normalizedTime = 0f;
         }
 
         public void StopAnimationPreview()
