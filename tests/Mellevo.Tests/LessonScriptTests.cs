@@ -226,5 +226,13 @@ namespace Mellevo.Tests
             Assert.Equal(new[] { script.ToLowerInvariant() }, logged);
             Assert.Empty(exceptions);
         }
+
+        [Fact]
+        public void AScriptsScaleCheckKeepsTheDepthOfAThreeDimensionalScale()
+        {
+            Vector3 scale = TeakUtil.ValidateScale(new Vector3(2f, 0f, 3f));
+
+            Assert.Equal(new Vector3(2f, 1f, 3f), scale);
+        }
     }
 }

@@ -433,10 +433,9 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
         }
 
         /// <summary>
-        /// Each Vector3 component is checked, but the return type is Vector2, so z is dropped on
-        /// return.
+        /// Each Vector3 component is checked, so z is kept as well.
         /// </summary>
-        public static Vector2 ValidateScale(Vector3 scale)
+        public static Vector3 ValidateScale(Vector3 scale)
         {
             scale.x = ValidateScale(scale.x);
             scale.y = ValidateScale(scale.y);
