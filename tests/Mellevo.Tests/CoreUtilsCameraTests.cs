@@ -35,5 +35,30 @@ namespace Mellevo.Tests
             Assert.Equal(10f, Vector3.Distance(camera.Position, target), 3);
             Assert.Equal(0f, Vector3.Distance(camera.FocusPoint, target), 3);
         }
+
+        [Fact]
+        public void APinchOnAScreenThatReportsNoDensityKeepsTheTouchCameraInPlace()
+        {
+            var camera = new MtCamera(new GameObject("Camera").AddComponent<Camera>());
+            camera.LookAt(new Vector3(0, 0, 10));
+            var orbit = new ModestTree.Mellevo.Explorer.TouchCameraOrbitState(null, null, camera);
+            orbit.OnEnter();
+            Screen.dpi = 0f;
+            try
+            {
+                Input.SetTouches(
+                    new Touch { fingerId = 0, position = new Vector2(100, 100), deltaPosition = new Vector2(10, 0), phase = TouchPhase.Moved },
+                    new Touch { fingerId = 1, position = new Vector2(200, 100), deltaPosition = new Vector2(-10, 0), phase = TouchPhase.Moved });
+                orbit.Update();
+                orbit.Update();
+            }
+            finally
+            {
+                Screen.dpi = 96f;
+                Input.SetTouches();
+            }
+
+            Assert.True(float.IsFinite(camera.Position.z), camera.Position.ToString());
+        }
     }
 }

@@ -43,7 +43,8 @@ namespace ModestTree.Mellevo.Explorer
         float _timeTillRemoveLastHit;
         Vector3? lastHit;
 
-        public float DeltaMultiply => 1 / Screen.dpi;
+        // Screen.dpi is zero on devices that do not report it; 160 is taken for them.
+        public float DeltaMultiply => 1 / (Screen.dpi > 0 ? Screen.dpi : 160f);
         readonly Vector3 centerOfScreen = new Vector3(0.5f, 0.5f, 0f);
         readonly Vector3 centerOfScreen2D = new Vector2(0.5f, 0.5f);
 

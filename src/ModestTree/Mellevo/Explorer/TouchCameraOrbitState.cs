@@ -50,13 +50,13 @@ namespace ModestTree.Mellevo.Explorer
 
         /// <summary>
         /// Converts pixel deltas to inches so pan and zoom feel the same across screen densities;
-        /// Screen.dpi can be zero on some devices, which makes this infinite.
+        /// Screen.dpi is zero on devices that do not report it, and 160 is taken for them.
         /// </summary>
         public float DeltaMultiply
         {
             get
             {
-                return 1.0f / Screen.dpi;
+                return 1.0f / (Screen.dpi > 0 ? Screen.dpi : 160.0f);
             }
         }
 
