@@ -505,8 +505,8 @@ namespace ModestTree.Mellevo
         public void TriggerHapticPulse(VrControllerHand hand, float duration, float frequency = 0.4f, float amplitude = 0.4f)
         {
             // Oculus vibration runs as a coroutine that switches the motor off after a delay.
-            // OpenVR takes the length in microseconds as a ushort, so 0.01 s gives 10. Other
-            // devices get no pulse.
+            // OpenVR takes the length in microseconds as a ushort, so 0.01 s gives 10000 and a
+            // pulse past 0.065 s is held at the longest. Other devices get no pulse.
             if (IsOculusHeadSet())
             {
                 // Oculus doesn't support duration so we do it manually here
@@ -515,7 +515,7 @@ namespace ModestTree.Mellevo
             else if (XRSettings.loadedDeviceName == "OpenVR")
             {
                 // We use EVRButtonID.k_EButton_SteamVR_Touchpad here but I think EVRButtonID.k_EButton_Axis0 has the same effect
-                SteamVR_Controller.Input(Index).TriggerHapticPulse((ushort)(duration * 1000.0f), EVRButtonId.k_EButton_SteamVR_Touchpad);
+                SteamVR_Controller.Input(Index).TriggerHapticPulse((ushort)Mathf.Min(duration * 1000000.0f, ushort.MaxValue), EVRButtonId.k_EButton_SteamVR_Touchpad);
             }
         }
 
