@@ -212,8 +212,8 @@ namespace ModestTree.Mellevo.Explorer.PlayerApi
             var startMouseToCenterRay = _lastMousePosition - _args.RotationOrigin;
             var currentMouseToCenterRay = mousePosition.Value - _args.RotationOrigin;
 
-            // The argument order is swapped by which side of the plane the camera is on, so
-            // dragging in the same screen direction turns the same way from either side.
+            // Both forms give the angle the pointer turned about the axis on the plane, so the
+            // targets follow the pointer from either side of the plane.
             var delta = isPositive
                 ? Vector3.SignedAngle(currentMouseToCenterRay, startMouseToCenterRay, -_args.RotationAxis)
                 : Vector3.SignedAngle(startMouseToCenterRay, currentMouseToCenterRay, _args.RotationAxis);
