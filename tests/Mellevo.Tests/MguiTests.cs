@@ -300,6 +300,26 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void TheImporterGivesALayoutGroupItsPadding()
+        {
+            var container = new DiContainer();
+            container.BindInstance(new ColorSchemeManager.Settings());
+            UnityUtilInstaller.InstallFromResource(container);
+            UiImporterInstaller.Install(container, null);
+            UiImporterMguiInstaller.Install(container);
+            var builder = container.Resolve<UiObjectBuilderFactory>().GetBuilder("layoutgroup");
+            var item = new UiItemSavedInfo("Rows", null, null, null, "layoutgroup", new Vector2(200, 100), Vector2.zero,
+                new List<UiItemSavedInfo>(), new Dictionary<string, string> { { "layouttype", "Vertical" }, { "paddingtop", "5" }, { "paddingleft", "3" } }, "", null, null);
+            var registry = new UiObjectRegistry(null, "Rows", null);
+
+            var panel = (MgImage)builder.BuildObject(new UiObjectInfo(builder, item, registry), null, registry);
+
+            var layout = panel.GetComponent<MgVerticalLayoutHandler>();
+            Assert.Equal(5, layout.PaddingTop);
+            Assert.Equal(3, layout.Indent);
+        }
+
+        [Fact]
         public void MtInputReadsKeysAndPointerFromTheEngineInput()
         {
             InputState.Change(Keyboard.current[Key.LeftShift], 1f);

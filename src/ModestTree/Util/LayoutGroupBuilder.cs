@@ -109,6 +109,9 @@ namespace ModestTree.Util
 							// https://docs.unity3d.com/Manual/HorizontalLayoutGroup.html
 							// https://docs.unity3d.com/Manual/VerticalLayoutGroup.html
 							layoutHandler.Spacing = info.GetProperty(PropertyNames.Spacing, 0f);
+							// The handler stacks from the top and insets its children from the left.
+							layoutHandler.PaddingTop = info.GetProperty(PropertyNames.PaddingTop, 0f);
+							layoutHandler.Indent = info.GetProperty(PropertyNames.PaddingLeft, 0f);
 						}
 						else
 						{
@@ -119,6 +122,9 @@ namespace ModestTree.Util
 							// https://docs.unity3d.com/Manual/HorizontalLayoutGroup.html
 							// https://docs.unity3d.com/Manual/VerticalLayoutGroup.html
 							layoutHandler.Spacing = info.GetProperty(PropertyNames.Spacing, 0f);
+							// The handler stacks from the left and insets its children from the top.
+							layoutHandler.PaddingStart = info.GetProperty(PropertyNames.PaddingLeft, 0f);
+							layoutHandler.Indent = info.GetProperty(PropertyNames.PaddingTop, 0f);
 						}
 					}
 					break;
