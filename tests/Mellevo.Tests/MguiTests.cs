@@ -320,6 +320,25 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void ARowFactoryMeasuresItsRowsUnderTheListsContent()
+        {
+            var container = InstallMgui();
+            var content = new GameObject("Content", typeof(RectTransform));
+            ((RectTransform)content.transform).sizeDelta = new Vector2(300, 100);
+            var template = new GameObject("Row", typeof(RectTransform));
+            template.AddComponent<MgViewport>();
+            var rect = (RectTransform)template.transform;
+            rect.anchorMin = new Vector2(0, 1);
+            rect.anchorMax = new Vector2(1, 1);
+            rect.sizeDelta = new Vector2(-20, 30);
+
+            using var rows = container.Resolve<UiPrefabListRowFactory.Factory>().Create(content.transform, template.AddComponent<MgListRowView>());
+
+            Assert.Equal(280, rows.GetRowViewWidth());
+            Assert.Equal(30, rows.GetRowViewHeight());
+        }
+
+        [Fact]
         public void MtInputReadsKeysAndPointerFromTheEngineInput()
         {
             InputState.Change(Keyboard.current[Key.LeftShift], 1f);

@@ -30,10 +30,9 @@ namespace ModestTree.Util
             _componentPool = new PrefabObjectPool<IMgListRowView>(
                 CreateNewRowView,
                 view => view.Root.transform);
-            // Runs before _parent is set, so the measuring row is created and parented with a null
-            // parent.
-            InitializeSize();
+            // The parent is set first, so the measuring row is sized under it as every row is.
             _parent = parent;
+            InitializeSize();
         }
 
         public void Dispose()
@@ -82,8 +81,8 @@ namespace ModestTree.Util
 
         private void InitializeSize()
         {
-            // Spawns one real row just to read its rect size, then drops it so no row parented
-            // elsewhere stays in the pool.
+            // Spawns one real row just to read its rect size, then destroys it instead of keeping
+            // it in the pool.
             var initRow = SpawnRowView();
             _size = new Vector2(
                 initRow.Root.RectTransform.rect.width,
