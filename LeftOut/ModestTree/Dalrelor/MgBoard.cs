@@ -616,9 +616,9 @@ namespace ModestTree.Dalrelor
 			var totalSizeOrigin = GetBoardOrigin(totalSize);
 
 			var left = totalSizeOrigin.x + itemLocals.AnchoredPosition.x;
-			// Item Y values grow upward from the origin, while the rect is built from its bottom
-			// edge, so the anchored Y is subtracted here.
-			var bottom = totalSizeOrigin.y - itemLocals.AnchoredPosition.y;
+			// The anchored Y is the item's top edge above the origin and the item grows down from
+			// it, so the bottom edge is that top less the height.
+			var bottom = totalSizeOrigin.y + itemLocals.AnchoredPosition.y - itemLocals.SizeDelta.y;
 			var width = itemLocals.SizeDelta.x;
 			var height = itemLocals.SizeDelta.y;
 
