@@ -598,10 +598,10 @@ namespace ModestTree.Dalrelor
 			var totalSize = new Vector2(_contentTotalWidth, _contentTotalHeight);
 			var totalSizeOrigin = GetBoardOrigin(totalSize);
 
-			// This subtracts the whole size from the origin, which differs from the bottom-left
-			// rect used by CalculateItemRect, except for a TopRight origin.
-			var x = totalSizeOrigin.x - totalSize.x;
-			var y = totalSizeOrigin.y - totalSize.y;
+			// In item layout coordinates, as RefreshContentBounds measures the view, the board's
+			// bottom-left corner lies at minus the origin.
+			var x = -totalSizeOrigin.x;
+			var y = -totalSizeOrigin.y;
 			var width = totalSize.x;
 			var height = totalSize.y;
 
