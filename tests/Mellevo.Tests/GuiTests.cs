@@ -219,5 +219,19 @@ namespace Mellevo.Tests
 
             Assert.Contains(hits, x => ReferenceEquals(x.Control, graphic.MonoControl));
         }
+
+        [Fact]
+        public void ARayOnAWorldCanvasKeepsTheDepthOfItsWorldPoint()
+        {
+            InstallInputManager(out var container);
+            var canvasObject = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
+            container.InstantiateComponent<MgCanvas>(canvasObject);
+            var raycaster = container.InstantiateComponent<MgCanvasRaycaster>(canvasObject);
+            var hits = new System.Collections.Generic.List<MgRaycastHit>();
+
+            raycaster.Raycast(new Vector2(0.5f, 0.5f), new Vector3(1, 2, 3), null, new MgRaycastCameraContext(new GameObject("Camera").AddComponent<Camera>(), new Vector2(0.5f, 0.5f)), null, hits);
+
+            Assert.Equal(new Vector3(1, 2, 3), hits[hits.Count - 1].WorldPosition);
+        }
     }
 }

@@ -165,7 +165,7 @@ namespace ModestTree.Dalrelor
         /// hit so nested events bubble out through this panel.
         /// </summary>
         public void Raycast(
-            Vector2 viewportPos, Vector2? worldPos,
+            Vector2 viewportPos, Vector3? worldPos,
             MgRaycastCanvasContext canvasContext,
             MgRaycastCameraContext cameraContext,
             MgRaycastHit parentHit, List<MgRaycastHit> buffer)

@@ -16,7 +16,7 @@ namespace ModestTree.Dalrelor
         /// parentHit is the collider hit being refined.
         /// </summary>
         void Raycast(
-            Vector2 viewportPos, Vector2? worldPos,
+            Vector2 viewportPos, Vector3? worldPos,
             MgRaycastCanvasContext canvasContext,
             MgRaycastCameraContext cameraContext,
             MgRaycastHit parentHit, List<MgRaycastHit> buffer);

@@ -89,7 +89,7 @@ namespace ModestTree.Dalrelor
         }
 
         public void Raycast(
-            Vector2 viewportPos, Vector2? _,
+            Vector2 viewportPos, Vector3? _,
             MgRaycastCanvasContext canvasContext,
             MgRaycastCameraContext __,
             MgRaycastHit parentHit, List<MgRaycastHit> buffer)

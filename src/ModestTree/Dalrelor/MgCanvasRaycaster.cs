@@ -118,7 +118,7 @@ namespace ModestTree.Dalrelor
         }
 
         public void Raycast(
-            Vector2 normalizedCanvasPos, Vector2? worldPos,
+            Vector2 normalizedCanvasPos, Vector3? worldPos,
             MgRaycastCanvasContext _,
             MgRaycastCameraContext cameraContext,
             MgRaycastHit parentHit, List<MgRaycastHit> buffer)
