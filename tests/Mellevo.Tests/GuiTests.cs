@@ -233,5 +233,29 @@ namespace Mellevo.Tests
 
             Assert.Equal(new Vector3(1, 2, 3), hits[hits.Count - 1].WorldPosition);
         }
+
+        sealed class QueuedElement : IMgCanvasElement
+        {
+            public bool LayoutDone, GraphicDone;
+            public Transform transform { get; } = new GameObject("Element").transform;
+            public void Rebuild(MgCanvasUpdate executing) { }
+            public void LayoutComplete() => LayoutDone = true;
+            public void GraphicUpdateComplete() => GraphicDone = true;
+            public bool IsDestroyed => false;
+            public int LayoutPriority => 0;
+        }
+
+        [Fact]
+        public void AnElementQueuedForAGraphicRebuildIsToldItsGraphicUpdateIsComplete()
+        {
+            new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
+            var element = new QueuedElement();
+            MgCanvasUpdateRegistry.RegisterCanvasElementForGraphicRebuild(element);
+
+            PlayerLoop.RunFrame();
+
+            Assert.True(element.GraphicDone);
+            Assert.False(element.LayoutDone);
+        }
     }
 }

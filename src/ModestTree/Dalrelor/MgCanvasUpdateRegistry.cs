@@ -247,7 +247,7 @@ namespace ModestTree.Dalrelor
 
                 for (int i = 0; i < _graphicRebuildQueue.Count; i++)
                 {
-                    _graphicRebuildQueue[i].LayoutComplete();
+                    _graphicRebuildQueue[i].GraphicUpdateComplete();
                 }
 
                 instance._graphicRebuildQueue.Clear();
