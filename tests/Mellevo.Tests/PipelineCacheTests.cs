@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -59,6 +60,30 @@ namespace Mellevo.Tests
                     .Save(Path.Combine(_root, "Project", "targets.platforms"));
                 var changed = await Export(facade);
                 Assert.Equal(PipelinePlatforms.Pc, changed.Value);
+            }
+        }
+
+        [Fact]
+        public async Task TrimmingTheSyncCacheToASizeRemovesTheLeastRecentlyUsedFileFirst()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "Project"));
+            using (var facade = CreateFacade())
+            {
+                var cache = facade.LocalSyncCache;
+                await cache.FindOrWrite("old", "old.txt", path => File.WriteAllTextAsync(path, "old lesson"));
+                await cache.FindOrWrite("new", "new.txt", path => File.WriteAllTextAsync(path, "new lesson"));
+                var items = new List<AssetSyncCache.Item>();
+                cache.EvaluateList(items, item => true);
+                foreach (var item in items)
+                {
+                    item.LastUse = item.CacheKey == "old" ? DateTime.UtcNow.AddDays(-1) : DateTime.UtcNow;
+                }
+
+                var removed = new List<AssetSyncCache.Item>();
+                cache.EvaluateCutoffs(removed, item => true, 10);
+
+                Assert.Equal("old", Assert.Single(removed).CacheKey);
+                Assert.True(cache.TryFind("new", out _));
             }
         }
 

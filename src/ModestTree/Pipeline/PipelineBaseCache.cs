@@ -335,9 +335,9 @@ namespace ModestTree.Pipeline
 			long removedSize = 0;
 			var sorted = new List<Item>();
 			EvaluateList(sorted, filterCallback);
-			// Sorts by last use ascending, and the loop walks from the end, so removal starts with
-			// the most recently used items. It stops once the total is at or below sizeCutoff.
-			sorted.Sort((Item lhs, Item rhs) => { return DateTime.Compare(lhs.LastUse, rhs.LastUse); });
+			// Sorts by last use descending, and the loop walks from the end, so removal starts with
+			// the least recently used items. It stops once the total is at or below sizeCutoff.
+			sorted.Sort((Item lhs, Item rhs) => { return DateTime.Compare(rhs.LastUse, lhs.LastUse); });
 			for (var i = sorted.Count - 1; i >= 0 && _totalCacheSize > sizeCutoff; i--)
 			{
 				var len = sorted[i];
