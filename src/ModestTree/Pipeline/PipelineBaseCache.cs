@@ -391,6 +391,8 @@ namespace ModestTree.Pipeline
 			var removed = false;
 			if (group != null)
 			{
+				// Lock order is _contentsLock, then group, as in EvaluateList.
+				lock (_contentsLock)
 				lock (group.ContentsLock)
 				{
 					if (group.BuildLock == null)
@@ -402,12 +404,7 @@ namespace ModestTree.Pipeline
 							removed = true;
 							if (group.Items.Count == 0)
 							{
-								// Lock order here is group, then _contentsLock, while EvaluateList
-								// takes _contentsLock, then group.
-								lock (_contentsLock)
-								{
-									_ = _groups.Remove(key);
-								}
+								_ = _groups.Remove(key);
 							}
 						}
 					}
