@@ -189,6 +189,7 @@ namespace ModestTree.Pipeline
 			while (true)
 			{
 				var group = GetGroup(assetKey, true);
+				TaskCompletionSource<object> buildLock;
 				lock (group.ContentsLock)
 				{
 					if (group.BuildLock == null)
@@ -196,8 +197,10 @@ namespace ModestTree.Pipeline
 						group.BuildLock = new TaskCompletionSource<object>();
 						break;
 					}
+					// Taken inside the lock: an unlock may clear the field as soon as it is released.
+					buildLock = group.BuildLock;
 				}
-				await group.BuildLock.Task;
+				await buildLock.Task;
 			}
 		}
 		/// <summary>
