@@ -126,6 +126,51 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void AnImportedConstructorIsGivenTheValuesItsBindingInjectsBesideTheScriptArguments()
+        {
+            // Track() { return new WeakReference(true); } with the constructor bound to
+            // WeakReference(object, bool) and the running VM injected as its first argument.
+            var assembly = new TeakAssembly("Lesson");
+            var boolType = new SymbolData
+            {
+                Assembly = "Lesson", RuntimeLabel = "bool", Name = "bool", SystemName = "System.Boolean",
+                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
+            };
+            var weakType = new SymbolData
+            {
+                Assembly = "Lesson", RuntimeLabel = "WeakReference", Name = "WeakReference", SystemName = "System.WeakReference",
+                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
+            };
+            var weakRef = new SymbolReference(new[] { new SymbolIndex("Lesson", "WeakReference", "WeakReference") });
+            var constructor = new SymbolData
+            {
+                Assembly = "Lesson", RuntimeLabel = "WeakReference.ctor", Name = "ctor", IsStatic = true,
+                SymbolClass = SymbolClasses.ImportMethod, OpenTypes = new SymbolData[0], DeclaringType = weakRef,
+                ParameterNames = new[] { "trackResurrection" },
+                ParameterTypes = new[] { new SymbolReference(new[] { new SymbolIndex("Lesson", "bool", "bool") }) },
+                ReturnType = weakRef, Codegen = new ImportConstructorCodegen(new[] { -1, 0 }),
+            };
+            var track = Method("Track", 0, 0, new ReturnSyntax(new InvokeSyntax(
+                new SymbolReference(new[] { new SymbolIndex("Lesson", "WeakReference.ctor", "ctor") }), false, null,
+                new TeakSyntax[] { new ConstSyntax(true) }, null), null));
+            track.ReturnType = weakRef;
+            foreach (var symbol in new[] { boolType, weakType, constructor, track })
+            {
+                assembly.AddSymbolData(symbol);
+                assembly.RegisterSymbolData(symbol);
+            }
+            assembly.AddGlobalReference("Track");
+            assembly.FinalizeAssembly();
+            var runtime = new TeakRuntime(assembly);
+            Assert.True(runtime.TryLookupGlobalMethodByName("Track", out var method));
+
+            var made = (WeakReference)new TeakImmediateThread(runtime, null, method, method.GetRuntimeSyntax(runtime), null).ExecuteValue();
+
+            Assert.IsType<TeakVm>(made.Target);
+            Assert.True(made.TrackResurrection);
+        }
+
+        [Fact]
         public void AScriptSuspendedAtAYieldIsSavedAndRestoredToRunAgainFromThere()
         {
             var container = new DiContainer();

@@ -32,17 +32,19 @@ namespace ModestTree.Teak.Engine
 
 			return new Syntax(
 				ImportUtil.FindConstructor(declaringType, _autoParameters, paramTypes),
-				paramTypes.Length);
+				_autoParameters, paramTypes.Length);
 		}
 
 		public class Syntax : TeakSyntax
 		{
 			private readonly ConstructorInfo _systemInfo;
+			private readonly int[] _autoParameters;
 			private readonly int _paramCount;
 
-			public Syntax(ConstructorInfo systemInfo, int paramCount)
+			public Syntax(ConstructorInfo systemInfo, int[] autoParameters, int paramCount)
 			{
 				_systemInfo = systemInfo;
+				_autoParameters = autoParameters;
 				_paramCount = paramCount;
 			}
 
@@ -57,7 +59,7 @@ namespace ModestTree.Teak.Engine
 			/// </summary>
 			void OpImportedConstructor(TeakVm vm)
 			{
-				var parameters = vm.PopCount(_paramCount);
+				var parameters = ImportUtil.PopParameters(vm, _autoParameters, _paramCount);
 				var value = _systemInfo.Invoke(parameters);
 				vm.Push(value);
 				vm.FreeObjectArray(parameters);
