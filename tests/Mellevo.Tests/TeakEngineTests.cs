@@ -171,6 +171,19 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void AMethodWhoseInvokerWasClearedIsGivenANewOne()
+        {
+            var runtime = new TeakRuntime(CompileLesson());
+            Assert.True(runtime.TryLookupGlobalMethodByName("Score", out var method));
+
+            runtime.SetMethodInvoker(method, null);
+            Assert.True(runtime.SetMethodInvoker(method, new ScriptedMethodEntrypoint(new ReturnSyntax(new ConstSyntax(5), null), true, 2, 3, true)));
+
+            var thread = new TeakImmediateThread(runtime, null, method, method.GetRuntimeSyntax(runtime), null);
+            Assert.Equal(5, thread.ExecuteValue(2, 3));
+        }
+
+        [Fact]
         public void AScriptSuspendedAtAYieldIsSavedAndRestoredToRunAgainFromThere()
         {
             var container = new DiContainer();

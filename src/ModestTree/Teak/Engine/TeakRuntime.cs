@@ -656,7 +656,7 @@ namespace ModestTree.Teak.Engine
             {
                 int? oldOpCount;
                 TeakBytecode newBytecode;
-                if(!_methodCache.TryGetValue(symbol, out newBytecode))
+                if(!_methodCache.TryGetValue(symbol, out newBytecode) || newBytecode == null)
                 {
                     oldOpCount = null;
                     newBytecode = new TeakBytecode(this, symbol, string.Format("invoke {0}", symbol));
