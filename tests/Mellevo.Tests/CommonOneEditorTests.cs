@@ -382,6 +382,24 @@ namespace Mellevo.Tests
             });
         }
 
+        // A list's item moved to the place where it stands keeps its place in the list.
+        [Fact]
+        public void AListItemMovedToItsOwnPlaceStaysInTheList()
+        {
+            var workspace = InstallWorkspace();
+            ModestTree.Mellevo.PropertiesTester.PropertiesSettingsInstaller.InstallFromResource(workspace);
+            PropertiesTabInstaller.Install(workspace);
+            workspace.Bind<IUserComplexityProvider>().To<DummyComplexityProvider>().AsSingle();
+            var hinges = new List<Hinge> { new Hinge(), new Hinge() };
+            var list = workspace.Resolve<ContextSpawner>().SpawnForValue(hinges, false);
+            var property = workspace.Resolve<EditPropertySpawner>().SpawnProperty("Hinges", "Hinges", list, null);
+            var editor = workspace.Resolve<PropertyEditorSpawner>().SpawnEditorExplicit<ListPropertyEditor>(property, new GameObject("Properties").transform);
+
+            editor.MoveElement(1, 1);
+
+            Assert.Equal(hinges, (List<Hinge>)list.Value);
+        }
+
         public class Shutter
         {
             [EditProperty, EditHint("Min", "(1, 2)"), EditHint("Max", "(8, 9)")]

@@ -285,14 +285,14 @@ namespace ModestTree.Mellevo
 
                     for (int ii = 0; ii < oldList.Count; ii++)
                     {
-                        if (ii == index)
-                        {
-                            continue;
-                        }
-
                         if (ii == newIndex)
                         {
                             newList.Add(oldList[index]);
+                        }
+
+                        if (ii == index)
+                        {
+                            continue;
                         }
 
                         newList.Add(oldList[ii]);
