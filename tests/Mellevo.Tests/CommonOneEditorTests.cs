@@ -400,6 +400,26 @@ namespace Mellevo.Tests
             Assert.Equal(hinges, (List<Hinge>)list.Value);
         }
 
+        // An object moved by other means than the gizmo (dragged with ctrl held) is told to the
+        // gizmo's listeners at its new place.
+        [Fact]
+        public void AnObjectMovedOutsideTheGizmoIsToldAtItsNewPlace()
+        {
+            var workspace = InstallWorkspace();
+            ContextsInstaller.Install(workspace);
+            workspace.BindMemoryPool<TransformContext, TransformContext.Pool>();
+            workspace.BindMemoryPool<TransformContextData, TransformContextData.Pool>();
+            var place = workspace.Resolve<ContextSpawner>().SpawnForValue(Vector3.zero, false);
+            var door = workspace.Resolve<TransformContext.Pool>().Spawn(null, place, null, null);
+            var gizmo = workspace.Resolve<TransformContextData.Pool>().Spawn(new[] { door });
+            var told = new List<Vector3>();
+            gizmo.ValueChangeStream.Subscribe(_ => told.Add(gizmo.Position));
+
+            place.Value = new Vector3(1, 2, 3);
+
+            Assert.Equal(new[] { new Vector3(1, 2, 3) }, told);
+        }
+
         public class Shutter
         {
             [EditProperty, EditHint("Min", "(1, 2)"), EditHint("Max", "(8, 9)")]

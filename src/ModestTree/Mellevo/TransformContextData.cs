@@ -443,10 +443,10 @@ namespace ModestTree.Mellevo
             // If we get here, then it is the result of performing an transform operation from outside the 
             // gizmo framework, for example, by holding crtl and dragging objects
             // In this case we want to rebuild our rotation, position, and scale based on the new transform
-            TriggerChangeEvent();
-            // External changes are reported first, then the baseline is rebuilt from the objects'
-            // new state.
+            // The baseline is rebuilt from the objects' new state first, so the change is
+            // reported with it.
             RebuildGizmoData();
+            TriggerChangeEvent();
         }
 
         /// <summary>
