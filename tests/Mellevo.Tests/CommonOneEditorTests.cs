@@ -382,6 +382,44 @@ namespace Mellevo.Tests
             });
         }
 
+        // A list's item moved to the place where it stands keeps its place in the list.
+        [Fact]
+        public void AListItemMovedToItsOwnPlaceStaysInTheList()
+        {
+            var workspace = InstallWorkspace();
+            ModestTree.Mellevo.PropertiesTester.PropertiesSettingsInstaller.InstallFromResource(workspace);
+            PropertiesTabInstaller.Install(workspace);
+            workspace.Bind<IUserComplexityProvider>().To<DummyComplexityProvider>().AsSingle();
+            var hinges = new List<Hinge> { new Hinge(), new Hinge() };
+            var list = workspace.Resolve<ContextSpawner>().SpawnForValue(hinges, false);
+            var property = workspace.Resolve<EditPropertySpawner>().SpawnProperty("Hinges", "Hinges", list, null);
+            var editor = workspace.Resolve<PropertyEditorSpawner>().SpawnEditorExplicit<ListPropertyEditor>(property, new GameObject("Properties").transform);
+
+            editor.MoveElement(1, 1);
+
+            Assert.Equal(hinges, (List<Hinge>)list.Value);
+        }
+
+        // An object moved by other means than the gizmo (dragged with ctrl held) is told to the
+        // gizmo's listeners at its new place.
+        [Fact]
+        public void AnObjectMovedOutsideTheGizmoIsToldAtItsNewPlace()
+        {
+            var workspace = InstallWorkspace();
+            ContextsInstaller.Install(workspace);
+            workspace.BindMemoryPool<TransformContext, TransformContext.Pool>();
+            workspace.BindMemoryPool<TransformContextData, TransformContextData.Pool>();
+            var place = workspace.Resolve<ContextSpawner>().SpawnForValue(Vector3.zero, false);
+            var door = workspace.Resolve<TransformContext.Pool>().Spawn(null, place, null, null);
+            var gizmo = workspace.Resolve<TransformContextData.Pool>().Spawn(new[] { door });
+            var told = new List<Vector3>();
+            gizmo.ValueChangeStream.Subscribe(_ => told.Add(gizmo.Position));
+
+            place.Value = new Vector3(1, 2, 3);
+
+            Assert.Equal(new[] { new Vector3(1, 2, 3) }, told);
+        }
+
         public class Shutter
         {
             [EditProperty, EditHint("Min", "(1, 2)"), EditHint("Max", "(8, 9)")]

@@ -219,5 +219,43 @@ namespace Mellevo.Tests
 
             Assert.Contains(hits, x => ReferenceEquals(x.Control, graphic.MonoControl));
         }
+
+        [Fact]
+        public void ARayOnAWorldCanvasKeepsTheDepthOfItsWorldPoint()
+        {
+            InstallInputManager(out var container);
+            var canvasObject = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
+            container.InstantiateComponent<MgCanvas>(canvasObject);
+            var raycaster = container.InstantiateComponent<MgCanvasRaycaster>(canvasObject);
+            var hits = new System.Collections.Generic.List<MgRaycastHit>();
+
+            raycaster.Raycast(new Vector2(0.5f, 0.5f), new Vector3(1, 2, 3), null, new MgRaycastCameraContext(new GameObject("Camera").AddComponent<Camera>(), new Vector2(0.5f, 0.5f)), null, hits);
+
+            Assert.Equal(new Vector3(1, 2, 3), hits[hits.Count - 1].WorldPosition);
+        }
+
+        sealed class QueuedElement : IMgCanvasElement
+        {
+            public bool LayoutDone, GraphicDone;
+            public Transform transform { get; } = new GameObject("Element").transform;
+            public void Rebuild(MgCanvasUpdate executing) { }
+            public void LayoutComplete() => LayoutDone = true;
+            public void GraphicUpdateComplete() => GraphicDone = true;
+            public bool IsDestroyed => false;
+            public int LayoutPriority => 0;
+        }
+
+        [Fact]
+        public void AnElementQueuedForAGraphicRebuildIsToldItsGraphicUpdateIsComplete()
+        {
+            new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
+            var element = new QueuedElement();
+            MgCanvasUpdateRegistry.RegisterCanvasElementForGraphicRebuild(element);
+
+            PlayerLoop.RunFrame();
+
+            Assert.True(element.GraphicDone);
+            Assert.False(element.LayoutDone);
+        }
     }
 }

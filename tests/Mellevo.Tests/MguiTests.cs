@@ -300,6 +300,45 @@ namespace Mellevo.Tests
         }
 
         [Fact]
+        public void TheImporterGivesALayoutGroupItsPadding()
+        {
+            var container = new DiContainer();
+            container.BindInstance(new ColorSchemeManager.Settings());
+            UnityUtilInstaller.InstallFromResource(container);
+            UiImporterInstaller.Install(container, null);
+            UiImporterMguiInstaller.Install(container);
+            var builder = container.Resolve<UiObjectBuilderFactory>().GetBuilder("layoutgroup");
+            var item = new UiItemSavedInfo("Rows", null, null, null, "layoutgroup", new Vector2(200, 100), Vector2.zero,
+                new List<UiItemSavedInfo>(), new Dictionary<string, string> { { "layouttype", "Vertical" }, { "paddingtop", "5" }, { "paddingleft", "3" } }, "", null, null);
+            var registry = new UiObjectRegistry(null, "Rows", null);
+
+            var panel = (MgImage)builder.BuildObject(new UiObjectInfo(builder, item, registry), null, registry);
+
+            var layout = panel.GetComponent<MgVerticalLayoutHandler>();
+            Assert.Equal(5, layout.PaddingTop);
+            Assert.Equal(3, layout.Indent);
+        }
+
+        [Fact]
+        public void ARowFactoryMeasuresItsRowsUnderTheListsContent()
+        {
+            var container = InstallMgui();
+            var content = new GameObject("Content", typeof(RectTransform));
+            ((RectTransform)content.transform).sizeDelta = new Vector2(300, 100);
+            var template = new GameObject("Row", typeof(RectTransform));
+            template.AddComponent<MgViewport>();
+            var rect = (RectTransform)template.transform;
+            rect.anchorMin = new Vector2(0, 1);
+            rect.anchorMax = new Vector2(1, 1);
+            rect.sizeDelta = new Vector2(-20, 30);
+
+            using var rows = container.Resolve<UiPrefabListRowFactory.Factory>().Create(content.transform, template.AddComponent<MgListRowView>());
+
+            Assert.Equal(280, rows.GetRowViewWidth());
+            Assert.Equal(30, rows.GetRowViewHeight());
+        }
+
+        [Fact]
         public void MtInputReadsKeysAndPointerFromTheEngineInput()
         {
             InputState.Change(Keyboard.current[Key.LeftShift], 1f);

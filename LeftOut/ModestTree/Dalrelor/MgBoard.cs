@@ -598,10 +598,10 @@ namespace ModestTree.Dalrelor
 			var totalSize = new Vector2(_contentTotalWidth, _contentTotalHeight);
 			var totalSizeOrigin = GetBoardOrigin(totalSize);
 
-			// This subtracts the whole size from the origin, which differs from the bottom-left
-			// rect used by CalculateItemRect, except for a TopRight origin.
-			var x = totalSizeOrigin.x - totalSize.x;
-			var y = totalSizeOrigin.y - totalSize.y;
+			// In item layout coordinates, as RefreshContentBounds measures the view, the board's
+			// bottom-left corner lies at minus the origin.
+			var x = -totalSizeOrigin.x;
+			var y = -totalSizeOrigin.y;
 			var width = totalSize.x;
 			var height = totalSize.y;
 
@@ -616,9 +616,9 @@ namespace ModestTree.Dalrelor
 			var totalSizeOrigin = GetBoardOrigin(totalSize);
 
 			var left = totalSizeOrigin.x + itemLocals.AnchoredPosition.x;
-			// Item Y values grow upward from the origin, while the rect is built from its bottom
-			// edge, so the anchored Y is subtracted here.
-			var bottom = totalSizeOrigin.y - itemLocals.AnchoredPosition.y;
+			// The anchored Y is the item's top edge above the origin and the item grows down from
+			// it, so the bottom edge is that top less the height.
+			var bottom = totalSizeOrigin.y + itemLocals.AnchoredPosition.y - itemLocals.SizeDelta.y;
 			var width = itemLocals.SizeDelta.x;
 			var height = itemLocals.SizeDelta.y;
 

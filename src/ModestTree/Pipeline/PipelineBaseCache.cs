@@ -189,6 +189,7 @@ namespace ModestTree.Pipeline
 			while (true)
 			{
 				var group = GetGroup(assetKey, true);
+				TaskCompletionSource<object> buildLock;
 				lock (group.ContentsLock)
 				{
 					if (group.BuildLock == null)
@@ -196,8 +197,10 @@ namespace ModestTree.Pipeline
 						group.BuildLock = new TaskCompletionSource<object>();
 						break;
 					}
+					// Taken inside the lock: an unlock may clear the field as soon as it is released.
+					buildLock = group.BuildLock;
 				}
-				await group.BuildLock.Task;
+				await buildLock.Task;
 			}
 		}
 		/// <summary>
@@ -335,9 +338,9 @@ namespace ModestTree.Pipeline
 			long removedSize = 0;
 			var sorted = new List<Item>();
 			EvaluateList(sorted, filterCallback);
-			// Sorts by last use ascending, and the loop walks from the end, so removal starts with
-			// the most recently used items. It stops once the total is at or below sizeCutoff.
-			sorted.Sort((Item lhs, Item rhs) => { return DateTime.Compare(lhs.LastUse, rhs.LastUse); });
+			// Sorts by last use descending, and the loop walks from the end, so removal starts with
+			// the least recently used items. It stops once the total is at or below sizeCutoff.
+			sorted.Sort((Item lhs, Item rhs) => { return DateTime.Compare(rhs.LastUse, lhs.LastUse); });
 			for (var i = sorted.Count - 1; i >= 0 && _totalCacheSize > sizeCutoff; i--)
 			{
 				var len = sorted[i];
@@ -391,6 +394,8 @@ namespace ModestTree.Pipeline
 			var removed = false;
 			if (group != null)
 			{
+				// Lock order is _contentsLock, then group, as in EvaluateList.
+				lock (_contentsLock)
 				lock (group.ContentsLock)
 				{
 					if (group.BuildLock == null)
@@ -402,12 +407,7 @@ namespace ModestTree.Pipeline
 							removed = true;
 							if (group.Items.Count == 0)
 							{
-								// Lock order here is group, then _contentsLock, while EvaluateList
-								// takes _contentsLock, then group.
-								lock (_contentsLock)
-								{
-									_ = _groups.Remove(key);
-								}
+								_ = _groups.Remove(key);
 							}
 						}
 					}
