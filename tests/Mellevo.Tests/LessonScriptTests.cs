@@ -21,12 +21,12 @@ namespace Mellevo.Tests
 {
     public class LessonScriptTests
     {
-        static SymbolReference Ref(string name)
+        internal static SymbolReference Ref(string name)
         {
             return new SymbolReference(new[] { new SymbolIndex("Lesson", name, name) });
         }
 
-        static SymbolData Type(string name, Type systemType)
+        internal static SymbolData Type(string name, Type systemType)
         {
             return new SymbolData
             {

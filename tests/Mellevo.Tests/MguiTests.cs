@@ -277,8 +277,8 @@ namespace Mellevo.Tests
             Assert.Equal(new object[] { "first", "second", "third" }, list.Rows.Select(x => x.View.Model.Tags.MainTag));
         }
 
-        [Fact]
-        public void TheImporterBuildsAButtonFromItsDescription()
+        // The UI importer's builder of one kind of item, as the program installs the importer.
+        static IUiObjectBuilder ImporterBuilder(string kind)
         {
             var container = new DiContainer();
             // The program's global settings give the colour schemes.
@@ -286,7 +286,13 @@ namespace Mellevo.Tests
             UnityUtilInstaller.InstallFromResource(container);
             UiImporterInstaller.Install(container, null);
             UiImporterMguiInstaller.Install(container);
-            var builder = container.Resolve<UiObjectBuilderFactory>().GetBuilder("button");
+            return container.Resolve<UiObjectBuilderFactory>().GetBuilder(kind);
+        }
+
+        [Fact]
+        public void TheImporterBuildsAButtonFromItsDescription()
+        {
+            var builder = ImporterBuilder("button");
             var item = new UiItemSavedInfo("QuitButton", null, null, null, "button", new Vector2(80, 20), Vector2.zero,
                 new List<UiItemSavedInfo>(), new Dictionary<string, string> { { "tooltip", "Quit the program" } }, "", null, null);
 
@@ -302,12 +308,7 @@ namespace Mellevo.Tests
         [Fact]
         public void TheImporterGivesALayoutGroupItsPadding()
         {
-            var container = new DiContainer();
-            container.BindInstance(new ColorSchemeManager.Settings());
-            UnityUtilInstaller.InstallFromResource(container);
-            UiImporterInstaller.Install(container, null);
-            UiImporterMguiInstaller.Install(container);
-            var builder = container.Resolve<UiObjectBuilderFactory>().GetBuilder("layoutgroup");
+            var builder = ImporterBuilder("layoutgroup");
             var item = new UiItemSavedInfo("Rows", null, null, null, "layoutgroup", new Vector2(200, 100), Vector2.zero,
                 new List<UiItemSavedInfo>(), new Dictionary<string, string> { { "layouttype", "Vertical" }, { "paddingtop", "5" }, { "paddingleft", "3" } }, "", null, null);
             var registry = new UiObjectRegistry(null, "Rows", null);

@@ -59,16 +59,12 @@ namespace Mellevo.Tests
         static TeakAssembly CompileLesson()
         {
             var assembly = new TeakAssembly("Lesson");
-            var mathType = new SymbolData
-            {
-                Assembly = "Lesson", RuntimeLabel = "Math", Name = "Math", SystemName = "System.Math",
-                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
-            };
+            var mathType = LessonScriptTests.Type("Math", typeof(Math));
             var max = new SymbolData
             {
                 Assembly = "Lesson", RuntimeLabel = "Math.Max", Name = "Max", IsStatic = true,
                 SymbolClass = SymbolClasses.ImportMethod, OpenTypes = new SymbolData[0],
-                DeclaringType = new SymbolReference(new[] { new SymbolIndex("Lesson", "Math", "Math") }),
+                DeclaringType = LessonScriptTests.Ref("Math"),
                 ParameterNames = new[] { "val1", "val2" }, ParameterTypes = new[] { IntType, IntType }, ReturnType = IntType,
                 Codegen = new ImportMethodCodegen("Max", null),
             };
@@ -93,11 +89,7 @@ namespace Mellevo.Tests
                 }), false),
                 new ReturnSyntax(new LocalVariableSyntax(1, 0), null),
             }));
-            var intType = new SymbolData
-            {
-                Assembly = "Lesson", RuntimeLabel = "int", Name = "int", SystemName = "System.Int32",
-                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
-            };
+            var intType = LessonScriptTests.Type("int", typeof(int));
             foreach (var symbol in new[] { intType, mathType, max, score, step })
             {
                 assembly.AddSymbolData(symbol);
@@ -131,23 +123,15 @@ namespace Mellevo.Tests
             // Track() { return new WeakReference(true); } with the constructor bound to
             // WeakReference(object, bool) and the running VM injected as its first argument.
             var assembly = new TeakAssembly("Lesson");
-            var boolType = new SymbolData
-            {
-                Assembly = "Lesson", RuntimeLabel = "bool", Name = "bool", SystemName = "System.Boolean",
-                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
-            };
-            var weakType = new SymbolData
-            {
-                Assembly = "Lesson", RuntimeLabel = "WeakReference", Name = "WeakReference", SystemName = "System.WeakReference",
-                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
-            };
-            var weakRef = new SymbolReference(new[] { new SymbolIndex("Lesson", "WeakReference", "WeakReference") });
+            var boolType = LessonScriptTests.Type("bool", typeof(bool));
+            var weakType = LessonScriptTests.Type("WeakReference", typeof(WeakReference));
+            var weakRef = LessonScriptTests.Ref("WeakReference");
             var constructor = new SymbolData
             {
                 Assembly = "Lesson", RuntimeLabel = "WeakReference.ctor", Name = "ctor", IsStatic = true,
                 SymbolClass = SymbolClasses.ImportMethod, OpenTypes = new SymbolData[0], DeclaringType = weakRef,
                 ParameterNames = new[] { "trackResurrection" },
-                ParameterTypes = new[] { new SymbolReference(new[] { new SymbolIndex("Lesson", "bool", "bool") }) },
+                ParameterTypes = new[] { LessonScriptTests.Ref("bool") },
                 ReturnType = weakRef, Codegen = new ImportConstructorCodegen(new[] { -1, 0 }),
             };
             var track = Method("Track", 0, 0, new ReturnSyntax(new InvokeSyntax(
@@ -243,11 +227,7 @@ namespace Mellevo.Tests
                 new SourceSyntax(source, new ReturnSyntax(new InvalidSyntax(null, "the name 'dor' does not exist"), null)),
             }));
             var close = Method("Close", 0, 0, new ReturnSyntax(new ConstSyntax(1), null));
-            var intType = new SymbolData
-            {
-                Assembly = "Lesson", RuntimeLabel = "int", Name = "int", SystemName = "System.Int32",
-                SymbolClass = SymbolClasses.ImportType, OpenTypes = new SymbolData[0],
-            };
+            var intType = LessonScriptTests.Type("int", typeof(int));
             var assembly = new TeakAssembly("Lesson");
             foreach (var symbol in new[] { intType, open, close })
             {
