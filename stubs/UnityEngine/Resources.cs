@@ -88,7 +88,7 @@ namespace UnityEngine
 
         // An asset's [SerializeField] prefab fields (GameObject or a component type), and the prefab fields of
         // the serializable classes it holds (an installer's Settings, not its lists), each get a placeholder
-        // named after the field, carrying the component the field names.
+        // named after the field, carrying the component the field names; their texture fields a blank texture.
         static void PlaceholderPrefabFields(object holder, bool inAsset = true)
         {
             foreach (var f in Object.SerializedFields(holder.GetType()))
@@ -100,6 +100,10 @@ namespace UnityEngine
                 {
                     var prefab = PlaceholderPrefab(f.Name);
                     f.SetValue(holder, type == typeof(GameObject) ? (object)prefab : prefab.GetComponent(type));
+                }
+                else if (value == null && type == typeof(Texture2D))
+                {
+                    f.SetValue(holder, new Texture2D(1, 1) { name = f.Name });
                 }
                 else if (value != null && !(value is Object) && !(value is System.Collections.IEnumerable) && type.IsClass
                          && type.IsDefined(typeof(SerializableAttribute), false))

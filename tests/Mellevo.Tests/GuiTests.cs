@@ -30,11 +30,11 @@ namespace Mellevo.Tests
         {
             var inputManager = InstallInputManager(out var container);
             EventSystem.current = new GameObject("EventSystem").AddComponent<EventSystem>();
+            var debugger = new GameObject("Debugger").AddComponent<MguiDebugger>();
             try
             {
                 var field = container.InstantiateComponentOnNewGameObject<MgInputField>("NameField");
                 inputManager.SetFocus(field);
-                var debugger = new GameObject("Debugger").AddComponent<MguiDebugger>();
 
                 debugger.SendMessage("OnGUI");
 
@@ -48,6 +48,8 @@ namespace Mellevo.Tests
             finally
             {
                 EventSystem.current = null;
+                // The overlay draws in every later frame otherwise.
+                UnityEngine.Object.DestroyImmediate(debugger.gameObject);
             }
         }
 

@@ -31,6 +31,9 @@ namespace Mellevo.Tests
             built.Model.transform.Find("Body").gameObject.AddComponent<BoxCollider>().size = new Vector3(20, 0.1f, 20);
             built.Frames(60);
             var before = camera.Position;
+            var exceptions = new List<string>();
+            var log = MultiplayerTests.RecordExceptions(exceptions);
+            Application.logMessageReceived += log;
 
             try
             {
@@ -42,12 +45,15 @@ namespace Mellevo.Tests
             finally
             {
                 Input.SetKey(KeyCode.W, false);
+                Application.logMessageReceived -= log;
                 Cursor.lockState = CursorLockMode.None;
                 Cursor.visible = true;
             }
 
             Assert.True(camera.Position.z > before.z + 0.1f, before + " -> " + camera.Position);
             Assert.Equal(0.05f + 1.7f, camera.Position.y, 3);
+            // The crosshair is drawn while the mouse look holds the cursor.
+            Assert.Empty(exceptions);
         }
 
         [Fact]
