@@ -223,8 +223,8 @@ namespace ModestTree.Mellevo.Explorer
                     }
                     else if (!await ValidateServer(token))
                     {
-                        // Server validation failed 
-                        continue;
+                        // Server validation failed: its message stays until the user presses
+                        // log in, as after a failed log-in below.
                     }
                     else if (await ProcessLogin(token))
                     {
