@@ -35,9 +35,10 @@ namespace ModestTree.Frontend
         bool _showEmailField;
 
         /// <summary>
-        /// Quit only raises this subject, and nothing shown here subscribes to it.
+        /// Raised by the quit button, for the screen's owner to prompt the quit, as the other
+        /// frontend screens do.
         /// </summary>
-        readonly Subject _promptQuitSubject = new Subject();
+        public readonly Subject QuitButtonPressedSubject = new Subject();
 
         public PasswordResetHandler(
             PasswordResetView.Factory viewFactory,
@@ -196,7 +197,7 @@ namespace ModestTree.Frontend
 
         void Quit()
         {
-            _promptQuitSubject.OnNext();
+            QuitButtonPressedSubject.OnNext();
         }
 
         /// <summary>
