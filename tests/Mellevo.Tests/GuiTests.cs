@@ -259,5 +259,29 @@ namespace Mellevo.Tests
             Assert.True(element.GraphicDone);
             Assert.False(element.LayoutDone);
         }
+
+        [Fact]
+        public void AGraphicOnALayoutGroupsObjectGoesThroughEveryLayoutPassWithoutError()
+        {
+            var exceptions = new System.Collections.Generic.List<string>();
+            var log = MultiplayerTests.RecordExceptions(exceptions);
+            Application.logMessageReceived += log;
+            try
+            {
+                var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
+                var panel = new GameObject("Panel", typeof(RectTransform), typeof(MgMaskableGraphic));
+                panel.transform.SetParent(canvas.transform, false);
+                // The layout group asks for its object's layout as it is enabled.
+                panel.AddComponent<MgVerticalLayoutHandler>();
+
+                PlayerLoop.RunFrame();
+
+                Assert.Empty(exceptions);
+            }
+            finally
+            {
+                Application.logMessageReceived -= log;
+            }
+        }
     }
 }

@@ -6,8 +6,8 @@ namespace ModestTree.Dalrelor
     public static class MgCanvasUpdateExtensions
     {
         /// <summary>
-        /// All four layout passes map to the single Layout stage, so this mapping cannot be
-        /// reversed.
+        /// The Layout pass and all four directional layout passes map to the single Layout stage,
+        /// so this mapping cannot be reversed.
         /// </summary>
         public static CanvasUpdate ToUgui(this MgCanvasUpdate value)
         {
@@ -15,6 +15,8 @@ namespace ModestTree.Dalrelor
             {
                 case MgCanvasUpdate.Prelayout:
                     return CanvasUpdate.Prelayout;
+                case MgCanvasUpdate.Layout:
+                    return CanvasUpdate.Layout;
                 case MgCanvasUpdate.LayoutLeftRightHorizontal:
                     return CanvasUpdate.Layout;
                 case MgCanvasUpdate.LayoutRightLeftHorizontal:
@@ -25,6 +27,10 @@ namespace ModestTree.Dalrelor
                     return CanvasUpdate.Layout;
                 case MgCanvasUpdate.PostLayout:
                     return CanvasUpdate.PostLayout;
+                case MgCanvasUpdate.PreRender:
+                    return CanvasUpdate.PreRender;
+                case MgCanvasUpdate.LatePreRender:
+                    return CanvasUpdate.LatePreRender;
             }
 
             // Reached only for values outside the cases above, such as an undefined enum value.
