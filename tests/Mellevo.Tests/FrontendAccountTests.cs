@@ -33,6 +33,14 @@ namespace Mellevo.Tests
 
             try
             {
+                // Continue in the basic mode keeps the address the screen opened with, its scheme
+                // and port too.
+                var kept = frontend.Resolve<ServerSelectController>().StartServerSelect(servers.ApiUrl, null, stop.Token);
+                PlayerLoop.RunFrame();
+                Press(view.Panel.ContinueButton);
+                RunUntil(() => kept.IsCompleted);
+                Assert.Equal(servers.ApiUrl, ApiHelper.ApiUrl);
+
                 ApiHelper.ApiUrl = "https://127.0.0.1:1/api/v1";
                 var select = frontend.Resolve<ServerSelectController>().StartServerSelect(ApiHelper.ApiUrl, null, stop.Token);
                 PlayerLoop.RunFrame();

@@ -380,7 +380,10 @@ namespace ModestTree.Mellevo.Explorer
                 }
                 else
                 {
-                    _url = serverUrl;
+                    // The host alone only where the basic rebuild gives the same url back
+                    _url = protocol == "https://" && serverPort == null && serverApi == "api/v1"
+                        ? serverUrl
+                        : _fullUrl;
                 }
 
                 _api = serverApi ?? string.Empty;

@@ -435,14 +435,14 @@ namespace ModestTree.Mellevo.Explorer
                 {
                     // In advanced mode, https is the assumed default and is hidden, but any other
                     // scheme stays visible so that UpdateApiUrlValue can rebuild the same URL from
-                    // the field. In basic mode the scheme is dropped entirely, so a non-https
-                    // address typed before switching modes comes back as https.
+                    // the field. Basic mode shows the host alone only for an address that it
+                    // rebuilds from the host (https, no port, api/v1), and any other address whole.
                     var formattedScheme = scheme == "https://" ? string.Empty : scheme;
                     _url = formattedScheme + host;
                 }
                 else
                 {
-                    _url = host;
+                    _url = scheme == "https://" && port == null && api == "api/v1" ? host : _fullUrl;
                 }
 
                 _api = api ?? string.Empty;
