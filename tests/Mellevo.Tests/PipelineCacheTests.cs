@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Pipeline;
@@ -84,6 +85,21 @@ namespace Mellevo.Tests
 
                 Assert.Equal("old", Assert.Single(removed).CacheKey);
                 Assert.True(cache.TryFind("new", out _));
+            }
+        }
+
+        [Fact]
+        public async Task AFailedWriteToTheSyncCacheLeavesNoFileOfItOpen()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "Project"));
+            using (var facade = CreateFacade())
+            {
+                await Assert.ThrowsAsync<IOException>(() =>
+                    facade.LocalSyncCache.FindOrWrite("lost", "lost.txt", path => throw new IOException("disk full")));
+
+                // The files this process holds open, as the system lists them.
+                var open = Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget);
+                Assert.DoesNotContain(open, target => target != null && target.StartsWith(_root));
             }
         }
 

@@ -110,10 +110,15 @@ namespace ModestTree.Pipeline
 			// can include an item that no reader can see yet.
 			Interlocked.Add(ref _totalProductionCount, 1);
 			Interlocked.Add(ref _totalCacheSize, item.TotalSize);
-			var group = GetGroup(item.CacheKey, true);
-			lock (group.ContentsLock)
+			// The table stays locked until the item is in, so RemoveSingle cannot drop its group
+			// in between.
+			lock (_contentsLock)
 			{
-				group.Items.Add(item);
+				var group = GetGroup(item.CacheKey, true);
+				lock (group.ContentsLock)
+				{
+					group.Items.Add(item);
+				}
 			}
 		}
 		public virtual void Load(bool removeInvalid)
@@ -169,13 +174,17 @@ namespace ModestTree.Pipeline
 		/// </summary>
 		public bool TryLock(TKey assetKey)
 		{
-			var group = GetGroup(assetKey, true);
-			lock (group.ContentsLock)
+			// As in Add, the table stays locked so the group taken is the one RemoveSingle sees.
+			lock (_contentsLock)
 			{
-				if (group.BuildLock == null)
+				var group = GetGroup(assetKey, true);
+				lock (group.ContentsLock)
 				{
-					group.BuildLock = new TaskCompletionSource<object>();
-					return true;
+					if (group.BuildLock == null)
+					{
+						group.BuildLock = new TaskCompletionSource<object>();
+						return true;
+					}
 				}
 			}
 			return false;
@@ -188,17 +197,21 @@ namespace ModestTree.Pipeline
 		{
 			while (true)
 			{
-				var group = GetGroup(assetKey, true);
 				TaskCompletionSource<object> buildLock;
-				lock (group.ContentsLock)
+				// As in Add, the table stays locked so the group taken is the one RemoveSingle sees.
+				lock (_contentsLock)
 				{
-					if (group.BuildLock == null)
+					var group = GetGroup(assetKey, true);
+					lock (group.ContentsLock)
 					{
-						group.BuildLock = new TaskCompletionSource<object>();
-						break;
+						if (group.BuildLock == null)
+						{
+							group.BuildLock = new TaskCompletionSource<object>();
+							break;
+						}
+						// Taken inside the lock: an unlock may clear the field as soon as it is released.
+						buildLock = group.BuildLock;
 					}
-					// Taken inside the lock: an unlock may clear the field as soon as it is released.
-					buildLock = group.BuildLock;
 				}
 				await buildLock.Task;
 			}
@@ -277,6 +290,9 @@ namespace ModestTree.Pipeline
 		public virtual void Abort(Item item)
 		{
 			Assert.That(item.Value == null, "production already set");
+			// The stream Start opened is closed, as EndBuild does, before its folder is cleaned.
+			item.ItemFileStream?.Dispose();
+			item.ItemFileStream = null;
 			PipelineUtil.CleanDirectory(item.WorkingPath, false);
 		}
 		public virtual void EndBuild(Item item, TValue value, long totalSize)
