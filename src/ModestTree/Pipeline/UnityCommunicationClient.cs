@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using ModestTree.Mellevo;
@@ -22,7 +23,11 @@ namespace ModestTree.Pipeline
         static string _dockerCpuCount;
         static string _dockerOomKill;
         static string _dockerMemoryLimit;
-        static Process _lastStartedProcess;
+        /// <summary>
+        /// Each Connect gets its own box, which flows down its own calls, so a client is handed only
+        /// the process that its own connect started.
+        /// </summary>
+        static readonly AsyncLocal<StrongBox<Process>> _lastStartedProcess = new AsyncLocal<StrongBox<Process>>();
 
         bool _killUnity;
         bool _isBatchMode;
@@ -50,9 +55,9 @@ namespace ModestTree.Pipeline
         public static async Task<UnityCommunicationClient> Connect(string exePath, string projectPath, bool batchmode = true, bool reducePriority = false)
         {
             _exePath = exePath;
-            // Cleared so that a process started by an earlier call is not handed to this client
-            // when an existing editor is reused.
-            _lastStartedProcess = null;
+            // A new box, so that a process started by an earlier or a concurrent call is not
+            // handed to this client when an existing editor is reused.
+            _lastStartedProcess.Value = new StrongBox<Process>();
             UnityCommunicationProtocol.ServerBroadcast unityServer =
                 await GetUnityServerPort(projectPath, batchmode, reducePriority);
             if (unityServer == null)
@@ -61,7 +66,7 @@ namespace ModestTree.Pipeline
             }
 
             Log.Info("UnityCommunicationClient connected to project at '{0}' on RecvPort '{1}' and SendPort '{2}'", projectPath, unityServer.RecvPort, unityServer.SendPort);
-            return new UnityCommunicationClient(unityServer.RecvPort, unityServer.SendPort, projectPath, unityServer.Batchmode, _lastStartedProcess);
+            return new UnityCommunicationClient(unityServer.RecvPort, unityServer.SendPort, projectPath, unityServer.Batchmode, _lastStartedProcess.Value.Value);
         }
 
         public class ExportResult
@@ -79,6 +84,7 @@ namespace ModestTree.Pipeline
         {
             _dockerPath = dockerPath;
             _dockerFolderPath = dockerFolderPath;
+            _lastStartedProcess.Value = new StrongBox<Process>();
 
             if (string.IsNullOrEmpty(cpuLimit))
             {
@@ -228,7 +234,7 @@ namespace ModestTree.Pipeline
 
             // One UdpClient serves as both the receiving and the sending side of the message
             // queue.
-            return new UnityCommunicationClient(localEndPoint, remoteConnection, remoteEndPoint, remoteConnection, projectPath, true, _lastStartedProcess);
+            return new UnityCommunicationClient(localEndPoint, remoteConnection, remoteEndPoint, remoteConnection, projectPath, true, _lastStartedProcess.Value.Value);
         }
 
         /// <summary>
@@ -511,8 +517,8 @@ namespace ModestTree.Pipeline
         /// <summary>
         /// Starts a process without waiting for it. The returned task completes with the exit code.
         /// Empty arguments are dropped, so optional flags passed as "" leave no gap on the command
-        /// line. Every process started here replaces _lastStartedProcess, which means the last one
-        /// launched is what a later client will own and may kill.
+        /// line. Every process started here replaces the process in the calling connect's box, which
+        /// means the last one that connect launched is what its client will own and may kill.
         /// </summary>
         public static Task<int> StartInvoke(bool reducePriority, bool privileged, string exePath,
             params string[] providedArgs)
@@ -556,7 +562,10 @@ namespace ModestTree.Pipeline
                 process.PriorityClass = ProcessPriorityClass.BelowNormal;
             }
 
-            _lastStartedProcess = process;
+            if (_lastStartedProcess.Value != null)
+            {
+                _lastStartedProcess.Value.Value = process;
+            }
 
             return tcs.Task;
         }
