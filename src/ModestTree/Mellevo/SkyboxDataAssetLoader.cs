@@ -114,12 +114,13 @@ namespace ModestTree.Mellevo
 
         async Task<SkyboxData> GetPanoramicSkybox(ElvaZo skybox, CancellationToken cancelToken)
         {
-            // A source asset that does not resolve to an entry leaves _subAssetKey unchanged and
-            // is treated as an image.
+            // A source asset that does not resolve to an entry is read directly as an image, as
+            // the palette's source image is.
             var entry = await ResolveSourceAsset(skybox.PanoramicSettings.SourceAsset, cancelToken);
             if (entry == null)
             {
                 //Source is probably legacy panoramic settings
+                _subAssetKey = skybox.PanoramicSettings.SourceAsset;
                 return await GetPanoramicImageSkybox(skybox, cancelToken);
             }
 
